@@ -1,0 +1,17 @@
+using ManageabilityStack;
+using System.ComponentModel.DataAnnotations;
+
+namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
+{
+    /// <summary>
+    /// Model class for setting display for user consent.
+    /// </summary>
+    public class AmtUserConsentSetDisplay
+    {
+        /// <summary>
+        /// Optin display type.
+        /// </summary>
+        [Required]
+        public AmtUserConsent.OptInAvailableDisplays TargetDisplay { get; set; }
+    }
+}

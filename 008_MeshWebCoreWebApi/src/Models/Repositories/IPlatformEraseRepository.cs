@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
+using MeshWebCore.WebApi.Helpers;
+
+namespace MeshWebCore.WebApi.Models.Repositories
+{
+    public interface IPlatformEraseRepository
+    {
+        Task<RemoteEraseStatus> StartPlatformErase(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase);
+        Task<RemoteEraseStatus> ClearErase(CallerUserInfo callerInfo, string endpointId);
+        /// <summary>
+        /// Takes the same PlatformErase input as StartPlatformErase and reports through
+        /// RemoteEraseStatus.
+        /// </summary>
+        Task<RemoteEraseStatus> UnconfigureCsme(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase);
+    }
+}

@@ -1,0 +1,15 @@
+using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
+using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using StatusEnum = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.StatusEnum;
+
+namespace MeshWebCore.WebApi.Models.Repositories.Mappers
+{
+    public interface IEndpointOpStatusToSecureEraseStatusMapper
+    {
+        /// <summary>
+        /// Translates an endpoint operation status into the remote-erase status type that the erase
+        /// and recovery calls return.
+        /// </summary>
+        RemoteEraseStatus Map(EndpointOpStatus endpointOpStatus);
+    }
+}

@@ -1,0 +1,11 @@
+namespace MeshWebCore.WebApi.Models
+{
+    /// <summary>
+    /// Auto is 0, so default(SetupType) is Auto.
+    /// </summary>
+    public enum SetupType
+    {
+        Auto,
+        Manual
+    }
+}

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Description;
+using MeshServersCommon;
+using MeshServersCommon.code;
+using MeshServersCommon.code.Globals;
+using MeshServersCommon.code.Logging;
+using MeshServersCommon.MeshDatabase;
+using MeshServersCommon.UserRoleSystem.Managers;
+using MeshServersCommon.UserRoleSystem.Repositories;
+using MeshWebCore.WebApi.Filters;
+using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.V12.Models;
+using MeshWebCore.WebApi.V12.Models.Repositories;
+using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
+
+namespace MeshWebCore.WebApi.V12.Controllers
+{
+    [RouteMultiPrefix("api/v12/roles")]
+    public class RolesV12Controller : ApiController
+    {
+        private readonly ICallerInfoHelper callerInfoHelper;
+        private readonly IRoleRepository rolesRepository;
+
+        public RolesV12Controller(IRoleRepository rolesRepository, ICallerInfoHelper callerInfoHelper)
+        {
+            this.rolesRepository = rolesRepository;
+            this.callerInfoHelper = callerInfoHelper;
+        }
+
+        [Obsolete]
+        [Route("")]
+        [HttpGet]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.SuperAdmin, RoleEnum.TenantAdmin, RoleEnum.TenantUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.GetVariables)]
+        [ResponseType(typeof(List<Role>))]
+        public async Task<IHttpActionResult> GetAll()
+        {
+            CallerUserInfo userInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
+            // A non-SuperAdmin caller without a tenant is refused with 500 before the repository
+            // is queried. A SuperAdmin may pass a null tenant id through.
+            if (userInfo.role != RoleEnum.SuperAdmin && !userInfo.tenantId.HasValue)
+            {
+                var logger = WebApiLogger.GetNLogger(userInfo.userId);
+                logger.Error(string.Format("Access forbidden because the role is {0} and has tenantId null", userInfo.role));
+                return InternalServerError();
+            }
+
+            IEnumerable<Role> roles = new List<Role>();
+            try
+            {
+                roles = await rolesRepository.GetAll(userInfo.tenantId);
+
+                if (roles.Any())
+                {
+                    var filteredRoles = new List<Role>();
+
+                    // Only TenantAdmin results are filtered; TenantUser and SuperAdmin get the
+                    // repository list unchanged. Roles whose system role id is below 2 are
+                    // dropped, and so are roles where it is null, because the lifted comparison is
+                    // false.
+                    if (userInfo.role == RoleEnum.TenantAdmin)
+                    {
+                        foreach (var role in roles)
+                        {
+                            var roleData = RoleManager.GetRoleById(role.RoleId);
+                            if (roleData.SysRoleId >= 2)
+                            {
+                                filteredRoles.Add(role);
+                            }
+                        }
+                        roles = filteredRoles;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                var logger = WebApiLogger.GetNLogger(userInfo.userId);
+                logger.Error(ex, "Unexpected failure getting roles from repository.");
+                return InternalServerError();
+            }
+
+            return Ok(roles);
+        }
+
+        [Obsolete]
+        [Route("{roleId?}")]
+        [HttpGet]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.SuperAdmin, RoleEnum.TenantAdmin, RoleEnum.TenantUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.GetVariables)]
+        [ResponseType(typeof(Role))]
+        public IHttpActionResult GetRole(int roleId)
+        {
+            // Zero and negative ids are rejected with 400 before any lookup.
+            if (roleId <= 0)
+            {
+                return BadRequest(ExtendedError.Create(ErrorCode.ROLEID_PARAMETER_INVALID_400).ToString());
+            }
+
+            CallerUserInfo userInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
+
+            try
+            {
+                var responseData = RoleManager.GetRoleById(roleId);
+
+                if (responseData == null)
+                {
+                    return NotFound();
+                }
+
+                // For a non-SuperAdmin without a tenant, .Value throws and the catch returns 500,
+                // matching GetAll. A role with no tenant never equals a caller's tenant, so only
+                // SuperAdmin can read it.
+                if (userInfo.role != RoleEnum.SuperAdmin)
+                {
+                    if (responseData.TenantId != userInfo.tenantId.Value)
+                    {
+                        return StatusCode(HttpStatusCode.Forbidden);
+                    }
+                }
+
+                // Same system role id rule as GetAll: TenantAdmin may not read roles below 2.
+                if (userInfo.role == RoleEnum.TenantAdmin)
+                {
+                    if (responseData.SysRoleId.Value < 2)
+                    {
+                        return StatusCode(HttpStatusCode.Forbidden);
+                    }
+                }
+                // A null tenant id is reported as Guid.Empty.
+                return Ok(new Role
+                {
+                    Description = responseData.Description,
+                    Enabled = responseData.Valid,
+                    LastUpdated = responseData.ModifiedOn,
+                    Name = responseData.Name,
+                    RoleId = responseData.RoleId,
+                    TenantId = responseData.TenantId ?? Guid.Empty
+                });
+            }
+            catch (Exception ex)
+            {
+                var logger = WebApiLogger.GetNLogger(userInfo.userId);
+                logger.Error(ex, "Unexpected failure getting role from repository.");
+                return InternalServerError();
+            }
+        }
+    }
+}

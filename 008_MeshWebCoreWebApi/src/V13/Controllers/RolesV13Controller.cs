@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Description;
+using MeshServersCommon.code.Globals;
+using MeshServersCommon.UserRoleSystem.Managers;
+using MeshServersCommon.UserRoleSystem.Repositories;
+using MeshWebCore.WebApi.Filters;
+using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.V13.Models;
+using MeshWebCore.WebApi.V13.Models.Repositories;
+
+namespace MeshWebCore.WebApi.V13.Controllers
+{
+    /// <summary>
+    /// Role listing and lookup. Results are limited to the caller's tenant and, for SiteAdmin, to
+    /// roles whose SysRoleId is at least SiteAdmin's enum value.
+    /// </summary>
+    [RouteMultiPrefix("api/v13/roles")]
+    public class RolesV13Controller : ApiController
+    {
+        private readonly ICallerInfoHelper callerInfoHelper;
+        private readonly IRoleRepository rolesRepository;
+
+        public RolesV13Controller(IRoleRepository rolesRepository, ICallerInfoHelper callerInfoHelper)
+        {
+            this.rolesRepository = rolesRepository;
+            this.callerInfoHelper = callerInfoHelper;
+        }
+
+        /// <summary>
+        /// Get all roles
+        /// </summary>
+        //api/v13/roles
+        [Route("")]
+        [HttpGet]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ProductAdmin, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.SiteAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_USERROLES)]
+        [ResponseType(typeof(List<Role>))]
+        public async Task<IHttpActionResult> GetAll()
+        {
+            var identity = RequestContext.Principal.Identity;
+            var userInfo = callerInfoHelper.GetCallerUserInfo(identity);
+
+            // Only ProductAdmin may have no tenant. Any other role without one is logged as
+            // forbidden but answered with 500.
+            if (userInfo.role != RolesRepository.RoleEnum.ProductAdmin && !userInfo.tenantId.HasValue)
+            {
+                string errorMessage =
+                    $"Access forbidden because the role is {userInfo.role} and has tenantId null";
+                WebApiLogger.GetNLogger(userInfo.userId).Error(errorMessage);
+                return InternalServerError();
+            }
+
+            IEnumerable<Role> roles = new List<Role>();
+            try
+            {
+                roles = await rolesRepository.GetAll(userInfo.tenantId);
+                if (roles.Any())
+                {
+                    if (userInfo.role == RolesRepository.RoleEnum.SiteAdmin)
+                    {
+                        var siteAdminRoles = new List<Role>();
+
+                        foreach (var role in roles)
+                        {
+                            var roleModel = RoleManager.GetRoleById(role.RoleId);
+                            // A null SysRoleId compares false here, so roles without one are never
+                            // returned to a SiteAdmin.
+                            if (roleModel.SysRoleId >= (int) RolesRepository.RoleEnum.SiteAdmin)
+                            {
+                                siteAdminRoles.Add(role);
+                            }
+                        }
+
+                        roles = siteAdminRoles;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WebApiLogger.GetNLogger(userInfo.userId).Error(ex, "Unexpected failure getting roles from repository.");
+                return InternalServerError();
+            }
+
+            return Ok(roles);
+        }
+
+        /// <summary>
+        /// Gets the role by the Id
+        /// </summary>
+        /// <param name="roleId">Role Identifier</param>
+        /// <returns>Role</returns>
+        //api/v13/roles/1
+        [Route("{roleId?}")]
+        [HttpGet]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ProductAdmin, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.SiteAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_USERROLES)]
+        [ResponseType(typeof(Role))]
+        public IHttpActionResult GetRole(int roleId)
+        {
+            // Zero and negative ids are rejected before any lookup.
+            if (roleId <= 0)
+            {
+                return BadRequest(ExtendedError.Create(ErrorCode.ROLEID_PARAMETER_INVALID_400).ToString());
+            }
+
+            var identity = RequestContext.Principal.Identity;
+            var userInfo = callerInfoHelper.GetCallerUserInfo(identity);
+
+            try
+            {
+                var roleModel = RoleManager.GetRoleById(roleId);
+
+                if (roleModel == null)
+                {
+                    return NotFound();
+                }
+
+                // A role with no TenantId never equals the caller's tenant, so only ProductAdmin
+                // can fetch tenantless roles.
+                if (userInfo.role != RolesRepository.RoleEnum.ProductAdmin &&
+                    roleModel.TenantId != userInfo.tenantId.Value)
+                {
+                    return StatusCode(System.Net.HttpStatusCode.Forbidden);
+                }
+
+                // The rank rule applies only to SiteAdmin. TenantAdmin sees every role of its
+                // tenant, and ProductAdmin skips both checks.
+                if (userInfo.role == RolesRepository.RoleEnum.SiteAdmin && roleModel.SysRoleId.Value < (int) RolesRepository.RoleEnum.SiteAdmin)
+                {
+                    return StatusCode(System.Net.HttpStatusCode.Forbidden);
+                }
+
+                // A tenantless role is returned with Guid.Empty as its TenantId.
+                return Ok(new Role
+                    {Description = roleModel.Description, Enabled = roleModel.Valid, LastUpdated = roleModel.ModifiedOn, Name = roleModel.Name, RoleId = roleModel.RoleId, TenantId = roleModel.TenantId ?? Guid.Empty});
+            }
+            catch (Exception ex)
+            {
+                WebApiLogger.GetNLogger(userInfo.userId).Error(ex, "Unexpected failure getting role from repository.");
+                return InternalServerError();
+            }
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Web.Services;
+
+namespace MeshWebCore.WebApi.V13.Models
+{
+    /// <summary>
+    /// AccessRights is stored packed with ToInt and EndpointGroups as one comma-joined string.
+    /// </summary>
+    public class GroupConfiguration
+    {
+        [Required]
+        public AccessRights AccessRights { get; set; }
+
+        [Required]
+        public List<string> EndpointGroups { get; set; } = new List<string>();
+    }
+}

@@ -1,0 +1,23 @@
+using MeshServersCommon.code;
+using MeshServersCommon.Database.Entities;
+using System;
+using System.Collections.Generic;
+
+namespace MeshWebCore.WebApi.V13.Models.Repositories
+{
+    public interface IClientCredentialsRepository
+    {
+        ClientCredentialsAccount AddClientCredentials(ClientCredentials clientCredentials);
+        /// <summary>
+        /// tenantId is nullable here, unlike the other lookups, which take a required id.
+        /// </summary>
+        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId);
+        ClientCredentialsAccount GetClientCredentialsAccount(Guid client_id);
+        /// <summary>
+        /// Deletion is keyed by user id, while the single lookup uses client_id.
+        /// </summary>
+        void DeleteClientCredentials(Guid userId);
+        ClientCredentialsAccount UpdateClientCredentials(ClientCredentialsDTO clientCredentials, Guid clientId);
+        bool IsUserIdClientCredential(Guid userId);
+    }
+}

@@ -1,0 +1,11 @@
+namespace MeshWebCore.WebApi.V13.Models
+{
+	public enum SetupType
+	{
+		/// <summary>
+		/// No explicit values are given: Auto is 0 and Manual is 1, so default(SetupType) is Auto.
+		/// </summary>
+		Auto,
+		Manual
+	};
+}
