@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Security.Authentication;
 using LinkTrak;
+using PowerState = LinkTrak.PowerState;
 
 namespace MeshInterface
 {
