@@ -8,7 +8,7 @@ using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.PitMMitigation;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.Manageability.AMT.Provision;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using MeshAjaxServer.code.TrafficChecker;
 using MeshAjaxServer.code.TrafficType;
 using System;

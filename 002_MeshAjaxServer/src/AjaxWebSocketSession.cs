@@ -13,7 +13,6 @@ using System.Threading;
 using System.Web;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows.Forms;
-using MeshInterface.Channels;
 using MeshServersCommon;
 using MeshServersCommon.code.ServerSettings;
 using static MeshAjaxServer.CentralAjaxServer;

@@ -294,7 +294,7 @@ namespace MeshAjaxServer
                 _emaAuditLogger,
                 this.SecuritySettings,
                 MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer,
-                MeshServersCommon.MeshDatabase.LogEventResourceName.AjaxHttpService,
+                MeshServersCommon.MeshDatabase.LogEventResourceName.Ajax,
                 (ushort)ServerSettings.AjaxPort);
 
             // This is stopped again in Stop, and the timer keeps running until then.
@@ -837,7 +837,7 @@ namespace MeshAjaxServer
                 new TcpTlsGen(),
                 new DoSMitigationServices(new TimeProvider(), _emaAuditLogger, SecuritySettings,
                     MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer,
-                    MeshServersCommon.MeshDatabase.LogEventResourceName.MessageManager,
+                    MeshServersCommon.MeshDatabase.LogEventResourceName.Blast,
                     ajaxServerPort));
 
             MessageManager.Start();

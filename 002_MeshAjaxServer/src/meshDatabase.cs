@@ -5,7 +5,11 @@ using MeshServersCommon;
 
 namespace MeshAjaxServer
 {
-    public class MeshDatabase
+    /// <summary>
+    /// The AJAX server's own queries; the shared ones (logging, node and policy lookups) are
+    /// reached through this name from MeshServersCommon.MeshDatabase.
+    /// </summary>
+    public class MeshDatabase : MeshServersCommon.MeshDatabase
     {
         public static MeshDatabase GetDatabase()
         {

@@ -295,7 +295,7 @@ namespace EmaRecoveryServer.code
                         _emaAuditLogger, 
                         _securitySettings,
                         MeshDatabase.LogEventSource.RecoveryServer, 
-                        MeshDatabase.LogEventResourceName.MessagePort,
+                        MeshDatabase.LogEventResourceName.Blast,
                         resourceId);
 
                 // Incoming messages are delivered to MessageManager_ReceivedMessage; the CRL

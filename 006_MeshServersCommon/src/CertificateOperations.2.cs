@@ -1,10 +1,7 @@
 namespace MeshServersCommon {
     using CERTENROLLLib;
-    using Intel.EMA;
     using MeshServersCommon.code;
     using MeshServersCommon.code.DB;
-    using MeshServersCommon.code.DB.Interface.EndpointGroup;
-    using MeshServersCommon.code.Logger;
     using Microsoft.Win32;
     using System;
     using System.Collections.Generic;

@@ -51,6 +51,30 @@ namespace MeshServersCommon
         }
 
         /// <summary>
+        /// Checks the configuration; a configuration that does not override it cannot be validated.
+        /// </summary>
+        public virtual OperationResult Validate()
+        {
+            throw new NotImplementedException($"{GetType().Name} does not implement Validate.");
+        }
+
+        /// <summary>
+        /// Version of the configuration contract; a configuration that does not override it has none.
+        /// </summary>
+        public virtual float GetVersion()
+        {
+            throw new NotImplementedException($"{GetType().Name} does not implement GetVersion.");
+        }
+
+        /// <summary>
+        /// Loads the configuration items; a configuration that does not override it has nothing to load.
+        /// </summary>
+        public virtual OperationResult LoadConfigurationItems()
+        {
+            throw new NotImplementedException($"{GetType().Name} does not implement LoadConfigurationItems.");
+        }
+
+        /// <summary>
         /// Gets a configuration item with a given configuration item name.
         /// </summary>
         /// <param name="configurationItemName">Name of the configuration item to be retrieved.</param>

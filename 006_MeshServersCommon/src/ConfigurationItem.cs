@@ -55,6 +55,30 @@ namespace MeshServersCommon
         }
                 
         /// <summary>
+        /// Checks the item's settings; an item that does not override it cannot be validated.
+        /// </summary>
+        public virtual OperationResult Validate()
+        {
+            throw new NotImplementedException($"{GetType().Name} does not implement Validate.");
+        }
+
+        /// <summary>
+        /// Version of the item's contract; an item that does not override it has none.
+        /// </summary>
+        public virtual float GetVersion()
+        {
+            throw new NotImplementedException($"{GetType().Name} does not implement GetVersion.");
+        }
+
+        /// <summary>
+        /// Loads the item's own configuration items; an item that does not override it has nothing to load.
+        /// </summary>
+        public virtual OperationResult LoadConfigurationItems()
+        {
+            throw new NotImplementedException($"{GetType().Name} does not implement LoadConfigurationItems.");
+        }
+
+        /// <summary>
         /// Get the definition for a given setting value.
         /// </summary>
         /// <param name="settingName">Name of the configuration item from which you want to retrieve the value.</param>

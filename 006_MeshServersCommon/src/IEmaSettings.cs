@@ -5,12 +5,7 @@ namespace MeshServersCommon {
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using code;
-    using CommonUtilities;
-    using DB;
-    using DB.UDT.TableTypes.Security;
-    using Intel.EMA.Utilities;
 
-    using MeshServersCommon.code.Logger;
     using NLog;
     using NetworkInformation = System.Net.NetworkInformation;
 

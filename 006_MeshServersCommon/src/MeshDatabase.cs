@@ -15,7 +15,6 @@ using MeshServersCommon.code.AD;
 using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DataCast;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.code.DbManager;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.Manageability.AMT.Provision;
 using static MeshServersCommon.code.EmaUtils;

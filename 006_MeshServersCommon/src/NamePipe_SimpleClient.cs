@@ -9,7 +9,7 @@ using System.Security.Principal;
 
 using MeshInterface;
 
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 
 

@@ -1136,7 +1136,7 @@ namespace MeshServer
                     if ((int)wmiData.valtype == 130)
                     {
                         // strings are converted back to strings.
-                        string tmpval1 = MeshSwarmServer.GetMeshWmiDBValue(wmiData.valtype, wmiData.valraw).ToString();
+                        string tmpval1 = MeshSwarmServer.GetMeshWmiDBValue((int)wmiData.valtype, wmiData.valraw).ToString();
                         // For string values that begin with "file:", only the text after the last
                         // '/' is kept; for example, "file:a/b/c.sys" becomes "c.sys".
                         if ((tmpval1.Length >= 5) && (tmpval1.Substring(0, 5) == "file:"))
@@ -1153,7 +1153,7 @@ namespace MeshServer
                     {
                         // A zero-length non-string value becomes an empty string rather than a
                         // decoded value.
-                        colValue = (wmiData.valraw.Length > 0) ? MeshSwarmServer.GetMeshWmiDBValue(wmiData.valtype, wmiData.valraw) : string.Empty;
+                        colValue = (wmiData.valraw.Length > 0) ? MeshSwarmServer.GetMeshWmiDBValue((int)wmiData.valtype, wmiData.valraw) : string.Empty;
                     }
                     results[row - 1][columnNames[col]] = colValue;
                 }
@@ -2159,7 +2159,7 @@ namespace MeshServer
         }
 
         // Start a message over a server hop. This will route a message to a specific agent at a specific port located ANYWHERE in the mesh system.
-        public bool SendHopMessage(byte[] target, ushort targetport, byte[] message, int flags, X509Certificate2 targetcert, byte[] cookie) { return SendHopMessageWithSource(target, targetport, null, 0, message, flags, targetcert, cookie); }
+        public bool SendHopMessage(byte[] target, ushort targetport, byte[] message, int flags, X509Certificate2 targetcert, byte[] cookie = null) { return SendHopMessageWithSource(target, targetport, null, 0, message, flags, targetcert, cookie); }
         public bool SendHopMessageWithSource(byte[] target, ushort targetport, byte[] source, ushort sourceport, byte[] message, int flags, X509Certificate2 targetcert, byte[] cookie)
         {
             // Make sure's it all correct
@@ -2216,7 +2216,7 @@ namespace MeshServer
         }
 
         // Build a WMI "query all" command and send over a hop to a specific agent
-        public void SendWmiQueryToNode(byte[] node, byte[] source, int requestid, int skipcount, string initString, string actionname, string methodname, Hashtable arguments)
+        public void SendWmiQueryToNode(byte[] node, byte[] source, int requestid, int skipcount, string initString, string actionname, string methodname = null, Hashtable arguments = null)
         {
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
             byte[] argumentsdata = null;

@@ -15,7 +15,8 @@ using MeshServersCommon.code.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 
-using static MeshServersCommon.code.UserRoleSystem.Enums;
+using MeshServersCommon.code.UserRoleSystem.Enums;
+using MeshWebCore.Common;
 
 namespace MeshWebCore.WebApi
 {

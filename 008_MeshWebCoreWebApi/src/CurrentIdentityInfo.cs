@@ -1,4 +1,5 @@
 using System.Web;
+using MeshWebCore.WebApi.Helpers;
 
 namespace MeshWebCore.WebApi
 {

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.Common;
 
 namespace MeshWebCore.WebApi
 {

@@ -1,7 +1,3 @@
-using MeshInterface.Admin;
-using MeshInterface.Backup;
-using MeshInterface.Cert;
-using MeshInterface.Interfaces;
 using MeshServersCommon;
 using Microsoft.Graph;
 using System;

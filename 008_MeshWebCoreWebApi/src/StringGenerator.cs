@@ -1,5 +1,6 @@
 using MeshServersCommon.code.CryptoEma;
 using System.Text;
+using MeshWebCore.Common;
 
 namespace MeshWebCore.WebApi
 {

@@ -6,7 +6,6 @@ using MeshServersCommon.code.AD;
 using MeshServersCommon.code.DataCast;
 using MeshServersCommon.code.DB;
 using MeshServersCommon.code.DB.Wrappers;
-using MeshServersCommon.DB;
 using MeshWebCore;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
@@ -33,7 +32,6 @@ using System.Web;
 using System.Web.Caching;
 using System.Web.UI;
 using MeshServersCommon.code.DB.Repositories;
-using EmaInterfaceEnumsConstants;
 
 /// <summary>
 /// A Page subclass so that pages can inherit these helpers. Most members are static and need no

@@ -66,7 +66,7 @@ namespace EmaRecoveryServer.code.HttpProtocolListener
             var settings = GetSecuritySettingsObject(securitySettings);
 
             _doSMitigationServices = new DoSMitigationServices(_timeProvider, emaAuditLogger, settings,
-                LogEventSource.RecoveryServer, LogEventResourceName.IPRateExceeded,
+                LogEventSource.RecoveryServer, LogEventResourceName.Recovery,
                 (ushort)recoverySettings.RecoveryPort.GetValueOrDefault());
             // A fresh listener instance lets Start run again after Stop has closed the previous
             // one.

@@ -8,9 +8,9 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using MeshInterface;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
@@ -20,6 +20,9 @@ using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.Factory;
+using User = MeshServersCommon.UserRoleSystem.Models.User;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
+using ITenantsRepository = MeshWebCore.WebApi.Models.Repositories.ITenantsRepository;
 
 namespace MeshWebCore.WebApi.Controllers
 {

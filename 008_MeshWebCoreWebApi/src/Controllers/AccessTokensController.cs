@@ -1,12 +1,10 @@
-using MeshServersCommon.MeshDatabase;
-using MeshServersCommon.code.SecurityEvents;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.WebToolsWrappers;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.ServerSettings;
-using MeshWebCore.WebApi.DataAccess;
 using MeshWebCore.WebApi.Models.Repositories;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;

@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web.Http;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;

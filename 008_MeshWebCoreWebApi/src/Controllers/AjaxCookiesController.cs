@@ -1,10 +1,8 @@
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.code.Wrappers;
-using MeshServersCommon.Interfaces;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Models;
@@ -18,10 +16,7 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using MeshWebCore.WebApi.Loggers;
-using MeshWebCore.WebApi.Utils;
-using static MeshWebCore.WebApi.Controllers.AuthenticateController;
 using static MeshWebCore.WebApi.Controllers.UsersController;
-using static MeshWebCore.WebApi.Helpers.IUsageReporter;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using System.Net.Http;
 

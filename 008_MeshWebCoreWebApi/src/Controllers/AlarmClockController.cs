@@ -1,6 +1,6 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -16,7 +16,6 @@ using System.Web.Http.Description;
 using MeshWebCore.WebApi.Models;
 using static MeshServersCommon.code.Globals;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
-using MeshServersCommon.code.ResultMessages;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 
 namespace MeshWebCore.WebApi.Controllers

@@ -16,7 +16,7 @@ using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 
 namespace MeshWebCore.WebApi.Controllers

@@ -1,8 +1,5 @@
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Logger;
-using MeshServersCommon.code.Response;
-using MeshServersCommon.OData;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;

@@ -12,7 +12,7 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.MicrosoftIdentity.Model;
 using MeshWebCore.WebApi.Helpers;

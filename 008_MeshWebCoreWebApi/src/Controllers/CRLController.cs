@@ -1,6 +1,6 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;

@@ -1,9 +1,9 @@
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.SecretPolicy;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
@@ -19,6 +19,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
+using ITenantsRepository = MeshWebCore.WebApi.Models.Repositories.ITenantsRepository;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -1,9 +1,9 @@
 using MeshInterface;
 using TaldaVel.MeshAgent;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.AccessRight.Manager;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Filters;
@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Web.Http;
 using System.Web.Http.Description;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -1,11 +1,11 @@
 using MeshInterface;
 using MeshServersCommon;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
@@ -20,6 +20,7 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Management;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {

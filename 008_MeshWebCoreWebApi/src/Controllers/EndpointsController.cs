@@ -10,7 +10,7 @@ using System.Web.Http.Description;
 using TaldaVel.MeshAgent;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
@@ -113,7 +113,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // The first argument is the template of rights that count for this check. Reading
                 // uses a template without built-in access, while deletion also sets endpoint
                 // management access. A caller who passes here is allowed to read the endpoint.
-                if (!AccessRights.HasAnyAccess(new AccessRights(hasBuiltInAccess: false), rights))
+                if (!AccessRights.HasAnyAccess(new AccessRights(false), rights))
                 {
                     // Existence is checked only after access is refused. A caller without rights
                     // gets 404 for an unknown id and 403 for an id that exists.
@@ -528,7 +528,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // Deletion asks for endpoint management access on top of the read template used by
                 // GetById. A caller who can only view the endpoint is refused here.
                 if (!AccessRights.HasAnyAccess(
-                    new AccessRights(hasBuiltInAccess: false) { HasEndpointManagementAccess = true },
+                    new AccessRights(false) { HasEndpointManagementAccess = true },
                     rights))
                 {
                     if (!await this.endpointRepository.Exists(endpointIdBytes))

@@ -4,9 +4,8 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
 using MeshServersCommon.code;
-using MeshServersCommon.code.DimEmaInterface;
 using MeshServersCommon.code.FileManagement;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using System;
@@ -20,9 +19,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshWebCore.WebApi.Extensions;
-using MeshWebCore.Code.Utils;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -7,7 +7,7 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -15,8 +15,8 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
-using MeshServersCommon.Models;
 using static MeshServersCommon.code.Globals;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {

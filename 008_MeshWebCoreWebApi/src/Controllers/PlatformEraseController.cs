@@ -2,9 +2,9 @@ using System;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -16,6 +16,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Principal;
 using MeshServersCommon.code;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {
@@ -28,7 +29,7 @@ namespace MeshWebCore.WebApi.Controllers
         private readonly ICallerInfoHelper _callerInfoHelper;
         private readonly IEmaUtils _emaUtils;
         private readonly IEmaAuditLogger _emaAuditLogger;
-        private readonly AccessRights _accessRightsWithSecureEraseAccess = new AccessRights(hasMcuAccess: false)
+        private readonly AccessRights _accessRightsWithSecureEraseAccess = new AccessRights(false)
         {
             HasSecureEraseAccess = true
         };

@@ -6,7 +6,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
 using MeshServersCommon.UserRoleSystem.Managers;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,9 +7,9 @@ using System.Web.Http;
 using System.Web.Http.Description;
 
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 
 using MeshWebCore.WebApi.Filters;
@@ -18,6 +18,7 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {

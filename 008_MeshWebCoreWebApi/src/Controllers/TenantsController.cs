@@ -3,9 +3,9 @@ using MeshServersCommon.code.BlastMessage;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Endpoint;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -23,6 +23,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.Results;
+using ITenantsRepository = MeshWebCore.WebApi.Models.Repositories.ITenantsRepository;
 
 namespace MeshWebCore.WebApi.Controllers
 {

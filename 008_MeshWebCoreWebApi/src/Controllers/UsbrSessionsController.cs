@@ -10,10 +10,10 @@ using MeshServersCommon.code.BlastMessage;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using System;
 using System.Collections.Generic;
@@ -24,6 +24,8 @@ using System.Security;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
+using MeshServersCommon.code.AccessRight.Model;
+using IEndpointRepository = MeshWebCore.WebApi.Models.Repositories.IEndpointRepository;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -13,12 +13,11 @@ using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshServersCommon.security;
 using System.Security.Principal;
 using MeshWebCore.WebApi.Loggers;
 using NLog;
-using MeshServersCommon.code.Globals;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.code.Globals;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Managers;
 
 namespace MeshWebCore.WebApi.Controllers

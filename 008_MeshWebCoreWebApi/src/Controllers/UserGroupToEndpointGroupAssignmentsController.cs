@@ -1,9 +1,9 @@
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;

@@ -1,4 +1,3 @@
-using MeshWebCore.WebApi.Exceptions;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
@@ -16,10 +15,9 @@ using System.Web.Http.Description;
 using System.Web.UI.WebControls;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using static MeshServersCommon.UserRoleSystem.Repositories.UserGroupsRepository;
-using static MeshInterface.EmaServerRestApi.UserGroupModelClass;
 using static MeshServersCommon.code.Globals;
 using MeshInterface;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.Logging;
 using static MeshServersCommon.MeshDatabase.AuditLogRepository;
 

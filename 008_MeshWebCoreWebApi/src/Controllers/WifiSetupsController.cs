@@ -1,13 +1,9 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.code.Globals;
-using MeshServersCommon.code.nlogger;
-using MeshServersCommon.Federation;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshWebCore.WebApi.Extensions;
 using MeshWebCore.WebApi.Filters;
-using MeshWebCore.WebApi.BusinessRules;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models.Repositories;

@@ -1,12 +1,12 @@
 using MeshWebCore.WebApi.Filters;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models.Repositories;
 using Intel.Manageability.WSManagement;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using System.Collections.Generic;
 using System.Net;

@@ -1,10 +1,10 @@
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;

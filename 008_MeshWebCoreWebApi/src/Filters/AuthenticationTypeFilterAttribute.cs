@@ -19,7 +19,7 @@ namespace MeshWebCore.WebApi.Filters
             /// Instantiate constructor with the expected authentication type
             /// </summary>
             /// <param name="authTypes">expected authentication type</param>
-            public AuthenticationTypeFilterAttribute(MeshServersCommon.code.ServerSettings.AuthType[] authTypes)
+            public AuthenticationTypeFilterAttribute(params MeshServersCommon.code.ServerSettings.AuthType[] authTypes)
             {
                 this.AuthTypes = authTypes;
             }

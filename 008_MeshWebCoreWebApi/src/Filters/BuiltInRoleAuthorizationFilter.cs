@@ -8,7 +8,7 @@ using System.Web.Http.Dependencies;
 using Microsoft.AspNet.Identity;
 
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
@@ -28,7 +28,7 @@ namespace MeshWebCore.WebApi.Filters
         /// </summary>
         public RolesRepository.RoleEnum[] RequiredRoles { get; private set; }
 
-        public BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum[] roles)
+        public BuiltInRoleAuthorizationFilter(params RolesRepository.RoleEnum[] roles)
         {
             RequiredRoles = roles;
         }

@@ -10,9 +10,7 @@ using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 
 using MeshWebCore.WebApi.Models.Repositories;
-using MeshWebCore.WebApi.Models.ViewModels;
 
-using MeshServersCommon.code.Utility;
 
 namespace MeshWebCore.WebApi.Filters
 {

@@ -1,5 +1,5 @@
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 using MeshWebCore.WebApi.Models.Repositories;
 
@@ -30,7 +30,7 @@ namespace MeshWebCore.WebApi.Filters
         /// The constructor to retrieve the allowed scopes
         /// </summary>
         /// <param name="scopes">scopes allowed for this api</param>
-        public ScopeAuthorizationFilter(CC_ScopeEnum[] scopes)
+        public ScopeAuthorizationFilter(params CC_ScopeEnum[] scopes)
         {
             AllowedScopes = scopes;
         }

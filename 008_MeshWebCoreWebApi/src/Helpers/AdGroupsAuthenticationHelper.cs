@@ -6,7 +6,7 @@ using MeshInterface;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Factory;
 using MeshWebCore.WebApi.Loggers;

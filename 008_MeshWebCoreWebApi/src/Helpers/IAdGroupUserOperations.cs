@@ -2,6 +2,8 @@ using MeshWebCore.WebApi.Models;
 using MeshServersCommon.UserRoleSystem.Models;
 using System;
 using System.Threading.Tasks;
+using User = MeshServersCommon.UserRoleSystem.Models.User;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
 
 namespace MeshWebCore.WebApi.Helpers
 {

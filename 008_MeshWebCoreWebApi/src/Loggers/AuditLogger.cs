@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Web;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 namespace MeshWebCore.WebApi.Loggers
 {

@@ -1,5 +1,5 @@
 using MeshServersCommon.code;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using System;
 using System.Linq;
 using System.ComponentModel.DataAnnotations;

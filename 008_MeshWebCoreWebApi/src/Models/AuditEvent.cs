@@ -1,4 +1,4 @@
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;

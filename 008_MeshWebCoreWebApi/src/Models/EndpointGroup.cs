@@ -1,5 +1,4 @@
 using MeshInterface;
-using MeshServersCommon.DatabaseRepositories;
 using System;
 using System.ComponentModel.DataAnnotations;
 

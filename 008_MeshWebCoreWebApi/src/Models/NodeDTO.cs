@@ -1,6 +1,4 @@
 using MeshInterface;
-using MeshServersCommon.DatabaseRepositories;
-using MeshServersCommon.DatabaseRepositories.Dtos;
 using MeshWebCore.WebApi.Models.EntityData;
 using System;
 

@@ -1,4 +1,3 @@
-using MeshServersCommon.DatabaseRepositories;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using Microsoft.AspNet.Identity;
 using System;

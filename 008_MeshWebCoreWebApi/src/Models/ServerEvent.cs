@@ -1,5 +1,4 @@
-using MeshServersCommon.DatabaseRepositories;
-using WebTools;
+using static WebTools;
 using System;
 
 namespace MeshWebCore.WebApi.Models

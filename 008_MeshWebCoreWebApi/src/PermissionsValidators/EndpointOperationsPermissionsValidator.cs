@@ -1,7 +1,7 @@
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
@@ -15,6 +15,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web;
 using System;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.PermissionsValidators
 {

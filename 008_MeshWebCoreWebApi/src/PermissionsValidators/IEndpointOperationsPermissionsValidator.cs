@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.PermissionsValidators
 {

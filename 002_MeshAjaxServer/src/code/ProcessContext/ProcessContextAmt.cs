@@ -5,7 +5,7 @@ using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.CryptoEma;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshAjaxServer.code.ProcessContext {
     /// <summary>

@@ -7,8 +7,7 @@ using MeshServersCommon.code.AccessRight.Manager;
 using MeshServersCommon.code.AccessRight.Model;
 using MeshServersCommon.code.AccessRight.Repository;
 using MeshServersCommon.code.DB.Repositories;
-using MeshServersCommon.code.DB.Repositories.Postgresql;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshAjaxServer.code.ProcessContext {
     public class ProcessContextUtility : IProcessContextUtility {

@@ -13,7 +13,7 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
 	/// </summary>
 	public class CertificatesRepository : ICertificatesRepository
 	{
-		private readonly ISydalixUtils _sydalixUtils = new SydalixUtils();
+		private readonly IEmaUtils _sydalixUtils = new EmaUtils();
 
 		private const string AddEditCertificateSp = "[Security].[Certificates_AddEdit]";
 		private const string RemoveCertificateByNameSp = "[Security].[Certificates_RemoveByName]";

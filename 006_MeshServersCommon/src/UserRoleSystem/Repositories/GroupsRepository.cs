@@ -6,7 +6,6 @@ using MeshServersCommon.code;
 using MeshServersCommon.code.DataCast;
 using MeshServersCommon.UserRoleSystem.Models;
 using System.Data.SqlClient;
-using MeshServersCommon.UserRoleSystem.Mapping;
 
 namespace MeshServersCommon.UserRoleSystem.Repositories
 {

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DataCast;
-using MeshServersCommon.UserRoleSystem.Mapping;
 using MeshServersCommon.UserRoleSystem.Models;
 using System.Data.SqlClient;
 

@@ -20,7 +20,7 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
         private const string RemoveTenantByIdSp = "[Security].[Tenants_RemoveById]";
 
         private readonly IDataCastUtils _dataCastUtils = new DataCastUtils();
-		private readonly ISydalixUtils _sydalixUtils = new SydalixUtils();
+		private readonly IEmaUtils _sydalixUtils = new EmaUtils();
 
         #endregion
 

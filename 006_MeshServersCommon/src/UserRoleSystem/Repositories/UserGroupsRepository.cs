@@ -15,7 +15,7 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
         private const string GetUsersInGroupSp = "[Security].[UsersInGroups_GetUsersInGroup]";
         private const string RemoveUserInGroupByIdSp = "[Security].[UsersInGroups_RemoveUserFromGroup]";
 
-        private readonly ISydalixUtils _sydalixUtils = new SydalixUtils();
+        private readonly IEmaUtils _sydalixUtils = new EmaUtils();
 
         private readonly IGroupsRepository _groupsRepository = new GroupsRepository();
         private readonly IUsersRepository _usersRepository = new UsersRepository();

@@ -15,7 +15,7 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
         private const string AddEditUserInRoleSp = "[Security].[UsersInRoles_AddEdit]";
         private const string GetTenantsUserInRolesSp = "[Security].[UsersInRoles_GetTenantRolesForUser]";
 
-        private readonly ISydalixUtils _sydalixUtils = new SydalixUtils();
+        private readonly IEmaUtils _sydalixUtils = new EmaUtils();
 
         private readonly IRolesRepository _rolesRepository = new RolesRepository();
 

@@ -1,4 +1,3 @@
-using MeshServersCommon.codev2;
 using System;
 using System.Configuration;
 using System.Collections.Generic;

@@ -3,12 +3,9 @@ using System.Data.SqlClient;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Web;
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.AccessRight.Manager;
-using MeshServersCommon.code.UserManagement.Manager;
-using MeshServersCommon.UserRoleSystem.Interfaces;
 using Newtonsoft.Json.Linq;
-using MeshServersCommon.code.DB.Archive;
 
 namespace MeshServersCommon.code.DB
 {
@@ -26,6 +23,6 @@ namespace MeshServersCommon.code.DB
         public DateTime expirationDate;
         public DateTime maxExpirationDate;
         public UserAspAndInternalInfo ASPNetUser;
-        public UserRoleSystem.Models.User User;
+        public MeshServersCommon.UserRoleSystem.Models.User User;
     }
 }

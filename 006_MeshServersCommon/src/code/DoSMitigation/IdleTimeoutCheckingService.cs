@@ -1,6 +1,6 @@
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.ServerSettings;
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System.Net.Security;
 using System.Net.Sockets;
 

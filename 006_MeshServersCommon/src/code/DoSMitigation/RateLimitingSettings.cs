@@ -1,4 +1,4 @@
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 namespace MeshServersCommon.code.DoSMitigation
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using MeshServersCommon.code.FileManagement.Wrappers;
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshServersCommon.code.FileManagement
 {

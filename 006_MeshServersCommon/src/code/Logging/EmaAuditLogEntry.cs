@@ -1,4 +1,4 @@
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using System;
 
 namespace MeshServersCommon.code.Logging

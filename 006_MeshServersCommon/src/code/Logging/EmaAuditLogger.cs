@@ -1,4 +1,4 @@
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshInterface;
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ using System.Data.SqlClient;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Timers;
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System.Text.RegularExpressions;
 
 namespace MeshServersCommon.code.Logging

@@ -1,4 +1,4 @@
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using NLog;
 using System.Linq;
 using static MeshServersCommon.MeshLogger;

@@ -1,4 +1,4 @@
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 using System.Net.Http;
 

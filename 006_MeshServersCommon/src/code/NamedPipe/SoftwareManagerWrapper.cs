@@ -1,5 +1,5 @@
 using System;
-using HWEventInfo = SoftwareManager;
+using HWEventInfo = MeshServersCommon.SoftwareManager;
 
 namespace MeshServersCommon.code.NamedPipe
 {

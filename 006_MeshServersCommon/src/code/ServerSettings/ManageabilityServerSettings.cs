@@ -2,12 +2,9 @@ using System;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Meshes.Common.AllPartials;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB;
 using MeshServersCommon.code.DB.Managers;
-using MeshServersCommon.code.DB.Provisioning.Ieee8021XAccessProfile;
-using MeshServersCommon.code.Models;
 using Newtonsoft.Json;
 
 namespace MeshServersCommon.code.ServerSettings

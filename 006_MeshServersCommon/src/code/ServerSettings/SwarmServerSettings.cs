@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Repositories;
-using static MeshServersCommon.code.DB.DatabaseService;
 
 namespace MeshServersCommon.code.ServerSettings
 {

@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Repositories;
-using static MeshServersCommon.code.DB.DatabaseService;
 
 namespace MeshServersCommon.code.ServerSettings
 {

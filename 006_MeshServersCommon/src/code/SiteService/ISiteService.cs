@@ -31,7 +31,7 @@ namespace MeshServersCommon.code.SiteService
         /// </summary>
         string SetupWebConfigFile(string appStartupPath, Hashtable settings, AuthType emaAuthType);
 
-        (string, bool) CreateSiteAndSetBindings(X509Certificate2 tlsCert, string siteFolderPath);
+        (string oldCertThumbprint, bool succeededOrNot) CreateSiteAndSetBindings(X509Certificate2 tlsCert, string siteFolderPath);
 
         /// <summary>
         /// Removes the EMA site and folder

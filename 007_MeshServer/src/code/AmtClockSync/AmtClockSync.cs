@@ -163,7 +163,7 @@ namespace MeshServer.code.AmtClockSync
             {
                 var endpointReadOnlyRepository = new EndpointRepository();
 
-                var setupRecord = _endpointAmtSetupRepository.GetAmtSetupRecord(binaryEndPointId);
+                var setupRecord = _endpointAmtSetupRepository.GetAmtSetupRecord(binaryEndPointId, null);
                 if (setupRecord == null)
                 {
                     return;

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using MeshInterface;
-using MeshInterface.MeshTcpTunnelStream;
+using static MeshInterface.MeshTcpTunnelStream;
 using MeshServersCommon;
 using MeshServersCommon.code.DB;
 using MeshServersCommon.code.DoSMitigation;

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using MeshInterface;
 using MeshServersCommon.code.DB.Repositories;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.UserRoleWrappers;

@@ -6,7 +6,7 @@ using Intel.Manageability.WSManagement;
 using ManageabilityStack.AmtRemoteControl;
 using MeshInterface;
 using MeshServersCommon;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.ParameterTlv;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.ParameterTlv;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Helpers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 using MeshWebCore.WebApi.Helpers;

@@ -6,7 +6,7 @@ using Intel.Manageability.WSManagement;
 using ManageabilityStack.AmtRemoteControl;
 using MeshInterface;
 using MeshServersCommon;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack

@@ -1,6 +1,6 @@
 using Intel.Manageability.WSManagement;
 using MeshServersCommon;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Helpers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;

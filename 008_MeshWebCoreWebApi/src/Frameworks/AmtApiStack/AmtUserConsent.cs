@@ -5,7 +5,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 using MeshWebCore.WebApi.Helpers;
 using System;
 using MeshServersCommon;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using MeshInterface;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
 {

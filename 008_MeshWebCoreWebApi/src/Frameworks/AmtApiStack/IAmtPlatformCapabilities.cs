@@ -41,6 +41,6 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
         /// <param name="endpointId">string containing ID identifying entity in context of the request</param>
         /// <param name="wsManClient">The WsManCleint instance</param>
         /// <returns>kvmquality, kvmtile enabled, kvmTile Supported.</returns>
-        (bool, bool, bool) GetKvmModernEncodingOptions(System.Guid userId, string endpointId, IWSManClient wsManClient);
+        (bool success, bool modernEncodingOptions, bool legacyModePreferred) GetKvmModernEncodingOptions(System.Guid userId, string endpointId, IWSManClient wsManClient);
     }
 }

@@ -13,7 +13,7 @@ namespace MeshWebCore.Common
         /// </summary>
         X509Certificate2 GetCertObject(string pem, int amtCertificateId, CallerUserInfo callerInfo);
         void CleanupAndDisposeCert(X509Certificate2 pCert);
-        (bool isAmtProvCert, bool isAmtCertInUse) GetAmtProperties(X509Certificate2 pCert, string inputName, string inputStrippedName, CallerUserInfo callerInfo);
+        (bool isAmtActivationCert, bool isInProvisioningCertStorage) GetAmtProperties(X509Certificate2 pCert, string inputName, string inputStrippedName, CallerUserInfo callerInfo);
         byte[] ConvertFromPemToCer(string pem, bool useMachineKey);
         /// <summary>
         /// Returns the thumbprints of the stored certificates; callers re-read each record by

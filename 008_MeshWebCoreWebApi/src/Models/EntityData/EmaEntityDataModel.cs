@@ -1,5 +1,4 @@
 using MeshServersCommon;
-using MeshServersCommon.DatabaseRepositories;
 using System.Data.Entity;
 
 namespace MeshWebCore.WebApi.Models.EntityData

@@ -1,4 +1,3 @@
-using MeshServersCommon.DatabaseRepositories;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

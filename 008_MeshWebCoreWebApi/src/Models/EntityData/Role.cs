@@ -1,4 +1,3 @@
-using MeshServersCommon.DatabaseRepositories;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -12,7 +12,6 @@ using System.Web;
 using System.Web.Helpers;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.DAL;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Models; // Required for using the MfaMethod enum.
 

@@ -2,7 +2,6 @@ using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Wrappers;
-using MeshWebCore.WebApi.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,13 +1,14 @@
 using MeshInterface;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager.AlarmClockManager;
+using AmtAlarmClock = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.AmtAlarmClock;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

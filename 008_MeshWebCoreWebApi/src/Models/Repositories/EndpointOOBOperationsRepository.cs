@@ -13,11 +13,12 @@ using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Manager;
 using MeshServersCommon.code.DB.Managers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.PermissionsValidators;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -15,14 +15,15 @@ using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.DB.Wrappers;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshWebCore.Identity;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models.EntityData;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

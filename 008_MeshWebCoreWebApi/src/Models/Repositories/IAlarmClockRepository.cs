@@ -2,10 +2,9 @@ using System;
 using System.Security;
 using MeshServersCommon.code.Manageability;
 using MeshServersCommon.code.TcpStack;
-using MeshServersCommon.code.AMT;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using System.Threading.Tasks;
 

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 
 namespace MeshWebCore.WebApi.Models.Repositories

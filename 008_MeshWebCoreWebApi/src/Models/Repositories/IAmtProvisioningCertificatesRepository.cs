@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Security;
-using MeshServersCommon.code.AKID;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.code;
 using MeshServersCommon.code.Manageability;
 using MeshServersCommon.code.TcpStack;
-using MeshServersCommon.code.AMT;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.Helpers;

@@ -2,7 +2,6 @@ using System;
 using System.Security;
 using MeshServersCommon.code.Manageability;
 using MeshServersCommon.code.TcpStack;
-using MeshServersCommon.code.AMT;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.code;
 

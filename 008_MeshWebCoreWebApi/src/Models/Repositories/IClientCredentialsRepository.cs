@@ -1,4 +1,3 @@
-using MeshServersCommon.code.AMT;
 using System;
 using System.Collections.Generic;
 

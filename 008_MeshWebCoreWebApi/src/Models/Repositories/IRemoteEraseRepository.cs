@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Helpers;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -3,19 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Intel.Manageability.Cim.Typed;
-using MeshInterface.PolicyInfoBlock;
+using static MeshInterface.PolicyInfoBlock;
 using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.ServerSettings;
 using MeshWebCore.Common;
-using MeshWebCore.WebApi.Exceptions;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models.Repositories.Mappers;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

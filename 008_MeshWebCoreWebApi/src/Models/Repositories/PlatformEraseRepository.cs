@@ -1,12 +1,13 @@
 using System;
 using System.Threading.Tasks;
-using MeshInterface.PolicyInfoBlock;
+using static MeshInterface.PolicyInfoBlock;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models.Repositories.Mappers;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

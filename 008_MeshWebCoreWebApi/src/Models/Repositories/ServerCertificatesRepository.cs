@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 using System.Text;
-using MeshWebCore.WebApi.MeshExceptions;
 using System.Security.Cryptography;
 using System.Management.Automation;
 using System.Web.UI.WebControls.WebParts;

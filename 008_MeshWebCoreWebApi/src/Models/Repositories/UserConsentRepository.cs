@@ -1,10 +1,11 @@
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using System;
 using System.Threading.Tasks;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {
@@ -20,12 +21,12 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// Rights used only for the read-only consent state query, built without any of the target
         /// accesses set on the next field.
         /// </summary>
-        private readonly AccessRights _accessRightsBasic = new AccessRights(readAccess: false);
+        private readonly AccessRights _accessRightsBasic = new AccessRights(false);
         /// <summary>
         /// Every call that changes consent state (cancel, sprite display, start, send code) passes
         /// these flags, as an integer, to the endpoint check.
         /// </summary>
-        private readonly AccessRights _accessRightsWithTargetAccesses = new AccessRights(readAccess: false) { HasTerminalAccess = true, HasHwManageabilityAccess = true, HasUsbrAccess = true, HasBootRecoveryAccess = true, HasSecureEraseAccess = true };
+        private readonly AccessRights _accessRightsWithTargetAccesses = new AccessRights(false) { HasTerminalAccess = true, HasHwManageabilityAccess = true, HasUsbrAccess = true, HasBootRecoveryAccess = true, HasSecureEraseAccess = true };
 
         /// <summary>
         /// Passing a manager replaces the default one, which is built with three null arguments.

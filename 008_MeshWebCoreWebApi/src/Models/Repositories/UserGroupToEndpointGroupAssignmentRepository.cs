@@ -5,7 +5,7 @@ using System.Net;
 using TaldaVel.MeshAgent;
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Manager;
-using MeshServersCommon.code.DB.UDT.TableTypes;
+using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Helpers;
@@ -55,7 +55,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             byte[] endpointGroupIdInByteArr = MeshUtils.HexToBytes(endpointGroupId);
 
             //Check HasAnyAccess
-            if (!AccessRights.HasAnyAccess(new AccessRights(isAdmin: false), _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, endpointGroupIdInByteArr)))
+            if (!AccessRights.HasAnyAccess(new AccessRights(false), _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, endpointGroupIdInByteArr)))
             {
                 return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };//403
             }
@@ -93,7 +93,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             byte[] endpointGroupIdInByteArr = MeshUtils.HexToBytes(endpointGroupId);
 
             //Check HasAnyAccess
-            if (!AccessRights.HasAnyAccess(new AccessRights(isAdmin: false), _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, endpointGroupIdInByteArr)))
+            if (!AccessRights.HasAnyAccess(new AccessRights(false), _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, endpointGroupIdInByteArr)))
             {
                 return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };//403
             }

@@ -38,6 +38,15 @@ namespace ManageabilityStack.code.AmtRedirect
         public static extern AmtImrSdkTypes.ImrResult IMR_SetOpt(uint clientId, uint option, IntPtr arg, int argLen);
 
         /// <summary>
+        /// argLen holds the size of the buffer at arg and receives the length of the value.
+        /// </summary>
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = nameof(IMR_GetOpt)), DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory)]
+        public static extern AmtImrSdkTypes.ImrResult IMR_GetOpt(uint clientId, uint option, IntPtr arg, ref int argLen);
+
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = nameof(IMR_SetClientCertificate)), DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory)]
+        public static extern AmtImrSdkTypes.ImrResult IMR_SetClientCertificate([MarshalAs(UnmanagedType.LPStr)] string commonName);
+
+        /// <summary>
         /// Reads the length of the message for a result code. Use this to size the buffer before
         /// calling IMR_GetErrorString.
         /// </summary>

@@ -40,7 +40,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr versionPtr = Marshal.AllocHGlobal(32);
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_Init(versionPtr, imrPath);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
-            if (status.Result == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (status.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 version.Major = (ushort)Marshal.ReadInt16(versionPtr, 0);
                 version.Minor = (ushort)Marshal.ReadInt16(versionPtr, 2);
@@ -104,7 +104,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr versionPtr = Marshal.AllocHGlobal(32);
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_InitEx(versionPtr, imrPath, sinkFuncs);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
-            if (status.Result == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (status.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 version.Major = (ushort)Marshal.ReadInt16(versionPtr, 0);
                 version.Minor = (ushort)Marshal.ReadInt16(versionPtr, 2);
@@ -183,6 +183,18 @@ namespace ManageabilityStack.code.AmtRedirect
         }
 
         /// <summary>
+        /// Sets the common name of the client certificate sent to the remote device during TLS
+        /// authentication
+        /// </summary>
+        /// <param name="commonName">Common name of the client certificate</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSetClientCertificate(string commonName)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SetClientCertificate(commonName);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
         /// Adds new client to IMR for making communication
         /// </summary>
         /// <param name="clientType">Client type. Whether to use CIRA or LMS.</param>
@@ -239,7 +251,7 @@ namespace ManageabilityStack.code.AmtRedirect
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_GetAllClients(IntPtr.Zero, out getNum);
             clients = new List<uint>();
             AmtImrSdkTypes.Status status;
-            if (nativeResult != AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (nativeResult != AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 status = GetErrorFromResult(nativeResult);
                 return status;
@@ -248,7 +260,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr retBuffer = Marshal.AllocHGlobal(4 * getNum);
             nativeResult = AmtImrImports64.IMR_GetAllClients(retBuffer, out getNum);
             status = GetErrorFromResult(nativeResult);
-            if (nativeResult == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (nativeResult == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 for (int i = 0; i < getNum; ++i)
                 {
@@ -272,7 +284,7 @@ namespace ManageabilityStack.code.AmtRedirect
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_GetClientInfo(clientId, retBuffer);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
             info = new AmtImrSdkTypes.ClientInfo();
-            if (nativeResult == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (nativeResult == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 info.Type = (AmtImrSdkTypes.ImrClientType)Marshal.ReadInt32(retBuffer, 0);
                 // The 148-byte buffer holds a 4-byte type, the address text up to offset 132, and
@@ -355,6 +367,99 @@ namespace ManageabilityStack.code.AmtRedirect
         }
 
         /// <summary>
+        /// Sets an option of a client
+        /// </summary>
+        /// <param name="clientId">Client ID of the client</param>
+        /// <param name="option">Option to set</param>
+        /// <param name="arg">Value of the option</param>
+        /// <param name="argLen">Length of the value in bytes</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSetOpt(uint clientId, uint option, IntPtr arg, int argLen)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SetOpt(clientId, option, arg, argLen);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
+        /// Reads an option of a client
+        /// </summary>
+        /// <param name="clientId">Client ID of the client</param>
+        /// <param name="option">Option to read</param>
+        /// <param name="arg">Buffer that receives the value</param>
+        /// <param name="argLen">Size of the buffer in bytes</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrGetOpt(uint clientId, uint option, IntPtr arg, int argLen)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_GetOpt(clientId, option, arg, ref argLen);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
+        /// Opens a TCP SOL session
+        /// </summary>
+        /// <param name="clientId">Client ID of the client</param>
+        /// <param name="loginParams">Login parameters for AMT authentication</param>
+        /// <param name="touts">Session timeouts</param>
+        /// <param name="loopback">Loopback mode</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSolOpenTcpSession(uint clientId, byte[] loginParams, IntPtr touts, AmtImrSdkTypes.SolLoopbackMode loopback)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SOLOpenTCPSession(clientId, loginParams, touts, loopback);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
+        /// Opens a TCP SOL session with extended parameters
+        /// </summary>
+        /// <param name="clientId">Client ID of the client</param>
+        /// <param name="paramsEx">Extended session parameters</param>
+        /// <param name="touts">Session timeouts</param>
+        /// <param name="loopback">Loopback mode</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSolOpenTcpSessionEx(uint clientId, byte[] paramsEx, IntPtr touts, AmtImrSdkTypes.SolLoopbackMode loopback)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SOLOpenTCPSessionEx(clientId, paramsEx, touts, loopback);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
+        /// Closes a TCP SOL session
+        /// </summary>
+        /// <param name="clientId">Client ID of client whose session will be closed</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSolCloseSession(uint clientId)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SOLCloseSession(clientId);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
+        /// Sends text over a SOL session
+        /// </summary>
+        /// <param name="clientId">Client ID of the client</param>
+        /// <param name="data">Text to send</param>
+        /// <param name="len">Number of bytes to send</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSolSendText(uint clientId, byte[] data, int len)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SOLSendText(clientId, data, len);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
+        /// Receives text from a SOL session
+        /// </summary>
+        /// <param name="clientId">Client ID of the client</param>
+        /// <param name="data">Buffer that receives the text</param>
+        /// <param name="len">Size of the buffer; receives the number of bytes read</param>
+        /// <returns>Status object</returns>
+        public AmtImrSdkTypes.Status ImrSolReceiveText(uint clientId, IntPtr data, ref int len)
+        {
+            AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_SOLReceiveText(clientId, data, ref len);
+            return GetErrorFromResult(nativeResult);
+        }
+
+        /// <summary>
         /// Closes a TCP IDER session
         /// </summary>
         /// <param name="clientId">Client ID of client whose session will be closed</param>
@@ -376,7 +481,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr ptr = Marshal.AllocHGlobal(128);
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_IDERClientFeatureSupported(clientId, ptr);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
-            if (status.Result == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (status.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 supportedFeatures.IderDevPrimary = Marshal.ReadInt32(ptr, 0) != 0;
                 supportedFeatures.IderDevSecondary = Marshal.ReadInt32(ptr, 4) != 0;
@@ -402,7 +507,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr ptr = Marshal.AllocHGlobal(16);
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_IDERGetDeviceState(clientId, ptr);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
-            if (status.Result == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (status.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 state.PrimaryDefault = (AmtImrSdkTypes.DeviceState)Marshal.ReadInt32(ptr, 0);
                 state.PrimaryCurrent = (AmtImrSdkTypes.DeviceState)Marshal.ReadInt32(ptr, 4);
@@ -443,7 +548,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr ptr = Marshal.AllocHGlobal(8);
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_IDERSetDeviceState(clientId, param, ptr);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
-            if (status.Result == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (status.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 deviceResult.PrimaryDevResult = (AmtImrSdkTypes.SetResult)Marshal.ReadInt32(ptr, 0);
                 deviceResult.SecondaryDevResult = (AmtImrSdkTypes.SetResult)Marshal.ReadInt32(ptr, 4);
@@ -468,7 +573,7 @@ namespace ManageabilityStack.code.AmtRedirect
             IntPtr ptr = Marshal.AllocHGlobal(40);
             AmtImrSdkTypes.ImrResult nativeResult = AmtImrImports64.IMR_IDERGetSessionStatistics(clientId, ptr);
             AmtImrSdkTypes.Status status = GetErrorFromResult(nativeResult);
-            if (status.Result == AmtImrSdkTypes.ImrResult.IMR_SUCCESS)
+            if (status.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 statistics.ErrorState = Marshal.ReadInt32(ptr, 0) != 0;
                 statistics.DataTransfer = Marshal.ReadInt32(ptr, 4) != 0;

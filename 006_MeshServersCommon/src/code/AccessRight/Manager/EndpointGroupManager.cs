@@ -1,6 +1,6 @@
 namespace MeshServersCommon.code.AccessRight.Manager {
     using MeshServersCommon.code.DB.Models;
-    using MeshServersCommon.code.DB.UDT.TableTypes;
+    using static MeshServersCommon.code.DB.UDT.TableTypes;
     using System;
     using System.Collections.Generic;
     using System.Linq;

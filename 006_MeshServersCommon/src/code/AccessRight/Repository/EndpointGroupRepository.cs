@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MeshServersCommon.code.DataCast;
 using MeshServersCommon.code.DB.Models;
-using MeshServersCommon.code.DB.UDT.TableTypes;
+using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.code.DB.Wrappers;
 
 namespace MeshServersCommon.code.AccessRight.Repository

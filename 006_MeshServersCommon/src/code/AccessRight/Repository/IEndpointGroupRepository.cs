@@ -1,5 +1,5 @@
 using MeshServersCommon.code.DB.Models;
-using MeshServersCommon.code.DB.UDT.TableTypes;
+using static MeshServersCommon.code.DB.UDT.TableTypes;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,4 +1,3 @@
-using MeshServersCommon.code.DB.Managers.Interfaces;
 using MeshServersCommon.code.DB.Repositories;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

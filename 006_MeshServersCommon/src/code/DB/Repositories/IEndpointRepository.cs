@@ -1,8 +1,6 @@
 using MeshInterface;
 using System;
 using System.Threading.Tasks;
-using MeshServersCommon.code.AccessRight.Models;
-using static Globals.EndpointSortFilter;
 using MeshServersCommon.code.DB.Models;
 
 namespace MeshServersCommon.code.DB.Repositories

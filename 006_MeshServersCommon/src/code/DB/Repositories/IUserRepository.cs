@@ -1,4 +1,4 @@
-using MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using System;
 using System.Threading.Tasks;

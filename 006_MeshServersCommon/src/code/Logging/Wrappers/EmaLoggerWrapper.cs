@@ -1,7 +1,7 @@
 using MeshServersCommon.code.Logging;
 using MeshServersCommon;
 using System;
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshServersCommon.code.Logging.Wrappers
 {

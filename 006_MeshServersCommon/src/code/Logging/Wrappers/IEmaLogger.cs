@@ -1,5 +1,4 @@
-using Microsoft.Web.Administration;
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 using System.Net.Http;
 

@@ -1,4 +1,4 @@
-using MeshServersCommon.code.Types;
+using System.ComponentModel;
 using System.Net.Http;
 
 namespace MeshServersCommon.code.UserRoleSystem.Enums

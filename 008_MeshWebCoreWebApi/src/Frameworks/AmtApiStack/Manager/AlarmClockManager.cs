@@ -4,7 +4,7 @@ using System.Security;
 using Intel.Manageability.WSManagement;
 using MeshServersCommon.code.MiniRouter;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshServersCommon.code.DB.Repositories;

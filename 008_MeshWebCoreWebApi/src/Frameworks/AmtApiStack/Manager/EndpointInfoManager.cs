@@ -4,7 +4,7 @@ using MeshInterface;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Repositories;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Helpers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 using MeshWebCore.WebApi.UserRoleWrappers;

@@ -2,7 +2,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshInterface;
 using System;
 using System.Collections.Generic;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
 {

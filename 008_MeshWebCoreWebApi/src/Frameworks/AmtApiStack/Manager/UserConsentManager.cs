@@ -4,7 +4,6 @@ using Intel.Manageability.WSManagement;
 
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.EMIStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 

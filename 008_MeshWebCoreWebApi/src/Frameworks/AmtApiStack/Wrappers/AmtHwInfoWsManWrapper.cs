@@ -1,5 +1,4 @@
 using Intel.Manageability.Cim.Typed;
-using Intel.Manageability.Utils;
 using Intel.Manageability.WSManagement;
 using ManageabilityStack;
 using System;

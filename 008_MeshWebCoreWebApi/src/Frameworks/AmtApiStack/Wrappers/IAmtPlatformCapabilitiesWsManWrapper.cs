@@ -43,7 +43,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
 		/// </summary>
 		/// <param name="wsManClient"></param>
 		/// <returns></returns>
-		(bool color, bool limitQuality) GetKvmModernEncodingOptions(IWSManClient wsManClient);
+		(bool grayscale, bool zlib) GetKvmModernEncodingOptions(IWSManClient wsManClient);
 
     }
 }

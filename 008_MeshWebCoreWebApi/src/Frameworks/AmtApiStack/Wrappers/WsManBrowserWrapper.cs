@@ -17,9 +17,9 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
         public List<List<KeyValuePair<string, string>>> GetWsManClassData(string className, IWSManClient wsManClient)
         {
             // className must name a type in Intel.Manageability.Cim.Typed within the assembly
-            // called "Manageability Stack". That type must have a public static
+            // called "Intel.Manageability". That type must have a public static
             // Enumerate(IWSManClient) method.
-            var fullClassName = $"Intel.Manageability.Cim.Typed.{className}, Manageability Stack";
+            var fullClassName = $"Intel.Manageability.Cim.Typed.{className}, Intel.Manageability";
             var classType = Type.GetType(fullClassName);
 
             //Call Enumerate to get the values

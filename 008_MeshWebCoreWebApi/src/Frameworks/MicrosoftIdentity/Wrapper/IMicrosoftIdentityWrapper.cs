@@ -6,13 +6,13 @@ using System.Threading.Tasks;
 namespace MeshWebCore.WebApi.Frameworks.MicrosoftIdentity.Wrapper
 {
     /// <summary>
-    /// The token calls are async and return access and identity tokens as one pair;
+    /// The token calls are async and return a token and an error message as one pair;
     /// GetClaimsFromToken is synchronous.
     /// </summary>
     public interface IMicrosoftIdentityWrapper
     {
-        Task<(string accessToken, string identityToken)> RedeemAuthorizationCodeForAccessTokenAsync(string requestContentString, string tenantId);
+        Task<(string AzureAccessToken, string ErrorMessage)> RedeemAuthorizationCodeForAccessTokenAsync(string requestContentString, string tenantId);
         IEnumerable<Claim> GetClaimsFromToken(string accessToken);
-        Task<(string accessToken, string identityToken)> GetTokenForNonInteractiveFlowAsync(string tenantId, Dictionary<string, string> formFields);
+        Task<(string Jwt, string ErrorMessage)> GetTokenForNonInteractiveFlowAsync(string tenantId, Dictionary<string, string> formFields);
     }
 }

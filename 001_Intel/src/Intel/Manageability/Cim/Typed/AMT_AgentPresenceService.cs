@@ -22,7 +22,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Constructor using XML fragment
         /// </summary>
         /// <param name="xml">XML representation of CIM object</param>
-        public AMT_AgentPresenceService(string xml) : base(null) { this.Deserialize(xml); }
+        public AMT_AgentPresenceService(string xml) : base(null as IWSManClient) { this.Deserialize(xml); }
 
         /// <summary>
         /// Constructor to be used when enumerating objects

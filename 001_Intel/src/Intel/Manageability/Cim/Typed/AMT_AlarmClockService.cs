@@ -73,8 +73,8 @@ namespace Intel.Manageability.Cim.Typed
 			
 			set
 			{
-				// CimDateTime.ToString gives the text form that is sent, so the 4-minute interval
-				// example above is written as 00000000000004.000000:00.
+				// CimDateTime.ToString gives the form that is sent: the interval as a WS-CIM Interval
+				// element holding an xs:duration, such as P0DT0H4M0S for 4 minutes.
 				SetOrAddField("AMTAlarmClockInterval", value.ToString());
 			}
 		}

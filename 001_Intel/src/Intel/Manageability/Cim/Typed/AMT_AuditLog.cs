@@ -4,12 +4,9 @@ using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Globalization;
 using Intel.Manageability;
-using Intel.Manageability.Utility;
-using Intel.Manageability.Exceptions;
 using Intel.Manageability.Cim.Untyped;
 using Intel.Manageability.Cim.Typed;
 using Intel.Manageability.WSManagement;
-using Intel.Manageability.SchemaValidation;
 
 namespace Intel.Manageability.Cim.Typed
 {

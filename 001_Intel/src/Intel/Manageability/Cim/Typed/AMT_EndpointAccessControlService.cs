@@ -5,9 +5,7 @@ using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
 using Intel.Manageability;
 using Intel.Manageability.WSManagement;
-using Intel.Manageability.Exceptions;
 using Intel.Manageability.Cim.Untyped;
-using Intel.Manageability.WSManagement.Serialize;
 
 namespace Intel.Manageability.Cim.Typed
 {

@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// XML used for deserializing 
         /// </param>
         public AMT_PETCapabilities(String xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             // The base constructor runs first with a null client, so this instance has no client.
             // Deserialize then fills every field from the XML text.

@@ -29,7 +29,7 @@ namespace Intel.Manageability.Cim.Typed
         /// XML used for deserializing 
         /// </param>
         public AMT_PETFilterForTarget(String xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             // The base constructor runs first with a null client, so this instance has no client.
             // The references come only from the XML text.

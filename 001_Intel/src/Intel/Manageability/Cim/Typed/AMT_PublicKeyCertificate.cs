@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// XML used for deserializing 
         /// </param>
         public AMT_PublicKeyCertificate(String xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             // The base constructor runs first with a null client. Every field then comes from the
             // XML text.

@@ -28,7 +28,7 @@ namespace Intel.Manageability.Cim.Typed
         /// </summary>
         /// <param name="xml">String of XML to create the instance from.</param>
         public CIM_MessageLog(string xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             // The base is built without a client, so an instance made this way holds only the
             // fields parsed from the XML. Calls that go through the client are not expected to
@@ -91,8 +91,8 @@ namespace Intel.Manageability.Cim.Typed
             {
                 // Each element is turned into its own string. For example, { 2, 7 } is stored as
                 // the two values "2" and "7".
-                string[] field = Intel.Manageability.Cim.CimTypesUtils.ArrayToStringArray(value);
-                this.SetOrAddField(@"Capabilities", field);
+                string[] @field = Intel.Manageability.Cim.CimTypesUtils.ArrayToStringArray(value);
+                this.SetOrAddField(@"Capabilities", @field);
             }
         }
 
@@ -129,8 +129,8 @@ namespace Intel.Manageability.Cim.Typed
             }
             set
             {
-                string[] field = Intel.Manageability.Cim.CimTypesUtils.ArrayToStringArray(value);
-                this.SetOrAddField(@"CapabilitiesDescriptions", field);
+                string[] @field = Intel.Manageability.Cim.CimTypesUtils.ArrayToStringArray(value);
+                this.SetOrAddField(@"CapabilitiesDescriptions", @field);
             }
         }
 
@@ -674,12 +674,12 @@ namespace Intel.Manageability.Cim.Typed
         /// Gets or sets the TimeOfLastChange field.
         /// </summary>
         [CimField(false, false)]
-        public virtual Intel.Manageability.Cim.CimDateTime TimeOfLastChange
+        public virtual Intel.Manageability.Cim.Typed.CimDateTime TimeOfLastChange
         {
             get
             {
                 // Only the first value is read and handed to CimDateTime.Parse.
-                return Intel.Manageability.Cim.CimDateTime.Parse(this[@"TimeOfLastChange"][0]);
+                return Intel.Manageability.Cim.Typed.CimDateTime.Parse(this[@"TimeOfLastChange"][0]);
             }
             set
             {
@@ -712,12 +712,12 @@ namespace Intel.Manageability.Cim.Typed
         /// Gets or sets the TimeWhenOutdated field.
         /// </summary>
         [CimField(false, false)]
-        public virtual Intel.Manageability.Cim.CimDateTime TimeWhenOutdated
+        public virtual Intel.Manageability.Cim.Typed.CimDateTime TimeWhenOutdated
         {
             get
             {
                 // Only the first value is read and handed to CimDateTime.Parse.
-                return Intel.Manageability.Cim.CimDateTime.Parse(this[@"TimeWhenOutdated"][0]);
+                return Intel.Manageability.Cim.Typed.CimDateTime.Parse(this[@"TimeWhenOutdated"][0]);
             }
             set
             {

@@ -29,7 +29,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_ReferencedProfile.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_ReferencedProfile(string xml) : base(null)
+		public CIM_ReferencedProfile(string xml) : base(null as IWSManClient)
         {
             // The XML constructor passes a null client to the base, so an instance built this way
             // holds parsed field values only; Enumerate and Delete need an instance built with a

@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_RegisteredProfile.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_RegisteredProfile(string xml) : base(null)
+		public CIM_RegisteredProfile(string xml) : base(null as IWSManClient)
         {
             // The XML constructor gives the base a null client, so the object only carries parsed
             // data until it is used with a real client.

@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_RemoteAccessAvailableToElement.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_RemoteAccessAvailableToElement(string xml) : base(null)
+		public CIM_RemoteAccessAvailableToElement(string xml) : base(null as IWSManClient)
         {
             // A null client goes to the base, so an instance from XML holds data only.
             Deserialize(xml);

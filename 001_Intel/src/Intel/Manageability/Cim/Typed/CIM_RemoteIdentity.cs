@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_RemoteIdentity.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_RemoteIdentity(string xml) : base(null)
+		public CIM_RemoteIdentity(string xml) : base(null as IWSManClient)
         {
             // Data only: the base gets a null client, so calls that need the service need an
             // instance built with a client.

@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_RemotePort.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_RemotePort(string xml) : base(null)
+		public CIM_RemotePort(string xml) : base(null as IWSManClient)
         {
             // The XML constructor sets no client; the instance carries parsed data only.
             Deserialize(xml);

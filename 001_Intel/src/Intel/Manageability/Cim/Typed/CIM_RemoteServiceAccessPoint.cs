@@ -30,7 +30,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_RemoteServiceAccessPoint.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_RemoteServiceAccessPoint(string xml) : base(null)
+		public CIM_RemoteServiceAccessPoint(string xml) : base(null as IWSManClient)
         {
             // The base gets a null client, so this instance holds XML data only.
             Deserialize(xml);

@@ -29,7 +29,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_Role.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_Role(string xml) : base(null)
+		public CIM_Role(string xml) : base(null as IWSManClient)
         {
             // Data-only instance: the base gets a null client.
             Deserialize(xml);

@@ -29,7 +29,7 @@ namespace Intel.Manageability.Cim.Typed
         /// Initializes a new instance of the CIM_RoleBasedAuthorizationService.
         /// </summary>
         /// <param name="xml">XML representation of the class instance</param> 
-		public CIM_RoleBasedAuthorizationService(string xml) : base(null)
+		public CIM_RoleBasedAuthorizationService(string xml) : base(null as IWSManClient)
         {
             // The base gets a null client; this class adds no fields, so all data comes from the
             // base properties.

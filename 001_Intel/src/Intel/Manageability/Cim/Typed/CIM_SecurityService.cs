@@ -20,7 +20,7 @@ namespace Intel.Manageability.Cim.Typed
         {
         }
         public CIM_SecurityService(string xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             this.Deserialize(xml);
         }

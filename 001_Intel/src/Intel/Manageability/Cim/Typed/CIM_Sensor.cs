@@ -22,7 +22,7 @@ namespace Intel.Manageability.Cim.Typed
         {
         }
         public CIM_Sensor(string xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             this.Deserialize(xml);
         }

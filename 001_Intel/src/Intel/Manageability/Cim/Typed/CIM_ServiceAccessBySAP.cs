@@ -21,7 +21,7 @@ namespace Intel.Manageability.Cim.Typed
         {
         }
         public CIM_ServiceAccessBySAP(string xml)
-            : base(null)
+            : base(null as IWSManClient)
         {
             this.Deserialize(xml);
         }

@@ -9,11 +9,6 @@ namespace Intel.Manageability.Cim.Typed
 	using System.Xml.Schema;
 	using Microsoft.Win32;
 	using Intel.Manageability;
-	using Intel.Manageability.Exceptions;
-	using Intel.Manageability.Services.Public;
-	using Intel.Manageability.Services.Public.XmlAbstraction;
-	using Intel.Manageability.Adapters.Saxon.XmlAbstraction;
-	using Intel.Manageability.Factories;
 	using Intel.Manageability.WSManagement;
 	using Intel.Manageability.Cim.Typed;
 
@@ -37,7 +32,7 @@ namespace Intel.Manageability.Cim.Typed
 		/// Builds the port from XML text. The base gets a null client, so all fields come from the
 		/// parsed text.
 		/// </summary>
-		public CIM_WiFiPort(String xml) : base(null)
+		public CIM_WiFiPort(String xml) : base(null as IWSManClient)
 		{
 			this.Deserialize(xml);
 		}

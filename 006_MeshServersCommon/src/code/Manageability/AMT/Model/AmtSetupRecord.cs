@@ -2,7 +2,7 @@ using MeshInterface;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.Manageability.AMT.Provision;
 using Newtonsoft.Json;
-using SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

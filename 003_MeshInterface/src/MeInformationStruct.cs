@@ -1,0 +1,12 @@
+namespace MeshInterface
+{
+    /// <summary>
+    /// What an agent reports about the Intel ME of its machine, as carried in its node block.
+    /// </summary>
+    public class MeInformationStruct
+    {
+        public uint FwBuildNumber { get; set; }
+        public IntelAmtProvisioningState ProvisioningState { get; set; }
+        public bool TlsEnabled { get; set; }
+    }
+}

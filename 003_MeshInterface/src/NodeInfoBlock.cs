@@ -1,0 +1,132 @@
+using System;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace MeshInterface
+{
+    /// <summary>
+    /// The node block an agent publishes about itself, kept as NodeData. It is signed by the agent
+    /// like a policy block: a 32-byte hash of the agent certificate, the 32-byte node ID (the key
+    /// hash of that certificate), a 4-byte big-endian serial, then type-length-value tags whose
+    /// lengths include their own 4-byte header.
+    /// </summary>
+    public sealed class NodeInfoBlock
+    {
+        private const int HashSizeInBytes = 32;
+        private const int NodeIdSizeInBytes = 32;
+        private const int SerialSizeInBytes = sizeof(uint);
+        private const int GeneralHeaderSizeInBytes = sizeof(ushort) + sizeof(ushort);
+        private const int TrustedPolicySizeInBytes = 32;
+        /// <summary>
+        /// Build number (4 bytes, big-endian), provisioning state (1 byte) and TLS flag (1 byte).
+        /// </summary>
+        private const int MeInfoSizeInBytes = sizeof(uint) + 1 + 1;
+
+        public byte[] NodeID { get; set; }
+        public string NodeIdHex { get; set; }
+        public uint Serial { get; set; }
+        public X509Certificate2 Certificate { get; set; }
+        public byte[] RawBlock { get; set; }
+        public byte[] TrustedPolicy { get; set; }
+        public string TrustedPolicyHex { get; set; }
+        public ComputerInformationStruct ComputerInfo { get; set; }
+        /// <summary>
+        /// Null when the agent reported no Intel ME.
+        /// </summary>
+        public MeInformationStruct MeInfo { get; set; }
+
+        private enum NodeBlockSubTypes
+        {
+            TrustedPolicy = 1,
+            ComputerInfo = 2,
+            MeInfo = 3
+        }
+
+        private NodeInfoBlock(byte[] nodeId, uint serial)
+        {
+            NodeID = nodeId;
+            Serial = serial;
+            NodeIdHex = MeshUtils.BytesToHex(nodeId);
+        }
+
+        /// <summary>
+        /// Returns null when the signature is bad, when the certificate hash or node ID does not
+        /// match the signer, when a tag length is malformed, or when the tags do not end exactly at
+        /// the blob's end. A tag of the wrong size is skipped, and an unknown tag is skipped by its
+        /// length.
+        /// </summary>
+        public static NodeInfoBlock Unserialize(byte[] data)
+        {
+            byte[] signedBlob;
+            X509Certificate2 signingCert;
+            if (data == null || MeshUtils.VerifyMsg(data, out signedBlob, out signingCert) == false || signingCert == null) return null;
+            if (signedBlob.Length < HashSizeInBytes + NodeIdSizeInBytes + SerialSizeInBytes) return null;
+
+            // The block is bound to its signer by the certificate hash and by the node ID.
+            byte[] hash;
+            using (SHA256Managed sha256 = new SHA256Managed()) { hash = sha256.ComputeHash(signingCert.Export(X509ContentType.Cert)); }
+            for (int i = 0; i < HashSizeInBytes; i++) { if (hash[i] != signedBlob[i]) return null; }
+            int ptr = HashSizeInBytes;
+
+            byte[] idHash = MeshUtils.GetKeyHash(signingCert);
+            for (int i = 0; i < NodeIdSizeInBytes; i++) { if (idHash[i] != signedBlob[ptr + i]) return null; }
+            byte[] nodeId = new byte[NodeIdSizeInBytes];
+            Array.Copy(signedBlob, ptr, nodeId, 0, NodeIdSizeInBytes);
+            ptr += NodeIdSizeInBytes;
+
+            uint serial = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(signedBlob, ptr));
+            ptr += SerialSizeInBytes;
+
+            NodeInfoBlock nodeInfoBlock = new NodeInfoBlock(nodeId, serial);
+            nodeInfoBlock.Certificate = signingCert;
+            nodeInfoBlock.RawBlock = data;
+
+            int index = ptr;
+            ushort subBlockLength;
+            for (; index < signedBlob.Length; index += subBlockLength)
+            {
+                if (index + GeneralHeaderSizeInBytes > signedBlob.Length) return null;
+                ushort subBlockType = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(signedBlob, index));
+                subBlockLength = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(signedBlob, index + 2));
+                if (subBlockLength < GeneralHeaderSizeInBytes || index + subBlockLength > signedBlob.Length) return null; // Invalid length
+
+                int payloadLength = subBlockLength - GeneralHeaderSizeInBytes;
+                byte[] payload = new byte[payloadLength];
+                Array.Copy(signedBlob, index + GeneralHeaderSizeInBytes, payload, 0, payloadLength);
+
+                switch ((NodeBlockSubTypes)subBlockType)
+                {
+                    case NodeBlockSubTypes.TrustedPolicy:
+                        {
+                            if (payloadLength != TrustedPolicySizeInBytes) break;
+                            nodeInfoBlock.TrustedPolicy = payload;
+                            nodeInfoBlock.TrustedPolicyHex = MeshUtils.BytesToHex(payload);
+                            break;
+                        }
+                    case NodeBlockSubTypes.ComputerInfo:
+                        {
+                            // The parsers take the 590-byte form with the FQDN or the older 142-byte
+                            // form, and give null for any other size.
+                            nodeInfoBlock.ComputerInfo = ComputerInformationParser.GetComputerInformationStructFrom590ByteArray(payload)
+                                ?? ComputerInformationParser.GetComputerInformationStructFrom142ByteArray(payload);
+                            break;
+                        }
+                    case NodeBlockSubTypes.MeInfo:
+                        {
+                            if (payloadLength != MeInfoSizeInBytes) break;
+                            nodeInfoBlock.MeInfo = new MeInformationStruct
+                            {
+                                FwBuildNumber = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(payload, 0)),
+                                ProvisioningState = (IntelAmtProvisioningState)payload[4],
+                                TlsEnabled = payload[5] != 0
+                            };
+                            break;
+                        }
+                }
+            }
+
+            return index == signedBlob.Length ? nodeInfoBlock : null;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace MeshWebCore.WebApi.Models
+{
+    /// <summary>
+    /// The body that unprovisions Intel AMT on one endpoint. The admin credential is needed only
+    /// when the server holds no setup record for the endpoint.
+    /// </summary>
+    public class ManualUnprovisioningRequest
+    {
+        public string EndpointId { get; set; }
+
+        public AdminCredentialOptional AdminCredential { get; set; }
+    }
+}
