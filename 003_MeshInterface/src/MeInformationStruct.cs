@@ -8,5 +8,9 @@ namespace MeshInterface
         public uint FwBuildNumber { get; set; }
         public IntelAmtProvisioningState ProvisioningState { get; set; }
         public bool TlsEnabled { get; set; }
+        /// <summary>
+        /// Intel AMT takes only TLS connections.
+        /// </summary>
+        public bool TlsOnly { get; set; }
     }
 }

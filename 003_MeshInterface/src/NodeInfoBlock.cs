@@ -19,7 +19,8 @@ namespace MeshInterface
         private const int GeneralHeaderSizeInBytes = sizeof(ushort) + sizeof(ushort);
         private const int TrustedPolicySizeInBytes = 32;
         /// <summary>
-        /// Build number (4 bytes, big-endian), provisioning state (1 byte) and TLS flag (1 byte).
+        /// Build number (4 bytes, big-endian), provisioning state (1 byte) and TLS flags (1 byte:
+        /// bit 0 TLS enabled, bit 1 TLS only).
         /// </summary>
         private const int MeInfoSizeInBytes = sizeof(uint) + 1 + 1;
 
@@ -119,7 +120,8 @@ namespace MeshInterface
                             {
                                 FwBuildNumber = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(payload, 0)),
                                 ProvisioningState = (IntelAmtProvisioningState)payload[4],
-                                TlsEnabled = payload[5] != 0
+                                TlsEnabled = (payload[5] & 1) != 0,
+                                TlsOnly = (payload[5] & 2) != 0
                             };
                             break;
                         }

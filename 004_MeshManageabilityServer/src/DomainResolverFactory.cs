@@ -11,8 +11,8 @@ namespace MeshManageabilityServer
         public static DomainResolver CreateDomainResolver(FQDNSource fqdnSource)
             => fqdnSource switch
             {
-                FQDNSource.OS => new SharedWithOSDomainResolver(),
-                FQDNSource.OnboardLAN => new OnBoardLanDomainResolver(),
+                FQDNSource.SharedWithHostOS => new SharedWithOSDomainResolver(),
+                FQDNSource.OnBoardConnectionSpecificDNS => new OnBoardLanDomainResolver(),
                 FQDNSource.DNSLookup => new DnsLookupDomainResolver(),
                 FQDNSource.PrimaryDNS => new PrimaryDnsDomainResolver(),
                 _ => new SharedWithOSDomainResolver()

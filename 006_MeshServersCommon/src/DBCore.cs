@@ -1028,7 +1028,7 @@ namespace MeshServersCommon
                 retries++;
                 if (retries == RetryAttempts) break;
 
-                MeshLogger.Log(MeshLogger.Message.Information, msg: "Cannot get decrypted connection string yet.");
+                MeshLogger.Log(MeshLogger.Message.Information, data: "Cannot get decrypted connection string yet.");
                 Thread.Sleep(2000 * retries);
             }
 

@@ -632,7 +632,7 @@ namespace MeshServersCommon
                 {
                     if (v.DbDataReader != null && v.DbDataReader.HasRows && v.DbDataReader.Read())
                     {
-                        if (v.DbDataReader.GetInt32(0) == (int)DbReturn.UPDATE)
+                        if (v.DbDataReader.GetInt32(0) == (int)DbReturn.Updated)
                         {
                             result = true;
                         }
@@ -1464,24 +1464,24 @@ namespace MeshServersCommon
             }
             else
             {
-                DbReturn returnType = DbReturn.ERROR;
+                DbReturn returnType = DbReturn.Error;
                 if (queryResult.Rows[0][0].ToString().Equals("INSERT") || queryResult.Rows[0][0].ToString().Equals("DELETE"))
                 {
-                    returnType = DbReturn.INSERT;
+                    returnType = DbReturn.Added;
                 }
                 else if (queryResult.Rows[0][0].ToString().Equals("UPDATE"))
                 {
-                    returnType = DbReturn.UPDATE;
+                    returnType = DbReturn.Updated;
                 }
                 else
                 {
                     returnType = (DbReturn)Enum.Parse(typeof(DbReturn), queryResult.Rows[0][0].ToString());
                 }
 
-                ret.Success = (returnType != DbReturn.ERROR);
+                ret.Success = (returnType != DbReturn.Error);
                 ret.Result = returnType;
 
-                if (returnType == DbReturn.ERROR)
+                if (returnType == DbReturn.Error)
                 {
                     ret.Message = queryResult.Rows[0][1].ToString();
                 }

@@ -96,7 +96,7 @@ namespace MeshServersCommon
             }
 
             string retStr = sb.ToString();
-            MeshUtils.RecycleStringBuilder(ref sb);
+            MeshUtils.RecycleStringBuilder(sb);
             return retStr;
 
         }

@@ -11,6 +11,7 @@ using System.Xml;
 using Microsoft.Web.Administration;
 using Microsoft.Win32;
 using MeshServersCommon.code.SiteService;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshServersCommon
 {

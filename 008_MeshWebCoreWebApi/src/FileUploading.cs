@@ -42,7 +42,7 @@ namespace MeshWebCore.WebApi
             
             // This reads the same WebServer custom block as BackendLogger. A failed read returns
             // the default without logging anything.
-            if (!ServerSettings.GetSecureSetting("WebServer", (int)ServerSettings.DataTypes.Custom, out string settingsValue, out _))
+            if (!ServerSettings.GetSecureSetting("WebServer", (int)SettingType.ServerSetting, out string settingsValue, out _))
             {
                 return defaultFileSizeBytes;
             }

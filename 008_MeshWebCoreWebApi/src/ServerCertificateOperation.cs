@@ -71,7 +71,7 @@ namespace MeshWebCore.WebApi
         {
             // The named setting is read with the Pki data type, and its value is passed on as PEM
             // text.
-            MeshServersCommon.code.DB.Repositories.ServerSettingTable serverSetting = await _serverSettingManager.GetSecureSettingAsync(certificateName, (int)ServerSettings.DataTypes.Pki);
+            MeshServersCommon.code.DB.Repositories.ServerSettingTable serverSetting = await _serverSettingManager.GetSecureSettingAsync(certificateName, (int)SettingType.Certificate);
             return GetCertificateObjectFromPem(serverSetting.Value, callerInfo);
         }
         

@@ -58,12 +58,12 @@ namespace MeshWebCore.WebApi
             var authenticationTools = new AuthenticationTools(null, null, null, null);
             // The same auth type value also decides, at the end of Register, whether Web.config is
             // rewritten for Azure AD or SAML. Both decisions come from this single read.
-            ServerSettings.AuthType authtype = authenticationTools.GetAuthType();
+            MeshServersCommon.code.ServerSettings.AuthType authtype = authenticationTools.GetAuthType();
             // Mesh sign-in uses OAuthBearerFilter. Every other auth type switches off OWIN host
             // authentication, because the custom handlers validate those tokens themselves and the
             // existing note says running both loops. HostAuthenticationCustomFilter,
             // JWTValidFilter and MfaValidateAttribute are added for every auth type.
-            if (authtype != ServerSettings.AuthType.Mesh)
+            if (authtype != MeshServersCommon.code.ServerSettings.AuthType.Mesh)
             {
                 // we are using WSFed or Saml2 AUTH type, we do not want to use the OWIN HOST authenticaion
                 // as we do this validaion via the custom handlers "HostAuthenticationCustomFilter"  to avoid infinite loops
@@ -528,7 +528,7 @@ namespace MeshWebCore.WebApi
                 new DoSMitigationServices(
                     new TimeProvider(),
                     emaAuditLogger,
-                    new ServerSettings.SecuritySettings(),
+                    new MeshServersCommon.code.ServerSettings.SecuritySettings(),
                     MeshDatabase.LogEventSource.Web,
                     MeshDatabase.LogEventResourceName.WebServer,
                     0));
@@ -541,7 +541,7 @@ namespace MeshWebCore.WebApi
             WebApiGlobalConfiguration.Singleton.MessageManager = messageManager;
         }
 
-        private static void CheckWebConfig(ServerSettings.AuthType authType, ISiteService siteService)
+        private static void CheckWebConfig(MeshServersCommon.code.ServerSettings.AuthType authType, ISiteService siteService)
         {
             // A null site service is rejected before any auth-type check, so the argument is
             // validated for every auth type, Mesh included.
@@ -551,7 +551,7 @@ namespace MeshWebCore.WebApi
             }
 
             // If auth type is AzureAD or Saml, then the Web.config needs to be fixed
-            if (authType == ServerSettings.AuthType.AzureAd || authType == ServerSettings.AuthType.Saml)
+            if (authType == MeshServersCommon.code.ServerSettings.AuthType.AzureAd || authType == MeshServersCommon.code.ServerSettings.AuthType.Saml)
             {
                 // This runs last in Register, only after settings, the certificate check and the
                 // manageability settings have all succeeded.

@@ -132,7 +132,8 @@ namespace SqlServer
                 Value = p.Value,
                 Output = p.IsOutput,
                 TvpType = p.Type.Type == TdsType.Tvp ? PgName(p.Type.TvpTypeName) : null,
-                Skip = (p.Status & 0x02) != 0
+                // A table-valued parameter left at its default is an empty table.
+                Skip = (p.Status & 0x02) != 0 && p.Type.Type != TdsType.Tvp
             }).ToList();
             var status = CallProcedure(name, arguments, w);
             WriteReturn(w, status, parameters.Where(p => p.IsOutput).Select(p => (p, arguments[p.Ordinal].Result)));
@@ -440,7 +441,7 @@ namespace SqlServer
                 Schema = reader.GetString(0),
                 Name = procedureName,
                 Cursors = reader.GetBoolean(1) && reader.GetString(2) == "refcursor",
-                Outputs = modes.Any(m => m == "o" || m == "b"),
+                Outputs = !reader.GetBoolean(1) && modes.Any(m => m == "o" || m == "b"),
                 Void = reader.GetString(2) == "void" && !modes.Any(m => m == "o" || m == "b")
             };
             for (var i = 0; i < names.Length; i++)
@@ -521,7 +522,7 @@ namespace SqlServer
         /// <summary>Values go as text of unknown type, so PostgreSQL takes the type of the column or parameter they meet.</summary>
         private static NpgsqlParameter Parameter(object value) => new NpgsqlParameter { Value = (object)PgText(value) ?? DBNull.Value, NpgsqlDbType = NpgsqlDbType.Unknown };
 
-        private static string PgText(object v)
+        public static string PgText(object v)
         {
             var c = CultureInfo.InvariantCulture;
             switch (v)
@@ -544,50 +545,5 @@ namespace SqlServer
 
         /// <summary>A T-SQL type or procedure name ([dbo].[X_TVP] or dbo.X_TVP) as PostgreSQL names it (dbo.x_tvp).</summary>
         private static string PgName(string name) => string.Join(".", SqlToken.Split(name).Where(t => t.IsName).Select(t => t.Text.ToLowerInvariant()));
-
-        /// <summary>The rows of a table-valued parameter, written as an array of composite values.</summary>
-        private class TvpValue
-        {
-            private readonly List<object[]> rows;
-
-            public TvpValue(List<object[]> rows)
-            {
-                this.rows = rows ?? new List<object[]>();
-            }
-
-            public override string ToString()
-            {
-                var array = new StringBuilder("{");
-                foreach (var row in rows)
-                {
-                    var composite = "(" + string.Join(",", row.Select(f => f == null ? "" : "\"" + Escape(PgText(f)) + "\"")) + ")";
-                    array.Append(array.Length > 1 ? "," : "").Append('"').Append(Escape(composite)).Append('"');
-                }
-
-                return array.Append('}').ToString();
-            }
-
-            private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        }
-
-        private class ProcedureInfo
-        {
-            public string Schema { get; set; }
-            public string Name { get; set; }
-            public bool Cursors { get; set; }
-            public bool Outputs { get; set; }
-            public bool Void { get; set; }
-            public HashSet<string> InputNames { get; } = new HashSet<string>();
-        }
-
-        private class ProcedureArgument
-        {
-            public string Name { get; set; }
-            public object Value { get; set; }
-            public bool Output { get; set; }
-            public string TvpType { get; set; }
-            public bool Skip { get; set; }
-            public object Result { get; set; }
-        }
     }
 }

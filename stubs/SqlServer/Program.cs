@@ -10,19 +10,28 @@
 //                                         the work (Host=127.0.0.1;Port=54320;Username=postgres;Database=EMADatabase;Search Path=dbo,public)
 //
 // How the calls reach PostgreSQL:
-//   - A T-SQL text (batch or sp_executesql) is rewritten by SqlTranslator into PostgreSQL: [names] and
-//     names lower case and unquoted, @params become $n, TOP, N'..', GETUTCDATE() and the like.
+//   - A T-SQL text (batch or sp_executesql) is rewritten by SqlTranslator: [Names] become "names" (lower
+//     case, as PostgreSQL folds bare names), @variables become $n, TOP (n) becomes LIMIT n, N'..' '..',
+//     WITH (NOLOCK) goes, GETUTCDATE(), DATEADD, ISNULL, COUNT (an int, as on SQL Server),
+//     SCOPE_IDENTITY() (lastval()), @@ROWCOUNT, CAST/CONVERT types, IF .. BEGIN .. END ELSE .., DECLARE,
+//     SET @v = .., SELECT @v = .. and EXEC procedure @args are handled here.
+//   - Values go as text of unknown type, so PostgreSQL gives them the type of the column or parameter
+//     they meet; a NULL is written into the statement as NULL. When PostgreSQL can't work out a type,
+//     the statement is sent again with each value typed after its .NET type.
 //   - A stored procedure [Schema].[Name] is the function schema.name, called with named notation,
 //     parameter names being the caller's names without '@', lower case:
 //       select * from schema.name(param => $1, ...)
-//     a) RETURNS TABLE/SETOF: one result set; RETURNS void: none.
+//     Parameters the function does not take and parameters left at their default are not passed.
+//     a) RETURNS TABLE/SETOF: one result set; RETURNS void: none (ExecuteNonQuery gives -1).
 //     b) INOUT parameters (the caller's output parameters, same names) and an OUT parameter named
 //        returnvalue: the single row gives the output values (RETURNVALUE tokens) and the return
 //        status (RETURNSTATUS; 0 when there is no returnvalue column).
 //     c) RETURNS SETOF refcursor: each cursor is fetched and sent as a result set in order, except the
 //        cursor named outputs, whose single row gives the output values and returnvalue as in b).
 //   - A table-valued parameter is passed as an array of the composite type of the same name, lower case
-//     (dbo.IntegerList_TVP becomes dbo.integerlist_tvp[]).
+//     (dbo.IntegerList_TVP becomes dbo.integerlist_tvp[]); in T-SQL text "FROM @tvp" reads unnest($n).
+//   - Inside a client transaction each statement runs under a savepoint, so a failed statement is undone
+//     alone and the transaction goes on, as on SQL Server.
 //
 // Error numbers: a PostgreSQL error whose message starts with "E<number>: " (for example
 //   RAISE EXCEPTION 'E50001: The user does not exist';) becomes a TDS ERROR with that number and the rest

@@ -41,17 +41,4 @@ namespace SqlServer
         public List<SqlStatement> Then { get; } = new List<SqlStatement>();
         public List<SqlStatement> Else { get; } = new List<SqlStatement>();
     }
-
-    public class ExecArgument
-    {
-        /// <summary>The procedure's parameter name (lower case, with '@'), or null for a positional argument.</summary>
-        public string Name { get; set; }
-
-        /// <summary>The caller's variable that gives the value (and takes an output value), or null for a literal.</summary>
-        public string Variable { get; set; }
-
-        public object Literal { get; set; }
-
-        public bool Output { get; set; }
-    }
 }

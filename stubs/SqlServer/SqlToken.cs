@@ -4,20 +4,6 @@ using System.Text;
 
 namespace SqlServer
 {
-    public enum SqlTokenKind
-    {
-        Space,
-        Word,
-        Bracket,
-        Quoted,
-        String,
-        Number,
-        Hex,
-        Variable,
-        SystemVariable,
-        Symbol
-    }
-
     public class SqlToken
     {
         public SqlTokenKind Kind { get; set; }

@@ -105,8 +105,7 @@ namespace SqlServer
             t.TvpTypeName = string.IsNullOrEmpty(schema) ? name : schema + "." + name;
             t.TvpColumns = new List<TdsType>();
             var count = r.UShort();
-            if (count == 0xFFFF) return;
-            for (var i = 0; i < count; i++)
+            for (var i = 0; i < count && count != 0xFFFF; i++)
             {
                 r.UInt();
                 var flags = r.UShort();

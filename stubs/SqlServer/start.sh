@@ -11,6 +11,8 @@
 #   SQLSERVER_PG_PORT=54320        port of PostgreSQL on 127.0.0.1
 #   SQLSERVER_STATE=$TMPDIR/sqlserver-standin   folder of the cluster, logs and pid file
 #   PG_BIN=                        folder of initdb/pg_ctl (default: the newest /usr/lib/postgresql/*/bin)
+#   SQLSERVER_SETTINGS_FILE=       if set, this file gets "db=<connection string>", the settings.txt
+#                                  that DBCore.GetSettingsFileConnStr reads
 set -euo pipefail
 
 HERE="$(cd "$(dirname "$0")" && pwd)"
@@ -36,14 +38,16 @@ psql_db() {
 
 stop_standin() {
   if [ -f "$STATE/sqlserver.pid" ]; then
-    kill "$(cat "$STATE/sqlserver.pid")" 2>/dev/null || true
+    pid="$(cat "$STATE/sqlserver.pid")"
+    kill "$pid" 2>/dev/null || true
+    for _ in $(seq 1 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
     rm -f "$STATE/sqlserver.pid"
   fi
 }
 
 if [ "${1:-}" = stop ]; then
   stop_standin
-  if [ -f "$DATA/PG_VERSION" ]; then as_pg "$PG_BIN/pg_ctl" -D "$DATA" -m fast stop || true; fi
+  if [ -f "$DATA/PG_VERSION" ]; then as_pg "$PG_BIN/pg_ctl" -D "$DATA" -s -m fast stop || true; fi
   exit 0
 fi
 
@@ -89,7 +93,12 @@ echo $! > "$STATE/sqlserver.pid"
 
 for _ in $(seq 1 60); do
   if (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null; then
-    echo "Data Source=127.0.0.1,$PORT;Initial Catalog=$DATABASE;User ID=$USER_NAME;Password=$PASSWORD;Encrypt=false"
+    CONNECTION="Data Source=127.0.0.1,$PORT;Initial Catalog=$DATABASE;User ID=$USER_NAME;Password=$PASSWORD;Encrypt=false"
+    if [ -n "${SQLSERVER_SETTINGS_FILE:-}" ]; then
+      mkdir -p "$(dirname "$SQLSERVER_SETTINGS_FILE")"
+      echo "db=$CONNECTION" > "$SQLSERVER_SETTINGS_FILE"
+    fi
+    echo "$CONNECTION"
     exit 0
   fi
   sleep 0.5

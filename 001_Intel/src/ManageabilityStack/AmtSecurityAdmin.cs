@@ -175,7 +175,7 @@ namespace ManageabilityStack
         public AmtCallStatus CertStoreRemoveCertificate(uint handle)
         {
             var keys = new AMT_PublicKeyCertificate.CimKeys { InstanceID = string.Format(CultureInfo.InvariantCulture, CertificateInstanceID, handle) };
-            AMT_PublicKeyCertificate.Delete(WsMan.Client, keys);
+            CimBase.Delete<AMT_PublicKeyCertificate>(WsMan.Client, keys);
             return AmtCallStatus.SUCCESS;
         }
 
@@ -290,7 +290,7 @@ namespace ManageabilityStack
             remoteAuth = TlsAthenticationType.NoAuth;
             foreach (AMT_TLSSettingData settings in AMT_TLSSettingData.Enumerate(WsMan.Client))
             {
-                var auth = !settings.EnabledExist || !settings.Enabled ? TlsAthenticationType.NoAuth
+                var auth = !settings.Enabled ? TlsAthenticationType.NoAuth
                     : settings.MutualAuthenticationExist && settings.MutualAuthentication ? TlsAthenticationType.MutualAuth
                     : TlsAthenticationType.ServerAuth;
                 if (IsLocal(settings))

@@ -89,13 +89,13 @@ namespace ManageabilityStack
 
             // Setup authentication method
             ushort Authentication = 4; // WPA Personal  
-            // Method 5 is what the profile constructor reads back as NONE security with XProfile
+            // Method 5 is what the profile constructor reads back as WPA security with XProfile
             // authentication, so the mapping round-trips.
-            if (profile.SecurityType == AmtWirelessSecurityType.NONE && profile.AuthenticationType == AmtWirelessAuthenticationType.XProfile) { Authentication = 5; }
+            if (profile.SecurityType == AmtWirelessSecurityType.WPA && profile.AuthenticationType == AmtWirelessAuthenticationType.XProfile) { Authentication = 5; }
             if (profile.SecurityType == AmtWirelessSecurityType.RSN)
             {
                 if (profile.AuthenticationType == AmtWirelessAuthenticationType.XProfile) { Authentication = 7; } // WPA2 Enterprise
-                if (profile.AuthenticationType == AmtWirelessAuthenticationType.NONE) { Authentication = 6; } // WPA2 personal
+                if (profile.AuthenticationType == AmtWirelessAuthenticationType.PassPhrase) { Authentication = 6; } // WPA2 personal
             }
 
             CIM_WiFiEndpointSettings settings = new CIM_WiFiEndpointSettings(WsMan.Client)
@@ -106,7 +106,7 @@ namespace ManageabilityStack
                 AuthenticationMethod = Authentication,
                 BSSType = profile.BssType,
                 Priority = profile.Priority,
-                EncryptionMethod = (ushort)(profile.EncryptionType == AmtWirelessEncryptionType.NONE ? 3 : 4)
+                EncryptionMethod = (ushort)(profile.EncryptionType == AmtWirelessEncryptionType.TKIP ? 3 : 4)
             };
 
             // The passphrase is sent only for non-802.1X profiles; XProfile profiles rely on the

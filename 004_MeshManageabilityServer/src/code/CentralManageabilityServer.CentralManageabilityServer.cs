@@ -1,5 +1,5 @@
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 
 namespace MeshManageabilityServer.code

@@ -251,7 +251,7 @@ namespace MeshServersCommon.code
 
             IAuthenticatedAESCryptoHelper aesHelper = new AuthenticatedAESCryptoHelper();
             aesHelper.InitializeAESEncryption(key);
-            global::Crypto.Lib.OperationResult ret = aesHelper.AESEncrypt(plainText);
+            global::Crypto.Lib.OperationResult ret = aesHelper.AESEncrypt(plainText, null);
             if (ret.Success)
             {
                 return (byte[])ret.Result;
@@ -269,7 +269,7 @@ namespace MeshServersCommon.code
             }
 
             aesHelper.InitializeAESEncryption(key);
-            global::Crypto.Lib.OperationResult ret = aesHelper.AESDecrypt(plainText);
+            global::Crypto.Lib.OperationResult ret = aesHelper.AESDecrypt(plainText, null);
             if (ret.Success)
             {
                 return (byte[])ret.Result;
@@ -357,13 +357,13 @@ namespace MeshServersCommon.code
     {
         #region *** Public Properties ***
         /// <summary>
-        /// Success comes only from ResultCode: every code except Error and NotFound counts as
+        /// Success comes only from ResultCode: every code except Error and Nothing (no row found) counts as
         /// success. The setter is inherited from the base, so assigning Success never changes what
         /// this getter returns.
         /// </summary>
         public override bool Success
         {
-            get => ResultCode != DbReturn.Error && ResultCode != DbReturn.NotFound;
+            get => ResultCode != DbReturn.Error && ResultCode != DbReturn.Nothing;
         }
         public override T Result { get; set; }
         public override DbReturn ResultCode { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using MeshInterface;
 
 
 
@@ -31,7 +32,7 @@ namespace MeshServersCommon.code
 
         public static IPAddress GetBroadcastAddress(this IPAddress address, int cidrLength)
         {
-            var mask = SubnetMask.CreateByNetBitLength(cidrLength);
+            var mask = MeshUtils.CreateIpSubnetMaskByNetBitLength(cidrLength);
             return GetBroadcastAddress(address, mask);
         }
 
@@ -53,7 +54,7 @@ namespace MeshServersCommon.code
 
         public static IPAddress GetLastUsableAddress(this IPAddress address, int cidrLength)
         {
-            var mask = SubnetMask.CreateByNetBitLength(cidrLength);
+            var mask = MeshUtils.CreateIpSubnetMaskByNetBitLength(cidrLength);
             return GetLastUsableAddress(address, mask);
         }
 
@@ -77,7 +78,7 @@ namespace MeshServersCommon.code
 
         public static IPAddress GetNetworkAddress(this IPAddress address, int cidrLength)
         {
-            var mask = SubnetMask.CreateByNetBitLength(cidrLength);
+            var mask = MeshUtils.CreateIpSubnetMaskByNetBitLength(cidrLength);
             return GetNetworkAddress(address, mask);
         }
 
@@ -96,7 +97,7 @@ namespace MeshServersCommon.code
 
         public static IPAddress GetFirstUsableAddress(this IPAddress address, int cidrLength)
         {
-            var mask = SubnetMask.CreateByNetBitLength(cidrLength);
+            var mask = MeshUtils.CreateIpSubnetMaskByNetBitLength(cidrLength);
             return GetFirstUsableAddress(address, mask);
         }
 

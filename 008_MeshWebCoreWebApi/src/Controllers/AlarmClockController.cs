@@ -64,7 +64,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpGet]
         [ResponseType(typeof(System.Collections.Generic.List<AmtAlarmClock>))]
-        [BuiltInRoleAuthorizationFilter(UserRoles.EndpointUserGroupRole.EndpointControl, UserRoles.EndpointUserGroupRole.AMTAdmin, UserRoles.EndpointUserGroupRole.EndpointAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EndpointControl, RolesRepository.RoleEnum.AMTAdmin, RolesRepository.RoleEnum.EndpointAdmin)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointControl)]
         public async Task<IHttpActionResult> GetEndpointAlarmClocks(string endpointId)
         {
@@ -111,7 +111,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpPost]
         [ResponseType(typeof(AmtAlarmClock))]
-        [BuiltInRoleAuthorizationFilter(UserRoles.EndpointUserGroupRole.EndpointControl, UserRoles.EndpointUserGroupRole.AMTAdmin, UserRoles.EndpointUserGroupRole.EndpointAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EndpointControl, RolesRepository.RoleEnum.AMTAdmin, RolesRepository.RoleEnum.EndpointAdmin)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointControl)]
         public async Task<IHttpActionResult> PostEndpointAlarmClocks([FromBody] AmtAlarmClock amtAlarmClock, string endpointId)
         {
@@ -192,7 +192,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(UserRoles.EndpointUserGroupRole.EndpointControl, UserRoles.EndpointUserGroupRole.AMTAdmin, UserRoles.EndpointUserGroupRole.EndpointAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EndpointControl, RolesRepository.RoleEnum.AMTAdmin, RolesRepository.RoleEnum.EndpointAdmin)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointControl)]
         public async Task<IHttpActionResult> DeleteEndpointAlarmClock(string endpointId, [FromBody] AmtAlarmClockName alarm)
         {

@@ -66,7 +66,7 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(AmtCredentialsDTO))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.KvmUsers, RolesRepository.RoleEnum.PowerUsers, RolesRepository.RoleEnum.TenantAdmins, RolesRepository.RoleEnum.HelpDesk, RolesRepository.RoleEnum.EnterpriseAdmins)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Intel)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Intel)]
         public async Task<IHttpActionResult> GetById(string endpointId = null, string credentialType = null)
         {
             // The route makes endpointId optional, so a request with no id still reaches this

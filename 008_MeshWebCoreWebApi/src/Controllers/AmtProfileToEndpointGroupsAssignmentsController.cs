@@ -33,7 +33,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{amtProfileId?}")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.AMTManager, RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Admin_AMTProfiles_Read)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Admin_AMTProfiles_Read)]
         [ResponseType(typeof(AmtProfileToEndpointGroupsAssignments))]
         public IHttpActionResult GetEndpointGroups(int amtProfileId)
         {

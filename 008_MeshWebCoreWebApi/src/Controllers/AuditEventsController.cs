@@ -50,7 +50,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.HelpDesk, RolesRepository.RoleEnum.EnterpriseAdmins)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Intel)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Intel)]
         [ResponseType(typeof(IEnumerable<AuditEvent>))]
         public async Task<IHttpActionResult> GetAuditEvents(string resourceName = null, string resourceId = null, string callerName = null, Guid? callerId = null,
             string source = null, string action = null, string resourceType = null, string startDateTime = null, string endDateTime = null)

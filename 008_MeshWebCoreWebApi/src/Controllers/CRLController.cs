@@ -54,7 +54,7 @@ namespace MeshWebCore.WebApi.Controllers
         /// <respone code="500">Internal Server Error.</respone>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(UserRoles.EMAAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EMAAdmin)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.CrlWrite)]
         public async Task<IHttpActionResult> GetCrl()
         {
@@ -114,7 +114,7 @@ namespace MeshWebCore.WebApi.Controllers
         /// <respone code="500">Internal Server Error.</respone>
         [Route("AddCrlEntry")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(UserRoles.EMAAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EMAAdmin)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.CrlWrite)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> RevokeCertificate(CRLEntry crlEntry, bool restartEmaComponent = false)
@@ -190,7 +190,7 @@ namespace MeshWebCore.WebApi.Controllers
         /// <respone code="500">Internal Server Error.</respone>
         [Route("ResetCRL")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(UserRoles.EMAAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EMAAdmin)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.CrlWrite)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> ResetCRL(bool restartEmaComponent = false)

@@ -19,7 +19,6 @@ using static MeshServersCommon.code.Globals;
 using MeshInterface;
 using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.Logging;
-using static MeshServersCommon.MeshDatabase.AuditLogRepository;
 
 namespace MeshWebCore.WebApi.Controllers
 {

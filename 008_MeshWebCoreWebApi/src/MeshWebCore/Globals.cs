@@ -20,16 +20,16 @@ namespace MeshWebCore
 		/// Read from the "authtype" app setting on every access. A missing, blank or unparsed value
 		/// falls back to Local, and the parse is case-sensitive.
 		/// </summary>
-		public static ServerSettings.AuthType EmaAuthType
+		public static MeshServersCommon.code.ServerSettings.AuthType EmaAuthType
 		{
 			get
 			{
 				var authTypeStr = ConfigurationManager.AppSettings["AuthType".ToLower()];
-				if (string.IsNullOrWhiteSpace(authTypeStr)) return ServerSettings.AuthType.Local;
-				ServerSettings.AuthType authType;
+				if (string.IsNullOrWhiteSpace(authTypeStr)) return MeshServersCommon.code.ServerSettings.AuthType.Local;
+				MeshServersCommon.code.ServerSettings.AuthType authType;
 				if (!Enum.TryParse(authTypeStr, out authType))
 				{
-					return ServerSettings.AuthType.Local;
+					return MeshServersCommon.code.ServerSettings.AuthType.Local;
 				}
 				return authType;
 			}

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Text.RegularExpressions;
+using static MeshServersCommon.code.Globals;
 
 namespace MeshWebCore.WebApi.Models
 {

@@ -35,7 +35,7 @@ namespace MeshWebCore.WebApi.Models
         /// Scopes that can be granted to client
         /// </summary>
         [Required]
-        public Globals.Scope scope { get; set; }
+        public MeshServersCommon.code.Globals.Scope scope { get; set; }
 
         /// <summary>
         /// Number of failed login attempts after which

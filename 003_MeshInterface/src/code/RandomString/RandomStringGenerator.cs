@@ -7,7 +7,7 @@ namespace MeshInterface.code.RandomString
     /// 64 random bytes give 88 base64 characters, enough for the 64-character cap. If alphanumeric
     /// mode strips too many characters, the loop draws again.
     /// </summary>
-    class RandomStringGenerator
+    public class RandomStringGenerator
     {
         private const int MinStringSize = 01;
         private const int MaxStringSize = 64;

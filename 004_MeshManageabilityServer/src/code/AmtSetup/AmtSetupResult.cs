@@ -23,6 +23,8 @@ namespace MeshManageabilityServer.code.AmtSetup
         CannotRemoveRemoteAccessPolicies = 110,
         CannotRemoveRemoteAccessServers = 111,
 
+        CannotUpdateAmtTlsStatus = 112,
+
         CannotCreateCiraRootCert = 114,
         CannotCreateCiraLeafCert = 115,
         CannotAddCiraLeafCertToAmt = 119,

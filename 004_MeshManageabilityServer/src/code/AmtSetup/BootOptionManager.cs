@@ -74,7 +74,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// PlatformErase. Recovery boot counts as supported if any one of the three boot paths is
         /// both present and enabled.
         /// </summary>
-        public (bool rsePlatformSupported, bool ocrPlatformSupported) GetRpeAndOcrSupportedPlatformCapabilities()
+        public (bool rpeSupported, bool ocrSupported) GetRpeAndOcrSupportedPlatformCapabilities()
         {
             // The capabilities object is passed on to the helpers below, which throw
             // ArgumentNullException if it is null, so a null result surfaces as an exception

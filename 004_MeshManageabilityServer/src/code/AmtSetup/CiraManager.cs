@@ -1,14 +1,14 @@
 using System;
 using Intel.Manageability.Cim;
 using ManageabilityStack;
-using ManageabilityStack.AmtRemoteAccessAdmin;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtRemoteAccessAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 using MeshInterface;
 using MeshManageabilityServer.code.WsMan;
 using MeshServersCommon;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System.Security.Cryptography.X509Certificates;
 
 namespace MeshManageabilityServer.code.AmtSetup
@@ -315,7 +315,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 // certificate is logged and does not change the outcome.
                 var (success, handle) = AddCiraLeafCertToAmt(leafCert, privateKey);
                 certHandle = handle;
-                return !success ? AmtSetupResult.CannotAddCiraCertToAmt : AmtSetupResult.Completed;
+                return !success ? AmtSetupResult.CannotAddCiraLeafCertToAmt : AmtSetupResult.Completed;
             }
             finally
             {

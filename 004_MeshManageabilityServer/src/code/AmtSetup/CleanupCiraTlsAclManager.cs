@@ -1,7 +1,7 @@
 using ManageabilityStack;
 using MeshServersCommon;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 
 namespace MeshManageabilityServer.code.AmtSetup

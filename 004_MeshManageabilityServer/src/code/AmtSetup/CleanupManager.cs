@@ -2,7 +2,7 @@ using MeshServersCommon;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 
 namespace MeshManageabilityServer.code.AmtSetup

@@ -3,7 +3,7 @@ using MeshServersCommon;
 using MeshServersCommon.code.AD;
 using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 using System.Collections.Generic;
 

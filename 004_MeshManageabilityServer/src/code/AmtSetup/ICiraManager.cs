@@ -1,6 +1,6 @@
 using ManageabilityStack;
-using ManageabilityStack.AmtRemoteAccessAdmin;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtRemoteAccessAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 using MeshServersCommon.Manageability.AMT.Profiles;
 
 namespace MeshManageabilityServer.code.AmtSetup

@@ -1,5 +1,5 @@
 using ManageabilityStack;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using System.Security.Cryptography.X509Certificates;
 

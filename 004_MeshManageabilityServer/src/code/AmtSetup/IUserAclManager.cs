@@ -1,6 +1,6 @@
 using System.Net;
 using ManageabilityStack;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 
 namespace MeshManageabilityServer.code.AmtSetup
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ManageabilityStack;
-using ManageabilityStack.CIRAProxiesManager;
+using static ManageabilityStack.CIRAProxiesManager;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 
 namespace MeshManageabilityServer.code.AmtSetup

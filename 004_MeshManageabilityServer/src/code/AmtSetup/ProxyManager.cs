@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using ManageabilityStack.CIRAProxiesManager;
+using static ManageabilityStack.CIRAProxiesManager;
 using MeshManageabilityServer.code.WsMan;
 using MeshServersCommon;
 using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems;

@@ -2,7 +2,7 @@ using System.Threading;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Provision;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using MeshServersCommon.code.DB.Repositories;
 
 namespace MeshManageabilityServer.code.AmtSetup

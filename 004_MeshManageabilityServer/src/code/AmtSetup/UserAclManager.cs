@@ -1,10 +1,10 @@
 using System;
 using System.Net;
 using ManageabilityStack;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 using MeshInterface;
 using MeshServersCommon;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshManageabilityServer.code.WsMan;

@@ -5,7 +5,7 @@ using MeshManageabilityServer.code.IEEE802_1X;
 using MeshManageabilityServer.code.WsMan;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using WiFi = MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup;
 
 namespace MeshManageabilityServer.code.AmtSetup

@@ -15,7 +15,7 @@ using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using static MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
 
 namespace MeshManageabilityServer.code.IEEE802_1X

@@ -11,7 +11,7 @@ using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.DB.Repositories;
 
 namespace MeshManageabilityServer.code.RedirectionSessionManager

@@ -12,9 +12,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
     using MeshServersCommon.code.DB.Models;
     using MeshServersCommon.code.DB.Repositories;
     using MeshServersCommon.code.FileManagement;
-    using MeshServersCommon.code.Globals;
+    using static MeshServersCommon.code.Globals;
     using MeshServersCommon.code.MiniRouter;
-    using MeshServersCommon.SoftwareManager;
+    using static MeshServersCommon.SoftwareManager;
 
     using ManageabilityStack.code.AmtRedirect;
 

@@ -1,5 +1,5 @@
 using ManageabilityStack;
-using ManageabilityStack.AmtRemoteAccessAdmin;
+using static ManageabilityStack.AmtRemoteAccessAdmin;
 
 namespace MeshManageabilityServer.code.WsMan
 {

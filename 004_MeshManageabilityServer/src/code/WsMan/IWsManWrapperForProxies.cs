@@ -1,4 +1,4 @@
-using ManageabilityStack.CIRAProxiesManager;
+using static ManageabilityStack.CIRAProxiesManager;
 
 namespace MeshManageabilityServer.code.WsMan
 {

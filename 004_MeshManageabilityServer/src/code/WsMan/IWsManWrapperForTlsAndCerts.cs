@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using Intel.Manageability.Cim;
 using ManageabilityStack;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 
 namespace MeshManageabilityServer.code.WsMan
 {

@@ -1,5 +1,5 @@
 using ManageabilityStack;
-using ManageabilityStack.AmtSecurityAdmin;
+using static ManageabilityStack.AmtSecurityAdmin;
 
 namespace MeshManageabilityServer.code.WsMan
 {

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using Intel.Manageability.Cim;
 using Intel.Manageability.Cim.Typed;
 using ManageabilityStack;
-using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection;
+using static MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection;
 
 // ReSharper disable IdentifierTypo
 

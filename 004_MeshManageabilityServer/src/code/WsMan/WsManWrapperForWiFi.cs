@@ -3,7 +3,7 @@ using ManageabilityStack;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection;
+using static MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection;
 
 namespace MeshManageabilityServer.code.WsMan
 {

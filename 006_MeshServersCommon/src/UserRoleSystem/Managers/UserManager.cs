@@ -267,7 +267,7 @@ namespace MeshServersCommon.UserRoleSystem.Managers
               {
                 //When creating a user, the priority must be grater or equal that the targeted priority
                 //In here we are checking the default roles provided.
-                return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.tenantadmin
+                return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator
                        && callingUserRole.SysRoleId <= targetUserRole.SysRoleId;
               }
               else
@@ -279,12 +279,12 @@ namespace MeshServersCommon.UserRoleSystem.Managers
             }
           }
           //If it reaches to this point the role is not assigned yet or the calling user has no tenant.
-          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.tenantadmin;
+          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator;
 
         //This case is to get current user from DB.
         case AllowedActionsRepository.AllowedActionsEnum.Read:
           //Everyone is allowed to Get itself.
-          if (callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Everyone)
+          if (callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.None)
           {
             // A caller whose role is Everyone may read only its own record.
             return callingUser.UserId == targetUser.UserId;
@@ -296,22 +296,22 @@ namespace MeshServersCommon.UserRoleSystem.Managers
             return false;
           }
           //Tenant Admin cannot read Server Admins.
-          if (callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.tenantadmin
-            && targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Administrator)
+          if (callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.TenantAdministrator
+            && targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator)
           {
             // Checked before the admin rule below so that a tenant admin is not allowed to read an
             // Administrator through it.
             return false;
           }
           //If calling role is Server Admin or Tenant Admin
-          if (callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Administrator
-           || callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.tenantadmin)
+          if (callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator
+           || callingUserRole.SysRoleId == (int)RolesRepository.RoleEnum.TenantAdministrator)
           {
             return true;
           }
           //If the target role is User or Group Admin
-          if (targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.User
-            || targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GroupAdministrator)
+          if (targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser
+            || targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsCreator)
           {
             // Callers below tenant admin may read only User and GroupAdministrator targets in
             // their tenant.
@@ -342,7 +342,7 @@ namespace MeshServersCommon.UserRoleSystem.Managers
             {
               /*When managing a user, the calling priority must be grater or equal that the targeted priority.
                     In here we are checking the default roles provided.*/
-              return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.tenantadmin
+              return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator
                      && callingUserRole.SysRoleId <= targetUserRole.SysRoleId;
             }
             // A tenant-bound caller cannot manage users of another tenant or root users.
@@ -350,7 +350,7 @@ namespace MeshServersCommon.UserRoleSystem.Managers
           }
           // A caller with no tenant, a root caller, may manage users in any tenant if its role is
           // tenantadmin or higher.
-          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.tenantadmin;
+          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator;
         default:
           return false;
       }

@@ -85,7 +85,7 @@ namespace MeshServersCommon.code.Logging
             switch (logEntry.ResourceType)
             {
                 case LogResourceType.ENDPOINT:
-                case LogResourceType.ENDPOINTGROUP:
+                case LogResourceType.ENDPOINT_GROUP:
                     procedureName = "[dbo].[USP_EndpointHistory_Add]";
                     endpointHistoryTable = true;
                     break;

@@ -120,7 +120,7 @@ namespace MeshServersCommon.code.MiniRouter
             // An invalid session certificate does not stop the start. The certificate is dropped,
             // so the outgoing TLS handshake is offered no client certificate, and server-side
             // local TLS has no certificate to present.
-            if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.Success) 
+            if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError) 
             {
                 _mtlsClientCertificate = null;
                 Debug("#Error: " + status.message); 
@@ -429,7 +429,7 @@ namespace MeshServersCommon.code.MiniRouter
             CertificateOperations.ValidationStatus status = _certOperation.GetCertificateStatusWithCRL(cert, _mtlsRootCertificate, _crl);
             // NoPrivateKey counts as success because a remote certificate never carries its
             // private key.
-            if (status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.Success || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey) { return true; }
+            if (status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey) { return true; }
             Debug("#Error: " + status.message);
             return false;
         }

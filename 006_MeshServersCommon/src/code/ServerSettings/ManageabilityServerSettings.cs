@@ -101,7 +101,7 @@ namespace MeshServersCommon.code.ServerSettings
 
         public ManageabilityServerSettings()
         {
-            ServerSettingManager = ServerSettingManager.Instance;
+            ServerSettingManager = DB.Managers.ServerSettingManager.Instance;
             _sharedServerSettings = new SharedServerSettings();
         }
 

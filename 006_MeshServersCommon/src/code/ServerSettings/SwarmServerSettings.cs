@@ -7,6 +7,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Repositories;
+using static MeshServersCommon.code.ServerSettings.MultipleUsageSettings;
+using static MeshServersCommon.MeshSettings;
 
 namespace MeshServersCommon.code.ServerSettings
 {
@@ -58,7 +60,7 @@ namespace MeshServersCommon.code.ServerSettings
         {
             // The parameterless constructor is the one JsonConvert uses during deserialization, so
             // every temporary object it builds also reaches for the shared manager instance.
-            ServerSettingManager = ServerSettingManager.Instance;
+            ServerSettingManager = DB.Managers.ServerSettingManager.Instance;
             _sharedServerSettings = new SharedServerSettings();
         }
 

@@ -168,7 +168,7 @@ namespace MeshServersCommon.code.ServerSettings
 
         public WebServerPublicSettings()
         {
-            ServerSettingManager = ServerSettingManager.Instance;
+            ServerSettingManager = DB.Managers.ServerSettingManager.Instance;
         }
 
         public WebServerPublicSettings(IServerSettingManager serverSettingManager)

@@ -13,7 +13,7 @@ namespace MeshServersCommon.code.SiteService
         private const string TargetAuthenticationSectionTag = "system.web/authentication";
         private const string TargetAuthorizationSectionTag = "system.web/authorization";
 
-        private Configuration _configuration;
+        private System.Configuration.Configuration _configuration;
 
         public void Initialize()
         {

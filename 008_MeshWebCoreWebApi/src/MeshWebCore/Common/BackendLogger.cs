@@ -16,7 +16,7 @@ namespace MeshWebCore.Common
         /// </summary>
         public static string GetLogFilePath()
         {
-            ServerSettings.GetSecureSetting("WebServer", (int)ServerSettings.DataTypes.Custom, out string settingsValue, out int _);
+            ServerSettings.GetSecureSetting("WebServer", (int)SettingType.ServerSetting, out string settingsValue, out int _);
             
             if (string.IsNullOrWhiteSpace(settingsValue))
             {

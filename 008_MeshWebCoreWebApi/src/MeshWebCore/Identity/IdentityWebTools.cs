@@ -41,7 +41,7 @@ namespace MeshWebCore.Identity
 			var authTools = new AuthenticationTools();
             var authType = authTools.GetAuthType();
 
-			if (authType == ServerSettings.AuthType.Oidc)
+			if (authType == MeshServersCommon.code.ServerSettings.AuthType.Oidc)
 			{
 				Guid UserGuid;
 				// A non-Guid id leaves Guid.Empty.

@@ -131,7 +131,7 @@ namespace MeshWebCore.Identity
 				 string idpMetadataUrl) GetSamlAuthConfigurationValues()
 		{
 			var authTools = new AuthenticationTools();
-			var authType = authTools.GetAuthType(out ServerSettings.WebServerSettings webServerSettings);
+			var authType = authTools.GetAuthType(out MeshServersCommon.code.ServerSettings.WebServerSettings webServerSettings);
 			
 			if (webServerSettings == null) 
 			{
@@ -140,7 +140,7 @@ namespace MeshWebCore.Identity
 
 			// Stored before the auth-type check, so it is set for every auth type.
 			WebApiGlobalConfiguration.Singleton.WebServerSettings = webServerSettings;
-			if (authType != ServerSettings.AuthType.Saml)
+			if (authType != MeshServersCommon.code.ServerSettings.AuthType.Saml)
 			{
 				MeshLogger.Log(MeshLogger.Message.Normal, $"OWIN middleware is not needed for the current auth type: {authType}", "", "", 1, null);
 				return (false, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);

@@ -95,7 +95,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// <summary>
         /// Returns Guid.Empty when the check fails, so callers must treat Guid.Empty as no user.
         /// </summary>
-        public Guid GetUserId(string userName, ServerSettings.AuthType authType)
+        public Guid GetUserId(string userName, MeshServersCommon.code.ServerSettings.AuthType authType)
         {
             if (!MeshDatabase.CheckUserAndLogin(userName, "", authType, 0, false, "00000000", out var userId))
             {

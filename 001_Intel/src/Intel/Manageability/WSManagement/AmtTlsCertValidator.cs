@@ -13,6 +13,7 @@ using MeshServersCommon.code;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.SoftwareManager;
 using ManageabilityStack.WSMAN.Framework;
+using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 
 namespace Intel.Manageability.WSManagement
 {

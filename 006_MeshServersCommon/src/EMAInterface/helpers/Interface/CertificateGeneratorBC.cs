@@ -135,7 +135,7 @@ namespace EMAInterface.helpers.Interface
                 {
                     // The issuer decides these, not the requester.
                     if (oid.Equals(X509Extensions.BasicConstraints) || oid.Equals(X509Extensions.AuthorityKeyIdentifier) || oid.Equals(X509Extensions.SubjectKeyIdentifier)) continue;
-                    X509Extension extension = requested.GetExtension(oid);
+                    Org.BouncyCastle.Asn1.X509.X509Extension extension = requested.GetExtension(oid);
                     generator.AddExtension(oid, extension.IsCritical, extension.GetParsedValue());
                 }
             }

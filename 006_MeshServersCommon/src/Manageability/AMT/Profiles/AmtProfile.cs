@@ -194,9 +194,9 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
         {
           var result = value.Validate();
 
-          // This validation returns a status enum, not an OperationResult; anything but Verified
+          // This validation returns a status enum, not an OperationResult; anything but OK
           // is rejected with its mapped text.
-          if (result != _802_1Setup.ValidationStatus.Verified)
+          if (result != _802_1Setup.ValidationStatus.OK)
           {
             throw new ArgumentException("value", "Wired802_1XSettings : " + _802_1Setup.ValidationStatusStr[result]);
           }
@@ -258,8 +258,8 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
       // error instead of ending validation.
       try
       {
-        // A StandBy power state conflicts with WiFi enabled in S0 through S5.
-        if (PowerPackageSettings.PowerActiveOn == Enumerations.PowerActiveState.StandBy &&
+        // Power only in S0 conflicts with WiFi enabled in S0 through S5.
+        if (PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.OnInS0 &&
           WiFiConnectionSettings.WiFiEnabledInPowerState == WiFiConnection.WirelessEnabledInPowerState.S0_S5)
         {
           errors.Add($"Incompatible PowerPackageSettings and WiFiConnectionSettings, please review enabled power states");

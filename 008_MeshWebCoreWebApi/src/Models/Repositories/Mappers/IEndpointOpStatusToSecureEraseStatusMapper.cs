@@ -1,6 +1,5 @@
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
-using StatusEnum = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.StatusEnum;
 
 namespace MeshWebCore.WebApi.Models.Repositories.Mappers
 {

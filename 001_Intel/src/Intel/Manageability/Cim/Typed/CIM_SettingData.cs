@@ -67,7 +67,7 @@ namespace Intel.Manageability.Cim.Typed
             {
             }
 
-            public new virtual string InstanceID
+            public virtual string InstanceID
             {
                 get
                 {

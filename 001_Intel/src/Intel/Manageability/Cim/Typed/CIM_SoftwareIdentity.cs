@@ -93,7 +93,7 @@ namespace Intel.Manageability.Cim.Typed
             {
             }
 
-            public new virtual string InstanceID
+            public virtual string InstanceID
             {
                 get
                 {

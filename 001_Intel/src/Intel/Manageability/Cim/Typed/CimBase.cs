@@ -250,12 +250,20 @@ namespace Intel.Manageability.Cim.Typed
             List<T> result = new List<T>();
             foreach (XmlElement element in elements)
             {
-                T item = new T();
-                item._client = client;
-                item.Deserialize(element.OuterXml);
-                result.Add(item);
+                result.Add((T)FromXml(typeof(T), client, element));
             }
             return result;
+        }
+
+        /// <summary>
+        /// An instance of the typed class read from its element, bound to the client.
+        /// </summary>
+        internal static CimBase FromXml(Type type, IWSManClient client, XmlElement element)
+        {
+            CimBase item = (CimBase)Activator.CreateInstance(type);
+            item._client = client;
+            item.Deserialize(element.OuterXml);
+            return item;
         }
 
         /// <summary>

@@ -52,11 +52,22 @@ namespace Intel.Manageability.Cim.Untyped
         }
 
         /// <summary>
-        /// The names of the fields held, in the order they were added.
+        /// The fields as name and value pairs, one pair for each value, in field order.
         /// </summary>
-        public IList<string> FieldNames
+        public List<KeyValuePair<string, string>> Properties
         {
-            get { return _order.AsReadOnly(); }
+            get
+            {
+                List<KeyValuePair<string, string>> properties = new List<KeyValuePair<string, string>>();
+                foreach (string name in _order)
+                {
+                    foreach (string value in _fields[name])
+                    {
+                        properties.Add(new KeyValuePair<string, string>(name, value));
+                    }
+                }
+                return properties;
+            }
         }
 
         /// <summary>

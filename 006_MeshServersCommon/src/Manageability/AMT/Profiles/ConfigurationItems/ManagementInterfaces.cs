@@ -72,7 +72,7 @@ namespace MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems
             if (SOLEnabled)
                 _RedirectionServiceState = IDEREnabled ? AMT_RedirectionService_SOLStates.IderOnSolOn : AMT_RedirectionService_SOLStates.IderOffSolOn;
             else
-                _RedirectionServiceState = IDEREnabled ? AMT_RedirectionService_SOLStates.IderOnSolOff : AMT_RedirectionService_SOLStates.IderOffSolOff;
+                _RedirectionServiceState = IDEREnabled ? AMT_RedirectionService_SOLStates.IderOnSolOff : AMT_RedirectionService_SOLStates.Disabled;
         }
 
         public bool IDEREnabled

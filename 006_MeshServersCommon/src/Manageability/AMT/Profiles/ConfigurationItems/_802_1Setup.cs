@@ -161,11 +161,11 @@ namespace MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems
         {
 
             // A comparison option is needed only when a server name is given. It must fall in the
-            // range above None and up to WildCardDomainName, so adding enum members past that
+            // range from Other up to DomainSuffix, so adding enum members past that
             // bound needs this range updated.
             if (!string.IsNullOrWhiteSpace(Data.ServerCertificateName)
-                && (Data.ServerCertificateNameComparisonOption <= IEEE8021xSettings.NameType.None ||
-                    Data.ServerCertificateNameComparisonOption > IEEE8021xSettings.NameType.WildCardDomainName))
+                && (Data.ServerCertificateNameComparisonOption < IEEE8021xSettings.ServerCertificateNameComparison.Other ||
+                    Data.ServerCertificateNameComparisonOption > IEEE8021xSettings.ServerCertificateNameComparison.DomainSuffix))
             {
                 return ValidationStatus.InvalidServerCertNameComparisonOption;
             }
@@ -310,7 +310,7 @@ namespace MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems
             // With no organization unit, only the default common-name option is accepted.
             if (Data.ADIntegrationSettings == null || string.IsNullOrWhiteSpace(Data.ADIntegrationSettings.OrganizationUnit))                
             {
-                if (Data.ClientAuthenticationSettings.CommonNamesOption != IEEE8021xSettings.CommonNamesSource.DefaultNames)
+                if (Data.ClientAuthenticationSettings.CommonNamesOption != IEEE8021xSettings.CommonNamesSource.Default)
                 {
                     return ValidationStatus.OnlyDefaultCommonNameOptionUnderEmptyOu;
                 }

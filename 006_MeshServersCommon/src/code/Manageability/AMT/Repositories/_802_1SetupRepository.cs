@@ -39,7 +39,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
                 new SqlParameter("@SetupId", setup.SetupId)
             };
 
-                using DataTable result = MeshDatabase.ExecuteDataTableSql(AddOrUpdateSPName, cmdParams: cmdParams);
+                using DataTable result = MeshDatabase.ExecuteDataTableSql(AddOrUpdateSPName, parameters: cmdParams);
                 // A single-column result is not run through ProcessDbResult, so ret keeps its
                 // default values and neither branch below applies.
                 if (result.Columns.Count > 1) {
@@ -48,10 +48,10 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
 
                 // On insert the new identifier is read from the second column of the first row; on
                 // update the first column is returned instead.
-                if (ret.Success && (DbReturn)ret.Result == DbReturn.Insert) {
+                if (ret.Success && (DbReturn)ret.Result == DbReturn.Added) {
                     ret.Result = result.Rows[0][1];
                 }
-                else if (ret.Success && (DbReturn)ret.Result == DbReturn.Update) {
+                else if (ret.Success && (DbReturn)ret.Result == DbReturn.Updated) {
                     ret.Success = true;
                     ret.Result = result.Rows[0][0];
                 }
@@ -74,7 +74,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
         public OperationResult Get802_1SetupById(int setupId, Guid tenantId) {
             var ret = new OperationResult();
             try {
-                using DataTable setupProfileTable = MeshDatabase.ExecuteDataTableSql(GetByIdSPName, cmdParams: new List<SqlParameter> {
+                using DataTable setupProfileTable = MeshDatabase.ExecuteDataTableSql(GetByIdSPName, parameters: new List<SqlParameter> {
                     new SqlParameter("@TenantId", tenantId),
                     new SqlParameter("@SetupId", setupId)
                 });
@@ -107,7 +107,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
             var result = new OperationResult();
             try {
                 _802_1Setup setupProfile = null;
-                using (DataTable setupTable = MeshDatabase.ExecuteDataTableSql(GetByTenantIdAndNameSPName, cmdParams: new List<SqlParameter> {
+                using (DataTable setupTable = MeshDatabase.ExecuteDataTableSql(GetByTenantIdAndNameSPName, parameters: new List<SqlParameter> {
                     new SqlParameter("@TenantId", tenantId),
                     new SqlParameter("@SetupName", name)
                 })) {
@@ -157,7 +157,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
                 // An empty list, not null, is returned when nothing matches.
                 var setupList = new List<_802_1Setup>();
 
-                using DataTable setupProfileTable = MeshDatabase.ExecuteDataTableSql(GetListByIdSPName, cmdParams: new List<SqlParameter> { setupListParam });
+                using DataTable setupProfileTable = MeshDatabase.ExecuteDataTableSql(GetListByIdSPName, parameters: new List<SqlParameter> { setupListParam });
                 if (setupProfileTable.Rows.Count > 0) {
                     foreach (DataRow row in setupProfileTable.Rows) {
                         var setupProfile = new _802_1Setup();
@@ -187,7 +187,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
             var ret = new OperationResult();
             try {
                 var setupList = new List<_802_1Setup>();
-                using DataTable setupProfileTable = MeshDatabase.ExecuteDataTableSql(GetByTenantIdSPName, cmdParams: new List<SqlParameter> {
+                using DataTable setupProfileTable = MeshDatabase.ExecuteDataTableSql(GetByTenantIdSPName, parameters: new List<SqlParameter> {
                     new SqlParameter("@TenantId", tenantId)
                 });
                 if (setupProfileTable.Rows.Count > 0) {
@@ -222,7 +222,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
 
                 // This call goes through DBCore rather than MeshDatabase, unlike the other
                 // methods.
-                DataTable result = DBCore.ExecuteDataTableSql(RemoveByIdSPName, cmdParams: cmdParams);
+                DataTable result = DBCore.ExecuteDataTableSql(RemoveByIdSPName, parameters: cmdParams);
                 // Only a negative DbReturn is treated as an error; an empty result or a
                 // non-negative code is reported as OK.
                 if (result.Rows.Count > 0 && result.Rows[0]["DbReturn"] != null && (int)result.Rows[0]["DbReturn"] < 0) {
@@ -230,7 +230,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories {
                 }
                 else {
                     ret.Success = true;
-                    ret.Result = (int)DbReturn.OK;
+                    ret.Result = (int)DbReturn.Nothing;
                 }
 
             }
