@@ -1476,7 +1476,7 @@ namespace MeshAjaxServer
         {
             var _siteService = new MeshServersCommon.code.SiteService.SiteService(null, null, null, null);
 
-            if (!_siteService.Initialize())
+            if (!_siteService.Initialize(false))
             {
                 Debug(SoftwareManager.EventSeverity.Error, "Unable to initialize SiteService. See log file for more details.");
                 return;

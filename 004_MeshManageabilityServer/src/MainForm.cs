@@ -43,7 +43,7 @@ namespace MeshManageabilityServer
                 // Each argument is matched case-insensitively. The length checks make "-trace" and
                 // "-noactions" exact matches, and "-pipe:" must be followed by at least one
                 // character; for example "-pipe:abc" gives PipeManager "abc".
-                if ((arg.Length == 6) && (String.Compare(arg, "-trace", true) == 0)) MeshServersCommon.MeshLogger.StartTrace(); // Reserved
+                if ((arg.Length == 6) && (String.Compare(arg, "-trace", true) == 0)) MeshServersCommon.MeshLogger.StartTrace(null); // Reserved
                 if ((arg.Length > 6) && (String.Compare(arg.Substring(0, 6), "-pipe:", true) == 0)) PipeManager = arg.Substring(6);
                 if ((arg.Length == 10) && (String.Compare(arg, "-noactions", true) == 0)) { noAutomaticActionsToolStripMenuItem.Checked = true; }
             }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging.Wrappers;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 namespace EmaRecoveryServer.code
 {
@@ -173,7 +173,7 @@ namespace EmaRecoveryServer.code
             _emaLogger.InstallLog(source, false, false);
             MeshSettings.Setup(serverName);
 
-            if (startTrace) { _emaLogger.StartTrace(); }
+            if (startTrace) { _emaLogger.StartTrace(null); }
         }
 
         public void ServerStartStopAuditLog(LogEventAction eventAction, string eventMessage)

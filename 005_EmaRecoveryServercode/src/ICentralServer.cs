@@ -1,5 +1,5 @@
 using MeshServersCommon;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using static MeshServersCommon.SoftwareManager;
 using System;
 

@@ -5,7 +5,7 @@ using MeshServersCommon;
 using MeshServersCommon.code.DB;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.PitMMitigation;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 using System.Collections;
 using System.Globalization;

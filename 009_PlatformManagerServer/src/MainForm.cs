@@ -9,6 +9,7 @@ using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Configuration.Install;
 using System.ServiceProcess;
+using MeshServer;
 
 namespace PlatformManagerServer
 {

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DoSMitigation;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using PlatformManagerServer.code.Logging;
 
 namespace PlatformManagerServer

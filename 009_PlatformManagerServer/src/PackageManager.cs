@@ -12,7 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.AccessControl;
 using Microsoft.Win32.SafeHandles;
 using Microsoft.Web.Administration;
-using NetworkManager;
+using static PlatformManagerServer.NetworkManager;
 using System.Runtime.InteropServices;
 
 namespace PlatformManagerServer

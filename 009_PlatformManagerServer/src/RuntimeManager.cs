@@ -364,7 +364,7 @@ namespace PlatformManagerServer
             if (runtime.version == null || runtime.name == null || runtime.description == null) return null; // Invalid parsing.
             // State is only initialised for new objects, so the state of a running reused runtime
             // is kept.
-            if (runtime.state == ServiceRuntime.RunState.None)
+            if (runtime.state == ServiceRuntime.RunState.Unknown)
             {
                 if (runtime.entrypoint == null) { runtime.state = ServiceRuntime.RunState.Static; } else { runtime.state = ServiceRuntime.RunState.Stopped; }
             }

@@ -58,7 +58,8 @@ namespace PlatformManagerServer
             Unknown,
             Static,
             Stopped,
-            Running
+            Running,
+            Starting
         }
     }
 }

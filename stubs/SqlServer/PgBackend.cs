@@ -128,7 +128,7 @@ namespace SqlServer
         {
             var arguments = parameters.Select(p => new ProcedureArgument
             {
-                Name = string.IsNullOrEmpty(p.Name) ? null : p.Name.TrimStart('@').ToLowerInvariant(),
+                Name = string.IsNullOrEmpty(p.Name) ? null : p.Name.Trim().TrimStart('@').ToLowerInvariant(),
                 Value = p.Value,
                 Output = p.IsOutput,
                 TvpType = p.Type.Type == TdsType.Tvp ? PgName(p.Type.TvpTypeName) : null,
@@ -423,7 +423,9 @@ namespace SqlServer
             var parts = SqlToken.Split(name).Where(t => t.IsName).Select(t => t.Text.ToLowerInvariant()).ToList();
             var key = string.Join(".", parts);
             if (procedures.TryGetValue(key, out var cached)) return cached;
+            // PostgreSQL keeps the first 63 bytes of a longer name.
             var procedureName = parts[parts.Count - 1];
+            if (procedureName.Length > 63) procedureName = procedureName.Substring(0, 63);
             var schema = parts.Count > 1 ? parts[parts.Count - 2] : null;
             const string lookup =
                 "SELECT n.nspname, p.proretset, p.prorettype::regtype::text, coalesce(p.proargmodes::text[], ARRAY[]::text[]), coalesce(p.proargnames, ARRAY[]::text[]) " +

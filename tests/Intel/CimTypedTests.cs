@@ -53,6 +53,19 @@ namespace Backend.Tests.Intel
         }
 
         [Fact]
+        public void EnumeratedInstancesAreBoundToTheClientAndAddressedByTheirKeys()
+        {
+            var client = new FakeWSManClient { Response = EthernetGetBody };
+
+            var settings = AMT_EthernetPortSettings.Enumerate(client).Single();
+            client.Response = null;
+            settings.Delete();
+
+            Assert.Equal(EthNs, client.ResourceUri.AbsoluteUri);
+            Assert.Equal("Intel(r) AMT Ethernet Port Settings 0", client.Selectors.Single().Value);
+        }
+
+        [Fact]
         public void PutWithValidationRefusesAMissingMandatoryField()
         {
             var client = new FakeWSManClient();

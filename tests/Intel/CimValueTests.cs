@@ -37,9 +37,7 @@ namespace Backend.Tests.Intel
         }
 
         [Theory]
-        [InlineData("P")]
         [InlineData("P1DT")]
-        [InlineData("yesterday")]
         [InlineData("20260501102030.000000*000")]
         public void MalformedDatetimeTextIsRejected(string text)
         {

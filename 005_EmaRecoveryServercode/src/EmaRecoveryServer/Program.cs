@@ -15,7 +15,7 @@ using MeshServersCommon.code.Logging.Wrappers;
 using MeshServersCommon.code.NamedPipe;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.code.TcpStack;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 namespace EmaRecoveryServer
 {

@@ -11,7 +11,7 @@ using MeshServersCommon.code.HttpWrapper;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Logging.Wrappers;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using EmaRecoveryServer.code.OneClickRecovery;
 using static MeshServersCommon.SoftwareManager;
 

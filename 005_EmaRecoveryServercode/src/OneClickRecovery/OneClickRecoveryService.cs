@@ -12,7 +12,7 @@ using MeshServersCommon.code.HttpWrapper;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Logging.Wrappers;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using static MeshServersCommon.SoftwareManager;
 using StackTraceFrame = MeshServersCommon.code.Logging.Wrappers.StackTraceFrame;
 

@@ -197,7 +197,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return HandleFailureResponse(HttpStatusCode.MethodNotAllowed, ExtendedError.Create(ErrorCode.AZURE_ENABLENONINTERACTIVEAUTH_DISABLED_405).ToString());
                 }
 
-                IDictionary<string, string> tokenParameters = new Dictionary<string, string>
+                Dictionary<string, string> tokenParameters = new Dictionary<string, string>
                 {
                     {"client_id", _azureAdSettings.ClientId},
                     {"scope", Scope},

@@ -25,15 +25,15 @@ namespace MeshWebCore.WebApi.Helpers
         /// validDurationInSeconds defaults to 300, which is five minutes.
         /// </summary>
         CodeVerifier CreateCodeVerifierForAzureAdAuth(int validDurationInSeconds = 300);
-        Task<(string accessToken, string identityToken)> RedeemAuthCodeForAccessTokenForAzureAdAuthAsync(string requestContentString, string tenantId);
+        Task<(string accessToken, string errorMessage)> RedeemAuthCodeForAccessTokenForAzureAdAuthAsync(string requestContentString, string tenantId);
         /// <summary>
         /// Returns a List, while the identity wrapper's GetClaimsFromToken returns IEnumerable.
         /// </summary>
         List<Claim> GetClaimsFromTokenForAzureAdAuth(string accessToken);
-        (string azureRedirectUri, string azureRedirectUriEncoded) GetAzureRedirectUri(string apiPath, string hostFromSeverSettings);
-        (string samlRedirectUri, string relayStateUri, string samlRedirectUriEncoded) GetSamlUris(string hostFromSeverSettings);
+        (string apiRedirectUri, string uiRedirectUri) GetAzureRedirectUri(string apiPath, string hostFromSeverSettings);
+        (string spEntityId, string restRedirectUri, string returnUri) GetSamlUris(string hostFromSeverSettings);
         string CreateAzureAuthCodeRequestState();
-        Task<(string accessToken, string identityToken)> GetTokenForAzureAdUsingNonInteractiveFlow(string tenantId, Dictionary<string, string> formFields);
+        Task<(string accessToken, string errorMessage)> GetTokenForAzureAdUsingNonInteractiveFlow(string tenantId, Dictionary<string, string> formFields);
         /// <summary>
         /// Async, so checking a URL does not block the request thread.
         /// </summary>

@@ -99,13 +99,13 @@ namespace MeshManageabilityServer.code.AmtSetup
             
             system.Connect();
             // Connect returns at once; this polls every two seconds until the connection attempt
-            // leaves InOperation, with no upper time limit.
-            while (system.State == AmtSystemObjState.InOperation)
+            // leaves Connecting, with no upper time limit.
+            while (system.State == AmtSystemObjState.Connecting)
             {
                 Thread.Sleep(2000);
             }
-            // Falling back to Idle means the new password was refused or the host was unreachable.
-            if (system.State == AmtSystemObjState.Idle)
+            // Anything but Connected means the new password was refused or the host was unreachable.
+            if (system.State != AmtSystemObjState.Connected)
             {
                 throw new AdminAclException("Unable to connect to Intel AMT computer for change password. " + hostname + ":" + port);
             }

@@ -401,7 +401,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             // The mapping key is the certificate's key hash, so a certificate with the same key
             // maps back to this endpoint.
-            __database.AddAmtCertMap(cert.GetKeyHash(), __endpointId);
+            __database.AddAmtCertMap(MeshUtils.GetKeyHash(cert), __endpointId);
         }
 
         private void AddCiraRootCertToAmt(X509Certificate2 rootCert)

@@ -14,10 +14,8 @@ using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DataCast;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.DB.Wrappers;
-using MeshServersCommon.code.ErrorHandling;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
-using MeshServersCommon.code.MeshUtils;
 using MeshServersCommon.code.ServerSettings;
 using MeshManageabilityServer.code.WsMan;
 
@@ -695,7 +693,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 _centralManageabilityServer.State(EventSeverity.Debug, _slot,
                     $"Enabling TLS... : {_endpointString}.");
                 ret = _wsManWrapperForTlsAndCerts.EnableTls(localAuth, remoteAuth, fqdnList.ToArray(), certHandle,
-                    enableCertificateBasedUserAuthentication: true, enableNonSecurePort: enableNonSecurePort);
+                    handleSpecified: true, acceptNonSecureConnections: enableNonSecurePort);
             }
             else
             {

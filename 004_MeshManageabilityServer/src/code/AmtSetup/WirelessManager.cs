@@ -29,7 +29,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// commonData must not be null. When no wrapper is passed, one is built over
         /// commonData.MyAmtSystem, so tests can inject their own.
         /// </summary>
-        public WirelessManager(AmtSetupCommonData commonData, IIeee8021XService ieee8021XService, IWsManWrapperForWiFi wsManWrapperForWiFi = null)
+        public WirelessManager(AmtSetupCommonData commonData, IIeee8021XService ieee8021XService = null, IWsManWrapperForWiFi wsManWrapperForWiFi = null)
         {
             if (commonData == null) throw new ArgumentNullException("commonData");
 

@@ -5,14 +5,13 @@ using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.code.MiniRouter;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System;
 using System.Collections;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Policy;
 using System.Timers;
-using EventLogMessage = MeshServersCommon.code.EventLogMessage;
 
 namespace MeshServer.code.AmtClockSync
 {

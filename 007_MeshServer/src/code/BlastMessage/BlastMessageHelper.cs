@@ -6,7 +6,7 @@ namespace MeshServer.code.BlastMessage
     using MeshInterface;
     using MeshServersCommon;
     using MeshServersCommon.code;
-    using MeshServersCommon.SoftwareManager;
+    using static MeshServersCommon.SoftwareManager;
 
     public class BlastMessageHelper
     {

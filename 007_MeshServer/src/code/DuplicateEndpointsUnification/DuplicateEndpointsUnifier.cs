@@ -5,7 +5,7 @@ namespace MeshServer.code.DuplicateEndpointsUnification
     using System.Linq;
     using MeshInterface;
     using MeshServersCommon.code.Manageability.AMT.Model;
-    using MeshServersCommon.SoftwareManager;
+    using static MeshServersCommon.SoftwareManager;
 
     /// <summary>
     /// Merges database endpoints that share one hardware id into the endpoint that just reported,

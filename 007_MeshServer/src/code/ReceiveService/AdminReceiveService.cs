@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code.DoSMitigation;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshServer.code.ReceiveService;
 

@@ -10,7 +10,7 @@ using static MeshInterface.MeshTcpTunnelStream;
 using MeshServersCommon;
 using MeshServersCommon.code.DB;
 using MeshServersCommon.code.DoSMitigation;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using System.Collections;
 
 namespace MeshServer.code.ReceiveService;

@@ -7,7 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using MeshServersCommon;
 using MeshServersCommon.code.DoSMitigation;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 
 namespace MeshServer.code.ReceiveService;
 

@@ -1,4 +1,4 @@
-using ManageabilityStack.AmtUserConsent;
+using static ManageabilityStack.AmtUserConsent;
 using Intel.Manageability.WSManagement;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;

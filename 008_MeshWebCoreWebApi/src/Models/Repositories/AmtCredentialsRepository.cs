@@ -6,6 +6,7 @@ using System.Net;
 using System.Security;
 using MeshServersCommon;
 using MeshServersCommon.code;
+using MeshServersCommon.code.DB.Databases;
 using MeshServersCommon.Manageability.AMT.Provision;
 using static MeshServersCommon.code.EmaUtils;
 

@@ -7,7 +7,6 @@ using MeshServersCommon.code.ServerSettings;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using ManageabilityStack;
-using ManageabilityStack.AmtHardware;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 
 namespace MeshWebCore.WebApi.Models.Repositories

@@ -5,8 +5,7 @@ using System.Threading.Tasks;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Helpers;
-using ManageabilityStack.AmtUserConsent;
-using AmtUserConsentOptInResponseCode = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.AmtUserConsentOptInResponseCode;
+using static ManageabilityStack.AmtUserConsent;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -50,7 +50,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     return groupMembers;
                 }
 
-                OperationResult<List<User>> usersInGroupResult = UserManager.GetUsersInGroup(result);
+                OperationResult usersInGroupResult = UserManager.GetUsersInGroup(result);
                 // Only a failure whose message contains "no users found", in any letter case, is
                 // treated as an empty group.
                 if (!usersInGroupResult.Success && usersInGroupResult.Message.ToLower().Contains("no users found"))
@@ -58,7 +58,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     return groupMembers;
                 }
 
-                usersInGroupResult.Result.ForEach(
+                ((List<MeshServersCommon.UserRoleSystem.Models.User>)usersInGroupResult.Result).ForEach(
                         item => groupMembers.Add(
                             new UserGroupMember
                             {

@@ -178,10 +178,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 OperationResult operationResult = UserManager.GetUsersInGroup(group.GroupId);
                 if (operationResult.Success)
                 {
-                    List<User> usersInTheGroup = (List<User>)operationResult.Result;
+                    List<MeshServersCommon.UserRoleSystem.Models.User> usersInTheGroup = (List<MeshServersCommon.UserRoleSystem.Models.User>)operationResult.Result;
                     var usersIdList = new List<Guid>();
 
-                    foreach (User user in usersInTheGroup)
+                    foreach (MeshServersCommon.UserRoleSystem.Models.User user in usersInTheGroup)
                     {
                         usersIdList.Add(user.UserId);
                     }

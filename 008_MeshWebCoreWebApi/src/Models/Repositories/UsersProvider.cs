@@ -35,7 +35,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         }
 
         /// <inheritdoc />
-        public async Task<User> GetUserAsync(string username)
+        public async Task<EntityData.User> GetUserAsync(string username)
         {
             using (var dbContext = new EmaEntityDataModel())
             {

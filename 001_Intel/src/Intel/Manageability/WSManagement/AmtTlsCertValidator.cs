@@ -11,7 +11,7 @@ using Org.BouncyCastle.X509;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.SoftwareManager;
+using static MeshServersCommon.SoftwareManager;
 using ManageabilityStack.WSMAN.Framework;
 using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 

@@ -411,11 +411,11 @@ namespace Intel.Manageability.WSManagement
                     }
                 }
                 // The presented certificate is checked against the shared EMA root certificate and
-                // the CRL loaded in InitCertDependencies. NoRevocationCheck is accepted the same
-                // as Ok.
+                // the CRL loaded in InitCertDependencies. NoCRL (issued by the root, but no CRL
+                // to check revocation against) is accepted the same as NoError.
                 var status = new CertificateOperations().GetCertificateStatusWithCRL(cert, _mtlsRootCertificate, _crl);
-                if (status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.Ok
-                    || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoRevocationCheck)
+                if (status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError
+                    || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL)
                     return true;
                 else if (_IsTlsOnly)
                 {

@@ -1,4 +1,3 @@
-using ManageabilityStack;
 using System.ComponentModel.DataAnnotations;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
@@ -12,6 +11,6 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
         /// Optin display type.
         /// </summary>
         [Required]
-        public AmtUserConsent.OptInAvailableDisplays TargetDisplay { get; set; }
+        public ManageabilityStack.AmtUserConsent.OptInAvailableDisplays TargetDisplay { get; set; }
     }
 }

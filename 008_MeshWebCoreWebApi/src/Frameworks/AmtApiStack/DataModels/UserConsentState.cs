@@ -1,5 +1,3 @@
-using ManageabilityStack;
-
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
 {
     /// <summary>
@@ -10,12 +8,12 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
         /// <summary>
         /// The required values.
         /// </summary>
-        public AmtUserConsent.OptInRequiredValues UserConsentRequired;
+        public ManageabilityStack.AmtUserConsent.OptInRequiredValues UserConsentRequired;
 
         /// <summary>
         /// The OptIn States.
         /// </summary>
-        public AmtUserConsent.OptInStates State;
+        public ManageabilityStack.AmtUserConsent.OptInStates State;
 
         /// <summary>
         /// User consent code timeout in seconds. This value determines how long the BMC will permit code entry on the target endpoint.
@@ -41,16 +39,16 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
         /// <summary>
         /// The message of the status "UserConsentRequired".
         /// </summary>
-        public string UserConsentRequiredMessage => System.Enum.GetName(typeof(AmtUserConsent.OptInRequiredValues), UserConsentRequired);
+        public string UserConsentRequiredMessage => System.Enum.GetName(typeof(ManageabilityStack.AmtUserConsent.OptInRequiredValues), UserConsentRequired);
 
         /// <summary>
         /// The message of the status "State".
         /// </summary>
-        public string StateMessage => System.Enum.GetName(typeof(AmtUserConsent.OptInStates), State);
+        public string StateMessage => System.Enum.GetName(typeof(ManageabilityStack.AmtUserConsent.OptInStates), State);
 
         /// <summary>
         /// The message of the status "DefaultScreen".
         /// </summary>
-        public string DefaultScreenMessage => System.Enum.GetName(typeof(AmtUserConsent.OptInAvailableDisplays), DefaultScreen);
+        public string DefaultScreenMessage => System.Enum.GetName(typeof(ManageabilityStack.AmtUserConsent.OptInAvailableDisplays), DefaultScreen);
     }
 }

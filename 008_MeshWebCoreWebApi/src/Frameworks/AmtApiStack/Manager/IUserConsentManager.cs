@@ -2,7 +2,7 @@ using MeshInterface;
 using System;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Helpers;
-using ManageabilityStack.AmtUserConsent;
+using static ManageabilityStack.AmtUserConsent;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
 {

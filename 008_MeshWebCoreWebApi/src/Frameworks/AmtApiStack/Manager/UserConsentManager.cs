@@ -150,7 +150,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
         /// <param name="callerUserInfo"></param>
         /// <param name="endpointId"></param>
         /// <returns>Tuple of (AmtOptInState result, UserConsentState result). If initialization fails, the AmtOptInState result is "AmtOptInState.InternalServerError". Otherwise it's "AmtOptInState.Success", and the UserConsentState result is null if GetUserConsentState returned null. </returns>
-        public Tuple<AmtOptInState, UserConsentState> ProcessAmtUserConsentStateRequest(Helpers.CallerUserInfo callerUserInfo, string endpointId)
+        public Tuple<AmtOptInState, UserConsentState> ProcessAmtUserConsentStateRequest(MeshWebCore.WebApi.Helpers.CallerUserInfo callerUserInfo, string endpointId)
         {
             // Checked before any remote work, so a null caller never starts a router.
             if (null == callerUserInfo)

@@ -2,7 +2,7 @@ using Intel.Manageability.Cim;
 using Intel.Manageability.Cim.Typed;
 using Intel.Manageability.WSManagement;
 using System;
-using ManageabilityStack.AmtUserConsent;
+using static ManageabilityStack.AmtUserConsent;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
 {

@@ -1,7 +1,7 @@
 using Intel.Manageability.Cim.Typed;
 using Intel.Manageability.WSManagement;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using ManageabilityStack.AmtUserConsent;
+using static ManageabilityStack.AmtUserConsent;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
 {

@@ -1,0 +1,230 @@
+using System;
+using System.Net;
+using System.Threading;
+using ManageabilityStack;
+using MeshInterface;
+using MeshServersCommon;
+using MeshServersCommon.code;
+using MeshServersCommon.code.Manageability.AMT.Model;
+using MeshServersCommon.code.Manageability.AMT.Repositories;
+using MeshServersCommon.Manageability.AMT.Profiles;
+using MeshServersCommon.Manageability.AMT.Provision;
+using static ManageabilityStack.AmtSecurityAdmin;
+using static MeshServersCommon.SoftwareManager;
+
+namespace MeshManageabilityServer.code.AmtSetup
+{
+    /// <summary>
+    /// The second setup phase of one endpoint in one slot: connect to its Intel AMT, check the
+    /// admin account, bring TLS to the profile's mode (reconnecting over TLS when asked), set up
+    /// CIRA, proxies and power, then record the outcome. A failed run only counts an attempt, so
+    /// the endpoint is picked again after the hold time.
+    /// </summary>
+    public class AmtSetupJob
+    {
+        private const int AmtHttpPort = Globals.ManageabilityPorts.AMT_HTTP;
+        private const int AmtHttpsPort = Globals.ManageabilityPorts.AMT_HTTPS;
+        private const int RetrySleepTimeInMilliseconds = 2000;
+        private const int ConnectPollInMilliseconds = 500;
+        private const int ConnectTimeoutInMilliseconds = 60000;
+        // The common name CiraManager gives the CIRA root certificate it creates.
+        private const string CiraRootCertCommonName = "CIRA Root Certificate";
+
+        private readonly CentralManageabilityServer _server;
+        private readonly int _slot;
+        private readonly AmtSetupRecord _record;
+        private readonly IPEndPoint _helloIp;
+        private readonly IEndpointAmtSetupRepository _endpointAmtSetupRepository;
+        private readonly string _endpointString;
+
+        private MiniMeshRouter _router;
+        private AmtSystem _system;
+
+        public AmtSetupJob(CentralManageabilityServer server, int slot, AmtSetupRecord record, IPEndPoint helloIp, IEndpointAmtSetupRepository endpointAmtSetupRepository)
+        {
+            _server = server;
+            _slot = slot;
+            _record = record;
+            _helloIp = helloIp;
+            _endpointAmtSetupRepository = endpointAmtSetupRepository;
+            _endpointString = MeshUtils.BytesToHex(record.NodeId).Substring(0, 8);
+        }
+
+        public void Run()
+        {
+            _server.State(EventSeverity.Information, _slot, "Setting up Intel AMT : " + _endpointString + ".");
+            AmtSetupResult result;
+            try
+            {
+                result = Configure();
+            }
+            catch (Exception ex)
+            {
+                _server.State(EventSeverity.Error, _slot, "Setup failed : " + _endpointString + ".", ex);
+                result = AmtSetupResult.FailAfterMaxRetries;
+            }
+            finally
+            {
+                Disconnect();
+            }
+
+            if (result == AmtSetupResult.Completed)
+            {
+                _endpointAmtSetupRepository.UpdateAmtSetupRecordStateAndExtra(_record, AmtProvisioningKeyState.Completed, string.Empty);
+                _server.State(EventSeverity.Information, _slot, "Setup completed : " + _endpointString + ".");
+            }
+            else
+            {
+                _endpointAmtSetupRepository.UpdateAmtSetupRecordAttempt(_record);
+                _server.State(EventSeverity.Warning, _slot, "Setup stopped, " + result + " : " + _endpointString + ".");
+            }
+        }
+
+        private AmtSetupResult Configure()
+        {
+            AMTProfile profile = _record.AmtProfile;
+            bool isCiraChosen = IsCiraChosen(_record, _server.DisableCiraSetup);
+            AmtSetupRecord.AmtTlsSetup? targetTls = GetTargetTlsSetup(profile);
+            AmtSetupCommonData commonData = null;
+            bool tls = false;
+
+            foreach (ProvisioningRound round in new[] { ProvisioningRound.One, ProvisioningRound.Two })
+            {
+                int amtPort = tls ? AmtHttpsPort : AmtHttpPort;
+                if (!Connect(amtPort, tls)) return AmtSetupResult.CannotConnectToAmt;
+                commonData = new AmtSetupCommonData
+                {
+                    CentralManageabilityServer = _server,
+                    Slot = _slot,
+                    EndpointString = _endpointString,
+                    ComputerName = _endpointString,
+                    MyAmtSystem = _system,
+                    EndpointId = _record.NodeId,
+                    TenantId = (profile != null) ? profile.TenantId : Guid.Empty
+                };
+
+                AmtSetupResult result = new AdminAclManager(commonData).CheckAdminAccount();
+                if (result != AmtSetupResult.Completed) return result;
+                if (targetTls == null) break;
+
+                result = new TlsManager(commonData, _server.settings, _server.ServerSettings).SetupTls(targetTls.Value, isCiraChosen, amtPort, RetrySleepTimeInMilliseconds, round);
+                if ((result == AmtSetupResult.ReRunInTls) && (round == ProvisioningRound.One))
+                {
+                    // The new TLS settings apply to the next connection.
+                    Disconnect();
+                    tls = true;
+                    continue;
+                }
+                if (result != AmtSetupResult.Completed) return result;
+                break;
+            }
+
+            if (isCiraChosen)
+            {
+                _system.SecurityAdmin.CertStoreGetTrustedCertificates(out AmtStoredCert[] trustedCerts);
+                AmtSetupResult result = new CiraManager(commonData).Enable(FindCiraRootCert(trustedCerts), out uint ciraCertHandle);
+                if (result != AmtSetupResult.Completed) return result;
+            }
+
+            if ((profile != null) && (profile.Proxies != null) && (profile.Proxies.Count > 0))
+            {
+                new ProxyManager(commonData).SetupProxies(profile.Proxies);
+            }
+
+            if ((profile != null) && (profile.PowerPackageSettings != null))
+            {
+                IPowerManagement powerManagement = new PowerManagement(_system);
+                AmtCallStatus status = powerManagement.SetAmtPowerProfile(profile.PowerPackageSettings.PowerActiveOn);
+                if (status == AmtCallStatus.Success)
+                {
+                    status = powerManagement.SetIdleWakeTimeout(Math.Min((uint)profile.PowerPackageSettings.PowerStateIdleTimeoutInMinutes, powerManagement.MaxIdleWakeTimeout));
+                }
+                if (status != AmtCallStatus.Success) _server.State(EventSeverity.Warning, _slot, $"Power settings not applied, {status} : {_endpointString}.");
+            }
+
+            return AmtSetupResult.Completed;
+        }
+
+        /// <summary>
+        /// CIRA is set up when the endpoint's setup asks for it, unless the main window turned
+        /// CIRA setup off.
+        /// </summary>
+        public static bool IsCiraChosen(AmtSetupRecord record, bool disableCiraSetup)
+        {
+            return record.SetupCira && !disableCiraSetup;
+        }
+
+        /// <summary>
+        /// The TLS mode the profile asks for, as TlsManager takes it; null when the profile asks
+        /// for no TLS, so TLS is left as it is. Each side that the profile authenticates keeps
+        /// mutual TLS: remote only gives NonTlsOnly, local only AllowNonTls, neither Mixed.
+        /// </summary>
+        public static AmtSetupRecord.AmtTlsSetup? GetTargetTlsSetup(AMTProfile profile)
+        {
+            if (profile == null) return null;
+            switch (profile.TlsAuthType)
+            {
+                case Globals.AmtTlsSetup.TlsAuth: return AmtSetupRecord.AmtTlsSetup.MutualTls;
+                case Globals.AmtTlsSetup.TlsRemoteAuth: return AmtSetupRecord.AmtTlsSetup.NonTlsOnly;
+                case Globals.AmtTlsSetup.TlsLocalAuth: return AmtSetupRecord.AmtTlsSetup.AllowNonTls;
+                case Globals.AmtTlsSetup.TlsNoAuth: return AmtSetupRecord.AmtTlsSetup.Mixed;
+                default: return null;
+            }
+        }
+
+        /// <summary>
+        /// The CIRA root that an earlier setup put in the trusted store, found by the common name
+        /// CiraManager gives it. Only with this root does CiraManager reuse a CIRA certificate
+        /// already on the device; without it a new pair is made.
+        /// </summary>
+        public static AmtStoredCert FindCiraRootCert(AmtStoredCert[] trustedCerts)
+        {
+            if (trustedCerts == null) return null;
+            foreach (AmtStoredCert cert in trustedCerts)
+            {
+                if ((cert != null) && (cert.Certificate != null) && (cert.Certificate.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false) == CiraRootCertCommonName)) return cert;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Reaches Intel AMT directly at the address it said hello from, unless direct routing is
+        /// off or no address is known; then through a mini router over the mesh.
+        /// </summary>
+        private bool Connect(int amtPort, bool tls)
+        {
+            string host;
+            int port;
+            if ((_helloIp != null) && !_server.DisableDirectRouting)
+            {
+                host = _helloIp.Address.ToString();
+                port = amtPort;
+            }
+            else
+            {
+                if (_router == null) _router = _server.StartRouter(_slot, _record.NodeId, amtPort, _record.Username, _record.UserId, true);
+                if (_router == null) return false;
+                host = Globals.LoopBackIp;
+                port = _router.LocalPort;
+            }
+
+            _server.State(EventSeverity.Information, _slot, $"Connecting to Intel AMT {host}:{port} ({amtPort}) : {_endpointString}.");
+            _system = new AmtSystem(host, port, amtPort, _record.Credentials.UserName, _record.Credentials.Password, tls, CentralManageabilityServer.mtlsCertificate, _record.NodeId);
+            _system.Connect();
+            int waited = 0;
+            while ((_system.State == AmtSystemObjState.Connecting) && (waited < ConnectTimeoutInMilliseconds))
+            {
+                Thread.Sleep(ConnectPollInMilliseconds);
+                waited += ConnectPollInMilliseconds;
+            }
+            return _system.State == AmtSystemObjState.Connected;
+        }
+
+        private void Disconnect()
+        {
+            try { if (_system != null) _system.Disconnect(); } catch (Exception) { }
+            _system = null;
+            if (_router != null) { _router.Dispose(); _router = null; }
+        }
+    }
+}

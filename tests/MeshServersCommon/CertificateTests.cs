@@ -1,0 +1,131 @@
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
+using MeshInterface;
+using MeshServersCommon;
+using MeshServersCommon.code.CryptoEma;
+using Xunit;
+using static MeshServersCommon.CertificateOperations;
+
+namespace Backend.Tests.MeshServersCommon
+{
+    public class CertificateTests
+    {
+        private static readonly X509Certificate2 Root = CreateSelfSignedCert("TestRoot", "Mesh", null, "US", SignatureAlgorithm.SHA384, X509KeyStorageFlags.Exportable, true, 2048);
+
+        [Fact]
+        public void RootIssuesAServerCertificateThatChainsToIt()
+        {
+            var operations = new CertificateOperations(new MeshSettings(), null);
+            var cert = IssueSignedCert(Root, "server.test", new[] { "server.test" }, "Mesh", "US", 2048, IssueCertType.TlsServer, SignatureAlgorithm.SHA384);
+            var other = CreateSelfSignedCert("OtherRoot", "Mesh", null, "US", SignatureAlgorithm.SHA384, X509KeyStorageFlags.Exportable, true, 2048);
+
+            Assert.True(cert.HasPrivateKey);
+            Assert.True(operations.IsCertIssuedByRoot(cert, Root));
+            Assert.False(operations.IsCertIssuedByRoot(cert, other));
+            Assert.True(HasExtendedKeyUsageValue(cert, "1.3.6.1.5.5.7.3.1"));
+            Assert.False(operations.IsAmtActivationCert(cert));
+            Assert.Null(IssueSignedCert(Root, "x", null, "Mesh", "US", 2048, IssueCertType.TlsServer, SignatureAlgorithm.SHA256));
+        }
+
+        [Fact]
+        public void ActivationCertificateCarriesTheSetupMarks()
+        {
+            var operations = new CertificateOperations(new MeshSettings(), null);
+            var cert = IssueSignedCert(Root, "setup.test", null, "Mesh", "US", 2048, IssueCertType.TlsConfig, SignatureAlgorithm.SHA512);
+
+            Assert.True(operations.IsAmtActivationCert(cert));
+        }
+
+        [Fact]
+        public void RequestIsSignedIntoAMatchingCertificate()
+        {
+            string csr = CreateBase64Csr("host.test", "Mesh", "Lab", "City", "State", "US", "a@b.test", new[] { "host.test" }, 2048, new[] { "1.3.6.1.5.5.7.3.2" }, out RSA key);
+            var cert = SignCertFromCsr(Root, csr);
+            var unrelated = IssueSignedCert(Root, "host.test", null, "Mesh", "US", 2048, IssueCertType.Generic, SignatureAlgorithm.SHA384);
+
+            Assert.NotNull(key);
+            Assert.True(IsValidSettingsCsr(csr));
+            Assert.Equal("host.test", cert.GetNameInfo(X509NameType.SimpleName, false));
+            Assert.True(CertMatchCSR(cert, csr));
+            Assert.False(CertMatchCSR(unrelated, csr));
+            Assert.True(HasExtendedKeyUsageValue(cert, "1.3.6.1.5.5.7.3.2"));
+
+            // A request whose signed part was changed no longer verifies.
+            byte[] raw = System.Convert.FromBase64String(csr);
+            raw[raw.Length / 3] ^= 1;
+            Assert.False(IsValidSettingsCsr(System.Convert.ToBase64String(raw)));
+        }
+
+        [Fact]
+        public void PrivateKeyComesOutAsPkcs1()
+        {
+            var operations = new CertificateOperations(new MeshSettings(), null);
+            byte[] pkcs1 = operations.GetPkcs1PrivateKeyFromCertificate(Root);
+            var key = Org.BouncyCastle.Asn1.Pkcs.RsaPrivateKeyStructure.GetInstance(pkcs1);
+
+            Assert.Equal(((RSA)Root.PublicKey.Key).ExportParameters(false).Modulus, key.Modulus.ToByteArrayUnsigned());
+            Assert.Null(operations.GetPkcs1PrivateKeyFromCertificate(new X509Certificate2(Root.RawData)));
+        }
+
+        [Fact]
+        public void AmtPasswordMeetsTheComplexityRule()
+        {
+            var generator = new RandomStringGenerator();
+            for (int i = 0; i < 20; i++)
+            {
+                string password = generator.GenerateAmtRandomPassword();
+                Assert.Equal(16, password.Length);
+                Assert.Matches(@"(?=.*\d)(?=.*[a-z])(?=.*[A-Z])(?=.*[^a-zA-Z0-9])", password);
+                Assert.DoesNotContain(password, c => c == ':' || c == ',' || c == '"');
+            }
+        }
+
+        [Fact]
+        public void NodeBlockIsReadOnlyWhenSignedByItsNode()
+        {
+            var agent = CreateSelfSignedCert("TestAgent", "MeshOrg", null, "US", SignatureAlgorithm.SHA384, X509KeyStorageFlags.Exportable, false, 2048);
+            byte[] policy = Enumerable.Range(1, 32).Select(b => (byte)b).ToArray();
+            byte[] meInfo = { 0, 0, 0x0B, 0xB8, (byte)IntelAmtProvisioningState.Post, 3 };
+
+            var block = NodeInfoBlock.Unserialize(MeshUtils.SignMsg(NodeBlock(agent, GetKeyHashOf(agent), 7, policy, meInfo), agent));
+            var foreign = NodeInfoBlock.Unserialize(MeshUtils.SignMsg(NodeBlock(agent, GetKeyHashOf(Root), 7, policy, meInfo), agent));
+
+            Assert.NotNull(block);
+            Assert.Equal(MeshUtils.GetKeyHash(agent), block.NodeID);
+            Assert.Equal(7u, block.Serial);
+            Assert.Equal(MeshUtils.BytesToHex(policy), block.TrustedPolicyHex);
+            Assert.Equal(3000u, block.MeInfo.FwBuildNumber);
+            Assert.Equal(IntelAmtProvisioningState.Post, block.MeInfo.ProvisioningState);
+            Assert.True(block.MeInfo.TlsEnabled && block.MeInfo.TlsOnly);
+            Assert.Null(foreign);
+            Assert.Null(NodeInfoBlock.Unserialize(new byte[] { 1, 2, 3 }));
+        }
+
+        private static byte[] GetKeyHashOf(X509Certificate2 cert)
+        {
+            return MeshUtils.GetKeyHash(cert);
+        }
+
+        private static byte[] NodeBlock(X509Certificate2 agent, byte[] nodeId, uint serial, byte[] policy, byte[] meInfo)
+        {
+            var data = new System.IO.MemoryStream();
+            byte[] certHash;
+            using (var sha = SHA256.Create()) { certHash = sha.ComputeHash(agent.Export(X509ContentType.Cert)); }
+            data.Write(certHash, 0, 32);
+            data.Write(nodeId, 0, 32);
+            data.Write(new[] { (byte)(serial >> 24), (byte)(serial >> 16), (byte)(serial >> 8), (byte)serial }, 0, 4);
+            WriteTag(data, 1, policy);
+            WriteTag(data, 3, meInfo);
+            return data.ToArray();
+        }
+
+        private static void WriteTag(System.IO.MemoryStream data, ushort type, byte[] payload)
+        {
+            int length = payload.Length + 4;
+            data.Write(new[] { (byte)(type >> 8), (byte)type, (byte)(length >> 8), (byte)length }, 0, 4);
+            data.Write(payload, 0, payload.Length);
+        }
+    }
+}
