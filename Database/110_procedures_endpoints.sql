@@ -135,13 +135,16 @@ AS $$
     WHERE n.nodeid = $1;
 $$;
 
--- Same as Node_SelectBasicInformation, also for a node whose endpoint group is gone.
+-- Same as Node_SelectBasicInformation, also for a node whose endpoint group is gone, with the
+-- power state, platform and brand the web API reads (WebTools.GetNodeInformationAndPower).
 CREATE FUNCTION dbo.nodes_selectbasicinformationbynodeid(nodeid bytea)
     RETURNS TABLE (nodeid bytea, meshid bytea, meshidentity int, meshdata bytea, meshserial int,
-                   nodeserial int, nodedata bytea, computername varchar, tenantid uuid)
+                   nodeserial int, nodedata bytea, computername varchar, tenantid uuid, powerstate int,
+                   powerstateupdate timestamp, platformtype smallint, brand smallint)
     LANGUAGE sql STABLE
 AS $$
-    SELECT n.nodeid, n.meshid, m.meshidentity, m.meshdata, m.meshserial, n.nodeserial, n.nodedata, n.computername, m.tenantid
+    SELECT n.nodeid, n.meshid, m.meshidentity, m.meshdata, m.meshserial, n.nodeserial, n.nodedata, n.computername, m.tenantid,
+           n.powerstate, n.powerstateupdate, n.platformtype, (SELECT i.brand::smallint FROM dbo.intelamt i WHERE i.nodeid = n.nodeid)
     FROM dbo.nodes n LEFT JOIN dbo.meshs m ON m.meshid = n.meshid
     WHERE n.nodeid = $1;
 $$;

@@ -41,6 +41,8 @@ namespace MeshManageabilityServer
         // Port the agents listen on for relayed messages, as used for the soft disabled state flow.
         private const int AgentPort = 16990;
         private const int SetupTimerPeriodInMilliseconds = 30000;
+        private const int AgentRequestSendWaitInMilliseconds = 5000;
+        private const int AgentAnswerWaitInMilliseconds = 60000;
         // Sub command of the AMTPROVISIONING block that asks the agent to stop remote configuration.
         private const short StopRemoteConfigurationSubcommand = 5;
 
@@ -97,7 +99,9 @@ namespace MeshManageabilityServer
         {
             Server = this;
             managerAccount = manageraccount;
-            if (debugHandler != null) OnDebugMessage += debugHandler;
+            // The handler is static, so one left from a server the main window dropped is not
+            // added twice.
+            if (debugHandler != null) { OnDebugMessage -= debugHandler; OnDebugMessage += debugHandler; }
             DBCore.SetDbCriticalFail(DatabaseCriticalError);
         }
 
@@ -400,8 +404,8 @@ namespace MeshManageabilityServer
 
         /// <summary>
         /// Connects to the swarm server that routes to the node and sends the request once the
-        /// connection stands. The connection is dropped after the agent's answer, or at once when
-        /// no answer is awaited.
+        /// connection stands. The connection is dropped after the agent's answer, or after a wait
+        /// that gives the request time to leave (and the agent time to answer, when awaited).
         /// </summary>
         private void ConnectToAgent(byte[] nodeid, string username, Guid userid, LocalSwarmServer.IntelMeAdminAccountHandler handler, Action<LocalSwarmServer> request)
         {
@@ -417,7 +421,7 @@ namespace MeshManageabilityServer
             {
                 if (sender.CurrentState != LocalSwarmServer.State.Connected) return;
                 request(sender);
-                if (handler == null) sender.Dispose();
+                System.Threading.Tasks.Task.Delay((handler == null) ? AgentRequestSendWaitInMilliseconds : AgentAnswerWaitInMilliseconds).ContinueWith(t => sender.Dispose());
             };
             swarm.Connect();
         }

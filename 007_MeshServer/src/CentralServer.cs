@@ -2045,8 +2045,8 @@ namespace MeshServer
             if (SoftwareManager.Manager != null) { SoftwareManager.Manager.OnConsoleCommand -= new SoftwareManager.OnConsoleCommandhandler(manager_OnConsoleCommand); }
             // Clearing the static reference makes DatabaseCriticalError a no-op after close.
             Server = null;
-            if (critical) { MeshLogger.Log(MeshLogger.Message.MeshSwarmServerCrashed); }
-            else { MeshLogger.Log(MeshLogger.Message.MeshSwarmServerStopped); }
+            if (critical) { MeshLogger.Log(MeshLogger.Message.MeshSwarmServerCrashed, null); }
+            else { MeshLogger.Log(MeshLogger.Message.MeshSwarmServerStopped, null); }
         }
 
         /// <summary>

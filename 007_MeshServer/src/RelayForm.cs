@@ -50,7 +50,7 @@ namespace MeshServer
                     foreach (TcpRelay relay in new ArrayList(c.RelayConnections.Values))
                     {
                         string state = relay.connected ? "Connected" : (relay.tryingconnect ? "Connecting" : "Idle");
-                        relayListView.Items.Add(new ListViewItem(new string[] { name, (relay.endpoint == null) ? "" : relay.endpoint.ToString(), state, relay.bytesToAgent.ToString(), relay.bytesFromAgent.ToString() }));
+                        relayListView.Items.Add(new ListViewItem(new string[] { name, (relay.endpoint == null) ? "" : relay.endpoint.ToString(), state, Convert.ToString(relay.bytesToAgent), Convert.ToString(relay.bytesFromAgent) }));
                     }
                     foreach (TcpForward forward in new ArrayList(c.ForwardConnections.Values))
                     {

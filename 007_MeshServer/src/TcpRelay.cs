@@ -347,7 +347,7 @@ namespace MeshServer
                 case MeshInterface.TcpRelayOperation.DisconnectByUserReject:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/AOP: DISCONNECT BY USER REJECT OR TIMEOUT FOR IN-BAND KVM USER CONSENT, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
-                        MeshServersCommon.MeshDatabase.LogNodeEvent(agent.NodeId, "The remote endpoint closed the in-band KVM connection due to the user rejecting the connection or not responding in time.", MeshServersCommon.MeshDatabase.LogEventSource.Server, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ConsentUserRejectKvmSession, 0);
+                        MeshServersCommon.MeshDatabase.LogNodeEvent(agent.NodeId, "The remote endpoint closed the in-band KVM connection due to the user rejecting the connection or not responding in time.", MeshServersCommon.MeshDatabase.LogEventSource.Server, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ConsentUserRejectKvmSession, 0, null, null);
                         if (len < 10) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed, agent == null); }
                         else { if (BitConverter.ToInt64(buffer, offset + 2) == disconnectToken) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed, false); } }
                     }

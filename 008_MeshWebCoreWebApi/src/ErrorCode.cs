@@ -308,5 +308,13 @@ namespace MeshWebCore.WebApi
         /// The highest 4xxx value declared is 4068.
         /// </summary>
         _802_1X_SETUP_ONLY_DEFAULT_CN_OPTION_UNDER_EMPTY_OU_400 = 4068,
+
+        // Other names of the codes above, as some callers name them; each shares its code and
+        // message.
+        OK_200_EMPTY = SUCCESS,
+        ADGROUP_ROLEID_NOT_PERMITTED_400 = CALLER_NOT_PERMITTED_TO_CREATE_ADGROUP_HAVING_SELECTED_ROLE_400,
+        ADGROUP_ROLEID_DOES_NOT_MATCH_EXISTING_ROLE_400 = CALLER_NOT_PERMITTED_TO_UPDATE_ADGROUP_HAVING_SELECTED_ROLE_400,
+        MFA_OTP_1_FAILURE_UNABLE_TO_LOGIN_401 = TOTP_INVALID_OTP_400,
+        MFA_OTP_3_FAILURES_USER_LOCKED_403 = MFA_TOKEN_MAX_ATTEMPTS_REACHED_400,
     }
 }

@@ -32,6 +32,7 @@ using System.Web;
 using System.Web.Caching;
 using System.Web.UI;
 using MeshServersCommon.code.DB.Repositories;
+using MeshServersCommon.code.AccessRight.Model;
 
 /// <summary>
 /// A Page subclass so that pages can inherit these helpers. Most members are static and need no

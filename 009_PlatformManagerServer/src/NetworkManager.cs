@@ -79,7 +79,7 @@ namespace PlatformManagerServer
             this.localonly = localonly;
             this.certificate = certificate;
             DosMitigationServices = new DoSMitigationServices(_timeProvider, _emaAuditLogger, parent.PlatformManagerSettings,
-                LogEventSource.PlatformManager, LogEventResourceName.NetworkManager, (ushort)Port);
+                LogEventSource.PlatformManager, LogEventResourceName.PlatformManager, (ushort)Port);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.ServerSettings;
-using Microsoft.Web.Administration;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -436,7 +435,7 @@ namespace PlatformManagerServer {
                     OrgName = "EMA",
                     OrgUnitName = string.Empty,
                     CountryCode = "US",
-                    SigAlg = CertificateOperations.SignatureAlgorithm.SHA384RSA,
+                    SigAlg = CertificateOperations.SignatureAlgorithm.SHA384,
                     KeyStorageFlags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet,
                     IsCaCert = false,
                     KeySize = 3072,
@@ -450,15 +449,15 @@ namespace PlatformManagerServer {
                 using (X509Certificate2 rootCertNoPrivKey = new X509Certificate2(rootCert.Export(X509ContentType.Cert))) {
                     tlsCert = co.IssueSignedCertificate(
                         rootCert, tlsCertName, new string[] {}, "EMA", "US", 3072,
-                        CertificateOperations.IssueCertType.ServerTls,
-                        CertificateOperations.SignatureAlgorithm.SHA384RSA
+                        CertificateOperations.IssueCertType.TlsServer,
+                        CertificateOperations.SignatureAlgorithm.SHA384
                     );
 
-                    if (co.SaveCertificateInMachineStore(rootCertNoPrivKey, false, true).code != CertificateOperations.CertificateInMachineStoreError.EnumCertificateInMachineStoreError.Success) {
+                    if (co.SaveCertificateInMachineStore(rootCertNoPrivKey, false, true).code != CertificateOperations.CertificateInMachineStoreError.EnumCertificateInMachineStoreError.NoError) {
                         throw new ArgumentException("Unable to successfully save TLS certificate.");
                     }
 
-                    if (co.SaveCertificateInMachineStore(tlsCert, false, false).code != CertificateOperations.CertificateInMachineStoreError.EnumCertificateInMachineStoreError.Success) {
+                    if (co.SaveCertificateInMachineStore(tlsCert, false, false).code != CertificateOperations.CertificateInMachineStoreError.EnumCertificateInMachineStoreError.NoError) {
                         throw new ArgumentException("Unable to successfully save TLS certificate.");
                     }
                 }

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
+using MeshServersCommon;
 
 namespace PlatformManagerServer
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using EmaRecoveryServer.code.HttpProtocolListener;
@@ -86,16 +85,12 @@ namespace Backend.Tests.EmaRecoveryServer
             {
                 listener.ReceiveOcrBlastMessage(new OcrStartData { Otp = "Abc123xyz.iso", BootOption = "recovery.iso", TenantId = tenant });
 
-                var handler = new HttpClientHandler();
                 ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-                using (var client = new HttpClient(handler))
+                using (var client = new WebClient())
                 {
-                    var served = await client.GetAsync($"https://localhost:{port}/Abc123xyz.iso");
-                    Assert.Equal(HttpStatusCode.OK, served.StatusCode);
-                    Assert.Equal(image, await served.Content.ReadAsByteArrayAsync());
-
-                    var refused = await client.GetAsync($"https://localhost:{port}/Unknown99.iso");
-                    Assert.Equal(HttpStatusCode.NotFound, refused.StatusCode);
+                    Assert.Equal(image, await client.DownloadDataTaskAsync($"https://localhost:{port}/Abc123xyz.iso"));
+                    var refused = await Assert.ThrowsAsync<WebException>(() => client.DownloadDataTaskAsync($"https://localhost:{port}/Unknown99.iso"));
+                    Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)refused.Response).StatusCode);
                 }
                 Assert.Contains("OTP in the HTTP request maps to a known recovery session.", audit.Events);
             }

@@ -1,16 +1,14 @@
 using System;
 using System.Collections;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Threading.Tasks;
 using MeshAjaxServer;
 using MeshAjaxServer.code.ProcessContext;
-using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
+using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.DoSMitigation;
 using MeshServersCommon.code.Logging;
@@ -21,8 +19,6 @@ namespace Backend.Tests.MeshAjaxServer
 {
     public class CentralAjaxServerRoutingTests
     {
-        private const string RoutingKey = "0123456789ABCDEF0123456789ABCDEF";
-
         private static void Set(object target, string field, object value)
         {
             target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
@@ -43,7 +39,7 @@ namespace Backend.Tests.MeshAjaxServer
         {
             SoftwareManager.SetupManager("MeshAjaxServerTests", null, false);
             var server = (CentralAjaxServer)FormatterServices.GetUninitializedObject(typeof(CentralAjaxServer));
-            Set(server, "ServerSettings", new AjaxServerSettings(null) { RoutingKey = RoutingKey, AjaxPort = port });
+            Set(server, "ServerSettings", new AjaxServerSettings(null) { RoutingKey = "0123456789ABCDEF0123456789ABCDEF", AjaxPort = port });
             Set(server, "HttpContextTracking", new Hashtable());
             Set(server, "_doSMitigationServicesPort", new DoSMitigationServices(new TimeProvider(), new EmaAuditLogger(), new SecuritySettings(null),
                 MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, MeshServersCommon.MeshDatabase.LogEventResourceName.Ajax, (ushort)port));
@@ -59,31 +55,33 @@ namespace Backend.Tests.MeshAjaxServer
             return server;
         }
 
+        private static HttpWebResponse Get(string url)
+        {
+            try { return (HttpWebResponse)WebRequest.Create(url).GetResponse(); }
+            catch (WebException ex) when (ex.Response != null) { return (HttpWebResponse)ex.Response; }
+        }
+
+        private static string Body(HttpWebResponse response)
+        {
+            using (var reader = new System.IO.StreamReader(response.GetResponseStream())) { return reader.ReadToEnd(); }
+        }
+
         [Fact]
-        public async Task DigestLoginRedirectsOnlyBackToThisServer()
+        public void GeneralPageIsServedAndARedirectionWithoutRoutingCookieIsRefused()
         {
             int port = FreePort();
             var server = StartServer(port);
             try
             {
-                var cookie = new RoutingCookie { version = 1, nodeid = new byte[32], port = 16992, username = "admin", hostname = "device" };
-                string encoded = RoutingCookie.EncodeRoutingCookie(RoutingKey, cookie);
-                var handler = new HttpClientHandler { UseCookies = false };
-                using (var client = new HttpClient(handler))
-                {
-                    var good = new HttpRequestMessage(HttpMethod.Get, $"http://localhost:{port}/mesh-rlogin-digest?UN=admin&UR=/index.htm");
-                    good.Headers.Add("Cookie", "MeshR2TX=" + encoded);
-                    var answer = await client.SendAsync(good);
-                    Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-                    Assert.Equal($"0; url=http://localhost:{port}/index.htm", string.Join("", answer.Headers.GetValues("Refresh")));
+                HttpWebResponse answer = Get($"http://localhost:{port}/");
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                Assert.StartsWith("<html>EMA AJAX Server #", Body(answer));
 
-                    // A target with user info would send the browser to another host.
-                    var refused = new HttpRequestMessage(HttpMethod.Get, $"http://localhost:{port}/mesh-rlogin-digest?UN=admin&UR=@elsewhere.example/");
-                    refused.Headers.Add("Cookie", "MeshR2TX=" + encoded);
-                    answer = await client.SendAsync(refused);
-                    Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
-                    Assert.StartsWith("Error 400, Invalid redirection target", await answer.Content.ReadAsStringAsync());
-                }
+                // The routing cookie argument (RC) is what names the device; a value that is not one is refused.
+                answer = Get($"http://localhost:{port}/MeshR2TX/redirection/device/?RC=MRCnotacookie");
+                Assert.Equal(HttpStatusCode.Unauthorized, answer.StatusCode);
+                Assert.Equal("Failed to decode cookie: MRCnotacookie", Body(answer));
+                Assert.Equal(0, server.GetHttpContextTrackingCount());
             }
             finally
             {

@@ -42,6 +42,20 @@ namespace ManageabilityStack
             Tertiary = 2
         }
 
+        /// <summary>
+        /// What the opt-in service answers to StartOptIn, CancelOptIn and SendOptInCode: firmware
+        /// status codes, the same numbers as AmtCallStatus.
+        /// </summary>
+        public enum OptInStatus : uint
+        {
+            Success = (uint)AmtCallStatus.SUCCESS,
+            // No opt-in session to cancel.
+            AlreadyNotInProgess = (uint)AmtCallStatus.NOT_READY,
+            // The firmware's BIOS settings block a remote opt-in request.
+            NotInitiatedRequestedByBiosSecSetting = (uint)AmtCallStatus.BLOCKING_COMPONENT,
+            InvalidOptInCode = (uint)AmtCallStatus.INVALID_PASSWORD
+        }
+
         public AmtUserConsent(WsManCore wsman)
         {
             WsMan = wsman ?? throw new NullReferenceException("wsman");

@@ -17,6 +17,7 @@ using MeshWebCore.WebApi.Models;
 using static MeshServersCommon.code.Globals;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using Endpoint = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -17,6 +17,7 @@ using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
 using static MeshServersCommon.MeshDatabase;
+using MeshServersCommon.code.AccessRight.Model;
 
 
 namespace MeshWebCore.WebApi.Controllers

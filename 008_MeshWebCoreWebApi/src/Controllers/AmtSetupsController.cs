@@ -28,6 +28,7 @@ using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using TaldaVel.MeshAgent;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {

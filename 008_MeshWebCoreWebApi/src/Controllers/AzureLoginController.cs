@@ -255,9 +255,9 @@ namespace MeshWebCore.WebApi.Controllers
             // token from the response body.
             bool forceSecureCookie = !isNonInteractiveFlow;
 
-            // Only InGroup passes; any other result of the check is a refusal.
+            // Only SUCCESS passes; any other result of the check is a refusal.
             if (await _adGroupsAuthenticationHelper.CheckUserAndAdGroupMembership(upn, httpCallerInfo, execTimeStartUtc) 
-                != AdGroupsAuthenticationHelper.CheckGroupMembershipStatus.InGroup)
+                != ErrorCode.SUCCESS)
             {
                 string errorMessage = $"Upn {upn} does not exist or is not authorized";
                 await AuditLog(execTimeStartUtc, httpCallerInfo, errorMessage);

@@ -20,6 +20,8 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using ITenantsRepository = MeshWebCore.WebApi.Models.Repositories.ITenantsRepository;
+using User = MeshServersCommon.UserRoleSystem.Models.User;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
 
 namespace MeshWebCore.WebApi.Controllers
 {

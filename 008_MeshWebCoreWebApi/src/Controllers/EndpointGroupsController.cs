@@ -21,6 +21,7 @@ using System.Threading;
 using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon.code.AccessRight.Model;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.Controllers
 {

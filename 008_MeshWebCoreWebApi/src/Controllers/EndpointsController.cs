@@ -25,6 +25,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using Endpoint = MeshWebCore.WebApi.Models.Endpoint;
 using AmtEndpoint = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -90,7 +90,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 // The list is always limited to the caller's tenant. An empty list still returns
                 // 200.
-                usbrImages = await _usbrManagementRepository.GetImageMetadataAsync((int)callerInfo.tenantId);
+                usbrImages = await _usbrManagementRepository.GetImageMetadataAsync((Guid)callerInfo.tenantId);
             }
             catch (Exception e)
             {
@@ -138,7 +138,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 // The lookup is filtered by the caller's tenant, so an id that belongs to another
                 // tenant returns null and gets the same 404 as an id that does not exist.
-                usbrImage = await _usbrManagementRepository.GetImageMetadataByIdAsync((int)callerInfo.tenantId, usbrImageId);
+                usbrImage = await _usbrManagementRepository.GetImageMetadataByIdAsync((Guid)callerInfo.tenantId, usbrImageId);
                 if (usbrImage == null)
                     return NotFound();
 
@@ -218,7 +218,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return BadRequest(ExtendedError.Create(validationError).ToString());
 
             // Get old image metadata
-            UsbrImageMetadata oldUsbrImage = await _usbrManagementRepository.GetImageMetadataByIdAsync((int)callerInfo.tenantId, usbrImageId);
+            UsbrImageMetadata oldUsbrImage = await _usbrManagementRepository.GetImageMetadataByIdAsync((Guid)callerInfo.tenantId, usbrImageId);
             // A missing id and an id owned by another tenant both give 404.
             if (oldUsbrImage == null)
                 return NotFound();
@@ -237,7 +237,7 @@ namespace MeshWebCore.WebApi.Controllers
             if (oldUsbrImage.FileName != newUsbrImage.FileName)
             {
                 // Check that new name is unique
-                if (!await _usbrManagementRepository.IsFileNameUniquePerTenantAsync((int)callerInfo.tenantId, newUsbrImage.FileName))
+                if (!await _usbrManagementRepository.IsFileNameUniquePerTenantAsync((Guid)callerInfo.tenantId, newUsbrImage.FileName))
                     // If it is not return conflict
                     return ResponseMessage(
                       Request.CreateErrorResponse(HttpStatusCode.Conflict,
@@ -286,7 +286,7 @@ namespace MeshWebCore.WebApi.Controllers
 
                 // The update is scoped by the caller's tenant id, just like the earlier lookup, so
                 // the record found at the start is the one written here.
-                updatedUsbrImage = await _usbrManagementRepository.UpdateImageMetadataByIdAsync((int)callerInfo.tenantId, newUsbrImage);
+                updatedUsbrImage = await _usbrManagementRepository.UpdateImageMetadataByIdAsync((Guid)callerInfo.tenantId, newUsbrImage);
                 
                 var callerAudit = _emaAuditLogger.GetHttpCallerInfo(Request);
                 // The audit entry is written only after the database update has returned. An
@@ -359,7 +359,7 @@ namespace MeshWebCore.WebApi.Controllers
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             // Verify that the usbrImage exists for the tenant in the DB.
-            UsbrImageMetadata usbrImage = await _usbrManagementRepository.GetImageMetadataByIdAsync((int)callerInfo.tenantId,
+            UsbrImageMetadata usbrImage = await _usbrManagementRepository.GetImageMetadataByIdAsync((Guid)callerInfo.tenantId,
                 usbrImageId);
             // If image does not exist, return status code 404(NotFound)
             if (usbrImage == null)
@@ -396,7 +396,7 @@ namespace MeshWebCore.WebApi.Controllers
             try
             {
                 // Attempt to delete image metadata in database
-                if (! await _usbrManagementRepository.DeleteImageMetadataByIdAsync((int)callerInfo.tenantId, usbrImageId))
+                if (! await _usbrManagementRepository.DeleteImageMetadataByIdAsync((Guid)callerInfo.tenantId, usbrImageId))
                 {
                     // A false result means no row was removed for this tenant and id. The file on
                     // disk has already been deleted at this point.

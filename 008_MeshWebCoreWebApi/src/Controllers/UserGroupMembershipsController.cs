@@ -96,7 +96,7 @@ namespace MeshWebCore.WebApi.Controllers
 			}
 			catch (Exception ex)
 			{
-				Logger logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
+				LoggerWrapper logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
 				var errorMessage = $"Unexpected failure executing GET method to retreive users in group.";
 				logger.Error(errorMessage);
 				return this.InternalServerError(ex);
@@ -227,7 +227,7 @@ namespace MeshWebCore.WebApi.Controllers
 				string groupName = userGroupMembershipRepository.GetGroupNameByGroupId(userGroupId);
 				if (groupName == null)
 				{
-					Logger logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
+					LoggerWrapper logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
 					var errorMessage = $"Cannot get user group name for {userGroupId}.";
 					logger.Error(errorMessage);
 					return InternalServerError(new Exception(errorMessage));
@@ -262,7 +262,7 @@ namespace MeshWebCore.WebApi.Controllers
 			}
 			catch (Exception ex)
 			{
-				Logger logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
+				LoggerWrapper logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
 				var errorMessage = $"Unexpected failure executing POST method inserting users in group";
 				logger.Error(errorMessage);
 				// The full exception goes to InternalServerError. Only the fixed message is
@@ -379,7 +379,7 @@ namespace MeshWebCore.WebApi.Controllers
 				string groupName = userGroupMembershipRepository.GetGroupNameByGroupId(userGroupId);
 				if (groupName == null)
 				{
-					Logger logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
+					LoggerWrapper logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
 					var errorMessage = $"Cannot get user group name for {userGroupId}.";
 					logger.Error(errorMessage);
 					return InternalServerError(new Exception(errorMessage));
@@ -410,7 +410,7 @@ namespace MeshWebCore.WebApi.Controllers
 			}
 			catch (Exception ex)
 			{
-				Logger logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
+				LoggerWrapper logger = WebApiLogger.GetNLogger(callerUserInfo.userId);
 				var errorMessage = $"Unexpected failure removing members from User Group with ID {userGroupId}";
 				logger.Error(errorMessage);
 				// Only the message is passed on, so the exception type and stack trace are not

@@ -14,6 +14,7 @@ using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using User = MeshServersCommon.UserRoleSystem.Models.User;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
 
 namespace MeshWebCore.WebApi.Helpers
 {

@@ -6,7 +6,8 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Web;
-using MeshServersCommon;
+using MeshServersCommon.code.DB.Managers;
+using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Frameworks.MicrosoftGraph.Wrapper;
@@ -31,11 +32,23 @@ namespace MeshWebCore.WebApi.Helpers
         private const string SamlModulePath = "Saml2";
         private const int RandomByteCount = 32;
 
+        private readonly IServerSettingManager _serverSettingManager;
+        private readonly IMeshDatabaseWrapper _meshDatabaseWrapper;
         private readonly IMicrosoftGraphApi _microsoftGraphApi;
         private readonly IMicrosoftIdentityWrapper _microsoftIdentityWrapper;
 
-        public AuthenticationTools(IMicrosoftGraphApi microsoftGraphApi = null, IMicrosoftIdentityWrapper microsoftIdentityWrapper = null)
+        /// <summary>
+        /// A null argument takes the default: the shared settings manager, the database and the
+        /// Microsoft Graph and identity platform clients.
+        /// </summary>
+        public AuthenticationTools(
+            IServerSettingManager serverSettingManager = null,
+            IMeshDatabaseWrapper meshDatabaseWrapper = null,
+            IMicrosoftGraphApi microsoftGraphApi = null,
+            IMicrosoftIdentityWrapper microsoftIdentityWrapper = null)
         {
+            _serverSettingManager = serverSettingManager ?? ServerSettingManager.Instance;
+            _meshDatabaseWrapper = meshDatabaseWrapper ?? new MeshDatabaseWrapper();
             _microsoftGraphApi = microsoftGraphApi ?? new MicrosoftGraphApi();
             _microsoftIdentityWrapper = microsoftIdentityWrapper ?? new MicrosoftIdentityWrapper();
         }
@@ -54,7 +67,7 @@ namespace MeshWebCore.WebApi.Helpers
         {
             try
             {
-                webServerSettings = new WebServerSettings();
+                webServerSettings = new WebServerSettings(_serverSettingManager);
                 webServerSettings.GetServerSettings(false);
             }
             catch (Exception ex)
@@ -68,17 +81,17 @@ namespace MeshWebCore.WebApi.Helpers
         }
 
         /// <summary>
-        /// The root account is the tenant-less user that signs in with a password of its own, which
-        /// the server keeps when users sign in through Entra ID or SAML.
+        /// The root account is the Global Administrator that setup created, which keeps its own
+        /// password when users sign in through Entra ID or SAML.
         /// </summary>
         public bool IsRootAccount(User targetUser)
         {
-            if (targetUser == null || targetUser.TenantId != null)
+            if (targetUser == null)
             {
                 return false;
             }
-            MeshDatabase.UserAspAndInternalInfo info = MeshDatabase.GetUserAspAndInternalInfo(targetUser.Name);
-            return info != null && !string.IsNullOrEmpty(info.PwHash);
+            Guid rootId = _meshDatabaseWrapper.GetRootGlobalAdmin();
+            return rootId != Guid.Empty && targetUser.UserId == rootId;
         }
 
         public async Task<bool> DoesUserExistInAzureAdAsync(string upn)
@@ -90,7 +103,7 @@ namespace MeshWebCore.WebApi.Helpers
 
         public async Task<AzureAdSettings> GetAzureAdSettingsAsync()
         {
-            var webServerSettings = new WebServerSettings();
+            var webServerSettings = new WebServerSettings(_serverSettingManager);
             await webServerSettings.GetServerSettingsAsync().ConfigureAwait(false);
             return new AzureAdSettings
             {

@@ -8,11 +8,19 @@ using Microsoft.AspNet.Identity;
 namespace MeshWebCore.WebApi.Helpers
 {
     /// <summary>
-    /// The backup codes of the second sign-in factor: made from random digits, and kept only as
-    /// salted password hashes.
+    /// Small helpers of the controllers, and the backup codes of the second sign-in factor: made
+    /// from random digits, and kept only as salted password hashes.
     /// </summary>
     public static class Utilities
     {
+        /// <summary>
+        /// True for no id and for the empty Guid.
+        /// </summary>
+        public static bool IsNullOrEmpty(System.Guid? id)
+        {
+            return !id.HasValue || id.Value == System.Guid.Empty;
+        }
+
         /// <summary>
         /// Returns count strings of length random decimal digits each.
         /// </summary>

@@ -3,6 +3,7 @@ using static MeshServersCommon.MeshDatabase;
 using System;
 using System.Linq;
 using System.ComponentModel.DataAnnotations;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models
 {

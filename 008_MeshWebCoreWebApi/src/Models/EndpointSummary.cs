@@ -23,7 +23,7 @@ namespace MeshWebCore.WebApi.Models
         public DateTime? PowerStateUpdate { get; set; }
         public string MEVersion { get; set; }
         public int? MEFWBuildNumber { get; set; }
-        public bool IsAmtVersionValid { get; set; }
+        public bool? IsAmtVersionValid { get; set; }
         public IntelAmtProvisioningMode? AmtProvisioningMode { get; set; }
         public IntelAmtProvisioningState? AmtProvisioningState { get; set; }
         public IntelAmtControlMode AmtControlMode { get; set; }

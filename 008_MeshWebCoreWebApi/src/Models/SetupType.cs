@@ -6,6 +6,9 @@ namespace MeshWebCore.WebApi.Models
     public enum SetupType
     {
         Auto,
-        Manual
+        Manual,
+
+        // The setup that an endpoint group's auto-provisioning made.
+        EndpointGroup = Auto
     }
 }

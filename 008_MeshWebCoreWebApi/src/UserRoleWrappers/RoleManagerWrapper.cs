@@ -14,9 +14,8 @@ namespace MeshWebCore.WebApi.UserRoleWrappers
 
         public List<Role> GetRoles()
         {
-            // GetRoles is asynchronous; reading Result blocks the calling thread until the roles
-            // are loaded.
-            return RoleManager.GetRoles().Result;
+            // Result holds the list of roles.
+            return (List<Role>)RoleManager.GetRoles().Result;
         }
     }
 }

@@ -15,6 +15,14 @@ namespace Microsoft.Web.Administration
         /// </summary>
         public Site Add(string name, string physicalPath, int port)
         {
+            return Add(name, "http", "*:" + port + ":", physicalPath);
+        }
+
+        /// <summary>
+        /// The same, with one binding of the given protocol and "address:port:host" information.
+        /// </summary>
+        public Site Add(string name, string bindingProtocol, string bindingInformation, string physicalPath)
+        {
             int id = 0;
             foreach (Site existing in this)
             {
@@ -35,8 +43,8 @@ namespace Microsoft.Web.Administration
             Add(site);
 
             Binding binding = site.Bindings.CreateElement("binding");
-            binding["protocol"] = "http";
-            binding["bindingInformation"] = "*:" + port + ":";
+            binding["protocol"] = bindingProtocol;
+            binding["bindingInformation"] = bindingInformation;
             site.Bindings.Add(binding);
             return site;
         }

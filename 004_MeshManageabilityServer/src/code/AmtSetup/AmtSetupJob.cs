@@ -5,6 +5,7 @@ using ManageabilityStack;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
+using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Profiles;
@@ -87,6 +88,13 @@ namespace MeshManageabilityServer.code.AmtSetup
             AmtSetupRecord.AmtTlsSetup? targetTls = GetTargetTlsSetup(profile);
             AmtSetupCommonData commonData = null;
             bool tls = false;
+            // The TLS certificate is issued to the computer name the agent reported.
+            string computerName = _endpointString;
+            if (new EndpointRepository().GetEndpointInformation(_record.NodeId, out PolicyInfoBlock policyInfoBlock, out NodeInfoBlock nodeInfoBlock)
+                && !string.IsNullOrEmpty(nodeInfoBlock?.ComputerInfo?.Name))
+            {
+                computerName = nodeInfoBlock.ComputerInfo.Name;
+            }
 
             foreach (ProvisioningRound round in new[] { ProvisioningRound.One, ProvisioningRound.Two })
             {
@@ -97,7 +105,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     CentralManageabilityServer = _server,
                     Slot = _slot,
                     EndpointString = _endpointString,
-                    ComputerName = _endpointString,
+                    ComputerName = computerName,
                     MyAmtSystem = _system,
                     EndpointId = _record.NodeId,
                     TenantId = (profile != null) ? profile.TenantId : Guid.Empty
@@ -135,11 +143,11 @@ namespace MeshManageabilityServer.code.AmtSetup
             {
                 IPowerManagement powerManagement = new PowerManagement(_system);
                 AmtCallStatus status = powerManagement.SetAmtPowerProfile(profile.PowerPackageSettings.PowerActiveOn);
-                if (status == AmtCallStatus.Success)
+                if (status == AmtCallStatus.SUCCESS)
                 {
                     status = powerManagement.SetIdleWakeTimeout(Math.Min((uint)profile.PowerPackageSettings.PowerStateIdleTimeoutInMinutes, powerManagement.MaxIdleWakeTimeout));
                 }
-                if (status != AmtCallStatus.Success) _server.State(EventSeverity.Warning, _slot, $"Power settings not applied, {status} : {_endpointString}.");
+                if (status != AmtCallStatus.SUCCESS) _server.State(EventSeverity.Warning, _slot, $"Power settings not applied, {status} : {_endpointString}.");
             }
 
             return AmtSetupResult.Completed;

@@ -7,6 +7,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshServersCommon.code;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
 {
@@ -15,6 +16,12 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
     /// </summary>
     public class AmtHelper : IAmtHelper
     {
+        /// <summary>
+        /// The Intel AMT ports: 16992 without TLS, 16993 with TLS.
+        /// </summary>
+        public const int Amt16992Port = 16992;
+        public const int Amt16993Port = 16993;
+
         private readonly IUserManagerWrapper _userManagerWrapper;
         private readonly IEndpointRepository _endpointRepository;
 
@@ -89,7 +96,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
         /// <param name="targetAccessRightsValue">The target value represents the collection of access rights.</param>
         /// <param name="targetPolicyToCheck">The target policy information from the endpoint group.</param>
         /// <returns>The operation result of the endpoint.</returns>
-        public async Task<EndpointOpStatus> CheckUserAndEndpointAsync(Guid userId, string endpointId, int targetAccessRightsValue, PolicyInfoBlock.WebServicePermissionFlags? targetPolicyToCheck)
+        public async Task<EndpointOpStatus> CheckUserAndEndpointAsync(Guid userId, string endpointId, int targetAccessRightsValue, PolicyInfoBlock.WebServicePermissionFlags? targetPolicyToCheck = null)
         {
             var emaUtils = new EmaUtils();
             byte[] endpointIdBytes;

@@ -41,6 +41,6 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
         /// The policy flag is nullable, so a call can check access rights and the endpoint without
         /// naming a web-service permission.
         /// </summary>
-        Task<EndpointOpStatus> CheckUserAndEndpointAsync(Guid userId, string endpointId, int targetAccessRightsValue, PolicyInfoBlock.WebServicePermissionFlags? targetPolicyToCheck);
+        Task<EndpointOpStatus> CheckUserAndEndpointAsync(Guid userId, string endpointId, int targetAccessRightsValue, PolicyInfoBlock.WebServicePermissionFlags? targetPolicyToCheck = null);
     }
 }

@@ -52,7 +52,7 @@ namespace MeshWebCore.Common
 
             MeshUtils.LogFilePath = logFileSettingValue;
 
-            MeshLogger.InstallLog("Web Server", false, enableExceptionsInLog: true);
+            MeshLogger.InstallLog("Web Server", false, bWebServer: true);
             MeshLogger.FileLogActive = true;
             MeshLogger.Log(MeshLogger.Message.LOG_STARTUP, "Web API server is starting up");
         }

@@ -158,7 +158,7 @@ namespace MeshWebCore.Identity
 					new SqlParameter("@SecurityStamp",Guid.NewGuid().ToString("D"))
 				};
 
-				using (DataTable dt = MeshDatabase.ExecuteDataTableSql(_AddEntityUserSP, prms: prms))
+				using (DataTable dt = MeshDatabase.ExecuteDataTableSql(_AddEntityUserSP, parameters: prms))
 				{
 					// More than one column means a status row for ProcessDbResult. A single column
 					// holds the new record's value.

@@ -42,7 +42,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       this._RSN802_1SetupRepository = (I802_1Repository) new _802_1SetupRepository();
     }
 
-    public OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId)
+    public OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId = null)
     {
       OperationResult operationResult = new OperationResult();
       try
@@ -353,7 +353,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         // null. errorMessage is set in both cases.
         return meshesByProfileId.Message.Contains("No records retrieved from db") ? endpointGroupsAssignments : (AmtProfileToEndpointGroupsAssignments) null;
       }
-      List<Mesh> endpointGroupListByUserId = new EndpointGroupManager((IEndpointGroupRepository) null).GetEndpointGroupListByUserId(userId);
+      List<Mesh> endpointGroupListByUserId = new EndpointGroupManager((MeshServersCommon.code.AccessRight.Repository.IEndpointGroupRepository) null).GetEndpointGroupListByUserId(userId);
       foreach (KeyValuePair<byte[], string> keyValuePair in (Dictionary<byte[], string>) meshesByProfileId.Result)
       {
         ++endpointGroupsAssignments.EndpointGroupCount;

@@ -441,7 +441,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// <param name="userId">userId</param>
         /// <param name="httpContext">HTTP Context</param>
         /// <returns>True if delete operation is successful</returns>
-        public bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext)
+        public bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext = null)
         {
             // The hash stays empty when the request carries no token. It is passed with the user
             // id to the database delete either way.
@@ -579,7 +579,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// <param name="headers1">request header object</param>
         /// <param name="headers2">request NameValueCollection object</param>
         /// <returns>token string(empty string if not found)</returns>
-        public string GetTokenFromHeaderOrCookie(HttpRequestHeaders headers1, NameValueCollection headers2)
+        public string GetTokenFromHeaderOrCookie(HttpRequestHeaders headers1, NameValueCollection headers2 = null)
         {
             // Lookup order is the typed Authorization header, then the raw Authorization header,
             // then the API cookie. The first non-empty value wins, so a header token takes

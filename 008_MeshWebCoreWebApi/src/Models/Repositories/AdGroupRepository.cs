@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {
@@ -48,7 +49,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 }
 
                 using var dt = _meshDbCoreWrapper.ExecuteDataTableSql(AddAdGroupSp,
-                    paraList: new List<SqlParameter>()
+                    parameters: new List<SqlParameter>()
                     {
                         new SqlParameter("@Id", adGroup.Id),
                         new SqlParameter("@Name",adGroup.Name),
@@ -97,7 +98,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 }
 
                 using var dt = _meshDbCoreWrapper.ExecuteDataTableSql(UpdateAdGroupSp,
-                    paraList: new List<SqlParameter>()
+                    parameters: new List<SqlParameter>()
                     {
                         new SqlParameter("@AdGroupId", adGroup.Id),
                         new SqlParameter("@EmaGroupName",adGroup.EmaSecurityGroupName),
@@ -148,7 +149,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             try
             {
                 using var dataTable = _meshDbCoreWrapper.ExecuteDataTableSql(GetAdGroupByNameSp,
-                paraList: new List<SqlParameter>
+                parameters: new List<SqlParameter>
                 { new SqlParameter("@Name", name) });
 
                 // An empty result becomes NotFound rather than an error.
@@ -209,7 +210,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             try
             {
                 using var dt = _meshDbCoreWrapper.ExecuteDataTableSql(GetAdGroupByIdSp,
-                    paraList: new List<SqlParameter>() { new SqlParameter("@Id", adGroupId) } );
+                    parameters: new List<SqlParameter>() { new SqlParameter("@Id", adGroupId) } );
 
                 if (dt.Rows.Count > 0)
                 {
@@ -238,7 +239,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             try
             {
                 using var dt = _meshDbCoreWrapper.ExecuteDataTableSql(RemoveAdGroupSp,
-                     paraList: new List<SqlParameter>() { new SqlParameter("@Id", adGroupId) });
+                     parameters: new List<SqlParameter>() { new SqlParameter("@Id", adGroupId) });
 
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt);
                 // Success needs both a passed status check and a Success code. A passed check with
@@ -286,7 +287,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     Value = adGroupsDataTable
                 };
                 using var dt = _meshDbCoreWrapper.ExecuteDataTableSql(HandleAdGroupUserMembership,
-                    paraList: new List<SqlParameter>()
+                    parameters: new List<SqlParameter>()
                     {
                         prmAdGroups,
                         new SqlParameter("@UserId", userId),

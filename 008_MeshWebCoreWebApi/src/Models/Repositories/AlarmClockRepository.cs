@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager.AlarmClockManager;
 using AmtAlarmClock = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.AmtAlarmClock;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

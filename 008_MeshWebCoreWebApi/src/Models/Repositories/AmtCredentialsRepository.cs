@@ -36,7 +36,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 return null;
             }
             var h = default(Hashtable);
-            h = MeshSettings.DecodeProfile(profileString, chkComplexity: true);
+            h = MeshSettings.DecodeProfile(profileString, true);
             if (!h.ContainsKey("MEBXPASSWORD"))
             {
                 return null;

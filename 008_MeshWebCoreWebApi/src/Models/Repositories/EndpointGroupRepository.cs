@@ -20,6 +20,7 @@ using System.Net;
 using System.Configuration;
 using System.Data.Entity;
 using System.Net.Sockets;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {
@@ -162,7 +163,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         public async Task<bool> UpdateEndpointGroup(EndpointGroup endpointGroup, Guid userId)
         {
             byte[] endpointGroupIdBytes = MeshUtils.HexToBytes(endpointGroup.EndpointGroupId);
-            WebApiLogger logger = WebApiLogger.GetNLogger(userId);
+            LoggerWrapper logger = WebApiLogger.GetNLogger(userId);
 
             using (var dbcontext = new EmaEntityDataModel())
             {

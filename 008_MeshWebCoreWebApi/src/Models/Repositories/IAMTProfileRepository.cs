@@ -11,7 +11,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// profileId is nullable so one method can serve both the add and update paths its name
         /// describes.
         /// </summary>
-        OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId);
+        OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId = null);
         OperationResult DeleteAMTProfile(int profileId);
         /// <summary>
         /// Unlike DeleteAMTProfile, this also requires the tenant id to match.

@@ -58,7 +58,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// <summary>
         /// Needs both the user id and the HTTP context.
         /// </summary>
-        bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext);
+        bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext = null);
 
         //Creates a Cross-Site-Request-Forgery token for the WebUI
         bool CreateCSRFTokenByContext(HttpContext httpContext);
@@ -69,7 +69,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// One argument is Web API request headers and the other a name/value collection, so either
         /// request model can supply the token.
         /// </summary>
-        string GetTokenFromHeaderOrCookie(HttpRequestHeaders headers1, NameValueCollection headers2);
+        string GetTokenFromHeaderOrCookie(HttpRequestHeaders headers1, NameValueCollection headers2 = null);
 
         void SetSecureCookie(bool bUpdate, string token, bool forceSetup = false);
 

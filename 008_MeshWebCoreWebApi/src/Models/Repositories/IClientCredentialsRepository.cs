@@ -23,7 +23,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         /// </summary>
         /// <param name="tenantId">Tenant Id of the user who requested the ClientCredentialsList.</param>
         /// <returns>List of Client Credentials account for a particular tenant id</returns>
-        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId);
+        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId = null);
 
         /// <summary>
         /// Gets a particular ClientCredentials account.

@@ -194,7 +194,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     NotAfter = x509Cert2Cert.NotAfter,
                     HasPrivateKey = x509Cert2Cert.HasPrivateKey,
                     Thumbprint = x509Cert2Cert.Thumbprint,
-                    Pem = x509Cert2Cert.CertToPem(),
+                    Pem = CertificateOperations.CertToPem(x509Cert2Cert),
                     LastModified = sst.LastModified,
                     PemWithKey = sst.Value
                 };

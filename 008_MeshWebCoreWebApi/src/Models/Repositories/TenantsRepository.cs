@@ -46,7 +46,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         }
 
         /// <summary>
-        /// Every new tenant gets these four read-only system roles, each tied to a SystemRoleType.
+        /// Every new tenant gets these four read-only system roles, each tied to a system role of RolesRepository.RoleEnum.
         /// </summary>
         public bool RolesAssociatedWithTenant(Guid callerId, Guid tenantId)
         {
@@ -55,10 +55,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
             string epGroupCreatorDescription = "Create and manage own meshes, nodes, tasks and execute actions.";
             string epGroupUserDescription = "View nodes in meshes where its group membership allows. Cannot create meshes.";
 
-            MeshServersCommon.UserRoleSystem.Models.Role roleGuidassociatedWithTenant = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Tenant Administrator", Description = tenantAdminDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)SystemRoleType.Tenant_Admin, TenantId = tenantId, ReadOnly = true };
-            MeshServersCommon.UserRoleSystem.Models.Role roleGuidForAccountManager = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Account Manager", Description = accountManagerDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)SystemRoleType.Account_Manager, TenantId = tenantId, ReadOnly = true };
-            MeshServersCommon.UserRoleSystem.Models.Role roleGuidForEndpointGroupCreator = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Endpoint Group Creator", Description = epGroupCreatorDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)SystemRoleType.Endpoint_Group_Creator, TenantId = tenantId, ReadOnly = true };
-            MeshServersCommon.UserRoleSystem.Models.Role roleGuidForEndpointGroupUser = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Endpoint Group User", Description = epGroupUserDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)SystemRoleType.Endpoint_Group_User, TenantId = tenantId, ReadOnly = true };
+            MeshServersCommon.UserRoleSystem.Models.Role roleGuidassociatedWithTenant = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Tenant Administrator", Description = tenantAdminDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.TenantAdministrator, TenantId = tenantId, ReadOnly = true };
+            MeshServersCommon.UserRoleSystem.Models.Role roleGuidForAccountManager = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Account Manager", Description = accountManagerDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.AccountManager, TenantId = tenantId, ReadOnly = true };
+            MeshServersCommon.UserRoleSystem.Models.Role roleGuidForEndpointGroupCreator = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Endpoint Group Creator", Description = epGroupCreatorDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EndpointGroupsCreator, TenantId = tenantId, ReadOnly = true };
+            MeshServersCommon.UserRoleSystem.Models.Role roleGuidForEndpointGroupUser = new MeshServersCommon.UserRoleSystem.Models.Role() { Name = "Endpoint Group User", Description = epGroupUserDescription, CreatedOn = DateTime.Now.ToUniversalTime(), CreatedBy = callerId, ModifiedOn = null, ModifiedBy = null, Valid = true, SysRoleId = (int)MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EndpointGroupsUser, TenantId = tenantId, ReadOnly = true };
 
             List<MeshServersCommon.UserRoleSystem.Models.Role> rgl = new List<MeshServersCommon.UserRoleSystem.Models.Role> { roleGuidassociatedWithTenant, roleGuidForAccountManager, roleGuidForEndpointGroupCreator, roleGuidForEndpointGroupUser };
 
@@ -134,8 +134,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
         {
             List<MeshServersCommon.UserRoleSystem.Models.Tenant> allTenants = new List<MeshServersCommon.UserRoleSystem.Models.Tenant>();
 
-            // Blocks on the async call until all tenants are loaded.
-            allTenants = TenantManager.GetTenants().Result;
+            // Result holds the list of tenants.
+            allTenants = (List<MeshServersCommon.UserRoleSystem.Models.Tenant>)TenantManager.GetTenants().Result;
 
             List<Tenant> allTenantsToReturn = new List<Tenant>();
 

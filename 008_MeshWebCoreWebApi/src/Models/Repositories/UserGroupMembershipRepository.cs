@@ -7,6 +7,7 @@ using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.Identity.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Identity;
+using Group = MeshServersCommon.UserRoleSystem.Models.Group;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {
@@ -106,7 +107,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     continue;
                 }
 
-                User haggUser = UserManager.GetUserById(identityUser.Id);
+                MeshServersCommon.UserRoleSystem.Models.User haggUser = UserManager.GetUserById(identityUser.Id);
 
                 if (haggUser == null)
                 {
@@ -176,7 +177,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     continue;
                 }
 
-                User haggUser = UserManager.GetUserById(identityUser.Id);
+                MeshServersCommon.UserRoleSystem.Models.User haggUser = UserManager.GetUserById(identityUser.Id);
 
                 if (haggUser == null)
                 {

@@ -8,6 +8,7 @@ using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -11,6 +11,7 @@ using MeshServersCommon.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using Group = MeshServersCommon.UserRoleSystem.Models.Group;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -1,10 +1,12 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
+using AccessToken = MeshWebCore.WebApi.V13.Models.AccessToken;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshWebCore.WebApi.WebToolsWrappers;
@@ -73,7 +75,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("getUsingExistingToken")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RoleEnum.AppAdmin, RoleEnum.TenantAdmin, RoleEnum.AlertAdmin, RoleEnum.Operations, RoleEnum.Helpdesk)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.CC_SCOPE_FULL, Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_FULL, MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
         [ResponseType(typeof(AccessToken))]
         public async Task<IHttpActionResult> getUsingExistingToken()
         {
@@ -425,7 +427,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("disableExistingToken")]
         [HttpDelete]
         [BuiltInRoleAuthorizationFilter(RoleEnum.AppAdmin, RoleEnum.TenantAdmin, RoleEnum.AlertAdmin, RoleEnum.Operations, RoleEnum.Helpdesk)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.CC_SCOPE_FULL, Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_FULL, MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
         public async Task<IHttpActionResult> DeleteUsingExistingToken()
         {
             var execTimeStartUtc = DateTime.UtcNow;
@@ -490,7 +492,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("getCSRFToken")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RoleEnum.AppAdmin, RoleEnum.TenantAdmin, RoleEnum.AlertAdmin, RoleEnum.Operations, RoleEnum.Helpdesk)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.CC_SCOPE_FULL, Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_FULL, MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
         public async Task<IHttpActionResult> getCSRFToken()
         {
             var execTimeStartUtc = DateTime.UtcNow;

@@ -1,5 +1,4 @@
-using MeshServersCommon.code.ApiErrors;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.V13.Models.Repositories;

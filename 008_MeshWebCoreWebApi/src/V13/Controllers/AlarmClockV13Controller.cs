@@ -1,6 +1,5 @@
-using MeshServersCommon.code.ApiErrors.v13;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;

@@ -1,14 +1,11 @@
 using MeshInterface;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Common;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Common;
-using MeshWebCore.Common.Helpers;
-using MeshWebCore.Common.Requests;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;

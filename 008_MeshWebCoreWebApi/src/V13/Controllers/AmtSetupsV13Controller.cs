@@ -1,7 +1,7 @@
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.Manageability.AMT;
 using MeshServersCommon.Manageability.AMT.Profiles;
@@ -12,6 +12,12 @@ using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using AutoProvisioningRequest = MeshWebCore.WebApi.Models.AutoProvisioningRequest;
+using EndpointAdoptionRequest = MeshWebCore.WebApi.Models.EndpointAdoptionRequest;
+using EndpointAdoptionValidationResult = MeshWebCore.WebApi.Models.EndpointAdoptionValidationResult;
+using EndpointGroup = MeshWebCore.WebApi.Models.EndpointGroup;
+using ManualProvisioningRequest = MeshWebCore.WebApi.Models.ManualProvisioningRequest;
+using ManualUnprovisioningRequest = MeshWebCore.WebApi.Models.ManualUnprovisioningRequest;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using System;
@@ -349,7 +355,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
             string endpointID = manualProvisioningRequest.EndpointId;
             byte[] endpointGuid = EmaUtils.HexToByteArray(endpointID);
-            var ProvisiongProfile = new ProvisioningProfile<SecureString>
+            var ProvisiongProfile = new MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString>
             {
                 AdminPassword = new SecureString(),
                 CiraIntranetSuffix = manualProvisioningRequest.CiraIntranetSuffix,
@@ -570,7 +576,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 PID = submittedProvisioningRecord.PID,
                 Creation = submittedProvisioningRecord.Creation,
                 SetsRandomMebxPassword = submittedProvisioningRecord.SetsRandomMebxPassword,
-                Profile = new ProvisioningProfile<string>
+                Profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<string>
                 {
                     UsesTLS = submittedProvisioningRecord.Profile.UsesTLS,
                     UsesCIRA = submittedProvisioningRecord.Profile.UsesCIRA,
@@ -593,7 +599,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // Writes the manual record with state 1 and returns it as read back from the store, not as
         // built here. A failure from either step is logged and rethrown, and the action turns it
         // into 500.
-        public AmtSetup<SecureString> SubmitManualProvisioningRecordToDatabase(NodeInfoBlock ni, ProvisioningProfile<SecureString> provisioningProfile, string pid, CallerUserInfo callerInfo)
+        public AmtSetup<SecureString> SubmitManualProvisioningRecordToDatabase(NodeInfoBlock ni, MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile, string pid, CallerUserInfo callerInfo)
         {
             string pps = "0000-0000-0000-0000-0000-0000-0000-0000"; // no provisioning service across a network for this type
             short state = 1; // pending config
@@ -829,7 +835,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // Get the previous provisioning profile
             // Set the password property of the new profile
-            ProvisioningProfile<SecureString> profile = null;
+            MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> profile = null;
             // The previous profile is reused so that its TLS/CIRA flags, certificate hash,
             // suffixes and MEBx state carry over into the unprovisioning record. Only the password
             // is replaced, and only when one was supplied.
@@ -838,7 +844,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             else {
                 // Create an empty provisioning profile.
-                profile = new ProvisioningProfile<SecureString>();
+                profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString>();
             }
             // Now test whether the payload contains a password to be processed
             if (manualUnprovisioningRequest.AdminCredential != null) {
@@ -909,7 +915,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // Returns null when every check passes, or the HTTP result to send back otherwise. Checks
         // run in this order: TLS/CIRA choice, CIRA suffix, node lookup, policy, rights, AMT
         // present, AMT enabled, CIRA version, firmware, not yet provisioned.
-        public IHttpActionResult ValidateRequestForManualAmtProvisioning(string endpointId, ProvisioningProfile<SecureString> provisioningProfile, CallerUserInfo callerInfo, out PolicyInfoBlock mi, out NodeInfoBlock ni)
+        public IHttpActionResult ValidateRequestForManualAmtProvisioning(string endpointId, MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile, CallerUserInfo callerInfo, out PolicyInfoBlock mi, out NodeInfoBlock ni)
         {
             // Both outputs are set to null first, so on any early return the caller sees null
             // rather than a partial value.
@@ -1270,7 +1276,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 PID = amtSetup.PID,
                 Creation = amtSetup.Creation,
                 SetsRandomMebxPassword = amtSetup.SetsRandomMebxPassword,
-                Profile = new ProvisioningProfile<string>
+                Profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<string>
                 {
                     UsesTLS = amtSetup.Profile.UsesTLS,
                     UsesCIRA = amtSetup.Profile.UsesCIRA,
@@ -1297,7 +1303,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // Builds the profile as key=value lines separated by CR. Example: pps "0000-…", EMA
         // account on, CIRA off, TLS on gives "PPS=0000-…\rMA=1\rCR=0\rKV=1\rTL=1\rAP=<encrypted>".
         // ACH, DNX, CS and CX are then appended in that order when present.
-        public string CreateProfileString(ProvisioningProfile<SecureString> provisioningProfile, string pps, NodeInfoBlock nodeInfoBlock)
+        public string CreateProfileString(MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile, string pps, NodeInfoBlock nodeInfoBlock)
         {
             string provisioningDnsSuffix = provisioningProfile.ProvisioningDnsSuffix;
             string provisionCertificateHash = provisioningProfile.ProvisionCertificateHash;
@@ -1649,7 +1655,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 PID = amtSetup.PID,
                 Creation = amtSetup.Creation,
                 SetsRandomMebxPassword = amtSetup.SetsRandomMebxPassword,
-                Profile = new ProvisioningProfile<string>
+                Profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<string>
                 {
                     UsesTLS = amtSetup.Profile.UsesTLS,
                     UsesCIRA = amtSetup.Profile.UsesCIRA,

@@ -1,6 +1,6 @@
 namespace MeshWebCore.WebApi.V13.Controllers
 {
-    using MeshServersCommon.code.Globals;
+    using static MeshServersCommon.code.Globals;
     using MeshServersCommon.UserRoleSystem.Repositories;
     using MeshWebCore.WebApi.Filters;
     using MeshWebCore.WebApi.Helpers;

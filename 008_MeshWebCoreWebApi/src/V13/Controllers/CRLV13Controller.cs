@@ -1,12 +1,11 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.code.validator;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshServersCommon.UserRoleSystem.Repositories.Models;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using System;
@@ -78,7 +77,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.readEMA)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.readEMA)]
         public async Task<IHttpActionResult> GetCrl()
         {
             // A caller whose info can't be resolved gets 403 before the repository is touched. The
@@ -150,7 +149,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("AddCrlEntry")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.readEMA)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.readEMA)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> RevokeCertificate(CRLEntry crlEntry, bool restartEmaComponent = false)
         {
@@ -248,7 +247,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("ResetCRL")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.readEMA)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.readEMA)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> ResetCRL(bool restartEmaComponent = false)
         {

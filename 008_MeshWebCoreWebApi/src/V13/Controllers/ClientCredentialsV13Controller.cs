@@ -9,16 +9,16 @@ using MeshWebCore.WebApi.V13.Models;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.V13.Models.Repositories;
+using ITenantsRepository = MeshWebCore.WebApi.V13.Models.Repositories.ITenantsRepository;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.SecretPolicy;
-using MeshServersCommon.code.WebApi.Request;
-using MeshServersCommon.code.WebApi.Response;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework; // For UserRoleSystem HTTPResponse (DTO) Classes
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;

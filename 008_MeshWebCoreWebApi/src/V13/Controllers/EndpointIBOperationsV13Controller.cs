@@ -6,15 +6,17 @@ using System.Web.Http.Description;
 using System.Threading.Tasks;
 using MeshInterface;
 using MeshServersCommon;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshWebCore.WebApi.V13.PermissionsValidators;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
+using AlertRequest = MeshWebCore.WebApi.V13.Models.AlertRequest;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 
 namespace MeshWebCore.WebApi.V13.Controllers

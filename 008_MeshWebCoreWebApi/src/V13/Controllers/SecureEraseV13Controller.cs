@@ -8,13 +8,14 @@ using System.Web.Http.Description;
 using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Controllers
 {
@@ -49,7 +50,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/status")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_Administrator, RolesRepository.RoleEnum.BuiltIn_RmeAdministrator, RolesRepository.RoleEnum.BuiltIn_PowerUser)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
         public async Task<IHttpActionResult> GetSecureEraseStatus(string endpointId = null)
         {
             // endpointId is optional in the route, so a missing id reaches this check and gets a
@@ -96,7 +97,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/start")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_Administrator, RolesRepository.RoleEnum.BuiltIn_RmeAdministrator, RolesRepository.RoleEnum.BuiltIn_PowerUser)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> StartSecureErase(DriveMasterPassword driveMasterPassword, string endpointId = null)
         {
@@ -165,7 +166,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/clear")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_Administrator, RolesRepository.RoleEnum.BuiltIn_RmeAdministrator, RolesRepository.RoleEnum.BuiltIn_PowerUser)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
         public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
         {
             // the code below adds lines for auditing

@@ -6,10 +6,10 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V13.Models;
@@ -17,6 +17,7 @@ using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshWebCore.WebApi.V13.Models.Wrappers;
 using System.IO;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Controllers
 {
@@ -59,7 +60,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshRoot)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
         public async Task<IHttpActionResult> GetServerCertificateCollection()
         {
             IIdentity identity = RequestContext.Principal.Identity;
@@ -84,7 +85,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{certificateName?}")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshRoot)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
         public async Task<IHttpActionResult> GetServerCertificateByName(string certificateName = null)
         {
             // Whitespace-only names pass this check and are trimmed to an empty string before
@@ -128,7 +129,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{certificateName?}/getFile")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshRoot)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
         public async Task<IHttpActionResult> GetServerCertificateFileByName(string certificateName = null)
         {
             if (String.IsNullOrEmpty(certificateName))
@@ -181,7 +182,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{certificateName?}/getPFX")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.MeshRoot)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
         public async Task<IHttpActionResult> PostServerCertificatePfxFileByNameAsync(PfxPassword pfxPassword, string certificateName = null)
         {
             if (String.IsNullOrEmpty(certificateName))

@@ -1,15 +1,17 @@
 using MeshServersCommon.code.BlastMessage;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
+using IEndpointRepository = MeshWebCore.WebApi.V13.Models.Repositories.IEndpointRepository;
 using MeshWebCore.WebApi.V13.PermissionsValidators;
 using System;
 using System.Collections.Generic;

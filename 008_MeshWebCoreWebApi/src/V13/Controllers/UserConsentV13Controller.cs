@@ -1,10 +1,10 @@
 namespace MeshWebCore.WebApi.V13.Controllers
 {
-    using ManageabilityStack.AmtUserConsent;
+    using static ManageabilityStack.AmtUserConsent;
     using MeshServersCommon.code;
-    using MeshServersCommon.code.Globals;
+    using static MeshServersCommon.code.Globals;
     using MeshServersCommon.code.Logging;
-    using MeshServersCommon.MeshDatabase;
+    using static MeshServersCommon.MeshDatabase;
     using MeshServersCommon.UserRoleSystem.Repositories;
     using MeshWebCore.WebApi.Filters;
     using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;

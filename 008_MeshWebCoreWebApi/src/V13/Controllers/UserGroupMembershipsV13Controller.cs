@@ -3,11 +3,12 @@ using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshServersCommon;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem;
 using MeshServersCommon.UserRoleSystem.Models;
@@ -21,7 +22,7 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 namespace MeshWebCore.WebApi.V13.Controllers
 {
@@ -111,7 +112,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                                         RolesRepository.RoleEnum.PowerUser,
                                         RolesRepository.RoleEnum.NormalUser,
                                         RolesRepository.RoleEnum.ReadOnlyUser)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.PolicyWrite)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.PolicyWrite)]
         [ResponseType(typeof(List<UserGroupMember>))]
         public IHttpActionResult GetNames([FromUri]int userGroupId)
         {
@@ -220,7 +221,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                                         RolesRepository.RoleEnum.NormalUser,
                                         RolesRepository.RoleEnum.BuiltInAdmin)]
 
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.PolicyWrite)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.PolicyWrite)]
         public IHttpActionResult Post([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
         {
             // A missing or unreadable body binds to null and is rejected before the group id and
@@ -419,7 +420,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.PowerUser,
                                         RolesRepository.RoleEnum.NormalUser,
                                         RolesRepository.RoleEnum.BuiltInAdmin)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.PolicyWrite)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.PolicyWrite)]
         public IHttpActionResult RemoveMembers([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
         {
             if (userGroupMembership == null)

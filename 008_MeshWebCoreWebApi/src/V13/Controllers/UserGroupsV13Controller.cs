@@ -1,14 +1,15 @@
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
-using MeshWebCore.UserRoleSystem.Repositories;
+using ITenantsRepository = MeshWebCore.WebApi.V13.Models.Repositories.ITenantsRepository;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using NLog;
 using System.Collections.Generic;
 using System.Net;
@@ -19,7 +20,6 @@ using System.Web.Http.Hosting;
 using System;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshInterface = MeshServersCommon.MeshDatabase.Interface;
-using MeshWebCore.WebApi.NodeCaching;
 
 namespace MeshWebCore.WebApi.V13.Controllers
 {
@@ -57,7 +57,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin,
                                                         RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Large)]  
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]  
         [ResponseType(typeof(List<UserGroup>))]
         public IHttpActionResult GetAll()
         {
@@ -83,7 +83,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin,
                                                         RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Large)]  
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]  
         [ResponseType(typeof(UserGroup))]
 
         public IHttpActionResult GetUserGroup(int userGroupId)
@@ -132,7 +132,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPost]
         [ResponseType(typeof(UserGroup))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Large)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]
         public IHttpActionResult InsertUserGroup([FromBody] UserGroup userGroup)
         {
             if (userGroup == null)
@@ -225,7 +225,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPut]
         [ResponseType(typeof(UserGroup))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Large)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]
         public IHttpActionResult UpdateUserGroup(int userGroupId, [FromBody] UserGroup userGroup)
         {
             if (userGroupId <= 0)
@@ -347,7 +347,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpDelete]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(Globals.CC_ScopeEnum.Large)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]
         public IHttpActionResult DeleteUserGroup(int userGroupId)
         {
             if (userGroupId <= 0)

@@ -13,7 +13,7 @@ using Microsoft.AspNet.Identity;
 
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.SecretPolicy;
 using static MeshServersCommon.MeshDatabase;
@@ -28,6 +28,9 @@ using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshWebCore.WebApi.WebToolsWrappers;
 using MeshWebCore.Identity.Models;
+using NewUser = MeshWebCore.WebApi.Models.NewUser;
+using ResetPassword = MeshWebCore.WebApi.Models.ResetPassword;
+using UserSummary = MeshWebCore.WebApi.Models.UserSummary;
 
 using User = MeshServersCommon.UserRoleSystem.Models.User;
 
@@ -214,7 +217,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Tenant_Admin, RolesRepository.RoleEnum.Global_Admin,
              RolesRepository.RoleEnum.Tech_Support)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
-        [ResponseType(typeof(MeshWebCore.WebApi.V13.Models.User))]
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public async Task<IHttpActionResult> CreateUser(NewUser newUser)
         {
             HttpContext currentHttpContext = HttpContext.Current;
@@ -436,7 +439,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     ExecutionEndTimeUtc = DateTime.UtcNow
                 });
 
-                var user = new MeshWebCore.WebApi.V13.Models.User
+                var user = new MeshWebCore.WebApi.Models.User
                 {
                     UserId = createdUser.UserId,
                     Username = createdUser.Name,
@@ -479,7 +482,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
             RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only, RolesRepository.RoleEnum.Endpoint_Group_User)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
-        [ResponseType(typeof(MeshWebCore.WebApi.V13.Models.User))]
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public IHttpActionResult GetById(string userId = null)
         {
             Guid userIdGuid;
@@ -543,7 +546,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Returning user details");
 
-                return Ok(new MeshWebCore.WebApi.V13.Models.User
+                return Ok(new MeshWebCore.WebApi.Models.User
                 {
                     UserId = targetUser.UserId,
                     Username = targetUser.Name,
@@ -578,7 +581,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
             RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only, RolesRepository.RoleEnum.Endpoint_Group_User)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
-        [ResponseType(typeof(MeshWebCore.WebApi.V13.Models.User))]
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public async Task<IHttpActionResult> GetByName(string username = null)
         {
             if (string.IsNullOrEmpty(username))
@@ -641,7 +644,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Returning user details");
 
-                return Ok(new MeshWebCore.WebApi.V13.Models.User
+                return Ok(new MeshWebCore.WebApi.Models.User
                 {
                     UserId = targetUserEntity.UserId,
                     Username = targetUserEntity.Name,
@@ -677,8 +680,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Tenant_Admin, RolesRepository.RoleEnum.Global_Admin,
              RolesRepository.RoleEnum.Tech_Support)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
-        [ResponseType(typeof(MeshWebCore.WebApi.V13.Models.User))]
-        public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] MeshWebCore.WebApi.V13.Models.User user)
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
+        public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] MeshWebCore.WebApi.Models.User user)
         {
             Guid userIdGuid;
 
@@ -1015,7 +1018,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // it changed, because an unchanged role means user.RoleId equals the current one.
                 // SysRole comes from the new role if one was assigned, otherwise from the role
                 // read before the update. AD group fields are not returned.
-                return Ok(new MeshWebCore.WebApi.V13.Models.User
+                return Ok(new MeshWebCore.WebApi.Models.User
                 {
                     UserId = updatedEntityUser.UserId,
                     Username = updatedEntityUser.Name,

@@ -8,7 +8,7 @@ using System.Web.Http.Description;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.AD;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;

@@ -1,6 +1,5 @@
 using System;
 using System.Data.Entity.ModelConfiguration.Configuration;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {    

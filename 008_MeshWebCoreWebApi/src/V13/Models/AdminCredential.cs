@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Net.Http;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

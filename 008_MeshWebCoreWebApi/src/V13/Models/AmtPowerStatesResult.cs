@@ -1,6 +1,5 @@
 using MeshInterface;
 using System.Web;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

@@ -1,6 +1,7 @@
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.Manageability.AMT.Provision;
 using MeshWebCore.Common;
+using MeshWebCore.WebApi.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

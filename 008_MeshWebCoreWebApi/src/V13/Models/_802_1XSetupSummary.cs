@@ -1,5 +1,4 @@
 using System.Web;
-using System.Web.Services;
 
 namespace MeshWebCore.WebApi.V13.Models
 {

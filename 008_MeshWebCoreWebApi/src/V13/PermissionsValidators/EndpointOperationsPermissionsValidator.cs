@@ -2,7 +2,7 @@ using MeshInterface;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Repositories;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
@@ -19,6 +19,7 @@ using System.Web.Http;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.PermissionsValidators
 {

@@ -1,5 +1,6 @@
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models;
 using System.Collections.Generic;
 using System.Net;

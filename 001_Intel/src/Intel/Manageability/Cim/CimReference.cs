@@ -126,6 +126,14 @@ namespace Intel.Manageability.Cim
         }
 
         /// <summary>
+        /// The resource URI and the selectors of the reference, as its ReferenceParameters hold them.
+        /// </summary>
+        public ReferenceParameters referenceParameters
+        {
+            get { return new ReferenceParameters(_resourceUri, _keys); }
+        }
+
+        /// <summary>
         /// The reference as it is written in a field: the Address and ReferenceParameters elements.
         /// </summary>
         public string Serialize()

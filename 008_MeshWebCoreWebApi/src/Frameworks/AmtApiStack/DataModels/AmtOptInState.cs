@@ -20,7 +20,9 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
         Blocked,
         UserWithoutAccess,
         ServiceNotAllowed,
-        InternalServerError
+        InternalServerError,
+        CancelledByUser,
+        SetDisplayFail
     }
 
 }

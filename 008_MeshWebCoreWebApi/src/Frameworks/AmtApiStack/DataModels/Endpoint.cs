@@ -93,7 +93,14 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
             /// <summary>
             /// Indicates that the alarm clock name is a duplicate of existing clocks.
             /// </summary>
-            DuplicateAlarmClockName
+            DuplicateAlarmClockName,
+
+            // Other names of the statuses above, as the repositories and the database report them.
+            EndpointNotFoundError = NotFound,
+            UserNotAssociatedToEndpointError = UserWithoutAccess,
+            DatabaseException = InternalServerError,
+            SetAlarmClockFailed = InternalServerError,
+            DeleteAlarmClockFailed = InternalServerError
         }
     }
 }

@@ -21,7 +21,9 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels
 		InternalServerError,
 		FeatureNotSupported,
 		RseFailed,
-		RpeFailed
+		RpeFailed,
+
+		Ok = Success
 
 	}
 }

@@ -93,14 +93,14 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
         }
 
         /// <summary>
-        /// Returns an AgentPowerState as an int. An endpoint that fails Init yields Error instead
+        /// Returns an AgentPowerStates value as an int. An endpoint that fails Init yields Unknown instead
         /// of an exception.
         /// </summary>
         public int GetAmtPowerState(string endpointId, Guid userId, string userName)
         {
             byte[] endpointIdBytes = _emaUtils.HexToByteArray(endpointId);
             if (!_amtRouterAndClientWrapper.Init(userId, endpointIdBytes))
-                return (int)AgentPowerState.Error;
+                return (int)AgentPowerStates.Unknown;
             using (var miniRouter = _amtRouterAndClientWrapper.StartMiniRouter(userName, userId, endpointIdBytes))
             {
                 var wsManClient = _amtRouterAndClientWrapper.GetDotNetWsManClient(endpointIdBytes, miniRouter.LocalPort);
@@ -110,37 +110,36 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
         }
 
         /// <summary>
-        /// PowerCycle and PowerDown both count as Resetting. MasterBusReset and the deeper suspend
-        /// states count as PoweredOff. NA means no communication, and any unlisted value becomes
-        /// Error.
+        /// PowerCycle and PowerDown both count as PowerCycle. MasterBusReset and the deeper suspend
+        /// states count as PowerOff. NA (no communication) and any unlisted value become Unknown.
         /// </summary>
         private static int ParseAmtPowerStatesToAgentPowerState(AmtPowerStates powerState)
         {
             switch (powerState)
             {
                 case AmtPowerStates.On:
-                    return (int)AgentPowerState.PoweredOn;
+                    return (int)AgentPowerStates.PowerOn;
                 case AmtPowerStates.Suspend1:
                 case AmtPowerStates.Suspend:
                 case AmtPowerStates.Suspend15:
                 case AmtPowerStates.Suspend2:
-                    return (int)AgentPowerState.Sleeping;
+                    return (int)AgentPowerStates.Sleep;
                 case AmtPowerStates.PowerCycle:
                 case AmtPowerStates.PowerDown:
-                    return (int)AgentPowerState.Resetting;
+                    return (int)AgentPowerStates.PowerCycle;
                 case AmtPowerStates.Hibernate:
-                    return (int)AgentPowerState.Hibernating;
+                    return (int)AgentPowerStates.Hibernate;
                 case AmtPowerStates.MasterBusReset:
                 case AmtPowerStates.Off:
                 case AmtPowerStates.Suspend3:
                 case AmtPowerStates.Suspend4:
                 case AmtPowerStates.Suspend5:
                 case AmtPowerStates.Suspend16:
-                    return (int)AgentPowerState.PoweredOff;
+                    return (int)AgentPowerStates.PowerOff;
                 case AmtPowerStates.NA:
-                    return (int)AgentPowerState.NoCommunication;
+                    return (int)AgentPowerStates.Unknown;
                 default:
-                    return (int)AgentPowerState.Error;
+                    return (int)AgentPowerStates.Unknown;
             }
         }
     }

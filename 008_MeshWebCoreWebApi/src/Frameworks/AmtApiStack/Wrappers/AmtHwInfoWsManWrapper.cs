@@ -1,4 +1,5 @@
 using Intel.Manageability.Cim.Typed;
+using Intel.Manageability.Utils;
 using Intel.Manageability.WSManagement;
 using ManageabilityStack;
 using System;

@@ -19,7 +19,7 @@ namespace MeshWebCore.Identity.Managers
             PasswordHasher = new MeshPasswordHasher();
             // New users get lockout enabled (UserLockoutEnabledByDefault), and this configured
             // count of failed sign-ins triggers it.
-            MaxFailedAccessAttemptsBeforeLockout = Config.Instance.GetMaxAttemptsCount();
+            MaxFailedAccessAttemptsBeforeLockout = WebTools.UserAccessFailedMaxCount();
             UserLockoutEnabledByDefault = true;
             // User names may contain non-alphanumeric characters, which the default validator
             // rejects.

@@ -1,5 +1,6 @@
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

@@ -11,18 +11,16 @@ using System.Threading.Tasks;
 using System.Web;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.CryptoTools;
-using MeshServersCommon.code.DB.Entities;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.Models.Logs;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Identity;
 using MeshWebCore.WebApi;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using Microsoft.AspNet.Identity;
 using Newtonsoft.Json;
@@ -68,7 +66,7 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
                         }
                     }
                     ,
-                    { ClientCredentialsRepository.CC_ScopeDict[Globals.CC_ScopeEnum.systemServices],  new List<RolesRepository.RoleEnum>
+                    { ClientCredentialsRepository.CC_ScopeDict[MeshServersCommon.code.Globals.CC_ScopeEnum.systemServices],  new List<RolesRepository.RoleEnum>
                         {
                             RolesRepository.RoleEnum.AuthenticatedUser,
                             RolesRepository.RoleEnum.TenantAdmin,

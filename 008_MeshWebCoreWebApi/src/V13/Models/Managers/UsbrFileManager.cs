@@ -1,6 +1,7 @@
 using MeshServersCommon.code.FileManagement;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 
 using System;

@@ -11,7 +11,6 @@ using Microsoft.Owin.Security;
 using MeshServersCommon.code.DB.Models;
 using System.Web.Http.Owin;
 using Owin;
-using MeshServersCommon.MeshManagerModel;
 using MeshServersCommon.UserRoleSystem.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories

@@ -1,6 +1,4 @@
 using MeshInterface;
-using MeshInterface.Identity.Requests;
-using MeshInterface.Requests;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DB.Wrappers;

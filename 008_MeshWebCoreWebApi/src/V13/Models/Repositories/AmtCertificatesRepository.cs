@@ -10,7 +10,6 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
     using MeshServersCommon.UserRoleSystem.Managers;
     using MeshWebCore.Common;
     using MeshWebCore.WebApi.Helpers;
-    using MeshWebCore.WebApi.Helpers.SettingsProviders;
 
     /// <summary>
     /// Maps certificates held by the user-role system into AmtCertificate models, limited to one

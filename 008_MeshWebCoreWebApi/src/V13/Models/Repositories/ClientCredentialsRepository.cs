@@ -6,7 +6,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using MeshWebCore.WebApi.Loggers;
-using MeshServersCommon.code.Globals;
+using MeshWebCore.WebApi.Models;
+using static MeshServersCommon.code.Globals;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -13,6 +13,7 @@ using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.Common;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.EntityData;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories

@@ -2,6 +2,7 @@ using MeshInterface;
 using MeshServersCommon.code;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.PermissionsValidators;
 using System;
 using System.Collections.Generic;

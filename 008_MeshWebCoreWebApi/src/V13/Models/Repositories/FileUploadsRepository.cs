@@ -7,6 +7,7 @@ using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.V13.Models.Wrappers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshServersCommon.code.FileManagement;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories

@@ -1,7 +1,7 @@
 using MeshServersCommon.code;
-using MeshServersCommon.Database.Entities;
 using System;
 using System.Collections.Generic;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -1,5 +1,6 @@
 using MeshInterface;
 using MeshWebCore.Identity.Models;
+using MeshWebCore.WebApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,5 +1,6 @@
 using MeshInterface;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.PermissionsValidators;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 using MeshInterface;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.PermissionsValidators;
 using MeshServersCommon.UserRoleSystem.Models;
 using System.Collections.Generic;

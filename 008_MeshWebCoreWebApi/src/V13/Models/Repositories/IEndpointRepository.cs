@@ -1,7 +1,8 @@
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshInterface;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

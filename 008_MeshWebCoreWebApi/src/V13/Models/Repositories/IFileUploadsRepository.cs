@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshServersCommon.code.TcpStack;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

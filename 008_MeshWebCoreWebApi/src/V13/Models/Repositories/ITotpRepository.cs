@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MeshServersCommon.code;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

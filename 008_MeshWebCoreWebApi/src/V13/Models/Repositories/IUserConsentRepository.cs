@@ -2,7 +2,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Helpers;
 using System;
 using System.Threading.Tasks;
-using ManageabilityStack.AmtUserConsent;
+using static ManageabilityStack.AmtUserConsent;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -1,5 +1,6 @@
 using MeshServersCommon.code;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.Models;
 using System.Collections.Generic;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories

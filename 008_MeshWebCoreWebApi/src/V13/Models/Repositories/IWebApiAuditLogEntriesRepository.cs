@@ -1,3 +1,5 @@
+using MeshWebCore.WebApi.Models;
+
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {
     /// <summary>

@@ -11,11 +11,11 @@ using MeshServersCommon.code.TcpStack;
 using MeshWebCore.Common;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
-using MeshWebCore.WebApi.Models.Repositories.Mappers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories.Mappers;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories

@@ -3,10 +3,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
-using MeshWebCore.WebApi.Models.Repositories.Mappers;
 using MeshWebCore.WebApi.V13.Models.Repositories.Mappers;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories

@@ -1,7 +1,6 @@
 using MeshServersCommon;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Repositories;
-using MeshWebCore.WebApi.Controllers.V13;
 using MeshWebCore.WebApi.Helpers;
 using System;
 using System.Collections.Generic;
@@ -9,11 +8,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.Management.Automation;
 using System.Text;
 using MeshWebCore.Common;
-using MeshWebCore.Common.Logger;
-using MeshWebCore.ServisDiscovery;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

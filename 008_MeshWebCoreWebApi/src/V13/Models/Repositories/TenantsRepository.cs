@@ -6,11 +6,11 @@ using System.Security.Principal;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.EntityData;
 using Microsoft.AspNet.Identity;
-using MeshServersCommon.Providers;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Models;
+using Tenant = MeshWebCore.WebApi.Models.Tenant;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

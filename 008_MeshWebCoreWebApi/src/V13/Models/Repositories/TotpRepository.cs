@@ -1,5 +1,6 @@
 using TaldaVel.MeshAgent;
 using MeshWebCore.DataAccess;
+using MeshWebCore.WebApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -2,7 +2,7 @@ using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
-using MeshWebCore.WebApi.Exceptions;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.EntityData;
 using System;
 using System.Collections.Generic;

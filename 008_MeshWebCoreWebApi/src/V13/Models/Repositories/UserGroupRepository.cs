@@ -5,6 +5,7 @@ using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -2,7 +2,7 @@ using TaldaVel.MeshAgent;
 using MeshInterface;
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Manager;
-using MeshServersCommon.code.DB.UDT.TableTypes;
+using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;

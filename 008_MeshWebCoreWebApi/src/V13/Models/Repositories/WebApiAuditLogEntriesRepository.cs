@@ -1,4 +1,5 @@
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.EntityData;
 using Newtonsoft.Json;
 using System;

@@ -1,0 +1,55 @@
+namespace MeshWebCore.WebApi.V13.Models
+{
+    using MeshInterface;
+    using MeshServersCommon.code;
+    using MeshWebCore.WebApi.Models;
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+
+    /// <summary>
+    /// An endpoint as the V13 API shows it. PowerState is the agent's power state number as the
+    /// database stores it.
+    /// </summary>
+    public class Endpoint
+    {
+        [StringLength(EmaUtils.EndpointIdSize, MinimumLength = EmaUtils.EndpointIdSize)]
+        public string EndpointId { get; set; }
+
+        [StringLength(EmaUtils.EndpointIdSize, MinimumLength = EmaUtils.EndpointIdSize)]
+        public string EndpointGroupId { get; set; }
+
+        public string EndpointGroupName { get; set; }
+
+        [StringLength(128)]
+        public string ComputerName { get; set; }
+
+        public string Fqdn { get; set; }
+
+        public short? PlatformType { get; set; }
+
+        public string AgentVersion { get; set; }
+
+        public string AgentType { get; set; }
+
+        public int PowerState { get; set; }
+
+        public DateTime PowerStateUpdate { get; set; }
+
+        public bool IsConnected { get; set; }
+
+        public bool IsCiraConnected { get; set; }
+
+        public string OperatingSystem { get; set; }
+
+        public int NeighborsCount { get; set; }
+
+        public BrandIdentity Brand { get; set; }
+
+        public AgentLocalAdminMode AgentLocalAdminMode { get; set; }
+
+        public IEnumerable<NetworkInterface> NetworkInterfaces { get; set; }
+
+        public MEInfo MEInfo { get; set; }
+    }
+}
