@@ -25,7 +25,9 @@ namespace MeshAjaxServer
         private string PipeManager = null;
 
         // Managed global variables
-        private bool UserInterface = Environment.UserInteractive;
+        // As a Windows service the form runs without a desktop. Mono reports every process as not
+        // interactive, and there the form only runs as a program, on a display.
+        private bool UserInterface = Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null);
         private object stopLock = new object();
         private delegate void DisplayEventHandler(SoftwareManager.EventSeverity type, string msg);
 
@@ -176,6 +178,14 @@ namespace MeshAjaxServer
                 centralServer.Start();
             }
             catch (SocketException) { StopServer(false); }
+            catch (Exception ex)
+            {
+                // The constructor stops at the first setting, certificate or table it cannot read;
+                // the window stays and names the cause, and Server Start tries again.
+                centralServer = null;
+                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.Exception, ex.ToString());
+                DisplayEvent(SoftwareManager.EventSeverity.Error, "Unable to start the server: " + ex.GetBaseException().Message);
+            }
 
             if (centralServer != null)
             {

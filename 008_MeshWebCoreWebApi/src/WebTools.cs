@@ -332,7 +332,7 @@ public class WebTools : System.Web.UI.Page
 
         // Outside Azure AD OAuth, only rights stored for the user's own Id count. Directory groups
         // are not consulted.
-        if (Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdOAuth)
+        if (MeshWebCore.Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdOAuth)
         {
             // Check if user context and AccessRights are compatible.
             return AccessRights.HasAnyAccess(new AccessRights(false), EndpointGroupManager.GetRightByUserIdAndEndpointGroupId(user.Id, endpointGroupId));
@@ -393,7 +393,7 @@ public class WebTools : System.Web.UI.Page
         // -1 means no rights. HasAnyAccess in the caller treats it as denial.
         if (user == null) return -1;
 
-        if (Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdOAuth)
+        if (MeshWebCore.Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdOAuth)
         {
             // Standard case.
             return EndpointGroupManager.GetRightByUserIdAndEndpointId(user.Id, endpointId, false);

@@ -357,9 +357,9 @@ namespace PlatformManagerServer {
             try {
                 X509Store certificateStore = new X509Store("MY", StoreLocation.LocalMachine);
                 certificateStore.Open(OpenFlags.ReadOnly);
-                X509Certificate2Collection allCertificates = certificateStore.Certificates;
-                // The collection stays usable after the store is closed, so searching happens
-                // outside the open store.
+                // A copy of the collection is searched outside the open store, since closing a
+                // store may empty the collection it handed out.
+                X509Certificate2Collection allCertificates = new X509Certificate2Collection(certificateStore.Certificates);
                 certificateStore.Close();
                 certificateStore.Dispose();
 
@@ -406,7 +406,7 @@ namespace PlatformManagerServer {
         private static X509Certificate2 TryLoadDefaultTlSCertificate() {
             X509Store certificateStore = new X509Store("MY", StoreLocation.LocalMachine);
             certificateStore.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection allCertificates = certificateStore.Certificates;
+            X509Certificate2Collection allCertificates = new X509Certificate2Collection(certificateStore.Certificates);
             certificateStore.Close();
             certificateStore.Dispose();
 

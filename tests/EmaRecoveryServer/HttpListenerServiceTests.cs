@@ -56,11 +56,12 @@ namespace Backend.Tests.EmaRecoveryServer
         }
 
         // The listener serves HTTPS; under Mono its certificate for a port is <port>.cer/.pvk in this folder.
+        private static readonly string CertificateFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+
         private static void MakeListenerCertificate(int port)
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
-            Directory.CreateDirectory(dir);
-            var p = Process.Start(new ProcessStartInfo("makecert", $"-r -n CN=localhost -sv {port}.pvk {port}.cer") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
+            Directory.CreateDirectory(CertificateFolder);
+            var p = Process.Start(new ProcessStartInfo("makecert", $"-r -n CN=localhost -sv {port}.pvk {port}.cer") { WorkingDirectory = CertificateFolder, UseShellExecute = false, RedirectStandardOutput = true });
             p.StandardOutput.ReadToEnd();
             p.WaitForExit();
         }
@@ -96,8 +97,11 @@ namespace Backend.Tests.EmaRecoveryServer
             }
             finally
             {
+                ServicePointManager.ServerCertificateValidationCallback = null;
                 listener.Stop();
                 Directory.Delete(root, true);
+                File.Delete(Path.Combine(CertificateFolder, port + ".cer"));
+                File.Delete(Path.Combine(CertificateFolder, port + ".pvk"));
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Web.Http.Results;
 namespace MeshWebCore.WebApi.Controllers;
 
 using System;

@@ -110,7 +110,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             try
             {
-                AccessRights rights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdBytes);
+                int rights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdBytes);
                 // The first argument is the template of rights that count for this check. Reading
                 // uses a template without built-in access, while deletion also sets endpoint
                 // management access. A caller who passes here is allowed to read the endpoint.
@@ -525,7 +525,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             try
             {
-                AccessRights rights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdBytes);
+                int rights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdBytes);
                 // Deletion asks for endpoint management access on top of the read template used by
                 // GetById. A caller who can only view the endpoint is refused here.
                 if (!AccessRights.HasAnyAccess(

@@ -66,7 +66,7 @@ namespace MeshWebCore.WebApi.Models
                 // The S0ToS5_S0LightSleep power package cannot be combined with Wi-Fi that stays
                 // enabled in sleep, hibernate and off states.
                 if (PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.S0ToS5_S0LightSleep
-                    && WiFiConnectionSettings.WiFiEnabledInPowerState==WiFiConnection.WirelessEnabledInPowerState.EnabledInSleepAndHibernateAndOffStates)
+                    && WiFiConnectionSettings.WiFiEnabledInPowerState==MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection.WirelessEnabledInPowerState.EnabledInSleepAndHibernateAndOffStates)
                 {
                     results.Add(new ValidationResult("Incompatible PowerPackageSettings and WiFiConnectionSettings, please review enabled power states"));
                 }

@@ -55,6 +55,11 @@ namespace MeshWebCore.WebApi.Models
         public bool AmtWebUiEnabled { get; set; }
 
         public bool OneClickRecoveryEnabled { get; set; }
+
+        // KVM encodings that the endpoint supports, reported with its capabilities.
+        public bool KvmGrayscaleSupported { get; set; }
+
+        public bool KvmZlibControlSupported { get; set; }
         
         public bool RemotePlatformEraseEnabled { get; set; }
 

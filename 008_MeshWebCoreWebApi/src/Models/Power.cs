@@ -8,10 +8,10 @@ namespace MeshWebCore.WebApi.Models
         public PowerPackageActiveState PowerActiveOn { get; set; }= PowerPackageActiveState.WakeOnLANCapability;
 
         /// <summary>
-        /// The default of 1 is the lowest value the range allows.
+        /// Left out, the controller takes the highest timeout.
         /// </summary>
         [Range(1, 65535, ErrorMessage = "Timeout must be between 1 and 65535 minutes")]
-        public int PowerStateIdleTimeoutInMinutes { get; set; } = 1;
+        public int? PowerStateIdleTimeoutInMinutes { get; set; }
     }
 
 }

@@ -1,5 +1,4 @@
 using System.Web;
-using MeshServersCommon.code.OpenIdConnect;
 
 namespace MeshWebCore.WebApi.V12
 {

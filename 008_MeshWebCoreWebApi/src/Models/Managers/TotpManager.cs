@@ -532,7 +532,7 @@ namespace MeshWebCore.WebApi.Models.Managers
                 }
             },
             {
-                ClientCredentialsRepository.CC_ScopeDict[Globals.CC_ScopeEnum.read_write], new List<RolesRepository.RoleEnum>
+                ClientCredentialsRepository.CC_ScopeDict[MeshServersCommon.code.Globals.CC_ScopeEnum.read_write], new List<RolesRepository.RoleEnum>
                 {
                     RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.Admin,
                     RolesRepository.RoleEnum.ReadOnlyUser, RolesRepository.RoleEnum.User

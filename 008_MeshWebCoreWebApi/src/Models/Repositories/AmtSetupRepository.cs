@@ -189,7 +189,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                         else if (key.Equals("tl")) { result.UsesTLS = (value == "1"); }
                         else if (key.Equals("ma")) { result.UsesEmaAccount = (value == "1"); }
                         else if (key.Equals("cr")) { result.UsesCIRA = (value == "1"); }
-                        else if (key.Equals("cx")) { if (value.StartsWith(CIRASettings.EnvironmentDetectionDomainSuffixStart)) { result.CiraIntranetSuffix = null; } else { result.CiraIntranetSuffix = value; } }
+                        else if (key.Equals("cx")) { if (value.StartsWith(MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.CIRASettings.EnvironmentDetectionDomainSuffixStart)) { result.CiraIntranetSuffix = null; } else { result.CiraIntranetSuffix = value; } }
                         else if (key.Equals("ap")) { var x = (value.Length > 33) ? TaldaVel.MeshAgent.MeshUtils.DecryptPassword(value) : value; result.AdminPassword = new SecureString(); foreach (char c in x) { result.AdminPassword.AppendChar(c); } } // Prevent this string from being copied around in memory, create and use SecureString. 
                         else if (key.Equals("ach")) { if (value == string.Empty) { value = null; } result.ProvisionCertificateHash = value; }
                         else if (key.Equals("dnx")) { if (value == string.Empty) { value = null; } result.ProvisioningDnsSuffix = value; }

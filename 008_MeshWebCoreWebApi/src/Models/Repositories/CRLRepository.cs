@@ -90,7 +90,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             System.Security.Cryptography.X509Certificates.X509Certificate2 rootCert = null;
 
             // Returns null when MeshRootCert cannot be read. Both callers treat that as fatal.
-            if (MeshSettings.GetSecureSetting("MeshRootCert", (int)SettingType.PFX, out var stringCertPfx, out var certLevel) == true)
+            if (MeshSettings.GetSecureSetting("MeshRootCert", (int)SettingType.Certificate, out var stringCertPfx, out var certLevel) == true)
             {
                 rootCert = MeshSettings.StrToCert(stringCertPfx);
             }

@@ -50,7 +50,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         var pw = new MeshPasswordHasher().HashPassword(clientCredentials.client_secret);
         // The indexer throws KeyNotFoundException for a scope missing from CC_ScopeDict. That
         // exception is logged and rethrown below.
-        string scopeStr = CC_ScopeDict[clientCredentials.scope];
+        string scopeStr = CC_ScopeDict[(CC_ScopeEnum)clientCredentials.scope];
 
         using (var t1 = WebTools.ExecuteDataTableSql(PostClientCredentials, default(int?), new List<SqlParameter>
         {

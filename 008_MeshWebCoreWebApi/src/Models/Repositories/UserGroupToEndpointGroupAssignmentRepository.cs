@@ -12,6 +12,7 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using Group = MeshServersCommon.UserRoleSystem.Models.Group;
 using MeshServersCommon.code.AccessRight.Model;
+using DbReturn = MeshInterface.DbReturn;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

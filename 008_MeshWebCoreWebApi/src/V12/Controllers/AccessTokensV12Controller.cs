@@ -9,20 +9,18 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.Hosting;
 using MeshServersCommon;
-using MeshServersCommon.code.Controller.Core;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.ServerSettings;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
-using MeshWebCore.WebApi.V12.Managers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
-using MeshWebCore.WebApi.V12.Repositories;
 using MeshWebCore.WebApi.WebToolsWrappers;
+using WindowsCredential = MeshWebCore.WebApi.Models.WindowsCredential;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -87,11 +85,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [ResponseType(typeof(AccessToken))]
         [BuiltInRoleAuthorizationFilter(new[]
         {
-            RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.Tech,
-            RolesRepository.RoleEnum.Manager, RolesRepository.RoleEnum.Admin,
-            RolesRepository.RoleEnum.PrimaryAdmin
+            RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.GlobalAdministrator
         })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.use, CC_ScopeEnum.administer })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager })]
         [Route("getUsingExistingToken")]
         [HttpGet]
         public async Task<IHttpActionResult> getUsingExistingToken()
@@ -525,11 +523,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [BuiltInRoleAuthorizationFilter(new[]
         {
-            RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.Tech,
-            RolesRepository.RoleEnum.Manager, RolesRepository.RoleEnum.Admin,
-            RolesRepository.RoleEnum.PrimaryAdmin
+            RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.GlobalAdministrator
         })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.use, CC_ScopeEnum.administer })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager })]
         [Route("disableExistingToken")]
         [HttpDelete]
         public async Task<IHttpActionResult> DeleteUsingExistingToken()
@@ -626,11 +624,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [BuiltInRoleAuthorizationFilter(new[]
         {
-            RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.Tech,
-            RolesRepository.RoleEnum.Manager, RolesRepository.RoleEnum.Admin,
-            RolesRepository.RoleEnum.PrimaryAdmin
+            RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.GlobalAdministrator
         })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.use, CC_ScopeEnum.administer })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager })]
         [Route("getCSRFToken")]
         [HttpGet]
         public async Task<IHttpActionResult> getCSRFToken()

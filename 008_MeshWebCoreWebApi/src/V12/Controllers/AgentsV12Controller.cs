@@ -1,6 +1,4 @@
-using MeshServersCommon.AgentCore.Logic.Downloaders;
-using MeshServersCommon.AgentCore.Logic.Downloaders;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -45,8 +43,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <remarks>Retrieves a Win64 Console agent.</remarks>
         [Route("getWin64Console")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountAdministrator, RolesRepository.RoleEnum.PowerAdministrator, RolesRepository.RoleEnum.StandardAdministrator, RolesRepository.RoleEnum.Reporter, RolesRepository.RoleEnum.ProvisioningEngineer)]
-        [ScopeAuthorizationFilter(Enum.EmaScopes.DeviceMgmt)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetWin64Console()
         {
@@ -85,8 +83,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <remarks>Retrieves a Windows service agent.</remarks>
         [Route("getWin64Service")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountAdministrator, RolesRepository.RoleEnum.PowerAdministrator, RolesRepository.RoleEnum.StandardAdministrator, RolesRepository.RoleEnum.Reporter, RolesRepository.RoleEnum.ProvisioningEngineer)]
-        [ScopeAuthorizationFilter(Enum.EmaScopes.DeviceMgmt)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetWin64Service()
         {

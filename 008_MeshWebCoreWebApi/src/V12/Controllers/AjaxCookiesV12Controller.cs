@@ -1,9 +1,8 @@
 using MeshServersCommon.code;
-using MeshServersCommon.code.AmtCodes;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Filters;
@@ -62,8 +61,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(AjaxCookie))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountAdministrator, RolesRepository.RoleEnum.PowerAdministrator, RolesRepository.RoleEnum.StandardAdministrator, RolesRepository.RoleEnum.Reporter, RolesRepository.RoleEnum.ProvisioningEngineer)]
-        [ScopeAuthorizationFilter(Enum.EmaScopes.ServiceSystemDeviceMgmt, Enum.EmaScopes.DeviceMgmt)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetAjaxCookie()
         {

@@ -7,11 +7,11 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
@@ -60,8 +60,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}")]
         [HttpGet]
         [ResponseType(typeof(List<AmtAlarmClock>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountAdministrator, RolesRepository.RoleEnum.StandardAdministrator, RolesRepository.RoleEnum.ProvisioningEngineer)]
-        [ScopeAuthorizationFilter(Enum.EmaScopes.DeviceMgmt)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetEndpointAlarmClocks(string endpointId)
         {
@@ -111,8 +111,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}")]
         [HttpPost]
         [ResponseType(typeof(AmtAlarmClock))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountAdministrator, RolesRepository.RoleEnum.StandardAdministrator, RolesRepository.RoleEnum.ProvisioningEngineer)]
-        [ScopeAuthorizationFilter(Enum.EmaScopes.DeviceMgmt)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> PostEndpointAlarmClocks([FromBody] AmtAlarmClock amtAlarmClock, string endpointId)
         {
@@ -202,8 +202,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountAdministrator, RolesRepository.RoleEnum.StandardAdministrator, RolesRepository.RoleEnum.ProvisioningEngineer)]
-        [ScopeAuthorizationFilter(Enum.EmaScopes.DeviceMgmt)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> DeleteEndpointAlarmClock(string endpointId, [FromBody] AmtAlarmClockName alarm)
         {

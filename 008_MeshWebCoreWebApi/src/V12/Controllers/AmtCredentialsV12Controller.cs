@@ -63,14 +63,14 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <returns>AMT credentials</returns>
         [BuiltInRoleAuthorizationFilter(
            new MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum[] {
-            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EMA_FullAccess,
-            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EMA_RemoteControl,
-            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EMA_Administrator,
-            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EMA_Operator,
-            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EMA_Viewer })]
+            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator,
+            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.TenantAdministrator,
+            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.AccountManager,
+            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EndpointGroupsCreator,
+            MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.EndpointGroupsUser })]
 
         [ScopeAuthorizationFilter(new MeshServersCommon.code.Globals.CC_ScopeEnum[] {
-            MeshServersCommon.code.Globals.CC_ScopeEnum.Access_Endpoints })]
+            MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager })]
         [Obsolete]
         [Route("{endpointId?}")]
         [HttpGet]

@@ -31,10 +31,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{amtProfileId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.NetworkAdmin,
-                                        RolesRepository.RoleEnum.OrgAdmin,
-                                        RolesRepository.RoleEnum.OrgUser)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.meshcentraladmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                        RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AmtProfileToEndpointGroupsAssignments))]
         public IHttpActionResult GetEndpointGroups(int amtProfileId)
         {

@@ -6,10 +6,10 @@ using System.Web.Http.Description;
 using System.Net;
 using System.Net.Http;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Common;
 using MeshWebCore.WebApi.Filters;
@@ -19,7 +19,6 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
-using MeshWebCore.WebApi.V12.Models.Repositories.Concrations;
 using MeshInterface;
 using ConfigItems = MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using CIRASettings = MeshWebCore.WebApi.V12.Models.CIRASettings;
@@ -72,11 +71,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <returns>AMT Profile</returns>
         [Obsolete]
         [Route("")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.System,
-                                        RolesRepository.RoleEnum.TenantAdmin,
-                                        RolesRepository.RoleEnum.InventoryAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Collection,
-                                  CC_ScopeEnum.Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager,
+                                  CC_ScopeEnum.EndpointManager)]
         [HttpGet]
         [ResponseType(typeof(List<AmtProfileSummary>))]
         public IHttpActionResult GetCollection()
@@ -108,11 +107,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Obsolete("Proxies data moved out of the CIRASettings object in newer API")]
         [Route("{amtProfileId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.System,
-                                        RolesRepository.RoleEnum.TenantAdmin,
-                                        RolesRepository.RoleEnum.InventoryAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Collection,
-                                  CC_ScopeEnum.Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager,
+                                  CC_ScopeEnum.EndpointManager)]
         [HttpGet]
         [ResponseType(typeof(AmtProfile))]
         public IHttpActionResult GetAmtProfile(int amtProfileId)
@@ -161,9 +160,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(AmtProfile))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.System,
-                                        RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Collection)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Post(AmtProfileNew postedProfile)
         {
             // A missing body gets its own error code rather than a model-state error.
@@ -318,9 +317,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{amtProfileId?}")]
         [HttpPut]
         [ResponseType(typeof(AmtProfile))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.System,
-                                        RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Collection)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Put(int amtProfileId, [FromBody] AmtProfile putProfile)
         {
             // Zero or negative ids are rejected before the body is examined.
@@ -497,9 +496,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="amtProfileId">Amt Profile Id</param>
         [Obsolete]
         [Route("{amtProfileId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.System,
-                                        RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Collection)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [HttpDelete]
         [ResponseType(typeof(void))]
         public IHttpActionResult Delete(int amtProfileId)

@@ -16,10 +16,10 @@ using System.IO;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.Common;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using System.Web.Http.Description;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 
 // Models
 using Models = MeshWebCore.WebApi.V12.Models;
@@ -69,9 +69,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.CostumerOperator, RolesRepository.RoleEnum.Operator, RolesRepository.RoleEnum.Observer)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P, CC_ScopeEnum.CM_K)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public IHttpActionResult GetCollection()
         {
@@ -93,9 +93,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("{amtCertificateId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.CostumerOperator, RolesRepository.RoleEnum.Operator, RolesRepository.RoleEnum.Observer)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [ResponseType(typeof(AmtCertificate))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P, CC_ScopeEnum.CM_K)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public IHttpActionResult GetById(int amtCertificateId)
         {
@@ -114,9 +114,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("{amtCertificateId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         [ResponseType(typeof(void))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Obsolete]
         public IHttpActionResult DeleteById(int amtCertificateId)
         {
@@ -187,9 +187,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("{amtCertificateId?}/getFile")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.CostumerOperator, RolesRepository.RoleEnum.Operator, RolesRepository.RoleEnum.Observer)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [ResponseType(typeof(void))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P, CC_ScopeEnum.CM_K)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public IHttpActionResult GetFile(int amtCertificateId = 0)
         {
@@ -220,9 +220,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("uploadPfx")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Obsolete]
         public async Task<IHttpActionResult> UploadPfx() {
             CallerUserInfo callerInfo =
@@ -382,9 +382,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("upload")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Obsolete]
         public async Task<IHttpActionResult> Upload()
         {
@@ -517,9 +517,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         [Route("uploadCert")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CM_P)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Obsolete]
         public async Task<IHttpActionResult> UploadCert() {
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);

@@ -8,8 +8,7 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.Results;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.EndpointGroup;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
@@ -19,11 +18,11 @@ using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshServersCommon;
 using MeshInterface;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.Manageability.AMT.Provision;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using Newtonsoft.Json.Linq;
 using System.DirectoryServices.AccountManagement;
@@ -31,6 +30,8 @@ using System.Security;
 using System.Text.RegularExpressions;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshWebCore.Common;
+using ManualProvisioningRequest = MeshWebCore.WebApi.Models.ManualProvisioningRequest;
+using ManualUnprovisioningRequest = MeshWebCore.WebApi.Models.ManualUnprovisioningRequest;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -106,8 +107,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("endpoints/{amtSetupId?}")]
         [HttpGet]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement, CC_ScopeEnum.EndpointManagement_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetManualProvisioningRecordById(string amtSetupId = null)
         {
             return GetProvisioningRecordById(amtSetupId, false);
@@ -122,8 +123,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("auto/{amtSetupId?}")]
         [HttpGet]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement, CC_ScopeEnum.EndpointManagement_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetAutoProvisioningRecordById(string amtSetupId = null)
         {
             return GetProvisioningRecordById(amtSetupId, true);
@@ -138,8 +139,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("endpoints/{amtSetupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> DeleteManualProvisioningRecordById(string amtSetupId = null)
         {
             // The id format is checked before conversion and before the caller is resolved, so a
@@ -232,8 +233,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("auto/{amtSetupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> DeleteAutoProvisioningRecordById(string amtSetupId = null)
         {
             // Only null or empty is rejected here. The group lookup and hex conversion below
@@ -356,8 +357,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("endpoints/provision")]
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult Provision(ManualProvisioningRequest manualProvisioningRequest)
         {
             if (manualProvisioningRequest == null)
@@ -410,7 +411,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
              * X.509 certificate provisioning attributes are considered to be null at this stage to allow the shared logic that follows to
              * validate the request before host-based or certificate provisioning is used.
              */
-            ProvisioningProfile<SecureString> provisioningProfile = new ProvisioningProfile<SecureString>
+            MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile = new MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString>
             {
                 AdminPassword = new SecureString(),
                 CiraIntranetSuffix = manualProvisioningRequest.CiraIntranetSuffix,
@@ -617,7 +618,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 PID = amtSetup.PID,
                 Creation = amtSetup.Creation,
                 SetsRandomMebxPassword = amtSetup.SetsRandomMebxPassword,
-                Profile = new ProvisioningProfile<string>
+                Profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<string>
                 {
                     UsesTLS = amtSetup.Profile.UsesTLS,
                     UsesCIRA = amtSetup.Profile.UsesCIRA,
@@ -640,7 +641,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         #endregion
 
-        public AmtSetup<SecureString> SubmitManualProvisioningRecordToDatabase(MeshInterface.NodeInfoBlock ni, ProvisioningProfile<SecureString> provisioningProfile, string pid, CallerUserInfo callerInfo)
+        public AmtSetup<SecureString> SubmitManualProvisioningRecordToDatabase(MeshInterface.NodeInfoBlock ni, MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile, string pid, CallerUserInfo callerInfo)
         {
             string pps = "0000-0000-0000-0000-0000-0000-0000-0000"; // PPS
             Int16 state = 1;    // Preferred Manual state
@@ -760,7 +761,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="pps"></param>
         /// <param name="nodeInfoBlock"></param>
         /// <returns></returns>
-        public string CreateProfileString(ProvisioningProfile<SecureString> provisioningProfile, string pps, MeshInterface.NodeInfoBlock nodeInfoBlock)
+        public string CreateProfileString(MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile, string pps, MeshInterface.NodeInfoBlock nodeInfoBlock)
         {
             string dnsSuffix = provisioningProfile.ProvisioningDnsSuffix;
             string hash = provisioningProfile.ProvisionCertificateHash;
@@ -809,8 +810,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("endpoints/unprovision")]
         [HttpPost]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Unprovision(ManualUnprovisioningRequest manualUnprovisioningRequest)
         {
             if (manualUnprovisioningRequest == null)
@@ -913,7 +914,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             string pps = "0000-0000-0000-0000-0000-0000-0000-0000"; // PPS remains 0
             Int16 state = (Int16)AmtProvisioningKeyState.UnprovisionedHostBasedKeyState;  //State remains 11 (HostBasedKeyStateUnprovisioned)
 
-            ProvisioningProfile<SecureString> provisioningProfile = null;
+            MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile = null;
 
             // Reusing the stored profile keeps its TLS, CIRA, EMA account and MEBx settings in the
             // new record.
@@ -923,7 +924,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             else
             {
-                provisioningProfile = new ProvisioningProfile<SecureString>();
+                provisioningProfile = new MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString>();
             }
 
             // A supplied credential replaces the stored password. Without one, the stored password
@@ -1000,7 +1001,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="mi">Policy information block if found. Out.</param>
         /// <param name="ni">Node information block if found. Out.</param>
         /// <returns></returns>
-        public IHttpActionResult ValidateRequestForManualAmtProvisioning(string endpointId, ProvisioningProfile<SecureString> provisioningProfile, CallerUserInfo callerInfo, out MeshInterface.PolicyInfoBlock mi, out MeshInterface.NodeInfoBlock ni)
+        public IHttpActionResult ValidateRequestForManualAmtProvisioning(string endpointId, MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile, CallerUserInfo callerInfo, out MeshInterface.PolicyInfoBlock mi, out MeshInterface.NodeInfoBlock ni)
         {
             ni = null;
             mi = null;
@@ -1120,8 +1121,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("auto/set")]
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SetAutoProvisioningForEndpointGroup([FromBody]AutoProvisioningRequest autoProvisioningRequest)
         {
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -1345,7 +1346,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 PID = amtSetup.PID,
                 Creation = amtSetup.Creation,
                 SetsRandomMebxPassword = amtSetup.SetsRandomMebxPassword,
-                Profile = new ProvisioningProfile<string>
+                Profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<string>
                 {
                     UsesTLS = amtSetup.Profile.UsesTLS,
                     UsesCIRA = amtSetup.Profile.UsesCIRA,
@@ -1381,8 +1382,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("endpoints/adopt")]
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointAdministrator, RolesRepository.RoleEnum.HelpDesk)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManagement_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> AdoptEndpoint([FromBody]EndpointAdoptionRequest endpointAdoptionRequest)
         {
             if (endpointAdoptionRequest == null)
@@ -1688,7 +1689,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 PID = amtSetup.PID,
                 Creation = amtSetup.Creation,
                 SetsRandomMebxPassword = amtSetup.SetsRandomMebxPassword,
-                Profile = new ProvisioningProfile<string>
+                Profile = new MeshWebCore.WebApi.Models.ProvisioningProfile<string>
                 {
                     UsesTLS = amtSetup.Profile.UsesTLS,
                     UsesCIRA = amtSetup.Profile.UsesCIRA,

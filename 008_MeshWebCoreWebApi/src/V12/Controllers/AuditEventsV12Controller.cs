@@ -1,4 +1,4 @@
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -45,8 +45,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="endDateTime">End DateTime for filtering</param>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Auditor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(IEnumerable<AuditEvent>))]
         [Obsolete]
         public async Task<IHttpActionResult> GetAuditEvents(string resourceName = null, string resourceId = null, string callerName = null, Guid? callerId = null,
@@ -78,7 +78,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 // Auditor callers pass no tenant id. Every other role filters by its own tenant
                 // id.
-                var tenantIdForFilters = userInfo.role == RolesRepository.RoleEnum.Auditor
+                var tenantIdForFilters = userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator
                   ? null
                   : (Guid?)userInfo.tenantId;
 

@@ -1,5 +1,5 @@
 using MeshServersCommon;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.Logging;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -35,8 +35,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [System.Obsolete]
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.admin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.all_scope)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetCrl()
         {
             var userInfo = _callerInfoHelper.GetCallerUserInfo(User.Identity);
@@ -95,8 +95,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [System.Obsolete]
         [Route("AddCrlEntry")]
         [HttpPost, ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.admin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.all_scope)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> RevokeCertificate(CRLEntry crlEntry, bool restartEmaComponent = false)
         {
 
@@ -166,8 +166,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [System.Obsolete]
         [Route("ResetCRL")]
         [HttpPost, ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.admin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.all_scope)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> ResetCRL(bool restartEmaComponent = false)
         {
 

@@ -1,11 +1,9 @@
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.SecretPolicy;
-using MeshServersCommon.code.Globals;
-using MeshServersCommon.Code.MeshServersCommon.Code.CommonFunc;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.code.Globals;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshServersCommon.UserRoleSystem.Repositories.DataProvider;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Filters;
@@ -28,17 +26,17 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
-using MeshServersCommon.code.Auditing;
-using static MeshServersCommon.code.Globals.Globals;
+using static MeshServersCommon.code.Globals;
 using static MeshServersCommon.MeshDatabase.EMAGlobals;
 using Microsoft.AspNet.Identity;
+using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
     /// <summary>
     /// API Description: Client Credential Policy and APIs to perform CRUD on Client Credentials account for the tenant.
     /// </summary>
-    [RouteMultiPrefix(new string[1] { "api/v12/clientCredentials" })]
+    [RouteMultiPrefix("api/v12/clientCredentials")]
     public class ClientCredentialsV12Controller : ApiController
     {
         private readonly IClientCredentialsRepository _clientCredentialsRepository;
@@ -119,8 +117,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.BuiltInAdmin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.meshadmin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ClientCredentialsAccount))]
         public async Task<IHttpActionResult> PostClientCredentials([FromBody] ClientCredentials clientCredentials)
         {
@@ -158,7 +156,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return Unauthorized();
                 }
 
-                if (callerInfo.role == RoleEnum.BuiltInAdmin)
+                if (callerInfo.role == RoleEnum.GlobalAdministrator)
                 {
                     // Built-in admins belong to no tenant, so they must name the target tenant in
                     // the body. Both the empty Guid and null are rejected.
@@ -172,7 +170,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // Tenant admins always act on their own tenant, and any tenantId in the body is
                 // ignored. Only built-in admins choose the target tenant. Non-built-in callers
                 // must carry a tenant id, or .Value throws.
-                tenantId = callerInfo.role != RoleEnum.BuiltInAdmin ? callerInfo.tenantId.Value : clientCredentials.tenantId.Value;
+                tenantId = callerInfo.role != RoleEnum.GlobalAdministrator ? callerInfo.tenantId.Value : clientCredentials.tenantId.Value;
             }
 
 
@@ -261,7 +259,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 }
 
                 //Get the TenantAdmin role to assign to the client credentials account
-                Role tenantRole = _rolesRepository.GetTenantRolesBySysRoleId(tenantId, (int)RoleEnum.TenantAdmin);
+                Role tenantRole = _rolesRepository.GetTenantRolesBySysRoleId(tenantId, (int)RoleEnum.TenantAdministrator);
                 if (tenantRole == null)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Error($"Error occurred trying to fetch the Tenant Admin role for {tenantId}");
@@ -389,8 +387,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.BuiltInAdmin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.meshadmin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<ClientCredentialsAccount>))]
         public IHttpActionResult GetClientCredentials(string tenantId = null)
         {
@@ -413,7 +411,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             Guid callerTenantId = Guid.Empty;
             // Only a built-in admin's tenantId query value is used, and it must parse as a Guid or
             // the request gets 400.
-            if (callerInfo.role == RoleEnum.BuiltInAdmin && tenantId != null)
+            if (callerInfo.role == RoleEnum.GlobalAdministrator && tenantId != null)
             {
                 if (!Guid.TryParse(tenantId, out callerTenantId))
                 {
@@ -423,7 +421,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             // Tenant admins are always limited to their own tenant, whatever tenantId the query
             // carries.
-            if (callerInfo.role == RoleEnum.TenantAdmin)
+            if (callerInfo.role == RoleEnum.TenantAdministrator)
             {
                 callerTenantId = callerInfo.tenantId.Value;
             }
@@ -432,7 +430,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             try
             {
                 // Only a built-in admin who gives no tenantId gets accounts across all tenants.
-                if (callerInfo.role == RoleEnum.BuiltInAdmin && tenantId == null)
+                if (callerInfo.role == RoleEnum.GlobalAdministrator && tenantId == null)
                 {
                     clientCreds = _clientCredentialsRepository.GetClientCredentials();
                 }
@@ -468,8 +466,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{clientCredentialsId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.BuiltInAdmin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.meshadmin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteClientCredentials(string clientCredentialsId = null)
         {
@@ -605,8 +603,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{clientCredentialsId?}")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.BuiltInAdmin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.meshadmin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ClientCredentialsAccount))]
         public async Task<IHttpActionResult> UpdateClientCredentials(string clientCredentialsId, ClientCredentialsDTO updateClientCredentials)
         {
@@ -654,7 +652,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             try
             {
                 //Confirm the caller is either valid built-in admin or tenant admin as per API authorization done above.
-                if (callerInfo.role == RoleEnum.TenantAdmin)
+                if (callerInfo.role == RoleEnum.TenantAdministrator)
                 {
                     //Confirm the client credentials belongs to the caller's tenant by comparing the tenant Id in Client Credentials 
                     cc = _clientCredentialsRepository.GetClientCredentialsAccount(callerTenantId);

@@ -9,15 +9,16 @@ using System.Web.Http.Description;
 using TaldaVel;
 using MeshInterface;
 using MeshServersCommon.code.AccessRight.Manager;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
+using NewEndpointGroup = MeshWebCore.WebApi.Models.NewEndpointGroup;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -65,8 +66,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <returns>List of EndpointGroupSummary</returns>
         [Obsolete]
         [Route("")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.TeamLead)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin, CC_ScopeEnum.Telemetry)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [HttpGet]
         [ResponseType(typeof(List<EndpointGroupSummary>))]
         public IHttpActionResult GetSummariesCollection()
@@ -105,8 +106,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <returns>Endpoint group matching the Id</returns>
         [Obsolete]
         [Route("{endpointGroupId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.TeamLead)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin, CC_ScopeEnum.Telemetry)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [HttpGet]
         [ResponseType(typeof(EndpointGroup))]
         public async Task<IHttpActionResult> GetEndpointGroupById(string endpointGroupId = null)
@@ -166,8 +167,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <returns>The .msh file as an attachment.</returns>
         [Obsolete]
         [Route("{endpointGroupId?}/getMshFile")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.TeamLead)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Telemetry)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [HttpGet]
         public async Task<IHttpActionResult> GetMshFile(string endpointGroupId = null)
         {
@@ -232,8 +233,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="409">An endpoint group with that name already exists.</response>
         [Obsolete]
         [Route("")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [HttpPost]
         [ResponseType(typeof(EndpointGroup))]
         public async Task<IHttpActionResult> Post(NewEndpointGroup newEndpointGroup)
@@ -324,8 +325,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="404">Endpoint group not found.</response>
         [Obsolete]
         [Route("{endpointGroupId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [HttpPut]
         [ResponseType(typeof(EndpointGroup))]
         public async Task<IHttpActionResult> Put([FromBody] EndpointGroupUpdate endpointgroup, string endpointGroupId = null)
@@ -428,8 +429,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="404">Endpoint group not found.</response>
         [Obsolete]
         [Route("{endpointGroupId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [HttpDelete]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> Delete(string endpointGroupId = null)
@@ -507,7 +508,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{endpointGroupId?}/getUserAccessRights")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.TeamLead)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.None)]
         [ResponseType(typeof(AccessRights))]
         public async Task<IHttpActionResult> GetMaxUserRightsByEndpointGroup(string endpointGroupId = null)

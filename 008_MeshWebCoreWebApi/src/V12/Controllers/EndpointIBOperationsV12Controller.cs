@@ -1,8 +1,8 @@
 using MeshInterface;
 using MeshServersCommon;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -63,8 +63,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("reboot")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.GroupAdministrator, RolesRepository.RoleEnum.InstallAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeApi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Reboot(List<EndpointIdDTO> endpointIdList)
         {
             // Null is checked before Count so an absent body gives its own error code, and both
@@ -136,8 +136,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("sleep")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.GroupAdministrator, RolesRepository.RoleEnum.InstallAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeApi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Sleep(List<EndpointIdDTO> endpointIdList)
         {
             // Same flow as Reboot, with the sleep command and sleep audit action.
@@ -192,8 +192,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("hibernate")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.GroupAdministrator, RolesRepository.RoleEnum.InstallAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeApi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Hibernate(List<EndpointIdDTO> endpointIdList)
         {
             // Same flow as Reboot, with the hibernate command and hibernate audit action.
@@ -248,8 +248,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("shutdown")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.GroupAdministrator, RolesRepository.RoleEnum.InstallAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeApi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Shutdown(List<EndpointIdDTO> endpointIdList)
         {
             // Same flow as Reboot, with the shutdown command and shutdown audit action.
@@ -304,8 +304,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("alert")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.GroupAdministrator, RolesRepository.RoleEnum.InstallAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeApi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Alert(AlertRequest alertRequest)
         {
             // A missing body is refused before any field is checked.

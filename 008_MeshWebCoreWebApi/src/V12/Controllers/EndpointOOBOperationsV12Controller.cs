@@ -1,8 +1,8 @@
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshInterface;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using System;
@@ -16,9 +16,8 @@ using System.Web.Http.Description;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshWebCore.WebApi.V12.PermissionsValidators;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus;
-using static MeshWebCore.WebApi.Frameworks.EmaApiStack.WsmanRelay_Basic.WsmanRelayBasicBuilder;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -139,8 +138,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         /// 
         [Route("Multiple/PowerOn"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOn(List<EndpointIdDTO> endpoints)
         {
@@ -167,8 +166,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/Sleep/Light"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultipleSleepLight(List<EndpointIdDTO> endpoints)
         {
@@ -194,8 +193,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/Sleep/Deep"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultipleSleepDeep(List<EndpointIdDTO> endpoints)
         {
@@ -221,8 +220,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         /// 
         [Route("Multiple/PowerCycle/OffSoft"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffSoft(List<EndpointIdDTO> endpoints)
         {
@@ -247,8 +246,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/PowerOff/Hard"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffHard(List<EndpointIdDTO> endpoints)
         {
@@ -273,8 +272,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/Hibernate"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultipleHibernate(List<EndpointIdDTO> endpoints)
         {
@@ -299,8 +298,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/PowerOff/Soft"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffSoft(List<EndpointIdDTO> endpoints)
         {
@@ -325,8 +324,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/PowerCycle/OffHard"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffHard(List<EndpointIdDTO> endpoints)
         {
@@ -351,8 +350,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/MasterBusReset"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultipleMasterBusReset(List<EndpointIdDTO> endpoints)
         {
@@ -377,8 +376,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/PowerOff/SoftGraceful"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffSoftGraceful(List<EndpointIdDTO> endpoints)
         {
@@ -404,8 +403,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/PowerOff/HardGraceful"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffHardGraceful(List<EndpointIdDTO> endpoints)
         {
@@ -430,8 +429,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/MasterBusReset/Graceful"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultipleMasterBusResetGraceful(List<EndpointIdDTO> endpoints)
         {
@@ -459,8 +458,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         /// 
         [Route("Multiple/PowerCycle/OffSoftGraceful"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffSoftGraceful(List<EndpointIdDTO> endpoints)
         {
@@ -487,8 +486,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Multiple/PowerCycle/OffHardGraceful"), HttpPost, ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffHardGraceful(List<EndpointIdDTO> endpoints)
         {
@@ -510,8 +509,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="403">forbidden /caller API key missing or incorrect</response>
         /// <response code="500">internal server error</response>
         [Route("Single/PowerOn"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOn(EndpointIdDTO endpointId)
         {
@@ -534,8 +533,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/Sleep/Light"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SingleSleepLight(EndpointIdDTO endpointId)
         {
@@ -557,8 +556,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/Sleep/Deep"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SingleSleepDeep(EndpointIdDTO endpointId)
         {
@@ -579,8 +578,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerCycle/OffSoft"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffSoft(EndpointIdDTO endpointId)
         {
@@ -602,8 +601,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerOff/Hard"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffHard(EndpointIdDTO endpointId)
         {
@@ -624,8 +623,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/Hibernate"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SingleHibernate(EndpointIdDTO endpointId)
         {
@@ -646,8 +645,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerOff/Soft"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffSoft(EndpointIdDTO endpointId)
         {
@@ -669,8 +668,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerCycle/OffHard"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffHard(EndpointIdDTO endpointId)
         {
@@ -692,8 +691,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/MasterBusReset"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SingleMasterBusReset(EndpointIdDTO endpointId)
         {
@@ -714,8 +713,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerOff/SoftGraceful"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffSoftGraceful(EndpointIdDTO endpointId)
         {
@@ -737,8 +736,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerOff/HardGraceful"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffHardGraceful(EndpointIdDTO endpointId)
         {
@@ -759,8 +758,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/MasterBusReset/Graceful"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SingleMasterBusResetGraceful(EndpointIdDTO endpointId)
         {
@@ -783,8 +782,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerCycle/OffSoftGraceful"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffSoftGraceful(EndpointIdDTO endpointId)
         {
@@ -805,8 +804,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerCycle/OffHardGraceful"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffHardGraceful(EndpointIdDTO endpointId)
         {
@@ -827,8 +826,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerCycle/BootToUsbrIso"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrIso(EndpointIdDTO endpointId)
         {
@@ -853,8 +852,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">internal server error</response>
         ///
         [Route("Single/PowerCycle/BootToUsbrImg"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrImg(EndpointIdDTO endpointId)
         {
@@ -875,8 +874,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="403">forbidden /caller API key missing or incorrect</response>
         /// <response code="500">internal server error</response>
         [Route("Single/PowerCycle/BootToBios"), HttpPost, ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterUser, RolesRepository.RoleEnum.EndpointAccessAdministrator, RolesRepository.RoleEnum.OutOfBandOperationsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.outOfBandPowerManagement)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleBootToBios(EndpointIdDTO endpointId)
         {

@@ -1,16 +1,13 @@
-using EMAWebInterface.WebApi;
 using TaldaVel.MeshAgent;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
-using MeshWebCore.WebApi.Models.Requests;
-using MeshWebCore.WebApi.Model.Responses;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
@@ -23,9 +20,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using static MeshWebCore.WebApi.Models.Responses.UserSessionsResponse;
 using Endpoint = MeshWebCore.WebApi.V12.Models.Endpoint;
 using EndpointOpStatus = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus;
+using EndpointSummary = MeshWebCore.WebApi.Models.EndpointSummary;
+using EndpointSummaryCount = MeshWebCore.WebApi.Models.EndpointSummaryCount;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -33,9 +31,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
     /// Legacy endpoint resource. Every action is marked obsolete and guarded by role and scope
     /// filters before any handler code runs.
     /// </summary>
-    [RouteMultiPrefix(new string[] {
-        "api/v12/endpoints"
-    })]
+    [RouteMultiPrefix("api/v12/endpoints")]
     public class EndpointsV12Controller : ApiController
     {
         // Repository for endpoint lookup, summaries, firmware data and deletion.
@@ -75,8 +71,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}")]
         [HttpGet]
         [ResponseType(typeof(Endpoint))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MeshAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.RemoteViewOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DO, CC_ScopeEnum.DI)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetById(string endpointId = null)
         {
             // The format check runs before conversion to bytes. A conversion that still throws is
@@ -151,8 +147,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}/HardwareInfoFromAmt")]
         [HttpGet]
         [ResponseType(typeof(EndpointAmtHardwareInfo))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MeshAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.RemoteViewOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DI)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetAmtHardwareInfoById(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -195,8 +191,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<EndpointSummary>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MeshAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.RemoteViewOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DO, CC_ScopeEnum.DI)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetSummariesCollection(string endpointGroupId = null, string computerName = null, string computerNameStartsWith = null, string computerNameContains = null)
         {
             // Listing applies no per-endpoint rights check here. Access filtering is left to the
@@ -290,8 +286,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MeshAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.RemoteViewOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DO)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> Delete(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -378,8 +374,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpGet]
         [ApiExplorerSettings(IgnoreApi = true)]
         [ResponseType(typeof(EndpointSummaryCount))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MeshAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.RemoteViewOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DI)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetSummaryCounts()
         {
             // Counts are scoped to the caller's user id, like the summaries list.
@@ -405,8 +401,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}/PlatformCapabilities")]
         [HttpGet]
         [ResponseType(typeof(EndpointAmtBootCapabilitiesResponse))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MeshAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.RemoteViewOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DI)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetAmtPlatformCapabilitiesById(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))

@@ -1,14 +1,13 @@
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
-using MeshWebCore.WebApi.V12.CustomResults;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshServersCommon.code.FileManagement;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using System;
 using System.Collections.Generic;
@@ -22,6 +21,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
+using MeshWebCore.WebApi.Models;
 
 
 namespace MeshWebCore.WebApi.V12.Controllers
@@ -85,8 +85,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("settings")]
         [HttpGet]
         [ResponseType(typeof(FileUploadsSettings))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetSettings(string fileType = null)
         {
             // Caller Info
@@ -129,8 +129,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("singleRequests")]
         [HttpPost]
         [ResponseType(typeof(SingleRequestResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PostSingleRequestAsync(string fileType = null)
         {
             #region Inital Validation
@@ -446,8 +446,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("resumables")]
         [HttpPost]
         [ResponseType(typeof(ResumableResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PostResumableFirstRequestAsync(string fileType = null)
         {
             #region Inital Validation
@@ -725,8 +725,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("resumables/{resumableId?}")]
         [HttpPut]
         [ResponseType(typeof(ResumableResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PutResumableSubsequentRequestAsync(string resumableId = null)
         {
             if (string.IsNullOrEmpty(resumableId))
@@ -1022,8 +1022,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("resumables/{resumableId?}")]
         [HttpGet]
         [ResponseType(typeof(ResumableResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetResumableByIdAsync(string resumableId = null)
         {
             if (string.IsNullOrEmpty(resumableId))
@@ -1094,8 +1094,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("resumables")]
         [HttpGet]
         [ResponseType(typeof(List<ResumableResult>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetResumableCollectionAsync(string fileType = null)
         {
             // Validate fileType
@@ -1159,8 +1159,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("resumables/{resumableId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_scope_tenant_management)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteResumableByIdAsync(string resumableId = null)
         {
             if (string.IsNullOrEmpty(resumableId))

@@ -1,7 +1,7 @@
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -19,6 +19,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -55,8 +56,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{endpointId?}/status")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator, RoleEnum.DeviceManagementExecutive, RoleEnum.AMTAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeAccessManaged)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsUser, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetOneClickRecoveryStatusAsync(string endpointId)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -97,8 +98,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}/BootOptions")]
         [HttpGet]
         [ResponseType(typeof(List<OcrBootOption>))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator, RoleEnum.DeviceManagementExecutive, RoleEnum.AMTAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeAccessManaged)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsUser, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetOneClickRecoveryBootOptions(string endpointId)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -133,8 +134,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator, RoleEnum.AMTAdmin, RoleEnum.DeviceManagementExecutive)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeAccessManaged)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> PostStartOneClickRecoveryBoot(string endpointId, OcrBootOption bootOption)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -236,8 +237,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{endpointId?}/clear")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator, RoleEnum.AMTAdmin, RoleEnum.DeviceManagementExecutive)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeAccessManaged)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearOneClickRecoveryAsync(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))

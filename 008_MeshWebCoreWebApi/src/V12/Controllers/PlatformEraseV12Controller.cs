@@ -6,9 +6,9 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -17,6 +17,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -58,8 +59,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}/status")]
         [HttpGet]
         [ResponseType(typeof(BiosBootStatus))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantUser, RoleEnum.EndpointGroupAdmin, RoleEnum.EndpointGroupUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantUse)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetRemoteEraseStatus(string endpointId = null)
         {
             // Check if the endpoint Id is valid(not null and valid guid format)
@@ -100,8 +101,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}/clear")]
         [HttpPost]
         [ResponseType(typeof(RemoteEraseStatus))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantUser, RoleEnum.EndpointGroupAdmin, RoleEnum.EndpointGroupUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantUse)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
         {
             // Taken before validation, so the audited execution time spans the whole request,
@@ -158,8 +159,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantUser, RoleEnum.EndpointGroupAdmin, RoleEnum.EndpointGroupUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantUse)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> StartSecureErase(PlatformEraseStart newPlatformErase, string endpointId = null)
         {
@@ -243,8 +244,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{endpointId?}/unconfigure")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantUser, RoleEnum.EndpointGroupAdmin, RoleEnum.EndpointGroupUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantUse)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> UnconfigureCsme(string endpointId = null)
         {

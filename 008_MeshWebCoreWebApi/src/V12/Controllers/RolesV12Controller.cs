@@ -7,9 +7,9 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
@@ -36,15 +36,15 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SuperAdmin, RoleEnum.TenantAdmin, RoleEnum.TenantUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.GetVariables)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<Role>))]
         public async Task<IHttpActionResult> GetAll()
         {
             CallerUserInfo userInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
             // A non-SuperAdmin caller without a tenant is refused with 500 before the repository
             // is queried. A SuperAdmin may pass a null tenant id through.
-            if (userInfo.role != RoleEnum.SuperAdmin && !userInfo.tenantId.HasValue)
+            if (userInfo.role != RoleEnum.GlobalAdministrator && !userInfo.tenantId.HasValue)
             {
                 var logger = WebApiLogger.GetNLogger(userInfo.userId);
                 logger.Error(string.Format("Access forbidden because the role is {0} and has tenantId null", userInfo.role));
@@ -64,7 +64,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     // repository list unchanged. Roles whose system role id is below 2 are
                     // dropped, and so are roles where it is null, because the lifted comparison is
                     // false.
-                    if (userInfo.role == RoleEnum.TenantAdmin)
+                    if (userInfo.role == RoleEnum.TenantAdministrator)
                     {
                         foreach (var role in roles)
                         {
@@ -91,8 +91,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{roleId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SuperAdmin, RoleEnum.TenantAdmin, RoleEnum.TenantUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.GetVariables)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(Role))]
         public IHttpActionResult GetRole(int roleId)
         {
@@ -116,7 +116,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // For a non-SuperAdmin without a tenant, .Value throws and the catch returns 500,
                 // matching GetAll. A role with no tenant never equals a caller's tenant, so only
                 // SuperAdmin can read it.
-                if (userInfo.role != RoleEnum.SuperAdmin)
+                if (userInfo.role != RoleEnum.GlobalAdministrator)
                 {
                     if (responseData.TenantId != userInfo.tenantId.Value)
                     {
@@ -125,7 +125,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 }
 
                 // Same system role id rule as GetAll: TenantAdmin may not read roles below 2.
-                if (userInfo.role == RoleEnum.TenantAdmin)
+                if (userInfo.role == RoleEnum.TenantAdministrator)
                 {
                     if (responseData.SysRoleId.Value < 2)
                     {

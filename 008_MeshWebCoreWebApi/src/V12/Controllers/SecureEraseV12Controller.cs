@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -60,8 +60,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [RouteAttribute("{endpointId?}/status")]
         [HttpGet]
         [ResponseType(typeof(BiosBootStatus))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ScopedSecureEraseRole, RolesRepository.RoleEnum.ScopedSecureEraseReadOnlyRole, RolesRepository.RoleEnum.ScopedSecureEraseReadWriteRole)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         public async Task<IHttpActionResult> GetSecureEraseStatus(string endpointId = null)
         {
             // The endpoint id is optional in the route, so a request without an id reaches this
@@ -120,8 +120,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="500">Internal Server Error - unexpected failure including intermittent database / EF issues.</response>
         [Obsolete]
         [RouteAttribute("{endpointId?}/start")]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ScopedSecureEraseRole, RolesRepository.RoleEnum.ScopedSecureEraseReadOnlyRole, RolesRepository.RoleEnum.ScopedSecureEraseReadWriteRole)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [HttpPost]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> StartSecureErase(DriveMasterPassword driveMasterPassword, string endpointId = null)
@@ -210,8 +210,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [RouteAttribute("{endpointId?}/clear")]
         [ResponseType(typeof(RemoteEraseStatus))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ScopedSecureEraseRole, RolesRepository.RoleEnum.ScopedSecureEraseReadOnlyRole, RolesRepository.RoleEnum.ScopedSecureEraseReadWriteRole)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [HttpPost]
         public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
         {

@@ -7,9 +7,9 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -17,6 +17,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshWebCore.WebApi.V12.Models.Wrappers;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -62,8 +63,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [RouteAttribute("")]
         [HttpGet]
         [ResponseType(typeof(List<ServerCertificate>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Builtin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ManagementAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
         public async Task<IHttpActionResult> GetServerCertificateCollection()
         {
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(User.Identity);
@@ -98,8 +99,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [RouteAttribute("{certificateName?}")]
         [HttpGet]
         [ResponseType(typeof(ServerCertificate))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Builtin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ManagementAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
         public async Task<IHttpActionResult> GetServerCertificateByName(string certificateName = null)
         {
             // Only null or empty is rejected. A name made only of spaces passes and is trimmed to
@@ -150,8 +151,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [RouteAttribute("{certificateName?}/getFile")]
         [HttpGet]
         [ResponseType(typeof(void))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Builtin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ManagementAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
         public async Task<IHttpActionResult> GetServerCertificateFileByName(string certificateName = null)
         {
             if (string.IsNullOrEmpty(certificateName))
@@ -225,8 +226,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [RouteAttribute("{certificateName?}/getPFX")]
         [HttpPost]
         [ResponseType(typeof(void))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Builtin)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ManagementAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
         public async Task<IHttpActionResult> PostServerCertificatePfxFileByNameAsync(PfxPassword pfxPassword, string certificateName = null)
         {
             // Checks run in this order: name, missing body, model attributes, then the refused

@@ -1,13 +1,10 @@
 using MeshServersCommon;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Endpoint;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.code.Repositories;
-using MeshServersCommon.code.Utilities;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshWebCore.code.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
@@ -28,6 +25,7 @@ using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshServersCommon.code.BlastMessage;
 using MeshServersCommon.code.DB.Models;
 using MeshWebCore.WebApi.V12.Models.Managers;
+using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -83,7 +81,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// </summary>
         /// <param name="tenant"></param>
         [Obsolete, Route("")]
-        [HttpPost, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.ControlCenter)]
+        [HttpPost, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(MeshWebCore.WebApi.V12.Models.Tenant))]
         public IHttpActionResult Post(MeshWebCore.WebApi.V12.Models.Tenant tenant)
         {
@@ -178,7 +176,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="tenantId"></param>
         /// <param name="tenant"></param>
         [Obsolete, Route("{tenantId?}")]
-        [HttpPut, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.ControlCenter)]
+        [HttpPut, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(MeshWebCore.WebApi.V12.Models.Tenant))]
         public IHttpActionResult Put(Guid tenantId, [FromBody] MeshWebCore.WebApi.V12.Models.Tenant tenant)
         {                      
@@ -272,12 +270,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete, Route("{tenantId?}")]
         [HttpGet]
         [ResponseType(typeof(MeshWebCore.WebApi.V12.Models.Tenant))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator,
-                                        RolesRepository.RoleEnum.LocalAdministrator,
-                                        RolesRepository.RoleEnum.Auditor,
-                                        RolesRepository.RoleEnum.SystemAccess,
-                                        RolesRepository.RoleEnum.ReadOnly),
-        ScopeAuthorizationFilter(CC_ScopeEnum.PortalAccess)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.AccountManager,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                        RolesRepository.RoleEnum.EndpointGroupsUser),
+        ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetById(string tenantId = null)
         {
             if (String.IsNullOrEmpty(tenantId))
@@ -305,7 +303,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // Any role other than SuperAdministrator may read only its own tenant. A caller with
             // no tenant id is refused as well. This runs before the repository lookup, so a caller
             // from another tenant gets 403 whether or not the requested tenant exists.
-            if (callerInfo.role != RolesRepository.RoleEnum.SuperAdministrator && 
+            if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && 
                 (callerInfo.tenantId == null || callerInfo.tenantId.Value != guidTenantId))
             {
                 return StatusCode(HttpStatusCode.Forbidden);
@@ -335,12 +333,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete, Route("")]
         [HttpGet]
         [ResponseType(typeof(List<MeshWebCore.WebApi.V12.Models.Tenant>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator, 
-                                        RolesRepository.RoleEnum.LocalAdministrator,
-                                        RolesRepository.RoleEnum.Auditor,
-                                        RolesRepository.RoleEnum.SystemAccess,
-                                        RolesRepository.RoleEnum.ReadOnly),
-        ScopeAuthorizationFilter(CC_ScopeEnum.PortalAccess)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, 
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.AccountManager,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                        RolesRepository.RoleEnum.EndpointGroupsUser),
+        ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetAll()
         {
 
@@ -351,7 +349,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             try
             {
-                if (callerInfo.role != RolesRepository.RoleEnum.SuperAdministrator && callerInfo.tenantId.HasValue)
+                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerInfo.tenantId.HasValue)
                 {
                     // Reusing GetById applies the same own-tenant rule. Every result other than
                     // 200, including 403, 400 or 500, is reported as 404 here, and the list then
@@ -385,7 +383,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// </summary>
         /// <param name="tenantId"></param>
         [Obsolete, Route("{tenantId?}")]
-        [HttpDelete, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.ControlCenter)]
+        [HttpDelete, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteAsync(string tenantId = null)
         {

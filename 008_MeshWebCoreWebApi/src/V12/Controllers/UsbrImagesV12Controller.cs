@@ -1,8 +1,8 @@
 using MeshServersCommon;
 using MeshServersCommon.code.FileManagement;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -16,6 +16,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -81,10 +82,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpGet]
         [Route("")]
         [ResponseType(typeof(List<UsbrImageMetadata>))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.Administrator,
-                                                                       RolesRepository.RoleEnum.Operator,
-                                                                       RolesRepository.RoleEnum.ReadOnly, })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.CloudConnectAll, CC_ScopeEnum.CloudConnectReadOnly })]
+        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator,
+                                                                       RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                                                       RolesRepository.RoleEnum.EndpointGroupsUser, })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager })]
         public async Task<IHttpActionResult> GetUsbrImages()
         {
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -122,10 +123,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpGet]
         [Route("{usbrImageId?}")]
         [ResponseType(typeof(UsbrImageMetadata))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.Administrator,
-                                                                       RolesRepository.RoleEnum.Operator,
-                                                                       RolesRepository.RoleEnum.ReadOnly, })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.CloudConnectAll, CC_ScopeEnum.CloudConnectReadOnly })]
+        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator,
+                                                                       RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                                                       RolesRepository.RoleEnum.EndpointGroupsUser, })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager })]
         public async Task<IHttpActionResult> GetUsbrImage(int usbrImageId)
         {
             // Ids of zero or less are rejected before the caller or the repository is consulted.
@@ -190,8 +191,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpPut]
         [Route("{usbrImageId?}")]
         [ResponseType(typeof(UsbrImageMetadata))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.Administrator })]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CloudConnectAll)]
+        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> UpdateUsbrImage(int usbrImageId, [FromBody] UsbrImageMetadata newUsbrImage)
         {
             // The id is checked first, then the body for null, then ModelState. With several
@@ -326,8 +327,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpDelete]
         [Route("{usbrImageId?}")]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.Administrator })]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CloudConnectAll)]
+        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteUsbrImage(int usbrImageId)
         {
             if (usbrImageId <= 0)

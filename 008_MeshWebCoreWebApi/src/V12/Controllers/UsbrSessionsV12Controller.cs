@@ -1,13 +1,13 @@
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.BlastMessage;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.Manageability.AMT.Profiles;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
@@ -26,6 +26,10 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using Http = System.Net.Http;
+using UsbrImageMetadata = MeshWebCore.WebApi.Models.UsbrImageMetadata;
+using UsbrSessionMetadata = MeshWebCore.WebApi.Models.UsbrSessionMetadata;
+using UsbrStartSessionData = MeshWebCore.WebApi.Models.UsbrStartSessionData;
+using IEndpointRepository = MeshWebCore.WebApi.V12.Models.Repositories.IEndpointRepository;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -106,8 +110,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(UsbrSessionMetadata))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR, RolesRepository.RoleEnum.GOPS, RolesRepository.RoleEnum.EAADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Execute)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> StartUsbrSession(UsbrStartSessionData usbrStartSessionRequestModel)
         {
@@ -309,8 +313,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{usbrSessionId?}/stop")]
         [HttpPost]
         [ResponseType(typeof(UsbrSessionMetadata))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR, RolesRepository.RoleEnum.GOPS, RolesRepository.RoleEnum.EAADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Execute)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> StopUsbrSession(string usbrSessionId = null)
         {
@@ -419,8 +423,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{usbrSessionId?}")]
         [HttpGet]
         [ResponseType(typeof(UsbrSessionMetadata))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR, RolesRepository.RoleEnum.GOPS, RolesRepository.RoleEnum.EAADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Read, CC_ScopeEnum.Execute)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetUsbrSessionById(string usbrSessionId = null)
         {
@@ -470,8 +474,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<UsbrSessionMetadata>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR, RolesRepository.RoleEnum.GOPS, RolesRepository.RoleEnum.EAADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Read, CC_ScopeEnum.Execute)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetUsbrSessionData(UsbrSessionState? status = null)
         {

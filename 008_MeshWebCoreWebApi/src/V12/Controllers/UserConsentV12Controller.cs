@@ -2,12 +2,12 @@ using System;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using ManageabilityStack.AmtUserConsent;
+using static ManageabilityStack.AmtUserConsent;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
@@ -60,8 +60,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointId?}")]
         [HttpGet]
         [ResponseType(typeof(UserConsentState))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.DeviceManager, RolesRepository.RoleEnum.ComplianceManager)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> GetUserConsentState(string endpointId = null)
         {
@@ -106,8 +106,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="endpointId">The endpoint's UUID.</param>
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.DeviceManager, RolesRepository.RoleEnum.ComplianceManager)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> StartUserConsent(string endpointId = null)
         {
@@ -143,8 +143,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="endpointId">The endpoint's UUID.</param>
         [Route("{endpointId?}/sendCode")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.DeviceManager, RolesRepository.RoleEnum.ComplianceManager)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SendUserConsentCode([FromBody] uint consentCode, string endpointId = null)
         {
@@ -184,8 +184,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="endpointId">The endpoint's UUID.</param>
         [Route("{endpointId?}/cancel")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.DeviceManager, RolesRepository.RoleEnum.ComplianceManager)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> CancelUserConsent(string endpointId = null)
         {
@@ -218,8 +218,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="endpointId">The endpoint's UUID.</param>
         [Route("{endpointId?}/setDisplay")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.DeviceManager, RolesRepository.RoleEnum.ComplianceManager)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.admin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Obsolete]
         public async Task<IHttpActionResult> SetUserConsentDisplay([FromBody]AmtUserConsentSetDisplay targetDisplay, string endpointId = null)
         {

@@ -15,9 +15,10 @@ using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Loggers;
 using System.Net;
 using NLog;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -74,8 +75,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <returns>Collection of UserGroupMember</returns>
         [Route("{userGroupId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ServerAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.Editor, RolesRepository.RoleEnum.Client)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.userGroup)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<UserGroupMember>))]
         [Obsolete]
         public IHttpActionResult GetNames([FromUri] int userGroupId)
@@ -97,7 +98,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 // The tenant rule is checked before any member names are read, so a caller outside
                 // the group's tenant gets no data.
-                if (group is null || (caller.role != RolesRepository.RoleEnum.ServerAdministrator && @caller.tenantId != group.TenantId))
+                if (group is null || (caller.role != RolesRepository.RoleEnum.GlobalAdministrator && @caller.tenantId != group.TenantId))
                 {
                     return NotFound();
                 }
@@ -143,8 +144,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [ResponseType(typeof(List<UserGroupMember>))]
         [Route("{userGroupId?}/addMembers")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Editor, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.ServerAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.userGroup)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Obsolete]
         public IHttpActionResult Post([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
         {
@@ -178,7 +179,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // Groups of another tenant give the same NotFound as a missing group, so the
                 // response does not tell a non-ServerAdministrator whether the id exists.
                 // ServerAdministrator skips the tenant comparison and may change any group.
-                if (group is null || (caller.role != RolesRepository.RoleEnum.ServerAdministrator && @caller.tenantId != group.TenantId))
+                if (group is null || (caller.role != RolesRepository.RoleEnum.GlobalAdministrator && @caller.tenantId != group.TenantId))
                 {
                     return NotFound();
                 }
@@ -291,8 +292,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [ResponseType(typeof(List<UserGroupMember>))]
         [Route("{userGroupId?}/removeMembers")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Editor, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.ServerAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.userGroup)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Obsolete]
         public IHttpActionResult RemoveMembers([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
         {
@@ -319,7 +320,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 // Same tenant rule as adding: another tenant's group answers NotFound unless the
                 // caller is a ServerAdministrator.
-                if (group is null || (caller.role != RolesRepository.RoleEnum.ServerAdministrator && @caller.tenantId != group.TenantId))
+                if (group is null || (caller.role != RolesRepository.RoleEnum.GlobalAdministrator && @caller.tenantId != group.TenantId))
                 {
                     return NotFound();
                 }

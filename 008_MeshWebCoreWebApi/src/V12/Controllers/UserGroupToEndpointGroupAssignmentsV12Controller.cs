@@ -1,9 +1,9 @@
 using MeshInterface;
 
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 
@@ -20,6 +20,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -70,8 +71,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointGroupId?}")]
         [ResponseType(typeof(IEnumerable<UserGroupIdentifier>))]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter((RolesRepository.RoleEnum.TenantSuperAdmin), (RolesRepository.RoleEnum.Operator))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_Core)]
+        [BuiltInRoleAuthorizationFilter((RolesRepository.RoleEnum.TenantAdministrator), (RolesRepository.RoleEnum.EndpointGroupsCreator))]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetUserGroups(string endpointGroupId = null)
         {
             // Validates the input endpoint group id
@@ -139,8 +140,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointGroupId?}")]
         [ResponseType(typeof(UserGroupIdentifierDTO))]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter((RolesRepository.RoleEnum.TenantSuperAdmin), (RolesRepository.RoleEnum.Operator))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_Core)]
+        [BuiltInRoleAuthorizationFilter((RolesRepository.RoleEnum.TenantAdministrator), (RolesRepository.RoleEnum.EndpointGroupsCreator))]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult AssignUserGroup(string endpointGroupId, [FromBody] UserGroupIdentifierDTO userGroupIdentifierDTO)
         {
             if (userGroupIdentifierDTO == null)
@@ -259,8 +260,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{endpointGroupId?}/userGroup/{userGroupId?}")]
         [ResponseType(typeof(void))]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter((RolesRepository.RoleEnum.TenantSuperAdmin), (RolesRepository.RoleEnum.Operator))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_Core)]
+        [BuiltInRoleAuthorizationFilter((RolesRepository.RoleEnum.TenantAdministrator), (RolesRepository.RoleEnum.EndpointGroupsCreator))]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DisassociateUserGroup(string endpointGroupId = null, int userGroupId = 0)
         {
             // Caller info is read before validation so that the log entry below can carry the user

@@ -1,13 +1,11 @@
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using MeshServersCommon.MeshDatabase;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshWebCore.Models.ManagerWrapper;
-using MeshWebCore.WebApi.Authorization;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
@@ -21,6 +19,8 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Description;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
+using UserGroup = MeshWebCore.WebApi.Models.UserGroup;
+using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -75,8 +75,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [Obsolete]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.EdgeScalableAdmin, RoleEnum.Admin, RoleEnum.TenantAdmin, RoleEnum.User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.UserGroupsWrite)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<UserGroup>))]
         public IHttpActionResult GetAll()
         {
@@ -108,8 +108,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{userGroupId?}")]
         [Obsolete]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.EdgeScalableAdmin, RoleEnum.Admin, RoleEnum.TenantAdmin, RoleEnum.User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.UserGroupsWrite)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(UserGroup))]
         public IHttpActionResult GetUserGroup(int userGroupId)
         {
@@ -163,8 +163,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [Obsolete]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.EdgeScalableAdmin, RoleEnum.Admin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.UserGroupsWrite)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(UserGroup))]
         public IHttpActionResult InsertUserGroup([FromBody] UserGroup userGroup)
         {
@@ -181,7 +181,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             CallerUserInfo callerUserInfo = callerInfoHelper.GetCallerUserInfo(User.Identity);
             // EdgeScalableAdmin is not bound to one tenant, so it must name the target tenant in
             // the body. Other roles work in their own tenant.
-            if (callerUserInfo.role == RoleEnum.EdgeScalableAdmin)
+            if (callerUserInfo.role == RoleEnum.GlobalAdministrator)
             {
                 if (userGroup.TenantId == Guid.Empty)
                 {
@@ -189,7 +189,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 }
             }
 
-            if (callerUserInfo.role == RoleEnum.EdgeScalableAdmin)
+            if (callerUserInfo.role == RoleEnum.GlobalAdministrator)
             {
                 // A non-empty id is not enough: it must match an existing tenant, or the caller
                 // gets 400.
@@ -271,8 +271,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{userGroupId?}")]
         [Obsolete]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.EdgeScalableAdmin, RoleEnum.Admin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.UserGroupsWrite)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(UserGroup))]
         public IHttpActionResult UpdateUserGroup(int userGroupId, [FromBody] UserGroup userGroup)
         {
@@ -301,9 +301,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             // Authorization of Caller
             CallerUserInfo callerUserInfo = callerInfoHelper.GetCallerUserInfo(User.Identity);
-            if (callerUserInfo.role != RoleEnum.EdgeScalableAdmin)
+            if (callerUserInfo.role != RoleEnum.GlobalAdministrator)
             {
-                if ((!String.IsNullOrEmpty(userGroup.TenantId.ToString())) && (callerUserInfo.role != RoleEnum.EdgeScalableAdmin))
+                if ((!String.IsNullOrEmpty(userGroup.TenantId.ToString())) && (callerUserInfo.role != RoleEnum.GlobalAdministrator))
                 {
                     // Non-EdgeScalableAdmin callers may change only groups in their own tenant.
                     // Ownership is judged from the stored group, not from the TenantId in the
@@ -398,8 +398,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{userGroupId?}")]
         [HttpDelete]
         [Obsolete]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.EdgeScalableAdmin, RoleEnum.Admin, RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.UserGroupsWrite)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteUserGroup(int userGroupId)
         {

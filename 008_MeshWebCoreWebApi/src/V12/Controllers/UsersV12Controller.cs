@@ -16,7 +16,7 @@ using MeshServersCommon;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.code.SecretPolicy;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
@@ -31,10 +31,13 @@ using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.WebToolsWrappers;
 
-using MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
-using MeshServersCommon.UserRoleSystem.Repositories.AllowedActionsRepository;
+using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
+using static MeshServersCommon.UserRoleSystem.Repositories.AllowedActionsRepository;
 
 using User = MeshServersCommon.UserRoleSystem.Models.User;
+using NewUser = MeshWebCore.WebApi.Models.NewUser;
+using ResetPassword = MeshWebCore.WebApi.Models.ResetPassword;
+using UserSummary = MeshWebCore.WebApi.Models.UserSummary;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -138,9 +141,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN,
-        RolesRepository.RoleEnum.USER_MANAGER, RolesRepository.RoleEnum.ENDPOINT_GROUP_MANAGER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+        RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<UserSummary>))]
         public async Task<IHttpActionResult> GetSummariesCollection()
         {
@@ -163,7 +166,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             var callerRole = _userManagerWrapper.GetRoleByUserId(callerInfo.userId);
             try
             {
-                bool isCallerGA = callerInfo.role == RolesRepository.RoleEnum.GLOBAL_ADMIN;
+                bool isCallerGA = callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator;
 
                 var tenantUsers = _usersRepository.GetTenantUsers(callerInfo.tenantId ?? Guid.Empty);
                 if (!tenantUsers.Success)
@@ -220,8 +223,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(Models.User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMIN, RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.USER_MANAGER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> CreateUser(NewUser newUser)
         {
             var httpContext = HttpContext.Current;
@@ -489,10 +492,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{userId?}")]
         [HttpGet]
         [ResponseType(typeof(Models.User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN,
-            RolesRepository.RoleEnum.USER_MANAGER, RolesRepository.RoleEnum.ENDPOINT_GROUP_MANAGER,
-            RolesRepository.RoleEnum.ENDPOINT_GROUP_USER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetById(string userId = null)
         {
             // Get userId
@@ -517,7 +520,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             // Returned data is secured in case an Endpoint Group User tries to obtain information about other users' data
-            if (callerRole.SysRoleId == (int)RolesRepository.RoleEnum.ENDPOINT_GROUP_USER && caller.UserId != userIdGuid)
+            if (callerRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser && caller.UserId != userIdGuid)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint Group User {caller} cannot get information from other users");
                 return StatusCode(HttpStatusCode.Forbidden);
@@ -578,10 +581,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("getUserByName")]
         [HttpGet]
         [ResponseType(typeof(Models.User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN,
-            RolesRepository.RoleEnum.USER_MANAGER, RolesRepository.RoleEnum.ENDPOINT_GROUP_MANAGER,
-            RolesRepository.RoleEnum.ENDPOINT_GROUP_USER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetByName(string username = null)
         {
             if (string.IsNullOrEmpty(username))
@@ -607,7 +610,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 var callerRole = _userManagerWrapper.GetRoleByUserId(callerInfo.userId);
                 // Returned data is secured in case an Endpoint Group User tries to obtain information about other users' data
-                if (callerRole.SysRoleId == (int)RolesRepository.RoleEnum.ENDPOINT_GROUP_USER && caller.Name != username)
+                if (callerRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser && caller.Name != username)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint Group User " + caller + " cannot get information from other users");
                     return StatusCode(HttpStatusCode.Forbidden);
@@ -671,8 +674,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Route("{userId?}")]
         [HttpPut]
         [ResponseType(typeof(Models.User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TENANT_ADMIN, RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.USER_MANAGER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] Models.User user)
         {
             // Get userId
@@ -796,7 +799,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                     if (isNewRoleGlobalAdmin)
                     {
-                        if (callerInfo.role != RolesRepository.RoleEnum.GLOBAL_ADMIN)
+                        if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                         {
                             WebApiLogger.GetNLogger(callerInfo.userId).Error("Caller " + callerInfo.userName + " is not permitted to promote " +
                                 targetUser.Name + " to global administrator.");
@@ -987,10 +990,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{userId?}/resetPassword")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN,
-            RolesRepository.RoleEnum.USER_MANAGER, RolesRepository.RoleEnum.ENDPOINT_GROUP_MANAGER,
-            RolesRepository.RoleEnum.ENDPOINT_GROUP_USER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> UpdatePassword(string userId, ResetPassword passwordInfo)
         {
@@ -1191,10 +1194,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{userId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GLOBAL_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN,
-            RolesRepository.RoleEnum.USER_MANAGER, RolesRepository.RoleEnum.ENDPOINT_GROUP_MANAGER,
-            RolesRepository.RoleEnum.ENDPOINT_GROUP_USER)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.READ_ONLY)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteUser(string userId = null)
         {

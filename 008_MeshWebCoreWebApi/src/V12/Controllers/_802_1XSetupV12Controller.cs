@@ -1,6 +1,6 @@
 #nullable enable annotations
 using MeshServersCommon.code;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
@@ -164,8 +164,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="409">Conflict. Returns a conflict HTTP status code if an 802.1X setup with the specified name already exists.</response>
         /// <response code="500">Internal Server Error. If an unexpected error occurs.</response>
         [Obsolete] // Do not use; only honor existing behavior in this old API, but do not extend support for new features.
-        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.CCAdministrator })]
-        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.mps })]
+        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.TenantManager })]
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(_802_1XSetupDTO))]
@@ -272,8 +272,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="403">Forbidden. Requires a user with Admin, Remote User or Remote User Plus role, or a device access token with MPS or AMT scope.</response>
         /// <response code="500">Internal Server Error. If an unexpected error occurs.</response>
         [Obsolete] // Do not use; only honor existing behavior in this old API, but do not extend support for new features.
-        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.CCAdministrator, RolesRepository.RoleEnum.RemoteUser, RolesRepository.RoleEnum.RemoteUserPlus })]
-        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.mps, CC_ScopeEnum.amt })]
+        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager })]
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<_802_1XSetupSummary>))]
@@ -323,8 +323,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="404">Not Found. If an 802.1X setup with the specified id was not found.</response>
         /// <response code="500">Internal Server Error. If an unexpected error occurs.</response>
         [Obsolete] // Do not use; only honor existing behavior in this old API, but do not extend support for new features.
-        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.CCAdministrator, RolesRepository.RoleEnum.RemoteUser, RolesRepository.RoleEnum.RemoteUserPlus })]
-        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.mps, CC_ScopeEnum.amt })]
+        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager })]
         [Route("{_802_1XSetupId?}")]
         [HttpGet]
         [ResponseType(typeof(_802_1XSetupDTO))]
@@ -389,8 +389,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="409">Conflict. Returns a conflict HTTP status code if an action violates a conflicting constraint, if the 802.1X setup has a different setup id than the specified id, or if an 802.1X setup with the specified name already exists.</response>
         /// <response code="500">Internal Server Error. If an unexpected error occurs.</response>
         [Obsolete] // Do not use; only honor existing behavior in this old API, but do not extend support for new features.
-        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.CCAdministrator })]
-        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.mps })]
+        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.TenantManager })]
         [Route("{_802_1XSetupId?}")]
         [HttpPut]
         [ResponseType(typeof(_802_1XSetupDTO))]
@@ -530,8 +530,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="409">Conflict. Returns a conflict HTTP status code if an action violates a conflicting constraint, if there is a reference to the 802.1X setup in another entity.</response>
         /// <response code="500">Internal Server Error. If an unexpected error occurs.</response>
         [Obsolete] // Do not use; only honor existing behavior in this old API, but do not extend support for new features. 
-        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.CCAdministrator })]
-        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.mps })]
+        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.TenantManager })]
         [Route("{_802_1XSetupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
@@ -664,8 +664,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <response code="403">Forbidden. Requires a user with Admin role to access this endpoint, or a device access token with MPS scope.</response>
         /// <response code="500">Internal Server Error. If an unexpected error occurs.</response>
         [Obsolete] // Do not use; only honor existing behavior in this old API, but do not extend support for new features. 
-        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.CCAdministrator })]
-        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.mps })]
+        [BuiltInRoleAuthorizationFilter(new RolesRepository.RoleEnum[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [ScopeAuthorizationFilter(new CC_ScopeEnum[] { CC_ScopeEnum.TenantManager })]
         [Route("CertificateAuthorities")]
         [HttpGet]
         [ResponseType(typeof(List<CertificateAuthoritySummary>))]

@@ -1,5 +1,5 @@
 using MeshServersCommon.code;
-using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
+using static MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshWebCore.Common;
 using System;

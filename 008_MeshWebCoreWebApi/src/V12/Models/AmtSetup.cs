@@ -2,17 +2,16 @@ namespace MeshWebCore.WebApi.V12.Models {
     using System;
     using System.ComponentModel.DataAnnotations;
     using System.Security;
-    using HelperClasses;
     using MeshInterface;
     using MeshServersCommon.Manageability.AMT.Provision;
-    using MeshWebCore.WebApi.V12.HelperClasses;
-    using static MeshServersCommon.Manageability.AMT.Profiles.AmtPkiStateMachine;
+    using MeshWebCore.WebApi.Models;
+    using MeshServersCommon.code;
 
     /// <summary>
     /// T is the secret type carried by the profile, for example SecureString in adoption results.
     /// </summary>
     public class AmtSetup<T> {
-        [MaxLength(MeshConstants.IdSize)]
+        [MaxLength(EmaUtils.EndpointIdSize)]
         public string AmtSetupId { get; set; }
 
         public SetupType Type { get; set; }

@@ -1,6 +1,6 @@
 namespace MeshWebCore.WebApi.V12.Models
 {
-    using MeshServersCommon.MeshDatabase;
+    using static MeshServersCommon.MeshDatabase;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Converters;
     using System;

@@ -1,6 +1,6 @@
 namespace MeshWebCore.WebApi.V12.Models
 {
-    using MeshServersCommon.MeshDatabase;
+    using static MeshServersCommon.MeshDatabase;
     using System;
     /// <summary>
     ///     The filters that can be passed with the request

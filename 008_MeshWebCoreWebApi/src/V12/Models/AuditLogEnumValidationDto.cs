@@ -1,6 +1,6 @@
 namespace MeshWebCore.WebApi.V12.Models
 {
-    using MeshServersCommon.MeshDatabase;
+    using static MeshServersCommon.MeshDatabase;
     using System;
     /// <summary>
     ///     Validation object for Audit log enum filters 

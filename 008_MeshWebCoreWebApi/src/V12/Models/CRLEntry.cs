@@ -1,6 +1,5 @@
 namespace MeshWebCore.WebApi.V12.Models
 {
-    using MeshServersCommon.CrlDatabase;
     using Newtonsoft.Json;
     using System;
     using System.ComponentModel.DataAnnotations;

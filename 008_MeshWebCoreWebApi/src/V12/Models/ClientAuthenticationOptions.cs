@@ -1,6 +1,6 @@
 namespace MeshWebCore.WebApi.V12.Models
 {
-    using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
+    using static MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
 

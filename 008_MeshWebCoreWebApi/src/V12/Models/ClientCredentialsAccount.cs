@@ -1,4 +1,4 @@
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;

@@ -7,17 +7,18 @@ namespace MeshWebCore.WebApi.V12.Models
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
     using System.Net.NetworkInformation;
+    using MeshWebCore.WebApi.Models;
 
     /// <summary>
-    /// Both ids must be exactly MeshConstants.IdSize characters when present. A null id passes
+    /// Both ids must be exactly EmaUtils.EndpointIdSize characters when present. A null id passes
     /// StringLength.
     /// </summary>
     public class Endpoint
     {
-        [StringLength(MeshConstants.IdSize, MinimumLength = MeshConstants.IdSize, ErrorMessage = "The Id must be " + MeshConstants.IdSize + " characters.")]
+        [StringLength(EmaUtils.EndpointIdSize, MinimumLength = EmaUtils.EndpointIdSize, ErrorMessage = "The Id must be {1} characters.")]
         public string EndpointId { get; set; }
 
-        [StringLength(MeshConstants.IdSize, MinimumLength = MeshConstants.IdSize, ErrorMessage = "The Id must be " + MeshConstants.IdSize + " characters.")]
+        [StringLength(EmaUtils.EndpointIdSize, MinimumLength = EmaUtils.EndpointIdSize, ErrorMessage = "The Id must be {1} characters.")]
         public string EndpointGroupId { get; set; }
         
         public string EndpointGroupName { get; set; }

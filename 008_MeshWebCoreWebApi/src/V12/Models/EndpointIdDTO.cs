@@ -14,7 +14,7 @@ namespace MeshWebCore.WebApi.V12.Models
         /// rejects it.
         /// </summary>
         [Required]
-        [StringLength(MeshConstants.IdSize, MinimumLength = MeshConstants.IdSize, ErrorMessage = "The Id must be " + MeshConstants.IdSize + " characters.")]
+        [StringLength(EmaUtils.EndpointIdSize, MinimumLength = EmaUtils.EndpointIdSize, ErrorMessage = "The Id must be {1} characters.")]
         [ValidEndpoint(ErrorMessage = "EndpointId {0} is not valid")]
         public string EndpointId { get; set; }
     }

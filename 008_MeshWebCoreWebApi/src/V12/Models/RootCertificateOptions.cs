@@ -1,7 +1,7 @@
 namespace MeshWebCore.WebApi.V12.Models
 {
     using MeshServersCommon.code.Manageability.AMT.Profiles;
-    using MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
+    using static MeshServersCommon.code.Manageability.AMT.Profiles.ConfigurationItems.IEEE8021xSettings;
     using System.ComponentModel.DataAnnotations;
 
     /// <summary>

@@ -3,7 +3,7 @@ using MeshServersCommon.code.DB.Repositories;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.UserRoleWrappers;

@@ -1,4 +1,4 @@
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.V12.Models;
 using System.Collections.Generic;
 using System.Net;

@@ -29,7 +29,6 @@ using System.Security;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using WebTools = MeshInterface.WebTools;
 
 namespace MeshWebCore.WebApi.V13.Controllers
 {

@@ -19,7 +19,6 @@ using System.Web.Http.Description;
 using System.Web.Http.Hosting;
 using System;
 using MeshServersCommon.UserRoleSystem.Repositories;
-using MeshInterface = MeshServersCommon.MeshDatabase.Interface;
 
 namespace MeshWebCore.WebApi.V13.Controllers
 {

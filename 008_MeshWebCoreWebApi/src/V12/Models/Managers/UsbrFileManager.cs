@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using static MeshWebCore.WebApi.V12.Models.Repositories.FileUploadsRepository;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Managers
 {

@@ -1,15 +1,12 @@
 using TaldaVel.MeshAgent;
-using Manageability_Agent.Models.AMT.Profiles;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Manager;
-using MeshServersCommon.code.Manageability.AMT.Models;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshWebCore.DataAccess;
-using MeshWebCore.WebApi.Utility;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -2,7 +2,7 @@ using TaldaVel.MeshAgent;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code.DataCast;
-using MeshServersCommon.code.EmaUtils;
+using static MeshServersCommon.code.EmaUtils;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.Manageability.AMT;
 using MeshServersCommon.Manageability.AMT.Profiles;
@@ -18,6 +18,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
@@ -92,7 +92,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     var isTenantIdEmpty = auditEvent.TenantId == null || auditEvent.TenantId == Guid.Empty;
                     // Callers with the System role keep only events that have no tenant. All other
                     // roles pass every returned row on to the filters.
-                    if (userInfo.role != RolesRepository.RoleEnum.System || isTenantIdEmpty)
+                    if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator || isTenantIdEmpty)
                     {
                         var isAdd = ValidateRow(auditEventsFilter, userInfo.userId, row, ref auditEvent);
                         if (isAdd)

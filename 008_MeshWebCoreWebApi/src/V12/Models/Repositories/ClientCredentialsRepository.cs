@@ -1,5 +1,5 @@
 using MeshServersCommon;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 
 using System;
 using System.Collections.Generic;
@@ -21,9 +21,9 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// </summary>
         public static Dictionary<CC_ScopeEnum, string> CC_ScopeDict = new Dictionary<CC_ScopeEnum, string>
         {
-            { CC_ScopeEnum.NONE, "" },
-            { CC_ScopeEnum.EM, "Endpoint Manager" },
-            { CC_ScopeEnum.TM, "Tenant Manager" }
+            { CC_ScopeEnum.None, "" },
+            { CC_ScopeEnum.EndpointManager, "Endpoint Manager" },
+            { CC_ScopeEnum.TenantManager, "Tenant Manager" }
         };
         private const string PostClientCredentials = @"[Security].[USP_ClientCredentials_AddEdit]";
         private const string GetClientCredentialsPerTenant = @"[Security].[USP_ClientCredentials_GetPerTenant]";

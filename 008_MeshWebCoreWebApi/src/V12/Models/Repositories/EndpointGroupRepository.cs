@@ -16,6 +16,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using static MeshInterface.PolicyInfoBlock;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

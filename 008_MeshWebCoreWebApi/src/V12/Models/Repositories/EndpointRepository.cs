@@ -1,9 +1,8 @@
 using TaldaVel.MeshAgent;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
-using MeshWebCore.WebApi.Frameworks.ApiSendTools;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models.EntityData;
 using MeshServersCommon;
@@ -11,7 +10,7 @@ using MeshServersCommon.code.BlastMessage;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
-using MeshServersCommon.code.Globals;
+using static MeshServersCommon.code.Globals;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -20,6 +19,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using MeshInterface;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -8,6 +8,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using MeshInterface;
 using MeshWebCore.WebApi.Helpers;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -5,6 +5,7 @@ using MeshWebCore.WebApi.V12.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

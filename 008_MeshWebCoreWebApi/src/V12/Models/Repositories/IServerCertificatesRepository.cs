@@ -1,6 +1,7 @@
 using MeshWebCore.WebApi.Helpers;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

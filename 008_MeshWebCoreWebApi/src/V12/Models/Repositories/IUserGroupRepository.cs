@@ -2,6 +2,7 @@ using MeshServersCommon.code;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshWebCore.WebApi.Helpers;
 using System.Collections.Generic;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.V12.Models.EntityData;
-using MeshWebCore.WebApi.V12.Models.EntityData.Filters;
 using System.Threading.Tasks;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories

@@ -1,3 +1,5 @@
+using MeshWebCore.WebApi.Models;
+
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
     public interface IWebApiAuditLogEntriesRepository

@@ -1,27 +1,23 @@
-using Intel.Manageability.EMAS.OneClickRecovery.HttpsBoot;
 using MeshServersCommon;
 using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.code.TcpStack;
-using MeshServersCommon.code.TcpStack.ServerCommand;
-using MeshServersCommon.code.TcpStack.StreamItems;
 using MeshWebCore.Common;
-using MeshWebCore.WebApi.Exceptions;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models.Repositories.Mappers;
-using MeshWebCore.WebApi.V12.Models.Repositories.Usbr;
 using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using WebServicePermissionFlags = MeshInterface.PolicyInfoBlock.WebServicePermissionFlags;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -2,7 +2,6 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Helpers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wsman.RemoteErase;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models.Repositories.Mappers;
@@ -10,7 +9,7 @@ using NLog;
 using Unity;
 using System;
 using System.Threading.Tasks;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using WebServicePermissionFlags = MeshInterface.PolicyInfoBlock.WebServicePermissionFlags;
 
 using RemoteErase = Intel.Manageability.Cim.Models.RemoteErase;

@@ -1,9 +1,8 @@
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
+using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Helpers;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wsman.RemoteErase;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models.Repositories.Mappers;

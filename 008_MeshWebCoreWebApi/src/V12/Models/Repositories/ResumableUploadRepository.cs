@@ -6,6 +6,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
+using MeshWebCore.WebApi.Models;
 
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories

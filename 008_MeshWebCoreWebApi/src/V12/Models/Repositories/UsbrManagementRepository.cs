@@ -4,15 +4,12 @@ using MeshServersCommon.code;
 using MeshServersCommon.code.BlastMessage;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.DataCast;
-using MeshServersCommon.code.MsiSql;
-using MeshServersCommon.code.Policies;
-using MeshServersCommon.code.SmtpMail;
-using MeshWebCore.WebApi.Repositories;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -1,6 +1,5 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.BlastMessage;
-using MeshWebCore.WebApi.Repositories;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -1,7 +1,7 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Repository;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.code.DB.UDT.TableTypes;
+using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Identity;
@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using User = MeshServersCommon.UserRoleSystem.Models.User;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -105,8 +106,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     continue;
 
                 if (UserManager.IsUserInRole(userManagement.UserId, null,
-                    RolesRepository.RoleEnum.System_Administrator, RolesRepository.RoleEnum.Tenant_Administrator,
-                    RolesRepository.RoleEnum.Administrator))
+                    RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+                    RolesRepository.RoleEnum.AccountManager))
                     continue;
 
                 //Make sure the user belongs to the same tenant as the target group
@@ -157,8 +158,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (userManagement == null)
                     continue;
 
-                if (UserManager.IsUserInRole(userManagement.UserId, null, RolesRepository.RoleEnum.System_Administrator,
-                        RolesRepository.RoleEnum.Tenant_Administrator, RolesRepository.RoleEnum.Administrator))
+                if (UserManager.IsUserInRole(userManagement.UserId, null, RolesRepository.RoleEnum.GlobalAdministrator,
+                        RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager))
                     continue;
 
                 if (userManagement.TenantId == null || userManagement.TenantId != targetGroup.TenantId)

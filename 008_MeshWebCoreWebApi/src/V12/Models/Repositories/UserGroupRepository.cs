@@ -14,6 +14,7 @@ using System.Data.Entity;
 using Group = MeshServersCommon.UserRoleSystem.Models.Group;
 using User = MeshServersCommon.UserRoleSystem.Models.User;
 using MeshInterface;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -65,7 +66,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
                 }
 
-                if (userInfo.role != RolesRepository.RoleEnum.System_Administrator && group.TenantId != userInfo.tenantId)
+                if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && group.TenantId != userInfo.tenantId)
                 {
                     return new OperationResult() { Success = false, Result = System.Net.HttpStatusCode.Forbidden };
                 }
@@ -145,7 +146,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
                 }
 
-                if (userInfo.role != RolesRepository.RoleEnum.System_Administrator && existingGroup.TenantId != userInfo.tenantId)
+                if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && existingGroup.TenantId != userInfo.tenantId)
                 {
                     return new OperationResult() { Success = false, Result = System.Net.HttpStatusCode.Forbidden };
                 }
@@ -171,7 +172,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
                 if(result.Success)
                 {
-                    if (userInfo.role == RolesRepository.RoleEnum.System_Administrator)
+                    if (userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         userInfo.tenantId = group.TenantId;
                     }
@@ -197,7 +198,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// <param name="userInfo">The user information retrieved from http context</param>
         public OperationResult Delete(int userGroupId, CallerUserInfo userInfo)
         {
-            if (userInfo.role != RolesRepository.RoleEnum.System_Administrator && userInfo.role != RolesRepository.RoleEnum.Tenant_Administrator && userInfo.role != RolesRepository.RoleEnum.Administrator)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && userInfo.role != RolesRepository.RoleEnum.TenantAdministrator && userInfo.role != RolesRepository.RoleEnum.AccountManager)
             {
                 return new OperationResult() { Success = false, Result = System.Net.HttpStatusCode.Forbidden };
             }
@@ -208,7 +209,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
             }
 
-            if (userInfo.role != RolesRepository.RoleEnum.System_Administrator && userGroup.TenantId != userInfo.tenantId)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && userGroup.TenantId != userInfo.tenantId)
             {
                 return new OperationResult() { Success = false, Result = System.Net.HttpStatusCode.Forbidden };
             }
@@ -235,7 +236,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
                 if (GroupManager.DeleteGroups(new List<Group>() { userGroup }).Success)
                 {
-                    if (userInfo.role == RolesRepository.RoleEnum.System_Administrator)
+                    if (userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         userInfo.tenantId = userGroup.TenantId;
                     }

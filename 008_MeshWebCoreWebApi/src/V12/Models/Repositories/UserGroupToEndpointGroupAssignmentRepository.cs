@@ -1,7 +1,7 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Manager;
 using MeshServersCommon.code.DB;
-using MeshServersCommon.code.DB.UDT.TableTypes;
+using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.Loggers;
 using System;

@@ -1,6 +1,5 @@
 using MeshServersCommon.code.AccessRight.Manager;
 using MeshServersCommon.code.AccessRight.Repository;
-using MeshWebCore.WebApi.Repositories;
 using MeshWebCore.WebApi.V12.Models.EntityData;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Managers;

@@ -1,8 +1,8 @@
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models.EntityData;
-using MeshWebCore.WebApi.Repositories;
 using System;
 using Newtonsoft.Json;
+using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

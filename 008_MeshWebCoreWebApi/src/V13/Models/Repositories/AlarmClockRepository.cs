@@ -10,6 +10,7 @@ using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using static MeshInterface.PolicyInfoBlock;
+using AmtAlarmClock = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.AmtAlarmClock;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories {
     /// <summary>

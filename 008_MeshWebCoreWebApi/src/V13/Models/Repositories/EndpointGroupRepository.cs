@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using TaldaVel.MeshAgent;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 using MeshInterface;
 using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DB;

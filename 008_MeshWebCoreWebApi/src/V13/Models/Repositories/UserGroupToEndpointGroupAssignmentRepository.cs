@@ -1,4 +1,5 @@
 using TaldaVel.MeshAgent;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 using MeshInterface;
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Manager;

@@ -1,0 +1,20 @@
+using MeshWebCore.WebApi.V13.Models.Repositories;
+
+namespace MeshWebCore.WebApi.V13.Models
+{
+    /// <summary>
+    /// What the first chunk of a resumable upload tells about the file, with the V13 file types.
+    /// </summary>
+    public class FirstChunkMetadata
+    {
+        public System.Guid ResumableId { get; set; }
+        public string FileName { get; set; }
+        public FileUploadsRepository.FileTypes FileType { get; set; }
+        public string Description { get; set; }
+        public long FileSize { get; set; }
+        public long ChunkSize { get; set; }
+        public System.Guid UploadedBy { get; set; }
+        public System.Guid TenantId { get; set; }
+        public bool EnforceSecureBoot { get; set; }
+    }
+}
