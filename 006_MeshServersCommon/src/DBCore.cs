@@ -45,6 +45,16 @@ namespace MeshServersCommon
             EmptyDb
         }
 
+        /// <summary>
+        /// The type of a server side link to Intel AMT, as stored in PeerLinks.Type beside the
+        /// agent links (10) and peer links (100).
+        /// </summary>
+        public enum TargetType
+        {
+            CIRA = 20,
+            SERVER_DIRECT_WSMAN_PORT = 30
+        }
+
         public enum KillSwitchType
         {
             Disabled,

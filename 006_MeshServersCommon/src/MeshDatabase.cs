@@ -21,8 +21,16 @@ using static MeshServersCommon.code.EmaUtils;
 
 namespace MeshServersCommon
 {
-    public static class MeshDatabase
+    public class MeshDatabase
     {
+        /// <summary>
+        /// Holds only static members. The servers' own database classes derive from it, so that
+        /// their code reaches these members by the name MeshDatabase.
+        /// </summary>
+        protected MeshDatabase()
+        {
+        }
+
         /// <summary>
         /// The length, in bytes, of an endpoint id (see GetNodeRouting) and of an argument id, and
         /// the length in characters of an ajax cookie.

@@ -49,11 +49,22 @@ namespace Backend.Tests.WebApi
             public Guid GetUserId(string userName, MeshServersCommon.code.ServerSettings.AuthType authType) => Guid.Empty;
         }
 
+        // The provider reads the form and the ticket only, not the request.
+        private class NoRequest : IOwinContext
+        {
+            public IOwinRequest Request => throw new NotSupportedException();
+            public IOwinResponse Response => throw new NotSupportedException();
+            public IAuthenticationManager Authentication => throw new NotSupportedException();
+            public IDictionary<string, object> Environment { get; } = new Dictionary<string, object>();
+            public T Get<T>(string key) => default(T);
+            public IOwinContext Set<T>(string key, T value) => this;
+        }
+
         private static OAuthValidateClientAuthenticationContext ClientRequest(string clientId)
         {
             var form = new NameValueCollection { { "grant_type", "password" } };
             if (clientId != null) form["client_id"] = clientId;
-            return new OAuthValidateClientAuthenticationContext(new OwinContext(new Dictionary<string, object>()), new OAuthAuthorizationServerOptions(), form);
+            return new OAuthValidateClientAuthenticationContext(new NoRequest(), new OAuthAuthorizationServerOptions(), form);
         }
 
         [Theory]
@@ -76,7 +87,7 @@ namespace Backend.Tests.WebApi
             var saver = new TokenSaver();
             var provider = new ApplicationOAuthProvider("self", new NoIdentities(), saver);
             var ticket = new AuthenticationTicket(new ClaimsIdentity("Bearer"), new AuthenticationProperties());
-            var context = new OAuthTokenEndpointResponseContext(new OwinContext(new Dictionary<string, object>()), new OAuthAuthorizationServerOptions(), ticket, "token-1", new Dictionary<string, object>());
+            var context = new OAuthTokenEndpointResponseContext(new NoRequest(), new OAuthAuthorizationServerOptions(), ticket, "token-1", new Dictionary<string, object>());
 
             await provider.TokenEndpointResponse(context);
 

@@ -1,6 +1,5 @@
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.SecretPolicy;
-using static MeshServersCommon.code.Globals;
 using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
@@ -9,7 +8,6 @@ using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
-using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
@@ -27,7 +25,6 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using static MeshServersCommon.code.Globals;
-using static MeshServersCommon.MeshDatabase.EMAGlobals;
 using Microsoft.AspNet.Identity;
 using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
 

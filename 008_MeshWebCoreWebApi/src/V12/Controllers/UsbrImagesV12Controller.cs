@@ -82,7 +82,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpGet]
         [Route("")]
         [ResponseType(typeof(List<UsbrImageMetadata>))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator,
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator,
                                                                        RolesRepository.RoleEnum.EndpointGroupsCreator,
                                                                        RolesRepository.RoleEnum.EndpointGroupsUser, })]
         [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager })]
@@ -123,7 +123,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpGet]
         [Route("{usbrImageId?}")]
         [ResponseType(typeof(UsbrImageMetadata))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator,
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator,
                                                                        RolesRepository.RoleEnum.EndpointGroupsCreator,
                                                                        RolesRepository.RoleEnum.EndpointGroupsUser, })]
         [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager })]
@@ -132,7 +132,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // Ids of zero or less are rejected before the caller or the repository is consulted.
             if (usbrImageId <= 0)
             {
-                return BadRequest(ExtendedError.Create(ApiValidationsRepository.ErrorCode.USBRIMAGE_ID_INVALID_400).ToString());
+                return BadRequest(ExtendedError.Create(ErrorCode.USBRIMAGE_ID_INVALID_400).ToString());
             }
 
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -150,7 +150,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 if (!await _fileUploadsRepository.CheckIfUsbrImageExistsOnDiskAsync(callerInfo.tenantId.ToString(), usbrImage.FileName).ConfigureAwait(false))
                 {
                     // If file is not on disk, return Not found.
-                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, ExtendedError.Create(ApiValidationsRepository.ErrorCode.FILE_NOT_ON_DISK_404).ToString()));
+                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, ExtendedError.Create(ErrorCode.FILE_NOT_ON_DISK_404).ToString()));
                 }
             }
             catch (Exception ex)
@@ -191,7 +191,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpPut]
         [Route("{usbrImageId?}")]
         [ResponseType(typeof(UsbrImageMetadata))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator })]
         [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> UpdateUsbrImage(int usbrImageId, [FromBody] UsbrImageMetadata newUsbrImage)
         {
@@ -199,12 +199,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // problems, the first one in that order decides the 400.
             if (usbrImageId <= 0)
             {
-                return BadRequest(ExtendedError.Create(ApiValidationsRepository.ErrorCode.USBRIMAGE_ID_INVALID_400).ToString());
+                return BadRequest(ExtendedError.Create(ErrorCode.USBRIMAGE_ID_INVALID_400).ToString());
             }
 
             if (newUsbrImage == null)
             {
-                return BadRequest(ExtendedError.Create(ApiValidationsRepository.ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
+                return BadRequest(ExtendedError.Create(ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
             }
 
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -218,7 +218,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // as the rename target and saved. So " a.iso " and "a.iso" count as the same name.
             newUsbrImage.FileName = newUsbrImage.FileName.Trim();
 
-            if (!IsValidUsbrFileName(newUsbrImage.FileName, out ApiValidationsRepository.ErrorCode errCode))
+            if (!IsValidUsbrFileName(newUsbrImage.FileName, out ErrorCode errCode))
             {
                 return BadRequest(ExtendedError.Create(errCode).ToString());
             }
@@ -234,7 +234,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             if (!await _fileUploadsRepository.CheckIfUsbrImageExistsOnDiskAsync(callerInfo.tenantId.ToString(), oldUsbrImage.FileName).ConfigureAwait(false))
             {
                 // If file is not on disk, return Not found.
-                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, ExtendedError.Create(ApiValidationsRepository.ErrorCode.FILE_NOT_ON_DISK_404).ToString()));
+                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, ExtendedError.Create(ErrorCode.FILE_NOT_ON_DISK_404).ToString()));
             }
 
             // Verify that name isn't duplicated since the DB doesn't have unique columns
@@ -242,7 +242,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 if (!await _usbrManagementRepository.IsFileNameUniquePerTenantAsync((Guid)callerInfo.tenantId, newUsbrImage.FileName))
                 {
-                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ApiValidationsRepository.ErrorCode.FILENAME_ALREADY_EXISTS_OR_RESERVED_409).ToString()));
+                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FILENAME_ALREADY_EXISTS_OR_RESERVED_409).ToString()));
                 }
             }
 
@@ -266,7 +266,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     catch (System.IO.IOException ioException)
                     {
                         WebApiLogger.GetNLogger(callerInfo.userId).Error(ioException, "Unexpected error trying to move the Usbr Image, file may be in use");
-                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ApiValidationsRepository.ErrorCode.FILE_IN_USE_409).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FILE_IN_USE_409).ToString()));
                     }
                 }
 
@@ -327,13 +327,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpDelete]
         [Route("{usbrImageId?}")]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(roleIdsToBeAuthorized: new[] { RolesRepository.RoleEnum.TenantAdministrator })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator })]
         [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteUsbrImage(int usbrImageId)
         {
             if (usbrImageId <= 0)
             {
-                return BadRequest(ExtendedError.Create(ApiValidationsRepository.ErrorCode.USBRIMAGE_ID_INVALID_400).ToString());
+                return BadRequest(ExtendedError.Create(ErrorCode.USBRIMAGE_ID_INVALID_400).ToString());
             }
 
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -355,7 +355,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             catch (System.IO.IOException ioException)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Error(ioException, "Unexpected error trying to move the Usbr Image, file may be in use");
-                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ApiValidationsRepository.ErrorCode.FILE_IN_USE_409).ToString()));
+                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FILE_IN_USE_409).ToString()));
             }
 
             try
@@ -407,13 +407,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="fileName"> File name.</param>
         /// <param name="errorCode"> Error code if any. Otherwise, it is SUCCESS (200).</param>
         /// <returns> True if file name is valid, otherwise returns false.</returns>
-        private bool IsValidUsbrFileName(string fileName, out ApiValidationsRepository.ErrorCode errorCode)
+        private bool IsValidUsbrFileName(string fileName, out ErrorCode errorCode)
         {
             // Characters are checked before the extension. A name that fails both checks gets the
             // invalid-chars code.
             if (!_fileSystemUtils.IsFileNameValid(fileName))
             {
-                errorCode = ApiValidationsRepository.ErrorCode.FILENAME_INVALID_CHARS_400;
+                errorCode = ErrorCode.FILENAME_INVALID_CHARS_400;
                 return false;
             }
 
@@ -424,13 +424,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             if (!isIso && !isImg)
             {
-                errorCode = ApiValidationsRepository.ErrorCode.FILETYPE_NOT_SUPPORTED_400;
+                errorCode = ErrorCode.FILETYPE_NOT_SUPPORTED_400;
                 return false;
             }
 
             // SUCCESS is set only on this path, and every false return sets the code that explains
             // why.
-            errorCode = ApiValidationsRepository.ErrorCode.SUCCESS;
+            errorCode = ErrorCode.SUCCESS;
             return true;
         }
     }

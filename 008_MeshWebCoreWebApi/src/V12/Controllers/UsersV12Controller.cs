@@ -38,6 +38,7 @@ using User = MeshServersCommon.UserRoleSystem.Models.User;
 using NewUser = MeshWebCore.WebApi.Models.NewUser;
 using ResetPassword = MeshWebCore.WebApi.Models.ResetPassword;
 using UserSummary = MeshWebCore.WebApi.Models.UserSummary;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {

@@ -88,7 +88,7 @@ namespace MeshWebCore.WebApi.V12.Models
         /// <summary>
         /// Select to use TLS.
         /// </summary>
-        public Globals.AmtTlsSetup TlsAuthType { get; set; } = Globals.AmtTlsSetup.HostBasedAuth;
+        public MeshServersCommon.code.Globals.AmtTlsSetup TlsAuthType { get; set; } = MeshServersCommon.code.Globals.AmtTlsSetup.TlsNoAuth;
 
         /// <summary>
         /// Applied to CIRA proxy AccessInfo before the format-specific pattern runs.
@@ -112,9 +112,9 @@ namespace MeshWebCore.WebApi.V12.Models
 
             // Exactly one of TLS and the CIRA tunnel must be on. Null CIRASettings counts as
             // tunnel off. The > test assumes every TLS option has a larger enum value than NoTls.
-            if (((TlsAuthType == Globals.AmtTlsSetup.NoTls) &&
+            if (((TlsAuthType == MeshServersCommon.code.Globals.AmtTlsSetup.NoTLS) &&
                 (this.CIRASettings == null || !this.CIRASettings.CIRATunnel)) ||
-                ((TlsAuthType > Globals.AmtTlsSetup.NoTls) && // From here TlsAuthType > NoTls
+                ((TlsAuthType > MeshServersCommon.code.Globals.AmtTlsSetup.NoTLS) && // From here TlsAuthType > NoTls
                     (this.CIRASettings != null && this.CIRASettings.CIRATunnel))) // CIRA Tunnel must equal opposite. If TLS is Enabled -> CIRA Tunnel False
             {
                 validationResults.Add(new ValidationResult("TLS and CIRA Tunnel cannot be simultaneously enabled / disabled"));

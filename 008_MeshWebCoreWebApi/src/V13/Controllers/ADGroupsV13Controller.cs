@@ -117,7 +117,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       var callingUser = _userManagerWrapper.GetUserById(callerInfo.userId);
       var callingUserRole = _userManagerWrapper.GetRoleByUserId(callingUser.UserId);
 
-      var adGroupRole = _rolesRepository.GetRoleById((Guid) adGroupRequest.RoleId).Result as Role;
+      var adGroupRole = _rolesRepository.GetRoleById(adGroupRequest.RoleId).Result as Role;
       if (adGroupRole==null || !adGroupRole.SysRoleId.HasValue) //Invalid Guid 
         return BadRequest(ExtendedError.Create(ErrorCode.ROLEID_PARAMETER_INVALID_400).ToString());
 
@@ -188,7 +188,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         adGroupRequest.TenantId = callingUser.TenantId;
 
       // Get the new role and validate it
-      var adGroupRole = _rolesRepository.GetRoleById((Guid) adGroupRequest.RoleId).Result as Role;
+      var adGroupRole = _rolesRepository.GetRoleById(adGroupRequest.RoleId).Result as Role;
       if (adGroupRole==null || !adGroupRole.SysRoleId.HasValue) //Invalid Guid 
         return BadRequest(ExtendedError.Create(ErrorCode.ROLEID_PARAMETER_INVALID_400).ToString());
 
@@ -265,7 +265,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       var filteredResult = new List<ADGroupResponse>();
       foreach (var adGroup in result.Result)
       {
-        var role = (Role)_rolesRepository.GetRoleById((Guid) adGroup.RoleId).Result;
+        var role = (Role)_rolesRepository.GetRoleById(adGroup.RoleId).Result;
         // A group is listed only when both the caller's role and the group's role have a SysRoleId
         // and the matrix allows Empty, which is the list/view action. Groups that fail this are
         // left out silently.
@@ -312,7 +312,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       var adGroup = getResult.Result;
 
       //Check if calling user is allowed to view the role of this AD Group 
-      var adGroupRole = _rolesRepository.GetRoleById((Guid) adGroup.RoleId).Result as Role;
+      var adGroupRole = _rolesRepository.GetRoleById(adGroup.RoleId).Result as Role;
       // The role check is skipped when either role or its SysRoleId is missing.
       if (callingUserRole.SysRoleId != null && adGroupRole != null)
       {
@@ -374,7 +374,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       var adGroup = result.Result.ToAdGroup();
 
       // tenantId validation
-      var adGroupRole = (Role)_rolesRepository.GetRoleById((Guid) adGroup.RoleId).Result;
+      var adGroupRole = (Role)_rolesRepository.GetRoleById(adGroup.RoleId).Result;
 
       // The tenant is validated before the role permission, so a foreign tenant reports a tenant
       // error even when the role would also be refused.

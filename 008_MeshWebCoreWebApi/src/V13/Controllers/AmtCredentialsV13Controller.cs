@@ -118,7 +118,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var rights = userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdByte);
                 // Endpoint management and hardware manageability access are the rights listed as
                 // required. HasAnyAccess decides how they are matched against the caller's rights.
-                var requiredRights = new AccessRights(hasFullPermission: false) { HasEndpointManagementAccess = true, HasHwManageabilityAccess = true };
+                var requiredRights = new AccessRights(false) { HasEndpointManagementAccess = true, HasHwManageabilityAccess = true };
 
                 if (!AccessRights.HasAnyAccess(requiredRights, rights))
                 {

@@ -164,7 +164,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 // Logged with the certificate ID so the failed delete can be traced.
                 WebApiLogger.GetNLogger(callerInfo.userId)
-                    .Error("Cannot get caller's tenant ID when trying to delete AMT provisioning certificate with ID of {0}", amtCertificateId);
+                    .Error(string.Format("Cannot get caller's tenant ID when trying to delete AMT provisioning certificate with ID of {0}", amtCertificateId));
                 return this.InternalServerError();
             }
 
@@ -179,7 +179,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             catch (Exception ex)
             {
                 // Something bad happened
-                WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, "Unexpected failure trying to delete AMT provisioning certificate with ID of {0}", amtCertificateId);
+                WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, string.Format("Unexpected failure trying to delete AMT provisioning certificate with ID of {0}", amtCertificateId));
                 return this.InternalServerError();
             }
 
@@ -944,7 +944,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             catch (Exception ex)
             {
                 // Something bad happened
-                WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, "Unexpected failure trying to get AMT provisioning certificate with ID of {0}", amtCertificateId);
+                WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, string.Format("Unexpected failure trying to get AMT provisioning certificate with ID of {0}", amtCertificateId));
                 return this.InternalServerError();
             }
 

@@ -14,7 +14,6 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using AutoProvisioningRequest = MeshWebCore.WebApi.Models.AutoProvisioningRequest;
 using EndpointAdoptionRequest = MeshWebCore.WebApi.Models.EndpointAdoptionRequest;
-using EndpointAdoptionValidationResult = MeshWebCore.WebApi.Models.EndpointAdoptionValidationResult;
 using EndpointGroup = MeshWebCore.WebApi.Models.EndpointGroup;
 using ManualProvisioningRequest = MeshWebCore.WebApi.Models.ManualProvisioningRequest;
 using ManualUnprovisioningRequest = MeshWebCore.WebApi.Models.ManualUnprovisioningRequest;

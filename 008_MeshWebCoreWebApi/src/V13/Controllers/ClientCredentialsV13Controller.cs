@@ -14,9 +14,13 @@ using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.Helpers;
-using MeshWebCore.WebApi.Models;
+using ClientCredentials = MeshWebCore.WebApi.Models.ClientCredentials;
+using ClientCredentialsAccount = MeshWebCore.WebApi.Models.ClientCredentialsAccount;
+using ClientCredentialsDTO = MeshWebCore.WebApi.Models.ClientCredentialsDTO;
+using NewUser = MeshWebCore.WebApi.Models.NewUser;
 
 using static MeshServersCommon.code.Globals;
+using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.code.SecretPolicy;
 using Microsoft.AspNet.Identity;

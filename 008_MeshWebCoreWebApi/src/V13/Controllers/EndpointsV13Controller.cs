@@ -10,6 +10,8 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
+using ManagementInterfaces = MeshWebCore.WebApi.Models.ManagementInterfaces;
+using EndpointSummary = MeshWebCore.WebApi.V13.Models.EndpointSummary;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
@@ -219,15 +221,15 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // length-checked.
             if (!string.IsNullOrWhiteSpace(computerName) || !string.IsNullOrWhiteSpace(computerNameStartsWith) || !string.IsNullOrWhiteSpace(computerNameContains))
             {
-                if (endpointRepository.IsComputerNameInvalid(computerName: computerName, checkForLength: true))
+                if (endpointRepository.IsComputerNameInvalid(computerName, true))
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.HOSTNAME_PARAMETER_INVALID_400).ToString());
                 }
-                if (endpointRepository.IsComputerNameInvalid(computerName: computerNameStartsWith, checkForLength: false))
+                if (endpointRepository.IsComputerNameInvalid(computerNameStartsWith, false))
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.HOSTNAME_PARAMETER_INVALID_400).ToString());
                 }
-                if (endpointRepository.IsComputerNameInvalid(computerName: computerNameContains, checkForLength: false))
+                if (endpointRepository.IsComputerNameInvalid(computerNameContains, false))
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.HOSTNAME_PARAMETER_INVALID_400).ToString());
                 }

@@ -8,6 +8,7 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models;
+using FirstChunkMetadata = MeshWebCore.WebApi.V13.Models.FirstChunkMetadata;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using System;
 using System.Collections.Generic;

@@ -43,7 +43,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <summary>
         /// Passed only to GetBootStatus. It grants boot recovery access with hasPtAccess false.
         /// </summary>
-        private readonly AccessRights _accessRightsWithBootRecoveryAccess = new(hasPtAccess: false) { HasBootRecoveryAccess = true };
+        private readonly AccessRights _accessRightsWithBootRecoveryAccess = new(false) { HasBootRecoveryAccess = true };
 
         public OneClickRecoveryV13Controller(
             ICallerInfoHelper callerInfoHelper,

@@ -8,6 +8,7 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using AccessToken = MeshWebCore.WebApi.V13.Models.AccessToken;
+using TotpOperationResult = MeshWebCore.WebApi.V13.Models.TotpOperationResult;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Managers;
 using System;

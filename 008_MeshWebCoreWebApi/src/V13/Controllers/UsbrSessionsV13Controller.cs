@@ -12,6 +12,7 @@ using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using IEndpointRepository = MeshWebCore.WebApi.V13.Models.Repositories.IEndpointRepository;
+using SetupType = MeshWebCore.WebApi.V13.Models.SetupType;
 using MeshWebCore.WebApi.V13.PermissionsValidators;
 using System;
 using System.Collections.Generic;

@@ -4,6 +4,7 @@ using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
+using User = MeshServersCommon.UserRoleSystem.Models.User;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
@@ -251,11 +252,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // userGroupId arrives as a string here. A non-numeric value or one outside the int
             // range fails TryParse and returns 404, not 400. Zero and negative numbers are not
             // rejected up front as they are in GetNames.
+            Group userGroup;
             if (int.TryParse(userGroupId, out tempIntParameter))
             {
                 // Uses the static GroupManager, whereas GetNames goes through the injected
                 // groupManagerWrapper, so replacing the wrapper does not change this lookup.
-                Group userGroup = GroupManager.GetGroupById(tempIntParameter);
+                userGroup = GroupManager.GetGroupById(tempIntParameter);
 
                 if (userGroup != null)
                 {
@@ -443,10 +445,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             int tempIntParameter = 0;
+            Group userGroup;
             if (int.TryParse(userGroupId, out tempIntParameter))
             {
                 // Same static GroupManager lookup as in Post, independent of groupManagerWrapper.
-                Group userGroup = GroupManager.GetGroupById(tempIntParameter);
+                userGroup = GroupManager.GetGroupById(tempIntParameter);
 
                 if (userGroup != null)
                 {

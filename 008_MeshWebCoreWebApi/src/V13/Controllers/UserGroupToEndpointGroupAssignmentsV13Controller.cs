@@ -13,6 +13,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshWebCore.WebApi.V13.Models;
+using UserGroupIdentifier = MeshWebCore.WebApi.V13.Models.UserGroupIdentifier;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using System;
 using System.Collections.Generic;

@@ -4,6 +4,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V13.Models;
+using UserGroupIdentifier = MeshWebCore.WebApi.V13.Models.UserGroupIdentifier;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using ITenantsRepository = MeshWebCore.WebApi.V13.Models.Repositories.ITenantsRepository;
 using MeshServersCommon.code;

@@ -579,7 +579,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     ServerCertificateNameComparisonOption = sent802_1XSetup.Data.ServerCertificateNameComparisonOption,
                     ServerCertificateName = sent802_1XSetup.Data.ServerCertificateName?.Trim(),
-                    AuthenticationProtocol = sent802_1XSetup.Data.AuthenticationProtocol,
+                    AuthenticationProtocol = (IEEE8021xSettings._8021_Protocol)sent802_1XSetup.Data.AuthenticationProtocol,
                     PXETimeoutInSeconds = sent802_1XSetup.Data.PXETimeoutInSeconds,
                     AvailableInS0 = sent802_1XSetup.Data.AvailableInS0,
                     ADIntegrationSettings = new IEEE8021xSettings.ADIntegrationOptions(),
@@ -667,7 +667,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     Enabled = (ProfileEnabledState)return802_1XSetup.Data.Enabled,
                     ServerCertificateNameComparisonOption = return802_1XSetup.Data.ServerCertificateNameComparisonOption,
                     ServerCertificateName = return802_1XSetup.Data.ServerCertificateName,
-                    AuthenticationProtocol = return802_1XSetup.Data.AuthenticationProtocol,
+                    AuthenticationProtocol = (IEEE8021x_Settings._8021x_Protocol)return802_1XSetup.Data.AuthenticationProtocol,
                     PXETimeoutInSeconds = return802_1XSetup.Data.PXETimeoutInSeconds,
                     AvailableInS0 = return802_1XSetup.Data.AvailableInS0,
                     ADIntegrationSettings = new ADIntegrationOptions(),

@@ -6,6 +6,8 @@ using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
+using EndpointRepository = MeshWebCore.WebApi.V13.Models.Repositories.EndpointRepository;
+using IEndpointRepository = MeshWebCore.WebApi.V13.Models.Repositories.IEndpointRepository;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
@@ -42,7 +44,7 @@ namespace MeshWebCore.WebApi.V13.PermissionsValidators
         public async Task<EndpointOpStatus> GetAndLogEndpointStatus(CallerUserInfo callerInfo, EndpointIdDTO endpointDTO, AccessRights targetAccessRights)
         {
             // Repositories are built fresh on every call, so nothing is cached between endpoints.
-            IAmtHelper amtHelper = new AmtHelper(new UserManagerWrapper(), new EndpointRepository());
+            IAmtHelper amtHelper = new AmtHelper(new UserManagerWrapper(), new MeshServersCommon.code.DB.Repositories.EndpointRepository());
             IEndpointRepository endpointRepository = new EndpointRepository(new UsbrSessionWebApiRepository(EmaUtils), new UsbrSessionRepository(), amtHelper);
 
             string endpointIdHex = endpointDTO.EndpointId;

@@ -1,7 +1,6 @@
 using MeshInterface;
 using MeshServersCommon.code.DB.Repositories;
 using System;
-using static MeshWebCore.WebApi.V12.Models.Repositories.WebApiSettingsRepository.WebApiSettings;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MeshWebCore.WebApi.Helpers;
+using AmtAlarmClock = MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.AmtAlarmClock;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

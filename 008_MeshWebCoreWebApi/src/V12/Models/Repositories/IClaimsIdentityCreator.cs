@@ -14,6 +14,6 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// </summary>
         Task<ClaimsIdentity> Create(HttpContext context, string userName);
         Task<ClaimsIdentity> Create(HttpContext context, Guid userId);
-        Guid GetUserId(string userName, ServerSettings.AuthType authType);
+        Guid GetUserId(string userName, MeshServersCommon.code.ServerSettings.AuthType authType);
     }
 }

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using TaldaVel.MeshAgent;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.Manageability.AMT.Profiles;

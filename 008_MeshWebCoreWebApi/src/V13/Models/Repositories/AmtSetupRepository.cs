@@ -1,4 +1,5 @@
 using TaldaVel.MeshAgent;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
@@ -121,7 +122,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
           return null;
         }
 
-        record.AmtSetupId = amtSetupId.BytesToHex();
+        record.AmtSetupId = MeshUtils.BytesToHex(amtSetupId);
         String pid = dt.Rows[0]["PID"].ToString();
         // The stored PID has no dash because WriteDbValues strips it, so one is put back after the
         // fourth character: "ABCD1234" becomes "ABCD-1234". Any PID read here must be at least 8

@@ -35,7 +35,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             List<AuditEvent> auditEventList = new List<AuditEvent>();
 
             // A null table is treated as no matching events, and an empty list is returned.
-            using (DataTable auditEventData = await MeshDatabase.ExecuteDataTableSqlAsync(sp: "[dbo].[USP_GetAuditEvents]", commandTimeout: default, sqlParams: sqlParamsList))
+            using (DataTable auditEventData = await MeshDatabase.ExecuteDataTableSqlAsync(storedProcedureName: "[dbo].[USP_GetAuditEvents]", commandTimeout: default, parameters: sqlParamsList))
             {
                 if (auditEventData == null)
                 {

@@ -44,8 +44,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
 
                 string hashedPassword = new MeshPasswordHasher().HashPassword(clientCredentials.client_secret);
-                string scopeString = CC_ScopeDict[clientCredentials.scope];
-                using (var clientCredentialsDBEntry = WebTools.ExecuteDataTableSql(PostClientCredentials, parameterList: new List<SqlParameter>
+                string scopeString = CC_ScopeDict[(CC_ScopeEnum)clientCredentials.scope];
+                using (var clientCredentialsDBEntry = WebTools.ExecuteDataTableSql(PostClientCredentials, parameters: new List<SqlParameter>
                         {
                             new SqlParameter("@userId", clientCredentials.userId),
                             new SqlParameter("@client_id", clientCredentials.client_id),
@@ -94,7 +94,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
             try
             {
-                using (var clientCredentialsDBEntries = WebTools.ExecuteDataTableSql(GetClientCredentialsPerTenant, parameterList: new List<SqlParameter>
+                using (var clientCredentialsDBEntries = WebTools.ExecuteDataTableSql(GetClientCredentialsPerTenant, parameters: new List<SqlParameter>
                          {
                              new SqlParameter("@tenantId", tenantId),
                          }))
@@ -142,7 +142,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
             try
             {
-                using (var clientCredentialsDBEntries = WebTools.ExecuteDataTableSql(GetClientCredentialsPerClient_id, parameterList: new List<SqlParameter>
+                using (var clientCredentialsDBEntries = WebTools.ExecuteDataTableSql(GetClientCredentialsPerClient_id, parameters: new List<SqlParameter>
                 {
                     new SqlParameter("@client_id", client_id),
                 }))
@@ -186,7 +186,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
             try
             {
-                using (var clientCredentialsAccount = WebTools.ExecuteDataTableSql(GetClientCredentialsPerUserId, parameterList: new List<SqlParameter>
+                using (var clientCredentialsAccount = WebTools.ExecuteDataTableSql(GetClientCredentialsPerUserId, parameters: new List<SqlParameter>
                 {
                     new SqlParameter("@userId", userId),
                 }))
@@ -226,7 +226,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         {
             try
             {
-                using (var clientCredentialsDBEntries = WebTools.ExecuteDataTableSql(RemoveUserById, parameterList: new List<SqlParameter>
+                using (var clientCredentialsDBEntries = WebTools.ExecuteDataTableSql(RemoveUserById, parameters: new List<SqlParameter>
                 {
                     new SqlParameter("@UserId", userId),
                 }))
@@ -268,7 +268,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     disabledUntil = clientCredentials.enabled.Value ? DateTime.UtcNow.AddYears(-1) : DateTime.UtcNow.AddYears(200);
                 }
 
-                using (var clientCredentialsDBEntry = WebTools.ExecuteDataTableSql(ModifyClientCredentials, parameterList: new List<SqlParameter>
+                using (var clientCredentialsDBEntry = WebTools.ExecuteDataTableSql(ModifyClientCredentials, parameters: new List<SqlParameter>
                         {
                             new SqlParameter("@client_id", clientId),
                             new SqlParameter("@client_secret", hashedPassword ?? (object)DBNull.Value),
@@ -318,7 +318,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         {
             try
             {
-                using (var clientCredentialsDBEntry = WebTools.ExecuteDataTableSql(GetClientCredentialsPerUserId, parameterList: new List<SqlParameter>
+                using (var clientCredentialsDBEntry = WebTools.ExecuteDataTableSql(GetClientCredentialsPerUserId, parameters: new List<SqlParameter>
                 {
                     new SqlParameter("@userId", userId),
                 }))

@@ -16,6 +16,7 @@ using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.Common;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.EntityData;
+using Mesh = MeshWebCore.WebApi.V13.Models.EntityData.Mesh;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

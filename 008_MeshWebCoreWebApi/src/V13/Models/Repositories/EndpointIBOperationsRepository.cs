@@ -59,7 +59,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // A failed lookup and a lookup that gives no policy or node info both count as
                 // InternalServerError, not NotFound. Through ProcessIBOEndpointRequest, unknown
                 // endpoints were already removed by the permissions filter.
-                if (!WebTools.GetNodeInformation(nodeId, out policy, out info, transportActive: false))
+                if (!WebTools.GetNodeInformation(nodeId, out policy, out info))
                 {
                     endpointsInternalServerError.Add(endpointDto);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure calling WebTools.GetNodeInformation for node " + nodeIdHex + ".");

@@ -23,6 +23,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Caching;
 using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
+using AmtBootCapabilities = MeshWebCore.WebApi.Models.AmtBootCapabilities;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {
@@ -39,7 +40,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// <summary>
         /// These non-admin rights are used by the user and endpoint access checks below.
         /// </summary>
-        private readonly AccessRights _accessRightsBasic = new AccessRights(adminUser: false);
+        private readonly AccessRights _accessRightsBasic = new AccessRights(false);
 
         public EndpointRepository(IUsbrSessionWebApiRepository usbrSessionWebApiRepo, IUsbrSessionRepository usbrSessionRepo, IAmtHelper amtHelper, IEndpointInfoManager endpointInfoManager = null)
         {

@@ -10,7 +10,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// <summary>
         /// profileId is nullable, so one method serves both adding and updating.
         /// </summary>
-        OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId);
+        OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId = null);
         /// <summary>
         /// This delete takes only the profile id; the overload below also limits the delete by
         /// tenant.

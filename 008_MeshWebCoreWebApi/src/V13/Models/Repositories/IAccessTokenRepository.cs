@@ -23,14 +23,14 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// </summary>
         JWToken GetUserTokenByAjaxCookie(string accessTokenHash);
         bool DeleteUserTokenByContext(HttpContext httpContext);
-        bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext);
+        bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext = null);
         bool CreateCSRFTokenByContext(HttpContext httpContext);
         bool CheckValidUserToken(JWToken jwtoken);
         /// <summary>
         /// These are two header sources: Web API request headers and the System.Web header
         /// collection.
         /// </summary>
-        string GetTokenFromHeaderOrCookie(HttpRequestHeaders headers1, NameValueCollection headers2);
+        string GetTokenFromHeaderOrCookie(HttpRequestHeaders headers1, NameValueCollection headers2 = null);
         void SetSecureCookie(bool bUpdate, string token, bool forceSetup = false);
         bool IsValidCSRFToken();
         /// <summary>

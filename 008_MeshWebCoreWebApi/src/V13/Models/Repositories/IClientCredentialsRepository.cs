@@ -11,7 +11,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// <summary>
         /// tenantId is nullable here, unlike the other lookups, which take a required id.
         /// </summary>
-        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId);
+        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId = null);
         ClientCredentialsAccount GetClientCredentialsAccount(Guid client_id);
         /// <summary>
         /// Deletion is keyed by user id, while the single lookup uses client_id.

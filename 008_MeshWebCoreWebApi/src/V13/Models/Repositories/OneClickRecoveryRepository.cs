@@ -266,7 +266,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 return true;
             }
             WebApiLogger.GetNLogger(callerInfo.userId).Error("Cannot find ISO image '" + bootOption + "' in the file system for https boot.");
-            throw new Exceptions.IsoNotFoundOnFileSystemException("ISO image " + bootOption + " does not exist in USBR directory.");
+            throw new IsoNotFoundOnFileSystemException("ISO image " + bootOption + " does not exist in USBR directory.");
         }
 
         private Task<string> GetRecoveryServerUrlWithOtp(CallerUserInfo callerInfo, string otp)

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using System.Management.Automation;
 using System.Text;
 using MeshWebCore.Common;
 using MeshWebCore.WebApi.Models;

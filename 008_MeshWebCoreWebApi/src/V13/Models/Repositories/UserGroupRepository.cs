@@ -1,5 +1,6 @@
 using MeshInterface;
 using MeshServersCommon.code;
+using MeshServersCommon.code.AccessRight.Model;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack;

@@ -7,6 +7,7 @@ using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
+using MeshWebCore.WebApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -69,7 +70,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             var accessRight = _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, binaryEndpointGroupId);
 
             // Check if the caller has any sort of access rights on the endpoint group
-            if (!new AccessRights().HasAnyAccess(accessRight))
+            if (!AccessRights.HasAnyAccess(new AccessRights(), accessRight))
             {
                 return new OperationResult() { Success = false, Result = HttpStatusCode.Forbidden };
             }
@@ -124,7 +125,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             var accessRight = _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, binaryEndpointGroupId);
 
             // Check if the caller has any sort of access rights on the endpoint group
-            if (!new AccessRights().HasAnyAccess(accessRight))
+            if (!AccessRights.HasAnyAccess(new AccessRights(), accessRight))
             {
                 return new OperationResult() { Success = false, Result = HttpStatusCode.Forbidden };
             }

@@ -1,6 +1,7 @@
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models.EntityData;
+using ServerEvent = MeshWebCore.WebApi.V13.Models.EntityData.ServerEvent;
 using Newtonsoft.Json;
 using System;
 
