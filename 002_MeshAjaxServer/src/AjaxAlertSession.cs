@@ -279,7 +279,7 @@ namespace MeshAjaxServer
                             {
                                 string ee = "User " + webname + ", Error: tried MultiTargetHopMessage to some endpoints, not allowed by policy.";
                                 parent.Debug(EventSeverity.Error, ee, null);
-                                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.WebServer, this.user, MeshDatabase.LogEventAction.MultiTargetHopMessageAccessFailedLackOfRight, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.Node);
+                                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, this.user, MeshDatabase.LogEventAction.AccessDenied, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.ENDPOINT);
                             }
 
                             if (targetsAllowed.Count == 0) break;
@@ -296,9 +296,9 @@ namespace MeshAjaxServer
                                 break;
                             }
 
-                            if (_trafficType.LogAction != MeshDatabase.LogEventAction.None)
+                            if (_trafficType.LogAction != MeshDatabase.LogEventAction.NoAction)
                             {
-                                MeshDatabase.LogNodesEvent(targetsAllowedAsByte, string.Empty, MeshDatabase.LogEventSource.WebServer, this.user, _trafficType.LogAction, 0, null, null);
+                                MeshDatabase.LogNodesEvent(targetsAllowedAsByte, string.Empty, MeshDatabase.LogEventSource.AjaxServer, this.user, _trafficType.LogAction, 0, null, null);
                             }
 
                             foreach (string target in targetsAllowed)
@@ -328,7 +328,7 @@ namespace MeshAjaxServer
                             {
                                 string ee = "User:" + webname + ", Error: tried MeshTargetHopMessage to " + policyIdStr + ", not allowed by policy.";
                                 parent.Debug(EventSeverity.Error, ee, null);
-                                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.WebServer, this.user, MeshDatabase.LogEventAction.MeshTargetHopMessageAccessFailedLackOfRight, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.Node);
+                                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, this.user, MeshDatabase.LogEventAction.AccessDenied, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.ENDPOINT);
                                 break;
                             }
 
@@ -352,9 +352,9 @@ namespace MeshAjaxServer
                                 break;
                             }
 
-                            if (_trafficType.LogAction != MeshDatabase.LogEventAction.None)
+                            if (_trafficType.LogAction != MeshDatabase.LogEventAction.NoAction)
                             {
-                                MeshDatabase.LogNodesEvent(new ArrayList(targets), string.Empty, MeshDatabase.LogEventSource.WebServer, this.user, _trafficType.LogAction, 0, null, null);
+                                MeshDatabase.LogNodesEvent(new ArrayList(targets), string.Empty, MeshDatabase.LogEventSource.AjaxServer, this.user, _trafficType.LogAction, 0, null, null);
                             }
 
                             foreach (byte[] target in targets)
@@ -427,11 +427,11 @@ namespace MeshAjaxServer
                             }
                             else if (MeshDatabase.GetNodeInformation(nodeid, out var policy, out var nodeInfo, nodesinfo) && nodeInfo != null && policy != null)
                             {
-                                if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.IDER))
+                                if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.TcpRelay))
                                 {
                                     string ee = "User:" + webname + ", Error: tried getting lead Swarm server for " + MeshUtils.BytesToHex(nodeid) + ", not allowed by policy.";
                                     parent.Debug(EventSeverity.Error, ee, null);
-                                    MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.WebServer, this.user, MeshDatabase.LogEventAction.HopMessageAccessFailedLackOfRight, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.Node);
+                                    MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, this.user, MeshDatabase.LogEventAction.AccessDenied, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.ENDPOINT);
                                     serverid = SWARM_ID_ERROR_OFFSET + 22; // Error: No permission because of a policy.
                                 }
                                 else
@@ -567,8 +567,8 @@ namespace MeshAjaxServer
                             if (hdrLen <= 8) break;
                             switch (relayaction)
                             {
-                                case MeshInterface.TcpRelayOperation.START:
-                                case MeshInterface.TcpRelayOperation.STARTTLS:
+                                case MeshInterface.TcpRelayOperation.CONNECT:
+                                case MeshInterface.TcpRelayOperation.DIRECTCONNECT4:
                                     {
                                         byte[] endpointIdBytes = new byte[32];
                                         Array.Copy(data, off+8,endpointIdBytes, 0, endpointIdBytes.Length);
@@ -589,12 +589,12 @@ namespace MeshAjaxServer
                                         {
                                             string ee = $"User:{webname} Error:Cannot get endpoint data.";
                                             parent.Debug(EventSeverity.Error, ee, null);
-                                            BrowserTerminalWrite_SwarmData_TCPRelay_Error(serverid, relayid, MeshTcpTunnelStream.TcpDisconnectCodes.ConnectFailed);
+                                            BrowserTerminalWrite_SwarmData_TCPRelay_Error(serverid, relayid, MeshTcpTunnelStream.TcpDisconnectCodes.TargetNodeNotFound);
                                             return false;
                                         }
                                         break;
                                     }
-                                case MeshInterface.TcpRelayOperation.CLOSE:
+                                case MeshInterface.TcpRelayOperation.DISCONNECT:
                                     {
                                         dictTunnelEndpoint.Remove(relayid); break;
                                     }
@@ -615,7 +615,7 @@ namespace MeshAjaxServer
                                                     string ee = $"Different realm reported by Endpoint, operation cancelled: {EndpointIdStr}";
                                                     parent.Debug(EventSeverity.Error, ee, null);
                                                     BrowserTerminalWrite_SwarmData_TCPRelay_Error(serverid, relayid, 
-                                                        MeshTcpTunnelStream.TcpDisconnectCodes.UnknownUser);
+                                                        MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                                                     return false;
                                                 }
                                             }
@@ -627,7 +627,7 @@ namespace MeshAjaxServer
                                             string eeError = $"User:{webname} Error: Cannot get endpoint data for this tunnel.";
                                             parent.Debug(EventSeverity.Error, eeError);
                                             BrowserTerminalWrite_SwarmData_TCPRelay_Error(serverid, relayid,
-                                                MeshTcpTunnelStream.TcpDisconnectCodes.ConnectFailed);
+                                                MeshTcpTunnelStream.TcpDisconnectCodes.TargetNodeNotFound);
                                             return false;
                                         }
 
@@ -802,7 +802,7 @@ namespace MeshAjaxServer
             {
                 string ee = $"User {webname} tried {_trafficType.FeatureType} for {endpointData.endpointId} with failure {_trafficChecker.DisconnectCodes}";
                 parent.Debug(EventSeverity.Error, ee, null);
-                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.WebServer, this.user, _trafficType.LogAction, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.Node);
+                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, this.user, _trafficType.LogAction, 0, null, ee, null, user.ToString(), webname, MeshDatabase.LogResourceType.ENDPOINT);
                 BrowserTerminalWrite_SwarmData_TCPRelay_Error(serverId, relayId, _trafficChecker.DisconnectCodes);
                 return false;
             }
@@ -814,7 +814,7 @@ namespace MeshAjaxServer
 
             if (_trafficChecker.DoAuditLogForSuccess)
             {
-                MeshDatabase.LogNodeEvent(MeshUtils.HexToBytes(endpointData.endpointId), null, MeshDatabase.LogEventSource.WebServer, this.user, _trafficType.LogAction, 0, null, null, webname);
+                MeshDatabase.LogNodeEvent(MeshUtils.HexToBytes(endpointData.endpointId), null, MeshDatabase.LogEventSource.AjaxServer, this.user, _trafficType.LogAction, 0, null, null, webname);
             }
 
             return true;

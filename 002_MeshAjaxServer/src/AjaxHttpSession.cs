@@ -232,19 +232,19 @@ namespace MeshAjaxServer
             switch (errorcode)
             {
                 case MeshTcpTunnelStream.TcpDisconnectCodes.Unknown: { str = "Unknown error occured"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.UnableToLocateTarget: { str = "Target node not found or not routable"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.AmbiguousTarget: { str = "Target node not found or not routable"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityError: { str = "TLS security setup failed"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.TargetConnectionError: { str = "Unable to connect to remote target"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.NoLeaderNodeFound: { str = "Target node not found or not routable"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.TargetNodeNotFound: { str = "Target node not found or not routable"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed: { str = "TLS security setup failed"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect: { str = "Unable to connect to remote target"; break; }
                 case MeshTcpTunnelStream.TcpDisconnectCodes.ExceptionError: { str = "Exception error occured"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.LeaderDisconnection: { str = "Leader disconnection"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnection: { str = "Console disconnection"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.BadProtocol: { str = "Bad protocol command"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.AuthenticationFailed: { str = "Authentication Failed"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.AuthenticationRequired: { str = "Authentication Required"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.ForceDisconnected: { str = "Forced disconnection"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.LeaderDisconnect: { str = "Leader disconnection"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect: { str = "Console disconnection"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand: { str = "Bad protocol command"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed: { str = "Authentication Failed"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.AuthRequired: { str = "Authentication Required"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection: { str = "Forced disconnection"; break; }
                 case MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateAgent: { str = "Duplicate agent identified"; break; }
-                case MeshTcpTunnelStream.TcpDisconnectCodes.MaxConnectionReached: { str = "Maximum number of connections reached"; break; }
+                case MeshTcpTunnelStream.TcpDisconnectCodes.MaxSocketsReached: { str = "Maximum number of connections reached"; break; }
                 case MeshTcpTunnelStream.TcpDisconnectCodes.AccessDenied: { str = "Access Denied"; break; }
                 default: { str = ""; break; }
             }
@@ -255,7 +255,7 @@ namespace MeshAjaxServer
             CentralAjaxServer.Server.AddHttpContextTrackingCheck(context, "H2");
 
             String errmsg = "User:" + username + " Error:HTTP 503, Browser Disconnect: " + str + ", URL: " + targeturl?.ToString() + more;
-            CentralAjaxServer.Server.Debug(SoftwareManager.EventSeverity.Alert, errmsg);
+            CentralAjaxServer.Server.Debug(SoftwareManager.EventSeverity.Warning, errmsg);
 
             string outStr = string.Format("HTTP Error 503 - {0} ({1}{2}).", str, targeturl, more);
             byte[] outStrBytes = UTF8Encoding.UTF8.GetBytes(outStr);

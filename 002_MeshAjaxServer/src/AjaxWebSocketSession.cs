@@ -54,7 +54,7 @@ namespace MeshAjaxServer
         {
             this.parent = parent;
             webSocket   = webSocketContext.WebSocket;
-            if (MeshLogger.Tracing) MeshLogger.Trace("Got WebSocket connection using IIS web sockets", SoftwareManager.EventSeverity.Debug);
+            if (MeshLogger.Tracing) MeshLogger.Trace("Got WebSocket connection using IIS web sockets", SoftwareManager.EventSeverity.Console);
             
             bool Success = ProcessWebRequest(context.Request.Url, context.Request.Headers);
             if (Success == false)
@@ -91,7 +91,7 @@ namespace MeshAjaxServer
                 if (alertSession != null)
                 {
                     var timespan = DateTime.Now.Subtract(alertSession.creation);
-                    parent.Debug(SoftwareManager.EventSeverity.Info, "WEBSocket logout: " + alertSession.webname + " (" + ((int)timespan.TotalSeconds).ToString() + " seconds)");
+                    parent.Debug(SoftwareManager.EventSeverity.Information, "WEBSocket logout: " + alertSession.webname + " (" + ((int)timespan.TotalSeconds).ToString() + " seconds)");
                     
                     // Removed from the parent's table before disposal so no other code can look up
                     // a disposed session.
@@ -298,7 +298,7 @@ namespace MeshAjaxServer
             // Close and buffer recycling run after the try block, so they happen on every exit
             // path.
             if (closecode == null) { closecode = "Unknown"; }
-            parent.Debug(SoftwareManager.EventSeverity.Info, "IIS WebSocket Closed: " + closecode);
+            parent.Debug(SoftwareManager.EventSeverity.Information, "IIS WebSocket Closed: " + closecode);
             Close();
             MeshUtils.RecycleMemoryStream(Accumulator);
             MeshUtils.RecycleMemoryStream(Accumulator2);
@@ -407,8 +407,8 @@ namespace MeshAjaxServer
             // The accepted cookie is echoed back to the browser as the first command.
             alertSession.BrowserTerminalWriteCommand(AjaxAlertSession.AlertCommands.AjaxCookie, ajaxCookieBin, 0, ajaxCookieBin.Length);
 
-            if (expire == DateTime.MaxValue) parent.Debug(SoftwareManager.EventSeverity.Info, "WEBSocket login: " + webname + ", never expires."); else parent.Debug(SoftwareManager.EventSeverity.Info, "WEBSocket login: " + webname + ", expires in " + ((int)(expire.Subtract(DateTime.UtcNow).TotalMinutes)).ToString() + " minutes");
-            MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.WebServer, userid, MeshDatabase.LogEventAction.WebLogin, 0, null, null, null, userid.ToString(), webname, MeshDatabase.LogResourceType.AlertLogon);
+            if (expire == DateTime.MaxValue) parent.Debug(SoftwareManager.EventSeverity.Information, "WEBSocket login: " + webname + ", never expires."); else parent.Debug(SoftwareManager.EventSeverity.Information, "WEBSocket login: " + webname + ", expires in " + ((int)(expire.Subtract(DateTime.UtcNow).TotalMinutes)).ToString() + " minutes");
+            MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, userid, MeshDatabase.LogEventAction.Login, 0, null, null, null, userid.ToString(), webname, MeshDatabase.LogResourceType.USER);
             return true;
         }
     }

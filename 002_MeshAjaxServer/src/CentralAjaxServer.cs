@@ -45,7 +45,7 @@ namespace MeshAjaxServer
         System.Timers.Timer timer;                                             // This timer runs every 30 seconds and handles many events.
         private ICertificateOperations certOperation = new CertificateOperations(null, null);
         private IEmaSettings meshSettings = new MeshSettings();
-        private string ajaxCommonName = EmaServerComponentType.CertificateName[EmaServerComponentType.Type.AjaxServerComponent] + Environment.MachineName;
+        private string ajaxCommonName = EmaServerComponentType.CertificateName[EmaServerComponentType.Type.Ajax] + Environment.MachineName;
         public byte[] CRL = null;                                              // Certificate revocation list
         public ulong BytesIn = 0;                                              // Total bytes in
         public ulong BytesOut = 0;                                             // Total bytes out
@@ -118,7 +118,7 @@ namespace MeshAjaxServer
             }
             catch (Exception ex)
             {
-                MeshLogger.Log(MeshLogger.Message.AddHttpContextTrackingCheckFailed, ex.ToString());
+                MeshLogger.Log(MeshLogger.Message.Exception, ex.ToString());
             }
         }
 
@@ -259,7 +259,7 @@ namespace MeshAjaxServer
             CertificateOperations.ValidationStatus mtlsStatus = certOperation.GetCertificateStatusWithCRL(mtlsCertificate, rootCertificate, CRL);
             // A certificate that fails the check is discarded and startup continues with none. The
             // "ajaxcert" command then shows "none".
-            if (mtlsStatus.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.Success)
+            if (mtlsStatus.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError)
             {
                 mtlsCertificate = null;
                 Debug(SoftwareManager.EventSeverity.Error, "Error: " + mtlsStatus.message);
@@ -283,10 +283,10 @@ namespace MeshAjaxServer
             };
             timer.Elapsed += timer_Elapsed;
             timer.Enabled = true;
-            MeshLogger.Log(MeshLogger.Message.NewAjaxServerRunning, DBCore.ServerId, Application.ProductVersion);
+            MeshLogger.Log(MeshLogger.Message.ServerStart, DBCore.ServerId, Application.ProductVersion);
             if (MeshLogger.Tracing)
             {
-                MeshLogger.Trace("Trace:System.Environment.UserInteractive = " + Environment.UserInteractive.ToString(), SoftwareManager.EventSeverity.Debug);
+                MeshLogger.Trace("Trace:System.Environment.UserInteractive = " + Environment.UserInteractive.ToString(), SoftwareManager.EventSeverity.Console);
             }
 
             _doSMitigationServicesPort = new DoSMitigationServices(
@@ -308,7 +308,7 @@ namespace MeshAjaxServer
             // Local command line
             if (stream == null)
             {
-                if (OnDebugMessage != null) { OnDebugMessage(this, SoftwareManager.EventSeverity.Debug, command); }
+                if (OnDebugMessage != null) { OnDebugMessage(this, SoftwareManager.EventSeverity.Console, command); }
                 return;
             }
 
@@ -365,8 +365,8 @@ namespace MeshAjaxServer
                             if (MessageManager != null)
                             {
                                 BinaryWriter writer = MeshUtils.GetBinaryWriter();
-                                writer.Write((int)MeshServerBlastType.Test);
-                                writer.Write((int)MeshServerBlastId.AjaxServer);
+                                writer.Write((int)MeshServerBlastType.TEST);
+                                writer.Write((int)MeshServerBlastId.AJAXSERVER);
                                 MessageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)writer.BaseStream).ToArray());
                                 stream.Console("TESTMESSAGE: Done\r\n");
                             }
@@ -529,7 +529,7 @@ namespace MeshAjaxServer
                         {
                             routed = true;
                             alertSession.BrowserTerminalWriteCommand(AjaxAlertSession.AlertCommands.ServerMessage, msg, 0, msg.Length);
-                            Debug(SoftwareManager.EventSeverity.Info, "Message:Routed bus message to AJAX session: " + label);
+                            Debug(SoftwareManager.EventSeverity.Information, "Message:Routed bus message to AJAX session: " + label);
                         }
                     }
                     else
@@ -541,7 +541,7 @@ namespace MeshAjaxServer
                             {
                                 routed = true;
                                 alertSession.BrowserTerminalWriteCommand(AjaxAlertSession.AlertCommands.ServerMessage, msg, 0, msg.Length);
-                                Debug(SoftwareManager.EventSeverity.Info, "Message:Routed bus message to web socket: " + label);
+                                Debug(SoftwareManager.EventSeverity.Information, "Message:Routed bus message to web socket: " + label);
                             }
                         }
                     }
@@ -568,7 +568,7 @@ namespace MeshAjaxServer
                     // What we have here is a MeshId + XorNodeId (64 bytes) + ClientId (64 bytes).
                     string consoleIdHex = label.Substring(0, 64);
                     string nodeIdHex = label.Substring(64, 64);
-                    if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("MessageManager: {0}", label), SoftwareManager.EventSeverity.Debug); }
+                    if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("MessageManager: {0}", label), SoftwareManager.EventSeverity.Console); }
 
                     // Get the object for this
                     AjaxAlertSession alertSession = (AjaxAlertSession)AlertSessions[consoleIdHex];
@@ -577,7 +577,7 @@ namespace MeshAjaxServer
                         if (alertSession.restrictionCookie == null)
                         {
                             alertSession.ProcessBusMessage(nodeIdHex, message);
-                            Debug(SoftwareManager.EventSeverity.Info, "Message:Routed bus message to AJAX session: " + label);
+                            Debug(SoftwareManager.EventSeverity.Information, "Message:Routed bus message to AJAX session: " + label);
                         }
                     }
                     else
@@ -588,7 +588,7 @@ namespace MeshAjaxServer
                             if (alertSession.restrictionCookie == null)
                             {
                                 alertSession.ProcessBusMessage(nodeIdHex, message);
-                                Debug(SoftwareManager.EventSeverity.Info, "Message:Routed bus message to web socket: " + label);
+                                Debug(SoftwareManager.EventSeverity.Information, "Message:Routed bus message to web socket: " + label);
                             }
                         }
                     }
@@ -659,25 +659,25 @@ namespace MeshAjaxServer
                     }
 
                     // Handle server events
-                    if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("BUS: {0}, {1}", label, type.ToString()), SoftwareManager.EventSeverity.Debug); }
+                    if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("BUS: {0}, {1}", label, type.ToString()), SoftwareManager.EventSeverity.Console); }
                     switch (type)
                     {
-                        case MeshServerBlastType.Test:
+                        case MeshServerBlastType.TEST:
                             {
                                 // A bare 4-byte test blast carries no sender id. Longer ones hold
                                 // a sender id as an int32 at offset 4.
                                 if (message.Length == 4)
                                 {
-                                    Debug(SoftwareManager.EventSeverity.Info, "Message:Received test blast.");
+                                    Debug(SoftwareManager.EventSeverity.Information, "Message:Received test blast.");
                                 }
                                 else
                                 {
                                     MeshServerBlastId blastid = (MeshServerBlastId)BitConverter.ToInt32(message, 4);   // Should be 2 for Ajax Server
-                                    Debug(SoftwareManager.EventSeverity.Info, "Message:Received test blast from: " + blastid.ToString());
+                                    Debug(SoftwareManager.EventSeverity.Information, "Message:Received test blast from: " + blastid.ToString());
                                 }
                                 break;
                             }
-                        case MeshServerBlastType.ServerSettingsBlast:
+                        case MeshServerBlastType.EXTRASETTINGS:
                             {
                                 // Read the size of the blast. 
                                 var settingsLen = BitConverter.ToInt16(message, 8);
@@ -687,7 +687,7 @@ namespace MeshAjaxServer
                                     // one byte of it is required.
                                     if (message.Length < 11) return;
                                     var serverExtraSettings = Encoding.UTF8.GetString(message, 10, message.Length - 10);
-                                    Debug(SoftwareManager.EventSeverity.Info, $"Message:Received server extra settings: {serverExtraSettings}");
+                                    Debug(SoftwareManager.EventSeverity.Information, $"Message:Received server extra settings: {serverExtraSettings}");
 
                                     // This blocks the message-receive thread until the settings
                                     // have reloaded.
@@ -719,7 +719,7 @@ namespace MeshAjaxServer
                         // The site name is fixed here and is not read from settings.
                         string webname = "Default Web Site";
                         SiteManager siteManager = new SiteManager();
-                        Debug(SoftwareManager.EventSeverity.Info, "Message: Restarting the website apppool and ajax server.");
+                        Debug(SoftwareManager.EventSeverity.Information, "Message: Restarting the website apppool and ajax server.");
                         siteManager.RestartSiteAppPool(webname);
                         // The app pool is restarted first. The signal goes out only after that,
                         // and only when the payload deserializes to an int.
@@ -743,8 +743,8 @@ namespace MeshAjaxServer
             var writer = MeshUtils.GetBinaryWriter();
             // The layout is int32 blast type, int16 component id, int16 server id, int16 state,
             // then optional raw data. It differs from the int32 id layout used by "testmessage".
-            writer.Write((int)MeshServerBlastType.ServerStateEvent);
-            writer.Write((short)MeshServerBlastId.AjaxServer);
+            writer.Write((int)MeshServerBlastType.SERVERSTATE);
+            writer.Write((short)MeshServerBlastId.AJAXSERVER);
             writer.Write((short)DBCore.ServerId);
             writer.Write((short)ev);
             if (data != null) { writer.Write(data, 0, data.Length); }
@@ -815,8 +815,8 @@ namespace MeshAjaxServer
             // Exactly one pending BeginGetContext is issued here. GetContextSink re-arms it for
             // each request that follows.
             server.BeginGetContext(GetContextSink, this);
-            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerStart, 0, null, null, null, DBCore.ServerId.ToString(), "AJAX ID", MeshServersCommon.MeshDatabase.LogResourceType.Agent);
-            PostServerEvent(MeshServerState.Starting, null);
+            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.Starting, 0, null, null, null, DBCore.ServerId.ToString(), "AJAX ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID);
+            PostServerEvent(MeshServerState.STARTING, null);
         }
 
         public static System.Security.Cryptography.X509Certificates.X509Certificate2 mtlsCertificate = null;
@@ -826,14 +826,14 @@ namespace MeshAjaxServer
         async private void InitializeMessageManager()
         {
             // Connect to the message manager
-            var messageManagerTlsSettings = new MtlsSettings(EmaServerComponentType.Type.AjaxServerComponent);
+            var messageManagerTlsSettings = new MtlsSettings(EmaServerComponentType.Type.Ajax);
             await messageManagerTlsSettings.GetSettings();
 
             // A missing port entry falls back to 0 for the message-manager DoS service.
-            if (!messageManagerTlsSettings.MessagePorts.TryGetValue(EmaServerComponentType.Type.AjaxServerComponent, out var ajaxServerPort))
+            if (!messageManagerTlsSettings.MessagePorts.TryGetValue(EmaServerComponentType.Type.Ajax, out var ajaxServerPort))
                 ajaxServerPort = 0;
 
-            MessageManager = new MessageManager(EmaServerComponentType.Type.AjaxServerComponent, Mtls_ReceivedMessage, messageManagerTlsSettings.TargetServerComponentsIps, messageManagerTlsSettings.MessagePorts, rootCertificate, mtlsCertificate, CRL, messageManagerTlsSettings.TcpConnRetrySeconds, messageManagerTlsSettings.TcpConnIdleSeconds,  
+            MessageManager = new MessageManager(EmaServerComponentType.Type.Ajax, Mtls_ReceivedMessage, messageManagerTlsSettings.TargetServerComponentsIps, messageManagerTlsSettings.MessagePorts, rootCertificate, mtlsCertificate, CRL, messageManagerTlsSettings.TcpConnRetrySeconds, messageManagerTlsSettings.TcpConnIdleSeconds,  
                 new TcpTlsGen(),
                 new DoSMitigationServices(new TimeProvider(), _emaAuditLogger, SecuritySettings,
                     MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer,
@@ -843,7 +843,7 @@ namespace MeshAjaxServer
             MessageManager.Start();
             // Only a Terminated status right after Start is reported. Later failures are not
             // detected here.
-            if (MessageManager.Status == MessageManager.StatusCodes.Terminated) { Debug(SoftwareManager.EventSeverity.Warning, "Warning:Unable to setup message manager correctly"); }
+            if (MessageManager.Status == MessageManager.StatusCodes.Error) { Debug(SoftwareManager.EventSeverity.Warning, "Warning:Unable to setup message manager correctly"); }
         }
 
 
@@ -853,7 +853,7 @@ namespace MeshAjaxServer
         /// <param name="critical">if set to <c>true</c> [critical].</param>
         public void Stop(bool critical)
         {
-            Debug(critical ? SoftwareManager.EventSeverity.Error : SoftwareManager.EventSeverity.Info, string.Format("Message: Stopping server. Critical = {0}.", critical));
+            Debug(critical ? SoftwareManager.EventSeverity.Error : SoftwareManager.EventSeverity.Information, string.Format("Message: Stopping server. Critical = {0}.", critical));
             _emaAuditLogger.StopBatchLoggingTimer();
 
             // The rate-limiter cleanup timer is stopped to match StartCleanupTimer in the
@@ -864,9 +864,9 @@ namespace MeshAjaxServer
             timer.Elapsed -= timer_Elapsed;
             timer.Dispose();
             timer = null;
-            PostServerEvent(MeshServerState.Stopping, null);
+            PostServerEvent(MeshServerState.STOPPING, null);
             ArrayList clist;
-            if (critical == false) { MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerStop, 0, null, null, null, DBCore.ServerId.ToString(), "AJAX ID", MeshServersCommon.MeshDatabase.LogResourceType.Agent); }
+            if (critical == false) { MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.Stopping, 0, null, null, null, DBCore.ServerId.ToString(), "AJAX ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID); }
             // server is set to null before Close, so a GetContextSink callback that fires during
             // shutdown returns early.
             if (server != null) { HttpListener xserver = server; server = null; xserver.Close(); }
@@ -901,7 +901,7 @@ namespace MeshAjaxServer
             // them.
             MeshServersCommon.DBCore.CloseAllDbConnections();
             Server = null;
-            if (critical) { MeshLogger.Log(MeshLogger.Message.Cleaned_AjaxTerm, null); } else { MeshLogger.Log(MeshLogger.Message.NormalAjaxTerm, null); }
+            if (critical) { MeshLogger.Log(MeshLogger.Message.ServerFault, null); } else { MeshLogger.Log(MeshLogger.Message.ServerStop, null); }
         }
 
         // Called to do many timeout items on each timer tick
@@ -924,7 +924,7 @@ namespace MeshAjaxServer
                     {
                         AlertSessions.Remove(session.consoleidhex);
                         AlertSessionsCookies.Remove(session.ajaxcookie);
-                        Debug(SoftwareManager.EventSeverity.Info, string.Format("Message:Dropping inactive alert user: {0}.", session.ajaxcookie));
+                        Debug(SoftwareManager.EventSeverity.Information, string.Format("Message:Dropping inactive alert user: {0}.", session.ajaxcookie));
                         session.Dispose();
                         changed = true;
                         sessionsListChanged = true;
@@ -949,7 +949,7 @@ namespace MeshAjaxServer
                         string contextCheck = (string)HttpContextTracking[session.context];
                         lock (HttpSessions)
                             HttpSessions.Remove(session);
-                        Debug(SoftwareManager.EventSeverity.Info, string.Format("Message:Dropping inactive HTTP session: {0}, {1}/{2}, {3}, {4}, {5}, {6}", session.username, session.State.ToString(), session.server.CurrentState.ToString(), session.nodeidhex, session.targeturl, contextCheck, usetime));
+                        Debug(SoftwareManager.EventSeverity.Information, string.Format("Message:Dropping inactive HTTP session: {0}, {1}/{2}, {3}, {4}, {5}, {6}", session.username, session.State.ToString(), session.server.CurrentState.ToString(), session.nodeidhex, session.targeturl, contextCheck, usetime));
                         // This sends a 500 on the hung request and removes its tracking entry
                         // before the session is disposed.
                         FailHttpContextTracking(session.context, 500, "HTTP request timeout, " + usetime + " seconds.");
@@ -978,7 +978,7 @@ namespace MeshAjaxServer
                             // The key has to match the "serverid|username" format used when the
                             // session was added.
                             SwarmSessions.Remove(session.serverid + "|" + session.Username);
-                            Debug(SoftwareManager.EventSeverity.Info, string.Format("Message:Dropping inactive swarm server session: {0}.", session.Username));
+                            Debug(SoftwareManager.EventSeverity.Information, string.Format("Message:Dropping inactive swarm server session: {0}.", session.Username));
                             session.Dispose();
                             changed = true;
                         }
@@ -1129,7 +1129,7 @@ namespace MeshAjaxServer
                     if (String.Compare("AllowedDomains", name, true) == 0)
                     {
                         value = line.Substring(i + 1);
-                        Debug(SoftwareManager.EventSeverity.Info, "Message:Allowed domains for AJAX calls: " + value);
+                        Debug(SoftwareManager.EventSeverity.Information, "Message:Allowed domains for AJAX calls: " + value);
                         break;
                     }
                 }
@@ -1227,8 +1227,8 @@ namespace MeshAjaxServer
             if (DebugShowEachHttpCall || MeshLogger.Tracing)
             {
                 string debugMsg = context.Request.HttpMethod + ": " + context.Request.Url.ToString() + ", len=" + context.Request.ContentLength64.ToString();
-                if (MeshLogger.Tracing) { MeshLogger.Trace("HTTP: " + debugMsg, SoftwareManager.EventSeverity.Debug); }
-                if (DebugShowEachHttpCall) { OnDebugMessage?.Invoke(this, SoftwareManager.EventSeverity.Info, debugMsg); }
+                if (MeshLogger.Tracing) { MeshLogger.Trace("HTTP: " + debugMsg, SoftwareManager.EventSeverity.Console); }
+                if (DebugShowEachHttpCall) { OnDebugMessage?.Invoke(this, SoftwareManager.EventSeverity.Information, debugMsg); }
             }
 
             // With the whitelist enabled, non-whitelisted callers get no
@@ -1236,17 +1236,17 @@ namespace MeshAjaxServer
             // allowed.
             if (EnableAllowedDomains == "1")
             {
-                Debug(SoftwareManager.EventSeverity.Info, "Message:New AJAX request incoming from: " + context.Request.UserHostAddress);
+                Debug(SoftwareManager.EventSeverity.Information, "Message:New AJAX request incoming from: " + context.Request.UserHostAddress);
                 // strip the port off Ip Address
                 var referrer = GetIpAddress(context);
 
-                Debug(SoftwareManager.EventSeverity.Info, "Message:Formatted AJAX request address: " + referrer);
+                Debug(SoftwareManager.EventSeverity.Information, "Message:Formatted AJAX request address: " + referrer);
                 bool allowAccess = GetAllowedDomains(referrer);
-                Debug(SoftwareManager.EventSeverity.Info, "Message:" + referrer + " is allowed: " + allowAccess);
+                Debug(SoftwareManager.EventSeverity.Information, "Message:" + referrer + " is allowed: " + allowAccess);
 
                 if (allowAccess)
                 {
-                    Debug(SoftwareManager.EventSeverity.Info, "AJAX access granted to: " + context.Request.Url.Scheme + "://" + referrer + ":" + context.Request.RemoteEndPoint.Port.ToString());
+                    Debug(SoftwareManager.EventSeverity.Information, "AJAX access granted to: " + context.Request.Url.Scheme + "://" + referrer + ":" + context.Request.RemoteEndPoint.Port.ToString());
                     // The origin is built from the request scheme, the resolved client IPv4
                     // address and the client's remote port.
                     context.Response.AppendHeader("Access-Control-Allow-Origin", context.Request.Url.Scheme + "://" + referrer + ":" + context.Request.RemoteEndPoint.Port.ToString());
@@ -1496,7 +1496,7 @@ namespace MeshAjaxServer
                 return;
             }
 
-            Debug(SoftwareManager.EventSeverity.Info, "Web site application settings are successfully synced.");
+            Debug(SoftwareManager.EventSeverity.Information, "Web site application settings are successfully synced.");
         }
 
         private static string SanitizeForLog(string input)

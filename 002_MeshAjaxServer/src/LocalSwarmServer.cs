@@ -133,7 +133,7 @@ namespace MeshAjaxServer
             {
                 Dispose();
                 string exMsg = "Error:Cannot connect SwarmServer";
-                if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.ERROR, exMsg, ex); }
+                if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, exMsg, ex); }
             }
         }
 
@@ -189,7 +189,7 @@ namespace MeshAjaxServer
                     if (len < 4) { Dispose(); return; }
                     // Until the peer answers with TransferAuth, only TransferAuth and
                     // TransferAgentId blocks are accepted; anything else drops the link.
-                    if ((state != State.Connected) && (type != MeshInterface.ProtocolBlocks.TransferAuth) && (type != MeshInterface.ProtocolBlocks.TransferAgentId)) {
+                    if ((state != State.Connected) && (type != MeshInterface.ProtocolBlocks.SERVERAUTH) && (type != MeshInterface.ProtocolBlocks.ERRORCODE)) {
                         Dispose(); return;
                     }
                     LastUse = DateTime.Now;
@@ -215,7 +215,7 @@ namespace MeshAjaxServer
             {
                 string exMsg = "Error:Unable to start SwarmServer";
                 Dispose();
-                if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.ERROR, exMsg, ex); }
+                if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, exMsg, ex); }
             }
         }
 
@@ -223,7 +223,7 @@ namespace MeshAjaxServer
         {
             switch (type)
             {
-                case MeshInterface.ProtocolBlocks.TcpTunnel:
+                case MeshInterface.ProtocolBlocks.TCPRELAY:
                     {
                         // Needs the header plus a 2-byte tunnel id and at least two more bytes.
                         if (len < 8) break;
@@ -237,14 +237,14 @@ namespace MeshAjaxServer
                         if (tunnel != null) { tunnel.ProcessCommand(buffer, 6, len - 6); return; }
                         break;
                     }
-                case MeshInterface.ProtocolBlocks.AgentUpdateRequest:
+                case MeshInterface.ProtocolBlocks.SELFEXE:
                     {
                         if (len < 8) break;
                         if (OnCommand != null) { OnCommand(this, buffer, 0, len); return; }
                         IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(buffer, 4));
                         break;
                     }
-                case MeshInterface.ProtocolBlocks.TransferAuth:
+                case MeshInterface.ProtocolBlocks.SERVERAUTH:
                     {
                         // The TransferAuth reply is what moves the link to Connected and lifts the
                         // read loop's block-type restriction.
@@ -267,7 +267,7 @@ namespace MeshAjaxServer
                 if (stream != null) { await bstream.WriteAsync(((MemoryStream)bw.BaseStream).GetBuffer(), 0, (int)bw.BaseStream.Length).ConfigureAwait(false); await bstream.FlushAsync().ConfigureAwait(false); MeshInterface.MeshUtils.RecycleBinaryWriter(bw); }
             }
             catch (ObjectDisposedException) { }
-            catch (Exception ex) { string exMsg = "Error:Stream write error."; if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.ERROR, exMsg, ex); } }
+            catch (Exception ex) { string exMsg = "Error:Stream write error."; if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, exMsg, ex); } }
         }
 
 
@@ -289,7 +289,7 @@ namespace MeshAjaxServer
                 byte[] usernameBytes = System.Text.UTF8Encoding.UTF8.GetBytes(Username);
                 byte[] copiesBytes = new byte[1]; // No copies on SwarmServers
                 BinaryWriter writer = MeshInterface.MeshUtils.GetBinaryWriter();
-                writer.Write((ushort)IPAddress.HostToNetworkOrder((short)MeshInterface.ProtocolBlocks.TransferAuth));
+                writer.Write((ushort)IPAddress.HostToNetworkOrder((short)MeshInterface.ProtocolBlocks.SERVERAUTH));
                 // Length counts the 4-byte header plus two length bytes plus both payloads, e.g.
                 // user "bob" gives 6+3+1 = 10.
                 writer.Write((ushort)IPAddress.HostToNetworkOrder((short)(6 + usernameBytes.Length + copiesBytes.Length)));
@@ -304,7 +304,7 @@ namespace MeshAjaxServer
                 Start();
             }
             catch (ObjectDisposedException) { Disconnect(); return; }
-            catch (Exception ex) { if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.ERROR, ex.Message, ex); } Disconnect(); }
+            catch (Exception ex) { if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, ex.Message, ex); } Disconnect(); }
         }
 
         X509Certificate LocalCertificateSelection(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
@@ -321,17 +321,16 @@ namespace MeshAjaxServer
         bool RemoteCertificateValidation(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             //Use our own validation
-            if (certificate == null) { if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.ERROR, "The remote TLS server certificate is not available.", null); } return false; } //Ret not verifyed if no certificate
+            if (certificate == null) { if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, "The remote TLS server certificate is not available.", null); } return false; } //Ret not verifyed if no certificate
             // Wrapped because the status check takes an X509Certificate2.
             X509Certificate2 cer = new X509Certificate2(certificate);
 
             MeshServersCommon.CertificateOperations.ValidationStatus certStatus =
                 ((MeshServersCommon.ICertificateOperations)new MeshServersCommon.CertificateOperations(null, null)).GetCertificateStatusWithCRL(cer, CentralAjaxServer.rootCertificate, CentralAjaxServer.Server.CRL);
-            // OK_OLD is accepted as well as OK; any other status rejects the handshake.
-            if ((certStatus.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.OK) &&
-                (certStatus.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.OK_OLD))
+            // Any status other than NoError rejects the handshake.
+            if (certStatus.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError)
             {
-                if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.ERROR, "Error: " + certStatus.message, null); }
+                if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, "Error: " + certStatus.message, null); }
                 return false;
             }
             return true;

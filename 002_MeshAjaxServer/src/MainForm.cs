@@ -117,7 +117,7 @@ namespace MeshAjaxServer
             }
 
             // Debug-severity output is the local console's reply text, it goes only to the console box.
-            if (type == SoftwareManager.EventSeverity.Debug) { consoleTextBox.AppendText(message); }
+            if (type == SoftwareManager.EventSeverity.Console) { consoleTextBox.AppendText(message); }
             else { AddEvent(type, message); }
         }
 
@@ -136,7 +136,7 @@ namespace MeshAjaxServer
             // See if the database connection string is set
             if (DBCore.IsDbSet() == false)
             {
-                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.DatabaseSettingsBroken, "Database connection string not set, unable to run.");
+                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.DbError, "Database connection string not set, unable to run.");
                 DisplayEvent(SoftwareManager.EventSeverity.Error, "Database connection string not set, unable to run.");
                 ServerLaunchThread = null;
                 return;
@@ -189,7 +189,7 @@ namespace MeshAjaxServer
 
             if (centralServer != null)
             {
-                DisplayEvent(SoftwareManager.EventSeverity.Info, String.Format("Server Started, ProcessID={0}, DB Schema=v{1}", Process.GetCurrentProcess().Id, DBCore.SchemaVersion));
+                DisplayEvent(SoftwareManager.EventSeverity.Information, String.Format("Server Started, ProcessID={0}, DB Schema=v{1}", Process.GetCurrentProcess().Id, DBCore.SchemaVersion));
             }
             UpdateTitle();
             UpdateStatusBar();
@@ -370,7 +370,7 @@ namespace MeshAjaxServer
 
         private void testDatabaseToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            if (DBCore.TestDatabaseConnection()) { DisplayEvent(SoftwareManager.EventSeverity.Info, "Database Connected."); }
+            if (DBCore.TestDatabaseConnection()) { DisplayEvent(SoftwareManager.EventSeverity.Information, "Database Connected."); }
             else { DisplayEvent(SoftwareManager.EventSeverity.Warning, "Database Failed."); }
         }
 

@@ -67,11 +67,11 @@ namespace MeshAjaxServer
         /// </summary>
         public static void ExceptionSink(object sender, System.Threading.ThreadExceptionEventArgs args)
         {
-            try { MeshServersCommon.MeshLogger.Log(MeshLogger.Message.UnhandledException, args.Exception.ToString()); } catch (Exception) { }
+            try { MeshServersCommon.MeshLogger.Log(MeshLogger.Message.Exception, args.Exception.ToString()); } catch (Exception) { }
 
             try
             {
-                MeshLogger.Trace(args.Exception.ToString(), SoftwareManager.EventSeverity.Debug);
+                MeshLogger.Trace(args.Exception.ToString(), SoftwareManager.EventSeverity.Console);
             }
             catch (Exception) { }
         }
@@ -82,11 +82,11 @@ namespace MeshAjaxServer
         /// </summary>
         public static void UnhandledExceptionEventSink(object sender, UnhandledExceptionEventArgs args)
         {
-            try { MeshServersCommon.MeshLogger.Log(MeshLogger.Message.UnhandledException, ((Exception)(args.ExceptionObject)).ToString()); } catch (Exception) { }
+            try { MeshServersCommon.MeshLogger.Log(MeshLogger.Message.Exception, ((Exception)(args.ExceptionObject)).ToString()); } catch (Exception) { }
 
             try
             {
-                MeshLogger.Trace(((Exception)(args.ExceptionObject)).ToString(), SoftwareManager.EventSeverity.Debug);
+                MeshLogger.Trace(((Exception)(args.ExceptionObject)).ToString(), SoftwareManager.EventSeverity.Console);
             }
             catch (Exception) { }
         }

@@ -89,8 +89,8 @@ namespace MeshAjaxServer
             if (server.TcpTunnels.ContainsKey(relayid) == false) return;
             tryingconnect = false;
             connected = false;
-            WriteAgentCommand(this.relayid, TcpRelayOperation.Close);
-            if (onConnectionStateChanged != null) onConnectionStateChanged(this, MeshTcpTunnelStream.TcpDisconnectCodes.Success, null);
+            WriteAgentCommand(this.relayid, TcpRelayOperation.DISCONNECT);
+            if (onConnectionStateChanged != null) onConnectionStateChanged(this, MeshTcpTunnelStream.TcpDisconnectCodes.Unknown, null);
             server.TcpTunnels.Remove(relayid);
         }
 
@@ -113,7 +113,7 @@ namespace MeshAjaxServer
         private void WriteAgentCommand(UInt16 relayid, TcpRelayOperation command)
         {
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write((IPAddress.HostToNetworkOrder((short)ChannelTypeNumbers.TCP)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY)));
             writer.Write((IPAddress.HostToNetworkOrder((short)8)));
             writer.Write((IPAddress.HostToNetworkOrder((short)relayid)));
             writer.Write((IPAddress.HostToNetworkOrder((short)command)));
@@ -123,12 +123,12 @@ namespace MeshAjaxServer
         private void WriteAgentData(UInt16 relayid, byte[] buffer, int offset, int len)
         {
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write((IPAddress.HostToNetworkOrder((short)ChannelTypeNumbers.TCP)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY)));
             // The length field is a short. With a 100-byte payload it is 108; a total above 32767
             // does not fit a signed short.
             writer.Write((IPAddress.HostToNetworkOrder((short)(8 + len))));
             writer.Write((IPAddress.HostToNetworkOrder((short)relayid)));
-            writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.Data)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DATA)));
             writer.Write(buffer, offset, len);
             server.Write(writer);
         }
@@ -146,10 +146,10 @@ namespace MeshAjaxServer
             // registered but never connects.
             if (nodeid.Length != 32) return;
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write((IPAddress.HostToNetworkOrder((short)ChannelTypeNumbers.TCP)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY)));
             writer.Write((IPAddress.HostToNetworkOrder((short)43)));
             writer.Write((IPAddress.HostToNetworkOrder((short)relayid)));
-            writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.Connect)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.CONNECT)));
             writer.Write(nodeid, 0, 32);
             writer.Write(flags);
             writer.Write((IPAddress.HostToNetworkOrder((short)port)));
@@ -167,10 +167,10 @@ namespace MeshAjaxServer
             if (nodeid.Length != 32) return;
             if (ep.AddressFamily != AddressFamily.InterNetwork) return;
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write((IPAddress.HostToNetworkOrder((short)ChannelTypeNumbers.TCP)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY)));
             writer.Write((IPAddress.HostToNetworkOrder((short)47)));
             writer.Write((IPAddress.HostToNetworkOrder((short)relayid)));
-            writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.ConnectEx)));
+            writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DIRECTCONNECT4)));
             writer.Write(nodeid, 0, 32);
             writer.Write(ep.Address.GetAddressBytes(), 0, 4);
             writer.Write((IPAddress.HostToNetworkOrder((short)ep.Port)));
@@ -186,21 +186,21 @@ namespace MeshAjaxServer
             TcpRelayOperation command = (TcpRelayOperation)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, offset));
             switch (command)
             {
-                case TcpRelayOperation.SendOK:
+                case TcpRelayOperation.TRYING:
                     this.tryingconnect = true;
                     break;
-                case TcpRelayOperation.Connect:
+                case TcpRelayOperation.CONNECT:
                     // The 32-byte leader is read only when the message is long enough to carry it
                     // (2 + 32 bytes).
                     byte[] connectedLeader = null; if (len >= 34) { connectedLeader = new byte[32]; Array.Copy(buffer, offset + 2, connectedLeader, 0, 32); }
                     this.tryingconnect = true;
                     this.connected = true;
-                    if (onConnectionStateChanged != null) onConnectionStateChanged(this, MeshTcpTunnelStream.TcpDisconnectCodes.Success, connectedLeader);
+                    if (onConnectionStateChanged != null) onConnectionStateChanged(this, MeshTcpTunnelStream.TcpDisconnectCodes.Unknown, connectedLeader);
                     break;
-                case TcpRelayOperation.Close:
-                case TcpRelayOperation.ConnectError:
+                case TcpRelayOperation.DISCONNECT:
+                case TcpRelayOperation.ERROR:
                     byte[] closeLeader = null;
-                    MeshTcpTunnelStream.TcpDisconnectCodes closeError = MeshTcpTunnelStream.TcpDisconnectCodes.Success;
+                    MeshTcpTunnelStream.TcpDisconnectCodes closeError = MeshTcpTunnelStream.TcpDisconnectCodes.Unknown;
                     // The error code and leader are optional; shorter messages report Success with
                     // no leader.
                     if (len >= 4) { closeError = (MeshTcpTunnelStream.TcpDisconnectCodes)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, offset + 2)); }
@@ -212,7 +212,7 @@ namespace MeshAjaxServer
                     server.TcpTunnels.Remove(relayid);
                     if (onConnectionStateChanged != null) onConnectionStateChanged(this, closeError, closeLeader);
                     break;
-                case TcpRelayOperation.Data:
+                case TcpRelayOperation.DATA:
                     // The payload is copied out, so handlers may keep it after the receive buffer
                     // is reused.
                     this.inbytes += (len - 2);
@@ -220,8 +220,8 @@ namespace MeshAjaxServer
                     Array.Copy(buffer, offset + 2, data, 0, len - 2);
                     if (onData != null) { onData(this, data); }
                     break;
-                case TcpRelayOperation.Pause:
-                case TcpRelayOperation.Resume:
+                case TcpRelayOperation.FLOWSET:
+                case TcpRelayOperation.FLOWADD:
                     break;
 
             }

@@ -275,6 +275,7 @@ namespace MeshInterface
         GETUSERDATA = 0x0405, // 1029
 
         SERVERAUTH = 0x0406, // 1030
+        REALMS = 0x0407, // 1031
 
         // Desktop
         GUESTREMOTEDESKTOP = 0x07D1, //2001
@@ -345,6 +346,9 @@ namespace MeshInterface
         TARGETCHANGE = 0x0004,
         BLOCKCHANGE = 0x0008,
         TARGETUPDATE = 0x0010,
+        MicroLmsStates = 0x0020,
+        AgentErrorCode = 0x0040,
+        CiraNetworkState = 0x0080,
     }
 
     public enum MeshMessagingFlags

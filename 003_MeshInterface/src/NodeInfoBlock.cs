@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -23,6 +25,12 @@ namespace MeshInterface
         /// bit 0 TLS enabled, bit 1 TLS only).
         /// </summary>
         private const int MeInfoSizeInBytes = sizeof(uint) + 1 + 1;
+        /// <summary>
+        /// Packed version (4 bytes, big-endian), flags (4 bytes, big-endian), SKU (1 byte),
+        /// provisioning mode (1 byte) and the 16-byte platform UUID.
+        /// </summary>
+        private const int MeDetailsSizeInBytes = sizeof(uint) + sizeof(uint) + 1 + 1 + 16;
+        private const int MacSizeInBytes = 6;
 
         public byte[] NodeID { get; set; }
         public string NodeIdHex { get; set; }
@@ -36,12 +44,21 @@ namespace MeshInterface
         /// Null when the agent reported no Intel ME.
         /// </summary>
         public MeInformationStruct MeInfo { get; set; }
+        /// <summary>
+        /// Free text set by the agent's installer, such as "*TRANSITIVE-" and a node id in hex.
+        /// </summary>
+        public string AgentTag { get; set; }
+        public LocalInterfaceStruct[] LocalInterfaces { get; set; }
 
         private enum NodeBlockSubTypes
         {
             TrustedPolicy = 1,
             ComputerInfo = 2,
-            MeInfo = 3
+            MeInfo = 3,
+            AgentTag = 4,
+            LocalInterface = 5,
+            MeDetails = 6,
+            MeAccount = 7
         }
 
         private NodeInfoBlock(byte[] nodeId, uint serial)
@@ -85,6 +102,7 @@ namespace MeshInterface
 
             int index = ptr;
             ushort subBlockLength;
+            List<LocalInterfaceStruct> localInterfaces = new List<LocalInterfaceStruct>();
             for (; index < signedBlob.Length; index += subBlockLength)
             {
                 if (index + GeneralHeaderSizeInBytes > signedBlob.Length) return null;
@@ -125,10 +143,67 @@ namespace MeshInterface
                             };
                             break;
                         }
+                    case NodeBlockSubTypes.AgentTag:
+                        {
+                            nodeInfoBlock.AgentTag = Encoding.UTF8.GetString(payload);
+                            break;
+                        }
+                    case NodeBlockSubTypes.LocalInterface:
+                        {
+                            // A 6-byte MAC, then a 4-byte IPv4 or a 16-byte IPv6 address.
+                            int addressLength = payloadLength - MacSizeInBytes;
+                            if (addressLength != 4 && addressLength != 16) break;
+                            byte[] mac = new byte[MacSizeInBytes];
+                            byte[] address = new byte[addressLength];
+                            Array.Copy(payload, 0, mac, 0, MacSizeInBytes);
+                            Array.Copy(payload, MacSizeInBytes, address, 0, addressLength);
+                            localInterfaces.Add(new LocalInterfaceStruct { Mac = mac, Address = new IPAddress(address) });
+                            break;
+                        }
+                    case NodeBlockSubTypes.MeDetails:
+                        {
+                            if (payloadLength != MeDetailsSizeInBytes) break;
+                            if (nodeInfoBlock.MeInfo == null) nodeInfoBlock.MeInfo = new MeInformationStruct();
+                            nodeInfoBlock.MeInfo.Version = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(payload, 0));
+                            nodeInfoBlock.MeInfo.Flags = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(payload, 4));
+                            nodeInfoBlock.MeInfo.Sku = (HwSku)payload[8];
+                            nodeInfoBlock.MeInfo.ProvisioningMode = (IntelAmtProvisioningMode)payload[9];
+                            byte[] uuid = new byte[16];
+                            Array.Copy(payload, 10, uuid, 0, 16);
+                            nodeInfoBlock.MeInfo.Uuid = uuid;
+                            break;
+                        }
+                    case NodeBlockSubTypes.MeAccount:
+                        {
+                            // A 1-byte length and the UTF-8 user name, then the same for the password.
+                            if (payloadLength < 1 || payloadLength < 2 + payload[0] || payloadLength != 2 + payload[0] + payload[1 + payload[0]]) break;
+                            if (nodeInfoBlock.MeInfo == null) nodeInfoBlock.MeInfo = new MeInformationStruct();
+                            nodeInfoBlock.MeInfo.GuestUser = Encoding.UTF8.GetString(payload, 1, payload[0]);
+                            nodeInfoBlock.MeInfo.GuestPassword = Encoding.UTF8.GetString(payload, 2 + payload[0], payload[1 + payload[0]]);
+                            break;
+                        }
                 }
             }
 
+            nodeInfoBlock.LocalInterfaces = localInterfaces.ToArray();
             return index == signedBlob.Length ? nodeInfoBlock : null;
+        }
+
+        /// <summary>
+        /// False only for firmware 6.0 through 11.7 with a build number below 3000; true when the
+        /// agent reported no Intel ME.
+        /// </summary>
+        public bool IsIntelFwValid()
+        {
+            return MeInfo == null || MeInfo.Version < 0x00060000 || MeInfo.Version > 0x000B07FF || MeInfo.FwBuildNumber >= 3000;
+        }
+
+        /// <summary>
+        /// The version with the build number, such as "v11.8.50.3425".
+        /// </summary>
+        public string GetFullAmtVersion()
+        {
+            return MeInfo == null ? string.Empty : MeInfo.VersionString + "." + MeInfo.FwBuildNumber;
         }
     }
 }

@@ -138,7 +138,7 @@ namespace MeshManageabilityServer
 
             setupTimer = new Timer(setupTimer_Elapsed, null, SetupTimerPeriodInMilliseconds, SetupTimerPeriodInMilliseconds);
 
-            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.ManageabilityServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerStart, 0, null, null, null, DBCore.ServerId.ToString(), "MANAGEABILITY ID", MeshServersCommon.MeshDatabase.LogResourceType.MeshServer);
+            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.ManageabilityServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.Starting, 0, null, null, null, DBCore.ServerId.ToString(), "MANAGEABILITY ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID);
             MeshLogger.Log(MeshLogger.Message.ServerStart, "Manageability Server started.");
         }
 
@@ -460,7 +460,7 @@ namespace MeshManageabilityServer
             redirectionSessionManager = null;
             if (MessageManager != null) { MessageManager.Stop(); MessageManager = null; }
             emaAuditLogger.StopBatchLoggingTimer();
-            if (!critical) { MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.ManageabilityServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerStop, 0, null, null, null, DBCore.ServerId.ToString(), "MANAGEABILITY ID", MeshServersCommon.MeshDatabase.LogResourceType.MeshServer); }
+            if (!critical) { MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.ManageabilityServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.Stopping, 0, null, null, null, DBCore.ServerId.ToString(), "MANAGEABILITY ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID); }
             DBCore.CloseAllDbConnections();
             if (DBCore.LogDbTraceCounterIsTracing) { DBCore.LogDbTraceCounterSave("ManageabilityServer", true); }
             if (SoftwareManager.Manager != null) { SoftwareManager.Manager.OnConsoleCommand -= new OnConsoleCommandhandler(manager_OnConsoleCommand); }

@@ -20,7 +20,7 @@ using MeshInterface;
 namespace MeshManageabilityServer
 {
     /// <summary>
-    /// Client side of one TLS session to a relay server, identified by serverid. It sends a MEINFO
+    /// Client side of one TLS session to a relay server, identified by serverid. It sends a USERAUTH
     /// introduction, splits the incoming stream into length-prefixed blocks, and raises events for
     /// relayed replies from managed nodes.
     /// </summary>
@@ -258,10 +258,10 @@ namespace MeshManageabilityServer
                     // If we don't recognise the command and we are not connected yet, close the connection.
                     if (
                         (state != State.Connected) &&
-                        (btyp != ProtocolBlocks.MEINFO) &&
-                        (btyp != ProtocolBlocks.GETHASH))
+                        (btyp != ProtocolBlocks.USERAUTH) &&
+                        (btyp != ProtocolBlocks.SMALLERROR))
                     {
-                        // Before MEINFO arrives, only MEINFO and GETHASH blocks are accepted.
+                        // Before USERAUTH arrives, only USERAUTH and SMALLERROR blocks are accepted.
                         // Anything else ends the session.
                         Dispose(); return;
                     }
@@ -289,7 +289,7 @@ namespace MeshManageabilityServer
                     bufferptr -= ptr;
                 }
             }
-            catch (Exception ex) { MeshLogger.Log(MeshLogger.Message.AdminAlert, ex.ToString(), "", "", 1, null); }
+            catch (Exception ex) { MeshLogger.Log(MeshLogger.Message.Warning, ex.ToString(), "", "", 1, null); }
 
             // Reads only into the free space after the tail. Because blocks as large as the buffer
             // are rejected, a partial block always leaves room to complete it.
@@ -305,15 +305,15 @@ namespace MeshManageabilityServer
         {
             switch (type)
             {
-                case ProtocolBlocks.MEINFO:
+                case ProtocolBlocks.USERAUTH:
                     if (state != State.Connected)
                     {
-                        // Receiving MEINFO is what marks the session as Connected. Only the first
+                        // Receiving USERAUTH is what marks the session as Connected. Only the first
                         // one raises the state event.
                         state = State.Connected; if (OnConnectionStateChanged != null) OnConnectionStateChanged(this);
                     }
                     return;
-                case ProtocolBlocks.TARGETPORTTLSDATA:
+                case ProtocolBlocks.TCPRELAY:
                     {
                         // Needs the 4-byte header, a 2-byte port, and at least 2 bytes of payload.
                         if (len < 8) return;
@@ -328,7 +328,7 @@ namespace MeshManageabilityServer
                         s.ProcessCommand(buffer, offset + 6, len - 6);
                         return;
                     }
-                case ProtocolBlocks.GETHASH:
+                case ProtocolBlocks.SMALLERROR:
                     {
                         if (len < 8) return;
                         if (OnCommand != null) { OnCommand(this, buffer, offset, len); return; } // if using API
@@ -400,7 +400,7 @@ namespace MeshManageabilityServer
                 // Process known blocks
                 switch ((ProtocolBlocks)typ)
                 {
-                    case ProtocolBlocks.POWERMESSAGE:
+                    case ProtocolBlocks.GETSTATE:
                         {
                             int action = IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(message, ptr + 4));
                             int flag = 0;
@@ -409,12 +409,12 @@ namespace MeshManageabilityServer
                             if (len >= 12) { flag = IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(message, ptr + 8)); }
                             switch (action)
                             {
-                                case (int)POWERMESSAGEAction.MEUNPROVISION: // Unprovision response
+                                case (int)PbGetStateCommands.AMT_UNPROVISION: // Unprovision response
                                     {
                                         if (OnIntelMeAdminAccount != null) OnIntelMeAdminAccount(this, source, "", "", flag);
                                         break;
                                     }
-                                case (int)POWERMESSAGEAction.SENDMEADMINACCOUNT: // Received ME admin account
+                                case (int)PbGetStateCommands.AMT_LOCALSYSTEMACCOUNT: // Received ME admin account
                                     {
                                         // The account reply holds a 32-byte, zero-padded UTF-8
                                         // user name at offset 12.
@@ -471,10 +471,10 @@ namespace MeshManageabilityServer
         public void SendMeAdminAccountRequestMessage(byte[] node)
         {
             MemoryStream ms = MeshUtils.GetMemoryStream();
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.POWERMESSAGE)), 0, 2); // Block type
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GETSTATE)), 0, 2); // Block type
             // 8 = 4-byte header + 4-byte action.
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)8)), 0, 2); // Block length
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)POWERMESSAGEAction.SENDMEADMINACCOUNT)), 0, 4); // Action 14
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)PbGetStateCommands.AMT_LOCALSYSTEMACCOUNT)), 0, 4); // Action 14
             SendHopMessage(node, 0, ms.GetBuffer(), 0, (int)ms.Length);
             MeshUtils.RecycleMemoryStream(ms);
         }
@@ -482,10 +482,10 @@ namespace MeshManageabilityServer
         public void SendMeUnprovisionRequestMessage(byte[] node, int mode)
         {
             MemoryStream ms = MeshUtils.GetMemoryStream();
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.POWERMESSAGE)), 0, 2); // Block type
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GETSTATE)), 0, 2); // Block type
             // 12 = header + action + mode.
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)12)), 0, 2); // Block length
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)POWERMESSAGEAction.MEUNPROVISION)), 0, 4); // Action 13
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)PbGetStateCommands.AMT_UNPROVISION)), 0, 4); // Action 13
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)mode)), 0, 4); // Mode (0 = Soft, 1 = Hard, 2 = Soft Preserve)
             SendHopMessage(node, 0, ms.GetBuffer(), 0, (int)ms.Length);
             MeshUtils.RecycleMemoryStream(ms);
@@ -509,7 +509,7 @@ namespace MeshManageabilityServer
         }
 
         /// <summary>
-        /// Wraps a block in MANUALHOPCOMMAND for the relay to forward to a node: header, 32-byte
+        /// Wraps a block in NODERELAY for the relay to forward to a node: header, 32-byte
         /// node id, 2-byte port, then the payload. For example, an 8-byte power block gives a
         /// length of 4 + 32 + 2 + 8 = 46.
         /// </summary>
@@ -520,7 +520,7 @@ namespace MeshManageabilityServer
             // because the pooled buffer can be longer than the data.
             if ((message == null) || (message.Length < 4)) throw new Exception("Invalid message");
             MemoryStream ms = MeshUtils.GetMemoryStream();
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.MANUALHOPCOMMAND)), 0, 2);
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.NODERELAY)), 0, 2);
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(4 + 32 + 2 + len))), 0, 2); // Block length
             ms.Write(node, 0, node.Length);
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)port)), 0, 2);
@@ -622,7 +622,7 @@ namespace MeshManageabilityServer
                 byte[] usernameutf8 = UTF8Encoding.UTF8.GetBytes(Username);
                 byte[] cookie = new byte[1];
                 BinaryWriter writer = MeshUtils.GetBinaryWriter();
-                writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.MEINFO));
+                writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.USERAUTH));
                 // Length = 4 header + 1 name-length byte + name + 1 cookie-length byte + cookie.
                 // For example, a 5-byte name gives 6 + 5 + 1 = 12. The name must stay under 256
                 // bytes because its length is sent as one byte.
@@ -662,13 +662,13 @@ namespace MeshManageabilityServer
         /// </summary>
         private bool RemoteCertificateValidation(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            if (certificate == null) { MeshLogger.Log(MeshLogger.Message.AdminAlert, "The remote TLS server certificate is not avaiable.", "", "", 1, null); return false; }
+            if (certificate == null) { MeshLogger.Log(MeshLogger.Message.Warning, "The remote TLS server certificate is not avaiable.", "", "", 1, null); return false; }
             X509Certificate2 cert = new X509Certificate2(certificate);
             CertificateOperations.ValidationStatus status = ((ICertificateOperations)new CertificateOperations((IEmaSettings)null, (IMeshDatabaseWrapper)null)).GetCertificateStatusWithCRL(cert, CentralManageabilityServer.rootCertificate, CentralManageabilityServer.CRL);
-            // Both OK and NOT_NEEDED are treated as success.
-            if ((status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.OK) && (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NOT_NEEDED))
+            // Both NoError and NoCRL (issued by the root, no CRL to check against) are treated as success.
+            if ((status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError) && (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL))
             {
-                MeshLogger.Log(MeshLogger.Message.AdminAlert, "Error: " + status.message, "", "", 1, null);
+                MeshLogger.Log(MeshLogger.Message.Warning, "Error: " + status.message, "", "", 1, null);
                 return false;
             }
             return true;

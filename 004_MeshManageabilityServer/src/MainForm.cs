@@ -174,7 +174,7 @@ namespace MeshManageabilityServer
             if (DBCore.IsDbSet() == false)
             {
                 DisplayEvent(0, MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Database connection string not set, unable to run.");
-                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.DatabaseSettingsBroken, "Database connection string not set, unable to run.");
+                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.DbError, "Database connection string not set, unable to run.");
                 return;
             }
 
@@ -198,7 +198,7 @@ namespace MeshManageabilityServer
             // being polled, so the server is not started.
             if (ServerLaunchThread == null)
             {
-                DisplayEvent(0, SoftwareManager.EventSeverity.Normal, "Stopping attempts.");
+                DisplayEvent(0, SoftwareManager.EventSeverity.Information, "Stopping attempts.");
                 ServerLaunchThread = null;
                 return;
             }
@@ -257,7 +257,7 @@ namespace MeshManageabilityServer
                 UpdateTitle();
                 UpdateStatusBar();
                 UpdateTasks();
-                DisplayEvent(0, SoftwareManager.EventSeverity.Normal, String.Format("Server Started, ProcessID={0}, DB Schema=v{1}", Process.GetCurrentProcess().Id, MeshServersCommon.DBCore.SchemaVersion));
+                DisplayEvent(0, SoftwareManager.EventSeverity.Information, String.Format("Server Started, ProcessID={0}, DB Schema=v{1}", Process.GetCurrentProcess().Id, MeshServersCommon.DBCore.SchemaVersion));
             }
         }
 
@@ -371,7 +371,7 @@ namespace MeshManageabilityServer
         private void testMessageBlastToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (this.centralServer == null) return;
-            DisplayEvent(0, MeshServersCommon.SoftwareManager.EventSeverity.Normal, "Sending test blast...");
+            DisplayEvent(0, MeshServersCommon.SoftwareManager.EventSeverity.Information, "Sending test blast...");
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
             // The payload is two little-endian int32 values, 8 then 3, for 8 bytes in total.
             writer.Write((int)0x08);
@@ -476,7 +476,7 @@ namespace MeshManageabilityServer
         private void testDatabaseToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (DBCore.TestDatabaseConnection() == true) {
-                DisplayEvent(0, MeshServersCommon.SoftwareManager.EventSeverity.Normal, String.Format("Database Connected."));
+                DisplayEvent(0, MeshServersCommon.SoftwareManager.EventSeverity.Information, String.Format("Database Connected."));
             } else {
                 DisplayEvent(0, MeshServersCommon.SoftwareManager.EventSeverity.Warning, String.Format("Database Failed."));
             }
@@ -654,7 +654,7 @@ namespace MeshManageabilityServer
             using (StopRemoteConfigForm f = new StopRemoteConfigForm()) {
                 if (f.ShowDialog(this) == DialogResult.OK) {
                     // Only the first 8 hex characters of the node id are logged.
-                    CentralManageabilityServer.Debug(0, MeshServersCommon.SoftwareManager.EventSeverity.Normal, "Sending Agent Stop Remote Configuration Message to: " + MeshUtils.BytesToHex(f.nodeid).Substring(0, 8), null);
+                    CentralManageabilityServer.Debug(0, MeshServersCommon.SoftwareManager.EventSeverity.Information, "Sending Agent Stop Remote Configuration Message to: " + MeshUtils.BytesToHex(f.nodeid).Substring(0, 8), null);
                     this.centralServer.SendIntelAmtStopRemoteConfiguration(f.nodeid);
                 }
             }

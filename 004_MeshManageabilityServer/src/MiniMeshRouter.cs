@@ -329,10 +329,10 @@ namespace MeshManageabilityServer
             var cert = new X509Certificate2(certificate);
 
             var validationResult = ((ICertificateOperations)new CertificateOperations(null, null)).GetCertificateStatusWithCRL(cert, CentralManageabilityServer.rootCertificate, CentralManageabilityServer.CRL);
-            // Both OK and GOOD count as acceptable; any other status, including revocation found
+            // Both NoError and NoCRL (no CRL to check against) count as acceptable; any other status, including revocation found
             // through the CRL, rejects the handshake.
-            if (validationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.OK
-                && validationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.GOOD)
+            if (validationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError
+                && validationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL)
             {
                 // Invalid certificate
                 Debug("#Error: " + validationResult.message);

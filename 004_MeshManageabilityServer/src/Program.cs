@@ -47,14 +47,14 @@ namespace MeshManageabilityServer
         {
             // Each log call is wrapped separately so a failing logger can neither raise a new
             // exception in the handler nor stop the second log.
-            try { MeshLogger.Log(MeshLogger.Message.ApplicationErrorCode, args.Exception.ToString()); } catch (Exception) { }
-            try { MeshLogger.Trace(args.Exception.ToString(), SoftwareManager.EventSeverity.SERIOUS); } catch (Exception) { }
+            try { MeshLogger.Log(MeshLogger.Message.Exception, args.Exception.ToString()); } catch (Exception) { }
+            try { MeshLogger.Trace(args.Exception.ToString(), SoftwareManager.EventSeverity.Error); } catch (Exception) { }
         }
 
         public static void UnhandledExceptionEventSink(Object sender, UnhandledExceptionEventArgs args)
         {
-            try { MeshLogger.Log(MeshLogger.Message.ApplicationErrorCode, args.ExceptionObject.ToString()); } catch (Exception) { }
-            try { MeshLogger.Trace(args.ExceptionObject.ToString(), SoftwareManager.EventSeverity.SERIOUS); } catch (Exception) { }
+            try { MeshLogger.Log(MeshLogger.Message.Exception, args.ExceptionObject.ToString()); } catch (Exception) { }
+            try { MeshLogger.Trace(args.ExceptionObject.ToString(), SoftwareManager.EventSeverity.Error); } catch (Exception) { }
         }
     }
 }

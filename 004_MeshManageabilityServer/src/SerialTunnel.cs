@@ -93,21 +93,21 @@ namespace MeshManageabilityServer
         // Close this tunnel
         public void Close()
         {
-            // A tunnel already removed, by Close or by an agent CLOSE, returns here, so a second
-            // Close sends no duplicate CLOSE and raises no event.
+            // A tunnel already removed, by Close or by an agent DISCONNECT, returns here, so a second
+            // Close sends no duplicate DISCONNECT and raises no event.
             if (!server.TcpTunnels.ContainsKey(relayid)) return;
             tryingconnect = false;
             connected = false;
-            // CLOSE is sent to the agent before the local entry is removed, and handlers run while
+            // DISCONNECT is sent to the agent before the local entry is removed, and handlers run while
             // the tunnel is still registered.
-            WriteAgentCommand(relayid, TcpRelayOperation.CLOSE);
-            if (onConnectionStateChanged != null) { onConnectionStateChanged(this, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.None); }
+            WriteAgentCommand(relayid, TcpRelayOperation.DISCONNECT);
+            if (onConnectionStateChanged != null) { onConnectionStateChanged(this, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown); }
             server.TcpTunnels.Remove(relayid);
         }
 
         public bool Send(byte[] buffer, int offset, int len)
         {
-            // Data is dropped until the agent has replied ACCEPT; callers must check the return
+            // Data is dropped until the agent has replied CONNECT; callers must check the return
             // value.
             if (connected == false) return false;
             WriteAgentData(relayid, buffer, offset, len);
@@ -122,7 +122,7 @@ namespace MeshManageabilityServer
         private void WriteAgentCommand(ushort relayid, TcpRelayOperation command)
         {
             System.IO.BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write(IPAddress.HostToNetworkOrder((short)MeshCoreCommunication.CoreCommunicationCommands.APPCOM_COMMAND_TCPRELAY));
+            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY));
             writer.Write(IPAddress.HostToNetworkOrder((short)(8)));
             writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
             writer.Write(IPAddress.HostToNetworkOrder((short)command));
@@ -133,7 +133,7 @@ namespace MeshManageabilityServer
         private void WriteAgentData(ushort relayid, byte[] buffer, int offset, int len)
         {
             System.IO.BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write(IPAddress.HostToNetworkOrder((short)MeshCoreCommunication.CoreCommunicationCommands.APPCOM_COMMAND_TCPRELAY));
+            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY));
             // The length field is 16 bits, so len above 65527 overflows the cast and the frame
             // header is wrong.
             writer.Write(IPAddress.HostToNetworkOrder((short)(8 + len)));
@@ -153,7 +153,7 @@ namespace MeshManageabilityServer
             // with no CONNECT sent.
             if (nodeid.Length != 32) { return; }
             System.IO.BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write(IPAddress.HostToNetworkOrder((short)MeshCoreCommunication.CoreCommunicationCommands.APPCOM_COMMAND_TCPRELAY));
+            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY));
             // 35 bytes of payload: 32-byte node id, 1 flag byte, 2-byte port. Total 43.
             writer.Write(IPAddress.HostToNetworkOrder((short)(8 + 35)));
             writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
@@ -173,12 +173,12 @@ namespace MeshManageabilityServer
             // IPv6 returns silently.
             if ((nodeid.Length != 32) || (ep.AddressFamily != AddressFamily.InterNetwork)) { return; }
             System.IO.BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write(IPAddress.HostToNetworkOrder((short)MeshCoreCommunication.CoreCommunicationCommands.APPCOM_COMMAND_TCPRELAY));
+            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY));
             // 47 bytes: header 8, node id 32, flags 1, IPv4 address 4, port 2. The port comes
             // before flags here, unlike CONNECT.
             writer.Write(IPAddress.HostToNetworkOrder((short)(8 + 35 + 4)));
             writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
-            writer.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DIRECT));
+            writer.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DIRECTCONNECT4));
             writer.Write(nodeid, 0, 32);
             writer.Write(ep.Address.GetAddressBytes(), 0, 4);
             writer.Write(IPAddress.HostToNetworkOrder((short)ep.Port));
@@ -196,19 +196,19 @@ namespace MeshManageabilityServer
             MeshInterface.TcpRelayOperation command = (MeshInterface.TcpRelayOperation)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, offset));
             switch (command)
             {
-                case TcpRelayOperation.PENDING:
+                case TcpRelayOperation.TRYING:
                     tryingconnect = true;
                     break;
-                case TcpRelayOperation.ACCEPT:
+                case TcpRelayOperation.CONNECT:
                     tryingconnect = true;
                     connected = true;
-                    if (onConnectionStateChanged != null) { onConnectionStateChanged(this, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.None); }
+                    if (onConnectionStateChanged != null) { onConnectionStateChanged(this, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown); }
                     break;
-                case TcpRelayOperation.CLOSE:
-                case TcpRelayOperation.ACCESS_DENIED:
-                    MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes errorCode = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.None;
+                case TcpRelayOperation.DISCONNECT:
+                case TcpRelayOperation.DISCONNECTBYREJECT:
+                    MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes errorCode = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown;
                     // An error code is read only when exactly 2 payload bytes follow the
-                    // operation; any other length reports None.
+                    // operation; any other length reports Unknown.
                     if (len == 4) { errorCode = (MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, (offset + 2))); }
                     tryingconnect = false;
                     connected = false;

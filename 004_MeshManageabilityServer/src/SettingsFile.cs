@@ -29,13 +29,13 @@ namespace MeshManageabilityServer
 
             var statusWithCRL = CentralManageabilityServer.certOperation.GetCertificateStatusWithCRL(CentralManageabilityServer.mtlsCertificate, CentralManageabilityServer.rootCertificate, CentralManageabilityServer.CRL);
 
-            if (statusWithCRL.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.CertificateGood)
+            if (statusWithCRL.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError)
             {
                 // A certificate that fails the CRL check is cleared rather than used; only the log
                 // records the failure.
                 CentralManageabilityServer.mtlsCertificate = null;
                 // log error
-                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.GeneralError, "Error: " + statusWithCRL.message);
+                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.Exception, "Error: " + statusWithCRL.message);
             }
 
             return settingsStruct;

@@ -121,8 +121,8 @@ namespace EmaRecoveryServer.code
                             // Test blast layout is two 32-bit ints, type then sender id, which is
                             // the 8-byte form MessageManager_ReceivedMessage checks for.
                             var blastMessage = MeshUtils.GetBinaryWriter();
-                            blastMessage.Write((int)EmaBlastMessageType.Swarm);
-                            blastMessage.Write((int)MeshServerBlastId.RecoveryServer);
+                            blastMessage.Write((int)MeshServerBlastType.TEST);
+                            blastMessage.Write((int)MeshServerBlastId.RECOVERYSERVER);
                             _messageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)blastMessage.BaseStream).ToArray());
                             stream.Console("TESTMESSAGE: Done\r\n");
                         }
@@ -166,7 +166,7 @@ namespace EmaRecoveryServer.code
             _processTaskCancellationToken = TokenSource.Token;
             _processTask = new Task(Process, _processTaskCancellationToken); _processTask.Start();
 
-            _emaLogger.Log(MeshLogger.Message.ServerStarting, "Recovery Server starting.");
+            _emaLogger.Log(MeshLogger.Message.ServerStart, "Recovery Server starting.");
             StartHttpListener(); 
         }
 
@@ -208,8 +208,8 @@ namespace EmaRecoveryServer.code
             DebugMessage?.Invoke(this, type, msg);
             // Each message goes to four places: remote console sessions, the DebugMessage
             // subscriber, the trace log and the log file.
-            _emaLogger.Trace(msg, type, string.Empty, string.Empty, ex, StackTraceFrame.Caller);
-            _emaLogger.LogToFile(msg, type, ex, StackTraceFrame.Caller);
+            _emaLogger.Trace(msg, type, string.Empty, string.Empty, ex, StackTraceFrame.Index1);
+            _emaLogger.LogToFile(msg, type, ex, StackTraceFrame.Index1);
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace EmaRecoveryServer.code
 
             // Missing port entry falls back to resource id 0, which is used only to tag DoS
             // mitigation audit records.
-            if (!_mtlsSettings.MessagePorts.TryGetValue(EmaServerComponentType.Type.RecoveryServer, out var resourceId))
+            if (!_mtlsSettings.MessagePorts.TryGetValue(EmaServerComponentType.Type.Recovery, out var resourceId))
             {
                 resourceId = 0; // there is only one RecoveryServer TargetServerComponents
             }
@@ -300,7 +300,7 @@ namespace EmaRecoveryServer.code
 
                 // Incoming messages are delivered to MessageManager_ReceivedMessage; the CRL
                 // passed here is the one loaded in Initialize.
-                _messageManager = new MessageManager(EmaServerComponentType.Type.RecoveryServer, // this Recovery Server
+                _messageManager = new MessageManager(EmaServerComponentType.Type.Recovery, // this Recovery Server
                                                     MessageManager_ReceivedMessage, // the function to run when a message is received
                                                     _mtlsSettings.TargetServerComponentsIps,
                                                     _mtlsSettings.MessagePorts,
@@ -341,7 +341,7 @@ namespace EmaRecoveryServer.code
                     // dropped.
                     if (message.Length < 8) { return; }
 
-                    if (BitConverter.ToInt32(message, 0) == (int)EmaBlastMessageType.Swarm)
+                    if (BitConverter.ToInt32(message, 0) == (int)MeshServerBlastType.TEST)
                     {
                         MeshServerBlastId val2 = (MeshServerBlastId)BitConverter.ToInt32(message, 4);
                         Debug(SoftwareManager.EventSeverity.Information, "Message:Received test blast from: " + val2.ToString());
@@ -391,7 +391,7 @@ namespace EmaRecoveryServer.code
             _httpListenerService?.Start(ServerSettings, _securitySettings, _emaAuditLogger);
 
             const string recoveryEnabled = @"Recovery Enabled setting is True. Starting HTTP Listener for Recovery port.";
-            RecordDbAuditLog(MeshDatabase.LogEventAction.RecoveryHttpServerStartStop, recoveryEnabled);
+            RecordDbAuditLog(MeshDatabase.LogEventAction.HttpListener, recoveryEnabled);
             Debug(SoftwareManager.EventSeverity.Information, recoveryEnabled);
         }
 
@@ -400,7 +400,7 @@ namespace EmaRecoveryServer.code
             _httpListenerService?.Stop();
 
             const string stopEnabled = @"Recovery Enabled setting is True. Stopping HTTP Listener for Recovery port.";
-            RecordDbAuditLog(MeshDatabase.LogEventAction.RecoveryHttpServerStartStop, stopEnabled);
+            RecordDbAuditLog(MeshDatabase.LogEventAction.HttpListener, stopEnabled);
             Debug(SoftwareManager.EventSeverity.Information, stopEnabled);
         }
 
@@ -416,7 +416,7 @@ namespace EmaRecoveryServer.code
                 {
                     Source = MeshDatabase.LogEventSource.RecoveryServer,
                     Action = eventAction,
-                    ResourceType = MeshDatabase.LogResourceType.Server,
+                    ResourceType = MeshDatabase.LogResourceType.SERVERID,
                     ResourceId = DBCore.ServerId.ToString(),
                     ResourceName = "Server Id",
                     Event = eventMessage,
@@ -426,7 +426,7 @@ namespace EmaRecoveryServer.code
             }
             catch (Exception ex)
             {
-                _emaLogger.Trace($"{MeshDatabase.LogEventSource.RecoveryServer}: Audit log could not be recorded into the database during server {eventAction}.", SoftwareManager.EventSeverity.Information, string.Empty, string.Empty, ex, StackTraceFrame.Caller);
+                _emaLogger.Trace($"{MeshDatabase.LogEventSource.RecoveryServer}: Audit log could not be recorded into the database during server {eventAction}.", SoftwareManager.EventSeverity.Information, string.Empty, string.Empty, ex, StackTraceFrame.Index1);
             }
         }
     }

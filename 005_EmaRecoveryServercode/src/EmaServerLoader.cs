@@ -115,7 +115,7 @@ namespace EmaRecoveryServer.code
                     _centralServer.Stop(isCritical);
                 }
 
-                _emaLogger.Log(isCritical ? MeshLogger.Message.CriticalStop : MeshLogger.Message.ServerStopping, null);
+                _emaLogger.Log(isCritical ? MeshLogger.Message.ServerFault : MeshLogger.Message.ServerStop, null);
                 TokenSource?.Cancel();
 
                 // Allows the Run function to exit, The process or service will close

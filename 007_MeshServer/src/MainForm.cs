@@ -499,7 +499,7 @@ namespace MeshServer
             writer.Write((Int32)1); // Action "Test"
             centralServer.messageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)writer.BaseStream).ToArray());
             MeshUtils.RecycleBinaryWriter(writer);
-            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.Swarm, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerConnect, 0, null, "test", null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.SwarmServer);
+            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerConnect, 0, null, "test", null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.SwarmServer);
         }
 
         #region List View Column Sorting

@@ -126,7 +126,7 @@ namespace MeshWebCore.WebApi
                     {
                         string targetCertNameToSave = GetTargetCertNameToSaveInDb(targetCert, lastCertificate, leafCertName, counter);
                         int result = _certificateManager.AddCertificate(targetCertNameToSave, targetCert, settingsCertificate, callerInfo.tenantId.Value, callerInfo.userId);
-                        if (result == (int)CertificateErrorCode.Success)
+                        if (result == (int)CertificateErrorCode.SUCCESSFULLY_ADDED_TO_DATABASE)
                         {
                             saveCertificateResult.Add(targetCert.Thumbprint);
                             counter++;
@@ -167,12 +167,12 @@ namespace MeshWebCore.WebApi
             {
                 default:
                     break;
-                case CertificateErrorCode.ObjectToInsertIsNull:
-                    throw new CertificateCannotBeInsertedInDatabaseException(CertificatesErrorMessages.Create(CertificateErrorCode.ObjectToInsertIsNull).ToString());
-                case CertificateErrorCode.ErrorAtObtainingPrivateKey:
-                    throw new CertificatePrivateKeyCannotBeObtainedErrorException(CertificatesErrorMessages.Create(CertificateErrorCode.ErrorAtObtainingPrivateKey).ToString());
-                case CertificateErrorCode.DatabaseSaveData:
-                case CertificateErrorCode.InvalidInputValues:
+                case CertificateErrorCode.CANNOT_INSERT_IN_DATABASE:
+                    throw new CertificateCannotBeInsertedInDatabaseException(CertificatesErrorMessages.Create(CertificateErrorCode.CANNOT_INSERT_IN_DATABASE).ToString());
+                case CertificateErrorCode.PRIVATE_KEY_CANNOT_BE_OBTAINED:
+                    throw new CertificatePrivateKeyCannotBeObtainedErrorException(CertificatesErrorMessages.Create(CertificateErrorCode.PRIVATE_KEY_CANNOT_BE_OBTAINED).ToString());
+                case CertificateErrorCode.FAILED_TO_EXPORT_CERTIFICATE:
+                case CertificateErrorCode.CANNOT_ENCRYPT_CERTIFICATE:
                     throw new CertificateCannotBeObtainedException(CertificatesErrorMessages.Create(certificateErrorCode).ToString());
             }
         }
@@ -221,7 +221,7 @@ namespace MeshWebCore.WebApi
                     }
 
                     int result = _certificateManager.AddCertificate(certName, certificateToInsert, settingsCertificate, callerInfo.tenantId.Value, callerInfo.userId);
-                    if (result == (int)CertificateErrorCode.Success)
+                    if (result == (int)CertificateErrorCode.SUCCESSFULLY_ADDED_TO_DATABASE)
                     {
                         return certificateToInsert.Thumbprint;
                     }
@@ -423,7 +423,7 @@ namespace MeshWebCore.WebApi
                     certificate.GetECDsaPrivateKey() == null)
                 {
                     throw new CertificatePrivateKeyCannotBeObtainedErrorException(
-                        CertificatesErrorMessages.Create(CertificateErrorCode.ErrorAtObtainingPrivateKey).ToString());
+                        CertificatesErrorMessages.Create(CertificateErrorCode.PRIVATE_KEY_CANNOT_BE_OBTAINED).ToString());
                 }
             }
             catch (Exception ex)

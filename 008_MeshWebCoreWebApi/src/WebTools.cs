@@ -259,7 +259,7 @@ public class WebTools : System.Web.UI.Page
         state = -1;
         stateUpdate = DateTime.MinValue;
         platformType = 0;
-        brandName = BrandIdentity.UnKnown;
+        brandName = BrandIdentity.Unknown;
         if (!CanLoggedInUserAccessTargetEndpoint(NodeId)) return false;
         int meshIdentity = 0, nodeSerial = 0, meshSerial = 0;
         byte[] hashMeshId = null;
@@ -277,7 +277,7 @@ public class WebTools : System.Web.UI.Page
             // Unboxing needs the exact stored type. PlatformType and Brand are read as short, so
             // casting them straight to int would throw.
             platformType = (short)nodeTable.Rows[0]["PlatformType"];
-            brandName = nodeTable.Rows[0].IsNull("Brand") ? BrandIdentity.UnKnown : ((BrandIdentity)((short)nodeTable.Rows[0]["Brand"]));
+            brandName = nodeTable.Rows[0].IsNull("Brand") ? BrandIdentity.Unknown : ((BrandIdentity)((short)nodeTable.Rows[0]["Brand"]));
             hashMeshId = (byte[])nodeTable.Rows[0]["MeshID"];
             if (hashMeshId != null) { hashMeshIdHex = MeshUtils.BytesToHex(hashMeshId); }
             // Get the data from the table
@@ -332,7 +332,7 @@ public class WebTools : System.Web.UI.Page
 
         // Outside Azure AD OAuth, only rights stored for the user's own Id count. Directory groups
         // are not consulted.
-        if (MeshWebCore.Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdOAuth)
+        if (MeshWebCore.Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication)
         {
             // Check if user context and AccessRights are compatible.
             return AccessRights.HasAnyAccess(new AccessRights(false), EndpointGroupManager.GetRightByUserIdAndEndpointGroupId(user.Id, endpointGroupId));
@@ -393,7 +393,7 @@ public class WebTools : System.Web.UI.Page
         // -1 means no rights. HasAnyAccess in the caller treats it as denial.
         if (user == null) return -1;
 
-        if (MeshWebCore.Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdOAuth)
+        if (MeshWebCore.Globals.EmaAuthType != MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication)
         {
             // Standard case.
             return EndpointGroupManager.GetRightByUserIdAndEndpointId(user.Id, endpointId, false);
@@ -734,7 +734,7 @@ public class WebTools : System.Web.UI.Page
         }
         catch (Exception e)
         {
-            MeshLogger.Log(MeshLogger.Message.DatabaseActionException, string.Format("Error while setting user mesh rights. Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+            MeshLogger.Log(MeshLogger.Message.DbError, string.Format("Error while setting user mesh rights. Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
             throw;
         }
 

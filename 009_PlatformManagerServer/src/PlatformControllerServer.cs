@@ -547,9 +547,10 @@ namespace PlatformManagerServer {
                 Port = NetworkManager.Port;
             }
 
-            // Start the filesystem watcher
+            // Start the filesystem watcher. Only writes count: ReadSettings reads the file on every
+            // reset, and a read must not look like a change.
             FileSystemWatcher watcher = new FileSystemWatcher(new FileInfo(Application.ExecutablePath).Directory.FullName, "settings.txt") {
-                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess
+                NotifyFilter = NotifyFilters.LastWrite
             };
             watcher.Changed += new FileSystemEventHandler(settingswatcher_Changed);
             watcher.EnableRaisingEvents = true;

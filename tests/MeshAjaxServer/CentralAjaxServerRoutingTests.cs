@@ -42,7 +42,7 @@ namespace Backend.Tests.MeshAjaxServer
             Set(server, "ServerSettings", new AjaxServerSettings(null) { RoutingKey = "0123456789ABCDEF0123456789ABCDEF", AjaxPort = port });
             Set(server, "HttpContextTracking", new Hashtable());
             Set(server, "_doSMitigationServicesPort", new DoSMitigationServices(new TimeProvider(), new EmaAuditLogger(), new SecuritySettings(null),
-                MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, MeshServersCommon.MeshDatabase.LogEventResourceName.Ajax, (ushort)port));
+                global::MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, global::MeshServersCommon.MeshDatabase.LogEventResourceName.Ajax, (ushort)port));
             var utility = new ProcessContextUtility(new EmaUtils(), new EndpointRepository(), null);
             var amtType = typeof(CentralAjaxServer).Assembly.GetType("MeshAjaxServer.code.ProcessContext.ProcessContextAmt");
             Set(server, "_processContextAmt", Activator.CreateInstance(amtType, new EmaUtils(), utility, new RandomStringGenerator()));

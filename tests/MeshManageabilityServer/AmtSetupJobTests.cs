@@ -25,10 +25,10 @@ namespace Backend.Tests.MeshManageabilityServer
         }
 
         [Theory]
-        [InlineData(Globals.AmtTlsSetup.TlsAuth, AmtSetupRecord.AmtTlsSetup.MutualTls)]
-        [InlineData(Globals.AmtTlsSetup.TlsRemoteAuth, AmtSetupRecord.AmtTlsSetup.NonTlsOnly)]
-        [InlineData(Globals.AmtTlsSetup.TlsLocalAuth, AmtSetupRecord.AmtTlsSetup.AllowNonTls)]
-        [InlineData(Globals.AmtTlsSetup.TlsNoAuth, AmtSetupRecord.AmtTlsSetup.Mixed)]
+        [InlineData(Globals.AmtTlsSetup.TlsAuth, AmtSetupRecord.AmtTlsSetup.TlsAuth)]
+        [InlineData(Globals.AmtTlsSetup.TlsRemoteAuth, AmtSetupRecord.AmtTlsSetup.TlsRemoteAuth)]
+        [InlineData(Globals.AmtTlsSetup.TlsLocalAuth, AmtSetupRecord.AmtTlsSetup.TlsLocalAuth)]
+        [InlineData(Globals.AmtTlsSetup.TlsNoAuth, AmtSetupRecord.AmtTlsSetup.TlsNoAuth)]
         public void ProfileTlsModeKeepsMutualTlsOnTheSidesItAuthenticates(Globals.AmtTlsSetup profileTls, AmtSetupRecord.AmtTlsSetup expected)
         {
             var profile = new AMTProfile { TlsAuthType = profileTls };

@@ -57,8 +57,8 @@ namespace MeshAjaxServer.code
             SoftwareManager.Manager.SetTracking("AjaxSessions", server.AlertSessions.Count.ToString());
             SendPending(server, session, context);
 
-            if (expire == DateTime.MaxValue) server.Debug(SoftwareManager.EventSeverity.Info, "AJAX login: " + webname + ", never expires."); else server.Debug(SoftwareManager.EventSeverity.Info, "AJAX login: " + webname + ", expires in " + ((int)(expire.Subtract(DateTime.UtcNow).TotalMinutes)).ToString() + " minutes");
-            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.WebServer, userid, MeshServersCommon.MeshDatabase.LogEventAction.WebLogin, 0, null, null, null, userid.ToString(), webname, MeshServersCommon.MeshDatabase.LogResourceType.AlertLogon);
+            if (expire == DateTime.MaxValue) server.Debug(SoftwareManager.EventSeverity.Information, "AJAX login: " + webname + ", never expires."); else server.Debug(SoftwareManager.EventSeverity.Information, "AJAX login: " + webname + ", expires in " + ((int)(expire.Subtract(DateTime.UtcNow).TotalMinutes)).ToString() + " minutes");
+            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, userid, MeshServersCommon.MeshDatabase.LogEventAction.Login, 0, null, null, null, userid.ToString(), webname, MeshServersCommon.MeshDatabase.LogResourceType.USER);
             return true;
         }
 
@@ -100,7 +100,7 @@ namespace MeshAjaxServer.code
 
             RemoveSession(server, session);
             var timespan = DateTime.Now.Subtract(session.creation);
-            server.Debug(SoftwareManager.EventSeverity.Info, "AJAX logout: " + session.webname + " (" + ((int)timespan.TotalSeconds).ToString() + " seconds)");
+            server.Debug(SoftwareManager.EventSeverity.Information, "AJAX logout: " + session.webname + " (" + ((int)timespan.TotalSeconds).ToString() + " seconds)");
             session.Dispose();
             server.CloseHttpContextTracking(context);
             return true;
@@ -184,7 +184,7 @@ namespace MeshAjaxServer.code
                 return;
             }
 
-            MeshServersCommon.MeshDatabase.LogNodeEvent(nodeid, string.Empty, MeshServersCommon.MeshDatabase.LogEventSource.MeshAjaxServer, session.user, MeshServersCommon.MeshDatabase.LogEventAction.CreateRoutingCookie, port, nodeid, string.Empty, session.webname);
+            MeshServersCommon.MeshDatabase.LogNodeEvent(nodeid, string.Empty, MeshServersCommon.MeshDatabase.LogEventSource.AjaxServer, session.user, MeshServersCommon.MeshDatabase.LogEventAction.CreateRoutingCookie, port, nodeid, string.Empty, session.webname);
             WriteAndClose(server, context, "text/plain", Encoding.UTF8.GetBytes(encoded));
         }
 

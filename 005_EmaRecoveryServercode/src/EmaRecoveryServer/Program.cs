@@ -44,7 +44,7 @@ namespace EmaRecoveryServer
             var certificateOperations = new CertificateOperations(new MeshSettings(), new MeshDatabaseWrapper());
             var serverCommonDb = new ServerCommonDb(new DBCoreWrapper());
             var serverSettingManager = new ServerSettingManager(new ServerSettingRepository());
-            var mtlsSettings = new MtlsSettings(EmaServerComponentType.Type.RecoveryServer);
+            var mtlsSettings = new MtlsSettings(EmaServerComponentType.Type.Recovery);
             var emaAuditLogger = new EmaAuditLogger();
             var timeProvider = new TimeProvider();
             var ocrService = new OneClickRecoveryService(new FileSystemUtils(), new ManageabilityServerSettings(serverSettingManager), timeProvider, emaAuditLogger);
@@ -55,7 +55,7 @@ namespace EmaRecoveryServer
                 try
                 {
                     _emaServerLoader.InitializeLogAndId(Source, ServerName, args2.StartTrace);
-                    _emaServerLoader.ServerStartStopAuditLog(LogEventAction.ServerStart, "Server started");
+                    _emaServerLoader.ServerStartStopAuditLog(LogEventAction.Starting, "Server started");
                     // Each pass reuses the same server and loader objects; Stop and Start
                     // reinitialise them between passes.
                     do
@@ -84,7 +84,7 @@ namespace EmaRecoveryServer
             // On exit the server is stopped before the stop audit entry is written, so that entry
             // is recorded after the listener's stop entry.
             _emaServerLoader.Stop();
-            _emaServerLoader.ServerStartStopAuditLog(LogEventAction.ServerStop, "Server stopped");
+            _emaServerLoader.ServerStartStopAuditLog(LogEventAction.Stopping, "Server stopped");
         }
     }
 }

@@ -81,7 +81,7 @@ namespace EmaRecoveryServer.code.HttpProtocolListener
             }
             catch (HttpListenerException ex)
             {
-                _emaLogger.LogToFile(($"Error starting HTTP listener."), EventSeverity.Critical, ex, StackTraceFrame.ParentMethod);
+                _emaLogger.LogToFile(($"Error starting HTTP listener."), EventSeverity.Error, ex, StackTraceFrame.Index2);
                 // When the bind fails, nothing after this line starts, so no requests are accepted
                 // and the OCR timer is never started.
                 return;
@@ -134,7 +134,7 @@ namespace EmaRecoveryServer.code.HttpProtocolListener
             }
             catch (Exception e)
             {
-                _emaLogger.LogToFile(($"Error beginning GetContext."), EventSeverity.Critical, e, StackTraceFrame.ParentMethod);
+                _emaLogger.LogToFile(($"Error beginning GetContext."), EventSeverity.Error, e, StackTraceFrame.Index2);
             }
 
             HttpListenerContext context = null;
@@ -144,7 +144,7 @@ namespace EmaRecoveryServer.code.HttpProtocolListener
             }
             catch (Exception e)
             {
-                _emaLogger.LogToFile(($"Error ending GetContext."), EventSeverity.Critical, e, StackTraceFrame.ParentMethod);
+                _emaLogger.LogToFile(($"Error ending GetContext."), EventSeverity.Error, e, StackTraceFrame.Index2);
             }
 
             if (context == null)
@@ -164,7 +164,7 @@ namespace EmaRecoveryServer.code.HttpProtocolListener
             catch (Exception e)
             {
                 var faultMessage = e.Message + " -- " + context.Request.Url;
-                _emaLogger.LogToFile(faultMessage, EventSeverity.Critical, e, StackTraceFrame.ParentMethod);
+                _emaLogger.LogToFile(faultMessage, EventSeverity.Error, e, StackTraceFrame.Index2);
                 ResponseToClient(context, HttpStatusCode.InternalServerError, "Internal Server Error");
             }
         }

@@ -225,7 +225,7 @@ namespace EmaRecoveryServer.code.OneClickRecovery
 
             contextWrapper.SetStatusCode((int)statusCode);
             // Every image request is audited, whether or not it succeeded.
-            RecordDbAuditLog(LogEventAction.OcrIsoRequest, auditEvent);
+            RecordDbAuditLog(LogEventAction.OneClickRecovery, auditEvent);
 
             return statusCode;
         }
@@ -405,7 +405,7 @@ namespace EmaRecoveryServer.code.OneClickRecovery
                 {
                     Source = LogEventSource.RecoveryServer,
                     Action = eventAction,
-                    ResourceType = LogResourceType.OneClickRecoveryService,
+                    ResourceType = LogResourceType.ONE_CLICK_RECOVERY,
                     ResourceId = DBCore.ServerId.ToString(),
                     ResourceName = "One Click Recovery",
                     Event = eventMessage,
@@ -417,7 +417,7 @@ namespace EmaRecoveryServer.code.OneClickRecovery
             {
                 _emaLogger.Trace(
                     $"{LogEventSource.RecoveryServer}: Audit log could not be recorded into the database during server {eventAction}.",
-                    EventSeverity.Information, string.Empty, string.Empty, ex, StackTraceFrame.ParentMethod);
+                    EventSeverity.Information, string.Empty, string.Empty, ex, StackTraceFrame.Index2);
             }
         }
 

@@ -69,9 +69,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// <returns>The details of the added Ad group and 200 (OK). 400 if the request is badly formed or the group is not found, 409 if the name is already in use.</returns>
         [Route]
         [HttpPost]
-        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.ServerUserPassword, MeshServersCommon.code.ServerSettings.AuthType.ActiveDirectoryUserPassword)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser, RolesRepository.RoleEnum.ExtensionPowerCoAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.ApiAccess)]
+        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication, MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ADGroupResponse))]
         public async Task<IHttpActionResult> AddAdGroup([FromBody] ADGroupCreateRequest adGroupRequest)
         {
@@ -110,7 +110,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return BadRequest(ExtendedError.Create(ErrorCode.ROLEID_PARAMETER_INVALID_400).ToString());
                 }
 
-                ErrorCode errorCode = await GeneralValidations(adGroupRequest, callingUser, callingUserRole, adGroupRole, LogEventAction.AddAdGroup);
+                ErrorCode errorCode = await GeneralValidations(adGroupRequest, callingUser, callingUserRole, adGroupRole, LogEventAction.NewAdGroup);
                 if (errorCode != ErrorCode.SUCCESS)
                 {
                     return BadRequest(ExtendedError.Create(errorCode).ToString());
@@ -132,7 +132,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // written.
                 GetAdGroupPostDataFromDbAndUpdateResponseModel(result);
 
-                return await HandleOperationResult(result, callingUser, adGroup, LogEventAction.AddAdGroup);
+                return await HandleOperationResult(result, callingUser, adGroup, LogEventAction.NewAdGroup);
             }
             catch (Exception e)
             {
@@ -154,9 +154,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// <returns>The current details of the requested Ad group and 200 (OK). 400 if the request is badly formed, 404 if not found or caller has no access.</returns>
         [Route("{adGroupId}")]
         [HttpPut]
-        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.ServerUserPassword, MeshServersCommon.code.ServerSettings.AuthType.ActiveDirectoryUserPassword)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser, RolesRepository.RoleEnum.ExtensionPowerCoAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.ApiAccess)]
+        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication, MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ADGroupResponse))]
         public async Task<IHttpActionResult> UpdateAdGroup([FromBody] ADGroupUpdateRequest adGroupRequest, Guid adGroupId)
         {
@@ -267,9 +267,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// <returns>The current details of the requested Ad Group and 200 (OK). 400 if the request is badly formed, 404 if not found or caller has no access.</returns>
         [Route]
         [HttpGet]
-        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.ServerUserPassword, MeshServersCommon.code.ServerSettings.AuthType.ActiveDirectoryUserPassword)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser, RolesRepository.RoleEnum.ExtensionPowerCoAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.ApiAccess)]
+        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication, MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<ADGroupResponse>))]
         public async Task<IHttpActionResult> GetAdGroups()
         {
@@ -291,15 +291,15 @@ namespace MeshWebCore.WebApi.Controllers
                     var adGroupRole = (Role)_rolesRepository.GetRoleById(adGroup.RoleId).Result;
                     // A group is listed only when both roles have a SysRoleId and read access is
                     // permitted. A group whose role lacks a SysRoleId is left out.
-                    if (callingUserRole.SysRoleId != null && adGroupRole.SysRoleId != null && CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, LogEventAction.Unknown))
+                    if (callingUserRole.SysRoleId != null && adGroupRole.SysRoleId != null && CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, LogEventAction.NoAction))
                     {
                         filteredAdGroups.Add(adGroup);
                     }
                 }
 
-                // Callers who are not power admins additionally see only groups in their own
+                // Callers who are not global administrators additionally see only groups in their own
                 // tenant. This is applied after the role filter.
-                return Ok(callerInfo.role != RolesRepository.RoleEnum.ExtensionPowerAdmin ? filteredAdGroups.Where(x => x.TenantId == callerInfo.tenantId).ToList() : filteredAdGroups);
+                return Ok(callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator ? filteredAdGroups.Where(x => x.TenantId == callerInfo.tenantId).ToList() : filteredAdGroups);
             }
             catch (Exception e)
             {
@@ -318,9 +318,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// <returns>200 (OK) with details of the configured group. 404 if not found.</returns>
         [Route("{adGroupId}")]
         [HttpGet]
-        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.ServerUserPassword, MeshServersCommon.code.ServerSettings.AuthType.ActiveDirectoryUserPassword)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser, RolesRepository.RoleEnum.ExtensionPowerCoAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.ApiAccess)]
+        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication, MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ADGroupResponse))]
         public async Task<IHttpActionResult> GetAdGroup(Guid adGroupId)
         {
@@ -345,14 +345,14 @@ namespace MeshWebCore.WebApi.Controllers
                 var adGroupRole = _rolesRepository.GetRoleById(adGroup.RoleId).Result as Role;
                 // Permission is checked only when both roles and their SysRoleIds are present. A
                 // refusal answers 404, the same as an absent group.
-                if (callingUserRole.SysRoleId != null && adGroupRole != null && adGroupRole.SysRoleId != null && !CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, LogEventAction.Unknown))
+                if (callingUserRole.SysRoleId != null && adGroupRole != null && adGroupRole.SysRoleId != null && !CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, LogEventAction.NoAction))
                 {
                     return NotFound();
                 }
 
-                // Non-power-admin callers are limited to their own tenant, and a mismatch answers
+                // Callers other than global administrators are limited to their own tenant, and a mismatch answers
                 // 400.
-                if (callerInfo.role != RolesRepository.RoleEnum.ExtensionPowerAdmin
+                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator
                     && adGroup.TenantId != callerInfo.tenantId)
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_OF_REQUESTED_ROLE_AND_TARGET_USER_DO_NOT_MATCH_400).ToString());
@@ -377,9 +377,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// <returns>204 (No Content) if successful. 404 Not found if not found or caller has no access.</returns>
         [Route("{adGroupId}")]
         [HttpDelete]
-        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.ServerUserPassword, MeshServersCommon.code.ServerSettings.AuthType.ActiveDirectoryUserPassword)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser, RolesRepository.RoleEnum.ExtensionPowerCoAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.ApiAccess)]
+        [AuthenticationTypeFilter(MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication, MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteAdGroup(Guid adGroupId)
         {
@@ -412,7 +412,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return BadRequest(ExtendedError.Create(errorCode).ToString());
                 }
 
-                if (callingUserRole.SysRoleId != null && adGroupRole.SysRoleId != null && !CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, LogEventAction.DeleteAdGroup))
+                if (callingUserRole.SysRoleId != null && adGroupRole.SysRoleId != null && !CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, LogEventAction.RemoveAdGroup))
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_DELETE_ADGROUP_HAVING_SELECTED_ROLE_400).ToString());
                 }
@@ -421,7 +421,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // The group converted above supplies the name for the audit entry.
                 adGroupResult = _adGroupRepository.DeleteAdGroup(adGroupId);
 
-                return await HandleOperationResult(adGroupResult, callingUser, adGroup, LogEventAction.DeleteAdGroup);
+                return await HandleOperationResult(adGroupResult, callingUser, adGroup, LogEventAction.RemoveAdGroup);
             }
             catch (Exception e)
             {
@@ -439,21 +439,21 @@ namespace MeshWebCore.WebApi.Controllers
         /// two codes. Any other unmatched code becomes a bare 400.
         /// </summary>
         private async Task<IHttpActionResult> HandleOperationResult<T>(DbOperationResult<T> result,
-            User callingUser = null, AdGroup adGroup = null, LogEventAction eventAction = LogEventAction.Unknown)
+            User callingUser = null, AdGroup adGroup = null, LogEventAction eventAction = LogEventAction.NoAction)
             where T : class
         {
             switch (result.ResultCode)
             {
-                case DbReturn.NOT_FOUND:
+                case DbReturn.Nothing:
                     return NotFound();
-                case DbReturn.ERROR:
+                case DbReturn.Error:
                     return InternalServerError();
-                case DbReturn.ADDED:
-                case DbReturn.UPDATED:
+                case DbReturn.Added:
+                case DbReturn.Updated:
                     // The audit write is awaited, so an exception from it reaches the action's
                     // catch and becomes 500 after the database change is already made.
                     await CreateAuditLog(callingUser, adGroup, eventAction);
-                    if (eventAction == LogEventAction.DeleteAdGroup)
+                    if (eventAction == LogEventAction.RemoveAdGroup)
                     {
                         return StatusCode(HttpStatusCode.NoContent);
                     }
@@ -533,10 +533,10 @@ namespace MeshWebCore.WebApi.Controllers
             string evt;
             switch (action)
             {
-                case LogEventAction.AddAdGroup:
+                case LogEventAction.NewAdGroup:
                     evt = "Created AD Group '" + adGroup.Name + "'";
                     break;
-                case LogEventAction.DeleteAdGroup:
+                case LogEventAction.RemoveAdGroup:
                     evt = "Removed AD Group '" + adGroup.Name + "'";
                     break;
                 case LogEventAction.EditAdGroup:
@@ -550,12 +550,12 @@ namespace MeshWebCore.WebApi.Controllers
             // they span the whole request up to the audit write.
             return _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.ExposureManagement,
+                Source = LogEventSource.WebApi,
                 Action = action,
                 TenantId = adGroup.TenantId,
                 Uri = callerInfo.Uri,
                 ResourceId = adGroup.Id.ToString(),
-                ResourceType = LogResourceType.AdGroup,
+                ResourceType = LogResourceType.ADGROUP,
                 ResourceName = adGroup.Name,
                 CallerId = callingUser.UserId,
                 CallerName = callingUser.Name,
@@ -579,7 +579,7 @@ namespace MeshWebCore.WebApi.Controllers
                 (!(CheckUserPermissions(callingUserRole.SysRoleId.Value, adGroupRole.SysRoleId.Value, action, existingAdGroupRole?.SysRoleId ?? -1))))
             {
                 // The same permission failure yields a different error code on add than on edit.
-                return action == LogEventAction.AddAdGroup ? ErrorCode.ADGROUP_ROLEID_NOT_PERMITTED_400 : ErrorCode.ADGROUP_ROLEID_DOES_NOT_MATCH_EXISTING_ROLE_400;
+                return action == LogEventAction.NewAdGroup ? ErrorCode.ADGROUP_ROLEID_NOT_PERMITTED_400 : ErrorCode.ADGROUP_ROLEID_DOES_NOT_MATCH_EXISTING_ROLE_400;
             }
 
             var result = await CheckEndpointGroups(callingUser, callingUserRole, adGroupRequest.GroupConfiguration, adGroupRole);
@@ -635,53 +635,53 @@ namespace MeshWebCore.WebApi.Controllers
         /// <summary>
         /// Decides whether a caller's built-in role may act on a group that carries a given
         /// built-in role. Roles are compared as integer SysRoleIds cast to
-        /// RolesRepository.RoleEnum. LogEventAction.Unknown stands for read access in the list and
+        /// RolesRepository.RoleEnum. LogEventAction.NoAction stands for read access in the list and
         /// single-group endpoints. previousAdGroupRole is -1 when no previous role exists, as on
-        /// add. Any role not matched by a case, including Unassigned, is refused.
+        /// add. Any role not matched by a case, including None, is refused.
         /// </summary>
         private static bool CheckUserPermissions(int callerRole, int adGroupRole, LogEventAction action, int previousAdGroupRole = -1)
         {
             switch (callerRole)
             {
-                case (int)RolesRepository.RoleEnum.ExtensionPowerAdmin:
-                    // Power admins may add or edit only when the target role is one of the three
-                    // built-in power roles. They may always delete or read.
-                    if ((new[] { LogEventAction.EditAdGroup, LogEventAction.AddAdGroup }).Contains(action) &&
-                        new[] { RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser, RolesRepository.RoleEnum.ExtensionPowerCoAdmin }.Contains((RolesRepository.RoleEnum)adGroupRole))
+                case (int)RolesRepository.RoleEnum.GlobalAdministrator:
+                    // Global administrators may add or edit only when the target role is one of the three
+                    // built-in roles GlobalAdministrator, TenantAdministrator and AccountManager. They may always delete or read.
+                    if ((new[] { LogEventAction.EditAdGroup, LogEventAction.NewAdGroup }).Contains(action) &&
+                        new[] { RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager }.Contains((RolesRepository.RoleEnum)adGroupRole))
                     {
                         return true;
                     }
-                    if ((new[] { LogEventAction.DeleteAdGroup, LogEventAction.Unknown }).Contains(action))
-                    {
-                        return true;
-                    }
-                    break;
-                case (int)RolesRepository.RoleEnum.ExtensionPowerUser:
-                    // Power users may do anything, for any action, except touch a group whose role
-                    // is PowerAdmin.
-                    if (adGroupRole != (int)RolesRepository.RoleEnum.ExtensionPowerAdmin)
+                    if ((new[] { LogEventAction.RemoveAdGroup, LogEventAction.NoAction }).Contains(action))
                     {
                         return true;
                     }
                     break;
-                case (int)RolesRepository.RoleEnum.ExtensionPowerCoAdmin:
-                    // Co-admins may add or edit only when assigning the CoAdmin role to a group
-                    // whose previous role was neither PowerAdmin nor PowerUser. The -1 passed on
+                case (int)RolesRepository.RoleEnum.TenantAdministrator:
+                    // Tenant administrators may do anything, for any action, except touch a group whose role
+                    // is GlobalAdministrator.
+                    if (adGroupRole != (int)RolesRepository.RoleEnum.GlobalAdministrator)
+                    {
+                        return true;
+                    }
+                    break;
+                case (int)RolesRepository.RoleEnum.AccountManager:
+                    // Account managers may add or edit only when assigning the AccountManager role to a group
+                    // whose previous role was neither GlobalAdministrator nor TenantAdministrator. The -1 passed on
                     // add satisfies the second condition.
-                    if ((new[] { LogEventAction.EditAdGroup, LogEventAction.AddAdGroup }).Contains(action) &&
-                        !new[] { RolesRepository.RoleEnum.ExtensionPowerAdmin, RolesRepository.RoleEnum.ExtensionPowerUser }.Contains((RolesRepository.RoleEnum)previousAdGroupRole) &&
-                        adGroupRole == (int)RolesRepository.RoleEnum.ExtensionPowerCoAdmin)
+                    if ((new[] { LogEventAction.EditAdGroup, LogEventAction.NewAdGroup }).Contains(action) &&
+                        !new[] { RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator }.Contains((RolesRepository.RoleEnum)previousAdGroupRole) &&
+                        adGroupRole == (int)RolesRepository.RoleEnum.AccountManager)
                     {
                         return true;
                     }
                     // For delete and read this compares the raw enum values, so it depends on the
                     // numeric order of the RoleEnum members.
-                    if ((new[] { LogEventAction.DeleteAdGroup, LogEventAction.Unknown }).Contains(action) && adGroupRole >= callerRole)
+                    if ((new[] { LogEventAction.RemoveAdGroup, LogEventAction.NoAction }).Contains(action) && adGroupRole >= callerRole)
                     {
                         return true;
                     }
                     break;
-                case (int)RolesRepository.RoleEnum.Unassigned:
+                case (int)RolesRepository.RoleEnum.None:
                 default:
                     break;
             }
@@ -694,13 +694,13 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         private void GetAdGroupPostDataFromDbAndUpdateResponseModel(DbOperationResult<ADGroupResponse> postResult)
         {
-            if (postResult.ResultCode != DbReturn.ADDED)
+            if (postResult.ResultCode != DbReturn.Added)
             {
                 return;
             }
 
             DbOperationResult<ADGroupResponse> getResult = _adGroupRepository.GetAdGroupById(postResult.Result.Id);
-            if (getResult.ResultCode == DbReturn.FOUND)
+            if (getResult.ResultCode == DbReturn.Added)
             {
                 postResult.Result.Id = getResult.Result.Id;
                 postResult.Result.Name = getResult.Result.Name;
@@ -710,7 +710,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
             else
             {
-                postResult.ResultCode = DbReturn.ERROR;
+                postResult.ResultCode = DbReturn.Error;
             }
 
             return;
@@ -722,13 +722,13 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         private void GetAdGroupPutDataFromDbAndUpdateResponseModel(DbOperationResult<ADGroupUpdateResponse> putResult)
         {
-            if (putResult.ResultCode != DbReturn.UPDATED)
+            if (putResult.ResultCode != DbReturn.Updated)
             {
                 return;
             }
 
             DbOperationResult<ADGroupResponse> getResult = _adGroupRepository.GetAdGroupById(putResult.Result.Id);
-            if (getResult.ResultCode == DbReturn.FOUND)
+            if (getResult.ResultCode == DbReturn.Added)
             {
                 putResult.Result.Id = getResult.Result.Id;
                 putResult.Result.Name = getResult.Result.Name;
@@ -738,7 +738,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
             else
             {
-                putResult.ResultCode = DbReturn.ERROR;
+                putResult.ResultCode = DbReturn.Error;
             }
 
             return;

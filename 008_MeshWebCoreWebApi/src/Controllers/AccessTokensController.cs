@@ -68,14 +68,14 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("getUsingExistingToken")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.CompanyAdmin,
-            RolesRepository.RoleEnum.Operator,
-            RolesRepository.RoleEnum.Teacher,
-            RolesRepository.RoleEnum.ReadOnlyAdmin,
-            RolesRepository.RoleEnum.ParentOrGuardian)]
+            RolesRepository.RoleEnum.EndpointGroupsUser,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.GlobalAdministrator)]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.CcKeyScope,
-            CC_ScopeEnum.CcTokenKeyScope)]
+            CC_ScopeEnum.EndpointManager,
+            CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AccessToken))]
         public async Task<IHttpActionResult> getUsingExistingToken()
         {
@@ -112,11 +112,11 @@ namespace MeshWebCore.WebApi.Controllers
                     {
                         await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                         {
-                            Source = LogEventSource.Server,
+                            Source = LogEventSource.WebApi,
                             Action = LogEventAction.Login,
                             TenantId = callerIdentity.tenantId ?? null,
                             Uri = httpCallerInfo.Uri,
-                            ResourceType = LogResourceType.AccessToken,
+                            ResourceType = LogResourceType.BEARER_TOKEN,
                             CallerId = callerIdentity.userId,
                             CallerName = callerIdentity.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -134,11 +134,11 @@ namespace MeshWebCore.WebApi.Controllers
                     // audit text and 403 code.
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.Server,
+                        Source = LogEventSource.WebApi,
                         Action = LogEventAction.Login,
                         TenantId = callerIdentity.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AccessToken,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -179,10 +179,10 @@ namespace MeshWebCore.WebApi.Controllers
             // be issued.
             await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.Server,
+                Source = LogEventSource.WebApi,
                 Action = LogEventAction.Login,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = LogResourceType.AccessToken,
+                ResourceType = LogResourceType.BEARER_TOKEN,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
                 CallerUserAgent = httpCallerInfo.CallerUserAgent,
                 Event = "Unable to get token using an existing token. User is locked or deleted",
@@ -287,10 +287,10 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.Login,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AccessToken,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Method not allowed. Wrong authentication mode.",
@@ -316,10 +316,10 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.Server,
+                        Source = LogEventSource.WebApi,
                         Action = LogEventAction.Login,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AccessToken,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Invalid Username or password.",
@@ -347,10 +347,10 @@ namespace MeshWebCore.WebApi.Controllers
                 await this.emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.Server,
+                        Source = LogEventSource.WebApi,
                         Action = LogEventAction.Login,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AccessToken,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "User does not exist or is not authorized",
@@ -375,10 +375,10 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.Login,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AccessToken,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "User does not exist or is not authorized",
@@ -407,11 +407,11 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.Login,
                     TenantId = callerIdentity.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AccessToken,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerIdentity.userId,
                     CallerName = callerIdentity.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -434,11 +434,11 @@ namespace MeshWebCore.WebApi.Controllers
             // with 200.
             await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.Server,
+                Source = LogEventSource.WebApi,
                 Action = LogEventAction.Login,
                 TenantId = callerIdentity.tenantId ?? null,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = LogResourceType.AccessToken,
+                ResourceType = LogResourceType.BEARER_TOKEN,
                 CallerId = callerIdentity.userId,
                 CallerName = callerIdentity.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -456,14 +456,14 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("disableExistingToken")]
         [HttpDelete]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.CompanyAdmin,
-            RolesRepository.RoleEnum.Operator,
-            RolesRepository.RoleEnum.Teacher,
-            RolesRepository.RoleEnum.ReadOnlyAdmin,
-            RolesRepository.RoleEnum.ParentOrGuardian)]
+            RolesRepository.RoleEnum.EndpointGroupsUser,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.GlobalAdministrator)]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.CcKeyScope,
-            CC_ScopeEnum.CcTokenKeyScope)]
+            CC_ScopeEnum.EndpointManager,
+            CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteUsingExistingToken()
         {
             DateTime auditTimeStamp = DateTime.UtcNow;
@@ -482,11 +482,11 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.Server,
+                        Source = LogEventSource.WebApi,
                         Action = LogEventAction.Logout,
                         TenantId = callerIdentity.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AccessToken,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -502,11 +502,11 @@ namespace MeshWebCore.WebApi.Controllers
 
                 await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.Logout,
                     TenantId = callerIdentity.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AccessToken,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerIdentity.userId,
                     CallerName = callerIdentity.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -527,14 +527,14 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("getCSRFToken")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.CompanyAdmin,
-            RolesRepository.RoleEnum.Operator,
-            RolesRepository.RoleEnum.Teacher,
-            RolesRepository.RoleEnum.ReadOnlyAdmin,
-            RolesRepository.RoleEnum.ParentOrGuardian)]
+            RolesRepository.RoleEnum.EndpointGroupsUser,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.GlobalAdministrator)]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.CcKeyScope,
-            CC_ScopeEnum.CcTokenKeyScope)]
+            CC_ScopeEnum.EndpointManager,
+            CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> getCSRFToken()
         {
             DateTime auditTimeStamp = DateTime.UtcNow;
@@ -552,11 +552,11 @@ namespace MeshWebCore.WebApi.Controllers
                     // CSRF token creation is audited under the Login action.
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.Server,
+                        Source = LogEventSource.WebApi,
                         Action = LogEventAction.Login,
                         TenantId = callerIdentity.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AccessToken,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -571,11 +571,11 @@ namespace MeshWebCore.WebApi.Controllers
 
                 await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.Login,
                     TenantId = callerIdentity.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AccessToken,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerIdentity.userId,
                     CallerName = callerIdentity.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

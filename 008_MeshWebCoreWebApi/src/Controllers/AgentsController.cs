@@ -42,14 +42,14 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("getWin64Console")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.SuperUser,
-            RolesRepository.RoleEnum.SuperUser_Viewer,
-            RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.TenantUser,
-            RolesRepository.RoleEnum.TenantUser_AgentMonitor
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Read
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetWin64Console()
         {
@@ -94,14 +94,14 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("getWin64Service")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.SuperUser,
-            RolesRepository.RoleEnum.SuperUser_Viewer,
-            RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.TenantUser,
-            RolesRepository.RoleEnum.TenantUser_AgentMonitor
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Read
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetWin64Service()
         {

@@ -56,9 +56,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(AjaxCookie))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.FirstTierDeveloper, RoleEnum.ThirdTierDeveloper, RoleEnum.Admin, 
-            RoleEnum.FirstTierSupport, RoleEnum.ThirdTierSupport)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.API, CC_ScopeEnum.AuthenticationOnly)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager, 
+            RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetAjaxCookie()
         {
             // The start time goes into the audit entry as ExecutionStartTimeUtc. Web API makes a
@@ -93,11 +93,11 @@ namespace MeshWebCore.WebApi.Controllers
 				// write audit log for user get an ajax cookie
 				await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
 				{
-					Source = LogEventSource.OdsWebApi,
-					Action = LogEventAction.Get,
+					Source = LogEventSource.WebApi,
+					Action = LogEventAction.CreateAjaxCookie,
 					TenantId = callerUserInfo.tenantId is null ? (Guid?)null : callerUserInfo.tenantId,
 					Uri = callerInfo.Uri,
-					ResourceType = LogResourceType.AjaxCookie,
+					ResourceType = LogResourceType.AJAXCOOKIE,
 					CallerId = callerUserInfo.userId,
 					CallerName = callerUserInfo.userName,
 					CallerIpAddress = callerInfo.CallerIPAddress,

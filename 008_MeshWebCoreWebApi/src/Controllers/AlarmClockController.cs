@@ -65,8 +65,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpGet]
         [ResponseType(typeof(System.Collections.Generic.List<AmtAlarmClock>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EndpointControl, RolesRepository.RoleEnum.AMTAdmin, RolesRepository.RoleEnum.EndpointAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointControl)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetEndpointAlarmClocks(string endpointId)
         {
             if (!this._emaUtils.IsValidEndpointId(endpointId))
@@ -112,8 +112,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpPost]
         [ResponseType(typeof(AmtAlarmClock))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EndpointControl, RolesRepository.RoleEnum.AMTAdmin, RolesRepository.RoleEnum.EndpointAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointControl)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> PostEndpointAlarmClocks([FromBody] AmtAlarmClock amtAlarmClock, string endpointId)
         {
             // A missing body binds to a null model, so this runs before the ModelState check and
@@ -153,13 +153,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // has already reported the alarm as set.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.R2Apis,
-                    Action = LogEventAction.AmtAlarmClockSet,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.SetAmtAlarmClock,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtAlarmClockSet.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.SetAmtAlarmClock.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -193,8 +193,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EndpointControl, RolesRepository.RoleEnum.AMTAdmin, RolesRepository.RoleEnum.EndpointAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointControl)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> DeleteEndpointAlarmClock(string endpointId, [FromBody] AmtAlarmClockName alarm)
         {
             // Delete checks run in this order: a null body, then model state, then the endpoint
@@ -231,13 +231,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // succeeded.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.R2Apis,
-                    Action = LogEventAction.AmtAlarmClockDel,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.DeleteAmtAlarm,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtAlarmClockDel.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.DeleteAmtAlarm.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

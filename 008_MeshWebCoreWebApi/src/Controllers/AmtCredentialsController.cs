@@ -66,8 +66,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}")]
         [HttpGet]
         [ResponseType(typeof(AmtCredentialsDTO))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.KvmUsers, RolesRepository.RoleEnum.PowerUsers, RolesRepository.RoleEnum.TenantAdmins, RolesRepository.RoleEnum.HelpDesk, RolesRepository.RoleEnum.EnterpriseAdmins)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Intel)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetById(string endpointId = null, string credentialType = null)
         {
             // The route makes endpointId optional, so a request with no id still reaches this
@@ -230,13 +230,13 @@ namespace MeshWebCore.WebApi.Controllers
             HttpCallerInfo callerContext = _emaAuditLogger.GetHttpCallerInfo(Request);
             var eventInfo = new EmaAuditLogEntry
             {
-                Source = LogEventSource.Web,
+                Source = LogEventSource.WebApi,
                 Action = LogEventAction.GetAmtCredential,
                 TenantId = callerInfo.tenantId,
                 Uri = callerContext.Uri,
                 ResourceId = endpointId,
                 ResourceName = LogEventAction.GetAmtCredential.ToString(),
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
                 CallerIpAddress = callerContext.CallerIPAddress,

@@ -49,8 +49,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// is rejected by the checks below instead of failing to route.
         /// </summary>
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.PowerUser, RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.Operator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.KvmOpAccess)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [Route("{endpointId?}/ChangeScreen/{screenId?}")]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> SetDefaultScreen(string endpointId, string screenId)
@@ -109,12 +109,12 @@ namespace MeshWebCore.WebApi.Controllers
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                     {
                         Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
-                        Action = MeshServersCommon.MeshDatabase.LogEventAction.AmtKvmDefaultScreenSelection,
+                        Action = MeshServersCommon.MeshDatabase.LogEventAction.SetAmtKvmDefaultScreen,
                         TenantId = userInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = endpointId,
-                        ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.AmtKvmDefaultScreenSelection.ToString(),
-                        ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.Devices,
+                        ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.SetAmtKvmDefaultScreen.ToString(),
+                        ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.ENDPOINT,
                         CallerId = userInfo.userId,
                         CallerName = userInfo.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -32,8 +32,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         [Route("{amtProfileId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.AMTManager, RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Admin_AMTProfiles_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AmtProfileToEndpointGroupsAssignments))]
         public IHttpActionResult GetEndpointGroups(int amtProfileId)
         {

@@ -71,8 +71,8 @@ public class AmtProfilesController: ApiController
 
     [Route("")]
     [HttpGet]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Maintainer, RolesRepository.RoleEnum.Provider)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.AMTPROFILE_WRITE, CC_ScopeEnum.AMTPROFILE_READ)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
     [ResponseType(typeof(List<MeshWebCore.WebApi.Models.AmtProfileSummary>))]
     public IHttpActionResult GetCollection()
     {
@@ -102,8 +102,8 @@ public class AmtProfilesController: ApiController
 
     [Route("{amtProfileId?}")]
     [HttpGet]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Maintainer, RolesRepository.RoleEnum.Provider)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.AMTPROFILE_WRITE, CC_ScopeEnum.AMTPROFILE_READ)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
     [ResponseType(typeof(MeshWebCore.WebApi.Models.AmtProfile))]
     public IHttpActionResult GetAmtProfile(int amtProfileId)
     {
@@ -151,8 +151,8 @@ public class AmtProfilesController: ApiController
     [Route("")]
     [HttpPost]
     [ResponseType(typeof(AmtProfile))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Maintainer)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.AMTPROFILE_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public IHttpActionResult Post(AmtProfileNew postedProfile)
     {
         if (postedProfile == null)
@@ -171,7 +171,7 @@ public class AmtProfilesController: ApiController
 
         //WiFiConnectionEnabledConfiguration == 0 => Disabled
         if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration ==
-            WiFiConnectionServers.WiFiConnectionConfigurationType.DISABLED && postedProfile.WiFiConnectionSettings.WiFiSetups !=
+            WiFiConnectionServers.WiFiConnectionConfigurationType.NoSetup && postedProfile.WiFiConnectionSettings.WiFiSetups !=
             null && postedProfile.WiFiConnectionSettings.WiFiSetups.Count > 0)
         {
             // Disabled Wi-Fi with setups selected is rejected rather than silently dropping the
@@ -180,7 +180,7 @@ public class AmtProfilesController: ApiController
         }
         //WiFiConnectionEnabledConfiguration == 1 => Active management enabled
         if(postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration ==
-           WiFiConnectionServers.WiFiConnectionConfigurationType.ACTIVE_MANAGEMENT_ENABLED)
+           WiFiConnectionServers.WiFiConnectionConfigurationType.SetupEnabled)
         {
             // Active management needs at least one Wi-Fi setup to manage.
             if (postedProfile.WiFiConnectionSettings.WiFiSetups == null || postedProfile.WiFiConnectionSettings.WiFiSetups.Count == 0)
@@ -274,12 +274,12 @@ public class AmtProfilesController: ApiController
             var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.AdminPortal,
-                Action = LogEventAction.AddAMTProfile,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.NewAmtProfile,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = insertResult.Result.ToString(),
-                ResourceType = LogResourceType.AMTProfiles,
+                ResourceType = LogResourceType.AMTPROFILE,
                 ResourceName = postedProfile.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -307,8 +307,8 @@ public class AmtProfilesController: ApiController
     [Route("{amtProfileId?}")]
     [HttpPut]
     [ResponseType(typeof(AmtProfile))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Maintainer)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.AMTPROFILE_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public IHttpActionResult Put(int amtProfileId, [FromBody] AmtProfile putProfile)
     {
         if (amtProfileId <= 0)
@@ -367,14 +367,14 @@ public class AmtProfilesController: ApiController
         {
             //WiFiConnectionEnabledConfiguration == 0 => Disabled
             if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration ==
-                WiFiConnectionServers.WiFiConnectionConfigurationType.DISABLED && putProfile.WiFiConnectionSettings.WiFiSetups !=
+                WiFiConnectionServers.WiFiConnectionConfigurationType.NoSetup && putProfile.WiFiConnectionSettings.WiFiSetups !=
                 null && putProfile.WiFiConnectionSettings.WiFiSetups.Count > 0)
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.WIFISETUP_NOT_ENABLED_BUT_WIFISETUPID_SELECTED_400).ToString());
             }
             //WiFiConnectionEnabledConfiguration == 1 => Active management enabled
             if(putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration ==
-               WiFiConnectionServers.WiFiConnectionConfigurationType.ACTIVE_MANAGEMENT_ENABLED)
+               WiFiConnectionServers.WiFiConnectionConfigurationType.SetupEnabled)
             {
                 if (putProfile.WiFiConnectionSettings.WiFiSetups == null || putProfile.WiFiConnectionSettings.WiFiSetups.Count == 0)
                 {
@@ -460,12 +460,12 @@ public class AmtProfilesController: ApiController
 
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.AdminPortal,
-                Action = LogEventAction.ModifyAMTProfile,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.EditAmtProfile,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = amtProfileId.ToString(),
-                ResourceType = LogResourceType.AMTProfiles,
+                ResourceType = LogResourceType.AMTPROFILE,
                 ResourceName = putProfile.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -492,8 +492,8 @@ public class AmtProfilesController: ApiController
     [ResponseType(typeof(void))]
     [Route("{amtProfileId?}")]
     [HttpDelete]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Maintainer)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.AMTPROFILE_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public IHttpActionResult Delete(int amtProfileId)
     {
         if (amtProfileId <= 0)
@@ -527,7 +527,7 @@ public class AmtProfilesController: ApiController
         if (!deleteResult.Success)
         {
             // The repository signals a missing row through the Result value, not the message.
-            if (deleteResult.Result.Equals(DbReturn.NO_RECORD_FOUND))
+            if (deleteResult.Result.Equals(DbReturn.Nothing))
             {
                 return NotFound();
             }
@@ -552,12 +552,12 @@ public class AmtProfilesController: ApiController
             var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.AdminPortal,
-                Action = LogEventAction.DeleteAMTProfile,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.DeleteAmtProfile,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = amtProfileId.ToString(),
-                ResourceType = LogResourceType.AMTProfiles,
+                ResourceType = LogResourceType.AMTPROFILE,
                 ResourceName = profileDeleted.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -887,14 +887,14 @@ public class AmtProfilesController: ApiController
                 WebUIServiceEnabledState = dbObject.ManagementInterfacesSettings.WebUIServiceEnabledState,
                 OneClickRecoveryEnabled =
                     dbObject.ManagementInterfacesSettings.AdvancedBootOptions ==
-                    AdvancedBootOptions.OneClickRecoveryAndRemotePlatformErase ||
+                    AdvancedBootOptions.OcrAndRpe ||
                     dbObject.ManagementInterfacesSettings.AdvancedBootOptions ==
-                    AdvancedBootOptions.OneClickRecovery,
+                    AdvancedBootOptions.OcrOnly,
                 RemotePlatformEraseEnabled =
                     dbObject.ManagementInterfacesSettings.AdvancedBootOptions ==
-                    AdvancedBootOptions.OneClickRecoveryAndRemotePlatformErase ||
+                    AdvancedBootOptions.OcrAndRpe ||
                     dbObject.ManagementInterfacesSettings.AdvancedBootOptions ==
-                    AdvancedBootOptions.RemotePlatformErase
+                    AdvancedBootOptions.RpeOnly
             };
 
             amtProfile.Wired802_1XSettings = new Wired802_1X()
@@ -928,20 +928,20 @@ public class AmtProfilesController: ApiController
     {
         if (managementInterfaceSettings.OneClickRecoveryEnabled && managementInterfaceSettings.RemotePlatformEraseEnabled)
         {
-            return AdvancedBootOptions.OneClickRecoveryAndRemotePlatformErase;
+            return AdvancedBootOptions.OcrAndRpe;
         }
 
         if (managementInterfaceSettings.OneClickRecoveryEnabled)
         {
-            return AdvancedBootOptions.OneClickRecovery;
+            return AdvancedBootOptions.OcrOnly;
         }
 
         if (managementInterfaceSettings.RemotePlatformEraseEnabled)
         {
-            return AdvancedBootOptions.RemotePlatformErase;
+            return AdvancedBootOptions.RpeOnly;
         }
 
-        return AdvancedBootOptions.BootOPtionMenu;
+        return AdvancedBootOptions.OcrAndRpeDisabled;
     }
     
     /// <summary>

@@ -74,12 +74,12 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("")]
     [HttpGet]
     [ResponseType(typeof(List<AmtCertificate>))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator,
-                                    RolesRepository.RoleEnum.Auditor,
-                                    RolesRepository.RoleEnum.Power,
-                                    RolesRepository.RoleEnum.Operator)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE,
-                              CC_ScopeEnum.USER_READ)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+                                    RolesRepository.RoleEnum.AccountManager,
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                    RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager,
+                              CC_ScopeEnum.EndpointManager)]
 	public IHttpActionResult GetCollection()
     {
         // No id or tenant check happens here. The repository decides which certificates this
@@ -106,12 +106,12 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("{amtCertificateId?}")]
     [HttpGet]
     [ResponseType(typeof(AmtCertificate))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator,
-                                    RolesRepository.RoleEnum.Auditor,
-                                    RolesRepository.RoleEnum.Power,
-                                    RolesRepository.RoleEnum.Operator)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE,
-                              CC_ScopeEnum.USER_READ)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+                                    RolesRepository.RoleEnum.AccountManager,
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                    RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager,
+                              CC_ScopeEnum.EndpointManager)]
     public IHttpActionResult GetById(int amtCertificateId)
     {
         // GetById only needs the certificate, so the caller info is discarded.
@@ -135,8 +135,8 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("{amtCertificateId?}")]
     [HttpDelete]
     [ResponseType(typeof(void))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-	[ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+	[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 	public IHttpActionResult DeleteById(int amtCertificateId)
     {
         IHttpActionResult httpStatusCode = ValidateRequest(amtCertificateId, out CallerUserInfo callerInfo, out AmtCertificate amtCertificate);
@@ -175,12 +175,12 @@ public class AmtProvisioningCertificatesController : ApiController
                 var callerInfoInLogger = emaAuditLogger.GetHttpCallerInfo(Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EMAWebCore,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.DeleteAmtProvisioningCertificate,
                     TenantId = callerInfo.tenantId,
                     Uri = callerInfoInLogger.Uri,
                     ResourceId = amtCertificateId.ToString(),
-                    ResourceType = LogResourceType.Certificate,
+                    ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                     ResourceName = amtCertificate.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -194,10 +194,10 @@ public class AmtProvisioningCertificatesController : ApiController
 
             // This outcome and EntityInUse both return 409 with different error codes, and neither
             // writes an audit entry.
-            case DeleteStatusEnum.DeletedWithDependants:
+            case DeleteStatusEnum.NotDeletedChainMember:
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMTCERTIFICATE_PART_OF_ANOTHER_CHAIN_409).ToString()));
 
-            case DeleteStatusEnum.EntityInUse:
+            case DeleteStatusEnum.NotDeletedProvisioned:
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMTCERTIFICATE_IN_USE_BY_PROFILE_409).ToString()));
 
             // Any status not handled above becomes 500.
@@ -212,12 +212,12 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("{amtCertificateId?}/getFile")]
     [HttpGet]
     [ResponseType(typeof(void))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator,
-                                    RolesRepository.RoleEnum.Auditor,
-                                    RolesRepository.RoleEnum.Power,
-                                    RolesRepository.RoleEnum.Operator)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE,
-                              CC_ScopeEnum.USER_READ)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+                                    RolesRepository.RoleEnum.AccountManager,
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                    RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager,
+                              CC_ScopeEnum.EndpointManager)]
     public IHttpActionResult GetFile(int amtCertificateId = 0)
     {
         // A missing id defaults to 0, which ValidateRequest rejects with 400.
@@ -256,8 +256,8 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("uploadPfx")]
     [HttpPost]
     [ResponseType(typeof(List<AmtCertificate>))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> UploadPfx()
     {
         var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -348,7 +348,7 @@ public class AmtProvisioningCertificatesController : ApiController
             // audit the import events
             foreach (AmtCertificate amtCert in importedAmtCertificates)
             {
-                await FillCertAuditLogger(amtCert, this.Request, callerInfo, execStartTime, LogEventAction.ImportAmtProvisioningCertificate, LogResourceType.Certificate, "Imported AMT Provisioning Certificate '" + amtCert.Name + "'");
+                await FillCertAuditLogger(amtCert, this.Request, callerInfo, execStartTime, LogEventAction.NewAmtProvisioningCertificate, LogResourceType.AMT_PROVISIONING_CERTIFICATE, "Imported AMT Provisioning Certificate '" + amtCert.Name + "'");
             }
         }
         catch (CertificateThumbprintAlreadyExistsException e)
@@ -410,8 +410,8 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("upload")]
     [HttpPost]
     [ResponseType(typeof(List<AmtCertificate>))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> Upload()
     {
         var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -489,7 +489,7 @@ public class AmtProvisioningCertificatesController : ApiController
             // logger for each certificate imported to database
             foreach (var amtCert in importedAmtCertificates)
             {
-                await FillCertAuditLogger(amtCert, this.Request, callerInfo, execStartTime, LogEventAction.ImportCertificate, LogResourceType.Certificate, "Imported General Certificate '" + amtCert.Name + "'");
+                await FillCertAuditLogger(amtCert, this.Request, callerInfo, execStartTime, LogEventAction.NewGeneralCertificate, LogResourceType.AMT_PROVISIONING_CERTIFICATE, "Imported General Certificate '" + amtCert.Name + "'");
             }
         }
         catch (CertificateThumbprintAlreadyExistsException e)
@@ -542,8 +542,8 @@ public class AmtProvisioningCertificatesController : ApiController
     [Route("uploadCert")]
     [HttpPost]
     [ResponseType(typeof(List<AmtCertificate>))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.USER_WRITE)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> UploadCert()
     {
         var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -598,7 +598,7 @@ public class AmtProvisioningCertificatesController : ApiController
             // A null import result skips auditing but is still returned with 200.
             if (importedAmtCertificate != null)
             {
-                await FillCertAuditLogger(importedAmtCertificate, this.Request, callerInfo, execStartTime, LogEventAction.ImportCertificate, LogResourceType.Certificate, "Imported General Certificate '" + importedAmtCertificate.Name + "'");
+                await FillCertAuditLogger(importedAmtCertificate, this.Request, callerInfo, execStartTime, LogEventAction.NewGeneralCertificate, LogResourceType.AMT_PROVISIONING_CERTIFICATE, "Imported General Certificate '" + importedAmtCertificate.Name + "'");
             }
         }
         catch (CertificateThumbprintAlreadyExistsException e)
@@ -650,7 +650,7 @@ public class AmtProvisioningCertificatesController : ApiController
             // Awaited, unlike the synchronous LogAudit used in DeleteById.
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.EMAWebCore,
+                Source = LogEventSource.WebApi,
                 Action = action,
                 TenantId = callerInfo.tenantId,
                 Uri = callerInfoInLogger.Uri,

@@ -135,10 +135,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagement, CC_ScopeEnum.CC_EndpointManagementRead)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetManualProvisioningRecordById(string amtSetupId = null)
         {
             return GetProvisioningRecordById(amtSetupId, false);
@@ -159,10 +159,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagement, CC_ScopeEnum.CC_EndpointManagementRead)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetAutoProvisioningRecordById(string amtSetupId = null)
         {
             return GetProvisioningRecordById(amtSetupId, true);
@@ -191,10 +191,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpDelete]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagement)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> DeleteManualProvisioningRecordById(string amtSetupId = null)
         {
             #region Validate Input
@@ -230,7 +230,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return NotFound();
             }
 
-            if (amtSetup.State == AmtProvisioningKeyState.AMTSetupID_PID_SavedAs_PID_Auto)
+            if (amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for manual provisioning.");
                 return NotFound();
@@ -274,12 +274,12 @@ namespace MeshWebCore.WebApi.Controllers
             var callerHttpInfo = emaAuditLogger.GetHttpCallerInfo(Request);
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.MeshUi,
-                Action = LogEventAction.ManualProvisioningAmtSetupDeleted,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.DeleteManualProvisioning_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = LogResourceType.AmtSetup,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = computerName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -308,10 +308,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpDelete]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagement)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> DeleteAutoProvisioningRecordById(string amtSetupId = null)
         {
             #region Input Validation
@@ -361,7 +361,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return NotFound();
             }
 
-            if (amtSetup.State != AmtProvisioningKeyState.AMTSetupID_PID_SavedAs_PID_Auto)
+            if (amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for auto provisioning.");
                 return NotFound();
@@ -419,12 +419,12 @@ namespace MeshWebCore.WebApi.Controllers
 
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.MeshUi,
-                Action = LogEventAction.AutoProvisioningAmtSetupDeleted,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.DeleteAutoProvisioning_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = LogResourceType.AmtSetup,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -457,10 +457,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagement)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult Provision(ManualProvisioningRequest manualProvisioningRequest)
         {
             #region Input Validation
@@ -640,7 +640,7 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     // Only set the MEBx state to "random password pending" if the user checked the box to 
                     // "Set a different random MEBx admin password" 
-                    pp.MebxPasswordState = MebxPasswordState.RandomPasswordPending;
+                    pp.MebxPasswordState = MebxPasswordState.setRandomMebxPasswordPending;
                 }
 
                 pp.ProvisionCertificateHash = certificate.Thumbprint;
@@ -698,12 +698,12 @@ namespace MeshWebCore.WebApi.Controllers
 
             emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.MeshUi,
-                Action = LogEventAction.ManualProvisioningAmtSetupTriggered,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.Provision_AMTSetup,
                 TenantId = caller.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.AmtSetup,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = computerName,
                 CallerId = caller.userId,
                 CallerName = caller.userName,
@@ -942,10 +942,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpPost]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagementRead)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Unprovision(ManualUnprovisioningRequest manualUnprovisioningRequest)
         {
             #region Input Validation
@@ -1024,7 +1024,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return BadRequest(ExtendedError.Create(ErrorCode.ENDPOINTID_PARAMETER_INVALID_400).ToString());
                 }
 
-                if (!pi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Amt))
+                if (!pi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage))
                 {
                     return ResponseMessage(Request.CreateErrorResponse(
                         HttpStatusCode.Conflict,
@@ -1122,12 +1122,12 @@ namespace MeshWebCore.WebApi.Controllers
 
             emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.MeshUi,
-                Action = LogEventAction.ManualProvisioningAmtSetupUnProvTriggered,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.Unprovision_AMTSetup,
                 TenantId = caller.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.AmtSetup,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = computerName,
                 CallerId = caller.userId,
                 CallerName = caller.userName,
@@ -1192,7 +1192,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return InternalServerError();
             }
 
-            if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Amt))
+            if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage))
             {
                 return ResponseMessage(Request.CreateErrorResponse(
                     HttpStatusCode.Conflict,
@@ -1269,10 +1269,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagement)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SetAutoProvisioningForEndpointGroup([FromBody] AutoProvisioningRequest autoProvisioningRequest)
         {
             var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -1468,12 +1468,12 @@ namespace MeshWebCore.WebApi.Controllers
 
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.MeshUi,
-                Action = LogEventAction.TriggerAutoProvisionEndpointGroup,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.AutoProvisioningForEndpointGroup_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = endpointGroup.EndpointGroupId,
-                ResourceType = LogResourceType.AmtSetup,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1578,10 +1578,10 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.ReadOnlyAdministrator,
-            RolesRepository.RoleEnum.ResellerAdministrator,
-            RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CC_EndpointManagementRead)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> AdoptEndpoint([FromBody]EndpointAdoptionRequest endpointAdoptionRequest)
         {
             if (endpointAdoptionRequest == null)
@@ -1722,12 +1722,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var callerHttpInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MeshUi,
-                    Action = LogEventAction.EndpointAdopted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ProvisionedEndpointAdoption,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = nodeInfo.NodeIdHex,
-                    ResourceType = LogResourceType.AmtSetup,
+                    ResourceType = LogResourceType.INTEL_AMT_SETUP,
                     ResourceName = nodeInfo.ComputerInfo?.Name ?? string.Empty,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -1819,13 +1819,13 @@ namespace MeshWebCore.WebApi.Controllers
                 return NotFound();
             }
 
-            if (isAuto &&amtSetup.State != AmtProvisioningKeyState.AMTSetupID_PID_SavedAs_PID_Auto)
+            if (isAuto &&amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for auto provisioning.");
                 return NotFound();
             }
 
-            if (!isAuto && amtSetup.State == AmtProvisioningKeyState.AMTSetupID_PID_SavedAs_PID_Auto)
+            if (!isAuto && amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for manual provisioning.");
                 return NotFound();

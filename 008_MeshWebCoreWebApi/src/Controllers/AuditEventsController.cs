@@ -49,8 +49,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <param name="endDateTime">End Date</param>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.HelpDesk, RolesRepository.RoleEnum.EnterpriseAdmins)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Intel)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(IEnumerable<AuditEvent>))]
         public async Task<IHttpActionResult> GetAuditEvents(string resourceName = null, string resourceId = null, string callerName = null, Guid? callerId = null,
             string source = null, string action = null, string resourceType = null, string startDateTime = null, string endDateTime = null)
@@ -80,7 +80,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 // Only EnterpriseAdmins callers get a tenant filter. For every other role,
                 // HelpDesk included, TenantID stays null.
-                Guid? tenantId = userInfo.role == RolesRepository.RoleEnum.EnterpriseAdmins
+                Guid? tenantId = userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator
                     ? userInfo.tenantId : null;
 
                 // Text filters are trimmed, so a whitespace-only value becomes an empty string,

@@ -75,7 +75,7 @@ namespace MeshWebCore.WebApi.Controllers
         /// and ends in a redirect to the UI.
         /// </summary>
         [AllowAnonymous]
-        [AuthenticationTypeFilter(AuthType.Azure)]
+        [AuthenticationTypeFilter(AuthType.AzureAdAuthentication)]
         [ResponseType(typeof(string))]
         [Route("")]
         [HttpPost]
@@ -172,7 +172,7 @@ namespace MeshWebCore.WebApi.Controllers
         /// redirecting. OverrideAuthorization drops the authorization filters set at controller and
         /// global level for this action.
         /// </summary>
-        [AuthenticationTypeFilter(AuthType.Azure)]
+        [AuthenticationTypeFilter(AuthType.AzureAdAuthentication)]
         [OverrideAuthorization]
         [ResponseType(typeof(AccessToken))]
         [Route("AzureLoginNonInteractiveAsync")]
@@ -264,7 +264,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return !isNonInteractiveFlow ? Redirect(_uiRedirectUri + "?azureloginerror=true") : HandleFailureResponse(HttpStatusCode.Unauthorized, errorMessage);
             }
 
-            Guid userId = _claimsIdentityCreator.GetUserId(upn, AuthType.Azure);
+            Guid userId = _claimsIdentityCreator.GetUserId(upn, AuthType.AzureAdAuthentication);
             // Guid.Empty means no local user maps to this upn.
             if (userId == Guid.Empty)
             {
@@ -304,9 +304,9 @@ namespace MeshWebCore.WebApi.Controllers
             var webAuditLogEntry = new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.DevicesUserLogin,
+                Action = LogEventAction.Login,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = LogResourceType.UserAccounts,
+                ResourceType = LogResourceType.USER,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
                 CallerUserAgent = httpCallerInfo.CallerUserAgent,
                 Event = message,

@@ -54,8 +54,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <respone code="500">Internal Server Error.</respone>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EMAAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CrlWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetCrl()
         {
             // Extract caller information from the request principal
@@ -114,8 +114,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <respone code="500">Internal Server Error.</respone>
         [Route("AddCrlEntry")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EMAAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CrlWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> RevokeCertificate(CRLEntry crlEntry, bool restartEmaComponent = false)
         {
@@ -149,15 +149,15 @@ namespace MeshWebCore.WebApi.Controllers
                 // defaults to false. It is passed through to the repository unchanged.
                 await _crlRepository.RevokeCertificate(callerInfo, serialNo, reasonCode, restartEmaComponent);
 
-                var auditAction = LogEventAction.CrlRevokeCert;
+                var auditAction = LogEventAction.RevokeCertificate;
                 // The audit entry is written only if the revoke completes without throwing. If the
                 // audit write throws, the catch returns 500 after the revoke has been applied.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.R2Apis,
+                    Source = LogEventSource.WebApi,
                     Action = auditAction,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.Server,
+                    ResourceType = LogResourceType.CRL,
                     ResourceName = "AddCRLEntry",
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -190,8 +190,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <respone code="500">Internal Server Error.</respone>
         [Route("ResetCRL")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EMAAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CrlWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> ResetCRL(bool restartEmaComponent = false)
         {
@@ -215,13 +215,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // unchanged.
                 await _crlRepository.ResetCRL(callerInfo, restartEmaComponent);
 
-                var auditAction = LogEventAction.CrlResetCrl;
+                var auditAction = LogEventAction.ResetCRL;
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.R2Apis,
+                    Source = LogEventSource.WebApi,
                     Action = auditAction,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.Server,
+                    ResourceType = LogResourceType.CRL,
                     ResourceName = "AddCRLEntry",
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

@@ -68,8 +68,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MeshOwner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ClientCredentialsAccount))]
         public async Task<IHttpActionResult> PostClientCredentials([FromBody] ClientCredentials clientCredentials)
         {
@@ -109,7 +109,7 @@ namespace MeshWebCore.WebApi.Controllers
             // A SystemAdmin must name a tenant in the body, and null and Guid.Empty are both
             // refused. For a TenantAdmin, any tenantId in the body is ignored and the caller's own
             // tenant is used.
-            if (callerInfo.role == RolesRepository.RoleEnum.SystemAdmin)
+            if (callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
             {
                 if (clientCredentials.tenantId == Guid.Empty || clientCredentials.tenantId == null)
                 {
@@ -119,7 +119,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
 
             // if tenant admin then assign callers tenant to new user
-            tenantId = (callerInfo.role == RolesRepository.RoleEnum.SystemAdmin) ? clientCredentials.tenantId.Value : callerInfo.tenantId.Value;
+            tenantId = (callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator) ? clientCredentials.tenantId.Value : callerInfo.tenantId.Value;
 
             // Check our password policy. First check it's not null
             if (!string.IsNullOrEmpty(clientCredentials.client_secret))
@@ -204,7 +204,7 @@ namespace MeshWebCore.WebApi.Controllers
                 }
 
                 // get user's Tenant Admin role
-                Role tenantRole = _rolesRepository.GetTenantRolesBySysRoleId(tenantId, (int)(RolesRepository.RoleEnum.TenantAdmin));
+                Role tenantRole = _rolesRepository.GetTenantRolesBySysRoleId(tenantId, (int)(RolesRepository.RoleEnum.TenantAdministrator));
                 if (tenantRole == null)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Error($"Error occurred trying to fetch the Tenant Admin role for {tenantId}");
@@ -280,12 +280,12 @@ namespace MeshWebCore.WebApi.Controllers
                 
                 var ccEntry = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.MeshOwnerCreatedClientCredentialsGrant,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewUser,
                     TenantId = tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = "",
-                    ResourceType = LogResourceType.ClientCredentials,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = _username,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -311,8 +311,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MeshOwner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<ClientCredentialsAccount>))]
         public IHttpActionResult GetClientCredentials(string tenantId = null)
         {
@@ -335,7 +335,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             // A SystemAdmin with no tenantId gets the accounts of every tenant. A tenantId that is
             // given but is not a Guid, including an empty string, returns 400.
-            if (callerInfo.role == RolesRepository.RoleEnum.SystemAdmin && tenantId != null)
+            if (callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator && tenantId != null)
             {
                 if (!Guid.TryParse(tenantId, out tid))
                 {
@@ -346,7 +346,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             // A TenantAdmin always gets the accounts of their own tenant. Any tenantId in the
             // query is overwritten here.
-            if (callerInfo.role == RolesRepository.RoleEnum.TenantAdmin)
+            if (callerInfo.role == RolesRepository.RoleEnum.TenantAdministrator)
             { 
                 tid = (Guid)callerInfo.tenantId;
             }
@@ -356,7 +356,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 // This tests the raw query value, not tid. A SystemAdmin who passes a valid
                 // tenantId takes the tenant-filtered branch.
-                if (callerInfo.role == RolesRepository.RoleEnum.SystemAdmin && tenantId == null)
+                if (callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator && tenantId == null)
                 {
                     clientCredentials = _clientCredentialsRepository.GetClientCredentials();
                 }
@@ -377,8 +377,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("{clientCredentialsId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MeshOwner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteClientCredentials(string clientCredentialsId = null)
         {
@@ -437,12 +437,12 @@ namespace MeshWebCore.WebApi.Controllers
 
                 var ccEntry = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.MeshOwnerDeletedClientCredentialsGrant,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveUser,
                     TenantId = existingCCDetails.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = "",
-                    ResourceType = LogResourceType.ClientCredentials,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = _username,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -472,8 +472,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("{clientCredentialsId?}")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MeshOwner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ClientCredentialsAccount))]
         public async Task<IHttpActionResult> UpdateClientCredentials(string clientCredentialsId, ClientCredentialsDTO updateClientCredentials)
         {
@@ -519,7 +519,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             try
             {
-                if (callerInfo.role == RolesRepository.RoleEnum.TenantAdmin)
+                if (callerInfo.role == RolesRepository.RoleEnum.TenantAdministrator)
                 {
                     var clientCredentialsDetails = _clientCredentialsRepository.GetClientCredentialsAccount(gclientCredentialsId);
                     if (clientCredentialsDetails == null || clientCredentialsDetails.client_id == Guid.Empty) return NotFound();
@@ -622,12 +622,12 @@ namespace MeshWebCore.WebApi.Controllers
 
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.MeshOwnerUpdatedClientCredentialsGrant,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditUser,
                     TenantId = clientCredentials.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = clientCredentials.userId.ToString(),
-                    ResourceType = LogResourceType.ClientCredentials,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = clientCredentials.name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

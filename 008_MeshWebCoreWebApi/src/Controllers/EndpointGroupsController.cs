@@ -56,11 +56,11 @@ namespace MeshWebCore.WebApi.Controllers
     }
 
     [Route("")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,      // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator,
-                                    RolesRepository.RoleEnum.TenantUser) ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control,
-                              CC_ScopeEnum.Monitor) ]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,      // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                    RolesRepository.RoleEnum.EndpointGroupsUser) ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager,
+                              CC_ScopeEnum.EndpointManager) ]
     [HttpGet]
     [ResponseType(typeof(List<EndpointGroupSummary>))]
     public IHttpActionResult GetSummariesCollection()
@@ -86,11 +86,11 @@ namespace MeshWebCore.WebApi.Controllers
     }
 
     [Route("{endpointGroupId?}")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,      // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator,
-                                    RolesRepository.RoleEnum.TenantUser) ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control, 
-                              CC_ScopeEnum.Monitor) ]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,      // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                    RolesRepository.RoleEnum.EndpointGroupsUser) ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, 
+                              CC_ScopeEnum.EndpointManager) ]
     [HttpGet]
     [ResponseType(typeof(EndpointGroup))]
     public async Task<IHttpActionResult> GetEndpointGroupById(string endpointGroupId = null)  // null=don't specify
@@ -127,10 +127,10 @@ namespace MeshWebCore.WebApi.Controllers
     }
 
     [Route("{endpointGroupId?}/getMshFile")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,     // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator,  
-                                    RolesRepository.RoleEnum.TenantUser) ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Monitor) ]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,     // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator,  
+                                    RolesRepository.RoleEnum.EndpointGroupsUser) ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager) ]
     [HttpGet]
     public async Task<IHttpActionResult> GetMshFile(string endpointGroupId = null)  // null=don't specify, endpointGroupId=hex string
     {
@@ -169,9 +169,9 @@ namespace MeshWebCore.WebApi.Controllers
     }
 
     [Route("")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,         // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator)   ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,         // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator)   ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointGroup))]
     public async Task<IHttpActionResult> Post(NewEndpointGroup newEndpointGroup)
@@ -206,13 +206,13 @@ namespace MeshWebCore.WebApi.Controllers
         HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
         {
-          Source             = LogEventSource.NewMeshCentral,
-          Action             = LogEventAction.NewEndpointGroup, 
+          Source             = LogEventSource.WebApi,
+          Action             = LogEventAction.NewMesh, 
           TenantId           = callerInfo.tenantId.Value,
           Uri                = httpCallerInfo.Uri,
           ResourceId         = newPolicyInfoBlock.PolicyIdHex, 
           ResourceName       = newPolicyInfoBlock.Name, 
-          ResourceType       = LogResourceType.EndpointGroup, 
+          ResourceType       = LogResourceType.ENDPOINT_GROUP, 
           CallerId           = callerInfo.userId,
           CallerName         = callerInfo.userName,
           CallerIpAddress    = httpCallerInfo.CallerIPAddress,
@@ -236,9 +236,9 @@ namespace MeshWebCore.WebApi.Controllers
     }
   
     [Route("{endpointGroupId?}")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,           // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator)   ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,           // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator)   ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     [HttpPut]
     [ResponseType(typeof(EndpointGroup))]
     public async Task<IHttpActionResult> Put([FromBody] EndpointGroupUpdate endpointgroup, string endpointGroupId = null)    // null means don't specify
@@ -288,13 +288,13 @@ namespace MeshWebCore.WebApi.Controllers
         // The audit uses the stored name, since the body carries no name that could change it.
         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
         {
-          Source             = LogEventSource.NewMeshCentral,
-          Action             = LogEventAction.UpdateEndPointGroup,
+          Source             = LogEventSource.WebApi,
+          Action             = LogEventAction.MeshUpdate,
           TenantId           = callerInfo.tenantId.Value,
           Uri                = httpCallerInfo.Uri,
           ResourceId         = endpointgroup.EndpointGroupId,
           ResourceName       = existingEndpointGroup.Name,
-          ResourceType       = LogResourceType.EndpointGroup,
+          ResourceType       = LogResourceType.ENDPOINT_GROUP,
           CallerId           = callerInfo.userId,
           CallerName         = callerInfo.userName,
           CallerIpAddress    = httpCallerInfo.CallerIPAddress,
@@ -316,9 +316,9 @@ namespace MeshWebCore.WebApi.Controllers
     }
 
     [Route("{endpointGroupId?}")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,            // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator)      ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control) ]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,            // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator)      ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager) ]
     [HttpDelete]
     [ResponseType(typeof(void))]
     public async Task<IHttpActionResult> Delete(string endpointGroupId = null)      // null means don't specify
@@ -353,13 +353,13 @@ namespace MeshWebCore.WebApi.Controllers
           HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
           await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
           {
-            Source             = LogEventSource.NewMeshCentral,
-            Action             = LogEventAction.DeleteEndpointGroup, 
+            Source             = LogEventSource.WebApi,
+            Action             = LogEventAction.MeshDelete, 
             TenantId           = callerInfo.tenantId.Value,
             Uri                = httpCallerInfo.Uri,
             ResourceId         = endpointGroupId,
             ResourceName       = endpointGroup.Name,
-            ResourceType       = LogResourceType.EndpointGroup, 
+            ResourceType       = LogResourceType.ENDPOINT_GROUP, 
             CallerId           = callerInfo.userId,
             CallerName         = callerInfo.userName,
             CallerIpAddress    = httpCallerInfo.CallerIPAddress,
@@ -381,10 +381,10 @@ namespace MeshWebCore.WebApi.Controllers
 
     [Route("{endpointGroupId?}/getUserAccessRights")]
     [HttpGet]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,         // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantOperator, 
-                                    RolesRepository.RoleEnum.TenantUser) ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Access_1_14)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,         // DIAG: 1.14
+                                    RolesRepository.RoleEnum.EndpointGroupsCreator, 
+                                    RolesRepository.RoleEnum.EndpointGroupsUser) ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.None)]
     [ResponseType(typeof(AccessRights))]
     public async Task<IHttpActionResult> GetMaxUserRightsByEndpointGroup(string endpointGroupId = null)  // null means not provided
     {

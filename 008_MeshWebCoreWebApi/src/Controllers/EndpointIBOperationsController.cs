@@ -57,8 +57,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("reboot")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemOwner, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.BusinessUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.INVENTORY_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Reboot(List<EndpointIdDTO> endpointIdList)
         {
             // Checked before Count, because a missing or unparseable body binds to null.
@@ -88,7 +88,7 @@ namespace MeshWebCore.WebApi.Controllers
             // The repository decides per endpoint, with the permissions validator, which ids are
             // accepted and which are forbidden. The response returns both lists.
             EndpointOperationsList endpointsList = await operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo,
-                                                                                                         MeshInterface.MeshPowerCommands.RebootCommand, endpointIdList, permissionsValidator);
+                                                                                                         MeshInterface.MeshPowerCommands.PowerCycleOffSoftGraceful, endpointIdList, permissionsValidator);
             // A null result is reported as 500 with no body and no audit entries.
             if (endpointsList == null)
             {
@@ -112,13 +112,13 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     // The writes are awaited one at a time. Accepted entries are written before
                     // forbidden ones, in list order.
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandRebootInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Reboot, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
                 }
 
                 // Log audit for each forbidden request
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandRebootInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Reboot, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
                 }
             }
 
@@ -128,8 +128,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("sleep")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemOwner, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.BusinessUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.INVENTORY_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Sleep(List<EndpointIdDTO> endpointIdList)
         {
             if (endpointIdList == null)
@@ -150,7 +150,7 @@ namespace MeshWebCore.WebApi.Controllers
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             EndpointOperationsList endpointsList = await operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo,
-                                                                                                        MeshInterface.MeshPowerCommands.SleepCommand, endpointIdList, permissionsValidator);
+                                                                                                        MeshInterface.MeshPowerCommands.SleepDeep, endpointIdList, permissionsValidator);
             if (endpointsList == null)
             {
                 return InternalServerError();
@@ -165,13 +165,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // Log audit for each accepted request
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandSleepInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Sleep, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
                 }
 
                 // Log audit for each forbidden request
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandSleepInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Sleep, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
                 }
             }
 
@@ -181,8 +181,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("hibernate")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemOwner, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.BusinessUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.INVENTORY_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Hibernate(List<EndpointIdDTO> endpointIdList)
         {
             if (endpointIdList == null)
@@ -203,7 +203,7 @@ namespace MeshWebCore.WebApi.Controllers
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             EndpointOperationsList endpointsList = await operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo,
-                                                                                                         MeshInterface.MeshPowerCommands.HibernateCommand, endpointIdList, permissionsValidator);
+                                                                                                         MeshInterface.MeshPowerCommands.Hibernate, endpointIdList, permissionsValidator);
             if (endpointsList == null)
             {
                 return InternalServerError();
@@ -218,13 +218,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // Log audit for each accepted request
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandHibernateInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Hibernate, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
                 }
 
                 // Log audit for each forbidden request
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandHibernateInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Hibernate, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
                 }
             }
 
@@ -234,8 +234,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("shutdown")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemOwner, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.BusinessUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.INVENTORY_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Shutdown(List<EndpointIdDTO> endpointIdList)
         {
             if (endpointIdList == null)
@@ -256,7 +256,7 @@ namespace MeshWebCore.WebApi.Controllers
             CallerUserInfo callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             EndpointOperationsList endpointsList = await operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo,
-                                                                                                        MeshInterface.MeshPowerCommands.ShutdownCommand, endpointIdList, permissionsValidator);
+                                                                                                        MeshInterface.MeshPowerCommands.PowerOffSoftGraceful, endpointIdList, permissionsValidator);
             if (endpointsList == null)
             {
                 return InternalServerError();
@@ -271,13 +271,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // Log audit for each accepted request
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandShutdownInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Shutdown, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
                 }
 
                 // Log audit for each forbidden request
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandShutdownInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Shutdown, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
                 }
             }
 
@@ -287,8 +287,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("alert")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SystemOwner, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.BusinessUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.INVENTORY_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Alert(AlertRequest alertRequest)
         {
             // A missing body binds to null; this check runs before any ModelState key is read.
@@ -320,7 +320,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             // Same repository call as the power actions, plus the message text and display
             // duration for the notify command.
-            EndpointOperationsList endpointsList = await operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo, MeshInterface.MeshPowerCommands.NotifyUserCommand, endpointIdList, permissionsValidator, alertRequest.Message, alertRequest.Duration);
+            EndpointOperationsList endpointsList = await operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo, MeshInterface.MeshPowerCommands.AlertMessage, endpointIdList, permissionsValidator, alertRequest.Message, alertRequest.Duration);
             if (endpointsList == null)
             {
                 return InternalServerError();
@@ -335,13 +335,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // Log audit for each accepted request
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandAlertInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Alert, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: true);
                 }
 
                 // Log audit for each forbidden request
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.InBandAlertInitiated, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Alert, httpCallerInfo, callerInfo, execEndTime, isAcceptedRequest: false);
                 }
             }
 
@@ -359,23 +359,23 @@ namespace MeshWebCore.WebApi.Controllers
             string action = null;
             switch (eventAction)
             {
-                case LogEventAction.InBandRebootInitiated:
+                case LogEventAction.EndpointIBOperation_Reboot:
                     action = "Reboot";
                     break;
 
-                case LogEventAction.InBandSleepInitiated:
+                case LogEventAction.EndpointIBOperation_Sleep:
                     action = "Sleep";
                     break;
 
-                case LogEventAction.InBandHibernateInitiated:
+                case LogEventAction.EndpointIBOperation_Hibernate:
                     action = "Hibernate";
                     break;
 
-                case LogEventAction.InBandShutdownInitiated:
+                case LogEventAction.EndpointIBOperation_Shutdown:
                     action = "Shutdown";
                     break;
 
-                case LogEventAction.InBandAlertInitiated:
+                case LogEventAction.EndpointIBOperation_Alert:
                     action = "Alert";
                     break;
 
@@ -389,12 +389,12 @@ namespace MeshWebCore.WebApi.Controllers
             // One entry per endpoint id, so a request for N endpoints writes N entries that differ
             // only in ResourceId, Event and the accepted/forbidden wording.
             EmaAuditLogEntry newLog = new EmaAuditLogEntry();
-            newLog.Source = LogEventSource.WebMgmtUI;       // Since this method is used for logging calls from the Web Dashboard
+            newLog.Source = LogEventSource.WebApi;       // Since this method is used for logging calls from the Web Dashboard
             newLog.Action = eventAction;
             newLog.TenantId = callerInfo.tenantId;
             newLog.Uri = httpCallerInfo.Uri;
             newLog.ResourceId = endpointId;
-            newLog.ResourceType = LogResourceType.Endpoint;
+            newLog.ResourceType = LogResourceType.ENDPOINT;
             // For example, "InBand Reboot"; the prefix tells these entries apart from other
             // endpoint resources in the audit log.
             newLog.ResourceName = "InBand " + action;

@@ -80,8 +80,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerOn")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerOn(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOn, endpoints, _accessRightsOnlyPowerOperation);
@@ -90,8 +90,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/Sleep/Light")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultipleSleepLight(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.SleepLight, endpoints, _accessRightsOnlyPowerOperation);
@@ -100,8 +100,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/Sleep/Deep")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultipleSleepDeep(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.SleepDeep, endpoints, _accessRightsOnlyPowerOperation);
@@ -110,8 +110,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerCycle/OffSoft")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerCycleOffSoft(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoft, endpoints, _accessRightsOnlyPowerOperation);
@@ -120,8 +120,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerOff/Hard")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerOffHard(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffHard, endpoints, _accessRightsOnlyPowerOperation);
@@ -130,8 +130,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/Hibernate")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultipleHibernate(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.Hibernate, endpoints, _accessRightsOnlyPowerOperation);
@@ -140,8 +140,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerOff/Soft")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerOffSoft(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffSoft, endpoints, _accessRightsOnlyPowerOperation);
@@ -150,8 +150,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerCycle/OffHard")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerCycleOffHard(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHard, endpoints, _accessRightsOnlyPowerOperation);
@@ -160,8 +160,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/MasterBusReset")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultipleMasterBusReset(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusReset, endpoints, _accessRightsOnlyPowerOperation);
@@ -170,8 +170,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerOff/SoftGraceful")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerOffSoftGraceful(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
@@ -180,8 +180,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerOff/HardGraceful")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerOffHardGraceful(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
@@ -190,8 +190,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/MasterBusReset/Graceful")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultipleMasterBusResetGraceful(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusResetGraceful, endpoints, _accessRightsOnlyPowerOperation);
@@ -200,8 +200,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerCycle/OffSoftGraceful")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerCycleOffSoftGraceful(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
@@ -210,8 +210,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Multiple/PowerCycle/OffHardGraceful")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> MultiplePowerCycleOffHardGraceful(List<EndpointIdDTO> endpoints)
         {
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
@@ -225,8 +225,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerOn")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerOn(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOn, endpointId, _accessRightsOnlyPowerOperation);
@@ -235,8 +235,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/Sleep/Light")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SingleSleepLight(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.SleepLight, endpointId, _accessRightsOnlyPowerOperation);
@@ -245,8 +245,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/Sleep/Deep")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SingleSleepDeep(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.SleepDeep, endpointId, _accessRightsOnlyPowerOperation);
@@ -255,8 +255,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerCycle/OffSoft")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleOffSoft(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffSoft, endpointId, _accessRightsOnlyPowerOperation);
@@ -265,8 +265,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerOff/Hard")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerOffHard(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffHard, endpointId, _accessRightsOnlyPowerOperation);
@@ -275,8 +275,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/Hibernate")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SingleHibernate(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.Hibernate, endpointId, _accessRightsOnlyPowerOperation);
@@ -285,8 +285,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerOff/Soft")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerOffSoft(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffSoft, endpointId, _accessRightsOnlyPowerOperation);
@@ -295,8 +295,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerCycle/OffHard")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleOffHard(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffHard, endpointId, _accessRightsOnlyPowerOperation);
@@ -305,8 +305,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/MasterBusReset")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SingleMasterBusReset(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusReset, endpointId, _accessRightsOnlyPowerOperation);
@@ -315,8 +315,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerOff/SoftGraceful")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerOffSoftGraceful(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffSoftGraceful, endpointId, _accessRightsOnlyPowerOperation);
@@ -325,8 +325,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerOff/HardGraceful")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerOffHardGraceful(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffHardGraceful, endpointId, _accessRightsOnlyPowerOperation);
@@ -335,8 +335,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/MasterBusReset/Graceful")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SingleMasterBusResetGraceful(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusResetGraceful, endpointId, _accessRightsOnlyPowerOperation);
@@ -345,8 +345,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerCycle/OffSoftGraceful")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleOffSoftGraceful(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpointId, _accessRightsOnlyPowerOperation);
@@ -355,8 +355,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerCycle/OffHardGraceful")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleOffHardGraceful(EndpointIdDTO endpointId)
         {
             return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpointId, _accessRightsOnlyPowerOperation);
@@ -369,21 +369,21 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerCycle/BootToUsbrIso")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrIso(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleBootToUsbrIso, endpointId, _accessRightsOnlyUsbr);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToIderIsoSol, endpointId, _accessRightsOnlyUsbr);
         }
 
         [Route("Single/PowerCycle/BootToUsbrImg")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrImg(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleBootToUsbrImg, endpointId, _accessRightsOnlyUsbr);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToIderImgSol, endpointId, _accessRightsOnlyUsbr);
         }
 
         /// <summary>
@@ -392,23 +392,23 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("Single/PowerCycle/BootToBios")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleBootToBios(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleBootToBios, endpointId, _accessRightsOnlyTerminal);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToBios, endpointId, _accessRightsOnlyTerminal);
         }
 
         [Route("Single/PowerCycle/BootToPxe")]
         [HttpPost]
         [ResponseType(typeof(string))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MshOwner, RolesRepository.RoleEnum.MshAdministrator, RolesRepository.RoleEnum.MshUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.CORE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SinglePowerCycleBootToPxe(EndpointIdDTO endpointId)
         {
             // The route name is BootToPxe, but the command value is PowerCyclePxeBoot. The audit
             // key uses the command name.
-            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCyclePxeBoot, endpointId, _accessRightsOnlyTerminal);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToPxe, endpointId, _accessRightsOnlyTerminal);
         }
         #endregion
         /// <summary>
@@ -416,55 +416,44 @@ namespace MeshWebCore.WebApi.Controllers
         /// bool interpolates as "True" or "False", so a single power-on reads "PowerOn True" and a
         /// batch one reads "PowerOn False". GetEventActionData builds its lookup key with the same
         /// interpolation. If the key format changes on only one side, every lookup misses and falls
-        /// back to AdminCtrlFeaturesExecute without any error. The boot-to and agent or maintenance
-        /// commands have only a "True" key. A batch call with one of them would fall back to
-        /// AdminCtrlFeaturesExecute.
+        /// back to PowerAction without any error. The boot-to commands have only a "True" key. A
+        /// batch call with one of them would fall back to PowerAction.
         /// </summary>
         public Dictionary<string, LogEventAction> EventActionsDictionary { get; } = new Dictionary<string, LogEventAction>
         {
-            { $"{MeshPowerCommands.PowerOffSoftGraceful} {true}",  LogEventAction.EndpointSoftOffGraceful},
-            { $"{MeshPowerCommands.PowerOffSoftGraceful} {false}",   LogEventAction.EndpointSoftOffGracefulGroup},
-            { $"{MeshPowerCommands.PowerCycleOffSoftGraceful} {true}",  LogEventAction.EndpointPowerCycleSoftOffGraceful},
-            { $"{MeshPowerCommands.PowerCycleOffSoftGraceful} {false}",   LogEventAction.EndpointPowerCycleSoftOffGracefulGroup},
-            { $"{MeshPowerCommands.SleepDeep} {true}",  LogEventAction.EndpointSleepDeep},
-            { $"{MeshPowerCommands.SleepDeep} {false}",   LogEventAction.EndpointSleepDeepGroup},
-            { $"{MeshPowerCommands.Hibernate} {true}",  LogEventAction.EndpointHibernate},
-            { $"{MeshPowerCommands.Hibernate} {false}",   LogEventAction.EndpointHibernateGroup},
-            { $"{MeshPowerCommands.PowerOn} {true}",  LogEventAction.EndpointPowerOn},
-            { $"{MeshPowerCommands.PowerOn} {false}",   LogEventAction.EndpointPowerOnGroup},
-            { $"{MeshPowerCommands.PowerCycleOffHard} {true}",  LogEventAction.EndpointPowerCycleHardOff},
-            { $"{MeshPowerCommands.PowerCycleOffHard} {false}",   LogEventAction.EndpointPowerCycleHardOffGroup},
-            { $"{MeshPowerCommands.PowerOffHard} {true}",  LogEventAction.EndpointHardOff},
-            { $"{MeshPowerCommands.PowerOffHard} {false}",   LogEventAction.EndpointHardOff},
-            { $"{MeshPowerCommands.SleepLight} {true}",  LogEventAction.EndpointSleepLight},
-            { $"{MeshPowerCommands.SleepLight} {false}",   LogEventAction.EndpointSleepLightGroup},
-            { $"{MeshPowerCommands.PowerCycleOffSoft} {true}",  LogEventAction.EndpointPowerCycleSoftOff},
-            { $"{MeshPowerCommands.PowerCycleOffSoft} {false}",   LogEventAction.EndpointPowerCycleSoftOffGroup},
-            { $"{MeshPowerCommands.PowerOffSoft} {true}",  LogEventAction.EndpointSoftOff},
-            { $"{MeshPowerCommands.PowerOffSoft} {false}",   LogEventAction.EndpointSoftOffGroup},
-            { $"{MeshPowerCommands.MasterBusReset} {true}",  LogEventAction.EndpointMasterBusReset},
-            { $"{MeshPowerCommands.MasterBusReset} {false}",   LogEventAction.EndpointMasterBusResetGroup},
-            { $"{MeshPowerCommands.PowerOffHardGraceful} {true}",  LogEventAction.EndpointHardOffGraceful},
-            { $"{MeshPowerCommands.PowerOffHardGraceful} {false}",   LogEventAction.EndpointHardOffGracefulGroup},
-            { $"{MeshPowerCommands.MasterBusResetGraceful} {true}",  LogEventAction.EndpointMasterBusResetGraceful},
-            { $"{MeshPowerCommands.MasterBusResetGraceful} {false}",   LogEventAction.EndpointMasterBusResetGracefulGroup},
-            { $"{MeshPowerCommands.PowerCycleOffHardGraceful} {true}",  LogEventAction.EndpointPowerCycleHardOffGraceful},
-            { $"{MeshPowerCommands.PowerCycleOffHardGraceful} {false}",   LogEventAction.EndpointPowerCycleHardOffGracefulGroup},
+            { $"{MeshPowerCommands.PowerOffSoftGraceful} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerOffSoftGraceful},
+            { $"{MeshPowerCommands.PowerOffSoftGraceful} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerOffSoftGraceful},
+            { $"{MeshPowerCommands.PowerCycleOffSoftGraceful} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerCycleOffSoftGraceful},
+            { $"{MeshPowerCommands.PowerCycleOffSoftGraceful} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffSoftGraceful},
+            { $"{MeshPowerCommands.SleepDeep} {true}",  LogEventAction.EndpointOOBOperations_Single_SleepDeep},
+            { $"{MeshPowerCommands.SleepDeep} {false}",   LogEventAction.EndpointOOBOperation_Multiple_SleepDeep},
+            { $"{MeshPowerCommands.Hibernate} {true}",  LogEventAction.EndpointOOBOperations_Single_Hibernate},
+            { $"{MeshPowerCommands.Hibernate} {false}",   LogEventAction.EndpointOOBOperation_Multiple_Hibernate},
+            { $"{MeshPowerCommands.PowerOn} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerOn},
+            { $"{MeshPowerCommands.PowerOn} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerOn},
+            { $"{MeshPowerCommands.PowerCycleOffHard} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerCycleOffHard},
+            { $"{MeshPowerCommands.PowerCycleOffHard} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffHard},
+            { $"{MeshPowerCommands.PowerOffHard} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerOffHard},
+            { $"{MeshPowerCommands.PowerOffHard} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerOffHard},
+            { $"{MeshPowerCommands.SleepLight} {true}",  LogEventAction.EndpointOOBOperations_Single_SleepLight},
+            { $"{MeshPowerCommands.SleepLight} {false}",   LogEventAction.EndpointOOBOperation_Multiple_SleepLight},
+            { $"{MeshPowerCommands.PowerCycleOffSoft} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerCycleOffSoft},
+            { $"{MeshPowerCommands.PowerCycleOffSoft} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffSoft},
+            { $"{MeshPowerCommands.PowerOffSoft} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerOffSoft},
+            { $"{MeshPowerCommands.PowerOffSoft} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerOffSoft},
+            { $"{MeshPowerCommands.MasterBusReset} {true}",  LogEventAction.EndpointOOBOperations_Single_MasterBusReset},
+            { $"{MeshPowerCommands.MasterBusReset} {false}",   LogEventAction.EndpointOOBOperation_Multiple_MasterBusReset},
+            { $"{MeshPowerCommands.PowerOffHardGraceful} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerOffHardGraceful},
+            { $"{MeshPowerCommands.PowerOffHardGraceful} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerOffHardGraceful},
+            { $"{MeshPowerCommands.MasterBusResetGraceful} {true}",  LogEventAction.EndpointOOBOperations_Single_MasterBusResetGraceful},
+            { $"{MeshPowerCommands.MasterBusResetGraceful} {false}",   LogEventAction.EndpointOOBOperation_Multiple_MasterBusResetGraceful},
+            { $"{MeshPowerCommands.PowerCycleOffHardGraceful} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerCycleOffHardGraceful},
+            { $"{MeshPowerCommands.PowerCycleOffHardGraceful} {false}",   LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffHardGraceful},
 
-            { $"{MeshPowerCommands.PowerCycleBootToUsbrIso} {true}",  LogEventAction.EndpointPowerCycleUsbrIsoBoot},
-            { $"{MeshPowerCommands.PowerCycleBootToUsbrImg} {true}",  LogEventAction.EndpointPowerCycleUsbrImgBoot},
-            { $"{MeshPowerCommands.PowerCycleBootToBios} {true}",  LogEventAction.EndpointPowerCycleBiosBoot},
-            { $"{MeshPowerCommands.PowerCyclePxeBoot} {true}",  LogEventAction.EndpointPowerCyclePxeBoot},
-
-            { $"{MeshPowerCommands.MaintenanceUserInitiatedGroupExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.MaintenanceUserInitiatedExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AgentNetExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AgentBashExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AgentPowerShellExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AgentCmdExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AgentPythonExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AgentPROExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
-            { $"{MeshPowerCommands.AdminCtrlExecute} {true}",  LogEventAction.AdminCtrlFeaturesExecute},
+            { $"{MeshPowerCommands.PowerCycleToIderIsoSol} {true}",  LogEventAction.EndpointOOBOperations_Single_PowerCycleToIderIsoSol},
+            { $"{MeshPowerCommands.PowerCycleToIderImgSol} {true}",  LogEventAction.EndpointOobOperationsSinglePowerCycleToIderImgSol},
+            { $"{MeshPowerCommands.PowerCycleToBios} {true}",  LogEventAction.EndpointOobOperationsPowerCycleToBios},
+            { $"{MeshPowerCommands.PowerCycleToPxe} {true}",  LogEventAction.EndpointOobOperationsPowerCycleToPxe},
         };
 
         private async Task<IHttpActionResult> ExecuteMultipleOOBOperation(MeshPowerCommands powerCommand, List<EndpointIdDTO> endpoints,
@@ -619,14 +608,14 @@ namespace MeshWebCore.WebApi.Controllers
 
         /// <summary>
         /// Returns the enum name as the audit label, plus the mapped audit action. For example,
-        /// (Hibernate, false) gives ("Hibernate", EndpointHibernateGroup). A command with no entry
-        /// for that pairing keeps AdminCtrlFeaturesExecute. Enum.GetName returns null for a value
+        /// (Hibernate, false) gives ("Hibernate", EndpointOOBOperation_Multiple_Hibernate). A command
+        /// with no entry for that pairing keeps PowerAction. Enum.GetName returns null for a value
         /// the enum does not define, and that null then shows as an empty label in the audit text.
         /// </summary>
         private Tuple<string, LogEventAction> GetEventActionData(MeshPowerCommands powerCommand, bool isSingleOperation)
         {
             var powerCommandString = Enum.GetName(typeof(MeshPowerCommands), powerCommand);
-            var actionEvent = LogEventAction.AdminCtrlFeaturesExecute;
+            var actionEvent = LogEventAction.PowerAction;
             if (EventActionsDictionary.ContainsKey($"{powerCommand} {isSingleOperation}"))
             {
                 actionEvent = EventActionsDictionary[$"{powerCommand} {isSingleOperation}"];
@@ -647,14 +636,14 @@ namespace MeshWebCore.WebApi.Controllers
             // user agent come from the HTTP request.
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.AmtOutOfBand,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = callerInfo.tenantId,
 
                 Uri = httpCallerInfo.Uri,
 
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = $"{(isSingleOperation ? "Single" : "Multiple")} OutOfBand {actionLabel}",
 
                 CallerId = callerInfo.userId,

@@ -77,13 +77,13 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(Endpoint))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Rights,
-            CC_ScopeEnum.Audit
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetById(string endpointId = null, bool getPrecisePowerState = false)
         {
@@ -159,13 +159,13 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpPost]
         [ResponseType(typeof(EndpointListDto<EndpointSummary>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Rights,
-            CC_ScopeEnum.Audit
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetEndpointSummariesById([FromBody]string[] endpointIds)
         {
@@ -203,13 +203,13 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpPost]
         [ResponseType(typeof(EndpointListDto<Endpoint>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Rights,
-            CC_ScopeEnum.Audit
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetEndpointsDetailsById([FromBody]string[] endpointIds)
         {
@@ -240,11 +240,11 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(EndpointAmtHardwareInfo))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Audit)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetAmtHardwareInfoById(string endpointId = null)
         {
             // The id is passed to the repository as the original string, not as bytes.
@@ -300,13 +300,13 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(List<EndpointSummary>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Rights,
-            CC_ScopeEnum.Audit
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetSummariesCollection(string endpointGroupId = null,
             string computerName = null, string computerNameStartsWith = null, string computerNameContains = null)
@@ -427,13 +427,13 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(List<Endpoint>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Rights,
-            CC_ScopeEnum.Audit
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public async Task<IHttpActionResult> GetDetailsCollection(string endpointGroupId = null,
             string computerName = null, string computerNameStartsWith = null, string computerNameContains = null)
@@ -505,11 +505,11 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpDelete]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Rights)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> Delete(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -575,12 +575,12 @@ namespace MeshWebCore.WebApi.Controllers
             HttpCallerInfo httpCallerInfo = this.emaAuditLogger.GetHttpCallerInfo(Request);
             await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = MeshDatabase.LogEventSource.REST,
-                Action = MeshDatabase.LogEventAction.DeleteEndpoint,
+                Source = MeshDatabase.LogEventSource.WebApi,
+                Action = MeshDatabase.LogEventAction.NodeDelete,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = MeshDatabase.LogResourceType.Endpoint,
+                ResourceType = MeshDatabase.LogResourceType.ENDPOINT,
                 ResourceName = EndpointName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -602,12 +602,12 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(EndpointSummaryCount))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Audit
+            CC_ScopeEnum.EndpointManager
         )]
         [ApiExplorerSettings(IgnoreApi = true)]
         public async Task<IHttpActionResult> GetSummaryCounts()
@@ -644,11 +644,11 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(EndpointAmtBootCapabilitiesResponse))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.User,
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.SystemAdministrator
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Audit)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetAmtPlatformCapabilitiesById(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))

@@ -55,8 +55,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("settings")]
         [HttpGet]
         [ResponseType(typeof(FileUploadsSettings))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> GetSettings(string fileType = null)
         {
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
@@ -83,8 +83,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("singleRequests")]
         [HttpPost]
         [ResponseType(typeof(SingleRequestResult))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> PostSingleRequestAsync(string fileType = null)
         {
             //Verify file type
@@ -238,12 +238,12 @@ namespace MeshWebCore.WebApi.Controllers
             var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.API,
-                Action = LogEventAction.CreateResource,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.FileUploadRegister,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = usbrImageId,
-                ResourceType = LogResourceType.UsbrImage,
+                ResourceType = LogResourceType.USBR_IMAGE,
                 ResourceName = fileName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -260,8 +260,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("resumables")]
         [HttpPost]
         [ResponseType(typeof(ResumableResult))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> PostResumableFirstRequestAsync(string fileType = null)
         {
             //Verify file type
@@ -456,12 +456,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.CreateResource,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.FileUploadRegister,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = usbrImageId,
-                    ResourceType = LogResourceType.UsbrImage,
+                    ResourceType = LogResourceType.USBR_IMAGE,
                     ResourceName = resumableResult.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -515,12 +515,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.ResumableCreate,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResumableUploadCreate,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = resumableResult.ResumableId.ToString(),
-                    ResourceType = LogResourceType.UsbrResumable,
+                    ResourceType = LogResourceType.RESUMABLE_UPLOAD,
                     ResourceName = resumableResult.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -540,8 +540,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("resumables/{resumableId?}")]
         [HttpPut]
         [ResponseType(typeof(ResumableResult))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> PutResumableSubsequentRequestAsync(string resumableId = null)
         {
             //Validate resumableId
@@ -746,12 +746,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.CreateResource,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.FileUploadRegister,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = usbrImageId,
-                    ResourceType = LogResourceType.UsbrImage,
+                    ResourceType = LogResourceType.USBR_IMAGE,
                     ResourceName = resumableResult.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -793,12 +793,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.API,
-                    Action = LogEventAction.ResumableUpdate,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResumableUploadAppend,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = resumableResult.ResumableId.ToString(),
-                    ResourceType = LogResourceType.UsbrResumable,
+                    ResourceType = LogResourceType.RESUMABLE_UPLOAD,
                     ResourceName = resumableResult.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -816,8 +816,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("resumables/{resumableId?}")]
         [HttpGet]
         [ResponseType(typeof(ResumableResult))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> GetResumableByIdAsync(string resumableId = null)
         {
             //Validate resumableId
@@ -883,8 +883,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("resumables")]
         [HttpGet]
         [ResponseType(typeof(List<ResumableResult>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> GetResumableCollectionAsync(string fileType = null)
         {
             //Verify file type
@@ -941,8 +941,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("resumables/{resumableId?}")]
         [HttpDelete]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.upload)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EmaAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
         public async Task<IHttpActionResult> DeleteResumableByIdAsync(string resumableId = null)
         {
             //Validate resumableId
@@ -1010,12 +1010,12 @@ namespace MeshWebCore.WebApi.Controllers
             var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.API,
-                Action = LogEventAction.ResumableDelete,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.ResumableUploadDelete,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = resumableId,
-                ResourceType = LogResourceType.UsbrResumable,
+                ResourceType = LogResourceType.RESUMABLE_UPLOAD,
                 ResourceName = resumableResult.FileName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

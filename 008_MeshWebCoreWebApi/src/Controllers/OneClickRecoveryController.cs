@@ -55,8 +55,8 @@ namespace MeshWebCore.WebApi.Controllers
         // GET: api/v14/endpointOOBOperations/Single/OCR/{endpointId}/Status
         [Route("{endpointId?}/status")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.IoTDevices_FullAccess, RolesRepository.RoleEnum.IoTDevices_Edit, RolesRepository.RoleEnum.IoTDevices_ServiceOwner)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_service_scope)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetOneClickRecoveryStatusAsync(string endpointId)
         {
             // The route makes endpointId optional, so a request without an id reaches this check
@@ -94,8 +94,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}/BootOptions")]
         [HttpGet]
         [ResponseType(typeof(List<OcrBootOption>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.IoTDevices_FullAccess, RolesRepository.RoleEnum.IoTDevices_Edit, RolesRepository.RoleEnum.IoTDevices_ServiceOwner)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_service_scope)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetOneClickRecoveryBootOptions(string endpointId)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -126,8 +126,8 @@ namespace MeshWebCore.WebApi.Controllers
         // POST: api/v14/endpointOOBOperations/Single/OCR/{endpointId}/start
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.IoTDevices_FullAccess, RolesRepository.RoleEnum.IoTDevices_ServiceOwner, RolesRepository.RoleEnum.IoTDevices_Edit)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_service_scope)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> PostStartOneClickRecoveryBoot(string endpointId, OcrBootOption bootOption)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -184,13 +184,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // the catch returns 500 even though the boot was already started.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EmaConsole,
-                    Action = LogEventAction.EndpointStartBootRecovery,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartOcrBoot,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.EndpointStartBootRecovery.ToString(),
-                    ResourceType = LogResourceType.CIRADeviceEndpoint,
+                    ResourceName = LogEventAction.StartOcrBoot.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -213,8 +213,8 @@ namespace MeshWebCore.WebApi.Controllers
         // POST: api/v14/endpointOOBOperations/Single/OCR/{endpointId}/clear
         [Route("{endpointId?}/clear")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.IoTDevices_FullAccess, RolesRepository.RoleEnum.IoTDevices_ServiceOwner, RolesRepository.RoleEnum.IoTDevices_Edit)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_service_scope)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearOneClickRecoveryAsync(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -232,13 +232,13 @@ namespace MeshWebCore.WebApi.Controllers
 
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EmaConsole,
-                    Action = LogEventAction.EndpointClearBootRecoveryOverride,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.EndpointClearBootRecoveryOverride.ToString(),
-                    ResourceType = LogResourceType.CIRADeviceEndpoint,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -52,9 +52,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}/status")]
         [HttpGet]
         [ResponseType(typeof(BiosBootStatus))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltInUserRole_Administrator,
-         RolesRepository.RoleEnum.BuiltInUserRole_Auditor, RolesRepository.RoleEnum.BuiltInUserRole_Monitor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WebUi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+         RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetRemoteEraseStatus(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -89,9 +89,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{endpointId?}/clear")]
         [HttpPost]
         [ResponseType(typeof(RemoteEraseStatus))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltInUserRole_Administrator,
-         RolesRepository.RoleEnum.BuiltInUserRole_Auditor, RolesRepository.RoleEnum.BuiltInUserRole_Monitor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WebUi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+         RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
         {
             DateTime execTimeStartUtc = DateTime.UtcNow;
@@ -114,13 +114,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // log audit event
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebUiRestApi,
-                    Action = LogEventAction.AmtClearSecureErase,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtClearSecureErase.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -140,9 +140,9 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltInUserRole_Administrator,
-         RolesRepository.RoleEnum.BuiltInUserRole_Auditor, RolesRepository.RoleEnum.BuiltInUserRole_Monitor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WebUi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+         RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> StartSecureErase(PlatformEraseStart newPlatformErase, string endpointId = null)
         {
@@ -189,13 +189,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // log audit event
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebUiRestApi,
-                    Action = LogEventAction.AmtRemoteErase,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartPlatformErase,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtRemoteErase.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.StartPlatformErase.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -215,9 +215,9 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("{endpointId?}/unconfigure")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltInUserRole_Administrator,
-         RolesRepository.RoleEnum.BuiltInUserRole_Auditor, RolesRepository.RoleEnum.BuiltInUserRole_Monitor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WebUi)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+         RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> UnconfigureCsme(string endpointId = null)
         {
@@ -244,13 +244,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // log audit event
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebUiRestApi,
-                    Action = LogEventAction.AmtUnConfigureCsme,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UnConfigureCsme,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtUnConfigureCsme.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.UnConfigureCsme.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -33,10 +33,10 @@ namespace MeshWebCore.WebApi.Controllers
 
     [Route("")]
     [HttpGet]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdminUser,         // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantAdmin,
-                                    RolesRepository.RoleEnum.InstanceAdmin)     ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,         // DIAG: 1.14
+                                    RolesRepository.RoleEnum.TenantAdministrator,
+                                    RolesRepository.RoleEnum.AccountManager)     ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     [ResponseType(typeof(List<Role>))]
     public async Task<IHttpActionResult> GetAll()
     {
@@ -44,7 +44,7 @@ namespace MeshWebCore.WebApi.Controllers
 
       // Only AdminUser may act without a tenant; any other role with a null tenant is logged and
       // answered with 500.
-      if (   userInfo.role != RolesRepository.RoleEnum.AdminUser
+      if (   userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator
           && userInfo.tenantId == null )
       {
         WebApiLogger.GetNLogger(userInfo.userId).Error(string.Format("Access forbidden because the role is {0} and has tenantId null", userInfo.role));
@@ -63,14 +63,14 @@ namespace MeshWebCore.WebApi.Controllers
           var rolesWithoutSysAdmin = new List<Role>();
           // InstanceAdmin sees only roles whose system role id is at or above its own enum value,
           // so this relies on the numeric order of RoleEnum; GetRole applies the same threshold.
-          if (userInfo.role == RolesRepository.RoleEnum.InstanceAdmin)
+          if (userInfo.role == RolesRepository.RoleEnum.TenantAdministrator)
           {
             foreach (var role in roles)
             {
               // Each role is looked up again through RoleManager to read its SysRoleId, one lookup
               // per listed role.
               var sysRoleId = RoleManager.GetRoleById(role.RoleId).SysRoleId;
-              if (sysRoleId >= (int) RolesRepository.RoleEnum.InstanceAdmin)
+              if (sysRoleId >= (int) RolesRepository.RoleEnum.TenantAdministrator)
                 rolesWithoutSysAdmin.Add(role);
             }
 
@@ -90,10 +90,10 @@ namespace MeshWebCore.WebApi.Controllers
 
     [Route("{roleId?}")]
     [HttpGet]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdminUser,       // DIAG: 1.14
-                                    RolesRepository.RoleEnum.TenantAdmin,
-                                    RolesRepository.RoleEnum.InstanceAdmin)   ]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.Control)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,       // DIAG: 1.14
+                                    RolesRepository.RoleEnum.TenantAdministrator,
+                                    RolesRepository.RoleEnum.AccountManager)   ]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     [ResponseType(typeof(Role))]
     public IHttpActionResult GetRole(int roleId)
     {
@@ -113,12 +113,12 @@ namespace MeshWebCore.WebApi.Controllers
 
         // A role with no tenant never equals the caller's tenant, so non-AdminUser callers get 403
         // for tenantless roles.
-        if (userInfo.role != RolesRepository.RoleEnum.AdminUser && role.TenantId != userInfo.tenantId.Value)
+        if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && role.TenantId != userInfo.tenantId.Value)
           return StatusCode(HttpStatusCode.Forbidden);
 
         // Same threshold as the list filter in GetAll; keep both in step when changing role
         // levels.
-        if (userInfo.role == RolesRepository.RoleEnum.InstanceAdmin && role.SysRoleId.Value < (int)RolesRepository.RoleEnum.InstanceAdmin)
+        if (userInfo.role == RolesRepository.RoleEnum.TenantAdministrator && role.SysRoleId.Value < (int)RolesRepository.RoleEnum.TenantAdministrator)
           return StatusCode(HttpStatusCode.Forbidden);
       }
       catch (Exception ex)

@@ -49,7 +49,7 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("")]
         [HttpGet]
-        [AuthenticationTypeFilter(AuthType.Saml)]
+        [AuthenticationTypeFilter(AuthType.SamlAuthentication)]
         [AllowAnonymous]
         public IHttpActionResult InitLogin()
         {
@@ -104,7 +104,7 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("postAssertion")]
         [HttpGet]
-        [AuthenticationTypeFilter(AuthType.Saml)]
+        [AuthenticationTypeFilter(AuthType.SamlAuthentication)]
         [AllowAnonymous]
         public async Task<IHttpActionResult> PostAssertionAsync()
         {
@@ -227,7 +227,7 @@ namespace MeshWebCore.WebApi.Controllers
             var execTimeStartUtc = DateTime.UtcNow;
             HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
 
-            var userId = _claimsIdentityCreator.GetUserId(upn, AuthType.Saml);
+            var userId = _claimsIdentityCreator.GetUserId(upn, AuthType.SamlAuthentication);
             // Guid.Empty marks an unknown user. The audit entry then has no tenant or caller
             // fields because no identity is available yet.
             if (userId == Guid.Empty)
@@ -267,10 +267,10 @@ namespace MeshWebCore.WebApi.Controllers
         {
             var emaAuditLogEntry = new EmaAuditLogEntry
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.LoginAttemptApi,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
                 Action = MeshServersCommon.MeshDatabase.LogEventAction.Login,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.User,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.USER,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
                 CallerUserAgent = httpCallerInfo.CallerUserAgent,
                 Event = message,

@@ -59,8 +59,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[Route("{endpointId?}/status")]
 		[HttpGet]
 		[ResponseType(typeof(BiosBootStatus))]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.UserAdministrator, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.SecurityOperator)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.LowAuth)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
 		public async Task<IHttpActionResult> GetSecureEraseStatus(string endpointId = null)
 		{
 			// The route parameter is optional, so a request with no id reaches this check and gets
@@ -103,8 +103,8 @@ namespace MeshWebCore.WebApi.Controllers
 		/// </summary>
 		[Route("{endpointId?}/start")]
 		[HttpPost]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.UserAdministrator, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.SecurityOperator)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.LowAuth)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
 		[ResponseType(typeof(void))]
 		public async Task<IHttpActionResult> StartSecureErase(DriveMasterPassword driveMasterPassword, string endpointId = null)
 		{
@@ -136,13 +136,13 @@ namespace MeshWebCore.WebApi.Controllers
 				// non-Ok result.
 				await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
 				{
-					Source = LogEventSource.Mesh,
-					Action = LogEventAction.EndpointOOBOperationSecureEraseStarted,
+					Source = LogEventSource.WebApi,
+					Action = LogEventAction.StartSecureErase,
 					TenantId = callerInfo.tenantId,
 					Uri = httpCallerInfo.Uri,
 					ResourceId = endpointId,
-					ResourceName = LogEventAction.EndpointOOBOperationSecureEraseStarted.ToString(),
-					ResourceType = LogResourceType.Endpoint,
+					ResourceName = LogEventAction.StartSecureErase.ToString(),
+					ResourceType = LogResourceType.ENDPOINT,
 					CallerId = callerInfo.userId,
 					CallerName = callerInfo.userName,
 					CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -167,8 +167,8 @@ namespace MeshWebCore.WebApi.Controllers
 		/// </summary>
 		[Route("{endpointId?}/clear")]
 		[HttpPost]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.UserAdministrator, RolesRepository.RoleEnum.SystemAdministrator, RolesRepository.RoleEnum.SecurityOperator)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.LowAuth)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
 		[ResponseType(typeof(RemoteEraseStatus))]
 		public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
 		{
@@ -196,13 +196,13 @@ namespace MeshWebCore.WebApi.Controllers
 
 				await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
 				{
-					Source = LogEventSource.Mesh,
-					Action = LogEventAction.EndpointOOBOperationSecureEraseCleared,
+					Source = LogEventSource.WebApi,
+					Action = LogEventAction.ResetBootSettings,
 					TenantId = callerInfo.tenantId,
 					Uri = httpCallerInfo.Uri,
 					ResourceId = endpointId,
-					ResourceName = LogEventAction.EndpointOOBOperationSecureEraseCleared.ToString(),
-					ResourceType = LogResourceType.Endpoint,
+					ResourceName = LogEventAction.ResetBootSettings.ToString(),
+					ResourceType = LogResourceType.ENDPOINT,
 					CallerId = callerInfo.userId,
 					CallerName = callerInfo.userName,
 					CallerIpAddress = httpCallerInfo.CallerIPAddress,

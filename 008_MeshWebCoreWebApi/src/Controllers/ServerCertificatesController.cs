@@ -60,8 +60,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[Route("")]
 		[HttpGet]
 		[ResponseType(typeof(List<ServerCertificate>))]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Root)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.Root)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		public async Task<IHttpActionResult> GetServerCertificateCollection()
 		{
 			// This action has no parameters to check. Any repository exception is logged with the
@@ -89,8 +89,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[Route("{certificateName?}")]
 		[HttpGet]
 		[ResponseType(typeof(ServerCertificate))]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Root)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.Root)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		public async Task<IHttpActionResult> GetServerCertificateByName(string certificateName = null)
 		{
 			// A whitespace-only name passes this check and is looked up as an empty string after
@@ -133,8 +133,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[Route("{certificateName?}/getFile")]
 		[HttpGet]
 		[ResponseType(typeof(void))]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Root)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.Root)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		public async Task<IHttpActionResult> GetServerCertificateFileByName(string certificateName = null)
 		{
 			if (string.IsNullOrEmpty(certificateName))
@@ -199,8 +199,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[Route("{certificateName?}/getPFX")]
 		[HttpPost]
 		[ResponseType(typeof(void))]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Root)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.Root)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		public async Task<IHttpActionResult> PostServerCertificatePfxFileByNameAsync(PfxPassword pfxPassword, string certificateName = null)
 		{
 			string tempDirPath;
@@ -269,11 +269,11 @@ namespace MeshWebCore.WebApi.Controllers
 			// Log event of certificate conversion
 			await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
 			{
-				Source = LogEventSource.Mesh,
-				Action = LogEventAction.ServerCertificateConvertedToPfx,
+				Source = LogEventSource.WebApi,
+				Action = LogEventAction.GetServerSettingsCertificate,
 				TenantId = callerInfo.tenantId,
 				Uri = httpCallerInfo.Uri,
-				ResourceType = LogResourceType.CertificateServer,
+				ResourceType = LogResourceType.SERVER_SETTINGS_CERTIFICATE,
 				ResourceName = certificateName,
 				CallerId = callerInfo.userId,
 				CallerName = callerInfo.userName,

@@ -52,8 +52,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         [Route("ajaxServer")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AjaxServerSetting))]
         public async Task<IHttpActionResult> GetAjaxServerSettings()
         {
@@ -62,8 +62,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("manageabilityServer")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ManageabilityServerSetting))]
         public async Task<IHttpActionResult> GetManageabilityServerSettings()
         {
@@ -72,8 +72,8 @@ namespace MeshWebCore.WebApi.Controllers
         
         [Route("swarmServer")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(SwarmServerSetting))]
         public async Task<IHttpActionResult> GetSwarmServerSettings()
         {
@@ -82,8 +82,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("webServer")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(WebServerSetting))]
         public async Task<IHttpActionResult> GetWebServerSettings()
         {
@@ -92,8 +92,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("recoveryServer")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(RecoveryServerSetting))]
         public async Task<IHttpActionResult> GetRecoveryServerSettings()
         {
@@ -102,8 +102,8 @@ namespace MeshWebCore.WebApi.Controllers
         
         [Route("securitySettings")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(SecuritySettings))]
         public async Task<IHttpActionResult> GetSecuritySettings()
         {
@@ -114,8 +114,8 @@ namespace MeshWebCore.WebApi.Controllers
         #region Set
         [Route("ajaxServer")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AjaxServerSetting))]
         public async Task<IHttpActionResult> SetAjaxServerSettings(AjaxServerPublicSettings serverSettings, bool restartEmaService = false)
         {
@@ -124,8 +124,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("manageabilityServer")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ManageabilityServerSetting))]
         public async Task<IHttpActionResult> SetManageabilityServerSettings(
             ManageabilityServerPublicSettings serverSettings, bool restartEmaService = false)
@@ -135,8 +135,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("swarmServer")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(SwarmServerSetting))]
         public async Task<IHttpActionResult> SetSwarmServerSettings(SwarmServerPublicSettings serverSettings,
             bool restartEmaService = false)
@@ -146,8 +146,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("webServer")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(WebServerSetting))]
         public async Task<IHttpActionResult> SetWebServerSettings(WebServerPublicSettings serverSettings,
             bool syncWebSettings = false)
@@ -198,8 +198,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("recoveryServer")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(RecoveryServerSetting))]
         public async Task<IHttpActionResult> SetRecoveryServerSettings(
             RecoveryServerPublicSettings serverSettings, bool restartEmaService = false)
@@ -209,8 +209,8 @@ namespace MeshWebCore.WebApi.Controllers
 
         [Route("securitySettings")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Default)]
+        [BuiltInRoleAuthorizationFilter(MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(SecuritySettings))]
         public async Task<IHttpActionResult> SetSecuritySettings(SecuritySettings securitySettings, bool restartAllServers = false)
         {
@@ -363,37 +363,37 @@ namespace MeshWebCore.WebApi.Controllers
             }
 
             // A server name with no case below is audited as Unknown.
-            var logAction = MeshServersCommon.MeshDatabase.LogEventAction.Unknown;
+            var logAction = MeshServersCommon.MeshDatabase.LogEventAction.NoAction;
             switch (serverName)
             {
                 case ServerName.AjaxServer:
-                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.CC_AjaxServerSettingsUpdateSystem;
+                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.EditAjaxServerSettings;
                     break;
                 case ServerName.ManageabilityServer:
-                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.CC_ManageabilityServerSettingsUpdateSystem;
+                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.EditManageabilityServerSettings;
                     break;
                 case ServerName.SwarmServer:
-                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.CC_SwarmServerSettingsUpdateSystem;
+                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.EditSwarmServerSettings;
                     break;
                 case ServerName.WebServer:
-                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.CC_WebServerSettingsUpdateSystem;
+                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.EditWebServerSettings;
                     break;
                 case ServerName.RecoveryServer:
-                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.CC_RecoveryServerSettingsUpdateSystem;
+                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.EditRecoveryServerSettings;
                     break;
                 case ServerName.SecuritySetting:
-                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.CC_SecuritySettingsUpdateSystem;
+                    logAction = MeshServersCommon.MeshDatabase.LogEventAction.EditSecuritySettings;
                     break;
             }
 
             // audit log
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.CloudConsole,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
                 Action = logAction,
                 Uri = callerInfo.Uri,
 
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.CC,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.SERVERSETTINGS,
                 ResourceName = $"Set {serverName.ToString()} Settings",
 
                 CallerId = userInfo.userId,

@@ -81,8 +81,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// </returns>
         [Route("")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_ADMIN)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(Tenant))]
         public IHttpActionResult Post(Tenant tenant)
         {
@@ -160,12 +160,12 @@ namespace MeshWebCore.WebApi.Controllers
             HttpCallerInfo httpCallerInfo = logger.GetHttpCallerInfo(Request);
             logger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.Api,
-                Action = LogEventAction.TenantCreate,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.NewTenant,
                 TenantId = callerUserInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = newTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = newTenant.Name,
                 CallerId = callerUserInfo.userId,
                 CallerName = callerUserInfo.userName,
@@ -193,8 +193,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// </returns>
         [Route("{tenantId?}")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_ADMIN)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(Tenant))]
         public IHttpActionResult Put(Guid tenantId, [FromBody] Tenant tenant)
         {
@@ -268,12 +268,12 @@ namespace MeshWebCore.WebApi.Controllers
             HttpCallerInfo httpCallerInfo = logger.GetHttpCallerInfo(Request);
             logger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.Api,
-                Action = LogEventAction.TenantModify,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.EditTenant,
                 TenantId = callerUserInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = updatedTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = updatedTenant.Name,
                 CallerId = callerUserInfo.userId,
                 CallerName = callerUserInfo.userName,
@@ -301,8 +301,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{tenantId?}")]
         [HttpGet]
         [ResponseType(typeof(Tenant))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.SystemDesigner, RolesRepository.RoleEnum.Operator, RolesRepository.RoleEnum.View, RolesRepository.RoleEnum.Audit)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TENANT_VIEW)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetById(string tenantId = null)
         {
             // Taking the id as a string lets a malformed value get the ExtendedError 400 below
@@ -333,7 +333,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
 
             // If the caller is not an administrator, then verify that they can actually access the tenant resource as they cannot retrieve resources from other tenants they are not affiliated with
-            if (callerUserInfo.role != RolesRepository.RoleEnum.Administrator
+            if (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator
                 && callerUserInfo.tenantId != tenantIdOutput)
             {
                 return StatusCode(HttpStatusCode.Forbidden);
@@ -367,8 +367,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<Tenant>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.SystemDesigner, RolesRepository.RoleEnum.Operator, RolesRepository.RoleEnum.View, RolesRepository.RoleEnum.Audit)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TENANT_VIEW)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetAll()
         {
             List<Tenant> tenantsList = null;
@@ -379,7 +379,7 @@ namespace MeshWebCore.WebApi.Controllers
             try
             {
                 // If the caller isn't a system administrator, just return their tenant
-                if (callerUserInfo.role != RolesRepository.RoleEnum.Administrator && callerUserInfo.tenantId.HasValue)
+                if (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerUserInfo.tenantId.HasValue)
                 {
                     // This reuses GetById, so its checks apply to the caller's own tenant id. Any
                     // non-Ok result (400, 403, 404 or 500) is turned into NotFound below.
@@ -420,8 +420,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// </returns>
         [Route("{tenantId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_ADMIN)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteAsync(string tenantId = null)
         {
@@ -488,12 +488,12 @@ namespace MeshWebCore.WebApi.Controllers
             // before the row was removed.
             logger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.Api,
-                Action = LogEventAction.TenantDelete,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.RemoveTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = urTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = urTenant.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -517,7 +517,7 @@ namespace MeshWebCore.WebApi.Controllers
             // Every active session on the server is fetched and filtered here one by one. Each
             // session costs two lookups, so the time grows with all active sessions, not just this
             // tenant's.
-            List<UsbrSession> activeSessions = await _usbrSessionRepository.GetUsbrSessionByState(UsbrSessionState.Active);
+            List<UsbrSession> activeSessions = await _usbrSessionRepository.GetUsbrSessionByState(UsbrSessionState.Connected);
 
             foreach (var session in activeSessions)
             {

@@ -52,7 +52,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("mfa/totp")]
         [HttpPost]
         [ResponseType(typeof(TotpInfo))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.OpenId)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> CreateTotp()
         {
             var callerInfo = new CallerUserInfo();
@@ -109,7 +109,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("mfa/totp")]
         [HttpPut]
         [ResponseType(typeof(TotpVerificationResponse))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.OpenId)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> VerifyTotp([FromBody] TotpRequest totpRequest)
         {
             var callerInfo = new CallerUserInfo();
@@ -151,7 +151,7 @@ namespace MeshWebCore.WebApi.Controllers
 
                 var verificationResponse = new TotpVerificationResponse() { BackupCodes = backupCodes };
 
-                await CreateAuditLog(callerInfo, LogEventAction.VerifyTotpEnrollment, $"Verify Totp Enrollment for user '{callerInfo.userName}'");
+                await CreateAuditLog(callerInfo, LogEventAction.VerifyTotp, $"Verify Totp Enrollment for user '{callerInfo.userName}'");
 
                 return Ok(verificationResponse);
             }
@@ -173,7 +173,7 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("mfa/verify")]
         [HttpPost]
         [ResponseType(typeof(AccessToken))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.OpenId)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> VerifyMfa([FromBody] MfaVerificationRequest mfaVerificationRequest)
         {
             var callerInfo = new CallerUserInfo();
@@ -213,7 +213,7 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     // Failed verifications are audited with the manager's message before its
                     // status and message are passed through.
-                    await CreateAuditLog(callerInfo, LogEventAction.VerifyMFA, result.Message);
+                    await CreateAuditLog(callerInfo, LogEventAction.VerifyMfa, result.Message);
                     return HandleFailureResponse(result);
                 }
 
@@ -221,12 +221,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // deleted user and answered with 403, after an audit entry.
                 if (result.Result is AccessToken accessToken)
                 {
-                    await CreateAuditLog(callerInfo, LogEventAction.VerifyMFA, $"MFA OTP is verified, successfully issued a new bearer token for the user {callerInfo.userName}");
+                    await CreateAuditLog(callerInfo, LogEventAction.VerifyMfa, $"MFA OTP is verified, successfully issued a new bearer token for the user {callerInfo.userName}");
 
                     return Ok(accessToken);
                 }
 
-                await CreateAuditLog(callerInfo, LogEventAction.VerifyMFA, $"Unable to get token using provided bearer token for the user {callerInfo.userName}");
+                await CreateAuditLog(callerInfo, LogEventAction.VerifyMfa, $"Unable to get token using provided bearer token for the user {callerInfo.userName}");
 
                 var response = Request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.USER_LOCKED_OR_DELETED_403).ToString());
                 return ResponseMessage(response);
@@ -248,8 +248,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <returns></returns>
         [Route("mfa/totp")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.Helpdesk_Agent, RolesRepository.RoleEnum.Tenant_Admin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.DirectoryUsersWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteTotp([FromBody] TotpDeleteRequest totpDeleteRequest)
         {
@@ -284,7 +284,7 @@ namespace MeshWebCore.WebApi.Controllers
                     // the message stops carrying the code, this audit entry is silently skipped.
                     if (validationResult.Message.Contains(Convert.ToInt32(ErrorCode.TOTP_INVALID_OTP_400).ToString()))
                     {
-                        await CreateAuditLog(callerInfo, LogEventAction.DeleteMfaEnrollment, $"Invalid OTP while trying to delete MFA Totp enrollment for user {targetUserInfo.userName}");
+                        await CreateAuditLog(callerInfo, LogEventAction.DeleteTotp, $"Invalid OTP while trying to delete MFA Totp enrollment for user {targetUserInfo.userName}");
                     }
 
                     return HandleFailureResponse(validationResult);
@@ -298,7 +298,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return ResponseMessage(response);
                 }
 
-                await CreateAuditLog(callerInfo, LogEventAction.DeleteMfaEnrollment, $"MFA Totp enrollment deleted for the user {targetUserInfo.userName}");
+                await CreateAuditLog(callerInfo, LogEventAction.DeleteTotp, $"MFA Totp enrollment deleted for the user {targetUserInfo.userName}");
 
                 return StatusCode(HttpStatusCode.NoContent);
             }
@@ -325,12 +325,12 @@ namespace MeshWebCore.WebApi.Controllers
             HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             EmaAuditLogEntry logEntry = new()
             {
-                Source = LogEventSource.EMAWebCore,
+                Source = LogEventSource.WebApi,
                 Action = logEventAction,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = callerInfo.userId.ToString(),
-                ResourceType = LogResourceType.User,
+                ResourceType = LogResourceType.USER,
                 ResourceName = callerInfo.userName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

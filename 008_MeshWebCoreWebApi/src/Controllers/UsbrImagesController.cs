@@ -77,9 +77,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<UsbrImageMetadata>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.CLOUD_SERVER_ADMIN,
-            RolesRepository.RoleEnum.ORG_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.RW, CC_ScopeEnum.Ro)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUsbrImages()
         {
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -121,9 +121,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{usbrImageId?}")]
         [HttpGet]
         [ResponseType(typeof(UsbrImageMetadata))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.CLOUD_SERVER_ADMIN,
-            RolesRepository.RoleEnum.ORG_ADMIN, RolesRepository.RoleEnum.TENANT_ADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.RW, CC_ScopeEnum.Ro)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUsbrImage(int usbrImageId)
         {
             // Ids start at 1. Zero and negative values are rejected before the caller is resolved
@@ -192,8 +192,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{usbrImageId?}")]
         [HttpPut]
         [ResponseType(typeof(UsbrImageMetadata))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.CLOUD_SERVER_ADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.RW)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> UpdateUsbrImage(int usbrImageId, [FromBody] UsbrImageMetadata newUsbrImage)
         {
             // Validates if the URI have the correct format
@@ -293,12 +293,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // exception here still lands in the outer catch and returns 500.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MeshMcApi,
-                    Action = LogEventAction.USBR_Update_Image,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrImageUpdated,
                     TenantId = callerInfo.tenantId,
                     Uri = callerAudit.Uri,
                     ResourceId = updatedUsbrImage.UsbrImageId.ToString(),
-                    ResourceType = LogResourceType.UsbrImage,
+                    ResourceType = LogResourceType.USBR_IMAGE,
                     ResourceName = updatedUsbrImage.FileName,
                     // Caller info
                     CallerId = callerInfo.userId,
@@ -348,8 +348,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{usbrImageId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.CLOUD_SERVER_ADMIN)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.RW)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteUsbrImage(int usbrImageId)
         {
             // Zero and negative ids are rejected before any lookup or file access.
@@ -410,12 +410,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // no longer exists here.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MeshMcApi,
-                    Action = LogEventAction.USBR_Delete_Image,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrImageDeleted,
                     TenantId = callerInfo.tenantId,
                     Uri = callerAudit.Uri,
                     ResourceId = usbrImage.UsbrImageId.ToString(),
-                    ResourceType = LogResourceType.UsbrImage,
+                    ResourceType = LogResourceType.USBR_IMAGE,
                     ResourceName = usbrImage.FileName,
                     // Caller info
                     CallerId = callerInfo.userId,

@@ -96,8 +96,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [ResponseType(typeof(UsbrSessionMetadata))]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.TenantViewer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.SoftwareUpdate)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> StartUsbrSession(UsbrStartSessionData usbrStartSessionRequestModel)
         {
             // Caller info is resolved outside the try so that the catch block can log with the
@@ -259,7 +259,7 @@ namespace MeshWebCore.WebApi.Controllers
                     // The loop stops at the first state other than ToStart, which may be Started
                     // or a failure state. Either one is returned to the caller as the session
                     // status.
-                    if (usbrSession != null && usbrSession.SessionState != UsbrSessionState.ToStart)
+                    if (usbrSession != null && usbrSession.SessionState != UsbrSessionState.Initialized)
                     {
                         break;
                     }
@@ -283,13 +283,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // entry.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.LOCAL_API,
-                    Action = LogEventAction.UsbrStartSession,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrSessionStarted,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = usbrStartSessionRequestModel.EndpointId,
-                    ResourceType = LogResourceType.Endpoint,
-                    ResourceName = LogEventAction.UsbrStartSession + ":" + usbrSession.UsbrSessionId.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
+                    ResourceName = LogEventAction.UsbrSessionStarted + ":" + usbrSession.UsbrSessionId.ToString(),
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -316,8 +316,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{usbrSessionId?}/stop")]
         [ResponseType(typeof(UsbrSessionMetadata))]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.TenantViewer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.SoftwareUpdate)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> StopUsbrSession(string usbrSessionId = null)
         {
             if (string.IsNullOrEmpty(usbrSessionId))
@@ -353,7 +353,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // The stop signal is sent only for sessions that are still pending or running. A
                 // session already in any other state is returned as it is, and the stop is still
                 // written to the audit log below.
-                if (usbrSession.SessionState == UsbrSessionState.ToStart || usbrSession.SessionState == UsbrSessionState.Started)
+                if (usbrSession.SessionState == UsbrSessionState.Initialized || usbrSession.SessionState == UsbrSessionState.Connected)
                 {
                     // send the service request to stop the Usbr Session
                     var usbrStopData = new UsbrStopData
@@ -378,14 +378,15 @@ namespace MeshWebCore.WebApi.Controllers
                         // entry reflect the latest state read.
                         usbrSession = await _usbrSessionRepository.GetUsbrSessionById(usbrSessionGuid);
 
-                        // States not listed here, such as ToStart and Started, leave the flag
+                        // States not listed here, such as Initialized and Connected, leave the flag
                         // false, so polling continues.
                         switch (usbrSession.SessionState)
                         {
-                            case UsbrSessionState.Finished:
-                            case UsbrSessionState.Error:
-                            case UsbrSessionState.Aborted:
-                            case UsbrSessionState.Forced:
+                            case UsbrSessionState.ConnectionDroppedMaxSessions:
+                            case UsbrSessionState.DisconnectedByUser:
+                            case UsbrSessionState.DisconnectedDueToError:
+                            case UsbrSessionState.DisconnectedDueToIdleTimeout:
+                            case UsbrSessionState.DisconnectedDueToUserConsent:
                                 sessionIsToBeTerminated = true;
                                 break;
                         }
@@ -401,13 +402,13 @@ namespace MeshWebCore.WebApi.Controllers
                 // already ended is audited too.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.LOCAL_API,
-                    Action = LogEventAction.UsbrStopSession,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrSessionStopped,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = _emaUtils.ByteArrayToHex(usbrSession.EndpointId),
-                    ResourceType = LogResourceType.Endpoint,
-                    ResourceName = LogEventAction.UsbrStopSession + ":" + usbrSession.UsbrSessionId.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
+                    ResourceName = LogEventAction.UsbrSessionStopped + ":" + usbrSession.UsbrSessionId.ToString(),
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -428,8 +429,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{usbrSessionId?}")]
         [ResponseType(typeof(UsbrSessionMetadata))]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.TenantViewer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Read, CC_ScopeEnum.SoftwareUpdate)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUsbrSessionById(string usbrSessionId = null)
         {
             if (string.IsNullOrEmpty(usbrSessionId))
@@ -477,8 +478,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [ResponseType(typeof(List<UsbrSessionMetadata>))]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.TenantViewer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Read, CC_ScopeEnum.SoftwareUpdate)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUsbrSessionData(UsbrSessionState? status = null)
         {
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
@@ -563,7 +564,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             if (usbrSession.StartTime != null)
             {
-                var sessionDuration = usbrSession.SessionState == UsbrSessionState.Started
+                var sessionDuration = usbrSession.SessionState == UsbrSessionState.Connected
                     ? DateTime.UtcNow - usbrSession.StartTime.Value
                     : usbrSession.LastUpdate - usbrSession.StartTime.Value;
                 sessionDurationSeconds = (int)sessionDuration.TotalSeconds < 0 ? 0 : (int)sessionDuration.TotalSeconds;
@@ -624,7 +625,7 @@ namespace MeshWebCore.WebApi.Controllers
         private async Task<bool> EndpointHasActiveUsbrSession(byte[] endpointId)
         {
             var endpointSessions = await _usbrSessionRepository.GetUsbrSessionByEndpointId(endpointId);
-            return endpointSessions.Any(usbrSession => usbrSession.SessionState == UsbrSessionState.Started || usbrSession.SessionState == UsbrSessionState.ToStart);
+            return endpointSessions.Any(usbrSession => usbrSession.SessionState == UsbrSessionState.Connected || usbrSession.SessionState == UsbrSessionState.Initialized);
         }
 
         private async Task<bool> IsUsbrSlotAvailable(Guid tenantId)
@@ -640,7 +641,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 // Only ToStart and Started sessions occupy a slot. The same two states count as
                 // active in EndpointHasActiveUsbrSession.
-                if (usbrSession.SessionState == UsbrSessionState.Started || usbrSession.SessionState == UsbrSessionState.ToStart)
+                if (usbrSession.SessionState == UsbrSessionState.Connected || usbrSession.SessionState == UsbrSessionState.Initialized)
                 {
                     tenantActiveSlotCount++;
                 }

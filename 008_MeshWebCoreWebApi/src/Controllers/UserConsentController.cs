@@ -56,8 +56,8 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [Route("{endpointId?}")]
         [ResponseType(typeof(UserConsentState))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdministratorsRole, RolesRepository.RoleEnum.ArchitectsRole, RolesRepository.RoleEnum.OperatorsRole)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.BasicAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUserConsentState(string endpointId = null)
         {
             // The id is validated before the caller identity is resolved, so a malformed id is
@@ -104,8 +104,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <param name="endpointId">Id of Amt endpoint</param>
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdministratorsRole, RolesRepository.RoleEnum.ArchitectsRole, RolesRepository.RoleEnum.OperatorsRole)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.BasicAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> StartUserConsent(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -119,7 +119,7 @@ namespace MeshWebCore.WebApi.Controllers
                 var amtOptInState = await _userConsentRepository.StartOptInAsync(userInfo, endpointId).ConfigureAwait(false);
                 // Auditing runs before the result is mapped, so the entry records the repository
                 // outcome whatever HTTP status follows.
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.StartUserConsentOptIn);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentStarted);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -138,8 +138,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <param name="endpointId">Id of Amt endpoint</param>
         [Route("{endpointId?}/sendCode")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdministratorsRole, RolesRepository.RoleEnum.ArchitectsRole, RolesRepository.RoleEnum.OperatorsRole)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.BasicAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SendUserConsentCode([FromBody]uint consentCode, string endpointId = null)
         {
             // The code range is checked before the endpoint id, so a request with both values bad
@@ -157,7 +157,7 @@ namespace MeshWebCore.WebApi.Controllers
             try
             {
                 var amtOptInState = await _userConsentRepository.SendCodeOptInAsync(userInfo, endpointId, consentCode).ConfigureAwait(false);
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.SendUserConsentCode);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentSendCode);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -174,8 +174,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <param name="endpointId">Id of Amt endpoint</param>
         [Route("{endpointId?}/cancel")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdministratorsRole, RolesRepository.RoleEnum.ArchitectsRole, RolesRepository.RoleEnum.OperatorsRole)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.BasicAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> CancelUserConsent(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -187,7 +187,7 @@ namespace MeshWebCore.WebApi.Controllers
             try
             {
                 var amtOptInState = await _userConsentRepository.CancelOptInAsync(userInfo, endpointId).ConfigureAwait(false);
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.CancelUserConsentOptIn);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentCancel);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -205,8 +205,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <param name="targetDisplay">Structure that contains information which device display to use</param>
         [Route("{endpointId?}/setDisplay")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AdministratorsRole, RolesRepository.RoleEnum.ArchitectsRole, RolesRepository.RoleEnum.OperatorsRole)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.BasicAuthentication)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SetUserConsentDisplay([FromBody] AmtUserConsentSetDisplay targetDisplay, string endpointId = null)
         {
             // A missing or unparsable body binds to null. It is rejected as an invalid display
@@ -228,7 +228,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return BadRequest(ExtendedError.Create(ErrorCode.USER_CONSENT_INVALID_DISPLAY_400).ToString());
 
                 var amtOptInState = await _userConsentRepository.SetOptInSpriteDisplayAsync(userInfo, endpointId, targetDisplay.TargetDisplay).ConfigureAwait(false);
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.SetUserConsentDisplay);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentChangeSpriteDisplay);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -318,13 +318,13 @@ namespace MeshWebCore.WebApi.Controllers
         {
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.UserRequest,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = userInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
                 ResourceName = eventAction.ToString(),
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 CallerId = userInfo.userId,
                 CallerName = userInfo.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -60,8 +60,8 @@ namespace MeshWebCore.WebApi.Controllers
 		// GET: api/latest/userGroupMemberships
 		[Route("{userGroupId?}")]
 		[HttpGet]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterTenantTrustedUser, RolesRepository.RoleEnum.MasterTenantAdmin, RolesRepository.RoleEnum.TenantTrustedUser, RolesRepository.RoleEnum.TenantAdmin)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.EMADevicesManagementAccess)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		[ResponseType(typeof(List<UserGroupMember>))]
 		public IHttpActionResult GetNames([FromUri]int userGroupId)
 		{
@@ -78,7 +78,7 @@ namespace MeshWebCore.WebApi.Controllers
 				// MasterTenantAdmin may read a group in any tenant. For other callers, a group in
 				// another tenant gets the same 404 as a missing group, so its existence is not
 				// revealed.
-				if (userGroup == null || (callerUserInfo.role != RolesRepository.RoleEnum.MasterTenantAdmin && userGroup.TenantId != callerUserInfo.tenantId))
+				if (userGroup == null || (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && userGroup.TenantId != callerUserInfo.tenantId))
 				{
 					return this.NotFound();
 				}
@@ -137,8 +137,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[ResponseType(typeof(List<UserGroupMember>))]
 		[Route("{userGroupId?}/addMembers")]
 		[HttpPost]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterTenantAdmin, RolesRepository.RoleEnum.MasterTenantTrustedUser, RolesRepository.RoleEnum.TenantTrustedUser)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.EMADevicesManagementAccess)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		public IHttpActionResult Post([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
 		{
 			// A missing or unparsable body binds to null and is rejected here before ModelState is
@@ -166,7 +166,7 @@ namespace MeshWebCore.WebApi.Controllers
 				userGroup = GroupManager.GetGroupById(groupId);
 				// This is the same tenant rule as in GetNames: only MasterTenantAdmin may act on
 				// another tenant's group.
-				if (userGroup == null || (callerUserInfo.role != RolesRepository.RoleEnum.MasterTenantAdmin && userGroup.TenantId != callerUserInfo.tenantId))
+				if (userGroup == null || (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && userGroup.TenantId != callerUserInfo.tenantId))
 				{
 					return this.NotFound();
 				}
@@ -241,12 +241,12 @@ namespace MeshWebCore.WebApi.Controllers
 				{
 					EmaAuditLogEntry logEntry = new EmaAuditLogEntry
 					{
-						Source = LogEventSource.EMAAdmin,
-						Action = LogEventAction.UserGroupMembershipsUserAdded,
+						Source = LogEventSource.WebApi,
+						Action = LogEventAction.UsersInGroupAdded,
 						TenantId = callerUserInfo.tenantId,
 						Uri = callerInfo.Uri,
 						ResourceId = userGroupId,
-						ResourceType = LogResourceType.UserGroup,
+						ResourceType = LogResourceType.USER_GROUP,
 						ResourceName = groupName,
 						CallerId = callerUserInfo.userId,
 						CallerName = callerUserInfo.userName,
@@ -302,8 +302,8 @@ namespace MeshWebCore.WebApi.Controllers
 		[ResponseType(typeof(List<UserGroupMember>))]
 		[Route("{userGroupId?}/removeMembers")]
 		[HttpPost]
-		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.MasterTenantAdmin, RolesRepository.RoleEnum.MasterTenantTrustedUser, RolesRepository.RoleEnum.TenantTrustedUser)]
-		[ScopeAuthorizationFilter(CC_ScopeEnum.EMADevicesManagementAccess)]
+		[BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator)]
+		[ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
 		public IHttpActionResult RemoveMembers([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
 		{
 			if (userGroupMembership == null)
@@ -329,7 +329,7 @@ namespace MeshWebCore.WebApi.Controllers
 			if (int.TryParse(userGroupId, out int groupId))
 			{
 				userGroup = GroupManager.GetGroupById(groupId);
-				if (userGroup == null || (callerUserInfo.role != RolesRepository.RoleEnum.MasterTenantAdmin && userGroup.TenantId != callerUserInfo.tenantId))
+				if (userGroup == null || (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && userGroup.TenantId != callerUserInfo.tenantId))
 				{
 					return this.NotFound();
 				}
@@ -390,12 +390,12 @@ namespace MeshWebCore.WebApi.Controllers
 				{
 					EmaAuditLogEntry logEntry = new EmaAuditLogEntry
 					{
-						Source = LogEventSource.EMAAdmin,
-						Action = LogEventAction.UserGroupMembershipsUserRemoved,
+						Source = LogEventSource.WebApi,
+						Action = LogEventAction.UsersInGroupRemoved,
 						TenantId = callerUserInfo.tenantId,
 						Uri = callerInfo.Uri,
 						ResourceId = userGroupId,
-						ResourceType = LogResourceType.UserGroup,
+						ResourceType = LogResourceType.USER_GROUP,
 						ResourceName = groupName,
 						CallerId = callerUserInfo.userId,
 						CallerName = callerUserInfo.userName,

@@ -68,8 +68,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// <response code="423">The specified endpoint group is not allowed to be iniated from Apis.</response>        
         [HttpGet]
         [Route("{endpointGroupId?}")]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.SchoolDomainAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.USER_GROUP_TO_ENDPOINT_GROUP_ASSIGNMENT)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(IEnumerable<UserGroupIdentifier>))]
         public async Task<IHttpActionResult> GetUserGroups(string endpointGroupId = null)
         {
@@ -106,7 +106,7 @@ namespace MeshWebCore.WebApi.Controllers
             // On failure, Result holds a status marker instead of data. A boxed enum only equals a
             // value of its own enum type, so these checks never overlap and their order does not
             // matter.
-            if (rs.Result != null && rs.Result.Equals(DbReturn.CONNECTION_FAILURE))
+            if (rs.Result != null && rs.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }
@@ -133,8 +133,8 @@ namespace MeshWebCore.WebApi.Controllers
         [ResponseType(typeof(UserGroupIdentifierDTO))]
         [HttpPost]
         [Route("{endpointGroupId?}")]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.SchoolDomainAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.USER_GROUP_TO_ENDPOINT_GROUP_ASSIGNMENT)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult AssignUserGroup(string endpointGroupId, [FromBody] UserGroupIdentifierDTO userGroupIdentifierDTO)
         {
             // The null-body check comes before ModelState so a missing body gets its own error
@@ -194,12 +194,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // is built.
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EntApi,
-                    Action = LogEventAction.UserGroupToEndpointGroupAssignmentPosted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UserGroupAssignedToEndpointGroup,
                     TenantId = userInfo.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = addedEntry.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.Endpoints,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = userGroup.Name,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -228,7 +228,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 return new ExtendedHttpActionResult(Request, HttpStatusCode.Forbidden, rs.Message);
             }
-            if (rs.Result != null && rs.Result.Equals(DbReturn.CONNECTION_FAILURE))
+            if (rs.Result != null && rs.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }
@@ -251,8 +251,8 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpDelete]
         [Route("{endpointGroupId?}/userGroup/{userGroupId?}")]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.SchoolDomainAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.USER_GROUP_TO_ENDPOINT_GROUP_ASSIGNMENT)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DisassociateUserGroup(string endpointGroupId = null, int userGroupId = 0)
         {
             // Caller info is resolved before validation so the log line below can be tagged with
@@ -280,12 +280,12 @@ namespace MeshWebCore.WebApi.Controllers
 
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EntApi,
-                    Action = LogEventAction.UserGroupToEndpointGroupAssignmentDeleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UserGroupDisassociatedFromEndpointGroup,
                     TenantId = websiteUser.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = removedEntry.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.Endpoints,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = removedEntry.Name,
                     CallerId = websiteUser.userId,
                     CallerName = websiteUser.userName,
@@ -300,7 +300,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
             // A failed result carrying SUCCESS0 means there was no matching assignment to remove,
             // so this returns 404 instead of an error.
-            if (rs.Result != null && rs.Result.Equals(DbReturn.SUCCESS0))
+            if (rs.Result != null && rs.Result.Equals(DbReturn.Nothing))
             {
                 return NotFound();
             } 
@@ -308,7 +308,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 return StatusCode(System.Net.HttpStatusCode.Forbidden);
             }
-            if (rs.Result != null && rs.Result.Equals(DbReturn.CONNECTION_FAILURE))
+            if (rs.Result != null && rs.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }

@@ -50,8 +50,8 @@ namespace MeshWebCore.WebApi.Controllers
             execStartTime = DateTime.UtcNow;
         }
 
-        [BuiltInRoleAuthorizationFilter(RoleEnum.salesadmin, RoleEnum.engineer, RoleEnum.platformadmin, RoleEnum.superadmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.scope_ema_admin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Route]
         [HttpGet]
         [ResponseType(typeof(List<UserGroup>))]
@@ -74,8 +74,8 @@ namespace MeshWebCore.WebApi.Controllers
             return Ok(allUserGroups);
         }
 
-        [BuiltInRoleAuthorizationFilter(RoleEnum.salesadmin, RoleEnum.engineer, RoleEnum.platformadmin, RoleEnum.superadmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.scope_ema_admin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager, RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Route("{userGroupId?}")]
         [HttpGet]
         [ResponseType(typeof(UserGroup))]
@@ -97,11 +97,11 @@ namespace MeshWebCore.WebApi.Controllers
                 var group = (UserGroup)result.Result;
                 return Ok(group);
             }
-            else if (result.Result != null && result.Result.Equals(DbReturn.RECORD_NOT_FOUND))
+            else if (result.Result != null && result.Result.Equals(DbReturn.Nothing))
             {
                 return NotFound();
             }
-            else if (result.Result != null && result.Result.Equals(DbReturn.ERROR))
+            else if (result.Result != null && result.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }
@@ -113,8 +113,8 @@ namespace MeshWebCore.WebApi.Controllers
             return BadRequest(); 
         }
 
-        [BuiltInRoleAuthorizationFilter(RoleEnum.superadmin, RoleEnum.salesadmin, RoleEnum.platformadmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.scope_ema_admin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Route]
         [HttpPost]
         [ResponseType(typeof(UserGroup))]
@@ -135,12 +135,12 @@ namespace MeshWebCore.WebApi.Controllers
 
             // Guid.Empty means no tenant was given. A superadmin has no single tenant to fall back
             // on, so the id is required.
-            if (callerUserInfo.role == RoleEnum.superadmin && userGroup.TenantId == Guid.Empty)
+            if (callerUserInfo.role == RoleEnum.GlobalAdministrator && userGroup.TenantId == Guid.Empty)
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_PARAMETER_INVALID_400).ToString());
             }
 
-            if (callerUserInfo.role == RoleEnum.superadmin)
+            if (callerUserInfo.role == RoleEnum.GlobalAdministrator)
             {
                 // verify - if superadmin sent the creation request, then tenantId is sent together, 
                 // so we need to check the provided tenantId corresponds to a valid tenant in db
@@ -176,12 +176,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // audit log
                 var callerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
 
-                emaAuditLogger.LogAudit(new EmaAuditLogEntry { Source = LogEventSource.UserGroup,
-                                                               Action = LogEventAction.UserGroupAdded,
+                emaAuditLogger.LogAudit(new EmaAuditLogEntry { Source = LogEventSource.WebApi,
+                                                               Action = LogEventAction.NewGroup,
                                                                TenantId = userGroup.TenantId,
                                                                Uri = callerInfo.Uri, 
                                                                ResourceId = userGroup.UserGroupId.ToString(),
-                                                               ResourceType = LogResourceType.UserGroup,
+                                                               ResourceType = LogResourceType.USER_GROUP,
                                                                ResourceName= userGroup.Name,
                                                                CallerId = callerUserInfo.userId,
                                                                CallerName = callerUserInfo.userName,
@@ -194,7 +194,7 @@ namespace MeshWebCore.WebApi.Controllers
 
                 return Ok((UserGroup)result.Result);
             }
-            else if (result.Result != null && result.Result.Equals(DbReturn.ERROR))
+            else if (result.Result != null && result.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }
@@ -202,8 +202,8 @@ namespace MeshWebCore.WebApi.Controllers
             return BadRequest(result.Message);
         }
 
-        [BuiltInRoleAuthorizationFilter(RoleEnum.superadmin, RoleEnum.salesadmin, RoleEnum.platformadmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.scope_ema_admin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Route("{userGroupId?}")]
         [HttpPut]
         [ResponseType(typeof(UserGroup))]
@@ -235,10 +235,10 @@ namespace MeshWebCore.WebApi.Controllers
             CallerUserInfo callerUserInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             // ensure a caller other than the superadmin is not trying to update a group belonging to a different tenant
-            if ((callerUserInfo.role != RoleEnum.superadmin))
+            if ((callerUserInfo.role != RoleEnum.GlobalAdministrator))
             {
                 var tenantId = userGroup.TenantId;
-                if (!string.IsNullOrEmpty(tenantId.ToString()) && callerUserInfo.role != RoleEnum.superadmin)
+                if (!string.IsNullOrEmpty(tenantId.ToString()) && callerUserInfo.role != RoleEnum.GlobalAdministrator)
                 {
                     // The stored group's tenant is compared, not the one in the body, so a tenant
                     // id sent in the body has no effect on this check.
@@ -291,12 +291,12 @@ namespace MeshWebCore.WebApi.Controllers
 
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.UserGroup,
-                    Action = LogEventAction.UserGroupUpdated,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditGroup,
                     TenantId = updatedGroup.TenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = updatedGroup.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = updatedGroup.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -309,7 +309,7 @@ namespace MeshWebCore.WebApi.Controllers
                 
                 return Ok(updatedGroup);
             }
-            else if (result.Result != null && result.Result.Equals(DbReturn.ERROR))
+            else if (result.Result != null && result.Result.Equals(DbReturn.Error))
             {
                return InternalServerError();
             }
@@ -319,8 +319,8 @@ namespace MeshWebCore.WebApi.Controllers
         }
 
 
-        [BuiltInRoleAuthorizationFilter(RoleEnum.superadmin, RoleEnum.salesadmin, RoleEnum.platformadmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.scope_ema_admin)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [Route("{userGroupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
@@ -347,12 +347,12 @@ namespace MeshWebCore.WebApi.Controllers
 
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.UserGroup,
-                    Action = LogEventAction.UserGroupDeleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveGroup,
                     TenantId = callerUserInfo.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = groupIdentifierResult.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = groupIdentifierResult.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -365,7 +365,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // 204 carries no body; the deleted group's details exist only in the audit log.
                 return StatusCode(HttpStatusCode.NoContent);
             }
-            if (result.Result != null && result.Result.Equals(DbReturn.RECORD_NOT_FOUND))
+            if (result.Result != null && result.Result.Equals(DbReturn.Nothing))
             {
                  return NotFound();
             }

@@ -97,8 +97,8 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.NormalUser, RolesRepository.RoleEnum.ReadOnly)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<UserSummary>))]
         public async Task<IHttpActionResult> GetSummariesCollection()
         {
@@ -125,7 +125,7 @@ namespace MeshWebCore.WebApi.Controllers
             {
                 // The Global Admin flag comes from callerInfo, while the permission check below
                 // uses the role read from the user manager.
-                bool callerIsGlobalAdmin = callerInfo.role == RolesRepository.RoleEnum.GlobalAdmin;
+                bool callerIsGlobalAdmin = callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator;
 
                 // A caller with no tenant is passed as Guid.Empty.
                 var tenantUsersResult = _usersRepository.GetTenantUsers(callerInfo.tenantId != null ? (Guid)callerInfo.tenantId : Guid.Empty);
@@ -140,7 +140,7 @@ namespace MeshWebCore.WebApi.Controllers
                 foreach (var user in tenantUsersResult.Result as List<MeshServersCommon.UserRoleSystem.Models.User>)
                 {
                     Role role = _userManagerWrapper.GetRoleByUserId(user.UserId);
-                    bool callerHasPermissionOnUser = _userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, user, role, AllowedActionsRepository.AllowedActionsEnum.GetUser);
+                    bool callerHasPermissionOnUser = _userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, user, role, AllowedActionsRepository.AllowedActionsEnum.Read);
                     // Global Admins get every user the repository returns; other callers get only
                     // those they hold GetUser permission on. The permission check runs for Global
                     // Admins too.
@@ -188,8 +188,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.NormalUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> CreateUser(NewUser newUser)
         {
             // HttpContext.Current is bound to the request's context and can be null after an await
@@ -249,7 +249,7 @@ namespace MeshWebCore.WebApi.Controllers
 
                 // Global Admin roles skip this check because Global Admin users are stored without
                 // a tenant.
-                if (newUserRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdmin)
+                if (newUserRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdministrator)
                 {
                     if (newUserRole.TenantId != newUser.TenantId)
                     {
@@ -259,7 +259,7 @@ namespace MeshWebCore.WebApi.Controllers
 
                 // The target user does not exist yet, so null is passed and permission is judged
                 // on the requested role alone.
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, null, newUserRole, AllowedActionsRepository.AllowedActionsEnum.CreateUser))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, null, newUserRole, AllowedActionsRepository.AllowedActionsEnum.Create))
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Error("User " + callerInfo.userName + " does not have permision to create the target user with the selected role.");
                     return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_CREATE_USER_HAVING_SELECTED_ROLE_400).ToString());
@@ -272,7 +272,7 @@ namespace MeshWebCore.WebApi.Controllers
                     Valid = newUser.Enabled
 
                 };
-                var newUserIsGlobalAdmin = newUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdmin;
+                var newUserIsGlobalAdmin = newUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
                 userToCreate.TenantId = newUserIsGlobalAdmin ? null : newUser.TenantId;
 
                 // Global Admins were given a null tenant just above, so they pass here. Every
@@ -284,7 +284,7 @@ namespace MeshWebCore.WebApi.Controllers
                 }
 
                 // A caller that is not a Global Admin may create users only in its own tenant.
-                if (callerRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdmin && newUser.TenantId != callerInfo.tenantId)
+                if (callerRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdministrator && newUser.TenantId != callerInfo.tenantId)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Error("User " + callerInfo.userName + " is forbidden to create a user having a different tenantId");
                     return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_CREATE_USER_WITH_SELECTED_TENANTID_400).ToString());
@@ -307,11 +307,11 @@ namespace MeshWebCore.WebApi.Controllers
 
                 switch (authType)
                 {
-                    case AuthType.Saml:
+                    case AuthType.SamlAuthentication:
                         identityUser = await _usersProvider.CreateIdentityUserAsync(httpContext, newUser.Username);
                         break;
 
-                    case AuthType.AzureAd:
+                    case AuthType.AzureAdAuthentication:
                         // Answers 404 when the name is not an existing Azure AD account. After
                         // this ConfigureAwait(false) the code may continue without
                         // HttpContext.Current, which is why the captured httpContext is used.
@@ -322,7 +322,7 @@ namespace MeshWebCore.WebApi.Controllers
                         identityUser = await _usersProvider.CreateIdentityUserAsync(httpContext, newUser.Username);
                         break;
 
-                    case AuthType.OpenLDAP:
+                    case AuthType.WindowsAuthentication:
                         // Only names inside the configured domain are accepted.
                         if (_webToolsWrapper.IsUpnInDomain(newUser.Username))
                         {
@@ -334,7 +334,7 @@ namespace MeshWebCore.WebApi.Controllers
                         }
                         break;
 
-                    case AuthType.EmaIdentity:
+                    case AuthType.NormalAuthentication:
                     default:
                         // A missing or empty password is refused, reported with the
                         // CURRENT_PASSWORD error code.
@@ -416,12 +416,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = MeshDatabase.LogEventSource.EMA,
-                    Action = MeshDatabase.LogEventAction.CreateUser,
+                    Source = MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshDatabase.LogEventAction.NewUser,
                     TenantId = createdUser.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = createdUser.UserId.ToString(),
-                    ResourceType = MeshDatabase.LogResourceType.SysUser,
+                    ResourceType = MeshDatabase.LogResourceType.USER,
                     ResourceName = createdUser.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -470,9 +470,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{userId?}")]
         [HttpGet]
         [ResponseType(typeof(User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.NormalUser, RolesRepository.RoleEnum.ReadOnly, RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetById(string userId = null)
         {
             Guid userIdGuid;
@@ -489,7 +489,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return BadRequest(ExtendedError.Create(ErrorCode.USER_ID_INVALID_400).ToString());
             }
 
-            var (error, callerInfo, caller, role) = this.GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.GetUser);
+            var (error, callerInfo, caller, role) = this.GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.Read);
             if (error == HttpStatusCode.Unauthorized)
             {
                 return Unauthorized();
@@ -497,7 +497,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             // Endpoint Group Admins may read only their own record. This is decided before the
             // lookup, so any other id, existing or not, gets 403.
-            if (role.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupAdmin && caller.UserId != userIdGuid)
+            if (role.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser && caller.UserId != userIdGuid)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint Group User " + caller + " cannot get information from other users");
                 return StatusCode(HttpStatusCode.Forbidden);
@@ -521,7 +521,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return NotFound();
                 }
 
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, role, user, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.GetUser))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, role, user, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Read))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -562,9 +562,9 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("getUserByName")]
         [HttpGet]
         [ResponseType(typeof(User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.NormalUser, RolesRepository.RoleEnum.ReadOnly, RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetByName(string username = null)
         {
             if (string.IsNullOrEmpty(username))
@@ -593,7 +593,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // This is the same self-only rule as in GetById, compared by name with
                 // case-sensitive string equality. A request for the caller's own name in different
                 // letter case is refused.
-                if (callerRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupAdmin && caller.Name != username)
+                if (callerRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser && caller.Name != username)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint Group User " + caller + " cannot get information from other users");
                     return StatusCode(HttpStatusCode.Forbidden);
@@ -617,7 +617,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return NotFound();
                 }
 
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.GetUser))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Read))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -657,8 +657,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{userId?}")]
         [HttpPut]
         [ResponseType(typeof(User))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.NormalUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] User user)
         {
             if (string.IsNullOrEmpty(userId))
@@ -735,7 +735,7 @@ namespace MeshWebCore.WebApi.Controllers
                     return NotFound();
                 }
 
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.EditUser))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Update))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -762,7 +762,7 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     // Under Azure AD or SAML the root account keeps its role.
                     var authType = _authenticationTools.GetAuthType();
-                    if (authType == AuthType.AzureAd || authType == AuthType.Saml)
+                    if (authType == AuthType.AzureAdAuthentication || authType == AuthType.SamlAuthentication)
                     {
                         if (_authenticationTools.IsRootAccount(targetUser))
                         {
@@ -777,7 +777,7 @@ namespace MeshWebCore.WebApi.Controllers
                     }
 
                     // Same tenant rule as on create.
-                    if (newRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdmin)
+                    if (newRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         if (newRole.TenantId != user.TenantId)
                         {
@@ -785,15 +785,15 @@ namespace MeshWebCore.WebApi.Controllers
                         }
                     }
 
-                    var newRoleIsGa = newRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdmin;
-                    var targetUserRoleIsGa = targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdmin;
+                    var newRoleIsGa = newRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
+                    var targetUserRoleIsGa = targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
                     // Three cases follow. Promotion to Global Admin needs a Global Admin caller
                     // and clears the tenant, since Global Admins carry none. Demotion from Global
                     // Admin is refused for the last one and moves the user into the tenant given
                     // in the body. Any other change must stay inside the user's current tenant.
                     if (newRoleIsGa)
                     {
-                        if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdmin)
+                        if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                         {
                             WebApiLogger.GetNLogger(callerInfo.userId).Error("Caller " + callerInfo.userName + " is not permitted to promote " + targetUser.Name + " to global administrator.");
                             return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_UPDATE_USER_WITH_SELECTED_ROLE_ID_400).ToString());
@@ -869,7 +869,7 @@ namespace MeshWebCore.WebApi.Controllers
                     _accessTokenRepository.DeleteUserTokenByUserId(userIdGuid);
 
                     // Remove user from groups when moved from a lower role to Normal User or a higher role
-                    if (newRole.SysRoleId <= (int)RolesRepository.RoleEnum.NormalUser && targetUserRole.SysRoleId > (int)RolesRepository.RoleEnum.NormalUser)
+                    if (newRole.SysRoleId <= (int)RolesRepository.RoleEnum.AccountManager && targetUserRole.SysRoleId > (int)RolesRepository.RoleEnum.AccountManager)
                     {
                         // RemoveUsersFromGroups is called once per group, each time with only this
                         // user.
@@ -886,12 +886,12 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = MeshDatabase.LogEventSource.EMA,
+                        Source = MeshDatabase.LogEventSource.WebApi,
                         Action = MeshDatabase.LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
-                        ResourceType = MeshDatabase.LogResourceType.SysUser,
+                        ResourceType = MeshDatabase.LogResourceType.USER,
                         ResourceName = targetUser.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -923,12 +923,12 @@ namespace MeshWebCore.WebApi.Controllers
 
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = MeshDatabase.LogEventSource.EMA,
+                        Source = MeshDatabase.LogEventSource.WebApi,
                         Action = MeshDatabase.LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
-                        ResourceType = MeshDatabase.LogResourceType.SysUser,
+                        ResourceType = MeshDatabase.LogResourceType.USER,
                         ResourceName = targetUser.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -944,12 +944,12 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = MeshDatabase.LogEventSource.EMA,
+                        Source = MeshDatabase.LogEventSource.WebApi,
                         Action = MeshDatabase.LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
-                        ResourceType = MeshDatabase.LogResourceType.SysUser,
+                        ResourceType = MeshDatabase.LogResourceType.USER,
                         ResourceName = targetUser.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -995,9 +995,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         [Route("{userId?}/resetPassword")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.TenantAdmin, 
-            RolesRepository.RoleEnum.NormalUser, RolesRepository.RoleEnum.ReadOnly, RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, 
+            RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> UpdatePassword(string userId, ResetPassword passwordInfo)
         {
@@ -1013,7 +1013,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             var authType = _authenticationTools.GetAuthType();
             // OpenLDAP refuses password changes outright, before the id or body is examined.
-            if (authType == AuthType.OpenLDAP)
+            if (authType == AuthType.WindowsAuthentication)
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.METHOD_NOT_ALLOWED_WRONG_AUTH_MODE_405).ToString());
             }
@@ -1081,7 +1081,7 @@ namespace MeshWebCore.WebApi.Controllers
 
                 // Under Azure AD or SAML only the root account's password can be changed here; any
                 // other target gets the wrong-auth-mode error.
-                if (authType == AuthType.AzureAd || authType == AuthType.Saml)
+                if (authType == AuthType.AzureAdAuthentication || authType == AuthType.SamlAuthentication)
                 {
                     if (!_authenticationTools.IsRootAccount(userToModify))
                     {
@@ -1119,12 +1119,12 @@ namespace MeshWebCore.WebApi.Controllers
                     resourceId = userToModify.UserId;
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = MeshDatabase.LogEventSource.EMA,
+                        Source = MeshDatabase.LogEventSource.WebApi,
                         Action = MeshDatabase.LogEventAction.EditUser,
                         TenantId = userToModify.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = resourceId.ToString(),
-                        ResourceType = MeshDatabase.LogResourceType.SysUser,
+                        ResourceType = MeshDatabase.LogResourceType.USER,
                         ResourceName = userToModify.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -1146,7 +1146,7 @@ namespace MeshWebCore.WebApi.Controllers
                 }
 
                 bool hasPermission = _userManagerWrapper.CheckUserManagementPermissions(
-                    caller, callerRole, userToModify, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.EditUser);
+                    caller, callerRole, userToModify, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Update);
                 if (!hasPermission)
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
@@ -1164,12 +1164,12 @@ namespace MeshWebCore.WebApi.Controllers
                 resourceId = userToModify.UserId;
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = MeshDatabase.LogEventSource.EMA,
+                    Source = MeshDatabase.LogEventSource.WebApi,
                     Action = MeshDatabase.LogEventAction.EditUser,
                     TenantId = userToModify.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = resourceId.ToString(),
-                    ResourceType = MeshDatabase.LogResourceType.SysUser,
+                    ResourceType = MeshDatabase.LogResourceType.USER,
                     ResourceName = userToModify.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -1201,9 +1201,9 @@ namespace MeshWebCore.WebApi.Controllers
         /// </summary>
         [Route("{userId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdmin, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.NormalUser,
-            RolesRepository.RoleEnum.ReadOnly, RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.mesh_general)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteUser(string userId = null)
         {
@@ -1221,7 +1221,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return BadRequest(ExtendedError.Create(ErrorCode.USER_ID_INVALID_400).ToString());
             }
 
-            var (error, callerInfo, caller, role) = this.GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.DeleteUser);
+            var (error, callerInfo, caller, role) = this.GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.Delete);
             if (error == HttpStatusCode.Unauthorized)
             {
                 return Unauthorized();
@@ -1272,12 +1272,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // LogAudit is called synchronously because this action is not async.
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = MeshDatabase.LogEventSource.EMA,
-                    Action = MeshDatabase.LogEventAction.DeleteUser,
+                    Source = MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshDatabase.LogEventAction.RemoveUser,
                     TenantId = userToDelete.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = userToDelete.UserId.ToString(),
-                    ResourceType = MeshDatabase.LogResourceType.SysUser,
+                    ResourceType = MeshDatabase.LogResourceType.USER,
                     ResourceName = userToDelete.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -1329,7 +1329,7 @@ namespace MeshWebCore.WebApi.Controllers
                     var role = this._userManagerWrapper.GetRoleByUserId(user.UserId);
                     if (role != null)
                     {
-                        if (role.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdmin)
+                        if (role.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator)
                         {
                             // Only Global Admins not linked to an AD group are counted
                             if (IsNullOrEmpty(user.AdGroupId))
@@ -1363,7 +1363,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             // With Azure AD or SAML authentication the root account cannot be deleted
             var authType = _authenticationTools.GetAuthType();
-            if (authType == AuthType.AzureAd || authType == AuthType.Saml)
+            if (authType == AuthType.AzureAdAuthentication || authType == AuthType.SamlAuthentication)
             {
                 if (_authenticationTools.IsRootAccount(targetUser))
                 {
@@ -1400,7 +1400,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
 
             // Forbidden if the caller has no permission on the target user, unless deleting itself
-            if (targetUser.UserId != caller.UserId && !_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.DeleteUser))
+            if (targetUser.UserId != caller.UserId && !_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Delete))
             {
                 return true;
             }
@@ -1413,7 +1413,7 @@ namespace MeshWebCore.WebApi.Controllers
 
             // This also applies to self-deletion: the last Global Admin not linked to an AD group
             // cannot delete itself. An AD-linked user deleting itself has already returned above.
-            var targetUserRoleIsGa = targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdmin;
+            var targetUserRoleIsGa = targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
             if (targetUserRoleIsGa && IsLastGlobalAdmin(targetUser.UserId))
             {
                 return true;
@@ -1455,7 +1455,7 @@ namespace MeshWebCore.WebApi.Controllers
             // other action gets the GetById text.
             string unableToRetrieveCaller = requestedAction switch
             {
-                AllowedActionsRepository.AllowedActionsEnum.DeleteUser => "Error occurred while deleting a user",
+                AllowedActionsRepository.AllowedActionsEnum.Delete => "Error occurred while deleting a user",
                 _ => "Error occurred while getting a user by it's Id",
             };
 

@@ -56,8 +56,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.WifiSetup))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Post(MeshWebCore.WebApi.Models.WifiSetupNew postedWifiSetup)
         {
             if (postedWifiSetup == null)
@@ -91,12 +91,12 @@ namespace MeshWebCore.WebApi.Controllers
                     // Only the credential that matches the protocol is kept: PSK drops the 802.1X
                     // lookup key and 802.1X drops the passphrase. Any other protocol keeps both
                     // values as posted.
-                    if (mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK || mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_PSK)
+                    if (mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK || mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK)
                     {
                         mappedWifiSetup._802_1_SetupLookupKey = null;
                        
                     }
-                    else if (mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_IEEE802_1 || mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_IEEE802_1)
+                    else if (mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1 || mappedWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1)
                     {
                         mappedWifiSetup.Passphrase = null;
                     }
@@ -119,12 +119,12 @@ namespace MeshWebCore.WebApi.Controllers
                 // returns 500 even though the setup is already stored.
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = MeshServersCommon.MeshDatabase.LogEventSource.Distributed,
-                    Action = MeshServersCommon.MeshDatabase.LogEventAction.Create,
+                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshServersCommon.MeshDatabase.LogEventAction.NewWiFiSetup,
                     TenantId = userInfo.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = mappedWifiSetup.SetupId.ToString(),
-                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.WifiSetup,
+                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.WIFISETUP,
                     ResourceName = postedWifiSetup.SetupName,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -159,13 +159,14 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(List<MeshWebCore.WebApi.Models.WifiSetup>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.SuperUser,
-            RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.TenantUser
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Write,
-            CC_ScopeEnum.Read
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public IHttpActionResult GetCollection()
         {
@@ -207,13 +208,14 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.WifiSetup))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.SuperUser,
-            RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.TenantUser
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         [ScopeAuthorizationFilter(
-            CC_ScopeEnum.Write,
-            CC_ScopeEnum.Read
+            CC_ScopeEnum.TenantManager,
+            CC_ScopeEnum.EndpointManager
         )]
         public IHttpActionResult GetById(int wifiSetupId)
         {
@@ -264,8 +266,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{wifiSetupId?}")]
         [HttpPut()]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.WifiSetup))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Put(int wifiSetupId, [FromBody] MeshWebCore.WebApi.Models.WifiSetup putWifiSetup)
 
         {
@@ -284,12 +286,12 @@ namespace MeshWebCore.WebApi.Controllers
             // ends with false.
             bool isPassphraseEmpty = true;
 
-            if (putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK || putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_PSK)
+            if (putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK || putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK)
             {
                 putWifiSetup._802_1_SetupLookupKey = null;
                 
             }
-            else if (putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_IEEE802_1 || putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_IEEE802_1)
+            else if (putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1 || putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1)
             {
                 putWifiSetup.Passphrase = null;
             }
@@ -363,9 +365,9 @@ namespace MeshWebCore.WebApi.Controllers
                 // stored 802.1X setup to PSK leaves nothing to carry over. The new passphrase must
                 // pass CheckPassphraseValid, and any non-empty result is returned as the 400
                 // message.
-                if (dbItemFromGet.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_IEEE802_1 || dbItemFromGet.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_IEEE802_1)
+                if (dbItemFromGet.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1 || dbItemFromGet.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1)
                 {
-                    if (mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK || mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_PSK)
+                    if (mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK || mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK)
                     {
                         string res = mappedwifiSetup.CheckPassphraseValid();
                         if (res != string.Empty)
@@ -378,7 +380,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // For PSK with no passphrase supplied, the stored one is kept. For example, a
                 // client that GETs a setup (passphrase "") and PUTs it back unchanged keeps the
                 // existing passphrase.
-                if (mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK || mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2_PSK)
+                if (mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK || mappedwifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK)
                 { 
                     if (!isPassphraseEmpty)
                     {
@@ -402,12 +404,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = MeshServersCommon.MeshDatabase.LogEventSource.Distributed,
-                    Action = MeshServersCommon.MeshDatabase.LogEventAction.Update,
+                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshServersCommon.MeshDatabase.LogEventAction.EditWiFiSetup,
                     TenantId = userInfo.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = mappedwifiSetup.SetupId.ToString(),
-                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.WifiSetup,
+                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.WIFISETUP,
                     ResourceName = putWifiSetup.SetupName,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -434,8 +436,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route("{wifiSetupId?}")]
         [HttpDelete()]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Delete(int wifiSetupId)
         {
 
@@ -493,12 +495,12 @@ namespace MeshWebCore.WebApi.Controllers
             var callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.Distributed,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.Delete,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.DeleteWiFiSetup,
                 TenantId = userInfo.tenantId,
                 Uri = callerInfo.Uri,
                 ResourceId = dbItem.SetupId.ToString(),
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.WifiSetup,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.WIFISETUP,
                 ResourceName = dbItem.SetupName,
                 CallerId = userInfo.userId,
                 CallerName = userInfo.userName,

@@ -43,7 +43,7 @@ namespace MeshWebCore.WebApi.Controllers
         [HttpGet]
         [ResponseType(typeof(List<List<KeyValuePair<string, string>>>))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointAdministration)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetWsmanClassData(string endpointId, string wsmanClass)
         {
             try

@@ -80,8 +80,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route(@"")]
         [HttpPost]
         [ResponseType(typeof(_802_1XSetupDTO))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Owner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult AddSetup(_802_1XSetupDTO posted802_1XSetup)
         {
             #region Check Request Model
@@ -154,12 +154,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.HttpWebApi,
-                    Action = LogEventAction.AddIEEE8021xSetup,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.New802_1xSetup,
                     TenantId = userInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = mappedSetup.SetupId.ToString(),
-                    ResourceType = LogResourceType.IEEE8021xSetup,
+                    ResourceType = LogResourceType._802_1XSETUP,
                     ResourceName = mappedSetup.SetupName,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -185,10 +185,10 @@ namespace MeshWebCore.WebApi.Controllers
         [Route(@"")]
         [HttpGet]
         [ResponseType(typeof(List<_802_1XSetupSummary>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.HelpDeskOperator,
-            RolesRepository.RoleEnum.Visitor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Owner, CC_ScopeEnum.Reader)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetSetupsCollection()
         {
             // Initialize results list
@@ -229,10 +229,10 @@ namespace MeshWebCore.WebApi.Controllers
         [Route(@"{_802_1XSetupId?}")]
         [HttpGet]
         [ResponseType(typeof(_802_1XSetupDTO))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.HelpDeskOperator,
-            RolesRepository.RoleEnum.Visitor)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Owner, CC_ScopeEnum.Reader)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetSetupById(int _802_1XSetupId)
         {
             // Check if we have valid setup ID
@@ -277,8 +277,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route(@"{_802_1XSetupId?}")]
         [HttpPut]
         [ResponseType(typeof(_802_1XSetupDTO))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Owner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult UpdateSetup(int _802_1XSetupId, [FromBody] _802_1XSetupDTO put802_1XSetup)
         {
             #region Check Request Model
@@ -373,12 +373,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.HttpWebApi,
-                    Action = LogEventAction.UpdateIEEE8021xSetup,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Edit802_1xSetup,
                     TenantId = userInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = mappedSetup.SetupId.ToString(),
-                    ResourceType = LogResourceType.IEEE8021xSetup,
+                    ResourceType = LogResourceType._802_1XSETUP,
                     ResourceName = mappedSetup.SetupName,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -404,8 +404,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route(@"{_802_1XSetupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Owner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DeleteSetup(int _802_1XSetupId)
         {
             // Check if we have valid setup ID
@@ -470,12 +470,12 @@ namespace MeshWebCore.WebApi.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.HttpWebApi,
-                    Action = LogEventAction.DeleteIEEE8021xSetup,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Delete802_1xSetup,
                     TenantId = userInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = retrieved802_1XSetup.SetupId.ToString(),
-                    ResourceType = LogResourceType.IEEE8021xSetup,
+                    ResourceType = LogResourceType._802_1XSETUP,
                     ResourceName = retrieved802_1XSetup.SetupName,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -501,8 +501,8 @@ namespace MeshWebCore.WebApi.Controllers
         [Route(@"CertificateAuthorities")]
         [HttpGet]
         [ResponseType(typeof(List<CertificateAuthoritySummary>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Owner)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetCAInDomain()
         {
             var userInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -538,33 +538,33 @@ namespace MeshWebCore.WebApi.Controllers
         {
             switch (validationStatus)
             {
-                case _802_1Setup.ValidationStatus.InvalidConfigurationSettings:
+                case _802_1Setup.ValidationStatus.InvalidConfigSettings:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_CONFIGURATION_SETTINGS_400).ToString());
-                case _802_1Setup.ValidationStatus.RootCertificateCannotBeEmpty:
+                case _802_1Setup.ValidationStatus.RootCertRequired:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_ROOT_CERTIFICATE_REQUIRED_400).ToString());
-                case _802_1Setup.ValidationStatus.ClientCertificateCannotBeEmpty:
+                case _802_1Setup.ValidationStatus.ClientCertRequired:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_CLIENT_CERTIFICATE_REQUIRED_400).ToString());
-                case _802_1Setup.ValidationStatus.RootCertificate_InvalidThumbprint:
+                case _802_1Setup.ValidationStatus.InvalidRootCert:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_ROOT_CERTIFICATE_400).ToString());
-                case _802_1Setup.ValidationStatus.ClientCertificate_InvalidThumbprint:
+                case _802_1Setup.ValidationStatus.InvalidClientCert:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_CLIENT_CERTIFICATE_400).ToString());
-                case _802_1Setup.ValidationStatus.ServerCertificateNameComparisonOptionInvalid:
+                case _802_1Setup.ValidationStatus.InvalidServerCertNameComparisonOption:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_NAME_COMPARISON_OPTION_INVALID_400).ToString());
-                case _802_1Setup.ValidationStatus.ServerCertificateNameComparisonStringInvalid:
+                case _802_1Setup.ValidationStatus.InvalidServerCertNameComparisionString:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_NAME_COMPARISON_STRING_INVALID_400).ToString());
-                case _802_1Setup.ValidationStatus.ServerCertificateNameComparisonOptionNotMatchingOption:
+                case _802_1Setup.ValidationStatus.MismatchBetweenDesignatedCNAndCommonNames:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_DESIGNATEDCN_COMMONNAME_MISMATCH_400).ToString());
-                case _802_1Setup.ValidationStatus.CommonNamesScriptOrSpecifyCannotBeEmpty:
+                case _802_1Setup.ValidationStatus.EmptyCommonNames:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_COMMON_NAMES_400).ToString());
                 case _802_1Setup.ValidationStatus.InvalidSecurityGroupLength:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_INVALID_SECURITY_GROUP_LENGTH_400).ToString());
-                case _802_1Setup.ValidationStatus.MaxSecurityGroupsNumberExceeded:
+                case _802_1Setup.ValidationStatus.SecurityGroupsNumberExceeded:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_MAX_SECURITY_GROUPS_NUMBER_EXCEEDED_400).ToString());
-                case _802_1Setup.ValidationStatus.DesignatedSubjectIsNotSupported:
+                case _802_1Setup.ValidationStatus.DesignatedSubjectNotSupported:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_DESIGNATED_SUBJECT_NOT_SUPPORTED_400).ToString());
-                case _802_1Setup.ValidationStatus.EmptyOUNotAllowed:
+                case _802_1Setup.ValidationStatus.OUCannotBeEmpty:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_EMPTY_OU_400).ToString());
-                case _802_1Setup.ValidationStatus.OnlyDefaultDesignatedSubjectCNisOkInEmptyOU:
+                case _802_1Setup.ValidationStatus.OnlyDefaultCommonNameOptionUnderEmptyOu:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_ONLY_DEFAULT_CN_OPTION_UNDER_EMPTY_OU_400).ToString());
                 default:
                     return BadRequest();
@@ -627,7 +627,7 @@ namespace MeshWebCore.WebApi.Controllers
                 // With Active Directory as the common-name source, the posted DesignatedSubjectCN
                 // is ignored and the default is stored. Any other source keeps the caller's value,
                 // which Validate then checks.
-                mappedRetval.Data.ClientAuthenticationSettings.DesignatedSubjectCN = mappedRetval.Data.ClientAuthenticationSettings.CommonNamesOption.Equals(CommonNamesSource.ActiveDirectory) ? CommonNameTypes.DefaultDesignatedSubjectCN : sent802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN;
+                mappedRetval.Data.ClientAuthenticationSettings.DesignatedSubjectCN = mappedRetval.Data.ClientAuthenticationSettings.CommonNamesOption.Equals(CommonNamesSource.Default) ? CommonNameTypes.DNSFQDN : sent802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN;
             }
             if (sent802_1XSetup.Data.AuthenticationProtocol == IEEE8021x_Settings._8021x_Protocol.EAP_PEAP_MSCHAP_V2)
             {

@@ -37,11 +37,11 @@ namespace MeshWebCore.WebApi.Factory
             // A new service is built on every call; nothing is cached by the factory.
             switch(_authenticationTools.GetAuthType())
             {
-                case MeshServersCommon.code.ServerSettings.AuthType.ld1:
+                case MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication:
                     // The ld1 authentication type uses the on-premises directory service passed to
                     // this factory.
                     return new WindowAdService(_activeDirectoryService);
-                case MeshServersCommon.code.ServerSettings.AuthType.aad:
+                case MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication:
                     // AzureAdService reads server settings and sets Graph credentials in its
                     // constructor. Building it therefore touches settings every time.
                     return new AzureAdService(_serverSettingManager, _graphServiceClientWrapper);

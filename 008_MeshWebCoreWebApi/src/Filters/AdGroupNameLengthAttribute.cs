@@ -30,7 +30,7 @@ namespace MeshWebCore.WebApi.Filters
               var authenticationTools = GetService<IAuthenticationTools>();
 
             //Store Max length based on the authentication type
-            int maxLength = (authenticationTools.GetAuthType() == MeshServersCommon.code.ServerSettings.AuthType.AD) ?
+            int maxLength = (authenticationTools.GetAuthType() == MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication) ?
                 WINDOW_AD_MAXLENGTH : AZURE_AD_MAXLENGTH;
 
             // Null and non-string values pass. Only strings longer than the limit fail.

@@ -78,9 +78,9 @@ namespace MeshWebCore.WebApi.Filters
             {
                 auditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ApiUnauthorizedAccess,
-                    ResourceType = LogResourceType.Auth,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.AccessDenied,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     Uri = actionContext.RequestContext.Url.Request.RequestUri.PathAndQuery,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
@@ -99,9 +99,9 @@ namespace MeshWebCore.WebApi.Filters
             {
                 auditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ApiUnauthorizedAccess,
-                    ResourceType = LogResourceType.Auth,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.AccessDenied,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     Uri = actionContext.RequestContext.Url.Request.RequestUri.PathAndQuery,
                     CallerId = Guid.Parse(userId),
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -124,9 +124,9 @@ namespace MeshWebCore.WebApi.Filters
                 // If the user is not valid for the roles in the role filter they are not authorizd for this REST API action
                 auditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ApiUnauthorizedAccess,
-                    ResourceType = LogResourceType.Auth,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.AccessDenied,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     Uri = actionContext.RequestContext.Url.Request.RequestUri.PathAndQuery,
                     CallerId = Guid.Parse(userId),
                     CallerName = caller.Name,

@@ -95,9 +95,9 @@ namespace MeshWebCore.WebApi.Filters
             {
                 auditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ApiUnauthorizedAccess,
-                    ResourceType = LogResourceType.Auth,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.AccessDenied,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     Uri = actionContext.RequestContext.Url.Request.RequestUri.PathAndQuery,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
@@ -112,9 +112,9 @@ namespace MeshWebCore.WebApi.Filters
             {
                 auditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ApiUnauthorizedAccess,
-                    ResourceType = LogResourceType.Auth,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.AccessDenied,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     Uri = actionContext.RequestContext.Url.Request.RequestUri.PathAndQuery,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
@@ -134,9 +134,9 @@ namespace MeshWebCore.WebApi.Filters
                 // cannot fail at this point.
                 auditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ApiUnauthorizedAccess,
-                    ResourceType = LogResourceType.Auth,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.AccessDenied,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     Uri = actionContext.RequestContext.Url.Request.RequestUri.PathAndQuery,
                     CallerId = Guid.Parse(userId),
                     CallerName = userId,

@@ -25,11 +25,11 @@ namespace MeshWebCore
 			get
 			{
 				var authTypeStr = ConfigurationManager.AppSettings["AuthType".ToLower()];
-				if (string.IsNullOrWhiteSpace(authTypeStr)) return MeshServersCommon.code.ServerSettings.AuthType.Local;
+				if (string.IsNullOrWhiteSpace(authTypeStr)) return MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication;
 				MeshServersCommon.code.ServerSettings.AuthType authType;
 				if (!Enum.TryParse(authTypeStr, out authType))
 				{
-					return MeshServersCommon.code.ServerSettings.AuthType.Local;
+					return MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication;
 				}
 				return authType;
 			}

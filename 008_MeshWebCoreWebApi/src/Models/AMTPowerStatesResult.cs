@@ -5,67 +5,64 @@ namespace MeshWebCore.WebApi.Models
     public class AMTPowerStatesResult
     {
         /// <summary>
-        /// Pairs do not follow matching names; for example HARD_RESET maps to WAKE_TO_SOFT_OFF and
-        /// SOFT_OFF to POWER_CYCLE. Keep each pair exactly as written when editing. Commands not
-        /// listed map to UNKNOWN.
+        /// Each command maps to the power state of the same name. The power-on and boot-to
+        /// commands collapse to PowerOn and PowerCycleOffHard. Commands not listed map to Unknown.
         /// </summary>
         public AmtPowerStates mapMeshPowerCommandsToAmtPowerStates(MeshPowerCommands command)
         {
-            var status = AmtPowerStates.UNKNOWN;
+            var status = AmtPowerStates.Unknown;
 
             switch (command)
             {
-                case MeshPowerCommands.OFF:
-                    status = AmtPowerStates.POWER_OFF;
+                case MeshPowerCommands.PowerCycleOffSoft:
+                    status = AmtPowerStates.PowerCycleOffSoft;
                     break;
-                case MeshPowerCommands.DIAGNOSTIC:
-                    status = AmtPowerStates.DIAGNOSTIC;
+                case MeshPowerCommands.SleepLight:
+                    status = AmtPowerStates.SleepLight;
                     break;
-                case MeshPowerCommands.S3:
-                    status = AmtPowerStates.SUSPEND_TO_RAM;
+                case MeshPowerCommands.SleepDeep:
+                    status = AmtPowerStates.SleepDeep;
                     break;
-                case MeshPowerCommands.S4:
-                    status = AmtPowerStates.SUSPEND_TO_DISK;
+                case MeshPowerCommands.PowerOffHard:
+                    status = AmtPowerStates.PowerOffHard;
                     break;
-                // CLEAR and SLEEP share one target, so the mapping cannot be reversed uniquely.
-                case MeshPowerCommands.CLEAR:
-                case MeshPowerCommands.SLEEP:
-                    status = AmtPowerStates.WAKE_TO_STANDBY;
+                case MeshPowerCommands.PowerOn:
+                case MeshPowerCommands.PowerOnToBios:
+                    status = AmtPowerStates.PowerOn;
                     break;
-                case MeshPowerCommands.SOFT_RESET:
-                    status = AmtPowerStates.INDEPENDENT_SECTION_1;
+                case MeshPowerCommands.PowerCycleOffHardGraceful:
+                    status = AmtPowerStates.PowerCycleOffHardGraceful;
                     break;
-                case MeshPowerCommands.HARD_RESET:
-                    status = AmtPowerStates.WAKE_TO_SOFT_OFF;
+                case MeshPowerCommands.MasterBusReset:
+                    status = AmtPowerStates.MasterBusReset;
                     break;
-                case MeshPowerCommands.ON:
-                    status = AmtPowerStates.POWER_ON;
+                case MeshPowerCommands.MasterBusResetGraceful:
+                    status = AmtPowerStates.MasterBusResetGraceful;
                     break;
-                case MeshPowerCommands.HIBERNATE:
-                    status = AmtPowerStates.WAKE_TO_HARD_OFF;
+                case MeshPowerCommands.PowerCycleOffSoftGraceful:
+                    status = AmtPowerStates.PowerCycleOffSoftGraceful;
                     break;
-                case MeshPowerCommands.SOFT_OFF:
-                    status = AmtPowerStates.POWER_CYCLE;
+                case MeshPowerCommands.PowerOffSoftGraceful:
+                    status = AmtPowerStates.PowerOffSoftGraceful;
                     break;
-                // All five of these power-on commands collapse to a single state.
-                case MeshPowerCommands.POWER_ON_LOSPARAMS:
-                case MeshPowerCommands.SET_ON_LOSPARAMS:
-                case MeshPowerCommands.RESTART_LOSPARAMS:
-                case MeshPowerCommands.POWER_ON_WITH_SETTING:
-                case MeshPowerCommands.POWER_ON_MAC_LESS:
-                    status = AmtPowerStates.POWER_ON_WITH_SETTINGS;
+                case MeshPowerCommands.PowerCycleOffHard:
+                case MeshPowerCommands.PowerCycleToBios:
+                case MeshPowerCommands.PowerCycleToIderImgSol:
+                case MeshPowerCommands.PowerCycleToIderIsoSol:
+                case MeshPowerCommands.PowerCycleToPxe:
+                    status = AmtPowerStates.PowerCycleOffHard;
                     break;
-                case MeshPowerCommands.INDEPENDENT_SECTION_1:
-                    status = AmtPowerStates.INDEPENDENT_SECTION_2;
+                case MeshPowerCommands.PowerOffHardGraceful:
+                    status = AmtPowerStates.PowerOffHardGraceful;
                     break;
-                case MeshPowerCommands.RESTART_POSSIBLE_OFF:
-                    status = AmtPowerStates.INDEPENDENT_SECTION_3;
+                case MeshPowerCommands.PowerOffSoft:
+                    status = AmtPowerStates.PowerOffSoft;
                     break;
-                case MeshPowerCommands.POWER_ON_IDER_FLOPPY:
-                    status = AmtPowerStates.INDEPENDENT_SECTION_6;
+                case MeshPowerCommands.Hibernate:
+                    status = AmtPowerStates.Hibernate;
                     break;
                 default:
-                    status = AmtPowerStates.UNKNOWN;
+                    status = AmtPowerStates.Unknown;
                     break;
             }
             return status;

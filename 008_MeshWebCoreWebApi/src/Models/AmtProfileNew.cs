@@ -43,7 +43,7 @@ namespace MeshWebCore.WebApi.Models
         public FQDNSettings FqdnSettings { get; set; }
         [Required]        
         public IPSettings IpSettings { get; set; }
-        public AmtTlsSetup TlsAuthType { get; set; } = AmtTlsSetup.TlsSelfSigned;
+        public AmtTlsSetup TlsAuthType { get; set; } = AmtTlsSetup.TlsNoAuth;
         [Required]
         public WiFiConnection WiFiConnectionSettings { get; set; }
         public Wired802_1X Wired802_1XSettings { get; set; }
@@ -63,10 +63,10 @@ namespace MeshWebCore.WebApi.Models
             {
                 results = ValidateCommunicationType(results);
                 
-                // The S0ToS5_S0LightSleep power package cannot be combined with Wi-Fi that stays
-                // enabled in sleep, hibernate and off states.
-                if (PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.S0ToS5_S0LightSleep
-                    && WiFiConnectionSettings.WiFiEnabledInPowerState==MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection.WirelessEnabledInPowerState.EnabledInSleepAndHibernateAndOffStates)
+                // The AlwaysOnInAc power package cannot be combined with Wi-Fi that is enabled in S0
+                // only.
+                if (PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.AlwaysOnInAc
+                    && WiFiConnectionSettings.WiFiEnabledInPowerState==MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection.WirelessEnabledInPowerState.S0Only)
                 {
                     results.Add(new ValidationResult("Incompatible PowerPackageSettings and WiFiConnectionSettings, please review enabled power states"));
                 }
@@ -96,7 +96,7 @@ namespace MeshWebCore.WebApi.Models
         private List<ValidationResult> ValidateCommunicationType(List<ValidationResult> results)
         {
             var compoundNetStackCommTypeSet = 
-                (TlsAuthType == AmtTlsSetup.TlsNotEnabled) && (CIRASettings == null || !CIRASettings.CIRATunnel);
+                (TlsAuthType == AmtTlsSetup.NoTLS) && (CIRASettings == null || !CIRASettings.CIRATunnel);
             var compoundTlsAuthTypeAndCiraTunnel = 
                 ((int)TlsAuthType > 0) && (CIRASettings != null && CIRASettings.CIRATunnel);
 

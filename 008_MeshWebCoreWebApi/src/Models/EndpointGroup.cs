@@ -88,7 +88,7 @@ namespace MeshWebCore.WebApi.Models
 	}
 
 	/// <summary>
-	/// T is the type of AdminPassword only. MebxPasswordState stays Invalid until it is set.
+	/// T is the type of AdminPassword only. MebxPasswordState stays doNotSetMebxPassword until it is set.
 	/// </summary>
 	public class ProvisioningProfile<T>
 	{
@@ -109,7 +109,7 @@ namespace MeshWebCore.WebApi.Models
 
 		public string ProvisioningDnsSuffix { get; set; }
 
-		public MeshServersCommon.code.EmaUtils.MebxPasswordState MebxPasswordState { get; set; } = MeshServersCommon.code.EmaUtils.MebxPasswordState.Invalid;
+		public MeshServersCommon.code.EmaUtils.MebxPasswordState MebxPasswordState { get; set; } = MeshServersCommon.code.EmaUtils.MebxPasswordState.doNotSetMebxPassword;
 
 		public string PPS { get; set; }
 	}

@@ -13,7 +13,7 @@ namespace MeshWebCore.WebApi.Models
         /// <summary>
         /// Matches the derived state for the default SOL and IDER values, both true.
         /// </summary>
-        private AMT_RedirectionService_SOLStates _RedirectionServiceState = AMT_RedirectionService_SOLStates.Listening_via_both_SOL_and_IDER;
+        private AMT_RedirectionService_SOLStates _RedirectionServiceState = AMT_RedirectionService_SOLStates.IderOnSolOn;
         private bool _SOLEnabled = true;
         private bool _IDEREnabled = true;
 
@@ -88,12 +88,12 @@ namespace MeshWebCore.WebApi.Models
             if (this.SOLEnabled)
             {
                 this._RedirectionServiceState = this.IDEREnabled ?
-                    AMT_RedirectionService_SOLStates.Listening_via_both_SOL_and_IDER : AMT_RedirectionService_SOLStates.Listening_via_SOL;
+                    AMT_RedirectionService_SOLStates.IderOnSolOn : AMT_RedirectionService_SOLStates.IderOffSolOn;
             }
             else
             {
                 this._RedirectionServiceState = this.IDEREnabled ?
-                    AMT_RedirectionService_SOLStates.Listening_for_IDER : AMT_RedirectionService_SOLStates.Disabled;
+                    AMT_RedirectionService_SOLStates.IderOnSolOff : AMT_RedirectionService_SOLStates.Disabled;
             }
         }
     }

@@ -5,7 +5,7 @@ namespace MeshWebCore.WebApi.Models
 {
     public class Power
     {
-        public PowerPackageActiveState PowerActiveOn { get; set; }= PowerPackageActiveState.WakeOnLANCapability;
+        public PowerPackageActiveState PowerActiveOn { get; set; }= PowerPackageActiveState.AlwaysOnInAc;
 
         /// <summary>
         /// Left out, the controller takes the highest timeout.

@@ -71,7 +71,7 @@ namespace MeshWebCore.WebApi.Models
         /// </summary>
         public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
         {
-            if (KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WpaPsk || KeyManagementProtocol == WiFiSetup.AuthenticationMethod.Wpa2Psk)
+            if (KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK || KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK)
             {
                 // A whitespace-only passphrase counts as empty, even though a space lies inside
                 // the printable range.
@@ -95,7 +95,7 @@ namespace MeshWebCore.WebApi.Models
                 }
             }
 
-            if (KeyManagementProtocol == WiFiSetup.AuthenticationMethod.Wpa802_1x || KeyManagementProtocol == WiFiSetup.AuthenticationMethod.Wpa2802_1x)
+            if (KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1 || KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1)
             {
                 if (_802_1_SetupLookupKey == null || _802_1_SetupLookupKey <= 0)
                 {

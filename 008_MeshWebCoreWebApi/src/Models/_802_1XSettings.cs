@@ -128,9 +128,9 @@ namespace MeshWebCore.WebApi.Models
         public HashSet<IEEE8021xSettings.CommonNameTypes> CommonNames { get; set; }
 
         /// <summary>
-        /// When not supplied, this is the machine NetBIOS name.
+        /// When not supplied, this is the DNS FQDN.
         /// </summary>
-        public IEEE8021xSettings.CommonNameTypes DesignatedSubjectCN { get; set; } = IEEE8021xSettings.CommonNameTypes.MachineNetBIOSName;
+        public IEEE8021xSettings.CommonNameTypes DesignatedSubjectCN { get; set; } = IEEE8021xSettings.CommonNameTypes.DNSFQDN;
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ namespace MeshAjaxServer.code.ProcessContext {
             // set above is stored by the page load.
             AddRedirectionHeader(context, redirection);
             centralAjaxServer.CloseHttpContextTracking(context);
-            MeshDatabase.LogNodeEvent(decryptedRoutingCookie.nodeid, string.Empty, MeshDatabase.LogEventSource.MeshAjaxServer, userId, MeshDatabase.LogEventAction.StartAmtManagement, targetPort, decryptedRoutingCookie.nodeid, string.Empty, decryptedRoutingCookie.username);
+            MeshDatabase.LogNodeEvent(decryptedRoutingCookie.nodeid, string.Empty, MeshDatabase.LogEventSource.AjaxServer, userId, MeshDatabase.LogEventAction.HttpRedirect, targetPort, decryptedRoutingCookie.nodeid, string.Empty, decryptedRoutingCookie.username);
         }
 
         public void ProcessRedirectionForLoginUnderDigestAuth(CentralAjaxServer centralAjaxServer, HttpListenerContext context) {
@@ -77,7 +77,7 @@ namespace MeshAjaxServer.code.ProcessContext {
             var decryptedCookie = RoutingCookie.DecodeRoutingCookie(centralAjaxServer.ServerSettings.RoutingKey, context.Request.Cookies[CookieName]?.Value);
             if (decryptedCookie == null) {
                 var errorMessage = "Failed to decode routing cookie: " + context.Request.Cookies[CookieName]?.Value;
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 401, errorMessage, false);
                 return;
             }
@@ -91,7 +91,7 @@ namespace MeshAjaxServer.code.ProcessContext {
                 || !string.Equals(redirectionUri.Host, context.Request.Url.Host, StringComparison.OrdinalIgnoreCase)
                 || redirectionUri.Port != context.Request.Url.Port) {
                 var errorMessage = "Invalid redirection target: " + urlArgument;
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 400, errorMessage, false);
                 return;
             }
@@ -120,7 +120,7 @@ namespace MeshAjaxServer.code.ProcessContext {
             PolicyInfoBlock endpointGroupInfo;
             ushort swarmServerId;
             if (!_processContextUtility.FindSwarmServerAndCheckPolicy(centralAjaxServer, context, userId, routingCookie, out endpointGroupInfo, out swarmServerId)) return false;
-            centralAjaxServer.Debug(EventSeverity.Message, routingCookie.username + " sent routing request: " + context.Request.Url.PathAndQuery + ".");
+            centralAjaxServer.Debug(EventSeverity.Information, routingCookie.username + " sent routing request: " + context.Request.Url.PathAndQuery + ".");
             // Any "*" in the host name is removed before the URL is built; the original path and
             // query are forwarded unchanged.
             var targetArgument = string.Format("{0}:{1}{2}", routingCookie.hostname.Replace("*", ""), routingCookie.port, context.Request.Url.PathAndQuery);

@@ -73,7 +73,7 @@ namespace MeshAjaxServer.code.ProcessContext {
 
             if (string.IsNullOrWhiteSpace(encryptedRoutingCookie)) {
                 var errorMessage = CreateInternalWsmanErrorMessage("Encrypted routing cookie is not available.", isForWsman, InternalWsmanErrorCode.RoutingCookieNotAvailable);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 400, errorMessage, true);
                 return false;
             }
@@ -81,29 +81,29 @@ namespace MeshAjaxServer.code.ProcessContext {
             routingCookie = RoutingCookie.DecodeRoutingCookie(centralAjaxServer.ServerSettings.RoutingKey, encryptedRoutingCookie);
             if (routingCookie == null) {
                 var errorMessage = CreateInternalWsmanErrorMessage("Failed to decode cookie: " + encryptedRoutingCookie, isForWsman, InternalWsmanErrorCode.RoutingCookieInvalid);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 401, errorMessage, true);
                 return false;
             }
             // Unknown users get 401 like an undecodable cookie, not 403.
             if (!MeshDatabase.GetUserId(routingCookie.username, out userId)) {
                 var errorMessage = CreateInternalWsmanErrorMessage("Unknown user " + routingCookie.username + ".", isForWsman, InternalWsmanErrorCode.UserUnknown);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 401, errorMessage, true);
                 return false;
             }
 
             if (routingCookie.nodeid == null || routingCookie.nodeid.Length != EndpointIdLength) {
                 var errorMessage = CreateInternalWsmanErrorMessage("The endpoint id format is not valid.", isForWsman, InternalWsmanErrorCode.EndpointIdInvalid);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 400, errorMessage, true);
                 return false;
             }
             if (!IsRoutingCookieAllowed(userId, routingCookie.nodeid)) {
                 var errorMessage = CreateInternalWsmanErrorMessage(routingCookie.username + " has no valid access.", isForWsman, InternalWsmanErrorCode.UserForbidden);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 403, errorMessage, true);
-                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.MeshAjaxServer, userId, MeshDatabase.LogEventAction.AashanUserLoginFail, 0, null, errorMessage, null, userId.ToString(), routingCookie.username, MeshDatabase.LogResourceType.User);
+                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, userId, MeshDatabase.LogEventAction.AccessDenied, 0, null, errorMessage, null, userId.ToString(), routingCookie.username, MeshDatabase.LogResourceType.USER);
                 return false;
             }
             return true;
@@ -117,7 +117,7 @@ namespace MeshAjaxServer.code.ProcessContext {
             if (swarmServerId == 0) {
                 // Only the first 8 hex characters of the node id are put in the message.
                 var errorMessage = CreateInternalWsmanErrorMessage(string.Format("No rout for {0}:{1}:{2}:{3}.", routingCookie.oob, routingCookie.port, userId, _emaUtils.ByteArrayToHex(routingCookie.nodeid).Substring(0, 8)), true, InternalWsmanErrorCode.RoutNotAvailable);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 500, errorMessage, true);
                 return false;
             }
@@ -125,22 +125,22 @@ namespace MeshAjaxServer.code.ProcessContext {
             NodeInfoBlock nodeInfo;
             // Missing node or group information is treated as an error, not as allowed.
             if (_endpointRepository.GetEndpointInformation(routingCookie.nodeid, out endpointGroupInfo, out nodeInfo) && (nodeInfo != null && endpointGroupInfo != null)) {
-                if (!endpointGroupInfo.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Wsman)) {
+                if (!endpointGroupInfo.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage)) {
                     pass = false;
                 }
             }
             else {
                 var errorMessage = CreateInternalWsmanErrorMessage("Failed to get endpoint information for endpoint " + _emaUtils.ByteArrayToHex(routingCookie.nodeid) + ".", true, InternalWsmanErrorCode.CannotGetEndpointInfo);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 500, errorMessage, true);
                 return false;
             }
 
             if (!pass){
                 var errorMessage = CreateInternalWsmanErrorMessage("WSMAN relay for " + _emaUtils.ByteArrayToHex(routingCookie.nodeid) + " is not allowed by policy.", true, InternalWsmanErrorCode.EndpointGroupPolicyForbidden);
-                centralAjaxServer.Debug(EventSeverity.Err, errorMessage);
+                centralAjaxServer.Debug(EventSeverity.Error, errorMessage);
                 centralAjaxServer.FailHttpContextTracking(context, 403, errorMessage, true);
-                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.MeshAjaxServer, userId, MeshDatabase.LogEventAction.WsmanRelayForbidden, 0, null, errorMessage, null, userId.ToString(), routingCookie.username, MeshDatabase.LogResourceType.User);
+                MeshDatabase.LogServerEvent(MeshDatabase.LogEventSource.AjaxServer, userId, MeshDatabase.LogEventAction.AccessDenied, 0, null, errorMessage, null, userId.ToString(), routingCookie.username, MeshDatabase.LogResourceType.USER);
                 return false;
             }
 

@@ -32,7 +32,7 @@ namespace MeshAjaxServer.code.TrafficType {
                     return;
                 }
             }
-            Set(AjaxTrafficTypes.General, PolicyInfoBlock.WebServicePermissionFlags.Command, MeshDatabase.LogEventAction.None);
+            Set(AjaxTrafficTypes.General, PolicyInfoBlock.WebServicePermissionFlags.Command, MeshDatabase.LogEventAction.NoAction);
         }
 
         public void IdentifyTcpRelayData(byte[] data) {
@@ -48,14 +48,14 @@ namespace MeshAjaxServer.code.TrafficType {
                 }
             }
             if (data != null && data.Length >= 4 && data[0] == AmtAuthenticateSession) {
-                Set(AjaxTrafficTypes.AmtRedirectAuth, PolicyInfoBlock.WebServicePermissionFlags.TcpRelay, MeshDatabase.LogEventAction.None);
+                Set(AjaxTrafficTypes.AmtRedirectAuth, PolicyInfoBlock.WebServicePermissionFlags.TcpRelay, MeshDatabase.LogEventAction.NoAction);
                 return;
             }
             if (data != null && data.Length >= 11 && Encoding.ASCII.GetString(data, 0, 11) == "POST /wsman") {
-                Set(AjaxTrafficTypes.AmtWsmanForHwManageabilityTab, PolicyInfoBlock.WebServicePermissionFlags.Manage, MeshDatabase.LogEventAction.None);
+                Set(AjaxTrafficTypes.AmtWsmanForHwManageabilityTab, PolicyInfoBlock.WebServicePermissionFlags.Manage, MeshDatabase.LogEventAction.NoAction);
                 return;
             }
-            Set(AjaxTrafficTypes.General, PolicyInfoBlock.WebServicePermissionFlags.TcpRelay, MeshDatabase.LogEventAction.None);
+            Set(AjaxTrafficTypes.General, PolicyInfoBlock.WebServicePermissionFlags.TcpRelay, MeshDatabase.LogEventAction.NoAction);
         }
 
         private void Set(AjaxTrafficTypes featureType, PolicyInfoBlock.WebServicePermissionFlags permissionFlag, MeshDatabase.LogEventAction logAction) {

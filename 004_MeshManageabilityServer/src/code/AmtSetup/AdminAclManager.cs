@@ -67,7 +67,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             var map = MeshSettings.DecodeProfile(epProfile, true);
             // The group profile holds the setup password encrypted under "AP"; it is decrypted
             // here so it can be reused when random passwords are off.
-            var setupAclPassword = aesGcmEncryption.Decrypt(map["AP"].ToString(), Key.Default);
+            var setupAclPassword = aesGcmEncryption.Decrypt(map["AP"].ToString(), Key.gcmkey);
             var aclPassword = amtSetupRecord.IsAdminPasswordRandom ? randomStringGenerator.GenerateAmtRandomPassword() : setupAclPassword;
             // The password is changed in firmware before the database is updated, so a failure
             // after this point leaves the firmware holding a password the database does not.
@@ -80,7 +80,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             var profileMap = MeshSettings.DecodeProfile(profile, true);
             // The endpoint profile keeps the new password under the same "AP" key, encrypted
             // again, so later sessions can log in.
-            profileMap["AP"] = aesGcmEncryption.Encrypt(aclPassword, Key.Default);
+            profileMap["AP"] = aesGcmEncryption.Encrypt(aclPassword, Key.gcmkey);
 
             var mebxPasswordState = _endpointAmtSetupRepository.GetMebxPasswordStateByEpId(amtSetupRecord.NodeId);
             // With no MEBx password state stored, the profile is not written back and the new
@@ -160,7 +160,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private void ValidateAmtCallStatus(AmtCallStatus amtCallStatus, string message, string hostname, int port)
         {
-            if (amtCallStatus != AmtCallStatus.CallOk)
+            if (amtCallStatus != AmtCallStatus.SUCCESS)
             {
                 throw new AdminAclException(message + hostname + ":" + port);
             }

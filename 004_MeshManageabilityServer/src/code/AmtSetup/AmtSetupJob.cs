@@ -165,17 +165,17 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// <summary>
         /// The TLS mode the profile asks for, as TlsManager takes it; null when the profile asks
         /// for no TLS, so TLS is left as it is. Each side that the profile authenticates keeps
-        /// mutual TLS: remote only gives NonTlsOnly, local only AllowNonTls, neither Mixed.
+        /// mutual TLS: remote only gives TlsRemoteAuth, local only TlsLocalAuth, neither TlsNoAuth.
         /// </summary>
         public static AmtSetupRecord.AmtTlsSetup? GetTargetTlsSetup(AMTProfile profile)
         {
             if (profile == null) return null;
             switch (profile.TlsAuthType)
             {
-                case Globals.AmtTlsSetup.TlsAuth: return AmtSetupRecord.AmtTlsSetup.MutualTls;
-                case Globals.AmtTlsSetup.TlsRemoteAuth: return AmtSetupRecord.AmtTlsSetup.NonTlsOnly;
-                case Globals.AmtTlsSetup.TlsLocalAuth: return AmtSetupRecord.AmtTlsSetup.AllowNonTls;
-                case Globals.AmtTlsSetup.TlsNoAuth: return AmtSetupRecord.AmtTlsSetup.Mixed;
+                case Globals.AmtTlsSetup.TlsAuth: return AmtSetupRecord.AmtTlsSetup.TlsAuth;
+                case Globals.AmtTlsSetup.TlsRemoteAuth: return AmtSetupRecord.AmtTlsSetup.TlsRemoteAuth;
+                case Globals.AmtTlsSetup.TlsLocalAuth: return AmtSetupRecord.AmtTlsSetup.TlsLocalAuth;
+                case Globals.AmtTlsSetup.TlsNoAuth: return AmtSetupRecord.AmtTlsSetup.TlsNoAuth;
                 default: return null;
             }
         }

@@ -22,15 +22,15 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         /// <summary>
         /// Only the three exact values handled below are recognised; any other combination,
-        /// including Clear, yields Clear. With both flags requested and only remote erase
-        /// supported, the result drops to RemotePlatformErase alone.
+        /// including OcrAndRpeDisabled, yields OcrAndRpeDisabled. With both flags requested and only remote erase
+        /// supported, the result drops to RpeOnly.
         /// </summary>
         public AdvancedBootOptions GetOcrAndRpeNewState(AdvancedBootOptions bootOptions, bool rpeSupported, bool ocrSupported)
         {
-            var newBootOptions = AdvancedBootOptions.Clear;
+            var newBootOptions = AdvancedBootOptions.OcrAndRpeDisabled;
             switch (bootOptions)
             {
-                case AdvancedBootOptions.BootMediaDetection | AdvancedBootOptions.RemotePlatformErase:
+                case AdvancedBootOptions.OcrOnly | AdvancedBootOptions.RpeOnly:
                     // Non-short-circuit AND; both operands are plain bools, so the result matches
                     // && here.
                     if (rpeSupported & ocrSupported)
@@ -39,22 +39,22 @@ namespace MeshManageabilityServer.code.AmtSetup
                     }
                     else if (rpeSupported)
                     {
-                        newBootOptions = AdvancedBootOptions.RemotePlatformErase;
+                        newBootOptions = AdvancedBootOptions.RpeOnly;
                     }
                     else if (ocrSupported)
                     {
-                        newBootOptions = AdvancedBootOptions.BootMediaDetection;
+                        newBootOptions = AdvancedBootOptions.OcrOnly;
                     }
                     break;
 
-                case AdvancedBootOptions.RemotePlatformErase:
+                case AdvancedBootOptions.RpeOnly:
                     if (rpeSupported)
                     {
                         newBootOptions = bootOptions;
                     }
                     break;
 
-                case AdvancedBootOptions.BootMediaDetection:
+                case AdvancedBootOptions.OcrOnly:
                     if (ocrSupported)
                     {
                         newBootOptions = bootOptions;
@@ -62,7 +62,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     break;
 
                 default:
-                    newBootOptions = AdvancedBootOptions.Clear;
+                    newBootOptions = AdvancedBootOptions.OcrAndRpeDisabled;
                     break;
             }
 

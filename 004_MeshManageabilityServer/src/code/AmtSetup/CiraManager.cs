@@ -100,7 +100,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             AmtStoredCert existingCiraLeafCert = null;
 
             var callingStatus = __wsManWrapperForTlsAndCerts.CertStoreGetCertificates(out var certificates);
-            if (callingStatus == AmtCallStatus.Success)
+            if (callingStatus == AmtCallStatus.SUCCESS)
             {
                 // When several stored certificates share the common name, the last one in
                 // enumeration order wins.
@@ -156,11 +156,11 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             try
             {
-                __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+                __centralManageabilityServer.State(EventSeverity.Information, __slot,
                     "Removing remote access policies : " + __endpointString + ".");
 
                 var callStatus = __wsManWrapperForCira.GetRemoteAccessPolicies(out var policies);
-                if (callStatus != AmtCallStatus.Success)
+                if (callStatus != AmtCallStatus.SUCCESS)
                 {
                     __centralManageabilityServer.State(EventSeverity.Error, __slot,
                         $"Failed to GetRemoteAccessPolicies. Status = {callStatus} : {__endpointString}.");
@@ -193,11 +193,11 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             try
             {
-                __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+                __centralManageabilityServer.State(EventSeverity.Information, __slot,
                     "Removing remote access servers : " + __endpointString + ".");
 
                 var callStatus = __wsManWrapperForCira.GetRemoteAccessServers(out var servers);
-                if (callStatus != AmtCallStatus.Success)
+                if (callStatus != AmtCallStatus.SUCCESS)
                 {
                     __centralManageabilityServer.State(EventSeverity.Error, __slot,
                         $"Failed to GetRemoteServers. Status = {callStatus} : {__endpointString}.");
@@ -235,7 +235,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             try
             {
                 __centralManageabilityServer.State(
-                    EventSeverity.Verbose, __slot, "Disable environment detection : " + __endpointString + ".");
+                    EventSeverity.Information, __slot, "Disable environment detection : " + __endpointString + ".");
 
                 return __wsManWrapperForCira.CleanEnvironmentDetection();
             }
@@ -243,7 +243,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             {
                 __centralManageabilityServer.State(EventSeverity.Error, __slot,
                     "Failed to clean environment detection : " + __endpointString + ".", ex);
-                return AmtCallStatus.UnknownStatus;
+                return AmtCallStatus.INTERNAL_ERROR;
             }
         }
 
@@ -253,11 +253,11 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         public AmtSetupResult EnableUserInitiatedInterface()
         {
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Enabling user remote access activation : " + __endpointString + ".");
 
             var callStatus = __wsManWrapperForCira.EnableUserInitiatedInterface(0, true);
-            if (callStatus != AmtCallStatus.Success)
+            if (callStatus != AmtCallStatus.SUCCESS)
             {
                 __centralManageabilityServer.State(EventSeverity.Error, __slot,
                     $"Failed at EnableUserInitiatedInterface for BIOS. Status = {callStatus} : {__endpointString}.");
@@ -265,7 +265,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             }
 
             callStatus = __wsManWrapperForCira.EnableUserInitiatedInterface(1, true);
-            if (callStatus == AmtCallStatus.Success)
+            if (callStatus == AmtCallStatus.SUCCESS)
             {
                 return AmtSetupResult.Completed;
             }
@@ -326,7 +326,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private X509Certificate2 CreateCiraRootCertificate()
         {
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Creating CIRA root certificate : " + __endpointString + ".");
 
             try
@@ -360,7 +360,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private (X509Certificate2, byte[]) IssueCiraLeafCertificate(X509Certificate2 rootCert)
         {
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Issuing CIRA certificate : " + __endpointString + ".");
 
             X509Certificate2 cert = null;
@@ -374,7 +374,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     "Intel(R) Client Setup Certificate",
                     "US",
                     2048,
-                    CertificateOperations.IssueCertType.Standard,
+                    CertificateOperations.IssueCertType.Generic,
                     CertificateOperations.SignatureAlgorithm.SHA256);
                 // The key is exported in PKCS#1 form so it can be stored on the device with the
                 // certificate.
@@ -396,7 +396,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private void BindCiraLeafCertToEndpoint(X509Certificate2 cert)
         {
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Binding CIRA certificate : " + __endpointString + ".");
 
             // The mapping key is the certificate's key hash, so a certificate with the same key
@@ -406,7 +406,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private void AddCiraRootCertToAmt(X509Certificate2 rootCert)
         {
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Adding CIRA root and CIRA certificates : " + __endpointString);
 
             if (rootCert == null)
@@ -417,10 +417,10 @@ namespace MeshManageabilityServer.code.AmtSetup
             var callStatus = __wsManWrapperForTlsAndCerts.CertStoreAddTrustedRootCertificate(rootCert);
             switch (callStatus)
             {
-                case AmtCallStatus.Success:
+                case AmtCallStatus.SUCCESS:
                 // An already existing root counts as success, so reruns on the same device do not
                 // log errors.
-                case AmtCallStatus.CertAlreadyExists:
+                case AmtCallStatus.DUPLICATE:
                     break;
                 default:
                     __centralManageabilityServer.State(EventSeverity.Error, __slot,
@@ -435,7 +435,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 out var ciraCertHandle, out CimReference _);
             // CertAlreadyExists counts as success, and the handle returned by the store call is
             // passed through.
-            if (callStatus == AmtCallStatus.Success || callStatus == AmtCallStatus.CertAlreadyExists)
+            if (callStatus == AmtCallStatus.SUCCESS || callStatus == AmtCallStatus.DUPLICATE)
             {
                 return (true, ciraCertHandle);
             }

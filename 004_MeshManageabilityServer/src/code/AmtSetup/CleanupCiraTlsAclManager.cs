@@ -46,7 +46,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             // Environment detection
             var callStatus = __ciraManager.CleanEnvironmentDetection();
-            if (callStatus != AmtCallStatus.Success)
+            if (callStatus != AmtCallStatus.SUCCESS)
             {
                 __centralManageabilityServer.State(EventSeverity.Error, __slot,
                     $"Failed to remove environmental detection. Status = {callStatus} : {__endpointString}.");
@@ -69,7 +69,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             // User ACL
             callStatus = __userAclManager.RemoveAllUserAclEntries();
-            if (callStatus != AmtCallStatus.Success)
+            if (callStatus != AmtCallStatus.SUCCESS)
             {
                 __centralManageabilityServer.State(EventSeverity.Error, __slot,
                     $"Failed to remove user ACL entries. Status = {callStatus} : {__endpointString}.");
@@ -78,7 +78,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             // Certificates and TLS
             callStatus = __tlsManager.RemoveAllCertificatesAndKeys();
-            if (callStatus != AmtCallStatus.Success)
+            if (callStatus != AmtCallStatus.SUCCESS)
             {
                 return AmtSetupResult.CannotCleanupAmtOldConfiguration;
             }

@@ -47,12 +47,12 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             // This is done to avoid overhead of removing AMT configurations for devices that have not been adopted
             if (__endpointAmtSetupRepository.GetAmtSetupRecord(__endpointId, null).AdoptionState !=
-                AmtSetupRecord.EndpointAdoptionState.Completed)
+                AmtSetupRecord.EndpointAdoptionState.CleanupNeeded)
             {
                 return AmtSetupResult.Completed;
             }
 
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Start cleaning up AMT configurations : " + __endpointString + ".");
 
             // IEEE802X and AD
@@ -73,7 +73,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             try
             {
-                __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+                __centralManageabilityServer.State(EventSeverity.Information, __slot,
                     "Update AdoptionState flag in setup record to TlsSetupNeeded: " + __endpointString + ".");
 
                 __endpointAmtSetupRepository.UpdateAmtSetupRecordAdoptionState(__endpointId, AmtSetupRecord.EndpointAdoptionState.TlsSetupNeeded);
@@ -85,7 +85,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 return AmtSetupResult.CannotCleanupAmtOldConfiguration;
             }
 
-            __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+            __centralManageabilityServer.State(EventSeverity.Information, __slot,
                 "Finish cleaning up AMT configurations : " + __endpointString + ".");
             return AmtSetupResult.Completed;
         }
@@ -98,7 +98,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             try
             {
-                __centralManageabilityServer.State(EventSeverity.Verbose, __slot, "Set current digest realm : " + __endpointString + ".");
+                __centralManageabilityServer.State(EventSeverity.Information, __slot, "Set current digest realm : " + __endpointString + ".");
                 var realm = __realmManager.GetDigestRealm();
                 if (string.IsNullOrEmpty(realm))
                 {

@@ -46,7 +46,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             // IEEE802X - wired
             try
             {
-                __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+                __centralManageabilityServer.State(EventSeverity.Information, __slot,
                     "Disable wired 802.1X settings : " + __endpointString + ".");
                 __amt8021XManager.DisableWiredIeee8021X();
             }
@@ -84,7 +84,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     return;
                 }
 
-                __centralManageabilityServer.State(EventSeverity.Verbose, __slot,
+                __centralManageabilityServer.State(EventSeverity.Information, __slot,
                     "Try removing computer objects in active directory : " + __endpointString + ".");
 
                 var adAbstraction = new AdAbstraction(__activeDirectoryService, __endpointString, new RandomStringGenerator());

@@ -39,15 +39,15 @@ namespace MeshManageabilityServer.code.AmtSetup
         public AmtCallStatus SetAmtPowerProfile(PowerPackageActiveState? activePowerState)
         {
             var packages = _system.SecurityAdmin.GetPowerPackages();
-            // Any state other than On_in_s0, including null, picks the always-on list, so a
+            // Any state other than OnInS0, including null, picks the always-on list, so a
             // missing policy never falls back to S0-only.
-            var powerList = activePowerState == PowerPackageActiveState.On_in_s0 ? _powerOnS0GuidList : _powerAlwaysOnGuidList;
+            var powerList = activePowerState == PowerPackageActiveState.OnInS0 ? _powerOnS0GuidList : _powerAlwaysOnGuidList;
             // The first package the firmware reports that is in the list wins; list order does not
             // set priority.
             var package = packages.FirstOrDefault(p => powerList.Contains(p.id));
             // If the firmware offers none of the known packages, nothing is set and Unsupported is
             // returned.
-            return package != null ? _system.SecurityAdmin.SetActivePowerPackage(package) : AmtCallStatus.Unsupported;
+            return package != null ? _system.SecurityAdmin.SetActivePowerPackage(package) : AmtCallStatus.UNSUPPORTED;
         }
 
         public AmtCallStatus SetIdleWakeTimeout(uint idleWakeTimeout)

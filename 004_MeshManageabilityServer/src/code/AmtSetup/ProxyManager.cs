@@ -69,11 +69,11 @@ namespace MeshManageabilityServer.code.AmtSetup
             // When reading the list fails, removal is skipped and the read error is what gets
             // logged.
             var proxyErrorcode = _wsManWrapperForProxies.GetProxiesInFw(out existingProxies);
-            if (proxyErrorcode == HTTPProxyErrorCodes.NoError)
+            if (proxyErrorcode == HTTPProxyErrorCodes.SUCCESS)
             {
                 proxyErrorcode = _wsManWrapperForProxies.RemoveProxyList(existingProxies);
             }
-            if (proxyErrorcode != HTTPProxyErrorCodes.NoError)
+            if (proxyErrorcode != HTTPProxyErrorCodes.SUCCESS)
             {
                 _centralManageabilityServer.State(SoftwareManager.EventSeverity.Error, _slot, "Failed to remove existing proxies - " + _wsManWrapperForProxies.GetLastError() + " : " + _endpointString + ".", null);
             }
@@ -81,7 +81,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private void AddProxies(List<Proxy> proxies)
         {
-            if (_wsManWrapperForProxies.AddProxyList(proxies) != HTTPProxyErrorCodes.NoError)
+            if (_wsManWrapperForProxies.AddProxyList(proxies) != HTTPProxyErrorCodes.SUCCESS)
             {
                 _centralManageabilityServer.State(SoftwareManager.EventSeverity.Error, _slot, "Failed to add proxies - " + _wsManWrapperForProxies.GetLastError() + " : " + _endpointString + ".", null);
             }
@@ -92,7 +92,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             // Log proxies in endpoint
             Collection<AmtCimInstance> proxies;
             var proxyErrorcode = _wsManWrapperForProxies.GetProxiesInFw(out proxies);
-            if (proxyErrorcode == HTTPProxyErrorCodes.NoError)
+            if (proxyErrorcode == HTTPProxyErrorCodes.SUCCESS)
             {
                 var logString = "Proxies in endpoint " + _endpointString + " firmware:";
                 // Each proxy goes on its own line after the header; an empty firmware list logs

@@ -109,7 +109,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             try
             {
-                _parent.State(EventSeverity.Important, _slot, "Toggling the Soft disabled state - " + _key.Pid + " : " + _strEndpointString + ".");
+                _parent.State(EventSeverity.Information, _slot, "Toggling the Soft disabled state - " + _key.Pid + " : " + _strEndpointString + ".");
 
                 // Connect the swarm server socket
                 _swarmServer = ConnectToSwarm();

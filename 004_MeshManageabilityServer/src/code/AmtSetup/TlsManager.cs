@@ -108,7 +108,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             _centralManageabilityServer.State(EventSeverity.Debug, _slot,
                 $"Removing stale trusted root certificate : {_endpointString}.");
             var ret = _wsManWrapperForTlsAndCerts.CertStoreRemoveTrustedCertificate(amtRootCert);
-            if (ret != AmtCallStatus.Success)
+            if (ret != AmtCallStatus.SUCCESS)
             {
                 _centralManageabilityServer.State(EventSeverity.Error, _slot,
                     $"CertStoreRemoveTrustedCertificate error = {ret} : {_endpointString}.");
@@ -130,15 +130,15 @@ namespace MeshManageabilityServer.code.AmtSetup
             int amtPort, int retrySleepTimeInMilliSeconds, ProvisioningRound provisioningRound)
         {
             // GetTlsOptions returns false only when the query threw. A non-success status still
-            // returns true with both outputs left at DisableTls, which GetCurrentTlsState maps to
-            // Tls.
+            // returns true with both outputs left at NoAuth, which GetCurrentTlsState maps to
+            // NoTls.
             if (!GetTlsOptions(amtPort, out var localAuth, out var remoteAuth))
             {
                 return AmtSetupResult.CannotConnectToAmt;
             }
 
             var currentTlsSetup = GetCurrentTlsState(remoteAuth, localAuth);
-            var tlsString = currentTlsSetup == AmtSetupRecord.AmtTlsSetup.Tls ? "AMT is not in TLS" : "AMT is in TLS";
+            var tlsString = currentTlsSetup == AmtSetupRecord.AmtTlsSetup.NoTls ? "AMT is not in TLS" : "AMT is in TLS";
             var ciraString = isCiraChosen
                 ? "the target is CIRA. Non-secure port needs to be opened."
                 : "the target is not CIRA. Non-secure port needs to be closed.";
@@ -168,7 +168,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     }
 
                     var switchToTlsStatus = SwitchToTls(targetTlsSetup, isCiraChosen);
-                    if (switchToTlsStatus == AmtCallStatus.TlsConfigurationAlreadyExits)
+                    if (switchToTlsStatus == AmtCallStatus.VALID_TLS_CERT_EXISTS)
                     {
                         _centralManageabilityServer.State(EventSeverity.Debug, _slot,
                             "Valid TLS Cert already exists. Using existing TLS cert : " + _endpointString + ".");
@@ -179,11 +179,11 @@ namespace MeshManageabilityServer.code.AmtSetup
                     // other success disconnects and asks the caller to rerun over TLS.
                     switch (switchToTlsStatus)
                     {
-                        case AmtCallStatus.TlsConfigurationChanged:
-                        case AmtCallStatus.TlsConfigurationAlreadyExits:
+                        case AmtCallStatus.NEW_TLS_CERT_CREATED:
+                        case AmtCallStatus.VALID_TLS_CERT_EXISTS:
                         {
                             //Existing TLS cert is already used on the TLS port, nothing left to switch
-                            if (switchToTlsStatus == AmtCallStatus.TlsConfigurationAlreadyExits &&
+                            if (switchToTlsStatus == AmtCallStatus.VALID_TLS_CERT_EXISTS &&
                                 _wsManWrapperForTlsAndCerts.IsTlsUsed() &&
                                 amtPort == 16993)
                             {
@@ -230,7 +230,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             if (result == AmtSetupResult.Completed)
             {
                 _endpointAmtSetupRepository.UpdateAmtSetupRecordAdoptionState(_endpointId,
-                    AmtSetupRecord.EndpointAdoptionState.Failure);
+                    AmtSetupRecord.EndpointAdoptionState.OwnedByEma);
             }
 
             return result;
@@ -243,7 +243,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         private bool SetupNonSecurePort(bool isCiraChosen)
         {
             var ret = _wsManWrapperForTlsAndCerts.SetAcceptNonSecureConnections(isCiraChosen);
-            if (ret != AmtCallStatus.Success)
+            if (ret != AmtCallStatus.SUCCESS)
             {
                 _centralManageabilityServer.State(EventSeverity.Warning, _slot,
                     $"SetAcceptNonSecureConnections - error {ret} : {_endpointString}.");
@@ -262,8 +262,8 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         private bool GetTlsOptions(int amtPort, out TlsAthenticationType localAuth, out TlsAthenticationType remoteAuth)
         {
-            localAuth = TlsAthenticationType.DisableTls;
-            remoteAuth = TlsAthenticationType.DisableTls;
+            localAuth = TlsAthenticationType.NoAuth;
+            remoteAuth = TlsAthenticationType.NoAuth;
 
             try
             {
@@ -271,7 +271,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     $"Checking TLS state : {_endpointString}.");
 
                 var ret = _wsManWrapperForTlsAndCerts.GetTlsOptions(out localAuth, out remoteAuth);
-                if (ret == AmtCallStatus.Success)
+                if (ret == AmtCallStatus.SUCCESS)
                 {
                     _centralManageabilityServer.State(EventSeverity.Debug, _slot,
                         $"Message:TLS State, Local={localAuth}, Remote={remoteAuth} : {_endpointString}.");
@@ -304,7 +304,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 _centralManageabilityServer.State(EventSeverity.Debug, _slot,
                     $"Remove certificates and keys : {_endpointString}.");
                 var ret = _wsManWrapperForTlsAndCerts.RemoveAllNonRootCertificates();
-                if (ret != AmtCallStatus.Success)
+                if (ret != AmtCallStatus.SUCCESS)
                 {
                     _centralManageabilityServer.State(EventSeverity.Warning, _slot,
                         $"Failed to remove all non-root certs. An auto-retry later should work. Status = {ret} : {_endpointString}.");
@@ -315,7 +315,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 _wsManWrapperForTlsAndCerts.RemoveAllRootCertificates();
 
                 ret = _wsManWrapperForTlsAndCerts.CertStoreRemoveAllPrivateKeys();
-                if (ret != AmtCallStatus.Success)
+                if (ret != AmtCallStatus.SUCCESS)
                 {
                     _centralManageabilityServer.State(EventSeverity.Error, _slot,
                         $"Failed to remove all private keys. Status = {ret} : {_endpointString}.");
@@ -326,42 +326,42 @@ namespace MeshManageabilityServer.code.AmtSetup
             {
                 _centralManageabilityServer.State(EventSeverity.Error, _slot,
                     $"Failed to RemoveAllCertificatesAndKeys : {_endpointString}.", ex);
-                return AmtCallStatus.UnexpectedError;
+                return AmtCallStatus.INTERNAL_ERROR;
             }
-            return AmtCallStatus.Success;
+            return AmtCallStatus.SUCCESS;
         }
 
         /// <summary>
         /// Maps the engine's local/remote authentication pair to a setup mode. Any pair not listed,
-        /// including DisableTls from a failed query, maps to Tls.
+        /// including NoAuth from a failed query, maps to NoTls.
         /// </summary>
         private static AmtSetupRecord.AmtTlsSetup GetCurrentTlsState(TlsAthenticationType remoteAuth,
             TlsAthenticationType localAuth)
         {
-            if (localAuth == TlsAthenticationType.Mutual && remoteAuth == TlsAthenticationType.Mutual)
+            if (localAuth == TlsAthenticationType.MutualAuth && remoteAuth == TlsAthenticationType.MutualAuth)
             {
-                return AmtSetupRecord.AmtTlsSetup.MutualTls;
+                return AmtSetupRecord.AmtTlsSetup.TlsAuth;
             }
 
-            if (localAuth == TlsAthenticationType.ClientAuthentication &&
-                remoteAuth == TlsAthenticationType.Mutual)
+            if (localAuth == TlsAthenticationType.ServerAuth &&
+                remoteAuth == TlsAthenticationType.MutualAuth)
             {
-                return AmtSetupRecord.AmtTlsSetup.AllowNonTls;
+                return AmtSetupRecord.AmtTlsSetup.TlsLocalAuth;
             }
 
-            if (localAuth == TlsAthenticationType.Mutual &&
-                remoteAuth == TlsAthenticationType.ClientAuthentication)
+            if (localAuth == TlsAthenticationType.MutualAuth &&
+                remoteAuth == TlsAthenticationType.ServerAuth)
             {
-                return AmtSetupRecord.AmtTlsSetup.NonTlsOnly;
+                return AmtSetupRecord.AmtTlsSetup.TlsRemoteAuth;
             }
 
-            if (localAuth == TlsAthenticationType.ClientAuthentication &&
-                remoteAuth == TlsAthenticationType.ClientAuthentication)
+            if (localAuth == TlsAthenticationType.ServerAuth &&
+                remoteAuth == TlsAthenticationType.ServerAuth)
             {
-                return AmtSetupRecord.AmtTlsSetup.Mixed;
+                return AmtSetupRecord.AmtTlsSetup.TlsNoAuth;
             }
 
-            return AmtSetupRecord.AmtTlsSetup.Tls;
+            return AmtSetupRecord.AmtTlsSetup.NoTls;
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             _centralManageabilityServer.State(EventSeverity.Debug, _slot,
                 $"Clearing environment detection : {_endpointString}.");
             var ret = _wsManWrapperForTlsAndCerts.CleanEnvironmentDetection();
-            if (ret != AmtCallStatus.Success)
+            if (ret != AmtCallStatus.SUCCESS)
             {
                 _centralManageabilityServer.State(EventSeverity.Error, _slot,
                     $"Failed to clean environment detection. Status = {ret} : {_endpointString}.");
@@ -386,7 +386,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         /// <param name="targetTlsSetup">target TLS mode</param>
         /// <param name="enableNonSecurePort">enable/disable non-secure port depending on CIRA</param>
-        /// <returns>AmtCallStatus.TlsConfigurationAlreadyExits if current TLS mode matches target TLS mode, TlsConfigurationChanged if setup completes</returns>
+        /// <returns>AmtCallStatus.VALID_TLS_CERT_EXISTS if current TLS mode matches target TLS mode, TlsConfigurationChanged if setup completes</returns>
         private AmtCallStatus SwitchToTls(AmtSetupRecord.AmtTlsSetup targetTlsSetup, bool enableNonSecurePort = false)
         {
             //Check and Add Root Cert if needed:
@@ -398,14 +398,14 @@ namespace MeshManageabilityServer.code.AmtSetup
             if (CheckExistingTlsCert(existingTlsCert))
             {
                 return SetupNonSecurePort(enableNonSecurePort)
-                    ? AmtCallStatus.TlsConfigurationAlreadyExits
-                    : AmtCallStatus.UnexpectedError;
+                    ? AmtCallStatus.VALID_TLS_CERT_EXISTS
+                    : AmtCallStatus.INTERNAL_ERROR;
             }
 
             var tlsCertResult = CreateNewTlsCert();
             if (tlsCertResult == null)
             {
-                return AmtCallStatus.UnexpectedError;
+                return AmtCallStatus.INTERNAL_ERROR;
             }
 
             // The tuple is deconstructed by position into (remoteAuth, localAuth).
@@ -414,30 +414,30 @@ namespace MeshManageabilityServer.code.AmtSetup
             var ret = EnableTls(remoteAuth, localAuth, tlsCertResult.CertHandle, enableNonSecurePort);
 
             // store the TLS hash inside the database for later use:
-            if (ret == AmtCallStatus.Success)
+            if (ret == AmtCallStatus.SUCCESS)
             {
                 // The hash is stored only after the settings are enabled, so a later
                 // CheckExistingTlsCert run compares against the certificate actually in use.
                 SaveEndpointTlsHash(tlsCertResult.CertHash);
-                return AmtCallStatus.TlsConfigurationChanged;
+                return AmtCallStatus.NEW_TLS_CERT_CREATED;
             }
 
             return ret;
         }
 
         /// <summary>
-        /// This sync only runs when the current state is not plain Tls. A false result means the
+        /// This sync only runs when the current state is not NoTls. A false result means the
         /// caller should wait and retry.
         /// </summary>
         private bool PerformTimeSync(AmtSetupRecord.AmtTlsSetup currentTlsSetup)
         {
-            if (currentTlsSetup == AmtSetupRecord.AmtTlsSetup.Tls)
+            if (currentTlsSetup == AmtSetupRecord.AmtTlsSetup.NoTls)
             {
                 return true;
             }
 
             var ret = _wsManWrapperForTlsAndCerts.SetHighAccuracyTimeSync(DateTime.UtcNow);
-            if (ret == AmtCallStatus.Success)
+            if (ret == AmtCallStatus.SUCCESS)
             {
                 return true;
             }
@@ -448,13 +448,13 @@ namespace MeshManageabilityServer.code.AmtSetup
         }
 
         /// <summary>
-        /// For any target other than plain Tls, makes sure the configured CIRA root is trusted.
+        /// For any target other than NoTls, makes sure the configured CIRA root is trusted.
         /// Stale roots whose subjects start with "MeshRoot" are removed only while scanning, before
         /// the matching root has been found.
         /// </summary>
         private void CheckAndAddTlsRootCertIfNeeded(AmtSetupRecord.AmtTlsSetup targetTlsSetup)
         {
-            if (targetTlsSetup == AmtSetupRecord.AmtTlsSetup.Tls)
+            if (targetTlsSetup == AmtSetupRecord.AmtTlsSetup.NoTls)
             {
                 return;
             }
@@ -463,7 +463,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             // If listing the store fails, existingCertInCertStore stays null, so the root is still
             // added.
-            if (_wsManWrapperForTlsAndCerts.CertStoreGetTrustedCertificates(out var amtRootCerts) == AmtCallStatus.Success)
+            if (_wsManWrapperForTlsAndCerts.CertStoreGetTrustedCertificates(out var amtRootCerts) == AmtCallStatus.SUCCESS)
             {
                 foreach (var amtRootCert in amtRootCerts)
                 {
@@ -560,8 +560,8 @@ namespace MeshManageabilityServer.code.AmtSetup
                 _serverSettings.AmtSetupIssueOrganization,
                 _serverSettings.AmtSetupIssueCountryCode,
                 _serverSettings.AmtSetupIssueKeySize,
-                CertificateOperations.IssueCertType.Tls,
-                CertificateOperations.SignatureAlgorithm.Sha256);
+                CertificateOperations.IssueCertType.TlsServer,
+                CertificateOperations.SignatureAlgorithm.SHA256);
             if (tlsCert == null)
             {
                 return null;
@@ -577,7 +577,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             _wsManWrapperForTlsAndCerts.CertStoreRemoveAllPrivateKeys();
             var status =_wsManWrapperForTlsAndCerts.CertStoreAddCertificate(tlsCert, newTlsKey,
                 out var newTlsCertHandle, out var cimCertRef);
-            if (status == AmtCallStatus.Success)
+            if (status == AmtCallStatus.SUCCESS)
             {
                 // SetTlsCredentials runs only when the install succeeded.
                 _wsManWrapperForTlsAndCerts.SetTlsCredentials(newTlsCertHandle, true);
@@ -646,24 +646,24 @@ namespace MeshManageabilityServer.code.AmtSetup
         }
 
         /// <summary>
-        /// Mutual is kept for a side unless the target relaxes it. AllowNonTls and Mixed relax the
-        /// remote side; NonTlsOnly and Mixed relax the local side. The tuple is returned as (local,
+        /// Mutual is kept for a side unless the target relaxes it. TlsLocalAuth and TlsNoAuth relax the
+        /// remote side; TlsRemoteAuth and TlsNoAuth relax the local side. The tuple is returned as (local,
         /// remote).
         /// </summary>
         private static (TlsAthenticationType, TlsAthenticationType) GetTlsAuthType(AmtSetupRecord.AmtTlsSetup targetTls)
         {
             //default is TLS
-            var remoteAuth = TlsAthenticationType.Mutual;
-            var localAuth = TlsAthenticationType.Mutual;
+            var remoteAuth = TlsAthenticationType.MutualAuth;
+            var localAuth = TlsAthenticationType.MutualAuth;
 
-            if (targetTls == AmtSetupRecord.AmtTlsSetup.AllowNonTls || targetTls == AmtSetupRecord.AmtTlsSetup.Mixed)
+            if (targetTls == AmtSetupRecord.AmtTlsSetup.TlsLocalAuth || targetTls == AmtSetupRecord.AmtTlsSetup.TlsNoAuth)
             {
-                remoteAuth = TlsAthenticationType.ClientAuthentication;
+                remoteAuth = TlsAthenticationType.ServerAuth;
             }
 
-            if (targetTls == AmtSetupRecord.AmtTlsSetup.NonTlsOnly || targetTls == AmtSetupRecord.AmtTlsSetup.Mixed)
+            if (targetTls == AmtSetupRecord.AmtTlsSetup.TlsRemoteAuth || targetTls == AmtSetupRecord.AmtTlsSetup.TlsNoAuth)
             {
-                localAuth = TlsAthenticationType.ClientAuthentication;
+                localAuth = TlsAthenticationType.ServerAuth;
             }
 
             return (localAuth, remoteAuth);
@@ -677,8 +677,8 @@ namespace MeshManageabilityServer.code.AmtSetup
             // The CIRA host is listed as an allowed FQDN only when one side uses client
             // authentication and a host is configured.
             var fqdnList = new List<string>();
-            if (remoteAuth == TlsAthenticationType.ClientAuthentication ||
-                localAuth == TlsAthenticationType.ClientAuthentication)
+            if (remoteAuth == TlsAthenticationType.ServerAuth ||
+                localAuth == TlsAthenticationType.ServerAuth)
             {
                 if (_serverSettings.CiraServerHost != null)
                 {

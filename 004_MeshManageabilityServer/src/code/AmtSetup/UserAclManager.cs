@@ -54,7 +54,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             {
                 _centralManageabilityServer.State(EventSeverity.Error, _slot,
                     $"Fail to remove all user ACL entries : {_endpointString}.", ex);
-                return AmtCallStatus.UnexpectedError;
+                return AmtCallStatus.INTERNAL_ERROR;
             }
         }
 
@@ -83,7 +83,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 $"Checking user accounts : {_endpointString}.");
             userAcl = null;
             var ret = _wsManWrapperForUserAcl.GetUserAclEntries(out var aclList);
-            if (ret != AmtCallStatus.Success)
+            if (ret != AmtCallStatus.SUCCESS)
             {
                 // The session is dropped after a failed list call, before the error is returned.
                 _wsManWrapperForUserAcl.Disconnect();
@@ -125,14 +125,14 @@ namespace MeshManageabilityServer.code.AmtSetup
             {
                 //Update existing user
                 existingUserAcl.Password = cred.Password;
-                existingUserAcl.AccessPermission = AccessPermissionType.Admin;
+                existingUserAcl.AccessPermission = AccessPermissionType.AnyAccessPermission;
                 existingUserAcl.Realms = realm;
                 // The digest is recomputed because the password has changed.
                 existingUserAcl.PasswordDigest =
                     _wsManWrapperForUserAcl.ComputerPasswordDigest(existingUserAcl.Username, existingUserAcl.Password);
 
                 ret = _wsManWrapperForUserAcl.UpdateUserAclEntry(existingUserAcl);
-                if (ret == AmtCallStatus.Success)
+                if (ret == AmtCallStatus.SUCCESS)
                 {
                     return AmtSetupResult.Completed;
                 }
@@ -147,11 +147,11 @@ namespace MeshManageabilityServer.code.AmtSetup
             //Create new user
             var userAcl = new AmtUserAcl(cred.UserName,
                 cred.Password,
-                AccessPermissionType.Admin,  // if need to set different permissions, hard code limited permissions!
+                AccessPermissionType.AnyAccessPermission,  // if need to set different permissions, hard code limited permissions!
                 realm);
 
             ret = _wsManWrapperForUserAcl.AddUserAclEntry(userAcl);
-            if (ret == AmtCallStatus.Success)
+            if (ret == AmtCallStatus.SUCCESS)
             {
                 return AmtSetupResult.Completed;
             }

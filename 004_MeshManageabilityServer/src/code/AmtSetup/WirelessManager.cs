@@ -59,7 +59,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     return;
                 }
 
-                _centralManageabilityServer.State(EventSeverity.Important, _slot, "Enabling Wireless Management : " + _endpointString + ".");
+                _centralManageabilityServer.State(EventSeverity.Information, _slot, "Enabling Wireless Management : " + _endpointString + ".");
 
                 // A null profile or null Wi-Fi settings still leaves the port enabled, but nothing
                 // else is changed.
@@ -90,12 +90,12 @@ namespace MeshManageabilityServer.code.AmtSetup
                 if (!_wsManWrapperForWiFi.IsWirelessAvailable())
                 {
                     _centralManageabilityServer.State(EventSeverity.Warning, _slot, "No wireless available : " + _endpointString + ".");
-                    return AmtCallStatus.Success;
+                    return AmtCallStatus.SUCCESS;
                 }
 
-                _centralManageabilityServer.State(EventSeverity.Important, _slot, "Remove WiFi profiles : " + _endpointString + ".");
+                _centralManageabilityServer.State(EventSeverity.Information, _slot, "Remove WiFi profiles : " + _endpointString + ".");
                 var status = _wsManWrapperForWiFi.RemoveAllWiFiProfiles();
-                if (status != AmtCallStatus.Success)
+                if (status != AmtCallStatus.SUCCESS)
                 {
                     // A non-success status may only mean there were no profiles to delete, so it
                     // is logged as a warning.
@@ -106,7 +106,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             catch (Exception e)
             {
                 _centralManageabilityServer.State(EventSeverity.Warning, _slot, "Fail to clean up existing wireless profiles : " + _endpointString + ".", e);
-                return AmtCallStatus.UnknownError;
+                return AmtCallStatus.INTERNAL_ERROR;
             }
         }
 
@@ -119,7 +119,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             var wirelessPorts = _wsManWrapperForWiFi.GetWirelessConfiguration();
             if (wirelessPorts == null || wirelessPorts.Count == 0)
             {
-                _centralManageabilityServer.State(EventSeverity.Important, _slot, "No Wireless port was detected : " + _endpointString);
+                _centralManageabilityServer.State(EventSeverity.Information, _slot, "No Wireless port was detected : " + _endpointString);
                 return false;
             }
 
@@ -131,9 +131,9 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private void AddWiFiProfiles(WiFiConnection wiFiConnection)
         {
-            // NotPresent leaves the existing profiles alone. Any other value first deletes all
+            // NoSetup leaves the existing profiles alone. Any other value first deletes all
             // stored profiles and then adds every setup in the list.
-            if (wiFiConnection.WiFiConnectionEnabledConfiguration == WiFiConnection.WiFiConnectionConfigurationType.NotPresent)
+            if (wiFiConnection.WiFiConnectionEnabledConfiguration == WiFiConnection.WiFiConnectionConfigurationType.NoSetup)
                 return;
 
             // The result is ignored, so a failed delete still goes on to add the new profiles.
@@ -151,7 +151,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         private void AddWiFiProfile(WiFiSetup setup)
         {
-            _centralManageabilityServer.State(EventSeverity.Important, _slot, "Starting configuration for WiFiSetup " + setup.SetupName + " : " + _endpointString + ".");
+            _centralManageabilityServer.State(EventSeverity.Information, _slot, "Starting configuration for WiFiSetup " + setup.SetupName + " : " + _endpointString + ".");
 
             try
             {
@@ -162,7 +162,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 CIM_IEEE8021xSettings settings = null;
                 if (Is8021XWiFiSetup(setup))
                 {
-                    _centralManageabilityServer.State(EventSeverity.Important, _slot,
+                    _centralManageabilityServer.State(EventSeverity.Information, _slot,
                         "802.1X Configuration detected. Setup: " + setup.RSN802_1_Setup.SetupName + ": " +
                         _endpointString + ".");
 
@@ -176,7 +176,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     certificates.Add(wirelessProfile.RootCertCimRef);
                     certificates.Add(wirelessProfile.ClientCertCimRef);
 
-                    _centralManageabilityServer.State(EventSeverity.Important, _slot,
+                    _centralManageabilityServer.State(EventSeverity.Information, _slot,
                         "802.1X Configuration finished. Setup: " + setup.RSN802_1_Setup.SetupName + ": " + _endpointString +
                         ".");
                 }
@@ -215,15 +215,15 @@ namespace MeshManageabilityServer.code.AmtSetup
                 SSID = setup.SSID,
                 BssType = 3,
                 Priority = setup.Priority,
-                SecurityType = setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAPersonal ||
-                               setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAIEEE8021x
-                    ? AmtWirelessSecurityType.Wpa : AmtWirelessSecurityType.Rsn,
-                EncryptionType = setup.EncryptionAlgorithm == WiFi.EncryptionMethod.AES ?
-                    AmtWirelessEncryptionType.Aes : AmtWirelessEncryptionType.Tkip,
-                AuthenticationType = setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPA2Personal ||
-                                     setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAPersonal ? AmtWirelessAuthenticationType.Personal : AmtWirelessAuthenticationType.Eap8021X,
-                PassPhrase63 = setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPA2Personal ||
-                               setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAPersonal ? System.Security.SecurityElement.Escape(setup.Passphrase) : null,
+                SecurityType = setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAPSK ||
+                               setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAIEEE802_1
+                    ? AmtWirelessSecurityType.WPA : AmtWirelessSecurityType.RSN,
+                EncryptionType = setup.EncryptionAlgorithm == WiFi.EncryptionMethod.CCMP ?
+                    AmtWirelessEncryptionType.CCMP : AmtWirelessEncryptionType.TKIP,
+                AuthenticationType = setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPA2PSK ||
+                                     setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAPSK ? AmtWirelessAuthenticationType.PassPhrase : AmtWirelessAuthenticationType.XProfile,
+                PassPhrase63 = setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPA2PSK ||
+                               setup.KeyManagementProtocol == WiFi.AuthenticationMethod.WPAPSK ? System.Security.SecurityElement.Escape(setup.Passphrase) : null,
                 RawKey256 = null
             };
         }
@@ -239,7 +239,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             }
             catch (Exception e)
             {
-                _centralManageabilityServer.State(EventSeverity.Important, _slot,
+                _centralManageabilityServer.State(EventSeverity.Information, _slot,
                     string.Format("Failed to change profile synchronization to {0}. : {1}.", state, _endpointString), e);
             }
         }
@@ -259,24 +259,24 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         /// <summary>
         /// Link policy starts at 17. It becomes 31 only for the
-        /// WirelessEnabledDuringMessagePowerModes state. A failed call is logged but not thrown.
+        /// S0_S5 state. A failed call is logged but not thrown.
         /// </summary>
         private void ChangeLinkPolicySettings(WiFiConnection.WirelessEnabledInPowerState state)
         {
             var settingsToSet = new InterfaceDescriptorSetType
             {
                 IPv4Parameters = null,
-                InterfaceMode = InterfaceModeType.LegacyAmtPowerOffWlan,
+                InterfaceMode = InterfaceModeType.SHARED_MAC_ADDRESS,
                 LinkPolicy = 17
             };
-            if (state == WiFiConnection.WirelessEnabledInPowerState.WirelessEnabledDuringMessagePowerModes)
+            if (state == WiFiConnection.WirelessEnabledInPowerState.S0_S5)
             {
                 settingsToSet.LinkPolicy = 31;
             }
-            var status = _wsManWrapperForWiFi.SetNetworkInterfaceSettings(settingsToSet, NetworkPortType.Wlan, false);
-            if (status != AmtCallStatus.Success)
+            var status = _wsManWrapperForWiFi.SetNetworkInterfaceSettings(settingsToSet, NetworkPortType.Wireless, false);
+            if (status != AmtCallStatus.SUCCESS)
             {
-                _centralManageabilityServer.State(EventSeverity.Important, _slot,
+                _centralManageabilityServer.State(EventSeverity.Information, _slot,
                     string.Format("Unable to change Link Policy Settings for Wireless. Call status = {0} : {1}.", status, _endpointString));
             }
         }
@@ -288,7 +288,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         private bool Is8021XWiFiSetup(WiFiSetup setup)
         {
             if (setup == null) return false;
-            if (setup.KeyManagementProtocol != WiFi.AuthenticationMethod.WPAIEEE8021x && setup.KeyManagementProtocol != WiFi.AuthenticationMethod.WPA2IEEE8021x)
+            if (setup.KeyManagementProtocol != WiFi.AuthenticationMethod.WPAIEEE802_1 && setup.KeyManagementProtocol != WiFi.AuthenticationMethod.WPA2IEEE802_1)
                 return false;
             return setup.RSN802_1_Setup != null && setup.RSN802_1_Setup.Data != null;
         }

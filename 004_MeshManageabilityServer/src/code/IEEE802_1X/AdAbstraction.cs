@@ -97,12 +97,12 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             if (_activeDirectoryService.ObjectExists(computer.DistinguishedName))
             {
-                MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Computer object already in Active Directory, setting its password.");
+                MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Computer object already in Active Directory, setting its password.");
                 _activeDirectoryService.ChangeComputerPassword(computer.DistinguishedName, computer.Password);
             }
             else
             {
-                MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Adding computer object to Active Directory.");
+                MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Adding computer object to Active Directory.");
                 _activeDirectoryService.AddComputerToOrgUnit(computer, orgUnitDistinguishedName);
                 IsAdComputerAdded = true;
             }
@@ -163,7 +163,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                 }
                 catch (Exception e)
                 {
-                    MeshLogger.Log(MeshLogger.Message.ERROR_GENERAL, $"802.1x configuration {_computerNameAndId}. Removing computer object from Active Directory failed. Error = {e.Message}");
+                    MeshLogger.Log(MeshLogger.Message.Exception, $"802.1x configuration {_computerNameAndId}. Removing computer object from Active Directory failed. Error = {e.Message}");
                 }
             }
         }

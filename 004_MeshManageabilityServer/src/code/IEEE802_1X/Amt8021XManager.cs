@@ -50,7 +50,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         /// </summary>
         public void DisableWiredIeee8021X()
         {
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Disabling 802.1x setup in AMT.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Disabling 802.1x setup in AMT.");
 
             try
             {
@@ -62,7 +62,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             catch (Exception exception)
             {
-                MeshLogger.Log(MeshLogger.Message.ERROR_GENERAL, "802.1x configuration. Wired 802.1x could not be disabled to start configuration. Error = " + exception.Message);
+                MeshLogger.Log(MeshLogger.Message.Exception, "802.1x configuration. Wired 802.1x could not be disabled to start configuration. Error = " + exception.Message);
                 throw;
             }
         }
@@ -75,7 +75,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
 
             var status = _system.Wireless.RemoveAllProfiles();
-            if (status != AmtCallStatus.Success)
+            if (status != AmtCallStatus.SUCCESS)
             {
                 throw new Ieee8021XException(string.Format("Removing WiFi profiles failed. Status code: {0}.", status));
             }
@@ -83,7 +83,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         public void ConfigureWiredIeee8021X(Ieee8021XSettings settings, NetworkCredential clientCredential, CimReference rootCertificate, CimReference clientCertificate)
         {
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Configuring 802.1x settings and applying them to AMT.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Configuring 802.1x settings and applying them to AMT.");
             if (settings == null)
             {
                 throw new ArgumentNullException("settings");
@@ -119,12 +119,12 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             catch (Exception exception)
             {
-                MeshLogger.Log(MeshLogger.Message.ERROR_GENERAL, "802.1x configuration. Wired 802.1x configuration failed. Error = " + exception.Message);
+                MeshLogger.Log(MeshLogger.Message.Exception, "802.1x configuration. Wired 802.1x configuration failed. Error = " + exception.Message);
                 throw;
             }
 
             AmtCallStatus status = (AmtCallStatus)ieee8021XSettings.SetCertificates(rootCertificate, clientCertificate);
-            if (status != AmtCallStatus.Success)
+            if (status != AmtCallStatus.SUCCESS)
             {
                 throw new Ieee8021XException(string.Format("Setting 802.1x certificates failed. Status code: {0}.", status));
             }
@@ -132,7 +132,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         public CIM_IEEE8021xSettings GetWirelessConfigIeee8021X(Ieee8021XSettings settings, NetworkCredential clientCredential)
         {
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Getting 802.1x settings to be applied to AMT.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Getting 802.1x settings to be applied to AMT.");
 
             if (settings == null)
             {
@@ -164,7 +164,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             catch (Exception exception)
             {
-                MeshLogger.Log(MeshLogger.Message.ERROR_GENERAL, "802.1x configuration. Wireless 802.1x object configuration failed. Error = " + exception.Message);
+                MeshLogger.Log(MeshLogger.Message.Exception, "802.1x configuration. Wireless 802.1x object configuration failed. Error = " + exception.Message);
                 throw;
             }
 
@@ -175,7 +175,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             string lastError = string.Empty;
 
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Creating public-private key.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Creating public-private key.");
 
             List<Tuple<KeyAlgorithm, uint>> keyPairAlgorithmSettings = new List<Tuple<KeyAlgorithm, uint>>();
             keyPairAlgorithmSettings.Add(new Tuple<KeyAlgorithm, uint>(KeyAlgorithm.ECC, 384));
@@ -189,7 +189,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                     var status = _system.SecurityAdmin.GenerateKeyPair(
                         keyPairAlgorithmSetting.Item1, keyPairAlgorithmSetting.Item2, out keyPairHandle);
 
-                    if (status == AmtCallStatus.Success)
+                    if (status == AmtCallStatus.SUCCESS)
                     {
                         AMT_PublicPrivateKeyPair keyPair = new AMT_PublicPrivateKeyPair(_system.WsMan.Client);
                         keyPair.Get(keyPairHandle);
@@ -205,7 +205,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                         "{0} key pair generation failed. Error: {1}", keyPairAlgorithmSetting.Item1, exception);
                 }
 
-                MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "Fall back to next key pair generation due to: " + lastError);
+                MeshLogger.Log(MeshLogger.Message.Information, "Fall back to next key pair generation due to: " + lastError);
             }
 
             throw new Ieee8021XException("Certificate key pair generation failed due to: " + lastError + ".");
@@ -235,7 +235,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                 throw new ArgumentNullException("amtComputer");
             }
 
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Creating a certificate signing request.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Creating a certificate signing request.");
 
             var (derKey, keyPairHandle) = keyTuple;
             var subjectName =
@@ -248,7 +248,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
             string csr;
             var status = _system.SecurityAdmin.GeneratePKCS10RequestEX(subjectName, keyPairHandle, out csr);
-            if (status != AmtCallStatus.Success)
+            if (status != AmtCallStatus.SUCCESS)
             {
                 throw new Ieee8021XException(
                     string.Format("GeneratePKCS10RequestEx call wasn't successful. ErrorCode: {0}", status));
@@ -297,7 +297,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         public CimReference AddTrustedRootCertificateToCertStore(X509Certificate2 certificate, out AmtCallStatus status)
         {
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Adding Root certificate to AMT CertStore.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Adding Root certificate to AMT CertStore.");
 
             CimReference certCimRef;
             status = _system.SecurityAdmin.CertStoreAddTrustedRootCertificate(certificate, out certCimRef);
@@ -306,11 +306,11 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         public CimReference AddCertificateToCertStore(X509Certificate2 certificate, IEEE8021xSettings.CertificateSource source, out AmtCallStatus status)
         {
-            MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Adding Client certificate to AMT CertStore.");
+            MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Adding Client certificate to AMT CertStore.");
 
             CimReference certCimRef;
 
-            if (source == IEEE8021xSettings.CertificateSource.WSMAN)
+            if (source == IEEE8021xSettings.CertificateSource.PickFromDatabase)
             {
                 var privateKey = ((ICertificateOperations)new MeshServersCommon.CertificateOperations(null, null)).GetPkcs1PrivateKeyFromCertificate(certificate);
                 status = _system.SecurityAdmin.CertStoreAddCertificate(certificate, privateKey, out uint keyHandle, out certCimRef);
@@ -327,9 +327,9 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             switch (status)
             {
-                case AmtCallStatus.Success:
+                case AmtCallStatus.SUCCESS:
                     return certificateCimRef;
-                case AmtCallStatus.DPT_STATUS_CERTIFICATE_STORE_DUPLICATE_ENTRY:
+                case AmtCallStatus.DUPLICATE:
                     {
                         var recoveredCertCimRef = RecoverCertRefFromFw(certificate, certificateType);
                         if (recoveredCertCimRef == null)
@@ -337,10 +337,10 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                             throw new Ieee8021XException("Certificate is duplicated and firmware reference could not be retrieved.");
                         }
 
-                        MeshLogger.Log(MeshLogger.Message.INFO_GENERAL, "802.1x configuration. Certificate obtained from AMT CertStore.");
+                        MeshLogger.Log(MeshLogger.Message.Information, "802.1x configuration. Certificate obtained from AMT CertStore.");
                         return recoveredCertCimRef;
                     }
-                case AmtCallStatus.DPT_CERT_STORE_FULL:
+                case AmtCallStatus.MAX_LIMIT_REACHED:
                     throw new Ieee8021XException("Certificate Store in firmware is full and no more certificates can be added.");
                 default:
                     throw new Ieee8021XException(string.Format("Certificate could not be added. Status code: {0}.", status));
@@ -356,7 +356,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
             _wsManClient = new Intel.Manageability.WSManagement.DotNetWSManClient(
                 LoopBackIp, connInfo.RouterPort, connInfo.AmtPort, connInfo.AmtCredential.UserName, connInfo.AmtCredential.Password,
-                connInfo.UsesTls, validateRootCert: false, pinSet: null, clientCertificate: connInfo.TlsCertificate, proxy: null, endpointId: connInfo.EndpointId);
+                connInfo.UsesTls, kerberos: false, clientCert: null, clientCert2: connInfo.TlsCertificate, HttpProxy: null, endpointId: connInfo.EndpointId);
         }
 
         // Returns all IEEE 802.1X type certificate pairs either paired what is in FW. Order is: ROOT, CLIENT.

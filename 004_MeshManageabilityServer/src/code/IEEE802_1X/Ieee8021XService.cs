@@ -63,9 +63,9 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             switch (source)
             {
-                case CertificateSource.MeshStorage:
+                case CertificateSource.PickFromDatabase:
                     return GetCertificateFromDb(path, tenantId);
-                case CertificateSource.CitadelCa:
+                case CertificateSource.RequestFromCA:
                     return GetRootCertificateFromCa(path);
                 case CertificateSource.ActiveDirectory:
                     throw new NotSupportedException("source");
@@ -148,9 +148,9 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
             switch (source)
             {
-                case CertificateSource.MeshStorage:
+                case CertificateSource.PickFromDatabase:
                     return GetCertificateFromDb(path, tenantId);
-                case CertificateSource.CitadelCa:
+                case CertificateSource.RequestFromCA:
                     var cert = GetClientCertificateFromCa(path, computer, certProfile, addAlternativeNames);
                     caPath = path;
                     return cert;
@@ -187,29 +187,29 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             var certFields = new Dictionary<CommonNameTypes, string>();
 
-            // ConfiguredByCa replaces the profile's CommonNames set in place, which changes the
+            // The Default (CA-configured) option replaces the profile's CommonNames set in place, which changes the
             // caller's settings object and not just this request.
-            if (certProfile.CommonNamesSource == CommonNamesSource.ConfiguredByCa)
+            if (certProfile.CommonNamesSource == CommonNamesSource.Default)
             {
                 certProfile.CommonNames = new HashSet<CommonNameTypes>
                 {
-                    CommonNameTypes.Upn,
-                    CommonNameTypes.Fqdn,
+                    CommonNameTypes.UserPrincipalName,
+                    CommonNameTypes.DNSFQDN,
                     CommonNameTypes.Hostname,
-                    CommonNameTypes.Sam,
-                    CommonNameTypes.Guid,
+                    CommonNameTypes.SAMAccountName,
+                    CommonNameTypes.UUID,
                     CommonNameTypes.DistinguishedName,
                 };
             }
 
-            if (certProfile.CommonNames.Contains(CommonNameTypes.Upn))
+            if (certProfile.CommonNames.Contains(CommonNameTypes.UserPrincipalName))
             {
-                certFields.Add(CommonNameTypes.Upn, amtComputer.UserPrincipalName);
+                certFields.Add(CommonNameTypes.UserPrincipalName, amtComputer.UserPrincipalName);
             }
 
-            if (certProfile.CommonNames.Contains(CommonNameTypes.Fqdn))
+            if (certProfile.CommonNames.Contains(CommonNameTypes.DNSFQDN))
             {
-                certFields.Add(CommonNameTypes.Fqdn, amtComputer.DnsFqdn);
+                certFields.Add(CommonNameTypes.DNSFQDN, amtComputer.DnsFqdn);
             }
 
             if (certProfile.CommonNames.Contains(CommonNameTypes.Hostname))
@@ -217,17 +217,17 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                 certFields.Add(CommonNameTypes.Hostname, amtComputer.HostName);
             }
 
-            if (certProfile.CommonNames.Contains(CommonNameTypes.Sam))
+            if (certProfile.CommonNames.Contains(CommonNameTypes.SAMAccountName))
             {
-                certFields.Add(CommonNameTypes.Sam, amtComputer.SamAccountName);
+                certFields.Add(CommonNameTypes.SAMAccountName, amtComputer.SamAccountName);
             }
 
-            if (certProfile.CommonNames.Contains(CommonNameTypes.Guid))
+            if (certProfile.CommonNames.Contains(CommonNameTypes.UUID))
             {
                 // An empty Uuid is left out rather than written as an all-zero GUID string.
                 if (!amtComputer.Uuid.Equals(Guid.Empty))
                 {
-                    certFields.Add(CommonNameTypes.Guid, amtComputer.Uuid.ToString());
+                    certFields.Add(CommonNameTypes.UUID, amtComputer.Uuid.ToString());
                 }
             }
 
@@ -238,14 +238,14 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
             // The service-name entries are always added whatever CommonNames holds, and each is
             // built from the same DnsFqdn with a different suffix.
-            certFields.Add(CommonNameTypes.HttpFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.Http);
-            certFields.Add(CommonNameTypes.HttpsFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.Https);
+            certFields.Add(CommonNameTypes.AMTHTTP, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.Http);
+            certFields.Add(CommonNameTypes.AMTHTTPS, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.Https);
 
-            certFields.Add(CommonNameTypes.RmcpFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.Rmcp);
-            certFields.Add(CommonNameTypes.SecureRmcpFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.SecureRmcp);
-            certFields.Add(CommonNameTypes.TcpRedirectFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.TcpRedirect);
-            certFields.Add(CommonNameTypes.TlsRedirectFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.TlsRedirect);
-            certFields.Add(CommonNameTypes.VncKvmFqdn, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.VncKvm);
+            certFields.Add(CommonNameTypes.AMTRMCP, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.Rmcp);
+            certFields.Add(CommonNameTypes.AMTSecureRMCP, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.SecureRmcp);
+            certFields.Add(CommonNameTypes.AMTTCPRedirect, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.TcpRedirect);
+            certFields.Add(CommonNameTypes.AMTTLSRedirect, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.TlsRedirect);
+            certFields.Add(CommonNameTypes.AMTVNCKVM, "HTTP/" + amtComputer.DnsFqdn + LdapObjectRef.AmtServicePrincipalNames.VncKvm);
 
             return certFields;
         }
@@ -258,7 +258,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             catch (Exception e)
             {
-                MeshLogger.Log(MeshLogger.Message.CertificateUploadCompletedWithError, $"802.1x configuration {_computerNameAndId}. Add Root certificate to AMT failed. Error = {e.Message}");
+                MeshLogger.Log(MeshLogger.Message.Warning, $"802.1x configuration {_computerNameAndId}. Add Root certificate to AMT failed. Error = {e.Message}");
                 throw;
             }
         }
@@ -271,14 +271,14 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             catch (Exception e)
             {
-                MeshLogger.Log(MeshLogger.Message.CertificateUploadCompletedWithError, $"802.1x configuration {_computerNameAndId}. Add Client certificate to AMT failed. Error = {e.Message}");
+                MeshLogger.Log(MeshLogger.Message.Warning, $"802.1x configuration {_computerNameAndId}. Add Client certificate to AMT failed. Error = {e.Message}");
                 throw;
             }
         }
 
         private CimReference GenerateClientCertCimRef(Ieee8021XSettings settings, ActiveDirectoryComputerObject computer, Amt8021XCertificateSet certificateSet)
         {
-            MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Generating Client certificate.");
+            MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Generating Client certificate.");
 
             CimReference cimReference;
 
@@ -293,10 +293,10 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                 // With no OU there is no directory account to match a template against. A
                 // CA-issued cert therefore falls back to Hostname as the subject, uses the full
                 // CA-configured name set, and is requested without alternative names.
-                if (!isAdEnabled && settings.ClientCertificateProfile.Source == CertificateSource.CitadelCa)
+                if (!isAdEnabled && settings.ClientCertificateProfile.Source == CertificateSource.RequestFromCA)
                 {
                     settings.ClientCertificateProfile.DesignatedSubject = CommonNameTypes.Hostname;
-                    settings.ClientCertificateProfile.CommonNamesSource = CommonNamesSource.ConfiguredByCa;
+                    settings.ClientCertificateProfile.CommonNamesSource = CommonNamesSource.Default;
                     canUseCertTemplate = false;
                 }
 
@@ -321,7 +321,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                 cimReference = AddClientCertToAmt(clientCertificate, settings.ClientCertificateProfile.Source, out status);
                 // ValueAlreadyExists means the firmware already held this cert, so it is not
                 // flagged as added by this run and RollBack will not remove it.
-                _configurationStatus.IsClientCertAddedInFw = status != AmtCallStatus.ValueAlreadyExists;
+                _configurationStatus.IsClientCertAddedInFw = status != AmtCallStatus.DUPLICATE;
 
                 ClientCertificates.Add(settings.ProfileId, new CertificateEntry(cimReference));
                 _configurationStatus.ClientCertKey = settings.ProfileId;
@@ -340,7 +340,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             else
             {
-                MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Client certificate already exists.");
+                MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Client certificate already exists.");
                 cimReference = ClientCertificates[settings.ProfileId].CimReferenceObj;
             }
 
@@ -353,7 +353,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         private CimReference GenerateRootCertCimRef(Ieee8021XSettings settings, Amt8021XCertificateSet certificateSet)
         {
-            MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Generating Root certificate.");
+            MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Generating Root certificate.");
 
             CimReference cimReference;
 
@@ -367,7 +367,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
                 AmtCallStatus status;
                 cimReference = AddRootCertToAmt(rootCertificate, out status);
-                _configurationStatus.IsRootCertAddedInFw = status != AmtCallStatus.ValueAlreadyExists;
+                _configurationStatus.IsRootCertAddedInFw = status != AmtCallStatus.DUPLICATE;
 
                 RootCertificates.Add(settings.RootCertificateProfile.Path, new CertificateEntry(cimReference));
                 _configurationStatus.RootCertKey = settings.RootCertificateProfile.Path;
@@ -382,7 +382,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
             }
             else
             {
-                MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Root certificate already exists.");
+                MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Root certificate already exists.");
                 cimReference = RootCertificates[settings.RootCertificateProfile.Path].CimReferenceObj;
             }
 
@@ -594,7 +594,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         public void ConfigureWiredSettings(string computerName, Ieee8021XSettings settings)
         {
-            MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Configuring wired settings.");
+            MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Configuring wired settings.");
 
             if (settings == null)
             {
@@ -686,15 +686,15 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             switch (designatedSubject)
             {
-                case CommonNameTypes.Fqdn:
+                case CommonNameTypes.DNSFQDN:
                     return computer.DnsFqdn;
                 case CommonNameTypes.Hostname:
                     return computer.HostName;
-                case CommonNameTypes.Sam:
+                case CommonNameTypes.SAMAccountName:
                     return computer.SamAccountName;
-                case CommonNameTypes.Upn:
+                case CommonNameTypes.UserPrincipalName:
                     return computer.UserPrincipalName;
-                case CommonNameTypes.Guid:
+                case CommonNameTypes.UUID:
                     return computer.Uuid.ToString();
                 case CommonNameTypes.DistinguishedName:
                     throw new Ieee8021XException("Distinguished name as username is not supported in FW");
@@ -705,7 +705,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
 
         public Wireless8021XProfile ConfigureWirelessSettings(string computerName, Ieee8021XSettings settings)
         {
-            MeshLogger.Log(MeshLogger.Message.OpProgressLog, $"802.1x configuration {_computerNameAndId}. Configuring wireless settings.");
+            MeshLogger.Log(MeshLogger.Message.Information, $"802.1x configuration {_computerNameAndId}. Configuring wireless settings.");
 
             if (settings == null)
             {

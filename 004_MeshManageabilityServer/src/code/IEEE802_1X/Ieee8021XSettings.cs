@@ -119,9 +119,9 @@ namespace MeshManageabilityServer.code.IEEE802_1X
         {
             switch (source)
             {
-                case ManageabilityData.CertificateSource.CA: return caName;
-                case ManageabilityData.CertificateSource.WSMAN: return thumbprint;
-                case ManageabilityData.CertificateSource.none: throw new NotSupportedException("source");
+                case ManageabilityData.CertificateSource.RequestFromCA: return caName;
+                case ManageabilityData.CertificateSource.PickFromDatabase: return thumbprint;
+                case ManageabilityData.CertificateSource.None: throw new NotSupportedException("source");
                 default: throw new ArgumentOutOfRangeException("source", source, null);
             }
         }
@@ -133,8 +133,8 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                 return false;
             }
 
-            if (setup.KeyManagementProtocol != WiFiSetup.AuthenticationMethod.RSN_802_1 &&
-                setup.KeyManagementProtocol != WiFiSetup.AuthenticationMethod.IEEE8021x)
+            if (setup.KeyManagementProtocol != WiFiSetup.AuthenticationMethod.WPA2IEEE802_1 &&
+                setup.KeyManagementProtocol != WiFiSetup.AuthenticationMethod.WPAIEEE802_1)
             {
                 return false;
             }

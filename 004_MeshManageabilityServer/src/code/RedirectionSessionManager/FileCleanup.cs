@@ -63,9 +63,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         });
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.System,
+                        Source = LogEventSource.ManageabilityServer,
                         Action = LogEventAction.Delete,
-                        ResourceType = LogResourceType.USBR,
+                        ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                         ResourceId = resumableUpload.Key.ToString(),
                         ResourceName = resumableUpload.Value,
                         Event = "Expired USBR Temp file deleted from database",
@@ -75,7 +75,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 }
                 catch (Exception ex)
                 {
-                    MeshLogger.Log(MeshLogger.Message.UnhandledException, "Failed trying to delete resumable upload database entry with id " + resumableUpload.Key.ToString() + " with exception: " + ex?.ToString());
+                    MeshLogger.Log(MeshLogger.Message.Exception, "Failed trying to delete resumable upload database entry with id " + resumableUpload.Key.ToString() + " with exception: " + ex?.ToString());
                 }
 
                 // Temp file path is <usbr folder>\Temp\BodyPart_<id>.temp, so the id must format
@@ -92,9 +92,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         _fileSystemUtils.DeleteFile(resumableTempFilePath);
                         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
-                            Source = LogEventSource.System,
+                            Source = LogEventSource.ManageabilityServer,
                             Action = LogEventAction.TaskClean,
-                            ResourceType = LogResourceType.USBR,
+                            ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                             ResourceId = resumableUpload.Key.ToString(),
                             ResourceName = resumableUpload.Value,
                             Event = "Expired USBR Temp file deleted from filesystem ",
@@ -105,7 +105,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 }
                 catch (Exception ex)
                 {
-                    MeshLogger.Log(MeshLogger.Message.UnhandledException, "Failed trying to delete " + resumableTempFilePath + " with exception: " + ex?.ToString());
+                    MeshLogger.Log(MeshLogger.Message.Exception, "Failed trying to delete " + resumableTempFilePath + " with exception: " + ex?.ToString());
                 }
             }
         }
@@ -132,9 +132,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
                         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
-                            Source = LogEventSource.System,
+                            Source = LogEventSource.ManageabilityServer,
                             Action = LogEventAction.TaskClean,
-                            ResourceType = LogResourceType.USBR,
+                            ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                             ResourceName = Path.GetFileName(file),
                             Event = "Expired USBR Temp file deleted from filesystem",
                             ExecutionStartTimeUtc = _timeProvider.UtcNow(),
@@ -144,7 +144,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 }
                 catch (Exception ex)
                 {
-                    MeshLogger.Log(MeshLogger.Message.UnhandledException, "Failed trying to delete " + file + " with exception: " + ex?.ToString());
+                    MeshLogger.Log(MeshLogger.Message.Exception, "Failed trying to delete " + file + " with exception: " + ex?.ToString());
                 }
             }
         }
@@ -209,9 +209,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
                         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
-                            Source = LogEventSource.System,
+                            Source = LogEventSource.ManageabilityServer,
                             Action = LogEventAction.TaskCleanDirectory,
-                            ResourceType = LogResourceType.USBR,
+                            ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                             ResourceName = tenantDirectoryPath,
                             Event = "Expired USBR Tenant directory deleted from filesystem ",
                             ExecutionStartTimeUtc = _timeProvider.UtcNow(),
@@ -220,7 +220,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     }
                     catch (Exception ex)
                     {
-                        MeshLogger.Log(MeshLogger.Message.UnhandledException, "Failed trying to delete " + tenantDirectoryPath + " with exception: " + ex?.ToString());
+                        MeshLogger.Log(MeshLogger.Message.Exception, "Failed trying to delete " + tenantDirectoryPath + " with exception: " + ex?.ToString());
                     }
                 }
                 else
@@ -289,9 +289,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.System,
+                        Source = LogEventSource.ManageabilityServer,
                         Action = LogEventAction.TaskCleanFile,
-                        ResourceType = LogResourceType.USBR,
+                        ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                         ResourceName = usbrImagePath,
                         Event = "Expired USBR Tenant file deleted from filesystem ",
                         ExecutionStartTimeUtc = _timeProvider.UtcNow(),
@@ -300,7 +300,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 }
                 catch (Exception ex)
                 {
-                    MeshLogger.Log(MeshLogger.Message.UnhandledException, "Failed trying to delete " + usbrImagePath + " with exception: " + ex?.ToString());
+                    MeshLogger.Log(MeshLogger.Message.Exception, "Failed trying to delete " + usbrImagePath + " with exception: " + ex?.ToString());
                 }
             }
         }

@@ -181,7 +181,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             AmtImrSdkTypes.SetOption timingOption)
         {
             AmtImrSdkTypes.Status res = CheckFileAccess(imgFile, isoFile);
-            if (res.Result != AmtImrSdkTypes.ImrResult.Success)
+            if (res.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 return res;
             }
@@ -190,7 +190,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             string amtPassword = _amtDataRepo.GetAmtAdminCredential(endpointId);
             if (string.IsNullOrEmpty(amtPassword))
             {
-                res.Result = AmtImrSdkTypes.ImrResult.Failure;
+                res.Result = AmtImrSdkTypes.ImrResult.ImrResError;
                 res.ResultString = "Cannot get AMT credential for endpoint " + endpointIdStr + ".";
                 return res;
             }
@@ -210,7 +210,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             // The client is registered before the TCP session opens, because the SDK calls
             // OpenSink during ImrIderOpenTcpSessionEx and OpenSink looks up Port there.
             res = AddNewClientIntoTracking(endpointIdStr, port, isCiraConnected, amtTlsServerCertHash, out clientInformation);
-            if (res.Result != AmtImrSdkTypes.ImrResult.Success)
+            if (res.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 return res;
             }
@@ -235,7 +235,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 timeout,
                 imgFile,
                 isoFile);
-            if (res.Result != AmtImrSdkTypes.ImrResult.Success)
+            if (res.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 // The session never opened, so only the client is removed. The entry is also
                 // dropped from _clientTable.
@@ -248,17 +248,17 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
             AmtImrSdkTypes.IderDeviceCmd deviceCMD = new AmtImrSdkTypes.IderDeviceCmd
             {
-                PrimaryDevOperation = AmtImrSdkTypes.SetOperation.Ider_Bt,
+                PrimaryDevOperation = AmtImrSdkTypes.SetOperation.IderEnable,
                 PrimaryDevOperationTiming = timingOption,
-                SecondaryDevOperation = AmtImrSdkTypes.SetOperation.Sol,
-                SecondaryDevOperationTiming = AmtImrSdkTypes.SetOption.Disable,
+                SecondaryDevOperation = AmtImrSdkTypes.SetOperation.IderNop,
+                SecondaryDevOperationTiming = AmtImrSdkTypes.SetOption.IderSetImmediately,
             };
 
             res = _amtImrSdkWrapper.ImrIderSetDeviceState(
                 clientInformation.ImrSdkClientId,
                 deviceCMD,
                 out AmtImrSdkTypes.IderDeviceResult _);
-            if (res.Result == AmtImrSdkTypes.ImrResult.Success)
+            if (res.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 return res;
             }
@@ -298,7 +298,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
                 return new AmtImrSdkTypes.Status
                 {
-                    Result = AmtImrSdkTypes.ImrResult.Failure,
+                    Result = AmtImrSdkTypes.ImrResult.ImrResError,
                     ResultString = "USBR session does not exist for endpoint " + endpointIdStr + "."
                 };
             }
@@ -327,7 +327,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 statistics = default(AmtImrSdkTypes.IderStatistics);
                 return new AmtImrSdkTypes.Status
                 {
-                    Result = AmtImrSdkTypes.ImrResult.Failure,
+                    Result = AmtImrSdkTypes.ImrResult.ImrResError,
                     ResultString = "USBR session does not exist for endpoint " + endpointIdStr + "."
                 };
             }
@@ -420,9 +420,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 if (clientInformation.Port == 0)
                 {
                     MeshLogger.Log(
-                        MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                        MeshLogger.Message.Exception,
                         $"RedirectionSession.OpenSink fails. Cannot get the target client {clientId} in tracking table.");
-                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
                 }
 
                 socketInformation.IsCiraConnected = clientInformation.IsCiraConnected;
@@ -448,9 +448,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 if (!sslStream.IsEncrypted || !sslStream.IsSigned)
                 {
                     MeshLogger.Log(
-                        MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                        MeshLogger.Message.Exception,
                         "RedirectionSession.OpenSink fails. SslStream is not encrypted or not signed.");
-                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
                 }
 
                 lock (_socketManagementLock)
@@ -468,7 +468,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     OnDataHandler,
                     connectionId);
 
-                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
             }
             catch (Exception e)
             {
@@ -476,9 +476,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 // to the table on this path, so nothing else needs to be cleaned up.
                 socketInformation.Client?.Close();
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"RedirectionSession.OpenSink fails. {e}");
-                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
             }
         }
 
@@ -497,26 +497,26 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         connectionId, out SocketInformation socketInformation))
                     {
                         MeshLogger.Log(
-                            MeshLogger.RedirectionSessionMgrEvents.AmtRedirectKVMOperationsNotificationOcurred,
+                            MeshLogger.Message.Information,
                             $"RedirectionSession.CloseSink: Cannot get the target connection id {connectionId} in tracking table.");
                         // An unknown id still returns Success, so closing twice, or closing after
                         // Close() cleared the table, is harmless.
-                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
                     }
 
                     // Close and remove client from ImrSdk will be done in StopSession.
                     socketInformation.Client?.Close();
 
                     _socketTransportTable.Remove(connectionId);
-                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
                 }
             }
             catch (Exception e)
             {
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"RedirectionSession.OpenSink fails. {e}");
-                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
             }
         }
 
@@ -537,12 +537,12 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         connectionId, out SocketInformation socketInformation))
                     {
                         MeshLogger.Log(
-                            MeshLogger.RedirectionSessionMgrEvents.AmtRedirectKVMOperationsNotificationOcurred,
+                            MeshLogger.Message.Information,
                             $"RedirectionSession.ReceiveSink: Cannot get the target connection id {connectionId} in tracking table.");
                         // Reports Success with zero bytes, so a connection that has already closed
                         // does not raise an error in the SDK.
                         length = 0;
-                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
                     }
 
                     // Assumes OnDataHandler queued a buffer before calling ImrReadyReadSock. If
@@ -557,22 +557,22 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     if (length < data.Length)
                     {
                         MeshLogger.Log(
-                            MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                            MeshLogger.Message.Exception,
                             $"RedirectionSession.ReceiveSink fails. For connection {connectionId}, the receive buffer (size {length}) < the received data size {data.Length}.");
-                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
                     }
 
                     Marshal.Copy(data, 0, buffer, data.Length);
                     length = (uint)data.Length;
-                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
                 }
             }
             catch (Exception e)
             {
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"RedirectionSession.OpenSink fails. {e}");
-                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
             }
         }
 
@@ -604,9 +604,9 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     if (!_socketTransportTable.TryGetValue(connectionId, out SocketInformation socketInformation))
                     {
                         MeshLogger.Log(
-                            MeshLogger.RedirectionSessionMgrEvents.AmtRedirectKVMOperationsNotificationOcurred,
+                            MeshLogger.Message.Information,
                             $"RedirectionSession.SendSink: Cannot get the target connection id {connectionId} in tracking table.");
-                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                        return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
                     }
 
                     // Send mesaage to device
@@ -616,15 +616,15 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     Marshal.Copy(buffer, data, 0, (int)length);
                     socketInformation.Stream?.Write(data, 0, data.Length);
 
-                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Success);
+                    return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResOk);
                 }
             }
             catch (Exception e)
             {
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"RedirectionSession.OpenSink fails. {e}");
-                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.Failure);
+                return Convert.ToInt32(AmtImrSdkTypes.ImrResult.ImrResError);
             }
         }
 
@@ -648,7 +648,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     connectionId, out socketInformation))
                 {
                     MeshLogger.Log(
-                        MeshLogger.RedirectionSessionMgrEvents.AmtRedirectKVMOperationsNotificationOcurred,
+                        MeshLogger.Message.Information,
                         $"RedirectionSession.OnDataHandler: Cannot get the target connection id {connectionId} in tracking table.");
                     return;
                 }
@@ -669,7 +669,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             catch (Exception e)
             {
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"RedirectionSession.OnDataHandler fails at Stream.EndRead. {e}");
                 return;
             }
@@ -703,7 +703,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             catch (Exception e)
             {
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"RedirectionSession.OnDataHandler fails at Stream.BeginRead. {e}");
             }
         }
@@ -726,7 +726,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
         {
             AmtImrSdkTypes.Status res = new AmtImrSdkTypes.Status
             {
-                Result = AmtImrSdkTypes.ImrResult.Failure
+                Result = AmtImrSdkTypes.ImrResult.ImrResError
             };
             clientInfo = default(ClientInformation);
 
@@ -739,20 +739,20 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     return res;
                 }
 
-                AmtImrSdkTypes.ImrClientType clientType = isCiraConnected ? AmtImrSdkTypes.ImrClientType.Cira : AmtImrSdkTypes.ImrClientType.Wired;
+                AmtImrSdkTypes.ImrClientType clientType = isCiraConnected ? AmtImrSdkTypes.ImrClientType.CliTcp : AmtImrSdkTypes.ImrClientType.CliTls;
 
                 // Add Client to ImrSDK
                 res = _amtImrSdkWrapper.ImrAddClient(clientType, this._dummyClientIp.ToString(), Guid.Empty, out var imrSdkClientId);
                 // Initialize is retried once, lazily. A second NotInitialized or any other failure
                 // is returned unchanged.
-                if (res.Result == AmtImrSdkTypes.ImrResult.NotInitialized)
+                if (res.Result == AmtImrSdkTypes.ImrResult.ImrResNotInitialized)
                 {
                     // initialize and try again
                     Initialize();
                     res = _amtImrSdkWrapper.ImrAddClient(clientType, this._dummyClientIp.ToString(), Guid.Empty, out imrSdkClientId);
                 }
 
-                if (res.Result != AmtImrSdkTypes.ImrResult.Success)
+                if (res.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
                 {
                     return res;
                 }
@@ -786,14 +786,14 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
         {
             AmtImrSdkTypes.Status res = new AmtImrSdkTypes.Status
             {
-                Result = AmtImrSdkTypes.ImrResult.Success,
+                Result = AmtImrSdkTypes.ImrResult.ImrResOk,
                 ResultString = string.Empty
             };
 
             // Both files must exist. If either one is missing, the same message is returned.
             if (!_fileSystemUtils.FileExists(imgFile) || !_fileSystemUtils.FileExists(isoFile))
             {
-                res.Result = AmtImrSdkTypes.ImrResult.Failure;
+                res.Result = AmtImrSdkTypes.ImrResult.ImrResError;
                 res.ResultString = "Image file cannot be accessed.";
             }
 
@@ -811,7 +811,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
         {
             AmtImrSdkTypes.Status res = new AmtImrSdkTypes.Status
             {
-                Result = AmtImrSdkTypes.ImrResult.Failure,
+                Result = AmtImrSdkTypes.ImrResult.ImrResError,
                 ResultString = "No action is performed."
             };
 
@@ -823,10 +823,10 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 {
                     AmtImrSdkTypes.IderDeviceCmd deviceCMD = new AmtImrSdkTypes.IderDeviceCmd
                     {
-                        PrimaryDevOperation = AmtImrSdkTypes.SetOperation.Ider_None,
-                        PrimaryDevOperationTiming = AmtImrSdkTypes.SetOption.NotSupported,
-                        SecondaryDevOperation = AmtImrSdkTypes.SetOperation.Sol,
-                        SecondaryDevOperationTiming = AmtImrSdkTypes.SetOption.Disable
+                        PrimaryDevOperation = AmtImrSdkTypes.SetOperation.IderDisable,
+                        PrimaryDevOperationTiming = AmtImrSdkTypes.SetOption.IderSetImmediately,
+                        SecondaryDevOperation = AmtImrSdkTypes.SetOperation.IderNop,
+                        SecondaryDevOperationTiming = AmtImrSdkTypes.SetOption.IderSetImmediately
                     };
 
                     res = _amtImrSdkWrapper.ImrIderSetDeviceState(
@@ -834,10 +834,10 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         deviceCMD,
                         out AmtImrSdkTypes.IderDeviceResult _);
 
-                    if (res.Result != AmtImrSdkTypes.ImrResult.Success)
+                    if (res.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
                     {
                         MeshLogger.Log(
-                            MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectIDEROperationsExceptionOcurred,
+                            MeshLogger.Message.Exception,
                             $"HandleStartSessionError - ImrIderSetDeviceState fails with error: " + res.ResultString);
                     }
                 }
@@ -846,10 +846,10 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 {
                     res = _amtImrSdkWrapper.ImrIderCloseSession(
                         clientId);
-                    if (res.Result != AmtImrSdkTypes.ImrResult.Success)
+                    if (res.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
                     {
                         MeshLogger.Log(
-                            MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectIDEROperationsExceptionOcurred,
+                            MeshLogger.Message.Exception,
                             $"HandleStartSessionError - ImrIderCloseSession fails with error: " + res.ResultString);
                     }
                 }

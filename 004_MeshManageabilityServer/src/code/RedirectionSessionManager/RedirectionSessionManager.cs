@@ -120,7 +120,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             }
 
             // .Result blocks until the SDK initialization completes.
-            return _redirectionSession.Initialize().Result == AmtImrSdkTypes.ImrResult.Success ?
+            return _redirectionSession.Initialize().Result == AmtImrSdkTypes.ImrResult.ImrResOk ?
                     RedirSessionStatus.Ok : RedirSessionStatus.ImrSdkError;
         }
 
@@ -419,7 +419,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 // A non-success status means the device session is no longer valid; result keeps
                 // that value so the final state becomes Error.
                 result = _redirectionSession.GetSessionStatistics(session.EndpointId, out var stat);
-                if (result.Result != AmtImrSdkTypes.ImrResult.Success)
+                if (result.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
                 {
                     // The loop can be finished here because the session is not valid anymore.
                     break;
@@ -456,7 +456,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 var newState = UsbrSessionState.Error;
 
                 // Determine the case.
-                if (result.Result == AmtImrSdkTypes.ImrResult.Success)
+                if (result.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
                 {
                     // Idle timeout is recorded as Idle, a cancel as Finished.
                     newState = statusSnap.IsIdleTimeout ? UsbrSessionState.Idle : UsbrSessionState.Finished;
@@ -558,7 +558,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
             // A pending open password is stored as its own state so it can be told apart from a
             // general error.
-            if (startResult.Result == AmtImrSdkTypes.ImrResult.ImrResultAmtRedirectionServiceIderOpenPasswordPending)
+            if (startResult.Result == AmtImrSdkTypes.ImrResult.ImrResUserConsentRequired)
             {
                 // Start failed due to open password required, clear out the redirection session data
                 MeshLogger.Trace(
@@ -572,7 +572,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
                 return null;
             }
-            else if (startResult.Result != AmtImrSdkTypes.ImrResult.Success)
+            else if (startResult.Result != AmtImrSdkTypes.ImrResult.ImrResOk)
             {
                 // Start failed for some other reason, clear out the redirection session data
                 MeshLogger.Trace(
@@ -666,7 +666,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
 
             StopAllSessions();
 
-            return _redirectionSession.Close().Result == AmtImrSdkTypes.ImrResult.Success ?
+            return _redirectionSession.Close().Result == AmtImrSdkTypes.ImrResult.ImrResOk ?
                 RedirSessionStatus.Ok : RedirSessionStatus.ImrSdkError;
         }
     }

@@ -161,16 +161,16 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     GetCertificateStatusWithCRL(remoteCert, this.EmaClientTlsRootCert, this.Crl);
 
                 remoteCert.Dispose();
-                // A certificate that is close to expiry is still accepted. Any other status,
+                // A certificate issued by the root with no CRL to check against is still accepted. Any other status,
                 // including expired or revoked, rejects the handshake.
-                return validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.certTrusted ||
-                    validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.certExpiring;
+                return validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError ||
+                    validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL;
             }
             catch (Exception e)
             {
                 remoteCert?.Dispose();
                 MeshLogger.Log(
-                    MeshLogger.RedirectionSessionMgrEvents.NegativeAmtRedirectKVMOperationsExceptionOcurred,
+                    MeshLogger.Message.Exception,
                     $"SocketInformation.RemoteCertificateValidationSink fails. {e}");
                 // Any exception rejects the certificate. This fails the TLS handshake, so OpenSink
                 // reports Failure.

@@ -31,7 +31,7 @@ namespace MeshManageabilityServer.code.WsMan
             // Reads the current settings first, so the write below only changes the fields cleared
             // here and keeps every other field as the firmware returned it.
             var ecGet = GetEnvironmentDetection(out var environmentDetectionResult);
-            if(ecGet != AmtCallStatus.NoError)
+            if(ecGet != AmtCallStatus.SUCCESS)
             {
                 return ecGet;
             }
@@ -40,7 +40,7 @@ namespace MeshManageabilityServer.code.WsMan
             // is returned.
             if (environmentDetectionResult.LocalDomains == null || environmentDetectionResult.LocalDomains.Length == 0)
             {
-                return AmtCallStatus.NoError;
+                return AmtCallStatus.SUCCESS;
             }
             // The policy is reset and its Specified flag turned off, so the policy field is not
             // sent in the set call.

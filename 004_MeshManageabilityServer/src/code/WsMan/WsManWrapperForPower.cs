@@ -23,16 +23,16 @@ namespace MeshManageabilityServer.code.WsMan
             CimReference r2;
 
             //
-            // Connected Standby -Only one possible change, to Sleep (2)
+            // Connected Standby -Only one possible change, to PowerOn (2)
             // Use IPS_PowerManagementService.RequestOSPowerSavingStateChange for connected standby systems.
             //
-            if (targetPowerState == AmtPowerStates.Sleep)
+            if (targetPowerState == AmtPowerStates.PowerOn)
             {
                 CIM_AssociatedPowerManagementService assocSvc = new CIM_AssociatedPowerManagementService(wsManClient);
                 assocSvc.Get();
                 // The OS power-saving call is used only when the platform and the OS both report
                 // connected standby; otherwise the standard request below runs.
-                if (assocSvc.PowerState == (ushort)AmtPowerMgmtSvrStates.ConnectedStandby)
+                if (assocSvc.PowerState == (ushort)AmtPowerStates.PowerOn)
                 {
                     IPS_PowerManagementService powerService = new IPS_PowerManagementService(wsManClient);
                     powerService.Get();

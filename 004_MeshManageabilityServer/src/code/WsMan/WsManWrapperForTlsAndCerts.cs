@@ -64,7 +64,7 @@ namespace MeshManageabilityServer.code.WsMan
             do
             {
                 status = _system.SecurityAdmin.SetTlsCredentials(handle, handleSpecified);
-                if (status == AmtCallStatus.Ok) break;
+                if (status == AmtCallStatus.SUCCESS) break;
                 Thread.Sleep(3000);
             } while (--retries > 0);
             return status;
@@ -101,7 +101,7 @@ namespace MeshManageabilityServer.code.WsMan
             {
                 status = _system.SecurityAdmin.CertStoreRemoveCertificate(handle);
 
-                if (status == AmtCallStatus.Ok) break;
+                if (status == AmtCallStatus.SUCCESS) break;
                 Thread.Sleep(3000);
             } while (--retries > 0);
             return status;
@@ -119,7 +119,7 @@ namespace MeshManageabilityServer.code.WsMan
             do
             {
                 status = _system.SecurityAdmin.CertStoreRemoveAllPrivateKeys();
-                if (status == AmtCallStatus.Ok) break;
+                if (status == AmtCallStatus.SUCCESS) break;
                 Thread.Sleep(3000);
             } while (--retries > 0);
             return status;
@@ -132,7 +132,7 @@ namespace MeshManageabilityServer.code.WsMan
             do
             {
                 status = _system.NetworkTime.SetHighAccuracyTimeSynch(newTime);
-                if (status == AmtCallStatus.Ok) break;
+                if (status == AmtCallStatus.SUCCESS) break;
                 Thread.Sleep(3000);
             } while (--retries > 0);
             return status;
@@ -156,8 +156,8 @@ namespace MeshManageabilityServer.code.WsMan
             {
                 // Both directions are set to None and then committed; the wait after commit lets
                 // the change take effect before further calls.
-                status = _system.SecurityAdmin.SetTlsOptions(TlsAthenticationType.None, TlsAthenticationType.None);
-                if (status == AmtCallStatus.Ok)
+                status = _system.SecurityAdmin.SetTlsOptions(TlsAthenticationType.NoAuth, TlsAthenticationType.NoAuth);
+                if (status == AmtCallStatus.SUCCESS)
                 {
                     status = _system.SecurityAdmin.CommitChanges();
                     Thread.Sleep(3000);
@@ -176,14 +176,14 @@ namespace MeshManageabilityServer.code.WsMan
         public AmtCallStatus DisableTlsAndRemoveTlsCertificate(uint certHandle)
         {
             AmtCallStatus status = DisableTls();
-            if (status != AmtCallStatus.Ok) return status;
+            if (status != AmtCallStatus.SUCCESS) return status;
             status = SetTlsCredentials(uint.MaxValue, false);
-            if (status != AmtCallStatus.Ok) return status;
+            if (status != AmtCallStatus.SUCCESS) return status;
             status = CertStoreRemoveCertificate(certHandle);
-            if (status != AmtCallStatus.Ok) return status;
+            if (status != AmtCallStatus.SUCCESS) return status;
             status = CertStoreRemoveAllPrivateKeys();
-            if (status != AmtCallStatus.Ok) return status;
-            return AmtCallStatus.Ok;
+            if (status != AmtCallStatus.SUCCESS) return status;
+            return AmtCallStatus.SUCCESS;
         }
 
         public AmtCallStatus RemoveAllNonRootCertificates()
@@ -191,14 +191,14 @@ namespace MeshManageabilityServer.code.WsMan
             AmtCallStatus status;
 
             status = _system.SecurityAdmin.CertStoreGetCertificates(out var certificates);
-            if (status != AmtCallStatus.Ok) return status;
+            if (status != AmtCallStatus.SUCCESS) return status;
             foreach (var cert in certificates)
             {
                 // Individual removal failures are ignored; Ok only means the list was read.
                 CertStoreRemoveCertificate(cert.Handle);
             }
 
-            return AmtCallStatus.Ok;
+            return AmtCallStatus.SUCCESS;
         }
 
         public void RemoveAllRootCertificates()
@@ -210,10 +210,10 @@ namespace MeshManageabilityServer.code.WsMan
         {
             AmtCallStatus status;
             status = _system.SecurityAdmin.GetEnvironmentDetection(out EnvironmentDetectionType environmentDetectionObj);
-            if (status != AmtCallStatus.Ok) return status;
+            if (status != AmtCallStatus.SUCCESS) return status;
 
             // Nothing is written when no local domains are set.
-            if (environmentDetectionObj.LocalDomains == null || environmentDetectionObj.LocalDomains.Length == 0) return AmtCallStatus.Ok;
+            if (environmentDetectionObj.LocalDomains == null || environmentDetectionObj.LocalDomains.Length == 0) return AmtCallStatus.SUCCESS;
             environmentDetectionObj.ExternalCircuitBreakerPolicy = 0;
             environmentDetectionObj.ExternalCircuitBreakerPolicySpecified = false;
             environmentDetectionObj.LocalDomains = Array.Empty<string>();

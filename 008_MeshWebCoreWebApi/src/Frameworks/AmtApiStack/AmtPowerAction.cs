@@ -67,7 +67,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                 {
                     amtPowerState = GetPowerStateNeededToCompletePowerCycle(wsManClient);
 
-                    if (amtPowerState != AmtPowerStates.POWER_STATE_NO_CHANGE)
+                    if (amtPowerState != AmtPowerStates.Unknown)
                     {
                         break;
                     }
@@ -110,7 +110,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                 // Power on and hard off are sent without a check. Any other state must appear in
                 // the supported list of the first capability entry. An empty capability list
                 // throws and yields ERROR.
-                if (amtPowerState != AmtPowerStates.POWER_ON && amtPowerState != AmtPowerStates.POWER_OFF_HARD)
+                if (amtPowerState != AmtPowerStates.PowerOn && amtPowerState != AmtPowerStates.PowerOffHard)
                 {
                     var powerCap = _amtPowerActionWsManWrapper.EnumeratePowerManagementCapabilities(wsManClient);
                     var powerStates = powerCap[0].PowerStatesSupported;
@@ -178,14 +178,14 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                 bootSettingData.UseSafeMode = false;
                 bootSettingData.UserPasswordBypass = false;
 
-                if (powerCommand == MeshPowerCommands.ResetToBios)
+                if (powerCommand == MeshPowerCommands.PowerCycleToBios)
                 {
                     bootSettingData.BIOSSetup = true;
                     bootSettingData.IDERBootDevice = 0;
                     bootSettingData.UseIDER = false;
                     bootSettingData.UseSOL = true;
                 }
-                else if (powerCommand == MeshPowerCommands.ResetToPxe)
+                else if (powerCommand == MeshPowerCommands.PowerCycleToPxe)
                 {
                     // For PXE, IDERBootDevice keeps the value read from the platform.
                     bootSettingData.BIOSSetup = false;
@@ -197,7 +197,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                     bootSettingData.BIOSSetup = false;
                     // Only ResetToUsbr selects device 1. Every other command reaching this branch
                     // redirects with device 0.
-                    bootSettingData.IDERBootDevice = (byte)(powerCommand == MeshPowerCommands.ResetToUsbr
+                    bootSettingData.IDERBootDevice = (byte)(powerCommand == MeshPowerCommands.PowerCycleToIderIsoSol
                         ? 1
                         : 0);
                     bootSettingData.UseIDER = true;
@@ -208,7 +208,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                 _amtPowerActionWsManWrapper.SetBootConfigRole(wsManClient);
 
                 // PXE also needs its own config role, set after the general one.
-                if (powerCommand == MeshPowerCommands.ResetToPxe)
+                if (powerCommand == MeshPowerCommands.PowerCycleToPxe)
                 {
                     _amtPowerActionWsManWrapper.SetPxeBootConfigRole(wsManClient);
                 }
@@ -232,18 +232,18 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
             var amtPowerStateCurrent = _amtPowerActionWsManWrapper.GetAmtSystemPowerState(wsManClient);
             switch (amtPowerStateCurrent)
             {
-                case AmtPowerStates.POWER_ON:
-                case AmtPowerStates.LOW_POWER_1:
-                case AmtPowerStates.LOW_POWER_2:
-                case AmtPowerStates.POWER_OFF_SOFT_GRACEFUL:
-                case AmtPowerStates.POWER_CYCLE_OFF_SOFT_GRACEFUL:
-                    return AmtPowerStates.POWER_CYCLE_OFF_HARD;
-                case AmtPowerStates.POWER_OFF_SOFT:
-                case AmtPowerStates.POWER_OFF_HARD:
-                case AmtPowerStates.HIBERNATE:
-                    return AmtPowerStates.POWER_ON;
+                case AmtPowerStates.PowerOn:
+                case AmtPowerStates.SleepLight:
+                case AmtPowerStates.SleepDeep:
+                case AmtPowerStates.PowerOffSoftGraceful:
+                case AmtPowerStates.PowerCycleOffSoftGraceful:
+                    return AmtPowerStates.PowerCycleOffHard;
+                case AmtPowerStates.PowerOffSoft:
+                case AmtPowerStates.PowerOffHard:
+                case AmtPowerStates.Hibernate:
+                    return AmtPowerStates.PowerOn;
             }
-            return AmtPowerStates.POWER_STATE_NO_CHANGE;
+            return AmtPowerStates.Unknown;
         }
     }
 }

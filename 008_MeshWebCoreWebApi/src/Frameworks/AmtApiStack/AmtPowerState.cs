@@ -66,7 +66,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
 
                 // For S0 a second service is queried. When its OSPowerSavingState is 3, the result
                 // becomes 900 instead of S0.
-                if (powerState == AmtPowerStates.S0)
+                if (powerState == AmtPowerStates.PowerOn)
                 {
                     if (_amtPowerStateWsManWrapper.GetIpsPowerManagementService(wsManClient).OSPowerSavingState == 3)
                     {

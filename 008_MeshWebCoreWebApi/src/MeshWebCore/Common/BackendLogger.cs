@@ -54,7 +54,7 @@ namespace MeshWebCore.Common
 
             MeshLogger.InstallLog("Web Server", false, bWebServer: true);
             MeshLogger.FileLogActive = true;
-            MeshLogger.Log(MeshLogger.Message.LOG_STARTUP, "Web API server is starting up");
+            MeshLogger.Log(MeshLogger.Message.ServerStart, "Web API server is starting up");
         }
     }
 }

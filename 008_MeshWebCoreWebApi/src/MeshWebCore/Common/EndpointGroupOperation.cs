@@ -38,7 +38,7 @@ namespace MeshWebCore.Common
                 OrgName = tenantName,
                 OrgUnitName = string.Empty,
                 CountryCode = string.Empty,
-                SigAlg = CertificateOperations.SignatureAlgorithm.CertSignatureSHA384WithRSA,
+                SigAlg = CertificateOperations.SignatureAlgorithm.SHA384WithRSA,
                 KeyStorageFlags = X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable,
                 IsCaCert = false,
                 KeySize = 3072,

@@ -41,7 +41,7 @@ namespace MeshWebCore.Identity
 			var authTools = new AuthenticationTools();
             var authType = authTools.GetAuthType();
 
-			if (authType == MeshServersCommon.code.ServerSettings.AuthType.Oidc)
+			if (authType == MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication)
 			{
 				Guid UserGuid;
 				// A non-Guid id leaves Guid.Empty.
@@ -178,7 +178,7 @@ namespace MeshWebCore.Identity
 				// Errors are logged and give null instead of throwing.
 				opResult.Success = false;
 				opResult.Message = string.Format("IdentityWebTools.CreateEntity: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-				MeshLogger.Log(MeshLogger.Message.Critical, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace), "", "", 1, null);
+				MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace), "", "", 1, null);
 			}
 
 			// When called in startup.cs, httpContext globals are not available so we need to pass it as a parameter.

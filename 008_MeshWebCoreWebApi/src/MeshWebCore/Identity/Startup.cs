@@ -58,7 +58,7 @@ namespace MeshWebCore.Identity
 		private void ConfigureSamlAuth(IAppBuilder app)
 		{
 			BackendLogger.SetupBackendLogger();
-			MeshLogger.Log(MeshLogger.Message.Normal, "Configuring OWIN middleware for SAML authentication.", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, "Configuring OWIN middleware for SAML authentication.", "", "", 1, null);
 
 			// Null web server settings throw here, outside the try below, and stop startup.
 			var (shouldConfigureSamlAuth,
@@ -70,12 +70,12 @@ namespace MeshWebCore.Identity
 
 			if (!shouldConfigureSamlAuth) return;
 
-			MeshLogger.Log(MeshLogger.Message.Normal, $"baseUrl: {baseUrl}", "", "", 1, null);
-			MeshLogger.Log(MeshLogger.Message.Normal, $"spEntityId: {spEntityId}", "", "", 1, null);
-			MeshLogger.Log(MeshLogger.Message.Normal, $"spReturnUrl: {spReturnUrl}", "", "", 1, null);
-			MeshLogger.Log(MeshLogger.Message.Normal, $"idpEntityId: {idpEntityId}", "", "", 1, null);
-			MeshLogger.Log(MeshLogger.Message.Normal, $"idpMetadataUrl: {idpMetadataUrl}", "", "", 1, null);
-			MeshLogger.Log(MeshLogger.Message.Normal, "Setting up OWIN middleware for SAML authentication.", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, $"baseUrl: {baseUrl}", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, $"spEntityId: {spEntityId}", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, $"spReturnUrl: {spReturnUrl}", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, $"idpEntityId: {idpEntityId}", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, $"idpMetadataUrl: {idpMetadataUrl}", "", "", 1, null);
+			MeshLogger.Log(MeshLogger.Message.Information, "Setting up OWIN middleware for SAML authentication.", "", "", 1, null);
 			// Other setup failures are logged, and startup continues without SAML.
 			try
 			{
@@ -114,12 +114,12 @@ namespace MeshWebCore.Identity
 
 				app.UseSaml2Authentication(samlOptions);
 
-				MeshLogger.Log(MeshLogger.Message.Normal, "OWIN middleware for SAML authentication has been set up successfully.", "", "", 1, null);
+				MeshLogger.Log(MeshLogger.Message.Information, "OWIN middleware for SAML authentication has been set up successfully.", "", "", 1, null);
 
 			}
 			catch (Exception ex)
 			{
-				MeshLogger.Log(MeshLogger.Message.Critical, $"Failed to set up OWIN middleware for SAML authentication: {ex}", "", "", 1, null);
+				MeshLogger.Log(MeshLogger.Message.Exception, $"Failed to set up OWIN middleware for SAML authentication: {ex}", "", "", 1, null);
 			}
 		}
 
@@ -140,9 +140,9 @@ namespace MeshWebCore.Identity
 
 			// Stored before the auth-type check, so it is set for every auth type.
 			WebApiGlobalConfiguration.Singleton.WebServerSettings = webServerSettings;
-			if (authType != MeshServersCommon.code.ServerSettings.AuthType.Saml)
+			if (authType != MeshServersCommon.code.ServerSettings.AuthType.SamlAuthentication)
 			{
-				MeshLogger.Log(MeshLogger.Message.Normal, $"OWIN middleware is not needed for the current auth type: {authType}", "", "", 1, null);
+				MeshLogger.Log(MeshLogger.Message.Information, $"OWIN middleware is not needed for the current auth type: {authType}", "", "", 1, null);
 				return (false, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
 			}
 
@@ -153,7 +153,7 @@ namespace MeshWebCore.Identity
 			// Both identity provider values must be present, otherwise SAML is skipped.
 			if (string.IsNullOrEmpty(idpEntityId) || string.IsNullOrEmpty(idpMetadataUrl))
 			{
-				MeshLogger.Log(MeshLogger.Message.Normal, "SAML configuration is not set up in web server settings yet. Skipping OWIN middleware setup.", "", "", 1, null);
+				MeshLogger.Log(MeshLogger.Message.Information, "SAML configuration is not set up in web server settings yet. Skipping OWIN middleware setup.", "", "", 1, null);
 				return (false, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
 			}
 

@@ -116,7 +116,7 @@ namespace MeshWebCore.WebApi.Models.Managers
                     ExtendedError.Create(ErrorCode.CALLER_NOT_FOUND_404).ToString());
             }
             // Only the NORMAL authentication type may enroll. Any other type gets 501.
-            if (_authenticationTools.GetAuthType() != AuthType.NORMAL)
+            if (_authenticationTools.GetAuthType() != AuthType.NormalAuthentication)
             {
                 return new TotpOperationResult(false, HttpStatusCode.NotImplemented,
                     ExtendedError.Create(ErrorCode.TOTP_ENROLLMENT_ONLY_SUPPORTS_NORMAL_AUTH_501)
@@ -324,7 +324,7 @@ namespace MeshWebCore.WebApi.Models.Managers
             var oAuthTicket = Identity.Startup.OAuthOptions.AccessTokenFormat.Unprotect(_accessTokenRepository.GetTokenFromHeaderOrCookie(requestHeader));
             if (oAuthTicket.Properties.Dictionary.ContainsKey("mfaRequired"))
             {
-               return !(oAuthTicket.Properties.Dictionary["mfaRequired"].Equals(MfaMethod.none.ToString()));
+               return !(oAuthTicket.Properties.Dictionary["mfaRequired"].Equals(MfaMethod.None.ToString()));
             }
             return false;
         }
@@ -468,7 +468,7 @@ namespace MeshWebCore.WebApi.Models.Managers
 
             // A SuperUser passes this step for any tenant. Every other role passes only when
             // caller and target are in the same tenant.
-            if (callerUserInfo.role != RolesRepository.RoleEnum.SuperUser)
+            if (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
             {
                 hasPermission = callerUserInfo.tenantId == targetUserInfo.tenantId
                     ? true
@@ -511,7 +511,7 @@ namespace MeshWebCore.WebApi.Models.Managers
 
             // User and ReadOnlyUser may only remove their own enrollment, even though the mapping
             // allows their own role.
-            if (roleForCheck == RolesRepository.RoleEnum.User.ToString() || roleForCheck == RolesRepository.RoleEnum.ReadOnlyUser.ToString())
+            if (roleForCheck == RolesRepository.RoleEnum.EndpointGroupsCreator.ToString() || roleForCheck == RolesRepository.RoleEnum.EndpointGroupsUser.ToString())
             {
                 hasPermission = callerUserInfo.userId == targetUserInfo.userId;
             }
@@ -525,42 +525,42 @@ namespace MeshWebCore.WebApi.Models.Managers
             new Dictionary<string, List<RolesRepository.RoleEnum>>
             {
             {
-                RolesRepository.RoleEnum.SuperUser.ToString(), new List<RolesRepository.RoleEnum>
+                RolesRepository.RoleEnum.GlobalAdministrator.ToString(), new List<RolesRepository.RoleEnum>
                 {
-                    RolesRepository.RoleEnum.SuperUser, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.Admin,
-                    RolesRepository.RoleEnum.ReadOnlyUser, RolesRepository.RoleEnum.User
+                    RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager,
+                    RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator
                 }
             },
             {
-                ClientCredentialsRepository.CC_ScopeDict[MeshServersCommon.code.Globals.CC_ScopeEnum.read_write], new List<RolesRepository.RoleEnum>
+                ClientCredentialsRepository.CC_ScopeDict[MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager], new List<RolesRepository.RoleEnum>
                 {
-                    RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.Admin,
-                    RolesRepository.RoleEnum.ReadOnlyUser, RolesRepository.RoleEnum.User
+                    RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager,
+                    RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator
                 }
             },
             {
-                RolesRepository.RoleEnum.TenantAdmin.ToString(), new List<RolesRepository.RoleEnum>
+                RolesRepository.RoleEnum.TenantAdministrator.ToString(), new List<RolesRepository.RoleEnum>
                 {
-                    RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.Admin,
-                    RolesRepository.RoleEnum.ReadOnlyUser, RolesRepository.RoleEnum.User
+                    RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager,
+                    RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator
                 }
             },
             {
-                RolesRepository.RoleEnum.Admin.ToString(), new List<RolesRepository.RoleEnum>
+                RolesRepository.RoleEnum.AccountManager.ToString(), new List<RolesRepository.RoleEnum>
                 {
-                    RolesRepository.RoleEnum.Admin, RolesRepository.RoleEnum.ReadOnlyUser, RolesRepository.RoleEnum.User
+                    RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsUser, RolesRepository.RoleEnum.EndpointGroupsCreator
                 }
             },
             {
-                RolesRepository.RoleEnum.ReadOnlyUser.ToString(), new List<RolesRepository.RoleEnum>
+                RolesRepository.RoleEnum.EndpointGroupsUser.ToString(), new List<RolesRepository.RoleEnum>
                 {
-                    RolesRepository.RoleEnum.ReadOnlyUser
+                    RolesRepository.RoleEnum.EndpointGroupsUser
                 }
             },
             {
-                RolesRepository.RoleEnum.User.ToString(), new List<RolesRepository.RoleEnum>
+                RolesRepository.RoleEnum.EndpointGroupsCreator.ToString(), new List<RolesRepository.RoleEnum>
                 {
-                    RolesRepository.RoleEnum.User
+                    RolesRepository.RoleEnum.EndpointGroupsCreator
                 }
             },
         };

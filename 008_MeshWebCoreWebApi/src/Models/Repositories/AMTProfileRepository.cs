@@ -101,7 +101,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.AddAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -131,7 +131,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.DeleteAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -188,7 +188,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.GetAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -246,7 +246,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.GetAMTProfiles: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -273,7 +273,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.IsAMTProfileNameOk: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -299,7 +299,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.IsAMTProfileNameOk: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -335,7 +335,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.GetMeshesByProfileId: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -445,7 +445,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.CheckIf802_1XSetupIsLinkedToAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -477,7 +477,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.AddUpdateWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -506,7 +506,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.DeleteWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -552,7 +552,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -611,7 +611,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }
@@ -691,7 +691,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
       {
         operationResult.Success = false;
         operationResult.Message = string.Format("AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace);
-        MeshLogger.Log(MeshLogger.Message.UNABLE_TO_PROCESS_REQUEST_500, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
+        MeshLogger.Log(MeshLogger.Message.Exception, (object) string.Format("Unexpected exception -Message: {0} StackTrace: {1}", (object) ex.Message, (object) ex.StackTrace));
       }
       return operationResult;
     }

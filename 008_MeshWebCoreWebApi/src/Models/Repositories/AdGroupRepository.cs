@@ -69,7 +69,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 {
                     return new DbOperationResult<ADGroupResponse>()
                     {
-                        ResultCode = DbReturn.Success,
+                        ResultCode = DbReturn.Added,
                         Result = adGroup.ToResponse<ADGroupResponse>()
                     };
                 }
@@ -114,12 +114,12 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt);
                 if (statusResult.Success)
                 {
-                    if (statusResult.Result == (int)DbReturn.OperationAborted ||
-                        statusResult.Result == (int)DbReturn.Success)
+                    if (statusResult.Result == (int)DbReturn.Updated ||
+                        statusResult.Result == (int)DbReturn.Added)
                     {
                         return new DbOperationResult<ADGroupUpdateResponse>()
                         {
-                            ResultCode = DbReturn.OperationAborted,
+                            ResultCode = DbReturn.Updated,
                             Result = adGroup.ToResponse<ADGroupUpdateResponse>()
                         };
                     }
@@ -157,7 +157,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 {
                     return new DbOperationResult<AdGroup>()
                     {
-                        ResultCode = DbReturn.Success,
+                        ResultCode = DbReturn.Added,
                         Result = new AdGroup()
                         {
                             Id = (Guid)dataTable.Rows[0]["Id"],
@@ -173,7 +173,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 {
                     return new DbOperationResult<AdGroup>()
                     {
-                        ResultCode = DbReturn.NotFound,
+                        ResultCode = DbReturn.Nothing,
                         Message = "No group found with provided name."
                     };
                 }
@@ -191,7 +191,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 using var dt = _meshDbCoreWrapper.ExecuteDataTableSql(GetAdGroupsSp);
                 return new DbOperationResult<List<ADGroupResponse>>()
                 {
-                    ResultCode = DbReturn.Success,
+                    ResultCode = DbReturn.Added,
                     Result = ParseQueryResultIntoGroup(dt)
                 };
             }
@@ -217,14 +217,14 @@ namespace MeshWebCore.WebApi.Models.Repositories
                    // First() cannot throw here because the row count was checked above.
                    return new DbOperationResult<ADGroupResponse>()
                    {
-                       ResultCode = DbReturn.Success,
+                       ResultCode = DbReturn.Added,
                        Result = ParseQueryResultIntoGroup(dt).First()
                    };
                 }
 
                 return new DbOperationResult<ADGroupResponse>()
                 { 
-                    ResultCode = DbReturn.NotFound,
+                    ResultCode = DbReturn.Nothing,
                     Message = "No group found with provided id."
                 };
             }
@@ -244,11 +244,11 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt);
                 // Success needs both a passed status check and a Success code. A passed check with
                 // any other code is returned as that code.
-                if (statusResult.Success && statusResult.Result == (int)DbReturn.Success)
+                if (statusResult.Success && statusResult.Result == (int)DbReturn.Added)
                 {
                     return new DbOperationResult<ADGroupResponse>()
                     {
-                        ResultCode = DbReturn.Success,
+                        ResultCode = DbReturn.Added,
                     };
                 }
 
@@ -296,11 +296,11 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt); 
 
-                if (statusResult.Success && statusResult.Result == (int)DbReturn.Success)
+                if (statusResult.Success && statusResult.Result == (int)DbReturn.Added)
                 {
                     return new DbOperationResult<ADGroupResponse>()
                     {
-                        ResultCode = DbReturn.Success,
+                        ResultCode = DbReturn.Added,
                     };
                 }
 

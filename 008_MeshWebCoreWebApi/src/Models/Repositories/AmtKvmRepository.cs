@@ -46,7 +46,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 callerInfo.userId,
                 endpointId,
                 _accessRightsWithKvmAccess.ToInt(),
-                MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.RemoteKVM
+                MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Kvm
                 ).ConfigureAwait(false);
 
             // The KVM manager is reached only after both the access right and the policy flag

@@ -36,27 +36,27 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 switch (recordState.Value)
                 {
-                    case AmtProvisioningKeyState.UnusedRecord: return "RecordStateUnusedRecord";
-                    case AmtProvisioningKeyState.PendingActivation: return "RecordStatePendingActivation";
-                    case AmtProvisioningKeyState.PendingConfiguration:
+                    case AmtProvisioningKeyState.Creation: return "RecordStateUnusedRecord";
+                    case AmtProvisioningKeyState.PendingPhase1: return "RecordStatePendingActivation";
+                    case AmtProvisioningKeyState.PendingPhase2:
                         if (pid == "USBX-XXXX")
                         {
                             return "RecordStateUSBKey";
                         }
                         return "RecordStatePendingConfiguration";
-                    case AmtProvisioningKeyState.PendingCredentialPush: return "RecordStatePendingCredentialPush";
-                    case AmtProvisioningKeyState.InvalidRecord: return "RecordStateInvalidRecord";
-                    case AmtProvisioningKeyState.ProvisioningCompleted: return "RecordStateProvisioningCompleted";
+                    case AmtProvisioningKeyState.PendingAgentPush: return "RecordStatePendingCredentialPush";
+                    case AmtProvisioningKeyState.Invalid: return "RecordStateInvalidRecord";
+                    case AmtProvisioningKeyState.Completed: return "RecordStateProvisioningCompleted";
                     case AmtProvisioningKeyState.PendingDeactivate: return "RecordStatePendingDeactivate";
-                    case AmtProvisioningKeyState.PendingDeactivateCredentialPush: return "RecordStatePendingDeactivateCredentialPush";
+                    case AmtProvisioningKeyState.PendingDeactivateAgentPush: return "RecordStatePendingDeactivateCredentialPush";
                     case AmtProvisioningKeyState.DeactivateCompleted: return "RecordStateDeactivateCompleted";
                     case AmtProvisioningKeyState.DeactivateError: return "RecordStateDeactivateError";
-                    case AmtProvisioningKeyState.RetryActivationOnConnect: return "RecordStateRetryActivationOnConnect";
-                    case AmtProvisioningKeyState.RetryConfigurationOnConnect: return "RecordStateRetryConfigurationOnConnect";
-                    case AmtProvisioningKeyState.RetryCredentialPushOnConnect: return "RecordStateRetryCredentialPushOnConnect";
+                    case AmtProvisioningKeyState.RetryPhase1OnConnect: return "RecordStateRetryActivationOnConnect";
+                    case AmtProvisioningKeyState.RetryPhase2OnConnect: return "RecordStateRetryConfigurationOnConnect";
+                    case AmtProvisioningKeyState.RetryAgentPushOnConnect: return "RecordStateRetryCredentialPushOnConnect";
                     case AmtProvisioningKeyState.RetryDeactivateOnConnect: return "RecordStateRetryDeactivateOnConnect";
-                    case AmtProvisioningKeyState.RetryDeactivateCredentialPushOnConnect: return "RecordStateRetryDeactivateCredentialPushOnConnect";
-                    case AmtProvisioningKeyState.AutoProvisioningEnabled: return "AutoProvisioningEnabled";
+                    case AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect: return "RecordStateRetryDeactivateCredentialPushOnConnect";
+                    case AmtProvisioningKeyState.MeshPolicy: return "AutoProvisioningEnabled";
                     default: break;
                 }
             }
@@ -78,7 +78,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 if (setupType == SetupType.EndpointGroup)
                 {
-                    table = MeshDatabase.ExecuteDataTableSql("[dbo].[IntelAmtSetup_SelectByNodeIdAndState]", null, new List<SqlParameter>() { new SqlParameter("@NodeId", amtSetupId), new SqlParameter("@State", (int) AmtProvisioningKeyState.AutoProvisioningEnabled) });
+                    table = MeshDatabase.ExecuteDataTableSql("[dbo].[IntelAmtSetup_SelectByNodeIdAndState]", null, new List<SqlParameter>() { new SqlParameter("@NodeId", amtSetupId), new SqlParameter("@State", (int) AmtProvisioningKeyState.MeshPolicy) });
                 }
                 else
                 {
@@ -108,7 +108,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 // overwritten so both agree. Any state other than AdminPasswordSetInAmt counts as
                 // a random MEBx password.
                 short mebxPasswordState = row["MebxPasswordState"] != DBNull.Value ? (short)row["MebxPasswordState"] : (short)result.Profile.MebxPasswordState;
-                result.SetsRandomMebxPassword = mebxPasswordState != (short)EmaUtils.MebxPasswordState.AdminPasswordSetInAmt;
+                result.SetsRandomMebxPassword = mebxPasswordState != (short)EmaUtils.MebxPasswordState.doNotSetMebxPassword;
                 result.Profile.MebxPasswordState = (EmaUtils.MebxPasswordState)mebxPasswordState;
 
                 // A null State column gives a null State and therefore a null StateString.
@@ -135,7 +135,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     }
                     catch (Exception ex)
                     {
-                        MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace), "", "", 1, null);
+                        MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace), "", "", 1, null);
                         throw;
                     }
                 }
@@ -262,13 +262,13 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // A random MEBx password is recorded as NotSetInAmtAndAdmin. Otherwise it is
             // AdminPasswordSetInAmt, and ReadDbValues maps that back to SetsRandomMebxPassword
             // false.
-            var mebxPasswordState = (short)(SetsRandomMebxPassword ? EmaUtils.MebxPasswordState.NotSetInAmtAndAdmin : EmaUtils.MebxPasswordState.AdminPasswordSetInAmt);
+            var mebxPasswordState = (short)(SetsRandomMebxPassword ? EmaUtils.MebxPasswordState.setRandomMebxPasswordPending : EmaUtils.MebxPasswordState.doNotSetMebxPassword);
 
             var parameters = new List<SqlParameter>() {
             new SqlParameter("@EndpointId", endpointGroupId),
             new SqlParameter("@Profile", profile),
             new SqlParameter("@UserID", Guid.Empty),
-            new SqlParameter("@State", (int) AmtProvisioningKeyState.AutoProvisioningEnabled),
+            new SqlParameter("@State", (int) AmtProvisioningKeyState.MeshPolicy),
             new SqlParameter("@SuppressPhase2", suppressRedoPhase2),
             new SqlParameter("@MebxPasswordState", mebxPasswordState),
             new SqlParameter("@IsAdminPasswordRandom", setsAdminRandomPassword),
@@ -361,14 +361,14 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 new SqlParameter("@PID", pId),
                 new SqlParameter("@Profile", profileString),
                 new SqlParameter("@UserID", Guid.Empty),
-                new SqlParameter("@State", (short) AmtProvisioningKeyState.PendingConfiguration),
+                new SqlParameter("@State", (short) AmtProvisioningKeyState.PendingPhase2),
                 new SqlParameter("@LastAttempt", DateTime.UtcNow.AddMinutes(-20)),
                 new SqlParameter("@LastSetup", DateTime.UtcNow),
                 new SqlParameter("@ProfileId", profileId),
-                new SqlParameter("@MebxPasswordState", autoprovisioningRecord?.Profile.MebxPasswordState ?? EmaUtils.MebxPasswordState.AdminPasswordSetInAmt),
+                new SqlParameter("@MebxPasswordState", autoprovisioningRecord?.Profile.MebxPasswordState ?? EmaUtils.MebxPasswordState.doNotSetMebxPassword),
                 new SqlParameter("@IsAdminPasswordRandom", autoprovisioningRecord?.SetsRandomAdminPassword ?? false),
                 new SqlParameter("@IsAdminPasswordChangeNeeded", true),
-                new SqlParameter("@AdoptionState", AmtSetupRecord.EndpointAdoptionState.WaitingForCredentialUpdate)
+                new SqlParameter("@AdoptionState", AmtSetupRecord.EndpointAdoptionState.CleanupNeeded)
             };
 
             MeshDatabase.ExecuteNonQuerySql("[dbo].[IntelAmtSetup_Update]", null, parameters);

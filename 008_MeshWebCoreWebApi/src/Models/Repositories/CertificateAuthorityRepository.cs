@@ -21,7 +21,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             catch (Exception ex)
             {
                 // The failure is logged here and then rethrown, so the caller still receives it.
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException,
+                MeshLogger.Log(MeshLogger.Message.Exception,
                     $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}","","",1,null);
                 throw ex;
             }

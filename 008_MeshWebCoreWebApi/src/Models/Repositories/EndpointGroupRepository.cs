@@ -53,18 +53,18 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
             EndpointGroupPermissions permissions = new EndpointGroupPermissions
             {
-                AllowAlert = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWSENDALERT),
-                AllowWakeup = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWWAKE),
-                AllowSleep = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWSLEEP),
-                AllowReset = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWHARDRESET),
-                AllowTcpCommunication = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWTCPCOMMUNICATION),
-                AllowConsole = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWSOL),
-                AllowKvm = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWKVM),
-                AllowFileAccess = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWFILETRANSFER),
-                AllowWmi = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWWMI),
-                AllowLocation = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWLOCATIONTRACKING),
+                AllowAlert = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Alert),
+                AllowWakeup = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Wakeup),
+                AllowSleep = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Sleep),
+                AllowReset = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Reset),
+                AllowTcpCommunication = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.TcpRelay),
+                AllowConsole = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Command),
+                AllowKvm = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Kvm),
+                AllowFileAccess = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Files),
+                AllowWmi = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage),
+                AllowLocation = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Location),
                 AllowP2P = !policyBlock.IsPeerToPeerDisabled(),
-                AllowUserConsentKVM = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.ALLOWKVMUSERCONSENT)
+                AllowUserConsentKVM = policyBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.UserConsentKvm)
             };
 
             EndpointGroup returnedEndpointGroup = new EndpointGroup

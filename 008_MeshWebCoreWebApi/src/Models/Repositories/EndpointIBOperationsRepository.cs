@@ -60,7 +60,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 }
 
                 // If this endpoint does not allow on demand commands due to its policy, return forbidden 
-                if (!policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.AmtTcpRelayAccess))
+                if (!policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.TcpRelay))
                 {
                     // The TCP relay permission is required for every command, before the
                     // per-command permission is checked.
@@ -76,11 +76,11 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 //Send inband command
                 switch (powerCommand)
                 {
-                    case MeshInterface.MeshPowerCommands.Reset:
+                    case MeshInterface.MeshPowerCommands.PowerCycleOffSoftGraceful:
 
-                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.ShutdownRestartAccess))
+                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Reset))
                         {
-                            if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.Reset, ref errorMessage))
+                            if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.PowerCycleOffSoftGraceful, ref errorMessage))
                             {
                                 internalServerError.Add(endpointIdDTO);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error($"Unexpected failure sending in-band command to reboot {endpointName} : {errorMessage}.");
@@ -94,10 +94,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {endpointId} is not allowed to execute {powerCommand.ToString()} operation.");
                         }
                         break;
-                    case MeshInterface.MeshPowerCommands.Sleep:
-                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.RemoteControlAccess))
+                    case MeshInterface.MeshPowerCommands.SleepDeep:
+                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Sleep))
                         {
-                            if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.Sleep, ref errorMessage))
+                            if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.SleepDeep, ref errorMessage))
                             {
                                 internalServerError.Add(endpointIdDTO);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error($"Unexpected failure sending in-band command to sleep {endpointName} : {errorMessage}.");
@@ -112,7 +112,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                         }
                         break;
                     case MeshInterface.MeshPowerCommands.Hibernate:
-                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.RemoteControlAccess))
+                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Sleep))
                         {
                             if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.Hibernate, ref errorMessage))
                             {
@@ -128,10 +128,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {endpointId} is not allowed to execute {powerCommand.ToString()} operation.");
                         }
                         break;
-                    case MeshInterface.MeshPowerCommands.PowerOff:
-                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.ShutdownRestartAccess))
+                    case MeshInterface.MeshPowerCommands.PowerOffSoftGraceful:
+                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Reset))
                         {
-                            if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.PowerOff, ref errorMessage))
+                            if (!SendPowerCommandInBandOnly(nodeIdBytes, endpointId, MeshPowerCommands.PowerOffSoftGraceful, ref errorMessage))
                             {
                                 internalServerError.Add(endpointIdDTO);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error($"Unexpected failure sending in-band command to shutdown {endpointName} : {errorMessage}.");
@@ -145,10 +145,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {endpointId} is not allowed to execute {powerCommand.ToString()} operation.");
                         }
                         break;
-                    case MeshInterface.MeshPowerCommands.Alert:
+                    case MeshInterface.MeshPowerCommands.AlertMessage:
                         // alertMessage and alertDuration are used only for Alert, and the duration
                         // is logged as seconds.
-                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.AlertEndpointAccess))
+                        if (policyBlock.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Alert))
                         {
                             if (!WebTools.SendAlertCommandNoCheck(nodeIdBytes, endpointId, alertMessage, alertDuration))
                             {

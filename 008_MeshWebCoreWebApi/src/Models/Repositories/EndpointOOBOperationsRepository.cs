@@ -56,7 +56,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // Ad hoc power-on from the non-API path is one-to-many: it keeps going when AMT is
             // unreachable so the wake-on-LAN fallback can run. Every other case stops at the first
             // failed check.
-            var isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.OutOfBandPowerOnAdHoc && !useApi;
+            var isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.PowerOn && !useApi;
             var endpointIdBytes = _emaUtils.HexToByteArray(endpointDto.EndpointId);
             var endpointOpStatus = await _amtHelper.CheckUserAndEndpointAsync(callerInfo.userId,
                 endpointDto.EndpointId, targetAccessRights.ToInt(),
@@ -159,16 +159,16 @@ namespace MeshWebCore.WebApi.Models.Repositories
         {
             // The message path returns this unchanged. The API path returns it only when the power
             // manager throws VerificationException.
-            var backupResultCode = AmtPowerStatesResultCode.OutofBandActionFailed;
+            var backupResultCode = AmtPowerStatesResultCode.OUT_OF_BAND_ACTION_FAILED;
             if (useApi)
             {
                 var targetState = new AMTPowerStatesResult().mapMeshPowerCommandsToAmtPowerStates(command);
-                if (targetState == AmtPowerStates.UnknownPowerState)
+                if (targetState == AmtPowerStates.Unknown)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId)
                         .Debug("Power state change not supported.");
                     // GetStatusBasedOnPowerActionResult maps this to InternalServerError.
-                    return AmtPowerStatesResultCode.OutofBandActionFailed;
+                    return AmtPowerStatesResultCode.OUT_OF_BAND_ACTION_FAILED;
                 }
 
                 try
@@ -179,7 +179,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 catch (VerificationException)
                 {
                     // GetStatusBasedOnPowerActionResult maps this to RealmConflict.
-                    backupResultCode = AmtPowerStatesResultCode.ServiceNotAllowed;
+                    backupResultCode = AmtPowerStatesResultCode.REALM_CONFLICT;
                 }
             }
             else
@@ -369,27 +369,27 @@ namespace MeshWebCore.WebApi.Models.Repositories
         {
             switch(powerCommand)
             {
-                case MeshPowerCommands.OutOfBandPowerOnAdHoc:
-                    return PolicyInfoBlock.WebServicePermissionFlags.PolicyAtEndpointGroupLevel;
-                case MeshPowerCommands.OutOfBandPowerOn:
-                case MeshPowerCommands.OutOfBandPowerOff:
-                case MeshPowerCommands.OutOfBandPowerOnDefaultBootReg:
-                    return PolicyInfoBlock.WebServicePermissionFlags.PolicyAtSendPowerCommand;
-                case MeshPowerCommands.SendResetHrdToHardDisk1:
-                case MeshPowerCommands.SendResetHrdToHardDisk2:
-                case MeshPowerCommands.QueryAvailableBootMediaTypes:
-                case MeshPowerCommands.SendResetHrdToBios:
-                case MeshPowerCommands.PingAmt:
-                case MeshPowerCommands.Reset:
-                case MeshPowerCommands.UpdatePowerState:
-                case MeshPowerCommands.QueryBootMedia:
-                case MeshPowerCommands.StartSOL:
-                case MeshPowerCommands.StopSOL:
-                case MeshPowerCommands.ResetFromBios:
-                case MeshPowerCommands.ResetToHardDisk:
-                case MeshPowerCommands.ResetToBios:
-                case MeshPowerCommands.QueryAmtPowerState:
-                    return PolicyInfoBlock.WebServicePermissionFlags.PolicyAtControlPower;
+                case MeshPowerCommands.PowerOn:
+                    return PolicyInfoBlock.WebServicePermissionFlags.Wakeup;
+                case MeshPowerCommands.SleepLight:
+                case MeshPowerCommands.SleepDeep:
+                case MeshPowerCommands.Hibernate:
+                    return PolicyInfoBlock.WebServicePermissionFlags.Sleep;
+                case MeshPowerCommands.PowerOffSoftGraceful:
+                case MeshPowerCommands.PowerCycleOffSoftGraceful:
+                case MeshPowerCommands.PowerCycleOffHard:
+                case MeshPowerCommands.PowerCycleOffSoft:
+                case MeshPowerCommands.PowerOffHard:
+                case MeshPowerCommands.PowerOffSoft:
+                case MeshPowerCommands.PowerCycleToBios:
+                case MeshPowerCommands.PowerOffHardGraceful:
+                case MeshPowerCommands.MasterBusReset:
+                case MeshPowerCommands.MasterBusResetGraceful:
+                case MeshPowerCommands.PowerCycleOffHardGraceful:
+                case MeshPowerCommands.PowerCycleToPxe:
+                case MeshPowerCommands.PowerCycleToIderImgSol:
+                case MeshPowerCommands.PowerCycleToIderIsoSol:
+                    return PolicyInfoBlock.WebServicePermissionFlags.Reset;
                 default:
                     return null;
             }
@@ -407,16 +407,16 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // OutofBandActionFailed, becomes InternalServerError.
             switch (resultCode)
             {
-                case AmtPowerStatesResultCode.AmtPowerSet:
+                case AmtPowerStatesResultCode.SUCCESSFUL:
                     return EndpointOpStatus.Success;
-                case AmtPowerStatesResultCode.AmtUnsupportedPowerState:
+                case AmtPowerStatesResultCode.UNSUPPORTED:
                     return EndpointOpStatus.OpNotSupported;
-                case AmtPowerStatesResultCode.AmtNotPresent:
-                case AmtPowerStatesResultCode.InternalError:
+                case AmtPowerStatesResultCode.AMT_NOT_PRESENT:
+                case AmtPowerStatesResultCode.ERROR:
                     return EndpointOpStatus.FwNotReady;
-                case AmtPowerStatesResultCode.ServiceNotAllowed:
+                case AmtPowerStatesResultCode.REALM_CONFLICT:
                     return EndpointOpStatus.RealmConflict;
-                case AmtPowerStatesResultCode.UserNotPresent:
+                case AmtPowerStatesResultCode.USER_CONSENT_REQUIRED:
                     return EndpointOpStatus.UserConsentRequired;
                 default:
                     return EndpointOpStatus.InternalServerError;

@@ -359,7 +359,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             }
             catch (Exception e)
             {
-                MeshLogger.Log(MeshLogger.Message.InvalidOperationError, ("Exception in _powerManager.GetAmtPowerState -EndpointID: " + endpoint.EndpointId + " -Message: " + e.Message));
+                MeshLogger.Log(MeshLogger.Message.Exception, ("Exception in _powerManager.GetAmtPowerState -EndpointID: " + endpoint.EndpointId + " -Message: " + e.Message));
             }
         }
 
@@ -369,7 +369,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 case AgentPowerStates.PowerOn:
                     return PowerState.PowerOn;
-                case AgentPowerStates.ConnectedStandby:
+                case AgentPowerStates.ModernStandby:
                     // ConnectedStandby is reported as PowerOff, not as ModernStandby.
                     return PowerState.PowerOff;
                 case AgentPowerStates.Sleep:
@@ -380,7 +380,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     return PowerState.PowerCycle;
                 case AgentPowerStates.ModernStandby:
                     return PowerState.ModernStandby;
-                case AgentPowerStates.UnknownPowerState:
+                case AgentPowerStates.Unknown:
                 // Any value not listed, including out-of-range numbers, maps to Unknown.
                 default:
                     return PowerState.Unknown;
@@ -401,7 +401,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // while 0.4.90 returns hwSku.
             if (agentThisVersion.CompareTo(releaseThatDoesNotSupport3FulyVersion) <= 0)
             {
-                return HwSku.IntelAmt3;
+                return HwSku.None;
             }
 
             return hwSku;
@@ -456,7 +456,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 }
                 catch (Exception e)
                 {
-                    MeshLogger.Log(MeshLogger.Message.InvalidOperationException, "Unexpected exception, Endpoint skipped -EndpointID: " + endpoint.NodeID + " -Message: " + e.Message);
+                    MeshLogger.Log(MeshLogger.Message.Exception, "Unexpected exception, Endpoint skipped -EndpointID: " + endpoint.NodeID + " -Message: " + e.Message);
                 }
             }
 
@@ -660,7 +660,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 // Any failure in this row, including deserialization, is logged with the full row
                 // contents and yields null, so the caller can skip it or report it.
-                MeshLogger.Log(MeshLogger.Message.InvalidOperationException, $"Could not parse the database record, Endpoint skipped - Data row: {{ {string.Join(", ", row.ItemArray)} }} - Message: {e.Message}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Could not parse the database record, Endpoint skipped - Data row: {{ {string.Join(", ", row.ItemArray)} }} - Message: {e.Message}");
                 return null;
             }
         }
@@ -683,7 +683,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 // the caller files under InternalServerError.
                 if (mi == null || ni == null)
                 {
-                    MeshLogger.Log(MeshLogger.Message.InvalidOperationError, $"Could not unserialize endpoint data - NodeData or MeshData is null");
+                    MeshLogger.Log(MeshLogger.Message.Exception, $"Could not unserialize endpoint data - NodeData or MeshData is null");
                     return null;
                 }
 
@@ -732,7 +732,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             }
             catch (Exception e)
             {
-                MeshLogger.Log(MeshLogger.Message.InvalidOperationException, $"Could not parse the database record, Endpoint skipped - Data row: {{ {string.Join(", ", row.ItemArray)} }} - Message: {e.Message}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Could not parse the database record, Endpoint skipped - Data row: {{ {string.Join(", ", row.ItemArray)} }} - Message: {e.Message}");
                 return null;
             }
         }
@@ -817,8 +817,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // Only the first session in Waiting or Data state is stopped. If there are several,
             // the rest are left running.
             var activeUsbrSession =
-                usbrSessions.Find(session => (session.SessionState == UsbrSessionState.Waiting) ||
-                                             (session.SessionState == UsbrSessionState.Data));
+                usbrSessions.Find(session => (session.SessionState == UsbrSessionState.Initialized) ||
+                                             (session.SessionState == UsbrSessionState.Connected));
             if (activeUsbrSession != null)
             {
                 // The stop signal is sent without waiting for the session to end.
@@ -966,17 +966,17 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
         public IntelAmtControlMode GetAmtControlModeFromFlags(uint? flags)
         {
-            var amtControlMode = IntelAmtControlMode.Pre; // Pre provisioning state, before CCM/ACM are set in the flags
+            var amtControlMode = IntelAmtControlMode.Notprovisioned; // Pre provisioning state, before CCM/ACM are set in the flags
             // Bit value 2 is tested before 4, so flags 6 give Ccm, 4 gives Acm and 0 stays Pre.
             if ((flags & 2) != 0) // Activated in client control mode
             {
-                amtControlMode = IntelAmtControlMode.Ccm;
+                amtControlMode = IntelAmtControlMode.Client;
             }
             else
             {
                 if ((flags & 4) != 0) // Activated in admin control mode
                 {
-                    amtControlMode = IntelAmtControlMode.Acm;
+                    amtControlMode = IntelAmtControlMode.Admin;
                 }
             }
 

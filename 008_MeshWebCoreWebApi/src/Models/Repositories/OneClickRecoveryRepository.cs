@@ -183,7 +183,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         {
             // Unlike ClearOcr, this check also requires the OcrBootAllowed permission flag.
             var checkUserAndEndpointResult=await _amtHelper.CheckUserAndEndpointAsync(userId, endpointId, 
-                _accessRightsWithBootRecoveryAccess.ToInt(),WebServicePermissionFlags.OcrBootAllowed).ConfigureAwait(false);
+                _accessRightsWithBootRecoveryAccess.ToInt(),WebServicePermissionFlags.Reset).ConfigureAwait(false);
             
             return checkUserAndEndpointResult != EndpointOpStatus.Success ? 
                 _endpointOpStatusToSecureEraseStatusMapper.Map(checkUserAndEndpointResult) : RemoteEraseStatus.Success;

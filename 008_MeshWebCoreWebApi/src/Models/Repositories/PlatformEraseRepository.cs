@@ -68,7 +68,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // Starting an erase also needs the RemoteErasePlatformAllowed permission flag.
             // Clearing does not.
             var checkUserAndEndpointResult=await _amtHelper.CheckUserAndEndpointAsync(callerInfo.userId, endpointId, 
-                _accessRightsWithSecureEraseAccess.ToInt(),WebServicePermissionFlags.RemoteErasePlatformAllowed).ConfigureAwait(false);
+                _accessRightsWithSecureEraseAccess.ToInt(),WebServicePermissionFlags.Reset).ConfigureAwait(false);
             
             return checkUserAndEndpointResult != EndpointOpStatus.Success ? 
                 _endpointOpStatusToSecureEraseStatusMapper.Map(checkUserAndEndpointResult) : 

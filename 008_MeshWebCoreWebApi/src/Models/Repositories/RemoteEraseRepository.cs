@@ -71,7 +71,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             // Secure erase requires the same RemoteErasePlatformAllowed flag as platform erase.
             // Clearing below does not.
             var checkUserAndEndpointResult=await _amtHelper.CheckUserAndEndpointAsync(callerInfo.userId, endpointId, 
-                _accessRightsWithSecureEraseAccess.ToInt(), WebServicePermissionFlags.RemoteErasePlatformAllowed).ConfigureAwait(false);
+                _accessRightsWithSecureEraseAccess.ToInt(), WebServicePermissionFlags.Reset).ConfigureAwait(false);
             
             return checkUserAndEndpointResult != EndpointOpStatus.Success ? 
                 _endpointOpStatusToSecureEraseStatusMapper.Map(checkUserAndEndpointResult) : 

@@ -37,7 +37,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             ServerSettingManager mgr = ServerSettingManager.Instance;            
             if (mgr != null)
             {
-                List<ServerSettingTable> sstList = await mgr.GetServerSettingsByType(ServerSettingTable.ServerSettingTypesEnum.ServerCertificate);
+                List<ServerSettingTable> sstList = await mgr.GetServerSettingsByType((int)SettingType.Certificate);
 
                 foreach (ServerSettingTable sst in sstList)
                 {
@@ -58,7 +58,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             ServerSettingManager mgr = ServerSettingManager.Instance;
             if (mgr != null)
             {
-                ServerSettingTable sst = await mgr.GetSecureSettingAsync(certificateName, ServerSettingTable.ServerSettingTypesEnum.ServerCertificate);
+                ServerSettingTable sst = await mgr.GetSecureSettingAsync(certificateName, (int)SettingType.Certificate);
 
                 // The requested name is passed through, so the result keeps it as given rather
                 // than the trimmed stored name.

@@ -40,10 +40,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 Group group = GroupManager.GetGroupById(userGroupId);
                 if (group == null)
                 {
-                    return new OperationResult { Success = false, Result = DbReturn.NotExist };
+                    return new OperationResult { Success = false, Result = DbReturn.Nothing };
                 }
 
-                if (userInfo.role != RolesRepository.RoleEnum.ADMIN_MESH_AUTHENTICATION && group.TenantId != userInfo.tenantId)
+                if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && group.TenantId != userInfo.tenantId)
                 {
                     return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };
                 }
@@ -53,7 +53,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             catch (Exception exception)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to get the UserGroupId [{userGroupId}] of the TenantId [{userInfo.tenantId}].");
-                return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+                return new OperationResult { Success = false, Result = DbReturn.Error };
             }
         }
 
@@ -92,7 +92,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to add the User Group [{userGroup.Name}] to the TenantId [{userInfo.tenantId}].");
             }
             
-            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+            return new OperationResult { Success = false, Result = DbReturn.Error };
         }
 
         public OperationResult Update(int userGroupId, UserGroup userGroup, CallerUserInfo userInfo)
@@ -102,12 +102,12 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 Group existingGroup = GroupManager.GetGroupById(userGroupId);
                 if (existingGroup == null)
                 {
-                    return new OperationResult { Success = false, Result = DbReturn.NotExist };
+                    return new OperationResult { Success = false, Result = DbReturn.Nothing };
                 }
 
                 // If user is not an ADMIN_MESH_AUTHENTICATION, check if the requested group
                 // belongs to the specified TenantId by the caller.
-                if (userInfo.role != RolesRepository.RoleEnum.ADMIN_MESH_AUTHENTICATION && existingGroup.TenantId != userInfo.tenantId)
+                if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && existingGroup.TenantId != userInfo.tenantId)
                 {
                     return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };
                 }
@@ -132,7 +132,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 if (GroupManager.AddGroups(new List<Group> { group }).Success)
                 {
                     // For ADMIN users, the caller's TenantId is set to the TenantId of the group.
-                    if (userInfo.role == RolesRepository.RoleEnum.ADMIN_MESH_AUTHENTICATION)
+                    if (userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         userInfo.tenantId = group.TenantId;
                     }
@@ -149,13 +149,13 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to update a User Group. Id [{userGroupId}], TenantId [{userInfo.tenantId}].");
             }
 
-            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+            return new OperationResult { Success = false, Result = DbReturn.Error };
         }
 
         public OperationResult Delete(int userGroupId, CallerUserInfo userInfo)
         {
-            if (userInfo.role != RolesRepository.RoleEnum.ADMIN_MESH_AUTHENTICATION
-                && userInfo.role != RolesRepository.RoleEnum.ADMIN_FULL && userInfo.role != RolesRepository.RoleEnum.TENANT_ADMIN)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator
+                && userInfo.role != RolesRepository.RoleEnum.TenantAdministrator && userInfo.role != RolesRepository.RoleEnum.AccountManager)
             {
                 return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };
             }
@@ -163,12 +163,12 @@ namespace MeshWebCore.WebApi.Models.Repositories
             Group group = GroupManager.GetGroupById(userGroupId);
             if (group == null)
             {
-                return new OperationResult { Success = false, Result = DbReturn.NotExist };
+                return new OperationResult { Success = false, Result = DbReturn.Nothing };
             }
 
             // If user is not an ADMIN_MESH_AUTHENTICATION, check if the requested group
             // belongs to the specified TenantId by the caller.
-            if (userInfo.role != RolesRepository.RoleEnum.ADMIN_MESH_AUTHENTICATION && group.TenantId != userInfo.tenantId)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && group.TenantId != userInfo.tenantId)
             {
                 return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };
             }
@@ -192,7 +192,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     {
                         if (!UserManager.RemoveUsersFromGroups(new Dictionary<int, List<Guid>> { { group.GroupId, usersIdList } }))
                         {
-                            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+                            return new OperationResult { Success = false, Result = DbReturn.Error };
                         }
                     }
                 }
@@ -200,7 +200,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 if (GroupManager.DeleteGroups(new List<Group> { group }).Success)
                 {
                     // For ADMIN users, the caller's TenantId is set to the TenantId of the group.
-                    if (userInfo.role == RolesRepository.RoleEnum.ADMIN_MESH_AUTHENTICATION)
+                    if (userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         userInfo.tenantId = group.TenantId;
                     }
@@ -221,7 +221,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to delete a User Group. Id [{userGroupId}], TenantId [{userInfo.tenantId}].");
             }
 
-            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+            return new OperationResult { Success = false, Result = DbReturn.Error };
         }
 
     }

@@ -49,7 +49,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to retrieve the User Groups associated to the EndpointGroupId [{endpointGroupId}].");
             }
 
-            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+            return new OperationResult { Success = false, Result = DbReturn.Error };
         }
 
         public OperationResult Assign(int userGroupId, string endpointGroupId, CallerUserInfo userInfo)
@@ -87,7 +87,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to assign the UserGroupId [{userGroupId}] to the EndpointGroupId [{endpointGroupId}].");
             }
 
-            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+            return new OperationResult { Success = false, Result = DbReturn.Error };
         }
 
         public OperationResult Disassociate(string endpointGroupId, int userGroupId, CallerUserInfo userInfo)
@@ -105,7 +105,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 Group group = GroupManager.GetGroupById(userGroupId);
                 if (group == null)
                 {
-                    return new OperationResult { Success = false, Result = DbReturn.NotExist };
+                    return new OperationResult { Success = false, Result = DbReturn.Nothing };
                 }
 
                 // Check if the requested group belongs to the TenantId of the caller.
@@ -141,7 +141,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(exception, $"Error occurred trying to disassociate the UserGroupId [{userGroupId}] from the EndpointGroupId [{endpointGroupId}].");
             }
 
-            return new OperationResult { Success = false, Result = DbReturn.ERR_UNKNOWN };
+            return new OperationResult { Success = false, Result = DbReturn.Error };
         }
     }
 }

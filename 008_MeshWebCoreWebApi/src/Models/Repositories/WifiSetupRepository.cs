@@ -64,7 +64,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 opResult.Success = false;
                 opResult.Message = string.Format("WifiSetupRepository.AddUpdateWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ManagamevenExceptionOccurred, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return opResult;
         }
@@ -96,7 +96,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 opResult.Success = false;
                 opResult.Message = string.Format("WifiSetupRepository.DeleteWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ManagamevenExceptionOccurred, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return opResult;
         }
@@ -143,7 +143,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 opResult.Success = false;
                 opResult.Message = string.Format("WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ManagamevenExceptionOccurred, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return opResult;
         }
@@ -200,7 +200,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 opResult.Success = false;
                 opResult.Message = string.Format("WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ManagamevenExceptionOccurred, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return opResult;
         }
@@ -240,7 +240,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 opResult.Success = false;
                 opResult.Message = string.Format("WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ManagamevenExceptionOccurred, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return opResult;
         }
@@ -424,7 +424,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 response.Success = false;
                 response.Message = string.Format("WifiSetupRepository.CheckIf802_1XSetupIsLinkedToWifiSetup: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ManagamevenExceptionOccurred, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return response;
         }

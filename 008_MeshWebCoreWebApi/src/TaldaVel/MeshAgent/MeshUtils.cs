@@ -28,7 +28,7 @@ namespace TaldaVel.MeshAgent
             return ((IAesGcmEncryption)(new AesGcmEncryption()))
                 .Encrypt(
                     value: value,
-                    key: AesGcmKey.Key.RestAPI,
+                    key: AesGcmKey.Key.gcmkey,
                     serverKey: null);
         }
 
@@ -38,7 +38,7 @@ namespace TaldaVel.MeshAgent
             return ((IAesGcmEncryption)(new AesGcmEncryption()))
                 .Decrypt(
                     encryptedText: value,
-                    key: AesGcmKey.Key.RestAPI,
+                    key: AesGcmKey.Key.gcmkey,
                     serverKey: null);
         }
 

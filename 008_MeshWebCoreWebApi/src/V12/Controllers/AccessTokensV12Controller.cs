@@ -126,12 +126,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                             new EmaAuditLogEntry
                             {
                                 Source = LogEventSource.WebApi,
-                                Action = LogEventAction.Add,
+                                Action = LogEventAction.Login,
                                 //we can't look up cluster from the caller, as they are already authenticated so they are using
                                 //a machine name or ip and similar 
                                 TenantId = callerIdentity.tenantId,
                                 Uri = httpCallerInfo.Uri,
-                                ResourceType = LogResourceType.Tokens,
+                                ResourceType = LogResourceType.BEARER_TOKEN,
                                 CallerId = callerIdentity.userId,
                                 CallerName = callerIdentity.userName,
                                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -150,12 +150,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         new EmaAuditLogEntry
                         {
                             Source = LogEventSource.WebApi,
-                            Action = LogEventAction.Add,
+                            Action = LogEventAction.Login,
                             //we can't look up cluster from the caller, as they are already authenticated so they are using
                             //a machine name or ip and similar 
                             TenantId = callerIdentity.tenantId,
                             Uri = httpCallerInfo.Uri,
-                            ResourceType = LogResourceType.Tokens,
+                            ResourceType = LogResourceType.BEARER_TOKEN,
                             CallerId = callerIdentity.userId,
                             CallerName = callerIdentity.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -195,9 +195,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
-                    Action = LogEventAction.Add,
+                    Action = LogEventAction.Login,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.Tokens,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Unable to get token using an existing token. User is locked or deleted",
@@ -357,15 +357,15 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // Both the GET and POST callers are refused with 405 unless the server runs Windows
             // authentication and the request did not arrive with a bearer token. Renewing from a
             // bearer token goes through getUsingExistingToken instead.
-            if (_authenticationTools.GetAuthType() != AuthType.Winauth || currentIdentityInfo.authMode == "Bearer")
+            if (_authenticationTools.GetAuthType() != AuthType.WindowsAuthentication || currentIdentityInfo.authMode == "Bearer")
             {
                 await emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry
                     {
                         Source = LogEventSource.WebApi,
-                        Action = LogEventAction.Add,
+                        Action = LogEventAction.Login,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.Tokens,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Method not allowed. Wrong authentication mode.",
@@ -394,9 +394,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         new EmaAuditLogEntry
                         {
                             Source = LogEventSource.WebApi,
-                            Action = LogEventAction.Add,
+                            Action = LogEventAction.Login,
                             Uri = httpCallerInfo.Uri,
-                            ResourceType = LogResourceType.Tokens,
+                            ResourceType = LogResourceType.BEARER_TOKEN,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
                             CallerUserAgent = httpCallerInfo.CallerUserAgent,
                             Event = "Invalid Username or password.",
@@ -414,7 +414,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             
             // Guid.Empty is the not-found signal. The lookup is always done as Winauth, whatever
             // path led here.
-            var userId = claimsIdentityCreator.GetUserId(userNameWithDomain, AuthType.Winauth);
+            var userId = claimsIdentityCreator.GetUserId(userNameWithDomain, AuthType.WindowsAuthentication);
             // An unknown or unauthorized user stops here with 401 before any claims identity is
             // built.
             if (userId == Guid.Empty)
@@ -424,9 +424,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     new EmaAuditLogEntry
                     {
                         Source = LogEventSource.WebApi,
-                        Action = LogEventAction.Add,
+                        Action = LogEventAction.Login,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.Tokens,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "User does not exist or is not authorized",
@@ -454,10 +454,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     new EmaAuditLogEntry
                     {
                         Source = LogEventSource.WebApi,
-                        Action = LogEventAction.Add,
+                        Action = LogEventAction.Login,
                         TenantId = callerInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.Tokens,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -482,10 +482,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
-                    Action = LogEventAction.Add,
+                    Action = LogEventAction.Login,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.Tokens,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -546,10 +546,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         new EmaAuditLogEntry
                         {
                             Source = LogEventSource.WebApi,
-                            Action = LogEventAction.Delete,
+                            Action = LogEventAction.Logout,
                             TenantId = callerIdentity.tenantId,
                             Uri = httpCallerInfo.Uri,
-                            ResourceType = LogResourceType.Tokens,
+                            ResourceType = LogResourceType.BEARER_TOKEN,
                             CallerId = callerIdentity.userId,
                             CallerName = callerIdentity.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -569,10 +569,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     new EmaAuditLogEntry
                     {
                         Source = LogEventSource.WebApi,
-                        Action = LogEventAction.Delete,
+                        Action = LogEventAction.Logout,
                         TenantId = callerIdentity.tenantId,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.Tokens,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -647,12 +647,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         new EmaAuditLogEntry
                         {
                             Source = LogEventSource.WebApi,
-                            Action = LogEventAction.Add,
+                            Action = LogEventAction.Login,
                             //we can't look up cluster from the caller, as they are already authenticated so they are using
                             //a machine name or ip and similar 
                             TenantId = callerIdentity.tenantId,
                             Uri = httpCallerInfo.Uri,
-                            ResourceType = LogResourceType.Tokens,
+                            ResourceType = LogResourceType.BEARER_TOKEN,
                             CallerId = callerIdentity.userId,
                             CallerName = callerIdentity.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -670,12 +670,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     new EmaAuditLogEntry
                     {
                         Source = LogEventSource.WebApi,
-                        Action = LogEventAction.Add,
+                        Action = LogEventAction.Login,
                         //we can't look up cluster from the caller, as they are already authenticated so they are using
                         //a machine name or ip and similar 
                         TenantId = callerIdentity.tenantId,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.Tokens,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -103,11 +103,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // throws, the caller gets a 500 even though the pairing is already persisted.
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Audit_API,
-                    Action = LogEventAction.GenerateAjaxCookie,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.CreateAjaxCookie,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AjaxCookie,
+                    ResourceType = LogResourceType.AJAXCOOKIE,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -16,6 +16,7 @@ using MeshWebCore.WebApi.Filters;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models.Repositories;
+using static MeshServersCommon.MeshDatabase;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -166,13 +167,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 //Log the audit action:
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Audit_API,
-                    Action = LogEventAction.SendAlarmClock,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.SetAmtAlarmClock,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.SendAlarmClock.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.SetAmtAlarmClock.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -257,13 +258,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 //Log the audit action:
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Audit_API,
-                    Action = LogEventAction.DeleteAlarmClock,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.DeleteAmtAlarm,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.DeleteAlarmClock.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.DeleteAmtAlarm.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -144,7 +144,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             try
             {
 
-                AccessRights rights = userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, nodeid);
+                int rights = userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, nodeid);
 
                 // Starts from no rights and sets only the two flags that are checked against the
                 // caller's rights on this node.
@@ -282,13 +282,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
             HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             EmaAuditLogEntry auditLogEntry = new EmaAuditLogEntry()
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.EmaWebApi,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.AmtCredentialUpdate,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.GetAmtCredential,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.AmtCredentialUpdate.ToString(),
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtCredential,
+                ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.GetAmtCredential.ToString(),
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.ENDPOINT,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -182,13 +182,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Wi-Fi setups must be absent or empty when Wi-Fi is Disabled, and present when it is
             // Enabled. Other configuration types are not checked here.
-            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.Disabled &&
+            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.NoSetup &&
                 postedProfile.WiFiConnectionSettings.WiFiSetups != null && postedProfile.WiFiConnectionSettings.WiFiSetups.Count > 0)
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.WIFISETUP_NOT_ENABLED_BUT_WIFISETUPID_SELECTED_400).ToString());
             }
 
-            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.Enabled)
+            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.SetupEnabled)
             {
                 if (postedProfile.WiFiConnectionSettings.WiFiSetups == null || postedProfile.WiFiConnectionSettings.WiFiSetups.Count == 0)
                 {
@@ -284,12 +284,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // The audit entry is written only after a successful save.
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.AmtProfileCreate,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewAmtProfile,
                     TenantId = origUserInfo.tenantId,
                     Uri = httpInfo.Uri,
                     ResourceId = res.Result.ToString(),
-                    ResourceType = LogResourceType.AmtProfile,
+                    ResourceType = LogResourceType.AMTPROFILE,
                     ResourceName = postedProfile.Name,
                     CallerId = origUserInfo.userId,
                     CallerName = origUserInfo.userName,
@@ -384,13 +384,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
 
                 // The same Wi-Fi consistency rules as in Post apply, checked here after mapping.
-                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.Disabled &&
+                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.NoSetup &&
                     putProfile.WiFiConnectionSettings.WiFiSetups != null && putProfile.WiFiConnectionSettings.WiFiSetups.Count > 0)
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.WIFISETUP_NOT_ENABLED_BUT_WIFISETUPID_SELECTED_400).ToString());
                 }
 
-                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.Enabled)
+                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == ConfigItems.WiFiConnection.WiFiConnectionConfigurationType.SetupEnabled)
                 {
                     if (putProfile.WiFiConnectionSettings.WiFiSetups == null || putProfile.WiFiConnectionSettings.WiFiSetups.Count == 0)
                     {
@@ -462,12 +462,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 var httpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.AmtProfileModify,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditAmtProfile,
                     TenantId = origUserInfo.tenantId,
                     Uri = httpInfo.Uri,
                     ResourceId = amtProfileId.ToString(),
-                    ResourceType = LogResourceType.AmtProfile,
+                    ResourceType = LogResourceType.AMTPROFILE,
                     ResourceName = putProfile.Name,
                     CallerId = origUserInfo.userId,
                     CallerName = origUserInfo.userName,
@@ -533,7 +533,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 // DB_NO_CHANGES means nothing matched this id in the caller's tenant, which is
                 // reported as 404.
-                if (result.Result.Equals(DbReturn.DB_NO_CHANGES))
+                if (result.Result.Equals(DbReturn.Nothing))
                 {
                     return NotFound(); // 404
                 } else if (result.Message.Contains("The profile cannot be deleted because it is in use"))
@@ -552,12 +552,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             var callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.Api,
-                Action = LogEventAction.AmtProfileDelete,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.DeleteAmtProfile,
                 TenantId = origUserInfo.tenantId,
                 Uri = callerInfo.Uri,
                 ResourceId = amtProfileId.ToString(),
-                ResourceType = LogResourceType.AmtProfile,
+                ResourceType = LogResourceType.AMTPROFILE,
                 ResourceName = deletedProfile.Name,
                 CallerId = origUserInfo.userId,
                 CallerName = origUserInfo.userName,
@@ -890,11 +890,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     UserConsentRequired = dbObject.ManagementInterfacesSettings.UserConsentRequired,
                     WebUIServiceEnabledState = dbObject.ManagementInterfacesSettings.WebUIServiceEnabledState,
                     OneClickRecoveryEnabled =
-                        (dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.UefiOneClickRecoveryEnabled ||
-                        dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.UiDisplayEraseEnabled),
+                        (dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.OcrAndRpe ||
+                        dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.OcrOnly),
                     RemotePlatformEraseEnabled =
-                        (dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.UefiOneClickRecoveryEnabled ||
-                        dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.UefiRemotePlatformEraseEnabled),
+                        (dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.OcrAndRpe ||
+                        dbObject.ManagementInterfacesSettings.AdvancedBootOptions == AdvancedBootOptions.RpeOnly),
                 };
 
                 responseProfile.Wired802_1XSettings = new Wired802_1X
@@ -930,17 +930,17 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             if (managementInterfaceSettings.OneClickRecoveryEnabled && managementInterfaceSettings.RemotePlatformEraseEnabled)
             {
-                return AdvancedBootOptions.UefiOneClickRecoveryEnabled;
+                return AdvancedBootOptions.OcrAndRpe;
             }
             else if (managementInterfaceSettings.OneClickRecoveryEnabled)
             {
-                return AdvancedBootOptions.UiDisplayEraseEnabled;
+                return AdvancedBootOptions.OcrOnly;
             }
             else if(managementInterfaceSettings.RemotePlatformEraseEnabled)
             {
-                return AdvancedBootOptions.UefiRemotePlatformEraseEnabled;
+                return AdvancedBootOptions.RpeOnly;
             }
-            return AdvancedBootOptions.Disabled;
+            return AdvancedBootOptions.OcrAndRpeDisabled;
         }
 
         /// <summary>

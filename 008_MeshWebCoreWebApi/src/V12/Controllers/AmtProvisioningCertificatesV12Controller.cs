@@ -25,6 +25,7 @@ using static MeshServersCommon.MeshDatabase;
 using Models = MeshWebCore.WebApi.V12.Models;
 using Serialize = System.Runtime.Serialization;
 using System.Security.Principal;
+using System.Web.Http.Results;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -151,17 +152,17 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // error codes, and any other status falls through to 500.
             switch (deleteStatus)
             {
-                case DeleteStatusEnum.Success:
+                case DeleteStatusEnum.Deleted:
                     HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(this.Request);
                     emaAuditLogger.LogAudit(
                         new EmaAuditLogEntry
                         {
-                            Source = LogEventSource.EMA_AMT_CERTIFICATES,
-                            Action = LogEventAction.DELETE_AMT_CERTIFICATE,
+                            Source = LogEventSource.WebApi,
+                            Action = LogEventAction.DeleteAmtProvisioningCertificate,
                             TenantId = callerUserInfo.tenantId,
                             Uri = httpCallerInfo.Uri,
                             ResourceId = amtCertificateId.ToString(),
-                            ResourceType = LogResourceType.AMT_CERTIFICATE,
+                            ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                             ResourceName = amtCertificate.Name,
                             CallerId = callerUserInfo.userId,
                             CallerName = callerUserInfo.userName,
@@ -174,9 +175,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     );
                     // 204 with no body.
                     return StatusCode(HttpStatusCode.NoContent);
-                case DeleteStatusEnum.AmtCertInUse:
+                case DeleteStatusEnum.NotDeletedProvisioned:
                     return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMTCERTIFICATE_IN_USE_BY_PROFILE_409).ToString()));
-                case DeleteStatusEnum.AmtCertPartOfAnotherChain:
+                case DeleteStatusEnum.NotDeletedChainMember:
                     return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMTCERTIFICATE_PART_OF_ANOTHER_CHAIN_409).ToString()));
                 default:
                     break;
@@ -327,12 +328,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     await emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.EMA_AMT_CERTIFICATES,
-                        Action = LogEventAction.CREATE_AMT_CERTIFICATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewAmtProvisioningCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = amtCertificate.AmtCertificateId.ToString(),
-                        ResourceType = LogResourceType.AMT_CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = amtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -472,12 +473,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     await emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.EMA_AMT_CERTIFICATES,
-                        Action = LogEventAction.IMPORT_GENERAL_CERTIFICATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewGeneralCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = amtCertificate.AmtCertificateId.ToString(),
-                        ResourceType = LogResourceType.AMT_CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = amtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -577,12 +578,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     await emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.EMA_AMT_CERTIFICATES,
-                        Action = LogEventAction.IMPORT_GENERAL_CERTIFICATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewGeneralCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = importedAmtCertificate.AmtCertificateId.ToString(),
-                        ResourceType = LogResourceType.AMT_CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = importedAmtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,

@@ -170,7 +170,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             // Records in HBPAuto state belong to endpoint groups. The manual route reports them as
             // not found, so it never deletes one.
-            if (amtSetup.State == AmtProvisioningKeyState.HBPAuto)
+            if (amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for manual provisioning.");
                 return NotFound();
@@ -206,11 +206,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.ManualAmtProvisionDelete,
+                Action = LogEventAction.DeleteManualProvisioning_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = nodeName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -276,7 +276,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             // This is the inverse of the manual rule: only HBPAuto records count as auto records.
-            if (amtSetup.State != AmtProvisioningKeyState.HBPAuto)
+            if (amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for auto provisioning.");
                 return NotFound();
@@ -319,11 +319,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.AutoAmtProvisionDelete,
+                Action = LogEventAction.DeleteAutoProvisioning_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -538,7 +538,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // default MEBx state.
                 if (manualProvisioningRequest.SetsRandomMebxPassword)
                 {
-                    provisioningProfile.MebxPasswordState = MeshServersCommon.code.EmaUtils.MebxPasswordState.Strong;
+                    provisioningProfile.MebxPasswordState = MeshServersCommon.code.EmaUtils.MebxPasswordState.setRandomMebxPasswordPending;
                 }
 
                 // These are set before validation and storage so that CreateProfileString adds ACH
@@ -591,11 +591,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
             emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.ManualAmtProvisionPut,
+                Action = LogEventAction.Provision_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = computerName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -888,7 +888,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 }
                 // The endpoint policy must allow AMT transactions, the same rule as for
                 // provisioning.
-                if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.AmtTransaction))
+                if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage))
                 {
                     return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REQUEST_NOT_POSSIBLE_TCPRELAY_DISABLED_IN_POLICY_409).ToString()));
                 }
@@ -912,7 +912,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             string pid = "XXXX-XXXX"; // PID doesn't matter for unprovisioning.
             string pps = "0000-0000-0000-0000-0000-0000-0000-0000"; // PPS remains 0
-            Int16 state = (Int16)AmtProvisioningKeyState.UnprovisionedHostBasedKeyState;  //State remains 11 (HostBasedKeyStateUnprovisioned)
+            Int16 state = (Int16)AmtProvisioningKeyState.PendingDeactivate;  //State remains 11 (HostBasedKeyStateUnprovisioned)
 
             MeshWebCore.WebApi.Models.ProvisioningProfile<SecureString> provisioningProfile = null;
 
@@ -973,11 +973,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
             emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.ManualAmtUnprovision,
+                Action = LogEventAction.Unprovision_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = computerName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1040,7 +1040,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // The endpoint policy must allow AMT transactions. Otherwise the result is 409, before
             // the caller's rights are checked.
-            if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.AmtTransaction))
+            if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage))
             {
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REQUEST_NOT_POSSIBLE_TCPRELAY_DISABLED_IN_POLICY_409).ToString()));
             }
@@ -1309,7 +1309,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // UsesTLS false.
             if (profile?.CIRASettings != null)
             {
-                CIRASettings ciraSettings = profile.CIRASettings;
+                var ciraSettings = profile.CIRASettings;
                 amtSetup.Profile.UsesTLS = !ciraSettings.CIRATunnel;
                 amtSetup.Profile.UsesCIRA = ciraSettings.CIRATunnel ? true : false;
                 amtSetup.Profile.CiraIntranetSuffix = ciraSettings.EnvironmentDetectionDomainSuffix;
@@ -1320,11 +1320,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.AutoAmtProvisionSet,
+                Action = LogEventAction.AutoProvisioningForEndpointGroup_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = endpointGroup.EndpointGroupId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1540,11 +1540,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
-                    Action = LogEventAction.AmtEndpointAdoption,
+                    Action = LogEventAction.ProvisionedEndpointAdoption,
                     TenantId = callerInfo.tenantId,
                     Uri = caller.Uri,
                     ResourceId = nodeInfo.NodeIdHex,
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceType = LogResourceType.ENDPOINT,
                     ResourceName = nodeInfo.ComputerInfo?.Name ?? string.Empty,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -1608,7 +1608,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             if (isAuto)
             {
-                if (amtSetup.State != AmtProvisioningKeyState.HBPAuto)
+                if (amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for auto provisioning.");
                     return NotFound();
@@ -1616,7 +1616,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             else
             {
-                if (amtSetup.State == AmtProvisioningKeyState.HBPAuto)
+                if (amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for manual provisioning.");
                     return NotFound();
@@ -1672,7 +1672,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // settings replace the stored TLS, CIRA and suffix values in the response only.
                 if (profile != null && profile.CIRASettings != null)
                 {
-                    CIRASettings ciraSettings = profile.CIRASettings;
+                    var ciraSettings = profile.CIRASettings;
                     amtSetup.Profile.UsesTLS = !ciraSettings.CIRATunnel;
                     amtSetup.Profile.UsesCIRA = ciraSettings.CIRATunnel ? true : false;
                     amtSetup.Profile.CiraIntranetSuffix = ciraSettings.EnvironmentDetectionDomainSuffix;

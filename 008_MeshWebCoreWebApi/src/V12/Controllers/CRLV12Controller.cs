@@ -130,15 +130,15 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _crlRepository.RevokeCertificate(userInfo, serialNumber, reasonCode, restartEmaComponent);
                 
                 // AUDIT-LOG==========================
-                LogEventAction actionType = LogEventAction.ADD_CERT_ENTRY_IN_CRL_200;
+                LogEventAction actionType = LogEventAction.RevokeCertificate;
                 // This runs only after the revocation succeeded. If it throws, the catch below
                 // returns 500 even though the certificate is already revoked.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EmaWebCore,
+                    Source = LogEventSource.WebApi,
                     Action = actionType,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.SYSTEM,
+                    ResourceType = LogResourceType.CRL,
                     ResourceName = "AddCRLEntry",
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -186,15 +186,15 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _crlRepository.ResetCRL(userInfo, restartEmaComponent);
                 
                 // AUDIT-LOG==========================
-                LogEventAction actionType = LogEventAction.ADD_CRL_RESET_200;
+                LogEventAction actionType = LogEventAction.ResetCRL;
                 // This runs only after the reset succeeded. If it throws, the catch below returns
                 // 500 even though the list has already been reset.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.EmaWebCore,
+                    Source = LogEventSource.WebApi,
                     Action = actionType,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.SYSTEM,
+                    ResourceType = LogResourceType.CRL,
                     ResourceName = "AddCRLEntry",
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,

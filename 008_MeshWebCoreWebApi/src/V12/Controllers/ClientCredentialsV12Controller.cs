@@ -27,6 +27,8 @@ using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using static MeshServersCommon.code.Globals;
 using Microsoft.AspNet.Identity;
 using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
+using NewUser = MeshWebCore.WebApi.Models.NewUser;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -328,12 +330,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerStuff = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.AdminRestAPI,
-                    Action = LogEventAction.user_create,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewUser,
                     TenantId = tenantId,
                     Uri = callerStuff.Uri,
                     ResourceId = "",
-                    ResourceType = LogResourceType.client_credentials_account,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = _username,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -533,13 +535,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerStuff = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.AdminRestAPI,
-                    Action = LogEventAction.user_delete,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveUser,
                     TenantId = clientCreds.tenantId,
 
                     Uri = callerStuff.Uri,
                     ResourceId = "",
-                    ResourceType = LogResourceType.client_credentials_account,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = _username,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -755,12 +757,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerStuff = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.AdminRestAPI,
-                    Action = LogEventAction.user_update,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditUser,
                     TenantId = ccUpdated.tenantId,
                     Uri = callerStuff.Uri,
                     ResourceId = ccUpdated.userId.ToString(),
-                    ResourceType = LogResourceType.client_credentials_account,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = ccUpdated.name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

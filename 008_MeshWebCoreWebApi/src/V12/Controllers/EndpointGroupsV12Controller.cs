@@ -6,7 +6,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using TaldaVel;
+using MeshAgent = TaldaVel.MeshAgent;
 using MeshInterface;
 using MeshServersCommon.code.AccessRight.Manager;
 using static MeshServersCommon.code.Globals;
@@ -18,7 +18,6 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
-using NewEndpointGroup = MeshWebCore.WebApi.Models.NewEndpointGroup;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -139,7 +138,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 // 403 unless HasAnyAccess finds some access in maxRights for a non-site rights
                 // object.
-                if (!AccessRights.HasAnyAccess(new AccessRights(isSite: false), maxRights))
+                if (!AccessRights.HasAnyAccess(new AccessRights(policyEnabled: false), maxRights))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -186,7 +185,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // for an id that does not exist.
             var maxRights = _endpointGroupRights.GetRightByUserIdAndEndpointGroupId(callerUserInfo!.userId, 
                 endpointGroupIdBytes);
-            if (!AccessRights.HasAnyAccess(new AccessRights(isSite: false), maxRights))
+            if (!AccessRights.HasAnyAccess(new AccessRights(policyEnabled: false), maxRights))
             {
                 return StatusCode(HttpStatusCode.Forbidden);
             }
@@ -282,12 +281,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // the group stays created but the caller gets 500.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.REST,
-                    Action = LogEventAction.CreateEndpointGroup,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewMesh,
                     TenantId = callerUserInfo!.tenantId!.Value,
                     Uri = callerInfo.Uri,
                     ResourceId = createdEndpointGroup.PolicyIdHex,
-                    ResourceType = LogResourceType.EndpointGroup,
+                    ResourceType = LogResourceType.ENDPOINT_GROUP,
                     ResourceName = createdEndpointGroup.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -368,7 +367,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 }
 
                 var maxRights = _endpointGroupRights.GetRightByUserIdAndEndpointGroupId(callerUserInfo!.userId, endpointGroupIdBytes);
-                if (!AccessRights.HasAnyAccess(new AccessRights(isSite: false), maxRights))
+                if (!AccessRights.HasAnyAccess(new AccessRights(policyEnabled: false), maxRights))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -387,12 +386,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 var callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.REST,
-                    Action = LogEventAction.UpdateEndpointGroup,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.MeshUpdate,
                     TenantId = callerUserInfo.tenantId!.Value,
                     Uri = callerInfo.Uri,
                     ResourceId = endpointgroup.EndpointGroupId,
-                    ResourceType = LogResourceType.EndpointGroup,
+                    ResourceType = LogResourceType.ENDPOINT_GROUP,
                     ResourceName = existingEndpointGroup.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -452,7 +451,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             var maxRights = _endpointGroupRights.GetRightByUserIdAndEndpointGroupId(callerUserInfo!.userId, endpointGroupIdBytes);
-            if (!AccessRights.HasAnyAccess(new AccessRights(isSite: false), maxRights))
+            if (!AccessRights.HasAnyAccess(new AccessRights(policyEnabled: false), maxRights))
             {
                 return StatusCode(HttpStatusCode.Forbidden);
             }
@@ -467,12 +466,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     var callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.REST,
-                        Action = LogEventAction.DeleteEndpointGroup,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.MeshDelete,
                         TenantId = callerUserInfo.tenantId!.Value,
                         Uri = callerInfo.Uri,
                         ResourceId = endpointGroupId,
-                        ResourceType = LogResourceType.EndpointGroup,
+                        ResourceType = LogResourceType.ENDPOINT_GROUP,
                         ResourceName = endpointGroup.Name,
                         CallerId = callerUserInfo.userId,
                         CallerName = callerUserInfo.userName,

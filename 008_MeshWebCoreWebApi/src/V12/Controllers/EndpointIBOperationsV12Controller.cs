@@ -85,7 +85,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Get Caller Info 
             var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-            var reboot = MeshPowerCommands.reboot;
+            var reboot = MeshPowerCommands.PowerCycleOffSoftGraceful;
 
             // Power commands pass no message (null) and this fixed value as the last argument. The
             // alert action passes its Duration in this position instead.
@@ -116,13 +116,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // already handed on.
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId,  LogEventAction.EndpointIBOperationReboot, httpCallerInfo, callerInfo, execEndTime, true);
+                    await LogLocalEvent(endpoint.EndpointId,  LogEventAction.EndpointIBOperation_Reboot, httpCallerInfo, callerInfo, execEndTime, true);
                 }
                 // Refused endpoints are recorded with the same action, marked Forbidden instead of
                 // Accepted.
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationReboot, httpCallerInfo, callerInfo, execEndTime, false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Reboot, httpCallerInfo, callerInfo, execEndTime, false);
                 }
             }
             return Ok(endpointsList);
@@ -157,7 +157,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Get Caller Info 
             var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-            var sleep = MeshPowerCommands.sleep;
+            var sleep = MeshPowerCommands.SleepDeep;
 
             var defaultMessageTimeout = 10;
             var endpointsList = await this.operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo, sleep, 
@@ -174,11 +174,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationSleep, httpCallerInfo, callerInfo, execEndTime, true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Sleep, httpCallerInfo, callerInfo, execEndTime, true);
                 }
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationSleep, httpCallerInfo, callerInfo, execEndTime, false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Sleep, httpCallerInfo, callerInfo, execEndTime, false);
                 }
             }
             return Ok(endpointsList);
@@ -213,7 +213,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Get Caller Info 
             var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-            var hibernate = MeshPowerCommands.hibernate;
+            var hibernate = MeshPowerCommands.Hibernate;
 
             var defaultMessageTimeout = 10;
             var endpointsList = await this.operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo, hibernate, 
@@ -230,11 +230,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationHibernate, httpCallerInfo, callerInfo, execEndTime, true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Hibernate, httpCallerInfo, callerInfo, execEndTime, true);
                 }
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationHibernate, httpCallerInfo, callerInfo, execEndTime, false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Hibernate, httpCallerInfo, callerInfo, execEndTime, false);
                 }
             }
             return Ok(endpointsList);
@@ -269,7 +269,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Get Caller Info 
             var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-            var shutdown = MeshPowerCommands.shutdown;
+            var shutdown = MeshPowerCommands.PowerOffSoftGraceful;
 
             var defaultMessageTimeout = 10;
             var endpointsList = await this.operationsRepository.ProcessIBOEndpointRequest(Request, callerInfo, shutdown, 
@@ -286,11 +286,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationShutdown, httpCallerInfo, callerInfo, execEndTime, true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Shutdown, httpCallerInfo, callerInfo, execEndTime, true);
                 }
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationShutdown, httpCallerInfo, callerInfo, execEndTime, false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Shutdown, httpCallerInfo, callerInfo, execEndTime, false);
                 }
             }
             return Ok(endpointsList);
@@ -328,7 +328,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Get Caller Info 
             var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-            var alertMessage = MeshPowerCommands.alert;
+            var alertMessage = MeshPowerCommands.AlertMessage;
             List<EndpointIdDTO> endpointIdList = alertRequest.EndpointIds;
             // The empty check comes after the field checks, so an invalid Message or Duration is
             // reported ahead of an empty list.
@@ -354,11 +354,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 foreach (var endpoint in endpointsList.Accepted)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationAlert, httpCallerInfo, callerInfo, execEndTime, true);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Alert, httpCallerInfo, callerInfo, execEndTime, true);
                 }
                 foreach (var endpoint in endpointsList.Forbidden)
                 {
-                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperationAlert, httpCallerInfo, callerInfo, execEndTime, false);
+                    await LogLocalEvent(endpoint.EndpointId, LogEventAction.EndpointIBOperation_Alert, httpCallerInfo, callerInfo, execEndTime, false);
                 }
             }
             return Ok(endpointsList);
@@ -378,19 +378,19 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // "Unknown".
             switch(eventAction)
             {
-                case LogEventAction.EndpointIBOperationReboot:
+                case LogEventAction.EndpointIBOperation_Reboot:
                     operationType = "Reboot";
                     break;
-                case LogEventAction.EndpointIBOperationSleep:
+                case LogEventAction.EndpointIBOperation_Sleep:
                     operationType = "Sleep";
                     break;
-                case LogEventAction.EndpointIBOperationHibernate:
+                case LogEventAction.EndpointIBOperation_Hibernate:
                     operationType = "Hibernate";
                     break;
-                case LogEventAction.EndpointIBOperationShutdown:
+                case LogEventAction.EndpointIBOperation_Shutdown:
                     operationType = "Shutdown";
                     break;
-                case LogEventAction.EndpointIBOperationAlert:
+                case LogEventAction.EndpointIBOperation_Alert:
                     operationType = "Alert";
                     break;
                 default:
@@ -402,12 +402,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // record.
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.ServerWebApi,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = "InBand " + operationType,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

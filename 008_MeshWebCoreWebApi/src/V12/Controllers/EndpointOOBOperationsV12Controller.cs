@@ -43,58 +43,48 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <summary>
         /// Audit action lookup keyed by the command name, a space, and a bool, all built by string
         /// interpolation, so the bool part reads "True" or "False" (for example
-        /// "MeshPowerCommand_Hibernate True"). GetEventActionData builds its lookup key the same
+        /// "Hibernate True"). GetEventActionData builds its lookup key the same
         /// way, so keys here must keep that exact format. The default string comparer is ordinal
         /// and case-sensitive. The collection initializer calls Add, so adding a duplicate key
         /// throws ArgumentException when the controller is constructed, and every route on this
-        /// controller then fails. Boot, ForceAmtBoot, Reset_Down, BootToIdle, Reset, Sleep and
-        /// QueryPowerState have only a "True" entry. A key with no entry falls back to
-        /// LogEventAction.OutOfBandOperation in GetEventActionData. Because this is an instance
+        /// controller then fails. The three boot commands have only a "True" entry. A key with no entry falls back to
+        /// LogEventAction.PowerAction in GetEventActionData. Because this is an instance
         /// property initializer, the dictionary is rebuilt for every controller instance. The
         /// getter hands out the mutable dictionary itself.
         /// </summary>
         public Dictionary<string, LogEventAction> EventActionsDictionary { get; } = new()
         {
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Soft_Gracefully} {true}", LogEventAction.MultipleOOBOperationPowerOffSoftGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Soft_Gracefully} {false}", LogEventAction.SingleOOBOperationPowerOffSoftGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft_Gracefully} {true}", LogEventAction.MultipleOOBOperationPowerCycleOffSoftGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft_Gracefully} {false}", LogEventAction.SingleOOBOperationPowerCycleOffSoftGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_Sleep_Deep} {true}", LogEventAction.MultipleOOBOperationSleepDeep },
-            { $"{MeshPowerCommands.MeshPowerCommand_Sleep_Deep} {false}", LogEventAction.SingleOOBOperationSleepDeep },
-            { $"{MeshPowerCommands.MeshPowerCommand_Hibernate} {true}", LogEventAction.MultipleOOBOperationHibernate },
-            { $"{MeshPowerCommands.MeshPowerCommand_Hibernate} {false}", LogEventAction.SingleOOBOperationHibernate },
-            { $"{MeshPowerCommands.MeshPowerOn_PowerUp} {true}", LogEventAction.MultipleOOBOperationPowerUp },
-            { $"{MeshPowerCommands.MeshPowerOn_PowerUp} {false}", LogEventAction.SingleOOBOperationPowerUp },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard} {true}", LogEventAction.MultipleOOBOperationPowerCycleOffHard },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard} {false}", LogEventAction.SingleOOBOperationPowerCycleOffHard },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Hard} {true}", LogEventAction.MultipleOOBOperationPowerOffHard },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Hard} {false}", LogEventAction.SingleOOBOperationPowerOffHard },
-            { $"{MeshPowerCommands.MeshPowerCommand_Sleep_Light} {true}", LogEventAction.MultipleOOBOperationSleepLight },
-            { $"{MeshPowerCommands.MeshPowerCommand_Sleep_Light} {false}", LogEventAction.SingleOOBOperationSleepLight },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft} {true}", LogEventAction.MultipleOOBOperationPowerCycleOffSoft },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft} {false}", LogEventAction.SingleOOBOperationPowerCycleOffSoft },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Soft} {true}", LogEventAction.MultipleOOBOperationPowerOffSoft },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Soft} {false}", LogEventAction.SingleOOBOperationPowerOffSoft },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset} {true}", LogEventAction.MultipleOOBOperationMasterBusReset },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset} {false}", LogEventAction.SingleOOBOperationMasterBusReset },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Hard_Gracefully} {true}", LogEventAction.MultipleOOBOperationPowerOffHardGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_Hard_Gracefully} {false}", LogEventAction.SingleOOBOperationPowerOffHardGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Up_Short} {true}", LogEventAction.MultipleOOBOperationMasterBusResetGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Up_Short} {false}", LogEventAction.SingleOOBOperationMasterBusResetGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard_Gracefully} {true}", LogEventAction.MultipleOOBOperationPowerCycleOffHardGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard_Gracefully} {false}", LogEventAction.SingleOOBOperationPowerCycleOffHardGraceful },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_BootToUsbrIso} {true}", LogEventAction.OOBOperationPowerCycleBootToUsbrIso },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_BootToUsbrImg} {true}", LogEventAction.OOBOperationPowerCycleBootToUsbrImg },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_BootToBios} {true}", LogEventAction.OOBOperationPowerCycleBootToBios },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerCycle_ForceAmtBoot} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_PowerOff_ForceAmtBoot} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Down} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Down_Gracefully} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Up_Short_Gracefully} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerOn_BootToIdle} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_Reset} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_Sleep} {true}", LogEventAction.OutOfBandOperation },
-            { $"{MeshPowerCommands.MeshPowerCommand_QueryPowerState} {true}", LogEventAction.OutOfBandOperation },
+            { $"{MeshPowerCommands.PowerOffSoftGraceful} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffSoftGraceful },
+            { $"{MeshPowerCommands.PowerOffSoftGraceful} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOffSoftGraceful },
+            { $"{MeshPowerCommands.PowerCycleOffSoftGraceful} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffSoftGraceful },
+            { $"{MeshPowerCommands.PowerCycleOffSoftGraceful} {false}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffSoftGraceful },
+            { $"{MeshPowerCommands.SleepDeep} {true}", LogEventAction.EndpointOOBOperation_Multiple_SleepDeep },
+            { $"{MeshPowerCommands.SleepDeep} {false}", LogEventAction.EndpointOOBOperations_Single_SleepDeep },
+            { $"{MeshPowerCommands.Hibernate} {true}", LogEventAction.EndpointOOBOperation_Multiple_Hibernate },
+            { $"{MeshPowerCommands.Hibernate} {false}", LogEventAction.EndpointOOBOperations_Single_Hibernate },
+            { $"{MeshPowerCommands.PowerOn} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerOn },
+            { $"{MeshPowerCommands.PowerOn} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOn },
+            { $"{MeshPowerCommands.PowerCycleOffHard} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffHard },
+            { $"{MeshPowerCommands.PowerCycleOffHard} {false}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffHard },
+            { $"{MeshPowerCommands.PowerOffHard} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffHard },
+            { $"{MeshPowerCommands.PowerOffHard} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOffHard },
+            { $"{MeshPowerCommands.SleepLight} {true}", LogEventAction.EndpointOOBOperation_Multiple_SleepLight },
+            { $"{MeshPowerCommands.SleepLight} {false}", LogEventAction.EndpointOOBOperations_Single_SleepLight },
+            { $"{MeshPowerCommands.PowerCycleOffSoft} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffSoft },
+            { $"{MeshPowerCommands.PowerCycleOffSoft} {false}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffSoft },
+            { $"{MeshPowerCommands.PowerOffSoft} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffSoft },
+            { $"{MeshPowerCommands.PowerOffSoft} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOffSoft },
+            { $"{MeshPowerCommands.MasterBusReset} {true}", LogEventAction.EndpointOOBOperation_Multiple_MasterBusReset },
+            { $"{MeshPowerCommands.MasterBusReset} {false}", LogEventAction.EndpointOOBOperations_Single_MasterBusReset },
+            { $"{MeshPowerCommands.PowerOffHardGraceful} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffHardGraceful },
+            { $"{MeshPowerCommands.PowerOffHardGraceful} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOffHardGraceful },
+            { $"{MeshPowerCommands.MasterBusResetGraceful} {true}", LogEventAction.EndpointOOBOperation_Multiple_MasterBusResetGraceful },
+            { $"{MeshPowerCommands.MasterBusResetGraceful} {false}", LogEventAction.EndpointOOBOperations_Single_MasterBusResetGraceful },
+            { $"{MeshPowerCommands.PowerCycleOffHardGraceful} {true}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffHardGraceful },
+            { $"{MeshPowerCommands.PowerCycleOffHardGraceful} {false}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffHardGraceful },
+            { $"{MeshPowerCommands.PowerCycleToIderIsoSol} {true}", LogEventAction.EndpointOOBOperations_Single_PowerCycleToIderIsoSol },
+            { $"{MeshPowerCommands.PowerCycleToIderImgSol} {true}", LogEventAction.EndpointOobOperationsSinglePowerCycleToIderImgSol },
+            { $"{MeshPowerCommands.PowerCycleToBios} {true}", LogEventAction.EndpointOobOperationsPowerCycleToBios },
         };
 
         /// <summary>
@@ -145,7 +135,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             // Every batch action funnels into ExecuteMultipleOOBOperation with power-operation
             // rights only. The route determines only the command that is passed.
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerOn_PowerUp, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOn, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // Sleep Light
@@ -171,7 +161,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultipleSleepLight(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_Sleep_Light, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.SleepLight, endpoints, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -198,7 +188,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultipleSleepDeep(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_Sleep_Deep, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.SleepDeep, endpoints, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -225,7 +215,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffSoft(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoft, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // PowerOff Hard
@@ -251,7 +241,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffHard(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Hard, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffHard, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // Hibernate
@@ -277,7 +267,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultipleHibernate(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_Hibernate, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.Hibernate, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // PowerOff Soft
@@ -303,7 +293,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffSoft(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Soft, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffSoft, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // PowerCycle OffHard
@@ -329,7 +319,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffHard(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHard, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // MasterBusReset
@@ -355,7 +345,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultipleMasterBusReset(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_MasterBusReset, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusReset, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // PowerOff SoftGraceful
@@ -381,7 +371,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffSoftGraceful(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Soft_Gracefully, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -408,7 +398,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerOffHardGraceful(List<EndpointIdDTO> endpoints)
         {
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Hard_Gracefully, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // MasterBusReset Graceful
@@ -437,7 +427,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // The Graceful route sends MeshPowerCommand_MasterBusReset_Reset_Up_Short. In
             // EventActionsDictionary that command maps to the MasterBusResetGraceful audit
             // actions.
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Up_Short, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusResetGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // PowerCycle Off Soft Graceful
@@ -465,7 +455,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             // Sends MeshPowerCommand_PowerCycle_Off_Soft_Gracefully, so audit entries use the
             // PowerCycleOffSoftGraceful actions.
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft_Gracefully, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         // PowerCycle Off Hard Graceful
@@ -493,7 +483,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             // Sends MeshPowerCommand_PowerCycle_Off_Hard_Gracefully, so audit entries use the
             // PowerCycleOffHardGraceful actions.
-            return await ExecuteMultipleOOBOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard_Gracefully, endpoints, _accessRightsOnlyPowerOperation);
+            return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -516,7 +506,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             // Every single action funnels into ExecuteSingleOobOperation. Apart from the boot
             // routes below, all of them ask for power-operation rights only.
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerOn_PowerUp, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOn, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -538,7 +528,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SingleSleepLight(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_Sleep_Light, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.SleepLight, endpointId, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -561,7 +551,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SingleSleepDeep(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_Sleep_Deep, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.SleepDeep, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -583,7 +573,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffSoft(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffSoft, endpointId, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -606,7 +596,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffHard(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Hard, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffHard, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -628,7 +618,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SingleHibernate(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_Hibernate, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.Hibernate, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -650,7 +640,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffSoft(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Soft, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffSoft, endpointId, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -673,7 +663,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffHard(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffHard, endpointId, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -696,7 +686,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SingleMasterBusReset(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_MasterBusReset, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusReset, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -718,7 +708,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffSoftGraceful(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Soft_Gracefully, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffSoftGraceful, endpointId, _accessRightsOnlyPowerOperation);
         }
 
 
@@ -741,7 +731,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerOffHardGraceful(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerOff_Hard_Gracefully, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffHardGraceful, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -765,7 +755,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             // Same command as the batch Graceful route:
             // MeshPowerCommand_MasterBusReset_Reset_Up_Short.
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_MasterBusReset_Reset_Up_Short, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusResetGraceful, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -787,7 +777,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffSoftGraceful(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Soft_Gracefully, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -809,7 +799,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> SinglePowerCycleOffHardGraceful(EndpointIdDTO endpointId)
         {
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_Off_Hard_Gracefully, endpointId, _accessRightsOnlyPowerOperation);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpointId, _accessRightsOnlyPowerOperation);
         }
 
         /// <summary>
@@ -834,7 +824,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // Boot to remote media checks USBR access, not power-operation access. This command
             // has a dictionary entry only under "True", which is the key shape this single path
             // looks up.
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_BootToUsbrIso, endpointId, _accessRightsOnlyUsbr);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToIderIsoSol, endpointId, _accessRightsOnlyUsbr);
         }
 
 
@@ -858,7 +848,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrImg(EndpointIdDTO endpointId)
         {
             // Same USBR-only rights as the ISO variant.
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_BootToUsbrImg, endpointId, _accessRightsOnlyUsbr);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToIderImgSol, endpointId, _accessRightsOnlyUsbr);
         }
 
         /// <summary>
@@ -881,7 +871,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             // Boot to BIOS checks terminal access rather than power-operation access. Only a
             // single-endpoint route exists for it.
-            return await ExecuteSingleOobOperation(MeshPowerCommands.MeshPowerCommand_PowerCycle_BootToBios, endpointId, _accessRightsOnlyTerminal);
+            return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToBios, endpointId, _accessRightsOnlyTerminal);
         }
 
         /// <summary>
@@ -1096,8 +1086,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
             string actionLabel = Enum.GetName(typeof(MeshPowerCommands), powerCommand);
             // Fallback used whenever the key is absent. For example, the boot commands have no
             // "False" key, so a batch lookup for them gets this value.
-            LogEventAction eventAction = LogEventAction.OutOfBandOperation;
-            // Example: a single Hibernate request looks up "MeshPowerCommand_Hibernate True", and
+            LogEventAction eventAction = LogEventAction.PowerAction;
+            // Example: a single Hibernate request looks up "Hibernate True", and
             // a batch request looks up "MeshPowerCommand_Hibernate False". Both the dictionary and
             // this lookup interpolate the enum (giving its member name) and the bool (giving
             // "True"/"False"), so they stay in step only while both use the same "{command}
@@ -1125,13 +1115,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // agent come from httpCallerInfo.
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.API,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
 
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = $"{opType} OutOfBand {actionLabel}",
 
                 CallerId = callerInfo.userId,

@@ -98,7 +98,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             try
             {
-                List<AccessRights> userAccessRights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdByte);
+                int userAccessRights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdByte);
                 // With no flags set, the required rights match any rights entry the caller holds
                 // for this node. Read access therefore only needs some grant on the endpoint.
                 AccessRights requiredRights = new AccessRights(false);
@@ -300,7 +300,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             CallerUserInfo callerInfo = this.callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
             try
             {
-                List<AccessRights> userAccessRights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdBytes);
+                int userAccessRights = this.userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointIdBytes);
                 // Deletion needs endpoint management access. Plain read rights on the node are not
                 // enough.
                 AccessRights requiredRights = new AccessRights(false) { HasEndpointManagementAccess = true };
@@ -348,11 +348,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.DELETE,
+                Action = LogEventAction.NodeDelete,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.AmtEndpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = endpointName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

@@ -3,7 +3,6 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
-using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshServersCommon.code.FileManagement;
 using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
@@ -21,7 +20,10 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshWebCore.WebApi.Models;
+using ResumableResult = MeshWebCore.WebApi.Models.ResumableResult;
+using SingleRequestResult = MeshWebCore.WebApi.Models.SingleRequestResult;
+using FileUploadsSettings = MeshWebCore.WebApi.Models.FileUploadsSettings;
+using UsbrImageMetadata = MeshWebCore.WebApi.Models.UsbrImageMetadata;
 
 
 namespace MeshWebCore.WebApi.V12.Controllers
@@ -289,8 +291,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await _emaAuditLogger.LogAuditAsync(
                 new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.EMA_FileMgr,
-                    Action = LogEventAction.FILE_UPLOAD,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.FileUploadRegister,
                     TenantId = callerInfo.tenantId,
                     Uri = callerInformation.Uri,
                     ResourceId = usbrImageId,
@@ -628,8 +630,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA_FileMgr,
-                        Action = LogEventAction.FILE_UPLOAD,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.FileUploadRegister,
                         TenantId = callerInfo.tenantId,
                         Uri = callerInformation.Uri,
                         ResourceId = usbrImageId,
@@ -690,8 +692,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA_FileMgr,
-                        Action = LogEventAction.RESUMABLE_UPLOAD_STARTED,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.ResumableUploadCreate,
                         TenantId = callerInfo.tenantId,
                         Uri = callerInformation.Uri,
                         ResourceId = resumableResult.ResumableId.ToString(),
@@ -941,8 +943,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _emaAuditLogger.LogAuditAsync(
                     new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA_FileMgr,
-                        Action = LogEventAction.FILE_UPLOAD,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.FileUploadRegister,
                         TenantId = callerInfo.tenantId,
                         Uri = callerInformation.Uri,
                         ResourceId = usbrImageId,
@@ -991,8 +993,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await _emaAuditLogger.LogAuditAsync(
                 new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.EMA_FileMgr,
-                    Action = LogEventAction.RESUMABLE_UPLOAD_CHUNK_PROCESSED,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResumableUploadAppend,
                     TenantId = callerInfo.tenantId,
                     Uri = callerInformation2.Uri,
                     ResourceId = resumableResult.ResumableId.ToString(),
@@ -1226,8 +1228,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
             await _emaAuditLogger.LogAuditAsync(
                 new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.EMA_FileMgr,
-                    Action = LogEventAction.RESUMABLE_UPLOAD_CANCELLED,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResumableUploadDelete,
                     TenantId = callerInfo.tenantId,
                     Uri = callerInformation.Uri,
                     ResourceId = resumableId,

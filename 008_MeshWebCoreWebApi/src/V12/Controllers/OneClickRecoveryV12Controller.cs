@@ -208,13 +208,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
 
                 {
-                    Source = LogEventSource.WebPortal,
+                    Source = LogEventSource.WebApi,
                     Action = LogEventAction.StartOcrBoot,
                     TenantId = callerInfo.tenantId,
                     Uri = callerInfo1.Uri,
                     ResourceId = endpointId,
                     ResourceName = LogEventAction.StartOcrBoot.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = callerInfo1.CallerIPAddress,
@@ -265,13 +265,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
 
                 {
-                    Source = LogEventSource.WebPortal,
-                    Action = LogEventAction.ClearOcrBootSettings,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = callerInfo1.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.ClearOcrBootSettings.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = callerInfo1.CallerIPAddress,

@@ -17,7 +17,6 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
-using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -130,13 +129,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // was already sent.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebInterface,
-                    Action = LogEventAction.PlatformEraseSecureBootConfigClearSend,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.PlatformEraseSecureBootConfigClearSend.ToString(),
-                    ResourceType = LogResourceType.AMT,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.REMOTE_ERASE,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -215,13 +214,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // already-started erase into a 500 response.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebInterface,
-                    Action = LogEventAction.PlatformEraseStartSend,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartPlatformErase,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.PlatformEraseStartSend.ToString(),
-                    ResourceType = LogResourceType.AMT,
+                    ResourceName = LogEventAction.StartPlatformErase.ToString(),
+                    ResourceType = LogResourceType.REMOTE_ERASE,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -273,13 +272,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // too. Clear and start audit only successes.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebInterface,
-                    Action = LogEventAction.CsmeConfigRemovalRequested,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UnConfigureCsme,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.CsmeConfigRemovalRequested.ToString(),
-                    ResourceType = LogResourceType.AMT,
+                    ResourceName = LogEventAction.UnConfigureCsme.ToString(),
+                    ResourceType = LogResourceType.REMOTE_ERASE,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

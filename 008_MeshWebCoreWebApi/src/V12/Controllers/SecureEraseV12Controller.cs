@@ -163,14 +163,14 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // successful ones.
                 var auditLogEntry = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.ApiCall,
-                    Action = LogEventAction.POST_Endpoint_SecureErase_Start,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartSecureErase,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
 
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.POST_Endpoint_SecureErase_Start.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.StartSecureErase.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
 
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -240,14 +240,14 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 var auditLogEntry = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.ApiCall,
-                    Action = LogEventAction.POST_Endpoint_SecureErase_Clear,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
 
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.POST_Endpoint_SecureErase_Clear.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
 
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

@@ -298,12 +298,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // sent, untrimmed, while the file name below is trimmed.
             var auditLogEntry = new EmaAuditLogEntry
             {
-                Source = LogEventSource.ApiCall,
-                Action = LogEventAction.POST_ServerCertificate_GetPFX,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.GetServerSettingsCertificate,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
 
-                ResourceType = LogResourceType.ServerCertificate,
+                ResourceType = LogResourceType.SERVER_SETTINGS_CERTIFICATE,
                 ResourceName = certificateName,
 
                 CallerId = callerInfo.userId,

@@ -150,12 +150,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // tenant, while the created tenant is identified by ResourceId and ResourceName.
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.Portal_WebAPI,
-                Action = LogEventAction.AddTenant,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.NewTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = callerInfoLog.Uri,
                 ResourceId = tenantResponseObject.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = tenantResponseObject.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -243,12 +243,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // The entry uses the values returned by the update, so it records the name as stored.
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.Portal_WebAPI,
+                Source = LogEventSource.WebApi,
                 Action = LogEventAction.EditTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = callerInfoLog.Uri,
                 ResourceId = exi.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = exi.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -446,12 +446,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
             var callerInfoLog = _emaAuditLogger.GetHttpCallerInfo(this.Request);
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.Portal_WebAPI,
-                Action = LogEventAction.DeleteTenant,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.RemoveTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = callerInfoLog.Uri,
                 ResourceId = urTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = urTenant.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -476,7 +476,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // This scans in-progress sessions of every tenant and resolves each one through its
             // endpoint group. Sessions whose endpoint has no group id, or whose group is not
             // found, are skipped. With no active sessions, nothing is sent.
-            var sessions = await _usbrSessionRepository.GetUsbrSessionByState(UsbrSessionState.InProgress); // get a list of sessions that are active
+            var sessions = await _usbrSessionRepository.GetUsbrSessionByState(UsbrSessionState.Connected); // get a list of sessions that are active
             foreach (var session in sessions)
             {
                 var endpointGroupId = await _endpointData.GetEndpointGroupIdUsingEndpointIdAsync(session.EndpointId);

@@ -281,12 +281,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // name as stored after the update.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Web_API,
-                    Action = LogEventAction.Usbr_Image_Updated,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrImageUpdated,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = updatedUsbrImage.UsbrImageId.ToString(),
-                    ResourceType = LogResourceType.UsbrImage,
+                    ResourceType = LogResourceType.USBR_IMAGE,
                     ResourceName = updatedUsbrImage.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -375,12 +375,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // is gone by now.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Web_API,
-                    Action = LogEventAction.Usbr_Image_Deleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrImageDeleted,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = usbrImage.UsbrImageId.ToString(),
-                    ResourceType = LogResourceType.UsbrImage,
+                    ResourceType = LogResourceType.USBR_IMAGE,
                     ResourceName = usbrImage.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

@@ -57,7 +57,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// All four actions require this same combination of rights: write access with USBR access
         /// set.
         /// </summary>
-        private readonly AccessRights _accessRightsWithUsbrAccess = new AccessRights(isReadOnly: false) { HasUsbrAccess = true };
+        private readonly AccessRights _accessRightsWithUsbrAccess = new AccessRights(policyEnabled: false) { HasUsbrAccess = true };
 
         private const string ManageabilityServer = "ManageabilityServer";
         private const string MaxUsbrSlotCountPerTenant = "MaxUsbrSlotCountPerTenant";
@@ -260,7 +260,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     usbrSession = await _usbrSessionRepository.GetUsbrSessionById(usbrSessionId);
 
                     // if session status is not new anymore, break from loop and use session entry
-                    if (usbrSession != null && usbrSession.SessionState != UsbrSessionState.New)
+                    if (usbrSession != null && usbrSession.SessionState != UsbrSessionState.Initialized)
                     {
                         break;
                     }
@@ -281,13 +281,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.StartUsbrSession,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrSessionStarted,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = usbrStartSessionRequestModel.EndpointId,
-                    ResourceType = LogResourceType.Device,
-                    ResourceName = LogEventAction.StartUsbrSession + ":" + usbrSession.UsbrSessionId.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
+                    ResourceName = LogEventAction.UsbrSessionStarted + ":" + usbrSession.UsbrSessionId.ToString(),
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -349,8 +349,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // A stop signal goes out only while the session is New or Ongoing. A session that
                 // has already ended skips straight to the response and is still audited as
                 // stopped.
-                if (usbrSession.SessionState == UsbrSessionState.Ongoing ||
-                    usbrSession.SessionState == UsbrSessionState.New)
+                if (usbrSession.SessionState == UsbrSessionState.Connected ||
+                    usbrSession.SessionState == UsbrSessionState.Initialized)
                 {
                     // The stop data carries the session's own UserId, the user who started it, not
                     // the caller's.
@@ -373,10 +373,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         usbrSession = await _usbrSessionRepository.GetUsbrSessionById(usbrSessionGuid);
                         switch (usbrSession.SessionState)
                         {
-                            case UsbrSessionState.TimedOut:
-                            case UsbrSessionState.Completed:
-                            case UsbrSessionState.Failed:
-                            case UsbrSessionState.Stopped:
+                            case UsbrSessionState.DisconnectedDueToIdleTimeout:
+                            case UsbrSessionState.DisconnectedByUser:
+                            case UsbrSessionState.DisconnectedDueToError:
+                            case UsbrSessionState.ConnectionDroppedMaxSessions:
                                 isExpectedUpdateReceived = true;
                                 break;
                         }
@@ -390,13 +390,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.StopUsbrSession,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UsbrSessionStopped,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = _emaUtils.ByteArrayToHex(usbrSession.EndpointId),
-                    ResourceType = LogResourceType.Device,
-                    ResourceName = LogEventAction.StopUsbrSession + ":" + usbrSession.UsbrSessionId.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
+                    ResourceName = LogEventAction.UsbrSessionStopped + ":" + usbrSession.UsbrSessionId.ToString(),
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -558,7 +558,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // An Ongoing session is measured up to now. Any other state is measured up to
                 // LastUpdate. For example, a start at 10:00:00 and a last update at 10:02:30 give
                 // 150 seconds.
-                TimeSpan sessionDuration = usbrSession.SessionState == UsbrSessionState.Ongoing ?
+                TimeSpan sessionDuration = usbrSession.SessionState == UsbrSessionState.Connected ?
                                            DateTime.UtcNow - usbrSession.StartTime.Value :
                                            usbrSession.LastUpdate - usbrSession.StartTime.Value;
 
@@ -623,7 +623,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             List<UsbrSession> usbrSessions = await _usbrSessionRepository.GetUsbrSessionByEndpointId(endpointId);
             // "Active" means New or Ongoing, the same states that IsUsbrSlotAvailable counts.
-            return usbrSessions.Any(usbrSession => usbrSession.SessionState == UsbrSessionState.Ongoing || usbrSession.SessionState == UsbrSessionState.New);
+            return usbrSessions.Any(usbrSession => usbrSession.SessionState == UsbrSessionState.Connected || usbrSession.SessionState == UsbrSessionState.Initialized);
         }
 
         private async Task<bool> IsUsbrSlotAvailable(Guid tenantId)
@@ -635,7 +635,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             int ongoingUsbrSessions = 0;
             foreach (UsbrSession usbrSession in allTenantUsbrSessions)
             {
-                if (usbrSession.SessionState == UsbrSessionState.New || usbrSession.SessionState == UsbrSessionState.Ongoing)
+                if (usbrSession.SessionState == UsbrSessionState.Initialized || usbrSession.SessionState == UsbrSessionState.Connected)
                 {
                     ongoingUsbrSessions++;
                 }

@@ -124,7 +124,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 // Audited before the result is mapped. Only Success, UserWithoutAccess and
                 // InvalidUserConsentCode produce an audit entry.
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.StartOptInFlow);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentStarted);
 
                 return CheckOptInResult(amtOptInState);
 
@@ -167,7 +167,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 var amtOptInState = await _userConsentRepository.SendCodeOptInAsync(userInfo, endpointId, consentCode)
                     .ConfigureAwait(false);
 
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.SendOptInCode);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentSendCode);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -200,7 +200,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 var amtOptInState = await _userConsentRepository.CancelOptInAsync(userInfo, endpointId).ConfigureAwait(false);
 
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.CancelOptInFlow);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentCancel);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -248,7 +248,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 var amtOptInState = await _userConsentRepository.SetOptInSpriteDisplayAsync(userInfo, endpointId, targetDisplay.TargetDisplay).ConfigureAwait(false);
 
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.SetDisplayOptInSprite);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentChangeSpriteDisplay);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -344,13 +344,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.UserConsent,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = userInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
                 ResourceName = eventAction.ToString(),
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 CallerId = userInfo.userId,
                 CallerName = userInfo.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,

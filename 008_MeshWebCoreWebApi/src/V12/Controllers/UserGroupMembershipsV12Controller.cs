@@ -248,12 +248,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.Api,
-                        Action = LogEventAction.AddUserGroupMember,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.UsersInGroupAdded,
                         TenantId = caller.tenantId,
                         Uri = callerInfo.Uri,
                         ResourceId = userGroupId,
-                        ResourceType = LogResourceType.UserGroup,
+                        ResourceType = LogResourceType.USER_GROUP,
                         ResourceName = groupName,
                         CallerId = caller.userId,
                         CallerName = caller.userName,
@@ -376,12 +376,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.Api,
-                        Action = LogEventAction.RemoveUserGroupMember,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.UsersInGroupRemoved,
                         TenantId = caller.tenantId,
                         Uri = callerInfo.Uri,
                         ResourceId = userGroupId,
-                        ResourceType = LogResourceType.UserGroup,
+                        ResourceType = LogResourceType.USER_GROUP,
                         ResourceName = groupName,
                         CallerId = caller.userId,
                         CallerName = caller.userName,

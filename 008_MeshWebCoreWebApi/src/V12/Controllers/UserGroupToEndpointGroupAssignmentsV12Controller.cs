@@ -20,7 +20,8 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using MeshWebCore.WebApi.Models;
+using UserGroupIdentifier = MeshWebCore.WebApi.Models.UserGroupIdentifier;
+using UserGroupIdentifierDTO = MeshWebCore.WebApi.Models.UserGroupIdentifierDTO;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -115,7 +116,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // boxed enum checks its type as well as its value, so a DbReturn never matches an
                 // HttpStatusCode with the same number. Anything unmatched falls through to 400
                 // with the repository message.
-                if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.ERROR))
+                if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.Error))
                 {
                     return InternalServerError();
                 }
@@ -201,8 +202,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // 250 ms.
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WEB_API,
-                    Action = LogEventAction.AddUserGroupSuccess,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UserGroupAssignedToEndpointGroup,
                     TenantId = userInfo.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = UGIdentifier.UserGroupId.ToString(),
@@ -238,7 +239,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     return new ExtendedHttpActionResult(Request, HttpStatusCode.Forbidden, retOperationResult.Message);
                 }
-                else if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.ERROR))
+                else if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.Error))
                 {
                     return InternalServerError();
                 }
@@ -294,8 +295,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerInfo = emaAuditLogger.GetHttpCallerInfo(this.Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WEB_API,
-                    Action = LogEventAction.RemoveUserGroupSuccess,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UserGroupDisassociatedFromEndpointGroup,
                     TenantId = userInfo.tenantId,
                     Uri = callerInfo.Uri,
                     ResourceId = UGIdentifier.UserGroupId.ToString(),
@@ -313,8 +314,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             else
             {
-                // Unlike Assign, this action maps DbReturn.NOT_FOUND to 404.
-                if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.NOT_FOUND))
+                // Unlike Assign, this action maps DbReturn.Nothing to 404.
+                if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.Nothing))
                 {
                     return NotFound();
                 }
@@ -322,7 +323,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
-                else if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.ERROR))
+                else if (retOperationResult.Result != null && retOperationResult.Result.Equals(DbReturn.Error))
                 {
                     return InternalServerError();
                 }

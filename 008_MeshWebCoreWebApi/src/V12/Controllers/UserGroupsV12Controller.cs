@@ -21,6 +21,8 @@ using System.Web.Http.Description;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using UserGroup = MeshWebCore.WebApi.Models.UserGroup;
 using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
+using UserGroupIdentifier = MeshWebCore.WebApi.Models.UserGroupIdentifier;
+using Tenant = MeshWebCore.WebApi.V12.Models.Tenant;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {
@@ -134,11 +136,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 // On failure, Result holds a status marker (a DbReturn value or an HttpStatusCode)
                 // instead of the entity. The null check comes before Equals, and any unrecognised
                 // marker falls through to a plain 400.
-                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Failure_NotFound))
+                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Nothing))
                 {
                     return NotFound();
                 }
-                else if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.ERROR_UNDEFINED))
+                else if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Error))
                 {
                     // Internal Server Error
                     return InternalServerError();
@@ -227,12 +229,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
-                    Action = LogEventAction.UserGroup_Created,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewGroup,
                     TenantId = userGroup.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = userGroup.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = userGroup.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -249,7 +251,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             else
             {
-                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.ERROR_UNDEFINED))
+                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Error))
                 {
                     // Internal Server Error
                     return InternalServerError();
@@ -358,12 +360,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
-                    Action = LogEventAction.UserGroup_Updated,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditGroup,
                     TenantId = updatedUserGroup.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = updatedUserGroup.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = updatedUserGroup.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -377,7 +379,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             else
             {
-                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.ERROR_UNDEFINED))
+                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Error))
                 {
                     // Internal Server Error
                     return InternalServerError();
@@ -424,12 +426,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.Server,
-                    Action = LogEventAction.UserGroup_Deleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveGroup,
                     TenantId = callerUserInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = userGroup.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = userGroup.Name,
                     CallerId = callerUserInfo.userId,
                     CallerName = callerUserInfo.userName,
@@ -447,7 +449,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 // Markers are tested in order: not found becomes 404, forbidden becomes 403, and
                 // anything else, including a null Result, becomes 500.
-                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Failure_NotFound))
+                if ((userGroupResult.Result != null) && userGroupResult.Result.Equals(DbReturn.Nothing))
                 {
                     return NotFound();
                 }

@@ -180,7 +180,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 foreach (var user in lstUsers)
                 {
                     var userRole = _userManagerWrapper.GetRoleByUserId(user.UserId);
-                    bool isUserAllowedToGetTargetUser = _userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, user, userRole, AllowedActionsEnum.VIEW_USERS_INCLUDING_DESCENDANTS);
+                    bool isUserAllowedToGetTargetUser = _userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, user, userRole, AllowedActionsEnum.Read);
 
                     var showUser = isCallerGA || isUserAllowedToGetTargetUser;
                     if (showUser)
@@ -223,7 +223,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("")]
         [HttpPost]
-        [ResponseType(typeof(Models.User))]
+        [ResponseType(typeof(WebApi.Models.User))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> CreateUser(NewUser newUser)
@@ -290,7 +290,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     callerRole, 
                     null, 
                     newUserRole, 
-                    AllowedActionsEnum.CREATE_USERS_WITH_ROLE);
+                    AllowedActionsEnum.Create);
 
                 if (!hasUserRequestedRoleCreationPermissions)
                 {
@@ -332,7 +332,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 switch (authType)
                 {
-                    case AuthType.SAML:
+                    case AuthType.SamlAuthentication:
                         var userExists = await _authenticationTools.DoesUserExistInAzureAdAsync(newUser.Username).ConfigureAwait(false);
                         if (!userExists)
                         {
@@ -342,7 +342,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         createdIdentityUser = await _usersProvider.CreateIdentityUserAsync(httpContext, newUser.Username);
                         break;
 
-                    case AuthType.WINDOWS:
+                    case AuthType.WindowsAuthentication:
                         if (_webToolsWrapper.IsUpnInDomain(newUser.Username))
                         {
                             createdIdentityUser = await _usersProvider.CreateIdentityUserAsync(httpContext, newUser.Username);
@@ -440,8 +440,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MTDWebAPI,
-                    Action = LogEventAction.CC_CREATE_USER,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewUser,
                     TenantId = createdUser.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = createdUser.UserId.ToString(),
@@ -456,7 +456,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     ExecutionEndTimeUtc = DateTime.UtcNow
                 });
 
-                var user = new Models.User
+                var user = new WebApi.Models.User
                 {
                     UserId = createdUser.UserId,
                     Username = createdUser.Name,
@@ -492,7 +492,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{userId?}")]
         [HttpGet]
-        [ResponseType(typeof(Models.User))]
+        [ResponseType(typeof(WebApi.Models.User))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
             RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator,
             RolesRepository.RoleEnum.EndpointGroupsUser)]
@@ -514,7 +514,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 return BadRequest(ExtendedError.Create(ErrorCode.USER_ID_INVALID_400).ToString());
             }
 
-            var (statusCode, callerInfo, caller, callerRole) = GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsEnum.VIEW_USERS_INCLUDING_DESCENDANTS);
+            var (statusCode, callerInfo, caller, callerRole) = GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsEnum.Read);
             if (statusCode == HttpStatusCode.Unauthorized)
             {
                 return Unauthorized();
@@ -543,13 +543,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return NotFound();
                 }
 
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.VIEW_USERS_INCLUDING_DESCENDANTS))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.Read))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
 
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Returning user details");
-                var user = new Models.User
+                var user = new WebApi.Models.User
                 {
                     UserId = targetUser.UserId,
                     Username = targetUser.Name,
@@ -581,7 +581,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("getUserByName")]
         [HttpGet]
-        [ResponseType(typeof(Models.User))]
+        [ResponseType(typeof(WebApi.Models.User))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
             RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator,
             RolesRepository.RoleEnum.EndpointGroupsUser)]
@@ -634,13 +634,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return StatusCode(HttpStatusCode.NotFound);
                 }
 
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.VIEW_USERS_INCLUDING_DESCENDANTS))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.Read))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
 
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Returning user details");
-                var user = new Models.User
+                var user = new WebApi.Models.User
                 {
                     UserId = targetUser.UserId,
                     Username = targetUser.Name,
@@ -674,10 +674,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         [Route("{userId?}")]
         [HttpPut]
-        [ResponseType(typeof(Models.User))]
+        [ResponseType(typeof(WebApi.Models.User))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
         [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
-        public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] Models.User user)
+        public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] WebApi.Models.User user)
         {
             // Get userId
             Guid userIdGuid;
@@ -755,7 +755,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return NotFound();
                 }
 
-                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.USERS_DESCTENDANTS_EDIT))
+                if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.Update))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -776,7 +776,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 if (isRequestingRoleUpdate)
                 {
-                    if (_authenticationTools.GetAuthType() == AuthType.SAML && _authenticationTools.IsRootAccount(targetUser))
+                    if (_authenticationTools.GetAuthType() == AuthType.SamlAuthentication && _authenticationTools.IsRootAccount(targetUser))
                     {
                         return StatusCode(HttpStatusCode.Forbidden);
                     }
@@ -888,8 +888,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.MTDWebAPI,
-                        Action = LogEventAction.CC_EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -919,8 +919,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     }
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.MTDWebAPI,
-                        Action = LogEventAction.CC_EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -939,8 +939,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.MTDWebAPI,
-                        Action = LogEventAction.CC_EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -958,7 +958,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 var updatedUser = _userManagerWrapper.GetUserById(userIdGuid);
 
-                var updatedUserInfo = new Models.User
+                var updatedUserInfo = new WebApi.Models.User
                 {
                     UserId = updatedUser.UserId,
                     Username = updatedUser.Name,
@@ -1011,7 +1011,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             AuthType authType = _authenticationTools.GetAuthType();
-            if (authType == AuthType.WINDOWS)
+            if (authType == AuthType.WindowsAuthentication)
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.METHOD_NOT_ALLOWED_WRONG_AUTH_MODE_405).ToString());
             }
@@ -1082,7 +1082,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return NotFound();
                 }
 
-                if (authType == AuthType.SAML && !_authenticationTools.IsRootAccount(targetUser))
+                if (authType == AuthType.SamlAuthentication && !_authenticationTools.IsRootAccount(targetUser))
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.METHOD_NOT_ALLOWED_WRONG_AUTH_MODE_405).ToString());
                 }
@@ -1108,8 +1108,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     var httpCallerInfo1 = _emaAuditLogger.GetHttpCallerInfo(Request);
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.MTDWebAPI,
-                        Action = LogEventAction.CC_EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo1.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -1134,7 +1134,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         return NotFound();
                     }
 
-                    if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.USERS_DESCTENDANTS_EDIT))
+                    if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.Update))
                     {
                         return StatusCode(HttpStatusCode.Forbidden);
                     }
@@ -1151,8 +1151,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     var httpCallerInfo2 = _emaAuditLogger.GetHttpCallerInfo(Request);
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.MTDWebAPI,
-                        Action = LogEventAction.CC_EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = httpCallerInfo2.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -1217,7 +1217,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 return BadRequest(ExtendedError.Create(ErrorCode.USER_ID_INVALID_400).ToString());
             }
 
-            var (statusCode, callerInfo, caller, callerRole) = GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsEnum.DELETE_USERS_DECENDANTS);
+            var (statusCode, callerInfo, caller, callerRole) = GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsEnum.Delete);
             if (statusCode == HttpStatusCode.Unauthorized)
             {
                 return Unauthorized();
@@ -1265,8 +1265,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MTDWebAPI,
-                    Action = LogEventAction.CC_DELETE_USER,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveUser,
                     TenantId = targetUser.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = targetUser.UserId.ToString(),
@@ -1334,7 +1334,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 return true;
             }
 
-            if (_authenticationTools.GetAuthType() == AuthType.SAML && _authenticationTools.IsRootAccount(targetUser))
+            if (_authenticationTools.GetAuthType() == AuthType.SamlAuthentication && _authenticationTools.IsRootAccount(targetUser))
             {
                 return true;
             }
@@ -1357,7 +1357,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 throw new ArgumentNullException(nameof(targetUserRole));
             }
 
-            if (targetUser.UserId != caller.UserId && !_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.DELETE_USERS_DECENDANTS))
+            if (targetUser.UserId != caller.UserId && !_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole, AllowedActionsEnum.Delete))
             {
                 return true;
             }
@@ -1412,7 +1412,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             //Obtain caller information
-            var action = requestedAction == AllowedActionsEnum.DELETE_USERS_DECENDANTS ?
+            var action = requestedAction == AllowedActionsEnum.Delete ?
                         "Error occurred while deleting a user" : "Error occurred while getting a user by it's Id";
 
             var callerInfo = _callerInfo.GetCallerUserInfo(callerIdentity);

@@ -204,7 +204,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 _802_1Setup _802_1Setup = GetMapped802_1Setup(posted802_1XSetup, callerUserInfo);
                 _802_1Setup.ValidationStatus status = _802_1Setup.Validate();
-                if (status != _802_1Setup.ValidationStatus.validated)
+                if (status != _802_1Setup.ValidationStatus.OK)
                 {
                     return MapValidationStatusToHttpError(status);
                 }
@@ -240,12 +240,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                                 {
-                                    Source = MeshServersCommon.MeshDatabase.LogEventSource.FROM_MESHCOMMANDER
-                                  , Action = MeshServersCommon.MeshDatabase.LogEventAction.AddIEEE802_1XSetup
+                                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi
+                                  , Action = MeshServersCommon.MeshDatabase.LogEventAction.New802_1xSetup
                                   , TenantId = callerUserInfo.tenantId
                                   , Uri = callerInfo.Uri
                                   , ResourceId = _802_1Setup.SetupId.ToString()
-                                  , ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.Ieee8021xProfile
+                                  , ResourceType = MeshServersCommon.MeshDatabase.LogResourceType._802_1XSETUP
                                   , ResourceName = _802_1Setup.SetupName
                                   , CallerId = callerUserInfo.userId
                                   , CallerName = callerUserInfo.userName
@@ -446,7 +446,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                                                                         , callerUserInfo
                                                                         , true);
                 _802_1Setup.ValidationStatus status = updatePending802_1Setup.Validate();
-                if (status != _802_1Setup.ValidationStatus.validated)
+                if (status != _802_1Setup.ValidationStatus.OK)
                 {
                     return MapValidationStatusToHttpError(status);
                 }
@@ -494,12 +494,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = MeshServersCommon.MeshDatabase.LogEventSource.FROM_MESHCOMMANDER
-                    , Action = MeshServersCommon.MeshDatabase.LogEventAction.ModifyIEEE802_1XSetup
+                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi
+                    , Action = MeshServersCommon.MeshDatabase.LogEventAction.Edit802_1xSetup
                     , TenantId = callerUserInfo.tenantId
                     , Uri = callerInfo.Uri
                     , ResourceId = updatePending802_1Setup.SetupId.ToString()
-                    , ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.Ieee8021xProfile
+                    , ResourceType = MeshServersCommon.MeshDatabase.LogResourceType._802_1XSETUP
                     , ResourceName = updatePending802_1Setup.SetupName
                     , CallerId = callerUserInfo.userId
                     , CallerName = callerUserInfo.userName
@@ -605,12 +605,12 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 HttpCallerInfo callerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                                 {
-                                    Source = MeshServersCommon.MeshDatabase.LogEventSource.FROM_MESHCOMMANDER
-                                  , Action = MeshServersCommon.MeshDatabase.LogEventAction.RemoveIEEE802_1XSetup
+                                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi
+                                  , Action = MeshServersCommon.MeshDatabase.LogEventAction.Delete802_1xSetup
                                   , TenantId = callerUserInfo.tenantId
                                   , Uri = callerInfo.Uri
                                   , ResourceId = _802_1Setup.SetupId.ToString()
-                                  , ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.Ieee8021xProfile
+                                  , ResourceType = MeshServersCommon.MeshDatabase.LogResourceType._802_1XSETUP
                                   , ResourceName = _802_1Setup.SetupName
                                   , CallerId = callerUserInfo.userId
                                   , CallerName = callerUserInfo.userName
@@ -709,29 +709,29 @@ namespace MeshWebCore.WebApi.V12.Controllers
         {
             switch (validationStatus)
             {
-                case _802_1Setup.ValidationStatus.wrongEnabledProfile:
+                case _802_1Setup.ValidationStatus.InvalidConfigSettings:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_CONFIGURATION_SETTINGS_400).ToString());
-                case _802_1Setup.ValidationStatus.rootCertificateUnspecified:
+                case _802_1Setup.ValidationStatus.RootCertRequired:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_ROOT_CERTIFICATE_REQUIRED_400).ToString());
-                case _802_1Setup.ValidationStatus.clientCertificateUnspecified:
+                case _802_1Setup.ValidationStatus.ClientCertRequired:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_CLIENT_CERTIFICATE_REQUIRED_400).ToString());
-                case _802_1Setup.ValidationStatus.invalidRootCertificateThumbprint:
+                case _802_1Setup.ValidationStatus.InvalidRootCert:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_ROOT_CERTIFICATE_400).ToString());
-                case _802_1Setup.ValidationStatus.invalidClientCertificateThumbprint:
+                case _802_1Setup.ValidationStatus.InvalidClientCert:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_CLIENT_CERTIFICATE_400).ToString());
-                case _802_1Setup.ValidationStatus.serverCertificateDesignatedDomainNotApplicable:
+                case _802_1Setup.ValidationStatus.InvalidServerCertNameComparisonOption:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_NAME_COMPARISON_OPTION_INVALID_400).ToString());
-                case _802_1Setup.ValidationStatus.serverCertificateDesignatedDomainNameEmpty:
+                case _802_1Setup.ValidationStatus.InvalidServerCertNameComparisionString:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_NAME_COMPARISON_STRING_INVALID_400).ToString());
-                case _802_1Setup.ValidationStatus.designatedSubjectNotFoundInCommonNamesList:
+                case _802_1Setup.ValidationStatus.MismatchBetweenDesignatedCNAndCommonNames:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_DESIGNATEDCN_COMMONNAME_MISMATCH_400).ToString());
-                case _802_1Setup.ValidationStatus.invalidCommonNames:
+                case _802_1Setup.ValidationStatus.EmptyCommonNames:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_COMMON_NAMES_400).ToString());
-                case _802_1Setup.ValidationStatus.securityGroupTooLong:
+                case _802_1Setup.ValidationStatus.InvalidSecurityGroupLength:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_INVALID_SECURITY_GROUP_LENGTH_400).ToString());
-                case _802_1Setup.ValidationStatus.tooManySecurityGroups:
+                case _802_1Setup.ValidationStatus.SecurityGroupsNumberExceeded:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_MAX_SECURITY_GROUPS_NUMBER_EXCEEDED_400).ToString());
-                case _802_1Setup.ValidationStatus.designatedSubjectCNNotSupported:
+                case _802_1Setup.ValidationStatus.DesignatedSubjectNotSupported:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_DESIGNATED_SUBJECT_NOT_SUPPORTED_400).ToString());
                 default:
                     return BadRequest();
@@ -766,7 +766,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
               {
                    ServerCertificateNameComparisonOption = sent802_1XSetup.Data.ServerCertificateNameComparisonOption
                  , ServerCertificateName = sent802_1XSetup.Data.ServerCertificateName?.Trim()
-                 , AuthenticationProtocol = sent802_1XSetup.Data.AuthenticationProtocol
+                 , AuthenticationProtocol = (IEEE8021xSettings._8021_Protocol)sent802_1XSetup.Data.AuthenticationProtocol
                  , PXETimeoutInSeconds = sent802_1XSetup.Data.PXETimeoutInSeconds
                  , AvailableInS0 = sent802_1XSetup.Data.AvailableInS0
                  , ADIntegrationSettings = new IEEE8021xSettings.ADIntegrationOptions()
@@ -797,9 +797,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 _802_1Setup.Data.ClientAuthenticationSettings.CommonNamesOption = sent802_1XSetup.Data.ClientAuthenticationSettings.CommonNamesOption;
                 _802_1Setup.Data.ClientAuthenticationSettings.CommonNames = sent802_1XSetup.Data.ClientAuthenticationSettings.CommonNames;
                 // When LDAP lookup is the common-names source, the designated subject is forced to
-                // designatedToUserDefined, whatever the request sent.
-                _802_1Setup.Data.ClientAuthenticationSettings.DesignatedSubjectCN = _802_1Setup.Data.ClientAuthenticationSettings.CommonNamesOption.Equals(IEEE8021xSettings.CommonNamesSource.LdapLookup)
-                                                                      ? IEEE8021xSettings.CommonNameTypes.designatedToUserDefined
+                // the default DNSFQDN, whatever the request sent.
+                _802_1Setup.Data.ClientAuthenticationSettings.DesignatedSubjectCN = _802_1Setup.Data.ClientAuthenticationSettings.CommonNamesOption.Equals(IEEE8021xSettings.CommonNamesSource.Default)
+                                                                      ? IEEE8021xSettings.CommonNameTypes.DNSFQDN
                                                                       : sent802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN;
             }
             // The 802.1X EAP-PEAP-MSCHAP V2 profile DOES NOT support client authentication settings.
@@ -844,7 +844,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                    Enabled = (IEEE8021xSettings.ProfileEnabledState)return802_1XSetup.Data.Enabled
                  , ServerCertificateNameComparisonOption = return802_1XSetup.Data.ServerCertificateNameComparisonOption
                  , ServerCertificateName = return802_1XSetup.Data.ServerCertificateName
-                 , AuthenticationProtocol = return802_1XSetup.Data.AuthenticationProtocol
+                 , AuthenticationProtocol = (IEEE8021x_Settings._8021x_Protocol)return802_1XSetup.Data.AuthenticationProtocol
                  , PXETimeoutInSeconds = return802_1XSetup.Data.PXETimeoutInSeconds
                  , AvailableInS0 = return802_1XSetup.Data.AvailableInS0
                  , ADIntegrationSettings = new ADIntegrationOptions()

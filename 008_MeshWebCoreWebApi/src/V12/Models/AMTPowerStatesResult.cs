@@ -12,60 +12,60 @@ namespace MeshWebCore.WebApi.V12.Models
         /// </summary>
         public AmtPowerStates mapMeshPowerCommandsToAmtPowerStates(MeshPowerCommands command)
         {
-            // Any command not listed below falls through to PowerOff.
-            AmtPowerStates result = AmtPowerStates.PowerOff;
-            // The command and state names differ, so each case sets what the hardware is told to
-            // do, and editing one changes that behaviour.
+            // Any command not listed below gives Unknown, which the caller reports as not supported.
+            AmtPowerStates result = AmtPowerStates.Unknown;
+            // Each command sets the state of the same name; a boot variant sets the state of the
+            // power action it boots with.
             switch (command)
             {
-                case MeshPowerCommands.Reboot:
-                    result = AmtPowerStates.HibernateReset;
+                case MeshPowerCommands.PowerCycleOffSoft:
+                    result = AmtPowerStates.PowerCycleOffSoft;
                     break;
-                case MeshPowerCommands.Sleep:
-                    result = AmtPowerStates.SoftSleep;
+                case MeshPowerCommands.SleepLight:
+                    result = AmtPowerStates.SleepLight;
                     break;
+                case MeshPowerCommands.SleepDeep:
+                    result = AmtPowerStates.SleepDeep;
+                    break;
+                case MeshPowerCommands.PowerOffHard:
+                    result = AmtPowerStates.PowerOffHard;
+                    break;
+                // Power on, plain or to the BIOS.
                 case MeshPowerCommands.PowerOn:
-                    result = AmtPowerStates.PowerUp;
+                case MeshPowerCommands.PowerOnToBios:
+                    result = AmtPowerStates.PowerOn;
                     break;
-                case MeshPowerCommands.PowerOff:
-                    result = AmtPowerStates.HibernateOff;
+                case MeshPowerCommands.PowerCycleOffHardGraceful:
+                    result = AmtPowerStates.PowerCycleOffHardGraceful;
                     break;
-                // These two commands share one state.
-                case MeshPowerCommands.Resume:
-                case MeshPowerCommands.WakeMagicPacket:
-                    result = AmtPowerStates.PowerCycle;
+                case MeshPowerCommands.MasterBusReset:
+                    result = AmtPowerStates.MasterBusReset;
                     break;
-                case MeshPowerCommands.DiagReboot:
-                    result = AmtPowerStates.HardReset;
+                case MeshPowerCommands.MasterBusResetGraceful:
+                    result = AmtPowerStates.MasterBusResetGraceful;
                     break;
-                case MeshPowerCommands.BiosSetup:
-                    result = AmtPowerStates.HardSleepS0;
+                case MeshPowerCommands.PowerCycleOffSoftGraceful:
+                    result = AmtPowerStates.PowerCycleOffSoftGraceful;
                     break;
-                case MeshPowerCommands.BiosPause:
-                    result = AmtPowerStates.SoftOff;
+                case MeshPowerCommands.PowerOffSoftGraceful:
+                    result = AmtPowerStates.PowerOffSoftGraceful;
                     break;
-                case MeshPowerCommands.SoftPowerCycle:
-                    result = AmtPowerStates.SoftPowerCycle;
+                // The hard power cycle and its three boot variants share one state, so the state
+                // alone cannot tell them apart.
+                case MeshPowerCommands.PowerCycleOffHard:
+                case MeshPowerCommands.PowerCycleToBios:
+                case MeshPowerCommands.PowerCycleToIderImgSol:
+                case MeshPowerCommands.PowerCycleToIderIsoSol:
+                    result = AmtPowerStates.PowerCycleOffHard;
                     break;
-                case MeshPowerCommands.SoftPowerOff:
-                    result = AmtPowerStates.OffSoft;
+                case MeshPowerCommands.PowerOffHardGraceful:
+                    result = AmtPowerStates.PowerOffHardGraceful;
                     break;
-                // All four wait variants map to the same state, so the state alone cannot tell
-                // them apart.
-                case MeshPowerCommands.RebootWaitMin:
-                case MeshPowerCommands.RebootWaitHour:
-                case MeshPowerCommands.RebootWait:
-                case MeshPowerCommands.DiagRebootWait:
-                    result = AmtPowerStates.ForceShutdown;
+                case MeshPowerCommands.PowerOffSoft:
+                    result = AmtPowerStates.PowerOffSoft;
                     break;
-                case MeshPowerCommands.HardOff:
-                    result = AmtPowerStates.HardSleepS3;
-                    break;
-                case MeshPowerCommands.Off:
-                    result = AmtPowerStates.HardSleepS5;
-                    break;
-                case MeshPowerCommands.RestoreClientPower:
-                    result = AmtPowerStates.SoftSleepS4;
+                case MeshPowerCommands.Hibernate:
+                    result = AmtPowerStates.Hibernate;
                     break;
             }
             return result;

@@ -124,8 +124,8 @@ namespace MeshWebCore.WebApi.V12.Models
             // message instead of propagating.
             try
             {
-                if (this.PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.S3AndS5 &&
-                    this.WiFiConnectionSettings.WiFiEnabledInPowerState == WiFiConnection.WirelessEnabledInPowerState.S0)
+                if (this.PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.AlwaysOnInAc &&
+                    this.WiFiConnectionSettings.WiFiEnabledInPowerState == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection.WirelessEnabledInPowerState.S0Only)
                 {
                     validationResults.Add(new ValidationResult("Incompatible PowerPackageSettings and WiFiConnectionSettings, please review enabled power states"));
                 }

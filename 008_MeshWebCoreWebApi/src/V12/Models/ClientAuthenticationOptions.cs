@@ -24,6 +24,6 @@ namespace MeshWebCore.WebApi.V12.Models
         /// <summary>
         /// Used as the subject name when the request leaves it out.
         /// </summary>
-        public CommonNameTypes DesignatedSubjectCN { get; set; } = CommonNameTypes.CN_DNS_FQDN;
+        public CommonNameTypes DesignatedSubjectCN { get; set; } = CommonNameTypes.DNSFQDN;
     }
 }

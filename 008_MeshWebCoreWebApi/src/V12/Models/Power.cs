@@ -5,7 +5,7 @@ namespace MeshWebCore.WebApi.V12.Models
 {
     public class Power
     {
-        public PowerPackageActiveState PowerActiveOn { get; set; }= PowerPackageActiveState.WakeOnLANCapability;
+        public PowerPackageActiveState PowerActiveOn { get; set; }= PowerPackageActiveState.AlwaysOnInAc;
 
         /// <summary>
         /// The default of 1 is the lowest value the range allows.

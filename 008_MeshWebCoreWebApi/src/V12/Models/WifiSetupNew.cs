@@ -61,31 +61,31 @@ namespace MeshWebCore.WebApi.V12.Models {
         /// </summary>
         public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
         {
-            if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK ||      // WPA-PSK
-                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.RSN_PSK) &&
+            if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK ||      // WPA-PSK
+                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK) &&
                 string.IsNullOrWhiteSpace(this.Passphrase))
             {
                 yield return new ValidationResult("Passphrase cannot be empty");               
             }
             else
             {
-                if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK ||      // WPA-PSK
-                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.RSN_PSK) &&
+                if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK ||      // WPA-PSK
+                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK) &&
                 this.Passphrase.Length < 8)
                 {
                     yield return new ValidationResult("Passphrase minimum length is 8 characters");
                 }
 
-                if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_PSK ||      // WPA-PSK
-                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.RSN_PSK) &&
+                if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK ||      // WPA-PSK
+                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK) &&
                 this.Passphrase.Length > 63)
                 {
                     yield return new ValidationResult("Passphrase maximum length is 63 characters");
                 }
             }
 
-            if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.IEEE_8021x ||     // WPA-Enterprise 802.1x
-                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.RSN_Enterprise_802_1x) &&
+            if ((this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1 ||     // WPA-Enterprise 802.1x
+                this.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1) &&
                (this._802_1_SetupLookupKey == null || this._802_1_SetupLookupKey <= 0))
             {
                 yield return new ValidationResult("Must specify an 802.1x setup for the selected Key Management Protocol");

@@ -12,6 +12,8 @@ using MeshWebCore.WebApi.V12.Models.Repositories;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
+using IEndpointRepository = MeshWebCore.WebApi.V12.Models.Repositories.IEndpointRepository;
+using EndpointRepository = MeshWebCore.WebApi.V12.Models.Repositories.EndpointRepository;
 
 namespace MeshWebCore.WebApi.V12.PermissionsValidators
 {
@@ -37,7 +39,7 @@ namespace MeshWebCore.WebApi.V12.PermissionsValidators
         public async Task<EndpointOpStatus> GetAndLogEndpointStatus(CallerUserInfo callerInfo, EndpointIdDTO endpointDTO, AccessRights targetAccessRights)
         {
             // Build AMT Web API Helper
-            IAmtHelper amtHelper = new AmtHelper(new UserManagerWrapper(), new EndpointRepository());
+            IAmtHelper amtHelper = new AmtHelper(new UserManagerWrapper(), new MeshServersCommon.code.DB.Repositories.EndpointRepository());
 
             // Build Endpoint DAL Helper
             IEndpointRepository endpointRepository = new EndpointRepository(new UsbrSessionWebApiRepository(this.EmaUtils), new UsbrSessionRepository(), amtHelper, null);

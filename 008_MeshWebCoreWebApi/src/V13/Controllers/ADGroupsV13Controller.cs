@@ -87,9 +87,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("")]
     [HttpPost]
     [ResponseType(typeof(ADGroupResponse))]
-    [AuthenticationTypeFilter(AuthType.WindowsIntegrated)]
-    [BuiltInRoleAuthorizationFilter(RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.md25)]
+    [AuthenticationTypeFilter(AuthType.NormalAuthentication, AuthType.WindowsAuthentication)]
+    [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> AddAdGroup([FromBody] ADGroupCreateRequest adGroupRequest)
     {
       if (adGroupRequest == null)
@@ -161,9 +161,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("{adGroupId}")]
     [HttpPut]
     [ResponseType(typeof(ADGroupResponse))]
-    [AuthenticationTypeFilter(AuthType.WindowsIntegrated)]
-    [BuiltInRoleAuthorizationFilter(RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.md25)]
+    [AuthenticationTypeFilter(AuthType.NormalAuthentication, AuthType.WindowsAuthentication)]
+    [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> UpdateAdGroup([FromBody] ADGroupUpdateRequest adGroupRequest, Guid adGroupId)
     {
       if (adGroupRequest == null)
@@ -246,9 +246,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("")]
     [HttpGet]
     [ResponseType(typeof(List<ADGroupResponse>))]
-    [AuthenticationTypeFilter(AuthType.WindowsIntegrated)]
-    [BuiltInRoleAuthorizationFilter(RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.md25)]
+    [AuthenticationTypeFilter(AuthType.NormalAuthentication, AuthType.WindowsAuthentication)]
+    [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> GetAdGroups()
     {
       var callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -290,9 +290,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("{adGroupId}")]
     [HttpGet]
     [ResponseType(typeof(ADGroupResponse))]
-    [AuthenticationTypeFilter(AuthType.WindowsIntegrated)]
-    [BuiltInRoleAuthorizationFilter(RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.md25)]
+    [AuthenticationTypeFilter(AuthType.NormalAuthentication, AuthType.WindowsAuthentication)]
+    [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> GetAdGroup(Guid adGroupId)
     {
       if (adGroupId == Guid.Empty)
@@ -348,9 +348,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("{adGroupId}")]
     [HttpDelete]
     [ResponseType(typeof(void))]
-    [AuthenticationTypeFilter(AuthType.WindowsIntegrated)]
-    [BuiltInRoleAuthorizationFilter(RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.md25)]
+    [AuthenticationTypeFilter(AuthType.NormalAuthentication, AuthType.WindowsAuthentication)]
+    [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public async Task<IHttpActionResult> DeleteAdGroup(Guid adGroupId)
     {
       if (adGroupId == Guid.Empty)
@@ -687,7 +687,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
     #region HandleOperationResult
     private async Task<IHttpActionResult> HandleOperationResult<T>(DbOperationResult<T> result, User callingUser = null,
-      AdGroup adGroup = null, LogEventAction eventAction = LogEventAction.Empty) where T : class
+      AdGroup adGroup = null, LogEventAction eventAction = LogEventAction.NoAction) where T : class
     {
       switch (result.ResultCode)
       {

@@ -74,8 +74,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("getUsingExistingToken")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.AppAdmin, RoleEnum.TenantAdmin, RoleEnum.AlertAdmin, RoleEnum.Operations, RoleEnum.Helpdesk)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_FULL, MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.EndpointGroupsUser, RoleEnum.EndpointGroupsCreator, RoleEnum.AccountManager, RoleEnum.TenantAdministrator, RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager, MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AccessToken))]
         public async Task<IHttpActionResult> getUsingExistingToken()
         {
@@ -326,7 +326,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // Membership is checked after the password so that unauthenticated requests never
             // reach the group lookup.
             var statusCode = await  _adGroupsAuthenticationHelper.CheckUserAndAdGroupMembership(userNameWithDomain, httpCallerInfo, execTimeStartUtc);
-            if(statusCode != ErrorCode.OK_200)
+            if(statusCode != MeshWebCore.WebApi.ErrorCode.SUCCESS)
             {
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
@@ -426,8 +426,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("disableExistingToken")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.AppAdmin, RoleEnum.TenantAdmin, RoleEnum.AlertAdmin, RoleEnum.Operations, RoleEnum.Helpdesk)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_FULL, MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.EndpointGroupsUser, RoleEnum.EndpointGroupsCreator, RoleEnum.AccountManager, RoleEnum.TenantAdministrator, RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager, MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteUsingExistingToken()
         {
             var execTimeStartUtc = DateTime.UtcNow;
@@ -491,8 +491,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("getCSRFToken")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.AppAdmin, RoleEnum.TenantAdmin, RoleEnum.AlertAdmin, RoleEnum.Operations, RoleEnum.Helpdesk)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_FULL, MeshServersCommon.code.Globals.CC_ScopeEnum.CC_SCOPE_LIMITED)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.EndpointGroupsUser, RoleEnum.EndpointGroupsCreator, RoleEnum.AccountManager, RoleEnum.TenantAdministrator, RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager, MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> getCSRFToken()
         {
             var execTimeStartUtc = DateTime.UtcNow;

@@ -49,13 +49,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Success/Exception.</returns>
         [HttpGet]
         [Route("getWin64Console")]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.account_readonly)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.BuiltInRole_Administrator,
-            RolesRepository.RoleEnum.BuiltInRole_EntryAdmin, 
-            RolesRepository.RoleEnum.BuiltInRole_ReadOnly,
-            RolesRepository.RoleEnum.BuiltInRole_HelpDesk,
-            RolesRepository.RoleEnum.BuiltInRole_Script
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
             )]
         public async System.Threading.Tasks.Task<IHttpActionResult> GetWin64Console()
         {
@@ -100,13 +100,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Success/Exception.</returns>
         [HttpGet]
         [Route("getWin64Service")]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.account_readonly)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.BuiltInRole_Administrator,
-            RolesRepository.RoleEnum.BuiltInRole_EntryAdmin,
-            RolesRepository.RoleEnum.BuiltInRole_ReadOnly,
-            RolesRepository.RoleEnum.BuiltInRole_HelpDesk,
-            RolesRepository.RoleEnum.BuiltInRole_Script
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
             )]
         public async System.Threading.Tasks.Task<IHttpActionResult> GetWin64Service()
         {

@@ -72,13 +72,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("")]
         [ResponseType(typeof(AjaxCookie))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.account_readonly, CC_ScopeEnum.server_readonly)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.BuiltInRole_Administrator,
-            RolesRepository.RoleEnum.BuiltInRole_EntryAdmin,
-            RolesRepository.RoleEnum.BuiltInRole_ReadOnly,
-            RolesRepository.RoleEnum.BuiltInRole_HelpDesk,
-            RolesRepository.RoleEnum.BuiltInRole_Script
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
             )]
         public async Task<IHttpActionResult> GetAjaxCookie()
         {

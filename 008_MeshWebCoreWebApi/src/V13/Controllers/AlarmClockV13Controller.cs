@@ -60,11 +60,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("{endpointId?}")]
         [ResponseType(typeof(List<AmtAlarmClock>))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.account_readonly)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.BuiltInRole_Administrator,
-            RolesRepository.RoleEnum.BuiltInRole_HelpDesk,
-            RolesRepository.RoleEnum.BuiltInRole_Script)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
         public async Task<IHttpActionResult> GetEndpointAlarmClocks(string endpointId)
         {
             // The id is checked before the caller lookup or any repository call is made.
@@ -116,11 +116,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPost]
         [Route("{endpointId?}")]
         [ResponseType(typeof(AmtAlarmClock))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.account_readonly)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.BuiltInRole_Administrator,
-            RolesRepository.RoleEnum.BuiltInRole_HelpDesk,
-            RolesRepository.RoleEnum.BuiltInRole_Script)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
         public async Task<IHttpActionResult> PostEndpointAlarmClocks([FromBody]AmtAlarmClock amtAlarmClock, string endpointId)
         {
             // A missing or unreadable body binds to null, which is rejected before the other
@@ -201,11 +201,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpDelete]
         [Route("{endpointId?}")]
         [ResponseType(typeof(void))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.account_readonly)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.BuiltInRole_Administrator,
-            RolesRepository.RoleEnum.BuiltInRole_HelpDesk,
-            RolesRepository.RoleEnum.BuiltInRole_Script
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
         public async Task<IHttpActionResult> DeleteEndpointAlarmClock(string endpointId, [FromBody] AmtAlarmClockName alarm)
         {

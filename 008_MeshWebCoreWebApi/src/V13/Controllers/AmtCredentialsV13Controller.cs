@@ -52,9 +52,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("{endpointId?}")]
         [ResponseType(typeof(AmtCredentialsDTO))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ScopeViewEndpointsDevices)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantOwner, RolesRepository.RoleEnum.MeshAdmin,
-            RolesRepository.RoleEnum.DomainAdmin, RolesRepository.RoleEnum.HelpDesk, RolesRepository.RoleEnum.AuditAdmin)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         public async Task<IHttpActionResult> GetById(string endpointId=null, string credentialType = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))

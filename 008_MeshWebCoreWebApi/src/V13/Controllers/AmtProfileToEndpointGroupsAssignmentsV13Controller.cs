@@ -45,10 +45,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <response code="404">API resource does not exist</response>
         /// <response code="500">Internal server error</response>
         [Route("{amtProfileId?}")]
-                [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Admin,
-                                        RolesRepository.RoleEnum.User,
-                                        RolesRepository.RoleEnum.Observer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.SomaAmtProfiles_View)]
+                [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator,
+                                        RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(AmtProfileToEndpointGroupsAssignments))]
         [HttpGet]
         public IHttpActionResult GetEndpointGroups(int amtProfileId)

@@ -80,8 +80,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // <returns>List of AMT profile summaries</returns>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.ReadOnlyAdministrator, RolesRepository.RoleEnum.Intelamt)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Readonly, CC_ScopeEnum.ReadWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(List<AmtProfileSummary>))]
         public IHttpActionResult GetCollection()
         {
@@ -116,8 +116,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // <returns>Requested AMT profile or appropriate error response</returns>
         [Route("{amtProfileId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.ReadOnlyAdministrator, RolesRepository.RoleEnum.Intelamt)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Readonly, CC_ScopeEnum.ReadWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(AmtProfile))]
         public IHttpActionResult GetAmtProfile(int amtProfileId)
         {
@@ -169,8 +169,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(AmtProfile))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Intelamt)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ReadWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Post(AmtProfileNew postedProfile)
         {
             if (postedProfile == null)
@@ -320,8 +320,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{amtProfileId?}")]
         [HttpPut]
         [ResponseType(typeof(AmtProfile))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Intelamt)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ReadWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Put(int amtProfileId, [FromBody] AmtProfile putProfile)
         {
             // Non-positive ids are rejected before any caller or repository lookup.
@@ -496,8 +496,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{amtProfileId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Intelamt)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ReadWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Delete(int amtProfileId)
         {
             // Non-positive ids are rejected before any caller or repository lookup.

@@ -25,7 +25,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// Certificate endpoints for the v13 API. Reads are open to several roles, while delete and the
     /// three upload routes need TenantAdmin with the manage scope.
     /// </summary>
-    [RouteMultiPrefix(new string[] { "api/v13/amtProvisioningCertificates" })]
+    [RouteMultiPrefix("api/v13/amtProvisioningCertificates")]
     public class AmtProvisioningCertificatesV13Controller : ApiController
     {
         private readonly ICallerInfoHelper callerInfoHelper;
@@ -77,8 +77,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.LocalAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.CmpNode)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage, CC_ScopeEnum.Certificate_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetCollection()
         {
             // Get the calling user's info
@@ -113,8 +113,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{amtCertificateId?}")]
         [HttpGet]
         [ResponseType(typeof(AmtCertificate))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.LocalAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.CmpNode)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage, CC_ScopeEnum.Certificate_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetById(int amtCertificateId)
         {
             // Validate the AMT certificate retrieval request
@@ -143,8 +143,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{amtCertificateId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DeleteById(int amtCertificateId)
         {
             // Validate the AMT certificate deletion request
@@ -232,8 +232,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{amtCertificateId?}/getFile")]
         [HttpGet]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.LocalAdmin, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.CmpNode)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage, CC_ScopeEnum.Certificate_Read)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetFile(int amtCertificateId = 0)
         {
             // Validate the AMT certificate exporting request
@@ -281,8 +281,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("uploadPfx")]
         [HttpPost]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async System.Threading.Tasks.Task<IHttpActionResult> UploadPfx()
         {
             // Get the calling user's info
@@ -498,8 +498,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("upload")]
         [HttpPost]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async System.Threading.Tasks.Task<IHttpActionResult> Upload()
         {
             // Get the calling user's info
@@ -679,8 +679,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("uploadCert")]
         [HttpPost]
         [ResponseType(typeof(List<AmtCertificate>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Certificate_Manage)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async System.Threading.Tasks.Task<IHttpActionResult> UploadCert()
         {
             // Get the calling user's info

@@ -36,7 +36,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// records by endpoint group ID. Both come from the same repository and are told apart by State
     /// x01.
     /// </summary>
-    [RouteMultiPrefix(new string[] { "api/v13/amtSetups" })]
+    [RouteMultiPrefix("api/v13/amtSetups")]
     public class AmtSetupsV13Controller : ApiController
     {
         private readonly IAmtSetupRepository amtSetupRepository;
@@ -117,8 +117,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("endpoints/{amtSetupId?}")]
         [HttpGet]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ManageEndpoints, CC_ScopeEnum.ControlEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager })]
         public IHttpActionResult GetManualProvisioningRecordById(string amtSetupId = null)
         {
             return GetProvisioningRecordById(amtSetupId, false);
@@ -131,8 +131,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("auto/{amtSetupId?}")]
         [HttpGet]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User  })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ManageEndpoints, CC_ScopeEnum.ControlEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser  })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager, CC_ScopeEnum.TenantManager })]
         public IHttpActionResult GetAutoProvisioningRecordById(string amtSetupId = null)
         {
             return GetProvisioningRecordById(amtSetupId, true);
@@ -145,8 +145,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("endpoints/{amtSetupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ManageEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager })]
         public async Task<IHttpActionResult> DeleteManualProvisioningRecordById(string amtSetupId = null)
         {
             // Must run before HexToByteArray, which is only given IDs that passed this check.
@@ -228,8 +228,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("auto/{amtSetupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ManageEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager })]
         public async Task<IHttpActionResult> DeleteAutoProvisioningRecordById(string amtSetupId = null)
         {
             // Auto IDs are group IDs, so they are checked by looking up the group rather than with
@@ -333,8 +333,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("endpoints/provision")]
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter( new[] { CC_ScopeEnum.ManageEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter( new[] { CC_ScopeEnum.EndpointManager })]
         public IHttpActionResult Provision(ManualProvisioningRequest manualProvisioningRequest)
         {
 
@@ -744,8 +744,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("endpoints/unprovision")]
         [HttpPost]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ControlEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager })]
         public IHttpActionResult Unprovision(ManualUnprovisioningRequest manualUnprovisioningRequest) {
             if (manualUnprovisioningRequest == null) {
                 return BadRequest(ExtendedError.Create(ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
@@ -1024,8 +1024,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("auto/set")]
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ManageEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager })]
         public async Task<IHttpActionResult> SetAutoProvisioningForEndpointGroup(
             [FromBody] AutoProvisioningRequest autoProvisioningRequest)
         {
@@ -1348,8 +1348,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("endpoints/adopt")]
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
-        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.EndpointManager, RolesRepository.RoleEnum.User })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.ControlEndpoints })]
+        [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager })]
         public async Task<IHttpActionResult> AdoptEndpoint([FromBody] EndpointAdoptionRequest endpointAdoptionRequest)
         {
             if (endpointAdoptionRequest == null)

@@ -40,10 +40,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilterAttribute(
+        [BuiltInRoleAuthorizationFilter(
             RolesRepository.RoleEnum.TenantAdministrator,
-            RolesRepository.RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ENDPOINT_MANAGEMENT)]
+            RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(System.Collections.Generic.IEnumerable<AuditEvent>))]
         public async Task<IHttpActionResult> GetAuditEvents(
             string resourceName = null,

@@ -96,8 +96,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </response>
         [Route("")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(ClientCredentialsAccount))]
         public async Task<IHttpActionResult> PostClientCredentials([FromBody] ClientCredentials clientCredentials)
         {
@@ -343,8 +343,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </response>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<ClientCredentialsAccount>))]
         public IHttpActionResult GetClientCredentials(string tenantId = null)
         {
@@ -423,8 +423,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </response>
         [Route("{clientCredentialsId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.TenantAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Administrator)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteClientCredentials(string clientCredentialsId = null)
         {
@@ -534,9 +534,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         [Route("{clientCredentialsId?}")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.SystemAdministrator, RoleEnum.TenantAdministrator)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator)]
         [ResponseType(typeof(ClientCredentialsAccount))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Administrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> UpdateClientCredentials(string clientCredentialsId, [FromBody] ClientCredentialsDTO updateClientCredentials)
         {
             if (string.IsNullOrEmpty(clientCredentialsId))

@@ -34,7 +34,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// only AccountAdmin and SiteAdmin. Each action still checks the caller's rights on the
     /// specific group.
     /// </summary>
-    [RouteMultiPrefix(new string[] { "api/v13/endpointGroups" })]
+    [RouteMultiPrefix("api/v13/endpointGroups")]
     public class EndpointGroupsV13Controller : ApiController
     {
         private readonly IEndpointGroupRepository _endpointGroupRepository;
@@ -64,10 +64,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [ResponseType(typeof(List<EndpointGroupSummary>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin,
-            RolesRepository.RoleEnum.AuditSupport)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Messages, CC_ScopeEnum.Read)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetSummariesCollection()
         {
             var endpointGroupSummaries = new List<EndpointGroupSummary>();
@@ -99,10 +99,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [ResponseType(typeof(EndpointGroup))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin,
-            RolesRepository.RoleEnum.AuditSupport)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Messages, CC_ScopeEnum.Read)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetEndpointGroupById(string endpointGroupId = null)
         {
             // The id is optional in the route so that a call without it reaches this action and
@@ -145,10 +145,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </returns>
         [Route("{endpointGroupId?}/getMshFile")]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin,
-            RolesRepository.RoleEnum.AuditSupport)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Read)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [HttpGet]
         public async Task<IHttpActionResult> GetMshFile(string endpointGroupId = null)
         {
@@ -199,9 +199,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPost]
         [ResponseType(typeof(EndpointGroup))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Messages)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> Post(NewEndpointGroup newEndpointGroup)
         {
 
@@ -283,9 +283,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPut]
         [ResponseType(typeof(EndpointGroup))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Messages)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> Put([FromBody]EndpointGroupUpdate endpointgroup, string endpointGroupId = null)
         {
             if (string.IsNullOrEmpty(endpointGroupId))
@@ -382,9 +382,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpDelete]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Messages)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> Delete(string endpointGroupId = null)
         {
             if (string.IsNullOrEmpty(endpointGroupId))
@@ -450,9 +450,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointGroupId?}/getUserAccessRights")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.AuditSupport)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Users)]
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.None)]
         [ResponseType(typeof(AccessRights))]
         public async Task<IHttpActionResult> GetMaxUserRightsByEndpointGroup(string endpointGroupId = null)
         {

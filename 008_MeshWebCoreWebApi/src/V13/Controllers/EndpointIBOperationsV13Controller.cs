@@ -62,8 +62,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("reboot")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantManager, RoleEnum.TenantOperator, RoleEnum.SrSupportEngineer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantSelfServiceManagement)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Reboot(List<EndpointIdDTO> endpointIdList)
         {
             IHttpActionResult result = null;
@@ -133,8 +133,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("sleep")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantManager, RoleEnum.TenantOperator, RoleEnum.SrSupportEngineer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantSelfServiceManagement)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Sleep(List<EndpointIdDTO> endpointIdList)
         {
             IHttpActionResult result = null;
@@ -190,8 +190,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("hibernate")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantManager, RoleEnum.TenantOperator, RoleEnum.SrSupportEngineer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantSelfServiceManagement)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Hibernate(List<EndpointIdDTO> endpointIdList)
         {
             IHttpActionResult result = null;
@@ -247,8 +247,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("shutdown")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantManager, RoleEnum.TenantOperator, RoleEnum.SrSupportEngineer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantSelfServiceManagement)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Shutdown(List<EndpointIdDTO> endpointIdList)
         {
             IHttpActionResult result = null;
@@ -306,8 +306,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("alert")]
         [HttpPost]
         [ResponseType(typeof(EndpointOperationsList))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantManager, RoleEnum.TenantOperator, RoleEnum.SrSupportEngineer)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantSelfServiceManagement)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> Alert(AlertRequest alertRequest)
         {
             IHttpActionResult result = null;

@@ -156,8 +156,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// accepted. No batch route exists for the boot commands.
     /// </summary>
     [Route("Multiple/PowerOn")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOn(List<EndpointIdDTO> endpoints)
@@ -166,8 +166,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/Sleep/Light")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleSleepLight(List<EndpointIdDTO> endpoints)
@@ -180,8 +180,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// records the command name, not the route.
     /// </summary>
     [Route("Multiple/Sleep/Deep")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleSleepDeep(List<EndpointIdDTO> endpoints)
@@ -190,8 +190,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerCycle/OffSoft")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffSoft(List<EndpointIdDTO> endpoints)
@@ -200,8 +200,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerOff/Hard")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffHard(List<EndpointIdDTO> endpoints)
@@ -213,8 +213,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// The Hibernate route sends POWERDOWN, and its audit entries are labelled POWERDOWN.
     /// </summary>
     [Route("Multiple/Hibernate")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleHibernate(List<EndpointIdDTO> endpoints)
@@ -223,8 +223,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerOff/Soft")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffSoft(List<EndpointIdDTO> endpoints)
@@ -233,8 +233,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerCycle/OffHard")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffHard(List<EndpointIdDTO> endpoints)
@@ -243,8 +243,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/MasterBusReset")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleMasterBusReset(List<EndpointIdDTO> endpoints)
@@ -253,8 +253,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerOff/SoftGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffSoftGraceful(List<EndpointIdDTO> endpoints)
@@ -263,8 +263,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerOff/HardGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffHardGraceful(List<EndpointIdDTO> endpoints)
@@ -273,8 +273,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/MasterBusReset/Graceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleMasterBusResetGraceful(List<EndpointIdDTO> endpoints)
@@ -283,8 +283,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerCycle/OffSoftGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffSoftGraceful(List<EndpointIdDTO> endpoints)
@@ -293,8 +293,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Multiple/PowerCycle/OffHardGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffHardGraceful(List<EndpointIdDTO> endpoints)
@@ -309,8 +309,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// not-allowed request is audit-logged.
     /// </summary>
     [Route("Single/PowerOn")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOn(EndpointIdDTO endpointId)
@@ -320,8 +320,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
 
     [Route("Single/Sleep/Light")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleSleepLight(EndpointIdDTO endpointId)
@@ -330,8 +330,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/Sleep/Deep")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleSleepDeep(EndpointIdDTO endpointId)
@@ -340,8 +340,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerCycle/OffSoft")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffSoft(EndpointIdDTO endpointId)
@@ -350,8 +350,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerOff/Hard")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffHard(EndpointIdDTO endpointId)
@@ -363,8 +363,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// As with the batch route, Hibernate sends POWERDOWN.
     /// </summary>
     [Route("Single/Hibernate")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleHibernate(EndpointIdDTO endpointId)
@@ -373,8 +373,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerOff/Soft")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffSoft(EndpointIdDTO endpointId)
@@ -383,8 +383,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerCycle/OffHard")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffHard(EndpointIdDTO endpointId)
@@ -393,8 +393,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/MasterBusReset")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleMasterBusReset(EndpointIdDTO endpointId)
@@ -403,8 +403,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerOff/SoftGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffSoftGraceful(EndpointIdDTO endpointId)
@@ -413,8 +413,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerOff/HardGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffHardGraceful(EndpointIdDTO endpointId)
@@ -423,8 +423,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/MasterBusReset/Graceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleMasterBusResetGraceful(EndpointIdDTO endpointId)
@@ -433,8 +433,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerCycle/OffSoftGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffSoftGraceful(EndpointIdDTO endpointId)
@@ -443,8 +443,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerCycle/OffHardGraceful")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffHardGraceful(EndpointIdDTO endpointId)
@@ -457,8 +457,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// only the True key, which is the key GetEventActionData builds for single operations.
     /// </summary>
     [Route("Single/PowerCycle/BootToUsbrIso")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrIso(EndpointIdDTO endpointId)
@@ -467,8 +467,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerCycle/BootToUsbrImg")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrImg(EndpointIdDTO endpointId)
@@ -477,8 +477,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     }
 
     [Route("Single/PowerCycle/BootToBios")]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.EnterpriseAdmin, RolesRepository.RoleEnum.SiteAdmin, RolesRepository.RoleEnum.Custom)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.MeshManagementScope)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
     [HttpPost]
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleBootToBios(EndpointIdDTO endpointId)

@@ -72,8 +72,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Returns the Endpoint JSON object for an endpoint with the specified Identifier, or a list of all endpoints this user has visibility to if no endpointId is specified</returns>
         [Route("{endpointId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.PoweruserRoleId, RoleEnum.EndpointconnectgroupAccessRoleId, RoleEnum.EndpointconnectAccessRoleId)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin_Scope, CC_ScopeEnum.ViewOnly_Scope)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(V13.Models.Endpoint))]
         public async Task<IHttpActionResult> GetById([FromUri] string endpointId = null)
         {
@@ -148,8 +148,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Returns the Endpoint JSON.</returns>
         [Route("{endpointId?}/HardwareInfoFromAmt")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.PoweruserRoleId, RoleEnum.EndpointconnectgroupAccessRoleId, RoleEnum.EndpointconnectAccessRoleId)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ViewOnly_Scope)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(EndpointAmtHardwareInfo))]
         public async Task<IHttpActionResult> GetAmtHardwareInfoById([FromUri] string endpointId = null)
         {
@@ -196,8 +196,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Returns a detailed list of endpoints this user has visibility to.</returns>
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.PoweruserRoleId, RoleEnum.EndpointconnectgroupAccessRoleId, RoleEnum.EndpointconnectAccessRoleId)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin_Scope, CC_ScopeEnum.ViewOnly_Scope)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(List<EndpointSummary>))]
         public async Task<IHttpActionResult> GetSummariesCollection(string endpointGroupId = null, string computerName = null, string computerNameStartsWith = null, string computerNameContains = null)
         {
@@ -302,8 +302,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <param name="endpointId">Endpoint Identifier in hex string format</param>
         [Route("{endpointId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.PoweruserRoleId, RoleEnum.EndpointconnectgroupAccessRoleId, RoleEnum.EndpointconnectAccessRoleId)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Admin_Scope)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
 
         public async Task<IHttpActionResult> Delete([FromUri] string endpointId = null)
@@ -385,8 +385,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("summary")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.PoweruserRoleId, RoleEnum.EndpointconnectgroupAccessRoleId, RoleEnum.EndpointconnectAccessRoleId)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ViewOnly_Scope)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(EndpointSummaryCount))]
         [ApiExplorerSettings (IgnoreApi = true)]
         public async Task<IHttpActionResult> GetSummaryCounts()
@@ -421,8 +421,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Returns the Endpoint JSON.</returns>
         [Route("{endpointId?}/PlatformCapabilities")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.PoweruserRoleId, RoleEnum.EndpointconnectgroupAccessRoleId, RoleEnum.EndpointconnectAccessRoleId)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ViewOnly_Scope)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(EndpointAmtBootCapabilitiesResponse))]
         public async Task<IHttpActionResult> GetAmtPlatformCapabilitiesById([FromUri] string endpointId = null)
         {

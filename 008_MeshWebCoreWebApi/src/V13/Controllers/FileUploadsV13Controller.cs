@@ -78,8 +78,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("settings")]
         [HttpGet]
         [ResponseType(typeof(FileUploadsSettings))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetSettings(string fileType = null)
         {
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -120,8 +120,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("singleRequests")]
         [HttpPost]
         [ResponseType(typeof(SingleRequestResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PostSingleRequestAsync(String fileType = null)
         {
             // Check the fileType parameter is valid
@@ -349,8 +349,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("resumables")]
         [HttpPost]
         [ResponseType(typeof(ResumableResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PostResumableFirstRequestAsync(String fileType = null)
         {
             // Check the fileType parameter is valid
@@ -698,8 +698,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("resumables/{resumableId?}")]
         [HttpPut]
         [ResponseType(typeof(ResumableResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PutResumableSubsequentRequestAsync(string resumableId = null)
         {
             // Check the resumableId parameter is valid
@@ -1047,8 +1047,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("resumables/{resumableId?}")]
         [HttpGet]
         [ResponseType(typeof(ResumableResult))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetResumableByIdAsync(string resumableId = null)
         {
             // Check the resumableId parameter is valid
@@ -1130,8 +1130,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("resumables")]
         [HttpGet]
         [ResponseType(typeof(List<ResumableResult>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetResumableCollectionAsync(String fileType = null)
         {
 
@@ -1201,8 +1201,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </remarks>
         [Route("resumables/{resumableId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMINISTRATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> DeleteResumableByIdAsync(string resumableId = null)
         {
             // Check the resumableId parameter is valid

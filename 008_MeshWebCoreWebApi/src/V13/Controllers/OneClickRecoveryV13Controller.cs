@@ -69,11 +69,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/status")]
         [HttpGet]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AssetManager,
-            RolesRepository.RoleEnum.ElevatedAssetConfigurator,
-            RolesRepository.RoleEnum.AssetConfigurator
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsUser,
+            RolesRepository.RoleEnum.EndpointGroupsCreator
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Amt)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetOneClickRecoveryStatusAsync(string endpointId)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -126,11 +126,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [ResponseType(typeof(List<OcrBootOption>))]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AssetManager,
-            RolesRepository.RoleEnum.ElevatedAssetConfigurator,
-            RolesRepository.RoleEnum.AssetConfigurator
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsUser,
+            RolesRepository.RoleEnum.EndpointGroupsCreator
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Amt)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetOneClickRecoveryBootOptions(string endpointId)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -171,11 +171,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/start")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AssetManager,
-            RolesRepository.RoleEnum.AssetConfigurator,
-            RolesRepository.RoleEnum.ElevatedAssetConfigurator
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Amt)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> PostStartOneClickRecoveryBoot(string endpointId, OcrBootOption bootOption)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -279,11 +279,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/clear")]
         [HttpPost]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.AssetManager,
-            RolesRepository.RoleEnum.AssetConfigurator,
-            RolesRepository.RoleEnum.ElevatedAssetConfigurator
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser
         )]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.Amt)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearOneClickRecoveryAsync(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))

@@ -57,10 +57,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/status")]
         [HttpGet]
         [ResponseType(typeof(BiosBootStatus))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_EAAS_MDS)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetRemoteEraseStatus(string endpointId = null)
         {
                         
@@ -112,10 +112,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointId?}/clear")]
         [HttpPost]
         [ResponseType(typeof(RemoteEraseStatus))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_EAAS_MDS)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
         {
             // Taken before validation, so the audited execution time includes validation and the
@@ -183,10 +183,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <param name="endpointId">The endpoint ID.</param>
         [HttpPost]
         [Route("{endpointId?}/start")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_EAAS_MDS)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> StartSecureErase(PlatformEraseStart newPlatformErase, string endpointId = null)
         {
@@ -272,10 +272,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <param name="endpointId">The endpoint ID.</param>
         [HttpPost]
         [Route("{endpointId?}/unconfigure")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin,
-            RolesRepository.RoleEnum.AccountAdmin,
-            RolesRepository.RoleEnum.EndpointGroupAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_EAAS_MDS)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> UnconfigureCsme(string endpointId = null)
         {

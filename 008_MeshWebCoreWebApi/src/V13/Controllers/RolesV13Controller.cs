@@ -38,8 +38,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         //api/v13/roles
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ProductAdmin, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.SiteAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_USERROLES)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<Role>))]
         public async Task<IHttpActionResult> GetAll()
         {
@@ -98,8 +98,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         //api/v13/roles/1
         [Route("{roleId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ProductAdmin, RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.SiteAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.EMA_USERROLES)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(Role))]
         public IHttpActionResult GetRole(int roleId)
         {

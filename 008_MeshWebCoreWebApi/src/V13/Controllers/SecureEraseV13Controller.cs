@@ -49,8 +49,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(BiosBootStatus))]
         [Route("{endpointId?}/status")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_Administrator, RolesRepository.RoleEnum.BuiltIn_RmeAdministrator, RolesRepository.RoleEnum.BuiltIn_PowerUser)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetSecureEraseStatus(string endpointId = null)
         {
             // endpointId is optional in the route, so a missing id reaches this check and gets a
@@ -96,8 +96,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // POST api/v13/endpointOOBOperations/Single/SecureErase/{endpointId}/start
         [Route("{endpointId?}/start")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_Administrator, RolesRepository.RoleEnum.BuiltIn_RmeAdministrator, RolesRepository.RoleEnum.BuiltIn_PowerUser)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> StartSecureErase(DriveMasterPassword driveMasterPassword, string endpointId = null)
         {
@@ -165,8 +165,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(RemoteEraseStatus))]
         [Route("{endpointId?}/clear")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_Administrator, RolesRepository.RoleEnum.BuiltIn_RmeAdministrator, RolesRepository.RoleEnum.BuiltIn_PowerUser)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshOOBEndpointPower)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> ClearSecureErase(string endpointId = null)
         {
             // the code below adds lines for auditing

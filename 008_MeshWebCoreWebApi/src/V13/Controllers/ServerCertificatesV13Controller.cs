@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using static MeshServersCommon.MeshDatabase;
@@ -59,8 +58,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(System.Collections.Generic.List<ServerCertificate>))]
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetServerCertificateCollection()
         {
             IIdentity identity = RequestContext.Principal.Identity;
@@ -84,8 +83,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(ServerCertificate))]
         [Route("{certificateName?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetServerCertificateByName(string certificateName = null)
         {
             // Whitespace-only names pass this check and are trimmed to an empty string before
@@ -128,8 +127,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(void))]
         [Route("{certificateName?}/getFile")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetServerCertificateFileByName(string certificateName = null)
         {
             if (String.IsNullOrEmpty(certificateName))
@@ -181,8 +180,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(void))]
         [Route("{certificateName?}/getPFX")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltIn_GlobalAdministrator)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.MeshRoot)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> PostServerCertificatePfxFileByNameAsync(PfxPassword pfxPassword, string certificateName = null)
         {
             if (String.IsNullOrEmpty(certificateName))

@@ -73,8 +73,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ManageTenants)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(Tenant))]
         public IHttpActionResult Post(Tenant tenant)
         {
@@ -178,8 +178,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("{tenantId?}")]
         [HttpPut]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ManageTenants)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(Tenant))]
         public IHttpActionResult Put(Guid tenantId, [FromBody] Tenant tenant)
         {
@@ -281,8 +281,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{tenantId?}")]
         [HttpGet]
         [ResponseType(typeof(Tenant))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.TenantProfiler)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ReadTenants)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetById(string tenantId = null)
         {
             // A missing or empty id, including the optional route segment left out, gives 400.
@@ -345,8 +345,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [HttpGet]
         [ResponseType(typeof(List<Tenant>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.User, RolesRepository.RoleEnum.TenantProfiler)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ReadTenants)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetAll()
         {
             List<Tenant> tenantList = null;
@@ -401,8 +401,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("{tenantId?}")]
         [HttpDelete]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ManageTenants)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteAsync(string tenantId = null)
         {

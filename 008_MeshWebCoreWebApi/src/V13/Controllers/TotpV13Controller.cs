@@ -48,7 +48,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("mfa/totp")]
         [HttpPost]
         [ResponseType(typeof(TotpInfo))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.XX_NO_SCOPE_REQUIREMENT)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> CreateTotp()
         {
             // This starts as an empty instance so the catch block can use it if the lookup throws.
@@ -108,7 +108,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("mfa/totp")]
         [HttpPut]
         [ResponseType(typeof(TotpVerificationResponse))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.XX_NO_SCOPE_REQUIREMENT)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> VerifyTotp([FromBody] TotpRequest totpRequest)
         {
             CallerUserInfo callerInfo = new CallerUserInfo();
@@ -170,7 +170,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("mfa/verify")]
         [HttpPost]
         [ResponseType(typeof(AccessToken))]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.XX_NO_SCOPE_REQUIREMENT)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> VerifyMfa([FromBody] MfaVerificationRequest mfaVerificationRequest)
         {
             CallerUserInfo callerInfo = new CallerUserInfo();
@@ -249,12 +249,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("mfa/totp")]
         [HttpDelete]
         [BuiltInRoleAuthorizationFilter(
-            RolesRepository.RoleEnum.SuperAdmin,
-            RolesRepository.RoleEnum.ConnectorAdmin,
-            RolesRepository.RoleEnum.DirectoryAdmin,
-            RolesRepository.RoleEnum.SchemaAdmin,
-            RolesRepository.RoleEnum.GroupsAdmin)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.USR)]
+            RolesRepository.RoleEnum.GlobalAdministrator,
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.AccountManager,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteTotp([FromBody] TotpDeleteRequest totpDeleteRequest)
         {

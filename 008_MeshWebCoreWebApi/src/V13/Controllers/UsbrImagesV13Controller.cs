@@ -4,7 +4,6 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
-using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using System;
 using System.Collections.Generic;
@@ -60,9 +59,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("")]
         [HttpGet]
-        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator,
-            RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Operator)]
-        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.WRITE, CC_ScopeEnum.READ)]
+        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(List<UsbrImageMetadata>))]
         public async Task<IHttpActionResult> GetUsbrImages()
         {
@@ -86,9 +86,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         [Route("{usbrImageId?}")]
         [HttpGet]
-        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator,
-            RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.Operator)]
-        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.WRITE, CC_ScopeEnum.READ)]
+        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         [ResponseType(typeof(UsbrImageMetadata))]
         public async Task<IHttpActionResult> GetUsbrImage(int usbrImageId)
         {
@@ -140,8 +141,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         [Route("{usbrImageId?}")]
         [HttpPut]
-        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator)]
-        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(UsbrImageMetadata))]
         public async Task<IHttpActionResult> UpdateUsbrImage(int usbrImageId, [FromBody] UsbrImageMetadata newUsbrImage)
         {
@@ -274,8 +275,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         [Route("{usbrImageId?}")]
         [HttpDelete]
-        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.SuperAdministrator)]
-        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.WRITE)]
+        [Filters.BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+        [Filters.ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> DeleteUsbrImage(int usbrImageId)
         {

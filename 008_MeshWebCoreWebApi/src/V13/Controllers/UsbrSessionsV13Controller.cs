@@ -113,8 +113,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [ResponseType(typeof(UsbrSessionMetadata))]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMIN, RolesRepository.RoleEnum.PRIMARY_ADMIN, RolesRepository.RoleEnum.OPERATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> StartUsbrSession(UsbrStartSessionData usbrStartSessionRequestModel)
         {
             // This call sits outside the try, so a failure here is not caught by this method's
@@ -320,8 +320,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{usbrSessionId?}/stop")]
         [ResponseType(typeof(UsbrSessionMetadata))]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMIN, RolesRepository.RoleEnum.PRIMARY_ADMIN, RolesRepository.RoleEnum.OPERATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> StopUsbrSession(string usbrSessionId = null)
         {
             if (string.IsNullOrEmpty(usbrSessionId))
@@ -430,8 +430,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{usbrSessionId?}")]
         [ResponseType(typeof(UsbrSessionMetadata))]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMIN, RolesRepository.RoleEnum.PRIMARY_ADMIN, RolesRepository.RoleEnum.OPERATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.read, CC_ScopeEnum.write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUsbrSessionById(string usbrSessionId = null)
         {
             if (string.IsNullOrEmpty(usbrSessionId))
@@ -480,8 +480,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [ResponseType(typeof(List<UsbrSessionMetadata>))]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.ADMIN, RolesRepository.RoleEnum.PRIMARY_ADMIN, RolesRepository.RoleEnum.OPERATOR)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.read, CC_ScopeEnum.write)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUsbrSessionData(UsbrSessionState? status = null)
         {
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);

@@ -64,11 +64,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("{endpointId?}")]
         [ResponseType(typeof(UserConsentState))]
-        [BuiltInRoleAuthorizationFilterAttribute(
-            RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.SecurityAdministrator,
-            RolesRepository.RoleEnum.Operator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ENDPOINT_MANAGEMENT)]
+        [BuiltInRoleAuthorizationFilter(
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> GetUserConsentState(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -112,11 +112,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [HttpPost]
         [Route("{endpointId?}/start")]
-        [BuiltInRoleAuthorizationFilterAttribute(
-            RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.SecurityAdministrator,
-            RolesRepository.RoleEnum.Operator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ENDPOINT_MANAGEMENT)]
+        [BuiltInRoleAuthorizationFilter(
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> StartUserConsent(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -147,11 +147,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [HttpPost]
         [Route("{endpointId?}/sendCode")]
-        [BuiltInRoleAuthorizationFilterAttribute(
-            RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.SecurityAdministrator,
-            RolesRepository.RoleEnum.Operator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ENDPOINT_MANAGEMENT)]
+        [BuiltInRoleAuthorizationFilter(
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SendUserConsentCode([FromBody] uint consentCode, string endpointId = null)
         {
             if (consentCode < UserConsentCodeMinValue || consentCode > UserConsentCodeMaxValue)
@@ -186,11 +186,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [HttpPost]
         [Route("{endpointId?}/cancel")]
-        [BuiltInRoleAuthorizationFilterAttribute(
-            RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.SecurityAdministrator,
-            RolesRepository.RoleEnum.Operator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ENDPOINT_MANAGEMENT)]
+        [BuiltInRoleAuthorizationFilter(
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> CancelUserConsent(string endpointId = null)
         {
             if (!_emaUtils.IsValidEndpointId(endpointId))
@@ -218,11 +218,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         [Route("{endpointId?}/setDisplay")]
         [HttpPost]
-        [BuiltInRoleAuthorizationFilterAttribute(
-            RolesRepository.RoleEnum.Administrator,
-            RolesRepository.RoleEnum.SecurityAdministrator,
-            RolesRepository.RoleEnum.Operator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.ENDPOINT_MANAGEMENT)]
+        [BuiltInRoleAuthorizationFilter(
+            RolesRepository.RoleEnum.TenantAdministrator,
+            RolesRepository.RoleEnum.EndpointGroupsCreator,
+            RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> SetUserConsentDisplay([FromBody] AmtUserConsentSetDisplay targetDisplay, string endpointId = null)
         {
             // A missing or unparsable body binds to null. It gets the invalid-display error before

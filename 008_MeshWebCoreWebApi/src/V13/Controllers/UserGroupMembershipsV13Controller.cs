@@ -9,7 +9,6 @@ using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshWebCore.WebApi.V13.Models;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using MeshServersCommon;
-using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem;
 using MeshServersCommon.UserRoleSystem.Models;
@@ -109,11 +108,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </remarks>
         [Route("{userGroupId?}")]
         [HttpGet()]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.BuiltInAdmin,
-                                        RolesRepository.RoleEnum.PowerUser,
-                                        RolesRepository.RoleEnum.NormalUser,
-                                        RolesRepository.RoleEnum.ReadOnlyUser)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.PolicyWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.AccountManager,
+                                        RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<UserGroupMember>))]
         public IHttpActionResult GetNames([FromUri]int userGroupId)
         {
@@ -218,11 +217,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(List<UserGroupMember>))]
         [Route("{userGroupId?}/addMembers")]
         [HttpPost()]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.PowerUser,
-                                        RolesRepository.RoleEnum.NormalUser,
-                                        RolesRepository.RoleEnum.BuiltInAdmin)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountManager,
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.GlobalAdministrator)]
 
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.PolicyWrite)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public IHttpActionResult Post([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
         {
             // A missing or unreadable body binds to null and is rejected before the group id and
@@ -419,10 +418,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [ResponseType(typeof(List<UserGroupMember>))]
         [Route("{userGroupId?}/removeMembers")]
         [HttpPost()]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.PowerUser,
-                                        RolesRepository.RoleEnum.NormalUser,
-                                        RolesRepository.RoleEnum.BuiltInAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.PolicyWrite)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.AccountManager,
+                                        RolesRepository.RoleEnum.TenantAdministrator,
+                                        RolesRepository.RoleEnum.GlobalAdministrator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public IHttpActionResult RemoveMembers([FromBody] List<UserGroupMember> userGroupMembership, string userGroupId = null)
         {
             if (userGroupMembership == null)

@@ -64,8 +64,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointGroupId?}")]
         [HttpGet]
         [ResponseType(typeof(IEnumerable<UserGroupIdentifier>))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.UserFull, RolesRepository.RoleEnum.UserRead)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.vNets)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public async Task<IHttpActionResult> GetUserGroups(string endpointGroupId = null)
         {
             if (string.IsNullOrEmpty(endpointGroupId))
@@ -113,8 +113,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointGroupId?}")]
         [HttpPost]
         [ResponseType(typeof(UserGroupIdentifierDTO))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.UserFull)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.vNets)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult AssignUserGroup(string endpointGroupId, [FromBody] UserGroupIdentifierDTO userGroupIdentifierDTO)
         {
             // A missing or unreadable body binds to null. It is rejected before the ModelState
@@ -227,8 +227,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{endpointGroupId?}/userGroup/{userGroupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.UserFull)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.vNets)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DisassociateUserGroup(string endpointGroupId = null, int userGroupId = 0)
         {
             // Caller info is read first because the error log below is keyed by the caller's user

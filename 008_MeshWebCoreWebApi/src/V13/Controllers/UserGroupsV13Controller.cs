@@ -8,7 +8,6 @@ using UserGroupIdentifier = MeshWebCore.WebApi.V13.Models.UserGroupIdentifier;
 using MeshWebCore.WebApi.V13.Models.Repositories;
 using ITenantsRepository = MeshWebCore.WebApi.V13.Models.Repositories.ITenantsRepository;
 using MeshServersCommon.code;
-using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
 using static MeshServersCommon.MeshDatabase;
 using NLog;
@@ -55,9 +54,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         [Route("")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin,
-                                                        RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]  
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]  
         [ResponseType(typeof(List<UserGroup>))]
         public IHttpActionResult GetAll()
         {
@@ -81,9 +79,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         [Route("{userGroupId?}")]
         [HttpGet]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin,
-                                                        RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.User)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]  
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]  
         [ResponseType(typeof(UserGroup))]
 
         public IHttpActionResult GetUserGroup(int userGroupId)
@@ -131,8 +128,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("")]
         [HttpPost]
         [ResponseType(typeof(UserGroup))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public IHttpActionResult InsertUserGroup([FromBody] UserGroup userGroup)
         {
             if (userGroup == null)
@@ -224,8 +221,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{userGroupId?}")]
         [HttpPut]
         [ResponseType(typeof(UserGroup))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public IHttpActionResult UpdateUserGroup(int userGroupId, [FromBody] UserGroup userGroup)
         {
             if (userGroupId <= 0)
@@ -346,8 +343,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [Route("{userGroupId?}")]
         [HttpDelete]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.RootAdmin, RolesRepository.RoleEnum.PortalAdmin, RolesRepository.RoleEnum.TenantAdmin)]
-        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.Large)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DeleteUserGroup(int userGroupId)
         {
             if (userGroupId <= 0)

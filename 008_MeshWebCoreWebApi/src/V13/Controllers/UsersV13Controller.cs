@@ -118,9 +118,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // GET: api/v13/users
         [HttpGet]
         [Route("")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
-            RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(List<UserSummary>))]
         public async Task<IHttpActionResult> GetSummariesCollection()
         {
@@ -214,9 +213,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns> Http result indicating the result of the operation.</returns>
         [HttpPost]
         [Route("")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Tenant_Admin, RolesRepository.RoleEnum.Global_Admin,
-             RolesRepository.RoleEnum.Tech_Support)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public async Task<IHttpActionResult> CreateUser(NewUser newUser)
         {
@@ -479,9 +477,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Details of the user.</returns>
         [HttpGet]
         [Route("{userId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
-            RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only, RolesRepository.RoleEnum.Endpoint_Group_User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public IHttpActionResult GetById(string userId = null)
         {
@@ -578,9 +575,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>Details of the user</returns>
         [HttpGet]
         [Route("getUserByName")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
-            RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only, RolesRepository.RoleEnum.Endpoint_Group_User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public async Task<IHttpActionResult> GetByName(string username = null)
         {
@@ -677,9 +673,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>HTTP code 200 (OK) in case of success.</returns>
         [HttpPut]
         [Route("{userId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Tenant_Admin, RolesRepository.RoleEnum.Global_Admin,
-             RolesRepository.RoleEnum.Tech_Support)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.AccountManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(MeshWebCore.WebApi.Models.User))]
         public async Task<IHttpActionResult> UpdateUser(string userId, [FromBody] MeshWebCore.WebApi.Models.User user)
         {
@@ -1049,9 +1044,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>HTTP code 204 (No Content) in case of success.</returns>
         [HttpPost]
         [Route("{userId?}/resetPassword")]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
-           RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only, RolesRepository.RoleEnum.Endpoint_Group_User)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
         [ResponseType(typeof(void))]
         public async Task<IHttpActionResult> UpdatePassword(string userId, ResetPassword passwordInfo)
         {
@@ -1260,9 +1254,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// <returns>HTTP code 204 (Success) in case of success.</returns>
         [HttpDelete]
         [Route("{userId?}")]
-        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.Global_Admin, RolesRepository.RoleEnum.Tenant_Admin,
-            RolesRepository.RoleEnum.Tech_Support, RolesRepository.RoleEnum.Read_Only, RolesRepository.RoleEnum.Endpoint_Group_User)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.MESH_CORE_SCOPE)]
+        [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         [ResponseType(typeof(void))]
         public IHttpActionResult DeleteUser(string userId = null)
         {

@@ -69,8 +69,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("")]
     [HttpPost]
     [ResponseType(typeof(WifiSetup))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.CIRATenantConfig)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public IHttpActionResult Post(WifiSetupNew postedWifiSetup)
     {
       if (postedWifiSetup == null)
@@ -170,8 +170,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("")]
     [HttpGet]
     [ResponseType(typeof(List<WifiSetup>))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.TenantGroupAdmin)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.CIRATenantConfig, CC_ScopeEnum.CIRA)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
     public IHttpActionResult GetCollection()
     {
       List<WifiSetup> apiResultModel = null;
@@ -209,8 +209,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("{wifiSetupId?}")]
     [HttpGet]
     [ResponseType(typeof(WifiSetup))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin, RolesRepository.RoleEnum.TenantUser, RolesRepository.RoleEnum.TenantGroupAdmin)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.CIRATenantConfig, CC_ScopeEnum.CIRA)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
     public IHttpActionResult GetById(int wifiSetupId)
     {
       // Ids start at 1. Zero or negative values are rejected before any repository call.
@@ -263,8 +263,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("{wifiSetupId?}")]
     [HttpPut]
     [ResponseType(typeof(WifiSetup))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.CIRATenantConfig)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public IHttpActionResult Put(int wifiSetupId, [FromBody] WifiSetup putWifiSetup)
     {
       if (wifiSetupId <= 0)
@@ -446,8 +446,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [Route("{wifiSetupId?}")]
     [HttpDelete]
     [ResponseType(typeof(void))]
-    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdmin)]
-    [ScopeAuthorizationFilter(CC_ScopeEnum.CIRATenantConfig)]
+    [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator)]
+    [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
     public IHttpActionResult Delete(int wifiSetupId)
     {
       if (wifiSetupId <= 0)

@@ -79,16 +79,16 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPost]
         [Route("")]
         [ResponseType(typeof(_802_1XSetupV13Model))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.PRO)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult AddSetup(_802_1XSetupV13Model posted802_1XSetup)
         {
             // Validate model integrity
             if (posted802_1XSetup == null) return BadRequest(ExtendedError.Create(ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
-            // Only None and EAP-PEAP-MSCHAPv2 are accepted here. A null Data skips this check and
+            // Only EAP-TLS and EAP-PEAP-MSCHAPv2 are accepted here. A null Data skips this check and
             // is left to model validation. This runs before ModelState, so a bad protocol returns
             // this specific error first.
-            if (posted802_1XSetup.Data != null && posted802_1XSetup.Data.AuthenticationProtocol != IEEE8021x_Settings._8021x_Protocol.None &&
+            if (posted802_1XSetup.Data != null && posted802_1XSetup.Data.AuthenticationProtocol != IEEE8021x_Settings._8021x_Protocol.EAP_TLS &&
                 posted802_1XSetup.Data.AuthenticationProtocol != IEEE8021x_Settings._8021x_Protocol.EAP_PEAP_MSCHAP_V2)
                 return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_PROTOCOL_INVALID_400).ToString());
             if (!ModelState.IsValid) return BadRequest(WebTools.GetInvalidModelStateErrorMessage(ModelState));
@@ -177,8 +177,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("")]
         [ResponseType(typeof(List<_802_1XSetupSummary>))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator, RoleEnum.OperationMonitor, RoleEnum.FleetAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.PRO, CC_ScopeEnum.Basic)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetSetupsCollection()
         {
             // A tenant with no setups gets 200 with an empty list.
@@ -227,8 +227,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("{_802_1XSetupId?}")]
         [ResponseType(typeof(_802_1XSetupV13Model))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator, RoleEnum.OperationMonitor, RoleEnum.FleetAdministrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.PRO, CC_ScopeEnum.Basic)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator, RoleEnum.EndpointGroupsCreator, RoleEnum.EndpointGroupsUser)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager, CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult GetSetupById(int _802_1XSetupId)
         {
             // IDs must be positive; 0 and negatives are refused before any database call.
@@ -276,16 +276,16 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPut]
         [Route("{_802_1XSetupId?}")]
         [ResponseType(typeof(_802_1XSetupV13Model))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.PRO)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult UpdateSetup(int _802_1XSetupId, [FromBody]_802_1XSetupV13Model put802_1XSetup)
         {
             // Validate model integrity
             if(_802_1XSetupId <= 0) return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_ID_INVALID_400).ToString());
             if (put802_1XSetup == null) return BadRequest(ExtendedError.Create(ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
-            // Same protocol rule as AddSetup: only None and EAP-PEAP-MSCHAPv2, checked before
+            // Same protocol rule as AddSetup: only EAP-TLS and EAP-PEAP-MSCHAPv2, checked before
             // ModelState.
-            if (put802_1XSetup.Data != null && put802_1XSetup.Data.AuthenticationProtocol != IEEE8021x_Settings._8021x_Protocol.None &&
+            if (put802_1XSetup.Data != null && put802_1XSetup.Data.AuthenticationProtocol != IEEE8021x_Settings._8021x_Protocol.EAP_TLS &&
                 put802_1XSetup.Data.AuthenticationProtocol != IEEE8021x_Settings._8021x_Protocol.EAP_PEAP_MSCHAP_V2)
                 return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_PROTOCOL_INVALID_400).ToString());
             if (!ModelState.IsValid) return BadRequest(WebTools.GetInvalidModelStateErrorMessage(ModelState));
@@ -383,8 +383,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpDelete]
         [Route("{_802_1XSetupId?}")]
         [ResponseType(typeof(void))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.PRO)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult DeleteSetup(int _802_1XSetupId)
         {
             // Validate model integrity
@@ -474,8 +474,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpGet]
         [Route("CertificateAuthorities")]
         [ResponseType(typeof(List<CertificateAuthoritySummary>))]
-        [BuiltInRoleAuthorizationFilter(RoleEnum.Administrator)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.PRO)]
+        [BuiltInRoleAuthorizationFilter(RoleEnum.TenantAdministrator)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
         public IHttpActionResult GetCAInDomain()
         {
             var certificateAuthorities = new List<CertificateAuthoritySummary>();

@@ -6,6 +6,9 @@ namespace MeshWebCore.WebApi.V13.Models
 		/// No explicit values are given: Auto is 0 and Manual is 1, so default(SetupType) is Auto.
 		/// </summary>
 		Auto,
-		Manual
+		Manual,
+
+		// The setup that an endpoint group's auto-provisioning made.
+		Internal = Auto
 	};
 }

@@ -273,7 +273,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
             if (_amtPowerAction.PerformPowerCycle(callerInfo.userName,
                     callerInfo.userId,
                     endpointId,
-                    MeshPowerCommands.POWER_ACTION_OCR,
+                    MeshPowerCommands.PowerCycleOffHard,
                     wsManClient) != 0)
             {
                 _amtHelper.LogError(callerInfo.userId, $"Power cycle for OCR failed on Endpoint {endpointId}.");
@@ -322,7 +322,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
             if (_amtPowerAction.PerformPowerCycle(callerInfo.userName,
                     callerInfo.userId,
                     endpointId,
-                    MeshPowerCommands.POWER_ACTION_OCR,
+                    MeshPowerCommands.PowerCycleOffHard,
                     wsManClient) != 0)
             {
                 _amtHelper.LogError(callerInfo.userId, $"Power cycle for OCR failed for Endpoint {endpointId}.");

@@ -53,7 +53,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
             // Init must succeed before StartMiniRouter is called. A failure here is reported as
             // AmtDeviceNotFound rather than thrown.
             if (_amtRouterAndClientWrapper.Init(callerInfo.userId, endpointIdBytes) == false)
-                return AmtPowerStatesResultCode.AmtDeviceNotFound;
+                return AmtPowerStatesResultCode.AMT_NOT_PRESENT;
 
             // Returning from inside the using still disposes the mini-router, so every power
             // action must finish before the method returns.
@@ -63,7 +63,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
                 // These four commands need the consent check and boot settings, so they use the
                 // power-cycle path. For them amtPowerState is ignored. Every other command is sent
                 // as amtPowerState.
-                if (command == MeshPowerCommands.BootToUsbrAndOff || command == MeshPowerCommands.BootToUsbrAndReset || command == MeshPowerCommands.BootToUsbr || command == MeshPowerCommands.BootToPxe)
+                if (command == MeshPowerCommands.PowerCycleToIderImgSol || command == MeshPowerCommands.PowerCycleToIderIsoSol || command == MeshPowerCommands.PowerCycleToBios || command == MeshPowerCommands.PowerCycleToPxe)
                     return BootToUsbrOrBios(callerInfo, endpointId, command, wsManClient);
                 return _amtPowerAction.PerformAction(callerInfo.userName, callerInfo.userId, endpointId, amtPowerState, wsManClient);
             }
@@ -80,14 +80,14 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
             if (userConsentState == null)
             {
                 _amtHelper.LogError(callerInfo.userId, $"Failed to get user consent settings for boot to USB-R on Endpoint {endpointId}.");
-                return AmtPowerStatesResultCode.InternalServerError;
+                return AmtPowerStatesResultCode.INTERNAL_SERVER_ERROR;
             }
             if (_amtUserConsent.IsUserConsentAllRequired(userConsentState))
-                return AmtPowerStatesResultCode.UserConsentChangeActionNotSupported;
+                return AmtPowerStatesResultCode.USER_CONSENT_REQUIRED;
             if (!_amtPowerAction.SetBootToUsbrBootToBiosOrBootToPxeSettings(callerInfo.userName, callerInfo.userId, endpointId, command, wsManClient))
             {
                 _amtHelper.LogError(callerInfo.userId, $"Boot to USB-R setting failed to be set on Endpoint {endpointId}.");
-                return AmtPowerStatesResultCode.InternalServerError;
+                return AmtPowerStatesResultCode.INTERNAL_SERVER_ERROR;
             }
             return _amtPowerAction.PerformPowerCycle(callerInfo.userName, callerInfo.userId, endpointId, command, wsManClient);
         }
@@ -110,33 +110,33 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
         }
 
         /// <summary>
-        /// PowerCycle and PowerDown both count as PowerCycle. MasterBusReset and the deeper suspend
-        /// states count as PowerOff. NA (no communication) and any unlisted value become Unknown.
+        /// The four power-cycle states count as PowerCycle. MasterBusReset and the off states count as
+        /// PowerOff. Unknown (no communication) and any unlisted value become Unknown.
         /// </summary>
         private static int ParseAmtPowerStatesToAgentPowerState(AmtPowerStates powerState)
         {
             switch (powerState)
             {
-                case AmtPowerStates.On:
+                case AmtPowerStates.PowerOn:
                     return (int)AgentPowerStates.PowerOn;
-                case AmtPowerStates.Suspend1:
-                case AmtPowerStates.Suspend:
-                case AmtPowerStates.Suspend15:
-                case AmtPowerStates.Suspend2:
+                case AmtPowerStates.SleepLight:
+                case AmtPowerStates.SleepDeep:
                     return (int)AgentPowerStates.Sleep;
-                case AmtPowerStates.PowerCycle:
-                case AmtPowerStates.PowerDown:
+                case AmtPowerStates.PowerCycleOffSoft:
+                case AmtPowerStates.PowerCycleOffHard:
+                case AmtPowerStates.PowerCycleOffSoftGraceful:
+                case AmtPowerStates.PowerCycleOffHardGraceful:
                     return (int)AgentPowerStates.PowerCycle;
                 case AmtPowerStates.Hibernate:
                     return (int)AgentPowerStates.Hibernate;
                 case AmtPowerStates.MasterBusReset:
-                case AmtPowerStates.Off:
-                case AmtPowerStates.Suspend3:
-                case AmtPowerStates.Suspend4:
-                case AmtPowerStates.Suspend5:
-                case AmtPowerStates.Suspend16:
+                case AmtPowerStates.PowerOffHard:
+                case AmtPowerStates.PowerOffSoft:
+                case AmtPowerStates.PowerOffSoftGraceful:
+                case AmtPowerStates.PowerOffHardGraceful:
+                case AmtPowerStates.MasterBusResetGraceful:
                     return (int)AgentPowerStates.PowerOff;
-                case AmtPowerStates.NA:
+                case AmtPowerStates.Unknown:
                     return (int)AgentPowerStates.Unknown;
                 default:
                     return (int)AgentPowerStates.Unknown;

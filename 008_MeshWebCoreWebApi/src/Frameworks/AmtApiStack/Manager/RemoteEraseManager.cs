@@ -96,7 +96,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
                 // The erase runs on the power cycle that follows the setup. A cycle failure is
                 // reported as FwNotReady, and the settings already written stay until ClearErase
                 // resets them.
-                if (_amtPowerAction.PerformPowerCycle(callerInfo.userName, callerInfo.userId, endpointId, MeshPowerCommands.PlatformSpecificErase, wsManClient) != AmtPowerStatesResultCode.SuccessfulCompletion)
+                if (_amtPowerAction.PerformPowerCycle(callerInfo.userName, callerInfo.userId, endpointId, MeshPowerCommands.PowerCycleOffHard, wsManClient) != AmtPowerStatesResultCode.SUCCESSFUL)
                 {
                     _amtHelper.LogError(callerInfo.userId, $"PerformPowerCycle failed on Endpoint {endpointId}.");
                     return RemoteEraseStatus.FwNotReady;
@@ -139,7 +139,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
                     _amtHelper.LogError(callerInfo.userId, $"EnableSecureEraseSettings failed on Endpoint {endpointId}.");
                     return RemoteEraseStatus.FwNotReady;
                 }
-                if (_amtPowerAction.PerformPowerCycle(callerInfo.userName, callerInfo.userId, endpointId, MeshPowerCommands.PlatformSpecificErase, wsManClient) != AmtPowerStatesResultCode.SuccessfulCompletion)
+                if (_amtPowerAction.PerformPowerCycle(callerInfo.userName, callerInfo.userId, endpointId, MeshPowerCommands.PowerCycleOffHard, wsManClient) != AmtPowerStatesResultCode.SUCCESSFUL)
                 {
                     _amtHelper.LogError(callerInfo.userId, $"PerformPowerCycle failed on Endpoint {endpointId}.");
                     return RemoteEraseStatus.FwNotReady;

@@ -152,13 +152,13 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
             var reference = managedSystem.Reference;
 
             //Placing this code until WSMAN supports entering power state 7 - connected standby
-            if (powerState == AmtPowerStates.On)
+            if (powerState == AmtPowerStates.PowerOn)
             {
                 var associatedPowerManagementService = new CIM_AssociatedPowerManagementService(wsManClient);
                 associatedPowerManagementService.Get();
                 // The OS power-saving path is used only for an On request while the device already
                 // reports On. An On request from any other state takes the standard path.
-                if (associatedPowerManagementService.PowerState == (ushort)AmtPowerStates.On)
+                if (associatedPowerManagementService.PowerState == (ushort)AmtPowerStates.PowerOn)
                 {
                     var powerManagementService = new IPS_PowerManagementService(wsManClient);
                     powerManagementService.Get();
@@ -166,17 +166,17 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
                     if (powerManagementService.OSPowerSavingState == 3)
                     {
                         MeshLogger.Trace($"Perform power state change to {powerState} from connected standby using RequestOSPowerSavingStateChange : {endpointId}.",
-                                         MeshServersCommon.SoftwareManager.EventSeverity.Info, "", "");
+                                         MeshServersCommon.SoftwareManager.EventSeverity.Information, "", "");
                         CimReference powerStateChangeResult;
                         // Returning here ensures the standard request below is not also sent.
                         return (AmtPowerStatesResultCode)powerManagementService
-                            .RequestOSPowerSavingStateChange((ushort)AmtPowerStates.On, reference, null, null, out powerStateChangeResult);
+                            .RequestOSPowerSavingStateChange((ushort)AmtPowerStates.PowerOn, reference, null, null, out powerStateChangeResult);
                     }
                 }
             }
 
             MeshLogger.Trace($"Perform power state change to {powerState} using RequestPowerStateChange : {endpointId}.",
-                MeshServersCommon.SoftwareManager.EventSeverity.Info, "", "");
+                MeshServersCommon.SoftwareManager.EventSeverity.Information, "", "");
             // Reached for every state other than On, and for On when the OS power-saving check
             // does not match.
             var powerService = new CIM_PowerManagementService(wsManClient);
@@ -197,7 +197,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
             // A missing PowerState is reported as Off, not as an error.
             if (!powerService.PowerStateExist)
             {
-                return AmtPowerStates.Off;
+                return AmtPowerStates.PowerOffSoft;
             }
 
             // The raw value is cast without a range check, so undefined values pass through as

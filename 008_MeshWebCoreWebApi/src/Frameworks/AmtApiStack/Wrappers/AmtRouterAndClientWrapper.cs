@@ -32,7 +32,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers
         /// </summary>
         private const string WsManTargetAddress = "127.0.0.1";
         private readonly SharedServerSettings _sharedServerSettings = new SharedServerSettings();
-        private readonly string _webCommonName = EmaServerComponentType.CertificateName[EmaServerComponentType.Type._ManageabilityServer_] + Environment.MachineName;
+        private readonly string _webCommonName = EmaServerComponentType.CertificateName[EmaServerComponentType.Type.Manageability] + Environment.MachineName;
 
         private readonly IEmaSettings _meshSettings = new MeshSettings();
 

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -53,7 +54,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// Wi-Fi setups are saved before the profile, so their stored ids can go into the profile's
         /// serialized lookup keys.
         /// </summary>
-        public OperationResult AddUpdateAMTProfile(AMTProfile profile,Guid UserId, int? profileId)
+        public OperationResult AddUpdateAMTProfile(AMTProfile profile,Guid UserId, int? profileId = null)
         {
             var result = new OperationResult();
 
@@ -128,7 +129,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.AddAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -167,7 +168,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.DeleteAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return result;
         }
@@ -184,7 +185,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 result.Message = profileResult.Message;
                 // Any lookup failure, including a database error, is reported as _NONE_EXIST with
                 // the lookup's message.
-                result.Result = DbReturn._NONE_EXIST;
+                result.Result = DbReturn.Nothing;
                 return result;
             }
             result = DeleteAMTProfile(profileId);
@@ -237,7 +238,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.GetAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
 
@@ -305,7 +306,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.GetAMTProfiles: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -337,7 +338,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.IsAMTProfileNameOk: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -375,7 +376,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.IsAMTProfileNameOk: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -422,7 +423,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.GetMeshesByProfileId: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -543,7 +544,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.CheckIf802_1XSetupIsLinkedToAMTProfile: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -588,7 +589,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.AddUpdateWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;
@@ -624,7 +625,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.DeleteWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return result;
         }
@@ -684,7 +685,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return result;
         }
@@ -751,7 +752,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
             return result;
         }
@@ -861,7 +862,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.UnexpectedException, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", ex.Message, ex.StackTrace));
             }
 
             return result;

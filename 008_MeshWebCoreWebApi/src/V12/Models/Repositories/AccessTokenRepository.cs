@@ -18,6 +18,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Web;
+using System.Web.Helpers;
 using System.Web.UI;
 using DbAccessTokenRepository = MeshServersCommon.code.DB.Repositories.AccessTokenRepository;
 using EMANet = MeshWebCore.WebApi.V12.Models.EntityData;
@@ -64,7 +65,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         "userName", oAuthIdentity.Name
                     },
                     {
-                        "mfaRequired", MfaMethod.Disable.ToString()
+                        "mfaRequired", MfaMethod.None.ToString()
                     }
                 });
             AuthenticationTicket ticket = new AuthenticationTicket(oAuthIdentity, properties);
@@ -97,7 +98,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         access_token = accessToken,
                         token_type = ticket.Identity.AuthenticationType,
                         userName = ticket.Identity.Name,
-                        MfaRequired = MfaMethod.Disable.ToString(),
+                        MfaRequired = MfaMethod.None.ToString(),
                         expires_in = expires_in,
                         issued = issued.ToString("R"),
                         expires = expires.ToString("R") // R is standardized format (RFC1123) used in GenerateAccessTokenResponse
@@ -296,7 +297,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             return DbAccessTokenRepository.DeleteUserTokenByHash(hashingAccessToken);
         }
 
-        public bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext)
+        public bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext = null)
         {
             string curToken = string.Empty;
             // Without a usable request, the current hash stays empty and only the user id is
@@ -396,7 +397,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             // get serversettings
             string JSONSettings;
             int nSettingsEntries;
-            if (ServerSettings.GetSecureSetting("WebServer", (int)ServerSettings.SettingsType.JSON, out JSONSettings, out nSettingsEntries) && (JSONSettings != null))
+            if (ServerSettings.GetSecureSetting("WebServer", 1, out JSONSettings, out nSettingsEntries) && (JSONSettings != null))
             {
                 string accessTokenTTL = ServerSettings.GetSettingKeyValue(JSONSettings, "MaxAccesstokenTTL");
                 maxAccessTokenTTL = int.Parse(accessTokenTTL);

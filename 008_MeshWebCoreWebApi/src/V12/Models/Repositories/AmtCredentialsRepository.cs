@@ -49,7 +49,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             // Only SUCCESS, FAILED, UPDATED or STOPPED records are usable. Any other state,
             // including null, returns no record.
-            if (state != (short)AmtProvisioningKeyState.SUCCESS && state != (short)AmtProvisioningKeyState.FAILED && state != (short)AmtProvisioningKeyState.UPDATED && state != (short)AmtProvisioningKeyState.STOPPED)
+            if (state != (short)AmtProvisioningKeyState.Completed && state != (short)AmtProvisioningKeyState.DeactivateError && state != (short)AmtProvisioningKeyState.PendingDeactivate && state != (short)AmtProvisioningKeyState.RetryDeactivateOnConnect)
             {
                 return null;  // no amt record to use
             }

@@ -19,6 +19,7 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using MeshWebCore.WebApi.Models;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -42,11 +43,11 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             switch (recordState)
             {
-                case AmtProvisioningKeyState.UNUSED_RECORD:
+                case AmtProvisioningKeyState.Creation:
                     return "RecordStateUnusedRecord";
-                case AmtProvisioningKeyState.PENDING_ACTIVATION:
+                case AmtProvisioningKeyState.PendingPhase1:
                     return "RecordStatePendingActivation";
-                case AmtProvisioningKeyState.PENDING_CONFIGURATION:
+                case AmtProvisioningKeyState.PendingPhase2:
                     // This matches only because ReadDbValues passes the dashed form of the PID
                     // built above.
                     if (pid == "USBX-XXXX")
@@ -57,36 +58,31 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     {
                         return "RecordStatePendingConfiguration";
                     }
-                case AmtProvisioningKeyState.PENDING_CREDENTIAL_PUSH:
+                case AmtProvisioningKeyState.PendingAgentPush:
                     return "RecordStatePendingCredentialPush";
-                case AmtProvisioningKeyState.PENDING_ACTIVATION_CREDENTIAL_PUSH:
-                case AmtProvisioningKeyState.PENDING_ACTIVATION_CONFIGURATION:
-                case AmtProvisioningKeyState.PENDING_ACTIVATION_CONFIGURATION_CREDENTIAL_PUSH:
-                case AmtProvisioningKeyState.PENDING_CONFIGURATION_CREDENTIAL_PUSH:
-                    break;
-                case AmtProvisioningKeyState.INVALID_RECORD:
+                case AmtProvisioningKeyState.Invalid:
                     return "RecordStateInvalidRecord";
-                case AmtProvisioningKeyState.PROVISIONING_COMPLETED:
+                case AmtProvisioningKeyState.Completed:
                     return "RecordStateProvisioningCompleted";
-                case AmtProvisioningKeyState.PENDING_DEACTIVATE:
+                case AmtProvisioningKeyState.PendingDeactivate:
                     return "RecordStatePendingDeactivate";
-                case AmtProvisioningKeyState.PENDING_DEACTIVATE_CREDENTIAL_PUSH:
+                case AmtProvisioningKeyState.PendingDeactivateAgentPush:
                     return "RecordStatePendingDeactivateCredentialPush";
-                case AmtProvisioningKeyState.DEACTIVATE_COMPLETED:
+                case AmtProvisioningKeyState.DeactivateCompleted:
                     return "RecordStateDeactivateCompleted";
-                case AmtProvisioningKeyState.DEACTIVATE_ERROR:
+                case AmtProvisioningKeyState.DeactivateError:
                     return "RecordStateDeactivateError";
-                case AmtProvisioningKeyState.RETRY_ACTIVATION_ON_CONNECT:
+                case AmtProvisioningKeyState.RetryPhase1OnConnect:
                     return "RecordStateRetryActivationOnConnect";
-                case AmtProvisioningKeyState.RETRY_CONFIGURATION_ON_CONNECT:
+                case AmtProvisioningKeyState.RetryPhase2OnConnect:
                     return "RecordStateRetryConfigurationOnConnect";
-                case AmtProvisioningKeyState.RETRY_CREDENTIALPUSH_ON_CONNECT:
+                case AmtProvisioningKeyState.RetryAgentPushOnConnect:
                     return "RecordStateRetryCredentialPushOnConnect";
-                case AmtProvisioningKeyState.RETRY_DEACTIVATE_ON_CONNECT:
+                case AmtProvisioningKeyState.RetryDeactivateOnConnect:
                     return "RecordStateRetryDeactivateOnConnect";
-                case AmtProvisioningKeyState.RETRY_DEACTIVATE_CREDENTIALSPUSH_ON_CONNECT:
+                case AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect:
                     return "RecordStateRetryDeactivateCredentialPushOnConnect";
-                case AmtProvisioningKeyState.AUTO_PROVISIONING_ENABLED:
+                case AmtProvisioningKeyState.MeshPolicy:
                     return "AutoProvisioningEnabled";
             }
             return null;
@@ -104,12 +100,12 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             var r = new AmtSetup<SecureString>();
             try
             {
-                if (setupType == SetupType.Autoprovisioning)
+                if (setupType == SetupType.Auto)
                 {
                     var parameters = new List<SqlParameter>
                     {
                         new SqlParameter("@NodeId", amtSetupId),
-                        new SqlParameter("@State", AmtProvisioningKeyState.AUTO_PROVISIONING_ENABLED)
+                        new SqlParameter("@State", AmtProvisioningKeyState.MeshPolicy)
                     };
                     dt = MeshDatabase.ExecuteDataTableSql("[dbo].[IntelAmtSetup_SelectByNodeIdAndState]", parameters: parameters);
                 }
@@ -145,7 +141,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 var passwordState = (dt.Rows[0]["MebxPasswordState"] != DBNull.Value)
                     ? (short)dt.Rows[0]["MebxPasswordState"] : (short)r.Profile.MebxPasswordState;
                 // Any state other than PasswordNotAvailable counts as a random MEBX password.
-                r.SetsRandomMebxPassword = (passwordState != (short)MebxPasswordState.PasswordNotAvailable);
+                r.SetsRandomMebxPassword = (passwordState != (short)MebxPasswordState.doNotSetMebxPassword);
                 r.Profile.MebxPasswordState = (MebxPasswordState)passwordState;
                 var stateShort = dt.Rows[0]["State"] != DBNull.Value ? (short?)dt.Rows[0]["State"] : null;
                 r.State = stateShort != null ? (AmtProvisioningKeyState?)stateShort.Value : null;
@@ -170,7 +166,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     }
                     catch (Exception ex)
                     {
-                        MeshLogger.Log(MeshLogger.Message.C_INVALID_JSON_DATA, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}", "", "", 0, ex);
+                        MeshLogger.Log(MeshLogger.Message.Warning, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}", "", "", 0, ex);
                         throw;
                     }
                 }
@@ -216,7 +212,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (name.Equals("cr")) { settings.UsesCIRA = (value == "1"); continue; }
                 if (name.Equals("cx"))
                 {
-                    if (value.StartsWith(CIRASettings.EnvironmentDetectionDomainSuffixStart))
+                    if (value.StartsWith(MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.CIRASettings.EnvironmentDetectionDomainSuffixStart))
                         settings.CiraIntranetSuffix = null;
                     else
                         settings.CiraIntranetSuffix = value;
@@ -307,7 +303,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             // Only states above UNUSED_RECORD get timestamps. LastAttempt is backdated 20 minutes,
             // e.g. 11:40 when written at 12:00 UTC. UNUSED_RECORD leaves both columns null.
-            if (recordState > (short)AmtProvisioningKeyState.UNUSED_RECORD)
+            if (recordState > (short)AmtProvisioningKeyState.Creation)
             {
                 lastAttemptSqlParam.Value = DateTime.UtcNow.AddMinutes(-20);
                 lastSetupSqlParam.Value = DateTime.UtcNow;
@@ -344,14 +340,14 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             // A random MEBX password is recorded as PasswordCleared, otherwise as
             // PasswordNotAvailable.
             var provisioningStatus = (SetsRandomMebxPassword
-                    ? MebxPasswordState.PasswordCleared
-                    : MebxPasswordState.PasswordNotAvailable);
+                    ? MebxPasswordState.setRandomMebxPasswordPending
+                    : MebxPasswordState.doNotSetMebxPassword);
 
             var parameters = new List<SqlParameter> {
                 new SqlParameter("@EndpointId", endpointGroupId),
                 new SqlParameter("@Profile", profile),
                 new SqlParameter("@UserID", Guid.Empty),
-                new SqlParameter("@State", (int)AmtProvisioningKeyState.AUTO_PROVISIONING_ENABLED),
+                new SqlParameter("@State", (int)AmtProvisioningKeyState.MeshPolicy),
                 new SqlParameter("@SuppressPhase2", suppressRedoPhase2),
                 new SqlParameter("@MebxPasswordState", (short)provisioningStatus),
                 new SqlParameter("@IsAdminPasswordRandom", setsAdminRandomPassword),
@@ -455,14 +451,14 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     new SqlParameter("@PID", pId),
                     new SqlParameter("@Profile", profile),
                     new SqlParameter("@UserID", Guid.Empty),
-                    new SqlParameter("@State", (short)AmtProvisioningKeyState.PENDING_CONFIGURATION),
+                    new SqlParameter("@State", (short)AmtProvisioningKeyState.PendingPhase2),
                     new SqlParameter("@LastAttempt", DateTime.UtcNow.AddMinutes(-20)),
                     new SqlParameter("@LastSetup", DateTime.UtcNow),
                     new SqlParameter("@ProfileId", autoprovisioningRecord.AmtProfileId),
                     new SqlParameter("@MebxPasswordState", autoprovisioningRecord.Profile.MebxPasswordState),
                     new SqlParameter("@IsAdminPasswordRandom", autoprovisioningRecord.SetsRandomAdminPassword),
                     new SqlParameter("@IsAdminPasswordChangeNeeded", true),
-                    new SqlParameter("@AdoptionState", AmtSetupRecord.EndpointAdoptionState.PendingAdoption)
+                    new SqlParameter("@AdoptionState", AmtSetupRecord.EndpointAdoptionState.CleanupNeeded)
             };
 
             MeshDatabase.ExecuteNonQuerySql("[dbo].[IntelAmtSetup_Update]", parameters: parameters);

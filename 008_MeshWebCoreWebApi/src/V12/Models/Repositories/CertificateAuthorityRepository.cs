@@ -28,7 +28,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             catch (Exception e)
             {
                 MeshLogger.Log(
-                    MeshLogger.Message.eCannotGetAdDomain,
+                    MeshLogger.Message.Warning,
                     $"Unexpected exception -Message: {e.Message} StackTrace: {e.StackTrace}");
                 throw e;
             }

@@ -45,7 +45,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     ((Microsoft.AspNet.Identity.PasswordHasher)new MeshPasswordHasher()).HashPassword(clientCredentials.client_secret);
                 // A scope with no entry in CC_ScopeDict throws KeyNotFoundException, which is
                 // logged and rethrown.
-                var scope = CC_ScopeDict[clientCredentials.scope];
+                var scope = CC_ScopeDict[(CC_ScopeEnum)clientCredentials.scope];
 
                 using (var dataTable =
                     WebTools.ExecuteDataTableSql(PostClientCredentials, null, new List<SqlParameter>

@@ -17,6 +17,7 @@ using System.Net;
 using System.Threading.Tasks;
 using static MeshInterface.PolicyInfoBlock;
 using MeshWebCore.WebApi.Models;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -51,17 +52,17 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             EndpointGroupPermissions migratedPermissions = new EndpointGroupPermissions
             {
                 AllowAlert = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Alert),
-                AllowWakeup = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.WakeupMachine),
-                AllowSleep = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.SleepMachine),
-                AllowReset = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.ResetMachine),
-                AllowTcpCommunication = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.TcpCommunication),
-                AllowConsole = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.RedirectionManager),
-                AllowKvm = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.KvmManager),
-                AllowFileAccess = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.FileAccessManager),
-                AllowWmi = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.WmiMonitor),
-                AllowLocation = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.LocationMonitor),
+                AllowWakeup = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Wakeup),
+                AllowSleep = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Sleep),
+                AllowReset = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Reset),
+                AllowTcpCommunication = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.TcpRelay),
+                AllowConsole = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Command),
+                AllowKvm = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Kvm),
+                AllowFileAccess = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Files),
+                AllowWmi = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Manage),
+                AllowLocation = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.Location),
                 AllowP2P = !meshPolicyBlock.IsPeerToPeerDisabled(),
-                AllowUserConsentKVM = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.UserConsentKVM)
+                AllowUserConsentKVM = meshPolicyBlock.IsWebServiceAllowed(WebServicePermissionFlags.UserConsentKvm)
             };
 
             // create an EndpointGroup

@@ -76,10 +76,10 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 // and Alert needs InBandAlert.
                 switch (powerCommand)
                 {
-                    case MeshPowerCommands.Reset:
-                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.PowerChange))
+                    case MeshPowerCommands.PowerCycleOffSoftGraceful:
+                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.Reset))
                         {
-                            if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.Reset, ref errorMessage))
+                            if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.PowerCycleOffSoftGraceful, ref errorMessage))
                             {
                                 endpointsInternalServerError.Add(endpointDTO);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure sending in-band command to reboot " + machineName + " : " + errorMessage + ".");
@@ -95,10 +95,10 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + endpointId + " is not allowed to execute " + powerCommand.ToString() + " operation.");
                         }
                         break;
-                    case MeshPowerCommands.Sleep:
-                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.PowerStateChange))
+                    case MeshPowerCommands.SleepDeep:
+                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.Sleep))
                         {
-                            if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.Sleep, ref errorMessage))
+                            if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.SleepDeep, ref errorMessage))
                             {
                                 endpointsInternalServerError.Add(endpointDTO);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure sending in-band command to sleep " + machineName + " : " + errorMessage + ".");
@@ -115,7 +115,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         }
                         break;
                     case MeshPowerCommands.Hibernate:
-                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.PowerStateChange))
+                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.Sleep))
                         {
                             if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.Hibernate, ref errorMessage))
                             {
@@ -133,10 +133,10 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + endpointId + " is not allowed to execute " + powerCommand.ToString() + " operation.");
                         }
                         break;
-                    case MeshPowerCommands.PowerDown:
-                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.PowerChange))
+                    case MeshPowerCommands.PowerOffSoftGraceful:
+                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.Reset))
                         {
-                            if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.PowerDown, ref errorMessage))
+                            if (!SendPowerCommandInBandOnly(endpointIdBytes, endpointId, MeshPowerCommands.PowerOffSoftGraceful, ref errorMessage))
                             {
                                 endpointsInternalServerError.Add(endpointDTO);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure sending in-band command to shutdown " + machineName + " : " + errorMessage + ".");
@@ -152,8 +152,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + endpointId + " is not allowed to execute " + powerCommand.ToString() + " operation.");
                         }
                         break;
-                    case MeshPowerCommands.Alert:
-                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.InBandAlert))
+                    case MeshPowerCommands.AlertMessage:
+                        if (pib.IsWebServiceAllowed(WebServicePermissionFlags.Alert))
                         {
                             // Alert text and duration are passed through without checks here. The
                             // default duration is 10 seconds.
@@ -274,7 +274,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             // Only PowerOn_AMT on the non-API path is one-to-many: it goes through the shared
             // message channel and also sends Wake-on-LAN. With useApi set, PowerOn_AMT takes the
             // single-endpoint path like every other command.
-            bool isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.PowerOn_AMT && !useApi;
+            bool isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.PowerOn && !useApi;
             byte[] endpointIdBytes = _emaUtils.HexToByteArray(endpointDto.EndpointId);
             WebServicePermissionFlags? targetPolicy = GetTargetPolicy(powerCommand);
             var statusResult = await _amtHelper.CheckUserAndEndpointAsync(callerInfo.userId, endpointDto.EndpointId, targetAccessRights.ToInt(), targetPolicy).ConfigureAwait(false);
@@ -385,7 +385,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         {
             // NotPresent is the fallback result. On the message path it is returned unchanged, but
             // the caller does not read it there.
-            ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode result = ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.NotPresent;
+            ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode result = ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.OUT_OF_BAND_ACTION_FAILED;
 
             if (useApi)
             {
@@ -397,7 +397,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (powerState == AmtPowerStates.Unknown)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug("Power state change not supported.");
-                    return ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.NotPresent;
+                    return ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.OUT_OF_BAND_ACTION_FAILED;
                 }
 
                 try
@@ -411,7 +411,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     // caller.
                     if (ex is VerificationException)
                     {
-                        result = ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.RealmConflict;
+                        result = ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.REALM_CONFLICT;
                     }
                     else
                     {
@@ -598,27 +598,27 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             switch (powerCommand)
             {
                 // Power-on needs the Wol policy flag, not a power-change flag.
-                case MeshPowerCommands.PowerOn_AMT:
-                    return WebServicePermissionFlags.Wol;
-                case MeshPowerCommands.PowerUp:
-                case MeshPowerCommands.Sleep:
+                case MeshPowerCommands.PowerOn:
+                    return WebServicePermissionFlags.Wakeup;
+                case MeshPowerCommands.SleepLight:
+                case MeshPowerCommands.SleepDeep:
                 case MeshPowerCommands.Hibernate:
-                    return WebServicePermissionFlags.PowerStateChange;
-                case MeshPowerCommands.PowerDown:
-                case MeshPowerCommands.Reset:
-                case MeshPowerCommands.PowerCycle:
-                case MeshPowerCommands.SoftReset:
-                case MeshPowerCommands.CtrlAltDel:
-                case MeshPowerCommands.TaskManager:
-                case MeshPowerCommands.MeBiosSetupOneTimeBoot:
-                case MeshPowerCommands.SoftOff:
-                case MeshPowerCommands.UnlockScreenOneTimeonly:
-                case MeshPowerCommands.UnlockScreenForever:
-                case MeshPowerCommands.RedirPbaOverride:
-                case MeshPowerCommands.NetworkSettings:
-                case MeshPowerCommands.WheelButton:
+                    return WebServicePermissionFlags.Sleep;
+                case MeshPowerCommands.PowerOffSoftGraceful:
+                case MeshPowerCommands.PowerCycleOffSoftGraceful:
+                case MeshPowerCommands.PowerCycleOffHard:
+                case MeshPowerCommands.PowerCycleOffSoft:
+                case MeshPowerCommands.PowerOffHard:
+                case MeshPowerCommands.PowerOffSoft:
+                case MeshPowerCommands.PowerCycleToBios:
+                case MeshPowerCommands.PowerOffHardGraceful:
+                case MeshPowerCommands.MasterBusReset:
+                case MeshPowerCommands.MasterBusResetGraceful:
+                case MeshPowerCommands.PowerCycleOffHardGraceful:
+                case MeshPowerCommands.PowerCycleToPxe:
+                case MeshPowerCommands.PowerCycleToIderImgSol:
 
-                    return WebServicePermissionFlags.PowerChange;
+                    return WebServicePermissionFlags.Reset;
                 default:
                     // Commands not listed get no policy flag.
                     return null;
@@ -629,17 +629,17 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         {
             switch (resultCode)
             {
-                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.Success:
+                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.SUCCESSFUL:
                     return Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.Success;
-                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.Invalid:
+                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.UNSUPPORTED:
                     return Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.OpNotSupported;
-                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.SystemNotReady:
+                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.AMT_NOT_PRESENT:
                 // Failure is grouped with SystemNotReady and reported as FwNotReady.
-                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.Failure:
+                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.ERROR:
                     return Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.FwNotReady;
-                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.RealmConflict:
+                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.REALM_CONFLICT:
                     return Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.RealmConflict;
-                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.RedirPbaOverrideUnavailable:
+                case ManageabilityStack.AmtRemoteControl.AmtPowerStatesResultCode.USER_CONSENT_REQUIRED:
                     return Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus.UserConsentRequired;
                 // Any code not listed, including NotPresent, is reported as InternalServerError.
                 default:

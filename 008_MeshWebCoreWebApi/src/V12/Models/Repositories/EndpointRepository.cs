@@ -20,6 +20,7 @@ using System.Text;
 using System.Threading.Tasks;
 using MeshInterface;
 using MeshWebCore.WebApi.Models;
+using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -306,7 +307,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             // Agents at version 0.4.89 or lower are reported as Incompatible whatever the hardware
             // SKU. For example, 0.4.89 gives Incompatible and 0.4.90 gives the SKU.
-            if (currentVersion.CompareTo(mecGa) <= 0) return HwSku.Incompatible;
+            if (currentVersion.CompareTo(mecGa) <= 0) return HwSku.None;
 
             return hwSku;
         }
@@ -344,7 +345,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         PlatformType = nodeDTO.PlatformType,
                         EndpointGroupId = nodeDTO.MeshID,
                         EndpointGroupName = nodeDTO.Name,
-                        PowerState = nodeDTO.PowerState,
+                        PowerState = (PowerState)nodeDTO.PowerState,
                         PowerStateUpdate = nodeDTO.PowerStateUpdate,
                         IsAmtVersionValid = IsAmtVersionValid(nodeDTO.MEVersion, nodeDTO.MEFWBuildNumber),
                         AmtProvisioningMode = nodeDTO.ProvisioningMode is null ? null : (IntelAmtProvisioningMode?)nodeDTO.ProvisioningMode,
@@ -361,7 +362,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 }
                 catch (Exception ex)
                 {
-                    MeshLogger.Log(MeshLogger.Message.EX_DiscardAndContinueExecution, $"Unexpected exception, Endpoint skipped" +
+                    MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception, Endpoint skipped" +
                         $" -EndpointID: {nodeDTO.NodeID} -Message: {ex.Message}");
                 }
             }
@@ -408,7 +409,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         {
             // Check if there is an active session on the endpoint to stop it.
             var usbrSession = (await _usbrSessionRepo.GetUsbrSessionByEndpointId(endpointIdBytes)).Find(
-                session => session.SessionState == UsbrSessionState.Created || session.SessionState == UsbrSessionState.Active);
+                session => session.SessionState == UsbrSessionState.Initialized || session.SessionState == UsbrSessionState.Connected);
 
             if (usbrSession != null)
             {
@@ -540,16 +541,16 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
         public IntelAmtControlMode GetAmtControlModeFromFlags(uint? flags)
         {
-            var iamt = IntelAmtControlMode.None;
+            var iamt = IntelAmtControlMode.Notprovisioned;
             // NotConfigured is tested before InAdminControlMode, so it decides the result when
             // both bits are set. With neither bit set the result is None.
             if ((flags & (uint)IntelAmtInfoFlags.NotConfigured) != 0)
             {
-                iamt = IntelAmtControlMode.CCM;
+                iamt = IntelAmtControlMode.Client;
             }
             else if ((flags & (uint)IntelAmtInfoFlags.InAdminControlMode) != 0)
             {
-                iamt = IntelAmtControlMode.ACM;
+                iamt = IntelAmtControlMode.Admin;
             }
 
             return iamt;

@@ -10,7 +10,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// <summary>
         /// profileId is nullable, and UserId identifies who makes the change.
         /// </summary>
-        OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId);
+        OperationResult AddUpdateAMTProfile(AMTProfile profile, Guid UserId, int? profileId = null);
         OperationResult DeleteAMTProfile(int profileId);
         OperationResult DeleteAMTProfileByIdAndTenantId(int profileId, Guid tenantId);
         OperationResult IsAMTProfileNameOk(Guid tenantId, string profileName);

@@ -24,7 +24,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         JWToken GetUserTokenByKey(int jwtKey);
         JWToken GetUserTokenByAjaxCookie(string accessTokenHash);
         bool DeleteUserTokenByContext(HttpContext httpContext);
-        bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext);
+        bool DeleteUserTokenByUserId(Guid userId, HttpContext httpContext = null);
         bool CreateCSRFTokenByContext(HttpContext httpContext);
         bool CheckValidUserToken(JWToken jwtoken);
         /// <summary>

@@ -6,7 +6,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
     public interface IClientCredentialsRepository
     {
         ClientCredentialsAccount AddClientCredentials(ClientCredentials clientCredentials);
-        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId);
+        List<ClientCredentialsAccount> GetClientCredentials(Guid? tenantId = null);
         ClientCredentialsAccount GetClientCredentialsAccount(Guid client_id);
         /// <summary>
         /// Takes a user id, while GetClientCredentialsAccount looks accounts up by client id.

@@ -6,12 +6,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
     public interface IPlatformEraseRepository
     {
-        /// <summary>
-        /// A default of new PlatformErase() compiles only because PlatformErase is a value type.
-        /// Omitting it passes a zero-initialized value.
-        /// </summary>
-        Task<RemoteEraseStatus> StartPlatformErase(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase=new PlatformErase());
+        Task<RemoteEraseStatus> StartPlatformErase(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase);
         Task<RemoteEraseStatus> ClearErase(CallerUserInfo callerInfo, string endpointId);
-        Task<RemoteEraseStatus> UnconfigureCsme(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase = new PlatformErase());
+        Task<RemoteEraseStatus> UnconfigureCsme(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase);
     }
 }

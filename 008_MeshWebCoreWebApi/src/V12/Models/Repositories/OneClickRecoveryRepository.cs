@@ -243,7 +243,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 userId,
                 endpointId,
                 _accessRightsWithBootRecoveryAccess.ToInt(),
-                WebServicePermissionFlags.HttpsBoot)
+                WebServicePermissionFlags.Reset)
                 .ConfigureAwait(false);
 
             return userAndEndpointValidationStatus == EndpointOpStatus.Success

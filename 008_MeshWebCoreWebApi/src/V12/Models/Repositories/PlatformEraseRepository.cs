@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using WebServicePermissionFlags = MeshInterface.PolicyInfoBlock.WebServicePermissionFlags;
 
-using RemoteErase = Intel.Manageability.Cim.Models.RemoteErase;
 
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
@@ -103,7 +102,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                                                 callerInfo.userId,
                                                 endpointId,
                                                 _accessRightsWithSecureEraseAccess.ToInt(),
-                                                WebServicePermissionFlags.EnableSecureErase).ConfigureAwait(false);
+                                                WebServicePermissionFlags.Reset).ConfigureAwait(false);
 
             // If the check fails, the mapped status is returned and the erase manager is never
             // called.

@@ -11,7 +11,6 @@ using Unity;
 using System;
 using System.Threading.Tasks;
 using WebServicePermissionFlags = MeshInterface.PolicyInfoBlock.WebServicePermissionFlags;
-using RemoteErase = Intel.Manageability.Cim.Models.RemoteErase;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -101,7 +100,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                                                 callerInfo.userId, 
                                                 endpointId, 
                                                 _accessRightsWithSecureEraseAccess.ToInt(),
-                                                WebServicePermissionFlags.EnableSecureErase).ConfigureAwait(false);
+                                                WebServicePermissionFlags.Reset).ConfigureAwait(false);
 
             // The password is forwarded unchanged, and only after the user and endpoint check
             // succeeds.

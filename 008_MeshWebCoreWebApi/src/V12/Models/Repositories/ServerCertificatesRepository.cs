@@ -6,6 +6,7 @@ using MeshWebCore.WebApi.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
@@ -39,7 +40,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             var instance = ServerSettingManager.Instance;
             if (instance != null)
             {
-                var serverSettingTables = await instance.GetServerSettingsByType((int)ServerSettingTable.ServerSettingType.ServerCertificate);
+                var serverSettingTables = await instance.GetServerSettingsByType((int)SettingType.Certificate);
 
                 foreach (var sst in serverSettingTables)
                 {
@@ -61,7 +62,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             var instance = ServerSettingManager.Instance;
             if (instance != null)
             {
-                var sst = await instance.GetSecureSettingAsync(certificateName, (int)ServerSettingTable.ServerSettingType.ServerCertificate);
+                var sst = await instance.GetSecureSettingAsync(certificateName, (int)SettingType.Certificate);
                 serverCertificate = GetServerCertificate(callerInfo, sst, certificateName);
             }
 

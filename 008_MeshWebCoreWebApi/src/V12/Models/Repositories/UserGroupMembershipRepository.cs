@@ -105,9 +105,9 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (userManagement == null)
                     continue;
 
-                if (UserManager.IsUserInRole(userManagement.UserId, null,
+                if (UserManager.IsUserInRole(userManagement.UserId, null, new[] {
                     RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator,
-                    RolesRepository.RoleEnum.AccountManager))
+                    RolesRepository.RoleEnum.AccountManager }))
                     continue;
 
                 //Make sure the user belongs to the same tenant as the target group
@@ -158,8 +158,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (userManagement == null)
                     continue;
 
-                if (UserManager.IsUserInRole(userManagement.UserId, null, RolesRepository.RoleEnum.GlobalAdministrator,
-                        RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager))
+                if (UserManager.IsUserInRole(userManagement.UserId, null, new[] { RolesRepository.RoleEnum.GlobalAdministrator,
+                        RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager }))
                     continue;
 
                 if (userManagement.TenantId == null || userManagement.TenantId != targetGroup.TenantId)

@@ -15,6 +15,7 @@ using Group = MeshServersCommon.UserRoleSystem.Models.Group;
 using User = MeshServersCommon.UserRoleSystem.Models.User;
 using MeshInterface;
 using MeshWebCore.WebApi.Models;
+using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -63,7 +64,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 var group = GroupManager.GetGroupById(userGroupId);
                 if (group == null)
                 {
-                    return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
+                    return new OperationResult() { Success = false, Result = DbReturn.Nothing };
                 }
 
                 if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && group.TenantId != userInfo.tenantId)
@@ -80,7 +81,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to get the UserGroupId [{userGroupId}] of the TenantId [{userInfo.tenantId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
 
@@ -120,13 +121,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 else
                 {
                     WebApiLogger.GetNLogger(userInfo.userId).Error(new Exception("Unsuccessful call of GroupManager.AddGroups()"), $"Error occurred trying to add the User Group [{userGroup.Name}] to the TenantId [{userInfo.tenantId}].");
-                    return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                    return new OperationResult() { Success = false, Result = DbReturn.Error };
                 }
             }
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to add the User Group [{userGroup.Name}] to the TenantId [{userInfo.tenantId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
 
@@ -143,7 +144,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 var existingGroup = GroupManager.GetGroupById(userGroupId);
                 if (existingGroup == null)
                 {
-                    return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
+                    return new OperationResult() { Success = false, Result = DbReturn.Nothing };
                 }
 
                 if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && existingGroup.TenantId != userInfo.tenantId)
@@ -181,13 +182,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 else
                 {
                     WebApiLogger.GetNLogger(userInfo.userId).Error(new Exception("Unsuccessful call of GroupManager.AddGroups()"), $"Error occurred trying to update a User Group. Id [{userGroupId}], TenantId [{userInfo.tenantId}].");
-                    return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                    return new OperationResult() { Success = false, Result = DbReturn.Error };
                 }
             }
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to update a User Group. Id [{userGroupId}], TenantId [{userInfo.tenantId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
 
@@ -206,7 +207,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             var userGroup = GroupManager.GetGroupById(userGroupId);
             if (userGroup == null)
             {
-                return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
+                return new OperationResult() { Success = false, Result = DbReturn.Nothing };
             }
 
             if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && userGroup.TenantId != userInfo.tenantId)
@@ -229,7 +230,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     {
                         if (!UserManager.RemoveUsersFromGroups(new Dictionary<int, List<Guid>>() { { userGroup.GroupId, userIds } }))
                         {
-                            return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                            return new OperationResult() { Success = false, Result = DbReturn.Error };
                         }
                     }
                 }
@@ -253,13 +254,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 else
                 {
                     WebApiLogger.GetNLogger(userInfo.userId).Error(new Exception("Unsuccessful call of GroupManager.DeleteGroups()"), $"Error occurred trying to delete a User Group. Id [{userGroupId}], TenantId [{userInfo.tenantId}].");
-                    return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                    return new OperationResult() { Success = false, Result = DbReturn.Error };
                 }
             }
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to delete a User Group. Id [{userGroupId}], TenantId [{userInfo.tenantId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
     }

@@ -13,6 +13,9 @@ using TaldaVel.MeshAgent;
 using MeshWebCore.WebApi.Helpers;
 using System.Net;
 using Group = MeshServersCommon.UserRoleSystem.Models.Group;
+using DbReturn = MeshInterface.DbReturn;
+using UserGroupIdentifier = MeshWebCore.WebApi.Models.UserGroupIdentifier;
+using UserGroupIdentifierDTO = MeshWebCore.WebApi.Models.UserGroupIdentifierDTO;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -47,7 +50,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         UserGroupId = g.GroupId,
                         Name = g.Name,
                         Description = g.Description,
-                        AccessRights = g.AccessRights.ToObject()
+                        AccessRights = MeshServersCommon.code.AccessRight.Model.AccessRightsExtension.ToObject(g.AccessRights)
                     });
                 });
                 return new OperationResult() { Success = true, Result = userGroups };
@@ -55,7 +58,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to retrieve the User Groups associated to the EndpointGroupId [{endpointGroupId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
 
@@ -118,13 +121,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 else
                 {
                     WebApiLogger.GetNLogger(userInfo.userId).Error(new Exception("Unsuccessful call of MeshRightManager.AddRemoveAccess()"), $"Error occurred trying to assign the UserGroupId [{userGroupId}] to the EndpointGroupId [{endpointGroupId}].");
-                    return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                    return new OperationResult() { Success = false, Result = DbReturn.Error };
                 }
             }
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to assign the UserGroupId [{userGroupId}] to the EndpointGroupId [{endpointGroupId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
 
@@ -151,7 +154,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 var group = GroupManager.GetGroupById(userGroupId);
                 if (group == null)
                 {
-                    return new OperationResult() { Success = false, Result = DbReturn.NO_ROW_AFFECTED };
+                    return new OperationResult() { Success = false, Result = DbReturn.Nothing };
                 }
 
                 if(group.TenantId != userInfo.tenantId)
@@ -200,13 +203,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 else
                 {
                     WebApiLogger.GetNLogger(userInfo.userId).Error(new Exception("Unsuccessful call of MeshRightManager.AddRemoveAccess()"), $"Error occurred trying to disassociate the UserGroupId [{userGroupId}] from the EndpointGroupId [{endpointGroupId}].");
-                    return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                    return new OperationResult() { Success = false, Result = DbReturn.Error };
                 }
             }
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to disassociate the UserGroupId [{userGroupId}] from the EndpointGroupId [{endpointGroupId}].");
-                return new OperationResult() { Success = false, Result = DbReturn.FAIL_EXCEPTION };
+                return new OperationResult() { Success = false, Result = DbReturn.Error };
             }
         }
     }

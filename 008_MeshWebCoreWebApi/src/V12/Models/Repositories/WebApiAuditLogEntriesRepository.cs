@@ -2,7 +2,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models.EntityData;
 using System;
 using Newtonsoft.Json;
-using MeshWebCore.WebApi.Models;
+using WebApiAuditLogEntry = MeshWebCore.WebApi.Models.WebApiAuditLogEntry;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

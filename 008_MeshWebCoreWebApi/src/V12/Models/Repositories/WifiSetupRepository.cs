@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using static IntelManageabilityServer.Models.AMT.Profiles.ConfigurationItems.WifiConfiguration;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {
@@ -68,7 +67,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 res.Success = false;
                 res.Message = $"WifiSetupRepository.AddUpdateWiFiSetup: Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.FATAL, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
             }
 
             return res;
@@ -105,7 +104,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 res.Success = false;
                 res.Message = $"WifiSetupRepository.DeleteWiFiSetup: Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.FATAL, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
             }
 
             return res;
@@ -158,7 +157,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 res.Success = false;
                 res.Message = $"WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.FATAL, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
             }
 
             return res;
@@ -222,7 +221,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 res.Success = false;
                 res.Message = $"WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.FATAL, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
             }
 
             return res;
@@ -264,7 +263,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 res.Success = false;
                 res.Message = $"WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.FATAL, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
             }
 
             return res;
@@ -455,7 +454,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 //log error
                 res.Success = false;
                 res.Message = $"WifiSetupRepository.CheckIf802_1XSetupIsLinkedToWifiSetup: Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.FATAL, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
             }
 
             return res;

@@ -4,7 +4,6 @@ using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
 using MeshServersCommon.code.DataCast;
-using static MeshServersCommon.code.EmaUtils;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshWebCore.WebApi.Models;
@@ -236,7 +235,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
               // A suffix starting with the environment-detection prefix means no intranet suffix
               // is set.
-              if (value.StartsWith(CIRASettings.EnvironmentDetectionDomainSuffixStart))
+              if (value.StartsWith(MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.CIRASettings.EnvironmentDetectionDomainSuffixStart))
               {
                 item.CiraIntranetSuffix = null;
               }

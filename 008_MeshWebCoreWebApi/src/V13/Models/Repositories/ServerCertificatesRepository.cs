@@ -28,7 +28,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             var mgr = ServerSettingManager.Instance;
             if (mgr != null)
             {
-                List<ServerSettingTable> serverSettingsByType = await mgr.GetServerSettingsByType((int)ServerSettingType.ENDPOINT_CERTIFICATE);
+                List<ServerSettingTable> serverSettingsByType = await mgr.GetServerSettingsByType((int)SettingType.Certificate);
                 foreach (ServerSettingTable sst in serverSettingsByType)
                 {
                     ServerCertificate sc = GetServerCertificate(callerInfo, sst);
@@ -44,7 +44,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             var mgr = ServerSettingManager.Instance;
             if (mgr != null)
             {
-                ServerSettingTable sst = await mgr.GetSecureSettingAsync(certificateName, (int)ServerSettingType.ENDPOINT_CERTIFICATE);
+                ServerSettingTable sst = await mgr.GetSecureSettingAsync(certificateName, (int)SettingType.Certificate);
                 serverCertificate = GetServerCertificate(callerInfo, sst, certificateName: certificateName);
             }
             return serverCertificate;

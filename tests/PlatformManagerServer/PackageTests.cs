@@ -1,0 +1,72 @@
+using System.IO;
+using System.Linq;
+using PlatformManagerServer;
+using Xunit;
+
+namespace Backend.Tests.PlatformManagerServer
+{
+    public class PackageTests
+    {
+        [Fact]
+        public void SignedPackageIsReadBackWithItsManifestAndSigner()
+        {
+            using (var t = new TestPackage())
+            {
+                FileInfo zip = t.Make("Relay", "1.2.0");
+                Assert.Equal(TestPackage.Signer.Thumbprint, Packager.Validate(zip.FullName).Thumbprint);
+
+                ServicePackage package = t.NewServer().PackageManager.GetFileManifest(zip);
+                Assert.Equal("Relay-1.2.0", package.key);
+                Assert.Equal("Test service", package.description);
+                Assert.Equal(TestPackage.Signer.Thumbprint, package.signCert.Thumbprint);
+            }
+        }
+
+        [Fact]
+        public void PackageWithAnUnsignedEntryOrAnotherSignerIsRejected()
+        {
+            using (var t = new TestPackage())
+            {
+                PackageManager store = t.NewServer().PackageManager;
+                FileInfo added = t.Make("Relay", "1.2.0", extraEntry: "extra.dll");
+                Assert.Null(Packager.Validate(added.FullName));
+                Assert.Null(store.GetFileManifest(added));
+                Assert.Null(store.GetFileManifest(t.Make("Relay", "1.2.0", signedThumbprint: new string('0', 40))));
+            }
+        }
+
+        [Fact]
+        public void StoreKeepsOnlyTheHighestVersionOfAPackage()
+        {
+            using (var t = new TestPackage())
+            {
+                PackageManager store = t.NewServer().PackageManager;
+                Assert.True(store.AddPackage(t.Make("Relay", "1.0.0"), false, null));
+                Assert.True(store.AddPackage(t.Make("Relay", "2.0.0"), false, null));
+                Assert.False(store.AddPackage(t.Make("Relay", "1.5.0"), false, null));
+
+                Assert.Equal(new[] { "Relay-2.0.0" }, store.ServicePackages.Keys.Cast<string>().ToArray());
+                Assert.Single(Directory.GetFiles(store.StoragePath, "*.zip"));
+            }
+        }
+
+        [Fact]
+        public void DeployedRuntimeIsReadBackThroughItsSignature()
+        {
+            using (var t = new TestPackage())
+            {
+                PlatformControllerServer server = t.NewServer();
+                Assert.True(server.RuntimeManager.Deploy(server.PackageManager.GetFileManifest(t.Make("Relay", "1.2.0"))));
+
+                var manifest = new FileInfo(Path.Combine(server.RuntimeManager.RuntimePath, "Relay.txt"));
+                ServiceRuntime runtime = t.NewServer().RuntimeManager.GetFileManifest(manifest);
+                Assert.Equal(ServiceRuntime.RunState.Stopped, runtime.state);
+                Assert.Equal(TestPackage.Signer.Thumbprint, runtime.signCert.Thumbprint);
+
+                // A deployed file that no longer matches its signed hash makes the runtime invalid.
+                File.AppendAllText(Path.Combine(server.RuntimeManager.RuntimePath, "Relay", "service.exe"), "x");
+                Assert.Null(t.NewServer().RuntimeManager.GetFileManifest(manifest));
+            }
+        }
+    }
+}
