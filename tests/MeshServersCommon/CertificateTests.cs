@@ -103,6 +103,36 @@ namespace Backend.Tests.MeshServersCommon
             Assert.Null(NodeInfoBlock.Unserialize(new byte[] { 1, 2, 3 }));
         }
 
+        // Beside the computer, the swarm server reads the installer tag, the interfaces it wakes, and
+        // the Intel ME details, account and firmware validity from the block.
+        [Fact]
+        public void NodeBlockCarriesTagInterfacesAndIntelMe()
+        {
+            var agent = CreateSelfSignedCert("TestAgent", "MeshOrg", null, "US", SignatureAlgorithm.SHA384, X509KeyStorageFlags.Exportable, false, 2048);
+            var data = new System.IO.MemoryStream(NodeBlock(agent, GetKeyHashOf(agent), 7, new byte[32], new byte[] { 0, 0, 0x03, 0xE8, 2, 1 }));
+            WriteTag(data, 4, System.Text.Encoding.UTF8.GetBytes("*TRANSITIVE-00"));
+            WriteTag(data, 5, new byte[] { 1, 2, 3, 4, 5, 6, 192, 0, 2, 7 });
+            WriteTag(data, 6, new byte[] { 0, 0x0B, 0x08, 0x32, 0, 0, 0, 5, (byte)HwSku.Amt, 1, 0x5A, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 });
+            WriteTag(data, 7, new byte[] { 3, (byte)'u', (byte)'s', (byte)'r', 2, (byte)'p', (byte)'w' });
+
+            var block = NodeInfoBlock.Unserialize(MeshUtils.SignMsg(data.ToArray(), agent));
+
+            Assert.Equal("*TRANSITIVE-00", block.AgentTag);
+            Assert.Equal("192.0.2.7", block.LocalInterfaces.Single().Address.ToString());
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, block.LocalInterfaces.Single().Mac);
+            Assert.Equal("v11.8.50.1000", block.GetFullAmtVersion());
+            Assert.True(block.MeInfo.IsAdminMode() && block.MeInfo.IsAmtEnabled() && !block.MeInfo.IsEhbc());
+            Assert.Equal(0x5A, block.MeInfo.Uuid[0]);
+            Assert.Equal("usr", block.MeInfo.GuestUser);
+            Assert.Equal("pw", block.MeInfo.GuestPassword);
+            // Firmware 6.0 to 11.7 is valid only from build 3000 on; 11.8 is not in that range.
+            Assert.True(block.IsIntelFwValid());
+            block.MeInfo.Version = 0x000B0700;
+            Assert.False(block.IsIntelFwValid());
+            block.MeInfo.FwBuildNumber = 3000;
+            Assert.True(block.IsIntelFwValid());
+        }
+
         private static byte[] GetKeyHashOf(X509Certificate2 cert)
         {
             return MeshUtils.GetKeyHash(cert);

@@ -901,7 +901,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // Unprovisioning runs only on an endpoint that reports the Provisioned state. Any
             // other state gives 409.
-            if (nib.MeInfo.ProvisioningStateByte != (byte)ProvisioningState.Provisioned)
+            if (nib.MeInfo.ProvisioningStateByte != (byte)IntelAmtProvisioningState.Post)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + endpointId + " is not provisioned and so unprovisioning is not possible.");
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMT_NOT_PROVISIONED_UNPROVISIONING_NOT_POSSIBLE_409).ToString()));
@@ -1101,7 +1101,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             // An endpoint that is already provisioned gets 409, which is what a repeated Provision
             // call returns.
-            if (ni.MeInfo.ProvisioningStateByte == (byte)ProvisioningState.Provisioned)
+            if (ni.MeInfo.ProvisioningStateByte == (byte)IntelAmtProvisioningState.Post)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo.Name + " is already provisioned.");
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMT_ALREADY_PROVISIONED_409).ToString()));

@@ -123,7 +123,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
       var errorCode =
         await GeneralValidations(adGroupRequest, callingUser, callingUserRole, adGroupRole,
-          LogEventAction.NewMeshAdminGroupAMP);
+          LogEventAction.NewAdGroup);
 
       if (errorCode != ErrorCode.SUCCESS)
         return BadRequest(ExtendedError.Create( errorCode).ToString());
@@ -144,7 +144,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       GetAdGroupPostDataFromDbAndUpdateResponseModel(postResult);
 
       return
-        await HandleOperationResult(postResult, callingUser, adGroup, LogEventAction.NewMeshAdminGroupAMP);
+        await HandleOperationResult(postResult, callingUser, adGroup, LogEventAction.NewAdGroup);
 
     }
 
@@ -219,7 +219,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         {
           var errorCode =
             await GeneralValidations(adGroupRequest, callingUser,
-              callingUserRole, adGroupRole, LogEventAction.MeshAdminGroupChangedAMP, existingAdGroupRole);
+              callingUserRole, adGroupRole, LogEventAction.EditAdGroup, existingAdGroupRole);
           if (errorCode != ErrorCode.SUCCESS)
             return BadRequest(ExtendedError.Create( errorCode).ToString());
         }
@@ -232,7 +232,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       var putResult = _adGroupRepository.Update(adGroup);
       GetAdGroupPutDataFromDbAndUpdateResponseModel(putResult);
       return
-        await HandleOperationResult(putResult, callingUser, adGroup, LogEventAction.MeshAdminGroupChangedAMP);
+        await HandleOperationResult(putResult, callingUser, adGroup, LogEventAction.EditAdGroup);
     }
 
     #endregion
@@ -270,7 +270,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // and the matrix allows Empty, which is the list/view action. Groups that fail this are
         // left out silently.
         if (callingUserRole.SysRoleId != null && role.SysRoleId != null && 
-            CheckUserPermissions((int)callingUserRole.SysRoleId, (int)role.SysRoleId, LogEventAction.Empty))
+            CheckUserPermissions((int)callingUserRole.SysRoleId, (int)role.SysRoleId, LogEventAction.NoAction))
         {
           filteredResult.Add(adGroup);
         }
@@ -320,7 +320,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         {
           // A role the caller may not view answers 404 rather than a permission error. This hides
           // whether the group exists.
-          if (!CheckUserPermissions((int)callingUserRole.SysRoleId, (int)adGroupRole.SysRoleId, LogEventAction.Empty))
+          if (!CheckUserPermissions((int)callingUserRole.SysRoleId, (int)adGroupRole.SysRoleId, LogEventAction.NoAction))
             return NotFound();
         }
       }
@@ -388,7 +388,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       {
         // The delete action is passed, so an Admin may delete any group and a DeviceManager only
         // groups whose role value is at least its own.
-        if (!CheckUserPermissions((int)callingUserRole.SysRoleId, (int)adGroupRole.SysRoleId, LogEventAction.MeshAdminGroupDeletedAMP))
+        if (!CheckUserPermissions((int)callingUserRole.SysRoleId, (int)adGroupRole.SysRoleId, LogEventAction.RemoveAdGroup))
         {
           return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_DELETE_ADGROUP_HAVING_SELECTED_ROLE_400).ToString());
         }
@@ -396,7 +396,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
       result = _adGroupRepository.DeleteAdGroup(adGroupId);
 
-      return await HandleOperationResult(result, callingUser, adGroup, LogEventAction.MeshAdminGroupDeletedAMP);
+      return await HandleOperationResult(result, callingUser, adGroup, LogEventAction.RemoveAdGroup);
     }
     #endregion
 
@@ -411,7 +411,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       {
         if (!CheckUserPermissions((int) callingUserRole.SysRoleId, (int)adGroupRole.SysRoleId,
           action, existingAdGroupRole?.SysRoleId ?? -1))
-          return action == LogEventAction.NewMeshAdminGroupAMP
+          return action == LogEventAction.NewAdGroup
             ? ErrorCode.GROUP_ROLE_ASSIGNMENT_NOT_PERMITTED_FOR_CALLING_SYSTEM_ROLE_400
             : ErrorCode.GROUP_NOT_PERMITTED_TO_CHANGE_THE_ROLE_TO_THE_REQUESTED_ROLE; 
       }
@@ -494,16 +494,16 @@ namespace MeshWebCore.WebApi.V13.Controllers
       // Only create, delete and edit produce audit text. Any other action throws.
       switch (action)
       {
-        case LogEventAction.NewMeshAdminGroupAMP:
+        case LogEventAction.NewAdGroup:
           @event = "Created AD Group '" + adGroup.Name + "'";
 
           break;
 
-        case LogEventAction.MeshAdminGroupDeletedAMP:
+        case LogEventAction.RemoveAdGroup:
           @event = "Removed AD Group '" + adGroup.Name + "'";
           break;
 
-        case LogEventAction.MeshAdminGroupChangedAMP:
+        case LogEventAction.EditAdGroup:
           @event = "Edited AD Group '" + adGroup.Name + "'";
           break;
 
@@ -513,12 +513,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
       
       return _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
       {
-        Source = LogEventSource.WebService,
+        Source = LogEventSource.WebApi,
         Action = action,
         TenantId = adGroup.TenantId,
         Uri = httpCallerInfo.Uri,
         ResourceId = adGroup.Id.ToString(),
-        ResourceType = LogResourceType.ADGroup,
+        ResourceType = LogResourceType.ADGROUP,
         ResourceName = adGroup.Name,
         CallerId = callingUser.UserId,
         CallerName = callingUser.Name,
@@ -586,7 +586,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       switch ((RoleEnum) callerRole)
       {
         case RoleEnum.Admin:
-          if (action == LogEventAction.MeshAdminGroupChangedAMP || action == LogEventAction.NewMeshAdminGroupAMP)
+          if (action == LogEventAction.EditAdGroup || action == LogEventAction.NewAdGroup)
           {
             if (new[] {RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager}.Contains((RoleEnum) adGroupRole))
             {
@@ -594,7 +594,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
           }
 
-          if (action == LogEventAction.MeshAdminGroupDeletedAMP || action == LogEventAction.Empty)
+          if (action == LogEventAction.RemoveAdGroup || action == LogEventAction.NoAction)
           {
             return true;
           }
@@ -608,7 +608,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
           break;
         case RoleEnum.DeviceManager:
-          if (action == LogEventAction.MeshAdminGroupChangedAMP || action == LogEventAction.NewMeshAdminGroupAMP)
+          if (action == LogEventAction.EditAdGroup || action == LogEventAction.NewAdGroup)
           {
             // A DeviceManager cannot edit a group that used to hold an Admin or Editor role, even
             // when moving it to DeviceManager. On create the previous role is -1, so only the
@@ -620,7 +620,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
           }
 
-          if (action == LogEventAction.MeshAdminGroupDeletedAMP || action == LogEventAction.Empty)
+          if (action == LogEventAction.RemoveAdGroup || action == LogEventAction.NoAction)
           {
             if (adGroupRole >= callerRole)
             {
@@ -704,7 +704,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         case DbReturn.Updated:
           await CreateAuditLog(callingUser, adGroup, eventAction);
           // A delete answers 204 with no body. Create and update return the refreshed model.
-          if (eventAction == LogEventAction.MeshAdminGroupDeletedAMP)
+          if (eventAction == LogEventAction.RemoveAdGroup)
             return StatusCode(HttpStatusCode.NoContent);
           return Ok(result.Result);
 

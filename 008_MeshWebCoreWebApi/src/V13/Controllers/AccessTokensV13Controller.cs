@@ -107,11 +107,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     {
                         await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
-                            Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                            Action = LogEventAction.CREATE,
+                            Source = LogEventSource.WebApi,
+                            Action = LogEventAction.Login,
                             TenantId = callerIdentity.tenantId ?? null,
                             Uri = httpCallerInfo.Uri,
-                            ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                            ResourceType = LogResourceType.BEARER_TOKEN,
                             CallerId = callerIdentity.userId,
                             CallerName = callerIdentity.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -129,11 +129,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                     await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                        Action = LogEventAction.CREATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.Login,
                         TenantId = callerIdentity.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -166,10 +166,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // therefore has no tenant, caller id or caller name.
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                Action = LogEventAction.CREATE,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.Login,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                ResourceType = LogResourceType.BEARER_TOKEN,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
                 CallerUserAgent = httpCallerInfo.CallerUserAgent,
                 Event = "Unable to get token using an existing token. User is locked or deleted",
@@ -276,14 +276,14 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // caller did not come in with a bearer token. A bearer holder would otherwise trade
             // that token for a fresh one through this anonymous route. The response is 405 rather
             // than 401.
-            if (_authenticationTools.GetAuthType() != AuthType.Windows || callerType.authMode == "Bearer")
+            if (_authenticationTools.GetAuthType() != AuthType.WindowsAuthentication || callerType.authMode == "Bearer")
             {
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                    Action = LogEventAction.CREATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Login,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Method not allowed. Wrong authentication mode.",
@@ -307,10 +307,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                        Action = LogEventAction.CREATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.Login,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Invalid Username or password.",
@@ -330,10 +330,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                    Action = LogEventAction.CREATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Login,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "User does not exist or is not authorized",
@@ -347,17 +347,17 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return ResponseMessage(response401);
             }
 
-            Guid userId = claimsIdentityCreator.GetUserId(userNameWithDomain, AuthType.Windows);
+            Guid userId = claimsIdentityCreator.GetUserId(userNameWithDomain, AuthType.WindowsAuthentication);
             // Guid.Empty means the account passed the directory checks but has no user record
             // here. It is reported as 401 "not registered", not as 403.
             if (userId == Guid.Empty)
             {
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                    Action = LogEventAction.CREATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Login,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "User does not exist or is not authorized",
@@ -383,11 +383,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                    Action = LogEventAction.CREATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Login,
                     TenantId = callerIdentity.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerIdentity.userId,
                     CallerName = callerIdentity.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -403,11 +403,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                Action = LogEventAction.CREATE,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.Login,
                 TenantId = callerIdentity.tenantId ?? null,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                ResourceType = LogResourceType.BEARER_TOKEN,
                 CallerId = callerIdentity.userId,
                 CallerName = callerIdentity.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -441,11 +441,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                        Action = LogEventAction.UPDATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.Logout,
                         TenantId = callerIdentity.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -460,11 +460,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                    Action = LogEventAction.UPDATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Logout,
                     TenantId = callerIdentity.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerIdentity.userId,
                     CallerName = callerIdentity.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -506,11 +506,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                        Action = LogEventAction.CREATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.Login,
                         TenantId = callerIdentity.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
-                        ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                        ResourceType = LogResourceType.BEARER_TOKEN,
                         CallerId = callerIdentity.userId,
                         CallerName = callerIdentity.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -525,11 +525,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.SERVER_SIDE_ACTIONS,
-                    Action = LogEventAction.CREATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Login,
                     TenantId = callerIdentity.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.AUTH_ACCESS_TOKEN,
+                    ResourceType = LogResourceType.BEARER_TOKEN,
                     CallerId = callerIdentity.userId,
                     CallerName = callerIdentity.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -124,11 +124,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Log the successful ajax cookie handling.
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.AjaxCookieIssued,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.CreateAjaxCookie,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
-                    ResourceType = LogResourceType.IssuedAjaxCookies,
+                    ResourceType = LogResourceType.AJAXCOOKIE,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -169,13 +169,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // throws, the alarm stays set but the caller gets a 500.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.AmtAlarmCreated,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.SetAmtAlarmClock,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtAlarmCreated.ToString(),
-                    ResourceType = LogResourceType.AMTAlarmClocks,
+                    ResourceName = LogEventAction.SetAmtAlarmClock.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -254,13 +254,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.AmtAlarmDeleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.DeleteAmtAlarm,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.AmtAlarmDeleted.ToString(),
-                    ResourceType = LogResourceType.AMTAlarmClocks,
+                    ResourceName = LogEventAction.DeleteAmtAlarm.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

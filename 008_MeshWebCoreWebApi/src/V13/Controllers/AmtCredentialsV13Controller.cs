@@ -246,12 +246,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.AmtCredentialRetrieve,
+                Action = LogEventAction.GetAmtCredential,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceName = LogEventAction.AmtCredentialRetrieve.ToString(),
-                ResourceType = LogResourceType.Endpoint,
+                ResourceName = LogEventAction.GetAmtCredential.ToString(),
+                ResourceType = LogResourceType.ENDPOINT,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -185,14 +185,14 @@ namespace MeshWebCore.WebApi.V13.Controllers
             postedProfile.Name = postedProfile.Name.Trim();
             // Only Enabled and Disabled are checked. Disabled must come with no WiFi setups, and
             // Enabled must come with at least one. Any other configuration value accepts either.
-            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.Disabled)
+            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.NoSetup)
             {
                 if (postedProfile.WiFiConnectionSettings.WiFiSetups != null && postedProfile.WiFiConnectionSettings.WiFiSetups.Count > 0)
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.WIFISETUP_NOT_ENABLED_BUT_WIFISETUPID_SELECTED_400).ToString());
                 }
             }
-            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.Enabled)
+            if (postedProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.SetupEnabled)
             {
                 if (postedProfile.WiFiConnectionSettings.WiFiSetups == null || postedProfile.WiFiConnectionSettings.WiFiSetups.Count == 0)
                 {
@@ -283,12 +283,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.CreatedAMTProfile,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewAmtProfile,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = addResult.Result.ToString(),
-                    ResourceType = LogResourceType.AmtProfile,
+                    ResourceType = LogResourceType.AMTPROFILE,
                     ResourceName = postedProfile.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -381,14 +381,14 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Only Enabled and Disabled are checked. Disabled must come with no WiFi setups,
                 // and Enabled must come with at least one. Any other configuration value accepts
                 // either.
-                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.Disabled)
+                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.NoSetup)
                 {
                     if (putProfile.WiFiConnectionSettings.WiFiSetups != null && putProfile.WiFiConnectionSettings.WiFiSetups.Count > 0)
                     {
                         return BadRequest(ExtendedError.Create(ErrorCode.WIFISETUP_NOT_ENABLED_BUT_WIFISETUPID_SELECTED_400).ToString());
                     }
                 }
-                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.Enabled)
+                if (putProfile.WiFiConnectionSettings.WiFiConnectionEnabledConfiguration == WiFiConnectionConfigurationType.SetupEnabled)
                 {
                     if (putProfile.WiFiConnectionSettings.WiFiSetups == null || putProfile.WiFiConnectionSettings.WiFiSetups.Count == 0)
                     {
@@ -462,12 +462,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.WebAPI,
-                    Action = LogEventAction.ModifiedAMTProfile,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditAmtProfile,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = amtProfileId.ToString(),
-                    ResourceType = LogResourceType.AmtProfile,
+                    ResourceType = LogResourceType.AMTPROFILE,
                     ResourceName = putProfile.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -547,12 +547,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.WebAPI,
-                Action = LogEventAction.DeletedAMTProfile,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.DeleteAmtProfile,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = amtProfileId.ToString(),
-                ResourceType = LogResourceType.AmtProfile,
+                ResourceType = LogResourceType.AMTPROFILE,
                 ResourceName = profile.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

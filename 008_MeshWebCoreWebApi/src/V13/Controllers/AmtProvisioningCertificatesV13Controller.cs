@@ -183,22 +183,22 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return this.InternalServerError();
             }
 
-            // Only DeleteStatusEnum.Ok writes an audit entry and returns 204. The two conflict
+            // Only DeleteStatusEnum.Deleted writes an audit entry and returns 204. The two conflict
             // outcomes return 409 with distinct error codes so a client can tell them apart. Any
             // status not handled here becomes a 500.
             switch (deleteStatus)
             {
-                case DeleteStatusEnum.Ok:
+                case DeleteStatusEnum.Deleted:
                     // Log the action
                     HttpCallerInfo callerHttpInfo = this.emaAuditLogger.GetHttpCallerInfo(this.Request);
                     this.emaAuditLogger.LogAudit(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.WEBSERVICE_API,
-                        Action = LogEventAction.CERT_DELETE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.DeleteAmtProvisioningCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = callerHttpInfo.Uri,
                         ResourceId = amtCertificateId.ToString(),
-                        ResourceType = LogResourceType.CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = amtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -212,10 +212,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     return this.StatusCode(HttpStatusCode.NoContent);
                 // The certificate is still referenced as part of some other chain, so nothing is
                 // deleted.
-                case DeleteStatusEnum.CertificatePartOfAnotherChain:
+                case DeleteStatusEnum.NotDeletedChainMember:
                     return this.ResponseMessage(this.Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMTCERTIFICATE_PART_OF_ANOTHER_CHAIN_409).ToString()));
                 // Profiles still use this certificate, so nothing is deleted.
-                case DeleteStatusEnum.CertificateUsedByChildProfiles:
+                case DeleteStatusEnum.NotDeletedProvisioned:
                     return this.ResponseMessage(this.Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMTCERTIFICATE_IN_USE_BY_PROFILE_409).ToString()));
                 // Reached only by a status value not handled above.
                 default:
@@ -434,12 +434,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     HttpCallerInfo callerHttpInfo = this.emaAuditLogger.GetHttpCallerInfo(this.Request);
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.WEBSERVICE_API,
-                        Action = LogEventAction.CERT_IMPORT_PFX,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewAmtProvisioningCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = callerHttpInfo.Uri,
                         ResourceId = importedAmtCertificate.AmtCertificateId.ToString(),
-                        ResourceType = LogResourceType.CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = importedAmtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -624,12 +624,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // time.
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.WEBSERVICE_API,
-                        Action = LogEventAction.CERT_IMPORT,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewGeneralCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = callerHttpInfo.Uri,
                         ResourceId = importedAmtCertificate.AmtCertificateId.ToString(),
-                        ResourceType = LogResourceType.CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = importedAmtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -754,12 +754,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // certificate.
                     await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.WEBSERVICE_API,
-                        Action = LogEventAction.CERT_IMPORT,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewGeneralCertificate,
                         TenantId = callerInfo.tenantId,
                         Uri = callerHttpInfo.Uri,
                         ResourceId = importedAmtCertificate.AmtCertificateId.ToString(),
-                        ResourceType = LogResourceType.CERTIFICATE,
+                        ResourceType = LogResourceType.AMT_PROVISIONING_CERTIFICATE,
                         ResourceName = importedAmtCertificate.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,

@@ -175,7 +175,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // Manual and automatic records share one store, and State x01 marks an automatic one.
             // Answering 404 here keeps this route from deleting a group's auto record that happens
             // to match the ID.
-            if (amtSetup.State == AmtProvisioningKeyState.x01)
+            if (amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug($"amtSetupId {amtSetupId} exists, but not for manual provisioning.");
                 return NotFound();
@@ -203,12 +203,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var logHttpContext = emaAuditLogger.GetHttpCallerInfo(Request);
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebAPI,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.DeletedManualProvisioningAmtSetup,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.DeleteManualProvisioning_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = logHttpContext.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtSetup,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointComputerName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -267,7 +267,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // The reverse of the manual check: a record without State x01 is a manual record and
             // is not deleted through the auto route.
-            if (amtSetup.State != AmtProvisioningKeyState.x01)
+            if (amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug($"amtSetupId {amtSetupId} exists, but not for auto provisioning.");
                 return NotFound();
@@ -306,12 +306,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var logHttpContext = emaAuditLogger.GetHttpCallerInfo(Request);
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebAPI,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.DeletedAutoProvisioningAmtSetup,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.DeleteAutoProvisioning_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = logHttpContext.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtSetup,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointGroupFound.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -544,12 +544,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // succeeded. Every earlier failure returns without one.
             emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebAPI,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.ProvisionedManualAmtSetup,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.Provision_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = logHttpContext.Uri,
                 ResourceId = endpointID,
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtSetup,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -889,12 +889,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var logHttpContext = emaAuditLogger.GetHttpCallerInfo(Request);
             emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebAPI,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.ChangedManualProvisioningAmtSetup,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.Unprovision_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = logHttpContext.Uri,
                 ResourceId = endpointID,
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtSetup,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1245,12 +1245,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var logHttpContext = emaAuditLogger.GetHttpCallerInfo(Request);
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebAPI,
-                Action = MeshServersCommon.MeshDatabase.LogEventAction.EnabledAutoProvisioningAmtSetup,
+                Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                Action = MeshServersCommon.MeshDatabase.LogEventAction.AutoProvisioningForEndpointGroup_AMTSetup,
                 TenantId = callerInfo.tenantId,
                 Uri = logHttpContext.Uri,
                 ResourceId = endpointGroup.EndpointGroupId,
-                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtSetup,
+                ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1504,12 +1504,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var logHttpContext = emaAuditLogger.GetHttpCallerInfo(Request);
                 await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebAPI,
-                    Action = MeshServersCommon.MeshDatabase.LogEventAction.AdoptedProvisionedAmtSetup,
+                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshServersCommon.MeshDatabase.LogEventAction.ProvisionedEndpointAdoption,
                     TenantId = callerInfo.tenantId,
                     Uri = logHttpContext.Uri,
                     ResourceId = nodeInfo.NodeIdHex,
-                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.AmtSetup,
+                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP,
                     ResourceName = nodeInfo.ComputerInfo?.Name ?? String.Empty,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -1574,14 +1574,14 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
 
             // E.g. amtSetupId is not a for endpointGroupId => not auto provisioning record
-            if (isAuto && amtSetup.State != AmtProvisioningKeyState.x01)
+            if (isAuto && amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug($"amtSetupId {amtSetupId} exists, but not for auto provisioning.");
                 return NotFound();
             }
 
             // E.g. amtSetupId is not a for nodeId, or the wrong nodeId 
-            if (!isAuto && amtSetup.State == AmtProvisioningKeyState.x01)
+            if (!isAuto && amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug($"amtSetupId {amtSetupId} exists, but not for manual provisioning.");
                 return NotFound();

@@ -188,7 +188,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var auditLog = new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
-                    Action = LogEventAction.AddCrlEntry,
+                    Action = LogEventAction.RevokeCertificate,
                     Uri = emaAuditCallerInfo.Uri,
                     ResourceType = LogResourceType.CRL,
                     ResourceName = "AddCRLEntry",
@@ -269,7 +269,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var auditLog = new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
-                    Action = LogEventAction.ResetCrl,
+                    Action = LogEventAction.ResetCRL,
                     Uri = httpCallerInfo.Uri,
                     ResourceType = LogResourceType.CRL,
                     ResourceName = "AddCRLEntry",

@@ -304,12 +304,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry() 
                 {
-                    Source = LogEventSource.WebConsole
-                    ,Action = LogEventAction.ClientCredentialCreated
+                    Source = LogEventSource.WebApi
+                    ,Action = LogEventAction.NewUser
                     ,TenantId = secUser.TenantId
                     ,Uri = httpCallerInfo.Uri
                     ,ResourceId = "" /*No Resource Id*/
-                    ,ResourceType = LogResourceType.ClientCredentials
+                    ,ResourceType = LogResourceType.USER
                     ,ResourceName = _username
                     ,CallerId = callerInfo.userId
                     ,CallerName = callerInfo.userName
@@ -485,12 +485,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry() 
                 {
-                    Source = LogEventSource.WebConsole,
-                    Action = LogEventAction.ClientCredentialDeleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveUser,
                     TenantId = clientCredentials.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = "" /*No Resource Id*/,
-                    ResourceType = LogResourceType.ClientCredentials,
+                    ResourceType = LogResourceType.USER,
                     ResourceName = _username,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -683,12 +683,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry() 
                 {
-                    Source = LogEventSource.WebConsole
-                    ,Action = LogEventAction.ClientCredentialUpdated
+                    Source = LogEventSource.WebApi
+                    ,Action = LogEventAction.EditUser
                     ,TenantId = updatedClientCredentials.tenantId
                     ,Uri = httpCallerInfo.Uri
                     ,ResourceId = updatedClientCredentials.userId.ToString()
-                    ,ResourceType = LogResourceType.ClientCredentials
+                    ,ResourceType = LogResourceType.USER
                     ,ResourceName = updatedClientCredentials.name
                     ,CallerId = callerInfo.userId
                     ,CallerName = callerInfo.userName

@@ -240,12 +240,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // group has already been created.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Mesh,
-                    Action = LogEventAction.CREATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Login,
                     TenantId = callerInfo.tenantId.Value,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = createdEndpointGroup.PolicyIdHex,
-                    ResourceType = LogResourceType.EndpointGroup,
+                    ResourceType = LogResourceType.ENDPOINT_GROUP,
                     ResourceName = createdEndpointGroup.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -340,12 +340,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // to the route id.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Mesh,
-                    Action = LogEventAction.UPDATE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.Logout,
                     TenantId = callerInfo.tenantId.Value,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointgroup.EndpointGroupId,
-                    ResourceType = LogResourceType.EndpointGroup,
+                    ResourceType = LogResourceType.ENDPOINT_GROUP,
                     ResourceName = existingEndpointGroup.Name,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -416,12 +416,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.Mesh,
-                        Action = LogEventAction.DELETE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.MeshDelete,
                         TenantId = callerInfo.tenantId.Value,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = endpointGroupId,
-                        ResourceType = LogResourceType.EndpointGroup,
+                        ResourceType = LogResourceType.ENDPOINT_GROUP,
                         ResourceName = endpointGroup.Name,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,

@@ -115,10 +115,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // throws, the later records are skipped and the request fails, even though
                     // ProcessIBOEndpointRequest has already returned.
                     foreach (var ep in endpointsList.Accepted)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Reboot, httpCallerInfo, callerInfo, execEndTime, true);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Reboot, httpCallerInfo, callerInfo, execEndTime, true);
 
                     foreach (var ep in endpointsList.Forbidden)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Reboot, httpCallerInfo, callerInfo, execEndTime, false);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Reboot, httpCallerInfo, callerInfo, execEndTime, false);
                 }
 
                 result = this.Ok(endpointsList);
@@ -172,10 +172,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
 
                     foreach (var ep in endpointsList.Accepted)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Sleep, httpCallerInfo, callerInfo, execEndTime, true);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Sleep, httpCallerInfo, callerInfo, execEndTime, true);
 
                     foreach (var ep in endpointsList.Forbidden)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Sleep, httpCallerInfo, callerInfo, execEndTime, false);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Sleep, httpCallerInfo, callerInfo, execEndTime, false);
                 }
 
                 result = this.Ok(endpointsList);
@@ -229,10 +229,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
 
                     foreach (var ep in endpointsList.Accepted)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Hibernate, httpCallerInfo, callerInfo, execEndTime, true);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Hibernate, httpCallerInfo, callerInfo, execEndTime, true);
 
                     foreach (var ep in endpointsList.Forbidden)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Hibernate, httpCallerInfo, callerInfo, execEndTime, false);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Hibernate, httpCallerInfo, callerInfo, execEndTime, false);
                 }
 
                 result = this.Ok(endpointsList);
@@ -286,10 +286,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
 
                     foreach (var ep in endpointsList.Accepted)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Shutdown, httpCallerInfo, callerInfo, execEndTime, true);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Shutdown, httpCallerInfo, callerInfo, execEndTime, true);
 
                     foreach (var ep in endpointsList.Forbidden)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Shutdown, httpCallerInfo, callerInfo, execEndTime, false);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Shutdown, httpCallerInfo, callerInfo, execEndTime, false);
                 }
 
                 result = this.Ok(endpointsList);
@@ -357,10 +357,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
 
                     foreach (var ep in endpointsList.Accepted)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Alert, httpCallerInfo, callerInfo, execEndTime, true);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Alert, httpCallerInfo, callerInfo, execEndTime, true);
 
                     foreach (var ep in endpointsList.Forbidden)
-                        await LogLocalEvent(ep.EndpointId, LogEventAction.IBO_Alert, httpCallerInfo, callerInfo, execEndTime, false);
+                        await LogLocalEvent(ep.EndpointId, LogEventAction.EndpointIBOperation_Alert, httpCallerInfo, callerInfo, execEndTime, false);
                 }
 
                 result = this.Ok(endpointsList);
@@ -380,11 +380,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             switch (eventAction)
             {
-                case LogEventAction.IBO_Reboot: actionStr = "Reboot"; break;
-                case LogEventAction.IBO_Sleep: actionStr = "Sleep"; break;
-                case LogEventAction.IBO_Hibernate: actionStr = "Hibernate"; break;
-                case LogEventAction.IBO_Shutdown: actionStr = "Shutdown"; break;
-                case LogEventAction.IBO_Alert: actionStr = "Alert"; break;
+                case LogEventAction.EndpointIBOperation_Reboot: actionStr = "Reboot"; break;
+                case LogEventAction.EndpointIBOperation_Sleep: actionStr = "Sleep"; break;
+                case LogEventAction.EndpointIBOperation_Hibernate: actionStr = "Hibernate"; break;
+                case LogEventAction.EndpointIBOperation_Shutdown: actionStr = "Shutdown"; break;
+                case LogEventAction.EndpointIBOperation_Alert: actionStr = "Alert"; break;
                 // Actions without a case here are still logged, but labelled "Unknown" in
                 // ResourceName and Event.
                 default: actionStr = "Unknown"; break;
@@ -392,12 +392,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.EmaWebAPI,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.ManagedEndpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = "InBand " + actionStr,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

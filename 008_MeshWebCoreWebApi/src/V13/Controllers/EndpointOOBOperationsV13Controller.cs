@@ -117,15 +117,15 @@ namespace MeshWebCore.WebApi.V13.Controllers
         {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_BIOS} {true}", LogEventAction.DeviceOOBOpPowerCycleBootToBiosRequestSuccess},
 
         //other or undefined
-        {$"{MeshPowerCommands.RESET} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWERCYCLE_SOFT} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWERCYCLE_HARD} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWERCYCLE_SLEEP_LIGHT} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWERCYCLE_SLEEP_DEEP} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWER_NMI} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_PXE} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_IDER} {true}", LogEventAction.ProtocolEventError},
-        {$"{MeshPowerCommands.Ultra_SecureErase} {true}", LogEventAction.ProtocolEventError}
+        {$"{MeshPowerCommands.RESET} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWERCYCLE_SOFT} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWERCYCLE_HARD} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWERCYCLE_SLEEP_LIGHT} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWERCYCLE_SLEEP_DEEP} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWER_NMI} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_PXE} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_IDER} {true}", LogEventAction.UnexpectedError},
+        {$"{MeshPowerCommands.Ultra_SecureErase} {true}", LogEventAction.UnexpectedError}
     };
 
     /// <summary>
@@ -628,7 +628,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     private Tuple<string, LogEventAction> GetEventActionData(MeshPowerCommands powerCommand, bool isSingleOperation)
     {
       string actionLabel = Enum.GetName(typeof(MeshPowerCommands), powerCommand); ;
-      var eventAction = LogEventAction.ProtocolEventError;
+      var eventAction = LogEventAction.UnexpectedError;
       if (EventActionsDictionary.ContainsKey($"{powerCommand} {isSingleOperation}"))
         eventAction = EventActionsDictionary[$"{powerCommand} {isSingleOperation}"];
       return new Tuple<string, LogEventAction>(actionLabel, eventAction);
@@ -650,7 +650,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         TenantId = callerInfo.tenantId,
         Uri = httpCallerInfo.Uri,
         ResourceId = endpointId,
-        ResourceType = LogResourceType.EndpointOutOfBandOperation,
+        ResourceType = LogResourceType.ENDPOINT,
         ResourceName = (isSingleOperation ? "Single" : "Multiple") + " OutOfBand " + actionLabel,
         CallerId = callerInfo.userId,
         CallerName = callerInfo.userName,

@@ -360,12 +360,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // the constructor and the end time is taken now, so the span covers the whole request.
             await this.emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.Activity,
-                Action = LogEventAction.EndpointDeleted,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.NodeDelete,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.Endpoint,
+                ResourceType = LogResourceType.ENDPOINT,
                 ResourceName = endpointName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

@@ -311,8 +311,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
             HttpCallerInfo callerHttpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.WebApiV13,
-                Action = LogEventAction.USBR_IMAGE_CREATED,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.FileUploadRegister,
                 TenantId = callerInfo.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = fileId,
@@ -586,8 +586,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo callerHttpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebApiV13,
-                    Action = LogEventAction.USBR_IMAGE_CREATED,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.FileUploadRegister,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = fileId,
@@ -662,12 +662,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebApiV13,
-                    Action = LogEventAction.RESUMABLE_UPLOAD_STARTED,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResumableUploadCreate,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = resumableResult.ResumableId.ToString(),
-                    ResourceType = LogResourceType.USBR_RESUMABLE_IMAGE,
+                    ResourceType = LogResourceType.RESUMABLE_UPLOAD,
                     ResourceName = resumableResult.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -960,8 +960,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo callerHttpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebApiV13,
-                    Action = LogEventAction.USBR_IMAGE_CREATED,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.FileUploadRegister,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = fileId,
@@ -1014,12 +1014,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo callerHttpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebApiV13,
-                    Action = LogEventAction.RESUMABLE_UPLOAD_CHUNK_RECEIVED,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResumableUploadAppend,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = resumableResult.ResumableId.ToString(),
-                    ResourceType = LogResourceType.USBR_RESUMABLE_IMAGE,
+                    ResourceType = LogResourceType.RESUMABLE_UPLOAD,
                     ResourceName = resumableResult.FileName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -1288,12 +1288,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // The audit entry is written only after both the record and the file are gone.
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.WebApiV13,
-                Action = LogEventAction.RESUMABLE_UPLOAD_CANCELLED,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.ResumableUploadDelete,
                 TenantId = callerInfo.tenantId,
                 Uri = callerHttpInfo.Uri,
                 ResourceId = resumableId,
-                ResourceType = LogResourceType.USBR_RESUMABLE_IMAGE,
+                ResourceType = LogResourceType.RESUMABLE_UPLOAD,
                 ResourceName = resumableResult.FileName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

@@ -241,13 +241,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 //Auditlogs
                 _ = await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.StartedOneClickRecovery,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartOcrBoot,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = nameof(LogEventAction.StartedOneClickRecovery),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = nameof(LogEventAction.StartOcrBoot),
+                    ResourceType = LogResourceType.ENDPOINT,
 
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -307,13 +307,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 //Audit logs
                 _ = await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Api,
-                    Action = LogEventAction.ClearedOneClickRecoverySettings,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId!,
-                    ResourceName = nameof(LogEventAction.ClearedOneClickRecoverySettings),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = nameof(LogEventAction.ResetBootSettings),
+                    ResourceType = LogResourceType.ENDPOINT,
 
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

@@ -146,13 +146,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Log audit event
                 var auditLog = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Rest,
-                    Action = LogEventAction.PlatformErasedClearErase,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.PlatformErasedClearErase.ToString(),
-                    ResourceType = LogResourceType.Computer,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName, //person's name or API KEY Id
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -235,13 +235,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Log audit event
                 var auditLog = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Rest,
-                    Action = LogEventAction.PlatformErasedSshStartSucceeded,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartPlatformErase,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.PlatformErasedSshStartSucceeded.ToString(),
-                    ResourceType = LogResourceType.Computer,
+                    ResourceName = LogEventAction.StartPlatformErase.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName, //person's name or API KEY Id
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -305,13 +305,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Log audit event
                 var auditLog = new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.Rest,
-                    Action = LogEventAction.PlatformErasedUnconfigStarted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UnConfigureCsme,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.PlatformErasedUnconfigStarted.ToString(),
-                    ResourceType = LogResourceType.Computer,
+                    ResourceName = LogEventAction.UnConfigureCsme.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName, //person's name or API KEY Id
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

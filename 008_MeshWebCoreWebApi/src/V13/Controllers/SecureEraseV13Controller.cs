@@ -135,13 +135,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var status = await _remoteEraseRepository.StartSecureErase(callerInfo, endpointId, driveMasterPassword.Password);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MeshPublicAPIRequest,
-                    Action = LogEventAction.EndpointSecureErase,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.StartSecureErase,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.EndpointSecureErase.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.StartSecureErase.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
@@ -195,13 +195,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // gets a 500 although the clear has already happened.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MeshPublicAPIRequest,
-                    Action = LogEventAction.ClearBootSettings,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.ResetBootSettings,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = endpointId,
-                    ResourceName = LogEventAction.ClearBootSettings.ToString(),
-                    ResourceType = LogResourceType.Endpoint,
+                    ResourceName = LogEventAction.ResetBootSettings.ToString(),
+                    ResourceType = LogResourceType.ENDPOINT,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -249,11 +249,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // sent. The name is logged as received, untrimmed.
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
             {
-                Source = LogEventSource.MeshPublicAPIRequest,
-                Action = LogEventAction.CertificateExported,
+                Source = LogEventSource.WebApi,
+                Action = LogEventAction.GetServerSettingsCertificate,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
-                ResourceType = LogResourceType.ServerCertificate,
+                ResourceType = LogResourceType.SERVER_SETTINGS_CERTIFICATE,
                 ResourceName = certificateName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

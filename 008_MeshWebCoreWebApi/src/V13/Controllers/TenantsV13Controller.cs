@@ -146,11 +146,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.TenantCreate,
+                Action = LogEventAction.NewTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = editedTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = editedTenant.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -249,11 +249,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.TenantModify,
+                Action = LogEventAction.EditTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = editedTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = editedTenant.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -471,11 +471,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
             {
                 Source = LogEventSource.WebApi,
-                Action = LogEventAction.TenantDelete,
+                Action = LogEventAction.RemoveTenant,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = urTenant.TenantId.ToString(),
-                ResourceType = LogResourceType.Tenant,
+                ResourceType = LogResourceType.TENANT,
                 ResourceName = urTenant.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

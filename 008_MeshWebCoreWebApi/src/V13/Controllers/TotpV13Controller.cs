@@ -83,7 +83,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // The audit write runs after enrollment. If it throws, the catch returns 500 even
                 // though the user is already enrolled.
-                await CreateAuditLog(callerInfo, LogEventAction.EnrollUserTOTP,
+                await CreateAuditLog(callerInfo, LogEventAction.CreateTotp,
                     $"Created Totp for user '{callerInfo.userName}'");
 
             }
@@ -146,7 +146,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 var verificationResponse = new TotpVerificationResponse { BackupCodes = backupCodes };
 
-                await CreateAuditLog(callerInfo, LogEventAction.VerifyTOTPEnrollment,
+                await CreateAuditLog(callerInfo, LogEventAction.VerifyTotp,
                     $"Verify Totp Enrollment for user '{callerInfo.userName}'");
 
                 return Ok(verificationResponse);
@@ -209,7 +209,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     // All three outcomes below are recorded under the same action and told apart
                     // only by the event message.
-                    await CreateAuditLog(callerInfo, LogEventAction.RegisterTOTPReTry,
+                    await CreateAuditLog(callerInfo, LogEventAction.VerifyMfa,
                         operationResult.Message);
                     return HandleFailureResponse(operationResult);
                 }
@@ -219,13 +219,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 AccessToken accessToken = (AccessToken)operationResult.Result;
                 if (accessToken != null)
                 {
-                    await CreateAuditLog(callerInfo, LogEventAction.RegisterTOTPReTry,
+                    await CreateAuditLog(callerInfo, LogEventAction.VerifyMfa,
                         $"MFA OTP is verified, successfully issued a new bearer token for the user {callerInfo.userName}");
 
                     return Ok(accessToken);
                 }
 
-                await CreateAuditLog(callerInfo, LogEventAction.RegisterTOTPReTry,
+                await CreateAuditLog(callerInfo, LogEventAction.VerifyMfa,
                     $"Unable to get token using provided bearer token for the user {callerInfo.userName}");
 
                 HttpResponseMessage errorResponse = Request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.USER_LOCKED_OR_DELETED_403).ToString());
@@ -289,7 +289,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // number. Other validation failures return without an audit entry.
                     if (validationResult.Message.Contains(Convert.ToInt32(ErrorCode.TOTP_INVALID_OTP_400).ToString()))
                     {
-                        await CreateAuditLog(callerInfo, LogEventAction.DeleteUserTOTP,
+                        await CreateAuditLog(callerInfo, LogEventAction.DeleteTotp,
                             $"Invalid OTP while trying to delete MFA Totp enrollment for user {targetUserInfo.userName}");
                     }
 
@@ -305,7 +305,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     return ResponseMessage(errorResponse);
                 }
 
-                await CreateAuditLog(callerInfo, LogEventAction.DeleteUserTOTP, $"MFA Totp enrollment deleted for the user {targetUserInfo.userName}");
+                await CreateAuditLog(callerInfo, LogEventAction.DeleteTotp, $"MFA Totp enrollment deleted for the user {targetUserInfo.userName}");
 
                 return StatusCode(HttpStatusCode.NoContent);
             }
@@ -332,12 +332,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
             {
-                Source = LogEventSource.restUserProfileOps,
+                Source = LogEventSource.WebApi,
                 Action = logEventAction,
                 TenantId = callerInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = callerInfo.userId.ToString(),
-                ResourceType = LogResourceType.User,
+                ResourceType = LogResourceType.USER,
                 ResourceName = callerInfo.userName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,

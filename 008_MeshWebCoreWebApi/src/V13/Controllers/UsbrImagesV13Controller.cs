@@ -244,8 +244,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // write throws, the caller gets a 500 even though the rename is already applied.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = Enums.LogEventSource.webUI,
-                    Action = Enums.LogEventAction.UPDATE_RESOURCE,
+                    Source = Enums.LogEventSource.WebApi,
+                    Action = Enums.LogEventAction.UsbrImageUpdated,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = updatedUsbrImage.UsbrImageId.ToString(),
@@ -330,8 +330,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = Enums.LogEventSource.webUI,
-                    Action = Enums.LogEventAction.DELETE_RESOURCE,
+                    Source = Enums.LogEventSource.WebApi,
+                    Action = Enums.LogEventAction.UsbrImageDeleted,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = usbrImage.UsbrImageId.ToString(),

@@ -288,13 +288,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var callerHttpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WEB,
-                    Action = MeshServersCommon.MeshDatabase.LogEventAction.USBR_SESSION_START,
+                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshServersCommon.MeshDatabase.LogEventAction.UsbrSessionStarted,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = usbrStartSessionRequestModel.EndpointId,
-                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.USBR_SESSION,
-                    ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.USBR_SESSION_START + ":" + usbrSession.UsbrSessionId,
+                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.ENDPOINT,
+                    ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.UsbrSessionStarted + ":" + usbrSession.UsbrSessionId,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = callerHttpInfo.CallerIPAddress,
@@ -397,13 +397,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var callerHttpInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
-                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WEB,
-                    Action = MeshServersCommon.MeshDatabase.LogEventAction.USBR_SESSION_STOP,
+                    Source = MeshServersCommon.MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshServersCommon.MeshDatabase.LogEventAction.UsbrSessionStopped,
                     TenantId = callerInfo.tenantId,
                     Uri = callerHttpInfo.Uri,
                     ResourceId = _emaUtils.ByteArrayToHex(usbrSession.EndpointId),
-                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.USBR_SESSION,
-                    ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.USBR_SESSION_STOP + ":" + usbrSession.UsbrSessionId,
+                    ResourceType = MeshServersCommon.MeshDatabase.LogResourceType.ENDPOINT,
+                    ResourceName = MeshServersCommon.MeshDatabase.LogEventAction.UsbrSessionStopped + ":" + usbrSession.UsbrSessionId,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
                     CallerIpAddress = callerHttpInfo.CallerIPAddress,

@@ -130,7 +130,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 AmtOptInState amtOptInState = await _userConsentRepository.StartOptInAsync(userInfo, endpointId).ConfigureAwait(false);
                 // Must run before CheckOptInResult returns. Any exception skips both, so a failed
                 // call leaves no audit entry.
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.EndpointUserConsentStart);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentStarted);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -170,7 +170,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // A wrong code comes back as InvalidUserConsentCode. It is audited and then mapped
                 // to 400 USER_CONSENT_CODE_INVALID.
                 AmtOptInState amtOptInState = await _userConsentRepository.SendCodeOptInAsync(userInfo, endpointId, consentCode).ConfigureAwait(false);
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.EndpointUserConsentSendCode);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentSendCode);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -202,7 +202,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             try
             {
                 AmtOptInState amtOptInState = await _userConsentRepository.CancelOptInAsync(userInfo, endpointId).ConfigureAwait(false);
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.EndpointUserConsentCancel);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentCancel);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -248,7 +248,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
 
                 AmtOptInState amtOptInState = await _userConsentRepository.SetOptInSpriteDisplayAsync(userInfo, endpointId, targetDisplay.TargetDisplay).ConfigureAwait(false);
-                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.EndpointUserConsentSetDisplay);
+                LogLocalEvent(amtOptInState, userInfo, endpointId, LogEventAction.UserConsentChangeSpriteDisplay);
 
                 return CheckOptInResult(amtOptInState);
             }
@@ -345,13 +345,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
         {
             _emaAuditLogger.LogAudit(new EmaAuditLogEntry
             {
-                Source = LogEventSource.NonVPR,
+                Source = LogEventSource.WebApi,
                 Action = eventAction,
                 TenantId = userInfo.tenantId,
                 Uri = httpCallerInfo.Uri,
                 ResourceId = endpointId,
                 ResourceName = eventAction.ToString(),
-                ResourceType = LogResourceType.AmtDevice,
+                ResourceType = LogResourceType.ENDPOINT,
                 CallerId = userInfo.userId,
                 CallerName = userInfo.userName,
                 CallerIpAddress = httpCallerInfo.CallerIPAddress,

@@ -348,12 +348,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // time, while the end time is taken anew for each entry.
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.UserGroupWebApiV13,
-                        Action = LogEventAction.UserGroupWebApiV13_PostAddMembers,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.UsersInGroupAdded,
                         TenantId = callerInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = userGroupId,
-                        ResourceType = LogResourceType.UserGroup,
+                        ResourceType = LogResourceType.USER_GROUP,
                         ResourceName = groupname,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,
@@ -524,12 +524,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.UserGroupWebApiV13,
-                        Action = LogEventAction.UserGroupWebApiV13_PostRemoveMembers,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.UsersInGroupRemoved,
                         TenantId = callerInfo.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = userGroupId,
-                        ResourceType = LogResourceType.UserGroup,
+                        ResourceType = LogResourceType.USER_GROUP,
                         ResourceName = groupname,
                         CallerId = callerInfo.userId,
                         CallerName = callerInfo.userName,

@@ -173,12 +173,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // without an entry.
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MspEMAInterface,
-                    Action = LogEventAction.UserGroupToEndpointGroupAssignmentCreated,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UserGroupAssignedToEndpointGroup,
                     TenantId = userInfo.tenantId,
                     Uri = info.Uri,
                     ResourceId = resultUserGroupIdentifierDTO.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = userGroup.Name,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,
@@ -258,12 +258,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo info = emaAuditLogger.GetHttpCallerInfo(Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.MspEMAInterface,
-                    Action = LogEventAction.UserGroupToEndpointGroupAssignmentDeleted,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.UserGroupDisassociatedFromEndpointGroup,
                     TenantId = userInfo.tenantId,
                     Uri = info.Uri,
                     ResourceId = userGroupIdentifier.UserGroupId.ToString(),
-                    ResourceType = LogResourceType.UserGroup,
+                    ResourceType = LogResourceType.USER_GROUP,
                     ResourceName = userGroupIdentifier.Name,
                     CallerId = userInfo.userId,
                     CallerName = userInfo.userName,

@@ -187,8 +187,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // are read from the request object userGroup, not from result.Result.
                     emaAuditLogger.LogAudit(new EmaAuditLogEntry
                     {
-                        Source = LogEventSource.WebUI,
-                        Action = LogEventAction.USER_GROUP_CREATE,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.NewGroup,
                         TenantId = userGroup.TenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceId = userGroup.UserGroupId.ToString(),
@@ -313,8 +313,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(this.Request);
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebUI,
-                    Action = LogEventAction.USER_GROUP_MODIFY,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditGroup,
                     TenantId = userGroupV13Object.TenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = userGroupV13Object.UserGroupId.ToString(),
@@ -363,8 +363,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // come from the delete result because the group no longer exists.
                 emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = LogEventSource.WebUI,
-                    Action = LogEventAction.USER_GROUP_DELETE,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveGroup,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = deletedUserGroup.UserGroupId.ToString(),

@@ -166,7 +166,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     var userRole = _userManagerWrapper.GetRoleByUserId(user.UserId);
                     var isCallerAllowed = _userManagerWrapper.CheckUserManagementPermissions(
-                        caller, callerRole, user, userRole, AllowedActionsRepository.AllowedActionsEnum.View_All_Users);
+                        caller, callerRole, user, userRole, AllowedActionsRepository.AllowedActionsEnum.Read);
 
                     if (isCallerGlobalAdmin || isCallerAllowed)
                     {
@@ -276,7 +276,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // The target user is passed as null because it does not exist yet. The check then
                 // rests on the caller and the requested role.
                 if (!_userManagerWrapper.CheckUserManagementPermissions(
-                    caller, callerRole, null, newUserRole, AllowedActionsRepository.AllowedActionsEnum.Create_User))
+                    caller, callerRole, null, newUserRole, AllowedActionsRepository.AllowedActionsEnum.Create))
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Error($"User {callerInfo.userName} does not have permision to create the target user with the selected role.");
                     return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_CREATE_USER_HAVING_SELECTED_ROLE_400).ToString());
@@ -421,8 +421,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // reaches the outer handler and still returns 500.
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.EMA,
-                    Action = LogEventAction.CREATE_USER,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.NewUser,
                     TenantId = createdUser.TenantId,
                     Uri = callerHttpCallerInfo.Uri,
                     ResourceId = createdUser.UserId.ToString(),
@@ -497,7 +497,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
 
             var callerInfoResult = GetCallerInfo(
-                RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.View_All_Users);
+                RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.Read);
 
             if (callerInfoResult.Item1 == HttpStatusCode.Unauthorized)
             {
@@ -536,7 +536,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // Is caller allowed to view target user?
                 if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole,
-                    AllowedActionsRepository.AllowedActionsEnum.View_All_Users))
+                    AllowedActionsRepository.AllowedActionsEnum.Read))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -633,7 +633,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // Is caller allowed to view target user?
                 if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUserEntity, targetUserRole,
-                    AllowedActionsRepository.AllowedActionsEnum.View_All_Users))
+                    AllowedActionsRepository.AllowedActionsEnum.Read))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -763,7 +763,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // Is caller allowed to update target user?
                 if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole,
-                    targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Edit_User))
+                    targetUser, targetUserRole, AllowedActionsRepository.AllowedActionsEnum.Update))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -929,8 +929,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA,
-                        Action = LogEventAction.EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = callerHttpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -971,8 +971,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA,
-                        Action = LogEventAction.EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = callerHttpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -992,8 +992,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA,
-                        Action = LogEventAction.EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = callerHttpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -1168,8 +1168,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     var callerHttpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                     {
-                        Source = LogEventSource.EMA,
-                        Action = LogEventAction.EDIT_USER,
+                        Source = LogEventSource.WebApi,
+                        Action = LogEventAction.EditUser,
                         TenantId = targetUser.TenantId,
                         Uri = callerHttpCallerInfo.Uri,
                         ResourceId = targetUser.UserId.ToString(),
@@ -1195,7 +1195,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // Is caller allowed to update target user?
                 if (!_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole,
-                    AllowedActionsRepository.AllowedActionsEnum.Edit_User))
+                    AllowedActionsRepository.AllowedActionsEnum.Update))
                 {
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
@@ -1214,8 +1214,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var callerHttpCallerInfoPass = _emaAuditLogger.GetHttpCallerInfo(Request);
                 await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.EMA,
-                    Action = LogEventAction.EDIT_USER,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.EditUser,
                     TenantId = targetUser.TenantId,
                     Uri = callerHttpCallerInfoPass.Uri,
                     ResourceId = targetUser.UserId.ToString(),
@@ -1273,7 +1273,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return BadRequest(ExtendedError.Create(ErrorCode.USER_ID_INVALID_400).ToString());
             }
 
-            var callerInfoResult = GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.Delete_User);
+            var callerInfoResult = GetCallerInfo(RequestContext.Principal.Identity, AllowedActionsRepository.AllowedActionsEnum.Delete);
 
             if (callerInfoResult.Item1 == HttpStatusCode.Unauthorized)
             {
@@ -1333,8 +1333,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // throws, the user is already deleted and the response is 500.
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
                 {
-                    Source = LogEventSource.EMA,
-                    Action = LogEventAction.DELETE_USER,
+                    Source = LogEventSource.WebApi,
+                    Action = LogEventAction.RemoveUser,
                     TenantId = targetUser.TenantId,
                     Uri = callerHttpCallerInfo.Uri,
                     ResourceId = targetUser.UserId.ToString(),
@@ -1452,7 +1452,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // If target user is not the caller and the caller doesn't have permissions to delete the target user, then deleting is forbidden
             if (targetUser.UserId != caller.UserId
                 && !_userManagerWrapper.CheckUserManagementPermissions(caller, callerRole, targetUser, targetUserRole,
-                    AllowedActionsRepository.AllowedActionsEnum.Delete_User))
+                    AllowedActionsRepository.AllowedActionsEnum.Delete))
             {
                 return true;
             }
@@ -1508,7 +1508,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // Delete_User selects the delete wording. Every other action logs the get-by-id
             // wording.
-            string constMessage = (requestedAction == AllowedActionsRepository.AllowedActionsEnum.Delete_User) ? "Error occurred while deleting a user" : "Error occurred while getting a user by it's Id";
+            string constMessage = (requestedAction == AllowedActionsRepository.AllowedActionsEnum.Delete) ? "Error occurred while deleting a user" : "Error occurred while getting a user by it's Id";
             var callerInfo = _callerInfo.GetCallerUserInfo(callerIdentity);
             if (callerInfo == null)
             {

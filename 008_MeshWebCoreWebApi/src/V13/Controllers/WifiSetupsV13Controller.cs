@@ -101,15 +101,15 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         //Clear Pwh or Key based on selected Key Management Protocol.
-        if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Personal ||
-            wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Personal)
+        if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK ||
+            wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK)
         {
           // Personal protocols use only the passphrase, so any 802.1x key sent along is dropped
           // before storing.
           wifiSetup._802_1_SetupLookupKey = null;
         }
-        else if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Enterprise ||
-                 wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Enterprise)
+        else if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1 ||
+                 wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1)
         {
           // Enterprise protocols use only the 802.1x setup, so any passphrase sent along is
           // dropped before storing.
@@ -131,12 +131,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
         HttpCallerInfo callerInfo = _emaAuditLogger.GetHttpCallerInfo(this.Request);
         EmaAuditLogEntry entry = new EmaAuditLogEntry
         {
-          Source = LogEventSource.Api,
-          Action = LogEventAction.Create,
+          Source = LogEventSource.WebApi,
+          Action = LogEventAction.NewWiFiSetup,
           TenantId = userInfo.tenantId,
           Uri = callerInfo.Uri,
           ResourceId = wifiSetup.SetupId.ToString(),
-          ResourceType = LogResourceType.WifiSetup,
+          ResourceType = LogResourceType.WIFISETUP,
           ResourceName = postedWifiSetup.SetupName,
           CallerId = userInfo.userId,
           CallerName = userInfo.userName,
@@ -276,14 +276,14 @@ namespace MeshWebCore.WebApi.V13.Controllers
       // This starts as true and is reset only after protocol-specific clearing, so cleared
       // passphrases count as not sent.
       var passphraseIsGiven = true;
-      if ((putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Personal ||
-          putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Personal))
+      if ((putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK ||
+          putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK))
       {
         // Same clearing rule as Post: personal protocols drop the 802.1x key.
         putWifiSetup._802_1_SetupLookupKey = null;
       }
-      else if (putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Enterprise ||
-              putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Enterprise)
+      else if (putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1 ||
+              putWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1)
       {
         // Same clearing rule as Post: enterprise protocols drop the passphrase.
         putWifiSetup.Passphrase = null;
@@ -367,12 +367,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // Enterprise setups are stored without a passphrase, so there is none to fall back on. A
         // switch from enterprise to personal must bring a passphrase that passes
         // CheckPassphraseValid; any non-empty message from it is returned as a 400.
-        if (getWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Enterprise ||
-          getWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Enterprise)
+        if (getWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2IEEE802_1 ||
+          getWifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAIEEE802_1)
         {
 
-          if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Personal ||
-              wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Personal)
+          if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK ||
+              wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK)
           {
             string exceptionMessage = wifiSetup.CheckPassphraseValid();
             if (exceptionMessage != string.Empty)
@@ -382,8 +382,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
           }
         }
 
-        if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_2_Personal ||
-              wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA_Personal)
+        if (wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPA2PSK ||
+              wifiSetup.KeyManagementProtocol == WiFiSetup.AuthenticationMethod.WPAPSK)
         {
           if(!passphraseIsGiven)
           {
@@ -411,12 +411,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
         HttpCallerInfo callerInfo = _emaAuditLogger.GetHttpCallerInfo(this.Request);
         EmaAuditLogEntry entry = new EmaAuditLogEntry
         {
-          Source = LogEventSource.Api,
-          Action = LogEventAction.Modify,
+          Source = LogEventSource.WebApi,
+          Action = LogEventAction.EditWiFiSetup,
           TenantId = userInfo.tenantId,
           Uri = callerInfo.Uri,
           ResourceId = wifiSetup.SetupId.ToString(),
-          ResourceType = LogResourceType.WifiSetup,
+          ResourceType = LogResourceType.WIFISETUP,
           ResourceName = putWifiSetup.SetupName,
           CallerId = userInfo.userId,
           CallerName = userInfo.userName,
@@ -501,12 +501,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
       HttpCallerInfo callerInfo = _emaAuditLogger.GetHttpCallerInfo(this.Request);
       EmaAuditLogEntry entry = new EmaAuditLogEntry
       {
-        Source = LogEventSource.Api,
-        Action = LogEventAction.Delete,
+        Source = LogEventSource.WebApi,
+        Action = LogEventAction.DeleteWiFiSetup,
         TenantId = userInfo.tenantId,
         Uri = callerInfo.Uri,
         ResourceId = deletedWifiSetup.SetupId.ToString(),
-        ResourceType = LogResourceType.WifiSetup,
+        ResourceType = LogResourceType.WIFISETUP,
         ResourceName = deletedWifiSetup.SetupName,
         CallerId = userInfo.userId,
         CallerName = userInfo.userName,

@@ -108,7 +108,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var status = _802_1XSetup.Validate();
                 // Validation runs before the name lookup, so an invalid configuration returns 400
                 // even if the name also clashes.
-                if (status != _802_1Setup.ValidationStatus.Valid)
+                if (status != _802_1Setup.ValidationStatus.OK)
                     return MapValidationStatusToHttpError(status);
 
                 // Check if the setup name already exists
@@ -141,12 +141,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = MeshDatabase.LogEventSource.Web,
-                    Action = MeshDatabase.LogEventAction.Add802_1Setup,
+                    Source = MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshDatabase.LogEventAction.New802_1xSetup,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = _802_1XSetup.SetupId.ToString(),
-                    ResourceType = MeshDatabase.LogResourceType.Setup802_1,
+                    ResourceType = MeshDatabase.LogResourceType._802_1XSETUP,
                     ResourceName = _802_1XSetup.SetupName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -310,7 +310,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 var status = _802_1XSetup.Validate();
                 // Same order as in AddSetup: configuration errors are reported before name
                 // conflicts.
-                if (status != _802_1Setup.ValidationStatus.Valid)
+                if (status != _802_1Setup.ValidationStatus.OK)
                     return MapValidationStatusToHttpError(status);
 
                 // Check if the setup name already exists
@@ -346,12 +346,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = MeshDatabase.LogEventSource.Web,
-                    Action = MeshDatabase.LogEventAction.Update802_1Setup,
+                    Source = MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshDatabase.LogEventAction.Edit802_1xSetup,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = _802_1XSetup.SetupId.ToString(),
-                    ResourceType = MeshDatabase.LogResourceType.Setup802_1,
+                    ResourceType = MeshDatabase.LogResourceType._802_1XSETUP,
                     ResourceName = _802_1XSetup.SetupName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -441,12 +441,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(Request);
                 _emaAuditLogger.LogAudit(new EmaAuditLogEntry
                 {
-                    Source = MeshDatabase.LogEventSource.Web,
-                    Action = MeshDatabase.LogEventAction.Delete802_1XSetup,
+                    Source = MeshDatabase.LogEventSource.WebApi,
+                    Action = MeshDatabase.LogEventAction.Delete802_1xSetup,
                     TenantId = callerInfo.tenantId,
                     Uri = httpCallerInfo.Uri,
                     ResourceId = _802_1XSetup.SetupId.ToString(),
-                    ResourceType = MeshDatabase.LogResourceType.Setup802_1,
+                    ResourceType = MeshDatabase.LogResourceType._802_1XSETUP,
                     ResourceName = _802_1XSetup.SetupName,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,
@@ -522,27 +522,27 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // listed falls to the default, a bare 400 with no error code.
             switch (validationStatus)
             {
-                case _802_1Setup.ValidationStatus.InvalidConfiguration:
+                case _802_1Setup.ValidationStatus.InvalidConfigSettings:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_CONFIGURATION_SETTINGS_400).ToString());
-                case _802_1Setup.ValidationStatus.RootCertificateRequired:
+                case _802_1Setup.ValidationStatus.RootCertRequired:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_ROOT_CERTIFICATE_REQUIRED_400).ToString());
-                case _802_1Setup.ValidationStatus.ClientCertificateRequired:
+                case _802_1Setup.ValidationStatus.ClientCertRequired:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_CLIENT_CERTIFICATE_REQUIRED_400).ToString());
-                case _802_1Setup.ValidationStatus.InvalidRootCertificate:
+                case _802_1Setup.ValidationStatus.InvalidRootCert:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_ROOT_CERTIFICATE_400).ToString());
-                case _802_1Setup.ValidationStatus.InvalidClientCertificate:
+                case _802_1Setup.ValidationStatus.InvalidClientCert:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_CLIENT_CERTIFICATE_400).ToString());
-                case _802_1Setup.ValidationStatus.InvalidServerComparisonOption:
+                case _802_1Setup.ValidationStatus.InvalidServerCertNameComparisonOption:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_NAME_COMPARISON_OPTION_INVALID_400).ToString());
-                case _802_1Setup.ValidationStatus.InvalidServerCertificateComparisonString:
+                case _802_1Setup.ValidationStatus.InvalidServerCertNameComparisionString:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_NAME_COMPARISON_STRING_INVALID_400).ToString());
-                case _802_1Setup.ValidationStatus.ServerCertificateDesignatedCnAndCommonNameMismatch:
+                case _802_1Setup.ValidationStatus.MismatchBetweenDesignatedCNAndCommonNames:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_SERVER_CERTIFICATE_DESIGNATEDCN_COMMONNAME_MISMATCH_400).ToString());
-                case _802_1Setup.ValidationStatus.InvalidCommonNames:
+                case _802_1Setup.ValidationStatus.EmptyCommonNames:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_SETUP_INVALID_COMMON_NAMES_400).ToString());
                 case _802_1Setup.ValidationStatus.InvalidSecurityGroupLength:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_INVALID_SECURITY_GROUP_LENGTH_400).ToString());
-                case _802_1Setup.ValidationStatus.MaxSecurityGroupsNumberExceeded:
+                case _802_1Setup.ValidationStatus.SecurityGroupsNumberExceeded:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_MAX_SECURITY_GROUPS_NUMBER_EXCEEDED_400).ToString());
                 case _802_1Setup.ValidationStatus.DesignatedSubjectNotSupported:
                     return BadRequest(ExtendedError.Create(ErrorCode._802_1X_DESIGNATED_SUBJECT_NOT_SUPPORTED_400).ToString());
@@ -638,7 +638,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // A posted Enabled of None keeps whatever default the new IEEE8021xSettings holds; any
             // other value is stored as its integer. The entity holds an int while the DTO holds
             // the enum.
-            _802_1XSetup.Data.Enabled = (ProfileEnabledState)sent802_1XSetup.Data.Enabled != ProfileEnabledState.None
+            _802_1XSetup.Data.Enabled = (ProfileEnabledState)sent802_1XSetup.Data.Enabled != ProfileEnabledState.Disabled
                 ? (int)sent802_1XSetup.Data.Enabled
                 : _802_1XSetup.Data.Enabled;
 

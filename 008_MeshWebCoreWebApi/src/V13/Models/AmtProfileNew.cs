@@ -464,11 +464,11 @@ namespace MeshWebCore.WebApi.V13.Models
         private bool _SOLEnabled = true;
         public bool IDEREnabled { get { return _IDEREnabled; } set { _IDEREnabled = value; UpdateRedirectionServiceState(); } }
         private bool _IDEREnabled = true;
-        public AMT_WebUIServiceStates WebUIServiceEnabledState = AMT_WebUIServiceStates.ENABLED;
+        public AMT_WebUIServiceStates WebUIServiceEnabledState = AMT_WebUIServiceStates.Enabled;
         public bool AmtWebUiEnabled { get; set; } = false;
-        public CIM_KVMRedirectionSAPStates KVMInterfaceState = CIM_KVMRedirectionSAPStates.ENABLED;
+        public CIM_KVMRedirectionSAPStates KVMInterfaceState = CIM_KVMRedirectionSAPStates.Enabled;
         public bool OneClickRecoveryEnabled { get; set; } = false;
-        public OptInRequired UserConsentRequired = OptInRequired.NO_OPTIN_REQUIRED;
+        public OptInRequired UserConsentRequired = OptInRequired.None;
         public bool RemotePlatformEraseEnabled { get; set; } = false;
 
         /// <summary>
@@ -619,8 +619,8 @@ namespace MeshWebCore.WebApi.V13.Models
         public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
         {
             // Validate psk configurations
-            if ((KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPA_PSK) ||
-                (KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPA2_PSK))
+            if ((KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPAPSK) ||
+                (KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPA2PSK))
             {
                 // Whitespace-only counts as empty, so eight spaces report "cannot be empty" rather
                 // than a length error.
@@ -643,8 +643,8 @@ namespace MeshWebCore.WebApi.V13.Models
                 }
             }
 
-            if ((KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPA_IEEE8021x) ||
-                (KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPA2_IEEE8021x))
+            if ((KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPAIEEE802_1) ||
+                (KeyManagementProtocol == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiSetup.AuthenticationMethod.WPA2IEEE802_1))
             {
                 // Null, zero and negative keys are all rejected.
                 if (_802_1_SetupLookupKey is null or <= 0)

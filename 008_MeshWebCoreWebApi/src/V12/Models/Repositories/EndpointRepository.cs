@@ -542,13 +542,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         public IntelAmtControlMode GetAmtControlModeFromFlags(uint? flags)
         {
             var iamt = IntelAmtControlMode.Notprovisioned;
-            // NotConfigured is tested before InAdminControlMode, so it decides the result when
-            // both bits are set. With neither bit set the result is None.
-            if ((flags & (uint)IntelAmtInfoFlags.NotConfigured) != 0)
+            // The client control bit (2) is tested before the admin control bit (4), so it decides
+            // the result when both bits are set. With neither bit set the result is Notprovisioned.
+            if ((flags & 2) != 0)
             {
                 iamt = IntelAmtControlMode.Client;
             }
-            else if ((flags & (uint)IntelAmtInfoFlags.InAdminControlMode) != 0)
+            else if ((flags & 4) != 0)
             {
                 iamt = IntelAmtControlMode.Admin;
             }

@@ -163,7 +163,7 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
             }
 
             // Enrollment is refused with 501 unless the server uses normal authentication.
-            if (_authenticationTools.GetAuthType() != AuthType.NORMAL)
+            if (_authenticationTools.GetAuthType() != AuthType.NormalAuthentication)
             {
                 return new TotpOperationResult(
                     isValid: false,

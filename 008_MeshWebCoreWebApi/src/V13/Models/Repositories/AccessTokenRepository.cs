@@ -46,7 +46,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         "userName", oAuthIdentity.Name
                     },
                     {
-                        "mfaRequired", MfaMethod.none.ToString()
+                        "mfaRequired", MfaMethod.None.ToString()
                     }
                 });
 
@@ -78,7 +78,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     // SkipSettingNewSecureCookie.
                     SetSecureCookie(!skipCreateCookie, accessToken, forceSecureCookie);
                     // Create response
-                    var tokenResponse = new AccessToken() { access_token = accessToken, token_type = ticket.Identity.AuthenticationType, userName = ticket.Identity.Name, mfaRequired = MfaMethod.none.ToString(), expires_in = expires_in, issued = issuedUtc.ToString("R"), expires = expiresUtc.ToString("R") };
+                    var tokenResponse = new AccessToken() { access_token = accessToken, token_type = ticket.Identity.AuthenticationType, userName = ticket.Identity.Name, mfaRequired = MfaMethod.None.ToString(), expires_in = expires_in, issued = issuedUtc.ToString("R"), expires = expiresUtc.ToString("R") };
                     return tokenResponse;
                 }
                 return null;

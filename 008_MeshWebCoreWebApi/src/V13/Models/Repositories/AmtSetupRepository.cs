@@ -44,11 +44,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
       switch (recordState)
       {
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_UNUSED_RECORD:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.Creation:
           return "RecordStateUnusedRecord";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_ACTIVATION:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.PendingPhase1:
           return "RecordStatePendingActivation";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_CONFIGURATION:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.PendingPhase2:
           // This compares against the dashed form built in ReadDbValues, so pid must already be
           // formatted as "XXXX-XXXX".
           if (pid == "USBX-XXXX")
@@ -59,31 +59,31 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
           {
             return "RecordStatePendingConfiguration";
           }
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_CREDENTIALPUSH:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.PendingAgentPush:
           return "RecordStatePendingCredentialPush";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_INVALID_RECORD:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.Invalid:
           return "RecordStateInvalidRecord";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PROVISIONING_COMPLETED:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.Completed:
           return "RecordStateProvisioningCompleted";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_DEACTIVATE:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.PendingDeactivate:
           return "RecordStatePendingDeactivate";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_DEACTIVATE_CREDENTIALPUSH:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.PendingDeactivateAgentPush:
           return "RecordStatePendingDeactivateCredentialPush";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_DEACTIVATE_COMPLETED:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.DeactivateCompleted:
           return "RecordStateDeactivateCompleted";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_DEACTIVATE_ERROR:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.DeactivateError:
           return "RecordStateDeactivateError";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_RETRY_ACTIVATION_ETHERNET:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.RetryPhase1OnConnect:
           return "RecordStateRetryActivationOnConnect";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_RETRY_CONFIGURATION_ETHERNET:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.RetryPhase2OnConnect:
           return "RecordStateRetryConfigurationOnConnect";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_RETRY_CREDENTIALPUSH_ETHERNET:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.RetryAgentPushOnConnect:
           return "RecordStateRetryCredentialPushOnConnect";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_RETRY_DEACTIVATE_ETHERNET:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.RetryDeactivateOnConnect:
           return "RecordStateRetryDeactivateOnConnect";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_RETRY_DEACTIVATE_CREDENTIALPUSH_ETHERNET:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect:
           return "RecordStateRetryDeactivateCredentialPushOnConnect";
-        case Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_ENABLE_AUTO_PROVISIONING:
+        case Manageability.AMT.Provision.AmtProvisioningKeyState.MeshPolicy:
           return "AutoProvisioningEnabled";
       }
       return null;
@@ -103,7 +103,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             new List<SqlParameter>()
             {
                 new SqlParameter("@NodeId", amtSetupId),
-                new SqlParameter("@State", (short)Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_ENABLE_AUTO_PROVISIONING)
+                new SqlParameter("@State", (short)Manageability.AMT.Provision.AmtProvisioningKeyState.MeshPolicy)
             });
         }
         else
@@ -348,7 +348,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 new SqlParameter("@EndpointId", endpointGroupId),
                 new SqlParameter("@Profile", profile),
                 new SqlParameter("@UserID", Guid.Empty),
-                new SqlParameter("@State", Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_ENABLE_AUTO_PROVISIONING),
+                new SqlParameter("@State", Manageability.AMT.Provision.AmtProvisioningKeyState.MeshPolicy),
                 new SqlParameter("@SuppressPhase2", suppressRedoPhase2),
                 new SqlParameter("@MebxPasswordState", amtPwState),
                 new SqlParameter("@IsAdminPasswordRandom", setsAdminRandomPassword),
@@ -441,7 +441,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 new SqlParameter("@PID", pId),
                 new SqlParameter("@Profile", profile),
                 new SqlParameter("@UserID", Guid.Empty),
-                new SqlParameter("@State", (short)Manageability.AMT.Provision.AmtProvisioningKeyState.RECORD_STATE_PENDING_CONFIGURATION),
+                new SqlParameter("@State", (short)Manageability.AMT.Provision.AmtProvisioningKeyState.PendingPhase2),
                 new SqlParameter("@LastAttempt", DateTime.UtcNow.AddMinutes(-20)),
                 new SqlParameter("@LastSetup", DateTime.UtcNow),
                 new SqlParameter("@ProfileId", autoprovisioningRecord.AmtProfileId),

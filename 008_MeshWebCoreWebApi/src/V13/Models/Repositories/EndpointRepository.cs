@@ -552,17 +552,17 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
         public IntelAmtControlMode GetAmtControlModeFromFlags(uint? flags)
         {
-            var amtControlMode = IntelAmtControlMode.DeActivated;
+            var amtControlMode = IntelAmtControlMode.Notprovisioned;
             // Bit 0x02 is tested before bit 0x04, so client control wins when both are set. For
             // example, flags 0x06 gives ActiveInClientControlMode, 0x04 gives
             // ActiveInAdminControlMode, and 0 stays DeActivated.
             if ((flags & 0x02) != 0)
             {
-                amtControlMode = IntelAmtControlMode.ActiveInClientControlMode;
+                amtControlMode = IntelAmtControlMode.Client;
             }
             else if ((flags & 0x4) != 0)
             {
-                amtControlMode = IntelAmtControlMode.ActiveInAdminControlMode;
+                amtControlMode = IntelAmtControlMode.Admin;
             }
 
             return amtControlMode;
