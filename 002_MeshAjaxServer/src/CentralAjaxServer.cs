@@ -841,7 +841,7 @@ namespace MeshAjaxServer
                     ajaxServerPort));
 
             MessageManager.Start();
-            // Only a Terminated status right after Start is reported. Later failures are not
+            // Only an Error status right after Start is reported. Later failures are not
             // detected here.
             if (MessageManager.Status == MessageManager.StatusCodes.Error) { Debug(SoftwareManager.EventSeverity.Warning, "Warning:Unable to setup message manager correctly"); }
         }

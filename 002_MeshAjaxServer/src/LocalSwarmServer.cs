@@ -28,7 +28,7 @@ namespace MeshAjaxServer
         public int BytesOut;
         public DateTime LastUse = DateTime.MinValue;
         /// <summary>
-        /// Keyed by the 16-bit tunnel id read from TcpTunnel blocks; synchronized because the
+        /// Keyed by the 16-bit tunnel id read from TCPRELAY blocks; synchronized because the
         /// reader thread and other callers touch it.
         /// </summary>
         public Hashtable TcpTunnels = Hashtable.Synchronized(new Hashtable());
@@ -187,9 +187,9 @@ namespace MeshAjaxServer
                     // A length under 4 cannot even cover the header and is treated as a protocol
                     // error.
                     if (len < 4) { Dispose(); return; }
-                    // Until the peer answers with TransferAuth, only TransferAuth and
-                    // TransferAgentId blocks are accepted; anything else drops the link.
-                    if ((state != State.Connected) && (type != MeshInterface.ProtocolBlocks.SERVERAUTH) && (type != MeshInterface.ProtocolBlocks.ERRORCODE)) {
+                    // Until the peer answers with USERAUTH, only USERAUTH and
+                    // ERRORCODE blocks are accepted; anything else drops the link.
+                    if ((state != State.Connected) && (type != MeshInterface.ProtocolBlocks.USERAUTH) && (type != MeshInterface.ProtocolBlocks.ERRORCODE)) {
                         Dispose(); return;
                     }
                     LastUse = DateTime.Now;
@@ -244,9 +244,9 @@ namespace MeshAjaxServer
                         IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(buffer, 4));
                         break;
                     }
-                case MeshInterface.ProtocolBlocks.SERVERAUTH:
+                case MeshInterface.ProtocolBlocks.USERAUTH:
                     {
-                        // The TransferAuth reply is what moves the link to Connected and lifts the
+                        // The USERAUTH reply is what moves the link to Connected and lifts the
                         // read loop's block-type restriction.
                         SetState(State.Connected);
                         break;
@@ -289,7 +289,7 @@ namespace MeshAjaxServer
                 byte[] usernameBytes = System.Text.UTF8Encoding.UTF8.GetBytes(Username);
                 byte[] copiesBytes = new byte[1]; // No copies on SwarmServers
                 BinaryWriter writer = MeshInterface.MeshUtils.GetBinaryWriter();
-                writer.Write((ushort)IPAddress.HostToNetworkOrder((short)MeshInterface.ProtocolBlocks.SERVERAUTH));
+                writer.Write((ushort)IPAddress.HostToNetworkOrder((short)MeshInterface.ProtocolBlocks.USERAUTH));
                 // Length counts the 4-byte header plus two length bytes plus both payloads, e.g.
                 // user "bob" gives 6+3+1 = 10.
                 writer.Write((ushort)IPAddress.HostToNetworkOrder((short)(6 + usernameBytes.Length + copiesBytes.Length)));

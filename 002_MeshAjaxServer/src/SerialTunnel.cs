@@ -70,7 +70,7 @@ namespace MeshAjaxServer
 
         public void Start()
         {
-            // With no endpoint, the node's own port is used; with an endpoint, the ConnectEx form
+            // With no endpoint, the node's own port is used; with an endpoint, the DIRECTCONNECT4 form
             // relays to another IPv4 address through the node.
             if (ep == null)
             {
@@ -201,7 +201,7 @@ namespace MeshAjaxServer
                 case TcpRelayOperation.ERROR:
                     byte[] closeLeader = null;
                     MeshTcpTunnelStream.TcpDisconnectCodes closeError = MeshTcpTunnelStream.TcpDisconnectCodes.Unknown;
-                    // The error code and leader are optional; shorter messages report Success with
+                    // The error code and leader are optional; shorter messages report Unknown (no error) with
                     // no leader.
                     if (len >= 4) { closeError = (MeshTcpTunnelStream.TcpDisconnectCodes)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, offset + 2)); }
                     if (len >= 36) { closeLeader = new byte[32]; Array.Copy(buffer, offset + 4, closeLeader, 0, 32); }

@@ -31,6 +31,11 @@ namespace MeshInterface
         /// </summary>
         private const int MeDetailsSizeInBytes = sizeof(uint) + sizeof(uint) + 1 + 1 + 16;
         private const int MacSizeInBytes = 6;
+        /// <summary>
+        /// MAC (6 bytes), IPv4 address, subnet mask and gateway (4 bytes each), gateway MAC
+        /// (6 bytes) and IPv6 address (16 bytes); the DNS suffix in UTF-8 takes the rest.
+        /// </summary>
+        private const int LocalInterfaceSizeInBytes = MacSizeInBytes + 4 + 4 + 4 + MacSizeInBytes + 16;
 
         public byte[] NodeID { get; set; }
         public string NodeIdHex { get; set; }
@@ -49,6 +54,7 @@ namespace MeshInterface
         /// </summary>
         public string AgentTag { get; set; }
         public LocalInterfaceStruct[] LocalInterfaces { get; set; }
+        public AgentLocalAdminMode LocalAdminMode { get; set; }
 
         private enum NodeBlockSubTypes
         {
@@ -58,7 +64,8 @@ namespace MeshInterface
             AgentTag = 4,
             LocalInterface = 5,
             MeDetails = 6,
-            MeAccount = 7
+            MeAccount = 7,
+            LocalAdminMode = 8
         }
 
         private NodeInfoBlock(byte[] nodeId, uint serial)
@@ -150,14 +157,23 @@ namespace MeshInterface
                         }
                     case NodeBlockSubTypes.LocalInterface:
                         {
-                            // A 6-byte MAC, then a 4-byte IPv4 or a 16-byte IPv6 address.
-                            int addressLength = payloadLength - MacSizeInBytes;
-                            if (addressLength != 4 && addressLength != 16) break;
-                            byte[] mac = new byte[MacSizeInBytes];
-                            byte[] address = new byte[addressLength];
-                            Array.Copy(payload, 0, mac, 0, MacSizeInBytes);
-                            Array.Copy(payload, MacSizeInBytes, address, 0, addressLength);
-                            localInterfaces.Add(new LocalInterfaceStruct { Mac = mac, Address = new IPAddress(address) });
+                            if (payloadLength < LocalInterfaceSizeInBytes) break;
+                            localInterfaces.Add(new LocalInterfaceStruct
+                            {
+                                Mac = SubArray(payload, 0, MacSizeInBytes),
+                                Address = new IPAddress(SubArray(payload, 6, 4)),
+                                Subnet = new IPAddress(SubArray(payload, 10, 4)),
+                                Gateway = new IPAddress(SubArray(payload, 14, 4)),
+                                GatewayMac = SubArray(payload, 18, MacSizeInBytes),
+                                Address6 = new IPAddress(SubArray(payload, 24, 16)),
+                                Fqdn = Encoding.UTF8.GetString(payload, LocalInterfaceSizeInBytes, payloadLength - LocalInterfaceSizeInBytes)
+                            });
+                            break;
+                        }
+                    case NodeBlockSubTypes.LocalAdminMode:
+                        {
+                            if (payloadLength != 1) break;
+                            nodeInfoBlock.LocalAdminMode = (AgentLocalAdminMode)payload[0];
                             break;
                         }
                     case NodeBlockSubTypes.MeDetails:
@@ -187,6 +203,13 @@ namespace MeshInterface
 
             nodeInfoBlock.LocalInterfaces = localInterfaces.ToArray();
             return index == signedBlob.Length ? nodeInfoBlock : null;
+        }
+
+        private static byte[] SubArray(byte[] data, int offset, int length)
+        {
+            byte[] result = new byte[length];
+            Array.Copy(data, offset, result, 0, length);
+            return result;
         }
 
         /// <summary>

@@ -39,8 +39,9 @@ namespace MeshServer
         public void UpdateAgentStore()
         {
             Hashtable store = new Hashtable();
-            using (SqlCommand command = new SqlCommand("SELECT Architecture, Version, AgentBinary FROM MeshAgents WHERE Active = 1"))
+            using (SqlCommand command = new SqlCommand("SELECT Architecture, Version, AgentBinary FROM MeshAgents WHERE Active = @Active"))
             {
+                command.Parameters.AddWithValue("@Active", true);
                 using (DBCore.DBWrap result = DBCore.ExecuteQuerySafe(command).Result)
                 {
                     if (result.DbDataReader != null)

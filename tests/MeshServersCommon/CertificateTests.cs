@@ -109,9 +109,14 @@ namespace Backend.Tests.MeshServersCommon
         public void NodeBlockCarriesTagInterfacesAndIntelMe()
         {
             var agent = CreateSelfSignedCert("TestAgent", "MeshOrg", null, "US", SignatureAlgorithm.SHA384, X509KeyStorageFlags.Exportable, false, 2048);
-            var data = new System.IO.MemoryStream(NodeBlock(agent, GetKeyHashOf(agent), 7, new byte[32], new byte[] { 0, 0, 0x03, 0xE8, 2, 1 }));
+            var data = new System.IO.MemoryStream();
+            byte[] head = NodeBlock(agent, GetKeyHashOf(agent), 7, new byte[32], new byte[] { 0, 0, 0x03, 0xE8, 2, 1 });
+            data.Write(head, 0, head.Length);
             WriteTag(data, 4, System.Text.Encoding.UTF8.GetBytes("*TRANSITIVE-00"));
-            WriteTag(data, 5, new byte[] { 1, 2, 3, 4, 5, 6, 192, 0, 2, 7 });
+            byte[] nic = new byte[40 + 3];
+            new byte[] { 1, 2, 3, 4, 5, 6, 192, 0, 2, 7, 255, 255, 255, 0, 192, 0, 2, 1 }.CopyTo(nic, 0);
+            System.Text.Encoding.UTF8.GetBytes("lan").CopyTo(nic, 40);
+            WriteTag(data, 5, nic);
             WriteTag(data, 6, new byte[] { 0, 0x0B, 0x08, 0x32, 0, 0, 0, 5, (byte)HwSku.Amt, 1, 0x5A, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 });
             WriteTag(data, 7, new byte[] { 3, (byte)'u', (byte)'s', (byte)'r', 2, (byte)'p', (byte)'w' });
 
@@ -120,6 +125,9 @@ namespace Backend.Tests.MeshServersCommon
             Assert.Equal("*TRANSITIVE-00", block.AgentTag);
             Assert.Equal("192.0.2.7", block.LocalInterfaces.Single().Address.ToString());
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, block.LocalInterfaces.Single().Mac);
+            Assert.Equal("192.0.2.1", block.LocalInterfaces.Single().Gateway.ToString());
+            Assert.Equal("::", block.LocalInterfaces.Single().Address6.ToString());
+            Assert.Equal("lan", block.LocalInterfaces.Single().Fqdn);
             Assert.Equal("v11.8.50.1000", block.GetFullAmtVersion());
             Assert.True(block.MeInfo.IsAdminMode() && block.MeInfo.IsAmtEnabled() && !block.MeInfo.IsEhbc());
             Assert.Equal(0x5A, block.MeInfo.Uuid[0]);

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.SqlClient;
 using System.Net.Http;
 using System.Threading.Tasks;
-using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
@@ -45,18 +42,5 @@ namespace Backend.Tests.WebApi
         public void StartBatchLoggingTimer() { }
         public void StopBatchLoggingTimer() { }
         public Dictionary<string, uint> AuditLogDictionary { get; } = new Dictionary<string, uint>();
-    }
-
-    // Only the root Global Administrator's id is answered.
-    internal class FakeMeshDatabaseWrapper : IMeshDatabaseWrapper
-    {
-        public Guid RootGlobalAdmin = Guid.Empty;
-
-        public Guid GetRootGlobalAdmin() => RootGlobalAdmin;
-        public byte[] GetCrl() => throw new NotSupportedException();
-        public void UnlockUser(Guid uid) => throw new NotSupportedException();
-        public void LockUser(Guid uid, DateTime lockOutEndDateUtc = new DateTime()) => throw new NotSupportedException();
-        public Task<DataTable> ExecuteDataTableSqlAsync(string storedProcedureName, int? commandTimeout = null, List<SqlParameter> parameters = null) => throw new NotSupportedException();
-        public DataTable ExecuteDataTableSql(string storedProcedureName, int? commandTimeout = null, List<SqlParameter> parameters = null) => throw new NotSupportedException();
     }
 }

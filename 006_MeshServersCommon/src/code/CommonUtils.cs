@@ -744,6 +744,16 @@ namespace MeshServersCommon.code
         }
 
         /// <summary>
+        /// True for a provisioning record state whose AMT credentials may be handed out: Completed or
+        /// PendingAgentPush, as AMTProvision gives them out.
+        /// </summary>
+        public static bool ValidateNode(short state)
+        {
+            return state == (short)MeshServersCommon.Manageability.AMT.Provision.AmtProvisioningKeyState.Completed
+                || state == (short)MeshServersCommon.Manageability.AMT.Provision.AmtProvisioningKeyState.PendingAgentPush;
+        }
+
+        /// <summary>
         /// Reads two digits per byte, high nibble first, in either case. Example: "1F" gives 1 * 16
         /// + 15 = 31. Any other character returns null. A final unpaired digit adds no byte, and an
         /// empty string gives an empty array.

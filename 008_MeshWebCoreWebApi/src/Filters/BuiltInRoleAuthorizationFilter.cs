@@ -23,7 +23,7 @@ namespace MeshWebCore.WebApi.Filters
     public class BuiltInRoleAuthorizationFilter : AuthorizeAttribute
     {
         /// <summary>
-        /// Roles checked through UserManager.IsUserInRole, passed as roleIds. They are set once in
+        /// Roles checked through UserManager.IsUserInRole, passed as roles. They are set once in
         /// the constructor.
         /// </summary>
         public RolesRepository.RoleEnum[] RequiredRoles { get; private set; }
@@ -56,7 +56,8 @@ namespace MeshWebCore.WebApi.Filters
             // without a fallback here.
             return UserManager.IsUserInRole(
                 Guid.Parse(actionContext.RequestContext.Principal.Identity.GetUserId()),
-                roleIds: RequiredRoles
+                null,
+                RequiredRoles
                 );
         }
 
@@ -118,7 +119,8 @@ namespace MeshWebCore.WebApi.Filters
             // authenticated user without the required roles is refused here.
             if (!UserManager.IsUserInRole(
                 Guid.Parse(userId),
-                roleIds: RequiredRoles
+                null,
+                RequiredRoles
                 ))
             {
                 // If the user is not valid for the roles in the role filter they are not authorizd for this REST API action

@@ -61,7 +61,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 throw new AdminAclException("Unable to find endpoint in database. " + hostname + ":" + port);
             }
 
-            var epProfile = MeshDatabase.GetAmtProvisioningProfileStringByEPId(new EmaUtils().HexToByteArray(myNodeInfoBlock.TrustedPolicyHex));
+            var epProfile = MeshServersCommon.MeshDatabase.GetAmtProvisioningProfileStringByEPId(new EmaUtils().HexToByteArray(myNodeInfoBlock.TrustedPolicyHex));
             ValidateEndpointProfileExist(epProfile, "Unable to find endpoint group profile in database. ", hostname, port);
 
             var map = MeshSettings.DecodeProfile(epProfile, true);
@@ -74,7 +74,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             amtCallStatus = system.SecurityAdmin.SetAdminAclEntryEx(adminUsername, aclPassword);
             ValidateAmtCallStatus(amtCallStatus, "Unable to set admin Acl entry. ", hostname, port);
 
-            var profile = MeshDatabase.GetAmtProvisioningProfileStringByEPId(amtSetupRecord.NodeId);
+            var profile = MeshServersCommon.MeshDatabase.GetAmtProvisioningProfileStringByEPId(amtSetupRecord.NodeId);
             ValidateEndpointProfileExist(profile, "Unable to find endpoint profile in database. ", hostname, port);
 
             var profileMap = MeshSettings.DecodeProfile(profile, true);
@@ -87,7 +87,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             // password is kept only in this session.
             if (mebxPasswordState != null)
             {
-                MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(amtSetupRecord.NodeId, MeshSettings.EncodeProfile(profileMap), mebxPasswordState.Value);
+                MeshServersCommon.MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(amtSetupRecord.NodeId, MeshSettings.EncodeProfile(profileMap), mebxPasswordState.Value);
             }
 
             // The old session still uses the old credentials, so it is replaced by one that logs

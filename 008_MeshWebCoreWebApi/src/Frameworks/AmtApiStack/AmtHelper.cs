@@ -174,9 +174,8 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
             }
 
             var provisioningState = nodeInfo.MeInfo.ProvisioningState;
-            // This relies on the ordering of ProvisioningStates, so InMaintenance and every higher
-            // state pass.
-            if (provisioningState < ProvisioningStates.InMaintenance)
+            // Only a provisioned (Post) endpoint passes.
+            if (provisioningState < IntelAmtProvisioningState.Post)
             {
                 LogError(userId, $"The endpoint with ID: {endpointId} is not provisioned.");
                 return EndpointOpStatus.BadProvisioningState;

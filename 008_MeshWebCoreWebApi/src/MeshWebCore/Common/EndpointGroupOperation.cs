@@ -38,7 +38,7 @@ namespace MeshWebCore.Common
                 OrgName = tenantName,
                 OrgUnitName = string.Empty,
                 CountryCode = string.Empty,
-                SigAlg = CertificateOperations.SignatureAlgorithm.SHA384WithRSA,
+                SigAlg = CertificateOperations.SignatureAlgorithm.SHA384,
                 KeyStorageFlags = X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable,
                 IsCaCert = false,
                 KeySize = 3072,

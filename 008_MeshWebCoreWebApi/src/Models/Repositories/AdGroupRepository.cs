@@ -114,8 +114,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt);
                 if (statusResult.Success)
                 {
-                    if (statusResult.Result == (int)DbReturn.Updated ||
-                        statusResult.Result == (int)DbReturn.Added)
+                    if ((int)statusResult.Result == (int)DbReturn.Updated ||
+                        (int)statusResult.Result == (int)DbReturn.Added)
                     {
                         return new DbOperationResult<ADGroupUpdateResponse>()
                         {
@@ -244,7 +244,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt);
                 // Success needs both a passed status check and a Success code. A passed check with
                 // any other code is returned as that code.
-                if (statusResult.Success && statusResult.Result == (int)DbReturn.Added)
+                if (statusResult.Success && (int)statusResult.Result == (int)DbReturn.Added)
                 {
                     return new DbOperationResult<ADGroupResponse>()
                     {
@@ -296,7 +296,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
                 var statusResult = MeshDatabase.CheckAndProcessDbResult(dt); 
 
-                if (statusResult.Success && statusResult.Result == (int)DbReturn.Added)
+                if (statusResult.Success && (int)statusResult.Result == (int)DbReturn.Added)
                 {
                     return new DbOperationResult<ADGroupResponse>()
                     {

@@ -325,10 +325,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
         public void SendAmtActivationMessage(string nodeIdHex)
         {
             System.IO.BinaryWriter bw = TaldaVel.MeshAgent.MeshUtils.GetBinaryWriter();
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)MeshInterface.MeshCommands.AgentCoreCommand)); // Command
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.AMTPROVISIONING)); // Command
             // The length counts the whole message: three 16-bit fields, 2+2+2 = 6.
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)6)); // Length
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)MeshInterface.MeshCoreCommands.AMTActivate)); // SubCommand
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)3)); // SubCommand: AMT activate
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage(nodeIdHex, ((System.IO.MemoryStream)bw.BaseStream).ToArray());
             TaldaVel.MeshAgent.MeshUtils.RecycleBinaryWriter(bw);
         }

@@ -190,9 +190,9 @@ namespace MeshWebCore.WebApi.Models.Repositories
             System.IO.BinaryWriter bw = EmaUtils.GetBinaryWriter();
             // Layout, all in network order: 16-bit command, 16-bit length, 32-bit subcommand,
             // 32-bit power command. Total length is 2+2+4+4 = 12.
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)MeshInterface.MeshCommands.AgentCommand)); // Command
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.MESSAGE)); // Command
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)12)); // Length
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((int)MeshAgentCommands.PowerOperation)); // SubCommand
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((int)9)); // SubCommand: power operation
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((int)command));
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage(nodeIdHex, ((System.IO.MemoryStream)bw.BaseStream).ToArray());
             EmaUtils.RecycleBinaryWriter(bw);

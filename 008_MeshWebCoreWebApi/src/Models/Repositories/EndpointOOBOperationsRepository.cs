@@ -188,7 +188,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 // Layout: a 2-byte command id (little-endian, as BinaryWriter writes), a 2-byte
                 // power command in network byte order, a 16-byte user GUID and a 32-byte endpoint
                 // id, 52 bytes in all. Write throws if endpointIdBytes holds fewer than 32 bytes.
-                writer.Write((ushort)MpsCommands.SendPowerCommand);
+                writer.Write((ushort)MeshServerBlastType.POWERACTION);
                 writer.Write(IPAddress.HostToNetworkOrder((short)command));
                 writer.Write(callerInfo.userId.ToByteArray(), 0, 16);
                 writer.Write(endpointIdBytes, 0, 32);
@@ -206,7 +206,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             var writer = _emaUtils.GetBinaryWriter();
             // The command id here is 4 bytes, not the 2 bytes SendPowerCommand uses. The message
             // is 4 + 32 + 4 = 40 bytes.
-            writer.Write((int)MpsCommands.CiraPoolBoost);
+            writer.Write((int)MeshServerBlastType.CIRAPOOLBOOST);
             writer.Write(endpointId, 0, 32);
             writer.Write(expectedPowerState);
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage("SwarmAlertBlast",
@@ -238,7 +238,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         {
             var writer = _emaUtils.GetBinaryWriter();
             // A 4-byte command id followed by the 32-byte endpoint id.
-            writer.Write((int)MpsCommands.SendWanWakeRequest);
+            writer.Write((int)MeshServerBlastType.WANWAKE);
             writer.Write(endpointId, 0, 32);
 
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage("SwarmAlertBlast",

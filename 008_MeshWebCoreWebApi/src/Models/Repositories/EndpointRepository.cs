@@ -369,8 +369,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
             {
                 case AgentPowerStates.PowerOn:
                     return PowerState.PowerOn;
-                case AgentPowerStates.ModernStandby:
-                    // ConnectedStandby is reported as PowerOff, not as ModernStandby.
+                case AgentPowerStates.PowerOff:
                     return PowerState.PowerOff;
                 case AgentPowerStates.Sleep:
                     return PowerState.Sleep;

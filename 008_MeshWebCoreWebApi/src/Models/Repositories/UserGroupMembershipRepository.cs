@@ -115,7 +115,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 }
 
                 // Do not add to group if user holds any of these roles
-                if (UserManager.IsUserInRole(haggUser.UserId, null, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager))
+                if (UserManager.IsUserInRole(haggUser.UserId, null, new[] { RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager }))
                 {
                     continue;
                 }
@@ -185,7 +185,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 }
 
                 // Do not remove from group if user holds any of these roles
-                if (UserManager.IsUserInRole(haggUser.UserId, null, RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager))
+                if (UserManager.IsUserInRole(haggUser.UserId, null, new[] { RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager }))
                 {
                     continue;
                 }

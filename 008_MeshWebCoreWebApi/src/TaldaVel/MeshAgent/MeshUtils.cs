@@ -26,20 +26,14 @@ namespace TaldaVel.MeshAgent
         {
             // Uses the same key as DecryptPassword, so values encrypted here decrypt there.
             return ((IAesGcmEncryption)(new AesGcmEncryption()))
-                .Encrypt(
-                    value: value,
-                    key: AesGcmKey.Key.gcmkey,
-                    serverKey: null);
+                .Encrypt(value, AesGcmKey.Key.gcmkey, null);
         }
 
         // Decrypt a string using the REST API AES-GCM key
         public static string DecryptPassword(string value)
         {
             return ((IAesGcmEncryption)(new AesGcmEncryption()))
-                .Decrypt(
-                    encryptedText: value,
-                    key: AesGcmKey.Key.gcmkey,
-                    serverKey: null);
+                .Decrypt(value, AesGcmKey.Key.gcmkey, null);
         }
 
         // Convert a byte array into a string of HEX upper-case characters.

@@ -531,7 +531,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             if(!result.Success)
             {
-                // DB_NO_CHANGES means nothing matched this id in the caller's tenant, which is
+                // Nothing means nothing matched this id in the caller's tenant, which is
                 // reported as 404.
                 if (result.Result.Equals(DbReturn.Nothing))
                 {
@@ -921,8 +921,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         }
 
         /// <summary>
-        /// Fixed pairing: both flags give UefiOneClickRecoveryEnabled, only recovery gives
-        /// UiDisplayEraseEnabled, only erase gives UefiRemotePlatformEraseEnabled, and neither
+        /// Fixed pairing: both flags give OcrAndRpe, only recovery gives
+        /// OcrOnly, only erase gives RpeOnly, and neither
         /// gives Disabled. GetMappedAmtProfileFromDBObjectToModel reverses exactly this table, so
         /// change both together or the flags will not round-trip.
         /// </summary>

@@ -31,7 +31,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 {
     /// <summary>
     /// Certificate endpoints under one route prefix. Reads are open to four roles with either
-    /// scope. Delete and all three uploads require Administrator and the CM_P scope.
+    /// scope. Delete and all three uploads require Administrator and the TenantManager scope.
     /// </summary>
     [RouteMultiPrefix("api/v12/amtProvisioningCertificates")]
     public class AmtProvisioningCertificatesV12Controller : ApiController

@@ -168,7 +168,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " not found.");
                 return NotFound();
             }
-            // Records in HBPAuto state belong to endpoint groups. The manual route reports them as
+            // Records in MeshPolicy state belong to endpoint groups. The manual route reports them as
             // not found, so it never deletes one.
             if (amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
             {
@@ -210,7 +210,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = LogResourceType.ENDPOINT,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = nodeName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -275,7 +275,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 return NotFound();
             }
 
-            // This is the inverse of the manual rule: only HBPAuto records count as auto records.
+            // This is the inverse of the manual rule: only MeshPolicy records count as auto records.
             if (amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("amtSetupId " + amtSetupId + " exists, but not for auto provisioning.");
@@ -323,7 +323,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = amtSetupId,
-                ResourceType = LogResourceType.ENDPOINT,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -595,7 +595,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.ENDPOINT,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = computerName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -977,7 +977,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = endpointId,
-                ResourceType = LogResourceType.ENDPOINT,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = computerName,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1324,7 +1324,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 TenantId = callerInfo.tenantId,
                 Uri = caller.Uri,
                 ResourceId = endpointGroup.EndpointGroupId,
-                ResourceType = LogResourceType.ENDPOINT,
+                ResourceType = LogResourceType.INTEL_AMT_SETUP,
                 ResourceName = endpointGroup.Name,
                 CallerId = callerInfo.userId,
                 CallerName = callerInfo.userName,
@@ -1544,7 +1544,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     TenantId = callerInfo.tenantId,
                     Uri = caller.Uri,
                     ResourceId = nodeInfo.NodeIdHex,
-                    ResourceType = LogResourceType.ENDPOINT,
+                    ResourceType = LogResourceType.INTEL_AMT_SETUP,
                     ResourceName = nodeInfo.ComputerInfo?.Name ?? string.Empty,
                     CallerId = callerInfo.userId,
                     CallerName = callerInfo.userName,

@@ -101,7 +101,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// Request Sample:
         ///
         ///     {
-        ///         "scope": "meshadmin",
+        ///         "scope": "TenantManager",
         ///         "client_secret": "nKUem8*@aBC",
         ///         "maxFailedLoginAttempts": 5,
         ///         "tokenLifetimeHours": 1,
@@ -257,7 +257,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_PARAMETER_INVALID_400).ToString());
                 }
 
-                //Get the TenantAdmin role to assign to the client credentials account
+                //Get the TenantAdministrator role to assign to the client credentials account
                 Role tenantRole = _rolesRepository.GetTenantRolesBySysRoleId(tenantId, (int)RoleEnum.TenantAdministrator);
                 if (tenantRole == null)
                 {
@@ -369,7 +369,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         ///             "comments": "This account was automatically created by the system using Client Credentials Grant,You should not delete this account.",
         ///             "clientName": "Client Credentials :2cfa04bf40df64167bd4",
         ///             "enabled": true,
-        ///             "scope": "meshadmin",
+        ///             "scope": "TenantManager",
         ///             "lastModifiedBy": "667e0936-58de-4b5b-a04d-d353a6b3e3a2",
         ///             "legacyClientId": 0,
         ///             "tokenLifetimeSec": 3600,
@@ -584,7 +584,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         ///      "comments": "This account was automatically created by the system using Client Credentials Grant,You should not delete this account.",
         ///      "clientName": "Client Credentials :ec83dee591fe265af0fe",
         ///      "enabled": false,
-        ///      "scope": "meshadmin",
+        ///      "scope": "TenantManager",
         ///      "lastModifiedBy": "667e0936-58de-4b5b-a04d-d353a6b3e3a2",
         ///      "legacyClientId": 3,
         ///      "tokenLifetimeSec": 14400,

@@ -24,7 +24,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
     /// <summary>
     /// Web API controller for out-of-band power commands. Every action is POST under the
     /// api/v12/endpointOOBOperations prefix, is restricted by a role filter and the
-    /// outOfBandPowerManagement scope filter before its body runs, and is marked Obsolete. Batch
+    /// EndpointManager scope filter before its body runs, and is marked Obsolete. Batch
     /// actions return an EndpointOperationsList. Single actions return the posted DTO or an error
     /// code mapped from EndpointOpStatus.
     /// </summary>
@@ -424,7 +424,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultipleMasterBusResetGraceful(List<EndpointIdDTO> endpoints)
         {
-            // The Graceful route sends MeshPowerCommand_MasterBusReset_Reset_Up_Short. In
+            // The Graceful route sends MasterBusResetGraceful. In
             // EventActionsDictionary that command maps to the MasterBusResetGraceful audit
             // actions.
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusResetGraceful, endpoints, _accessRightsOnlyPowerOperation);
@@ -453,7 +453,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffSoftGraceful(List<EndpointIdDTO> endpoints)
         {
-            // Sends MeshPowerCommand_PowerCycle_Off_Soft_Gracefully, so audit entries use the
+            // Sends PowerCycleOffSoftGraceful, so audit entries use the
             // PowerCycleOffSoftGraceful actions.
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
@@ -481,7 +481,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [Obsolete]
         public async Task<IHttpActionResult> MultiplePowerCycleOffHardGraceful(List<EndpointIdDTO> endpoints)
         {
-            // Sends MeshPowerCommand_PowerCycle_Off_Hard_Gracefully, so audit entries use the
+            // Sends PowerCycleOffHardGraceful, so audit entries use the
             // PowerCycleOffHardGraceful actions.
             return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
         }
@@ -754,7 +754,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         public async Task<IHttpActionResult> SingleMasterBusResetGraceful(EndpointIdDTO endpointId)
         {
             // Same command as the batch Graceful route:
-            // MeshPowerCommand_MasterBusReset_Reset_Up_Short.
+            // MasterBusResetGraceful.
             return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusResetGraceful, endpointId, _accessRightsOnlyPowerOperation);
         }
 
@@ -1080,7 +1080,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         private Tuple<string, LogEventAction> GetEventActionData(MeshPowerCommands powerCommand, bool isSingleOperation)
         {
-            // Enum.GetName gives the member name, for example "MeshPowerCommand_Hibernate", which
+            // Enum.GetName gives the member name, for example "Hibernate", which
             // becomes the label in audit text. For a value with no named member it returns null,
             // and the label then prints as empty.
             string actionLabel = Enum.GetName(typeof(MeshPowerCommands), powerCommand);
@@ -1088,7 +1088,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // "False" key, so a batch lookup for them gets this value.
             LogEventAction eventAction = LogEventAction.PowerAction;
             // Example: a single Hibernate request looks up "Hibernate True", and
-            // a batch request looks up "MeshPowerCommand_Hibernate False". Both the dictionary and
+            // a batch request looks up "Hibernate False". Both the dictionary and
             // this lookup interpolate the enum (giving its member name) and the bool (giving
             // "True"/"False"), so they stay in step only while both use the same "{command}
             // {bool}" shape.
@@ -1109,8 +1109,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
             string opType = isSingleOperation ? "Single" : "Multiple";
 
             // Example for a forbidden batch entry on endpoint "ep-1" with Hibernate: ResourceName
-            // is "Multiple OutOfBand MeshPowerCommand_Hibernate". Event is "Multiple OOB
-            // Operation's request submitted and Forbidden: MeshPowerCommand_Hibernate. EndpointID:
+            // is "Multiple OutOfBand Hibernate". Event is "Multiple OOB
+            // Operation's request submitted and Forbidden: Hibernate. EndpointID:
             // ep-1". TenantId and caller fields come from callerInfo; Uri, IP address and user
             // agent come from httpCallerInfo.
             await emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry

@@ -9,7 +9,6 @@ using MeshServersCommon;
 using MeshServersCommon.code;
 using static MeshServersCommon.code.Globals;
 using MeshServersCommon.code.Logging;
-using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Filters;
@@ -42,8 +41,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         public async Task<IHttpActionResult> GetAll()
         {
             CallerUserInfo userInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-            // A non-SuperAdmin caller without a tenant is refused with 500 before the repository
-            // is queried. A SuperAdmin may pass a null tenant id through.
+            // A non-GlobalAdministrator caller without a tenant is refused with 500 before the repository
+            // is queried. A GlobalAdministrator may pass a null tenant id through.
             if (userInfo.role != RoleEnum.GlobalAdministrator && !userInfo.tenantId.HasValue)
             {
                 var logger = WebApiLogger.GetNLogger(userInfo.userId);
@@ -60,7 +59,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 {
                     var filteredRoles = new List<Role>();
 
-                    // Only TenantAdmin results are filtered; TenantUser and SuperAdmin get the
+                    // Only TenantAdministrator results are filtered; AccountManager and GlobalAdministrator get the
                     // repository list unchanged. Roles whose system role id is below 2 are
                     // dropped, and so are roles where it is null, because the lifted comparison is
                     // false.
@@ -113,9 +112,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     return NotFound();
                 }
 
-                // For a non-SuperAdmin without a tenant, .Value throws and the catch returns 500,
+                // For a non-GlobalAdministrator without a tenant, .Value throws and the catch returns 500,
                 // matching GetAll. A role with no tenant never equals a caller's tenant, so only
-                // SuperAdmin can read it.
+                // GlobalAdministrator can read it.
                 if (userInfo.role != RoleEnum.GlobalAdministrator)
                 {
                     if (responseData.TenantId != userInfo.tenantId.Value)
@@ -124,7 +123,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     }
                 }
 
-                // Same system role id rule as GetAll: TenantAdmin may not read roles below 2.
+                // Same system role id rule as GetAll: TenantAdministrator may not read roles below 2.
                 if (userInfo.role == RoleEnum.TenantAdministrator)
                 {
                     if (responseData.SysRoleId.Value < 2)

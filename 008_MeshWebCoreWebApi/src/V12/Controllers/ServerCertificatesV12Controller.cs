@@ -22,8 +22,8 @@ using MeshWebCore.WebApi.Models;
 namespace MeshWebCore.WebApi.V12.Controllers
 {
     /// <summary>
-    /// Server certificate listing and export. Every action needs Builtin scope and the
-    /// ManagementAdmin role.
+    /// Server certificate listing and export. Every action needs TenantManager scope and the
+    /// GlobalAdministrator role.
     /// </summary>
     [RouteMultiPrefix("api/v12/serverCertificates")]
     public class ServerCertificatesV12Controller : ApiController

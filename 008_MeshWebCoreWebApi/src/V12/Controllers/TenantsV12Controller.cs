@@ -300,7 +300,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 return NotFound(); // Associated user is a super admin and user is therefore not associated with any tenant
             }
 
-            // Any role other than SuperAdministrator may read only its own tenant. A caller with
+            // Any role other than GlobalAdministrator may read only its own tenant. A caller with
             // no tenant id is refused as well. This runs before the repository lookup, so a caller
             // from another tenant gets 403 whether or not the requested tenant exists.
             if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && 
@@ -364,7 +364,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 }
                 else
                 {
-                    // SuperAdministrator callers get every tenant, in whatever order the
+                    // GlobalAdministrator callers get every tenant, in whatever order the
                     // repository returns them.
                     responseTenants = tenantsRepository.GetAll();
                 }

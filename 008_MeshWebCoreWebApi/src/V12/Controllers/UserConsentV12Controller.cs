@@ -302,7 +302,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
         /// <summary>
         /// Outcomes other than the three cases below write no audit entry. The message embeds the
-        /// action's enum name, e.g. "SendOptInCode was done successfully."
+        /// action's enum name, e.g. "UserConsentSendCode was done successfully."
         /// </summary>
         private void LogLocalEvent(AmtOptInState amtOptInState, CallerUserInfo userInfo, string endpointId, LogEventAction eventAction)
         {

@@ -177,8 +177,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 group = GroupManager.GetGroupById(groupId);
 
                 // Groups of another tenant give the same NotFound as a missing group, so the
-                // response does not tell a non-ServerAdministrator whether the id exists.
-                // ServerAdministrator skips the tenant comparison and may change any group.
+                // response does not tell a non-GlobalAdministrator whether the id exists.
+                // GlobalAdministrator skips the tenant comparison and may change any group.
                 if (group is null || (caller.role != RolesRepository.RoleEnum.GlobalAdministrator && @caller.tenantId != group.TenantId))
                 {
                     return NotFound();
@@ -319,7 +319,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 group = GroupManager.GetGroupById(groupId);
 
                 // Same tenant rule as adding: another tenant's group answers NotFound unless the
-                // caller is a ServerAdministrator.
+                // caller is a GlobalAdministrator.
                 if (group is null || (caller.role != RolesRepository.RoleEnum.GlobalAdministrator && @caller.tenantId != group.TenantId))
                 {
                     return NotFound();
@@ -371,7 +371,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
                 // Do auditing only when each each user is removed into group
                 var callerInfo = _emaAuditLogger.GetHttpCallerInfo(this.Request);
-                // One RemoveUserGroupMember entry per member the repository reports as removed.
+                // One UsersInGroupRemoved entry per member the repository reports as removed.
                 foreach (var membership in results)
                 {
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry

@@ -82,7 +82,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [ResponseType(typeof(List<UserGroup>))]
         public IHttpActionResult GetAll()
         {
-            // Listing and reading also require the UserGroupsWrite scope, and the User role may
+            // Listing and reading also require the TenantManager scope, and the EndpointGroupsCreator role may
             // call them. Which groups come back is decided by the repository from the caller's
             // info.
             CallerUserInfo callerUserInfo = callerInfoHelper.GetCallerUserInfo(User.Identity);
@@ -181,7 +181,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
             // Authorization of Caller
             CallerUserInfo callerUserInfo = callerInfoHelper.GetCallerUserInfo(User.Identity);
-            // EdgeScalableAdmin is not bound to one tenant, so it must name the target tenant in
+            // GlobalAdministrator is not bound to one tenant, so it must name the target tenant in
             // the body. Other roles work in their own tenant.
             if (callerUserInfo.role == RoleEnum.GlobalAdministrator)
             {
@@ -221,7 +221,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             userGroup.Description = userGroup.Description.Trim();
 
             // The repository gets the caller info, whose tenant may have been replaced above for
-            // EdgeScalableAdmin.
+            // GlobalAdministrator.
             OperationResult userGroupResult = userGroupRepository.Add(userGroup, callerUserInfo);
             if (userGroupResult.Success)
             {
@@ -307,7 +307,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 if ((!String.IsNullOrEmpty(userGroup.TenantId.ToString())) && (callerUserInfo.role != RoleEnum.GlobalAdministrator))
                 {
-                    // Non-EdgeScalableAdmin callers may change only groups in their own tenant.
+                    // Non-GlobalAdministrator callers may change only groups in their own tenant.
                     // Ownership is judged from the stored group, not from the TenantId in the
                     // body.
                     if (groupToBeUpdated.TenantId != callerUserInfo.tenantId)

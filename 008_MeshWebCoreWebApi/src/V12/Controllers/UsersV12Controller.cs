@@ -31,7 +31,6 @@ using MeshWebCore.WebApi.V12.Models.Repositories;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.WebToolsWrappers;
 
-using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using static MeshServersCommon.UserRoleSystem.Repositories.AllowedActionsRepository;
 
 using User = MeshServersCommon.UserRoleSystem.Models.User;

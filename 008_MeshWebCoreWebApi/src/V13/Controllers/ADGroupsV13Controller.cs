@@ -275,9 +275,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
           filteredResult.Add(adGroup);
         }
       }
-      // This tenant filter uses callerInfo.role, not the SysRoleId checked above. Every non-Admin
+      // This tenant filter uses callerInfo.role, not the SysRoleId checked above. Every non-GlobalAdministrator
       // caller sees only groups of its own tenant.
-      return Ok(callerInfo.role != RoleEnum.Admin
+      return Ok(callerInfo.role != RoleEnum.GlobalAdministrator
           ? filteredResult.Where(x => x.TenantId == callerInfo.tenantId).ToList()
           : filteredResult);
     }
@@ -326,7 +326,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       }
 
       //Check if the user is allowed simple user to view the AD Group
-      if (callerInfo.role != RoleEnum.Admin)
+      if (callerInfo.role != RoleEnum.GlobalAdministrator)
       {
         // A tenant mismatch here answers 400, unlike the 404 used for the role check above.
         if (adGroup.TenantId != callerInfo.tenantId)
@@ -386,7 +386,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
       if (callingUserRole.SysRoleId != null && adGroupRole.SysRoleId != null)
       {
-        // The delete action is passed, so an Admin may delete any group and a DeviceManager only
+        // The delete action is passed, so a GlobalAdministrator may delete any group and an AccountManager only
         // groups whose role value is at least its own.
         if (!CheckUserPermissions((int)callingUserRole.SysRoleId, (int)adGroupRole.SysRoleId, LogEventAction.RemoveAdGroup))
         {
@@ -463,7 +463,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
           {
             // A system administrator may link any endpoint group whose tenant matches the role's
             // tenant. Anyone else also needs that tenant to be their own.
-            if (callingUserRole.SysRoleId == (int)RoleEnum.Admin) //if it is a system administrator
+            if (callingUserRole.SysRoleId == (int)RoleEnum.GlobalAdministrator) //if it is a system administrator
               continue;
             if (endpointGroup.TenantId == callingUser.TenantId.ToString()) //if it is a  tenant administrator of the same tenant
               continue; //if it is this tenantId and the client is tenant admin - return true
@@ -543,7 +543,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       Role callingUserRole, Role adGroupRole)
     {
       //In case of a system administrator assigned role
-      if (adGroupRole.SysRoleId == (int) RoleEnum.Admin)
+      if (adGroupRole.SysRoleId == (int) RoleEnum.GlobalAdministrator)
       {
         return ErrorCode.SUCCESS;
       }
@@ -555,7 +555,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       }
 
       //If the client is not sys admin - than adGroup tenantId should match calling user's one
-      if (callingUserRole.SysRoleId != (int)RoleEnum.Admin)
+      if (callingUserRole.SysRoleId != (int)RoleEnum.GlobalAdministrator)
       {
         if (adGroupTenantId != callingUser.TenantId)
         {
@@ -578,17 +578,17 @@ namespace MeshWebCore.WebApi.V13.Controllers
     private static bool CheckUserPermissions(int callerRole, int adGroupRole, LogEventAction action,
       int previousAdGroupRole = -1)
     {
-      // Permission matrix by caller system role. An Admin may create or change only groups whose
-      // role is Admin, Editor or DeviceManager, and may delete or list any group. An Editor may do
-      // any action on a group whose role is not Admin. A DeviceManager may create or change only
-      // DeviceManager groups, and may delete or list groups whose role value is at least its own
+      // Permission matrix by caller system role. A GlobalAdministrator may create or change only groups whose
+      // role is GlobalAdministrator, TenantAdministrator or AccountManager, and may delete or list any group. A TenantAdministrator may do
+      // any action on a group whose role is not GlobalAdministrator. An AccountManager may create or change only
+      // AccountManager groups, and may delete or list groups whose role value is at least its own
       // by numeric RoleEnum value. Every other caller role is refused.
       switch ((RoleEnum) callerRole)
       {
-        case RoleEnum.Admin:
+        case RoleEnum.GlobalAdministrator:
           if (action == LogEventAction.EditAdGroup || action == LogEventAction.NewAdGroup)
           {
-            if (new[] {RoleEnum.Admin, RoleEnum.Editor, RoleEnum.DeviceManager}.Contains((RoleEnum) adGroupRole))
+            if (new[] {RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator, RoleEnum.AccountManager}.Contains((RoleEnum) adGroupRole))
             {
               return true;
             }
@@ -600,21 +600,21 @@ namespace MeshWebCore.WebApi.V13.Controllers
           }
 
           break;
-        case RoleEnum.Editor:
-          if (adGroupRole != (int) RoleEnum.Admin)
+        case RoleEnum.TenantAdministrator:
+          if (adGroupRole != (int) RoleEnum.GlobalAdministrator)
           {
             return true;
           }
 
           break;
-        case RoleEnum.DeviceManager:
+        case RoleEnum.AccountManager:
           if (action == LogEventAction.EditAdGroup || action == LogEventAction.NewAdGroup)
           {
-            // A DeviceManager cannot edit a group that used to hold an Admin or Editor role, even
-            // when moving it to DeviceManager. On create the previous role is -1, so only the
+            // An AccountManager cannot edit a group that used to hold a GlobalAdministrator or TenantAdministrator role, even
+            // when moving it to AccountManager. On create the previous role is -1, so only the
             // target role counts.
-            if (!new[] {RoleEnum.Admin, RoleEnum.Editor}.Contains((RoleEnum) previousAdGroupRole) &&
-                adGroupRole == (int) RoleEnum.DeviceManager)
+            if (!new[] {RoleEnum.GlobalAdministrator, RoleEnum.TenantAdministrator}.Contains((RoleEnum) previousAdGroupRole) &&
+                adGroupRole == (int) RoleEnum.AccountManager)
             {
               return true;
             }
@@ -642,13 +642,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// <param name="postResult">The database response post action</param>
     private void GetAdGroupPostDataFromDbAndUpdateResponseModel(DbOperationResult<ADGroupResponse> postResult)
     {
-      // Only DbReturn.Success is refilled here. The update variant below keys on DbReturn.Updated
+      // Only DbReturn.Added is refilled here. The update variant below keys on DbReturn.Updated
       // instead.
-      if (postResult.ResultCode != DbReturn.Success)
+      if (postResult.ResultCode != DbReturn.Added)
         return;
       //Go to DB and get the users entities
       var getResult = _adGroupRepository.GetAdGroupById(postResult.Result.Id);
-      if (getResult.ResultCode == DbReturn.Success)
+      if (getResult.ResultCode == DbReturn.Added)
       {
         postResult.Result.Id = getResult.Result.Id;
         postResult.Result.Name = getResult.Result.Name;
@@ -672,7 +672,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         return;
       //Go to DB and get the users entities
       var getResult = _adGroupRepository.GetAdGroupById(putResult.Result.Id);
-      if (getResult.ResultCode == DbReturn.Success)
+      if (getResult.ResultCode == DbReturn.Added)
       {
         putResult.Result.Id = getResult.Result.Id;
         putResult.Result.Name = getResult.Result.Name;
@@ -691,7 +691,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     {
       switch (result.ResultCode)
       {
-        case DbReturn.NotFound:
+        case DbReturn.Nothing:
           return NotFound();
 
         case DbReturn.Error:
@@ -700,7 +700,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         // Both success codes write the audit entry before responding. CreateAuditLog throws on a
         // null user or group, and on the default Empty action, so every call that can succeed must
         // pass all three.
-        case DbReturn.Success:
+        case DbReturn.Added:
         case DbReturn.Updated:
           await CreateAuditLog(callingUser, adGroup, eventAction);
           // A delete answers 204 with no body. Create and update return the refreshed model.

@@ -529,7 +529,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 // The repository reports a missing profile for this tenant as DUPLICATE, so that
                 // result maps to 404.
-                if (deleteProfileResult.Result.Equals(DbReturn.DUPLICATE))
+                if (deleteProfileResult.Result.Equals(DbReturn.Nothing))
                 {
                     return NotFound();
                 }
@@ -895,9 +895,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     UserConsentRequired = dbObject.ManagementInterfacesSettings.UserConsentRequired,
                     WebUIServiceEnabledState = dbObject.ManagementInterfacesSettings.WebUIServiceEnabledState,
                     OneClickRecoveryEnabled = ((int)dbObject.ManagementInterfacesSettings.AdvancedBootOptions == 32771 ||
-                                            (int)dbObject.ManagementInterfacesSettings.AdvancedBootOptions == 32769), // AdvancedBootOptions.OneClickRecoveryEnabled | AdvancedBootOptions.OneClickRecoveryAndPlatformEraseEnabled
+                                            (int)dbObject.ManagementInterfacesSettings.AdvancedBootOptions == 32769), // AdvancedBootOptions.OcrOnly | AdvancedBootOptions.OcrAndRpe
                     RemotePlatformEraseEnabled = ((int)dbObject.ManagementInterfacesSettings.AdvancedBootOptions == 32771 ||
-                                                    (int)dbObject.ManagementInterfacesSettings.AdvancedBootOptions == 32770) // AdvancedBootOptions.RemotePlatformEraseEnabled | AdvancedBootOptions.OneClickRecoveryAndPlatformEraseEnabled
+                                                    (int)dbObject.ManagementInterfacesSettings.AdvancedBootOptions == 32770) // AdvancedBootOptions.RpeOnly | AdvancedBootOptions.OcrAndRpe
                 };
                 // Null when the stored profile has no wired settings or no lookup key.
                 amtProfile.Wired802_1XSettings = new Wired802_1X()
@@ -933,19 +933,19 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // the combined case and the combined option would never be returned.
             if (managementInterfaceSettings.OneClickRecoveryEnabled && managementInterfaceSettings.RemotePlatformEraseEnabled)
             {
-                return AdvancedBootOptions.OneClickRecoveryAndPlatformEraseEnabled;
+                return AdvancedBootOptions.OcrAndRpe;
             }
             else if (managementInterfaceSettings.OneClickRecoveryEnabled)
             {
-                return AdvancedBootOptions.OneClickRecoveryEnabled;
+                return AdvancedBootOptions.OcrOnly;
             }
             else if (managementInterfaceSettings.RemotePlatformEraseEnabled)
             {
-                return AdvancedBootOptions.RemotePlatformEraseEnabled;
+                return AdvancedBootOptions.RpeOnly;
             }
 
             // Default option if none of the above are enabled
-            return AdvancedBootOptions.AdvancedBootOptionsMgmtInterfaceDisabled;
+            return AdvancedBootOptions.OcrAndRpeDisabled;
         }
 
         /// <summary>

@@ -612,7 +612,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             List<AmtCertificate> importedAmtCertificates = null;
             try
             {
-                // This route imports through ImportPfxCertificate and audits with CERT_IMPORT as a
+                // This route imports through ImportPfxCertificate and audits with NewGeneralCertificate as a
                 // general certificate. It has no separate not-AMT mapping, so such failures fall
                 // to the generic 400.
                 importedAmtCertificates = this.amtCertificatesRepository.ImportPfxCertificate(buffer, certificateName, certificatePassword, callerInfo);

@@ -493,7 +493,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 if (manualProvisioningRequest.SetsRandomMebxPassword)
                 {
-                    ProvisiongProfile.MebxPasswordState = MeshServersCommon.code.EmaUtils.MebxPasswordState.RandomPasswordRequested;
+                    ProvisiongProfile.MebxPasswordState = MeshServersCommon.code.EmaUtils.MebxPasswordState.setRandomMebxPasswordPending;
                 }
                 // The thumbprint and common name end up as the ACH and DNX lines of the profile
                 // string. On the host-based path both stay empty and are left out.
@@ -805,7 +805,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
                 // Redirection for AMT must be allowed by the endpoint's policy, otherwise the
                 // result is 409.
-                if (!endpointPolicy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.redirectionForAmt))
+                if (!endpointPolicy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage))
                 {
                     // Check to see whether TCP relay is disabled. 
                     return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REQUEST_NOT_POSSIBLE_TCPRELAY_DISABLED_IN_POLICY_409).ToString()));
@@ -954,7 +954,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, $"Unexpected failure calling WebTools.GetNodeInformation for endpoint {endpointId}.");
                 return InternalServerError();
             }
-            if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.redirectionForAmt))
+            if (!mi.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage))
             {
                 // Check to see whether TCP relay is disabled. 
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REQUEST_NOT_POSSIBLE_TCPRELAY_DISABLED_IN_POLICY_409).ToString()));

@@ -86,7 +86,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var userInfo = _callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
             try
             {
-                // An Administrator is limited to their own tenant id. Other roles pass a null
+                // A GlobalAdministrator is limited to their own tenant id. Other roles pass a null
                 // TenantID, and the caller info also goes to the repository. A value that is only
                 // whitespace trims to an empty string, not null.
                 AuditEventFiltersDTO auditLogCriteria = new AuditEventFiltersDTO()
@@ -100,7 +100,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     LogResourceType = auditEnumValidationDto.ResourceType,
                     StartDate = auditEnumValidationDto.StartDate,
                     EndDate = auditEnumValidationDto.EndDate,
-                    TenantID = userInfo.role == RolesRepository.RoleEnum.Administrator ? userInfo.tenantId : null
+                    TenantID = userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator ? userInfo.tenantId : null
                 };
 
                 var result = await _auditEventsRepository.GetAuditEventLogList(

@@ -32,7 +32,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// <summary>
     /// Endpoints for machine-to-machine client credential accounts. Each account is backed by an
     /// identity user placed in the tenant's TenantAdministrator role. Every action is limited to
-    /// SystemAdministrator and TenantAdministrator callers with the Administrator scope.
+    /// GlobalAdministrator and TenantAdministrator callers with the Administrator scope.
     /// </summary>
     [RouteMultiPrefix("api/v13/clientCredentials")]
     public class ClientCredentialsV13Controller : ApiController
@@ -131,16 +131,16 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             
             // tenantId in the body is nullable. Both null and Guid.Empty are rejected for a
-            // SystemAdministrator, who has no tenant of its own to fall back on.
-            if (callerInfo.role == RoleEnum.SystemAdministrator && (clientCredentials.tenantId == Guid.Empty || clientCredentials.tenantId == null))
+            // GlobalAdministrator, who has no tenant of its own to fall back on.
+            if (callerInfo.role == RoleEnum.GlobalAdministrator && (clientCredentials.tenantId == Guid.Empty || clientCredentials.tenantId == null))
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Error("User " + callerInfo.userName + " does not have permision to create the target user without a tenant id.");
                 return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_CREATE_USER_WITHOUT_TENANTID_400).ToString());
             }
             // A TenantAdministrator always creates accounts in its own tenant, and a body tenantId
-            // is ignored. For a SystemAdministrator, the check above guarantees that the cast gets
+            // is ignored. For a GlobalAdministrator, the check above guarantees that the cast gets
             // a non-empty value.
-            tenantId = callerInfo.role != RoleEnum.SystemAdministrator ? (Guid)callerInfo.tenantId : (Guid)clientCredentials.tenantId;
+            tenantId = callerInfo.role != RoleEnum.GlobalAdministrator ? (Guid)callerInfo.tenantId : (Guid)clientCredentials.tenantId;
 
             // Enforce Secret Policy
             if (!string.IsNullOrEmpty(clientCredentials.client_secret))
@@ -362,9 +362,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
 
             Guid tId = Guid.Empty;
-            // Only a SystemAdministrator's tenantId is parsed. A value that is not a GUID gives
+            // Only a GlobalAdministrator's tenantId is parsed. A value that is not a GUID gives
             // 400, and an omitted value lists every tenant (see below).
-            if (callerInfo.role == RoleEnum.SystemAdministrator && tenantId != null && !Guid.TryParse(tenantId, out tId))
+            if (callerInfo.role == RoleEnum.GlobalAdministrator && tenantId != null && !Guid.TryParse(tenantId, out tId))
             {
                 WebApiLogger.GetNLogger().Error("Error occurred while getting the tenant due to input tenant Id not being valid Guid");
                 return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_PARAMETER_INVALID_400).ToString());
@@ -380,9 +380,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
             List<ClientCredentialsAccount> clientCredentials = null;
             try
             {
-                // With no tenantId, a SystemAdministrator gets accounts across all tenants through
+                // With no tenantId, a GlobalAdministrator gets accounts across all tenants through
                 // the parameterless overload.
-                if (callerInfo.role == RoleEnum.SystemAdministrator && tenantId == null)
+                if (callerInfo.role == RoleEnum.GlobalAdministrator && tenantId == null)
                 {
                     clientCredentials = _clientCredentialsRepository.GetClientCredentials();
                 }
@@ -631,7 +631,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     enabledChanged = true;
                 }
 
-                // For a SystemAdministrator caller this is the only existence check. A null result
+                // For a GlobalAdministrator caller this is the only existence check. A null result
                 // means no account matched the id, and it becomes 404.
                 updatedClientCredentials = _clientCredentialsRepository.UpdateClientCredentials(updateClientCredentials, tId);
                 if (updatedClientCredentials == null)

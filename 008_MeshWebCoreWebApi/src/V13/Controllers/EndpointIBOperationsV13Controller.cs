@@ -89,7 +89,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var endpointsList = await operationsRepository.ProcessIBOEndpointRequest(
                 this.Request,
                 callerInfo,
-                MeshPowerCommands.RebootComputer,
+                MeshPowerCommands.PowerCycleOffSoftGraceful,
                 endpointIdList,
                 this.permissionsValidator);
 
@@ -156,7 +156,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var endpointsList = await operationsRepository.ProcessIBOEndpointRequest(
                 this.Request,
                 callerInfo,
-                MeshPowerCommands.SleepComputer,
+                MeshPowerCommands.SleepDeep,
                 endpointIdList,
                 this.permissionsValidator);
 
@@ -213,7 +213,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var endpointsList = await operationsRepository.ProcessIBOEndpointRequest(
                 this.Request,
                 callerInfo,
-                MeshPowerCommands.HibernateComputer,
+                MeshPowerCommands.Hibernate,
                 endpointIdList,
                 this.permissionsValidator);
 
@@ -270,7 +270,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var endpointsList = await operationsRepository.ProcessIBOEndpointRequest(
                 this.Request,
                 callerInfo,
-                MeshPowerCommands.ShutdownComputer,
+                MeshPowerCommands.PowerOffSoftGraceful,
                 endpointIdList,
                 this.permissionsValidator);
 
@@ -339,7 +339,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var endpointsList = await operationsRepository.ProcessIBOEndpointRequest(
                 this.Request,
                 callerInfo,
-                MeshPowerCommands.PopUp,
+                MeshPowerCommands.AlertMessage,
                 endpointIdList,
                 this.permissionsValidator,
                 alertRequest.Message,

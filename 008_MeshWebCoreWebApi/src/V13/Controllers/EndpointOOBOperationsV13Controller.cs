@@ -44,88 +44,80 @@ namespace MeshWebCore.WebApi.V13.Controllers
     private readonly AccessRights _accessRightsOnlyTerminal;
     /// <summary>
     /// Maps a key to the audit action. The key is the command's enum name, a space, and a bool,
-    /// interpolated exactly as GetEventActionData builds its lookup, for example "POWERON True".
-    /// Both sides must keep the same format or every lookup falls back to ProtocolEventError. A
+    /// interpolated exactly as GetEventActionData builds its lookup, for example "PowerOn True".
+    /// Both sides must keep the same format or every lookup falls back to PowerAction. A
     /// duplicate key throws from the collection initializer when the controller is constructed,
     /// which fails every route on this controller.
     /// </summary>
     public Dictionary<string, LogEventAction> EventActionsDictionary { get; } = new Dictionary<string, LogEventAction>
     {
         //power on
-        {$"{MeshPowerCommands.POWERON} {true}", LogEventAction.DeviceOOBOpPowerOnRequestSuccess},
-        {$"{MeshPowerCommands.POWERON} {false}", LogEventAction.DeviceOOBOpPowerOnRequestFailure},
+        {$"{MeshPowerCommands.PowerOn} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOn},
+        {$"{MeshPowerCommands.PowerOn} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerOn},
 
         //power sleep
-        {$"{MeshPowerCommands.SLEEP} {true}", LogEventAction.DeviceOOBOpSleepRequestSuccess},
-        {$"{MeshPowerCommands.SLEEP} {false}", LogEventAction.DeviceOOBOpSleepRequestFailed},
+        {$"{MeshPowerCommands.SleepLight} {true}", LogEventAction.EndpointOOBOperations_Single_SleepLight},
+        {$"{MeshPowerCommands.SleepLight} {false}", LogEventAction.EndpointOOBOperation_Multiple_SleepLight},
 
         //power hibernate
-        {$"{MeshPowerCommands.HIBERNATE} {true}", LogEventAction.DeviceOOBOpHibernateRequestSuccess},
-        {$"{MeshPowerCommands.HIBERNATE} {false}", LogEventAction.DeviceOOBOpHibernateRequestFailed},
+        {$"{MeshPowerCommands.SleepDeep} {true}", LogEventAction.EndpointOOBOperations_Single_SleepDeep},
+        {$"{MeshPowerCommands.SleepDeep} {false}", LogEventAction.EndpointOOBOperation_Multiple_SleepDeep},
 
         //power down
-        {$"{MeshPowerCommands.POWERDOWN} {true}", LogEventAction.DeviceOOBOpPowerDownRequestSuccess},
-        {$"{MeshPowerCommands.POWERDOWN} {false}", LogEventAction.DeviceOOBOpPowerDownRequestFailed},
+        {$"{MeshPowerCommands.Hibernate} {true}", LogEventAction.EndpointOOBOperations_Single_Hibernate},
+        {$"{MeshPowerCommands.Hibernate} {false}", LogEventAction.EndpointOOBOperation_Multiple_Hibernate},
 
         //power cycle off soft
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_SOFT} {true}", LogEventAction.DeviceOOBOpPowerCycleOffSoftRequestSuccess},
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_SOFT} {false}", LogEventAction.DeviceOOBOpPowerCycleOffSoftRequestFailed},
+        {$"{MeshPowerCommands.PowerCycleOffSoft} {true}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffSoft},
+        {$"{MeshPowerCommands.PowerCycleOffSoft} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffSoft},
 
         //power cycle off hard
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_HARD} {true}", LogEventAction.DeviceOOBOpPowerCycleOffHardRequestSuccess},
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_HARD} {false}", LogEventAction.DeviceOOBOpPowerCycleOffHardRequestFailed },
+        {$"{MeshPowerCommands.PowerCycleOffHard} {true}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffHard},
+        {$"{MeshPowerCommands.PowerCycleOffHard} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffHard },
 
         //power master bus reset
-        {$"{MeshPowerCommands.POWER_MASTERBUSRESET} {true}", LogEventAction.DeviceOOBOpPowerMasterBusResetRequestSuccess},
-        {$"{MeshPowerCommands.POWER_MASTERBUSRESET} {false}", LogEventAction.DeviceOOBOpPowerMasterBusResetRequestFailed},
+        {$"{MeshPowerCommands.MasterBusReset} {true}", LogEventAction.EndpointOOBOperations_Single_MasterBusReset},
+        {$"{MeshPowerCommands.MasterBusReset} {false}", LogEventAction.EndpointOOBOperation_Multiple_MasterBusReset},
 
         //power off soft
-        {$"{MeshPowerCommands.POWEROFF_SOFT} {true}", LogEventAction.DeviceOOBOpPowerOffSoftRequestSuccess},
-        {$"{MeshPowerCommands.POWEROFF_SOFT} {false}", LogEventAction.DeviceOOBOpPowerOffSoftRequestFailed},
+        {$"{MeshPowerCommands.PowerOffSoft} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOffSoft},
+        {$"{MeshPowerCommands.PowerOffSoft} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffSoft},
 
         //power off hard
-        {$"{MeshPowerCommands.POWEROFF_HARD} {true}", LogEventAction.DeviceOOBOpPowerOffHardRequestSuccess},
-        {$"{MeshPowerCommands.POWEROFF_HARD} {false}", LogEventAction.DeviceOOBOpPowerOffHardRequestSuccess },
+        {$"{MeshPowerCommands.PowerOffHard} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOffHard},
+        {$"{MeshPowerCommands.PowerOffHard} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOffHard },
 
         //power off soft graceful
-        {$"{MeshPowerCommands.POWEROFF_SOFT_GRACEFUL} {true}", LogEventAction.DeviceOOBOpPowerOffSoftGracefulRequestSuccess},
-        {$"{MeshPowerCommands.POWEROFF_SOFT_GRACEFUL} {false}", LogEventAction.DeviceOOBOpPowerOffSoftGracefulRequestFailed},
+        {$"{MeshPowerCommands.PowerOffSoftGraceful} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOffSoftGraceful},
+        {$"{MeshPowerCommands.PowerOffSoftGraceful} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffSoftGraceful},
 
         //power off hard graceful
-        {$"{MeshPowerCommands.POWEROFF_HARD_GRACEFUL} {true}", LogEventAction.DeviceOOBOpPowerOffHardGracefulRequestSuccess},
-        {$"{MeshPowerCommands.POWEROFF_HARD_GRACEFUL} {false}", LogEventAction.DeviceOOBOpPowerOffHardGracefulRequestFailed},
+        {$"{MeshPowerCommands.PowerOffHardGraceful} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOffHardGraceful},
+        {$"{MeshPowerCommands.PowerOffHardGraceful} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffHardGraceful},
 
         //power cycle off soft graceful
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_SOFT_GRACEFUL} {true}", LogEventAction.DeviceOOBOpPowerCycleOffSoftGracefulRequestSuccess},
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_SOFT_GRACEFUL} {false}", LogEventAction.DeviceOOBOpPowerCycleOffSoftGracefulRequestFailed},
+        {$"{MeshPowerCommands.PowerCycleOffSoftGraceful} {true}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffSoftGraceful},
+        {$"{MeshPowerCommands.PowerCycleOffSoftGraceful} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffSoftGraceful},
 
         //power cycle off hard graceful
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_HARD_GRACEFUL} {true}", LogEventAction.DeviceOOBOpPowerCycleOffHardGracefulRequestSuccess},
-        {$"{MeshPowerCommands.POWERCYCLE_OFF_HARD_GRACEFUL} {false}", LogEventAction.DeviceOOBOpPowerCycleOffHardGracefulRequestFailed},
+        {$"{MeshPowerCommands.PowerCycleOffHardGraceful} {true}", LogEventAction.EndpointOOBOperations_Single_PowerCycleOffHardGraceful},
+        {$"{MeshPowerCommands.PowerCycleOffHardGraceful} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerCycleOffHardGraceful},
 
         //power master bus reset graceful
-        {$"{MeshPowerCommands.POWER_MASTERBUSRESET_GRACEFUL} {true}", LogEventAction.DeviceOOBOpPowerMasterBusResetGracefulRequestSuccess},
-        {$"{MeshPowerCommands.POWER_MASTERBUSRESET_GRACEFUL} {false}", LogEventAction.DeviceOOBOpPowerMasterBusResetGracefulRequestFailed},
+        {$"{MeshPowerCommands.MasterBusResetGraceful} {true}", LogEventAction.EndpointOOBOperations_Single_MasterBusResetGraceful},
+        {$"{MeshPowerCommands.MasterBusResetGraceful} {false}", LogEventAction.EndpointOOBOperation_Multiple_MasterBusResetGraceful},
 
         //boot to usbr iso
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_USBRESTORE_USING_ISO} {true}", LogEventAction.DeviceOOBOpPowerCycleBootToUsbresotreViaIsoRequestSuccess},
+        {$"{MeshPowerCommands.PowerCycleToIderIsoSol} {true}", LogEventAction.EndpointOOBOperations_Single_PowerCycleToIderIsoSol},
 
         //boot to usbr img
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_USBRESTORE_USING_IMG} {true}", LogEventAction.DeviceOOBOpPowerCycleBootToUsbresotreViaImgRequestSuccess},
+        {$"{MeshPowerCommands.PowerCycleToIderImgSol} {true}", LogEventAction.EndpointOobOperationsSinglePowerCycleToIderImgSol},
 
         //power cycle boot to bios
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_BIOS} {true}", LogEventAction.DeviceOOBOpPowerCycleBootToBiosRequestSuccess},
+        {$"{MeshPowerCommands.PowerCycleToBios} {true}", LogEventAction.EndpointOobOperationsPowerCycleToBios},
 
         //other or undefined
-        {$"{MeshPowerCommands.RESET} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWERCYCLE_SOFT} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWERCYCLE_HARD} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWERCYCLE_SLEEP_LIGHT} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWERCYCLE_SLEEP_DEEP} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWER_NMI} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_PXE} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.POWERCYCLE_BOOT_TO_IDER} {true}", LogEventAction.UnexpectedError},
-        {$"{MeshPowerCommands.Ultra_SecureErase} {true}", LogEventAction.UnexpectedError}
+        {$"{MeshPowerCommands.PowerCycleToPxe} {true}", LogEventAction.PowerAction}
     };
 
     /// <summary>
@@ -162,7 +154,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOn(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWERON, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOn, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/Sleep/Light")]
@@ -172,7 +164,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleSleepLight(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.SLEEP, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.SleepLight, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     /// <summary>
@@ -186,7 +178,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleSleepDeep(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.HIBERNATE, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.SleepDeep, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerCycle/OffSoft")]
@@ -196,7 +188,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffSoft(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWERCYCLE_OFF_SOFT, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoft, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerOff/Hard")]
@@ -206,7 +198,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffHard(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWEROFF_HARD, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffHard, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     /// <summary>
@@ -219,7 +211,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleHibernate(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWERDOWN, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.Hibernate, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerOff/Soft")]
@@ -229,7 +221,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffSoft(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWEROFF_SOFT, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffSoft, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerCycle/OffHard")]
@@ -239,7 +231,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffHard(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWERCYCLE_OFF_HARD, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHard, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/MasterBusReset")]
@@ -249,7 +241,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleMasterBusReset(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWER_MASTERBUSRESET, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusReset, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerOff/SoftGraceful")]
@@ -259,7 +251,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffSoftGraceful(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWEROFF_SOFT_GRACEFUL, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerOff/HardGraceful")]
@@ -269,7 +261,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerOffHardGraceful(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWEROFF_HARD_GRACEFUL, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/MasterBusReset/Graceful")]
@@ -279,7 +271,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultipleMasterBusResetGraceful(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWER_MASTERBUSRESET_GRACEFUL, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.MasterBusResetGraceful, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerCycle/OffSoftGraceful")]
@@ -289,7 +281,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffSoftGraceful(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWERCYCLE_OFF_SOFT_GRACEFUL, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpoints, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Multiple/PowerCycle/OffHardGraceful")]
@@ -299,7 +291,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(EndpointOperationsList))]
     public async Task<IHttpActionResult> MultiplePowerCycleOffHardGraceful(List<EndpointIdDTO> endpoints)
     {
-      return await ExecuteMultipleOOBOperation(MeshPowerCommands.POWERCYCLE_OFF_HARD_GRACEFUL, endpoints, _accessRightsOnlyPowerOperation);
+      return await ExecuteMultipleOOBOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpoints, _accessRightsOnlyPowerOperation);
     }
     #endregion
 
@@ -315,7 +307,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOn(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERON, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOn, endpointId, _accessRightsOnlyPowerOperation);
     }
 
 
@@ -326,7 +318,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleSleepLight(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.SLEEP, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.SleepLight, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/Sleep/Deep")]
@@ -336,7 +328,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleSleepDeep(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.HIBERNATE, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.SleepDeep, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerCycle/OffSoft")]
@@ -346,7 +338,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffSoft(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_OFF_SOFT, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffSoft, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerOff/Hard")]
@@ -356,7 +348,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffHard(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWEROFF_HARD, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffHard, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     /// <summary>
@@ -369,7 +361,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleHibernate(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERDOWN, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.Hibernate, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerOff/Soft")]
@@ -379,7 +371,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffSoft(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWEROFF_SOFT, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffSoft, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerCycle/OffHard")]
@@ -389,7 +381,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffHard(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_OFF_HARD, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffHard, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/MasterBusReset")]
@@ -399,7 +391,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleMasterBusReset(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWER_MASTERBUSRESET, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusReset, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerOff/SoftGraceful")]
@@ -409,7 +401,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffSoftGraceful(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWEROFF_SOFT_GRACEFUL, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffSoftGraceful, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerOff/HardGraceful")]
@@ -419,7 +411,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerOffHardGraceful(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWEROFF_HARD_GRACEFUL, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerOffHardGraceful, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/MasterBusReset/Graceful")]
@@ -429,7 +421,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SingleMasterBusResetGraceful(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWER_MASTERBUSRESET_GRACEFUL, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.MasterBusResetGraceful, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerCycle/OffSoftGraceful")]
@@ -439,7 +431,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffSoftGraceful(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_OFF_SOFT_GRACEFUL, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffSoftGraceful, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     [Route("Single/PowerCycle/OffHardGraceful")]
@@ -449,7 +441,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleOffHardGraceful(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_OFF_HARD_GRACEFUL, endpointId, _accessRightsOnlyPowerOperation);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleOffHardGraceful, endpointId, _accessRightsOnlyPowerOperation);
     }
 
     /// <summary>
@@ -463,7 +455,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrIso(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_BOOT_TO_USBRESTORE_USING_ISO, endpointId, _accessRightsOnlyUsbr);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToIderIsoSol, endpointId, _accessRightsOnlyUsbr);
     }
 
     [Route("Single/PowerCycle/BootToUsbrImg")]
@@ -473,7 +465,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleBootToUsbrImg(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_BOOT_TO_USBRESTORE_USING_IMG, endpointId, _accessRightsOnlyUsbr);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToIderImgSol, endpointId, _accessRightsOnlyUsbr);
     }
 
     [Route("Single/PowerCycle/BootToBios")]
@@ -483,7 +475,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     [ResponseType(typeof(string))]
     public async Task<IHttpActionResult> SinglePowerCycleBootToBios(EndpointIdDTO endpointId)
     {
-      return await ExecuteSingleOobOperation(MeshPowerCommands.POWERCYCLE_BOOT_TO_BIOS, endpointId, _accessRightsOnlyTerminal);
+      return await ExecuteSingleOobOperation(MeshPowerCommands.PowerCycleToBios, endpointId, _accessRightsOnlyTerminal);
     }
     #endregion
 
@@ -621,14 +613,14 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
     /// <summary>
     /// Returns the command's enum name as the audit label (Item1) and its audit action (Item2). A
-    /// key missing from the dictionary yields ProtocolEventError. For example, POWERON with
-    /// isSingleOperation true looks up "POWERON True". Enum.GetName gives null for a value that is
+    /// key missing from the dictionary yields PowerAction. For example, PowerOn with
+    /// isSingleOperation true looks up "PowerOn True". Enum.GetName gives null for a value that is
     /// not a defined member; concatenating a null label produces empty text in the audit strings.
     /// </summary>
     private Tuple<string, LogEventAction> GetEventActionData(MeshPowerCommands powerCommand, bool isSingleOperation)
     {
       string actionLabel = Enum.GetName(typeof(MeshPowerCommands), powerCommand); ;
-      var eventAction = LogEventAction.UnexpectedError;
+      var eventAction = LogEventAction.PowerAction;
       if (EventActionsDictionary.ContainsKey($"{powerCommand} {isSingleOperation}"))
         eventAction = EventActionsDictionary[$"{powerCommand} {isSingleOperation}"];
       return new Tuple<string, LogEventAction>(actionLabel, eventAction);

@@ -239,7 +239,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
 
                 //Auditlogs
-                _ = await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
+                await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
                     Action = LogEventAction.StartOcrBoot,
@@ -305,7 +305,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
 
                 //Audit logs
-                _ = await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
+                await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                 {
                     Source = LogEventSource.WebApi,
                     Action = LogEventAction.ResetBootSettings,

@@ -17,8 +17,8 @@ using MeshWebCore.WebApi.V13.Models.Repositories;
 namespace MeshWebCore.WebApi.V13.Controllers
 {
     /// <summary>
-    /// Role listing and lookup. Results are limited to the caller's tenant and, for SiteAdmin, to
-    /// roles whose SysRoleId is at least SiteAdmin's enum value.
+    /// Role listing and lookup. Results are limited to the caller's tenant and, for TenantAdministrator, to
+    /// roles whose SysRoleId is at least TenantAdministrator's enum value.
     /// </summary>
     [RouteMultiPrefix("api/v13/roles")]
     public class RolesV13Controller : ApiController
@@ -46,9 +46,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var identity = RequestContext.Principal.Identity;
             var userInfo = callerInfoHelper.GetCallerUserInfo(identity);
 
-            // Only ProductAdmin may have no tenant. Any other role without one is logged as
+            // Only GlobalAdministrator may have no tenant. Any other role without one is logged as
             // forbidden but answered with 500.
-            if (userInfo.role != RolesRepository.RoleEnum.ProductAdmin && !userInfo.tenantId.HasValue)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && !userInfo.tenantId.HasValue)
             {
                 string errorMessage =
                     $"Access forbidden because the role is {userInfo.role} and has tenantId null";
@@ -62,7 +62,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 roles = await rolesRepository.GetAll(userInfo.tenantId);
                 if (roles.Any())
                 {
-                    if (userInfo.role == RolesRepository.RoleEnum.SiteAdmin)
+                    if (userInfo.role == RolesRepository.RoleEnum.TenantAdministrator)
                     {
                         var siteAdminRoles = new List<Role>();
 
@@ -70,8 +70,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                         {
                             var roleModel = RoleManager.GetRoleById(role.RoleId);
                             // A null SysRoleId compares false here, so roles without one are never
-                            // returned to a SiteAdmin.
-                            if (roleModel.SysRoleId >= (int) RolesRepository.RoleEnum.SiteAdmin)
+                            // returned to a TenantAdministrator.
+                            if (roleModel.SysRoleId >= (int) RolesRepository.RoleEnum.TenantAdministrator)
                             {
                                 siteAdminRoles.Add(role);
                             }
@@ -121,17 +121,17 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     return NotFound();
                 }
 
-                // A role with no TenantId never equals the caller's tenant, so only ProductAdmin
+                // A role with no TenantId never equals the caller's tenant, so only GlobalAdministrator
                 // can fetch tenantless roles.
-                if (userInfo.role != RolesRepository.RoleEnum.ProductAdmin &&
+                if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator &&
                     roleModel.TenantId != userInfo.tenantId.Value)
                 {
                     return StatusCode(System.Net.HttpStatusCode.Forbidden);
                 }
 
-                // The rank rule applies only to SiteAdmin. TenantAdmin sees every role of its
-                // tenant, and ProductAdmin skips both checks.
-                if (userInfo.role == RolesRepository.RoleEnum.SiteAdmin && roleModel.SysRoleId.Value < (int) RolesRepository.RoleEnum.SiteAdmin)
+                // The rank rule applies only to TenantAdministrator. TenantAdmin sees every role of its
+                // tenant, and GlobalAdministrator skips both checks.
+                if (userInfo.role == RolesRepository.RoleEnum.TenantAdministrator && roleModel.SysRoleId.Value < (int) RolesRepository.RoleEnum.TenantAdministrator)
                 {
                     return StatusCode(System.Net.HttpStatusCode.Forbidden);
                 }

@@ -309,7 +309,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
 
             // Tenant access checks.
-            if (callerInfo.role != RolesRepository.RoleEnum.SuperAdministrator && callerInfo.tenantId != tenatntIdGuid)
+            if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerInfo.tenantId != tenatntIdGuid)
             {
                 return StatusCode(HttpStatusCode.Forbidden);
             }
@@ -357,7 +357,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 // Callers who are not Super Administrators and have a tenant id get a one-item
                 // list built through GetById, reusing its access checks.
-                if (callerInfo.role != RolesRepository.RoleEnum.SuperAdministrator && callerInfo.tenantId.HasValue)
+                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerInfo.tenantId.HasValue)
                 {
                     // The Guid? prints in the standard hyphenated form, which GetById parses back.
                     // Any result other than Ok, including 403 or 500, comes back as null.
@@ -498,7 +498,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         /// </summary>
         private async Task StopActiveUsbrSessionForTenantAsync(string tenantId, Guid callerId)
         {
-            IList<MeshServersCommon.code.DB.Models.UsbrSession> activeSessions = await _usbrSessionRepository.GetUsbrSessionByState(UsbrSessionState.Sent);
+            IList<MeshServersCommon.code.DB.Models.UsbrSession> activeSessions = await _usbrSessionRepository.GetUsbrSessionByState(UsbrSessionState.Connected);
             foreach (MeshServersCommon.code.DB.Models.UsbrSession session in activeSessions)
             {
                 string endpointGroupId = await _endpointData.GetEndpointGroupIdUsingEndpointIdAsync(session.EndpointId);

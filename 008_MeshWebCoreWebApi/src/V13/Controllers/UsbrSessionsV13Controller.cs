@@ -266,7 +266,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // reads NOT_STARTED when the window closes, that record is reported as is. The
                     // sleep comes before each read, so the first read happens about 500 ms after
                     // the signal, and the 5 s window allows about ten reads.
-                    if (usbrSession != null && usbrSession.SessionState != UsbrSessionState.NOT_STARTED)
+                    if (usbrSession != null && usbrSession.SessionState != UsbrSessionState.Initialized)
                     {
                         break;
                     }
@@ -355,7 +355,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Only NOT_STARTED and IN_PROGRESS sessions are signalled to stop. For a session
                 // already in another state, no signal is sent and its current metadata is
                 // returned. The stop audit entry is written in both cases.
-                if (usbrSession.SessionState == UsbrSessionState.NOT_STARTED || usbrSession.SessionState == UsbrSessionState.IN_PROGRESS)
+                if (usbrSession.SessionState == UsbrSessionState.Initialized || usbrSession.SessionState == UsbrSessionState.Connected)
                 {
                     // create a Signal_Usbr_Stop event entry for client USBR component
                     var usbrStopData = new UsbrStopData
@@ -380,10 +380,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
                         {
                             // Keep polling while the session has not reached a final state.
                             // Otherwise move on
-                            case UsbrSessionState.COMPLETED:
-                            case UsbrSessionState.ERROR:
-                            case UsbrSessionState.STOPPED:
-                            case UsbrSessionState.TIMED_OUT:
+                            case UsbrSessionState.ConnectionDroppedMaxSessions:
+                            case UsbrSessionState.DisconnectedByUser:
+                            case UsbrSessionState.DisconnectedDueToError:
+                            case UsbrSessionState.DisconnectedDueToIdleTimeout:
                                 sessionEnded = true;
                                 break;
                             default:
@@ -565,7 +565,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // An IN_PROGRESS session is measured up to now, and any other state up to its last
                 // update. For example, a session whose StartTime is 150 s before LastUpdate
                 // reports 150. A negative span reports 0.
-                var sessionDuration = usbrSession.SessionState == UsbrSessionState.IN_PROGRESS
+                var sessionDuration = usbrSession.SessionState == UsbrSessionState.Connected
                     ? DateTime.UtcNow - usbrSession.StartTime.Value
                     : usbrSession.LastUpdate - usbrSession.StartTime.Value;
 
@@ -638,7 +638,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             var usbrSessions = await _usbrSessionRepository.GetUsbrSessionByEndpointId(endpointId);
             // An endpoint with any IN_PROGRESS or NOT_STARTED session is busy. The caller turns
             // this into a 409, so each endpoint has at most one open session from this path.
-            return usbrSessions.Any(usbrSession => usbrSession.SessionState == UsbrSessionState.IN_PROGRESS || usbrSession.SessionState == UsbrSessionState.NOT_STARTED);
+            return usbrSessions.Any(usbrSession => usbrSession.SessionState == UsbrSessionState.Connected || usbrSession.SessionState == UsbrSessionState.Initialized);
         }
 
         /// <summary>
@@ -660,8 +660,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // NOT_STARTED counts as active, so a session that has been signalled but not yet
                 // picked up already holds a slot. These are the same two states
                 // EndpointHasActiveUsbrSession treats as active.
-                if (activeSession.SessionState == UsbrSessionState.IN_PROGRESS ||
-                    activeSession.SessionState == UsbrSessionState.NOT_STARTED)
+                if (activeSession.SessionState == UsbrSessionState.Connected ||
+                    activeSession.SessionState == UsbrSessionState.Initialized)
                 {
                     count++;
                 }

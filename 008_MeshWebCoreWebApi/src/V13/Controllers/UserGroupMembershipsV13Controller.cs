@@ -28,7 +28,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 {
     /// <summary>
     /// Membership endpoints under api/v13/userGroupMemberships. Each action first resolves the
-    /// group and, except for BuiltInAdmin, checks that it belongs to the caller's tenant before
+    /// group and, except for GlobalAdministrator, checks that it belongs to the caller's tenant before
     /// touching members.
     /// </summary>
     [RouteMultiPrefix("api/v13/userGroupMemberships")]
@@ -133,10 +133,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 if (userGroup != null)
                 {
-                    // BuiltInAdmin skips the tenant check and may read a group of any tenant.
+                    // GlobalAdministrator skips the tenant check and may read a group of any tenant.
                     // Other roles get the same 404 for a group of another tenant as for a group
                     // that does not exist, so the two cannot be told apart.
-                    if (callerInfo.role != RolesRepository.RoleEnum.BuiltInAdmin)
+                    if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         //check if caller tenant id is the one for this group            
                         if (userGroup.TenantId != callerInfo.tenantId)
@@ -157,7 +157,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             List<UserGroupMember> retResult = new List<UserGroupMember>();
             try
             {
-                // The repository receives the caller's tenant id even when a BuiltInAdmin reads a
+                // The repository receives the caller's tenant id even when a GlobalAdministrator reads a
                 // group of another tenant.
                 retResult = this.userGroupMembershipRepository.GetUserNamesByGroupId(userGroupId.ToString(), callerInfo.tenantId);
             }
@@ -260,7 +260,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 if (userGroup != null)
                 {
-                    if (callerInfo.role != RolesRepository.RoleEnum.BuiltInAdmin)
+                    if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         //check if caller tenant id is the one for this group            
                         if (userGroup.TenantId != callerInfo.tenantId)
@@ -287,7 +287,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // user in the group's tenant. Entries with an empty name, an unknown name or
                 // another tenant are dropped without an error. The body's UserId plays no part in
                 // this filter, and duplicate names stay in the list. The comparison uses the
-                // group's tenant, so even a BuiltInAdmin can only add users of the group's own
+                // group's tenant, so even a GlobalAdministrator can only add users of the group's own
                 // tenant.
                 foreach (UserGroupMember member in userGroupMembership)
                 {
@@ -343,7 +343,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // requested. Members missing from the returned list leave no audit entry.
                 foreach (var member in retResult)
                 {
-                    // The entry records the caller's tenant, which for a BuiltInAdmin may differ
+                    // The entry records the caller's tenant, which for a GlobalAdministrator may differ
                     // from the group's tenant. The start time is the controller's construction
                     // time, while the end time is taken anew for each entry.
                     _emaAuditLogger.LogAudit(new EmaAuditLogEntry()
@@ -452,7 +452,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 if (userGroup != null)
                 {
-                    if (callerInfo.role != RolesRepository.RoleEnum.BuiltInAdmin)
+                    if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         //check if caller tenant id is the one for this group            
                         if (userGroup.TenantId != callerInfo.tenantId)

@@ -95,7 +95,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 return Ok((IEnumerable<UserGroupIdentifier>)opResult.Result);
             }
-            else if (opResult.Result != null && opResult.Result.Equals(DbReturn.FAILED))
+            else if (opResult.Result != null && opResult.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }
@@ -212,7 +212,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     return new ExtendedHttpActionResult(Request, HttpStatusCode.Forbidden, opResult.Message);
                 }
-                if (opResult.Result != null && opResult.Result.Equals(DbReturn.FAILED))
+                if (opResult.Result != null && opResult.Result.Equals(DbReturn.Error))
                 {
                     return InternalServerError();
                 }
@@ -278,8 +278,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return StatusCode(HttpStatusCode.NoContent);
             }
 
-            // DbReturn.NULL means the repository found nothing to remove, so the caller gets 404.
-            if (opResult.Result != null && opResult.Result.Equals(DbReturn.NULL))
+            // DbReturn.Nothing means the repository found nothing to remove, so the caller gets 404.
+            if (opResult.Result != null && opResult.Result.Equals(DbReturn.Nothing))
             {
                 return NotFound();
             }
@@ -288,7 +288,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 return StatusCode(HttpStatusCode.Forbidden);
             }
-            if(opResult.Result != null && opResult.Result.Equals(DbReturn.FAILED))
+            if(opResult.Result != null && opResult.Result.Equals(DbReturn.Error))
             {
                 return InternalServerError();
             }

@@ -103,11 +103,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // On failure Result holds a status marker instead of a group, and it may be null.
                 // NO_ROW_FOUND maps to 404, SQL_EXCEPTION to 500, Forbidden to 403, and anything
                 // else to 400.
-                if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.NO_ROW_FOUND))
+                if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.Nothing))
                 {
                     return NotFound();
                 }
-                else if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.SQL_EXCEPTION))
+                else if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.Error))
                 {
                     return InternalServerError();
                 }
@@ -143,7 +143,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             else
             {
                 CallerUserInfo callerInfo = this.callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
-                if (callerInfo.role == RolesRepository.RoleEnum.RootAdmin)
+                if (callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                 {
                     if (userGroup.TenantId == Guid.Empty)
                     {
@@ -209,7 +209,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     // Only SQL_EXCEPTION becomes 500. Other failures return 400 with the
                     // repository's message.
-                    if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.SQL_EXCEPTION))
+                    if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.Error))
                     {
                         return InternalServerError();
                     }
@@ -252,13 +252,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
             CallerUserInfo callerInfo = this.callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
 
             //If role is not Root Admin ,tenant is a required field
-            if (callerInfo.role != RolesRepository.RoleEnum.RootAdmin)
+            if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
             {
                 Guid? tenantId = userGroup.TenantId;
 
                 if (!string.IsNullOrEmpty(tenantId.ToString()))
                 {                    
-                    if (callerInfo.role != RolesRepository.RoleEnum.RootAdmin)
+                    if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         // The tenant compared is the stored group's, never the one in the body, so
                         // a non-root caller cannot reach another tenant's group by sending that
@@ -332,7 +332,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return Ok(userGroupV13Object);
             }
 
-            if (updateResult.Result != null && updateResult.Result.Equals(MeshInterface.DbReturn.SQL_EXCEPTION))
+            if (updateResult.Result != null && updateResult.Result.Equals(MeshInterface.DbReturn.Error))
             {
                 return InternalServerError();
             }
@@ -384,7 +384,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             else
             {
-                if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.NO_ROW_FOUND))
+                if (result.Result != null && result.Result.Equals(MeshInterface.DbReturn.Nothing))
                 {
                     return NotFound();
                 }

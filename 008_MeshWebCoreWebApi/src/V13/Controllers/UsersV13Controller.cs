@@ -150,7 +150,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Global Admin status comes from the caller's identity info. Global Admins receive
                 // every returned user even when the per-user permission check is false, but that
                 // check is still evaluated for each user.
-                var isCallerGlobalAdmin = callerInfo.role == RolesRepository.RoleEnum.Global_Admin;
+                var isCallerGlobalAdmin = callerInfo.role == RolesRepository.RoleEnum.GlobalAdministrator;
 
                 // A caller without a tenant id is queried with Guid.Empty.
                 var GetTenantUsersResult = _usersRepository.GetTenantUsers(callerInfo.tenantId ?? Guid.Empty);
@@ -268,7 +268,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // Roles with the Global Admin system role are tenant-less and skip the tenant
                 // match. Any other role must belong to the requested tenant.
-                if (newUserRole.SysRoleId != (int)RolesRepository.RoleEnum.Global_Admin && newUserRole.TenantId != newUser.TenantId)
+                if (newUserRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdministrator && newUserRole.TenantId != newUser.TenantId)
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_OF_REQUESTED_ROLE_AND_TARGET_USER_DO_NOT_MATCH_400).ToString());
                 }
@@ -283,7 +283,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
 
                 var userToCreate = new MeshServersCommon.UserRoleSystem.Models.User { Name = newUser.Username, Description = newUser.Description, Valid = newUser.Enabled };
-                bool isRoleGlobalAdmin = newUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Global_Admin;
+                bool isRoleGlobalAdmin = newUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
                 // A Global Admin user is always created without a tenant, whatever TenantId the
                 // request carried.
                 userToCreate.TenantId = (isRoleGlobalAdmin ? null : newUser.TenantId);
@@ -297,7 +297,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // Uses the caller's stored role, but compares against the tenant id from the
                 // caller's identity info. Only Global Admin callers may create users outside their
                 // own tenant.
-                if (callerRole.SysRoleId != (int)RolesRepository.RoleEnum.Global_Admin)
+                if (callerRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdministrator)
                 {
                     // Tenant admins should not be able to create users with a different tenant id
                     if (newUser.TenantId != callerInfo.tenantId)
@@ -325,7 +325,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // in the domain. Any unrecognised auth type is handled as local.
                 switch (authType)
                 {
-                    case ServerSettings.AuthType.AZURE_AD:
+                    case MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication:
                         var userExistsInAdTask = _authenticationTools.DoesUserExistInAzureAdAsync(newUser.Username).ConfigureAwait(false);
                         if (await userExistsInAdTask == false)
                         {
@@ -333,7 +333,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                         }
                         identityUser = await _usersProvider.CreateIdentityUserAsync(currentHttpContext, newUser.Username);
                         break;
-                    case ServerSettings.AuthType.ACTIVE_DIRECTORY:
+                    case MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication:
                         if (_webToolsWrapper.IsUpnInDomain(newUser.Username))
                         {
                             identityUser = await _usersProvider.CreateIdentityUserAsync(currentHttpContext, newUser.Username);
@@ -343,7 +343,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                             return BadRequest(ExtendedError.Create(ErrorCode.UPN_IS_NOT_IN_DOMAIN_400).ToString());
                         }
                         break;
-                    case ServerSettings.AuthType.DEFAULT_EMA:
+                    case MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication:
                     default:
                         if (!string.IsNullOrEmpty(newUser.Password))
                         {
@@ -510,7 +510,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // Endpoint Group Users may read only their own record. This runs before the lookup, so
             // asking for any other id gives 403 whether or not that user exists.
-            if ((callerRole.SysRoleId == (int)RolesRepository.RoleEnum.Endpoint_Group_User) && (caller.UserId != userIdGuid))
+            if ((callerRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser) && (caller.UserId != userIdGuid))
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint Group User " + caller + " cannot get information from other users");
                 return StatusCode(HttpStatusCode.Forbidden);
@@ -608,7 +608,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // String != is an ordinal, case-sensitive comparison. An Endpoint Group User
                 // asking for their own name in different casing is refused.
-                if ((callerRole.SysRoleId == (int)RolesRepository.RoleEnum.Endpoint_Group_User) && (caller.Name != username))
+                if ((callerRole.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser) && (caller.Name != username))
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint Group User " + caller + " cannot get information from other users");
                     return StatusCode(HttpStatusCode.Forbidden);
@@ -793,7 +793,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     // On Azure AD servers the root account's role cannot change. On other auth
                     // types this check is skipped.
-                    if (_authenticationTools.GetAuthType() == ServerSettings.AuthType.AZURE_AD && _authenticationTools.IsRootAccount(targetUser))
+                    if (_authenticationTools.GetAuthType() == MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication && _authenticationTools.IsRootAccount(targetUser))
                     {
                         return StatusCode(HttpStatusCode.Forbidden);
                     }
@@ -807,21 +807,21 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // The role's tenant is matched against the TenantId in the request body, which
                     // may differ from the user's stored tenant. Roles with the Global Admin system
                     // role skip this check.
-                    if (newRole.SysRoleId != (int)RolesRepository.RoleEnum.Global_Admin
+                    if (newRole.SysRoleId != (int)RolesRepository.RoleEnum.GlobalAdministrator
                         && newRole.TenantId != user.TenantId)
                     {
                         return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_OF_REQUESTED_ROLE_AND_TARGET_USER_DO_NOT_MATCH_400).ToString());
                     }
 
-                    var isNewRoleGlobalAdmin = newRole.SysRoleId == (int)RolesRepository.RoleEnum.Global_Admin;
-                    var isTargetUserGlobalAdmin = targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Global_Admin;
+                    var isNewRoleGlobalAdmin = newRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
+                    var isTargetUserGlobalAdmin = targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator;
 
                     // If new role is Global Admin, caller must be Global Admin
                     if (isNewRoleGlobalAdmin)
                     {
                         // The promotion rule reads the role from the caller's identity info, not
                         // callerRole loaded from the store.
-                        if (callerInfo.role != RolesRepository.RoleEnum.Global_Admin)
+                        if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                         {
                             WebApiLogger.GetNLogger(callerInfo.userId).Error($"Caller {callerInfo.userName} is not permitted to promote {targetUser.Name} to global administrator.");
                             return BadRequest(ExtendedError.Create(ErrorCode.CALLER_NOT_PERMITTED_TO_UPDATE_USER_WITH_SELECTED_ROLE_ID_400).ToString());
@@ -904,13 +904,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // write leaves them in place.
                     _accessTokenRepository.DeleteUserTokenByUserId(userIdGuid);
 
-                    // Fires only when moving from a system role above Tech_Support to one at or
+                    // Fires only when moving from a system role above AccountManager to one at or
                     // below it. Every group membership of the user is then removed, with one
                     // RemoveUsersFromGroups call per group. The comparison uses targetUserRole,
                     // the role read before the update.
                     if (
-                        newRole.SysRoleId <= (int)RolesRepository.RoleEnum.Tech_Support
-                        && targetUserRole.SysRoleId > (int)RolesRepository.RoleEnum.Tech_Support)
+                        newRole.SysRoleId <= (int)RolesRepository.RoleEnum.AccountManager
+                        && targetUserRole.SysRoleId > (int)RolesRepository.RoleEnum.AccountManager)
                     {
                         _userManagerWrapper.GetUserGroups(userIdGuid).ForEach(g =>
                         {
@@ -1063,7 +1063,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // Active Directory servers cannot change passwords here. The response status is 400;
             // 405 appears only in the error code name.
-            if (authType == ServerSettings.AuthType.ACTIVE_DIRECTORY)
+            if (authType == MeshServersCommon.code.ServerSettings.AuthType.WindowsAuthentication)
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.METHOD_NOT_ALLOWED_WRONG_AUTH_MODE_405).ToString());
             }
@@ -1137,7 +1137,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
                 // On Azure AD servers only the root account has a password managed by this server.
                 // For other accounts the request gets the same wrong-auth-mode error.
-                if (authType == ServerSettings.AuthType.AZURE_AD && _authenticationTools.IsRootAccount(targetUser) == false)
+                if (authType == MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication && _authenticationTools.IsRootAccount(targetUser) == false)
                 {
                     return BadRequest(ExtendedError.Create(ErrorCode.METHOD_NOT_ALLOWED_WRONG_AUTH_MODE_405).ToString());
                 }
@@ -1148,7 +1148,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 if (callerInfo.userId == userIdGuid)
                 {
                     // The self-change path skips the visibility and Edit_User checks below. Every
-                    // role in the filter, Read_Only and Endpoint_Group_User included, may change
+                    // role in the filter, Read_Only and EndpointGroupsUser included, may change
                     // its own password, but only by supplying the current one.
                     if (string.IsNullOrEmpty(passwordInfo.CurrentPassword))
                     {
@@ -1302,7 +1302,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             try
             {
-                // Delete is allowed for Read_Only and Endpoint_Group_User callers by the filter.
+                // Delete is allowed for Read_Only and EndpointGroupsUser callers by the filter.
                 // What they may actually delete is decided by IsDeleteUserForbidden.
                 targetUser = _userManagerWrapper.GetUserById(userIdGuid);
                 if (targetUser == null)
@@ -1394,7 +1394,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     // Admin.
                     if (targetUserRole != null)
                     {
-                        if (targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Global_Admin && Utilities.IsNullOrEmpty(user.AdGroupId))
+                        if (targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator && Utilities.IsNullOrEmpty(user.AdGroupId))
                         {
                             return false;
                         }
@@ -1421,7 +1421,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // The Azure AD root account can never be deleted, even by itself, and this test runs
             // only after the permission checks pass.
-            if (_authenticationTools.GetAuthType() == ServerSettings.AuthType.AZURE_AD && _authenticationTools.IsRootAccount(targetUser))
+            if (_authenticationTools.GetAuthType() == MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication && _authenticationTools.IsRootAccount(targetUser))
             {
                 return true;
             }
@@ -1468,7 +1468,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // Reached for permitted deletes of others and for self-deletes without an AD group id.
             // A Global Admin target is kept when no other qualifying Global Admin exists.
-            if (targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.Global_Admin && IsLastGlobalAdmin(targetUser.UserId))
+            if (targetUserRole.SysRoleId == (int)RolesRepository.RoleEnum.GlobalAdministrator && IsLastGlobalAdmin(targetUser.UserId))
             {
                 return true;
             }

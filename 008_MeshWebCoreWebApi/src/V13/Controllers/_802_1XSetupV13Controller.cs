@@ -615,8 +615,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 _802_1XSetup.Data.ClientAuthenticationSettings.CommonNames = sent802_1XSetup.Data.ClientAuthenticationSettings.CommonNames;
                 // When common names are locked to a specific value, the designated subject is
                 // forced to OtherSubject and the posted value is ignored.
-                _802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN = _802_1XSetup.Data.ClientAuthenticationSettings.CommonNamesOption.Equals(CommonNamesOption.LockedToSpecificValue) ?
-                    DesignatedSubjectCN.OtherSubject : sent802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN;
+                _802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN = _802_1XSetup.Data.ClientAuthenticationSettings.CommonNamesOption.Equals(CommonNamesOption.Default) ?
+                    DesignatedSubjectCN.DNSFQDN : sent802_1XSetup.Data.ClientAuthenticationSettings.DesignatedSubjectCN;
             }
 
             // For PEAP-MSCHAPv2 the client authentication block is dropped entirely, discarding

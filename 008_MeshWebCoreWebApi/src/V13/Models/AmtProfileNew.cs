@@ -67,7 +67,7 @@ namespace MeshWebCore.WebApi.V13.Models
                 results = ValidateCommunicationType(results);
 
                 // Validate Power & WiFi settings
-                if ((PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.NONE) && (WiFiConnectionSettings.WiFiEnabledInPowerState == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection.WirelessEnabledInPowerState.ALWAYS))
+                if ((PowerPackageSettings.PowerActiveOn == PowerPackageActiveState.AlwaysOnInAc) && (WiFiConnectionSettings.WiFiEnabledInPowerState == MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection.WirelessEnabledInPowerState.S0Only))
                 {
                     results.Add(new ValidationResult("Incompatible PowerPackageSettings and WiFiConnectionSettings, please review enabled power states"));
                 }
@@ -92,10 +92,10 @@ namespace MeshWebCore.WebApi.V13.Models
 
         private List<ValidationResult> ValidateCommunicationType(List<ValidationResult> results)
         {
-            var invalidTlsConfiguration = (TlsAuthType == MeshServersCommon.code.Globals.AmtTlsSetup.None
+            var invalidTlsConfiguration = (TlsAuthType == MeshServersCommon.code.Globals.AmtTlsSetup.NoTLS
                             && (CIRASettings == null || CIRASettings.CIRATunnel == false));
 
-            var invalidCiraConfiguration = (TlsAuthType > MeshServersCommon.code.Globals.AmtTlsSetup.None
+            var invalidCiraConfiguration = (TlsAuthType > MeshServersCommon.code.Globals.AmtTlsSetup.NoTLS
                 && (CIRASettings != null && CIRASettings.CIRATunnel == true));
 
             if (invalidTlsConfiguration || invalidCiraConfiguration)
@@ -231,7 +231,7 @@ namespace MeshWebCore.WebApi.V13.Models
         /// Defaults to Client, so a profile that omits this field counts as TLS-on, and CIRATunnel
         /// must then be false.
         /// </summary>
-        public MeshServersCommon.code.Globals.AmtTlsSetup TlsAuthType { get; set; } = MeshServersCommon.code.Globals.AmtTlsSetup.Client;
+        public MeshServersCommon.code.Globals.AmtTlsSetup TlsAuthType { get; set; } = MeshServersCommon.code.Globals.AmtTlsSetup.TlsNoAuth;
     }
 
     public class AmtProfileSummary
@@ -353,7 +353,7 @@ namespace MeshWebCore.WebApi.V13.Models
         public HashSet<CommonNameTypes> CommonNames { get; set; }
         [Required]
         public ClientCertificateOptions ClientCertificateSettings { get; set; } = new ClientCertificateOptions();
-        public CommonNameTypes DesignatedSubjectCN { get; set; } = CommonNameTypes.clientCertificateSubjectCommonNameValue;
+        public CommonNameTypes DesignatedSubjectCN { get; set; } = CommonNameTypes.DNSFQDN;
     }
     public class ClientCertificateOptions
     {
@@ -475,7 +475,7 @@ namespace MeshWebCore.WebApi.V13.Models
         /// The initial value is the SOL+IDER state, matching both backing flags' default of true.
         /// If either default changes, this one must change too.
         /// </summary>
-        private AMT_RedirectionService_SOLStates _RedirectionServiceState = AMT_RedirectionService_SOLStates.SERVER_OWNED_SOL_IDER_AGENT_ENABLED_AND_SECONDARY_NON_FIRST_BOOT_DEVICE_SET;
+        private AMT_RedirectionService_SOLStates _RedirectionServiceState = AMT_RedirectionService_SOLStates.IderOnSolOn;
         /// <summary>
         /// Get-only, so JSON cannot set it. It only follows SOLEnabled and IDEREnabled.
         /// </summary>
@@ -485,9 +485,9 @@ namespace MeshWebCore.WebApi.V13.Models
             // SOL and IDER on both map to SOL_IDER; SOL only maps to SOL; IDER only maps to IDER;
             // neither maps to AGENTS_DISABLED.
             if (this.SOLEnabled)
-                _RedirectionServiceState = this.IDEREnabled ? AMT_RedirectionService_SOLStates.SERVER_OWNED_SOL_IDER_AGENT_ENABLED_AND_SECONDARY_NON_FIRST_BOOT_DEVICE_SET : AMT_RedirectionService_SOLStates.SERVER_OWNED_SOL_AGENT_ENABLED_AND_SECONDARY_NON_FIRST_BOOT_DEVICE_SET;
+                _RedirectionServiceState = this.IDEREnabled ? AMT_RedirectionService_SOLStates.IderOnSolOn : AMT_RedirectionService_SOLStates.IderOffSolOn;
             else
-                _RedirectionServiceState = this.IDEREnabled ? AMT_RedirectionService_SOLStates.SERVER_OWNED_IDER_AGENT_ENABLED_AND_SECONDARY_NON_FIRST_BOOT_DEVICE_SET : AMT_RedirectionService_SOLStates.SERVER_OWNED_AGENTS_DISABLED_AND_SECONDARY_NON_FIRST_BOOT_DEVICE_SET;
+                _RedirectionServiceState = this.IDEREnabled ? AMT_RedirectionService_SOLStates.IderOnSolOff : AMT_RedirectionService_SOLStates.Disabled;
         }
 
     }
@@ -499,7 +499,7 @@ namespace MeshWebCore.WebApi.V13.Models
         /// </summary>
         private const int MaximumPowerStateIdleTimeoutInMinutes = 65535; //ushort.MaxValue;
 
-        public PowerPackageActiveState PowerActiveOn { get; set; } = PowerPackageActiveState.S0;
+        public PowerPackageActiveState PowerActiveOn { get; set; } = PowerPackageActiveState.OnInS0;
 
         /// <summary>
         /// RangeAttribute treats null as valid, so a null timeout passes.

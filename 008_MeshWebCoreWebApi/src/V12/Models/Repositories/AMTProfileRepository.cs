@@ -183,7 +183,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 result.Success = false;
                 result.Message = profileResult.Message;
-                // Any lookup failure, including a database error, is reported as _NONE_EXIST with
+                // Any lookup failure, including a database error, is reported as Nothing with
                 // the lookup's message.
                 result.Result = DbReturn.Nothing;
                 return result;

@@ -47,9 +47,9 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             var state = (short?)tab.Rows[0]["State"];
 
-            // Only SUCCESS, FAILED, UPDATED or STOPPED records are usable. Any other state,
-            // including null, returns no record.
-            if (state != (short)AmtProvisioningKeyState.Completed && state != (short)AmtProvisioningKeyState.DeactivateError && state != (short)AmtProvisioningKeyState.PendingDeactivate && state != (short)AmtProvisioningKeyState.RetryDeactivateOnConnect)
+            // Only Completed, DeactivateError, PendingAgentPush or RetryDeactivateOnConnect records
+            // are usable. Any other state, including null, returns no record.
+            if (state != (short)AmtProvisioningKeyState.Completed && state != (short)AmtProvisioningKeyState.DeactivateError && state != (short)AmtProvisioningKeyState.PendingAgentPush && state != (short)AmtProvisioningKeyState.RetryDeactivateOnConnect)
             {
                 return null;  // no amt record to use
             }

@@ -90,7 +90,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
 
         /// <summary>
-        /// Auto-provisioning records are looked up by node id and the AUTO_PROVISIONING_ENABLED
+        /// Auto-provisioning records are looked up by node id and the MeshPolicy
         /// state. Other types are looked up by node id only. Returns null when there is no row or
         /// its PID is null, and only the first row is used.
         /// </summary>
@@ -140,7 +140,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 // The profile value is then overwritten to match the column.
                 var passwordState = (dt.Rows[0]["MebxPasswordState"] != DBNull.Value)
                     ? (short)dt.Rows[0]["MebxPasswordState"] : (short)r.Profile.MebxPasswordState;
-                // Any state other than PasswordNotAvailable counts as a random MEBX password.
+                // Any state other than doNotSetMebxPassword counts as a random MEBX password.
                 r.SetsRandomMebxPassword = (passwordState != (short)MebxPasswordState.doNotSetMebxPassword);
                 r.Profile.MebxPasswordState = (MebxPasswordState)passwordState;
                 var stateShort = dt.Rows[0]["State"] != DBNull.Value ? (short?)dt.Rows[0]["State"] : null;
@@ -301,8 +301,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             var lastSetupSqlParam = new SqlParameter("@LastSetup", DBNull.Value);
             lastSetupSqlParam.DbType = System.Data.DbType.DateTime;
 
-            // Only states above UNUSED_RECORD get timestamps. LastAttempt is backdated 20 minutes,
-            // e.g. 11:40 when written at 12:00 UTC. UNUSED_RECORD leaves both columns null.
+            // Only states above Creation get timestamps. LastAttempt is backdated 20 minutes,
+            // e.g. 11:40 when written at 12:00 UTC. Creation leaves both columns null.
             if (recordState > (short)AmtProvisioningKeyState.Creation)
             {
                 lastAttemptSqlParam.Value = DateTime.UtcNow.AddMinutes(-20);
@@ -337,8 +337,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         "AP=" + encryptedPassword + "\r" +
                         "ACH=" + provisioningCertificateHash + "\r" +
                         "DNX=" + provisioningCertificateDnsSuffix;
-            // A random MEBX password is recorded as PasswordCleared, otherwise as
-            // PasswordNotAvailable.
+            // A random MEBX password is recorded as setRandomMebxPasswordPending, otherwise as
+            // doNotSetMebxPassword.
             var provisioningStatus = (SetsRandomMebxPassword
                     ? MebxPasswordState.setRandomMebxPasswordPending
                     : MebxPasswordState.doNotSetMebxPassword);
@@ -443,8 +443,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         "AP=" + encryptedAmtPassword;
 
 
-            // The adopted endpoint starts in PENDING_CONFIGURATION with a forced admin password
-            // change and PendingAdoption. It inherits the profile id, MEBX state and
+            // The adopted endpoint starts in PendingPhase2 with a forced admin password
+            // change and CleanupNeeded. It inherits the profile id, MEBX state and
             // random-password flag from the auto-provisioning record.
             var parameters = new List<SqlParameter> {
                     new SqlParameter("@EndpointId", endpointId),

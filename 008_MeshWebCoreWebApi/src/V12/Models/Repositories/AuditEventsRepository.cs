@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
-using static MeshServersCommon.code.Globals;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;

@@ -16,7 +16,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
     public class ClientCredentialsRepository : IClientCredentialsRepository
     {
         /// <summary>
-        /// Maps each scope to the text stored in the database. NONE maps to the empty string.
+        /// Maps each scope to the text stored in the database. None maps to the empty string.
         /// UserHasScope looks up the key from the text, so each value must stay unique.
         /// </summary>
         public static Dictionary<CC_ScopeEnum, string> CC_ScopeDict = new Dictionary<CC_ScopeEnum, string>
@@ -215,8 +215,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     }
                 }
 
-                // Text with no match gives the default CC_ScopeEnum key. "" maps to NONE. For
-                // example, "Tenant Manager" maps to TM, which fails when ccScopes holds only EM.
+                // Text with no match gives the default CC_ScopeEnum key. "" maps to None. For
+                // example, "Tenant Manager" maps to TenantManager, which fails when ccScopes holds only EndpointManager.
                 var scopeKey = CC_ScopeDict.FirstOrDefault(x => x.Value == credentials.scope).Key;
                 return ccScopes.Any(s => scopeKey == s);
             }

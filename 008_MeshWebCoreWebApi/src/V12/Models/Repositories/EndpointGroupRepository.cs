@@ -16,7 +16,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using static MeshInterface.PolicyInfoBlock;
-using MeshWebCore.WebApi.Models;
 using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories

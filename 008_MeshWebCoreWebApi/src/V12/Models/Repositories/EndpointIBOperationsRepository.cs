@@ -72,8 +72,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
                 string machineName = nib.ComputerInfo.Name;
                 string errorMessage = string.Empty;
-                // Reset and PowerDown need PowerChange, Sleep and Hibernate need PowerStateChange,
-                // and Alert needs InBandAlert.
+                // The soft power cycle and soft power off need the Reset flag, SleepDeep and
+                // Hibernate need the Sleep flag, and AlertMessage needs the Alert flag.
                 switch (powerCommand)
                 {
                     case MeshPowerCommands.PowerCycleOffSoftGraceful:
@@ -201,7 +201,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             // Layout, all in network order: short command, short total length, int 9, int power
             // command. The length is 2 + 2 + 4 + 4 = 12 and must match the bytes written, so it
             // changes with any added field.
-            writer.Write(IPAddress.HostToNetworkOrder((short)MeshCommands.RemotePower_RequestLocal));
+            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.MESSAGE));
             writer.Write(IPAddress.HostToNetworkOrder((short)(2 + 2 + 4 + 4)));
             writer.Write(IPAddress.HostToNetworkOrder((int)9));
             writer.Write(IPAddress.HostToNetworkOrder((int)command));
@@ -271,8 +271,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
         public async Task<Frameworks.AmtApiStack.DataModels.Endpoint.EndpointOpStatus> SendOutOfBandCommand(HttpRequestMessage httpRequestMessage, WebApi.Helpers.CallerUserInfo callerInfo, MeshPowerCommands powerCommand, EndpointIdDTO endpointDto, AccessRights targetAccessRights, bool useApi = false)
         {
-            // Only PowerOn_AMT on the non-API path is one-to-many: it goes through the shared
-            // message channel and also sends Wake-on-LAN. With useApi set, PowerOn_AMT takes the
+            // Only PowerOn on the non-API path is one-to-many: it goes through the shared
+            // message channel and also sends Wake-on-LAN. With useApi set, PowerOn takes the
             // single-endpoint path like every other command.
             bool isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.PowerOn && !useApi;
             byte[] endpointIdBytes = _emaUtils.HexToByteArray(endpointDto.EndpointId);
@@ -348,7 +348,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             foreach (EndpointIdDTO endpointDTO in endpointIdList)
             {
                 // Endpoints are handled one at a time, each awaited before the next. useApi is
-                // left false, so PowerOn_AMT here takes the one-to-many path with Wake-on-LAN.
+                // left false, so PowerOn here takes the one-to-many path with Wake-on-LAN.
                 var status = await SendOutOfBandCommand(httpRequestmessage, callerInfo, powerCommand, endpointDTO, targetAccessRights).ConfigureAwait(false);
 
                 // A status not listed here, such as FwNotReady, RealmConflict or OpNotSupported,
@@ -426,7 +426,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 // order, 16-byte user GUID, then 32-byte endpoint id. That is 4 + 2 + 16 + 32 = 54
                 // bytes. The id array must hold at least 32 bytes, or Write throws
                 // ArgumentException.
-                writer.Write((int)MeshCommands.OOB_PowerAction_Request);
+                writer.Write((int)MeshServerBlastType.POWERACTION);
                 writer.Write(IPAddress.HostToNetworkOrder((short)command));
                 writer.Write(callerInfo.userId.ToByteArray(), 0, 16);
                 writer.Write(endpointIdBytes, 0, 32);
@@ -444,7 +444,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             BinaryWriter writer = _emaUtils.GetBinaryWriter();
             // Layout: int command, 32-byte endpoint id, int expected power state, giving 4 + 32 +
             // 4 = 40 bytes. The id must hold at least 32 bytes.
-            writer.Write((int)MeshCommands.OOB_CiraPoolBoost);
+            writer.Write((int)MeshServerBlastType.CIRAPOOLBOOST);
             writer.Write(endpointId, 0, 32);
             writer.Write(expectedPowerState);
 
@@ -458,7 +458,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             BinaryWriter writer = _emaUtils.GetBinaryWriter();
             // Layout, in network order: short command, short length 10 (2 + 2 + 6), then the
             // 6-byte MAC. The length only holds for a 6-byte MAC, which the caller checks.
-            writer.Write(IPAddress.HostToNetworkOrder((short)MeshCommands.ToNum(MeshCommands.WebServerWakeOnLan)));
+            writer.Write(IPAddress.HostToNetworkOrder((short)27)); // Wake-on-LAN packet type
             writer.Write(IPAddress.HostToNetworkOrder((short)(2 + 2 + 6)));
             writer.Write(networInterface.Mac, 0, 6);
 
@@ -474,7 +474,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         {
             BinaryWriter writer = _emaUtils.GetBinaryWriter();
             // Layout: int command followed by the 32-byte endpoint id, for 36 bytes in all.
-            writer.Write((int)MeshCommands.OOB_WanWakeRequest);
+            writer.Write((int)MeshServerBlastType.WANWAKE);
             writer.Write(endpointId, 0, 32);
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)writer.BaseStream).ToArray());
             _emaUtils.RecycleBinaryWriter(writer);
@@ -597,7 +597,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         {
             switch (powerCommand)
             {
-                // Power-on needs the Wol policy flag, not a power-change flag.
+                // Power-on needs the Wakeup policy flag, not a power-change flag.
                 case MeshPowerCommands.PowerOn:
                     return WebServicePermissionFlags.Wakeup;
                 case MeshPowerCommands.SleepLight:

@@ -305,8 +305,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             var currentVersion = new Version(agentVersion);
 
-            // Agents at version 0.4.89 or lower are reported as Incompatible whatever the hardware
-            // SKU. For example, 0.4.89 gives Incompatible and 0.4.90 gives the SKU.
+            // Agents at version 0.4.89 or lower are reported as None whatever the hardware SKU.
+            // For example, 0.4.89 gives None and 0.4.90 gives the SKU.
             if (currentVersion.CompareTo(mecGa) <= 0) return HwSku.None;
 
             return hwSku;

@@ -3,7 +3,6 @@ using MeshWebCore.Identity.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using MeshWebCore.WebApi.Models;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -96,7 +96,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// <returns></returns>
         private async Task<RemoteEraseStatus> StartRemotePlatformEraseInternal(CallerUserInfo callerInfo, string endpointId, PlatformErase platformErase)
         {
-            // Starting requires the EnableSecureErase web service permission on top of the rights
+            // Starting requires the Reset web service permission on top of the rights
             // mask, while clearing below does not.
             var userAndEndpointValidationStatus = await _amtHelper.CheckUserAndEndpointAsync(
                                                 callerInfo.userId,

@@ -95,7 +95,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// <returns></returns>
         private async Task<RemoteEraseStatus> StartSecureEraseInternal(CallerUserInfo callerInfo, string endpointId, string rsePassword)
         {
-            // Starting a secure erase also requires the EnableSecureErase web service permission.
+            // Starting a secure erase also requires the Reset web service permission.
             var userAndEndpointValidationStatus = await _amtHelper.CheckUserAndEndpointAsync(
                                                 callerInfo.userId, 
                                                 endpointId, 

@@ -1,7 +1,6 @@
 using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Repository;
 using MeshServersCommon.code.DB;
-using static MeshServersCommon.code.DB.UDT.TableTypes;
 using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.Identity;

@@ -56,51 +56,51 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
             {
                 var dict = new Dictionary<string, List<RolesRepository.RoleEnum>>()
                 {
-                    { RolesRepository.RoleEnum.Administrator.ToString(), new List<RolesRepository.RoleEnum>
+                    { RolesRepository.RoleEnum.GlobalAdministrator.ToString(), new List<RolesRepository.RoleEnum>
                         {
-                            RolesRepository.RoleEnum.Administrator,
-                            RolesRepository.RoleEnum.AuthenticatedUser,
-                            RolesRepository.RoleEnum.TenantAdmin,
-                            RolesRepository.RoleEnum.TenantUser,
-                            RolesRepository.RoleEnum.VisitorUser
+                            RolesRepository.RoleEnum.GlobalAdministrator,
+                            RolesRepository.RoleEnum.TenantAdministrator,
+                            RolesRepository.RoleEnum.AccountManager,
+                            RolesRepository.RoleEnum.EndpointGroupsUser,
+                            RolesRepository.RoleEnum.EndpointGroupsCreator
                         }
                     }
                     ,
-                    { ClientCredentialsRepository.CC_ScopeDict[MeshServersCommon.code.Globals.CC_ScopeEnum.systemServices],  new List<RolesRepository.RoleEnum>
+                    { ClientCredentialsRepository.CC_ScopeDict[MeshServersCommon.code.Globals.CC_ScopeEnum.TenantManager],  new List<RolesRepository.RoleEnum>
                         {
-                            RolesRepository.RoleEnum.AuthenticatedUser,
-                            RolesRepository.RoleEnum.TenantAdmin,
-                            RolesRepository.RoleEnum.TenantUser,
-                            RolesRepository.RoleEnum.VisitorUser
+                            RolesRepository.RoleEnum.TenantAdministrator,
+                            RolesRepository.RoleEnum.AccountManager,
+                            RolesRepository.RoleEnum.EndpointGroupsUser,
+                            RolesRepository.RoleEnum.EndpointGroupsCreator
                         }
                     }
                     ,
-                    { RolesRepository.RoleEnum.AuthenticatedUser.ToString(), new List<RolesRepository.RoleEnum>
+                    { RolesRepository.RoleEnum.TenantAdministrator.ToString(), new List<RolesRepository.RoleEnum>
                         {
-                            RolesRepository.RoleEnum.AuthenticatedUser,
-                            RolesRepository.RoleEnum.TenantAdmin,
-                            RolesRepository.RoleEnum.TenantUser,
-                            RolesRepository.RoleEnum.VisitorUser
+                            RolesRepository.RoleEnum.TenantAdministrator,
+                            RolesRepository.RoleEnum.AccountManager,
+                            RolesRepository.RoleEnum.EndpointGroupsUser,
+                            RolesRepository.RoleEnum.EndpointGroupsCreator
                         }
                     }
                     ,
-                    { RolesRepository.RoleEnum.TenantAdmin.ToString(), new List<RolesRepository.RoleEnum>
+                    { RolesRepository.RoleEnum.AccountManager.ToString(), new List<RolesRepository.RoleEnum>
                         {
-                            RolesRepository.RoleEnum.TenantAdmin,
-                            RolesRepository.RoleEnum.TenantUser,
-                            RolesRepository.RoleEnum.VisitorUser
+                            RolesRepository.RoleEnum.AccountManager,
+                            RolesRepository.RoleEnum.EndpointGroupsUser,
+                            RolesRepository.RoleEnum.EndpointGroupsCreator
                         }
                     }
                     ,
-                    { RolesRepository.RoleEnum.TenantUser.ToString(), new List<RolesRepository.RoleEnum>
+                    { RolesRepository.RoleEnum.EndpointGroupsUser.ToString(), new List<RolesRepository.RoleEnum>
                         {
-                            RolesRepository.RoleEnum.TenantUser
+                            RolesRepository.RoleEnum.EndpointGroupsUser
                         }
                     }
                     ,
-                    { RolesRepository.RoleEnum.VisitorUser.ToString(), new List<RolesRepository.RoleEnum>
+                    { RolesRepository.RoleEnum.EndpointGroupsCreator.ToString(), new List<RolesRepository.RoleEnum>
                         {
-                            RolesRepository.RoleEnum.VisitorUser
+                            RolesRepository.RoleEnum.EndpointGroupsCreator
                         }
                     }
                 };
@@ -515,7 +515,7 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
 
             // Administrators pass for any tenant. Everyone else must share the target's tenant:
             // two null tenants count as a match, and one null counts as a mismatch.
-            var tenantCheck = (callerUserInfo.role == RolesRepository.RoleEnum.Administrator) ||
+            var tenantCheck = (callerUserInfo.role == RolesRepository.RoleEnum.GlobalAdministrator) ||
                 (callerUserInfo.tenantId == null && targetUserInfo.tenantId == null) ||
                 (callerUserInfo.tenantId != null && targetUserInfo.tenantId != null && callerUserInfo.tenantId.GetValueOrDefault() == targetUserInfo.tenantId.GetValueOrDefault());
 
@@ -541,8 +541,8 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
                 scope = callerUserInfo.role.ToString();
             }
 
-            // Example: a TenantAdmin caller passes for TenantAdmin, TenantUser and VisitorUser
-            // targets in the same tenant, but not for AuthenticatedUser or Administrator targets.
+            // Example: an AccountManager caller passes for AccountManager, EndpointGroupsUser and EndpointGroupsCreator
+            // targets in the same tenant, but not for TenantAdministrator or GlobalAdministrator targets.
             var roleCheck = RoleMappingsForMfaDelete.ContainsKey(scope) && RoleMappingsForMfaDelete[scope].Contains(targetUserInfo.role);
 
             if (!roleCheck)
@@ -551,8 +551,8 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
             }
 
             // These roles may only act on their own enrollment
-            if (scope == RolesRepository.RoleEnum.VisitorUser.ToString() ||
-                scope == RolesRepository.RoleEnum.TenantUser.ToString())
+            if (scope == RolesRepository.RoleEnum.EndpointGroupsCreator.ToString() ||
+                scope == RolesRepository.RoleEnum.EndpointGroupsUser.ToString())
             {
                 roleCheck = callerUserInfo.userId == targetUserInfo.userId;
             }

@@ -118,7 +118,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.AddAMTProfile: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
 
             return result;
@@ -152,7 +152,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.DeleteAMTProfile: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -167,7 +167,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = getNameResult.Message;
-                result.Result = DbReturn.ITEM_DOES_NOT_EXIST;
+                result.Result = DbReturn.Nothing;
                 return result;
             }
             result = DeleteAMTProfile(profileId);
@@ -217,7 +217,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.GetAMTProfile: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -278,7 +278,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.GetAMTProfiles: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
 
             return result;
@@ -307,7 +307,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.IsAMTProfileNameOk: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
 
             return result;
@@ -340,7 +340,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.IsAMTProfileNameOk: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
 
             return result;
@@ -380,7 +380,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.GetMeshesByProfileId: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
 
             return result;
@@ -528,7 +528,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.CheckIf802_1XSetupIsLinkedToAMTProfile: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -568,7 +568,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.AddUpdateWiFiSetup: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -601,7 +601,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.DeleteWiFiSetup: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -656,7 +656,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -725,7 +725,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
             return result;
         }
@@ -819,7 +819,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = $"AMTProfileRepository.GetWiFiSetups: Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}";
-                MeshLogger.Log(MeshLogger.Message.InternalError, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exp.Message} StackTrace: {exp.StackTrace}");
             }
 
             return result;

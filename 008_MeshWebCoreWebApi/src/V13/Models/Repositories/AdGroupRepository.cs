@@ -68,7 +68,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                     // reflected.
                     if (dbRes.Success) {
                         return new DbOperationResult<ADGroupResponse> {
-                            ResultCode = DbReturn.Success,
+                            ResultCode = DbReturn.Added,
                             Result = adGroup.ToResponse<ADGroupResponse>()
                         };
                     }
@@ -113,7 +113,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                     var dbRes = MeshDatabase.CheckAndProcessDbResult(result);
                     // The procedure may report either Updated or Success. Both count as success
                     // and are normalised to Updated for the caller.
-                    if (dbRes.Success && ((DbReturn)dbRes.Result == DbReturn.Updated || (DbReturn)dbRes.Result == DbReturn.Success)) {
+                    if (dbRes.Success && ((DbReturn)dbRes.Result == DbReturn.Updated || (DbReturn)dbRes.Result == DbReturn.Added)) {
                         return new DbOperationResult<ADGroupUpdateResponse> {
                             ResultCode = DbReturn.Updated,
                             Result = adGroup.ToResponse<ADGroupUpdateResponse>()
@@ -149,7 +149,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                     // without UTC conversion.
                     if (result.Rows.Count > 0) {
                         return new DbOperationResult<AdGroup> {
-                            ResultCode = DbReturn.Success,
+                            ResultCode = DbReturn.Added,
                             Result = new AdGroup {
                                 Id = (Guid)result.Rows[0]["Id"],
                                 Name = result.Rows[0]["Name"].ToString(),
@@ -163,7 +163,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                 }
                 // Reached when the procedure returns no rows.
                 return new DbOperationResult<AdGroup> {
-                    ResultCode = DbReturn.NotFound,
+                    ResultCode = DbReturn.Nothing,
                     Message = "No group found with provided name."
                 };
             }
@@ -180,7 +180,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
             try {
                 using (var result = _meshDbCoreWrapper.ExecuteDataTableSql(GetAdGroupsSp, null, null)) {
                     return new DbOperationResult<List<ADGroupResponse>> {
-                        ResultCode = DbReturn.Success,
+                        ResultCode = DbReturn.Added,
                         Result = ParseQueryResultIntoGroup(result)
                     };
                 }
@@ -205,13 +205,13 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                     // ParseQueryResultIntoGroup folds them together, so First is the whole group.
                     if (result.Rows.Count > 0) {
                         return new DbOperationResult<ADGroupResponse> {
-                            ResultCode = DbReturn.Success,
+                            ResultCode = DbReturn.Added,
                             Result = ParseQueryResultIntoGroup(result).First()
                         };
                     }
                 }
                 return new DbOperationResult<ADGroupResponse> {
-                    ResultCode = DbReturn.NotFound,
+                    ResultCode = DbReturn.Nothing,
                     Message = "No group found with provided id."
                 };
             }
@@ -235,9 +235,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                     var dbResult = MeshDatabase.CheckAndProcessDbResult(result);
                     // Only an exact Success code counts as deleted. Any other code, such as a
                     // not-found code, is returned as the failure result.
-                    if (dbResult.Success && (DbReturn)dbResult.Result == DbReturn.Success) {
+                    if (dbResult.Success && (DbReturn)dbResult.Result == DbReturn.Added) {
                         return new DbOperationResult<ADGroupResponse> {
-                            ResultCode = DbReturn.Success
+                            ResultCode = DbReturn.Added
                         };
                     }
                     else {
@@ -285,9 +285,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories {
                         new SqlParameter("@CleanupOnly", cleanupOnly)
                     })) {
                         var dbResult = MeshDatabase.CheckAndProcessDbResult(result);
-                        if (dbResult.Success && (DbReturn)dbResult.Result == DbReturn.Success) {
+                        if (dbResult.Success && (DbReturn)dbResult.Result == DbReturn.Added) {
                             return new DbOperationResult<ADGroupResponse> {
-                                ResultCode = DbReturn.Success
+                                ResultCode = DbReturn.Added
                             };
                         }
                         else {

@@ -90,7 +90,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             };
 
             // Only the first returned row is used.
-            using (DataTable dt = WebTools.ExecuteDataTableSql(Globals.StoredProcedures.SelectIntelAmtSetupProvisioningRecordSpName, null, sqlParams))
+            using (DataTable dt = WebTools.ExecuteDataTableSql(MeshWebCore.Globals.StoredProcedures.SelectIntelAmtSetupProvisioningRecordSpName, null, sqlParams))
             {
                 if ((dt == null) || (dt.Rows.Count == 0))
                 {

@@ -139,7 +139,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         // column is NULL, and the chosen value is written back into the profile.
         short mebxPasswordState = dt.Rows[0]["MebxPasswordState"] != DBNull.Value ? ((short)dt.Rows[0]["MebxPasswordState"]) : (short)record.Profile.MebxPasswordState;
         // Every state except CUSTOM_PASSWORD counts as a random MEBx password.
-        record.SetsRandomMebxPassword = mebxPasswordState != (short)EmaUtils.MebxPasswordState.CUSTOM_PASSWORD;
+        record.SetsRandomMebxPassword = mebxPasswordState != (short)EmaUtils.MebxPasswordState.doNotSetMebxPassword;
         record.Profile.MebxPasswordState = (EmaUtils.MebxPasswordState)mebxPasswordState;
 
         short? state = dt.Rows[0]["State"] != DBNull.Value ? (short?)dt.Rows[0]["State"] : null;
@@ -166,7 +166,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             }
             catch (Exception ex)
             {
-              MeshLogger.Log(MeshLogger.Message.InvalidParameter, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
+              MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {ex.Message} StackTrace: {ex.StackTrace}");
               throw;
             }
           }
@@ -342,7 +342,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
       string state = setsAdminRandomPassword ? string.Empty : MeshUtils.EncryptPassword(amtAdminPassword);
       // Example with no certificate and EMA account use: "MA=1\rAP=<encrypted>\rACH=\rDNX=".
       string profile = $"MA={(usesEmaAccount ? "1" : "0")}\rAP={state}\rACH={certificatethumbprint}\rDNX={certificatedns}";
-      short amtPwState = SetsRandomMebxPassword ? (short)Manageability.AMT.Provision.AmtProvisioningPwState.RANDOM_PASSWORD : (short)Manageability.AMT.Provision.AmtProvisioningPwState.STATIC_PASSWORD;
+      short amtPwState = SetsRandomMebxPassword ? (short)EmaUtils.MebxPasswordState.setRandomMebxPasswordPending : (short)EmaUtils.MebxPasswordState.doNotSetMebxPassword;
       List<SqlParameter> param = new List<SqlParameter>()
             {
                 new SqlParameter("@EndpointId", endpointGroupId),
@@ -402,9 +402,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
     {
       BinaryWriter bw = MeshUtils.GetBinaryWriter();
       // Each field is a 16-bit value converted to network byte order, giving a 6-byte message.
-      bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)CommandConstants.CommandKvmControl));
-      bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)CommandConstants.KVM_CONTROL_TYPE_DESKTOP));
-      bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)KvmProtocolConstants.PROTOCOL_EMA));
+      bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.AMTPROVISIONING));
+      bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)6));
+      bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)3)); // AMT activate
       WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage(nodeIdHex, ((MemoryStream)bw.BaseStream).ToArray());
       TaldaVel.MeshAgent.MeshUtils.RecycleBinaryWriter(bw);
     }
@@ -448,7 +448,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 new SqlParameter("@MebxPasswordState", autoprovisioningRecord.Profile.MebxPasswordState),
                 new SqlParameter("@IsAdminPasswordRandom", autoprovisioningRecord.SetsRandomAdminPassword),
                 new SqlParameter("@IsAdminPasswordChangeNeeded", true),
-                new SqlParameter("@AdoptionState", AmtSetupRecord.EndpointAdoptionState.Started),
+                new SqlParameter("@AdoptionState", AmtSetupRecord.EndpointAdoptionState.CleanupNeeded),
             };
 
       MeshDatabase.ExecuteNonQuerySql("[dbo].[IntelAmtSetup_Update]", null, param);

@@ -64,7 +64,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     // Administrators keep only those events, while every other role keeps any row
                     // that passes the filters.
                     bool isClassicTenantMgr = auditEvent.TenantId is null || auditEvent.TenantId == Guid.Empty;
-                    if (userInfo.role != MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.Administrator || isClassicTenantMgr)
+                    if (userInfo.role != MeshServersCommon.UserRoleSystem.Repositories.RolesRepository.RoleEnum.GlobalAdministrator || isClassicTenantMgr)
                     {
                         bool isValid = ValidateRow(
                             auditEventsFilter,

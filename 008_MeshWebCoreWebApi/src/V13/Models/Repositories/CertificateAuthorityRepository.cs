@@ -20,7 +20,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             }
             catch (Exception exc)
             {
-                MeshLogger.Log(MeshLogger.Message.LoadEmaSettings_ExceptionJoining, $"Unexpected exception -Message: {exc.Message} StackTrace: {exc.StackTrace}", "", "", 1, null);
+                MeshLogger.Log(MeshLogger.Message.Exception, $"Unexpected exception -Message: {exc.Message} StackTrace: {exc.StackTrace}", "", "", 1, null);
                 throw exc;
             }
         }

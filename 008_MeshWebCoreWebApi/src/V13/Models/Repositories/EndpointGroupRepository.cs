@@ -52,11 +52,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 AllowWakeup = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Wakeup),
                 AllowSleep = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Sleep),
                 AllowReset = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Reset),
-                AllowTcpCommunication = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.TcpComm),
-                AllowConsole = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.OpenComm),
+                AllowTcpCommunication = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.TcpRelay),
+                AllowConsole = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Command),
                 AllowKvm = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Kvm),
-                AllowFileAccess = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.FileAccess),
-                AllowWmi = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Wmi),
+                AllowFileAccess = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Files),
+                AllowWmi = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Manage),
                 AllowLocation = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Location),
                 AllowP2P = !policyInfoBlock.IsPeerToPeerDisabled(),
                 AllowUserConsentKVM = policyInfoBlock.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.UserConsentKvm)
@@ -242,9 +242,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 policyInfoBlock.Settings = new ushort[]
                 {
-                    (ushort)PolicyInfoBlock.SettingsFlags.DisableP2P, // Disable Peer to Peer
-                    (ushort)PolicyInfoBlock.SettingsFlags.P2P_Discover, // Set P2P Container Discovery Mode
-                    (ushort)PolicyInfoBlock.SettingsFlags.P2P_Port, // Set P2P Container Direct TCP port number
+                    (ushort)PolicyInfoBlock.AdvancedSettingsOptions.MasPeerToPeerMode, // Disable Peer to Peer
+                    (ushort)(PolicyInfoBlock.PeerToPeerMode.P2PmTcpLoopbackOnly | PolicyInfoBlock.PeerToPeerMode.P2PmBlockTcp | PolicyInfoBlock.PeerToPeerMode.P2PmUdpLoopbackOnly | PolicyInfoBlock.PeerToPeerMode.P2PmBlockUdp | PolicyInfoBlock.PeerToPeerMode.P2PmNoMulticast), // Set P2P Container Discovery Mode
+                    (ushort)PolicyInfoBlock.AdvancedSettingsOptions.MasManagementMode, // Set P2P Container Direct TCP port number
                     0x0005 // 5 is the Disable P2P mode
                 };
             }
@@ -256,14 +256,14 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     // The seconds value is turned into milliseconds and stored as ushort, so only
                     // 0 to 65 seconds survive intact. For example, 70 gives 70000, which is kept
                     // as 4464.
-                    policyInfoBlock.Settings = new ushort[] { (ushort)PolicyInfoBlock.SettingsFlags.UserConsentKvmTimeout, (ushort)(endpointGroup.UserConsentKVM_Timeout * 1000) };
+                    policyInfoBlock.Settings = new ushort[] { (ushort)PolicyInfoBlock.AdvancedSettingsOptions.MasTimeoutUserConsentKvm, (ushort)(endpointGroup.UserConsentKVM_Timeout * 1000) };
                 }
                 else
                 {
                     // The timeout pair goes first, and the P2P entries follow unchanged: [Timeout,
                     // ms, DisableP2P, P2P_Discover, P2P_Port, 5].
                     ushort[] result = new ushort[policyInfoBlock.Settings.Length + 2];
-                    result[0] = (ushort)PolicyInfoBlock.SettingsFlags.UserConsentKvmTimeout;
+                    result[0] = (ushort)PolicyInfoBlock.AdvancedSettingsOptions.MasTimeoutUserConsentKvm;
                     result[1] = (ushort)(endpointGroup.UserConsentKVM_Timeout * 1000);
                     Array.Copy(policyInfoBlock.Settings, 0, result, 2, policyInfoBlock.Settings.Length);
                     policyInfoBlock.Settings = result;

@@ -73,7 +73,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 }
                 // TCPRELAY is checked before the command-specific flag, so an endpoint whose
                 // policy disables it is Forbidden for every command.
-                if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.TCPRELAY))
+                if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.TcpRelay))
                 {
                     endpointsForbidden.Add(endpointDto);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error("Request is not possible because TCPRELAY is disabled by Endpoint Group Policy for Endpoint " + nodeIdHex + ".");
@@ -82,13 +82,13 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // The computer name is used only in log messages.
                 string sName = info.ComputerInfo.Name;
 
-                // Reboot and Shutdown need REMOTECONTROL, Sleep and Hibernate need POWER, and
-                // Alert needs METERING. The four power commands match GetTargetPolicy in
+                // Reboot and Shutdown need Reset, Sleep and Hibernate need Sleep, and Alert
+                // needs Alert. The four power commands match GetTargetPolicy in
                 // EndpointOOBOperationsRepository.
                 switch (powerCommand)
                 {
-                    case MeshInterface.MeshPowerCommands.Reboot: //reboot
-                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.REMOTECONTROL))
+                    case MeshInterface.MeshPowerCommands.PowerCycleOffSoftGraceful: //reboot
+                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Reset))
                         {
                             endpointsForbidden.Add(endpointDto);
                             // Policy refusals are logged at Debug; send failures are logged at
@@ -98,7 +98,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         else
                         {
                             string errors = string.Empty;
-                            if (!SendPowerCommandInBandOnly(nodeId, nodeIdHex, MeshInterface.MeshPowerCommands.Reboot, ref errors))
+                            if (!SendPowerCommandInBandOnly(nodeId, nodeIdHex, MeshInterface.MeshPowerCommands.PowerCycleOffSoftGraceful, ref errors))
                             {
                                 endpointsInternalServerError.Add(endpointDto);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure sending in-band command to reboot " + sName + " : " + errors + ".");
@@ -107,8 +107,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                                 endpointsAccepted.Add(endpointDto);
                         }
                         break;
-                    case MeshInterface.MeshPowerCommands.Sleep: //Sleep
-                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.POWER))
+                    case MeshInterface.MeshPowerCommands.SleepDeep: //Sleep
+                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Sleep))
                         {
                             endpointsForbidden.Add(endpointDto);
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + nodeIdHex + " is not allowed to execute " + powerCommand.ToString() + " operation.");
@@ -116,7 +116,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         else
                         {
                             string errors = string.Empty;
-                            if (!SendPowerCommandInBandOnly(nodeId, nodeIdHex, MeshInterface.MeshPowerCommands.Sleep, ref errors))
+                            if (!SendPowerCommandInBandOnly(nodeId, nodeIdHex, MeshInterface.MeshPowerCommands.SleepDeep, ref errors))
                             {
                                 endpointsInternalServerError.Add(endpointDto);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure sending in-band command to sleep " + sName + " : " + errors + ".");
@@ -127,7 +127,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         break;
 
                     case MeshInterface.MeshPowerCommands.Hibernate: //Hibernate
-                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.POWER))
+                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Sleep))
                         {
                             endpointsForbidden.Add(endpointDto);
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + nodeIdHex + " is not allowed to execute " + powerCommand.ToString() + " operation.");
@@ -144,8 +144,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                                 endpointsAccepted.Add(endpointDto);
                         }
                         break;
-                    case MeshInterface.MeshPowerCommands.Shutdown: //Shutdown
-                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.REMOTECONTROL))
+                    case MeshInterface.MeshPowerCommands.PowerOffSoftGraceful: //Shutdown
+                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Reset))
                         {
                             endpointsForbidden.Add(endpointDto);
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + nodeIdHex + " is not allowed to execute " + powerCommand.ToString() + " operation.");
@@ -153,7 +153,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         else
                         {
                             string errors = string.Empty;
-                            if (!SendPowerCommandInBandOnly(nodeId, nodeIdHex, MeshInterface.MeshPowerCommands.Shutdown, ref errors))
+                            if (!SendPowerCommandInBandOnly(nodeId, nodeIdHex, MeshInterface.MeshPowerCommands.PowerOffSoftGraceful, ref errors))
                             {
                                 endpointsInternalServerError.Add(endpointDto);
                                 WebApiLogger.GetNLogger(callerInfo.userId).Error("Unexpected failure sending in-band command to shutdown " + sName + " : " + errors + ".");
@@ -162,8 +162,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                                 endpointsAccepted.Add(endpointDto);
                         }
                         break;
-                    case MeshInterface.MeshPowerCommands.Alert: //Send Notification
-                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.METERING))
+                    case MeshInterface.MeshPowerCommands.AlertMessage: //Send Notification
+                        if (!policy.IsWebServiceAllowed(PolicyInfoBlock.WebServicePermissionFlags.Alert))
                         {
                             endpointsForbidden.Add(endpointDto);
                             WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + nodeIdHex + " is not allowed to execute " + powerCommand.ToString() + " operation.");
@@ -183,7 +183,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         }
                         break;
 
-                    // Commands not listed above, PowerUp and Wake included, are rejected per
+                    // Commands not listed above, PowerOn included, are rejected per
                     // endpoint as BadRequest rather than failing the request.
                     default:
                         {
@@ -213,11 +213,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             System.IO.BinaryWriter writer = EmaUtils.GetBinaryWriter();
             // The Int16 and Int32 casts choose which HostToNetworkOrder overload runs, and so how
             // many bytes are written. Every field here is big-endian.
-            writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)MeshCommands.CoreInfoCommand_MeshCentral2PowerEvent)); // Command
+            writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.MESSAGE)); // Command
             // The size is 2 + 2 + 4 + 4 = 12, which covers the whole frame including this header.
             // Update it if a field is added.
             writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)12)); // Size
-            writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int32)MeshInterface.MeshPowerEvents.PowerButton_MultiButton)); // Source. We are aware about the operation.
+            writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int32)9)); // SubCommand: power operation
             writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int32)command)); // PowerState
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage(nodeIdHex, (writer.BaseStream as System.IO.MemoryStream).ToArray());
             // ToArray has already copied the bytes, so the writer can be handed back before the

@@ -54,9 +54,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             CallerUserInfo callerInfo, MeshPowerCommands powerCommand, EndpointIdDTO endpointDto, AccessRights targetAccessRights, bool useApi = false)
         {
 
-            // Only bulk PowerUp may go on after a failed hardware check, because it can still
+            // Only bulk PowerOn may go on after a failed hardware check, because it can still
             // reach the machine through Wake-on-LAN.
-            var isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.PowerUp && !useApi;
+            var isOneToManyPowerOnCommand = powerCommand == MeshPowerCommands.PowerOn && !useApi;
             byte[] endpointIdBytes = _emaUtils.HexToByteArray(endpointDto.EndpointId);
 
             var targetPolicyFlag = GetTargetPolicy(powerCommand);
@@ -132,7 +132,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
             foreach (EndpointIdDTO endpointDTO in endpointIdList)
             {
-                // useApi stays false, so batch sends always broadcast, and PowerUp gets the
+                // useApi stays false, so batch sends always broadcast, and PowerOn gets the
                 // Wake-on-LAN fallback.
                 EndpointOpStatus result =
                     await SendOutOfBandCommand(httpRequestmessage, callerInfo, powerCommand, endpointDTO, targetAccessRights)
@@ -177,7 +177,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
         private AmtPowerStatesResultCode SendPowerCommandOutOfBandOnly(CallerUserInfo callerInfo, string endpointId, byte[] endpointIdBytes, MeshPowerCommands command, bool useApi)
         {
-            AmtPowerStatesResultCode status = AmtPowerStatesResultCode.APSRC_OperationNotSupported_PS_POWERON;
+            AmtPowerStatesResultCode status = AmtPowerStatesResultCode.OUT_OF_BAND_ACTION_FAILED;
 
             if (useApi)
             {
@@ -186,10 +186,10 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // InternalServerError.
                 var powerState = new AMTPowerStatesResult().mapMeshPowerCommandsToAmtPowerStates(command);
 
-                if (powerState == AmtPowerStates.InvalidPowerState)
+                if (powerState == AmtPowerStates.Unknown)
                 {
                     WebApiLogger.GetNLogger(callerInfo.userId).Debug("Power state change not supported.");
-                    return AmtPowerStatesResultCode.APSRC_OperationNotSupported_PS_POWERON;
+                    return AmtPowerStatesResultCode.OUT_OF_BAND_ACTION_FAILED;
                 }
 
                 try
@@ -202,7 +202,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     // RealmConflict. Any other exception is rethrown, and
                     // ProcessOOBOEndpointRequest turns it into InternalServerError.
                     if (e is VerificationException)
-                        status = AmtPowerStatesResultCode.ARSC_REALMS_NOT_CONFIGURED;
+                        status = AmtPowerStatesResultCode.REALM_CONFLICT;
                     else
                         throw;
                 }
@@ -213,7 +213,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // 16-byte user Guid, 32-byte endpoint id, so 4 + 2 + 16 + 32 = 54 bytes.
                 // endpointIdBytes shorter than 32 bytes makes Write throw.
                 BinaryWriter writer = _emaUtils.GetBinaryWriter();
-                writer.Write((Int32)MeshCommands.MeshCommand_AmtPowerChange); // Command
+                writer.Write((Int32)MeshServerBlastType.POWERACTION); // Command
                 // The Int16 cast keeps only the low 16 bits of the command value.
                 writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)(int)command)); // MeshPowerCommands
                 writer.Write(callerInfo.userId.ToByteArray(), 0, 16);
@@ -233,7 +233,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         private void SendCiraPoolBoost(byte[] endpointId, int expectedPowerState)
         {
             BinaryWriter writer = _emaUtils.GetBinaryWriter();
-            writer.Write((Int32)MeshCommands.MeshCommand_AmtCiraConnectionBoost); // Command
+            writer.Write((Int32)MeshServerBlastType.CIRAPOOLBOOST); // Command
             writer.Write(endpointId, 0, 32);
             writer.Write(expectedPowerState);
 
@@ -248,7 +248,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         private byte[] CreateWolMulticastPacket(LocalInterfaceStruct networInterface)
         {
             BinaryWriter writer = _emaUtils.GetBinaryWriter();
-            writer.Write(IPAddress.HostToNetworkOrder((Int16)MeshCommands.CoreInfoCommand_WolTrigger)); // Command
+            writer.Write(IPAddress.HostToNetworkOrder((Int16)27)); // Command: wake-on-LAN trigger
             writer.Write(IPAddress.HostToNetworkOrder((Int16)10));
             writer.Write(networInterface.Mac, 0, 6);
             var res = (writer.BaseStream as MemoryStream).ToArray();
@@ -262,7 +262,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         private void SendWanWakeRequest(byte[] endpointId)
         {
             BinaryWriter writer = _emaUtils.GetBinaryWriter();
-            writer.Write((Int32)MeshCommands.MeshCommand_WakeRequest); // Command
+            writer.Write((Int32)MeshServerBlastType.WANWAKE); // Command
             writer.Write(endpointId, 0, 32);
 
             WebApiGlobalConfiguration.Singleton.MessageManager.SendMessage("SwarmAlertBlast", (writer.BaseStream as MemoryStream).ToArray());
@@ -378,33 +378,34 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         }
 
         /// <summary>
-        /// Returns null for unlisted commands such as Alert. PowerUp needs WAKE, while Wake needs
-        /// POWER.
+        /// Returns null for unlisted commands such as Alert. PowerOn needs Wakeup, while the sleep and hibernate
+        /// commands need Sleep.
         /// </summary>
         private PolicyInfoBlock.WebServicePermissionFlags? GetTargetPolicy(MeshPowerCommands powerCommand)
         {
             switch (powerCommand)
             {
-                case MeshPowerCommands.PowerUp:
-                    return WebServicePermissionFlags.WAKE;
-                case MeshPowerCommands.Sleep:
+                case MeshPowerCommands.PowerOn:
+                    return WebServicePermissionFlags.Wakeup;
+                case MeshPowerCommands.SleepLight:
                 case MeshPowerCommands.Hibernate:
-                case MeshPowerCommands.Wake:
-                    return WebServicePermissionFlags.POWER;
-                case MeshPowerCommands.Shutdown:
-                case MeshPowerCommands.Reboot:
-                case MeshPowerCommands.Reset:
-                case MeshPowerCommands.Connect:
-                case MeshPowerCommands.Disconnect:
-                case MeshPowerCommands.ResetAndOpenSol:
-                case MeshPowerCommands.ResetAndOpenIder:
-                case MeshPowerCommands.CycleAndOpenIdef:
-                case MeshPowerCommands.Clear:
-                case MeshPowerCommands.ResetAndOpenIderSecureBoot:
-                case MeshPowerCommands.ResetAndOpenIdefSecureBoot:
-                case MeshPowerCommands.ResetAndOpenBios:
-                case MeshPowerCommands.ResetAndOpenBiosSecureBoot:
-                    return WebServicePermissionFlags.REMOTECONTROL;
+                case MeshPowerCommands.SleepDeep:
+                    return WebServicePermissionFlags.Sleep;
+                case MeshPowerCommands.PowerOffSoftGraceful:
+                case MeshPowerCommands.PowerCycleOffSoftGraceful:
+                case MeshPowerCommands.PowerCycleOffHard:
+                case MeshPowerCommands.PowerCycleOffSoft:
+                case MeshPowerCommands.PowerOffHard:
+                case MeshPowerCommands.PowerOffSoft:
+                case MeshPowerCommands.PowerCycleToBios:
+                case MeshPowerCommands.PowerOffHardGraceful:
+                case MeshPowerCommands.MasterBusReset:
+                case MeshPowerCommands.MasterBusResetGraceful:
+                case MeshPowerCommands.PowerCycleOffHardGraceful:
+                case MeshPowerCommands.PowerCycleToPxe:
+                case MeshPowerCommands.PowerCycleToIderImgSol:
+                case MeshPowerCommands.PowerCycleToIderIsoSol:
+                    return WebServicePermissionFlags.Reset;
                 default: return default(PolicyInfoBlock.WebServicePermissionFlags?);
             }
         }
@@ -416,16 +417,16 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         {
             switch (resultCode)
             {
-                case AmtPowerStatesResultCode.APSRC_Success:
+                case AmtPowerStatesResultCode.SUCCESSFUL:
                     return EndpointOpStatus.Success;
-                case AmtPowerStatesResultCode.APSRC_NotSupported:
+                case AmtPowerStatesResultCode.UNSUPPORTED:
                     return EndpointOpStatus.OpNotSupported;
-                case AmtPowerStatesResultCode.APSRC_AmtNotProvisioned:
-                case AmtPowerStatesResultCode.APSRC_Error:
+                case AmtPowerStatesResultCode.AMT_NOT_PRESENT:
+                case AmtPowerStatesResultCode.ERROR:
                     return EndpointOpStatus.FwNotReady;
-                case AmtPowerStatesResultCode.ARSC_REALMS_NOT_CONFIGURED:
+                case AmtPowerStatesResultCode.REALM_CONFLICT:
                     return EndpointOpStatus.RealmConflict;
-                case AmtPowerStatesResultCode.APSRC_CCM_KvmNotEnabled:
+                case AmtPowerStatesResultCode.USER_CONSENT_REQUIRED:
                     return EndpointOpStatus.UserConsentRequired;
                 default: return EndpointOpStatus.InternalServerError;
 

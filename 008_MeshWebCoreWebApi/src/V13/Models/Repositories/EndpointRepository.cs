@@ -384,7 +384,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 }
                 catch (Exception ex)
                 {
-                    MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.SErrorEndpointSkippedException, "Unexpected exception, Endpoint skipped -EndpointID: " + endpointSummary.NodeID + " -Message: " + ex.Message);
+                    MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.Exception, "Unexpected exception, Endpoint skipped -EndpointID: " + endpointSummary.NodeID + " -Message: " + ex.Message);
                 }
             }
             return endpointSummariesList;
@@ -432,8 +432,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             var usbrSessionList = await _usbrSessionRepo.GetUsbrSessionByEndpointId(endpointIdBytes);
 
             // Get the active USBr Session for same agentEndpoint
-            var usbrSession = usbrSessionList.Find(session => (session.SessionState == UsbrSessionState.SessionIsActive ||
-                                                               session.SessionState == UsbrSessionState.InitiateSession)
+            var usbrSession = usbrSessionList.Find(session => (session.SessionState == UsbrSessionState.Initialized ||
+                                                               session.SessionState == UsbrSessionState.Connected)
             );
 
             // if there is a session in inprogress/active, then stop it.

@@ -207,7 +207,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         {
             EndpointOpStatus result =
                     await _amtHelper.CheckUserAndEndpointAsync(userId, endpointId, _accessRightsWithBootRecoveryAccess.ToInt(),
-                        MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.WebServicePermission_TlsInfo).ConfigureAwait(false);
+                        MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Reset).ConfigureAwait(false);
             return result != EndpointOpStatus.Success ? _endpointOpStatusToSecureEraseStatusMapper.Map(result) : RemoteEraseStatus.Success;
         }
 

@@ -72,7 +72,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             // Checks to see if user has permissions to view device and if endpoint is connected
             EndpointOpStatus result =
                 await _amtHelper.CheckUserAndEndpointAsync(callerInfo.userId, endpointId, _accessRightsWithSecureEraseAccess.ToInt(),
-                    MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.WebServicePermission_TlsInfo).ConfigureAwait(false);
+                    MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Reset).ConfigureAwait(false);
 
             return result != EndpointOpStatus.Success ? _endpointOpStatusToSecureEraseStatusMapper.Map(result) : _remoteEraseManager.StartPlatformErase(callerInfo, endpointId, platformErase);
         }

@@ -46,7 +46,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // The secret is encrypted under the MFA key before it is sent, so the table holds
                 // only ciphertext. GetTotpInfo must decrypt with the same key and the same null
                 // third argument, or the value will not round-trip.
-                var encryptedSecret = _aesGcmEncryption.Encrypt(secret, MeshServersCommon.code.AesGcmKey.Key.MFA, null);
+                var encryptedSecret = _aesGcmEncryption.Encrypt(secret, MeshServersCommon.code.AesGcmKey.Key.gcmkey_mfa, null);
                 using DataTable dataTable = _dbCoreWrapper.ExecuteDataTableSql(UspMfaTotpAdd,
                     null,
                     new List<SqlParameter>
@@ -146,7 +146,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     resultTotpInfo = new TotpInfo();
                     DataRow row = dataTable.Rows[0];
                     resultTotpInfo.UserId = userId;
-                    string decryptedSecret = _aesGcmEncryption.Decrypt(row.GetFieldValue<string>("Secret"), MeshServersCommon.code.AesGcmKey.Key.MFA, null);
+                    string decryptedSecret = _aesGcmEncryption.Decrypt(row.GetFieldValue<string>("Secret"), MeshServersCommon.code.AesGcmKey.Key.gcmkey_mfa, null);
                     resultTotpInfo.Secret = decryptedSecret;
                     // This splits the comma-joined string back into a list; an empty string gives
                     // a list holding one empty entry. A null read leaves CodeHashes null.

@@ -93,9 +93,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 if (identityUser != null)
                 {
                     MeshServersCommon.UserRoleSystem.Models.User emaUser = MeshServersCommon.UserRoleSystem.Managers.UserManager.GetUserById(identityUser.Id);
-                    // Administrator, RootAdministrator and TenantAdministrator accounts are never
-                    // put into or taken out of groups here.
-                    if (emaUser != null && !(MeshServersCommon.UserRoleSystem.Managers.UserManager.IsUserInRole(emaUser.UserId, null, RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.RootAdministrator, RolesRepository.RoleEnum.TenantAdministrator)))
+                    // Global administrator, tenant administrator and account manager accounts are
+                    // never put into or taken out of groups here.
+                    if (emaUser != null && !(MeshServersCommon.UserRoleSystem.Managers.UserManager.IsUserInRole(emaUser.UserId, null, new[] { RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager })))
                     {
                         // A user with a null tenant never matches, even when the group's tenant is
                         // also null.
@@ -145,7 +145,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 if (identityUser != null)
                 {
                     MeshServersCommon.UserRoleSystem.Models.User emaUser = MeshServersCommon.UserRoleSystem.Managers.UserManager.GetUserById(identityUser.Id);
-                    if (emaUser != null && !(MeshServersCommon.UserRoleSystem.Managers.UserManager.IsUserInRole(emaUser.UserId, null, RolesRepository.RoleEnum.Administrator, RolesRepository.RoleEnum.RootAdministrator, RolesRepository.RoleEnum.TenantAdministrator)))
+                    if (emaUser != null && !(MeshServersCommon.UserRoleSystem.Managers.UserManager.IsUserInRole(emaUser.UserId, null, new[] { RolesRepository.RoleEnum.GlobalAdministrator, RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.AccountManager })))
                     {
                         if (emaUser.TenantId != null && emaUser.TenantId == group.TenantId)
                         {

@@ -14,7 +14,7 @@ using System.Net;
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {
     /// <summary>
-    /// Tenant isolation rule: the Administrator role may act on any tenant's group, while other
+    /// Tenant isolation rule: the GlobalAdministrator role may act on any tenant's group, while other
     /// roles act only on groups of their own tenant. Result holds a DbReturn code, an
     /// HttpStatusCode or the payload, so callers must inspect its type.
     /// </summary>
@@ -56,13 +56,13 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     return new OperationResult()
                     {
                         Success = false,
-                        Result = DbReturn.NOT_FOUND
+                        Result = DbReturn.Nothing
                     };
                 }
 
-                // Administrator skips the tenant match. Every other role gets Forbidden for a
+                // GlobalAdministrator skips the tenant match. Every other role gets Forbidden for a
                 // group outside its tenant.
-                if (userInfo.role != RolesRepository.RoleEnum.Administrator && group.TenantId != userInfo.tenantId)
+                if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && group.TenantId != userInfo.tenantId)
                 {
                     return new OperationResult()
                     {
@@ -84,7 +84,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             return new OperationResult()
             {
                 Success = false,
-                Result = DbReturn.FAILED
+                Result = DbReturn.Error
             };
         }
 
@@ -130,7 +130,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     return new OperationResult()
                     {
                         Success = false,
-                        Result = DbReturn.FAILED
+                        Result = DbReturn.Error
                     };
                 }
             }
@@ -142,7 +142,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             return new OperationResult()
             {
                 Success = false,
-                Result = DbReturn.FAILED
+                Result = DbReturn.Error
             };
         }
 
@@ -158,11 +158,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 return new OperationResult()
                 {
                     Success = false,
-                    Result = DbReturn.NOT_FOUND
+                    Result = DbReturn.Nothing
                 };
             }
 
-            if (userInfo.role != RolesRepository.RoleEnum.Administrator && existingGroup.TenantId != userInfo.tenantId)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && existingGroup.TenantId != userInfo.tenantId)
             {
                 return new OperationResult()
                 {
@@ -195,9 +195,9 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // existing GroupId.
                 if (MeshServersCommon.UserRoleSystem.Managers.GroupManager.AddGroups(new List<MeshServersCommon.UserRoleSystem.Models.Group>() { groupToUpdate }).Success)
                 {
-                    // For Administrator, userInfo is changed in place to the group's tenant. Later
+                    // For GlobalAdministrator, userInfo is changed in place to the group's tenant. Later
                     // reads of the caller object see that tenant, not the caller's.
-                    if (userInfo.role == RolesRepository.RoleEnum.Administrator)
+                    if (userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         userInfo.tenantId = groupToUpdate.TenantId;
                     }
@@ -213,7 +213,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     return new OperationResult()
                     {
                         Success = false,
-                        Result = DbReturn.FAILED
+                        Result = DbReturn.Error
                     };
                 }
             }
@@ -225,7 +225,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             return new OperationResult()
             {
                 Success = false,
-                Result = DbReturn.FAILED
+                Result = DbReturn.Error
             };
         }
 
@@ -235,8 +235,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// </summary>
         public OperationResult Delete(int userGroupId, CallerUserInfo userInfo)
         {
-            if (userInfo.role != RolesRepository.RoleEnum.RootAdministrator &&
-                userInfo.role != RolesRepository.RoleEnum.Administrator &&
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator &&
+                userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator &&
                 userInfo.role != RolesRepository.RoleEnum.TenantAdministrator)
             {
                 return new OperationResult()
@@ -252,11 +252,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 return new OperationResult()
                 {
                     Success = false,
-                    Result = DbReturn.NOT_FOUND
+                    Result = DbReturn.Nothing
                 };
             }
 
-            if (userInfo.role != RolesRepository.RoleEnum.Administrator && group.TenantId != userInfo.tenantId)
+            if (userInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && group.TenantId != userInfo.tenantId)
             {
                 return new OperationResult()
                 {
@@ -289,16 +289,16 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                             return new OperationResult()
                             {
                                 Success = false,
-                                Result = DbReturn.FAILED
+                                Result = DbReturn.Error
                             };
                         }
                     }
                 }
                 if (MeshServersCommon.UserRoleSystem.Managers.GroupManager.DeleteGroups(new List<MeshServersCommon.UserRoleSystem.Models.Group>() { group }).Success)
                 {
-                    // As in Update, an Administrator caller's tenantId is overwritten with the
+                    // As in Update, a GlobalAdministrator caller's tenantId is overwritten with the
                     // deleted group's tenant.
-                    if (userInfo.role == RolesRepository.RoleEnum.Administrator)
+                    if (userInfo.role == RolesRepository.RoleEnum.GlobalAdministrator)
                     {
                         userInfo.tenantId = group.TenantId;
                     }
@@ -314,7 +314,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     return new OperationResult()
                     {
                         Success = false,
-                        Result = DbReturn.FAILED
+                        Result = DbReturn.Error
                     };
                 }
             }
@@ -326,7 +326,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             return new OperationResult()
             {
                 Success = false,
-                Result = DbReturn.FAILED
+                Result = DbReturn.Error
             };
         }
 

@@ -54,7 +54,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to retrieve the User Groups associated to " +
                     $"the EndpointGroupId [{endpointGroupId}].");
             }
-            return new OperationResult() { Success = false, Result = DbReturn.DB_FAIL };
+            return new OperationResult() { Success = false, Result = DbReturn.Error };
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 var group = GroupManager.GetGroupById(userGroupId);
                 if (group == null)
                 {
-                    return new OperationResult() { Success = false, Result = DbReturn.NOT_EXIST };
+                    return new OperationResult() { Success = false, Result = DbReturn.Nothing };
                 }
 
                 if (group.TenantId != userInfo.tenantId)
@@ -109,7 +109,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex, $"Error occurred trying to assign the UserGroupId [{userGroupId}] to " +
                     $"the EndpointGroupId [{endpointGroupId}].");
             }
-            return new OperationResult() { Success = false, Result = DbReturn.DB_FAIL };
+            return new OperationResult() { Success = false, Result = DbReturn.Error };
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 var group = GroupManager.GetGroupById(userGroupId);
                 if (group == null)
                 {
-                    return new OperationResult() { Success = false, Result = DbReturn.NOT_EXIST };
+                    return new OperationResult() { Success = false, Result = DbReturn.Nothing };
                 }
 
                 if (group.TenantId != userInfo.tenantId)
@@ -174,7 +174,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     $"the EndpointGroupId [{endpointGroupId}].");
             }
 
-            return new OperationResult() { Success = false, Result = DbReturn.DB_FAIL };
+            return new OperationResult() { Success = false, Result = DbReturn.Error };
         }
     }
 }

@@ -64,7 +64,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // Keep "Unexpected exception" in this text. CheckIf802_1XSetupIsLinkedToWifiSetup
                 // matches on it to tell errors from an empty tenant.
                 alterResult.Message = string.Format("WifiSetupRepository.AddUpdateWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ExceptionError, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
                 return alterResult;
             }
         }
@@ -102,7 +102,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 alterResult.Success = false;
                 alterResult.Message = string.Format("WifiSetupRepository.DeleteWiFiSetup: Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ExceptionError, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
                 return alterResult;
             }
         }
@@ -161,7 +161,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 alterResult.Success = false;
                 alterResult.Message = string.Format("WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ExceptionError, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
                 return alterResult;
             }
         }
@@ -228,7 +228,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 alterResult.Success = false;
                 alterResult.Message = string.Format("WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ExceptionError, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
                 return alterResult;
             }
         }
@@ -276,7 +276,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 alterResult.Success = false;
                 alterResult.Message = string.Format("WifiSetupRepository.GetWiFiSetups: Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ExceptionError, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
                 return alterResult;
             }
         }
@@ -485,7 +485,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             {
                 result.Success = false;
                 result.Message = string.Format("WifiSetupRepository.CheckIf802_1XSetupIsLinkedToWifiSetup: Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace);
-                MeshLogger.Log(MeshLogger.Message.ExceptionError, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
+                MeshLogger.Log(MeshLogger.Message.Exception, string.Format("Unexpected exception -Message: {0} StackTrace: {1}", e.Message, e.StackTrace));
                 return result;
             }
         }
