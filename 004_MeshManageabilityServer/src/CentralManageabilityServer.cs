@@ -360,7 +360,7 @@ namespace MeshManageabilityServer
             }
 
             MiniMeshRouter router = new MiniMeshRouter(swarm.Address.ToString(), swarm.Port, cookie, port);
-            if (LogRouterMessages) router.OnDebug += (sender, message) => Debug(slot, EventSeverity.Debug, message + "\r\n", null);
+            if (LogRouterMessages) router.OnDebug += (sender, message) => Debug(slot, EventSeverity.Console, message + "\r\n", null);
             if (autoShowTraffic) router.ShowTrafficViewer();
             if (router.Start() == 0)
             {

@@ -151,7 +151,7 @@ namespace MeshManageabilityServer
             catch (Exception ex)
             {
                 Disconnect();
-                CentralManageabilityServer.Debug(0, SoftwareManager.EventSeverity.Alert, "Messsage:Connection cancelled", ex);
+                CentralManageabilityServer.Debug(0, SoftwareManager.EventSeverity.Warning, "Messsage:Connection cancelled", ex);
             }
         }
 
@@ -259,9 +259,9 @@ namespace MeshManageabilityServer
                     if (
                         (state != State.Connected) &&
                         (btyp != ProtocolBlocks.USERAUTH) &&
-                        (btyp != ProtocolBlocks.SMALLERROR))
+                        (btyp != ProtocolBlocks.ERRORCODE))
                     {
-                        // Before USERAUTH arrives, only USERAUTH and SMALLERROR blocks are accepted.
+                        // Before USERAUTH arrives, only USERAUTH and ERRORCODE blocks are accepted.
                         // Anything else ends the session.
                         Dispose(); return;
                     }
@@ -328,7 +328,7 @@ namespace MeshManageabilityServer
                         s.ProcessCommand(buffer, offset + 6, len - 6);
                         return;
                     }
-                case ProtocolBlocks.SMALLERROR:
+                case ProtocolBlocks.ERRORCODE:
                     {
                         if (len < 8) return;
                         if (OnCommand != null) { OnCommand(this, buffer, offset, len); return; } // if using API
@@ -509,7 +509,7 @@ namespace MeshManageabilityServer
         }
 
         /// <summary>
-        /// Wraps a block in NODERELAY for the relay to forward to a node: header, 32-byte
+        /// Wraps a block in MESSAGERELAY for the relay to forward to a node: header, 32-byte
         /// node id, 2-byte port, then the payload. For example, an 8-byte power block gives a
         /// length of 4 + 32 + 2 + 8 = 46.
         /// </summary>
@@ -520,7 +520,7 @@ namespace MeshManageabilityServer
             // because the pooled buffer can be longer than the data.
             if ((message == null) || (message.Length < 4)) throw new Exception("Invalid message");
             MemoryStream ms = MeshUtils.GetMemoryStream();
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.NODERELAY)), 0, 2);
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.MESSAGERELAY)), 0, 2);
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(4 + 32 + 2 + len))), 0, 2); // Block length
             ms.Write(node, 0, node.Length);
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)port)), 0, 2);

@@ -133,9 +133,9 @@ namespace MeshManageabilityServer
             }
             else
             {
-                // Debug-severity output goes only to the console text box, never to the event
+                // Console-severity output goes only to the console text box, never to the event
                 // list.
-                if (type == SoftwareManager.EventSeverity.Debug)
+                if (type == SoftwareManager.EventSeverity.Console)
                 {
                     consoleTextBox.AppendText(message);
                 }

@@ -13,6 +13,8 @@ using MeshWebCore.WebApi.Controllers;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
+using Role = MeshServersCommon.UserRoleSystem.Models.Role;
+using User = MeshServersCommon.UserRoleSystem.Models.User;
 using Xunit;
 
 namespace Backend.Tests.WebApi

@@ -495,7 +495,7 @@ namespace MeshWebCore.WebApi.Controllers
                 return Unauthorized();
             }
 
-            // Endpoint Group Admins may read only their own record. This is decided before the
+            // Endpoint Group Users may read only their own record. This is decided before the
             // lookup, so any other id, existing or not, gets 403.
             if (role.SysRoleId == (int)RolesRepository.RoleEnum.EndpointGroupsUser && caller.UserId != userIdGuid)
             {

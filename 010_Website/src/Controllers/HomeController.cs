@@ -57,12 +57,12 @@ namespace Website.Controllers
         private static string GetApiUrl() => $"{ApiPathHead}/{ApiVersion}/"; // e.g. api/latest/
         private static string GetTokenUrl() => $"{ApiPathHead}/{ApiPathToken}"; // e.g. api/token
 
-        private static ServerSettings.AuthType GetAuthenticationMode()
+        private static MeshServersCommon.code.ServerSettings.AuthType GetAuthenticationMode()
         {
             // Parsing ignores case; a missing, empty or unknown value makes TryParse fail, so the
             // mode falls back to anonymous.
-            var enumStatus = Enum.TryParse(GetAppSetting("AuthType".ToLower()), true, out ServerSettings.AuthType authMode);
-            return enumStatus ? authMode : ServerSettings.AuthType.anonymous;
+            var enumStatus = Enum.TryParse(GetAppSetting("AuthType".ToLower()), true, out MeshServersCommon.code.ServerSettings.AuthType authMode);
+            return enumStatus ? authMode : MeshServersCommon.code.ServerSettings.AuthType.anonymous;
         }
 
         private static string GetAppSetting(string settingName)

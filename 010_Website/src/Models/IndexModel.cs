@@ -8,7 +8,7 @@ namespace Website.Models
     /// </summary>
     public class IndexModel
     {
-        public ServerSettings.AuthType AuthMode { get; set; }
+        public MeshServersCommon.code.ServerSettings.AuthType AuthMode { get; set; }
         public string ApiUrl { get; set; }
         public string ApiVersion { get; set; }
         public string TokenUrl { get; set; }

@@ -117,8 +117,8 @@ namespace MeshManageabilityServer.code.AmtSetup
                 // Send the message that toggles the soft disabled state
                 if (SendToggleSoftDisabledStateMessage(newState) == SoftDisabledStateResponseCodes.Success) return true;
 
-                // Failure - mark the setup record that the soft disabled state operation failed
-                _endpointAmtSetupRepository.UpdateAmtSetupRecordStateAndExtra(_key, AmtProvisioningKeyState.SoftDisableStateOperationsFailed, null);
+                // Failure - mark the setup record so that the configuration is retried on the next connection
+                _endpointAmtSetupRepository.UpdateAmtSetupRecordStateAndExtra(_key, AmtProvisioningKeyState.RetryPhase2OnConnect, null);
 
                 // Failure inform that we can try again
                 _parent.State(EventSeverity.Warning, _slot, "Soft disabled state can not be toggled, will retry on reconnection - " + _key.Pid + " : " + _strEndpointString + ".");

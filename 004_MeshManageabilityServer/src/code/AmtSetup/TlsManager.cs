@@ -105,7 +105,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                 return;
             }
 
-            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                 $"Removing stale trusted root certificate : {_endpointString}.");
             var ret = _wsManWrapperForTlsAndCerts.CertStoreRemoveTrustedCertificate(amtRootCert);
             if (ret != AmtCallStatus.SUCCESS)
@@ -142,7 +142,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             var ciraString = isCiraChosen
                 ? "the target is CIRA. Non-secure port needs to be opened."
                 : "the target is not CIRA. Non-secure port needs to be closed.";
-            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                 $"{tlsString} and {ciraString} : {_endpointString}.");
             // This runs once before the retry loop and its failure is only logged. The attempts
             // below run whether or not it succeeded.
@@ -156,7 +156,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             {
                 try
                 {
-                    _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                    _centralManageabilityServer.State(EventSeverity.Console, _slot,
                         $"In TLS conn?={_wsManWrapperForTlsAndCerts.IsTlsUsed()}, AMT Port={_wsManWrapperForTlsAndCerts.GetAmtPort()}, Current TLS state={currentTlsSetup} : {_endpointString}.");
 
                     // A failed time sync skips the rest of this attempt. The continue still runs
@@ -170,7 +170,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     var switchToTlsStatus = SwitchToTls(targetTlsSetup, isCiraChosen);
                     if (switchToTlsStatus == AmtCallStatus.VALID_TLS_CERT_EXISTS)
                     {
-                        _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                        _centralManageabilityServer.State(EventSeverity.Console, _slot,
                             "Valid TLS Cert already exists. Using existing TLS cert : " + _endpointString + ".");
                     }
 
@@ -196,7 +196,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                             tlsString = isCiraChosen
                                 ? "Enabling non secure port is done."
                                 : "Disabling non secure port is done.";
-                            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                                 $"TLS is set. {tlsString}: {_endpointString}.");
                             // The connection is dropped so the next round reconnects using the
                             // newly applied settings.
@@ -267,13 +267,13 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             try
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Checking TLS state : {_endpointString}.");
 
                 var ret = _wsManWrapperForTlsAndCerts.GetTlsOptions(out localAuth, out remoteAuth);
                 if (ret == AmtCallStatus.SUCCESS)
                 {
-                    _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                    _centralManageabilityServer.State(EventSeverity.Console, _slot,
                         $"Message:TLS State, Local={localAuth}, Remote={remoteAuth} : {_endpointString}.");
                 }
                 else
@@ -301,7 +301,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             try
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Remove certificates and keys : {_endpointString}.");
                 var ret = _wsManWrapperForTlsAndCerts.RemoveAllNonRootCertificates();
                 if (ret != AmtCallStatus.SUCCESS)
@@ -369,7 +369,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         private void CleanEnvironmentDetection()
         {
-            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                 $"Clearing environment detection : {_endpointString}.");
             var ret = _wsManWrapperForTlsAndCerts.CleanEnvironmentDetection();
             if (ret != AmtCallStatus.SUCCESS)
@@ -504,7 +504,7 @@ namespace MeshManageabilityServer.code.AmtSetup
                     StringComparison.OrdinalIgnoreCase) !=
                 0)
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Existing TLS cert issuer name {amtFirstTlsCert.IssuerName.Name} does not match the stored AMT TLS root cert subject {_settings.amtsetup_tlsrootcert.Subject} : {_endpointString}.");
                 return false;
             }
@@ -515,7 +515,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             var computerNameInCertCommonName = certCommonNameAndSubjectAlternateNames.Item1;
             if (!string.Equals(computerNameInCertCommonName,_computerName, StringComparison.OrdinalIgnoreCase))
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Existing TLS cert common name {computerNameInCertCommonName} does not match the endpoint computer name {_computerName} : {_endpointString}.");
                 return false;
             }
@@ -544,7 +544,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         private TlsCertResult CreateNewTlsCert()
         {
-            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                 $"Creating new TLS Cert....: {_endpointString}.");
 
             // This builds a one-element array. The first entry is the common name and the rest
@@ -690,14 +690,14 @@ namespace MeshManageabilityServer.code.AmtSetup
             // the existing TLS settings are updated without passing the certificate handle.
             if (!_wsManWrapperForTlsAndCerts.IsTlsUsed() || _wsManWrapperForTlsAndCerts.GetAmtPort() == 16992)
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Enabling TLS... : {_endpointString}.");
                 ret = _wsManWrapperForTlsAndCerts.EnableTls(localAuth, remoteAuth, fqdnList.ToArray(), certHandle,
                     handleSpecified: true, acceptNonSecureConnections: enableNonSecurePort);
             }
             else
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Updating TLS... : {_endpointString}.");
                 ret = _wsManWrapperForTlsAndCerts.UpdateTlsSettings(localAuth, remoteAuth, fqdnList.ToArray(),
                     enableNonSecurePort);

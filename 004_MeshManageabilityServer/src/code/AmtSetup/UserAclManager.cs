@@ -46,7 +46,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         {
             try
             {
-                _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+                _centralManageabilityServer.State(EventSeverity.Console, _slot,
                     $"Remove all user ACL entries : {_endpointString}.");
                 return _wsManWrapperForUserAcl.RemoveAllUserAclEntries();
             }
@@ -79,7 +79,7 @@ namespace MeshManageabilityServer.code.AmtSetup
         /// </summary>
         public AmtSetupResult GetTargetCustomUserAccount(string targetName, out AmtUserAcl userAcl)
         {
-            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                 $"Checking user accounts : {_endpointString}.");
             userAcl = null;
             var ret = _wsManWrapperForUserAcl.GetUserAclEntries(out var aclList);
@@ -116,7 +116,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             cred.Password = randomStringGenerator.GenerateAmtRandomPassword();
             var realm = new[] {AmtUserAclRealm.Redirection, AmtUserAclRealm.AdminSetup};
 
-            _centralManageabilityServer.State(EventSeverity.Debug, _slot,
+            _centralManageabilityServer.State(EventSeverity.Console, _slot,
                 $"Creating new AMT user account: \"{targetName}\" : {_endpointString}.");
 
             AmtCallStatus ret;

@@ -67,7 +67,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                     return GetCertificateFromDb(path, tenantId);
                 case CertificateSource.RequestFromCA:
                     return GetRootCertificateFromCa(path);
-                case CertificateSource.ActiveDirectory:
+                case CertificateSource.None:
                     throw new NotSupportedException("source");
                 default:
                     throw new ArgumentOutOfRangeException(nameof(source), source, null);
@@ -154,7 +154,7 @@ namespace MeshManageabilityServer.code.IEEE802_1X
                     var cert = GetClientCertificateFromCa(path, computer, certProfile, addAlternativeNames);
                     caPath = path;
                     return cert;
-                case CertificateSource.ActiveDirectory:
+                case CertificateSource.None:
                     throw new NotSupportedException("source");
                 default:
                     throw new ArgumentOutOfRangeException(nameof(source), source, null);

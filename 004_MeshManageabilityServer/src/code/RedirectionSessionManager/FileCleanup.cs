@@ -64,7 +64,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
                         Source = LogEventSource.ManageabilityServer,
-                        Action = LogEventAction.Delete,
+                        Action = LogEventAction.UsbrTempFileDeletedFromDatabase,
                         ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                         ResourceId = resumableUpload.Key.ToString(),
                         ResourceName = resumableUpload.Value,
@@ -93,7 +93,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
                             Source = LogEventSource.ManageabilityServer,
-                            Action = LogEventAction.TaskClean,
+                            Action = LogEventAction.UsbrTempFileDeletedFromFilesystem,
                             ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                             ResourceId = resumableUpload.Key.ToString(),
                             ResourceName = resumableUpload.Value,
@@ -133,7 +133,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
                             Source = LogEventSource.ManageabilityServer,
-                            Action = LogEventAction.TaskClean,
+                            Action = LogEventAction.UsbrTempFileDeletedFromFilesystem,
                             ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                             ResourceName = Path.GetFileName(file),
                             Event = "Expired USBR Temp file deleted from filesystem",
@@ -210,7 +210,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                         await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                         {
                             Source = LogEventSource.ManageabilityServer,
-                            Action = LogEventAction.TaskCleanDirectory,
+                            Action = LogEventAction.UsbrTenantDirectoryDeletedFromFilesystem,
                             ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                             ResourceName = tenantDirectoryPath,
                             Event = "Expired USBR Tenant directory deleted from filesystem ",
@@ -290,7 +290,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     await _emaAuditLogger.LogAuditAsync(new EmaAuditLogEntry
                     {
                         Source = LogEventSource.ManageabilityServer,
-                        Action = LogEventAction.TaskCleanFile,
+                        Action = LogEventAction.UsbrTenantFileDeletedFromFilesystem,
                         ResourceType = LogResourceType.USBR_ORPHAN_FILE_CLEANUP,
                         ResourceName = usbrImagePath,
                         Event = "Expired USBR Tenant file deleted from filesystem ",

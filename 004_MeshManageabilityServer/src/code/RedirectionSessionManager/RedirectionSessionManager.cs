@@ -230,7 +230,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             else
             {
                 MeshLogger.Trace($"Cannot allocate USBR session for endpoint {_emaUtils.ByteArrayToHex(endpointId)} and session {usbrSessionId}.");
-                // A rejected request is still stored, as Disconnected with no start time, so the
+                // A rejected request is still stored, as ConnectionDroppedMaxSessions with no start time, so the
                 // DB shows every requested session.
                 await _usbrSessionRepository.CreateUsbrSession(new UsbrSession
                 {
@@ -239,7 +239,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     UserId = userId,
                     LastImrResult = string.Empty,
                     StartTime = null,
-                    SessionState = UsbrSessionState.Disconnected,
+                    SessionState = UsbrSessionState.ConnectionDroppedMaxSessions,
                     UsbrImageIdImg = usbrImageImgId,
                     UsbrImageIdIso = usbrImageIsoId,
                     IsIdle = false
@@ -322,7 +322,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 UserId = session.UserId,
                 LastImrResult = string.Empty,
                 StartTime = null,
-                SessionState = UsbrSessionState.Started,
+                SessionState = UsbrSessionState.Initialized,
                 UsbrImageIdImg = session.UsbrImageImgId,
                 UsbrImageIdIso = session.UsbrImageIsoId,
                 IsIdle = false
@@ -363,7 +363,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     usbrSessionId,
                     false,
                     null,
-                    UsbrSessionState.Error);
+                    UsbrSessionState.DisconnectedDueToError);
                 return;
             }
 
@@ -452,14 +452,14 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             // their DB row untouched.
             if (!_isFinalDbOpsSkipped)
             {
-                // Initlally set it to Error and we don't know which case it is.
-                var newState = UsbrSessionState.Error;
+                // Initlally set it to DisconnectedDueToError and we don't know which case it is.
+                var newState = UsbrSessionState.DisconnectedDueToError;
 
                 // Determine the case.
                 if (result.Result == AmtImrSdkTypes.ImrResult.ImrResOk)
                 {
-                    // Idle timeout is recorded as Idle, a cancel as Finished.
-                    newState = statusSnap.IsIdleTimeout ? UsbrSessionState.Idle : UsbrSessionState.Finished;
+                    // Idle timeout is recorded as DisconnectedDueToIdleTimeout, a cancel as DisconnectedByUser.
+                    newState = statusSnap.IsIdleTimeout ? UsbrSessionState.DisconnectedDueToIdleTimeout : UsbrSessionState.DisconnectedByUser;
                 }
 
                 await _usbrSessionRepository.UpdateUsbrSession(
@@ -549,14 +549,14 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             {
                 MeshLogger.Trace($"ConnectRedirectionSession gets port 0 for MiniRouter for session {session.UsbrSessionId}.");
                 await _usbrSessionRepository.UpdateUsbrSession(
-                    session.UsbrSessionId, false, null, UsbrSessionState.Error);
+                    session.UsbrSessionId, false, null, UsbrSessionState.DisconnectedDueToError);
                 return null;
             }
 
             var startResult = _redirectionSession.StartSession(
                 session.EndpointId, redirPort, cira, imageImgFullName, imageIsoFullName, session.StartMode);
 
-            // A pending open password is stored as its own state so it can be told apart from a
+            // A pending user consent (open password) is stored as its own state so it can be told apart from a
             // general error.
             if (startResult.Result == AmtImrSdkTypes.ImrResult.ImrResUserConsentRequired)
             {
@@ -564,7 +564,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 MeshLogger.Trace(
                     $"_redirectionSession.StartSession fails with result {startResult.Result} for session {session.UsbrSessionId}.");
                 await _usbrSessionRepository.UpdateUsbrSession(
-                    session.UsbrSessionId, false, startResult.ResultString, UsbrSessionState.OpenPasswordPending);
+                    session.UsbrSessionId, false, startResult.ResultString, UsbrSessionState.DisconnectedDueToUserConsent);
 
                 // stop routing
                 router.Stop();
@@ -578,7 +578,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 MeshLogger.Trace(
                     $"_redirectionSession.StartSession fails with result {startResult.Result} for session {session.UsbrSessionId}.");
                 await _usbrSessionRepository.UpdateUsbrSession(
-                    session.UsbrSessionId, false, startResult.ResultString, UsbrSessionState.Error);
+                    session.UsbrSessionId, false, startResult.ResultString, UsbrSessionState.DisconnectedDueToError);
 
                 // stop routing
                 router.Stop();

@@ -466,7 +466,7 @@ namespace MeshWebCore.WebApi.Models.Managers
             string roleForCheck = String.Empty;
             var hasPermission = false;
 
-            // A SuperUser passes this step for any tenant. Every other role passes only when
+            // A Global Administrator passes this step for any tenant. Every other role passes only when
             // caller and target are in the same tenant.
             if (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
             {
@@ -499,8 +499,8 @@ namespace MeshWebCore.WebApi.Models.Managers
             }
 
             // The caller's role or scope must be a key in RoleMappingsForMfaDelete whose list
-            // contains the target's role. For example, an Admin may act on Admin, ReadOnlyUser and
-            // User but not on TenantAdmin. An unknown key denies.
+            // contains the target's role. For example, an Account Manager may act on Account Managers and
+            // Endpoint Group Creators and Users but not on Tenant Administrators. An unknown key denies.
             hasPermission = RoleMappingsForMfaDelete.ContainsKey(roleForCheck) &&
                             RoleMappingsForMfaDelete[roleForCheck].Contains(targetUserInfo.role);
 
@@ -509,7 +509,7 @@ namespace MeshWebCore.WebApi.Models.Managers
                 return false;
             }
 
-            // User and ReadOnlyUser may only remove their own enrollment, even though the mapping
+            // Endpoint Group Creators and Users may only remove their own enrollment, even though the mapping
             // allows their own role.
             if (roleForCheck == RolesRepository.RoleEnum.EndpointGroupsCreator.ToString() || roleForCheck == RolesRepository.RoleEnum.EndpointGroupsUser.ToString())
             {

@@ -9,9 +9,9 @@ namespace MeshWebCore.WebApi.V12.Models
     public class FirstChunkMetadata
     {
         public System.Guid ResumableId { get; set; }
-        public string? FileName { get; set; }
+        public string FileName { get; set; }
         public FileUploadsRepository.FileTypes FileType { get; set; }
-        public string? Description { get; set; }
+        public string Description { get; set; }
         public long FileSize { get; set; }
         public long ChunkSize { get; set; }
         public System.Guid UploadedBy { get; set; }

@@ -267,7 +267,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
       {
         var role = (Role)_rolesRepository.GetRoleById(adGroup.RoleId).Result;
         // A group is listed only when both the caller's role and the group's role have a SysRoleId
-        // and the matrix allows Empty, which is the list/view action. Groups that fail this are
+        // and the matrix allows NoAction, which is the list/view action. Groups that fail this are
         // left out silently.
         if (callingUserRole.SysRoleId != null && role.SysRoleId != null && 
             CheckUserPermissions((int)callingUserRole.SysRoleId, (int)role.SysRoleId, LogEventAction.NoAction))
@@ -666,7 +666,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// <param name="putResult">The database response put action</param>
     private void GetAdGroupPutDataFromDbAndUpdateResponseModel(DbOperationResult<ADGroupUpdateResponse> putResult)
     {
-      // Update returns DbReturn.Updated rather than Success. Any other code leaves the result
+      // Update returns DbReturn.Updated rather than Added. Any other code leaves the result
       // untouched for HandleOperationResult.
       if (putResult.ResultCode != DbReturn.Updated)
         return;
@@ -698,7 +698,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
           return InternalServerError();
 
         // Both success codes write the audit entry before responding. CreateAuditLog throws on a
-        // null user or group, and on the default Empty action, so every call that can succeed must
+        // null user or group, and on the default NoAction action, so every call that can succeed must
         // pass all three.
         case DbReturn.Added:
         case DbReturn.Updated:

@@ -76,7 +76,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         // Retrieves a list of all AMT profiles.
-        // Requires Administrator, ReadOnlyAdministrator or Intelamt role and read permissions.
+        // Requires GlobalAdministrator, TenantAdministrator or EndpointGroupsCreator role and read permissions.
         // <returns>List of AMT profile summaries</returns>
         [Route("")]
         [HttpGet]
@@ -163,7 +163,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         // Creates a new AMT profile.
-        // Requires Administrator or Intelamt role and modify permissions.
+        // Requires GlobalAdministrator or TenantAdministrator role and modify permissions.
         // <param name="postedProfile">AMT profile to create</param>
         // <returns>Created AMT profile or validation errors</returns>
         [Route("")]
@@ -313,7 +313,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         // Updates an existing AMT profile.
-        // Requires Administrator or Intelamt role and modify permissions.
+        // Requires GlobalAdministrator or TenantAdministrator role and modify permissions.
         // <param name="amtProfileId">ID of profile to update</param>
         // <param name="putProfile">Updated profile data</param>
         // <returns>Updated AMT profile or error status</returns>
@@ -490,7 +490,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         // Deletes an AMT profile by ID.
-        // Requires Administrator or Intelamt role and modify permissions.
+        // Requires GlobalAdministrator or TenantAdministrator role and modify permissions.
         // <param name="amtProfileId">ID of profile to delete</param>
         // <returns>No content on success, or appropriate error status</returns>
         [Route("{amtProfileId?}")]

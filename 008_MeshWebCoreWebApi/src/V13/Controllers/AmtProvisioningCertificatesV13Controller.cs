@@ -23,7 +23,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 {
     /// <summary>
     /// Certificate endpoints for the v13 API. Reads are open to several roles, while delete and the
-    /// three upload routes need TenantAdmin with the manage scope.
+    /// three upload routes need TenantAdministrator with the TenantManager scope.
     /// </summary>
     [RouteMultiPrefix("api/v13/amtProvisioningCertificates")]
     public class AmtProvisioningCertificatesV13Controller : ApiController

@@ -34,7 +34,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
     /// <summary>
     /// Routes under api/v13/amtSetups. Manual records are keyed by endpoint (node) ID and automatic
     /// records by endpoint group ID. Both come from the same repository and are told apart by State
-    /// x01.
+    /// MeshPolicy.
     /// </summary>
     [RouteMultiPrefix("api/v13/amtSetups")]
     public class AmtSetupsV13Controller : ApiController
@@ -172,7 +172,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return NotFound();
             }
 
-            // Manual and automatic records share one store, and State x01 marks an automatic one.
+            // Manual and automatic records share one store, and State MeshPolicy marks an automatic one.
             // Answering 404 here keeps this route from deleting a group's auto record that happens
             // to match the ID.
             if (amtSetup.State == AmtProvisioningKeyState.MeshPolicy)
@@ -265,7 +265,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return NotFound();
             }
 
-            // The reverse of the manual check: a record without State x01 is a manual record and
+            // The reverse of the manual check: a record without State MeshPolicy is a manual record and
             // is not deleted through the auto route.
             if (amtSetup.State != AmtProvisioningKeyState.MeshPolicy)
             {

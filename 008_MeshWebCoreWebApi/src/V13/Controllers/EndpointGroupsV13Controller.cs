@@ -30,8 +30,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 {
 
     /// <summary>
-    /// Read actions admit AccountAdmin, SiteAdmin and AuditSupport. Create, update and delete admit
-    /// only AccountAdmin and SiteAdmin. Each action still checks the caller's rights on the
+    /// Read actions admit TenantAdministrator, EndpointGroupsCreator and EndpointGroupsUser. Create,
+    /// update and delete admit only TenantAdministrator and EndpointGroupsCreator. Each action still checks the caller's rights on the
     /// specific group.
     /// </summary>
     [RouteMultiPrefix("api/v13/endpointGroups")]

@@ -56,8 +56,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         /// <summary>
-        /// Sends RebootComputer to the listed endpoints. Accepted endpoints are audited as accepted
-        /// and forbidden ones as forbidden, both under IBO_Reboot.
+        /// Sends PowerCycleOffSoftGraceful to the listed endpoints. Accepted endpoints are audited as accepted
+        /// and forbidden ones as forbidden, both under EndpointIBOperation_Reboot.
         /// </summary>
         [Route("reboot")]
         [HttpPost]
@@ -128,7 +128,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         /// <summary>
-        /// Same flow as Reboot, but sends SleepComputer and audits under IBO_Sleep.
+        /// Same flow as Reboot, but sends SleepDeep and audits under EndpointIBOperation_Sleep.
         /// </summary>
         [Route("sleep")]
         [HttpPost]
@@ -185,7 +185,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         /// <summary>
-        /// Same flow as Reboot, but sends HibernateComputer and audits under IBO_Hibernate.
+        /// Same flow as Reboot, but sends Hibernate and audits under EndpointIBOperation_Hibernate.
         /// </summary>
         [Route("hibernate")]
         [HttpPost]
@@ -242,7 +242,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         /// <summary>
-        /// Same flow as Reboot, but sends ShutdownComputer and audits under IBO_Shutdown.
+        /// Same flow as Reboot, but sends PowerOffSoftGraceful and audits under EndpointIBOperation_Shutdown.
         /// </summary>
         [Route("shutdown")]
         [HttpPost]
@@ -299,8 +299,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         /// <summary>
-        /// Sends a PopUp command, forwarding the alert's Message and Duration to the repository,
-        /// and audits under IBO_Alert. The endpoint ids come from the request body rather than a
+        /// Sends an AlertMessage command, forwarding the alert's Message and Duration to the repository,
+        /// and audits under EndpointIBOperation_Alert. The endpoint ids come from the request body rather than a
         /// bare list.
         /// </summary>
         [Route("alert")]

@@ -85,7 +85,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
         //power off hard
         {$"{MeshPowerCommands.PowerOffHard} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOffHard},
-        {$"{MeshPowerCommands.PowerOffHard} {false}", LogEventAction.EndpointOOBOperations_Single_PowerOffHard },
+        {$"{MeshPowerCommands.PowerOffHard} {false}", LogEventAction.EndpointOOBOperation_Multiple_PowerOffHard },
 
         //power off soft graceful
         {$"{MeshPowerCommands.PowerOffSoftGraceful} {true}", LogEventAction.EndpointOOBOperations_Single_PowerOffSoftGraceful},

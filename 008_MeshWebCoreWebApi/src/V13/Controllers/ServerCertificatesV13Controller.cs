@@ -21,7 +21,7 @@ using MeshWebCore.WebApi.Models;
 namespace MeshWebCore.WebApi.V13.Controllers
 {
     /// <summary>
-    /// Every endpoint here requires the built-in global administrator role and root scope, unlike
+    /// Every endpoint here requires the built-in global administrator role and the tenant manager scope, unlike
     /// the per-endpoint roles used elsewhere.
     /// </summary>
     [RouteMultiPrefix("api/v13/serverCertificates")]

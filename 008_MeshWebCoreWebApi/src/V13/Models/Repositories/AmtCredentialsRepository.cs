@@ -9,6 +9,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
     using MeshServersCommon;
     using MeshServersCommon.code;
+    using MeshServersCommon.code.DB.Databases;
     using MeshServersCommon.Manageability.AMT.Provision;
 
     /// <summary>
@@ -85,7 +86,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             List<SqlParameter> sqlParams = new List<SqlParameter>
             {
                 new SqlParameter("@PId", ""),
-                new SqlParameter("@Filter", (int)IntelAmtSetup_SelectOperation.SELECT_NODEID),
+                new SqlParameter("@Filter", (int)EmaAdminDatabase.FilterIntelAmtSetup.BYENDPOINTID),
                 new SqlParameter("@NodeId", endpointId)
             };
 
@@ -97,14 +98,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     return null;
                 }
 
-                // Only four states yield a record, and DELETED is one of them.
+                // Only the states whose credentials may be handed out yield a record.
                 short? state = (short)dt.Rows[0]["State"];
 
                 // Return null if we aren't in a managed state
-                if (state != (int)AmtProvisioningKeyState.DELETED &&
-                    state != (int)AmtProvisioningKeyState.REGISTERED &&
-                    state != (int)AmtProvisioningKeyState.PROVISIONED &&
-                    state != (int)AmtProvisioningKeyState.VALIDPROVISIONINGCERT)
+                if (!EmaUtils.ValidateNode(state.Value))
                 {
                     return null;
                 }

@@ -554,8 +554,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         {
             var amtControlMode = IntelAmtControlMode.Notprovisioned;
             // Bit 0x02 is tested before bit 0x04, so client control wins when both are set. For
-            // example, flags 0x06 gives ActiveInClientControlMode, 0x04 gives
-            // ActiveInAdminControlMode, and 0 stays DeActivated.
+            // example, flags 0x06 gives Client, 0x04 gives Admin, and 0 stays
+            // Notprovisioned.
             if ((flags & 0x02) != 0)
             {
                 amtControlMode = IntelAmtControlMode.Client;

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="src/global.asax.cs" Inherits="Website.MvcApplication" Language="C#" %>
