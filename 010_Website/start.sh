@@ -87,6 +87,9 @@ http {
 }
 EOF
 
+# Mono's HttpResponse.TransmitFile opens an app-relative file name ("~/Views/...") as it is, from the
+# working directory: the server runs in the state folder, where "~" is a link to the site.
+ln -sfn "$SITE" "$STATE/~"
 cd "$STATE"
 nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FASTCGI_PORT" \
   /logfile="$STATE/fastcgi.log" /loglevels=Standard >"$STATE/fastcgi.out" 2>&1 &

@@ -1,10 +1,9 @@
 -- The settings rows a new database starts with. The servers register themselves (their machine
--- identifier, ServerSettings type 2) through usp_ServerSettings_SetMachineId on first start; their
--- own settings (type 1) are written encrypted by the project's settings tools, and a server runs
--- on its defaults until then.
+-- identifier, ServerSettings type 2) through usp_ServerSettings_SetMachineId on first start.
 
 -- The database schema version (type 0) DBCore.TestDatabaseConnection reads; 8 is the newest the
 -- servers know (the swarm server checks SchemaVersion >= 8).
 INSERT INTO dbo.serversettings (name, type, value, valueint, lastmodified)
 VALUES ('SchemaVersion', 0, NULL, 8, getutcdate())
 ON CONFLICT (name, type) DO NOTHING;
+

@@ -63,7 +63,7 @@ namespace MeshWebCore.WebApi
             // authentication, because the custom handlers validate those tokens themselves and the
             // existing note says running both loops. HostAuthenticationCustomFilter,
             // JWTValidFilter and MfaValidateAttribute are added for every auth type.
-            if (authtype != MeshServersCommon.code.ServerSettings.AuthType.Mesh)
+            if (authtype != MeshServersCommon.code.ServerSettings.AuthType.NormalAuthentication)
             {
                 // we are using WSFed or Saml2 AUTH type, we do not want to use the OWIN HOST authenticaion
                 // as we do this validaion via the custom handlers "HostAuthenticationCustomFilter"  to avoid infinite loops
@@ -512,10 +512,10 @@ namespace MeshWebCore.WebApi
         {
             IEmaAuditLogger emaAuditLogger = new EmaAuditLogger();
             MessageManager messageManager = null;
-            MtlsSettings mmSettings = new MtlsSettings(EmaServerComponentType.Type.EmaWebApi);
+            MtlsSettings mmSettings = new MtlsSettings(EmaServerComponentType.Type.Web);
             await mmSettings.GetSettings(true);
 
-            messageManager = new MessageManager(EmaServerComponentType.Type.EmaWebApi,
+            messageManager = new MessageManager(EmaServerComponentType.Type.Web,
                 null,
                 mmSettings.TargetServerComponentsIps,
                 mmSettings.MessagePorts,
@@ -526,11 +526,11 @@ namespace MeshWebCore.WebApi
                 mmSettings.TcpConnIdleSeconds,
                 new TcpTlsGen(),
                 new DoSMitigationServices(
-                    new TimeProvider(),
+                    new MeshServersCommon.code.TimeProvider(),
                     emaAuditLogger,
                     new MeshServersCommon.code.ServerSettings.SecuritySettings(),
-                    MeshDatabase.LogEventSource.Web,
-                    MeshDatabase.LogEventResourceName.WebServer,
+                    MeshDatabase.LogEventSource.WebApi,
+                    MeshDatabase.LogEventResourceName.Blast,
                     0));
             // The manager is started before it is stored in the singleton. Any reader that finds
             // it there therefore gets a running instance, never one still waiting for Start.
@@ -551,7 +551,7 @@ namespace MeshWebCore.WebApi
             }
 
             // If auth type is AzureAD or Saml, then the Web.config needs to be fixed
-            if (authType == MeshServersCommon.code.ServerSettings.AuthType.AzureAd || authType == MeshServersCommon.code.ServerSettings.AuthType.Saml)
+            if (authType == MeshServersCommon.code.ServerSettings.AuthType.AzureAdAuthentication || authType == MeshServersCommon.code.ServerSettings.AuthType.SamlAuthentication)
             {
                 // This runs last in Register, only after settings, the certificate check and the
                 // manageability settings have all succeeded.

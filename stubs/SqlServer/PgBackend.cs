@@ -328,7 +328,7 @@ namespace SqlServer
                 call.Append(call.Length == 0 ? "" : ", ");
                 if (a.Name != null) call.Append(Quote(a.Name)).Append(" => ");
                 call.Append('$').Append(values.Count);
-                if (a.TvpType != null) call.Append("::").Append(a.TvpType).Append("[]");
+                if (!string.IsNullOrEmpty(a.TvpType)) call.Append("::").Append(a.TvpType).Append("[]");
             }
 
             var function = Quote(info.Schema) + "." + Quote(info.Name) + "(" + call + ")";

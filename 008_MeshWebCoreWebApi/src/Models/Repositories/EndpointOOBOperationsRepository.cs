@@ -185,10 +185,10 @@ namespace MeshWebCore.WebApi.Models.Repositories
             else
             {
                 var writer = _emaUtils.GetBinaryWriter();
-                // Layout: a 2-byte command id (little-endian, as BinaryWriter writes), a 2-byte
+                // Layout: a 4-byte command id (little-endian, as BinaryWriter writes), a 2-byte
                 // power command in network byte order, a 16-byte user GUID and a 32-byte endpoint
-                // id, 52 bytes in all. Write throws if endpointIdBytes holds fewer than 32 bytes.
-                writer.Write((ushort)MeshServerBlastType.POWERACTION);
+                // id, 54 bytes in all. Write throws if endpointIdBytes holds fewer than 32 bytes.
+                writer.Write((int)MeshServerBlastType.POWERACTION);
                 writer.Write(IPAddress.HostToNetworkOrder((short)command));
                 writer.Write(callerInfo.userId.ToByteArray(), 0, 16);
                 writer.Write(endpointIdBytes, 0, 32);
@@ -204,8 +204,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         private void SendCiraPoolBoost(byte[] endpointId, int expectedPowerState)
         {
             var writer = _emaUtils.GetBinaryWriter();
-            // The command id here is 4 bytes, not the 2 bytes SendPowerCommand uses. The message
-            // is 4 + 32 + 4 = 40 bytes.
+            // A 4-byte command id, as for the power command. The message is 4 + 32 + 4 = 40 bytes.
             writer.Write((int)MeshServerBlastType.CIRAPOOLBOOST);
             writer.Write(endpointId, 0, 32);
             writer.Write(expectedPowerState);
