@@ -156,7 +156,7 @@ namespace MeshServer
         public DoSMitigationServices DoSMitigationServicesAdminPort { get; }
 
         // Fixed common name for swarm servers
-        private string swarmCommonName = EmaServerComponentType.CertificateName[EmaServerComponentType.Type.SwarmServer] + Environment.MachineName;
+        private string swarmCommonName = EmaServerComponentType.CertificateName[EmaServerComponentType.Type.Swarm] + Environment.MachineName;
 
         public CentralServer(DebugHandler debugHandler, string manageraccount)
         {
@@ -420,15 +420,15 @@ namespace MeshServer
 
         private async void InitializeMessageManagerAsync()
         {
-            MtlsSettings messageManagerTlsSettings = new MtlsSettings(EmaServerComponentType.Type.SwarmServer);
+            MtlsSettings messageManagerTlsSettings = new MtlsSettings(EmaServerComponentType.Type.Swarm);
             await messageManagerTlsSettings.GetSettings(false);
 
             // If no message port is set, the rate limiter for the bus is given port 0.
-            if (!messageManagerTlsSettings.MessagePorts.TryGetValue(EmaServerComponentType.Type.SwarmServer, out ushort port))
+            if (!messageManagerTlsSettings.MessagePorts.TryGetValue(EmaServerComponentType.Type.Swarm, out ushort port))
                 port = 0;
 
             messageManager = new MessageManager(
-                EmaServerComponentType.Type.SwarmServer,
+                EmaServerComponentType.Type.Swarm,
                 new Action<string, byte[]>(MessageManager_ReceivedMessage),
                 messageManagerTlsSettings.TargetServerComponentsIps,
                 messageManagerTlsSettings.MessagePorts,
