@@ -267,7 +267,7 @@ namespace MeshServer
             CertificateOperations.ValidationStatus vs = certOperation.GetCertificateStatusWithCRL(mtlsCertificate, rootCertificate, CRL);
 
             // Proceed if the cert is valid
-            if (vs.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.Valid)
+            if (vs.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError)
             {
                 // An invalid mTLS certificate is cleared but startup continues; the message bus
                 // and clock sync then receive null.
@@ -351,11 +351,11 @@ namespace MeshServer
             agentVersionControl = new AgentVersionControl();
             
             //Setup the DoSMitigationServices
-            DoSMitigationServicesAgentPort = new DoSMitigationServices(_timeProvider, _emaAuditLogger, SecuritySettings, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, MeshServersCommon.MeshDatabase.LogEventResourceName.MeshSwarmServer, (ushort)ServerSettings.Port);
+            DoSMitigationServicesAgentPort = new DoSMitigationServices(_timeProvider, _emaAuditLogger, SecuritySettings, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, MeshServersCommon.MeshDatabase.LogEventResourceName.Agent, (ushort)ServerSettings.Port);
             DoSMitigationServicesAgentPort.RateLimitingPreAuthService.StartCleanupTimer();
             DoSMitigationServicesAgentPort.RateLimitingPostAuthService.StartCleanupTimer();
 
-            DoSMitigationServicesAdminPort = new DoSMitigationServices(_timeProvider, _emaAuditLogger, SecuritySettings, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, MeshServersCommon.MeshDatabase.LogEventResourceName.CommandLine, (ushort)ServerSettings.AdminPort);
+            DoSMitigationServicesAdminPort = new DoSMitigationServices(_timeProvider, _emaAuditLogger, SecuritySettings, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, MeshServersCommon.MeshDatabase.LogEventResourceName.Admin, (ushort)ServerSettings.AdminPort);
             DoSMitigationServicesAdminPort.RateLimitingPreAuthService.StartCleanupTimer();
             DoSMitigationServicesAdminPort.RateLimitingPostAuthService.StartCleanupTimer();
 
@@ -412,9 +412,9 @@ namespace MeshServer
             StartSwarmTimers();
 
             // Log, Announce and save the current swarm id to the DB
-            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerStart, 0, null, null, null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.MeshServer);
-            PostServerEvent(MeshServerState.MeshSwarmServerStarted, null);
-            MeshLogger.Log(MeshLogger.Message.MeshSwarmServerStarted, DBCore.ServerId, System.Windows.Forms.Application.ProductVersion);
+            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.Starting, 0, null, null, null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID);
+            PostServerEvent(MeshServerState.STARTING, null);
+            MeshLogger.Log(MeshLogger.Message.ServerStart, DBCore.ServerId, System.Windows.Forms.Application.ProductVersion);
             UpdateServerSettingsLastModified();
         }
 
@@ -438,10 +438,10 @@ namespace MeshServer
                 messageManagerTlsSettings.TcpConnRetrySeconds,
                 messageManagerTlsSettings.TcpConnIdleSeconds,
                 new TcpTlsGen(),
-                new DoSMitigationServices(_timeProvider, _emaAuditLogger, SecuritySettings, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, MeshServersCommon.MeshDatabase.LogEventResourceName.MessageManager, port));
+                new DoSMitigationServices(_timeProvider, _emaAuditLogger, SecuritySettings, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, MeshServersCommon.MeshDatabase.LogEventResourceName.Blast, port));
             messageManager.Start();
 
-            if (messageManager.Status == MessageManager.StatusCodes.FAIL)
+            if (messageManager.Status == MessageManager.StatusCodes.Error)
                 Debug(SoftwareManager.EventSeverity.Warning, "Warning:Unable to setup message manager correctly");
         }
 
@@ -473,7 +473,7 @@ namespace MeshServer
 
         private void manager_OnConsoleCommand(SoftwareManager sender, SoftwareManager.pServer stream, string command)
         {
-            if (stream == null) { if (OnDebugMessage != null) { OnDebugMessage(this, SoftwareManager.EventSeverity.Interrupt, null, command); } return; }
+            if (stream == null) { if (OnDebugMessage != null) { OnDebugMessage(this, SoftwareManager.EventSeverity.Warning, null, command); } return; }
             // Process software manager commands from console using this syntax {software command}
             StringBuilder builder = MeshUtils.GetStringBuilder();            
             try
@@ -542,7 +542,7 @@ namespace MeshServer
                             if (messageManager != null)
                             {
                                 BinaryWriter writer = MeshUtils.GetBinaryWriter();
-                                writer.Write((int)MeshServerBlastType.MeshServerTest);
+                                writer.Write((int)MeshServerBlastType.TEST);
                                 writer.Write((int)1);
                                 messageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)writer.BaseStream).ToArray());
                                 stream.Console("TESTMESSAGE: Done\r\n");
@@ -569,13 +569,13 @@ namespace MeshServer
                             MeshAgent agent = (MeshAgent)agents[MeshUtils.BytesToHex(id)];
                             // An agent still in the table but without NodeInfo is not disconnected
                             // here; the lookup moves on to the Intel AMT table.
-                            if ((agent != null) && (agent.NodeInfo != null)) { agent.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg, false); stream.Console("FORCEDISCONNECT: Ema Agent disconnected\r\n"); break; }
+                            if ((agent != null) && (agent.NodeInfo != null)) { agent.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection, false); stream.Console("FORCEDISCONNECT: Ema Agent disconnected\r\n"); break; }
                             
                             MeshAmt intelamt = (MeshAmt)amts[MeshUtils.BytesToHex(id)];
-                            if (intelamt != null) { intelamt.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg, false); stream.Console("FORCEDISCONNECT: Intel AMT disconnected\r\n"); break; }
+                            if (intelamt != null) { intelamt.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection, false); stream.Console("FORCEDISCONNECT: Intel AMT disconnected\r\n"); break; }
 
                             MeshConsole console = (MeshConsole)consoles[MeshUtils.BytesToHex(id)];
-                            if (console != null) { console.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg); stream.Console("FORCEDISCONNECT: Console disconnected\r\n"); break; }
+                            if (console != null) { console.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection); stream.Console("FORCEDISCONNECT: Console disconnected\r\n"); break; }
 
                             stream.Console("FORCEDISCONNECT: ID not found\r\n");                            
                             break;
@@ -1029,7 +1029,7 @@ namespace MeshServer
 
                     default:
                         string errorMessage = string.Format("Exception on MeshSwarmServer.CentralServer.ProcessAMTPreCheckWmiResponse() - Unexpected PreCheck step: {0}",step);
-                        MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.AmtSetupError, 0, null, errorMessage, null, "", "", MeshServersCommon.MeshDatabase.LogResourceType.FileSystem);
+                        MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.UnexpectedError, 0, null, errorMessage, null, "", "", MeshServersCommon.MeshDatabase.LogResourceType.INTEL_AMT_SETUP);
                         MeshLogger.Log(MeshLogger.Message.Exception, errorMessage);
                         break;
 
@@ -1060,7 +1060,7 @@ namespace MeshServer
                 if ((blockLength < 4) || ((pos + blockLength) > message.Length)) { MeshLogger.Log(MeshLogger.Message.Exception, "Exception on MeshSwarmServer.CentralServer.DeserializeWmiResponse() - Message length mismatch"); if (blockLength == 0) { return null; } }
 
                 // Process the command that the message is encoded with
-                if (command == ProtocolBlocks.GetState)
+                if (command == ProtocolBlocks.GETSTATE)
                 {
                     int cmd = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(message, pos + 4));
                     if (cmd == 0xF) // GETWMIDBVAL
@@ -1242,14 +1242,14 @@ namespace MeshServer
                                         // cycles with no pong, so the agent is dropped.
                                         if (agent.PongCounter != oldtimepongcounter && agent.PongCounter != timepongcounter)
                                         {
-                                            agent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.PingTimeout, false);
+                                            agent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Timeout, false);
                                         }
                                         else
                                         {
                                             agent.Write(ping);
                                         }
                                     }
-                                    catch (Exception exception) { Server.Debug(SoftwareManager.EventSeverity.Info, exception.ToString()); }
+                                    catch (Exception exception) { Server.Debug(SoftwareManager.EventSeverity.Information, exception.ToString()); }
                                 }
                                 else
                                 {
@@ -1260,7 +1260,7 @@ namespace MeshServer
                                         agent.PongCounter = timepongcounter;
                                         agent.Write(pong);
                                     }
-                                    catch (Exception exception) { Server.Debug(SoftwareManager.EventSeverity.Info, exception.ToString()); }
+                                    catch (Exception exception) { Server.Debug(SoftwareManager.EventSeverity.Information, exception.ToString()); }
                                 }
                                 broadcastcount++;
                                 // MoveNext runs only while budget remains. When the budget runs
@@ -1477,7 +1477,7 @@ namespace MeshServer
 
                     switch ((MeshServerBlastType)messageType)
                     {
-                        case MeshServerBlastType.MeshServerWake:
+                        case MeshServerBlastType.WANWAKE:
                             // The layout is a 4-byte type followed by a 32-byte node id, so at
                             // least 36 bytes are needed.
                             if (message.Length < 36) break;
@@ -1486,7 +1486,7 @@ namespace MeshServer
                             WanWakeComputer(nodeid);
                             break;
 
-                        case MeshServerBlastType.MeshServerAmtWake:
+                        case MeshServerBlastType.REMOTEWAKE:
                             // The layout is 4 type + 32 sender server id + 32 machine GUID + 4
                             // skipped bytes, then a 2-byte block type and a 2-byte block length at
                             // offset 72.
@@ -1511,14 +1511,14 @@ namespace MeshServer
                             }
                             break;
 
-                        case MeshServerBlastType.MeshServerTest:
+                        case MeshServerBlastType.TEST:
                             // No length check is made here, so a blast shorter than 8 bytes throws
                             // and is caught by the outer handler.
                             MeshServerBlastId testBlastId = (MeshServerBlastId)BitConverter.ToInt32(message, 4);
-                            Debug(SoftwareManager.EventSeverity.Info, "Message:Received test blast from: " + testBlastId.ToString());
+                            Debug(SoftwareManager.EventSeverity.Information, "Message:Received test blast from: " + testBlastId.ToString());
                             break;
 
-                        case MeshServerBlastType.MeshServerNodeConnect:
+                        case MeshServerBlastType.NODECONNECT:
                             int senderSwarmServerId = (int)((ushort)BitConverter.ToUInt16(message, 4));
                             // A NODECONNECT is 40 bytes, with the sender server id at offset 4 and
                             // the node id at offset 8. Messages from this server itself are
@@ -1535,8 +1535,8 @@ namespace MeshServer
                             }
                             if (agent != null)
                             {
-                                agent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AnotherAgentConnection, false);
-                                Debug(SoftwareManager.EventSeverity.Info, "Message:Duplicate agent drop: " + agentNodeIdHex.Substring(0, 8));
+                                agent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateAgent, false);
+                                Debug(SoftwareManager.EventSeverity.Information, "Message:Duplicate agent drop: " + agentNodeIdHex.Substring(0, 8));
                             }
                             if (MeshLogger.Tracing) // Convert to string if needed for trace to be evaluated
                             {
@@ -1544,7 +1544,7 @@ namespace MeshServer
                             }
                             break;
 
-                        case MeshServerBlastType.MeshServerAmtConnect:
+                        case MeshServerBlastType.AMTCONNECT:
                             int senderAmtServerId = (int)((ushort)BitConverter.ToUInt16(message, 4));
                             if (message.Length != 40 || senderAmtServerId == DBCore.ServerId) break;
                             byte[] amtNodeId = new byte[32];
@@ -1557,9 +1557,9 @@ namespace MeshServer
                             }
                             if (meshAmt != null)
                             {
-                                meshAmt.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AnotherAgentConnection, false);
+                                meshAmt.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateAgent, false);
                                 Server.Shutdown((MeshAmt)meshAmt);
-                                Debug(SoftwareManager.EventSeverity.Info, "Message:Duplicate Intel AMT drop: " + amtnodeIdHex.Substring(0, 8));
+                                Debug(SoftwareManager.EventSeverity.Information, "Message:Duplicate Intel AMT drop: " + amtnodeIdHex.Substring(0, 8));
                             }
                             if (MeshLogger.Tracing) // Convert to string if needed for trace to be evaluated
                             {
@@ -1567,7 +1567,7 @@ namespace MeshServer
                             }
                             break;
 
-                        case MeshServerBlastType.MeshServerAmtBoost:
+                        case MeshServerBlastType.CIRAPOOLBOOST:
                             if (message.Length < 36) break;
                             byte[] mtlsHash = new byte[32];
                             Array.Copy(message, 4, mtlsHash, 0, 32);
@@ -1582,7 +1582,7 @@ namespace MeshServer
                             amt.BoostStatePollingRate(valueMs);
                             break;
 
-                        case MeshServerBlastType.MeshServerDisconnect:
+                        case MeshServerBlastType.DISCONNECTAGENT:
                             {
                                 // The payload is a run of 32-byte node ids after the 4-byte type;
                                 // a partial trailing id is ignored.
@@ -1593,13 +1593,13 @@ namespace MeshServer
                                     if (targetAgent != null)
                                     {
                                         var message_details = string.Format("Message:Forced disconnection of {0}.", targetAgent.Name);
-                                        Debug(SoftwareManager.EventSeverity.Info, message_details);
-                                        targetAgent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg, false);
+                                        Debug(SoftwareManager.EventSeverity.Information, message_details);
+                                        targetAgent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection, false);
                                     }
                                 }
                                 break;
                             }
-                        case MeshServerBlastType.MeshUpdateExtraInfo:
+                        case MeshServerBlastType.EXTRASETTINGS:
                             {
                                 // The status at offset 8 is read before the length check below, so
                                 // a message shorter than 10 bytes throws instead of returning.
@@ -1610,13 +1610,13 @@ namespace MeshServer
                                     return;
 
                                 string savedInformation = Encoding.UTF8.GetString(message, 10, message.Length - 10);
-	                        	Debug(SoftwareManager.EventSeverity.Info, $"Message:Received server extra settings: {savedInformation}");
+	                        	Debug(SoftwareManager.EventSeverity.Information, $"Message:Received server extra settings: {savedInformation}");
                                 
                                 // Blocks the message handler until the settings are reloaded.
                                 ServerSettings.GetServerSettingsAsync().Wait();
 	                            break;
                             }
-                        case MeshServerBlastType.MeshServerState:
+                        case MeshServerBlastType.SERVERSTATE:
                             {
                                 if (message.Length < 10)
                                     return;
@@ -1630,14 +1630,14 @@ namespace MeshServer
                                 
                                 string affectedEndpoints = blastMessageHelper.GetEndpointListInfoString(attemptedConnections);
 
-                                Debug(SoftwareManager.EventSeverity.Info, $"Received ServerState for server type {senderServerType} id {serverId} with state {messageState}. {affectedEndpoints}");
+                                Debug(SoftwareManager.EventSeverity.Information, $"Received ServerState for server type {senderServerType} id {serverId} with state {messageState}. {affectedEndpoints}");
                                 break;
                             }
                         //handle future blast messages here if needed.
-                        case MeshServerBlastType.MeshServerWakeWithMac:
-                        case MeshServerBlastType.MeshServerClearAuthCookie1:
-                        case MeshServerBlastType.MeshServerClearUserCookies:
-                            MeshLogger.Trace($"Received blast message {messageType}.", SoftwareManager.EventSeverity.Info);
+                        case MeshServerBlastType.WAKENOTIFYEX:
+                        case MeshServerBlastType.RESETUSERACCESS:
+                        case MeshServerBlastType.RESETAGENTSTORE:
+                            MeshLogger.Trace($"Received blast message {messageType}.", SoftwareManager.EventSeverity.Information);
                             break;
                         default:
                             Debug(SoftwareManager.EventSeverity.Warning, $"{messageType} is not supported.");
@@ -1667,7 +1667,7 @@ namespace MeshServer
                         {
                             meshAgent.messageManager_ReceivedMessage(message);
                             if (meshAgent.NodeInfo != null) { name = meshAgent.NodeInfo.ComputerInfo.Name; }
-                            if (MeshLogger.Tracing) { MeshLogger.Trace("Message:DIRECT-Sent message for " + name + " of length " + message.Length, SoftwareManager.EventSeverity.Info); }
+                            if (MeshLogger.Tracing) { MeshLogger.Trace("Message:DIRECT-Sent message for " + name + " of length " + message.Length, SoftwareManager.EventSeverity.Information); }
                         }
                     }
                     else if (label.Length == 128)
@@ -1683,7 +1683,7 @@ namespace MeshServer
                         byte[] message2 = new byte[message.Length - 4];
                         Array.Copy(message, 4, message2, 0, message.Length - 4);
                         SendHopMessageWithSource(target, targetport, source, sourceport, message2, 0, null, null);
-                        Debug(SoftwareManager.EventSeverity.Info, "Message:HOP-Sent message for 0x" + label.Substring(0, 8) + " from 0x" + label.Substring(64, 8) + " of length " + message.Length);
+                        Debug(SoftwareManager.EventSeverity.Information, "Message:HOP-Sent message for 0x" + label.Substring(0, 8) + " from 0x" + label.Substring(64, 8) + " of length " + message.Length);
                     }
                 }
             }
@@ -1693,13 +1693,13 @@ namespace MeshServer
         // Post a server state/event for the dashboard associated with server starting, stopping or crashing.
         public void PostServerEventBuffered(MeshServerState ev, byte[] data)
         {
-            if (ev == MeshServerState.MeshServerAgentStarted)
+            if (ev == MeshServerState.AGENT_START)
             {
                 // Agent start and stop notices are batched here and sent together by
                 // PostServerEventFlush on each maintenance pass, rather than one blast per agent.
                 lock (MeshServerAgentStartAccumulator) { MeshServerAgentStartAccumulator.Write(data, 0, data.Length); }
             }
-            else if (ev == MeshServerState.MeshServerAgentStopped)
+            else if (ev == MeshServerState.AGENT_STOP)
             {
                 lock (MeshServerAgentStopAccumulator) { MeshServerAgentStopAccumulator.Write(data, 0, data.Length); }
             }
@@ -1714,8 +1714,8 @@ namespace MeshServer
         {
             // The buffer is cleared under the same lock, after it is copied, so writes made during
             // the flush are not lost.
-            lock (MeshServerAgentStartAccumulator) { if (MeshServerAgentStartAccumulator.Length > 0) { PostServerEvent(MeshServerState.MeshServerAgentStarted, MeshServerAgentStartAccumulator.ToArray()); MeshServerAgentStartAccumulator.SetLength(0); } }
-            lock (MeshServerAgentStopAccumulator) { if (MeshServerAgentStopAccumulator.Length > 0) { PostServerEvent(MeshServerState.MeshServerAgentStopped, MeshServerAgentStopAccumulator.ToArray()); MeshServerAgentStopAccumulator.SetLength(0); } }
+            lock (MeshServerAgentStartAccumulator) { if (MeshServerAgentStartAccumulator.Length > 0) { PostServerEvent(MeshServerState.AGENT_START, MeshServerAgentStartAccumulator.ToArray()); MeshServerAgentStartAccumulator.SetLength(0); } }
+            lock (MeshServerAgentStopAccumulator) { if (MeshServerAgentStopAccumulator.Length > 0) { PostServerEvent(MeshServerState.AGENT_STOP, MeshServerAgentStopAccumulator.ToArray()); MeshServerAgentStopAccumulator.SetLength(0); } }
         }
         public void PostServerEvent(MeshServerState ev, byte[] data)
         {
@@ -1724,7 +1724,7 @@ namespace MeshServer
         public void PostServerEvent(MeshServerState ev, byte[] data, int off, int len)
         {
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
-            writer.Write((int)MeshServerBlastType.MeshServerState);
+            writer.Write((int)MeshServerBlastType.SERVERSTATE);
             // Layout: a 4-byte type, then the shorts 1, server id and state; this matches the
             // MeshServerState parser, which reads offsets 4, 6 and 8.
             writer.Write((short)1);
@@ -1957,7 +1957,7 @@ namespace MeshServer
         {        
             // Shutdown management connections
             String msg = string.Format("Message: Stopping server. Critical = {0}.", critical);
-            Debug(critical? SoftwareManager.EventSeverity.Error : SoftwareManager.EventSeverity.Info, msg);
+            Debug(critical? SoftwareManager.EventSeverity.Error : SoftwareManager.EventSeverity.Information, msg);
             
             // Set early so the accept loops, the maintenance thread and the Shutdown callbacks
             // stop work while connections are torn down.
@@ -1974,8 +1974,8 @@ namespace MeshServer
 
             DisposeSwarmTimers();
             
-            if (!critical && database != null) { MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerStop, 0, null, null, null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.MeshServer); }
-            PostServerEvent(MeshServerState.MeshSwarmServerStopped, null);            
+            if (!critical && database != null) { MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.Stopping, 0, null, null, null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID); }
+            PostServerEvent(MeshServerState.STOPPING, null);            
            
             // Close listening ports
             if (listener != null) { listener.Stop(); }            
@@ -1993,7 +1993,7 @@ namespace MeshServer
                 this.agents.Clear();
             }
             SoftwareManager.Manager.SetTracking("ConAgents", this.agents.Count.ToString());
-            foreach (MeshAgent agent in agents) { agent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg, critical); }
+            foreach (MeshAgent agent in agents) { agent.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection, critical); }
             
             ArrayList consoles;
             lock (this.consoles)
@@ -2003,7 +2003,7 @@ namespace MeshServer
             }
             // This reports the agent count, which is already zero, not the console count.
             SoftwareManager.Manager.SetTracking("ConConsoles", this.agents.Count.ToString());
-            foreach (MeshConsole console in consoles) { console.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg); }
+            foreach (MeshConsole console in consoles) { console.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection); }
 
             ArrayList amt;
             lock (this.amts)
@@ -2012,7 +2012,7 @@ namespace MeshServer
                 this.amts.Clear();
             }
             SoftwareManager.Manager.SetTracking("ConIntelAmt", this.amts.Count.ToString());
-            foreach (MeshAmt r in amt) { r.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleSwarmMsg, critical); }
+            foreach (MeshAmt r in amt) { r.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ForcedDisconnection, critical); }
             
             // Reset the connection count and connection state count for all node this server was managing
             if (!critical && database != null)
@@ -2045,8 +2045,8 @@ namespace MeshServer
             if (SoftwareManager.Manager != null) { SoftwareManager.Manager.OnConsoleCommand -= new SoftwareManager.OnConsoleCommandhandler(manager_OnConsoleCommand); }
             // Clearing the static reference makes DatabaseCriticalError a no-op after close.
             Server = null;
-            if (critical) { MeshLogger.Log(MeshLogger.Message.MeshSwarmServerCrashed, null); }
-            else { MeshLogger.Log(MeshLogger.Message.MeshSwarmServerStopped, null); }
+            if (critical) { MeshLogger.Log(MeshLogger.Message.ServerFault, null); }
+            else { MeshLogger.Log(MeshLogger.Message.ServerStop, null); }
         }
 
         /// <summary>
@@ -2275,7 +2275,7 @@ namespace MeshServer
             // Put the WMI command together
             byte[] initStringRaw = UTF8Encoding.UTF8.GetBytes(initString);
             byte[] actionnameRaw = UTF8Encoding.UTF8.GetBytes(actionname);
-            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GetState));
+            writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GETSTATE));
             writer.Write(IPAddress.HostToNetworkOrder((short)PacketSize));
             writer.Write(IPAddress.HostToNetworkOrder((int)0xF)); // GETWMIDBVAL:
             writer.Write(IPAddress.HostToNetworkOrder(skipcount));

@@ -55,7 +55,7 @@ namespace MeshServer
             if (this.state == state) return;
 
             this.state = state;
-            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("LocalSwarmServer StateChange, Server={0}, User={1}, State={2}, In={3}, Out={4}", serverid, Username, state.ToString(), BytesIn, BytesOut), SoftwareManager.EventSeverity.Trace); }
+            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("LocalSwarmServer StateChange, Server={0}, User={1}, State={2}, In={3}, Out={4}", serverid, Username, state.ToString(), BytesIn, BytesOut), SoftwareManager.EventSeverity.Console); }
             if (OnConnectionStateChanged != null) { OnConnectionStateChanged(this); }
         }
 
@@ -71,7 +71,7 @@ namespace MeshServer
             buffer = MeshUtils.GetByteArray();
             this.serverid = serverid;
             Username = username;
-            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("LocalSwarmServer Created, Server={0}, User={1}", serverid, Username), SoftwareManager.EventSeverity.Trace); }
+            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("LocalSwarmServer Created, Server={0}, User={1}", serverid, Username), SoftwareManager.EventSeverity.Console); }
         }
 
         public void AddForwarder(TcpForward f)
@@ -145,7 +145,7 @@ namespace MeshServer
             // during the loop.
             foreach (TcpForward f in new ArrayList(TcpForwarders.Values))
             {
-                f.Close(true, true, TcpDisconnectCodes.SwarmServerDisconnect);
+                f.Close(true, true, TcpDisconnectCodes.LeaderDisconnect);
             }
             TcpForwarders.Clear();
         }
@@ -248,7 +248,7 @@ namespace MeshServer
                     ushort length = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, ptr + 2));
                     // Before authentication only SwarmAdminAuth and SwarmCloseTunnel are accepted;
                     // any other block type drops the connection.
-                    if ((state != State.Connected) && (type != ProtocolBlocks.SwarmAdminAuth) && (type != ProtocolBlocks.SwarmCloseTunnel))
+                    if ((state != State.Connected) && (type != ProtocolBlocks.USERAUTH) && (type != ProtocolBlocks.ERRORCODE))
                     {
                         Dispose();
                         return;
@@ -292,7 +292,7 @@ namespace MeshServer
         {
             switch (type)
             {
-                case ProtocolBlocks.SwarmTcpData:
+                case ProtocolBlocks.TCPRELAY:
                     {
                         // A data block must hold the 4-byte header, a 2-byte tunnel id, and at
                         // least 2 more bytes.
@@ -307,9 +307,9 @@ namespace MeshServer
                         forwarder.ProcessSwarmCommand(buffer, offset + 6, len - 6);
                         break;
                     }
-                case ProtocolBlocks.SwarmCloseTunnel:
+                case ProtocolBlocks.ERRORCODE:
                     break;
-                case ProtocolBlocks.SwarmAdminAuth:
+                case ProtocolBlocks.USERAUTH:
                     {
                         // The reply to our auth block marks the link as usable; forwarders queued
                         // before this point are started now.
@@ -366,7 +366,7 @@ namespace MeshServer
                 byte[] u = System.Text.UTF8Encoding.UTF8.GetBytes(Username);
                 byte[] p = new byte[1];
                 System.IO.BinaryWriter bw = MeshUtils.GetBinaryWriter();
-                bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.SwarmAdminAuth));
+                bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.USERAUTH));
                 // Total block length: 4 header bytes, a 1-byte username length, the username, a
                 // 1-byte p length, and p. Example: a 5-byte name gives 6 + 5 + 1 = 12.
                 bw.Write(System.Net.IPAddress.HostToNetworkOrder((short)(6 + u.Length + p.Length)));
@@ -411,7 +411,7 @@ namespace MeshServer
             X509Certificate2 cert2 = new X509Certificate2(certificate);
             // The server certificate is checked against the central root certificate and the CRL.
             var status = ((ICertificateOperations)new CertificateOperations(null, null)).GetCertificateStatusWithCRL(cert2, CentralServer.rootCertificate, CentralServer.Server.CRL);
-            if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.Ok)
+            if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError)
             {
                 CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Warning, "Error: " + status.message, null);
                 return false;

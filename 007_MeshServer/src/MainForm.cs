@@ -118,7 +118,7 @@ namespace MeshServer
                     int ico = 0;
                     // Severity maps to icons 2, 3 and 4 in imageList for Info, Warning and Error.
                     // Any other severity uses icon 0.
-                    if (type == SoftwareManager.EventSeverity.Info) { ico = 2; } else if (type == SoftwareManager.EventSeverity.Warning) { ico = 3; } else if (type == SoftwareManager.EventSeverity.Error) { ico = 4; }
+                    if (type == SoftwareManager.EventSeverity.Information) { ico = 2; } else if (type == SoftwareManager.EventSeverity.Warning) { ico = 3; } else if (type == SoftwareManager.EventSeverity.Error) { ico = 4; }
                     AddEvents.Add(new ListViewItem(new String[] { DateTime.Now.ToString(), msg }, ico));
                 }
             }
@@ -140,7 +140,7 @@ namespace MeshServer
             // See if the database connection string is set
             if (DBCore.IsDbSet() == false)
             {
-                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.NODATABASE, "Database connection string not set, unable to run.", "", "", 1);
+                MeshServersCommon.MeshLogger.Log(MeshServersCommon.MeshLogger.Message.DbError, "Database connection string not set, unable to run.", "", "", 1);
                 DisplayEvent(SoftwareManager.EventSeverity.Error, "Database connection string not set, unable to run.");
                 return;
             }
@@ -210,8 +210,8 @@ namespace MeshServer
             {
                 try
                 {
-                    DisplayEvent(SoftwareManager.EventSeverity.Info, String.Format("Server Started, ProcessID={0}, DB Schema=v{1}", Process.GetCurrentProcess().Id, DBCore.SchemaVersion));
-                    DisplayEvent(SoftwareManager.EventSeverity.Info, String.Format("Agent Store found {0} agents.", centralServer.agentVersionControl.agentStore.Count));
+                    DisplayEvent(SoftwareManager.EventSeverity.Information, String.Format("Server Started, ProcessID={0}, DB Schema=v{1}", Process.GetCurrentProcess().Id, DBCore.SchemaVersion));
+                    DisplayEvent(SoftwareManager.EventSeverity.Information, String.Format("Agent Store found {0} agents.", centralServer.agentVersionControl.agentStore.Count));
                     UpdateTitle();
                 }
                 catch (Exception)
@@ -456,7 +456,7 @@ namespace MeshServer
             foreach (ListViewItem o in new ArrayList(agentsListView.SelectedItems))
             {
                 MeshAgent agent = (MeshAgent)o.Tag;
-                agent.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.AntiLockupDisconnect2);
+                agent.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TargetNodeNotFound);
             }
         }
 
@@ -478,8 +478,8 @@ namespace MeshServer
         private void testDatabaseConnectionToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (centralServer == null) return;
-            DisplayEvent(SoftwareManager.EventSeverity.Info, "Testing Database.");
-            if (centralServer.TestDatabaseConnection()) { DisplayEvent(SoftwareManager.EventSeverity.Info, "Database Connected."); } else { DisplayEvent(SoftwareManager.EventSeverity.Error, "Database Failed."); }
+            DisplayEvent(SoftwareManager.EventSeverity.Information, "Testing Database.");
+            if (centralServer.TestDatabaseConnection()) { DisplayEvent(SoftwareManager.EventSeverity.Information, "Database Connected."); } else { DisplayEvent(SoftwareManager.EventSeverity.Error, "Database Failed."); }
         }
 
         private void showRelaysToolStripMenuItem_Click(object sender, EventArgs e)
@@ -492,14 +492,14 @@ namespace MeshServer
         {
             // Send a "TEST" alert blast to the swarm.
             if (centralServer == null) return;
-            DisplayEvent(SoftwareManager.EventSeverity.Info, "Sending test blast...");
+            DisplayEvent(SoftwareManager.EventSeverity.Information, "Sending test blast...");
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
             // The payload is two Int32 values, 8 and then 1, which are 8 bytes in total.
             writer.Write((Int32)8);
             writer.Write((Int32)1); // Action "Test"
             centralServer.messageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)writer.BaseStream).ToArray());
             MeshUtils.RecycleBinaryWriter(writer);
-            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ServerConnect, 0, null, "test", null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.SwarmServer);
+            MeshServersCommon.MeshDatabase.LogServerEvent(MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.TestEvent, 0, null, "test", null, DBCore.ServerId.ToString(), "SWARM ID", MeshServersCommon.MeshDatabase.LogResourceType.SERVERID);
         }
 
         #region List View Column Sorting
@@ -841,7 +841,7 @@ namespace MeshServer
             foreach (ListViewItem o in new ArrayList(consolesListView.SelectedItems))
             {
                 MeshConsole con = (MeshConsole)o.Tag;
-                con.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.AntiLockupDisconnect2);
+                con.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TargetNodeNotFound);
             }
         }
 
@@ -850,7 +850,7 @@ namespace MeshServer
             foreach (ListViewItem o in new ArrayList(vProListView.SelectedItems))
             {
                 MeshAmt amt = (MeshAmt)o.Tag;
-                amt.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.AntiLockupDisconnect2, false);
+                amt.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TargetNodeNotFound, false);
             }
         }
 

@@ -257,7 +257,7 @@ namespace MeshServer
                     catch (Exception ex)
                     {
                         const string debugMsg = "Message:Cannot close TcpRelay connection. It is probably already disposed.";
-                        CentralServer.Server?.Debug(EventSeverity.Info, debugMsg, ex);
+                        CentralServer.Server?.Debug(EventSeverity.Information, debugMsg, ex);
                     }
                     RelayConnections = null;
                 }
@@ -265,7 +265,7 @@ namespace MeshServer
                 AgentUpdateAction = UpdateAction.None;
                 AgentFilePtr = 0;
                 AgentUpdateFile = null;
-                if ((BusNotified == true) && (CentralServer.Server != null) && (!CentralServer.Server.closing)) { CentralServer.Server.PostServerEventBuffered(MeshServerState.AgentDisconnected, NodeId); BusNotified = false; }
+                if ((BusNotified == true) && (CentralServer.Server != null) && (!CentralServer.Server.closing)) { CentralServer.Server.PostServerEventBuffered(MeshServerState.AGENT_STOP, NodeId); BusNotified = false; }
                 if ((!critical) && (NodeInfo != null) && (NodeInfo.AgentTag != null) && NodeInfo.AgentTag.StartsWith("*TRANSITIVE")) { MeshDatabase.DB.DeleteNode(NodeId); }
                 if (DumpFile != null) { DumpFile.Dispose(); DumpFile = null; }
                 CleanupSemaphore();
@@ -335,7 +335,7 @@ namespace MeshServer
                         int i = await stream.ReadAsync(tlvBuffer, tlvBufferPtr, 4 - tlvBufferPtr).ConfigureAwait(false);
                         if (i == 0)
                         {
-                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ClientDisconnect);
+                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                             return;
                         }
 
@@ -350,7 +350,7 @@ namespace MeshServer
                     var cmdsize = (ushort)System.Net.IPAddress.NetworkToHostOrder((short)System.BitConverter.ToUInt16(tlvBuffer, 2));
                     if (cmdsize < 4)
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidCommand);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand);
                         return;
                     }
 
@@ -369,7 +369,7 @@ namespace MeshServer
                         CentralServer.Server.stats.CurrentSendStats.AgentInBytes += i;
                         if (i == 0)
                         {
-                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ClientDisconnect);
+                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                             return;
                         }
 
@@ -393,8 +393,8 @@ namespace MeshServer
             catch (ObjectDisposedException) {  } // Ignore this error
             catch (Exception ex)
             {
-                MeshServersCommon.MeshLogger.Trace("Error:Error starting agent connection.", EventSeverity.Critical, "", "",
-                    ex); Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ReadFailure);
+                MeshServersCommon.MeshLogger.Trace("Error:Error starting agent connection.", EventSeverity.Error, "", "",
+                    ex); Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ExceptionError);
             }
         }
 
@@ -464,20 +464,20 @@ namespace MeshServer
                     var state = (AmtProvisioningKeyState)Convert.ToInt16(dataTable.Rows[0]["State"]);
                     switch (state)
                     {
-                        case AmtProvisioningKeyState.AdminSetupPhase9:  //AdminSetupPhase9
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.ClientActivatePhase1);
+                        case AmtProvisioningKeyState.PendingPhase1:  //AdminSetupPhase9
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryPhase1OnConnect);
                             break;
-                        case AmtProvisioningKeyState.AdminSetupPhase10:  //AdminSetupPhase10
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.ClientActivatePhase2Cert);
+                        case AmtProvisioningKeyState.PendingPhase2:  //AdminSetupPhase10
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryPhase2OnConnect);
                             break;
-                        case AmtProvisioningKeyState.AdminSetupPhase11:  //AdminSetupPhase11
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.ClientActivatePhase3Password);
+                        case AmtProvisioningKeyState.PendingAgentPush:  //AdminSetupPhase11
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryAgentPushOnConnect);
                             break;
-                        case AmtProvisioningKeyState.AdminSetupPhase12:  //AdminSetupPhase12
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.ClientActivateActiveState);
+                        case AmtProvisioningKeyState.PendingDeactivate:  //AdminSetupPhase12
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryDeactivateOnConnect);
                             break;
-                        case AmtProvisioningKeyState.AdminSetupPhase13:  //AdminSetupPhase13
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.ClientDeactivateActiveState);
+                        case AmtProvisioningKeyState.PendingDeactivateAgentPush:  //AdminSetupPhase13
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect);
                             break;
                         default:
                             return;
@@ -495,7 +495,7 @@ namespace MeshServer
             
             try
             {
-                if (type == ProtocolBlocks.PublicNodeInfo)
+                if (type == ProtocolBlocks.NODEINFO)
                 {
                     bool newinfo = false;
                     bool firstinfo = false;
@@ -505,14 +505,14 @@ namespace MeshServer
                     NodeInfoBlock block = NodeInfoBlock.Unserialize(blockData);
                     if (block == null)
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidCommand);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand);
                         CentralServer.Server.Debug(EventSeverity.Warning, "Warning:Bad NodeInfoBlock from " + endpoint.ToString() + ":" + MeshUtils.BytesToHex(blockData) + ", shutting down connection.", null);
                         return;
                     }
 
                     if (block.TrustedPolicy == null || string.IsNullOrEmpty(block.TrustedPolicyHex))
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidEndpointGroup);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.PolicyNotAllowed);
                         if (MeshServersCommon.MeshLogger.Tracing)
                         {
                             MeshServersCommon.MeshLogger.Trace("Warning:No endpoint group information for " + block.NodeIdHex.Substring(0, 12) + ", shutting down connection.", EventSeverity.Warning, "", "", null);
@@ -523,7 +523,7 @@ namespace MeshServer
                     IMeshRepository meshRepository = new MeshRepository();
                     if (meshRepository.GetEndpointGroupBlock(block.TrustedPolicy) == null)
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidEndpointGroup);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.PolicyNotAllowed);
                         if (MeshServersCommon.MeshLogger.Tracing)
                         {
                             MeshServersCommon.MeshLogger.Trace("Warning:Endpoint group does not exist for " + block.NodeIdHex.Substring(0, 12) + ", shutting down connection.", EventSeverity.Warning, "", "", null);
@@ -581,7 +581,7 @@ namespace MeshServer
                             const string debugMsg1 = "Warning:Agent Authentication Failed ({0} != {1}).";
                             var formattedDebugMsg = string.Format(debugMsg1, block.NodeIdHex.Substring(0, 12), NodeIdHex.Substring(0, 12));
                             CentralServer.Server.Debug(EventSeverity.Warning, formattedDebugMsg, null);
-                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AgentAuthenticationFailed);
+                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                             return;
                         }
 
@@ -620,7 +620,7 @@ namespace MeshServer
                             CentralServer.Server.Debug(EventSeverity.Warning,
                                 $"Warning:Recovery Agent New Connection with invalid nodeid/meshid {block.NodeIdHex.Substring(0, 12)}.");
 
-                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AgentAuthenticationFailed);
+                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                             return;
                         }
                     }
@@ -630,7 +630,7 @@ namespace MeshServer
                         if (block.MeInfo != null && block.MeInfo.FwBuildNumber == 0)
                         {
                             block.MeInfo.FwBuildNumber = (uint)MeshServersCommon.MeshDatabase.GetIntelAMTFWBuildNumber(NodeInfo.NodeID);
-                            CentralServer.Server.Debug(EventSeverity.Info,
+                            CentralServer.Server.Debug(EventSeverity.Information,
                                 $"Message:Used IntelAMT table to get correct FW build number: {NodeInfo.MeInfo.FwBuildNumber}");
                         }
 
@@ -639,7 +639,7 @@ namespace MeshServer
 
                     if (NodeInfo != null && block != null)
                     {
-                        if (block.MeInfo != null && block.MeInfo.ProvisioningState == IntelAmtProvisioningState.Enabled && firstinfo)
+                        if (block.MeInfo != null && block.MeInfo.ProvisioningState == IntelAmtProvisioningState.Post && firstinfo)
                         {
                             _amtTimeSyncEndPoints.QueueEntry(block.NodeID);
                         }
@@ -650,7 +650,7 @@ namespace MeshServer
                     { 
                         r = MeshDatabase.DB.StoreNodeInfo(block, proxy, firstinfo ? 0 : -1);
                     }
-                    if ((r == DBCore.DbReturn.NodeAdded) || (r == DBCore.DbReturn.AlreadyDone))
+                    if ((r == DBCore.DbReturn.Added) || (r == DBCore.DbReturn.Updated))
                     {
                         // If this is a transitive node, put the owner and site information as the parent node.
                         if (transitarget != null)
@@ -689,13 +689,13 @@ namespace MeshServer
                     }
 
                     if (NodeInfo != null && intelFwValid && NodeInfo.NodeIdHex == block.NodeIdHex && NodeInfo.MeInfo != null &&
-                        (NodeInfo.MeInfo.ProvisioningState == IntelAmtProvisioningState.PreProvisioning || NodeInfo.MeInfo.ProvisioningState == IntelAmtProvisioningState.Enabled) &&
+                        (NodeInfo.MeInfo.ProvisioningState == IntelAmtProvisioningState.Pre || NodeInfo.MeInfo.ProvisioningState == IntelAmtProvisioningState.Post) &&
                         newinfo)
                     {
                         if (MeshDatabase.DB.CheckAmtOnlyMeshRecord(NodeInfo.NodeID, NodeInfo.TrustedPolicy))
                         {
-                            MeshServersCommon.MeshDatabase.LogNodeEvent(NodeInfo.NodeID, null, MeshServersCommon.MeshDatabase.LogEventSource.Agent,
-                                Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.AMTIncorrectOrder, 0, null,
+                            MeshServersCommon.MeshDatabase.LogNodeEvent(NodeInfo.NodeID, null, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer,
+                                Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ProcessAmtPreCheck, 0, null,
                                 "Provision process already started/completed by a different application. Unprovision is required to proceed");
                         }
                     }
@@ -705,9 +705,9 @@ namespace MeshServer
                     
                     if (firstinfo == true)
                     {
-                        MeshServersCommon.MeshLogger.Trace("Agent made first contact: " + MeshUtils.BytesToHex(this.NodeId), EventSeverity.Info, "", "", null);
+                        MeshServersCommon.MeshLogger.Trace("Agent made first contact: " + MeshUtils.BytesToHex(this.NodeId), EventSeverity.Information, "", "", null);
                         AgentConnected();
-                        CentralServer.Server.PostServerEventBuffered(MeshServerState.AgentConnected, NodeId); BusNotified = true;
+                        CentralServer.Server.PostServerEventBuffered(MeshServerState.AGENT_START, NodeId); BusNotified = true;
 
                         // Node Connection performance monitoring
                         CentralServer.Server.stats.CurrentStats.AgentConnections += 1;
@@ -733,16 +733,16 @@ namespace MeshServer
                     return;
                 }
                             
-                if (NodeInfo == null) { if (type == ProtocolBlocks.ServerUrl) { proxy = System.Text.Encoding.UTF8.GetString(buffer, 4, len - 4); } else { Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.NodeInfoNotReceived); } return; }
+                if (NodeInfo == null) { if (type == ProtocolBlocks.PROXY) { proxy = System.Text.Encoding.UTF8.GetString(buffer, 4, len - 4); } else { Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); } return; }
                 switch (type)
                 {
-                    case ProtocolBlocks.SwarmServerResult:
+                    case ProtocolBlocks.SERVERECHO:
                         // Decode the result and store it in the database.
                         MeshComm.TargetInformation[] r1 = MeshComm.UnserializeTargets(buffer, 0);
                         MeshDatabase.DB.StoreTargets(NodeId, r1, DBCore.ServerId);
                         FirstReport = false;
                         break;
-                    case ProtocolBlocks.NotifyPeerMetadataUpdate:
+                    case ProtocolBlocks.NODENOTIFY:
                         // Sync table with remote peer
                         MeshComm.TargetInformation r1b = MeshComm.UnserializeTarget(buffer, 0);
                         if (r1b != null)
@@ -754,7 +754,7 @@ namespace MeshServer
                             }
                         }
                         break;
-                    case ProtocolBlocks.SyncMetadata:
+                    case ProtocolBlocks.SYNCMETADATA:
                     {
                         // Sync table with remote peer
                         var data = MeshDatabase.DB.SyncMetadataFull(NodeInfo.NodeID, buffer, 0, len);
@@ -764,7 +764,7 @@ namespace MeshServer
                         }
                         break;
                     }
-                    case ProtocolBlocks.UpdateQueryStatistics:
+                    case ProtocolBlocks.TARGETSTATUS:
                     {
                         // Update the AMT control mode, power state, etc.
                         // <Cmd><Len><InfoCode><InfoValue>
@@ -809,14 +809,14 @@ namespace MeshServer
                                         int peerState = TranslateNodePowerStateToPeerLinkPowerState(infovalue);
                                         MeshDatabase.DB.UpdateTargetState(NodeId, peerState, DBCore.ServerId, null);
                                     }
-                                    CentralServer.Server.Debug(EventSeverity.Info, this, $"Message:Confirm Power Operation {infovalue}.", null, 2);
+                                    CentralServer.Server.Debug(EventSeverity.Information, this, $"Message:Confirm Power Operation {infovalue}.", null, 2);
                                     break;
                                 }
                             }
                         }
                         break;
                     }
-                    case ProtocolBlocks.NotifyPeerMetadataUpdateSingle:
+                    case ProtocolBlocks.NODEPUSH:
                     {
                         // Notification about the change in the endpoint state.
                         if (len == 4 + 36) // Cmd + Len:	2Bytes + Payload: 36
@@ -831,18 +831,18 @@ namespace MeshServer
                         }
                         break;
                     }
-                    case ProtocolBlocks.DebugAmtCommand:
+                    case ProtocolBlocks.DEBUG:
                     {
                         // Process the debug message
                         if (len != 0)
                         {
                             string msg = System.Text.Encoding.UTF8.GetString(buffer, 4, len - 4);
                             msg = msg.Replace("<br/>", "\r\n").Replace("<br>", "\r\n");
-                            CentralServer.Server.Debug(EventSeverity.Info, this, $"Message:DEBUGVIEWER: {msg}", null, 2);
+                            CentralServer.Server.Debug(EventSeverity.Information, this, $"Message:DEBUGVIEWER: {msg}", null, 2);
                         }
                         break;
                     }
-                    case ProtocolBlocks.RelayData:
+                    case ProtocolBlocks.TCPRELAY:
                     {
                         // We are receiving a command that tunnel a communication channel
                         if (len >= 8 && RelayConnections != null)
@@ -860,7 +860,7 @@ namespace MeshServer
                         }
                         break;
                     }
-                    case ProtocolBlocks.MeshHoppingMessage:
+                    case ProtocolBlocks.MESSAGERELAY:
                     {
                         if (len >= 84)
                         {
@@ -904,16 +904,16 @@ namespace MeshServer
                                     BinaryWriter writer = MeshUtils.GetBinaryWriter();
                                     writer.Write(buffer, 0, len);
                                     nextAgent.Write(writer);
-                                    CentralServer.Server.Debug(EventSeverity.Info, this, $"Message:Routed message, {len} bytes.", null, 2);
+                                    CentralServer.Server.Debug(EventSeverity.Information, this, $"Message:Routed message, {len} bytes.", null, 2);
                                 }
                             }
                         }
                         break;
                     }
-                    case ProtocolBlocks.ProvisioningRequest:
+                    case ProtocolBlocks.AMTPROVISIONING:
                         HandleAmtProvisioningMessage(null, buffer, 0, len);
                         break;
-                    case ProtocolBlocks.IntelAmtLocalInfoResponse:
+                    case ProtocolBlocks.AMTWSMANEVENT:
                     {
                         // <4>: Flags, add you as TLS target   <2> Port  <2> SPF1 Port
                         if (len >= 40)
@@ -930,7 +930,7 @@ namespace MeshServer
                             {
                                 // We don't do the connect, just pass it punt to the MPS server.
                                 BinaryWriter writer = MeshUtils.GetBinaryWriter();
-                                writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.IntelAmtLocalInfoResponse));
+                                writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.AMTWSMANEVENT));
                                 writer.Write(IPAddress.HostToNetworkOrder((short)(8 + 4 + 16)));
                                 writer.Write(IPAddress.HostToNetworkOrder(mpsInstance));
                                 writer.Write(devTarget);
@@ -940,7 +940,7 @@ namespace MeshServer
                         }
                         break;
                     }
-                    case ProtocolBlocks.ServerUrl:
+                    case ProtocolBlocks.PROXY:
                     {
                         if (len == 4)
                         {
@@ -960,7 +960,7 @@ namespace MeshServer
                             EventSeverity.Warning,
                             "",
                             "");
-                        if (((int)type) > 1100) { Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidCommand); }
+                        if (((int)type) > 1100) { Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); }
                         break;
                     }
                 }
@@ -970,7 +970,7 @@ namespace MeshServer
                 var xx = $"{DateTime.Now} - {type}, {MeshUtils.BytesToHex(buffer)}, {0}, {len} - {ex}";
                 if (CentralServer.Server != null)
                     CentralServer.Server.Debug(EventSeverity.Error, $"AgentProcessCmdException: {xx}", ex);
-                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidCommand);
+                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand);
             }
         }
 
@@ -1054,7 +1054,7 @@ namespace MeshServer
             if (function == 1)
             {
                 BinaryWriter hello = MeshUtils.GetBinaryWriter();
-                hello.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.ProvisioningRequest));
+                hello.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.AMTPROVISIONING));
                 hello.Write(IPAddress.HostToNetworkOrder((short)6));
                 hello.Write(IPAddress.HostToNetworkOrder((short)1));
                 string activationType = "ACH";
@@ -1098,7 +1098,7 @@ namespace MeshServer
 
                 amtProvisioningRecord = new AmtProvisioningRecord
                 {
-                    State = AmtProvisioningKeyState.AllNonActiveState,
+                    State = AmtProvisioningKeyState.Creation,
                     UserId = Guid.Empty
                 };
 
@@ -1110,7 +1110,7 @@ namespace MeshServer
                     {
                         if (!MeshDatabase.DB.GetAmtProvisioningRecord(NodeInfo.TrustedPolicy, amtProvisioningRecord))
                         {
-                            CentralServer.Server.Debug(EventSeverity.Info,
+                            CentralServer.Server.Debug(EventSeverity.Information,
                                 $"Message: Got provisioning hash(s) from {Name}, no provisioning record.");
                             return;
                         }
@@ -1140,7 +1140,7 @@ namespace MeshServer
                             MeshUtils
                                 .RecycleBinaryWriter(
                                     writer);
-                            CentralServer.Server.Debug(EventSeverity.Info,
+                            CentralServer.Server.Debug(EventSeverity.Information,
                                 $"Message:Got provisioning hash(s) from {Name}, HBP record active for this mesh.");
                             return;
                         }
@@ -1168,7 +1168,7 @@ namespace MeshServer
                 else
                 {
                     nodeProfileValues = MeshSettings.DecodeProfile(amtProvisioningRecord.Profile, true);
-                    if (NodeInfo.MeInfo.ProvisioningState != IntelAmtProvisioningState.Enabled &&
+                    if (NodeInfo.MeInfo.ProvisioningState != IntelAmtProvisioningState.Post &&
                         string.Compare(amtProvisioningRecord.Pid, "HBPXXXXX", true) == 0)
                     { 
                         SetPendingPhase1ForUnProvisionedSystem(NodeInfo, amtProvisioningRecord, nodeProfileValues,
@@ -1178,20 +1178,20 @@ namespace MeshServer
                         writer.Write(nodeid, 0, 32);
                         CentralServer.Server.messageManager.SendMessage("SwarmAlertBlast", ((MemoryStream)writer.BaseStream).ToArray());
                         MeshUtils.RecycleBinaryWriter(writer);
-                        CentralServer.Server.Debug(EventSeverity.Info, $"Message:Got provisioning hash(s) from {Name}, HBP record active for this node.");
+                        CentralServer.Server.Debug(EventSeverity.Information, $"Message:Got provisioning hash(s) from {Name}, HBP record active for this node.");
                         return;
                     }
 
                     if (string.Compare(amtProvisioningRecord.Pid, "USBXXXXX", true) == 0)
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info,
+                        CentralServer.Server.Debug(EventSeverity.Information,
                             $"Message:Got provisioning hash(s) from {Name}, USB provisioning record active for this node.");
                         return;
                     }
 
                     if (string.Compare(amtProvisioningRecord.Pid, "PKIXXXXX", true) != 0)
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info,
+                        CentralServer.Server.Debug(EventSeverity.Information,
                             $"Message:Got provisioning hash(s) from {Name}, TLS-PSK provisioning record active for this node.");
                         return; //Android uses TLS PSK
                     }
@@ -1236,7 +1236,7 @@ namespace MeshServer
 
                 if (string.IsNullOrEmpty(lastMatch) && string.IsNullOrEmpty(localThumbprint))
                 {
-                    CentralServer.Server.Debug(EventSeverity.Info,
+                    CentralServer.Server.Debug(EventSeverity.Information,
                         $"Message:Got {provisioningRecords.Count} provisioning hash(s) from {Name}, but no DNS suffix or predefined AMT Activation Certificate found.");
                     return; // Looks like we got some bad data.
                 }
@@ -1258,12 +1258,12 @@ namespace MeshServer
                 {
                     if (localThumbprint != null)
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info,
+                        CentralServer.Server.Debug(EventSeverity.Information,
                            $"Message:Got {provisioningRecords.Count} provisioning hash(s) from {Name}. Match found! DNS Suffix: {localThumbprint}");
                     }
                     else
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info,
+                        CentralServer.Server.Debug(EventSeverity.Information,
                             $"Message:Got {provisioningRecords.Count} provisioning hash(s) from {Name}. Match found!");
                     }
 
@@ -1289,7 +1289,7 @@ namespace MeshServer
 
                         Byte[] bpassword = Encoding.UTF8.GetBytes(value);
                         BinaryWriter otp = MeshUtils.GetBinaryWriter();
-                        otp.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.ProvisioningRequest));
+                        otp.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.AMTPROVISIONING));
                         otp.Write(IPAddress.HostToNetworkOrder((short)(6 + bpassword.Length)));
                         otp.Write(IPAddress.HostToNetworkOrder((short)2));
                         otp.Write(bpassword);
@@ -1318,7 +1318,7 @@ namespace MeshServer
 
                         amtProvisioningRecord.Pid = "PKIX-XXXX"; // US
                         amtProvisioningRecord.Profile = MeshSettings.EncodeProfile(nodeProfileValues);
-                        amtProvisioningRecord.State = AmtProvisioningKeyState.Ready;
+                        amtProvisioningRecord.State = AmtProvisioningKeyState.Creation;
                         _endpointAmtSetupRepository.InsertAmtSetupRecord(nodeid, amtProvisioningRecord);
                     }
 
@@ -1328,12 +1328,12 @@ namespace MeshServer
                 {
                     if (localThumbprint != null)
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info,
+                        CentralServer.Server.Debug(EventSeverity.Information,
                             $"Message:Got {provisioningRecords.Count} provisioning hash(s) from {Name}, DNS Suffix: {localThumbprint}. No match found.");
                     }
                     else
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info,
+                        CentralServer.Server.Debug(EventSeverity.Information,
                             $"Message:Got {provisioningRecords.Count} provisioning hash(s) from {Name}. No match found.");
                     }
                 }
@@ -1345,7 +1345,7 @@ namespace MeshServer
                 ushort result = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(buffer, offset + 6));
                 if (result == 3)
                 {
-                    CentralServer.Server.Debug(EventSeverity.Info, "Message:Intel AMT OTP already set");
+                    CentralServer.Server.Debug(EventSeverity.Information, "Message:Intel AMT OTP already set");
                     okChange = true;
                 }
                 else
@@ -1360,7 +1360,7 @@ namespace MeshServer
                 {
                     Pid = "PKIX-XXXX"
                 };
-                bool recordReady = MeshDatabase.DB.GetAmtProvisioningRecord(nodeid, amtProvisioningRecord) && amtProvisioningRecord.State == AmtProvisioningKeyState.Ready;
+                bool recordReady = MeshDatabase.DB.GetAmtProvisioningRecord(nodeid, amtProvisioningRecord) && amtProvisioningRecord.State == AmtProvisioningKeyState.Creation;
                 if (!okChange && !IntelAmtOtpSkip)
                 {
                     String ppassword = Encoding.UTF8.GetString(buffer, offset + 6, len - 6);
@@ -1375,12 +1375,12 @@ namespace MeshServer
                         CentralServer.Server.Debug(EventSeverity.Warning, "Warning:Got BAD Intel AMT OTP response.");
                         return;
                     }
-                    CentralServer.Server.Debug(EventSeverity.Info, "Message:Intel AMT OTP confirmed.");
+                    CentralServer.Server.Debug(EventSeverity.Information, "Message:Intel AMT OTP confirmed.");
                 }
                 if (recordReady)
                 {
                     amtProvisioningRecord.Pid = "PKIX-XXXX";
-                    amtProvisioningRecord.State = AmtProvisioningKeyState.ClientActivatePhase1;
+                    amtProvisioningRecord.State = AmtProvisioningKeyState.RetryPhase1OnConnect;
                     _endpointAmtSetupRepository.InsertAmtSetupRecord(nodeid, amtProvisioningRecord);
                     BinaryWriter writer = MeshUtils.GetBinaryWriter();
                     writer.Write(13);
@@ -1412,12 +1412,12 @@ namespace MeshServer
                         CentralServer.Server.agentVersionControl.NextDownload = DateTime.UtcNow.AddSeconds(((MeshServersCommon.code.ServerSettings.SwarmServerPublicSettings)CentralServer.Server.ServerSettings).AgentUpdateIntervalSeconds ?? 0);
                         AgentUpdateAction = UpdateAction.Downloading;
                         AgentFilePtr = 0;
-                        CentralServer.Server.Debug(EventSeverity.Info, this, $"Message:Starting agent download.", null, 2);
+                        CentralServer.Server.Debug(EventSeverity.Information, this, $"Message:Starting agent download.", null, 2);
                         SendQuery(5, 0);
                     }
                     else
                     {
-                        CentralServer.Server.Debug(EventSeverity.Info, this, $"Message:Download no longer needed.", null, 2);
+                        CentralServer.Server.Debug(EventSeverity.Information, this, $"Message:Download no longer needed.", null, 2);
                         AgentUpdateAction = UpdateAction.None;
                     }
                 }
@@ -1448,7 +1448,7 @@ namespace MeshServer
         public void AskDebugInfo(int query)
         {
             BinaryWriter Writer = MeshUtils.GetBinaryWriter();
-            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.DebugAmtCommand));
+            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.DEBUG));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)8));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(query));
             Write(Writer);
@@ -1457,7 +1457,7 @@ namespace MeshServer
         public void SendEventMask(MeshInterface.ServiceEventMask mask)
         {
             BinaryWriter Writer = MeshUtils.GetBinaryWriter();
-            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.ConfirmEventLogSubscription));
+            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.EVENTMASK));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)8));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder((int)mask));
             Write(Writer);
@@ -1466,7 +1466,7 @@ namespace MeshServer
         public void SendQuery(int query, int synccounter)
         {
             BinaryWriter Writer = MeshUtils.GetBinaryWriter();
-            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.UpdateQueryStatistics));
+            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TARGETSTATUS));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)12));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(query));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(synccounter));
@@ -1475,7 +1475,7 @@ namespace MeshServer
         public void SendQuery(int query, int synccounter, int extra)
         {
             BinaryWriter Writer = MeshUtils.GetBinaryWriter();
-            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.UpdateQueryStatistics));
+            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TARGETSTATUS));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)16));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(query));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(synccounter));
@@ -1486,7 +1486,7 @@ namespace MeshServer
         public void SendQuery(int query, int synccounter, byte[] buf, int off, int len)
         {
             BinaryWriter Writer = MeshUtils.GetBinaryWriter();
-            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.UpdateQueryStatistics));
+            Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TARGETSTATUS));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder((short)(12 + len)));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(query));
             Writer.Write(System.Net.IPAddress.HostToNetworkOrder(synccounter));
@@ -1583,7 +1583,7 @@ namespace MeshServer
                     ushort cmdLen = (ushort)System.Net.IPAddress.NetworkToHostOrder((short)System.BitConverter.ToUInt16(msg.message, moffset + 2));
                     if (cmdLen > msg.message.Length)
                     {
-                        CentralServer.Server.Debug(EventSeverity.Error, "BAD COMMAND A1"); Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidCommand); return;
+                        CentralServer.Server.Debug(EventSeverity.Error, "BAD COMMAND A1"); Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); return;
                     }
                     if ((moffset + cmdLen) > msg.message.Length) break;
                     ProcessOneServerMessage(msg, cmdFunc, msg.message, moffset, cmdLen);
@@ -1598,15 +1598,15 @@ namespace MeshServer
             {
                 switch (type)
                 {
-                    case ProtocolBlocks.ProvisioningRequest:
+                    case ProtocolBlocks.AMTPROVISIONING:
                         HandleAmtProvisioningMessage(msg, buffer, offset, len);
                         break;
 
-                    case ProtocolBlocks.UnRegisterCommand:
+                    case ProtocolBlocks.AGENTCONFIGURATIONCHANGED:
                     {
                         if (len < 2)
                         {
-                            MeshLogger.Log(MeshLogger.Message.UnregisterAgentWithoutReason, string.Format("Invalid agent configuration event received from {0}", (Name)));
+                            MeshLogger.Log(MeshLogger.Message.Warning, string.Format("Invalid agent configuration event received from {0}", (Name)));
                         }
 
                         try
@@ -1616,12 +1616,12 @@ namespace MeshServer
 
                             switch (actionCode)
                             {
-                                case MeshControl.ActionCode.Unregister:
-                                    MeshServersCommon.MeshDatabase.LogNodeEvent(msg.source, "The agent has been uninstalled from the endpoint device", MeshServersCommon.MeshDatabase.LogEventSource.Agent,
-                                        Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.AgentUnregistered, 0, null, null);
+                                case MeshControl.ActionCode.Removed:
+                                    MeshServersCommon.MeshDatabase.LogNodeEvent(msg.source, "The agent has been uninstalled from the endpoint device", MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer,
+                                        Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.AgentUninstalled, 0, null, null);
                                     break;
 
-                                case MeshControl.ActionCode.MoveToNewMesh:
+                                case MeshControl.ActionCode.MeshIdUpdated:
                                     var buffdata = Encoding.UTF8.GetString(buffer, 6, (buffer.Length - 6)).Split(new char[] {'|'});
                                     var moveToMesh =($"Agent moved to a new mesh " +
                                         $"\nOld Mesh ID: {buffdata[0]}. " +
@@ -1633,14 +1633,14 @@ namespace MeshServer
                                         $"\nNew Mesh Hostname: {buffdata[6]}\n"+
                                         $"New Mesh IP: {buffdata[7]}");
                                         
-                                    MeshServersCommon.MeshDatabase.LogNodeEvent(msg.source, moveToMesh, MeshServersCommon.MeshDatabase.LogEventSource.Agent,
-                                        Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.AgentMovedToNewMesh, 0, null, null);
+                                    MeshServersCommon.MeshDatabase.LogNodeEvent(msg.source, moveToMesh, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer,
+                                        Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.NodeMovedToDifferentMesh, 0, null, null);
                                     break;
 
                                 default:
                                     MeshServersCommon.MeshDatabase.LogNodeEvent(msg.source,
-                                        "Unknown action code sent for unregister command: " + actionCode, MeshServersCommon.MeshDatabase.LogEventSource.Agent,
-                                        Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.AgentUnknownUnregisterCommand, 0, null, null);
+                                        "Unknown action code sent for unregister command: " + actionCode, MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer,
+                                        Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.UnexpectedError, 0, null, null);
                                     break;
                             }
                         }
@@ -1743,10 +1743,10 @@ namespace MeshServer
 		{
 			if (block == null || block.MeInfo == null) { return true; }
 
-			if (block.MeInfo.ProvisioningState == IntelAmtProvisioningState.Enabled &&
+			if (block.MeInfo.ProvisioningState == IntelAmtProvisioningState.Post &&
 				block.MeInfo.IsAdminMode())
 			{
-				CentralServer.Server.Debug(EventSeverity.Info, "Message: Endpoint " + block.NodeIdHex +
+				CentralServer.Server.Debug(EventSeverity.Information, "Message: Endpoint " + block.NodeIdHex +
 				                                                  ": AMT control mode should be CCM or provisioning state should be Pre or In.");
 				return false;
 			}
@@ -1754,13 +1754,13 @@ namespace MeshServer
 			if (block.MeInfo.FwBuildNumber == 0)
 			{
                 block.MeInfo.FwBuildNumber = (uint)MeshServersCommon.MeshDatabase.GetIntelAMTFWBuildNumber(block.NodeID);
-                CentralServer.Server.Debug(EventSeverity.Info,
+                CentralServer.Server.Debug(EventSeverity.Information,
                     $"Message:Used IntelAMT table to get correct FW build number: {block.MeInfo.FwBuildNumber}");
             }
 
 			if (block.IsIntelFwValid() == false)
 			{
-				CentralServer.Server.Debug(EventSeverity.Info,
+				CentralServer.Server.Debug(EventSeverity.Information,
 					$"Message:Intel AMT FW {block.GetFullAmtVersion()} is not valid. Do not create provisioning record for {block.NodeIdHex} ");
 				return false;
 			}
@@ -1778,14 +1778,14 @@ namespace MeshServer
 
             var amtSetupRecord = new AmtProvisioningRecord
             {
-                State = AmtProvisioningKeyState.AllNonActiveState,
+                State = AmtProvisioningKeyState.Creation,
                 UserId = Guid.Empty,
                 Pid = null
             };
             if (!MeshDatabase.DB.GetAmtProvisioningRecord(NodeInfo.TrustedPolicy, amtSetupRecord)) return;
 
             endpointSetupRecord.Profile = MeshSettings.EncodeProfile(nodeProfileValues);
-            endpointSetupRecord.State = AmtProvisioningKeyState.ClientActivatePhase1;
+            endpointSetupRecord.State = AmtProvisioningKeyState.RetryPhase1OnConnect;
             _endpointAmtSetupRepository.InsertAmtSetupRecord(sourcenode, endpointSetupRecord);
         }
 

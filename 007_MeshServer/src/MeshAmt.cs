@@ -65,7 +65,7 @@ namespace MeshServer
                 {
                     MeshAmt existingAmt = (MeshAmt)CentralServer.Server.amtdirectnodes[nodeidhex];
                     if (existingAmt.endpoint.Address.Equals(addr)) return null;
-                    existingAmt.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateConnection, false);
+                    existingAmt.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateAgent, false);
                 }
                 newAmt = new MeshAmt(server, addr, tls, nodeid, nodeidhex, name);
                 CentralServer.Server.amtdirectnodes[nodeidhex] = newAmt;
@@ -122,7 +122,7 @@ namespace MeshServer
                 lock (CentralServer.Server.amts) { existingAmt = (MeshAmt)(CentralServer.Server.amts[AmtCertHashHex]); CentralServer.Server.amts[AmtCertHashHex] = this; }
                 SoftwareManager.Manager.SetTracking("ConIntelAmt", "" + CentralServer.Server.amts.Count);
                 if (NodeIdHex != null) { lock (CentralServer.Server.amtnodes) { CentralServer.Server.amtnodes[NodeIdHex] = this; } }
-                if (existingAmt != null) { existingAmt.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateCiraConnection, false); existingAmt = null; }
+                if (existingAmt != null) { existingAmt.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DuplicateAgent, false); existingAmt = null; }
                 MeshDatabase.DB.StoreTarget(NodeId, null, 999, (int)DBCore.ServerId, DBCore.TargetType.CIRA);
                 CentralServer.Server.Debug(SoftwareManager.EventSeverity.Information, "Message:Intel vPro CIRA connection to " + AmtCertHashHex.Substring(0, 12));
                 CentralServer.Server.stats.CurrentStats.AmtConnections++;
@@ -363,7 +363,7 @@ namespace MeshServer
                     int bytesRead = await stream.ReadAsync(buf, ptr, buf.Length - ptr).ConfigureAwait(false);
                     if (bytesRead == 0)
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ClosedByClient);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                         return;
                     }
 
@@ -383,7 +383,7 @@ namespace MeshServer
 
                     if (bytesConsumed < 0)
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.InvalidState);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand);
                         return;
                     }
 
@@ -398,18 +398,18 @@ namespace MeshServer
                     }
                 } while (ptr != buf.Length);
 
-                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ReadFailed);
+                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ExceptionError);
             }
             catch (System.IO.IOException)
             {
                 // This could be a TLS negotation failed exception
-                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionLost);
+                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
             }
             catch (Exception ex)
             {
                 String str = "Error:Error processing one or more commands. ";
                 CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Error, str, ex);
-                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.IdleTimeout);
+                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AutoClose);
             }
         }
 
@@ -528,7 +528,7 @@ namespace MeshServer
                         if (len < 7) return 0;
                         APFDisconnectCode ReasonCode = (APFDisconnectCode)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(buffer, ptr + 1));
                         if ((CommandViewer != null) || (DumpFile != null)) { DumpCommand(true, command, ReasonCode.ToString(), buffer, ptr, len); }
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ClosedByClient);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                         return 7;
                     }
                 case APFProtocol.SERVICE_REQUEST:
@@ -675,7 +675,7 @@ namespace MeshServer
                             TcpRelay r = (TcpRelay)RelayConnections[(ushort)recipientChannel];
                             if (r != null)
                             {
-                                r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.ConnectTimeout);
+                                r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.Timeout);
                             }
                         }
                         return 17;
@@ -704,7 +704,7 @@ namespace MeshServer
                             {
                                 ActiveTunnels--;
                                 if (r.tryingconnect) { SendChannelClose(r.consoleBindingId, r.amtChannel); }
-                                r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.ConnectTimeout);
+                                r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.Timeout);
                                 lock (PendingOutboundData)
                                 {
                                     System.IO.MemoryStream ms = (System.IO.MemoryStream)(PendingOutboundData[r.amtChannel]);
@@ -1138,7 +1138,7 @@ namespace MeshServer
                 if ((CommandViewer != null) || (DumpFile != null)) { DumpCommand(true, APFProtocol.CHANNEL_OPEN_FAILURE, "channel=" + channelid, null, 0, 0); }
                 if (RelayConnections != null)
                 {
-                    r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.ConnectTimeout);
+                    r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.Timeout);
                 }
                 return;
             }
@@ -1167,7 +1167,7 @@ namespace MeshServer
             if ((CommandViewer != null) || (DumpFile != null)) { DumpCommand(true, APFProtocol.CHANNEL_CLOSE, "channel=" + channelid, null, 0, 0); }
             if (RelayConnections != null)
             {
-                r?.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.ConnectTimeout);
+                r?.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.Timeout);
             }
         }
 

@@ -218,7 +218,7 @@ namespace MeshServer
             var cert2 = new X509Certificate2(certificate);
             var verificationResult = new CertificateOperations(null, null).GetCertificateStatusWithCRL(cert2, CentralServer.rootCertificate, centralServer.CRL);
 
-            if ((verificationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.Valid) && (verificationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.WrongName))
+            if ((verificationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError) && (verificationResult.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL))
             {
                 centralServer.Debug(EventSeverity.Error, "Error: " + verificationResult.message, null);
                 return false;
@@ -253,7 +253,7 @@ namespace MeshServer
 
                     // Decode the node record so we can get the Intel ME username and password.
                     NodeInfoBlock node = NodeInfoBlock.Unserialize(nodebin);
-                    if ((node == null) || (node.MeInfo == null) || (node.MeInfo.ProvisioningState != IntelAmtProvisioningState.Admin)) { Finished(true); return; } // Node won't respond at this point, stop here.
+                    if ((node == null) || (node.MeInfo == null) || (node.MeInfo.ProvisioningState != IntelAmtProvisioningState.Post)) { Finished(true); return; } // Node won't respond at this point, stop here.
                     if ((node.ComputerInfo == null) || (node.MeInfo.GuestUser == null) || (node.MeInfo.GuestPassword == null)) { Stop(); return; }
 
                     // Store common information so we don't have to decode the possibly large InfoBlock every time we handle a request.
@@ -367,7 +367,7 @@ namespace MeshServer
                         sslStream?.Close();
                         sslStream?.Dispose();
                         Stop();
-                        amt?.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Error_DailedBack_UnableToConnect, false);
+                        amt?.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.DirectConnectFail, false);
                         return;
                     }
                 }

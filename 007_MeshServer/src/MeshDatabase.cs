@@ -153,7 +153,7 @@ namespace MeshServer
                 using (DBCore.DBWrap dbWrap = DBCore.ExecuteQuerySafe(command).Result)
                 {
                     if (dbWrap.DbDataReader == null || !dbWrap.DbDataReader.Read()) return 0;
-                    return (Convert.ToInt32(dbWrap.DbDataReader.GetValue(0)) == 1) ? DBCore.DbReturn.NodeAdded : DBCore.DbReturn.AlreadyDone;
+                    return (Convert.ToInt32(dbWrap.DbDataReader.GetValue(0)) == 1) ? DBCore.DbReturn.Added : DBCore.DbReturn.Updated;
                 }
             }
         }

@@ -47,13 +47,13 @@ namespace MeshServer
 
         public static void ExceptionSink(object sender, System.Threading.ThreadExceptionEventArgs args)
         {
-            try { MeshLogger.Log(MeshLogger.Message.UnhandledException, args.Exception.ToString()); } catch (Exception) { }
+            try { MeshLogger.Log(MeshLogger.Message.Exception, args.Exception.ToString()); } catch (Exception) { }
             try { MeshLogger.Trace(args.Exception.ToString(), SoftwareManager.EventSeverity.Error); } catch (Exception) { }
         }
 
         public static void UnhandledExceptionEventSink(object sender, UnhandledExceptionEventArgs args)
         {
-            try { MeshLogger.Log(MeshLogger.Message.UnhandledException, args.ExceptionObject.ToString()); } catch (Exception) { }
+            try { MeshLogger.Log(MeshLogger.Message.Exception, args.ExceptionObject.ToString()); } catch (Exception) { }
             try { MeshLogger.Trace(args.ExceptionObject.ToString(), SoftwareManager.EventSeverity.Error); } catch (Exception) { }
         }
     }

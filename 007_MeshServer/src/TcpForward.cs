@@ -61,7 +61,7 @@ namespace MeshServer
         // Join the link to the target server, opening one for this user if there is none.
         private TcpForward Bind(ushort targetServer, ref TcpDisconnectCodes errorcode)
         {
-            if ((CentralServer.Server == null) || (CentralServer.Server.ServerSettings.GetSwarmServer((int)targetServer) == null)) { errorcode = TcpDisconnectCodes.SocketError1; return null; }
+            if ((CentralServer.Server == null) || (CentralServer.Server.ServerSettings.GetSwarmServer((int)targetServer) == null)) { errorcode = TcpDisconnectCodes.NoLeaderNodeFound; return null; }
             lock (CentralServer.SwarmServerAdminConnections)
             {
                 server = (LocalSwarmServer)CentralServer.SwarmServerAdminConnections[targetServer];
@@ -78,7 +78,7 @@ namespace MeshServer
                     server.AddForwarder(this);
                 }
             }
-            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("TcpForward Created, Server={0}, User={1}, ConsoleID={2}, RelayID={3}", targetServer, console.AuthUser, consoleBindingId, fakeRelayid), SoftwareManager.EventSeverity.Trace); }
+            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("TcpForward Created, Server={0}, User={1}, ConsoleID={2}, RelayID={3}", targetServer, console.AuthUser, consoleBindingId, fakeRelayid), SoftwareManager.EventSeverity.Console); }
             TryLaunch();
             return this;
         }
@@ -94,7 +94,7 @@ namespace MeshServer
             {
                 bw.Write(IPAddress.HostToNetworkOrder((short)43));
                 bw.Write(IPAddress.HostToNetworkOrder((short)fakeRelayid));
-                bw.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.RELAY));
+                bw.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.CONNECT));
                 bw.Write(nodeid, 0, 32);
                 bw.Write((byte)((oob ? 1 : 0) + (tls ? 2 : 0)));
                 bw.Write(IPAddress.HostToNetworkOrder((short)port));
@@ -103,7 +103,7 @@ namespace MeshServer
             {
                 bw.Write(IPAddress.HostToNetworkOrder((short)47));
                 bw.Write(IPAddress.HostToNetworkOrder((short)fakeRelayid));
-                bw.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.RELAYDIRECT));
+                bw.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DIRECTCONNECT4));
                 bw.Write(nodeid, 0, 32);
                 bw.Write(directEndPoint.Address.GetAddressBytes(), 0, 4);
                 bw.Write(IPAddress.HostToNetworkOrder((short)port));
@@ -118,11 +118,11 @@ namespace MeshServer
             if ((console != this.console) || (state == 3)) return;
             switch (command)
             {
-                case TcpRelayOperation.Data:
+                case TcpRelayOperation.DATA:
                     WriteServerData(fakeRelayid, buffer, offset, len);
                     break;
-                case TcpRelayOperation.Disconnect:
-                    Close(true, false, TcpDisconnectCodes.ConnectionClosed);
+                case TcpRelayOperation.DISCONNECT:
+                    Close(true, false, TcpDisconnectCodes.RemoteDisconnect);
                     break;
                 default:
                     WriteServerCommand(fakeRelayid, command, buffer, offset, len);
@@ -137,16 +137,16 @@ namespace MeshServer
             TcpRelayOperation command = (TcpRelayOperation)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, offset));
             switch (command)
             {
-                case TcpRelayOperation.Connect:
+                case TcpRelayOperation.CONNECT:
                     state = 2;
                     if (console.DirectCookie != null) { console.FlushPendingDirectWrites(); }
                     else { WriteConsoleCommand(command, buffer, offset + 2, len - 2); }
                     break;
-                case TcpRelayOperation.Data:
+                case TcpRelayOperation.DATA:
                     WriteConsoleData(buffer, offset + 2, len - 2);
                     break;
-                case TcpRelayOperation.Disconnect:
-                    TcpDisconnectCodes errorcode = TcpDisconnectCodes.ConnectionClosed;
+                case TcpRelayOperation.DISCONNECT:
+                    TcpDisconnectCodes errorcode = TcpDisconnectCodes.RemoteDisconnect;
                     if (len >= 4) { errorcode = (TcpDisconnectCodes)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, offset + 2)); }
                     Close(false, true, errorcode);
                     break;
@@ -158,7 +158,7 @@ namespace MeshServer
 
         public void WriteServerData(ushort relayid, byte[] buffer, int offset, int len)
         {
-            WriteServerCommand(relayid, TcpRelayOperation.Data, buffer, offset, len);
+            WriteServerCommand(relayid, TcpRelayOperation.DATA, buffer, offset, len);
         }
 
         private void WriteServerCommand(ushort relayid, TcpRelayOperation command, byte[] buffer, int offset, int len)
@@ -195,7 +195,7 @@ namespace MeshServer
                 console.WriteDirect(bw);
                 return;
             }
-            WriteConsoleCommand(TcpRelayOperation.Data, buffer, offset, len);
+            WriteConsoleCommand(TcpRelayOperation.DATA, buffer, offset, len);
         }
 
         // Close this tunnel, telling the other server and/or the console.
@@ -204,19 +204,19 @@ namespace MeshServer
             if (state == 3) return;
             bool asked = (state != 0);
             state = 3;
-            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("TcpForward Close, ConsoleID={0}, RelayID={1}, SC={2}, CC={3}, ERR={4}", consoleBindingId, fakeRelayid, sendserverclose, sendconsoleclose, errorcode), SoftwareManager.EventSeverity.Trace); }
+            if (MeshLogger.Tracing) { MeshLogger.Trace(String.Format("TcpForward Close, ConsoleID={0}, RelayID={1}, SC={2}, CC={3}, ERR={4}", consoleBindingId, fakeRelayid, sendserverclose, sendconsoleclose, errorcode), SoftwareManager.EventSeverity.Console); }
             if (sendserverclose && asked)
             {
                 byte[] code = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)errorcode));
-                WriteServerCommand(fakeRelayid, TcpRelayOperation.Disconnect, code, 0, 2);
+                WriteServerCommand(fakeRelayid, TcpRelayOperation.DISCONNECT, code, 0, 2);
             }
             if (sendconsoleclose)
             {
-                if (console.DirectCookie != null) { console.Shutdown(TcpDisconnectCodes.ConnectionClosed); }
+                if (console.DirectCookie != null) { console.Shutdown(TcpDisconnectCodes.RemoteDisconnect); }
                 else
                 {
                     byte[] code = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)errorcode));
-                    WriteConsoleCommand(TcpRelayOperation.Disconnect, code, 0, 2);
+                    WriteConsoleCommand(TcpRelayOperation.DISCONNECT, code, 0, 2);
                 }
             }
             if (server != null) { server.TcpForwarders.Remove(fakeRelayid); }

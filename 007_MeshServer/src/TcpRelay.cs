@@ -87,7 +87,7 @@ namespace MeshServer
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/CreateBinding: Using CIRA tunnel, AgentID=" + tunnel.agentBindingId + ", ConsoleID=" + tunnel.consoleBindingId + ", TLS=" + tunnel.performssl + ", Target=" + tunnel.targetNodeId, SoftwareManager.EventSeverity.Information); }
                         tunnel.WriteAgentConnect(tunnel.agentBindingId, relayep);
                         tunnel.tryingconnect = true;
-                        tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.Accept);
+                        tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.TRYING);
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:CreateBinding[2](consoleid=" + console.consoleidhex + ", nodeid=" + nodeidhex + ", oob=" + oob + ", tls=" + tls + ", port=" + port + ", consoleBindingId=" + consoleBindingId + ") = CIRA TcpRelay", SoftwareManager.EventSeverity.Information); }
                         return tunnel;
                     }
@@ -121,7 +121,7 @@ namespace MeshServer
                             if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/CreateBinding: Using Reverse-CIRA direct connection, AgentID=" + tunnel.agentBindingId + ", ConsoleID=" + tunnel.consoleBindingId + ", TLS=" + tunnel.performssl + ", Target=" + tunnel.targetNodeId, SoftwareManager.EventSeverity.Information); }
                             tunnel.WriteAgentConnect(tunnel.agentBindingId, relayep);
                             tunnel.tryingconnect = true;
-                            tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.Accept);
+                            tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.TRYING);
                             if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:CreateBinding[3](consoleid=" + console.consoleidhex + ", nodeid=" + nodeidhex + ", oob=" + oob + ", tls=" + tls + ", port=" + port + ", consoleBindingId=" + consoleBindingId + ") = DIRECT CIRA TcpRelay", SoftwareManager.EventSeverity.Information); }
                             return tunnel;
                         }
@@ -145,7 +145,7 @@ namespace MeshServer
                             tunnel.agentBindingId = 1;
                             console.RelayConnections[tunnel.consoleBindingId] = tunnel;
                             if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/CreateBinding: Creating direct tunnel, AgentID=" + tunnel.agentBindingId + ", ConsoleID=" + tunnel.consoleBindingId + ", TLS=" + tunnel.performssl + ", Target=" + tunnel.targetNodeId, SoftwareManager.EventSeverity.Information); }
-                            tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.Accept);
+                            tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.TRYING);
                             tunnel.LaunchSwarmDirect();
                             tunnel.tryingconnect = true;
                             if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:CreateBinding[4](consoleid=" + console.consoleidhex + ", nodeid=" + nodeidhex + ", oob=" + oob + ", tls=" + tls + ", port=" + port + ", consoleBindingId=" + consoleBindingId + ") = DIRECT TcpRelay", SoftwareManager.EventSeverity.Information); }
@@ -229,7 +229,7 @@ namespace MeshServer
                 if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/CreateBinding: Creating tunnel, AgentID=" + tunnel.agentBindingId + ", ConsoleID=" + tunnel.consoleBindingId + ", TLS=" + tunnel.performssl + ", Target=" + tunnel.targetNodeId, SoftwareManager.EventSeverity.Information); }
                 tunnel.WriteAgentConnect(tunnel.agentBindingId, relayep);
                 tunnel.tryingconnect = true;
-                tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.Accept);
+                tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.TRYING);
                 if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:CreateBinding[9](consoleid=" + console.consoleidhex + ", nodeid=" + nodeidhex + ", oob=" + oob + ", tls=" + tls + ", port=" + port + ", consoleBindingId=" + consoleBindingId + ") = TcpRelay", SoftwareManager.EventSeverity.Information); }
                 return tunnel;
             }
@@ -283,7 +283,7 @@ namespace MeshServer
                 if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/CreateDirectBinding: Creating tunnel, AgentID=" + tunnel.agentBindingId + ", ConsoleID=" + tunnel.consoleBindingId + ", TLS=" + tunnel.performssl + ", Target=" + tunnel.targetNodeId, SoftwareManager.EventSeverity.Information); }
                 tunnel.WriteAgentConnect(tunnel.agentBindingId, ep);
                 tunnel.tryingconnect = true;
-                tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.Accept);
+                tunnel.WriteConsoleCommand(tunnel.consoleBindingId, MeshInterface.TcpRelayOperation.TRYING);
                 if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:CreateBinding[2](consoleid=" + console.consoleidhex + ", nodeid=" + nodeid + ", ep=" + ep.ToString() + ", tls=" + tls + ", consoleBindingId=" + consoleBindingId + ") = TcpRelay", SoftwareManager.EventSeverity.Information); }
                 return tunnel;
             }
@@ -310,14 +310,14 @@ namespace MeshServer
             if ((agent != this.agent) || (console == null)) return;
             switch (command)
             {
-                case MeshInterface.TcpRelayOperation.Connect:
+                case MeshInterface.TcpRelayOperation.CONNECT:
                     {
                         tryingconnect = true;
                         if (performssl == false)
                         {
                             connected = true;
                             if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("essage:TcpRelay/AOP: CONNECT, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
-                            WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.Connect);
+                            WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.CONNECT);
                             lock (pendingconnection)
                             {
                                 if (pendingconnection.Length > 0)
@@ -337,22 +337,22 @@ namespace MeshServer
                         }
                     }
                     break;
-                case MeshInterface.TcpRelayOperation.Disconnect:
+                case MeshInterface.TcpRelayOperation.DISCONNECT:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/AOP: DISCONNECT, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
-                        if (len < 10) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed, agent == null); }
-                        else { if (BitConverter.ToInt64(buffer, offset + 2) == disconnectToken) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed, false); } }
+                        if (len < 10) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect, agent == null); }
+                        else { if (BitConverter.ToInt64(buffer, offset + 2) == disconnectToken) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect, false); } }
                     }
                     break;
-                case MeshInterface.TcpRelayOperation.DisconnectByUserReject:
+                case MeshInterface.TcpRelayOperation.DISCONNECTBYREJECT:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/AOP: DISCONNECT BY USER REJECT OR TIMEOUT FOR IN-BAND KVM USER CONSENT, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
-                        MeshServersCommon.MeshDatabase.LogNodeEvent(agent.NodeId, "The remote endpoint closed the in-band KVM connection due to the user rejecting the connection or not responding in time.", MeshServersCommon.MeshDatabase.LogEventSource.Server, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.ConsentUserRejectKvmSession, 0, null, null);
-                        if (len < 10) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed, agent == null); }
-                        else { if (BitConverter.ToInt64(buffer, offset + 2) == disconnectToken) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed, false); } }
+                        MeshServersCommon.MeshDatabase.LogNodeEvent(agent.NodeId, "The remote endpoint closed the in-band KVM connection due to the user rejecting the connection or not responding in time.", MeshServersCommon.MeshDatabase.LogEventSource.SwarmServer, Guid.Empty, MeshServersCommon.MeshDatabase.LogEventAction.UserConsentCancel, 0, null, null);
+                        if (len < 10) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect, agent == null); }
+                        else { if (BitConverter.ToInt64(buffer, offset + 2) == disconnectToken) { Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect, false); } }
                     }
                     break;
-                case MeshInterface.TcpRelayOperation.Data:
+                case MeshInterface.TcpRelayOperation.DATA:
                     {
                         bytesFromAgent += len;
                         if (AgentFlowControlEx != int.MinValue) { lock (FlowControlLock) { AgentFlowControlEx -= len; } }
@@ -360,13 +360,13 @@ namespace MeshServer
                         WriteConsoleData(consoleBindingId, buffer, offset, len);
                     }
                     break;
-                case MeshInterface.TcpRelayOperation.FlowSet:
+                case MeshInterface.TcpRelayOperation.FLOWSET:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/AOP: FLOWSET, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
                         WriteConsoleCommand(consoleBindingId, command, buffer, offset, len);
                     }
                     break;
-                case MeshInterface.TcpRelayOperation.FlowState:
+                case MeshInterface.TcpRelayOperation.FLOWSTATE:
                     {
                         if ((len >= 4) && (sslstream != null))
                         {
@@ -380,7 +380,7 @@ namespace MeshServer
                         WriteConsoleCommand(consoleBindingId, command, buffer, offset, len);
                     }
                     break;
-                case MeshInterface.TcpRelayOperation.FlowAdd:
+                case MeshInterface.TcpRelayOperation.FLOWADD:
                     {
                         if (sslstream == null)
                         {
@@ -409,18 +409,18 @@ namespace MeshServer
             if ((console != this.console) || ((agent == null) && (amt == null) && (swarmdirect == null))) return;
             switch (command)
             {
-                case MeshInterface.TcpRelayOperation.Connect:
+                case MeshInterface.TcpRelayOperation.CONNECT:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/COP: CONNECT, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
                         break;
                     }
-                case MeshInterface.TcpRelayOperation.Disconnect:
+                case MeshInterface.TcpRelayOperation.DISCONNECT:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/COP: DISCONNECT, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
-                        Close(true, false, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed);
+                        Close(true, false, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                         break;
                     }
-                case MeshInterface.TcpRelayOperation.Data:
+                case MeshInterface.TcpRelayOperation.DATA:
                     {
                         bytesToAgent += len;
                         if (ConsoleFlowControlEx != int.MinValue) { lock (FlowControlLock) { ConsoleFlowControlEx -= len; } }
@@ -428,13 +428,13 @@ namespace MeshServer
                         WriteAgentData(agentBindingId, buffer, offset, len);
                         break;
                     }
-                case MeshInterface.TcpRelayOperation.FlowSet:
+                case MeshInterface.TcpRelayOperation.FLOWSET:
                     {
                         if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/COP: FLOWSET, ID=" + relayid + ", LEN=" + len, SoftwareManager.EventSeverity.Information); }
                         WriteAgentCommand(agentBindingId, command, buffer, offset, len);
                         break;
                     }
-                case MeshInterface.TcpRelayOperation.FlowState:
+                case MeshInterface.TcpRelayOperation.FLOWSTATE:
                     {
                         if ((len >= 4) && (sslstream != null))
                         {
@@ -448,7 +448,7 @@ namespace MeshServer
                         WriteAgentCommand(agentBindingId, command, buffer, offset, len);
                         break;
                     }
-                case MeshInterface.TcpRelayOperation.FlowAdd:
+                case MeshInterface.TcpRelayOperation.FLOWADD:
                     {
                         if (sslstream == null)
                         {
@@ -490,7 +490,7 @@ namespace MeshServer
             if (flowadd > CiraWindow)
             {
                 if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/SendCreditsToAgent: FLOWADD, ID=" + agentBindingId + ", CREDITS=" + flowadd, SoftwareManager.EventSeverity.Information); }
-                WriteAgentCommand(agentBindingId, MeshInterface.TcpRelayOperation.FlowAdd, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(flowadd)), 0, 4);
+                WriteAgentCommand(agentBindingId, MeshInterface.TcpRelayOperation.FLOWADD, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(flowadd)), 0, 4);
             }
         }
 
@@ -512,7 +512,7 @@ namespace MeshServer
             if (flowadd > CiraWindow)
             {
                 if (MeshLogger.Tracing) { MeshServersCommon.MeshLogger.Trace("Message:TcpRelay/SendCreditsToConsole: FLOWADD, ID=" + consoleBindingId + ", CREDITS=" + flowadd, SoftwareManager.EventSeverity.Information); }
-                WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.FlowAdd, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(flowadd)), 0, 4);
+                WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.FLOWADD, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(flowadd)), 0, 4);
             }
         }
 
@@ -543,8 +543,8 @@ namespace MeshServer
                 lock (TcpRelayMasterLock)
                 {
                     // Send close command to mesh agent
-                    if (amt != null) WriteAgentDisconnectCommand(agentBindingId, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed);
-                    if (agent != null) WriteAgentDisconnectCommand(agentBindingId, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed);
+                    if (amt != null) WriteAgentDisconnectCommand(agentBindingId, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
+                    if (agent != null) WriteAgentDisconnectCommand(agentBindingId, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                     if (swarmdirect != null)
                     {
                         try
@@ -576,7 +576,7 @@ namespace MeshServer
             catch (Exception err)
             {
                 string msg = "Message:Connection already closed. ";
-                CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Message, msg, err);
+                CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Information, msg, err);
             }
             sslReadBuffer = null;
 
@@ -678,7 +678,7 @@ namespace MeshServer
             Writer.Write(IPAddress.HostToNetworkOrder((short)0x0022));
             Writer.Write(IPAddress.HostToNetworkOrder((short)18));
             Writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
-            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.Disconnect));
+            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.DISCONNECT));
             Writer.Write(IPAddress.HostToNetworkOrder((short)errorcode));
             Writer.Write(disconnectToken);
             if (agent != null) { agent.Write(Writer); }
@@ -722,7 +722,7 @@ namespace MeshServer
             Writer.Write(IPAddress.HostToNetworkOrder((short)0x0022));
             Writer.Write(IPAddress.HostToNetworkOrder((short)(8 + len)));
             Writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
-            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.Data));
+            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.DATA));
             Writer.Write(buffer, offset, len);
             if (agent != null)
             {
@@ -760,12 +760,12 @@ namespace MeshServer
             bw.Write(IPAddress.HostToNetworkOrder((short)0x0022));
             bw.Write(IPAddress.HostToNetworkOrder((short)(8 + addressblock.Length)));
             bw.Write(IPAddress.HostToNetworkOrder((short)relayid));
-            bw.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.Connect));
+            bw.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.CONNECT));
             bw.Write(addressblock, 0, addressblock.Length);
             try
             {
                 MeshInterface.PolicyInfoBlock policy = MeshDatabase.DB.GetPolicy(agent.NodeInfo.TrustedPolicy);
-                if ((policy != null) && (policy.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.RemoteDesktop)))
+                if ((policy != null) && (policy.IsWebServiceAllowed(MeshInterface.PolicyInfoBlock.WebServicePermissionFlags.Kvm)))
                 {
                     agent.Write(bw);
                 }
@@ -780,7 +780,7 @@ namespace MeshServer
         {
             if ((console != null) && (console.DirectCookie != null))
             {
-                if (command == MeshInterface.TcpRelayOperation.Connect) { console.FlushPendingDirectWrites(); }
+                if (command == MeshInterface.TcpRelayOperation.CONNECT) { console.FlushPendingDirectWrites(); }
                 return;
             }
             BinaryWriter Writer = MeshInterface.MeshUtils.GetBinaryWriter();
@@ -796,7 +796,7 @@ namespace MeshServer
         {
             if ((console != null) && (console.DirectCookie != null))
             {
-                if (command == MeshInterface.TcpRelayOperation.Connect) { console.FlushPendingDirectWrites(); }
+                if (command == MeshInterface.TcpRelayOperation.CONNECT) { console.FlushPendingDirectWrites(); }
                 return;
             }
             BinaryWriter Writer = MeshInterface.MeshUtils.GetBinaryWriter();
@@ -811,12 +811,12 @@ namespace MeshServer
 
         public void WriteConsoleDisconnectCommand(ushort relayid, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes errorcode, byte[] leaderid)
         {
-            if ((console != null) && (console.DirectCookie != null)) { console.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed); return; }
+            if ((console != null) && (console.DirectCookie != null)) { console.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect); return; }
             BinaryWriter Writer = MeshInterface.MeshUtils.GetBinaryWriter();
             Writer.Write(IPAddress.HostToNetworkOrder((short)0x0022));
             Writer.Write(IPAddress.HostToNetworkOrder((short)(leaderid == null ? 10 : (10 + leaderid.Length))));
             Writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
-            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.Disconnect));
+            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.DISCONNECT));
             Writer.Write(IPAddress.HostToNetworkOrder((short)errorcode));
             if (leaderid != null) { Writer.Write(leaderid); }
             if (console != null) { console.Write(Writer); }
@@ -856,7 +856,7 @@ namespace MeshServer
             Writer.Write(IPAddress.HostToNetworkOrder((short)0x0022));
             Writer.Write(IPAddress.HostToNetworkOrder((short)(8 + len)));
             Writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
-            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.Data));
+            Writer.Write(IPAddress.HostToNetworkOrder((short)MeshInterface.TcpRelayOperation.DATA));
             Writer.Write(buffer, offset, len);
             if (console != null)
             {
@@ -939,15 +939,15 @@ namespace MeshServer
             catch (ObjectDisposedException) { return; }
             catch (Exception ex)
             {
-                Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false);
+                Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false);
 
                 var msg = "Error:User authentication failed. ";
                 CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Error, msg, ex);
             }
 
-            if (sslstream == null) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false); return; }
+            if (sslstream == null) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false); return; }
             connected = true;
-            WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.Connect);
+            WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.CONNECT);
             lock (pendingconnection)
             {
                 if (pendingconnection.Length > 0)
@@ -964,7 +964,7 @@ namespace MeshServer
             }
             catch (Exception ex)
             {
-                Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false);
+                Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false);
 
                 var msg = "Error:Error reading stream data. ";
                 CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Error, msg, ex);
@@ -980,18 +980,18 @@ namespace MeshServer
                 len = sslstream.EndRead(a);
             }
             catch (System.ObjectDisposedException) { return; }
-            catch (System.IO.IOException) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false); }
-            catch (Exception) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false); }
+            catch (System.IO.IOException) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false); }
+            catch (Exception) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false); }
             try
             {
                 WriteConsoleDataEx(consoleBindingId, sslReadBuffer, 0, len);
             }
-            catch (Exception) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false); }
+            catch (Exception) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false); }
             try
             {
                 sslstream.BeginRead(sslReadBuffer, 0, sslReadBuffer.Length, OnSslRead, this);
             }
-            catch (Exception) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsError, false); return; }
+            catch (Exception) { Close(true, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.TlsSecurityFailed, false); return; }
         }
 
         private X509Certificate LocalCertificateSelectionCallback(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
@@ -1048,7 +1048,7 @@ namespace MeshServer
                         pendingconnection.SetLength(0);
                     }
                 }
-                WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.Connect);
+                WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.CONNECT);
             }
             else
             {
@@ -1083,12 +1083,12 @@ namespace MeshServer
                 }
             }
 
-            if (CentralServer.Server != null) { CentralServer.Server.Debug(SoftwareManager.EventSeverity.Message, "Message:SwarmDirectConnect: " + endpoint.ToString()); }
+            if (CentralServer.Server != null) { CentralServer.Server.Debug(SoftwareManager.EventSeverity.Information, "Message:SwarmDirectConnect: " + endpoint.ToString()); }
             if (performssl == false)
             {
                 tryingconnect = true;
                 connected = true;
-                WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.Connect);
+                WriteConsoleCommand(consoleBindingId, MeshInterface.TcpRelayOperation.CONNECT);
             }
             else
             {
@@ -1106,7 +1106,7 @@ namespace MeshServer
                     int readBytes = await swarmdirect.GetStream().ReadAsync(buf, 0, buf.Length).ConfigureAwait(false);
                     if (readBytes == 0)
                     {
-                        Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConnectionClosed);
+                        Close(false, true, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect);
                         return;
                     }
                     WriteConsoleData(consoleBindingId, buf, 0, readBytes);

@@ -169,7 +169,7 @@ namespace MeshServer
 
             if (_busNotified == true)
             {
-                CentralServer.Server.PostServerEvent(MeshServerState.ConsoleDisconnect, System.Text.UTF8Encoding.UTF8.GetBytes(string.Format("{0},{1}", AuthUserId.ToString(), AuthUser)));
+                CentralServer.Server.PostServerEvent(MeshServerState.CONSOLE_STOP, System.Text.UTF8Encoding.UTF8.GetBytes(string.Format("{0},{1}", AuthUserId.ToString(), AuthUser)));
                 _busNotified = false;
             }
 
@@ -238,7 +238,7 @@ namespace MeshServer
                     readLen = await this.stream.ReadAsync(buffer, bufferlen, 4 - bufferlen).ConfigureAwait(false);
                     if (readLen == 0)
                     {
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.SocketError7);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect);
                         return;
                     }
                     CentralServer.Server.stats.CurrentStats.ConsoleInBytes += readLen;
@@ -251,7 +251,7 @@ namespace MeshServer
                 {
                     // Probably a HTTP GET or HTML GET.
                     readLen = await this.stream.ReadAsync(buffer, bufferlen, 9).ConfigureAwait(false);
-                    if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError7); return; }
+                    if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect); return; }
                     CentralServer.Server.stats.CurrentStats.ConsoleInBytes += readLen;
                     CentralServer.Server.stats.CurrentSendStats.ConsoleInBytes += readLen;
                     bufferlen += readLen;
@@ -284,7 +284,7 @@ namespace MeshServer
                     {
                         this.Write(UTF8Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Type: text/html; charset=UTF-8\r\n\r\nMesh Swarm Server #" + MeshServersCommon.DBCore.ServerId.ToString() + "<br /><small style='color:gray'>v" + Application.ProductVersion + "</small>"));
                     }
-                    Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.HttpResponseSent17);
+                    Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.HttpRequest);
                     return;
                 }
 
@@ -296,7 +296,7 @@ namespace MeshServer
 
                         // Read the rest of the sifnal block
                         readLen = await this.stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
-                        if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Graceful4); return; }
+                        if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.RemoteDisconnect); return; }
                         rateLimitingService.CheckPostAuthRequestFromIp(((IPEndPoint)this.client.Client.RemoteEndPoint).Address.ToString());
                         CentralServer.Server.stats.CurrentStats.ConsoleInBytes += readLen;
                         CentralServer.Server.stats.CurrentSendStats.ConsoleInBytes += readLen;
@@ -348,7 +348,7 @@ namespace MeshServer
                     {
                         if (this.stream == null) return;
                         readLen = await this.stream.ReadAsync(buffer, bufferlen, 4 - bufferlen).ConfigureAwait(false);
-                        if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError7); return; }
+                        if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect); return; }
                         CentralServer.Server.stats.CurrentStats.ConsoleInBytes += readLen;
                         CentralServer.Server.stats.CurrentSendStats.ConsoleInBytes += readLen;
                         bufferlen += readLen;
@@ -358,7 +358,7 @@ namespace MeshServer
                     ushort blength = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, 2));
 
                     // Check the length
-                    if (blength < 4) { this.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated8); return; }
+                    if (blength < 4) { this.Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); return; }
 
                     // Read the rest of the command
                     if (buffer.Length < blength)
@@ -374,7 +374,7 @@ namespace MeshServer
                     {
                         if (this.stream == null) return;
                         readLen = await this.stream.ReadAsync(buffer, bufferlen, blength - bufferlen).ConfigureAwait(false);
-                        if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError7); return; }
+                        if (readLen == 0) { this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect); return; }
                         bufferlen += readLen;
 
                         authRequestReceived = true;
@@ -393,15 +393,15 @@ namespace MeshServer
             }
             catch (ObjectDisposedException)
             {
-                Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError7);
+                Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect);
                 return;
             }
-            catch (IOException) { Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError7); return; }
+            catch (IOException) { Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect); return; }
             catch (Exception ex)
             {
                 string msg = "Error:Unhandled error. ";
                 CentralServer.Server?.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, msg, ex);
-                this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError5);
+                this.Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ExceptionError);
                 return;
             }
         }
@@ -439,15 +439,15 @@ namespace MeshServer
                 byte[] cookie = new byte[len - 4];
                 System.Array.Copy(buffer, 4, cookie, 0, len - 4);
                 MeshServersCommon.RoutingCookie dc = MeshServersCommon.RoutingCookie.DecodeRoutingCookie(CentralServer.Server.ServerSettings.RoutingKey, UTF8Encoding.UTF8.GetString(cookie));
-                if (dc == null) { CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Warning:COOKIEAUTH: Failed to decode cookie: " + UTF8Encoding.UTF8.GetString(cookie), null); Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated9); CentralServer.Server.PostServerEvent(MeshServerState.ConsoleAuthFailed, System.Text.UTF8Encoding.UTF8.GetBytes("COOKIEAUTH")); return; }
+                if (dc == null) { CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Warning:COOKIEAUTH: Failed to decode cookie: " + UTF8Encoding.UTF8.GetString(cookie), null); Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed); CentralServer.Server.PostServerEvent(MeshServerState.CONSOLE_LOGIN_FAIL, System.Text.UTF8Encoding.UTF8.GetBytes("COOKIEAUTH")); return; }
 
                 // Find the swarm server where this device is.
-                if (MeshServersCommon.MeshDatabase.GetUserId(dc.username, out this.AuthUserId) == false && !LocalConnection) { CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Warning:COOKIEAUTH: Failed to get UserID for: " + dc.username, null); Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated9); CentralServer.Server.PostServerEvent(MeshServerState.ConsoleAuthFailed, System.Text.UTF8Encoding.UTF8.GetBytes("COOKIEAUTH")); return; }
+                if (MeshServersCommon.MeshDatabase.GetUserId(dc.username, out this.AuthUserId) == false && !LocalConnection) { CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Warning:COOKIEAUTH: Failed to get UserID for: " + dc.username, null); Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed); CentralServer.Server.PostServerEvent(MeshServerState.CONSOLE_LOGIN_FAIL, System.Text.UTF8Encoding.UTF8.GetBytes("COOKIEAUTH")); return; }
 
                 this.AuthUser = dc.username;
                 if (!LocalConnection) CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Information, "COOKIEAUTH: " + this.AuthUserId.ToString(), null);
                 this.DirectCookie = dc;
-                MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Graceful0;
+                MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown;
                 TcpRelay newRelay = null;
                 TcpForward newForward = null;
 
@@ -478,15 +478,15 @@ namespace MeshServer
                 }
                 else
                 {
-                    replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError1;
+                    replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.NoLeaderNodeFound;
                 }
 
                 if ((newRelay == null) && (newForward == null))
                 {
                     // No suitable server found, return the responce code.
                     CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, string.Format("Warning:Failed direct tunnel: {0}, target: {1}:{2}, node: {3}", replyError, this.DirectCookie.hostname, this.DirectCookie.port, MeshInterface.MeshUtils.BytesToHex(this.DirectCookie.nodeid).Substring(0, 8)), null);
-                    Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError1);
-                    CentralServer.Server.PostServerEvent(MeshServerState.ConsoleAuthFailed, System.Text.UTF8Encoding.UTF8.GetBytes("COOKIEAUTH"));
+                    Shutdown(MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.NoLeaderNodeFound);
+                    CentralServer.Server.PostServerEvent(MeshServerState.CONSOLE_LOGIN_FAIL, System.Text.UTF8Encoding.UTF8.GetBytes("COOKIEAUTH"));
                 }
                 else
                 {
@@ -501,7 +501,7 @@ namespace MeshServer
             {
                 if (AuthUser != null) // Disallow this command after authentication
                 {
-                    Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated9);
+                    Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                     return;
                 }
 
@@ -510,14 +510,14 @@ namespace MeshServer
                 if (UsernameLen + 6 > len)
                 {
                     CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Warning:BAD COMMAND C1", null);
-                    Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated8); // Bad command
+                    Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); // Bad command
                     return;
                 }
                 byte PasswordLen = buffer[pos + 1 + UsernameLen];
                 if (6 + UsernameLen + PasswordLen > len)
                 {
                     CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, "Warning:BAD COMMAND C2", null);
-                    Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated8); // Bad command
+                    Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); // Bad command
                     return;
                 }
 
@@ -532,25 +532,25 @@ namespace MeshServer
                         this.restrictionCookie = MeshServersCommon.RoutingCookie.DecodeRoutingCookie(CentralServer.Server.ServerSettings.RoutingKey, credentials.UserName);
                         if (this.restrictionCookie == null)
                         {
-                            SendError(MeshErrorCodes.InvalidUserOrPass);
+                            SendError(MeshErrorCodes.BADCREDENTIALS);
                             CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, string.Format("Warning:Console error, bad routing cookie ({0})", credentials.UserName), null);
-                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated9);
+                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                             return;
                         }
                         if (!MeshServersCommon.MeshDatabase.GetUserId(this.restrictionCookie.username, out this.AuthUserId))
                         {
-                            SendError(MeshErrorCodes.InvalidUserOrPass);
+                            SendError(MeshErrorCodes.BADCREDENTIALS);
                             CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, string.Format("Warning:Console error, bad routing cookie username ({0})", this.restrictionCookie.username), null);
-                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated9);
+                            Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                             return;
                         }
                         credentials.UserName = this.restrictionCookie.username;
                     }
                     else
                     {
-                        SendError(MeshErrorCodes.InvalidUserOrPass);
+                        SendError(MeshErrorCodes.BADCREDENTIALS);
                         CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, string.Format("Warning:Console error, bad username/password ({0})", credentials.UserName), null);
-                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Deactivated9);
+                        Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthFailed);
                         return;
                     }
                 }
@@ -565,7 +565,7 @@ namespace MeshServer
 
             if (this.AuthUser == null) // Only allow other commands after authentication.
             {
-                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.Disconnect10);
+                Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.AuthRequired);
                 return;
             }
 
@@ -577,7 +577,7 @@ namespace MeshServer
                         TcpRelayOperation operation = (TcpRelayOperation)System.Net.IPAddress.NetworkToHostOrder((Int16)System.BitConverter.ToUInt16(buffer, 6));
                         DebugEventViewerForm.LogEvent(this, DebugEventViewerForm.EventType.Information, string.Format("TCPRELAY type={0}, len={1}, cmd={2}", type, len, operation.ToString()));
 
-                        if (operation == TcpRelayOperation.RELAY)
+                        if (operation == TcpRelayOperation.CONNECT)
                         {
                             if (len == 43)
                             {
@@ -595,14 +595,14 @@ namespace MeshServer
                                     bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.ProtocolBlocks.TCPRELAY));
                                     bw.Write(IPAddress.HostToNetworkOrder((Int16)10));
                                     bw.Write(IPAddress.HostToNetworkOrder((Int16)connectionId));
-                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)TcpRelayOperation.CREATEINSTANCEERROR));
-                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshTcpTunnelStream.TcpDisconnectCodes.AdminAccessRightError16));
+                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)TcpRelayOperation.ERROR));
+                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshTcpTunnelStream.TcpDisconnectCodes.AccessDenied));
                                     Write(bw);
                                 }
                                 else
                                 {
                                     // We have access, continue the steps.
-                                    MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Graceful0;
+                                    MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown;
                                     TcpForward newForward = null;
                                     TcpRelay newRelay = null;
 
@@ -618,26 +618,26 @@ namespace MeshServer
                                     }
                                     else
                                     {
-                                        replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.SocketError1;
+                                        replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.NoLeaderNodeFound;
                                     }
 
                                     if ((newRelay == null) && (newForward == null))
                                     {
                                         // No suitable server found, return the responce code.
                                         CentralServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Warning, string.Format("Warning:Failed tunnel: {0}\r\n", replyError), null);
-                                        SendError(MeshErrorCodes.ConnectionFailed, connectionId);
+                                        SendError(MeshErrorCodes.NOROUTE, connectionId);
                                         BinaryWriter bw = MeshUtils.GetBinaryWriter();
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.ProtocolBlocks.TCPRELAY));
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)10));
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)connectionId));
-                                        bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unroutable7));
+                                        bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect));
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)replyError));
                                         Write(bw);
                                     }
                                 }
                             }
                         }
-                        else if (operation == TcpRelayOperation.RELAYDIRECT)
+                        else if (operation == TcpRelayOperation.DIRECTCONNECT4)
                         {
                             if (len >= 46)
                             {
@@ -662,14 +662,14 @@ namespace MeshServer
                                     bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.ProtocolBlocks.TCPRELAY));
                                     bw.Write(IPAddress.HostToNetworkOrder((Int16)10));
                                     bw.Write(IPAddress.HostToNetworkOrder((Int16)connectionId));
-                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)TcpRelayOperation.CREATEINSTANCEERROR));
-                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshTcpTunnelStream.TcpDisconnectCodes.AdminAccessRightError16));
+                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)TcpRelayOperation.ERROR));
+                                    bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshTcpTunnelStream.TcpDisconnectCodes.AccessDenied));
                                     Write(bw);
                                 }
                                 else
                                 {
                                     // We have access, continue the steps.
-                                    MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Graceful0;
+                                    MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes replyError = MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown;
                                     TcpForward newForward = null;
                                     TcpRelay newRelay = null;
 
@@ -688,12 +688,12 @@ namespace MeshServer
 
                                     if ((newRelay == null) && (newForward == null))
                                     {
-                                        SendError(MeshErrorCodes.ConnectionFailed, connectionId);
+                                        SendError(MeshErrorCodes.NOROUTE, connectionId);
                                         BinaryWriter bw = MeshUtils.GetBinaryWriter();
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.ProtocolBlocks.TCPRELAY));
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)10));
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)connectionId));
-                                        bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unroutable7));
+                                        bw.Write(IPAddress.HostToNetworkOrder((Int16)MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.ConsoleDisconnect));
                                         bw.Write(IPAddress.HostToNetworkOrder((Int16)replyError));
                                         Write(bw);
                                     }
@@ -721,7 +721,7 @@ namespace MeshServer
 
                         return;
                     }
-                case ProtocolBlocks.USERADMINCMD:
+                case ProtocolBlocks.USERCOMMAND:
                     {
                         // Console issued a user admin command
                         if (this.restrictionCookie == null)
@@ -732,7 +732,7 @@ namespace MeshServer
                         }
                         return;
                     }
-                case MeshInterface.ProtocolBlocks.NODERELAY:
+                case MeshInterface.ProtocolBlocks.MESSAGERELAY:
                     {
                         if ((len < 42) || (this.restrictionCookie != null)) return; // Not allowed to send node data.
                         byte[] destination = new byte[32];
@@ -869,7 +869,7 @@ namespace MeshServer
             if (this.DirectCookie != null) return;
             byte[] b = Encoding.UTF8.GetBytes(text);
             BinaryWriter bw = MeshUtils.GetBinaryWriter();
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.USERADMINCMD));
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.USERCOMMAND));
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)(4 + b.Length)));
             bw.Write(b, 0, b.Length);
             Write(bw);
@@ -879,7 +879,7 @@ namespace MeshServer
         {
             if (this.DirectCookie != null) return;
             BinaryWriter bw = MeshUtils.GetBinaryWriter();
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.SMALLERROR));
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.ERRORCODE));
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)8));
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int32)code));
             Write(bw);
@@ -889,7 +889,7 @@ namespace MeshServer
         {
             if (this.DirectCookie != null) return;
             BinaryWriter bw = MeshUtils.GetBinaryWriter();
-            bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.SMALLERROR));
+            bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)ProtocolBlocks.ERRORCODE));
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)12));
             bw.Write(System.Net.IPAddress.HostToNetworkOrder((Int32)code));
             bw.Write(System.Net.IPAddress.HostToNetworkOrder(extra));

@@ -49,6 +49,8 @@ namespace MeshWebCore.WebApi.Providers
 
         public override async Task GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context)
         {
+            // Taken before the first await: the request's context does not follow the continuation.
+            var httpContext = HttpContext.Current;
             var userManager = context.OwinContext.GetUserManager<MeshUserManager>();
             MeshIdentityUser user = string.IsNullOrEmpty(context.UserName) ? null : await userManager.FindByNameAsync(context.UserName);
             if (user == null || string.IsNullOrEmpty(context.Password)
@@ -59,7 +61,7 @@ namespace MeshWebCore.WebApi.Providers
             }
 
             // Null for a user that the user tables do not hold or hold disabled.
-            ClaimsIdentity identity = await _claimsIdentityCreator.Create(HttpContext.Current, user.UserName);
+            ClaimsIdentity identity = await _claimsIdentityCreator.Create(httpContext, user.UserName);
             if (identity == null)
             {
                 context.SetError(InvalidGrant, "The user is disabled.");

@@ -11,7 +11,8 @@ namespace MeshServersCommon.code.ServerSettings
         NormalAuthentication,
         WindowsAuthentication,
         AzureAdAuthentication,
-        SamlAuthentication
+        SamlAuthentication,
+        anonymous
     }
 
     /// <summary>

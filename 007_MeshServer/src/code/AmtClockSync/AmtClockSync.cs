@@ -211,7 +211,7 @@ namespace MeshServer.code.AmtClockSync
             catch (Exception ex)
             {
                 MeshLogger.Trace("Failed (EndPointAmtTimeSync) Amt Clock Sync for EndPoint: " +
-                                 ManageabilityStack.Utils.BytesToHex(binaryEndPointId) + ". Error: " + ex.Message, EventSeverity.Critical);
+                                 ManageabilityStack.Utils.BytesToHex(binaryEndPointId) + ". Error: " + ex.Message, EventSeverity.Error);
             }
             finally
             {

@@ -20,7 +20,7 @@ namespace MeshServer.code.BlastMessage
             {
                 // Only start/stop broadcasts are parsed; any other type or state, or a null
                 // message, yields an empty list.
-                if (type != MeshServerBlastType.AgentStartStop || (state != MeshServerState.Started && state != MeshServerState.Stopped || message == null))
+                if (type != MeshServerBlastType.STATECHANGE || (state != MeshServerState.STARTING && state != MeshServerState.STOPPING || message == null))
                 {
                     return Array.Empty<string>();
                 }

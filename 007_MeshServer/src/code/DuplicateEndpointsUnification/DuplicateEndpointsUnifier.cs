@@ -93,7 +93,7 @@ namespace MeshServer.code.DuplicateEndpointsUnification
                 // The profile id comes from the incoming node's trusted policy, not from the
                 // record being copied, and may be null.
                 var profileId = GetProfileIdAssociatedWithNodeInfo(incomingNodeInfo);
-                _unificationMethods.CopyProvisioningRecord(amtEndpoint, agentEndpoint, profileId, MeshServersCommon.Manageability.AMT.Provision.AmtProvisioningKeyState.Done);
+                _unificationMethods.CopyProvisioningRecord(amtEndpoint, agentEndpoint, profileId, MeshServersCommon.Manageability.AMT.Provision.AmtProvisioningKeyState.Completed);
                 LogEvent(EventSeverity.Information, "Copied existing AMT provisioning record of AmtEndpoint: " + MeshUtils.BytesToHex(amtEndpoint) + " to AgentEndpoint: " + MeshUtils.BytesToHex(agentEndpoint));
                 _unificationMethods.StopManaging(amtEndpoint);
                 LogEvent(EventSeverity.Information, "Removed AmtEndpoint as a duplicate: " + MeshUtils.BytesToHex(amtEndpoint));

@@ -20,8 +20,8 @@ namespace MeshServer.code.DuplicateEndpointsUnification
         /// </summary>
         private static readonly List<AmtProvisioningKeyState> ProvisionedStates = new List<AmtProvisioningKeyState>()
         {
-            AmtProvisioningKeyState.Done,
-            AmtProvisioningKeyState.DisasterRecovery,
+            AmtProvisioningKeyState.Completed,
+            AmtProvisioningKeyState.Completed,
             AmtProvisioningKeyState.PendingRekey,
             AmtProvisioningKeyState.PendingPasswordChange,
             AmtProvisioningKeyState.PendingChangeToWirelessOnlyConnection,
@@ -180,7 +180,7 @@ namespace MeshServer.code.DuplicateEndpointsUnification
             }
 
             // Assumes MeInfo is non-null; the unifier's entry check guarantees this.
-            var amtProvsioningReady = nodeInfoBlock.MeInfo.ProvisioningState == MeshInterface.IntelAmtProvisioningState.PostProvisioning;
+            var amtProvsioningReady = nodeInfoBlock.MeInfo.ProvisioningState == MeshInterface.IntelAmtProvisioningState.Post;
             var AgentEndpointHasProvisioningRecord = _amtDataRepository.HasProvisioningRecord(nodeInfoBlock.NodeID);
 
             if (!amtProvsioningReady || AgentEndpointHasProvisioningRecord)

@@ -135,8 +135,8 @@ public class AdminReceiveService : IAdminReceiveService {
 
         var eeCert = new X509Certificate2(stream.RemoteCertificate);
         var status = _server.certOperation.GetCertificateStatusWithCRL(eeCert, CentralServer.rootCertificate, _server.CRL);
-        if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.Good &&
-            status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.AuthorityRevocationListUnavailable)
+        if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError &&
+            status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL)
         {
             _server.Debug(EventSeverity.Error,
                 $"The incoming connection from {clientIp} for admin port does not have the matching client certificate.",

@@ -139,7 +139,7 @@ public class EndpointReceiveService : IEndpointReceiveService
         {
             MeshLogger.Trace(
                 $"The connection from {clientIp} for endpoint port is dropped due to not belong to CIRA or agent.",
-                EventSeverity.Verbose);
+                EventSeverity.Console);
         }
     }
 
@@ -230,7 +230,7 @@ public class EndpointReceiveService : IEndpointReceiveService
         _server.Debug(EventSeverity.Information,
             $"Message:Shutdown duplicate Intel AMT connection {client.Client.RemoteEndPoint}, {amtCertHashHex}.",
             null);
-        amt.Shutdown(TcpDisconnectCodes.DuplicateConnection, false);
+        amt.Shutdown(TcpDisconnectCodes.DuplicateAgent, false);
         _server.Shutdown(amt);
     }
 
@@ -247,7 +247,7 @@ public class EndpointReceiveService : IEndpointReceiveService
         updateTimeline = false;
         _server.Debug(EventSeverity.Information,
             $"Message:Shutdown duplicate agent connection {client.Client.RemoteEndPoint}, {endpointIdHex}.", null);
-        agent.Shutdown(TcpDisconnectCodes.DuplicateConnection, false);
+        agent.Shutdown(TcpDisconnectCodes.DuplicateAgent, false);
 
         return false;
     }
@@ -311,7 +311,7 @@ public class EndpointReceiveService : IEndpointReceiveService
         MeshUtils.RecycleBinaryWriter(tmpsb);
         MeshLogger.Trace(
             $"Sent AmtConnect from Swarm server id {DBCore.ServerId}, node {MeshUtils.BytesToHex(amtCertHash)}",
-            EventSeverity.Verbose);
+            EventSeverity.Console);
     }
 
     private void SendAgentConnectBlastMessage(byte[] endpointId)
@@ -325,6 +325,6 @@ public class EndpointReceiveService : IEndpointReceiveService
         MeshUtils.RecycleBinaryWriter(tmpsb);
         MeshLogger.Trace(
             $"Sent NodeConnect from Swarm server id {DBCore.ServerId}, node {MeshUtils.BytesToHex(endpointId)}",
-            EventSeverity.Verbose);
+            EventSeverity.Console);
     }
 }
