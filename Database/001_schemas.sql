@@ -22,3 +22,7 @@ SET search_path = dbo, public;
 CREATE OR REPLACE FUNCTION public.getutcdate() RETURNS timestamp
     LANGUAGE sql STABLE
 AS $$ SELECT (now() AT TIME ZONE 'utc')::timestamp $$;
+
+-- SQL Server's tinyint (0 to 255), which PostgreSQL lacks: the stand-in sends a result column of
+-- this name as tinyint when a table or function declares a column of that name with it.
+CREATE DOMAIN dbo.tinyint AS smallint CHECK (VALUE BETWEEN 0 AND 255);

@@ -331,7 +331,7 @@ CREATE TABLE security.roles (
     modifiedby uuid NULL,
     valid boolean NOT NULL DEFAULT true,
     tenantid uuid NULL REFERENCES security.tenants (tenantid),
-    sys_role_id smallint NULL,
+    sys_role_id dbo.tinyint NULL,
     readonly boolean NOT NULL DEFAULT false
 );
 

@@ -87,6 +87,6 @@ CREATE TYPE security.rolelist_tvp AS (
     modifiedby uuid,
     valid boolean,
     tenantid uuid,
-    sys_role_id smallint,
+    sys_role_id dbo.tinyint,
     readonly boolean
 );

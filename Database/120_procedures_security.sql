@@ -537,7 +537,7 @@ $$;
 -- Roles ----------------------------------------------------------------------------------------
 
 CREATE FUNCTION security.fn_roles()
-    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id smallint,
+    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id dbo.tinyint,
                    readonly boolean, createdon timestamp, createdby uuid, modifiedon timestamp, modifiedby uuid)
     LANGUAGE sql STABLE
 AS $$
@@ -581,7 +581,7 @@ END
 $$;
 
 CREATE FUNCTION security.roles_getrolebyid(roleid int)
-    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id smallint,
+    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id dbo.tinyint,
                    readonly boolean, createdon timestamp, createdby uuid, modifiedon timestamp, modifiedby uuid)
     LANGUAGE sql STABLE
 AS $$
@@ -589,7 +589,7 @@ AS $$
 $$;
 
 CREATE FUNCTION security.roles_getroles()
-    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id smallint,
+    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id dbo.tinyint,
                    readonly boolean, createdon timestamp, createdby uuid, modifiedon timestamp, modifiedby uuid)
     LANGUAGE sql STABLE
 AS $$
@@ -597,7 +597,7 @@ AS $$
 $$;
 
 CREATE FUNCTION security.roles_gettenantroles(tenantid uuid)
-    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id smallint,
+    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id dbo.tinyint,
                    readonly boolean, createdon timestamp, createdby uuid, modifiedon timestamp, modifiedby uuid)
     LANGUAGE sql STABLE
 AS $$
@@ -605,7 +605,7 @@ AS $$
 $$;
 
 CREATE FUNCTION security.usp_roles_gettenantrolesbysysroleid(tenantid uuid, sysroleid int)
-    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id smallint,
+    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id dbo.tinyint,
                    readonly boolean, createdon timestamp, createdby uuid, modifiedon timestamp, modifiedby uuid)
     LANGUAGE sql STABLE
 AS $$
@@ -640,7 +640,7 @@ $$;
 
 -- The user's roles; with a tenant, only that tenant's roles and the roles of no tenant.
 CREATE FUNCTION security.usersinroles_gettenantrolesforuser(userid uuid, tenantid uuid DEFAULT NULL)
-    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id smallint,
+    RETURNS TABLE (roleid int, name varchar, description text, valid boolean, tenantid uuid, sys_role_id dbo.tinyint,
                    readonly boolean, createdon timestamp, createdby uuid, modifiedon timestamp, modifiedby uuid)
     LANGUAGE sql STABLE
 AS $$

@@ -225,7 +225,7 @@ namespace MeshManageabilityServer
                     Array.Copy(buffer, offset + 2, data, 0, len - 2);
                     if (onData != null) { onData(this, data); }
                     break;
-                case TcpRelayOperation.ENDPOINT_AVAILABILITY:
+                case TcpRelayOperation.FLOWSTATE:
                     break;
             }
         }

@@ -467,7 +467,7 @@ namespace MeshServer
         
         public void Dispose()
         {
-            messageManager.Stop();
+            messageManager?.Stop();
             certOperation.CleanUpPrivateKeyAndDisposeCert(certificate,false);
         }
 
@@ -1965,12 +1965,12 @@ namespace MeshServer
 
             _emaAuditLogger.StopBatchLoggingTimer();
 
-            // Stop the rate limiting services
-            DoSMitigationServicesAgentPort.RateLimitingPreAuthService.StopCleanupTimer();
-            DoSMitigationServicesAgentPort.RateLimitingPostAuthService.StopCleanupTimer();
+            // Stop the rate limiting services (not made when the constructor returned early)
+            DoSMitigationServicesAgentPort?.RateLimitingPreAuthService.StopCleanupTimer();
+            DoSMitigationServicesAgentPort?.RateLimitingPostAuthService.StopCleanupTimer();
 
-            DoSMitigationServicesAdminPort.RateLimitingPreAuthService.StopCleanupTimer();
-            DoSMitigationServicesAdminPort.RateLimitingPostAuthService.StopCleanupTimer();
+            DoSMitigationServicesAdminPort?.RateLimitingPreAuthService.StopCleanupTimer();
+            DoSMitigationServicesAdminPort?.RateLimitingPostAuthService.StopCleanupTimer();
 
             DisposeSwarmTimers();
             
@@ -2179,7 +2179,7 @@ namespace MeshServer
             // The header is 84 bytes: 2 type + 2 length + 32 target + 32 source + 4 flags + 4 hop
             // counter + 4 time + 2 target port + 2 source port.
             int PacketLength = 84 + message.Length;
-            writer.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)MeshServerBlastType.MeshHopMessage)), 0, 2);
+            writer.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.MESSAGERELAY)), 0, 2);
             // The total length is written as a 16-bit value, so a message longer than 65451 bytes
             // overflows this field.
             writer.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)PacketLength)), 0, 2);

@@ -61,7 +61,7 @@ namespace MeshServer
 
         /// <summary>
         /// Keyed by each forwarder's fakeRelayid, which is matched against the id field of incoming
-        /// SwarmTcpData blocks.
+        /// TCPRELAY blocks.
         /// </summary>
         public Hashtable TcpForwarders = Hashtable.Synchronized(new Hashtable());
         public UInt16 nextTunnelId = 1;
@@ -246,7 +246,7 @@ namespace MeshServer
                 {
                     ProtocolBlocks type = (ProtocolBlocks)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, ptr));
                     ushort length = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(buffer, ptr + 2));
-                    // Before authentication only SwarmAdminAuth and SwarmCloseTunnel are accepted;
+                    // Before authentication only USERAUTH and ERRORCODE are accepted;
                     // any other block type drops the connection.
                     if ((state != State.Connected) && (type != ProtocolBlocks.USERAUTH) && (type != ProtocolBlocks.ERRORCODE))
                     {

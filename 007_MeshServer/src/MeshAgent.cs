@@ -464,19 +464,19 @@ namespace MeshServer
                     var state = (AmtProvisioningKeyState)Convert.ToInt16(dataTable.Rows[0]["State"]);
                     switch (state)
                     {
-                        case AmtProvisioningKeyState.PendingPhase1:  //AdminSetupPhase9
+                        case AmtProvisioningKeyState.PendingPhase1:
                             MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryPhase1OnConnect);
                             break;
-                        case AmtProvisioningKeyState.PendingPhase2:  //AdminSetupPhase10
+                        case AmtProvisioningKeyState.PendingPhase2:
                             MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryPhase2OnConnect);
                             break;
-                        case AmtProvisioningKeyState.PendingAgentPush:  //AdminSetupPhase11
+                        case AmtProvisioningKeyState.PendingAgentPush:
                             MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryAgentPushOnConnect);
                             break;
-                        case AmtProvisioningKeyState.PendingDeactivate:  //AdminSetupPhase12
+                        case AmtProvisioningKeyState.PendingDeactivate:
                             MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryDeactivateOnConnect);
                             break;
-                        case AmtProvisioningKeyState.PendingDeactivateAgentPush:  //AdminSetupPhase13
+                        case AmtProvisioningKeyState.PendingDeactivateAgentPush:
                             MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect);
                             break;
                         default:
@@ -1122,7 +1122,7 @@ namespace MeshServer
                         amtProvisioningRecord.Profile = MeshSettings.EncodeProfile(settings);
                         amtProvisioningRecord.State =
                             AmtProvisioningKeyState
-                                .ClientActivatePhase1; //Initial State when record is created is set to 0. Active record state is 1 the vault is ready for use
+                                .RetryPhase1OnConnect; //Initial State when record is created is set to 0. Active record state is 1 the vault is ready for use
 
                         if (string.Compare(amtProvisioningRecord.Pid, "HBPXXXXX", true) == 0)
                         {

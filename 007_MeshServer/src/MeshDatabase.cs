@@ -128,7 +128,7 @@ namespace MeshServer
 
         /// <summary>
         /// Stores the node information an agent sent. A powerState of -1 keeps the stored power
-        /// state. Returns NodeAdded for a new node, AlreadyDone for an updated one and 0 if nothing
+        /// state. Returns Added for a new node, Updated for an updated one and 0 if nothing
         /// was stored.
         /// </summary>
         public DBCore.DbReturn StoreNodeInfo(NodeInfoBlock block, string proxy, int powerState)

@@ -19,6 +19,7 @@ namespace SqlServer
 
         private readonly NpgsqlConnection connection;
         private readonly Dictionary<string, ProcedureInfo> procedures = new Dictionary<string, ProcedureInfo>();
+        private readonly HashSet<string> tinyints = new HashSet<string>();
         private NpgsqlTransaction transaction;
         private long transactionId;
         private long lastRowCount;
@@ -27,6 +28,13 @@ namespace SqlServer
         {
             connection = new NpgsqlConnection(connectionString);
             connection.Open();
+            // The names of the columns declared with the domain dbo.tinyint, in tables, types and functions.
+            const string lookup =
+                "SELECT a.attname::text FROM pg_attribute a WHERE a.atttypid = to_regtype('dbo.tinyint') AND NOT a.attisdropped " +
+                "UNION SELECT x.name FROM pg_proc p, unnest(p.proallargtypes, p.proargnames) AS x(type, name) WHERE x.type = to_regtype('dbo.tinyint')";
+            using var command = new NpgsqlCommand(lookup, connection);
+            using var reader = command.ExecuteReader();
+            while (reader.Read()) tinyints.Add(reader.GetString(0));
         }
 
         public void Dispose()
@@ -211,7 +219,7 @@ namespace SqlServer
                     using var reader = command.ExecuteReader();
                     if (s.Kind == SqlStatementKind.Assign)
                     {
-                        var set = ResultSet.Read(reader, null);
+                        var set = ResultSet.Read(reader, null, tinyints);
                         if (set.Rows.Count > 0)
                         {
                             for (var i = 0; i < s.Targets.Count; i++) variables[s.Targets[i]] = set.Rows[set.Rows.Count - 1][i];
@@ -221,7 +229,7 @@ namespace SqlServer
                     }
                     else if (reader.FieldCount > 0)
                     {
-                        var set = ResultSet.Read(reader, spellings);
+                        var set = ResultSet.Read(reader, spellings, tinyints);
                         set.Write(w);
                         lastRowCount = set.Rows.Count;
                         w.Done(doneToken, DoneMore | DoneCount, 0xC1, lastRowCount);
@@ -349,7 +357,7 @@ namespace SqlServer
                     {
                         foreach (var v in values) command.Parameters.Add(Parameter(v));
                         using var reader = command.ExecuteReader();
-                        sets.Add(ResultSet.Read(reader, null));
+                        sets.Add(ResultSet.Read(reader, null, tinyints));
                     }
 
                     if (info.Cursors)
@@ -360,14 +368,14 @@ namespace SqlServer
                         {
                             using var fetch = new NpgsqlCommand("FETCH ALL FROM " + Quote(cursor), connection, transaction);
                             using var reader = fetch.ExecuteReader();
-                            var set = ResultSet.Read(reader, null);
-                            if (cursor == "outputs") status = Outputs(set, arguments);
+                            var set = ResultSet.Read(reader, null, tinyints);
+                            if (cursor == "outputs") status = Outputs(set, arguments, w);
                             else sets.Add(set);
                         }
                     }
                     else if (info.Outputs)
                     {
-                        status = Outputs(sets[0], arguments);
+                        status = Outputs(sets[0], arguments, w);
                         sets.Clear();
                     }
                     else if (info.Void)
@@ -397,8 +405,10 @@ namespace SqlServer
             return status;
         }
 
-        /// <summary>The single row of outputs: a column named returnvalue is the return status, the others go to the output arguments of the same name.</summary>
-        private static int Outputs(ResultSet set, List<ProcedureArgument> arguments)
+        /// <summary>The single row of outputs: a column named returnvalue is the return status, one named rowcount the
+        /// number of rows the procedure changed (a done-count, as SQL Server sends after an UPDATE), the others go to
+        /// the output arguments of the same name.</summary>
+        private static int Outputs(ResultSet set, List<ProcedureArgument> arguments, TdsWriter w)
         {
             var status = 0;
             if (set.Rows.Count == 0) return status;
@@ -409,6 +419,12 @@ namespace SqlServer
                 if (column == "returnvalue")
                 {
                     status = row[i] == null ? 0 : Convert.ToInt32(row[i], CultureInfo.InvariantCulture);
+                    continue;
+                }
+
+                if (column == "rowcount")
+                {
+                    w.Done(TokenDoneInProc, DoneMore | DoneCount, 0xC5, row[i] == null ? 0 : Convert.ToInt64(row[i], CultureInfo.InvariantCulture));
                     continue;
                 }
 

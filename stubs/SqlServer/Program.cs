@@ -25,9 +25,12 @@
 //     a) RETURNS TABLE/SETOF: one result set; RETURNS void: none (ExecuteNonQuery gives -1).
 //     b) INOUT parameters (the caller's output parameters, same names) and an OUT parameter named
 //        returnvalue: the single row gives the output values (RETURNVALUE tokens) and the return
-//        status (RETURNSTATUS; 0 when there is no returnvalue column).
+//        status (RETURNSTATUS; 0 when there is no returnvalue column).  An OUT parameter named rowcount is the number of
+//        rows the procedure changed, sent as a done-count (what SqlDataReader.RecordsAffected adds up).
 //     c) RETURNS SETOF refcursor: each cursor is fetched and sent as a result set in order, except the
 //        cursor named outputs, whose single row gives the output values and returnvalue as in b).
+//   - Result columns go as the SQL Server type of their .NET type; a smallint column goes as tinyint when
+//     its name is that of a column a table, type or function declares with the domain dbo.tinyint.
 //   - A table-valued parameter is passed as an array of the composite type of the same name, lower case
 //     (dbo.IntegerList_TVP becomes dbo.integerlist_tvp[]); in T-SQL text "FROM @tvp" reads unnest($n).
 //   - Inside a client transaction each statement runs under a savepoint, so a failed statement is undone

@@ -12,8 +12,9 @@ namespace SqlServer
         public List<object[]> Rows { get; } = new List<object[]>();
 
         /// <summary>Reads every row of the reader's current result. Column names are given back the
-        /// spelling they have in the caller's text where it names them (PostgreSQL folds them to lower case).</summary>
-        public static ResultSet Read(DbDataReader reader, IDictionary<string, string> spellings)
+        /// spelling they have in the caller's text where it names them (PostgreSQL folds them to lower case).
+        /// A smallint column named in tinyints is sent as tinyint.</summary>
+        public static ResultSet Read(DbDataReader reader, IDictionary<string, string> spellings, ISet<string> tinyints)
         {
             var set = new ResultSet();
             var fieldTypes = new List<Type>();
@@ -23,7 +24,7 @@ namespace SqlServer
                 var name = reader.GetName(i) == "?column?" ? "" : reader.GetName(i);
                 set.Names.Add(spellings != null && spellings.TryGetValue(name, out var spelled) ? spelled : name);
                 fieldTypes.Add(reader.GetFieldType(i));
-                typeNames.Add(reader.GetDataTypeName(i));
+                typeNames.Add(fieldTypes[i] == typeof(short) && tinyints.Contains(name) ? "tinyint" : reader.GetDataTypeName(i));
             }
 
             while (reader.Read())
@@ -48,7 +49,7 @@ namespace SqlServer
         private static TdsType ColumnType(Type type, string typeName, List<object[]> rows, int column)
         {
             if (type == typeof(int)) return TdsType.Of(TdsType.IntN, 4);
-            if (type == typeof(short)) return TdsType.Of(TdsType.IntN, 2);
+            if (type == typeof(short)) return TdsType.Of(TdsType.IntN, typeName == "tinyint" ? 1 : 2);
             if (type == typeof(long)) return TdsType.Of(TdsType.IntN, 8);
             if (type == typeof(byte)) return TdsType.Of(TdsType.IntN, 1);
             if (type == typeof(bool)) return TdsType.Of(TdsType.BitN, 1);

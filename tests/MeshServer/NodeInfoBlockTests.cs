@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Backend.Tests.MeshServer
 {
-    // The node block an agent sends first (PublicNodeInfo): MeshAgent takes it only when
+    // The node block an agent sends first (NODEINFO): MeshAgent takes it only when
     // NodeInfoBlock.Unserialize accepts it.
     public class NodeInfoBlockTests
     {

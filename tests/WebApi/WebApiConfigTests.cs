@@ -1,28 +1,35 @@
-using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using System.Web;
 using System.Web.Http;
-using System.Web.Http.Controllers;
+using Backend.Tests.Database;
 using MeshWebCore.WebApi;
 using Xunit;
 
 namespace Backend.Tests.WebApi
 {
+    [Collection(StandInDatabaseCollection.Name)]
     public class WebApiConfigTests
     {
         /// <summary>
-        /// Register wires filters, attribute routes and the container before it reads the server
-        /// settings; with no database here it stops there. A request to the current, the V13 and
-        /// the V12 API then reaches a controller that the container built (none has a
-        /// parameterless constructor) and is refused by the authorization filters.
+        /// Register on the stand-in database wires filters, attribute routes and the container,
+        /// and stops at the manageability server setting, which needs the settings certificate.
+        /// Every controller of the three API versions is then built by the container, and the
+        /// Windows sign-in of the current, the V13 and the V12 API reaches its controller, which
+        /// refuses it in the normal authentication mode.
         /// </summary>
         [Fact]
-        public void RegisterRoutesEachApiVersionToControllersBuiltByTheContainer()
+        public async Task RegisterWiresTheCurrentV13AndV12Apis()
         {
             var config = new HttpConfiguration();
-            Assert.ThrowsAny<Exception>(() => WebApiConfig.Register(config));
+            var stop = Assert.ThrowsAny<System.Exception>(() => WebApiConfig.Register(config));
+            Assert.True(stop.Message == "Unexpected failure getting Manageability Server Settings.", stop.ToString());
 
             var controllers = typeof(WebApiConfig).Assembly.GetTypes()
                 .Where(t => typeof(ApiController).IsAssignableFrom(t) && !t.IsAbstract).ToList();
@@ -30,15 +37,23 @@ namespace Backend.Tests.WebApi
             Assert.Contains(controllers, t => t.Namespace.EndsWith(".V12.Controllers"));
             Assert.Empty(controllers.Where(t => config.DependencyResolver.GetService(t) == null).Select(t => t.FullName));
 
+            config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
             using (var server = new HttpServer(config))
             using (var client = new HttpMessageInvoker(server))
             {
                 foreach (var version in new[] { "latest", "v13", "v12" })
                 {
-                    var request = new HttpRequestMessage(HttpMethod.Get, "https://localhost/api/" + version + "/tenants");
-                    using (var response = client.SendAsync(request, CancellationToken.None).Result)
+                    var url = "https://localhost/api/" + version + "/accessTokens/getUsingWindowsCredentials";
+                    var request = new HttpRequestMessage(HttpMethod.Get, url);
+                    // The System.Web request and its OWIN environment, as the site's host gives them.
+                    var httpContext = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(TextWriter.Null)) { User = new ClaimsPrincipal(new ClaimsIdentity()) };
+                    var contextBase = new HttpContextWrapper(httpContext);
+                    httpContext.Items["owin.Environment"] = new Dictionary<string, object> { { "System.Web.HttpContextBase", contextBase } };
+                    request.Properties["MS_HttpContext"] = contextBase;
+                    HttpContext.Current = httpContext;
+                    using (var response = await client.SendAsync(request, CancellationToken.None))
                     {
-                        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+                        Assert.True(response.StatusCode == HttpStatusCode.MethodNotAllowed, version + " " + response.StatusCode + " " + await response.Content.ReadAsStringAsync());
                     }
                 }
             }

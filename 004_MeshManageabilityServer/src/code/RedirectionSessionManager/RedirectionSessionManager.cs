@@ -322,7 +322,7 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                 UserId = session.UserId,
                 LastImrResult = string.Empty,
                 StartTime = null,
-                SessionState = UsbrSessionState.Initialized,
+                SessionState = UsbrSessionState.Connected,
                 UsbrImageIdImg = session.UsbrImageImgId,
                 UsbrImageIdIso = session.UsbrImageIsoId,
                 IsIdle = false

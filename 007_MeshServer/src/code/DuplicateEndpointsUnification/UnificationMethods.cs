@@ -21,14 +21,6 @@ namespace MeshServer.code.DuplicateEndpointsUnification
         private static readonly List<AmtProvisioningKeyState> ProvisionedStates = new List<AmtProvisioningKeyState>()
         {
             AmtProvisioningKeyState.Completed,
-            AmtProvisioningKeyState.Completed,
-            AmtProvisioningKeyState.PendingRekey,
-            AmtProvisioningKeyState.PendingPasswordChange,
-            AmtProvisioningKeyState.PendingChangeToWirelessOnlyConnection,
-            AmtProvisioningKeyState.PendingActivationCounterReset,
-            AmtProvisioningKeyState.PendingProfileDeletion,
-            AmtProvisioningKeyState.PendingProfileReplacement,
-            AmtProvisioningKeyState.PendingProfileUpdate,
         };
 
         private readonly IEndpointRepository _endpointRepository;
