@@ -26,3 +26,7 @@ AS $$ SELECT (now() AT TIME ZONE 'utc')::timestamp $$;
 -- SQL Server's tinyint (0 to 255), which PostgreSQL lacks: the stand-in sends a result column of
 -- this name as tinyint when a table or function declares a column of that name with it.
 CREATE DOMAIN dbo.tinyint AS smallint CHECK (VALUE BETWEEN 0 AND 255);
+
+-- SQL Server's default collation compares text without regard to case; the servers look settings
+-- up by names in another case than they were stored in (a certificate's setting name upper-cased).
+CREATE COLLATION dbo.case_insensitive (provider = icu, locale = 'und-u-ks-level2', deterministic = false);

@@ -5,7 +5,7 @@
 -- (ValueInt is the server id), 3 certificates, 4 master keys. Column order matters: the servers
 -- insert with "INSERT INTO ServerSettings VALUES (name, type, value, valueint, GETUTCDATE())".
 CREATE TABLE dbo.serversettings (
-    name varchar(450) NOT NULL,
+    name varchar(450) COLLATE dbo.case_insensitive NOT NULL,
     type int NOT NULL,
     value text NULL,
     valueint int NULL,

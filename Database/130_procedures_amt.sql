@@ -139,12 +139,15 @@ AS $$
 $$;
 
 -- Sets the profile and MEBx password state of the endpoint's records; missing values are kept.
-CREATE FUNCTION dbo.usp_updateprofileandmebxpassstatebyendpointid(endpointid bytea, profile text DEFAULT NULL, mebxpasswordstate int DEFAULT NULL)
-    RETURNS void
+CREATE FUNCTION dbo.usp_updateprofileandmebxpassstatebyendpointid(endpointid bytea, profile text DEFAULT NULL, mebxpasswordstate int DEFAULT NULL,
+                                                                   OUT rowcount int)
     LANGUAGE sql
 AS $$
-    UPDATE dbo.intelamtsetup s SET profile = COALESCE($2, s.profile), mebxpasswordstate = COALESCE($3, s.mebxpasswordstate)
-    WHERE s.nodeid = $1;
+    WITH changed AS (
+        UPDATE dbo.intelamtsetup s SET profile = COALESCE($2, s.profile), mebxpasswordstate = COALESCE($3, s.mebxpasswordstate)
+        WHERE s.nodeid = $1
+        RETURNING 1)
+    SELECT count(*)::int FROM changed;
 $$;
 
 CREATE FUNCTION dbo.usp_selectmebxpassstatebyendpointid(endpointid bytea DEFAULT NULL)

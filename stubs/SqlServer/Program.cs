@@ -25,8 +25,8 @@
 //     a) RETURNS TABLE/SETOF: one result set; RETURNS void: none (ExecuteNonQuery gives -1).
 //     b) INOUT parameters (the caller's output parameters, same names) and an OUT parameter named
 //        returnvalue: the single row gives the output values (RETURNVALUE tokens) and the return
-//        status (RETURNSTATUS; 0 when there is no returnvalue column).  An OUT parameter named rowcount is the number of
-//        rows the procedure changed, sent as a done-count (what SqlDataReader.RecordsAffected adds up).
+//        status (RETURNSTATUS; 0 when there is no returnvalue column). An OUT parameter named rowcount
+//        is the number of rows the procedure changed, sent as a done-count (RecordsAffected).
 //     c) RETURNS SETOF refcursor: each cursor is fetched and sent as a result set in order, except the
 //        cursor named outputs, whose single row gives the output values and returnvalue as in b).
 //   - Result columns go as the SQL Server type of their .NET type; a smallint column goes as tinyint when

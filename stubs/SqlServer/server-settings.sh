@@ -2,8 +2,9 @@
 # Stand-in for the installer's settings step, for the database that start.sh started: makes the
 # servers' settings certificate (a self-signed "MeshSettingsCertificate" with its key in Mono's
 # machine store) when there is none, then runs server-settings.csx, which writes each server's
-# settings through the project's own setup code. `server-settings.sh remove` takes the certificate
-# out of the machine store again.
+# settings and certificates through the project's own setup code. Run it again after each start.sh
+# (a fresh database). `server-settings.sh remove` takes the certificate it made out of the machine
+# store again.
 #
 # Settings (environment, with start.sh's defaults): SQLSERVER_PORT, SQLSERVER_USER,
 # SQLSERVER_PASSWORD, SQLSERVER_DATABASE, SQLSERVER_STATE; SERVER_LOG_PATH, the servers' log folder
@@ -31,7 +32,8 @@ if [ "${1:-}" = remove ]; then
   exit 0
 fi
 
-if [ ! -f "$STATE/settings-cert/cert.crt" ]; then
+# A settings certificate already in the machine store is the one the servers use.
+if [ ! -f "$STATE/settings-cert/cert.crt" ] && [ "$(certmgr -list -c -m My | grep -c "CN=MeshSettingsCertificate")" = 0 ]; then
   mkdir -p "$STATE/settings-cert"
   cd "$STATE/settings-cert"
   openssl req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.crt -days 3650 \

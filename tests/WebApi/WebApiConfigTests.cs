@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Threading;
 using System.Security.Claims;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -40,6 +40,7 @@ namespace Backend.Tests.WebApi
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
             using (var server = new HttpServer(config))
             using (var client = new HttpMessageInvoker(server))
+            try
             {
                 foreach (var version in new[] { "latest", "v13", "v12" })
                 {
@@ -56,6 +57,10 @@ namespace Backend.Tests.WebApi
                         Assert.True(response.StatusCode == HttpStatusCode.MethodNotAllowed, version + " " + response.StatusCode + " " + await response.Content.ReadAsStringAsync());
                     }
                 }
+            }
+            finally
+            {
+                HttpContext.Current = null;
             }
         }
     }
