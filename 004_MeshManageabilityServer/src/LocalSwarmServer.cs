@@ -409,12 +409,12 @@ namespace MeshManageabilityServer
                             if (len >= 12) { flag = IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(message, ptr + 8)); }
                             switch (action)
                             {
-                                case (int)PbGetStateCommands.AMT_UNPROVISION: // Unprovision response
+                                case (int)POWERMESSAGEAction.MEUNPROVISION: // Unprovision response
                                     {
                                         if (OnIntelMeAdminAccount != null) OnIntelMeAdminAccount(this, source, "", "", flag);
                                         break;
                                     }
-                                case (int)PbGetStateCommands.AMT_LOCALSYSTEMACCOUNT: // Received ME admin account
+                                case (int)POWERMESSAGEAction.SENDMEADMINACCOUNT: // Received ME admin account
                                     {
                                         // The account reply holds a 32-byte, zero-padded UTF-8
                                         // user name at offset 12.
@@ -474,7 +474,7 @@ namespace MeshManageabilityServer
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GETSTATE)), 0, 2); // Block type
             // 8 = 4-byte header + 4-byte action.
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)8)), 0, 2); // Block length
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)PbGetStateCommands.AMT_LOCALSYSTEMACCOUNT)), 0, 4); // Action 14
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)POWERMESSAGEAction.SENDMEADMINACCOUNT)), 0, 4); // Action 14
             SendHopMessage(node, 0, ms.GetBuffer(), 0, (int)ms.Length);
             MeshUtils.RecycleMemoryStream(ms);
         }
@@ -485,7 +485,7 @@ namespace MeshManageabilityServer
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GETSTATE)), 0, 2); // Block type
             // 12 = header + action + mode.
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)12)), 0, 2); // Block length
-            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)PbGetStateCommands.AMT_UNPROVISION)), 0, 4); // Action 13
+            ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)POWERMESSAGEAction.MEUNPROVISION)), 0, 4); // Action 13
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)mode)), 0, 4); // Mode (0 = Soft, 1 = Hard, 2 = Soft Preserve)
             SendHopMessage(node, 0, ms.GetBuffer(), 0, (int)ms.Length);
             MeshUtils.RecycleMemoryStream(ms);

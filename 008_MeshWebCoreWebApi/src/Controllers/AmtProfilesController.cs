@@ -25,6 +25,7 @@ using Proxy = MeshWebCore.WebApi.Models.Proxy;
 using WiFiConnection = MeshWebCore.WebApi.Models.WiFiConnection;
 using WiFiConnectionServers = MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection;
 using AdvancedBootOptions = MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.AdvancedBootOptions;
+using IPSettings = MeshWebCore.WebApi.V12.Models.IPSettings;
 
 namespace MeshWebCore.WebApi.Controllers;
 

@@ -7,6 +7,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Text.RegularExpressions;
 using static MeshServersCommon.code.Globals;
+using IPSettings = MeshWebCore.WebApi.V12.Models.IPSettings;
 
 namespace MeshWebCore.WebApi.Models
 {

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using System.Threading.Tasks;
 using System.Web;
+using MeshServersCommon.UserRoleSystem.Managers;
 using MeshWebCore.Identity.Managers;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Models.Repositories;
@@ -68,8 +69,10 @@ namespace MeshWebCore.WebApi.Providers
                 return;
             }
 
+            // The second factor the user still owes (MfaValidateAttribute and TotpManager read it).
             var properties = new AuthenticationProperties();
             properties.Dictionary["userName"] = user.UserName;
+            properties.Dictionary["mfaRequired"] = UserManager.GetUserById(user.Id).MfaMethod.ToString();
             context.Validated(new AuthenticationTicket(identity, properties));
         }
 
