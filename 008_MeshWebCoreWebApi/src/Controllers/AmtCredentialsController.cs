@@ -18,6 +18,7 @@ using MeshServersCommon.code;
 using MeshServersCommon.code.Logging;
 using static MeshServersCommon.MeshDatabase;
 using MeshServersCommon.code.AccessRight.Model;
+using AmtCredentialsDTO = MeshWebCore.WebApi.V12.Models.AmtCredentialsDTO;
 
 
 namespace MeshWebCore.WebApi.Controllers

@@ -22,10 +22,12 @@ using MeshWebCore.WebApi.Models.Repositories;
 using AmtProfile = MeshWebCore.WebApi.Models.AmtProfile;
 using Power = MeshWebCore.WebApi.Models.Power;
 using Proxy = MeshWebCore.WebApi.Models.Proxy;
-using WiFiConnection = MeshWebCore.WebApi.Models.WiFiConnection;
+using WiFiConnection = MeshWebCore.WebApi.V12.Models.WiFiConnection;
 using WiFiConnectionServers = MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.WiFiConnection;
 using AdvancedBootOptions = MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems.AdvancedBootOptions;
 using IPSettings = MeshWebCore.WebApi.V12.Models.IPSettings;
+using FQDNSettings = MeshWebCore.WebApi.V12.Models.FQDNSettings;
+using Wired802_1X = MeshWebCore.WebApi.V12.Models.Wired802_1X;
 
 namespace MeshWebCore.WebApi.Controllers;
 
@@ -203,7 +205,7 @@ public class AmtProfilesController: ApiController
         {
             // Missing CIRA settings default to the tunnel off, which the mapping needs to find a
             // non-null object.
-            postedProfile.CIRASettings = new Models.CIRASettings
+            postedProfile.CIRASettings = new V12.Models.CIRASettings
             {
                 CIRATunnel = false,
                 AlwaysUseCira = false,
@@ -345,7 +347,7 @@ public class AmtProfilesController: ApiController
         if (putProfile.CIRASettings == null)
         {
             // AlwaysUseCira is left at its default of false here.
-            putProfile.CIRASettings = new Models.CIRASettings
+            putProfile.CIRASettings = new V12.Models.CIRASettings
             {
                 CIRATunnel = false
             };
@@ -823,7 +825,7 @@ public class AmtProfilesController: ApiController
             
             if (dbObject.CIRASettings != null)
             {
-                amtProfile.CIRASettings = new Models.CIRASettings
+                amtProfile.CIRASettings = new V12.Models.CIRASettings
                 {
                     CIRATunnel = dbObject.CIRASettings.CIRATunnel,
                     AlwaysUseCira = dbObject.CIRASettings.AlwaysUseCira,

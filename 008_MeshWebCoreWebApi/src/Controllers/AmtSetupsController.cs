@@ -29,6 +29,9 @@ using MeshWebCore.WebApi.Models.Repositories;
 using MeshWebCore.WebApi.UserRoleWrappers;
 using TaldaVel.MeshAgent;
 using MeshServersCommon.code.AccessRight.Model;
+using CIRASettings = MeshWebCore.WebApi.V12.Models.CIRASettings;
+using AdminCredential = MeshWebCore.WebApi.V12.Models.AdminCredential;
+using AmtCredentialsDTO = MeshWebCore.WebApi.V12.Models.AmtCredentialsDTO;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
+using AuditEventFiltersDTO = MeshWebCore.WebApi.V12.Models.AuditEventFiltersDTO;
 
 
 namespace MeshWebCore.WebApi.Controllers

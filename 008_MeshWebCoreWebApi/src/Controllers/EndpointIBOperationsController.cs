@@ -14,6 +14,8 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
+using AlertRequest = MeshWebCore.WebApi.V12.Models.AlertRequest;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Controllers
 {

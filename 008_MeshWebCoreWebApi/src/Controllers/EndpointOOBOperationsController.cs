@@ -21,6 +21,7 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Management;
 using MeshServersCommon.code.AccessRight.Model;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Controllers
 {

@@ -8,6 +8,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using static MeshServersCommon.code.Globals;
 using IPSettings = MeshWebCore.WebApi.V12.Models.IPSettings;
+using WiFiConnection = MeshWebCore.WebApi.V12.Models.WiFiConnection;
+using CIRASettings = MeshWebCore.WebApi.V12.Models.CIRASettings;
+using FQDNSettings = MeshWebCore.WebApi.V12.Models.FQDNSettings;
+using Wired802_1X = MeshWebCore.WebApi.V12.Models.Wired802_1X;
 
 namespace MeshWebCore.WebApi.Models
 {

@@ -1,5 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.Security;
+using AdminCredential = MeshWebCore.WebApi.V12.Models.AdminCredential;
+using AdminCredentialOptional = MeshWebCore.WebApi.V12.Models.AdminCredentialOptional;
 
 namespace MeshWebCore.WebApi.Models
 {

@@ -1,6 +1,7 @@
 using MeshInterface;
 using System;
 using System.ComponentModel.DataAnnotations;
+using AdminCredential = MeshWebCore.WebApi.V12.Models.AdminCredential;
 
 namespace MeshWebCore.WebApi.Models
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Web;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Models
 {

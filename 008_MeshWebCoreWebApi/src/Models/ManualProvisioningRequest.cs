@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using MeshWebCore.WebApi.Filters;
+using AdminCredential = MeshWebCore.WebApi.V12.Models.AdminCredential;
 
 namespace MeshWebCore.WebApi.Models
 {

@@ -1,3 +1,5 @@
+using AdminCredential = MeshWebCore.WebApi.V12.Models.AdminCredential;
+using AdminCredentialOptional = MeshWebCore.WebApi.V12.Models.AdminCredentialOptional;
 namespace MeshWebCore.WebApi.Models
 {
     /// <summary>

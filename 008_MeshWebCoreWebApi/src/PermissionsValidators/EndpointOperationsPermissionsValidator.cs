@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System;
 using MeshServersCommon.code.AccessRight.Model;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.PermissionsValidators
 {

@@ -13,6 +13,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Security;
+using CIRASettings = MeshWebCore.WebApi.V12.Models.CIRASettings;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

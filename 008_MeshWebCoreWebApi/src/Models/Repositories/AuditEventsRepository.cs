@@ -8,6 +8,7 @@ using MeshServersCommon.code.DataCast;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.Models;
+using AuditEventFiltersDTO = MeshWebCore.WebApi.V12.Models.AuditEventFiltersDTO;
 
 
 namespace MeshWebCore.WebApi.Models.Repositories

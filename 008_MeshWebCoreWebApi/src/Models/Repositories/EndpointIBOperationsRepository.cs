@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using MeshServersCommon.code.AccessRight.Model;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -19,6 +19,7 @@ using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.PermissionsValidators;
 using MeshServersCommon.code.AccessRight.Model;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MeshWebCore.WebApi.Helpers;
+using AuditEventFiltersDTO = MeshWebCore.WebApi.V12.Models.AuditEventFiltersDTO;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

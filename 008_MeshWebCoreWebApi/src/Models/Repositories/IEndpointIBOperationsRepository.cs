@@ -6,6 +6,7 @@ using MeshInterface;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.PermissionsValidators;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

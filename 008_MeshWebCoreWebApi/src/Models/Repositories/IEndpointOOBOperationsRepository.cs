@@ -6,6 +6,7 @@ using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.PermissionsValidators;
 using MeshServersCommon.code.AccessRight.Model;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

@@ -17,6 +17,7 @@ using MeshWebCore.WebApi.Models;
 using AlertRequest = MeshWebCore.WebApi.V13.Models.AlertRequest;
 using MeshServersCommon.code.Logging;
 using static MeshServersCommon.MeshDatabase;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 
 namespace MeshWebCore.WebApi.V13.Controllers

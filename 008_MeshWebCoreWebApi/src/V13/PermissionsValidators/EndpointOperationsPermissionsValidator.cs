@@ -22,6 +22,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.Identity;
 using MeshWebCore.Identity.Models;
 using MeshWebCore.WebApi.Models;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.V13.PermissionsValidators
 {

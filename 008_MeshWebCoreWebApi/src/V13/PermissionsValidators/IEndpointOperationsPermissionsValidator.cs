@@ -5,6 +5,7 @@ using MeshWebCore.WebApi.V13.Models;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.V13.PermissionsValidators
 {

@@ -20,6 +20,7 @@ using System.Net.Http;
 using System.Security;
 using System.Threading.Tasks;
 using static MeshInterface.PolicyInfoBlock;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {

@@ -7,6 +7,7 @@ using MeshServersCommon.UserRoleSystem.Models;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
+using EndpointIdDTO = MeshWebCore.WebApi.V12.Models.EndpointIdDTO;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {
