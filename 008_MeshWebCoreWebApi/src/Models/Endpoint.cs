@@ -5,6 +5,7 @@ namespace MeshWebCore.WebApi.Models
     using System;
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
+    using NetworkInterface = MeshWebCore.WebApi.V12.Models.NetworkInterface;
 
     /// <summary>
     /// The details of one endpoint: its agent, group, power and connection state, network

@@ -24,6 +24,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models.EntityData;
 using MeshServersCommon.code.AccessRight.Model;
+using NetworkInterface = MeshWebCore.WebApi.V12.Models.NetworkInterface;
 
 namespace MeshWebCore.WebApi.Models.Repositories
 {

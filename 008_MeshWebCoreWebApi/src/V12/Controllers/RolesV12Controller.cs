@@ -17,6 +17,7 @@ using MeshWebCore.WebApi.Loggers;
 using MeshWebCore.WebApi.V12.Models;
 using MeshWebCore.WebApi.V12.Models.Repositories;
 using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
+using Role = MeshWebCore.WebApi.Models.Role;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {

@@ -82,8 +82,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="tenant"></param>
         [Obsolete, Route("")]
         [HttpPost, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
-        [ResponseType(typeof(MeshWebCore.WebApi.V12.Models.Tenant))]
-        public IHttpActionResult Post(MeshWebCore.WebApi.V12.Models.Tenant tenant)
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.Tenant))]
+        public IHttpActionResult Post(MeshWebCore.WebApi.Models.Tenant tenant)
         {
             // A missing or empty body binds to null, which is rejected before caller info or model
             // state is read.
@@ -91,7 +91,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
             }
-            MeshWebCore.WebApi.V12.Models.Tenant tenantResponseObject = null;
+            MeshWebCore.WebApi.Models.Tenant tenantResponseObject = null;
             var _isUniqueName = false;
 
             // Caller info is read before validation so that later log entries can carry the caller
@@ -177,8 +177,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="tenant"></param>
         [Obsolete, Route("{tenantId?}")]
         [HttpPut, BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator), ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
-        [ResponseType(typeof(MeshWebCore.WebApi.V12.Models.Tenant))]
-        public IHttpActionResult Put(Guid tenantId, [FromBody] MeshWebCore.WebApi.V12.Models.Tenant tenant)
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.Tenant))]
+        public IHttpActionResult Put(Guid tenantId, [FromBody] MeshWebCore.WebApi.Models.Tenant tenant)
         {                      
             // An empty Guid cannot name a tenant, so it is rejected with 400 before any repository
             // call.
@@ -192,7 +192,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             MeshServersCommon.UserRoleSystem.Models.Tenant ur_existingtenant = null;
-            MeshWebCore.WebApi.V12.Models.Tenant exi = null;
+            MeshWebCore.WebApi.Models.Tenant exi = null;
             IIdentity identity = this.RequestContext.Principal.Identity;
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(identity);
             var callerId = callerInfo.userId;
@@ -269,7 +269,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// <param name="tenantId"></param>
         [Obsolete, Route("{tenantId?}")]
         [HttpGet]
-        [ResponseType(typeof(MeshWebCore.WebApi.V12.Models.Tenant))]
+        [ResponseType(typeof(MeshWebCore.WebApi.Models.Tenant))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator,
                                         RolesRepository.RoleEnum.TenantAdministrator,
                                         RolesRepository.RoleEnum.AccountManager,
@@ -282,7 +282,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 return BadRequest(ExtendedError.Create(ErrorCode.TENANTID_PARAMETER_INVALID_400).ToString());
             }
-            MeshWebCore.WebApi.V12.Models.Tenant responseTenant = null;
+            MeshWebCore.WebApi.Models.Tenant responseTenant = null;
 
             //get the caller id
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
@@ -332,7 +332,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         /// </summary>
         [Obsolete, Route("")]
         [HttpGet]
-        [ResponseType(typeof(List<MeshWebCore.WebApi.V12.Models.Tenant>))]
+        [ResponseType(typeof(List<MeshWebCore.WebApi.Models.Tenant>))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.GlobalAdministrator, 
                                         RolesRepository.RoleEnum.TenantAdministrator,
                                         RolesRepository.RoleEnum.AccountManager,
@@ -342,7 +342,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         public IHttpActionResult GetAll()
         {
 
-            List<MeshWebCore.WebApi.V12.Models.Tenant> responseTenants = null;
+            List<MeshWebCore.WebApi.Models.Tenant> responseTenants = null;
 
             var callerInfo = _callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
             var callerId = callerInfo.userId;
@@ -354,13 +354,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     // Reusing GetById applies the same own-tenant rule. Every result other than
                     // 200, including 403, 400 or 500, is reported as 404 here, and the list then
                     // holds exactly one tenant.
-                    var tenantResult = GetById(callerInfo.tenantId.ToString()) as OkNegotiatedContentResult<MeshWebCore.WebApi.V12.Models.Tenant>;
+                    var tenantResult = GetById(callerInfo.tenantId.ToString()) as OkNegotiatedContentResult<MeshWebCore.WebApi.Models.Tenant>;
                     if (tenantResult == null)
                     {
                         return NotFound();
                     }
 
-                    responseTenants = new List<MeshWebCore.WebApi.V12.Models.Tenant>() { tenantResult.Content };
+                    responseTenants = new List<MeshWebCore.WebApi.Models.Tenant>() { tenantResult.Content };
                 }
                 else
                 {

@@ -22,7 +22,7 @@ using static MeshServersCommon.UserRoleSystem.Repositories.RolesRepository;
 using UserGroup = MeshWebCore.WebApi.Models.UserGroup;
 using ITenantsRepository = MeshWebCore.WebApi.V12.Models.Repositories.ITenantsRepository;
 using UserGroupIdentifier = MeshWebCore.WebApi.Models.UserGroupIdentifier;
-using Tenant = MeshWebCore.WebApi.V12.Models.Tenant;
+using Tenant = MeshWebCore.WebApi.Models.Tenant;
 
 namespace MeshWebCore.WebApi.V12.Controllers
 {

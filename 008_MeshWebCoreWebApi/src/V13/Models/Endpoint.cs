@@ -6,6 +6,7 @@ namespace MeshWebCore.WebApi.V13.Models
     using System;
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
+    using NetworkInterface = MeshWebCore.WebApi.V12.Models.NetworkInterface;
 
     /// <summary>
     /// An endpoint as the V13 API shows it. PowerState is the agent's power state number as the

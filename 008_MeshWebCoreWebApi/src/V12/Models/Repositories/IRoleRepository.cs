@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Role = MeshWebCore.WebApi.Models.Role;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

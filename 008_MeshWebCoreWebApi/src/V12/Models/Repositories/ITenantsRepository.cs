@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using MeshServersCommon.UserRoleSystem.Models;
 using System.Security.Principal;
+using Tenant = MeshWebCore.WebApi.Models.Tenant;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -5,6 +5,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using Role = MeshWebCore.WebApi.Models.Role;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Principal;
 using System.Web.Http;
+using Tenant = MeshWebCore.WebApi.Models.Tenant;
 
 namespace MeshWebCore.WebApi.V12.Models.Repositories
 {

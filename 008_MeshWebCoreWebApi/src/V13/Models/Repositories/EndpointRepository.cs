@@ -24,6 +24,7 @@ using System.Threading.Tasks;
 using System.Web.Caching;
 using MeshUtils = TaldaVel.MeshAgent.MeshUtils;
 using AmtBootCapabilities = MeshWebCore.WebApi.Models.AmtBootCapabilities;
+using NetworkInterface = MeshWebCore.WebApi.V12.Models.NetworkInterface;
 
 namespace MeshWebCore.WebApi.V13.Models.Repositories
 {
