@@ -21,7 +21,8 @@ namespace Backend.Tests.Database
 
         internal static User AddUser(string name, Guid tenantId)
         {
-            var user = new User { Name = name, CreatedOn = DateTime.UtcNow, Valid = true, TenantId = tenantId };
+            // Made by someone: only the root account is made by the all-zero id.
+            var user = new User { Name = name, CreatedOn = DateTime.UtcNow, CreatedBy = Guid.NewGuid(), Valid = true, TenantId = tenantId };
             Assert.True(new UsersRepository().AddUsers(new List<User> { user }).Success);
             return user;
         }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Results;
 using MeshServersCommon.code;
+using MeshServersCommon.code.AccessRight.Manager;
 using MeshServersCommon.code.DB.Wrappers;
 using MeshServersCommon.code.Logging;
 using MeshServersCommon.UserRoleSystem.Repositories;
@@ -57,7 +58,7 @@ namespace Backend.Tests.Database
             return ((List<Role>)repository.GetTenantRoles(tenantId).Result).Single().RoleId;
         }
 
-        [Fact(Skip = "Waits for MeshWebCore.WebApi's EF model to load under Mono (WebTools' System.DirectoryServices.AccountManagement field) and for the SQL Server stand-in to send tinyint (Role.Sys_role_id).")]
+        [Fact]
         public async Task TenantAndEndpointGroupAreCreatedAndListed()
         {
             var tenants = Called(new TenantsController(new TenantsRepository(), new CallerInfoHelper(), new EmaAuditLogger(),
@@ -68,12 +69,14 @@ namespace Backend.Tests.Database
             Assert.Contains(listed, t => t.TenantId == tenant.TenantId && t.Name == "Acme");
 
             var member = SecurityTests.AddUser("operator@example.com", tenant.TenantId);
-            var groups = Called(new EndpointGroupsController(new EndpointGroupRepository(), new CallerInfoHelper(), null,
-                new EmaAuditLogger()), member.UserId);
+            var groups = Called(new EndpointGroupsController(new EndpointGroupRepository(), new CallerInfoHelper(),
+                new EndpointGroupManager(), new EmaAuditLogger()), member.UserId);
+            // Post answers with the group read back from the database by its new id.
             var group = Assert.IsType<OkNegotiatedContentResult<EndpointGroup>>(
                 await groups.Post(new NewEndpointGroup { Name = "Lab", Description = "d" })).Content;
-            var read = Assert.IsType<OkNegotiatedContentResult<EndpointGroup>>(await groups.GetEndpointGroupById(group.EndpointGroupId)).Content;
-            Assert.Equal("Lab", read.Name);
+            Assert.Equal("Lab", group.Name);
+            // The member holds no user group with rights on it, so reading it by id is refused.
+            Assert.IsType<StatusCodeResult>(await groups.GetEndpointGroupById(group.EndpointGroupId));
         }
 
         [Fact]

@@ -54,14 +54,17 @@ namespace Backend.Tests.Website
                 Assert.True(tokenResponse.IsSuccessStatusCode, body);
                 var token = (string)JObject.Parse(body)["access_token"];
 
-                var request = new HttpRequestMessage(HttpMethod.Get, "api/latest/users");
+                // The caller's own record: the user list also holds the other tests' users.
+                const string resource = "api/latest/users/getUserByName?username=" + UserName;
+                var request = new HttpRequestMessage(HttpMethod.Get, resource);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                var anonymous = client.GetAsync("api/latest/users").Result;
-                var users = client.SendAsync(request).Result;
+                var anonymous = client.GetAsync(resource).Result;
+                var user = client.SendAsync(request).Result;
 
+                var userBody = user.Content.ReadAsStringAsync().Result;
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
-                Assert.Equal(HttpStatusCode.OK, users.StatusCode);
-                Assert.Contains(UserName, users.Content.ReadAsStringAsync().Result);
+                Assert.True(user.StatusCode == HttpStatusCode.OK, userBody);
+                Assert.Contains(UserName, userBody);
             }
         }
 
