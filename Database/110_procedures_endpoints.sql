@@ -1,8 +1,22 @@
 -- Endpoints, endpoint groups, links, rights and the audit logs.
 
--- The user groups that a list of domain entities (comma separated Guids: the user, then the
--- directory user and groups it belongs to) is a member of. A directory group is a user row with
--- that AdGroupId, or a group with that AdGroupId.
+-- The users a list of domain entities (comma separated Guids: the user, then the directory user
+-- and groups it belongs to) stands for: the user, and a user row with one of those AdGroupIds.
+CREATE FUNCTION dbo.fn_entityusers(domainentities text)
+    RETURNS TABLE (userid uuid)
+    LANGUAGE sql STABLE
+AS $$
+    WITH ids AS (
+        SELECT btrim(x)::uuid AS id
+        FROM regexp_split_to_table(COALESCE($1, ''), ',') x
+        WHERE btrim(x) ~* '^\{?[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}\}?$'
+    )
+    SELECT u.userid FROM security.users u
+    WHERE u.valid AND (u.userid IN (SELECT id FROM ids) OR u.adgroupid IN (SELECT id FROM ids));
+$$;
+
+-- The user groups that a list of domain entities is a member of: the groups of its users, and a
+-- group with one of its AdGroupIds.
 CREATE FUNCTION dbo.fn_entitygroups(domainentities text)
     RETURNS TABLE (groupid int)
     LANGUAGE sql STABLE
@@ -11,29 +25,39 @@ AS $$
         SELECT btrim(x)::uuid AS id
         FROM regexp_split_to_table(COALESCE($1, ''), ',') x
         WHERE btrim(x) ~* '^\{?[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}\}?$'
-    ), members AS (
-        SELECT u.userid FROM security.users u
-        WHERE u.valid AND (u.userid IN (SELECT id FROM ids) OR u.adgroupid IN (SELECT id FROM ids))
     )
     SELECT g.groupid FROM security.groups g
     WHERE g.valid IS NOT FALSE
       AND (g.adgroupid IN (SELECT id FROM ids)
            OR g.groupid IN (SELECT uig.groupid FROM security.usersingroups uig
-                            WHERE uig.valid AND uig.userid IN (SELECT userid FROM members)));
+                            WHERE uig.valid AND uig.userid IN (SELECT e.userid FROM dbo.fn_entityusers($1) e)));
 $$;
 
 -- The endpoint groups the entities have rights on: the groups' MeshRights bits (AccessRights)
--- and the highest action their roles allow (AllowedAction).
+-- and the highest action their roles allow (AllowedAction). Without a user group, a tenant
+-- administrator holds every right (EndpointGroupManager.AccessRightAllAccess) on the endpoint
+-- groups of its tenant, and an endpoint groups creator on those it created (Meshs.CreatedBy).
 CREATE FUNCTION dbo.fn_meshaccess(domainentities text)
     RETURNS TABLE (meshid bytea, accessrights int, allowedaction int)
     LANGUAGE sql STABLE
 AS $$
-    SELECT mr.meshid, bit_or(g.accessrights)::int, COALESCE(max(r.allowedaction), 0)::int
-    FROM dbo.meshrights mr
-    JOIN security.groups g ON g.groupid = mr.groupid
-    LEFT JOIN security.rights r ON r.roleid = g.role_roleid AND r.valid
-    WHERE mr.valid AND mr.groupid IN (SELECT e.groupid FROM dbo.fn_entitygroups($1) e)
-    GROUP BY mr.meshid;
+    SELECT a.meshid, bit_or(a.accessrights)::int, COALESCE(max(a.allowedaction), 0)::int
+    FROM (
+        SELECT mr.meshid, g.accessrights, r.allowedaction
+        FROM dbo.meshrights mr
+        JOIN security.groups g ON g.groupid = mr.groupid
+        LEFT JOIN security.rights r ON r.roleid = g.role_roleid AND r.valid
+        WHERE mr.valid AND mr.groupid IN (SELECT e.groupid FROM dbo.fn_entitygroups($1) e)
+        UNION ALL
+        SELECT m.meshid, 1023, r.allowedaction
+        FROM dbo.meshs m
+        JOIN security.roles ro ON ro.tenantid = m.tenantid
+        JOIN security.usersinroles x ON x.roleid = ro.roleid AND x.valid
+        LEFT JOIN security.rights r ON r.roleid = ro.roleid AND r.valid
+        WHERE x.userid IN (SELECT e.userid FROM dbo.fn_entityusers($1) e)
+          AND (ro.sys_role_id = 1 OR (ro.sys_role_id = 3 AND m.createdby = x.userid))
+    ) a
+    GROUP BY a.meshid;
 $$;
 
 CREATE FUNCTION dbo.fn_meshnodecount(meshid bytea)
@@ -291,40 +315,57 @@ $$;
 -- Rights ---------------------------------------------------------------------------------------
 
 -- Grants (Action true) or revokes (Action false) group IntValue's rights on endpoint group
--- BinaryValue. A group or endpoint group that does not exist refuses the whole list.
+-- BinaryValue. Answers with a row per right that changed: InsertedGroupId and InsertedMeshId for a
+-- grant, DeletedGroupId and DeletedMeshId for a revocation (no row for a right already granted or
+-- not held). A group or endpoint group that does not exist refuses the whole list (DbReturn ERROR).
 CREATE FUNCTION dbo.meshrights_addremoveaccess(groupsaddremovelist security.addremovelist_tvp[], callinguser uuid)
-    RETURNS TABLE (dbreturn text, message text)
+    RETURNS SETOF refcursor
     LANGUAGE plpgsql
 AS $$
 #variable_conflict use_column
 DECLARE
     item security.addremovelist_tvp;
-    added int := 0;
-    removed int := 0;
+    result refcursor;
+    actions text[] := '{}';
+    groupids int[] := '{}';
+    meshids bytea[] := '{}';
 BEGIN
     FOREACH item IN ARRAY COALESCE(groupsaddremovelist, '{}') LOOP
         IF NOT EXISTS (SELECT 1 FROM security.groups g WHERE g.groupid = item.intvalue) THEN
-            RETURN QUERY SELECT 'ERROR'::text, format('User group %s does not exist.', item.intvalue);
+            OPEN result FOR SELECT 'ERROR'::text AS dbreturn, format('User group %s does not exist.', item.intvalue) AS message;
+            RETURN NEXT result;
             RETURN;
         END IF;
         IF NOT EXISTS (SELECT 1 FROM dbo.meshs m WHERE m.meshid = item.binaryvalue) THEN
-            RETURN QUERY SELECT 'ERROR'::text, 'Endpoint group does not exist.'::text;
+            OPEN result FOR SELECT 'ERROR'::text AS dbreturn, 'Endpoint group does not exist.'::text AS message;
+            RETURN NEXT result;
             RETURN;
         END IF;
     END LOOP;
     FOREACH item IN ARRAY COALESCE(groupsaddremovelist, '{}') LOOP
         IF item.action THEN
-            INSERT INTO dbo.meshrights (groupid, meshid, createdon, createdby, valid)
+            INSERT INTO dbo.meshrights AS r (groupid, meshid, createdon, createdby, valid)
             VALUES (item.intvalue, item.binaryvalue, getutcdate(), callinguser, true)
             ON CONFLICT (groupid, meshid) DO UPDATE
-                SET valid = true, modified = getutcdate(), modifiedby = excluded.createdby;
-            added := added + 1;
+                SET valid = true, modified = getutcdate(), modifiedby = excluded.createdby
+                WHERE NOT r.valid;
         ELSE
             DELETE FROM dbo.meshrights r WHERE r.groupid = item.intvalue AND r.meshid = item.binaryvalue;
-            removed := removed + 1;
+        END IF;
+        IF FOUND THEN
+            actions := actions || CASE WHEN item.action THEN 'INSERT' ELSE 'DELETE' END;
+            groupids := groupids || item.intvalue;
+            meshids := meshids || item.binaryvalue;
         END IF;
     END LOOP;
-    RETURN QUERY SELECT CASE WHEN added > 0 OR removed = 0 THEN 'INSERT' ELSE 'DELETE' END::text, ''::text;
+    OPEN result FOR
+        SELECT c.action,
+               CASE WHEN c.action = 'INSERT' THEN c.groupid END AS insertedgroupid,
+               CASE WHEN c.action = 'INSERT' THEN c.meshid END AS insertedmeshid,
+               CASE WHEN c.action = 'DELETE' THEN c.groupid END AS deletedgroupid,
+               CASE WHEN c.action = 'DELETE' THEN c.meshid END AS deletedmeshid
+        FROM unnest(actions, groupids, meshids) AS c(action, groupid, meshid);
+    RETURN NEXT result;
 END
 $$;
 

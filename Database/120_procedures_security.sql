@@ -612,6 +612,7 @@ AS $$
     SELECT * FROM security.fn_roles() r WHERE r.tenantid IS NOT DISTINCT FROM $1 AND r.sys_role_id = $2 ORDER BY r.roleid;
 $$;
 
+-- A user holds one role: a valid pair takes the place of the user's other roles.
 CREATE FUNCTION security.usersinroles_addedit(userid uuid, roleid int, valid boolean DEFAULT true)
     RETURNS TABLE (dbreturn text, message text)
     LANGUAGE plpgsql
@@ -625,6 +626,10 @@ BEGIN
     IF NOT EXISTS (SELECT 1 FROM security.roles r WHERE r.roleid = usersinroles_addedit.roleid) THEN
         RETURN QUERY SELECT 'ERROR'::text, 'Role not found.'::text;
         RETURN;
+    END IF;
+    IF COALESCE(usersinroles_addedit.valid, true) THEN
+        DELETE FROM security.usersinroles x
+        WHERE x.userid = usersinroles_addedit.userid AND x.roleid <> usersinroles_addedit.roleid;
     END IF;
     UPDATE security.usersinroles x SET valid = COALESCE(usersinroles_addedit.valid, true)
     WHERE x.userid = usersinroles_addedit.userid AND x.roleid = usersinroles_addedit.roleid;

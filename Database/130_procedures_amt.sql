@@ -176,13 +176,14 @@ AS $$
 $$;
 
 -- The setup profiles of records not for host based provisioning (PID HBPXXXXX) that are being
--- provisioned (pending phase 1, 2 or agent push, or their retry on connect).
+-- provisioned (pending phase 1, 2 or agent push, or their retry on connect), and of endpoint
+-- groups' automatic setups (MeshPolicy), which provision the group's endpoints.
 CREATE FUNCTION dbo.intelamtsetup_selectprofilesnothbpandprovisioningstates()
     RETURNS TABLE (profile text)
     LANGUAGE sql STABLE
 AS $$
     SELECT s.profile FROM dbo.intelamtsetup s
-    WHERE upper(s.pid) <> 'HBPXXXXX' AND s.state IN (1, 2, 3, 15, 16, 17)
+    WHERE upper(s.pid) <> 'HBPXXXXX' AND s.state IN (1, 2, 3, 15, 16, 17, 1000)
     ORDER BY s.creation;
 $$;
 
@@ -194,7 +195,7 @@ AS $$
     SELECT s.profile FROM dbo.intelamtsetup s
     LEFT JOIN dbo.nodes n ON n.nodeid = s.nodeid
     JOIN dbo.meshs m ON m.meshid = COALESCE(n.meshid, s.nodeid)
-    WHERE upper(s.pid) <> 'HBPXXXXX' AND s.state IN (1, 2, 3, 15, 16, 17) AND m.tenantid = $1
+    WHERE upper(s.pid) <> 'HBPXXXXX' AND s.state IN (1, 2, 3, 15, 16, 17, 1000) AND m.tenantid = $1
     ORDER BY s.creation;
 $$;
 
@@ -425,18 +426,20 @@ AS $$
     WHERE u.tenantid = $1 ORDER BY s.lastupdate;
 $$;
 
--- The user's initialized or connected sessions end with DisconnectedDueToError (4); Changes is
--- how many.
+-- The user's initialized or connected sessions end with DisconnectedDueToError (4), every user's
+-- for Guid.Empty (the manageability server's reset at its start); Changes is 1 when none of them
+-- is left initialized or connected.
 CREATE FUNCTION dbo.usp_updateusbrsessionstatetodisconnectedduetoerror(userid uuid)
     RETURNS TABLE (changes int)
-    LANGUAGE sql
+    LANGUAGE plpgsql
 AS $$
-    WITH changed AS (
-        UPDATE dbo.usbrsession s SET state = 4, lastupdate = getutcdate()
-        WHERE s.userid = $1 AND s.state IN (0, 1)
-        RETURNING 1
-    )
-    SELECT count(*)::int FROM changed;
+BEGIN
+    UPDATE dbo.usbrsession s SET state = 4, lastupdate = getutcdate()
+    WHERE (s.userid = $1 OR $1 = '00000000-0000-0000-0000-000000000000') AND s.state IN (0, 1);
+    RETURN QUERY SELECT (NOT EXISTS (SELECT 1 FROM dbo.usbrsession s
+                                     WHERE (s.userid = $1 OR $1 = '00000000-0000-0000-0000-000000000000')
+                                       AND s.state IN (0, 1)))::int;
+END
 $$;
 
 CREATE FUNCTION dbo.usp_resumableupload_selectbytenantid(tenantid uuid)
@@ -446,9 +449,9 @@ AS $$
     SELECT r.resumableid, r.filename, r.created, r.tenantid FROM dbo.resumableupload r WHERE r.tenantid = $1 ORDER BY r.created;
 $$;
 
-CREATE FUNCTION dbo.usp_resumableupload_deletebyresumableid(resumableid uuid)
-    RETURNS void
+CREATE FUNCTION dbo.usp_resumableupload_deletebyresumableid(resumableid uuid, OUT rowcount int)
     LANGUAGE sql
 AS $$
-    DELETE FROM dbo.resumableupload r WHERE r.resumableid = $1;
+    WITH deleted AS (DELETE FROM dbo.resumableupload r WHERE r.resumableid = $1 RETURNING 1)
+    SELECT count(*)::int FROM deleted;
 $$;

@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MeshServersCommon;
+using MeshServersCommon.code;
 using MeshServersCommon.code.AccessRight.Repository;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Provision;
+using MeshServersCommon.UserRoleSystem.Managers;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using Xunit;
@@ -77,6 +79,35 @@ namespace Backend.Tests.Database
             Assert.True(updated.IsIdle);
             session.UsbrSessionId = Guid.NewGuid();
             await Assert.ThrowsAsync<Exception>(() => repository.CreateUsbrSession(session));
+        }
+
+        /// <summary>
+        /// The manageability server's reset at its start (Guid.Empty) ends every user's open
+        /// session, and is reported done when there is none to end.
+        /// </summary>
+        [Fact]
+        public async Task UsbrSessionResetAtStartEndsEveryUsersOpenSessions()
+        {
+            var repository = new UsbrSessionRepository();
+            var session = new UsbrSession { UsbrSessionId = Guid.NewGuid(), EndpointId = Id(5), UserId = Guid.NewGuid(), LastImrResult = "ok", SessionState = Globals.UsbrSessionState.Connected };
+            await repository.CreateUsbrSession(session);
+
+            Assert.True(await repository.UpdateUsbrSessionStateToDisconnectedDueToError(Guid.Empty));
+            Assert.Equal(Globals.UsbrSessionState.DisconnectedDueToError, (await repository.GetUsbrSessionById(session.UsbrSessionId)).SessionState);
+            Assert.True(await repository.UpdateUsbrSessionStateToDisconnectedDueToError(Guid.Empty));
+        }
+
+        /// <summary>An endpoint group's automatic setup keeps the provisioning certificate it names in use.</summary>
+        [Fact]
+        public void ProvisioningCertificateOfAnAutoSetupIsNotDeleted()
+        {
+            var tenant = SecurityTests.AddTenant("Tenant Auto Setup");
+            var mesh = new MeshModel { MeshId = Id(6), MeshSerial = 1, MeshData = new byte[] { 1 }, Name = "Auto" };
+            Assert.True(new MeshRepository().AddMesh(mesh, SecurityTests.AddUser("auto", tenant.TenantId).UserId));
+            new EndpointAmtSetupRepository().InsertAmtSetupRecord(mesh.MeshId, new AmtProvisioningRecord { Pid = "PKIXXXXX", State = AmtProvisioningKeyState.MeshPolicy, Profile = "MA=1\rAP=\rACH=AB12\rDNX=", UserId = Guid.Empty });
+            var chains = new Dictionary<string, Dictionary<string, string>> { { "Provisioning", new Dictionary<string, string> { { "leaf", "AB12" } } } };
+
+            Assert.Equal(DeleteStatusEnum.NotDeletedProvisioned, new CertificateManager().DeleteCertificatesAndChain("Provisioning", chains, null, tenant.TenantId));
         }
     }
 }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Results;
@@ -15,6 +18,7 @@ using MeshWebCore.WebApi.Controllers;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models;
 using MeshWebCore.WebApi.Models.Repositories;
+using MeshWebCore.WebApi.UserRoleWrappers;
 using Xunit;
 using Group = MeshServersCommon.UserRoleSystem.Models.Group;
 using Role = MeshServersCommon.UserRoleSystem.Models.Role;
@@ -77,6 +81,91 @@ namespace Backend.Tests.Database
             Assert.Equal("Lab", group.Name);
             // The member holds no user group with rights on it, so reading it by id is refused.
             Assert.IsType<StatusCodeResult>(await groups.GetEndpointGroupById(group.EndpointGroupId));
+        }
+
+        private static HttpStatusCode Status(IHttpActionResult result) => result.ExecuteAsync(CancellationToken.None).Result.StatusCode;
+
+        /// <summary>A user of the tenant in the tenant's role of that system role (the roles a new tenant gets).</summary>
+        private static Guid AddUserInRole(string name, Guid tenantId, RolesRepository.RoleEnum role)
+        {
+            var user = SecurityTests.AddUser(name, tenantId);
+            var roleId = new RolesRepository().GetTenantRolesBySysRoleId(tenantId, (int)role).RoleId;
+            Assert.True(new UserRolesRepository().UpdateUsersInRoles(new Dictionary<int, List<Guid>> { { roleId, new List<Guid> { user.UserId } } }).Success);
+            return user.UserId;
+        }
+
+        private static EndpointGroupsController EndpointGroups(Guid callerId) =>
+            Called(new EndpointGroupsController(new EndpointGroupRepository(), new CallerInfoHelper(), new EndpointGroupManager(), new EmaAuditLogger()), callerId);
+
+        /// <summary>
+        /// Without a user group, a tenant administrator holds rights on the endpoint groups of its
+        /// tenant and an endpoint groups creator on those it created; assigning a user group gives
+        /// its members the group until it is disassociated.
+        /// </summary>
+        [Fact]
+        public async Task TenantAdministratorAssignsAUserGroupWhoseMembersThenReadTheEndpointGroup()
+        {
+            var tenantId = SecurityTests.AddTenant("Tenant Rights").TenantId;
+            var otherTenantId = SecurityTests.AddTenant("Tenant Other Rights").TenantId;
+            Assert.True(new TenantsRepository().RolesAssociatedWithTenant(Guid.Empty, tenantId));
+            Assert.True(new TenantsRepository().RolesAssociatedWithTenant(Guid.Empty, otherTenantId));
+            var admin = AddUserInRole("admin@rights.example", tenantId, RolesRepository.RoleEnum.TenantAdministrator);
+            var creator = AddUserInRole("creator@rights.example", tenantId, RolesRepository.RoleEnum.EndpointGroupsCreator);
+            var member = AddUserInRole("member@rights.example", tenantId, RolesRepository.RoleEnum.EndpointGroupsUser);
+            var otherAdmin = AddUserInRole("admin@other-rights.example", otherTenantId, RolesRepository.RoleEnum.TenantAdministrator);
+            var userGroupId = int.Parse(new GroupsRepository().AddGroups(new List<Group> { new Group { Name = "Operators", TenantId = tenantId, CreatedOn = DateTime.UtcNow, Valid = true } }).Result.ToString());
+            new UserGroupsRepository().AddUsersToGroups(new Dictionary<int, List<Guid>> { { userGroupId, new List<Guid> { member } } });
+            var repository = (IUserGroupToEndpointGroupAssignmentRepository)Activator.CreateInstance(typeof(IUserGroupToEndpointGroupAssignmentRepository).Assembly
+                .GetType("MeshWebCore.WebApi.Models.Repositories.UserGroupToEndpointGroupAssignmentRepository"), new object[] { null });
+            var assignments = Called(new UserGroupToEndpointGroupAssignmentsController(repository, new CallerInfoHelper(), new UserGroupManagerWrapper(),
+                new EndpointGroupRepository(), new EmaAuditLogger()), admin);
+
+            var id = Assert.IsType<OkNegotiatedContentResult<EndpointGroup>>(await EndpointGroups(admin).Post(new NewEndpointGroup { Name = "Rights", Description = "d" })).Content.EndpointGroupId;
+            var own = Assert.IsType<OkNegotiatedContentResult<EndpointGroup>>(await EndpointGroups(creator).Post(new NewEndpointGroup { Name = "Own", Description = "d" })).Content.EndpointGroupId;
+            Assert.Equal(HttpStatusCode.OK, Status(await EndpointGroups(creator).GetEndpointGroupById(own)));
+            Assert.Equal(HttpStatusCode.OK, Status(await EndpointGroups(admin).GetEndpointGroupById(own)));
+            Assert.Equal(HttpStatusCode.Forbidden, Status(await EndpointGroups(creator).GetEndpointGroupById(id)));
+            Assert.Equal(HttpStatusCode.Forbidden, Status(await EndpointGroups(otherAdmin).GetEndpointGroupById(id)));
+            Assert.Equal(HttpStatusCode.Forbidden, Status(await EndpointGroups(member).GetEndpointGroupById(id)));
+
+            Assert.Equal(HttpStatusCode.OK, Status(assignments.AssignUserGroup(id, new UserGroupIdentifierDTO { UserGroupId = userGroupId })));
+            Assert.Equal(HttpStatusCode.Conflict, Status(assignments.AssignUserGroup(id, new UserGroupIdentifierDTO { UserGroupId = userGroupId })));
+            Assert.Equal(HttpStatusCode.OK, Status(await EndpointGroups(member).GetEndpointGroupById(id)));
+            Assert.Equal(HttpStatusCode.NoContent, Status(assignments.DisassociateUserGroup(id, userGroupId)));
+            Assert.Equal(HttpStatusCode.BadRequest, Status(assignments.DisassociateUserGroup(id, userGroupId)));
+            Assert.Equal(HttpStatusCode.Forbidden, Status(await EndpointGroups(member).GetEndpointGroupById(id)));
+        }
+
+        /// <summary>A user holds one role: a change of role replaces it, and the rights it gave go with it.</summary>
+        [Fact]
+        public async Task ARoleChangeReplacesTheUsersRole()
+        {
+            var tenantId = SecurityTests.AddTenant("Tenant Role Change").TenantId;
+            Assert.True(new TenantsRepository().RolesAssociatedWithTenant(Guid.Empty, tenantId));
+            var user = AddUserInRole("changed@roles.example", tenantId, RolesRepository.RoleEnum.TenantAdministrator);
+            var id = Assert.IsType<OkNegotiatedContentResult<EndpointGroup>>(await EndpointGroups(user).Post(new NewEndpointGroup { Name = "Roles", Description = "d" })).Content.EndpointGroupId;
+            var userRole = new RolesRepository().GetTenantRolesBySysRoleId(tenantId, (int)RolesRepository.RoleEnum.EndpointGroupsUser);
+
+            new UserManagerWrapper().UpdateUsersInRoles(new Dictionary<int, List<Guid>> { { userRole.RoleId, new List<Guid> { user } } });
+
+            Assert.Equal(userRole.RoleId, ((List<Role>)new UserRolesRepository().GetTenantRolesForUser(user, tenantId).Result).Single().RoleId);
+            Assert.Equal(HttpStatusCode.Forbidden, Status(await EndpointGroups(user).GetEndpointGroupById(id)));
+        }
+
+        [Fact]
+        public async Task ResumableUploadIsDeletedOnce()
+        {
+            var resumableId = Guid.NewGuid();
+            var database = new DBCoreWrapper();
+            await database.ExecuteDataTableSqlAsync("[dbo].[USP_ResumableUpload_Insert]", null, new List<SqlParameter>
+            {
+                new SqlParameter("@ResumableId", resumableId), new SqlParameter("@FileName", "boot.iso"), new SqlParameter("@FileType", FileUploadsRepository.FileTypes.Usbr),
+                new SqlParameter("@FileSize", 4096L), new SqlParameter("@TenantId", SecurityTests.AddTenant("Tenant Uploads").TenantId)
+            });
+            var repository = new ResumableUploadRepository(null, database);
+
+            Assert.True(repository.DeleteResumableByIdAsync(resumableId));
+            Assert.False(repository.DeleteResumableByIdAsync(resumableId));
         }
 
         [Fact]
