@@ -167,6 +167,8 @@ namespace PlatformManagerServer
                     try
                     {
                         listener6 = new TcpListener((localonly) ? IPAddress.IPv6Loopback : IPAddress.IPv6Any, sport);
+                        // IPv6 only, so it binds beside the IPv4 listener on the same port.
+                        listener6.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
                         listener6.Start(20);
                         try
                         {

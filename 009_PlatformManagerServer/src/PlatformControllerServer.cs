@@ -355,7 +355,7 @@ namespace PlatformManagerServer {
         /// </summary>
         private static X509Certificate2 TryLoadTlsCertificateByHash(string certHash) {
             try {
-                X509Store certificateStore = new X509Store("MY", StoreLocation.LocalMachine);
+                X509Store certificateStore = new X509Store("My", StoreLocation.LocalMachine);
                 certificateStore.Open(OpenFlags.ReadOnly);
                 // A copy of the collection is searched outside the open store, since closing a
                 // store may empty the collection it handed out.
@@ -404,7 +404,7 @@ namespace PlatformManagerServer {
         /// Returns null when none is found, so the caller can generate one.
         /// </summary>
         private static X509Certificate2 TryLoadDefaultTlSCertificate() {
-            X509Store certificateStore = new X509Store("MY", StoreLocation.LocalMachine);
+            X509Store certificateStore = new X509Store("My", StoreLocation.LocalMachine);
             certificateStore.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection allCertificates = new X509Certificate2Collection(certificateStore.Certificates);
             certificateStore.Close();
@@ -575,8 +575,8 @@ namespace PlatformManagerServer {
             FileInfo f = new FileInfo(Path.Combine(new FileInfo(Application.ExecutablePath).Directory.FullName, "settings.txt"));
             if (string.Compare(e.FullPath, f.FullName, true) == 0) {
                 SettingsUpdateTime = DateTime.Now.AddSeconds(10);
-                if (SettingsUpdateThread == null) {
-                    SettingsUpdateThread = new Thread(SettingsUpdate);
+                // Change events can come at once: only the one that sets the thread starts it.
+                if (Interlocked.CompareExchange(ref SettingsUpdateThread, new Thread(SettingsUpdate), null) == null) {
                     SettingsUpdateThread.Start();
                     Debug(NetworkManager.EventSeverity.Warning, "Settings file change detected, holding 10 seconds before reset.");
                 }

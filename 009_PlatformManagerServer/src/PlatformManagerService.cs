@@ -50,16 +50,16 @@ namespace PlatformManagerServer
         }
 
         /// <summary>
-        /// A reset reuses the normal stop and start path. OnStart builds a new server on a new
-        /// thread, and the field is replaced when that thread runs. Passing null is fine because
-        /// OnStart ignores its arguments.
+        /// A reset reuses the normal stop and start path. Only the current server resets, once:
+        /// the field is cleared, and OnStart builds a new server on a new thread that sets it.
+        /// Passing null is fine because OnStart ignores its arguments.
         /// </summary>
         private void Server_OnResetMessage(PlatformControllerServer sender)
         {
             try
             {
                 // Stop and start everything.
-                this.OnStop();
+                lock (this) { if (sender != server) return; this.OnStop(); server = null; }
                 Thread.Sleep(500);
                 this.OnStart(null);
             }

@@ -119,7 +119,8 @@ namespace PlatformManagerServer
         private static void RunApplication()
         {
             // A non-interactive session means the service control manager launched the process.
-            if (!Environment.UserInteractive)
+            // Mono is never interactive: there mono-service runs the program in a domain of its own.
+            if (!Environment.UserInteractive && ((Type.GetType("Mono.Runtime") == null) || !AppDomain.CurrentDomain.IsDefaultAppDomain()))
             {
                 RunInServiceMode();
                 return;

@@ -235,7 +235,9 @@ namespace PlatformManagerServer
                     {
                         foreach (Process process in processlist)
                         {
-                            if (process.ProcessName == entrypoint || process.ProcessName == entrypoint + ".vshost")
+                            // A process that ended after it was listed has no name to read.
+                            string processName; try { processName = process.ProcessName; } catch (InvalidOperationException) { continue; }
+                            if (processName == entrypoint || processName == entrypoint + ".vshost")
                             {
                                 // Obtain the executable image (some processes we don't have rights to and throw an exception)
                                 string exefile = null;

@@ -544,10 +544,9 @@ namespace PlatformManagerServer
                                         // never count as managed files and never keep a leftover
                                         // alive in cleanup.
                                         if ((entry.FullName == "manifest.txt") || (entry.FullName == "__signatures.bin") || (entry.FullName.EndsWith("\"")) || (entry.FullName.EndsWith("/"))) continue;
-                                        // Keys are lower-cased and use backslashes so they compare
-                                        // directly with the relative paths built from the disk
-                                        // scan in cleanup; both sides must keep the same
-                                        // normalisation or managed files get deleted.
+                                        // Keys are lower-cased and use backslashes; cleanup turns
+                                        // the relative paths of its disk scan into the same form,
+                                        // or managed files get deleted.
                                         string name = entry.FullName.ToLower().Replace('/', '\\');
                                         if (packageFiles.ContainsKey(name))
                                         {
@@ -624,14 +623,14 @@ namespace PlatformManagerServer
                                 // Remove any files that match "skip" directories or files managed by packages.
                                 string name = file.FullName.ToLower();
                                 bool ignore = false;
-                                // The trailing backslash stops a folder such as "...\data" from
+                                // The trailing separator stops a folder such as "...\data" from
                                 // also covering "...\data2".
-                                foreach (string d in ignoreDirectories) { if (name.StartsWith(d + "\\")) { ignore = true; } }
+                                foreach (string d in ignoreDirectories) { if (name.StartsWith(d + Path.DirectorySeparatorChar)) { ignore = true; } }
                                 if ((ignore == false) && (name.StartsWith(siteDirBase)))
                                 {
                                     // The +1 drops the separator after the site root, so the name
                                     // matches the inventory keys, for example "bin\app.dll".
-                                    name = name.Substring((siteDirBase.Length) + 1);
+                                    name = name.Substring((siteDirBase.Length) + 1).Replace(Path.DirectorySeparatorChar, '\\');
                                     // Remove the file if no package contains it.
                                     if (packageFiles.ContainsKey(name) == false) { file.Delete(); }
                                 }

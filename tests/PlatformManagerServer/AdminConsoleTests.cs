@@ -32,9 +32,9 @@ namespace Backend.Tests.PlatformManagerServer
             return port;
         }
 
-        private static SslStream Connect(int port)
+        private static SslStream Connect(int port, string host = "127.0.0.1")
         {
-            var stream = new SslStream(new TcpClient("127.0.0.1", port).GetStream(), false, (s, c, ch, e) => true);
+            var stream = new SslStream(new TcpClient(host, port).GetStream(), false, (s, c, ch, e) => true);
             stream.AuthenticateAsClient("localhost");
             stream.ReadTimeout = 10000;
             return stream;
@@ -80,7 +80,7 @@ namespace Backend.Tests.PlatformManagerServer
                 Assert.True(server.PackageManager.AddPackage(t.Make("Relay", "1.0.0"), false, null));
                 server.PackageManager.PerformedFirstScan = true;
                 int port = FreePort();
-                server.NetworkManager = new NetworkManager(server, port, true, TlsCertificate());
+                server.NetworkManager = new NetworkManager(server, port, false, TlsCertificate());
                 Assert.Equal(0, server.NetworkManager.Start());
                 try
                 {
@@ -91,7 +91,8 @@ namespace Backend.Tests.PlatformManagerServer
                     }
                     Assert.True(server.PackageManager.ServicePackages.ContainsKey("Relay-1.0.0"));
 
-                    using (SslStream console = Connect(port))
+                    // Both listeners take the port: the console comes over IPv6.
+                    using (SslStream console = Connect(port, "::1"))
                     {
                         Send(console, AdminConsole.MProtocolBlocks.AUTH, "admin");
                         Assert.Equal("Relay-1.0.0", Receive(console, AdminConsole.MProtocolBlocks.STORAGEKEYS));

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using PlatformManagerServer;
@@ -66,6 +67,30 @@ namespace Backend.Tests.PlatformManagerServer
                 // A deployed file that no longer matches its signed hash makes the runtime invalid.
                 File.AppendAllText(Path.Combine(server.RuntimeManager.RuntimePath, "Relay", "service.exe"), "x");
                 Assert.Null(t.NewServer().RuntimeManager.GetFileManifest(manifest));
+            }
+        }
+
+        [Fact]
+        public void SiteSyncKeepsPackageFilesInSubfoldersAndDropsStrays()
+        {
+            using (var t = new TestPackage())
+            {
+                string www = Path.Combine(t.Folder.FullName, "www");
+                Directory.CreateDirectory(Path.Combine(www, "css"));
+                File.WriteAllText(Path.Combine(www, "css", "old.css"), "stray");
+                File.WriteAllText(Path.Combine(t.Folder.FullName, "applicationHost.config"), "<configuration><system.applicationHost><sites><site name=\"Demo\" id=\"1\"><application path=\"/\"><virtualDirectory path=\"/\" physicalPath=\"" + www + "\" /></application></site></sites></system.applicationHost></configuration>");
+                Environment.SetEnvironmentVariable("WEBADMINISTRATION_CONFIG", Path.Combine(t.Folder.FullName, "applicationHost.config"));
+                try
+                {
+                    PlatformControllerServer server = t.NewServer();
+                    server.SiteManager = new SiteManager(server) { SitePath = Path.Combine(t.Folder.FullName, "WebSites"), SitePacks = Path.Combine(t.Folder.FullName, "SitePackages") };
+                    ServicePackage site = server.PackageManager.GetFileManifest(t.Make("Site", "1.0.0", files: new[] { "css/site.css", "bin/en/app.dll" }));
+                    Assert.True(server.SiteManager.Deploy("Demo", new[] { site }, true));
+
+                    Assert.Equal(new[] { "bin/en/app.dll", "css/site.css", "service.exe" },
+                        Directory.GetFiles(www, "*", SearchOption.AllDirectories).Select(f => f.Substring(www.Length + 1)).OrderBy(f => f).ToArray());
+                }
+                finally { Environment.SetEnvironmentVariable("WEBADMINISTRATION_CONFIG", null); }
             }
         }
     }
