@@ -144,9 +144,10 @@ public class WebTools : System.Web.UI.Page
     /// Milliseconds since boot. This is a 64-bit counter, so it does not wrap after 49.7 days as
     /// GetTickCount does.
     /// </summary>
-    [DllImport("kernel32")]
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-    extern public static UInt64 GetTickCount64();
+    public static UInt64 GetTickCount64()
+    {
+        return (UInt64)(System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000));
+    }
 
     public static int GetDbSchemaVersion()
     {

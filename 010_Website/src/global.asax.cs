@@ -24,12 +24,21 @@ namespace Website
 
         protected void Application_BeginRequest(object sender, EventArgs e)
         {
+            // The request's code after an await runs with its HttpContext, as under ASP.NET on Windows.
+            RequestSynchronizationContext.Install(Context);
+
             // Manually flush the the response after an OPTIONS request so the OPTIONS origin is sent back to browser.
             if (Request.Headers.AllKeys.Contains("Origin") && Request.HttpMethod == "OPTIONS")
             {
                 Response.Flush();
 
             }
+        }
+
+        protected void Application_EndRequest()
+        {
+            // The thread goes on to other work without the request's context.
+            RequestSynchronizationContext.Install(null);
         }
 
         protected void Application_End()

@@ -1,12 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using Backend.Tests.Database;
 using MeshServersCommon.code.DB.Repositories;
 using Newtonsoft.Json.Linq;
+using OtpNet;
 using Xunit;
+using static Backend.Tests.Website.SiteRequests;
 
 namespace Backend.Tests.Website
 {
@@ -26,22 +26,10 @@ namespace Backend.Tests.Website
             new UserRepository().SetupUserForAzureRootAccount(UserName, Password);
         }
 
-        private static HttpClient NewClient()
+        private static string UserResource(string version, string userName)
         {
-            // The start script's certificate is self-signed.
-            var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
-            return new HttpClient(handler) { BaseAddress = new Uri(SiteHost.BaseAddress), Timeout = TimeSpan.FromMinutes(2) };
-        }
-
-        private static HttpResponseMessage RequestToken(HttpClient client, string password)
-        {
-            var form = new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                { "grant_type", "password" },
-                { "username", UserName },
-                { "password", password }
-            });
-            return client.PostAsync("api/token", form).Result;
+            // The caller's own record: the user list also holds the other tests' users.
+            return "api/" + version + "/users/getUserByName?username=" + userName;
         }
 
         [Fact]
@@ -49,22 +37,14 @@ namespace Backend.Tests.Website
         {
             using (var client = NewClient())
             {
-                var tokenResponse = RequestToken(client, Password);
-                var body = tokenResponse.Content.ReadAsStringAsync().Result;
-                Assert.True(tokenResponse.IsSuccessStatusCode, body);
-                var token = (string)JObject.Parse(body)["access_token"];
+                var token = PasswordToken(client, UserName, Password);
 
-                // The caller's own record: the user list also holds the other tests' users.
-                const string resource = "api/latest/users/getUserByName?username=" + UserName;
-                var request = new HttpRequestMessage(HttpMethod.Get, resource);
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                var anonymous = client.GetAsync(resource).Result;
-                var user = client.SendAsync(request).Result;
+                var anonymous = client.GetAsync(UserResource("latest", UserName)).Result;
+                var user = Send(client, HttpMethod.Get, UserResource("latest", UserName), token);
 
-                var userBody = user.Content.ReadAsStringAsync().Result;
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
-                Assert.True(user.StatusCode == HttpStatusCode.OK, userBody);
-                Assert.Contains(UserName, userBody);
+                Assert.True(user.Status == HttpStatusCode.OK, user.Body);
+                Assert.Contains(UserName, user.Body);
             }
         }
 
@@ -73,10 +53,102 @@ namespace Backend.Tests.Website
         {
             using (var client = NewClient())
             {
-                var response = RequestToken(client, Password + "x");
+                var response = RequestToken(client, "grant_type", "password", "username", UserName, "password", Password + "x");
 
                 Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
                 Assert.Equal("invalid_grant", (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["error"]);
+            }
+        }
+
+        [Fact]
+        public void RefreshedTokenWorksAndTheOldOneIsRefused()
+        {
+            using (var client = NewClient())
+            {
+                var token = PasswordToken(client, UserName, Password);
+                foreach (var version in new[] { "latest", "v13", "v12" })
+                {
+                    var refreshed = (string)Ok(client, HttpMethod.Get, "api/" + version + "/accessTokens/getUsingExistingToken", token)["access_token"];
+
+                    Assert.Equal(HttpStatusCode.Unauthorized, Send(client, HttpMethod.Get, UserResource(version, UserName), token).Status);
+                    Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Get, UserResource(version, UserName), refreshed).Status);
+                    token = refreshed;
+                }
+            }
+        }
+
+        [Fact]
+        public void MfaVerifyGivesAFullTokenForTheRightCodeOnly()
+        {
+            const string name = "mfaadmin";
+            new UserRepository().SetupUserForAzureRootAccount(name, Password);
+            using (var client = NewClient())
+            {
+                // Enrolled through the current API and confirmed through V13's: one record for both.
+                var token = PasswordToken(client, name, Password);
+                var totp = new Totp(Base32Encoding.ToBytes((string)Ok(client, HttpMethod.Post, "api/latest/users/mfa/totp", token)["Secret"]));
+                Ok(client, HttpMethod.Put, "api/v13/users/mfa/totp", token, new { Otp = totp.ComputeTotp() });
+
+                foreach (var version in new[] { "latest", "v13" })
+                {
+                    var pending = PasswordToken(client, name, Password);
+                    var code = totp.ComputeTotp();
+                    var wrong = ((int.Parse(code) + 500000) % 1000000).ToString("D6");
+                    var verify = "api/" + version + "/users/mfa/verify";
+
+                    Assert.Equal(HttpStatusCode.Unauthorized, Send(client, HttpMethod.Get, UserResource(version, name), pending).Status);
+                    Assert.Equal(HttpStatusCode.BadRequest, Send(client, HttpMethod.Post, verify, pending, new { TotpRequest = new { Otp = wrong } }).Status);
+                    var full = (string)Ok(client, HttpMethod.Post, verify, pending, new { TotpRequest = new { Otp = code } })["access_token"];
+                    Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Get, UserResource(version, name), full).Status);
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientCredentialIsLockedAfterItsFailedAttempts()
+        {
+            const string secret = "Client-Secret-Passw0rd!";
+            using (var client = NewClient())
+            {
+                var admin = PasswordToken(client, UserName, Password);
+                var clientId = (string)Ok(client, HttpMethod.Post, "api/latest/clientCredentials", admin,
+                    new { client_secret = secret, tenantId = AddTenant(client, admin, "Locked client tenant"), scope = 2, maxFailedLoginAttempts = 5 })["client_id"];
+                Func<string, HttpStatusCode> request = s => RequestToken(client, "grant_type", "client_credentials", "client_id", clientId, "client_secret", s).StatusCode;
+
+                // Five failures are counted; the sixth locks the account.
+                for (int i = 0; i < 6; i++)
+                {
+                    Assert.Equal(HttpStatusCode.BadRequest, request(secret + "x"));
+                }
+
+                Assert.Equal(HttpStatusCode.BadRequest, request(secret));
+            }
+        }
+
+        [Fact]
+        public void ClientCredentialGetsATokenThatServesItsScopeOnly()
+        {
+            const string secret = "Client-Secret-Passw0rd!";
+            using (var client = NewClient())
+            {
+                var admin = PasswordToken(client, UserName, Password);
+                var tenantId = AddTenant(client, admin, "Client tenant");
+                // Scope 1: endpoint manager.
+                var clientId = (string)Ok(client, HttpMethod.Post, "api/latest/clientCredentials", admin,
+                    new { client_secret = secret, tenantId, scope = 1, tokenLifetimeHours = 2 })["client_id"];
+
+                var refused = RequestToken(client, "grant_type", "client_credentials", "client_id", clientId, "client_secret", secret + "x");
+                var granted = JObject.Parse(RequestToken(client, "grant_type", "client_credentials", "client_id", clientId, "client_secret", secret).Content.ReadAsStringAsync().Result);
+                var token = (string)granted["access_token"];
+
+                Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+                Assert.Equal(2 * 3600, (int)granted["expires_in"]);
+                foreach (var version in new[] { "latest", "v13", "v12" })
+                {
+                    Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Get, "api/" + version + "/endpointGroups", token).Status);
+                    // The tenant administrator's route of file uploads needs the tenant manager scope.
+                    Assert.Equal(HttpStatusCode.Forbidden, Send(client, HttpMethod.Get, "api/" + version + "/fileUploads/settings?fileType=usbr", token).Status);
+                }
             }
         }
     }

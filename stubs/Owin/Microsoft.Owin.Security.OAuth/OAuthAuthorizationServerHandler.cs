@@ -12,9 +12,10 @@ using Newtonsoft.Json;
 namespace Microsoft.Owin.Security.OAuth
 {
     /// <summary>
-    /// The token endpoint of one request: for grant_type=password it has the provider accept the
-    /// client and the user, issues the ticket the provider gave as a protected access token with
-    /// the configured lifetime, and writes the OAuth 2.0 JSON token response.
+    /// The token endpoint of one request: it has the provider accept the client, and the user for
+    /// grant_type=password or the client alone for grant_type=client_credentials; it issues the
+    /// ticket the provider gave as a protected access token with the configured lifetime (which the
+    /// provider's TokenEndpoint may change), and writes the OAuth 2.0 JSON token response.
     /// </summary>
     internal class OAuthAuthorizationServerHandler : AuthenticationHandler<OAuthAuthorizationServerOptions>
     {
@@ -49,15 +50,27 @@ namespace Microsoft.Owin.Security.OAuth
                 return true;
             }
 
-            if (!string.Equals(form["grant_type"], "password", StringComparison.Ordinal))
+            string scope = form["scope"] ?? string.Empty;
+            List<string> scopes = scope.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            BaseValidatingTicketContext<OAuthAuthorizationServerOptions> grantContext;
+            if (string.Equals(form["grant_type"], "password", StringComparison.Ordinal))
+            {
+                var passwordContext = new OAuthGrantResourceOwnerCredentialsContext(Context, Options, clientContext.ClientId,
+                    form["username"], form["password"], scopes);
+                await Options.Provider.GrantResourceOwnerCredentials(passwordContext).ConfigureAwait(false);
+                grantContext = passwordContext;
+            }
+            else if (string.Equals(form["grant_type"], "client_credentials", StringComparison.Ordinal))
+            {
+                var clientCredentialsContext = new OAuthGrantClientCredentialsContext(Context, Options, clientContext.ClientId, scopes);
+                await Options.Provider.GrantClientCredentials(clientCredentialsContext).ConfigureAwait(false);
+                grantContext = clientCredentialsContext;
+            }
+            else
             {
                 await SendErrorAsync("unsupported_grant_type", null).ConfigureAwait(false);
                 return true;
             }
-            string scope = form["scope"] ?? string.Empty;
-            var grantContext = new OAuthGrantResourceOwnerCredentialsContext(Context, Options, clientContext.ClientId,
-                form["username"], form["password"], scope.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList());
-            await Options.Provider.GrantResourceOwnerCredentials(grantContext).ConfigureAwait(false);
             if (!grantContext.IsValidated || grantContext.Ticket == null)
             {
                 await SendErrorAsync(grantContext.HasError ? grantContext.Error : "invalid_grant", grantContext.ErrorDescription).ConfigureAwait(false);

@@ -5,7 +5,7 @@ namespace Microsoft.Owin.Security.OAuth
 {
     /// <summary>
     /// The application's part of the token endpoint. By default no client is accepted and no
-    /// password grant succeeds; the application overrides the steps it supports.
+    /// password or client credentials grant succeeds; the application overrides the steps it supports.
     /// </summary>
     public class OAuthAuthorizationServerProvider
     {
@@ -15,6 +15,11 @@ namespace Microsoft.Owin.Security.OAuth
         }
 
         public virtual Task GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context)
+        {
+            return Task.FromResult(0);
+        }
+
+        public virtual Task GrantClientCredentials(OAuthGrantClientCredentialsContext context)
         {
             return Task.FromResult(0);
         }

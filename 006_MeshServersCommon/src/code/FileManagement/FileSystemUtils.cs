@@ -50,6 +50,12 @@ namespace MeshServersCommon.code.FileManagement
 
         public void SetPermissionsToInherit(string destinationFilePath)
         {
+            // Access rules of their own are kept on files and folders on Windows only; elsewhere
+            // (Mono) a new one has none to drop.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return;
+            }
             var accessControl = File.GetAccessControl(destinationFilePath);
             // Turns inheritance back on and drops no existing explicit rules.
             accessControl.SetAccessRuleProtection(false, false);

@@ -48,8 +48,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
             try
             {
                 // The secret never reaches the database in clear. GetTotpInfo decrypts with the
-                // same IAesGcmEncryption, so both must use the same key or every read fails.
-                string encryptedSecret = _aesGcmEncryption.Encrypt(secret);
+                // same IAesGcmEncryption under the same MFA key, or every read fails.
+                string encryptedSecret = _aesGcmEncryption.Encrypt(secret, AesGcmKey.Key.gcmkey_mfa, null);
                 var sqlParameterList = new List<SqlParameter>
                         {
                             new SqlParameter("@UserId", userId),
@@ -155,7 +155,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                         _totpInfo.UserId = userId;
                         // Decryption failures, such as a key mismatch, land in the catch and yield
                         // null.
-                        var _decryptedValue = _aesGcmEncryption.Decrypt(dataRow.GetFieldValue<string>("Secret"));
+                        var _decryptedValue = _aesGcmEncryption.Decrypt(dataRow.GetFieldValue<string>("Secret"), AesGcmKey.Key.gcmkey_mfa, null);
                         _totpInfo.Secret = _decryptedValue;
                         // If the field comes back null the list is null too. An empty string
                         // yields a one-element list holding an empty string.

@@ -65,7 +65,7 @@ namespace MeshWebCore.WebApi.Models.Wrappers
 		/// </summary>
 		private long GetMaxAllowedContentLengthFromWebConfig()
 		{
-			using (var sr = new StreamReader(HttpRuntime.AppDomainAppPath + "/web.config"))
+			using (var sr = new StreamReader(HttpRuntime.AppDomainAppPath + "/Web.config"))
 			{
 				var xmlDoc = new XmlDocument();
 				xmlDoc.LoadXml(sr.ReadToEnd());

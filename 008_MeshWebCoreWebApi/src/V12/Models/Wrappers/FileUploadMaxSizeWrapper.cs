@@ -59,7 +59,7 @@ namespace MeshWebCore.WebApi.V12.Models.Wrappers
         {
             // Reads web.config as plain XML. A missing file or a non-numeric attribute throws to
             // the caller.
-            using (StreamReader reader = new StreamReader(HttpRuntime.AppDomainAppPath + "/web.config"))
+            using (StreamReader reader = new StreamReader(HttpRuntime.AppDomainAppPath + "/Web.config"))
             {
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.LoadXml(reader.ReadToEnd());
