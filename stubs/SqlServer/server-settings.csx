@@ -4,7 +4,8 @@
 // MeshSettingsCertificate (MeshSettings.EncryptMasterKey, MeshDatabase.StoreMasterKey), and each
 // server's settings text as its settings class creates it (CreateSettings; the web server's completed
 // by its FixSettings with the defaults it adds, such as MaxAccesstokenTTL that the token endpoint reads),
-// stored encrypted with that key (MeshSettings.SetSecureSetting). Environment: DB (connection string), LOG (log folder).
+// stored encrypted with that key (MeshSettings.SetSecureSetting). Environment: DB (connection string), LOG (log folder),
+// SERVER_AUTH_TYPE (the sign-in type, an AuthType name; NormalAuthentication).
 LoadAssembly("MeshServersCommon.dll");
 using System.IO;
 using System.Net;
@@ -22,7 +23,7 @@ var install = new MultipleUsageSettings
     LogFileFullName = Environment.GetEnvironmentVariable("LOG"),
     Hostname = "localhost",
     Address = IPAddress.Loopback,
-    EmaAuthType = AuthType.NormalAuthentication
+    EmaAuthType = (AuthType)Enum.Parse(typeof(AuthType), Environment.GetEnvironmentVariable("SERVER_AUTH_TYPE") ?? "NormalAuthentication")
 };
 var shared = new SharedServerSettings
 {

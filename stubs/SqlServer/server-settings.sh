@@ -8,7 +8,8 @@
 #
 # Settings (environment, with start.sh's defaults): SQLSERVER_PORT, SQLSERVER_USER,
 # SQLSERVER_PASSWORD, SQLSERVER_DATABASE, SQLSERVER_STATE; SERVER_LOG_PATH, the servers' log folder
-# (default $SQLSERVER_STATE/logs).
+# (default $SQLSERVER_STATE/logs); SERVER_AUTH_TYPE, the sign-in type of the web server settings (an
+# AuthType name: NormalAuthentication (default), WindowsAuthentication, AzureAdAuthentication, ...).
 set -euo pipefail
 
 HERE="$(cd "$(dirname "$0")" && pwd)"

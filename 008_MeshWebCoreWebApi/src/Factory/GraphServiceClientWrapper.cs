@@ -1,14 +1,20 @@
 using Azure.Identity;
 using Microsoft.Graph;
+using Microsoft.Graph.Authentication;
 using Microsoft.Graph.Models;
+using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace MeshWebCore.WebApi.Factory
 {
     /// <summary>
-    /// Wrapper class for GraphServiceClient to abstract Microsoft Graph API calls.
+    /// Wrapper class for GraphServiceClient to abstract Microsoft Graph API calls. The program's
+    /// settings MicrosoftIdentityHost (the identity platform's host, or host:port) and
+    /// MicrosoftGraphBaseUrl (Graph's base address) name other services than the public ones.
     /// </summary>
     public class GraphServiceClientWrapper : IGraphServiceClientWrapper
     {
@@ -31,7 +37,25 @@ namespace MeshWebCore.WebApi.Factory
         {
             // Must be called before any query method, since every Graph client here is built from
             // this credential.
-            _clientSecretCredential = new ClientSecretCredential(azureAdTenantId, azureAdClientId, azureAdClientSecretValue);
+            string identityHost = ConfigurationManager.AppSettings["MicrosoftIdentityHost"];
+            // Another host than the public one is not in the platform's list of known hosts, so it is
+            // taken as it is.
+            var options = identityHost == null ? new ClientSecretCredentialOptions()
+                : new ClientSecretCredentialOptions { AuthorityHost = new Uri(Uri.UriSchemeHttps + Uri.SchemeDelimiter + identityHost), DisableInstanceDiscovery = true };
+            _clientSecretCredential = new ClientSecretCredential(azureAdTenantId, azureAdClientId, azureAdClientSecretValue, options);
+        }
+
+        /// <summary>
+        /// Graph's default handler on .NET Framework is WinHTTP, which Mono does not have: the client
+        /// sends through HttpClientHandler. The token goes to Graph's own hosts, or to the host of the
+        /// base address that the settings name.
+        /// </summary>
+        private GraphServiceClient NewGraphServiceClient()
+        {
+            string graphBaseUrl = ConfigurationManager.AppSettings["MicrosoftGraphBaseUrl"];
+            string[] allowedHosts = graphBaseUrl == null ? null : new[] { new Uri(graphBaseUrl).Host };
+            return new GraphServiceClient(GraphClientFactory.Create(finalHandler: new HttpClientHandler()),
+                new AzureIdentityAuthenticationProvider(_clientSecretCredential, allowedHosts, null, _azureUserScopesForClientSecret), graphBaseUrl);
         }
 
         /// <summary>
@@ -42,7 +66,7 @@ namespace MeshWebCore.WebApi.Factory
         public async Task<List<Group>> GetGroupsAsync(string groupName)
         {
             // A new Graph client is created for each call and disposed when the call ends.
-            using (var graphServiceClient = new GraphServiceClient(_clientSecretCredential, _azureUserScopesForClientSecret))
+            using (var graphServiceClient = NewGraphServiceClient())
             {
                 var result = await graphServiceClient.Groups.GetAsync(GetRequestConfiguration);
                 return result.Value;
@@ -64,7 +88,7 @@ namespace MeshWebCore.WebApi.Factory
         /// <returns>The user object from Azure AD.</returns>
         public async Task<User> GetUserAsync(string userName)
         {
-            using (var graphServiceClient = new GraphServiceClient(_clientSecretCredential, _azureUserScopesForClientSecret))
+            using (var graphServiceClient = NewGraphServiceClient())
             {
                 // userName is used as the path key under /users, for example a user principal
                 // name.
@@ -80,7 +104,7 @@ namespace MeshWebCore.WebApi.Factory
         public async Task<List<Group>> GetGroupsForUserAsync(string userName)
         {
             var allGroups = new List<Group>();
-            var graphServiceClient = new GraphServiceClient(_clientSecretCredential, _azureUserScopesForClientSecret);
+            var graphServiceClient = NewGraphServiceClient();
             // transitiveMemberOf includes nested memberships. The group cast keeps only group
             // objects, so directory roles and other member types are dropped.
             GroupCollectionResponse groups = await graphServiceClient.Users[userName].TransitiveMemberOf.GraphGroup.GetAsync().ConfigureAwait(false);

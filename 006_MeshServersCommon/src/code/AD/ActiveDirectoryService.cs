@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.DirectoryServices;
 using System.Linq;
 using System.Net;
@@ -11,12 +12,13 @@ namespace MeshServersCommon.code.AD
 {
     /// <summary>
     /// Directory operations over LDAP. Objects are reached through the server and port set by
-    /// SetLdapServerAndPort, or through the machine's own domain when none is set; searches for users
-    /// and groups go to the global catalog of that domain.
+    /// SetLdapServerAndPort, or through the machine's own domain when none is set (the program's
+    /// ActiveDirectoryServer setting can name another); searches for users and groups go to the
+    /// global catalog of that domain, on its port (setting ActiveDirectoryGlobalCatalogPort).
     /// </summary>
     public class ActiveDirectoryService : IActiveDirectoryService
     {
-        private const int GlobalCatalogPort = 3268;
+        private const int DefaultGlobalCatalogPort = 3268;
         /// <summary>userAccountControl of a workstation account: WORKSTATION_TRUST_ACCOUNT.</summary>
         private const int WorkstationTrustAccount = 0x1000;
 
@@ -191,10 +193,10 @@ namespace MeshServersCommon.code.AD
             return _directorySearcherWrapper.FindAll(GetDirectorySearcherFromCurrentForest(), filter).Count > 0;
         }
 
-        /// <summary>A searcher over the global catalog of the directory's domain.</summary>
+        /// <summary>A searcher over the global catalog of the directory's domain, which answers LDAP on its port.</summary>
         public DirectorySearcher GetDirectorySearcherFromCurrentForest()
         {
-            return new DirectorySearcher(new DirectoryEntry("GC://" + DirectoryServer() + ":" + GlobalCatalogPort));
+            return new DirectorySearcher(new DirectoryEntry("LDAP://" + DirectoryServer() + ":" + GlobalCatalogPort()));
         }
 
         public DirectorySearcher GetDirectorySearcherFromEntry(string domainEntry)
@@ -272,7 +274,14 @@ namespace MeshServersCommon.code.AD
 
         private string DirectoryServer()
         {
-            return string.IsNullOrEmpty(_ldapServer) ? IPGlobalProperties.GetIPGlobalProperties().DomainName : _ldapServer;
+            return string.IsNullOrEmpty(_ldapServer)
+                ? ConfigurationManager.AppSettings["ActiveDirectoryServer"] ?? IPGlobalProperties.GetIPGlobalProperties().DomainName
+                : _ldapServer;
+        }
+
+        private static int GlobalCatalogPort()
+        {
+            return int.TryParse(ConfigurationManager.AppSettings["ActiveDirectoryGlobalCatalogPort"], out int port) ? port : DefaultGlobalCatalogPort;
         }
 
         /// <summary>The value of the first CN part of a distinguished name.</summary>

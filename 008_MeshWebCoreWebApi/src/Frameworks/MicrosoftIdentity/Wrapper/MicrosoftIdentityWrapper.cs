@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net.Http;
@@ -14,13 +15,15 @@ namespace MeshWebCore.WebApi.Frameworks.MicrosoftIdentity.Wrapper
 {
     /// <summary>
     /// Posts form requests to the Microsoft identity platform token endpoint and reads JWT claims.
-    /// Each call creates and disposes its own HttpClient.
+    /// Each call creates and disposes its own HttpClient. The platform's host is the program's
+    /// MicrosoftIdentityHost setting (a host, or host:port) where it names one.
     /// </summary>
     public class MicrosoftIdentityWrapper : IMicrosoftIdentityWrapper
     {
         private const string targetProtocol = "https";
         private const string targetContentType = "application/x-www-form-urlencoded";
         private const string microsoftIdentityBaseUrl = "login.microsoftonline.com";
+        private static string MicrosoftIdentityHost => ConfigurationManager.AppSettings["MicrosoftIdentityHost"] ?? microsoftIdentityBaseUrl;
         private const string microsoftIdentityTokenRequestSubPath = "oauth2/v2.0/token";
         private const string targetKeyInRedeemResponse = "access_token";
         private const string targetKeyInErrorResponse = "error";
@@ -40,7 +43,7 @@ namespace MeshWebCore.WebApi.Frameworks.MicrosoftIdentity.Wrapper
                 var requestContent = new ByteArrayContent(Encoding.UTF8.GetBytes(requestContentString));
                 requestContent.Headers.ContentType = MediaTypeHeaderValue.Parse(targetContentType);
 
-                var uriBuilder = new UriBuilder(targetProtocol, microsoftIdentityBaseUrl);
+                var uriBuilder = new UriBuilder(targetProtocol + Uri.SchemeDelimiter + MicrosoftIdentityHost);
                 var baseUri = uriBuilder.Uri;
                 // The tenant ID is the first path segment, followed by oauth2/v2.0/token.
                 var response = await httpClient.PostAsync(
@@ -81,7 +84,7 @@ namespace MeshWebCore.WebApi.Frameworks.MicrosoftIdentity.Wrapper
             {
                 var requestContent = new FormUrlEncodedContent(formFields);
 
-                var uriBuilder = new UriBuilder(targetProtocol, microsoftIdentityBaseUrl);
+                var uriBuilder = new UriBuilder(targetProtocol + Uri.SchemeDelimiter + MicrosoftIdentityHost);
                 var baseUri = uriBuilder.Uri;
                 var response = await httpClient.PostAsync(
                     new Uri($"{baseUri}/{tenantId}/{microsoftIdentityTokenRequestSubPath}"),
