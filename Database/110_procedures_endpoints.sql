@@ -541,7 +541,7 @@ CREATE FUNCTION dbo.usp_getendpointlist(domainentities text)
                    fqdn varchar, brand int)
     LANGUAGE sql STABLE
 AS $$
-    SELECT upper(encode(m.meshid, 'hex')), COALESCE(m.name, ''), upper(encode(n.nodeid, 'hex')), n.lastupdate,
+    SELECT upper(encode(m.meshid, 'hex')), COALESCE(m.name, ''), upper(encode(n.nodeid, 'hex')), n.updatetime,
            COALESCE(n.computername, ''), n.platformtype, n.powerstate, n.nodeidentity,
            COALESCE(n.agentversion, 0), COALESCE(n.agentidentifier, 0), n.powerstateupdate,
            (SELECT count(*)::int FROM dbo.peerlinks p WHERE p.nodeid = n.nodeid AND p.type = 10),

@@ -37,7 +37,7 @@ CREATE FUNCTION dbo.fn_endpointdetails(domainentities text)
     LANGUAGE sql STABLE
 AS $$
     SELECT n.nodeid, m.meshid, m.meshdata, n.nodedata, COALESCE(n.computername, ''), n.platformtype, n.powerstate,
-           n.powerstateupdate, n.lastupdate, n.nodeidentity, n.agentversion, n.agentidentifier, i.brand::smallint,
+           n.powerstateupdate, n.updatetime, n.nodeidentity, n.agentversion, n.agentidentifier, i.brand::smallint,
            i.version, i.fwbuildnumber, i.provisioningmode, i.provisioningstate, i.flags,
            (SELECT count(*)::int FROM dbo.peerlinks p WHERE p.nodeid = n.nodeid AND p.type = 10),
            (SELECT count(*)::int FROM dbo.peerlinks p WHERE p.nodeid = n.nodeid AND p.type = 20),

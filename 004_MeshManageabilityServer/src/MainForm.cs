@@ -19,7 +19,8 @@ namespace MeshManageabilityServer
         private string PipeManager = null;
 
         // Managed global variables
-        bool UserInterface = Environment.UserInteractive;
+        // Mono reports every process as not interactive; there the form only runs as a program, on a display.
+        bool UserInterface = Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null);
         Object stopLock = new Object();
         public delegate void DisplayEventhanlder(int slot, MeshServersCommon.SoftwareManager.EventSeverity type, string msg);
 

@@ -374,6 +374,7 @@ namespace MeshServer
                 // Start the agent IPv6 connections
                 listener6 = new TcpListener(IPAddress.IPv6Any, ServerSettings.Port);
                 listener6.Server.UseOnlyOverlappedIO = true;
+                listener6.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true); // IPv4 is the listener above's
                 listener6.Start(256);
                 AcceptTcpClients(listener6);
             }
@@ -389,6 +390,7 @@ namespace MeshServer
 
                 localListener6 = new TcpListener(ServerSettings.AdminPortLocal != 0 ? IPAddress.IPv6Loopback : IPAddress.IPv6Any, ServerSettings.AdminPort.GetValueOrDefault());
                 localListener6.Server.UseOnlyOverlappedIO = true;
+                localListener6.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
                 localListener6.Start(16);
                 AcceptLocalTcpClients(localListener6);
             }

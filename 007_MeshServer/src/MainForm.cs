@@ -22,7 +22,8 @@ namespace MeshServer
         private Thread ServerLaunchThread;
         private String PipeManager;
         private ArrayList AddEvents = new ArrayList();
-        private bool UserInterface = System.Environment.UserInteractive;
+        // Mono reports every process as not interactive; there the form only runs as a program, on a display.
+        private bool UserInterface = System.Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null);
         private bool refreshTimerActive = false;
         private object stopLock = new object();
 

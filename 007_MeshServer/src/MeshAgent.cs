@@ -362,7 +362,7 @@ namespace MeshServer
                     }
 
                     var postAuthRequestCheckPerformed = false;
-                    do
+                    while (tlvBufferPtr < cmdsize) // a block that is only a header has nothing more to read
                     {
                         int i = await stream.ReadAsync(tlvBuffer, tlvBufferPtr, cmdsize - tlvBufferPtr).ConfigureAwait(false);
                         CentralServer.Server.stats.CurrentStats.AgentInBytes += i;
@@ -379,7 +379,7 @@ namespace MeshServer
                             postAuthRequestCheckPerformed = true;
                             rateLimitingService.CheckPostAuthRequestFromIp((client.Client.RemoteEndPoint as IPEndPoint).Address.ToString());
                         }
-                    } while (tlvBufferPtr < cmdsize);
+                    }
 
                     if (!postAuthRequestCheckPerformed)
                     {

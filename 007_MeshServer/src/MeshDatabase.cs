@@ -128,8 +128,8 @@ namespace MeshServer
 
         /// <summary>
         /// Stores the node information an agent sent. A powerState of -1 keeps the stored power
-        /// state. Returns Added for a new node, Updated for an updated one and 0 if nothing
-        /// was stored.
+        /// state. A new node's platform type is 0 (unknown, as GetNodeType reads it). Returns Added
+        /// for a new node, Updated for an updated one and 0 if nothing was stored.
         /// </summary>
         public DBCore.DbReturn StoreNodeInfo(NodeInfoBlock block, string proxy, int powerState)
         {
@@ -137,8 +137,8 @@ namespace MeshServer
             string columns = "MeshID = @MeshId, NodeSerial = @Serial, NodeData = @NodeData, ComputerName = @Name, Hostname = @Hostname, AgentVersion = @AgentVersion, AgentIdentifier = @AgentType, Proxy = @Proxy, UpdateTime = GETUTCDATE()";
             using (SqlCommand command = new SqlCommand(
                 "UPDATE Nodes SET " + columns + ", PowerState = CASE WHEN @PowerState = -1 THEN PowerState ELSE @PowerState END WHERE NodeID = @NodeId; " +
-                "IF @@ROWCOUNT = 0 BEGIN INSERT INTO Nodes (NodeID, MeshID, NodeSerial, NodeData, ComputerName, Hostname, AgentVersion, AgentIdentifier, Proxy, UpdateTime, PowerState) " +
-                "VALUES (@NodeId, @MeshId, @Serial, @NodeData, @Name, @Hostname, @AgentVersion, @AgentType, @Proxy, GETUTCDATE(), CASE WHEN @PowerState = -1 THEN 0 ELSE @PowerState END); SELECT 1 END ELSE SELECT 0"))
+                "IF @@ROWCOUNT = 0 BEGIN INSERT INTO Nodes (NodeID, MeshID, NodeSerial, NodeData, ComputerName, Hostname, AgentVersion, AgentIdentifier, Proxy, UpdateTime, PlatformType, PowerState) " +
+                "VALUES (@NodeId, @MeshId, @Serial, @NodeData, @Name, @Hostname, @AgentVersion, @AgentType, @Proxy, GETUTCDATE(), 0, CASE WHEN @PowerState = -1 THEN 0 ELSE @PowerState END); SELECT 1 END ELSE SELECT 0"))
             {
                 command.Parameters.AddWithValue("@NodeId", block.NodeID);
                 command.Parameters.AddWithValue("@MeshId", (object)block.TrustedPolicy ?? DBNull.Value);

@@ -32,7 +32,7 @@ public static class ReceiveServiceUtilities
             var chainArray = new List<X509Certificate2>();
             foreach (var element in chain.ChainElements)
             {
-                chainArray.Add(element.Certificate);
+                chainArray.Add(new X509Certificate2(element.Certificate.RawData)); // a copy outlives the check
             }
 
             certTable[cert.GetCertHashString() ?? string.Empty] = chainArray.ToArray();

@@ -1,0 +1,134 @@
+// Stand-in for the mesh agent, the outside program on each managed PC (not part of this project): a
+// console program that connects to the swarm server as the server's code expects and registers one
+// endpoint. TLS with its node certificate's chain; blocks of [type u16 BE][length u16 BE, header
+// included]; first PROXY (none, a block that is only a header) and NODEINFO, signed by the node key,
+// with the endpoint group and the computer information given on the command line. It answers the
+// server's PING with PING and its TARGETSTATUS queries 1 and 2 with its power state (on), and prints
+// every block the server sends it (power commands and alerts decoded). It performs nothing.
+//
+//   MeshAgent.exe -server:<host>:<port> -group:<endpoint group id> -name:<computer name>
+//                 [-os:<operating system>] [-version:<major.minor.build>] [-cert:<node certificate file>]
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using MeshInterface;
+
+namespace MeshAgent
+{
+    internal static class Program
+    {
+        private const int PowerStateReport = 9, PowerOn = 32000; // TARGETSTATUS info code and value the server reads
+        private const int PowerCommand = 9, Alert = 10;             // the first value of MESSAGE and GETSTATE blocks
+
+        private static int Main(string[] args)
+        {
+            string server = Arg(args, "server"), group = Arg(args, "group"), name = Arg(args, "name");
+            byte[] groupId = group == null ? null : MeshUtils.HexToBytes(group);
+            int colon = server?.LastIndexOf(':') ?? -1;
+            if (colon <= 0 || groupId?.Length != 32 || string.IsNullOrEmpty(name))
+            {
+                Console.WriteLine("MeshAgent -server:<host>:<port> -group:<endpoint group id> -name:<computer name> [-os:<operating system>] [-version:<major.minor.build>] [-cert:<node certificate file>]");
+                return 2;
+            }
+            uint version = (Arg(args, "version") ?? "0").Split('.').Aggregate(0u, (v, part) => v * 100 + uint.Parse(part));
+            var certificates = new AgentCertificates(Arg(args, "cert") ?? name + ".pfx", name);
+            byte[] block = NodeBlock(certificates.Node, groupId, name, Arg(args, "os") ?? "Linux", version);
+            NodeInfoBlock info = NodeInfoBlock.Unserialize(block); // as the server reads it
+            Console.WriteLine($"Endpoint {info.NodeIdHex}: {info.ComputerInfo.Name}, {info.ComputerInfo.OsDesc}, {info.ComputerInfo.AgentVersionString}, endpoint group {info.TrustedPolicyHex}");
+
+            string host = server.Substring(0, colon);
+            using (var client = new TcpClient(host, int.Parse(server.Substring(colon + 1))))
+            using (var tls = new SslStream(client.GetStream(), false, (sender, cert, chain, errors) => true))
+            {
+                tls.AuthenticateAsClient(host, new X509CertificateCollection { certificates.Tls }, SslProtocols.Tls12, false);
+                Console.WriteLine("Connected to " + server);
+                Send(tls, ProtocolBlocks.PROXY, new byte[0]);
+                Send(tls, ProtocolBlocks.NODEINFO, block);
+
+                byte[] header = new byte[4];
+                while (Read(tls, header))
+                {
+                    var type = (ProtocolBlocks)(ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(header, 0));
+                    int length = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(header, 2));
+                    byte[] data = new byte[Math.Max(length - 4, 0)];
+                    if (length < 4 || !Read(tls, data)) break;
+                    Console.WriteLine($"<- {type} (0x{(int)type:X4}), {length} bytes: {Describe(type, data)}");
+
+                    if (type == ProtocolBlocks.PING) Send(tls, ProtocolBlocks.PING, new byte[0]);
+                    if (type == ProtocolBlocks.TARGETSTATUS && data.Length >= 4 && (Int(data, 0) == 1 || Int(data, 0) == 2))
+                    {
+                        Send(tls, ProtocolBlocks.TARGETSTATUS, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(PowerStateReport)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(PowerOn))).ToArray());
+                    }
+                }
+            }
+            Console.WriteLine("The server closed the connection.");
+            return 1;
+        }
+
+        private static string Arg(string[] args, string name)
+        {
+            string prefix = "-" + name + ":";
+            return args.Where(a => a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).Select(a => a.Substring(prefix.Length)).FirstOrDefault();
+        }
+
+        // The signed node block: the node certificate's hash, the node id, a serial that grows from run to
+        // run, then the endpoint group (tag 1) and the computer information in its 142-byte form (tag 2).
+        private static byte[] NodeBlock(X509Certificate2 node, byte[] groupId, string name, string os, uint version)
+        {
+            byte[] computer = new byte[142];
+            BitConverter.GetBytes(version).CopyTo(computer, 4);
+            Encoding.UTF8.GetBytes(name).Take(64).ToArray().CopyTo(computer, 8);
+            Encoding.UTF8.GetBytes(os).Take(64).ToArray().CopyTo(computer, 72);
+
+            var writer = new BinaryWriter(new MemoryStream());
+            using (var sha = SHA256.Create()) writer.Write(sha.ComputeHash(node.Export(X509ContentType.Cert)));
+            writer.Write(MeshUtils.GetKeyHash(node));
+            writer.Write(IPAddress.HostToNetworkOrder((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+            writer.Write(Block(1, groupId));
+            writer.Write(Block(2, computer));
+            return MeshUtils.SignMsg(((MemoryStream)writer.BaseStream).ToArray(), node);
+        }
+
+        private static byte[] Block(int type, byte[] data)
+        {
+            var writer = new BinaryWriter(new MemoryStream());
+            writer.Write(IPAddress.HostToNetworkOrder((short)type));
+            writer.Write(IPAddress.HostToNetworkOrder((short)(4 + data.Length)));
+            writer.Write(data);
+            return ((MemoryStream)writer.BaseStream).ToArray();
+        }
+
+        private static void Send(SslStream tls, ProtocolBlocks type, byte[] data)
+        {
+            byte[] block = Block((int)type, data);
+            tls.Write(block, 0, block.Length);
+            tls.Flush();
+            Console.WriteLine($"-> {type} (0x{(int)type:X4}), {block.Length} bytes");
+        }
+
+        private static bool Read(SslStream tls, byte[] buffer)
+        {
+            for (int read = 0, n; read < buffer.Length; read += n)
+            {
+                if ((n = tls.Read(buffer, read, buffer.Length - read)) == 0) return false;
+            }
+            return true;
+        }
+
+        private static int Int(byte[] data, int offset) => IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, offset));
+
+        private static string Describe(ProtocolBlocks type, byte[] data)
+        {
+            if (type == ProtocolBlocks.MESSAGE && data.Length >= 8 && Int(data, 0) == PowerCommand) return "power command " + (MeshPowerCommands)Int(data, 4);
+            if (type == ProtocolBlocks.GETSTATE && data.Length >= 8 && Int(data, 0) == Alert) return $"alert for {Int(data, 4)} s: \"{Encoding.UTF8.GetString(data, 8, data.Length - 8)}\"";
+            return MeshUtils.BytesToHex(data);
+        }
+    }
+}
