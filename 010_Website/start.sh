@@ -81,6 +81,8 @@ http {
             # fastcgi_params passes HTTPS (on over TLS): the application sees a secure request.
             fastcgi_param PATH_INFO "";
             fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+            # The site's first request compiles it under Mono, which takes longer than nginx's minute.
+            fastcgi_read_timeout 300s;
             fastcgi_pass 127.0.0.1:$FASTCGI_PORT;
         }
     }

@@ -1254,13 +1254,13 @@ namespace MeshServersCommon
             // The certificate is round-tripped through a PFX with a random password so that the
             // key is imported again as a persisted machine key, which the machine store entry
             // needs.
-            var cert2 = new X509Certificate2();
+            X509Certificate2 cert2;
             try
             {
                 var randomGenerator = new RandomStringGenerator();
                 var password = randomGenerator.GenerateRandomString(20, false);
                 var certData = cert.Export(X509ContentType.Pfx, password);
-                cert2.Import(certData, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                cert2 = new X509Certificate2(certData, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
             catch (Exception e)
             {

@@ -51,14 +51,7 @@ namespace Backend.Tests.MeshServer
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "SqlServer", "server-settings.sh"))) dir = dir.Parent;
             _settingsScript = Path.Combine(dir.FullName, "stubs", "SqlServer", "server-settings.sh");
-            for (int attempt = 0; ; attempt++)
-            {
-                Run(string.Empty);
-                MeshSettings.GetSecureSetting("SwarmServer", 1, out string settings, out _);
-                MeshSettings.Settings = settings.Replace("\r\n", "\r").Split('\r');
-                // Mono sometimes exports a key that it cannot read back: a new certificate is made then.
-                if (new MeshSettings().GetCertificateFromDatabase("cert").HasPrivateKey || attempt == 4) break;
-            }
+            Run(string.Empty);
             MeshSettings.GetSecureSetting("SwarmServer", 1, out string text, out _);
             MeshSettings.SetSecureSetting("SwarmServer", 1, Regex.Replace(text, @"(?m)^(port|adminport)=\d+", m => m.Groups[1].Value + "=" + FreePort()), 0);
             Server = new CentralServer(null, null);
