@@ -301,7 +301,7 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF EXISTS (SELECT 1 FROM dbo.meshs m WHERE m.meshid = meshs_insert.meshid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'An endpoint group with this id already exists.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'An endpoint group with this id already exists.'::text;
         RETURN;
     END IF;
     INSERT INTO dbo.meshs (meshid, meshserial, lastupdate, meshdata, name, description, updatetime, tenantid, createdby)
@@ -317,7 +317,7 @@ $$;
 -- Grants (Action true) or revokes (Action false) group IntValue's rights on endpoint group
 -- BinaryValue. Answers with a row per right that changed: InsertedGroupId and InsertedMeshId for a
 -- grant, DeletedGroupId and DeletedMeshId for a revocation (no row for a right already granted or
--- not held). A group or endpoint group that does not exist refuses the whole list (DbReturn ERROR).
+-- not held). A group or endpoint group that does not exist refuses the whole list (DbReturn Error).
 CREATE FUNCTION dbo.meshrights_addremoveaccess(groupsaddremovelist security.addremovelist_tvp[], callinguser uuid)
     RETURNS SETOF refcursor
     LANGUAGE plpgsql
@@ -332,12 +332,12 @@ DECLARE
 BEGIN
     FOREACH item IN ARRAY COALESCE(groupsaddremovelist, '{}') LOOP
         IF NOT EXISTS (SELECT 1 FROM security.groups g WHERE g.groupid = item.intvalue) THEN
-            OPEN result FOR SELECT 'ERROR'::text AS dbreturn, format('User group %s does not exist.', item.intvalue) AS message;
+            OPEN result FOR SELECT 'Error'::text AS dbreturn, format('User group %s does not exist.', item.intvalue) AS message;
             RETURN NEXT result;
             RETURN;
         END IF;
         IF NOT EXISTS (SELECT 1 FROM dbo.meshs m WHERE m.meshid = item.binaryvalue) THEN
-            OPEN result FOR SELECT 'ERROR'::text AS dbreturn, 'Endpoint group does not exist.'::text AS message;
+            OPEN result FOR SELECT 'Error'::text AS dbreturn, 'Endpoint group does not exist.'::text AS message;
             RETURN NEXT result;
             RETURN;
         END IF;

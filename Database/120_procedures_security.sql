@@ -1,6 +1,6 @@
 -- Users, sign-in, tokens and cookies, tenants, user groups, roles and certificates.
 -- Add, edit and remove procedures answer with one row (DbReturn, Message): DbReturn is INSERT,
--- UPDATE, DELETE or ERROR (Message then says why), as MeshDatabase.ProcessDbResult reads it.
+-- UPDATE, DELETE or Error (Message then says why; DbReturn's name, which it parses), as MeshDatabase.ProcessDbResult reads it.
 
 -- Text dates from RolesRepository (its table type sends CreatedOn and ModifiedOn as strings).
 CREATE FUNCTION security.fn_totimestamp(value text)
@@ -210,7 +210,7 @@ DECLARE
 BEGIN
     FOREACH t IN ARRAY COALESCE(tenantslist, '{}') LOOP
         IF EXISTS (SELECT 1 FROM security.tenants x WHERE lower(x.name) = lower(t.name) AND x.tenantid <> t.tenantid) THEN
-            RETURN QUERY SELECT 'ERROR'::text, format('A tenant named %s already exists.', t.name);
+            RETURN QUERY SELECT 'Error'::text, format('A tenant named %s already exists.', t.name);
             RETURN;
         END IF;
         UPDATE security.tenants x SET name = t.name, description = COALESCE(t.description, ''),
@@ -251,10 +251,10 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM security.tenants t WHERE t.tenantid = tenants_removebyid.tenantid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'Tenant not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'Tenant not found.'::text;
     ELSIF EXISTS (SELECT 1 FROM security.users u WHERE u.tenantid = tenants_removebyid.tenantid)
        OR EXISTS (SELECT 1 FROM dbo.meshs m WHERE m.tenantid = tenants_removebyid.tenantid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'The tenant still has users or endpoint groups.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'The tenant still has users or endpoint groups.'::text;
     ELSE
         DELETE FROM security.usersingroups x WHERE x.groupid IN (SELECT g.groupid FROM security.groups g WHERE g.tenantid = tenants_removebyid.tenantid);
         DELETE FROM dbo.meshrights x WHERE x.groupid IN (SELECT g.groupid FROM security.groups g WHERE g.tenantid = tenants_removebyid.tenantid);
@@ -295,7 +295,7 @@ DECLARE
 BEGIN
     FOREACH u IN ARRAY COALESCE(userlist, '{}') LOOP
         IF EXISTS (SELECT 1 FROM security.users x WHERE lower(x.name) = lower(u.name) AND x.userid <> u.userid) THEN
-            RETURN QUERY SELECT 'ERROR'::text, format('A user named %s already exists.', u.name);
+            RETURN QUERY SELECT 'Error'::text, format('A user named %s already exists.', u.name);
             RETURN;
         END IF;
         UPDATE security.users x SET name = u.name, modifiedon = COALESCE(u.modifiedon, getutcdate()),
@@ -342,7 +342,7 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM security.users u WHERE u.userid = users_removebyid.userid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'User not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'User not found.'::text;
         RETURN;
     END IF;
     DELETE FROM security.usersingroups x WHERE x.userid = users_removebyid.userid;
@@ -383,7 +383,7 @@ BEGIN
     FOREACH g IN ARRAY COALESCE(grouplist, '{}') LOOP
         IF EXISTS (SELECT 1 FROM security.groups x
                    WHERE lower(x.name) = lower(g.name) AND x.tenantid = g.tenantid AND x.groupid <> COALESCE(g.groupid, 0)) THEN
-            RETURN QUERY SELECT 'ERROR'::text, format('A user group named %s already exists.', g.name);
+            RETURN QUERY SELECT 'Error'::text, format('A user group named %s already exists.', g.name);
             RETURN;
         END IF;
         UPDATE security.groups x SET name = g.name, tenantid = g.tenantid, description = g.description,
@@ -453,7 +453,7 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM security.groups g WHERE g.groupid = groups_removebyid.groupid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'User group not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'User group not found.'::text;
         RETURN;
     END IF;
     DELETE FROM security.usersingroups x WHERE x.groupid = groups_removebyid.groupid;
@@ -475,16 +475,16 @@ DECLARE
 BEGIN
     SELECT u.tenantid INTO usertenant FROM security.users u WHERE u.userid = usersingroups_add.userid;
     IF NOT FOUND THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'User not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'User not found.'::text;
         RETURN;
     END IF;
     SELECT g.tenantid INTO grouptenant FROM security.groups g WHERE g.groupid = usersingroups_add.groupid;
     IF NOT FOUND THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'User group not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'User group not found.'::text;
         RETURN;
     END IF;
     IF usertenant IS NOT NULL AND usertenant <> grouptenant THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'The user and the user group belong to different tenants.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'The user and the user group belong to different tenants.'::text;
         RETURN;
     END IF;
     INSERT INTO security.usersingroups AS x (userid, groupid, createdon, createdby, valid)
@@ -529,7 +529,7 @@ BEGIN
     IF FOUND THEN
         RETURN QUERY SELECT 'DELETE'::text, ''::text;
     ELSE
-        RETURN QUERY SELECT 'ERROR'::text, 'The user is not in the user group.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'The user is not in the user group.'::text;
     END IF;
 END
 $$;
@@ -558,7 +558,7 @@ DECLARE
 BEGIN
     FOREACH r IN ARRAY COALESCE(rolelist, '{}') LOOP
         IF EXISTS (SELECT 1 FROM security.roles x WHERE x.roleid = r.roleid AND x.readonly) THEN
-            RETURN QUERY SELECT 'ERROR'::text, format('Role %s is read-only.', r.roleid);
+            RETURN QUERY SELECT 'Error'::text, format('Role %s is read-only.', r.roleid);
             RETURN;
         END IF;
         UPDATE security.roles x SET name = r.name, description = COALESCE(r.description, ''),
@@ -620,11 +620,11 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM security.users u WHERE u.userid = usersinroles_addedit.userid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'User not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'User not found.'::text;
         RETURN;
     END IF;
     IF NOT EXISTS (SELECT 1 FROM security.roles r WHERE r.roleid = usersinroles_addedit.roleid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'Role not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'Role not found.'::text;
         RETURN;
     END IF;
     IF COALESCE(usersinroles_addedit.valid, true) THEN
@@ -702,7 +702,7 @@ BEGIN
     IF FOUND THEN
         RETURN QUERY SELECT 'DELETE'::text, ''::text;
     ELSE
-        RETURN QUERY SELECT 'ERROR'::text, 'Certificate not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'Certificate not found.'::text;
     END IF;
 END
 $$;

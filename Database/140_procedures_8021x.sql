@@ -24,7 +24,7 @@ BEGIN
     IF EXISTS (SELECT 1 FROM manageability.setup802_1 s
                WHERE s.tenantid = "802_1setup_addedit".tenantid AND lower(s.setupname) = lower("802_1setup_addedit".name)
                  AND s.setupid <> COALESCE("802_1setup_addedit".setupid, 0)) THEN
-        RETURN QUERY SELECT 'ERROR'::text, format('An 802.1X setup named %s already exists.', "802_1setup_addedit".name);
+        RETURN QUERY SELECT 'Error'::text, format('An 802.1X setup named %s already exists.', "802_1setup_addedit".name);
         RETURN;
     END IF;
     UPDATE manageability.setup802_1 s SET setupname = "802_1setup_addedit".name,

@@ -20,7 +20,7 @@ BEGIN
     IF EXISTS (SELECT 1 FROM manageability.amtprofile p
                WHERE p.tenantid = amtprofile_addedit.tenantid AND lower(p.name) = lower(amtprofile_addedit.name)
                  AND p.profileid <> COALESCE(amtprofile_addedit.profileid, 0)) THEN
-        OPEN result FOR SELECT 'ERROR'::text AS dbreturn, format('An AMT profile named %s already exists.', amtprofile_addedit.name) AS message;
+        OPEN result FOR SELECT 'Error'::text AS dbreturn, format('An AMT profile named %s already exists.', amtprofile_addedit.name) AS message;
         RETURN NEXT result;
         RETURN;
     END IF;
@@ -93,7 +93,7 @@ BEGIN
     IF EXISTS (SELECT 1 FROM manageability.wifisetup w
                WHERE w.tenantid = wifisetup_addedit.tenantid AND lower(w.name) = lower(wifisetup_addedit.name)
                  AND w.setupid <> COALESCE(wifisetup_addedit.setupid, 0)) THEN
-        OPEN result FOR SELECT 'ERROR'::text AS dbreturn, format('A Wi-Fi setup named %s already exists.', wifisetup_addedit.name) AS message;
+        OPEN result FOR SELECT 'Error'::text AS dbreturn, format('A Wi-Fi setup named %s already exists.', wifisetup_addedit.name) AS message;
         RETURN NEXT result;
         RETURN;
     END IF;

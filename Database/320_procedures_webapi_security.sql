@@ -1,12 +1,12 @@
 -- The web API's accounts: directory user entities, directory (AD) groups, client credentials and
 -- TOTP enrollments. Add, edit and remove procedures answer (DbReturn, Message) as in
--- 120_procedures_security.sql (INSERT, UPDATE, DELETE or ERROR), which MeshDatabase.ProcessDbResult
+-- 120_procedures_security.sql (INSERT, UPDATE, DELETE or Error), which MeshDatabase.ProcessDbResult
 -- reads as Added (1), Updated (2) or Error (-1).
 
 -- Directory users ------------------------------------------------------------------------------
 
 -- An ASP.NET Identity account without a password (a directory user); answers with its Id, or an
--- ERROR row when the name is taken.
+-- Error row when the name is taken.
 CREATE FUNCTION dbo.aspnetusers_createentity(username text, securitystamp text DEFAULT NULL)
     RETURNS SETOF refcursor
     LANGUAGE plpgsql
@@ -17,7 +17,7 @@ DECLARE
     uid uuid := gen_random_uuid();
 BEGIN
     IF EXISTS (SELECT 1 FROM dbo.aspnetusers a WHERE lower(a.username) = lower(aspnetusers_createentity.username)) THEN
-        OPEN result FOR SELECT 'ERROR'::text AS dbreturn, format('A user named %s already exists.', aspnetusers_createentity.username) AS message;
+        OPEN result FOR SELECT 'Error'::text AS dbreturn, format('A user named %s already exists.', aspnetusers_createentity.username) AS message;
         RETURN NEXT result;
         RETURN;
     END IF;
@@ -93,12 +93,12 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF EXISTS (SELECT 1 FROM security.adgroups a WHERE a.id = adgroups_addadgroup.id OR lower(a.name) = lower(adgroups_addadgroup.name)) THEN
-        RETURN QUERY SELECT 'ERROR'::text, format('The directory group %s is already added.', adgroups_addadgroup.name);
+        RETURN QUERY SELECT 'Error'::text, format('The directory group %s is already added.', adgroups_addadgroup.name);
         RETURN;
     END IF;
     IF EXISTS (SELECT 1 FROM security.groups g WHERE lower(g.name) = lower(adgroups_addadgroup.emagroupname)
                AND g.tenantid = adgroups_addadgroup.tenantid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, format('A user group named %s already exists.', adgroups_addadgroup.emagroupname);
+        RETURN QUERY SELECT 'Error'::text, format('A user group named %s already exists.', adgroups_addadgroup.emagroupname);
         RETURN;
     END IF;
     INSERT INTO security.adgroups (id, name, tenantid, roleid, createdon, createdby)
@@ -122,14 +122,14 @@ AS $$
 BEGIN
     IF EXISTS (SELECT 1 FROM security.groups g WHERE lower(g.name) = lower(adgroups_updateadgroup.emagroupname)
                AND g.tenantid = adgroups_updateadgroup.tenantid AND g.adgroupid IS DISTINCT FROM adgroups_updateadgroup.adgroupid) THEN
-        RETURN QUERY SELECT 'ERROR'::text, format('A user group named %s already exists.', adgroups_updateadgroup.emagroupname);
+        RETURN QUERY SELECT 'Error'::text, format('A user group named %s already exists.', adgroups_updateadgroup.emagroupname);
         RETURN;
     END IF;
     UPDATE security.adgroups a SET roleid = COALESCE(adgroups_updateadgroup.roleid, a.roleid), tenantid = adgroups_updateadgroup.tenantid,
         modifiedon = COALESCE(adgroups_updateadgroup.modifiedon, getutcdate()), modifiedby = adgroups_updateadgroup.modifiedby
     WHERE a.id = adgroups_updateadgroup.adgroupid;
     IF NOT FOUND THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'Directory group not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'Directory group not found.'::text;
         RETURN;
     END IF;
     PERFORM security.fn_adgroups_setusergroup(a.id, adgroups_updateadgroup.emagroupname, adgroups_updateadgroup.description,
@@ -175,7 +175,7 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM security.adgroups a WHERE a.id = adgroups_removebyid.id) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'Directory group not found.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'Directory group not found.'::text;
         RETURN;
     END IF;
     PERFORM security.fn_adgroups_setusergroup(adgroups_removebyid.id, NULL, NULL, NULL, NULL, 0, NULL, NULL);
@@ -318,7 +318,7 @@ AS $$
 #variable_conflict use_column
 BEGIN
     IF EXISTS (SELECT 1 FROM security.mfa_totpinfo t WHERE t.userid = usp_mfa_totpadd.userid AND t.isverified) THEN
-        RETURN QUERY SELECT 'ERROR'::text, 'The user is already enrolled.'::text;
+        RETURN QUERY SELECT 'Error'::text, 'The user is already enrolled.'::text;
         RETURN;
     END IF;
     INSERT INTO security.mfa_totpinfo AS t (userid, secret, algorithm, codehashes, isverified, createdon, invalidattempts)
