@@ -20,9 +20,9 @@ namespace Backend.Tests.WebApi
 {
     /// <summary>
     /// The directory stand-in (stubs/Directory) and the Azure AD stand-in (stubs/AzureAd), on the
-    /// ports that App.config points the directory and sign-in code at, and a domain of its own for
-    /// that code: Mono hides App.config's settings from a domain once System.Web has started in it,
-    /// as the site and Web API tests start it in theirs.
+    /// ports that the site's Web.config and App.config point the directory and sign-in code at, and
+    /// a domain of its own for that code: Mono hides App.config's settings from a domain once
+    /// System.Web has started in it, as the site and Web API tests start it in theirs.
     /// </summary>
     public class DirectoryStandIns : IDisposable
     {
@@ -73,9 +73,9 @@ namespace Backend.Tests.WebApi
         private void Start(string standIn, string argument)
         {
             var info = new ProcessStartInfo("bash", "\"" + Path.Combine(_stubs, standIn, "start.sh") + "\" " + argument) { UseShellExecute = false, RedirectStandardError = true };
-            info.EnvironmentVariables["DIRECTORY_PORT"] = "8489";
+            info.EnvironmentVariables["DIRECTORY_PORT"] = "8481";
             info.EnvironmentVariables["DIRECTORY_STATE"] = Path.Combine(Path.GetTempPath(), "directory-tests");
-            info.EnvironmentVariables["AZUREAD_PORT"] = "8488";
+            info.EnvironmentVariables["AZUREAD_PORT"] = "8480";
             info.EnvironmentVariables["AZUREAD_STATE"] = Path.Combine(Path.GetTempPath(), "azuread-tests");
             using (var process = Process.Start(info))
             {
@@ -175,7 +175,7 @@ namespace Backend.Tests.WebApi
                 using (var browser = new HttpClient())
                 {
                     var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", "alice@corp.test" }, { "password", "Alice-Passw0rd!" } });
-                    page = browser.PostAsync("https://localhost:8488/" + TenantId + "/oauth2/v2.0/authorize?client_id=" + ClientId + "&response_type=code&redirect_uri="
+                    page = browser.PostAsync("https://localhost:8480/" + TenantId + "/oauth2/v2.0/authorize?client_id=" + ClientId + "&response_type=code&redirect_uri="
                         + Uri.EscapeDataString(redirectUri) + "&response_mode=form_post&scope=User.Read&state=s&code_challenge=" + challenge + "&code_challenge_method=S256", form)
                         .Result.Content.ReadAsStringAsync().Result;
                 }

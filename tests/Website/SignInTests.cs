@@ -2,6 +2,8 @@ using System;
 using System.Net;
 using System.Net.Http;
 using Backend.Tests.Database;
+using Backend.Tests.WebApi;
+using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Repositories;
 using Newtonsoft.Json.Linq;
 using OtpNet;
@@ -12,10 +14,11 @@ namespace Backend.Tests.Website
 {
     /// <summary>
     /// Sign-in through the whole site: nginx, the OWIN module and its token endpoint, the Web API
-    /// with the bearer token, against the stand-in database.
+    /// with the bearer token, against the stand-in database; directory accounts through the
+    /// directory and Azure AD stand-ins.
     /// </summary>
     [Collection(StandInDatabaseCollection.Name)]
-    public class SignInTests : IClassFixture<SiteHost>
+    public class SignInTests : IClassFixture<SiteHost>, IClassFixture<DirectoryStandIns>
     {
         private const string UserName = "siteadmin";
         private const string Password = "Site-Passw0rd!";
@@ -45,6 +48,42 @@ namespace Backend.Tests.Website
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
                 Assert.True(user.Status == HttpStatusCode.OK, user.Body);
                 Assert.Contains(UserName, user.Body);
+            }
+        }
+
+        [Fact]
+        public void AzureAdAccountOfAStoredGroupGetsATokenThatCallsTheApi()
+        {
+            const string signIn = "api/latest/azureLogin/AzureLoginNonInteractiveAsync";
+            var settings = ServerSettingManager.Instance;
+            var normal = settings.GetServerSettings("WebServer").Value;
+            Action<string> authType = type =>
+            {
+                var webServer = JObject.Parse(normal);
+                webServer["AuthType"] = type;
+                webServer["EnableAzureAuthNonInteractive"] = true;
+                settings.SetServerSettings("WebServer", webServer.ToString(), DateTime.UtcNow);
+            };
+            using (var client = NewClient())
+            {
+                try
+                {
+                    var admin = PasswordToken(client, UserName, Password);
+                    // The group is stored under AD authentication, the sign-in type of its route.
+                    authType("WindowsAuthentication");
+                    Ok(client, HttpMethod.Post, "api/latest/ADGroups", admin, new { Name = "EMA Admins", RoleId = 1 });
+                    authType("AzureAdAuthentication");
+
+                    var token = (string)Ok(client, HttpMethod.Post, signIn, null, new { Username = "alice@corp.test", Password = "Alice-Passw0rd!" })["access_token"];
+                    var outsider = Send(client, HttpMethod.Post, signIn, null, new { Username = "bob@corp.test", Password = "Bob-Passw0rd!" });
+
+                    Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Get, UserResource("latest", "alice@corp.test"), token).Status);
+                    Assert.Equal(HttpStatusCode.Unauthorized, outsider.Status);
+                }
+                finally
+                {
+                    settings.SetServerSettings("WebServer", normal, DateTime.UtcNow);
+                }
             }
         }
 
