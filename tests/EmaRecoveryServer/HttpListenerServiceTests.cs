@@ -58,12 +58,33 @@ namespace Backend.Tests.EmaRecoveryServer
         // The listener serves HTTPS; under Mono its certificate for a port is <port>.cer/.pvk in this folder.
         private static readonly string CertificateFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
 
+        // Mono hands TLS a key with a number shorter than its place padded with a zero byte, which
+        // BoringSSL refuses: makecert runs again until the key has none.
         private static void MakeListenerCertificate(int port)
         {
             Directory.CreateDirectory(CertificateFolder);
-            var p = Process.Start(new ProcessStartInfo("makecert", $"-r -n CN=localhost -sv {port}.pvk {port}.cer") { WorkingDirectory = CertificateFolder, UseShellExecute = false, RedirectStandardOutput = true });
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
+            do
+            {
+                var p = Process.Start(new ProcessStartInfo("makecert", $"-r -n CN=localhost -sv {port}.pvk {port}.cer") { WorkingDirectory = CertificateFolder, UseShellExecute = false, RedirectStandardOutput = true });
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
+            while (!FullLengthKey(Path.Combine(CertificateFolder, port + ".pvk")));
+        }
+
+        // A PVK file: a 24-byte header, then the key blob: an 8-byte header, the 12-byte RSAPUBKEY (its
+        // bit length at 4), the modulus, P, Q, DP, DQ and InverseQ of half its length and D of its
+        // length, each little-endian, so a number's last byte is its first.
+        private static bool FullLengthKey(string pvk)
+        {
+            byte[] data = File.ReadAllBytes(pvk);
+            int length = BitConverter.ToInt32(data, 24 + 8 + 4) / 8, at = 24 + 20 + length;
+            foreach (int part in new[] { length / 2, length / 2, length / 2, length / 2, length / 2, length })
+            {
+                at += part;
+                if (data[at - 1] == 0) return false;
+            }
+            return true;
         }
 
         [Fact]
