@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -19,6 +20,7 @@ using MeshServersCommon;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.UserRoleSystem.Repositories;
+using MeshWebCore.WebApi;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -258,11 +260,25 @@ namespace Backend.Tests.MeshServer
                 Assert.NotNull(listed.LastUpdate);
                 Assert.Equal((short)0, listed.PlatformType);
 
-                // An alert from the message bus, labelled with the node id, goes to the agent as it is.
+                // An alert that the site puts on its message bus (started as WebApiConfig starts it),
+                // labelled with the node id, goes through the swarm server to the agent as it is; it is
+                // sent again until the bus has connected.
+                typeof(WebApiConfig).GetMethod("InitializeMessageManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
                 var alert = Block((int)ProtocolBlocks.GETSTATE, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(10)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(30))).Concat(Encoding.UTF8.GetBytes("Hello")).ToArray());
-                connected.messageManager_ReceivedMessage(alert);
-                byte[] received;
-                while ((received = agent.Read()) != null && !received.SequenceEqual(alert)) { }
+                byte[] received = null;
+                var sending = Task.Run(async () =>
+                {
+                    for (int i = 0; i < 40 && received == null; i++)
+                    {
+                        if (WebApiGlobalConfiguration.Singleton.MessageManager != null) WebTools.SendAlertCommandNoCheck(MeshUtils.HexToBytes(NodeIdHex), NodeIdHex, "Hello", 30);
+                        await Task.Delay(500);
+                    }
+                });
+                byte[] block;
+                while ((block = agent.Read()) != null && !block.SequenceEqual(alert)) { }
+                received = block ?? new byte[0];
+                await sending;
+                WebApiGlobalConfiguration.Singleton.MessageManager?.Stop();
                 Assert.Equal(alert, received);
             }
         }
