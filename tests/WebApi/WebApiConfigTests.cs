@@ -20,6 +20,8 @@ namespace Backend.Tests.WebApi
         /// <summary>
         /// Register on the stand-in database wires filters, attribute routes and the container,
         /// and stops at the manageability server setting, which needs the settings certificate.
+        /// The CRL an earlier settings step stored is removed first: with one, the revocation
+        /// check of the missing settings certificate stops Register sooner.
         /// Every controller of the three API versions is then built by the container, and the
         /// Windows sign-in of the current, the V13 and the V12 API reaches its controller, which
         /// refuses it in the normal authentication mode.
@@ -27,6 +29,8 @@ namespace Backend.Tests.WebApi
         [Fact]
         public async Task RegisterWiresTheCurrentV13AndV12Apis()
         {
+            Assert.NotEqual(-1, global::MeshServersCommon.DBCore.ExecuteNonQuerySafe("DELETE FROM [Security].[CertificateRevocationList]"));
+
             var config = new HttpConfiguration();
             var stop = Assert.ThrowsAny<System.Exception>(() => WebApiConfig.Register(config));
             Assert.True(stop.Message == "Unexpected failure getting Manageability Server Settings.", stop.ToString());
