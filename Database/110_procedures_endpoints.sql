@@ -1,18 +1,25 @@
 -- Endpoints, endpoint groups, links, rights and the audit logs.
 
--- The users a list of domain entities (comma separated Guids: the user, then the directory user
--- and groups it belongs to) stands for: the user, and a user row with one of those AdGroupIds.
+-- The Guids of a list of domain entities (comma separated: the user, then the directory user and
+-- groups it belongs to).
+CREATE FUNCTION dbo.fn_entityids(domainentities text)
+    RETURNS TABLE (id uuid)
+    LANGUAGE sql IMMUTABLE
+AS $$
+    SELECT btrim(x)::uuid
+    FROM regexp_split_to_table(COALESCE($1, ''), ',') x
+    WHERE btrim(x) ~* '^\{?[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}\}?$';
+$$;
+
+-- The users a list of domain entities stands for: the user, and a user row with one of those
+-- AdGroupIds.
 CREATE FUNCTION dbo.fn_entityusers(domainentities text)
     RETURNS TABLE (userid uuid)
     LANGUAGE sql STABLE
 AS $$
-    WITH ids AS (
-        SELECT btrim(x)::uuid AS id
-        FROM regexp_split_to_table(COALESCE($1, ''), ',') x
-        WHERE btrim(x) ~* '^\{?[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}\}?$'
-    )
     SELECT u.userid FROM security.users u
-    WHERE u.valid AND (u.userid IN (SELECT id FROM ids) OR u.adgroupid IN (SELECT id FROM ids));
+    WHERE u.valid AND (u.userid IN (SELECT e.id FROM dbo.fn_entityids($1) e)
+                       OR u.adgroupid IN (SELECT e.id FROM dbo.fn_entityids($1) e));
 $$;
 
 -- The user groups that a list of domain entities is a member of: the groups of its users, and a
@@ -21,14 +28,9 @@ CREATE FUNCTION dbo.fn_entitygroups(domainentities text)
     RETURNS TABLE (groupid int)
     LANGUAGE sql STABLE
 AS $$
-    WITH ids AS (
-        SELECT btrim(x)::uuid AS id
-        FROM regexp_split_to_table(COALESCE($1, ''), ',') x
-        WHERE btrim(x) ~* '^\{?[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}\}?$'
-    )
     SELECT g.groupid FROM security.groups g
     WHERE g.valid IS NOT FALSE
-      AND (g.adgroupid IN (SELECT id FROM ids)
+      AND (g.adgroupid IN (SELECT e.id FROM dbo.fn_entityids($1) e)
            OR g.groupid IN (SELECT uig.groupid FROM security.usersingroups uig
                             WHERE uig.valid AND uig.userid IN (SELECT e.userid FROM dbo.fn_entityusers($1) e)));
 $$;

@@ -19,7 +19,7 @@ using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace MeshAgent
 {
-    internal sealed class AgentCertificates
+    public sealed class AgentCertificates
     {
         private const string Password = "meshagent";
         private static readonly SecureRandom Random = new SecureRandom();

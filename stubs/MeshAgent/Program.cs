@@ -22,7 +22,8 @@ using MeshInterface;
 
 namespace MeshAgent
 {
-    internal static class Program
+    // Public: the agent connection tests connect as this agent.
+    public static class Program
     {
         private const int PowerStateReport = 9, PowerOn = 32000; // TARGETSTATUS info code and value the server reads
         private const int PowerCommand = 9, Alert = 10;             // the first value of MESSAGE and GETSTATE blocks
@@ -80,7 +81,7 @@ namespace MeshAgent
 
         // The signed node block: the node certificate's hash, the node id, a serial that grows from run to
         // run, then the endpoint group (tag 1) and the computer information in its 142-byte form (tag 2).
-        private static byte[] NodeBlock(X509Certificate2 node, byte[] groupId, string name, string os, uint version)
+        public static byte[] NodeBlock(X509Certificate2 node, byte[] groupId, string name, string os, uint version)
         {
             byte[] computer = new byte[142];
             BitConverter.GetBytes(version).CopyTo(computer, 4);
@@ -96,7 +97,7 @@ namespace MeshAgent
             return MeshUtils.SignMsg(((MemoryStream)writer.BaseStream).ToArray(), node);
         }
 
-        private static byte[] Block(int type, byte[] data)
+        public static byte[] Block(int type, byte[] data)
         {
             var writer = new BinaryWriter(new MemoryStream());
             writer.Write(IPAddress.HostToNetworkOrder((short)type));

@@ -46,15 +46,6 @@ namespace Backend.Tests.EmaRecoveryServer
             public override void LogAudit(EmaAuditLogEntry logEntry) { lock (Events) Events.Add(logEntry.Event); }
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         // The listener serves HTTPS; under Mono its certificate for a port is <port>.cer/.pvk in this folder.
         private static readonly string CertificateFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
 
@@ -90,7 +81,7 @@ namespace Backend.Tests.EmaRecoveryServer
         [Fact]
         public async Task AnnouncedOtpGetsItsTenantImageAndAnUnknownOneIsRefused()
         {
-            int port = FreePort();
+            int port = TestPorts.FreePort();
             MakeListenerCertificate(port);
             string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var tenant = Guid.NewGuid();

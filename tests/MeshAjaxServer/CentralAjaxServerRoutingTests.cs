@@ -24,15 +24,6 @@ namespace Backend.Tests.MeshAjaxServer
             target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         // A CentralAjaxServer holding what its constructor reads from the database and settings,
         // accepting requests on its own listener through its own GetContextSink.
         private static CentralAjaxServer StartServer(int port)
@@ -69,7 +60,7 @@ namespace Backend.Tests.MeshAjaxServer
         [Fact]
         public void GeneralPageIsServedAndARedirectionWithoutRoutingCookieIsRefused()
         {
-            int port = FreePort();
+            int port = TestPorts.FreePort();
             var server = StartServer(port);
             try
             {

@@ -1,3 +1,4 @@
+extern alias agent;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,7 +9,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -21,20 +21,13 @@ using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi;
-using Org.BouncyCastle.Asn1.Pkcs;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 using static MeshServersCommon.code.DB.UDT.TableTypes;
 using Group = MeshServersCommon.UserRoleSystem.Models.Group;
 using EndpointGroupRepository = MeshServersCommon.code.AccessRight.Repository.EndpointGroupRepository;
 using EndpointRepository = MeshWebCore.WebApi.Models.Repositories.EndpointRepository;
+using AgentCertificates = agent::MeshAgent.AgentCertificates;
+using AgentProgram = agent::MeshAgent.Program;
 
 namespace Backend.Tests.MeshServer
 {
@@ -55,17 +48,8 @@ namespace Backend.Tests.MeshServer
             _settingsScript = Path.Combine(dir.FullName, "stubs", "SqlServer", "server-settings.sh");
             Run(string.Empty);
             MeshSettings.GetSecureSetting("SwarmServer", 1, out string text, out _);
-            MeshSettings.SetSecureSetting("SwarmServer", 1, Regex.Replace(text, @"(?m)^(port|adminport)=\d+", m => m.Groups[1].Value + "=" + FreePort()), 0);
+            MeshSettings.SetSecureSetting("SwarmServer", 1, Regex.Replace(text, @"(?m)^(port|adminport)=\d+", m => m.Groups[1].Value + "=" + TestPorts.FreePort()), 0);
             Server = new CentralServer(null, null);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()
@@ -93,81 +77,24 @@ namespace Backend.Tests.MeshServer
     [Collection(StandInDatabaseCollection.Name)]
     public class AgentConnectionTests : IClassFixture<SwarmServerHost>
     {
-        private static readonly SecureRandom Random = new SecureRandom();
-        // The agent's node certificate (with its key) and its TLS certificate issued by it.
+        // The agent stand-in's node certificate (with its key) and its TLS certificate issued by it.
         private static readonly X509Certificate2 Node, Tls;
         private static readonly string NodeIdHex;
         private readonly CentralServer _server;
 
         static AgentConnectionTests()
         {
-            var nodeKey = NewKey();
-            var nodeCert = Issue("CN=PC-T", nodeKey.Public, "CN=PC-T", nodeKey.Private, true);
-            var tlsKey = NewKey();
-            Node = Load(nodeKey.Private, nodeCert);
-            Tls = Load(tlsKey.Private, Issue("CN=PC-T, OU=TLS", tlsKey.Public, "CN=PC-T", nodeKey.Private, false), nodeCert);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pfx");
+            var certificates = new AgentCertificates(file, "PC-T");
+            File.Delete(file);
+            Node = certificates.Node;
+            Tls = certificates.Tls;
             NodeIdHex = MeshUtils.BytesToHex(MeshUtils.GetKeyHash(Node));
         }
 
         public AgentConnectionTests(SwarmServerHost host)
         {
             _server = host.Server;
-        }
-
-        private static AsymmetricCipherKeyPair NewKey()
-        {
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(Random, 2048));
-            return generator.GenerateKeyPair();
-        }
-
-        private static Org.BouncyCastle.X509.X509Certificate Issue(string subject, AsymmetricKeyParameter key, string issuer, AsymmetricKeyParameter issuerKey, bool ca)
-        {
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ProbablePrime(120, Random));
-            generator.SetSubjectDN(new X509Name(subject));
-            generator.SetIssuerDN(new X509Name(issuer));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(key);
-            generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(ca));
-            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuerKey, Random));
-        }
-
-        // Mono sends the other certificates of the PKCS#12 that it loaded a certificate from as its chain.
-        private static X509Certificate2 Load(AsymmetricKeyParameter key, params Org.BouncyCastle.X509.X509Certificate[] chain)
-        {
-            var store = new Pkcs12StoreBuilder().SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
-            store.SetKeyEntry("agent", new AsymmetricKeyEntry(key), chain.Select(c => new X509CertificateEntry(c)).ToArray());
-            using (var stream = new MemoryStream())
-            {
-                store.Save(stream, "test".ToCharArray(), Random);
-                return new X509Certificate2(stream.ToArray(), "test", X509KeyStorageFlags.Exportable);
-            }
-        }
-
-        private static byte[] Block(int type, byte[] data)
-        {
-            var writer = new BinaryWriter(new MemoryStream());
-            writer.Write(IPAddress.HostToNetworkOrder((short)type));
-            writer.Write(IPAddress.HostToNetworkOrder((short)(4 + data.Length)));
-            writer.Write(data);
-            return ((MemoryStream)writer.BaseStream).ToArray();
-        }
-
-        // The node block: the node certificate's hash, the node id, a serial, the endpoint group and the
-        // computer information (142-byte form, name "PC-T").
-        private static byte[] NodeBlock(byte[] groupId)
-        {
-            var computer = new byte[142];
-            Encoding.UTF8.GetBytes("PC-T").CopyTo(computer, 8);
-            var writer = new BinaryWriter(new MemoryStream());
-            using (var sha = SHA256.Create()) writer.Write(sha.ComputeHash(Node.Export(X509ContentType.Cert)));
-            writer.Write(MeshUtils.GetKeyHash(Node));
-            writer.Write(IPAddress.HostToNetworkOrder((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
-            writer.Write(Block(1, groupId));
-            writer.Write(Block(2, computer));
-            return MeshUtils.SignMsg(((MemoryStream)writer.BaseStream).ToArray(), Node);
         }
 
         // An endpoint group and a user whose user group has rights on it.
@@ -235,7 +162,7 @@ namespace Backend.Tests.MeshServer
             await client.ConnectAsync(IPAddress.Loopback, _server.Port);
             var tls = new SslStream(client.GetStream(), false, (sender, cert, chain, errors) => true) { ReadTimeout = 20000 };
             await tls.AuthenticateAsClientAsync("localhost", new X509CertificateCollection { Tls }, SslProtocols.Tls12, false);
-            foreach (var block in new[] { Block((int)ProtocolBlocks.PROXY, new byte[0]), Block((int)ProtocolBlocks.NODEINFO, NodeBlock(groupId)) })
+            foreach (var block in new[] { AgentProgram.Block((int)ProtocolBlocks.PROXY, new byte[0]), AgentProgram.Block((int)ProtocolBlocks.NODEINFO, AgentProgram.NodeBlock(Node, groupId, "PC-T", "Linux", 0)) })
             {
                 await tls.WriteAsync(block, 0, block.Length);
             }
@@ -264,7 +191,7 @@ namespace Backend.Tests.MeshServer
                 // labelled with the node id, goes through the swarm server to the agent as it is; it is
                 // sent again until the bus has connected.
                 typeof(WebApiConfig).GetMethod("InitializeMessageManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-                var alert = Block((int)ProtocolBlocks.GETSTATE, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(10)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(30))).Concat(Encoding.UTF8.GetBytes("Hello")).ToArray());
+                var alert = AgentProgram.Block((int)ProtocolBlocks.GETSTATE, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(10)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(30))).Concat(Encoding.UTF8.GetBytes("Hello")).ToArray());
                 byte[] received = null;
                 var sending = Task.Run(async () =>
                 {

@@ -23,15 +23,6 @@ namespace Backend.Tests.PlatformManagerServer
             return new CertificateOperations(null, null).CreateSelfSignedCertificate(properties, null);
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static SslStream Connect(int port, string host = "127.0.0.1")
         {
             var stream = new SslStream(new TcpClient(host, port).GetStream(), false, (s, c, ch, e) => true);
@@ -79,7 +70,7 @@ namespace Backend.Tests.PlatformManagerServer
                 PlatformControllerServer server = t.NewServer();
                 Assert.True(server.PackageManager.AddPackage(t.Make("Relay", "1.0.0"), false, null));
                 server.PackageManager.PerformedFirstScan = true;
-                int port = FreePort();
+                int port = TestPorts.FreePort();
                 server.NetworkManager = new NetworkManager(server, port, false, TlsCertificate());
                 Assert.Equal(0, server.NetworkManager.Start());
                 try
