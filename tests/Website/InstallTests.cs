@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using Backend.Tests.Database;
 using MeshServersCommon;
 using MeshServersCommon.code.DB.Repositories;
@@ -33,34 +30,6 @@ namespace Backend.Tests.Website
             new UserRepository().SetupUserForAzureRootAccount(AdminName, AdminPassword);
         }
 
-        private static HttpClient SignedIn(string userName, string password)
-        {
-            var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true })
-            {
-                BaseAddress = new Uri(SiteHost.BaseAddress), Timeout = TimeSpan.FromMinutes(2)
-            };
-            var token = client.PostAsync("api/token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                { "grant_type", "password" }, { "username", userName }, { "password", password }
-            })).Result;
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-                (string)JObject.Parse(token.Content.ReadAsStringAsync().Result)["access_token"]);
-            return client;
-        }
-
-        private static HttpResponseMessage Post(HttpClient client, string resource, object body)
-        {
-            return client.PostAsync(resource, new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
-        }
-
-        private static JObject PostOk(HttpClient client, string resource, object body)
-        {
-            var response = Post(client, resource, body);
-            var text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, text);
-            return JObject.Parse(text);
-        }
-
         [Fact]
         public void EachServerFindsItsMessageNetworkCertificateIssuedByTheRootAndNotRevoked()
         {
@@ -80,14 +49,15 @@ namespace Backend.Tests.Website
         public void CrlIsServedAndTakesARevokedSerial()
         {
             const string serial = "0A0B0C0D0E0F101112131415161718191A1B1C1D";
-            using (var admin = SignedIn(AdminName, AdminPassword))
+            using (var client = SiteRequests.NewClient())
             {
-                var fresh = admin.GetAsync("api/latest/crl").Result;
-                var added = Post(admin, "api/latest/crl/AddCrlEntry", new { SerialNumber = serial, ReasonCode = 1 });
-                var crl = admin.GetAsync("api/latest/crl").Result;
+                var token = SiteRequests.PasswordToken(client, AdminName, AdminPassword);
+                var fresh = SiteRequests.Send(client, new HttpRequestMessage(HttpMethod.Get, "api/latest/crl"), token);
+                var added = SiteRequests.Send(client, HttpMethod.Post, "api/latest/crl/AddCrlEntry", token, new { SerialNumber = serial, ReasonCode = 1 });
+                var crl = SiteRequests.Send(client, new HttpRequestMessage(HttpMethod.Get, "api/latest/crl"), token);
 
                 Assert.Equal(HttpStatusCode.OK, fresh.StatusCode);
-                Assert.True(added.IsSuccessStatusCode, added.Content.ReadAsStringAsync().Result);
+                Assert.True((int)added.Status / 100 == 2, added.Status + " " + added.Body);
                 var revoked = new Org.BouncyCastle.X509.X509CrlParser().ReadCrl(crl.Content.ReadAsByteArrayAsync().Result);
                 Assert.NotNull(revoked.GetRevokedCertificate(new Org.BouncyCastle.Math.BigInteger(serial, 16)));
             }
@@ -98,17 +68,12 @@ namespace Backend.Tests.Website
         {
             const string tenantAdmin = "tenantadmin@example.com";
             const string password = "Tenant-Passw0rd!";
-            using (var admin = SignedIn(AdminName, AdminPassword))
+            using (var client = SiteRequests.NewClient())
             {
-                var tenantId = (string)PostOk(admin, "api/latest/tenants", new { Name = "Install", Description = "d" })["TenantId"];
-                var role = JArray.Parse(admin.GetStringAsync("api/latest/roles").Result)
-                    .Single(r => (string)r["TenantId"] == tenantId && (string)r["Name"] == "Tenant Administrator");
-                PostOk(admin, "api/latest/users", new { Username = tenantAdmin, Password = password, Description = "d", Enabled = true, RoleId = (int)role["RoleId"], TenantId = tenantId });
-            }
+                var adminToken = SiteRequests.PasswordToken(client, AdminName, AdminPassword);
+                SiteRequests.AddUser(client, adminToken, SiteRequests.AddTenant(client, adminToken, "Install"), tenantAdmin, password, "Tenant Administrator");
 
-            using (var client = SignedIn(tenantAdmin, password))
-            {
-                var group = PostOk(client, "api/latest/endpointGroups", new
+                var group = SiteRequests.Ok(client, HttpMethod.Post, "api/latest/endpointGroups", SiteRequests.PasswordToken(client, tenantAdmin, password), new
                 {
                     Name = "Lab", Description = "d", Permissions = new { AllowWakeup = true, AllowReset = true, AllowKvm = true }
                 });
@@ -124,10 +89,11 @@ namespace Backend.Tests.Website
         {
             // A user name that is no e-mail address: the Web API logs what it met.
             var name = "no-address-" + Guid.NewGuid().ToString("N");
-            using (var admin = SignedIn(AdminName, AdminPassword))
+            using (var client = SiteRequests.NewClient())
             {
-                var refused = Post(admin, "api/latest/users", new { Username = name, Password = "Xx-Passw0rd!1", Description = "d", Enabled = true, RoleId = 2 });
-                Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+                var refused = SiteRequests.Send(client, HttpMethod.Post, "api/latest/users", SiteRequests.PasswordToken(client, AdminName, AdminPassword),
+                    new { Username = name, Password = "Xx-Passw0rd!1", Description = "d", Enabled = true, RoleId = 2 });
+                Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
             }
 
             Assert.Contains("create new user " + name, File.ReadAllText(Path.Combine(BackendLogger.GetLogFilePath(), "WebApiLog-Ema-Global.txt")));
