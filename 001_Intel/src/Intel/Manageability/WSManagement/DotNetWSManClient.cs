@@ -652,6 +652,10 @@ namespace Intel.Manageability.WSManagement
                     {
                         throw web;
                     }
+                    finally
+                    {
+                        web.Response.Close();
+                    }
                 }
                 throw web;
             }
@@ -666,6 +670,10 @@ namespace Intel.Manageability.WSManagement
                 // A success response that is not valid XML is reported as a WebException, which
                 // WSManSendReceive wraps into a WSManException.
                 throw new WebException("XmlException occurred", ex);
+            }
+            finally
+            {
+                webResp.Close();
             }
 
 
