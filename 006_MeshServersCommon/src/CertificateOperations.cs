@@ -501,15 +501,16 @@ namespace MeshServersCommon
 
         /// <summary>
         /// Issues a certificate signed by rootCertificate with the key usage and EKUs that match
-        /// certType. Returns null if sigAlg is not SHA384 or SHA512, if any exception is thrown, or
-        /// if certType has no case (TlsClientLocal is handled, but an undefined value is not).
+        /// certType. Returns null if sigAlg is not SHA256, SHA384 or SHA512, if any exception is
+        /// thrown, or if certType has no case (TlsClientLocal is handled, but an undefined value is
+        /// not).
         /// </summary>
         public static X509Certificate2 IssueSignedCert(X509Certificate2 rootCertificate, string commonName, 
             string[] dnsNames, string orgName, string countryCode, int keysize, IssueCertType certType, SignatureAlgorithm sigAlg)
         {
             try
             {
-                if (sigAlg != SignatureAlgorithm.SHA384 && sigAlg != SignatureAlgorithm.SHA512) return null;
+                if (sigAlg != SignatureAlgorithm.SHA256 && sigAlg != SignatureAlgorithm.SHA384 && sigAlg != SignatureAlgorithm.SHA512) return null;
                 var sigAlg2 = GetSignatureAlgorithmBouncyCastle(sigAlg);
                 var ou = string.Empty;
                 // Only the AMT setup types carry the client setup OU, which is what
@@ -704,9 +705,9 @@ namespace MeshServersCommon
         {
             try
             {
-                // Only SHA384 and SHA512 are accepted. Any other value, and any exception, gives
-                // null.
-                if (sigAlg != SignatureAlgorithm.SHA384 && sigAlg != SignatureAlgorithm.SHA512) return null;
+                // Only SHA256, SHA384 and SHA512 are accepted. Any other value, and any exception,
+                // gives null.
+                if (sigAlg != SignatureAlgorithm.SHA256 && sigAlg != SignatureAlgorithm.SHA384 && sigAlg != SignatureAlgorithm.SHA512) return null;
                 var sigAlg2 = GetSignatureAlgorithmBouncyCastle(sigAlg);
                 return CertificateGeneratorBC.GenerateSelfSignedCert(commonName, orgName, orgUnitName, countryCode, sigAlg2, keyStorageFlags, isCA, keysize, bEMARoot, existingCert);
             }
@@ -718,12 +719,16 @@ namespace MeshServersCommon
 
         private static CertificateGeneratorBC.SignatureAlgorithm GetSignatureAlgorithmBouncyCastle(SignatureAlgorithm sigAlg)
         {
+            if (sigAlg == SignatureAlgorithm.SHA256)
+            {
+                return CertificateGeneratorBC.SignatureAlgorithm.SHA256WithRSA;
+            }
             if (sigAlg == SignatureAlgorithm.SHA384)
             {
                 return CertificateGeneratorBC.SignatureAlgorithm.SHA384WithRSA;
             }
-            // Every value other than SHA384 maps to SHA512. Callers check the value first, so no
-            // other value reaches this method.
+            // Every other value maps to SHA512. Callers check the value first, so only SHA512
+            // reaches this line.
             return CertificateGeneratorBC.SignatureAlgorithm.SHA512WithRSA;
         }
 

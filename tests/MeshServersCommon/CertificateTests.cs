@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code.CryptoEma;
+using Org.BouncyCastle.Security;
 using Xunit;
 using static MeshServersCommon.CertificateOperations;
 
@@ -26,7 +27,26 @@ namespace Backend.Tests.MeshServersCommon
             Assert.False(operations.IsCertIssuedByRoot(cert, other));
             Assert.True(HasExtendedKeyUsageValue(cert, "1.3.6.1.5.5.7.3.1"));
             Assert.False(operations.IsAmtActivationCert(cert));
-            Assert.Null(IssueSignedCert(Root, "x", null, "Mesh", "US", 2048, IssueCertType.TlsServer, SignatureAlgorithm.SHA256));
+            Assert.Null(IssueSignedCert(Root, "x", null, "Mesh", "US", 2048, IssueCertType.TlsServer, SignatureAlgorithm.SHA1));
+        }
+
+        // Intel AMT's TLS setup asks for a SHA-256 server certificate from the TLS root, and its CIRA
+        // setup for a self-signed SHA-256 root that issues the device's certificate; each goes to the
+        // device with its key.
+        [Fact]
+        public void Sha256CertificatesAreSignedWithSha256AndKeepTheirKeys()
+        {
+            var operations = new CertificateOperations(new MeshSettings(), null);
+            var ciraRoot = operations.CreateSelfSignedCertificate(new CertificateCreationProperties { CommonName = "CIRA Root Certificate", OrgName = "CIRA Root Certificate", OrgUnitName = string.Empty, CountryCode = "US", SigAlg = SignatureAlgorithm.SHA256, KeyStorageFlags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet, KeySize = 3072 });
+            var ciraCert = operations.IssueSignedCertificate(ciraRoot, "CIRA", null, "Intel(R) Client Setup Certificate", "US", 2048, IssueCertType.Generic, SignatureAlgorithm.SHA256);
+            var tlsCert = operations.IssueSignedCertificate(Root, "pc.test", new string[0], "Mesh", "US", 2048, IssueCertType.TlsServer, SignatureAlgorithm.SHA256);
+
+            foreach (var (cert, issuer) in new[] { (ciraRoot, ciraRoot), (ciraCert, ciraRoot), (tlsCert, Root) })
+            {
+                Assert.Equal("1.2.840.113549.1.1.11", cert.SignatureAlgorithm.Value); // sha256RSA
+                DotNetUtilities.FromX509Certificate(cert).Verify(DotNetUtilities.FromX509Certificate(issuer).GetPublicKey());
+                Assert.NotNull(operations.GetPkcs1PrivateKeyFromCertificate(cert));
+            }
         }
 
         [Fact]

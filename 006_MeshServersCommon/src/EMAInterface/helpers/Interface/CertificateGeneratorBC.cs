@@ -30,6 +30,7 @@ namespace EMAInterface.helpers.Interface
         {
             SHA384WithRSA = 0,
             SHA512WithRSA = 1,
+            SHA256WithRSA = 2,
         }
 
         private const int CaValidityYears = 20;
@@ -259,7 +260,7 @@ namespace EMAInterface.helpers.Interface
 
         private static string SignatureAlgorithmName(SignatureAlgorithm sigAlg)
         {
-            return sigAlg == SignatureAlgorithm.SHA384WithRSA ? "SHA384WithRSA" : "SHA512WithRSA";
+            return sigAlg.ToString();
         }
 
         private static X509Extensions RequestedExtensions(CertificationRequestInfo info)

@@ -232,7 +232,9 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories
         /// <summary>
         /// Picks one setup row in the target state whose last attempt lies at least
         /// timeDelayMinutes back. Returns true only when a record was found and its credentials
-        /// hold no password; out values stay null when nothing usable is found.
+        /// hold a password, which the setup job logs in to Intel AMT with; out values stay null
+        /// when no row is due. A record without one has its attempt dated now, so the next call
+        /// finds the records behind it.
         /// </summary>
         public bool GetNextSetupAction(out AmtSetupRecord record, out IPEndPoint helloIp, out string extra, int timeDelayMinutes, AmtProvisioningKeyState targetState)
         {
@@ -273,7 +275,13 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories
                 // The stored setup method is normalized before the caller uses the record.
                 record.FixSetupMethod();
 
-                return string.IsNullOrEmpty(record.Credentials.Password);
+                if (!string.IsNullOrEmpty(record.Credentials.Password))
+                {
+                    return true;
+                }
+
+                UpdateAmtSetupRecordAttempt(record);
+                return false;
             }
         }
 
