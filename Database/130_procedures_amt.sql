@@ -40,14 +40,15 @@ AS $$
     SELECT * FROM dbo.fn_amtsetup() s WHERE s.nodeid = $1 ORDER BY s.creation DESC;
 $$;
 
-CREATE FUNCTION dbo.usp_intelamtsetup_selectfirstbynodeidandpid(pid text, nodeid bytea)
+-- Without a setup method, the endpoint's newest record.
+CREATE FUNCTION dbo.usp_intelamtsetup_selectfirstbynodeidandpid(pid text DEFAULT NULL, nodeid bytea DEFAULT NULL)
     RETURNS TABLE (nodeid bytea, pid varchar, creation timestamp, lastattempt timestamp, lastsetup timestamp,
                    profile text, state smallint, userid uuid, username varchar, lasthelloaddress text, extra text,
                    profileid int, serializeddata text, mebxpasswordstate smallint, isadminpasswordrandom boolean,
                    isadminpasswordchangeneeded boolean, adoptionstate int)
     LANGUAGE sql STABLE
 AS $$
-    SELECT * FROM dbo.fn_amtsetup() s WHERE s.nodeid = $2 AND s.pid = replace($1, '-', '')
+    SELECT * FROM dbo.fn_amtsetup() s WHERE s.nodeid = $2 AND ($1 IS NULL OR s.pid = replace($1, '-', ''))
     ORDER BY s.creation DESC LIMIT 1;
 $$;
 

@@ -20,6 +20,9 @@ using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.code.MiniRouter;
 using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.code.TcpStack;
+using MeshManageabilityServer.code.WsMan;
+using Intel.Manageability.WSManagement;
+using ManageabilityStack;
 using MeshServersCommon.Manageability.AMT.Provision;
 using ManageabilityStack.code.AmtRedirect;
 using static MeshServersCommon.SoftwareManager;
@@ -45,6 +48,8 @@ namespace MeshManageabilityServer
         private const int AgentAnswerWaitInMilliseconds = 60000;
         // Sub command of the AMTPROVISIONING block that asks the agent to stop remote configuration.
         private const short StopRemoteConfigurationSubcommand = 5;
+        // A POWERACTION blast: type (4), power command (2), user id (16) and endpoint id (32).
+        private const int PowerActionBlastLength = 54;
 
         // Shared with the routers, the swarm connections and the settings file.
         public static MainForm MainForm = null;
@@ -87,6 +92,7 @@ namespace MeshManageabilityServer
 
         private readonly string managerAccount;
         private readonly Thread[] slots = new Thread[maxSlots];
+        private readonly AmtSetupRecord[] slotRecords = new AmtSetupRecord[maxSlots];
         private readonly IEndpointRepository endpointRepository = new EndpointRepository();
         private readonly IEndpointAmtSetupRepository endpointAmtSetupRepository = new EndpointAmtSetupRepository();
         private readonly ITimeProvider timeProvider = new TimeProvider();
@@ -232,7 +238,21 @@ namespace MeshManageabilityServer
                     case MessageLabels.SwarmAlertBlastGroup:
                         {
                             if (message.Length < 8) return;
-                            Debug(0, EventSeverity.Information, "Message:Received test blast " + BitConverter.ToInt32(message, 0) + " from " + BitConverter.ToInt32(message, 4) + ".", null);
+                            MeshServerBlastType blastType = (MeshServerBlastType)BitConverter.ToInt32(message, 0);
+                            if (blastType == MeshServerBlastType.TEST)
+                            {
+                                Debug(0, EventSeverity.Information, "Message:Received test blast " + BitConverter.ToInt32(message, 0) + " from " + BitConverter.ToInt32(message, 4) + ".", null);
+                            }
+                            else if ((blastType == MeshServerBlastType.POWERACTION) && (message.Length >= PowerActionBlastLength))
+                            {
+                                // The API writes the power command in network order, then the user id and the endpoint id.
+                                MeshPowerCommands command = (MeshPowerCommands)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(message, 4));
+                                byte[] userid = new byte[16];
+                                Array.Copy(message, 6, userid, 0, 16);
+                                byte[] nodeid = new byte[32];
+                                Array.Copy(message, 22, nodeid, 0, 32);
+                                new Thread(() => PowerAction(nodeid, command, new Guid(userid))).Start();
+                            }
                             break;
                         }
                     case MessageLabels.UsbrStart:
@@ -315,13 +335,28 @@ namespace MeshManageabilityServer
 
                     if (DisablePhase2) return;
                     if (!endpointAmtSetupRepository.GetNextSetupAction(out AmtSetupRecord record, out IPEndPoint helloIp, out string extra, holdTime, AmtProvisioningKeyState.PendingPhase2)) return;
+                    // Records come oldest attempt first, so a record that a slot runs is only read
+                    // again when no other is due.
+                    if (IsRunning(record)) return;
+                    // Dated as tried before its job starts, so the next free slot reads the next record.
+                    endpointAmtSetupRepository.UpdateAmtSetupRecordAttempt(record);
 
                     int slot = i + 1;
+                    slotRecords[i] = record;
                     AmtSetupJob job = new AmtSetupJob(this, slot, record, helloIp, endpointAmtSetupRepository);
                     slots[i] = new Thread(() => { job.Run(); State(EventSeverity.Information, slot, null); });
                     slots[i].Start();
                 }
             }
+        }
+
+        private bool IsRunning(AmtSetupRecord record)
+        {
+            for (int i = 0; i < maxSlots; i++)
+            {
+                if ((slots[i] != null) && slots[i].IsAlive && MeshUtils.ByteArrayCompare(slotRecords[i].NodeId, record.NodeId) && (slotRecords[i].Pid == record.Pid)) return true;
+            }
+            return false;
         }
 
         /// <summary>
@@ -368,6 +403,62 @@ namespace MeshManageabilityServer
                 return null;
             }
             return router;
+        }
+
+        /// <summary>
+        /// Carries out a power command of the API on an endpoint's Intel AMT, reached with the
+        /// credentials of its setup record the way its setup job reaches it: directly at the
+        /// address it said hello from, else through a mini router. TLS is used once the setup
+        /// that its profile asks for TLS has completed.
+        /// </summary>
+        public void PowerAction(byte[] nodeid, MeshPowerCommands command, Guid userid)
+        {
+            string endpoint = MeshUtils.BytesToHex(nodeid).Substring(0, 8);
+            AmtPowerStates target = GetAmtPowerState(command);
+            string pid = null;
+            AmtSetupRecord record = null;
+            if (AMTProvision.GetAmtProvisioningRecord(ref pid, nodeid, out AmtProvisioningKeyState state, out string profile, out Guid setupUserId, out string helloAddress)) record = endpointAmtSetupRepository.GetAmtSetupRecord(nodeid, pid);
+            if ((record == null) || (target == AmtPowerStates.Unknown))
+            {
+                Debug(0, EventSeverity.Warning, "Power action " + command + " not possible : " + endpoint + ".", null);
+                return;
+            }
+
+            bool tls = (record.State == AmtProvisioningKeyState.Completed) && (AmtSetupJob.GetTargetTlsSetup(record.AmtProfile) != null);
+            int amtPort = tls ? Globals.ManageabilityPorts.AMT_HTTPS : Globals.ManageabilityPorts.AMT_HTTP;
+            IPEndPoint helloIp = EndpointAmtSetupRepository.ParseHelloIpString(helloAddress);
+            MiniMeshRouter router = null;
+            try
+            {
+                if ((helloIp == null) || DisableDirectRouting)
+                {
+                    router = StartRouter(0, nodeid, amtPort, record.Username, userid, true);
+                    if (router == null) return;
+                }
+                DotNetWSManClient client = new DotNetWSManClient((router == null) ? helloIp.Address.ToString() : Globals.LoopBackIp, (router == null) ? amtPort : router.LocalPort, amtPort,
+                    record.Credentials.UserName, record.Credentials.Password, tls, false, null, mtlsCertificate, null, nodeid);
+                uint status = new WsManWrapperForPower().RequestPowerStateChange(client, target, endpoint);
+                Debug(0, (status == 0) ? EventSeverity.Information : EventSeverity.Warning, "Power action " + command + ", status " + status + " : " + endpoint + ".", null);
+            }
+            catch (Exception ex) { Debug(0, EventSeverity.Error, "Error:Power action " + command + " failed : " + endpoint + ".", ex); }
+            finally { if (router != null) router.Dispose(); }
+        }
+
+        /// <summary>
+        /// The AMT power state of the API's power command of the same name; the power on and power
+        /// cycle to a boot target commands power on or cycle, others give Unknown.
+        /// </summary>
+        public static AmtPowerStates GetAmtPowerState(MeshPowerCommands command)
+        {
+            switch (command)
+            {
+                case MeshPowerCommands.PowerOnToBios: return AmtPowerStates.PowerOn;
+                case MeshPowerCommands.PowerCycleToBios:
+                case MeshPowerCommands.PowerCycleToIderImgSol:
+                case MeshPowerCommands.PowerCycleToIderIsoSol:
+                case MeshPowerCommands.PowerCycleToPxe: return AmtPowerStates.PowerCycleOffHard;
+            }
+            return (Enum.TryParse(command.ToString(), out AmtPowerStates state) && Enum.IsDefined(typeof(AmtPowerStates), state)) ? state : AmtPowerStates.Unknown;
         }
 
         /// <summary>

@@ -5,20 +5,26 @@ using ManageabilityStack;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
+using MeshServersCommon.code.AD;
+using MeshServersCommon.code.CertificateManagement;
+using MeshServersCommon.code.CryptoEma;
 using MeshServersCommon.code.DB.Repositories;
 using MeshServersCommon.code.Manageability.AMT.Model;
 using MeshServersCommon.code.Manageability.AMT.Repositories;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.Manageability.AMT.Provision;
 using static ManageabilityStack.AmtSecurityAdmin;
+using MeshManageabilityServer.code.IEEE802_1X;
+using MeshManageabilityServer.code.WsMan;
 using static MeshServersCommon.SoftwareManager;
 
 namespace MeshManageabilityServer.code.AmtSetup
 {
     /// <summary>
     /// The second setup phase of one endpoint in one slot: connect to its Intel AMT, check the
-    /// admin account, bring TLS to the profile's mode (reconnecting over TLS when asked), set up
-    /// CIRA, proxies and power, then record the outcome. A failed run only counts an attempt, so
+    /// admin account, clear what an earlier owner of an adopted device set, bring TLS to the
+    /// profile's mode (reconnecting over TLS when asked), set the MEBx and admin passwords as the
+    /// API asked, set up CIRA, proxies, power, 802.1X and Wi-Fi, then record the outcome. A failed run only counts an attempt, so
     /// the endpoint is picked again after the hold time.
     /// </summary>
     public class AmtSetupJob
@@ -30,6 +36,8 @@ namespace MeshManageabilityServer.code.AmtSetup
         private const int ConnectTimeoutInMilliseconds = 60000;
         // The common name CiraManager gives the CIRA root certificate it creates.
         private const string CiraRootCertCommonName = "CIRA Root Certificate";
+        // No setting names a directory port: 0 leaves the LDAP path on its default port.
+        private const int LdapPort = 0;
 
         private readonly CentralManageabilityServer _server;
         private readonly int _slot;
@@ -40,6 +48,8 @@ namespace MeshManageabilityServer.code.AmtSetup
 
         private MiniMeshRouter _router;
         private AmtSystem _system;
+        private string _host;
+        private int _port;
 
         public AmtSetupJob(CentralManageabilityServer server, int slot, AmtSetupRecord record, IPEndPoint helloIp, IEndpointAmtSetupRepository endpointAmtSetupRepository)
         {
@@ -88,6 +98,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             AmtSetupRecord.AmtTlsSetup? targetTls = GetTargetTlsSetup(profile);
             AmtSetupCommonData commonData = null;
             bool tls = false;
+            int amtPort = AmtHttpPort;
             // The TLS certificate is issued to the computer name the agent reported.
             string computerName = _endpointString;
             if (new EndpointRepository().GetEndpointInformation(_record.NodeId, out PolicyInfoBlock policyInfoBlock, out NodeInfoBlock nodeInfoBlock)
@@ -98,7 +109,7 @@ namespace MeshManageabilityServer.code.AmtSetup
 
             foreach (ProvisioningRound round in new[] { ProvisioningRound.One, ProvisioningRound.Two })
             {
-                int amtPort = tls ? AmtHttpsPort : AmtHttpPort;
+                amtPort = tls ? AmtHttpsPort : AmtHttpPort;
                 if (!Connect(amtPort, tls)) return AmtSetupResult.CannotConnectToAmt;
                 commonData = new AmtSetupCommonData
                 {
@@ -113,9 +124,15 @@ namespace MeshManageabilityServer.code.AmtSetup
 
                 AmtSetupResult result = new AdminAclManager(commonData).CheckAdminAccount();
                 if (result != AmtSetupResult.Completed) return result;
+                TlsManager tlsManager = new TlsManager(commonData, _server.settings, _server.ServerSettings);
+                if (round == ProvisioningRound.One)
+                {
+                    result = new CleanupManager(commonData, new CleanupCiraTlsAclManager(commonData, tlsManager)).CleanupAmtConfigurations(profile, LdapPort);
+                    if (result != AmtSetupResult.Completed) return result;
+                }
                 if (targetTls == null) break;
 
-                result = new TlsManager(commonData, _server.settings, _server.ServerSettings).SetupTls(targetTls.Value, isCiraChosen, amtPort, RetrySleepTimeInMilliseconds, round);
+                result = tlsManager.SetupTls(targetTls.Value, isCiraChosen, amtPort, RetrySleepTimeInMilliseconds, round);
                 if ((result == AmtSetupResult.ReRunInTls) && (round == ProvisioningRound.One))
                 {
                     // The new TLS settings apply to the next connection.
@@ -126,6 +143,9 @@ namespace MeshManageabilityServer.code.AmtSetup
                 if (result != AmtSetupResult.Completed) return result;
                 break;
             }
+
+            AmtSetupResult passwordResult = SetPasswords(commonData, tls, amtPort);
+            if (passwordResult != AmtSetupResult.Completed) return passwordResult;
 
             if (isCiraChosen)
             {
@@ -150,6 +170,81 @@ namespace MeshManageabilityServer.code.AmtSetup
                 if (status != AmtCallStatus.SUCCESS) _server.State(EventSeverity.Warning, _slot, $"Power settings not applied, {status} : {_endpointString}.");
             }
 
+            return (profile != null) ? ConfigureNetwork(profile, commonData) : AmtSetupResult.Completed;
+        }
+
+        /// <summary>
+        /// A random MEBx password when the API left it pending, then the admin password when the
+        /// API asked for a random one or a change; the session then logs in with the new one.
+        /// </summary>
+        private AmtSetupResult SetPasswords(AmtSetupCommonData commonData, bool tls, int amtPort)
+        {
+            if (_endpointAmtSetupRepository.GetMebxPasswordStateByEpId(_record.NodeId) == (short)EmaUtils.MebxPasswordState.setRandomMebxPasswordPending)
+            {
+                uint status = new WsManWrapperForSetupAndConfig(_system.WsMan.Client).SetMebxPassword(new RandomStringGenerator().GenerateAmtRandomPassword());
+                MeshServersCommon.MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(_record.NodeId, null, (short)((status == 0) ? EmaUtils.MebxPasswordState.setRandomMebxPasswordSucceeded : EmaUtils.MebxPasswordState.setRandomMebxPasswordFailed));
+                _server.State((status == 0) ? EventSeverity.Information : EventSeverity.Warning, _slot, $"Random MEBx password, status {status} : {_endpointString}.");
+            }
+            if (!_record.IsAdminPasswordRandom && !_record.IsAdminPasswordChangeNeeded) return AmtSetupResult.Completed;
+
+            try
+            {
+                _server.State(EventSeverity.Information, _slot, "Setting the admin password : " + _endpointString + ".");
+                new AdminAclManager(commonData).SetPasswordToEndpoint(_record, _router, _server.ServerSettings, ref _system, _record.Credentials.UserName, _host, _port, amtPort, _slot, tls);
+                commonData.MyAmtSystem = _system;
+                return AmtSetupResult.Completed;
+            }
+            catch (Exception ex)
+            {
+                _server.State(EventSeverity.Error, _slot, "Admin password not set : " + _endpointString + ".", ex);
+                return AmtSetupResult.CannotChangeEndpointPassword;
+            }
+        }
+
+        /// <summary>
+        /// The profile's wired 802.1X and Wi-Fi (with its 802.1X profiles) through one 802.1X
+        /// service, which first clears the 802.1X setup tracked from an earlier run and then tracks
+        /// the new one for cleanup and certificate renewal.
+        /// </summary>
+        private AmtSetupResult ConfigureNetwork(AMTProfile profile, AmtSetupCommonData commonData)
+        {
+            using (IIeee8021XService ieee8021XService = new Ieee8021XService(new Ieee8021XServiceInputs
+            {
+                ComputerNameAndId = commonData.ComputerName + " (" + _endpointString + ")",
+                LdapPort = LdapPort,
+                Ieee8021XCertificateRenewalWindowDays = _server.ServerSettings.Ieee8021XCertificateRenewalWindowDays.GetValueOrDefault(),
+                Amt8021XManager = new Amt8021XManager(_system),
+                ActiveDirectoryService = new ActiveDirectoryService(),
+                CachedDbCerts = new CachedDbCerts(),
+                EndpointAmtSetupRepository = _endpointAmtSetupRepository,
+                TimeProvider = new TimeProvider()
+            }))
+            {
+                try
+                {
+                    ieee8021XService.CleanUpExistingSetup(_record.NodeId, true);
+                    if (profile.Wired802_1XSettings?.Setup?.Data != null)
+                    {
+                        _server.State(EventSeverity.Information, _slot, "Configuring wired 802.1X : " + _endpointString + ".");
+                        ieee8021XService.ConfigureWiredSettings(commonData.ComputerName, new Ieee8021XSettings().MapIeee8021XSettings(profile.Wired802_1XSettings.Setup, commonData.TenantId));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _server.State(EventSeverity.Error, _slot, "Wired 802.1X not configured : " + _endpointString + ".", ex);
+                    return AmtSetupResult.CannotConfigure8021x;
+                }
+
+                try
+                {
+                    new WirelessManager(commonData, ieee8021XService).ApplyWirelessConfiguration(profile);
+                }
+                catch (Exception)
+                {
+                    return AmtSetupResult.CannotApplyWirelessConfiguration;
+                }
+                ieee8021XService.InsertSetupTrackingData(_record.NodeId);
+            }
             return AmtSetupResult.Completed;
         }
 
@@ -216,6 +311,8 @@ namespace MeshManageabilityServer.code.AmtSetup
                 port = _router.LocalPort;
             }
 
+            _host = host;
+            _port = port;
             _server.State(EventSeverity.Information, _slot, $"Connecting to Intel AMT {host}:{port} ({amtPort}) : {_endpointString}.");
             _system = new AmtSystem(host, port, amtPort, _record.Credentials.UserName, _record.Credentials.Password, tls, CentralManageabilityServer.mtlsCertificate, _record.NodeId);
             _system.Connect();

@@ -16,5 +16,10 @@ namespace MeshManageabilityServer.code.WsMan
         /// Gets the Dhcp DNS suffix property from AMT
         /// </summary>
         string GetDhcpDnsSuffix();
+
+        /// <summary>
+        /// Sets the MEBx password; returns the call's status, 0 on success.
+        /// </summary>
+        uint SetMebxPassword(string password);
     }
 }

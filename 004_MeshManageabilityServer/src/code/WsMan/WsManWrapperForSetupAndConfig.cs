@@ -25,5 +25,10 @@ namespace MeshManageabilityServer.code.WsMan
         {
             return _amtSetupAndConfigurationService.DhcpDNSSuffix;
         }
+
+        public uint SetMebxPassword(string password)
+        {
+            return _amtSetupAndConfigurationService.SetMEBxPassword(password);
+        }
     }
 }
