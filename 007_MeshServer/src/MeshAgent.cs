@@ -464,20 +464,20 @@ namespace MeshServer
                     var state = (AmtProvisioningKeyState)Convert.ToInt16(dataTable.Rows[0]["State"]);
                     switch (state)
                     {
-                        case AmtProvisioningKeyState.PendingPhase1:
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryPhase1OnConnect);
+                        case AmtProvisioningKeyState.RetryPhase1OnConnect:
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.PendingPhase1);
                             break;
-                        case AmtProvisioningKeyState.PendingPhase2:
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryPhase2OnConnect);
+                        case AmtProvisioningKeyState.RetryPhase2OnConnect:
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.PendingPhase2);
                             break;
-                        case AmtProvisioningKeyState.PendingAgentPush:
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryAgentPushOnConnect);
+                        case AmtProvisioningKeyState.RetryAgentPushOnConnect:
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.PendingAgentPush);
                             break;
-                        case AmtProvisioningKeyState.PendingDeactivate:
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryDeactivateOnConnect);
+                        case AmtProvisioningKeyState.RetryDeactivateOnConnect:
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.PendingDeactivate);
                             break;
-                        case AmtProvisioningKeyState.PendingDeactivateAgentPush:
-                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect);
+                        case AmtProvisioningKeyState.RetryDeactivateAgentPushOnConnect:
+                            MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(endpointId, AmtProvisioningKeyState.PendingDeactivateAgentPush);
                             break;
                         default:
                             return;
@@ -1122,7 +1122,7 @@ namespace MeshServer
                         amtProvisioningRecord.Profile = MeshSettings.EncodeProfile(settings);
                         amtProvisioningRecord.State =
                             AmtProvisioningKeyState
-                                .RetryPhase1OnConnect; //Initial State when record is created is set to 0. Active record state is 1 the vault is ready for use
+                                .PendingPhase1; //Initial State when record is created is set to 0. Active record state is 1 the vault is ready for use
 
                         if (string.Compare(amtProvisioningRecord.Pid, "HBPXXXXX", true) == 0)
                         {
@@ -1380,7 +1380,7 @@ namespace MeshServer
                 if (recordReady)
                 {
                     amtProvisioningRecord.Pid = "PKIX-XXXX";
-                    amtProvisioningRecord.State = AmtProvisioningKeyState.RetryPhase1OnConnect;
+                    amtProvisioningRecord.State = AmtProvisioningKeyState.PendingPhase1;
                     _endpointAmtSetupRepository.InsertAmtSetupRecord(nodeid, amtProvisioningRecord);
                     BinaryWriter writer = MeshUtils.GetBinaryWriter();
                     writer.Write(13);
@@ -1785,7 +1785,7 @@ namespace MeshServer
             if (!MeshDatabase.DB.GetAmtProvisioningRecord(NodeInfo.TrustedPolicy, amtSetupRecord)) return;
 
             endpointSetupRecord.Profile = MeshSettings.EncodeProfile(nodeProfileValues);
-            endpointSetupRecord.State = AmtProvisioningKeyState.RetryPhase1OnConnect;
+            endpointSetupRecord.State = AmtProvisioningKeyState.PendingPhase1;
             _endpointAmtSetupRepository.InsertAmtSetupRecord(sourcenode, endpointSetupRecord);
         }
 

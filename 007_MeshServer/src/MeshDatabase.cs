@@ -167,18 +167,23 @@ namespace MeshServer
         public PolicyInfoBlock GetPolicy(byte[] policyId) { return MeshServersCommon.MeshDatabase.GetPolicy(policyId); }
 
         /// <summary>
-        /// Fills the record from the node's provisioning record. The record's Pid, when set, is
-        /// searched for too. Returns false if there is none.
+        /// Fills the record from the node's provisioning record, its AMT profile and admin and
+        /// MEBx password settings included. The record's Pid, when set, is searched for too.
+        /// Returns false if there is none.
         /// </summary>
         public bool GetAmtProvisioningRecord(byte[] nodeId, AmtProvisioningRecord record)
         {
             string pid = record.Pid;
-            if (!AMTProvision.GetAmtProvisioningRecord(ref pid, nodeId, out AmtProvisioningKeyState state, out string profile, out Guid userId, out string helloAddress)) return false;
+            if (!AMTProvision.GetAmtProvisioningRecord(ref pid, nodeId, out AmtProvisioningKeyState state, out string profile, out Guid userId, out string helloAddress,
+                out int? profileId, out short? mebxPasswordState, out bool? isAdminPasswordRandom)) return false;
             record.Pid = pid;
             record.State = state;
             record.Profile = profile;
             record.UserId = userId;
             record.HelloAddress = helloAddress;
+            record.ProfileId = profileId;
+            record.MebxPasswordState = mebxPasswordState;
+            record.HasToSetRandomAdminPassword = isAdminPasswordRandom;
             return true;
         }
 

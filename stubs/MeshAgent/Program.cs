@@ -5,9 +5,15 @@
 // with the endpoint group and the computer information given on the command line. It answers the
 // server's PING with PING and its TARGETSTATUS queries 1 and 2 with its power state (on), and prints
 // every block the server sends it (power commands and alerts decoded). It performs nothing.
+// With -amt it reports Intel AMT in its node block (enabled, in that provisioning state: pre, in or
+// post, client control mode once post); -local binds its connection to that IPv4 address and reports
+// it as its network interface; -dnssuffix then asks the server to provision Intel AMT
+// (AMTPROVISIONING 1 with that DNS suffix and no certificate hashes) and answers the one-time
+// password the server sends (AMTPROVISIONING 2) with that password, as once it is set in Intel AMT.
 //
 //   MeshAgent.exe -server:<host>:<port> -group:<endpoint group id> -name:<computer name>
 //                 [-os:<operating system>] [-version:<major.minor.build>] [-cert:<node certificate file>]
+//                 [-amt:pre|in|post] [-local:<IPv4 address>] [-dnssuffix:<DNS suffix>]
 using System;
 using System.IO;
 using System.Linq;
@@ -35,23 +41,26 @@ namespace MeshAgent
             int colon = server?.LastIndexOf(':') ?? -1;
             if (colon <= 0 || groupId?.Length != 32 || string.IsNullOrEmpty(name))
             {
-                Console.WriteLine("MeshAgent -server:<host>:<port> -group:<endpoint group id> -name:<computer name> [-os:<operating system>] [-version:<major.minor.build>] [-cert:<node certificate file>]");
+                Console.WriteLine("MeshAgent -server:<host>:<port> -group:<endpoint group id> -name:<computer name> [-os:<operating system>] [-version:<major.minor.build>] [-cert:<node certificate file>] [-amt:pre|in|post] [-local:<IPv4 address>] [-dnssuffix:<DNS suffix>]");
                 return 2;
             }
             uint version = (Arg(args, "version") ?? "0").Split('.').Aggregate(0u, (v, part) => v * 100 + uint.Parse(part));
             var certificates = new AgentCertificates(Arg(args, "cert") ?? name + ".pfx", name);
-            byte[] block = NodeBlock(certificates.Node, groupId, name, Arg(args, "os") ?? "Linux", version);
+            string amt = Arg(args, "amt"), local = Arg(args, "local"), dnsSuffix = Arg(args, "dnssuffix");
+            byte[] block = NodeBlock(certificates.Node, groupId, name, Arg(args, "os") ?? "Linux", version,
+                amt == null ? (IntelAmtProvisioningState?)null : (IntelAmtProvisioningState)Enum.Parse(typeof(IntelAmtProvisioningState), amt, true), local == null ? null : IPAddress.Parse(local));
             NodeInfoBlock info = NodeInfoBlock.Unserialize(block); // as the server reads it
             Console.WriteLine($"Endpoint {info.NodeIdHex}: {info.ComputerInfo.Name}, {info.ComputerInfo.OsDesc}, {info.ComputerInfo.AgentVersionString}, endpoint group {info.TrustedPolicyHex}");
 
             string host = server.Substring(0, colon);
-            using (var client = new TcpClient(host, int.Parse(server.Substring(colon + 1))))
+            using (var client = Connect(local, host, int.Parse(server.Substring(colon + 1))))
             using (var tls = new SslStream(client.GetStream(), false, (sender, cert, chain, errors) => true))
             {
                 tls.AuthenticateAsClient(host, new X509CertificateCollection { certificates.Tls }, SslProtocols.Tls12, false);
                 Console.WriteLine("Connected to " + server);
                 Send(tls, ProtocolBlocks.PROXY, new byte[0]);
                 Send(tls, ProtocolBlocks.NODEINFO, block);
+                if (dnsSuffix != null) Send(tls, ProtocolBlocks.AMTPROVISIONING, AmtProvisioningRequest(dnsSuffix));
 
                 byte[] header = new byte[4];
                 while (Read(tls, header))
@@ -63,6 +72,7 @@ namespace MeshAgent
                     Console.WriteLine($"<- {type} (0x{(int)type:X4}), {length} bytes: {Describe(type, data)}");
 
                     if (type == ProtocolBlocks.PING) Send(tls, ProtocolBlocks.PING, new byte[0]);
+                    if (type == ProtocolBlocks.AMTPROVISIONING && data.Length > 2 && data[1] == 2) Send(tls, ProtocolBlocks.AMTPROVISIONING, data);
                     if (type == ProtocolBlocks.TARGETSTATUS && data.Length >= 4 && (Int(data, 0) == 1 || Int(data, 0) == 2))
                     {
                         Send(tls, ProtocolBlocks.TARGETSTATUS, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(PowerStateReport)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(PowerOn))).ToArray());
@@ -73,6 +83,14 @@ namespace MeshAgent
             return 1;
         }
 
+        // A connection from the given local address, if any.
+        private static TcpClient Connect(string local, string host, int port)
+        {
+            var client = local == null ? new TcpClient() : new TcpClient(new IPEndPoint(IPAddress.Parse(local), 0));
+            client.Connect(host, port);
+            return client;
+        }
+
         private static string Arg(string[] args, string name)
         {
             string prefix = "-" + name + ":";
@@ -80,8 +98,11 @@ namespace MeshAgent
         }
 
         // The signed node block: the node certificate's hash, the node id, a serial that grows from run to
-        // run, then the endpoint group (tag 1) and the computer information in its 142-byte form (tag 2).
-        public static byte[] NodeBlock(X509Certificate2 node, byte[] groupId, string name, string os, uint version)
+        // run, then the endpoint group (tag 1) and the computer information in its 142-byte form (tag 2);
+        // with Intel AMT, its build number, provisioning state and TLS flags (tag 3) and its version,
+        // flags, SKU, provisioning mode and UUID (tag 6); with an address, a network interface (tag 5).
+        public static byte[] NodeBlock(X509Certificate2 node, byte[] groupId, string name, string os, uint version,
+            IntelAmtProvisioningState? amt = null, IPAddress local = null)
         {
             byte[] computer = new byte[142];
             BitConverter.GetBytes(version).CopyTo(computer, 4);
@@ -94,6 +115,14 @@ namespace MeshAgent
             writer.Write(IPAddress.HostToNetworkOrder((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
             writer.Write(Block(1, groupId));
             writer.Write(Block(2, computer));
+            if (amt != null)
+            {
+                writer.Write(Block(3, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(3000)).Concat(new byte[] { (byte)amt, 0 }).ToArray()));
+                uint flags = amt == IntelAmtProvisioningState.Post ? 3u : 1u; // enabled; client control mode once provisioned
+                writer.Write(Block(6, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(0x000B0832)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)flags)))
+                    .Concat(new byte[2]).Concat(MeshUtils.GetKeyHash(node).Take(16)).ToArray()));
+            }
+            if (local != null) writer.Write(Block(5, new byte[6].Concat(local.GetAddressBytes()).Concat(new byte[34]).ToArray()));
             return MeshUtils.SignMsg(((MemoryStream)writer.BaseStream).ToArray(), node);
         }
 
@@ -104,6 +133,13 @@ namespace MeshAgent
             writer.Write(IPAddress.HostToNetworkOrder((short)(4 + data.Length)));
             writer.Write(data);
             return ((MemoryStream)writer.BaseStream).ToArray();
+        }
+
+        // AMTPROVISIONING 1: the DNS suffix, its length first, and no certificate hashes.
+        public static byte[] AmtProvisioningRequest(string dnsSuffix)
+        {
+            byte[] suffix = Encoding.UTF8.GetBytes(dnsSuffix);
+            return BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)1)).Concat(new[] { (byte)suffix.Length }).Concat(suffix).ToArray();
         }
 
         private static void Send(SslStream tls, ProtocolBlocks type, byte[] data)

@@ -12,6 +12,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Backend.Tests.Database;
 using MeshInterface;
@@ -19,6 +20,11 @@ using MeshServer;
 using MeshServersCommon;
 using MeshServersCommon.code.DB.Models;
 using MeshServersCommon.code.DB.Repositories;
+using MeshServersCommon.Manageability.AMT.Profiles;
+using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
+using MeshServersCommon.Manageability.AMT.Provision;
+using MeshWebCore.WebApi.Models;
+using MeshWebCore.WebApi.Models.Repositories;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using MeshWebCore.WebApi;
 using Xunit;
@@ -124,6 +130,8 @@ namespace Backend.Tests.MeshServer
 
             public int Port => ((IPEndPoint)_client.Client.LocalEndPoint).Port;
 
+            public void Write(byte[] block) => _tls.Write(block, 0, block.Length);
+
             // The next block the server sent, or null once it has closed the connection.
             public byte[] Read()
             {
@@ -156,17 +164,66 @@ namespace Backend.Tests.MeshServer
 
         // An agent connection to the server's agent port, which first gets a block that is only a header
         // (PROXY, none) and then the node block.
-        private async Task<Agent> Connect(byte[] groupId)
+        private async Task<Agent> Connect(byte[] groupId, IntelAmtProvisioningState? amt = null)
         {
             var client = new TcpClient();
             await client.ConnectAsync(IPAddress.Loopback, _server.Port);
             var tls = new SslStream(client.GetStream(), false, (sender, cert, chain, errors) => true) { ReadTimeout = 20000 };
             await tls.AuthenticateAsClientAsync("localhost", new X509CertificateCollection { Tls }, SslProtocols.Tls12, false);
-            foreach (var block in new[] { AgentProgram.Block((int)ProtocolBlocks.PROXY, new byte[0]), AgentProgram.Block((int)ProtocolBlocks.NODEINFO, AgentProgram.NodeBlock(Node, groupId, "PC-T", "Linux", 0)) })
+            foreach (var block in new[] { AgentProgram.Block((int)ProtocolBlocks.PROXY, new byte[0]), AgentProgram.Block((int)ProtocolBlocks.NODEINFO, AgentProgram.NodeBlock(Node, groupId, "PC-T", "Linux", 0, amt, amt == null ? null : IPAddress.Loopback)) })
             {
                 await tls.WriteAsync(block, 0, block.Length);
             }
             return new Agent(client, tls);
+        }
+
+        private static AmtProvisioningKeyState WaitForSetupState(byte[] nodeId, AmtProvisioningKeyState state, out int? profileId, out string helloAddress)
+        {
+            string pid = null;
+            AmtProvisioningKeyState stored = AmtProvisioningKeyState.Invalid;
+            profileId = null;
+            helloAddress = null;
+            for (int i = 0; i < 40 && stored != state; i++, Thread.Sleep(250))
+            {
+                AMTProvision.GetAmtProvisioningRecord(ref pid, nodeId, out stored, out _, out _, out helloAddress, out profileId, out _, out _);
+            }
+            return stored;
+        }
+
+        [Fact]
+        public async Task AgentsAmtProvisioningRequestGetsTheGroupsSetupWithItsProfileAndHelloAddress()
+        {
+            var groupId = EndpointGroup(out Guid userId);
+            var added = new AMTProfileRepository().AddUpdateAMTProfile(new AMTProfile { Name = "Lab", TenantId = SecurityTests.AddTenant("Tenant " + Guid.NewGuid()).TenantId, WiFiConnectionSettings = new WiFiConnection() }, userId);
+            Assert.True(added.Success, added.Message);
+            var profileId = (int)added.Result;
+            new AmtSetupRepository().WriteDbValuesForEnablingAutoProvisioning(true, "P@ssw0rd1", groupId, true, profileId, new AmtCertificate { Thumbprint = "AB12", CommonName = "example.com" });
+            var nodeId = MeshUtils.HexToBytes(NodeIdHex);
+            _server.ServerSettings.SwarmDirectRouting = 1;
+            try
+            {
+                using (var agent = await Connect(groupId, IntelAmtProvisioningState.Pre))
+                {
+                    agent.Write(AgentProgram.Block((int)ProtocolBlocks.AMTPROVISIONING, AgentProgram.AmtProvisioningRequest("example.com")));
+                    byte[] block;
+                    while ((block = agent.Read()) != null && !(block[1] == (int)ProtocolBlocks.AMTPROVISIONING && block[5] == 2)) { }
+                    agent.Write(block); // the one-time password, set
+                    Assert.Equal(AmtProvisioningKeyState.PendingPhase1, WaitForSetupState(nodeId, AmtProvisioningKeyState.PendingPhase1, out int? storedProfileId, out string helloAddress));
+                    Assert.Equal((profileId, "127.0.0.1:16993"), (storedProfileId, helloAddress));
+                }
+
+                // A setup to retry once the agent connects is due again when it does.
+                global::MeshServersCommon.MeshDatabase.SetAmtProvisioningRecordStateByEndpointId(nodeId, AmtProvisioningKeyState.RetryPhase2OnConnect);
+                using (var agent = await Connect(groupId, IntelAmtProvisioningState.Post))
+                {
+                    Assert.Equal(AmtProvisioningKeyState.PendingPhase2, WaitForSetupState(nodeId, AmtProvisioningKeyState.PendingPhase2, out int? storedProfileId, out _));
+                    Assert.Equal(profileId, storedProfileId);
+                }
+            }
+            finally
+            {
+                _server.ServerSettings.SwarmDirectRouting = 0;
+            }
         }
 
         [Fact]

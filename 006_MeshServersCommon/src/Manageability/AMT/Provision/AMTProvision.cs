@@ -73,7 +73,29 @@ namespace MeshServersCommon.Manageability.AMT.Provision
       out Guid userid,
       out string helloAddr)
     {
+      return GetAmtProvisioningRecord(ref PID, endpoint, out state, out profile, out userid, out helloAddr, out _, out _, out _);
+    }
+
+    /// <summary>
+    /// Retrives AMT agent record from the database, with its AMT profile, MEBx password state and
+    /// random admin password flag
+    /// </summary>
+    /// <returns>True if record is found</returns>
+    public static bool GetAmtProvisioningRecord(
+      ref string PID,
+      byte[] endpoint,
+      out AmtProvisioningKeyState state,
+      out string profile,
+      out Guid userid,
+      out string helloAddr,
+      out int? profileId,
+      out short? mebxPasswordState,
+      out bool? isAdminPasswordRandom)
+    {
       state = AmtProvisioningKeyState.Creation;
+      profileId = null;
+      mebxPasswordState = null;
+      isAdminPasswordRandom = null;
       profile = "";
       userid = Guid.Empty;
       helloAddr = null;
@@ -137,6 +159,10 @@ namespace MeshServersCommon.Manageability.AMT.Provision
         {
           helloAddr = table.Rows[0]["LastHelloAddress"].ToString();
         }
+
+        profileId = table.Rows[0]["ProfileId"] as int?;
+        mebxPasswordState = table.Rows[0]["MebxPasswordState"] as short?;
+        isAdminPasswordRandom = table.Rows[0]["IsAdminPasswordRandom"] as bool?;
 
         // The PID from the record is written back through the ref parameter, so a call made by
         // endpoint alone learns the PID.
