@@ -146,10 +146,8 @@ namespace Backend.Tests.MeshManageabilityServer
                 IpSettings = new IPSettings(),
                 ManagementInterfacesSettings = new ManagementInterfaces(),
                 PowerPackageSettings = new Power { PowerActiveOn = PowerPackageActiveState.AlwaysOnInAc, PowerStateIdleTimeoutInMinutes = 30 },
-                WiFiConnectionSettings = new WiFiConnection { WiFiConnectionEnabledConfiguration = WiFiConnection.WiFiConnectionConfigurationType.SetupEnabled, WiFiSetups = new List<WiFiSetup>
-                {
-                    new WiFiSetup { TenantId = tenant.TenantId, SetupName = "Office", SSID = "Office", Priority = 1, KeyManagementProtocol = WiFiSetup.AuthenticationMethod.WPA2PSK, EncryptionAlgorithm = WiFiSetup.EncryptionMethod.CCMP, Passphrase = "correct-horse-battery" }
-                } },
+                // As the API posts it: a stored Wi-Fi setup, named by its id.
+                WiFiConnectionSettings = new WiFiConnection { WiFiConnectionEnabledConfiguration = WiFiConnection.WiFiConnectionConfigurationType.SetupEnabled, WiFiSetupLookupKeys = new List<object> { new WifiSetupRepository().AddUpdateWiFiSetup(new WiFiSetup { SetupName = "Office", SSID = "Office", Priority = 1, KeyManagementProtocol = WiFiSetup.AuthenticationMethod.WPA2PSK, EncryptionAlgorithm = WiFiSetup.EncryptionMethod.CCMP, Passphrase = "correct-horse-battery" }, tenant.TenantId, null, userId).Result } },
                 Wired802_1XSettings = new Wired802_1X { _802_1Setup_DBLookupKey = Convert.ToInt32(wiredId.Result) }
             };
             var profileId = new AMTProfileRepository().AddUpdateAMTProfile(profile, userId);
@@ -171,7 +169,8 @@ namespace Backend.Tests.MeshManageabilityServer
             var client = Device(true);
             var wired = new IPS_IEEE8021xSettings(client) { InstanceID = "Intel(r) AMT: 8021X Settings" };
             wired.Get();
-            Assert.Equal("Wired", wired.ElementName);
+            Assert.Equal(2u, wired.Enabled);
+            Assert.Equal((ushort)_8021_Protocol.EAP_TLS, wired.AuthenticationProtocol);
             Assert.Contains(CIM_WiFiEndpointSettings.Enumerate(client), w => w.SSID == "Office");
 
             var unreachable = AddSetup("127.0.0.1", null, userId);

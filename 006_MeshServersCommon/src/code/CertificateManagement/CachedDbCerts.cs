@@ -138,7 +138,7 @@ namespace MeshServersCommon.code.CertificateManagement
             {
                 foreach (var cert in certs)
                 {
-                    copyCert = new X509Certificate2();
+                    copyCert = null;
                     if (cert.HasPrivateKey)
                         {
                             // Each certificate gets a fresh 20-character password, used only for
@@ -146,11 +146,11 @@ namespace MeshServersCommon.code.CertificateManagement
                             var stringGenerator = new RandomStringGenerator();
                             var pass = stringGenerator.GenerateRandomString(20, false);
 
-                            copyCert.Import(cert.Export(X509ContentType.Pfx, pass), pass, storageFlags);
+                            copyCert = new X509Certificate2(cert.Export(X509ContentType.Pfx, pass), pass, storageFlags);
                         }
                         else
                         {
-                            copyCert.Import(cert.Export(X509ContentType.Cert));
+                            copyCert = new X509Certificate2(cert.Export(X509ContentType.Cert));
                         }
                     copyCerts.Add(copyCert);
                 }
