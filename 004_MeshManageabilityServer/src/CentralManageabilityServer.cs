@@ -334,7 +334,8 @@ namespace MeshManageabilityServer
                     slots[i] = null;
 
                     if (DisablePhase2) return;
-                    if (!endpointAmtSetupRepository.GetNextSetupAction(out AmtSetupRecord record, out IPEndPoint helloIp, out string extra, holdTime, AmtProvisioningKeyState.PendingPhase2)) return;
+                    // A record the server cannot use is dated and passed over; the next free slot reads on.
+                    if (!endpointAmtSetupRepository.GetNextSetupAction(out AmtSetupRecord record, out IPEndPoint helloIp, out string extra, holdTime, AmtProvisioningKeyState.PendingPhase2)) continue;
                     // Records come oldest attempt first, so a record that a slot runs is only read
                     // again when no other is due.
                     if (IsRunning(record)) return;

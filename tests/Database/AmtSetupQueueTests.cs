@@ -60,6 +60,8 @@ namespace Backend.Tests.Database
             Assert.Equal(withPassword, record.NodeId);
             Assert.Equal(("AAAA-0002", "admin", "P@ssw0rd-1"), (record.Pid, record.Credentials.UserName, record.Credentials.Password));
             Assert.Equal("127.0.0.4:16992", helloIp.ToString());
+            repository.DeleteAmtSetupRecord(withoutPassword);
+            repository.DeleteAmtSetupRecord(withPassword);
         }
     }
 }

@@ -177,6 +177,7 @@ namespace Backend.Tests.MeshManageabilityServer
             var record = WaitForSetup(unreachable);
             Assert.Equal(AmtProvisioningKeyState.PendingPhase2, record.State);
             Assert.Contains(_host.Events, e => e.Contains("CannotConnectToAmt : " + MeshUtils.BytesToHex(unreachable).Substring(0, 8)));
+            _setups.DeleteAmtSetupRecord(unreachable);
         }
 
         [Fact]
