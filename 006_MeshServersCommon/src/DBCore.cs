@@ -47,12 +47,13 @@ namespace MeshServersCommon
 
         /// <summary>
         /// The type of a server side link to Intel AMT, as stored in PeerLinks.Type beside the
-        /// agent links (10) and peer links (100).
+        /// agent links (10), one of EmaUtils.PeerLinkType: a swarm server that reaches Intel AMT
+        /// at its address is a peer that sees it (100), as the endpoint checks count it.
         /// </summary>
         public enum TargetType
         {
             CIRA = 20,
-            SERVER_DIRECT_WSMAN_PORT = 30
+            SERVER_DIRECT_WSMAN_PORT = 100
         }
 
         public enum KillSwitchType

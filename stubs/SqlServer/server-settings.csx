@@ -11,7 +11,8 @@
 // X509Store.Add is given: each certificate made for the store, and the recovery server's HTTPS
 // certificate (<port>.pfx under httplistener/), is written as a PFX (password "settings") into the
 // folder OUT, for server-settings.sh to import. Environment: DB (connection string), LOG (log folder), OUT,
-// SERVER_AUTH_TYPE (the sign-in type, an AuthType name; NormalAuthentication).
+// SERVER_AUTH_TYPE (the sign-in type, an AuthType name; NormalAuthentication), SWARM_DIRECT_ROUTING (the swarm
+// server's swarmdirectrouting, 0 by default: 1 or 2 let it reach Intel AMT at the address its agent connects from).
 LoadAssembly("MeshServersCommon.dll");
 using System.IO;
 using System.Net;
@@ -40,7 +41,8 @@ var shared = new SharedServerSettings
     SingleOrDistributedInstallMode = SharedServerSettings.EnumInstallMode.SingleServerInstall
 };
 var written = MeshSettings.SetSecureSetting("SharedServerSettings", 1, shared.CreateSettings(), 0, cert) &&
-    MeshSettings.SetSecureSetting("SwarmServer", 1, SwarmServerSettings.CreateSettings(install, null), 0, cert) &&
+    MeshSettings.SetSecureSetting("SwarmServer", 1, SwarmServerSettings.CreateSettings(install, null).Replace(SwarmServerSettings.DirectRoutingKey + "=0",
+        SwarmServerSettings.DirectRoutingKey + "=" + (Environment.GetEnvironmentVariable("SWARM_DIRECT_ROUTING") ?? "0")), 0, cert) &&
     MeshSettings.SetSecureSetting("AjaxServer", 1, AjaxServerSettings.FixSettings(AjaxServerSettings.CreateSettings(install), install), 0, cert) &&
     MeshSettings.SetSecureSetting("ManageabilityServer", 1, ManageabilityServerSettings.CreateSettings(install, Path.Combine(install.LogFileFullName, "usbr"), MeshSettings.CreateAesGcmKey()), 0, cert) &&
     MeshSettings.SetSecureSetting("RecoveryServer", 1, RecoveryServerSettings.CreateSettings(install, "localhost", null), 0, cert) &&

@@ -12,7 +12,9 @@
 # Settings (environment, with start.sh's defaults): SQLSERVER_PORT, SQLSERVER_USER,
 # SQLSERVER_PASSWORD, SQLSERVER_DATABASE, SQLSERVER_STATE; SERVER_LOG_PATH, the servers' log folder
 # (default $SQLSERVER_STATE/logs); SERVER_AUTH_TYPE, the sign-in type of the web server settings (an
-# AuthType name: NormalAuthentication (default), WindowsAuthentication, AzureAdAuthentication, ...).
+# AuthType name: NormalAuthentication (default), WindowsAuthentication, AzureAdAuthentication, ...);
+# SWARM_DIRECT_ROUTING, the swarm server's swarmdirectrouting (0 by default; 1 or 2: it reaches Intel AMT
+# at the address the endpoint's agent connects from).
 set -euo pipefail
 # Mono's path mapping (MONO_IOMAP) would put what is added to the machine store's "My" in a folder of
 # another case when one exists ("MY").

@@ -183,7 +183,8 @@ namespace Backend.Tests.MeshServer
             AmtProvisioningKeyState stored = AmtProvisioningKeyState.Invalid;
             profileId = null;
             helloAddress = null;
-            for (int i = 0; i < 40 && stored != state; i++, Thread.Sleep(250))
+            // The record is copied from the group at the node block and again, with its hello address, on provisioning.
+            for (int i = 0; i < 40 && (stored != state || helloAddress == null); i++, Thread.Sleep(250))
             {
                 AMTProvision.GetAmtProvisioningRecord(ref pid, nodeId, out stored, out _, out _, out helloAddress, out profileId, out _, out _);
             }
@@ -210,6 +211,8 @@ namespace Backend.Tests.MeshServer
                     agent.Write(block); // the one-time password, set
                     Assert.Equal(AmtProvisioningKeyState.PendingPhase1, WaitForSetupState(nodeId, AmtProvisioningKeyState.PendingPhase1, out int? storedProfileId, out string helloAddress));
                     Assert.Equal((profileId, "127.0.0.1:16993"), (storedProfileId, helloAddress));
+                    // The server reaches its Intel AMT at that address, which the API's endpoint checks count.
+                    Assert.True(await new global::MeshServersCommon.code.DB.Repositories.EndpointRepository().IsAmtReachableAsync(nodeId));
                 }
 
                 // A setup to retry once the agent connects is due again when it does.
