@@ -34,7 +34,7 @@ namespace Backend.Tests.MeshManageabilityServer
 {
     /// <summary>
     /// The manageability server as its main window starts it, on the stand-in database with the
-    /// settings step's settings, and an Intel AMT device stand-in (stubs/AmtDevice) on a random
+    /// settings step's settings (the database tests' SettingsStep), and an Intel AMT device stand-in (stubs/AmtDevice) on a random
     /// loopback address with its admin account.
     /// </summary>
     public class ManageabilityServerHost : IDisposable
@@ -42,6 +42,7 @@ namespace Backend.Tests.MeshManageabilityServer
         public const string User = "admin", Password = "P@ssw0rd-Amt1";
         private readonly string _root;
         private readonly Process _device;
+        private readonly SettingsStep _settings;
 
         public CentralManageabilityServer Server { get; }
         public ConcurrentQueue<string> Events { get; } = new ConcurrentQueue<string>();
@@ -52,7 +53,7 @@ namespace Backend.Tests.MeshManageabilityServer
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "SqlServer", "server-settings.sh"))) dir = dir.Parent;
             _root = dir.FullName;
-            Settings(string.Empty);
+            _settings = new SettingsStep();
             // The server's settings, as MeshSettings.Setup reads them after the connection string.
             MeshSettings.GetSecureSetting("ManageabilityServer", 1, out string text, out _);
             MeshSettings.Settings = text.Replace("\r\n", "\r").Split('\r');
@@ -70,16 +71,7 @@ namespace Backend.Tests.MeshManageabilityServer
             Server.Stop(false);
             Server.Dispose();
             if (!_device.HasExited) _device.Kill();
-            foreach (var name in new[] { "SharedServerSettings", "SwarmServer", "AjaxServer", "ManageabilityServer", "RecoveryServer", "WebServer" }) MeshSettings.DeleteSetting(name, 1);
-            Settings("remove");
-        }
-
-        private void Settings(string argument)
-        {
-            var info = new ProcessStartInfo("bash", "\"" + Path.Combine(_root, "stubs", "SqlServer", "server-settings.sh") + "\" " + argument) { UseShellExecute = false };
-            info.EnvironmentVariables["SQLSERVER_PORT"] = "14341";
-            info.EnvironmentVariables["SQLSERVER_STATE"] = Path.Combine(Path.GetTempPath(), "database-tests");
-            using (var process = Process.Start(info)) process.WaitForExit();
+            _settings.Dispose();
         }
     }
 
