@@ -327,8 +327,10 @@ namespace MeshAjaxServer
 
             MeshServersCommon.CertificateOperations.ValidationStatus certStatus =
                 ((MeshServersCommon.ICertificateOperations)new MeshServersCommon.CertificateOperations(null, null)).GetCertificateStatusWithCRL(cer, CentralAjaxServer.rootCertificate, CentralAjaxServer.Server.CRL);
-            // Any status other than NoError rejects the handshake.
-            if (certStatus.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError)
+            // Any status other than NoError rejects the handshake; NoPrivateKey is not an error, as a remote
+            // certificate never carries its private key.
+            if (certStatus.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError &&
+                certStatus.code != MeshServersCommon.CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey)
             {
                 if (CentralAjaxServer.Server != null) { CentralAjaxServer.Server.Debug(MeshServersCommon.SoftwareManager.EventSeverity.Error, "Error: " + certStatus.message, null); }
                 return false;

@@ -518,7 +518,7 @@ namespace MeshServer
                         MajorVersion = IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(buffer, ptr + 1));
                         MinorVersion = IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(buffer, ptr + 5));
                         var guidBytes = new byte[16];
-                        Array.Copy(buffer, 13, guidBytes, 0, 16);
+                        Array.Copy(buffer, ptr + 13, guidBytes, 0, 16);
                         SystemId = new Guid(guidBytes);
                         if ((CommandViewer != null) || (DumpFile != null)) { DumpCommand(true, command, "version=" + MajorVersion + "." + MinorVersion, buffer, ptr, len); }
                         return (13 + 16 + 64);

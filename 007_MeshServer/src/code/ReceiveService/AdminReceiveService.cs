@@ -136,7 +136,8 @@ public class AdminReceiveService : IAdminReceiveService {
         var eeCert = new X509Certificate2(stream.RemoteCertificate);
         var status = _server.certOperation.GetCertificateStatusWithCRL(eeCert, CentralServer.rootCertificate, _server.CRL);
         if (status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError &&
-            status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL)
+            status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL &&
+            status.code != CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey)
         {
             _server.Debug(EventSeverity.Error,
                 $"The incoming connection from {clientIp} for admin port does not have the matching client certificate.",
