@@ -104,8 +104,8 @@ namespace Backend.Tests.MeshManageabilityServer
             return _setups.GetAmtSetupRecord(nodeId, null);
         }
 
-        // A tenant's AMT profile asking TLS, power, a Wi-Fi setup and wired 802.1X (EAP-TLS with
-        // a root and a client certificate of the tenant).
+        // A tenant's AMT profile asking TLS, CIRA, power, a Wi-Fi setup and wired 802.1X (EAP-TLS
+        // with a root and a client certificate of the tenant).
         private static int AddProfile(out Guid userId)
         {
             var tenant = SecurityTests.AddTenant("Tenant " + Guid.NewGuid());
@@ -137,6 +137,7 @@ namespace Backend.Tests.MeshManageabilityServer
                 FqdnSettings = new FQDNSettings(),
                 IpSettings = new IPSettings(),
                 ManagementInterfacesSettings = new ManagementInterfaces(),
+                CIRASettings = new CIRASettings { CIRATunnel = true, AlwaysUseCira = true },
                 PowerPackageSettings = new Power { PowerActiveOn = PowerPackageActiveState.AlwaysOnInAc, PowerStateIdleTimeoutInMinutes = 30 },
                 // As the API posts it: a stored Wi-Fi setup, named by its id.
                 WiFiConnectionSettings = new WiFiConnection { WiFiConnectionEnabledConfiguration = WiFiConnection.WiFiConnectionConfigurationType.SetupEnabled, WiFiSetupLookupKeys = new List<object> { new WifiSetupRepository().AddUpdateWiFiSetup(new WiFiSetup { SetupName = "Office", SSID = "Office", Priority = 1, KeyManagementProtocol = WiFiSetup.AuthenticationMethod.WPA2PSK, EncryptionAlgorithm = WiFiSetup.EncryptionMethod.CCMP, Passphrase = "correct-horse-battery" }, tenant.TenantId, null, userId).Result } },
@@ -164,6 +165,11 @@ namespace Backend.Tests.MeshManageabilityServer
             Assert.Equal(2u, wired.Enabled);
             Assert.Equal((ushort)_8021_Protocol.EAP_TLS, wired.AuthenticationProtocol);
             Assert.Contains(CIM_WiFiEndpointSettings.Enumerate(client), w => w.SSID == "Office");
+
+            // CIRA: the leaf that the swarm server's MPS takes, with its key, and its key hash mapped to the endpoint.
+            var leaf = AMT_PublicKeyCertificate.Enumerate(client).Select(c => new X509Certificate2(c.X509Certificate)).Single(c => c.Subject.Contains(", O=Intel(R) Client Setup Certificate, "));
+            Assert.Contains(AMT_PublicPrivateKeyPair.Enumerate(client), k => k.DERKey.SequenceEqual(leaf.GetPublicKey()));
+            Assert.Equal(nodeId, new global::MeshServer.MeshDatabase().GetAmtCertMap(MeshUtils.GetKeyHash(leaf)));
 
             var unreachable = AddSetup("127.0.0.1", null, userId);
             var record = WaitForSetup(unreachable);

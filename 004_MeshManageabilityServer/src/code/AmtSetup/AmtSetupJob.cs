@@ -249,12 +249,12 @@ namespace MeshManageabilityServer.code.AmtSetup
         }
 
         /// <summary>
-        /// CIRA is set up when the endpoint's setup asks for it, unless the main window turned
-        /// CIRA setup off.
+        /// CIRA is set up when the endpoint's setup asks for it (CR, as a manual setup writes it) or
+        /// its AMT profile turns the CIRA tunnel on, unless the main window turned CIRA setup off.
         /// </summary>
         public static bool IsCiraChosen(AmtSetupRecord record, bool disableCiraSetup)
         {
-            return record.SetupCira && !disableCiraSetup;
+            return (record.SetupCira || ((record.AmtProfile?.CIRASettings != null) && record.AmtProfile.CIRASettings.CIRATunnel)) && !disableCiraSetup;
         }
 
         /// <summary>

@@ -70,12 +70,13 @@ namespace Intel.Manageability.WSManagement
         public IWebProxy Proxy { get; private set; }
 
         /// <summary>
-        /// Mutual TLS is used on a TLS connection when a client certificate is given, as an object
-        /// or by name.
+        /// Mutual TLS is used when a client certificate is given, as an object or by name, on a TLS
+        /// connection, and on a local tunnel's port (connection port other than the Intel AMT port),
+        /// whose mini router takes the traffic of a plain Intel AMT port over mutual TLS only.
         /// </summary>
         public bool SecureMTLS
         {
-            get { return Secure && (ClientCertificate != null || !string.IsNullOrEmpty(Certificate)); }
+            get { return (Secure || _connectionPort != Port) && (ClientCertificate != null || !string.IsNullOrEmpty(Certificate)); }
         }
 
         /// <summary>

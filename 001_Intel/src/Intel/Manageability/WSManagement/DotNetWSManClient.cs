@@ -412,10 +412,12 @@ namespace Intel.Manageability.WSManagement
                 }
                 // The presented certificate is checked against the shared EMA root certificate and
                 // the CRL loaded in InitCertDependencies. NoCRL (issued by the root, but no CRL
-                // to check revocation against) is accepted the same as NoError.
+                // to check revocation against) is accepted the same as NoError, and so is
+                // NoPrivateKey, as a remote certificate never carries its private key.
                 var status = new CertificateOperations().GetCertificateStatusWithCRL(cert, _mtlsRootCertificate, _crl);
                 if (status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError
-                    || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL)
+                    || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL
+                    || status.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey)
                     return true;
                 else if (_IsTlsOnly)
                 {
