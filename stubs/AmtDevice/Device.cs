@@ -4,7 +4,8 @@
 // Enumerate/Pull/Release work on that store for any class; Invoke hands the methods to Methods.cs.
 // The store starts with the instances of a plain device: a computer system with its power service,
 // general settings, firmware version, two network interfaces (wired and wireless), TLS settings (off),
-// remote access, 802.1X and Wi-Fi services, power schemes.
+// remote access, 802.1X and Wi-Fi services, power schemes, user consent, KVM, alarm clock, boot
+// sources, and its hardware (chassis, board, BIOS, processor, memory, disk).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,8 +48,11 @@ namespace AmtDevice
 
             XElement system = Add("CIM_ComputerSystem", "CreationClassName", "CIM_ComputerSystem", "Name", "ManagedSystem", "ElementName", "Managed System", "EnabledState", "2");
             XElement power = Service("CIM_PowerManagementService", "Intel(r) AMT Power Management Service");
+            string[] powerStates = { "2", "3", "4", "5", "6", "7", "8", "9", "10", "12", "13", "14", "15", "16" };
             Add("CIM_AssociatedPowerManagementService", "ServiceProvided", Epr(power), "UserOfService", Epr(system), "PowerState", "2",
-                "AvailableRequestedPowerStates", new[] { "2", "3", "4", "5", "6", "7", "8", "9", "10", "12", "13", "14", "15", "16" });
+                "AvailableRequestedPowerStates", powerStates);
+            Add("CIM_PowerManagementCapabilities", "InstanceID", "Intel(r) AMT:PowerManagementCapabilities", "ElementName", "Intel(r) AMT:PowerManagementCapabilities",
+                "PowerChangeCapabilities", new[] { "3", "4", "8" }, "PowerStatesSupported", powerStates);
             Service("IPS_PowerManagementService", "Intel(r) AMT Power Management Service", "OSPowerSavingState", "2");
             Add("AMT_GeneralSettings", "InstanceID", "Intel(r) AMT: General Settings", "ElementName", "Intel(r) AMT: General Settings", "DigestRealm", Realm,
                 "HostName", hostName, "DomainName", "", "NetworkInterfaceEnabled", "true", "AMTNetworkEnabled", "1", "PingResponseEnabled", "true",
@@ -71,9 +75,9 @@ namespace AmtDevice
             Add("AMT_EnvironmentDetectionSettingData", "InstanceID", "Intel(r) AMT Environment Detection Settings", "ElementName", "Intel(r) AMT Environment Detection Settings",
                 "DetectionAlgorithm", "0");
             // The client reads three network ports as a wired and a wireless interface.
-            Port("CIM_EthernetPort", "Intel(r) AMT Ethernet Port 0", "PermanentAddress", "0A0000000001", "EnabledState", "2");
-            Port("CIM_EthernetPort", "Intel(r) AMT Ethernet Port 1", "PermanentAddress", "0A0000000002", "EnabledState", "2");
-            Port("CIM_WiFiPort", "Intel(r) AMT WiFi Port 0", "PermanentAddress", "0A0000000002", "EnabledState", "3", "RequestedState", "3", "PortType", "108");
+            LogicalDevice("CIM_EthernetPort", "Intel(r) AMT Ethernet Port 0", "PermanentAddress", "0A0000000001", "EnabledState", "2");
+            LogicalDevice("CIM_EthernetPort", "Intel(r) AMT Ethernet Port 1", "PermanentAddress", "0A0000000002", "EnabledState", "2");
+            LogicalDevice("CIM_WiFiPort", "Intel(r) AMT WiFi Port 0", "PermanentAddress", "0A0000000002", "EnabledState", "3", "RequestedState", "3", "PortType", "108");
             Add("AMT_EthernetPortSettings", "InstanceID", "Intel(r) AMT Ethernet Port Settings 0", "ElementName", "Intel(r) AMT Ethernet Port Settings",
                 "MACAddress", "0a-00-00-00-00-01", "LinkIsUp", "true", "LinkPolicy", new[] { "1", "14" }, "SharedMAC", "true", "SharedStaticIp", "false",
                 "SharedDynamicIP", "true", "IpSyncEnabled", "false", "DHCPEnabled", "true", "PhysicalConnectionType", "0");
@@ -87,7 +91,31 @@ namespace AmtDevice
             Add("IPS_IEEE8021xSettings", "InstanceID", "Intel(r) AMT: 8021X Settings", "ElementName", "Intel(r) AMT: 8021X Settings", "Enabled", "3",
                 "AvailableInS0", "true", "PxeTimeout", "0");
             Service("IPS_HTTPProxyService", "Intel(r) AMT HTTP Proxy Service");
-            Service("IPS_OptInService", "Intel(r) AMT OptIn Service", "OptInRequired", "0", "OptInState", "0", "CanModifyOptInPolicy", "1");
+            Service("IPS_OptInService", "Intel(r) AMT OptIn Service", "OptInRequired", "1", "OptInState", "0", "CanModifyOptInPolicy", "1",
+                "OptInCodeTimeout", "120", "OptInDisplayTimeout", "300");
+            Service("IPS_SecIOService", "Intel(r) AMT Security IO Service", "DefaultScreen", "0", "RequestedLanguage", "0");
+            Add("IPS_KVMRedirectionSettingData", "InstanceID", "Intel(r) KVM Redirection Settings", "ElementName", "Intel(r) KVM Redirection Settings",
+                "EnabledByMEBx", "true", "Is5900PortEnabled", "false", "OptInPolicy", "true", "OptInPolicyTimeout", "120", "SessionTimeout", "10",
+                "DefaultScreen", "0", "GrayscalePixelFormatSupported", "true", "ZlibControlSupported", "true");
+            Service("AMT_WebUIService", "Intel(r) AMT Web UI Service", "EnabledState", "2", "RequestedState", "2");
+            Service("AMT_AlarmClockService", "Intel(r) AMT Alarm Clock Service");
+            // The platform: chassis, board, BIOS, processor, memory and disk, each chip or package linked
+            // to its logical device (CIM_Realizes).
+            XElement chassis = Physical("CIM_Chassis", "Managed System Chassis", "Manufacturer", "Intel Corporation", "Model", "NUC11TNHi5", "Version", "K90634-305",
+                "SerialNumber", "G6TN1234567", "ChassisPackageType", "3");
+            Add("CIM_ComputerSystemPackage", "Antecedent", Epr(chassis), "Dependent", Epr(system), "PlatformGUID", Program.Hex(uuid.ToByteArray()).ToUpperInvariant());
+            Physical("CIM_Card", "Managed System Base Board", "Manufacturer", "Intel Corporation", "Model", "NUC11TNBi5", "Version", "M11904-403",
+                "SerialNumber", "BTTN1234567", "CanBeFRUed", "true");
+            Add("CIM_BIOSElement", "Name", "Primary BIOS", "SoftwareElementID", "Primary BIOS", "SoftwareElementState", "2", "TargetOperatingSystem", "66",
+                "Version", "TNTGL357.0064.2022.0101.1010", "ElementName", "Primary BIOS", "Manufacturer", "Intel Corp.", "PrimaryBIOS", "true",
+                "ReleaseDate", new[] { new XElement(XNamespace.Get("http://schemas.dmtf.org/wbem/wscim/1/common") + "Datetime", "2022-01-01T00:00:00Z") });
+            Add("CIM_Realizes", "Antecedent", Epr(Physical("CIM_Chip", "CPU 0", "Manufacturer", "Intel(R) Corporation", "Version", "11th Gen Intel(R) Core(TM) i5-1135G7 @ 2.40GHz")),
+                "Dependent", Epr(LogicalDevice("CIM_Processor", "CPU 0", "Role", "Central", "Family", "205", "UpgradeMethod", "1", "MaxClockSpeed", "4200",
+                    "CurrentClockSpeed", "2400", "CPUStatus", "1", "EnabledState", "2")));
+            Physical("CIM_PhysicalMemory", "Physical Memory 0", "BankLabel", "BANK 0", "Capacity", "8589934592", "FormFactor", "13", "MemoryType", "26",
+                "Speed", "3200", "Manufacturer", "Samsung", "SerialNumber", "1234ABCD", "PartNumber", "M471A1K43DB1-CWE");
+            Add("CIM_Realizes", "Antecedent", Epr(Physical("CIM_PhysicalPackage", "MEDIA DEV 0", "Model", "Samsung SSD 980 500GB", "SerialNumber", "S64DNX0R123456")),
+                "Dependent", Epr(LogicalDevice("CIM_MediaAccessDevice", "MEDIA DEV 0", "Capabilities", new[] { "4", "10" }, "MaxMediaSize", "500107862", "EnabledState", "2")));
             // Power packages, by the scheme GUIDs the manageability server looks for (base64 of the GUID's bytes).
             string[][] schemes =
             {
@@ -101,11 +129,34 @@ namespace AmtDevice
                     "SchemeGUID", Convert.ToBase64String(new Guid(schemes[i][0]).ToByteArray()), "Description", schemes[i][1]);
             }
             Service("CIM_BootService", "Intel(r) AMT Boot Service");
+            foreach (string[] source in new[] { new[] { "Hard-drive", "Hard-Disk" }, new[] { "CD/DVD", "CD/DVD" }, new[] { "PXE", "Network" } })
+            {
+                Add("CIM_BootSourceSetting", "InstanceID", "Intel(r) AMT: Force " + source[0] + " Boot", "ElementName", "Intel(r) AMT: Force " + source[0] + " Boot",
+                    "StructuredBootString", "CIM:" + source[1] + ":1", "FailThroughSupported", "2");
+            }
             Add("AMT_BootCapabilities", "InstanceID", "Intel(r) AMT:BootCapabilities 0", "ElementName", "Intel(r) AMT: Boot Capabilities", "IDER", "true", "SOL", "true",
-                "BIOSReflash", "true", "BIOSSetup", "true", "BIOSPause", "false", "ForcePXEBoot", "true", "ForceHardDriveBoot", "true", "ForceCDorDVDBoot", "true");
+                "BIOSReflash", "true", "BIOSSetup", "true", "BIOSPause", "false", "ForcePXEBoot", "true", "ForceHardDriveBoot", "true", "ForceCDorDVDBoot", "true", "SecureErase", "false");
         }
 
         public string Realm { get; }
+
+        public Guid Uuid => _uuid;
+
+        /// <summary>
+        /// The device's name as its general settings hold it, with their domain.
+        /// </summary>
+        public string HostName
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    XElement settings = Instances(Uri("AMT_GeneralSettings")).First();
+                    string domain = Field(settings, "DomainName");
+                    return Field(settings, "HostName") + (string.IsNullOrEmpty(domain) ? "" : "." + domain);
+                }
+            }
+        }
 
         public string AdminUser { get; private set; }
 
@@ -140,9 +191,14 @@ namespace AmtDevice
             return Add(cls, new object[] { "CreationClassName", cls, "Name", name, "SystemCreationClassName", "CIM_ComputerSystem", "SystemName", "ManagedSystem", "ElementName", name }.Concat(fields).ToArray());
         }
 
-        private XElement Port(string cls, string id, params object[] fields)
+        private XElement LogicalDevice(string cls, string id, params object[] fields)
         {
             return Add(cls, new object[] { "CreationClassName", cls, "DeviceID", id, "SystemCreationClassName", "CIM_ComputerSystem", "SystemName", "ManagedSystem", "ElementName", id }.Concat(fields).ToArray());
+        }
+
+        private XElement Physical(string cls, string tag, params object[] fields)
+        {
+            return Add(cls, new object[] { "CreationClassName", cls, "Tag", tag, "ElementName", tag }.Concat(fields).ToArray());
         }
 
         // A value is text, a list of texts (one element each) or an endpoint reference.
@@ -203,7 +259,7 @@ namespace AmtDevice
             var fields = instance.Elements().ToList();
             var id = fields.Where(f => f.Name.LocalName == "InstanceID").ToList();
             if (id.Count > 0) return id;
-            string[] names = { "CreationClassName", "Name", "SystemCreationClassName", "SystemName", "DeviceID", "PolicyRuleName" };
+            string[] names = { "CreationClassName", "Name", "SystemCreationClassName", "SystemName", "DeviceID", "PolicyRuleName", "Tag" };
             var keys = fields.Where(f => names.Contains(f.Name.LocalName)).ToList();
             if (keys.Count == 0) keys = fields.Where(f => f.Elements().Any(e => e.Name.LocalName == "ReferenceParameters")).ToList();
             return keys.Count > 0 ? keys : fields.Where(f => f.Name.LocalName == "ElementName").ToList();
@@ -322,7 +378,8 @@ namespace AmtDevice
                         XElement filter = input?.Elements().FirstOrDefault(e => e.Name.LocalName == "Filter");
                         var filterSelectors = filter?.Descendants().Where(e => e.Name.LocalName == "Selector").ToList() ?? new List<XElement>();
                         string mode = input?.Elements().FirstOrDefault(e => e.Name.LocalName == "EnumerationMode")?.Value.Trim();
-                        var items = Find(uri, filterSelectors).Select(e =>
+                        XElement associated = filter?.Elements().FirstOrDefault(e => e.Name.LocalName == "AssociatedInstances");
+                        var items = (associated != null ? Associated(associated) : Find(uri, filterSelectors)).Select(e =>
                             mode == "EnumerateEPR" ? new XElement(A + "EndpointReference", Epr(e))
                             : mode == "EnumerateObjectAndEPR" ? new XElement(W + "Item", new XElement(e), new XElement(A + "EndpointReference", Epr(e)))
                             : new XElement(e)).ToList();
@@ -343,6 +400,22 @@ namespace AmtDevice
                     if (!action.StartsWith(uri + "/", StringComparison.Ordinal)) throw new WsmanFault("a:ActionNotSupported", "Unknown action " + action);
                     return Invoke(uri, action.Substring(uri.Length + 1), Single(uri, selectors), input ?? new XElement("none"));
             }
+        }
+
+        // An association filter: the instances at the other end of the associations (of the class
+        // named) that point at the object in the role named, of the result class and role named.
+        private IEnumerable<XElement> Associated(XElement filter)
+        {
+            string Value(string name) => filter.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value.Trim();
+            bool IsReference(XElement field) => field.Elements().Any(e => e.Name.LocalName == "ReferenceParameters");
+            string source = Canon(filter.Elements().First(e => e.Name.LocalName == "Object"));
+            string association = Value("AssociationClassName"), role = Value("Role"), result = Value("ResultClassName"), resultRole = Value("ResultRole");
+            return _store.Where(a => association == null || a.Name.LocalName == association)
+                .Where(a => a.Elements().Any(f => IsReference(f) && (role == null || f.Name.LocalName == role) && Canon(f) == source))
+                .SelectMany(a => a.Elements().Where(f => IsReference(f) && Canon(f) != source && (resultRole == null || f.Name.LocalName == resultRole)))
+                .Select(Resolve)
+                .Where(e => e != null && (result == null || e.Name.LocalName == result || (Parents.TryGetValue(e.Name.LocalName, out string parent) && parent == result)))
+                .ToList();
         }
 
         // An instance goes with the associations that point at it, and what depends on it alone

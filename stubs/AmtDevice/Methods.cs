@@ -2,10 +2,11 @@
 // computed from what the store holds and kept there: the admin and user access control lists, the
 // certificate and key store (trusted roots, certificates, keys given or generated, PKCS#10 requests
 // signed with a key the device holds), TLS applied on CommitChanges, the clock, state changes, power
-// state and scheme, HTTP proxies, 802.1X certificates and Wi-Fi profiles. Return values are the
-// firmware's status codes that the client reads (0 success, 2058 duplicate, ...). Keys are RSA, made
-// and used with BouncyCastle; the private keys stay in the device, also after their key pair instance
-// is deleted, so that a certificate bound to TLS keeps its key.
+// state and scheme, HTTP proxies, 802.1X certificates and Wi-Fi profiles, alarm clocks, user consent,
+// and the certificate CIRA presents (Cira.cs). Return values are the firmware's status codes that the
+// client reads (0 success, 2058 duplicate, ...). Keys are RSA, made and used with BouncyCastle; the
+// private keys stay in the device, also after their key pair instance is deleted, so that a
+// certificate bound to TLS keeps its key.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,12 +30,13 @@ namespace AmtDevice
 {
     public sealed partial class Device
     {
-        private const uint Success = 0, InternalError = 1, InvalidParameter = 36, InvalidHandle = 2053, Duplicate = 2058,
+        private const uint Success = 0, InternalError = 1, NotReady = 2, InvalidPassword = 2054, InvalidParameter = 36, InvalidHandle = 2053, Duplicate = 2058,
             PkiMissingKeys = 2060, InvalidKey = 2062, InvalidCert = 2063, CertKeyNotMatch = 2064, Unsupported = 2066, NotFound = 2068;
         private static readonly SecureRandom Random = new SecureRandom();
 
         private readonly Dictionary<string, RsaPrivateCrtKeyParameters> _keys = new Dictionary<string, RsaPrivateCrtKeyParameters>(); // by modulus
         private long _clockOffset;
+        private string _optInCode;
 
         private static string AclUri => Uri("AMT_AuthorizationService") + "/UserAclEntry";
 
@@ -281,6 +283,41 @@ namespace AmtDevice
                         Console.WriteLine($"   WIFI PROFILE {Field(settings, "ElementName")}: SSID {Field(settings, "SSID")}, authentication {Field(settings, "AuthenticationMethod")}, priority {Field(settings, "Priority")}{(ieee != null ? ", 802.1X" : "")}");
                         return Success;
                     }
+                case "AMT_AlarmClockService.AddAlarm":
+                    {
+                        XElement alarm = Embedded(Ref("AlarmTemplate"));
+                        if (alarm == null || Field(alarm, "InstanceID") == null || Field(alarm, "StartTime") == null) return InvalidParameter;
+                        if (Instances(alarm.Name.NamespaceName).Any(e => Field(e, "InstanceID") == Field(alarm, "InstanceID"))) return Duplicate;
+                        if (Field(alarm, "ElementName") == null) AddField(alarm, "ElementName", Field(alarm, "InstanceID"));
+                        _store.Add(alarm);
+                        Console.WriteLine($"   ALARM {Field(alarm, "InstanceID")} at {Field(alarm, "StartTime")}, every {Field(alarm, "Interval") ?? "(once)"}");
+                        Out("AlarmClock", Epr(alarm));
+                        return Success;
+                    }
+                // User consent: a start shows a new six-digit code on the screen (printed here), the
+                // right code allows the session, a cancel ends it.
+                case "IPS_OptInService.StartOptIn":
+                    if (Field(target, "OptInState") != "0") return NotReady;
+                    _optInCode = Random.Next(1000000).ToString("D6");
+                    SetField(target, "OptInState", "2");
+                    Console.WriteLine($"   USER CONSENT code {_optInCode} shown on screen {Field(Instances(Uri("IPS_SecIOService")).FirstOrDefault(), "DefaultScreen") ?? "0"}");
+                    return Success;
+                case "IPS_OptInService.SendOptInCode":
+                    if (Field(target, "OptInState") != "1" && Field(target, "OptInState") != "2") return NotReady;
+                    if (!uint.TryParse(In("OptInCode"), out uint code) || code != uint.Parse(_optInCode))
+                    {
+                        Console.WriteLine($"   USER CONSENT wrong code {In("OptInCode")}");
+                        return InvalidPassword;
+                    }
+                    SetField(target, "OptInState", "3");
+                    Console.WriteLine("   USER CONSENT given");
+                    return Success;
+                case "IPS_OptInService.CancelOptIn":
+                    if (Field(target, "OptInState") == "0") return NotReady;
+                    SetField(target, "OptInState", "0");
+                    _optInCode = null;
+                    Console.WriteLine("   USER CONSENT cancelled");
+                    return Success;
                 case "AMT_WiFiPortConfigurationService.DeleteAllITProfiles":
                     foreach (XElement profile in Instances(Uri("CIM_WiFiEndpointSettings"))) Remove(profile);
                     Console.WriteLine("   WIFI PROFILES removed");
@@ -393,22 +430,45 @@ namespace AmtDevice
                     return false;
                 }
                 var client = new X509CertificateParser().ReadCertificate(presented.GetRawCertData());
-                foreach (XElement root in Instances(Uri("AMT_PublicKeyCertificate")).Where(e => Field(e, "TrustedRootCertficate") == "true"))
-                {
-                    var issuer = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(Field(root, "X509Certificate")));
-                    if (!client.IssuerDN.Equivalent(issuer.SubjectDN)) continue;
-                    try
-                    {
-                        client.Verify(issuer.GetPublicKey());
-                        return true;
-                    }
-                    catch (GeneralSecurityException)
-                    {
-                    }
-                }
+                if (IssuedByTrustedRoot(client)) return true;
                 Console.WriteLine("Refused a TLS client certificate no trusted root issued: " + client.SubjectDN);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// CIRA: the certificate, with its key, that the device presents to the management presence
+        /// server, once a user-initiated interface is enabled; null before.
+        /// </summary>
+        public X509Certificate2 CiraCertificate()
+        {
+            lock (_lock)
+            {
+                if (Instances(Uri("AMT_UserInitiatedConnectionService")).All(e => Field(e, "EnabledState") == "32768")) return null;
+                return Instances(Uri("AMT_PublicKeyCertificate"))
+                    .Where(e => Field(e, "TrustedRootCertficate") == "false" && (Field(e, "Subject") ?? "").Contains("Intel(R) Client Setup Certificate"))
+                    .Select(e => Convert.FromBase64String(Field(e, "X509Certificate")))
+                    .Where(der => IssuedByTrustedRoot(new X509CertificateParser().ReadCertificate(der)))
+                    .Select(WithKey).LastOrDefault(c => c != null);
+            }
+        }
+
+        private bool IssuedByTrustedRoot(Org.BouncyCastle.X509.X509Certificate client)
+        {
+            foreach (XElement root in Instances(Uri("AMT_PublicKeyCertificate")).Where(e => Field(e, "TrustedRootCertficate") == "true"))
+            {
+                var issuer = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(Field(root, "X509Certificate")));
+                if (!client.IssuerDN.Equivalent(issuer.SubjectDN)) continue;
+                try
+                {
+                    client.Verify(issuer.GetPublicKey());
+                    return true;
+                }
+                catch (GeneralSecurityException)
+                {
+                }
+            }
+            return false;
         }
     }
 }

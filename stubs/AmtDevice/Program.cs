@@ -5,10 +5,12 @@
 // key the device holds, CommitChanges) also TLS on <address>:16993 with that certificate, asking for
 // the client's certificate when the settings ask for mutual authentication. What it is given is kept
 // in one store of CIM instances (Device.cs), seeded with a plain device's instances at start; the
-// methods it carries out are in Methods.cs. It prints one line per request and per change it keeps.
+// methods it carries out are in Methods.cs. With -mps: it connects to that management presence server
+// over CIRA once setup has given it what that needs (Cira.cs). It prints one line per request and per
+// change it keeps.
 //
 //   AmtDevice.exe -address:<loopback address> [-user:<admin user>] [-password:<admin password>]
-//                 [-uuid:<device uuid>] [-name:<host name>] [-version:<firmware version>]
+//                 [-uuid:<device uuid>] [-name:<host name>] [-version:<firmware version>] [-mps:<host>:<port>]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,7 +41,7 @@ namespace AmtDevice
         {
             if (!IPAddress.TryParse(Arg(args, "address") ?? "", out _address))
             {
-                Console.WriteLine("AmtDevice -address:<loopback address> [-user:<admin user>] [-password:<admin password>] [-uuid:<device uuid>] [-name:<host name>] [-version:<firmware version>]");
+                Console.WriteLine("AmtDevice -address:<loopback address> [-user:<admin user>] [-password:<admin password>] [-uuid:<device uuid>] [-name:<host name>] [-version:<firmware version>] [-mps:<host>:<port>]");
                 return 2;
             }
             Guid uuid = Guid.TryParse(Arg(args, "uuid") ?? "", out Guid given) ? given : Guid.NewGuid();
@@ -47,6 +49,8 @@ namespace AmtDevice
             _device.TlsChanged += OnTlsChanged;
             Listen(HttpPort, false);
             Console.WriteLine($"Device {uuid}, realm {_device.Realm}, admin {_device.AdminUser}, on http://{_address}:{HttpPort}/wsman");
+            string mps = Arg(args, "mps");
+            if (mps != null) Cira.Start(_device, _address, mps.Substring(0, mps.LastIndexOf(':')), int.Parse(mps.Substring(mps.LastIndexOf(':') + 1)));
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
@@ -76,66 +80,67 @@ namespace AmtDevice
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client, tls)) { IsBackground = true }.Start();
+                    new Thread(() =>
+                    {
+                        using (client) Serve(client.GetStream(), tls, false);
+                    }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
             return listener;
         }
 
-        private static void Serve(TcpClient client, bool tls)
+        // One connection, from the network or over a CIRA channel; a CIRA channel, inside the TLS of
+        // its connection, is served on 16992 also when the network gets TLS only.
+        internal static void Serve(Stream stream, bool tls, bool cira)
         {
             try
             {
-                using (client)
+                if (tls)
                 {
-                    Stream stream = client.GetStream();
-                    if (tls)
+                    X509Certificate2 certificate = _device.TlsCertificate;
+                    if (certificate == null) return;
+                    bool mutual = _device.TlsMutual;
+                    var ssl = new SslStream(stream, false, (sender, cert, chain, errors) => !mutual || _device.TrustsClient(cert));
+                    ssl.AuthenticateAsServer(certificate, mutual, SslProtocols.Tls12, false);
+                    stream = ssl;
+                }
+                else if (!cira && !_device.AcceptsNonSecure)
+                {
+                    Console.WriteLine("Refused a connection on " + HttpPort + ": TLS only");
+                    return;
+                }
+                var reader = new Reader(stream);
+                while (true)
+                {
+                    string requestLine = reader.ReadLine();
+                    if (string.IsNullOrEmpty(requestLine)) return;
+                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
                     {
-                        X509Certificate2 certificate = _device.TlsCertificate;
-                        if (certificate == null) return;
-                        bool mutual = _device.TlsMutual;
-                        var ssl = new SslStream(stream, false, (sender, cert, chain, errors) => !mutual || _device.TrustsClient(cert));
-                        ssl.AuthenticateAsServer(certificate, mutual, SslProtocols.Tls12, false);
-                        stream = ssl;
+                        int colon = line.IndexOf(':');
+                        if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
                     }
-                    else if (!_device.AcceptsNonSecure)
+                    if (headers.TryGetValue("Expect", out string expect) && expect.StartsWith("100", StringComparison.Ordinal))
                     {
-                        Console.WriteLine("Refused a connection on " + HttpPort + ": TLS only");
-                        return;
+                        Write(stream, "HTTP/1.1 100 Continue\r\n\r\n", null);
                     }
-                    var reader = new Reader(stream);
-                    while (true)
+                    byte[] body = reader.ReadBytes(headers.TryGetValue("Content-Length", out string length) ? int.Parse(length) : 0);
+                    string[] parts = requestLine.Split(' ');
+                    if (!Authorized(parts[0], headers))
                     {
-                        string requestLine = reader.ReadLine();
-                        if (string.IsNullOrEmpty(requestLine)) return;
-                        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                        for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
-                        {
-                            int colon = line.IndexOf(':');
-                            if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
-                        }
-                        if (headers.TryGetValue("Expect", out string expect) && expect.StartsWith("100", StringComparison.Ordinal))
-                        {
-                            Write(stream, "HTTP/1.1 100 Continue\r\n\r\n", null);
-                        }
-                        byte[] body = reader.ReadBytes(headers.TryGetValue("Content-Length", out string length) ? int.Parse(length) : 0);
-                        string[] parts = requestLine.Split(' ');
-                        if (!Authorized(parts[0], headers))
-                        {
-                            string nonce = Guid.NewGuid().ToString("N");
-                            lock (Nonces) Nonces.Add(nonce);
-                            Write(stream, $"HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Digest realm=\"{_device.Realm}\", nonce=\"{nonce}\", stale=\"false\", qop=\"auth\"\r\nContent-Length: 0\r\n\r\n", null);
-                            continue;
-                        }
-                        if (parts.Length < 2 || parts[0] != "POST" || !parts[1].StartsWith("/wsman", StringComparison.Ordinal))
-                        {
-                            Write(stream, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n", null);
-                            continue;
-                        }
-                        bool fault;
-                        byte[] answer = Encoding.UTF8.GetBytes(_device.Handle(Encoding.UTF8.GetString(body), out fault));
-                        Write(stream, $"HTTP/1.1 {(fault ? "400 Bad Request" : "200 OK")}\r\nContent-Type: application/soap+xml;charset=UTF-8\r\nContent-Length: {answer.Length}\r\n\r\n", answer);
+                        string nonce = Guid.NewGuid().ToString("N");
+                        lock (Nonces) Nonces.Add(nonce);
+                        Write(stream, $"HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Digest realm=\"{_device.Realm}\", nonce=\"{nonce}\", stale=\"false\", qop=\"auth\"\r\nContent-Length: 0\r\n\r\n", null);
+                        continue;
                     }
+                    if (parts.Length < 2 || parts[0] != "POST" || !parts[1].StartsWith("/wsman", StringComparison.Ordinal))
+                    {
+                        Write(stream, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n", null);
+                        continue;
+                    }
+                    bool fault;
+                    byte[] answer = Encoding.UTF8.GetBytes(_device.Handle(Encoding.UTF8.GetString(body), out fault));
+                    Write(stream, $"HTTP/1.1 {(fault ? "400 Bad Request" : "200 OK")}\r\nContent-Type: application/soap+xml;charset=UTF-8\r\nContent-Length: {answer.Length}\r\n\r\n", answer);
                 }
             }
             catch (Exception ex)
