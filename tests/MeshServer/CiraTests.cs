@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -41,9 +43,12 @@ namespace Backend.Tests.MeshServer
             var uuid = Guid.NewGuid();
             var nodeId = MeshUtils.GetRandomBytes(32);
             var device = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir.FullName, "stubs", "AmtDevice", "bin", "Debug", "net48", "AmtDevice.exe")}\" -address:{address} -user:{User} -password:{Password} -uuid:{uuid} -mps:127.0.0.1:{_server.Port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            var printed = new ConcurrentQueue<string>();
+            device.OutputDataReceived += (sender, e) => { if (e.Data != null) printed.Enqueue(e.Data); };
             device.BeginOutputReadLine();
             try
             {
+                for (int i = 0; i < 100 && !printed.Any(l => l.StartsWith("Device ")); i++) Thread.Sleep(100);
                 // What the manageability server's CIRA setup gives the device and the database.
                 var system = new AmtSystem(address, 16992, 16992, User, Password, false, null, nodeId);
                 system.Connect();
