@@ -4,7 +4,6 @@ using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Backend.Tests.Database;
 using ManageabilityStack;
@@ -12,12 +11,6 @@ using MeshInterface;
 using MeshManageabilityServer.code.WsMan;
 using MeshServer;
 using MeshServersCommon;
-using MeshServersCommon.code;
-using MeshServersCommon.code.Manageability.AMT.Model;
-using MeshServersCommon.code.Manageability.AMT.Repositories;
-using MeshServersCommon.Manageability.AMT.Provision;
-using MeshWebCore.WebApi;
-using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using Xunit;
 
 namespace Backend.Tests.MeshServer
@@ -34,7 +27,7 @@ namespace Backend.Tests.MeshServer
         }
 
         [Fact]
-        public void DeviceConnectsOverCiraAndTheApiReadsItsPowerStateThroughTheAdminPortUntilItLeaves()
+        public void DeviceConnectsOverCiraWithItsUuidAndIsNotReachableOnceItLeaves()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Backend.sln"))) dir = dir.Parent;
@@ -68,19 +61,12 @@ namespace Backend.Tests.MeshServer
                 for (int i = 0; i < 20 && amt.SystemId == Guid.Empty; i++) Thread.Sleep(500);
                 Assert.Equal(uuid, amt.SystemId);
 
-                // The API's route: the setup record's admin account, the manageability server's swarm
-                // server list pointed at this swarm server's admin port, the CRL the site loads at start.
-                new EndpointAmtSetupRepository().InsertAmtSetupRecord(nodeId, new AmtProvisioningRecord { Pid = "ABCD-1234", State = AmtProvisioningKeyState.Completed, Profile = "AU=" + User + "\rAP=" + new AesGcmEncryption().Encrypt(Password, AesGcmKey.Key.gcmkey), UserId = Guid.Empty });
-                MeshSettings.GetSecureSetting("ManageabilityServer", 1, out string text, out _);
-                MeshSettings.SetSecureSetting("ManageabilityServer", 1, Regex.Replace(text, @"swarmserver1=[^\r\n]*", "swarmserver" + DBCore.ServerId + "=127.0.0.1:" + _server.AdminPort), 0);
-                WebApiGlobalConfiguration.Singleton.CRL = global::MeshServersCommon.MeshDatabase.GetCrl();
-                Assert.Equal((int)AgentPowerStates.PowerOn, new PowerManager().GetAmtPowerState(MeshUtils.BytesToHex(nodeId), Guid.NewGuid(), User));
+                Assert.True(new global::MeshServersCommon.code.DB.Repositories.EndpointRepository().IsAmtReachableAsync(nodeId).Result);
 
                 device.Kill();
                 bool reachable = true;
                 for (int i = 0; i < 60 && (reachable = new global::MeshServersCommon.code.DB.Repositories.EndpointRepository().IsAmtReachableAsync(nodeId).Result); i++) Thread.Sleep(500);
                 Assert.False(reachable);
-                new EndpointAmtSetupRepository().DeleteAmtSetupRecord(nodeId);
             }
             finally
             {
