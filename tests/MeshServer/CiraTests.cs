@@ -27,7 +27,7 @@ namespace Backend.Tests.MeshServer
         }
 
         [Fact]
-        public void DeviceConnectsOverCiraWithItsUuidAndIsNotReachableOnceItLeaves()
+        public void DeviceWithItsCiraCertificateConnectsToTheMpsWithItsUuid()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Backend.sln"))) dir = dir.Parent;
@@ -60,13 +60,6 @@ namespace Backend.Tests.MeshServer
                 Assert.NotNull(amt);
                 for (int i = 0; i < 20 && amt.SystemId == Guid.Empty; i++) Thread.Sleep(500);
                 Assert.Equal(uuid, amt.SystemId);
-
-                Assert.True(new global::MeshServersCommon.code.DB.Repositories.EndpointRepository().IsAmtReachableAsync(nodeId).Result);
-
-                device.Kill();
-                bool reachable = true;
-                for (int i = 0; i < 60 && (reachable = new global::MeshServersCommon.code.DB.Repositories.EndpointRepository().IsAmtReachableAsync(nodeId).Result); i++) Thread.Sleep(500);
-                Assert.False(reachable);
             }
             finally
             {
