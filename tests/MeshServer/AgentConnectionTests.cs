@@ -55,8 +55,6 @@ namespace Backend.Tests.MeshServer
             Run(string.Empty);
             MeshSettings.GetSecureSetting("SwarmServer", 1, out string text, out _);
             MeshSettings.SetSecureSetting("SwarmServer", 1, Regex.Replace(text, @"(?m)^(port|adminport)=\d+", m => m.Groups[1].Value + "=" + TestPorts.FreePort()), 0);
-            // The server's id, as the main window takes it before it starts the server.
-            DBCore.ResetServerId();
             Server = new CentralServer(null, null);
         }
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Backend.Tests.Database;
