@@ -4,7 +4,10 @@
 // included]; first PROXY (none, a block that is only a header) and NODEINFO, signed by the node key,
 // with the endpoint group and the computer information given on the command line. It answers the
 // server's PING with PING and its TARGETSTATUS queries 1 and 2 with its power state (on), and prints
-// every block the server sends it (power commands and alerts decoded). It performs nothing.
+// every block the server sends it (power commands and alerts decoded). It performs none of them but
+// the relays (TCPRELAY): each CONNECT opens a TCP connection to the asked port on this machine (its
+// -local address, else 127.0.0.1) and answers CONNECT, or DISCONNECT when nothing listens there; data
+// passes both ways in DATA blocks, and either side's DISCONNECT closes both.
 // With -amt it reports Intel AMT in its node block (enabled, in that provisioning state: pre, in or
 // post, client control mode once post); -local binds its connection to that IPv4 address and reports
 // it as its network interface; -dnssuffix then asks the server to provision Intel AMT
@@ -15,6 +18,7 @@
 //                 [-os:<operating system>] [-version:<major.minor.build>] [-cert:<node certificate file>]
 //                 [-amt:pre|in|post] [-local:<IPv4 address>] [-dnssuffix:<DNS suffix>]
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -24,6 +28,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using MeshInterface;
 
 namespace MeshAgent
@@ -33,6 +38,7 @@ namespace MeshAgent
     {
         private const int PowerStateReport = 9, PowerOn = 32000; // TARGETSTATUS info code and value the server reads
         private const int PowerCommand = 9, Alert = 10;             // the first value of MESSAGE and GETSTATE blocks
+        private static readonly Dictionary<ushort, TcpClient> Relays = new Dictionary<ushort, TcpClient>(); // by the server's relay id
 
         private static int Main(string[] args)
         {
@@ -72,6 +78,7 @@ namespace MeshAgent
                     Console.WriteLine($"<- {type} (0x{(int)type:X4}), {length} bytes: {Describe(type, data)}");
 
                     if (type == ProtocolBlocks.PING) Send(tls, ProtocolBlocks.PING, new byte[0]);
+                    if (type == ProtocolBlocks.TCPRELAY && data.Length >= 4) Relay(tls, IPAddress.Parse(local ?? "127.0.0.1"), data);
                     if (type == ProtocolBlocks.AMTPROVISIONING && data.Length > 2 && data[1] == 2) Send(tls, ProtocolBlocks.AMTPROVISIONING, data);
                     if (type == ProtocolBlocks.TARGETSTATUS && data.Length >= 4 && (Int(data, 0) == 1 || Int(data, 0) == 2))
                     {
@@ -82,6 +89,69 @@ namespace MeshAgent
             Console.WriteLine("The server closed the connection.");
             return 1;
         }
+
+        // A relay block from the server: [relay id u16 BE][operation u16 BE][its data]; CONNECT's data is an
+        // address block, [family u16][port u16 BE][IPv4 address][8 zero bytes], of which the port is taken.
+        // A DISCONNECT from the server is answered with its own error code and token, which close the relay.
+        private static void Relay(SslStream tls, IPAddress address, byte[] data)
+        {
+            ushort id = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, 0));
+            var operation = (TcpRelayOperation)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, 2));
+            TcpClient relay;
+            lock (Relays) Relays.TryGetValue(id, out relay);
+            if (operation == TcpRelayOperation.CONNECT && data.Length >= 8)
+            {
+                int port = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, 6));
+                new Thread(() => Carry(tls, id, new IPEndPoint(address, port))) { IsBackground = true }.Start();
+            }
+            else if (operation == TcpRelayOperation.DATA && relay != null)
+            {
+                try { relay.GetStream().Write(data, 4, data.Length - 4); }
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException) { } // closed meanwhile: Carry tells the server
+            }
+            else if (operation == TcpRelayOperation.DISCONNECT)
+            {
+                lock (Relays) Relays.Remove(id);
+                relay?.Close();
+                Send(tls, ProtocolBlocks.TCPRELAY, data);
+            }
+        }
+
+        // One relay: connects to the port, then passes what it reads there to the server until either side closes.
+        private static void Carry(SslStream tls, ushort id, IPEndPoint target)
+        {
+            var client = new TcpClient();
+            try { client.Connect(target); }
+            catch (SocketException)
+            {
+                Console.WriteLine($"Relay {id}: nothing listens on {target}");
+                Send(tls, ProtocolBlocks.TCPRELAY, RelayHeader(id, TcpRelayOperation.DISCONNECT));
+                return;
+            }
+            Console.WriteLine($"Relay {id}: connected to {target}");
+            lock (Relays) Relays[id] = client;
+            Send(tls, ProtocolBlocks.TCPRELAY, RelayHeader(id, TcpRelayOperation.CONNECT));
+            byte[] buffer = new byte[16384];
+            try
+            {
+                for (int n; (n = client.GetStream().Read(buffer, 0, buffer.Length)) > 0; )
+                {
+                    Send(tls, ProtocolBlocks.TCPRELAY, RelayHeader(id, TcpRelayOperation.DATA).Concat(buffer.Take(n)).ToArray());
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException) { }
+            lock (Relays)
+            {
+                if (!Relays.TryGetValue(id, out TcpClient current) || current != client) return; // the server closed it
+                Relays.Remove(id);
+            }
+            client.Close();
+            Console.WriteLine($"Relay {id}: {target} closed");
+            Send(tls, ProtocolBlocks.TCPRELAY, RelayHeader(id, TcpRelayOperation.DISCONNECT));
+        }
+
+        private static byte[] RelayHeader(ushort id, TcpRelayOperation operation) =>
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)id)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)operation))).ToArray();
 
         // A connection from the given local address, if any.
         private static TcpClient Connect(string local, string host, int port)
@@ -145,8 +215,11 @@ namespace MeshAgent
         private static void Send(SslStream tls, ProtocolBlocks type, byte[] data)
         {
             byte[] block = Block((int)type, data);
-            tls.Write(block, 0, block.Length);
-            tls.Flush();
+            lock (tls) // the relays write from their own threads
+            {
+                tls.Write(block, 0, block.Length);
+                tls.Flush();
+            }
             Console.WriteLine($"-> {type} (0x{(int)type:X4}), {block.Length} bytes");
         }
 
