@@ -5,7 +5,8 @@
 // The store starts with the instances of a plain device: a computer system with its power service,
 // general settings, firmware version, two network interfaces (wired and wireless), TLS settings (off),
 // remote access, 802.1X and Wi-Fi services, power schemes, user consent, KVM, alarm clock, boot
-// sources, and its hardware (chassis, board, BIOS, processor, memory, disk).
+// sources and settings (one-click recovery: HTTPS and WinRE boot), and its hardware (chassis, board,
+// BIOS, processor, memory, disk).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -128,14 +129,27 @@ namespace AmtDevice
                 Add("AMT_SystemPowerScheme", "InstanceID", "Intel(r) AMT Power Scheme " + i, "ElementName", schemes[i][1],
                     "SchemeGUID", Convert.ToBase64String(new Guid(schemes[i][0]).ToByteArray()), "Description", schemes[i][1]);
             }
-            Service("CIM_BootService", "Intel(r) AMT Boot Service");
+            // Boot: one-click recovery enabled (32771), with an HTTPS boot source and a WinRE one from the BIOS.
+            Service("CIM_BootService", "Intel(r) AMT Boot Service", "EnabledState", "32771", "RequestedState", "32771");
             foreach (string[] source in new[] { new[] { "Hard-drive", "Hard-Disk" }, new[] { "CD/DVD", "CD/DVD" }, new[] { "PXE", "Network" } })
             {
                 Add("CIM_BootSourceSetting", "InstanceID", "Intel(r) AMT: Force " + source[0] + " Boot", "ElementName", "Intel(r) AMT: Force " + source[0] + " Boot",
-                    "StructuredBootString", "CIM:" + source[1] + ":1", "FailThroughSupported", "2");
+                    "StructuredBootString", "CIM:" + source[1] + ":1", "BIOSBootString", "", "BootString", "", "FailThroughSupported", "2");
             }
+            Add("CIM_BootSourceSetting", "InstanceID", "Intel(r) AMT: Force OCR UEFI HTTPS Boot", "ElementName", "Intel(r) AMT: Force OCR UEFI HTTPS Boot",
+                "StructuredBootString", "Intel(r)AMT:OCR-UEFI-Boot-Option-HTTPS:1", "BIOSBootString", "", "BootString", "", "FailThroughSupported", "2");
+            Add("CIM_BootSourceSetting", "InstanceID", "Intel(r) AMT: Force OCR UEFI Boot Option 1", "ElementName", "Intel(r) AMT: Force OCR UEFI Boot Option 1",
+                "StructuredBootString", "Intel(r)AMT:OCR-UEFI-Boot-Option:1", "BIOSBootString", "Windows Recovery Environment",
+                "BootString", "\\EFI\\Microsoft\\Boot\\winre.efi", "Description", "WinRE", "FailThroughSupported", "2");
+            Add("CIM_BootConfigSetting", "InstanceID", "Intel(r) AMT: Boot Configuration 0", "ElementName", "Intel(r) AMT: Boot Configuration 0");
+            Add("AMT_BootSettingData", "InstanceID", "Intel(r) AMT:BootSettingData 0", "ElementName", "Intel(r) AMT Boot Configuration Settings", "UseSOL", "false",
+                "UseSafeMode", "false", "ReflashBIOS", "false", "BIOSSetup", "false", "BIOSPause", "false", "LockPowerButton", "false", "LockResetButton", "false",
+                "LockKeyboard", "false", "LockSleepButton", "false", "UserPasswordBypass", "false", "ForcedProgressEvents", "false", "FirmwareVerbosity", "0",
+                "ConfigurationDataReset", "false", "IDERBootDevice", "0", "UseIDER", "false", "EnforceSecureBoot", "false", "BootMediaIndex", "0",
+                "SecureErase", "false", "PlatformErase", "false", "UefiBootNumberOfParams", "0");
             Add("AMT_BootCapabilities", "InstanceID", "Intel(r) AMT:BootCapabilities 0", "ElementName", "Intel(r) AMT: Boot Capabilities", "IDER", "true", "SOL", "true",
-                "BIOSReflash", "true", "BIOSSetup", "true", "BIOSPause", "false", "ForcePXEBoot", "true", "ForceHardDriveBoot", "true", "ForceCDorDVDBoot", "true", "SecureErase", "false");
+                "BIOSReflash", "true", "BIOSSetup", "true", "BIOSPause", "false", "ForcePXEBoot", "true", "ForceHardDriveBoot", "true", "ForceCDorDVDBoot", "true", "SecureErase", "false",
+                "AMTSecureBootControl", "true", "ForceUEFIHTTPSBoot", "true", "ForceUEFIPBABoot", "true", "ForceWinREBoot", "true");
         }
 
         public string Realm { get; }
@@ -352,6 +366,7 @@ namespace AmtDevice
                         var instance = new XElement(input);
                         instance.Elements().Where(f => (string)f.Attribute(Xsi + "nil") == "true").Remove();
                         PrintChanges("PUT " + Describe(old), old, instance);
+                        if (instance.Name.LocalName == "AMT_BootSettingData") PrintBootParameters(instance);
                         _store[_store.IndexOf(old)] = instance;
                         return new XElement(instance);
                     }

@@ -3,8 +3,9 @@
 // certificate and key store (trusted roots, certificates, keys given or generated, PKCS#10 requests
 // signed with a key the device holds), TLS applied on CommitChanges, the clock, state changes, power
 // state and scheme, HTTP proxies, 802.1X certificates and Wi-Fi profiles, alarm clocks, user consent,
-// and the certificate CIRA presents (Cira.cs). Return values are the firmware's status codes that the
-// client reads (0 success, 2058 duplicate, ...). Keys are RSA, made and used with BouncyCastle; the
+// the boot order and the next boot's configuration (its UEFI boot parameters printed), and the
+// certificate CIRA presents (Cira.cs). Return values are the firmware's status codes that the client
+// reads (0 success, 2058 duplicate, ...). Keys are RSA, made and used with BouncyCastle; the
 // private keys stay in the device, also after their key pair instance is deleted, so that a
 // certificate bound to TLS keeps its key.
 using System;
@@ -318,6 +319,28 @@ namespace AmtDevice
                     _optInCode = null;
                     Console.WriteLine("   USER CONSENT cancelled");
                     return Success;
+                // Boot: the order of the boot configuration (its sources, first to last) and the
+                // configuration the next boot takes (role 1: that boot only).
+                case "CIM_BootConfigSetting.ChangeBootOrder":
+                    {
+                        var sources = input.Elements().Where(e => e.Name.LocalName == "Source").Select(Resolve).ToList();
+                        if (sources.Contains(null)) return InvalidParameter;
+                        string config = Canon(new XElement("r", Epr(target)));
+                        Instances(Uri("CIM_OrderedComponent")).Where(e => Canon(e.Elements().First(f => f.Name.LocalName == "GroupComponent")) == config).ToList().ForEach(e => _store.Remove(e));
+                        for (int i = 0; i < sources.Count; i++) Add("CIM_OrderedComponent", "GroupComponent", Epr(target), "PartComponent", Epr(sources[i]), "AssignedSequence", (i + 1).ToString());
+                        Console.WriteLine($"   BOOT ORDER {Field(target, "InstanceID")} -> {(sources.Count == 0 ? "(none)" : string.Join(", ", sources.Select(e => Field(e, "InstanceID"))))}");
+                        return Success;
+                    }
+                case "CIM_BootService.SetBootConfigRole":
+                    {
+                        XElement config = Resolve(Ref("BootConfigSetting"));
+                        if (config == null || In("Role") == null) return InvalidParameter;
+                        string service = Canon(new XElement("r", Epr(target)));
+                        Instances(Uri("CIM_ElementSettingData")).Where(e => Canon(e.Elements().First(f => f.Name.LocalName == "ManagedElement")) == service).ToList().ForEach(e => _store.Remove(e));
+                        Add("CIM_ElementSettingData", "ManagedElement", Epr(target), "SettingData", Epr(config), "IsNext", In("Role") == "0" ? "1" : "2", "IsNextSingleUse", In("Role") == "1" ? "1" : "2");
+                        Console.WriteLine($"   BOOT CONFIG ROLE {Field(config, "InstanceID")} -> {In("Role")}");
+                        return Success;
+                    }
                 case "AMT_WiFiPortConfigurationService.DeleteAllITProfiles":
                     foreach (XElement profile in Instances(Uri("CIM_WiFiEndpointSettings"))) Remove(profile);
                     Console.WriteLine("   WIFI PROFILES removed");
@@ -331,6 +354,20 @@ namespace AmtDevice
                         return Success;
                     }
                     throw new WsmanFault("a:ActionNotSupported", "The device does not carry out " + cls + "." + method);
+            }
+        }
+
+        // The UEFI boot parameters of boot settings, one line each: type-length-value records (vendor
+        // and type 16 bits, length 32 bits, little-endian), a text (the recovery image's URL, an EFI
+        // path) or a number.
+        private static void PrintBootParameters(XElement settings)
+        {
+            byte[] data = Convert.FromBase64String(Field(settings, "UefiBootParametersArray") ?? "");
+            for (int at = 0; at + 8 <= data.Length; at += 8 + BitConverter.ToInt32(data, at + 4))
+            {
+                int length = BitConverter.ToInt32(data, at + 4);
+                string value = length > 4 ? Encoding.ASCII.GetString(data, at + 8, length) : BitConverter.ToUInt32(data.Skip(at + 8).Take(length).Concat(new byte[4]).Take(4).ToArray(), 0).ToString();
+                Console.WriteLine($"   BOOT PARAMETER {BitConverter.ToUInt16(data, at + 2)}: {value}");
             }
         }
 
