@@ -193,7 +193,8 @@ namespace MeshManageabilityServer
                 MaxUsbrIdleTimeInMinutes = ServerSettings.MaxUsbrIdleTimeInMinutes.GetValueOrDefault(),
                 UsbrRedirectionManagerLoopIntervalInSeconds = ServerSettings.UsbrRedirectionManagerLoopIntervalInSeconds.GetValueOrDefault(),
                 UsbrRedirectionThrottlingRateInMilliseconds = ServerSettings.UsbrRedirectionThrottlingRateInMilliseconds.GetValueOrDefault(),
-                UsbrImagesRootDirectory = ServerSettings.UsbrImagesRootDirectory
+                UsbrImagesRootDirectory = ServerSettings.UsbrImagesRootDirectory,
+                UsbrEmptyIsoPath = Path.Combine(System.Windows.Forms.Application.StartupPath, "empty.iso")
             };
             var repositories = new RedirectionSessionManager.RedirectionRepositories
             {

@@ -3,9 +3,10 @@
 // subject carries "Intel(R) Client Setup Certificate", issued by a trusted root of its store, with the
 // key the device holds) and enabled a user-initiated interface, it connects with TLS to the server that
 // -mps: names, with that certificate, and speaks APF: PROTOCOLVERSION with its UUID, SERVICE_REQUEST
-// "pfwd@amt.intel.com", GLOBAL_REQUEST "tcpip-forward" for its two ports, keep-alives both ways, and
+// "pfwd@amt.intel.com", GLOBAL_REQUEST "tcpip-forward" for its ports, keep-alives both ways, and
 // the channels the server opens ("forwarded-tcpip"), each one a connection to the device's own
-// WS-Management service on that port (TLS on 16993) with the windows of both sides kept. The server's
+// WS-Management service on that port (TLS on 16993), or to its storage redirection on 16994
+// (Redirection.cs), with the windows of both sides kept. The server's
 // certificate is taken as it comes: setup gives the device no root for it. After a drop it connects
 // again a few seconds later. It prints one line per connection and per channel.
 using System;
@@ -27,7 +28,7 @@ namespace AmtDevice
             ChannelOpen = 90, ChannelOpenConfirmation = 91, ChannelOpenFailure = 92, ChannelWindowAdjust = 93, ChannelData = 94, ChannelClose = 97,
             ProtocolVersion = 192, KeepAliveRequest = 208, KeepAliveReply = 209;
         private const int Window = 32768, MaxData = 4096, RetrySeconds = 5, KeepAliveSeconds = 30;
-        private static readonly int[] Ports = { 16992, 16993 };
+        private static readonly int[] Ports = { 16992, 16993, Redirection.CiraPort };
 
         private readonly Device _device;
         private readonly IPAddress _address;
@@ -145,7 +146,7 @@ namespace AmtDevice
                         Console.WriteLine($"CIRA channel {channel.Id} open to port {port} ({target}, from {source})");
                         new Thread(() =>
                         {
-                            Program.Serve(channel, port == Ports[1], true);
+                            if (port == Redirection.CiraPort) Redirection.Serve(channel, false); else Program.Serve(channel, port == Ports[1], true);
                             lock (_channels) _channels.Remove(channel.Id);
                             channel.Close();
                             Send(ChannelClose, peer);

@@ -47,6 +47,7 @@ namespace AmtDevice
             Guid uuid = Guid.TryParse(Arg(args, "uuid") ?? "", out Guid given) ? given : Guid.NewGuid();
             _device = new Device(uuid, Arg(args, "user") ?? "admin", Arg(args, "password") ?? "", Arg(args, "name") ?? "AMT-" + uuid.ToString("N").Substring(0, 8), Arg(args, "version") ?? "16.1.25");
             _device.TlsChanged += OnTlsChanged;
+            Redirection.Start(_device, _address);
             Listen(HttpPort, false);
             Console.WriteLine($"Device {uuid}, realm {_device.Realm}, admin {_device.AdminUser}, on http://{_address}:{HttpPort}/wsman");
             string mps = Arg(args, "mps");

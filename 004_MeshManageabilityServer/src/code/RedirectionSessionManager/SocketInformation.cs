@@ -161,10 +161,12 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
                     GetCertificateStatusWithCRL(remoteCert, this.EmaClientTlsRootCert, this.Crl);
 
                 remoteCert.Dispose();
-                // A certificate issued by the root with no CRL to check against is still accepted. Any other status,
-                // including expired or revoked, rejects the handshake.
+                // A certificate issued by the root with no CRL to check against is still accepted, and so is
+                // NoPrivateKey, as a remote certificate never carries its key. Any other status, including
+                // expired or revoked, rejects the handshake.
                 return validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError ||
-                    validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL;
+                    validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL ||
+                    validationStatus.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey;
             }
             catch (Exception e)
             {
