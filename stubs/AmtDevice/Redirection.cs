@@ -1,11 +1,12 @@
 // Part of the Intel AMT device stand-in: the device's storage redirection (IDE-R) ports. Once TLS is set
 // up through WS-Management it listens on <address>:16995 with TLS and the device's TLS certificate; CIRA
-// channels to 16994 it serves without TLS (the connection is the CIRA one's). It answers what the native redirection library's stand-in (stubs/ImrSdk)
-// sends, one line each: "IDER <floppy size> <cd size> <user> <password>" (OK when the account is the
-// device's, else DENIED), "SET <primary op> <timing> <secondary op> <timing>" (ops 0 enable, 1 disable,
-// 2 none; timing 0 at the next boot, else now; a primary device enabled now reads the first sector of each
-// image, "READ <drive> <offset> <length>" answered "DATA <n>" and n bytes; then "DONE 1 1"), "CLOSE" (BYE).
-// It prints what it is given and keeps the devices' states for the session.
+// channels to 16994 it serves without TLS (the connection is the CIRA one's). It answers what the native
+// redirection library's stand-in (stubs/ImrSdk) sends, one line each: "IDER <floppy size> <cd size> <user>
+// <password>" (OK when the account is the device's, else DENIED), "SET <primary op> <timing> <secondary
+// op> <timing>" (ops 0 enable, 1 disable, 2 none; timing 0 at the next boot, else now; a primary device
+// enabled now reads the first sector of each image, "READ <drive> <offset> <length>" answered "DATA <n>"
+// and n bytes; then "DONE 1 1"), "CLOSE" (BYE). It prints what it is given and keeps the devices' states
+// for the session.
 using System;
 using System.IO;
 using System.Net;
