@@ -104,9 +104,15 @@ namespace Backend.Tests.MeshManageabilityServer
                 Assert.True(new MeshRepository().AddMesh(new MeshModel { MeshId = meshId, MeshSerial = 1, MeshData = new byte[] { 1 }, Name = "Lab" }, user.UserId));
                 Assert.True(new EndpointGroupRepository().AddRemoveAccess(new List<AddRemoveItem> { new AddRemoveItem { IntValue = groupId, BinaryValue = meshId, Action = true } }, user.UserId).Success);
                 byte[] nodeId = MeshUtils.GetKeyHash(agentCertificates.Node);
-                using (var agent = new TcpClient())
+                // The swarm server's program takes a while to listen.
+                var agent = new TcpClient();
+                for (int i = 0; !agent.Connected; i++)
                 {
-                    await agent.ConnectAsync(IPAddress.Loopback, port);
+                    try { await agent.ConnectAsync(IPAddress.Loopback, port); }
+                    catch (SocketException) when (i < 120) { agent.Dispose(); agent = new TcpClient(); await Task.Delay(500); }
+                }
+                using (agent)
+                {
                     var tls = new SslStream(agent.GetStream(), false, (sender, cert, chain, errors) => true);
                     await tls.AuthenticateAsClientAsync("localhost", new X509CertificateCollection { agentCertificates.Tls }, SslProtocols.Tls12, false);
                     foreach (var block in new[] { AgentProgram.Block((int)ProtocolBlocks.PROXY, new byte[0]), AgentProgram.Block((int)ProtocolBlocks.NODEINFO, AgentProgram.NodeBlock(agentCertificates.Node, meshId, "PC-U", "Linux", 0, null, null)) })
@@ -149,11 +155,15 @@ namespace Backend.Tests.MeshManageabilityServer
             finally
             {
                 WebApiGlobalConfiguration.Singleton.MessageManager?.Stop();
-                // The program and its X server, so that xvfb-run cleans up after them.
+                // The program and its X server, so that xvfb-run cleans up after them (again while xvfb-run is still
+                // starting them).
                 foreach (var server in servers)
                 {
-                    Process.Start("pkill", "-TERM -P " + server.Id).WaitForExit();
-                    server.WaitForExit(20000);
+                    for (int i = 0; i < 40 && !server.HasExited; i++)
+                    {
+                        Process.Start("pkill", "-TERM -P " + server.Id).WaitForExit();
+                        server.WaitForExit(500);
+                    }
                 }
                 if (!device.HasExited) device.Kill();
                 if (Directory.Exists(Path.Combine(root, tenantId.ToString()))) Directory.Delete(Path.Combine(root, tenantId.ToString()), true);
