@@ -104,22 +104,29 @@ namespace Backend.Tests.MeshManageabilityServer
                 Assert.True(new MeshRepository().AddMesh(new MeshModel { MeshId = meshId, MeshSerial = 1, MeshData = new byte[] { 1 }, Name = "Lab" }, user.UserId));
                 Assert.True(new EndpointGroupRepository().AddRemoveAccess(new List<AddRemoveItem> { new AddRemoveItem { IntValue = groupId, BinaryValue = meshId, Action = true } }, user.UserId).Success);
                 byte[] nodeId = MeshUtils.GetKeyHash(agentCertificates.Node);
-                // The swarm server's program takes a while to listen.
-                var agent = new TcpClient();
-                for (int i = 0; !agent.Connected; i++)
+                // The swarm server's program takes a while to listen, and drops an agent that comes before its message
+                // bus is made (SendAgentConnectBlastMessage): the agent connects again until the server asks it for its state.
+                bool taken = false;
+                for (int i = 0; !taken; i++)
                 {
-                    try { await agent.ConnectAsync(IPAddress.Loopback, port); }
-                    catch (SocketException) when (i < 120) { agent.Dispose(); agent = new TcpClient(); await Task.Delay(500); }
-                }
-                using (agent)
-                {
-                    var tls = new SslStream(agent.GetStream(), false, (sender, cert, chain, errors) => true);
-                    await tls.AuthenticateAsClientAsync("localhost", new X509CertificateCollection { agentCertificates.Tls }, SslProtocols.Tls12, false);
-                    foreach (var block in new[] { AgentProgram.Block((int)ProtocolBlocks.PROXY, new byte[0]), AgentProgram.Block((int)ProtocolBlocks.NODEINFO, AgentProgram.NodeBlock(agentCertificates.Node, meshId, "PC-U", "Linux", 0, null, null)) })
+                    try
                     {
-                        await tls.WriteAsync(block, 0, block.Length);
+                        using (var agent = new TcpClient())
+                        {
+                            await agent.ConnectAsync(IPAddress.Loopback, port);
+                            var tls = new SslStream(agent.GetStream(), false, (sender, cert, chain, errors) => true);
+                            await tls.AuthenticateAsClientAsync("localhost", new X509CertificateCollection { agentCertificates.Tls }, SslProtocols.Tls12, false);
+                            foreach (var block in new[] { AgentProgram.Block((int)ProtocolBlocks.PROXY, new byte[0]), AgentProgram.Block((int)ProtocolBlocks.NODEINFO, AgentProgram.NodeBlock(agentCertificates.Node, meshId, "PC-U", "Linux", 0, null, null)) })
+                            {
+                                await tls.WriteAsync(block, 0, block.Length);
+                            }
+                            tls.ReadTimeout = 60000;
+                            taken = tls.Read(new byte[4], 0, 4) > 0;
+                            if (taken) Assert.True(WaitFor(() => new EndpointRepository().GetTenantFromEndpoint(nodeId).Result == tenant.TenantId));
+                        }
                     }
-                    Assert.True(WaitFor(() => new EndpointRepository().GetTenantFromEndpoint(nodeId).Result == tenant.TenantId));
+                    catch (Exception e) when ((e is IOException || e is SocketException) && i < 120) { }
+                    if (!taken) await Task.Delay(500);
                 }
 
                 // Its Intel AMT set up by the program's automatic actions with the tenant's profile (TLS, CIRA):
