@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
 # Starts the stand-in for the Active Directory global catalog that the project's directory code
-# searches (a directory service, not rebuilt): Debian's slapd on 127.0.0.1, with a fresh database
-# of groups.ldif under directory.schema at each start. Searches with an empty base, as the global
-# catalog takes them, go to its domain. Anonymous reads. `start.sh stop` stops it.
+# searches and binds to (a directory service, not rebuilt): Debian's slapd on 127.0.0.1, with a
+# fresh database of groups.ldif and accounts.ldif under directory.schema at each start. Searches
+# with an empty base, as the global catalog takes them, go to its domain. Anonymous reads, but for
+# the passwords, which only a bind as the account's distinguished name checks. `start.sh stop`
+# stops it.
 #
 # Settings (environment, with defaults):
 #   DIRECTORY_PORT=8481                       LDAP port on 127.0.0.1
@@ -47,9 +49,11 @@ database mdb
 suffix "dc=corp,dc=test"
 directory $STATE/data
 maxsize 10485760
+access to attrs=userPassword by anonymous auth by * none
+access to * by * read
 CONF
 
-/usr/sbin/slapadd -q -f "$STATE/slapd.conf" -l "$HERE/groups.ldif"
+for ldif in groups accounts; do /usr/sbin/slapadd -q -f "$STATE/slapd.conf" -l "$HERE/$ldif.ldif"; done
 /usr/sbin/slapd -f "$STATE/slapd.conf" -h "ldap://127.0.0.1:$PORT/"
 
 for _ in $(seq 1 50); do

@@ -12,7 +12,8 @@
 // certificate (<port>.pfx under httplistener/), is written as a PFX (password "settings") into the
 // folder OUT, for server-settings.sh to import. Environment: DB (connection string), LOG (log folder), OUT,
 // SERVER_AUTH_TYPE (the sign-in type, an AuthType name; NormalAuthentication), SWARM_DIRECT_ROUTING (the swarm
-// server's swarmdirectrouting, 0 by default: 1 or 2 let it reach Intel AMT at the address its agent connects from).
+// server's swarmdirectrouting, 0 by default: 1 or 2 let it reach Intel AMT at the address its agent connects from),
+// DIRECTORY_PORT (the directory stand-in's port, 8481: the web server's GlobalCatalogPort under WindowsAuthentication).
 LoadAssembly("MeshServersCommon.dll");
 using System.IO;
 using System.Net;
@@ -40,13 +41,20 @@ var shared = new SharedServerSettings
     RoutingKey = MeshSettings.CreateAesGcmKey(),
     SingleOrDistributedInstallMode = SharedServerSettings.EnumInstallMode.SingleServerInstall
 };
+var webServer = WebServerSettings.FixSettings(WebServerSettings.CreateSettings(install, null, null, "localhost", MeshSettings.CreateAesGcmKey()), install.EmaAuthType);
+// Under Windows authentication the sign-in checks the password at the global catalog on the port of that setting: the directory stand-in's.
+if (install.EmaAuthType == AuthType.WindowsAuthentication)
+{
+    webServer = webServer.Replace(WebServerPublicSettings.GlobalCatalogPortKey + "=" + WebServerPublicSettings.GlobalCatalogPortValue,
+        WebServerPublicSettings.GlobalCatalogPortKey + "=" + (Environment.GetEnvironmentVariable("DIRECTORY_PORT") ?? "8481"));
+}
 var written = MeshSettings.SetSecureSetting("SharedServerSettings", 1, shared.CreateSettings(), 0, cert) &&
     MeshSettings.SetSecureSetting("SwarmServer", 1, SwarmServerSettings.CreateSettings(install, null).Replace(SwarmServerSettings.DirectRoutingKey + "=0",
         SwarmServerSettings.DirectRoutingKey + "=" + (Environment.GetEnvironmentVariable("SWARM_DIRECT_ROUTING") ?? "0")), 0, cert) &&
     MeshSettings.SetSecureSetting("AjaxServer", 1, AjaxServerSettings.FixSettings(AjaxServerSettings.CreateSettings(install), install), 0, cert) &&
     MeshSettings.SetSecureSetting("ManageabilityServer", 1, ManageabilityServerSettings.CreateSettings(install, Path.Combine(install.LogFileFullName, "usbr"), MeshSettings.CreateAesGcmKey()), 0, cert) &&
     MeshSettings.SetSecureSetting("RecoveryServer", 1, RecoveryServerSettings.CreateSettings(install, "localhost", null), 0, cert) &&
-    MeshSettings.SetSecureSetting("WebServer", 1, WebServerSettings.FixSettings(WebServerSettings.CreateSettings(install, null, null, "localhost", MeshSettings.CreateAesGcmKey()), install.EmaAuthType), 0, cert);
+    MeshSettings.SetSecureSetting("WebServer", 1, webServer, 0, cert);
 
 var certificates = new CertificateOperations(new MeshSettings(), new MeshDatabaseWrapper());
 // Mono hands a key of its machine store, of an HTTPS port or of a PFX (MeshSettings.StrToCert) on only when

@@ -13,6 +13,8 @@
 # SQLSERVER_PASSWORD, SQLSERVER_DATABASE, SQLSERVER_STATE; SERVER_LOG_PATH, the servers' log folder
 # (default $SQLSERVER_STATE/logs); SERVER_AUTH_TYPE, the sign-in type of the web server settings (an
 # AuthType name: NormalAuthentication (default), WindowsAuthentication, AzureAdAuthentication, ...);
+# DIRECTORY_PORT, the directory stand-in's port (8481), the web server's GlobalCatalogPort under
+# WindowsAuthentication;
 # SWARM_DIRECT_ROUTING, the swarm server's swarmdirectrouting (0 by default; 1 or 2: it reaches Intel AMT
 # at the address the endpoint's agent connects from).
 set -euo pipefail

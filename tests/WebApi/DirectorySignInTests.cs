@@ -86,7 +86,7 @@ namespace Backend.Tests.WebApi
         }
     }
 
-    // Directory groups and Azure AD sign-in against the stand-ins, through the services the
+    // Directory groups, Windows and Azure AD sign-in against the stand-ins, through the services the
     // controllers use. The code reads the stand-ins' addresses from App.config.
     public class DirectorySignInTests : IClassFixture<DirectoryStandIns>
     {
@@ -142,6 +142,25 @@ namespace Backend.Tests.WebApi
                 Assert.False(adService.SecurityGroupExists("Nobody Here").Result);
                 Assert.True(v13.IsSecurityGroupInDomain("EMA-Operators"));
                 Assert.False(v13.IsSecurityGroupInDomain("Nobody Here"));
+            });
+        }
+
+        [Fact]
+        public void WindowsSignInBindsAsTheAccountAndFindsItsGroups()
+        {
+            _standIns.Run(() =>
+            {
+                var adService = Factory("WindowsAuthentication").CreateAdService();
+                var v13 = new WebToolsWrapper();
+                var stored = new List<string> { "EMA Admins", "Nobody Here" };
+
+                Assert.True(v13.IsWindowsCredentialsValid(8481, "alice@corp.test", "Alice-Passw0rd!"));
+                Assert.True(v13.IsWindowsCredentialsValid(8481, @"CORP\bob", "Bob-Passw0rd!"));
+                Assert.False(v13.IsWindowsCredentialsValid(8481, "alice@corp.test", "Bob-Passw0rd!"));
+                Assert.False(v13.IsWindowsCredentialsValid(8481, "nobody@corp.test", "Bob-Passw0rd!"));
+                Assert.Equal("alice@corp.test", adService.GetDomainUserEmail("alice@corp.test").Result);
+                Assert.Equal(new[] { "EMA Admins" }, adService.GetSecurityGroups("alice@corp.test", stored).Result);
+                Assert.Empty(adService.GetSecurityGroups("bob@corp.test", stored).Result);
             });
         }
 

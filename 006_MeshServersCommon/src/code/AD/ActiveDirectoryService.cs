@@ -204,16 +204,26 @@ namespace MeshServersCommon.code.AD
             return new DirectorySearcher(new DirectoryEntry(domainEntry));
         }
 
-        /// <summary>True when the global catalog accepts a sign-in with these credentials.</summary>
+        /// <summary>
+        /// True when the global catalog on that port accepts a sign-in with these credentials: the
+        /// account's distinguished name is found by its principal name ("DOMAIN\account": by its
+        /// account name) and the bind is made as that name (only Active Directory takes a bind by
+        /// principal name).
+        /// </summary>
         public bool IsWindowsCredentialsValid(int globalCatalogPort, string upn, string password)
         {
             if (string.IsNullOrEmpty(upn) || string.IsNullOrEmpty(password)) return false;
+            string globalCatalog = "LDAP://" + DirectoryServer() + ":" + globalCatalogPort;
+            string attribute = upn.Contains('\\') ? "sAMAccountName" : "userPrincipalName";
+            string filter = "(&(objectCategory=person)(" + attribute + "=" + EscapeFilterValue(upn.Substring(upn.IndexOf('\\') + 1)) + "))";
             try
             {
-                using (var entry = new DirectoryEntry("GC://" + DirectoryServer() + ":" + globalCatalogPort, upn, password))
+                string distinguishedName = _directorySearcherWrapper.FindAll(new DirectorySearcher(new DirectoryEntry(globalCatalog)), filter).Keys.FirstOrDefault();
+                if (string.IsNullOrEmpty(distinguishedName)) return false;
+                using (var entry = new DirectoryEntry(globalCatalog, distinguishedName, password))
                 {
-                    // Reading the native object makes the bind happen.
-                    return entry.NativeObject != null;
+                    // Reading the properties makes the bind happen.
+                    return entry.Properties != null;
                 }
             }
             catch (Exception)
