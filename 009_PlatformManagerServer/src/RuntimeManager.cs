@@ -160,7 +160,8 @@ namespace PlatformManagerServer
 
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Query))
             {
-                ManagementObjectCollection processList = searcher.Get();
+                // Mono has no WMI (NotImplementedException): the owner is then unknown.
+                ManagementObjectCollection processList; try { processList = searcher.Get(); } catch (NotImplementedException) { return "UNKNOWN"; }
 
                 foreach (ManagementObject obj in processList)
                 {
@@ -237,11 +238,15 @@ namespace PlatformManagerServer
                         {
                             // A process that ended after it was listed has no name to read.
                             string processName; try { processName = process.ProcessName; } catch (InvalidOperationException) { continue; }
+                            // Under Mono a program that Mono runs is named mono-sgen and its main module is Mono's
+                            // own: its exe is the next word of its command line ("mono <folder>/<entrypoint>.exe").
+                            string[] commandline = null;
+                            if (processName == "mono-sgen") { try { commandline = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0'); processName = Path.GetFileNameWithoutExtension(commandline[1]); } catch (Exception) { continue; } }
                             if (processName == entrypoint || processName == entrypoint + ".vshost")
                             {
                                 // Obtain the executable image (some processes we don't have rights to and throw an exception)
                                 string exefile = null;
-                                try { exefile = process.MainModule.FileName.ToLower(); } catch (Exception maine) {; }
+                                try { exefile = (commandline != null ? commandline[1] : process.MainModule.FileName).ToLower(); } catch (Exception maine) {; }
 
                                 // If we can't get the main module file name, assume the process is the same one
                                 if (exefile == null || exefile.StartsWith(RuntimePath.ToLower()))
@@ -763,7 +768,9 @@ namespace PlatformManagerServer
                 foreach (ServiceRuntime p in RuntimePackages.Values) { if (p.process == process) runtime = p; }
             }
             if (runtime == null) return;
-            process_Exited(runtime, process.ExitCode);
+            // Mono reads no exit code of a process it did not start (one Scan found after a restart): -1 then.
+            int exitcode; try { exitcode = process.ExitCode; } catch (InvalidOperationException) { exitcode = -1; }
+            process_Exited(runtime, exitcode);
         }
 
         private void process_Exited(ServiceRuntime package, int exitcode)

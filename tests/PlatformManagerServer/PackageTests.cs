@@ -1,6 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Microsoft.CSharp;
 using PlatformManagerServer;
 using Xunit;
 
@@ -67,6 +71,41 @@ namespace Backend.Tests.PlatformManagerServer
                 // A deployed file that no longer matches its signed hash makes the runtime invalid.
                 File.AppendAllText(Path.Combine(server.RuntimeManager.RuntimePath, "Relay", "service.exe"), "x");
                 Assert.Null(t.NewServer().RuntimeManager.GetFileManifest(manifest));
+            }
+        }
+
+        [Fact]
+        public void ProgramLaunchedBeforeAResetIsFoundRunningAndHaltedAfterIt()
+        {
+            using (var t = new TestPackage())
+            {
+                // The runtime's entry point is a program that runs until it is stopped.
+                string exe = Path.Combine(t.Folder.FullName, "service.exe");
+                new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, "class Service { static void Main() { System.Threading.Thread.Sleep(-1); } }");
+                PlatformControllerServer before = t.NewServer();
+                Assert.True(before.RuntimeManager.Deploy(before.PackageManager.GetFileManifest(t.Make("Relay", "1.0.0", program: File.ReadAllBytes(exe)))));
+                before.RuntimeManager.Scan();
+                Assert.True(before.RuntimeManager.Launch((ServiceRuntime)before.RuntimeManager.RuntimePackages["Relay"]));
+                int id = ((ServiceRuntime)before.RuntimeManager.RuntimePackages["Relay"]).process.Id;
+                before.RuntimeManager.Dispose();
+
+                // The reset's new server finds the program among the running processes.
+                PlatformControllerServer after = t.NewServer();
+                try
+                {
+                    after.RuntimeManager.Scan();
+                    var runtime = (ServiceRuntime)after.RuntimeManager.RuntimePackages["Relay"];
+                    Assert.Equal(ServiceRuntime.RunState.Running, runtime.state);
+                    Assert.Equal(id, runtime.process.Id);
+                    after.RuntimeManager.Halt(new[] { "Relay" });
+                    for (int i = 0; i < 100 && runtime.state != ServiceRuntime.RunState.Stopped; i++) Thread.Sleep(100);
+                    Assert.Equal(ServiceRuntime.RunState.Stopped, runtime.state);
+                }
+                finally
+                {
+                    after.RuntimeManager.Dispose();
+                    try { Process.GetProcessById(id).Kill(); } catch (ArgumentException) { }
+                }
             }
         }
 

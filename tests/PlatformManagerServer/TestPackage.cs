@@ -39,13 +39,13 @@ namespace Backend.Tests.PlatformManagerServer
         }
 
         // extraEntry is added after signing, so it is not listed in the signature; files are signed
-        // entries that hold their own name.
-        public FileInfo Make(string name, string version, string signedThumbprint = null, string extraEntry = null, string[] files = null)
+        // entries that hold their own name; program is the entry point's content.
+        public FileInfo Make(string name, string version, string signedThumbprint = null, string extraEntry = null, string[] files = null, byte[] program = null)
         {
             var entries = new Dictionary<string, byte[]>
             {
                 ["manifest.txt"] = Encoding.UTF8.GetBytes("name=" + name + "\r\nversion=" + version + "\r\ndesc=Test service\r\nentrypoint=service.exe\r\nsignaturecerthash=" + (signedThumbprint ?? Signer.Thumbprint)),
-                ["service.exe"] = Encoding.UTF8.GetBytes("program " + name + " " + version)
+                ["service.exe"] = program ?? Encoding.UTF8.GetBytes("program " + name + " " + version)
             };
             foreach (string f in files ?? new string[0]) { entries[f] = Encoding.UTF8.GetBytes(f); }
             var lines = new List<string>();
