@@ -48,7 +48,7 @@ mkdir -p "$TRUST"
 cp "$STATE/cert.pem" "$TRUST/$hash.$n"
 echo "$TRUST/$hash.$n" > "$STATE/trusted"
 
-dotnet build "$HERE/AzureAd.csproj" -nologo -v q -clp:ErrorsOnly >/dev/null
+dotnet build "$HERE/AzureAd.csproj" -nologo -v q -clp:ErrorsOnly >"$STATE/build.log" || { cat "$STATE/build.log" >&2; exit 1; }
 AZUREAD_PORT="$PORT" AZUREAD_CERT="$STATE/cert.pem" AZUREAD_KEY="$STATE/key.pem" \
 AZUREAD_ACCOUNTS="${AZUREAD_ACCOUNTS:-$HERE/accounts.txt}" \
   nohup dotnet "$HERE/bin/Debug/net10.0/AzureAd.dll" >"$STATE/azuread.log" 2>&1 &

@@ -153,10 +153,11 @@ namespace MeshAgent
         private static byte[] RelayHeader(ushort id, TcpRelayOperation operation) =>
             BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)id)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)operation))).ToArray();
 
-        // A connection from the given local address, if any.
+        // A connection from the given local address, if any, else in the family of the server's address.
         private static TcpClient Connect(string local, string host, int port)
         {
-            var client = local == null ? new TcpClient() : new TcpClient(new IPEndPoint(IPAddress.Parse(local), 0));
+            if (local == null) return new TcpClient(host, port);
+            var client = new TcpClient(new IPEndPoint(IPAddress.Parse(local), 0));
             client.Connect(host, port);
             return client;
         }

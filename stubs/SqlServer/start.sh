@@ -85,7 +85,7 @@ if [ -d "$ROOT/Database" ]; then
   done
 fi
 
-dotnet build "$HERE/SqlServer.csproj" -nologo -v q -clp:ErrorsOnly >/dev/null
+dotnet build "$HERE/SqlServer.csproj" -nologo -v q -clp:ErrorsOnly >"$STATE/build.log" || { cat "$STATE/build.log" >&2; exit 1; }
 SQLSERVER_PORT="$PORT" SQLSERVER_USER="$USER_NAME" SQLSERVER_PASSWORD="$PASSWORD" \
 SQLSERVER_PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=$DATABASE;Search Path=dbo,public" \
   nohup dotnet "$HERE/bin/Debug/net10.0/SqlServer.dll" >"$STATE/sqlserver.log" 2>&1 &
