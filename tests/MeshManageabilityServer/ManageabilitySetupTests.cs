@@ -46,6 +46,7 @@ namespace Backend.Tests.MeshManageabilityServer
 
         public CentralManageabilityServer Server { get; }
         public ConcurrentQueue<string> Events { get; } = new ConcurrentQueue<string>();
+        public ConcurrentQueue<string> DeviceOutput { get; } = new ConcurrentQueue<string>();
         public string Address { get; }
 
         public ManageabilityServerHost()
@@ -62,7 +63,7 @@ namespace Backend.Tests.MeshManageabilityServer
             var random = new Random();
             Address = "127." + random.Next(1, 255) + "." + random.Next(1, 255) + "." + random.Next(2, 255);
             _device = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(_root, "stubs", "AmtDevice", "bin", "Debug", "net48", "AmtDevice.exe")}\" -address:{Address} -user:{User} -password:{Password}") { UseShellExecute = false, RedirectStandardOutput = true });
-            _device.OutputDataReceived += (sender, e) => { };
+            _device.OutputDataReceived += (sender, e) => { if (e.Data != null) DeviceOutput.Enqueue(e.Data); };
             _device.BeginOutputReadLine();
         }
 
@@ -87,12 +88,12 @@ namespace Backend.Tests.MeshManageabilityServer
         }
 
         // A setup record for phase 2 as the swarm server writes it on an agent's hello, with the
-        // device's admin account and the tenant's AMT profile.
-        private byte[] AddSetup(string address, int? profileId, Guid userId, AmtProvisioningKeyState state = AmtProvisioningKeyState.PendingPhase2)
+        // device's admin account, the tenant's AMT profile and the MEBx password state the API set.
+        private byte[] AddSetup(string address, int? profileId, Guid userId, AmtProvisioningKeyState state = AmtProvisioningKeyState.PendingPhase2, short? mebxPasswordState = null)
         {
             var nodeId = MeshUtils.GetRandomBytes(32);
             var encrypted = new AesGcmEncryption().Encrypt(ManageabilityServerHost.Password, AesGcmKey.Key.gcmkey);
-            _setups.InsertAmtSetupRecord(nodeId, new AmtProvisioningRecord { Pid = "ABCD-1234", State = state, Profile = "AU=" + ManageabilityServerHost.User + "\rAP=" + encrypted, UserId = userId, HelloAddress = address + ":16993", ProfileId = profileId });
+            _setups.InsertAmtSetupRecord(nodeId, new AmtProvisioningRecord { Pid = "ABCD-1234", State = state, Profile = "AU=" + ManageabilityServerHost.User + "\rAP=" + encrypted, UserId = userId, HelloAddress = address + ":16993", ProfileId = profileId, MebxPasswordState = mebxPasswordState });
             return nodeId;
         }
 
@@ -176,6 +177,19 @@ namespace Backend.Tests.MeshManageabilityServer
             Assert.Equal(AmtProvisioningKeyState.PendingPhase2, record.State);
             Assert.Contains(_host.Events, e => e.Contains("CannotConnectToAmt : " + MeshUtils.BytesToHex(unreachable).Substring(0, 8)));
             _setups.DeleteAmtSetupRecord(unreachable);
+        }
+
+        [Fact]
+        public void RandomMebxPasswordThatTheDeviceTookIsTheOneTheApiReads()
+        {
+            var nodeId = AddSetup(_host.Address, null, Guid.Empty, mebxPasswordState: (short)EmaUtils.MebxPasswordState.setRandomMebxPasswordPending);
+            Assert.Equal(AmtProvisioningKeyState.Completed, WaitForSetup(nodeId).State);
+            var held = _host.DeviceOutput.Select(l => Regex.Match(l, "MEBX PASSWORD (.+)$")).Last(m => m.Success).Groups[1].Value;
+            Assert.Equal((short)EmaUtils.MebxPasswordState.setRandomMebxPasswordSucceeded, _setups.GetMebxPasswordStateByEpId(nodeId));
+            Assert.Equal(held, new AmtCredentialsRepository().GetMebxPassword(nodeId).Password);
+            Assert.Equal(held, new global::MeshWebCore.WebApi.V13.Models.Repositories.AmtCredentialsRepository().GetMebxPassword(nodeId).Password);
+            Assert.Equal(held, new global::MeshWebCore.WebApi.V12.Models.Repositories.AmtCredentialsRepository().GetMebxPassword(nodeId).Password);
+            _setups.DeleteAmtSetupRecord(nodeId);
         }
 
         [Fact]

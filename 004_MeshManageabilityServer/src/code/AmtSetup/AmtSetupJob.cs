@@ -174,15 +174,26 @@ namespace MeshManageabilityServer.code.AmtSetup
         }
 
         /// <summary>
-        /// A random MEBx password when the API left it pending, then the admin password when the
-        /// API asked for a random one or a change; the session then logs in with the new one.
+        /// A random MEBx password when the API left it pending, kept in the endpoint's profile once
+        /// the device takes it, then the admin password when the API asked for a random one or a
+        /// change; the session then logs in with the new one.
         /// </summary>
         private AmtSetupResult SetPasswords(AmtSetupCommonData commonData, bool tls, int amtPort)
         {
             if (_endpointAmtSetupRepository.GetMebxPasswordStateByEpId(_record.NodeId) == (short)EmaUtils.MebxPasswordState.setRandomMebxPasswordPending)
             {
-                uint status = new WsManWrapperForSetupAndConfig(_system.WsMan.Client).SetMebxPassword(new RandomStringGenerator().GenerateAmtRandomPassword());
-                MeshServersCommon.MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(_record.NodeId, null, (short)((status == 0) ? EmaUtils.MebxPasswordState.setRandomMebxPasswordSucceeded : EmaUtils.MebxPasswordState.setRandomMebxPasswordFailed));
+                string mebxPassword = new RandomStringGenerator().GenerateAmtRandomPassword();
+                uint status = new WsManWrapperForSetupAndConfig(_system.WsMan.Client).SetMebxPassword(mebxPassword);
+                // The endpoint's profile keeps the password the device took under "MEBXPASSWORD",
+                // encrypted as the API's MEBx credentials route decrypts it.
+                string profile = null;
+                if (status == 0)
+                {
+                    var profileMap = MeshSettings.DecodeProfile(MeshServersCommon.MeshDatabase.GetAmtProvisioningProfileStringByEPId(_record.NodeId), true);
+                    profileMap["MEBXPASSWORD"] = new EmaUtils().EncryptPassword(mebxPassword);
+                    profile = MeshSettings.EncodeProfile(profileMap);
+                }
+                MeshServersCommon.MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(_record.NodeId, profile, (short)((status == 0) ? EmaUtils.MebxPasswordState.setRandomMebxPasswordSucceeded : EmaUtils.MebxPasswordState.setRandomMebxPasswordFailed));
                 _server.State((status == 0) ? EventSeverity.Information : EventSeverity.Warning, _slot, $"Random MEBx password, status {status} : {_endpointString}.");
             }
             if (!_record.IsAdminPasswordRandom && !_record.IsAdminPasswordChangeNeeded) return AmtSetupResult.Completed;
