@@ -207,7 +207,8 @@ namespace AmtDevice
                     stream.Flush();
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+            // Mono's SslStream.Write wraps them in an AggregateException.
+            catch (Exception ex) when ((ex is AggregateException ? ex.InnerException : ex) is Exception dropped && (dropped is IOException || dropped is ObjectDisposedException))
             {
             }
         }

@@ -5,8 +5,8 @@
 // The store starts with the instances of a plain device: a computer system with its power service,
 // general settings, firmware version, two network interfaces (wired and wireless), TLS settings (off),
 // remote access, 802.1X and Wi-Fi services, power schemes, user consent, KVM, alarm clock, boot
-// sources and settings (one-click recovery: HTTPS and WinRE boot), and its hardware (chassis, board,
-// BIOS, processor, memory, disk).
+// sources and settings (one-click recovery: HTTPS and WinRE boot; remote erase: secure erase, platform
+// erase options and unconfiguring), and its hardware (chassis, board, BIOS, processor, memory, disk).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -147,9 +147,12 @@ namespace AmtDevice
                 "LockKeyboard", "false", "LockSleepButton", "false", "UserPasswordBypass", "false", "ForcedProgressEvents", "false", "FirmwareVerbosity", "0",
                 "ConfigurationDataReset", "false", "IDERBootDevice", "0", "UseIDER", "false", "EnforceSecureBoot", "false", "BootMediaIndex", "0",
                 "SecureErase", "false", "PlatformErase", "false", "UefiBootNumberOfParams", "0");
+            // Remote erase: secure erase, unconfiguring (ConfigurationDataReset) and the platform erase options as bits (0 platform
+            // erase, 2 SSD erase, 6 TPM clear, 25 clearing the BIOS's NVM variables; not 26, reloading the BIOS's golden configuration).
             Add("AMT_BootCapabilities", "InstanceID", "Intel(r) AMT:BootCapabilities 0", "ElementName", "Intel(r) AMT: Boot Capabilities", "IDER", "true", "SOL", "true",
-                "BIOSReflash", "true", "BIOSSetup", "true", "BIOSPause", "false", "ForcePXEBoot", "true", "ForceHardDriveBoot", "true", "ForceCDorDVDBoot", "true", "SecureErase", "false",
-                "AMTSecureBootControl", "true", "ForceUEFIHTTPSBoot", "true", "ForceUEFIPBABoot", "true", "ForceWinREBoot", "true");
+                "BIOSReflash", "true", "BIOSSetup", "true", "BIOSPause", "false", "ForcePXEBoot", "true", "ForceHardDriveBoot", "true", "ForceCDorDVDBoot", "true", "SecureErase", "true",
+                "AMTSecureBootControl", "true", "ForceUEFIHTTPSBoot", "true", "ForceUEFIPBABoot", "true", "ForceWinREBoot", "true",
+                "PlatformErase", ((1u << 0) | (1u << 2) | (1u << 6) | (1u << 25)).ToString(), "ConfigurationDataReset", "true");
         }
 
         public string Realm { get; }

@@ -1,13 +1,13 @@
 // Stand-in for an Intel AMT device (see Program.cs): the methods the project's client invokes, each
 // computed from what the store holds and kept there: the admin and user access control lists, the
 // certificate and key store (trusted roots, certificates, keys given or generated, PKCS#10 requests
-// signed with a key the device holds), TLS applied on CommitChanges, the clock, state changes, power
-// state and scheme, HTTP proxies, 802.1X certificates and Wi-Fi profiles, alarm clocks, user consent,
-// the boot order and the next boot's configuration (its UEFI boot parameters printed), and the
-// certificate CIRA presents (Cira.cs). Return values are the firmware's status codes that the client
-// reads (0 success, 2058 duplicate, ...). Keys are RSA, made and used with BouncyCastle; the
-// private keys stay in the device, also after their key pair instance is deleted, so that a
-// certificate bound to TLS keeps its key.
+// signed with a key the device holds), TLS applied on CommitChanges, the MEBx password (printed),
+// the clock, state changes, power state and scheme, HTTP proxies, 802.1X certificates and Wi-Fi
+// profiles, alarm clocks, user consent, the boot order and the next boot's configuration (its UEFI
+// boot parameters printed), and the certificate CIRA presents (Cira.cs). Return values are the
+// firmware's status codes that the client reads (0 success, 2058 duplicate, ...). Keys are RSA, made
+// and used with BouncyCastle; the private keys stay in the device, also after their key pair
+// instance is deleted, so that a certificate bound to TLS keeps its key.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +38,7 @@ namespace AmtDevice
         private readonly Dictionary<string, RsaPrivateCrtKeyParameters> _keys = new Dictionary<string, RsaPrivateCrtKeyParameters>(); // by modulus
         private long _clockOffset;
         private string _optInCode;
+        private string _mebxPassword;
 
         private static string AclUri => Uri("AMT_AuthorizationService") + "/UserAclEntry";
 
@@ -204,6 +205,11 @@ namespace AmtDevice
                 case "AMT_SetupAndConfigurationService.CommitChanges":
                     ApplyTls();
                     return Success;
+                case "AMT_SetupAndConfigurationService.SetMEBxPassword":
+                    if (string.IsNullOrEmpty(In("Password"))) return InvalidParameter;
+                    _mebxPassword = In("Password");
+                    Console.WriteLine($"   MEBX PASSWORD {_mebxPassword}");
+                    return Success;
                 case "AMT_SetupAndConfigurationService.GetUuid":
                     Out("UUID", Convert.ToBase64String(_uuid.ToByteArray()));
                     return Success;
@@ -225,6 +231,8 @@ namespace AmtDevice
                         // Sleep, hibernate and off stay as asked (a graceful off ends off); a cycle or a reset ends on.
                         string state = requested == "12" ? "8" : requested == "13" ? "6" : new[] { "2", "3", "4", "6", "7", "8" }.Contains(requested) ? requested : "2";
                         Console.WriteLine($"   POWER {Field(association, "PowerState")} -> {state} (asked {requested})");
+                        // A boot (on from another state, a cycle, a reset) leaves the BIOS's last boot status: success, no error.
+                        if (state == "2" && (requested != "2" || Field(association, "PowerState") != "2")) SetField(Instances(Uri("AMT_BootSettingData")).First(), "BIOSLastStatus", new[] { "0", "0" });
                         SetField(association, "PowerState", state);
                         SetField(association, "RequestedPowerState", requested);
                         return Success;
