@@ -438,13 +438,14 @@ AS $$
                    WHERE n.nodeid = $2);
 $$;
 
--- The swarm server of a peer (another endpoint) that sees the target.
+-- The swarm server of a peer (another endpoint) that sees the target, or of its own direct link to
+-- the target's Intel AMT (no leader): the links of type 100, not the target's own agent link.
 CREATE FUNCTION dbo.meshrights_selecttoppeerlinkbyuseridandnotnodeid(nodeid bytea, userid uuid, newschema boolean DEFAULT true)
     RETURNS TABLE (server int)
     LANGUAGE sql STABLE
 AS $$
     SELECT p.serverid FROM dbo.peerlinks p
-    WHERE p.nodeid = $1 AND p.leaderid IS NOT NULL AND p.leaderid <> $1 AND dbo.fn_usercanreachnode($2, $1)
+    WHERE p.nodeid = $1 AND p.type = 100 AND dbo.fn_usercanreachnode($2, $1)
     ORDER BY p.lastcontact DESC NULLS LAST
     LIMIT 1;
 $$;

@@ -54,7 +54,13 @@ namespace Backend.Tests.MeshServer
             _settingsScript = Path.Combine(dir.FullName, "stubs", "SqlServer", "server-settings.sh");
             Run(string.Empty);
             MeshSettings.GetSecureSetting("SwarmServer", 1, out string text, out _);
-            MeshSettings.SetSecureSetting("SwarmServer", 1, Regex.Replace(text, @"(?m)^(port|adminport)=\d+", m => m.Groups[1].Value + "=" + TestPorts.FreePort()), 0);
+            int adminPort = TestPorts.FreePort();
+            MeshSettings.SetSecureSetting("SwarmServer", 1, Regex.Replace(Regex.Replace(text, @"(?m)^port=\d+", "port=" + TestPorts.FreePort()), @"(?m)^adminport=\d+", "adminport=" + adminPort), 0);
+            // The Web API's routes to a device find the swarm server at its admin port in this list.
+            MeshSettings.GetSecureSetting("ManageabilityServer", 1, out text, out _);
+            MeshSettings.SetSecureSetting("ManageabilityServer", 1, Regex.Replace(text, @"(?m)^swarmserver1=[^\r\n]*", "swarmserver1=127.0.0.1:" + adminPort), 0);
+            // The machine's server id, which its program's window takes before it makes the server.
+            DBCore.ResetServerId();
             Server = new CentralServer(null, null);
         }
 
@@ -62,7 +68,8 @@ namespace Backend.Tests.MeshServer
         {
             Server.Close(false);
             Server.Dispose();
-            // The servers' settings go again, as the other database tests find the database.
+            // The servers' settings and the server id go again, as the other database tests find the database.
+            DBCore.ServerId = 0;
             foreach (var name in new[] { "SharedServerSettings", "SwarmServer", "AjaxServer", "ManageabilityServer", "RecoveryServer", "WebServer" })
             {
                 MeshSettings.DeleteSetting(name, 1);

@@ -3,14 +3,26 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Backend.Tests.Database;
+using Intel.Manageability.WSManagement;
 using ManageabilityStack;
+using ManageabilityStack.AmtRemoteControl;
 using MeshInterface;
 using MeshManageabilityServer.code.WsMan;
 using MeshServer;
 using MeshServersCommon;
+using MeshServersCommon.code;
+using MeshServersCommon.code.Manageability.AMT.Model;
+using MeshServersCommon.code.Manageability.AMT.Repositories;
+using MeshServersCommon.Manageability.AMT.Provision;
+using MeshWebCore.WebApi;
+using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
+using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
+using MeshWebCore.WebApi.Helpers;
 using Xunit;
 
 namespace Backend.Tests.MeshServer
@@ -29,12 +41,90 @@ namespace Backend.Tests.MeshServer
         [Fact]
         public void DeviceWithItsCiraCertificateConnectsToTheMpsWithItsUuid()
         {
+            var uuid = Guid.NewGuid();
+            var nodeId = MeshUtils.GetRandomBytes(32);
+            WithCiraDevice(uuid, nodeId, printed =>
+            {
+                MeshAmt amt = null;
+                for (int i = 0; i < 60 && (amt = _server.GetMeshAmt(nodeId)) == null; i++) Thread.Sleep(500);
+                Assert.NotNull(amt);
+                for (int i = 0; i < 20 && amt.SystemId == Guid.Empty; i++) Thread.Sleep(500);
+                Assert.Equal(uuid, amt.SystemId);
+            });
+        }
+
+        [Fact]
+        public void PlatformEraseStartOfTheWebApiSetsTheDeviceBootOverCiraAndPowerCyclesIt()
+        {
+            var nodeId = MeshUtils.GetRandomBytes(32);
+            WithRoutedCiraDevice(nodeId, printed =>
+            {
+                var status = new RemoteEraseManager().StartPlatformErase(new CallerUserInfo { userId = Guid.NewGuid(), userName = User },
+                    MeshUtils.BytesToHex(nodeId), new PlatformErase { TpmClear = true, ClearBiosNvmVars = true });
+
+                Assert.Equal(RemoteEraseStatus.Success, status);
+                Assert.Contains(printed, l => l.Contains("PlatformErase false -> true"));
+                Assert.Contains(printed, l => l.Contains("BOOT PARAMETER 1: " + 0x02000040));
+                Assert.Contains(printed, l => l.Contains("POWER 2 -> 2 (asked 9)"));
+            });
+        }
+
+        [Fact]
+        public void SingleRoutesOfTheWebApiReadAndTurnOffTheDeviceOverCiraAndCloseItsChannels()
+        {
+            var nodeId = MeshUtils.GetRandomBytes(32);
+            WithRoutedCiraDevice(nodeId, printed =>
+            {
+                string endpointId = MeshUtils.BytesToHex(nodeId);
+                var power = new PowerManager();
+                Assert.Equal((int)AgentPowerStates.PowerOn, power.GetAmtPowerState(endpointId, Guid.NewGuid(), User));
+                Assert.Equal(AmtPowerStatesResultCode.SUCCESSFUL, power.ChangePowerState(new CallerUserInfo { userId = Guid.NewGuid(), userName = User },
+                    endpointId, nodeId, MeshPowerCommands.PowerOffHard, AmtPowerStates.PowerOffHard));
+                Assert.Equal((int)AgentPowerStates.PowerOff, power.GetAmtPowerState(endpointId, Guid.NewGuid(), User));
+
+                // Each route's mini router closes its relay once done, and the swarm server the device's channel.
+                Func<string, int> channels = state => printed.Count(l => Regex.IsMatch(l, @"^CIRA channel \d+ " + state));
+                for (int i = 0; i < 20 && channels("closed") < channels("open"); i++) Thread.Sleep(500);
+                Assert.Equal(channels("open"), channels("closed"));
+            });
+        }
+
+        // The device over CIRA as the Web API's single routes find it: the endpoint's setup record with the
+        // device's admin account, the CRL as the site's start sets it (WebApiConfig) and the root that the
+        // WS-Man client checks the mini router's certificate against, which it loads once per process (a
+        // class before this one, the manageability tests', loaded the root of its own settings step); the
+        // check runs once the device has forwarded its ports.
+        private void WithRoutedCiraDevice(byte[] nodeId, Action<ConcurrentQueue<string>> check)
+        {
+            var setup = new EndpointAmtSetupRepository();
+            setup.InsertAmtSetupRecord(nodeId, new AmtProvisioningRecord { Pid = "ABCD-1234", State = AmtProvisioningKeyState.Completed,
+                Profile = "AU=" + User + "\rAP=" + new AesGcmEncryption().Encrypt(Password, AesGcmKey.Key.gcmkey) });
+            WebApiGlobalConfiguration.Singleton.CRL = global::MeshServersCommon.MeshDatabase.GetCrl();
+            typeof(DotNetWSManClient).GetField("_mtlsRootCertificate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new MeshSettings().GetEmaRootCert());
+            try
+            {
+                WithCiraDevice(Guid.NewGuid(), nodeId, printed =>
+                {
+                    for (int i = 0; i < 60 && !printed.Contains("CIRA port 16992 forwarded"); i++) Thread.Sleep(500);
+                    check(printed);
+                });
+            }
+            finally
+            {
+                WebApiGlobalConfiguration.Singleton.CRL = null;
+                setup.DeleteAmtSetupRecord(nodeId);
+            }
+        }
+
+        // A device stand-in on an address of its own, given what the manageability server's CIRA setup
+        // gives the device and the database, so that it connects to the swarm server's MPS; the check
+        // gets the lines it prints.
+        private void WithCiraDevice(Guid uuid, byte[] nodeId, Action<ConcurrentQueue<string>> check)
+        {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Backend.sln"))) dir = dir.Parent;
             var random = new Random();
             string address = "127." + random.Next(1, 255) + "." + random.Next(1, 255) + "." + random.Next(2, 255);
-            var uuid = Guid.NewGuid();
-            var nodeId = MeshUtils.GetRandomBytes(32);
             var device = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir.FullName, "stubs", "AmtDevice", "bin", "Debug", "net48", "AmtDevice.exe")}\" -address:{address} -user:{User} -password:{Password} -uuid:{uuid} -mps:127.0.0.1:{_server.Port}") { UseShellExecute = false, RedirectStandardOutput = true });
             var printed = new ConcurrentQueue<string>();
             device.OutputDataReceived += (sender, e) => { if (e.Data != null) printed.Enqueue(e.Data); };
@@ -42,7 +132,6 @@ namespace Backend.Tests.MeshServer
             try
             {
                 for (int i = 0; i < 100 && !printed.Any(l => l.StartsWith("Device ")); i++) Thread.Sleep(100);
-                // What the manageability server's CIRA setup gives the device and the database.
                 var system = new AmtSystem(address, 16992, 16992, User, Password, false, null, nodeId);
                 system.Connect();
                 for (int i = 0; i < 100 && system.State == AmtSystemObjState.Connecting; i++) Thread.Sleep(100);
@@ -55,11 +144,7 @@ namespace Backend.Tests.MeshServer
                 Assert.Equal(AmtCallStatus.SUCCESS, tlsAndCerts.CertStoreAddCertificate(leaf, certificates.GetPkcs1PrivateKeyFromCertificate(leaf), out _, out _));
                 Assert.Equal(AmtCallStatus.SUCCESS, new WsManWrapperForCira(system).EnableUserInitiatedInterface(1, true));
 
-                MeshAmt amt = null;
-                for (int i = 0; i < 60 && (amt = _server.GetMeshAmt(nodeId)) == null; i++) Thread.Sleep(500);
-                Assert.NotNull(amt);
-                for (int i = 0; i < 20 && amt.SystemId == Guid.Empty; i++) Thread.Sleep(500);
-                Assert.Equal(uuid, amt.SystemId);
+                check(printed);
             }
             finally
             {

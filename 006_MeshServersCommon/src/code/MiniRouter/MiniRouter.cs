@@ -28,6 +28,7 @@ namespace MeshServersCommon.code.MiniRouter
         TcpListener _listener;                      // MiniRouter socket acceptor
         private bool _exit;                         // True if we are stopping
         private int _connectCounter = 0;
+        private readonly ArrayList _routerClients = new ArrayList();   // Connection pairs of this router, closed by Stop()
 
         // Client connection info
         private readonly byte[] _endpointId;
@@ -169,11 +170,13 @@ namespace MeshServersCommon.code.MiniRouter
         {
             if (_listener == null) { return; }
             // _exit is shared by every connection on this router. Any callback that sees it set
-            // tears down its own pair, so one failed connection stops all relaying.
+            // tears down its own pair, so one failed connection stops all relaying. The pairs are
+            // closed here too: each holds its relay and the endpoint's channel open until closed.
             _exit = true;
             _listener.Stop();
             _listener = null;
             LocalPort = 0;
+            lock (_routerClients) { foreach (MiniRouterClients routerClients in _routerClients) { ShutdownClients(routerClients); } _routerClients.Clear(); }
         }
 
         // Shutdown client connections
@@ -209,6 +212,7 @@ namespace MeshServersCommon.code.MiniRouter
             try
             {
                 routerClients.Client = _listener.EndAcceptTcpClient(ar);
+                lock (_routerClients) { _routerClients.Add(routerClients); }
             }
             catch (Exception) { _exit = true; }
 
