@@ -204,7 +204,7 @@ namespace PlatformManagerServer
         /// <summary>
         /// Console input is a 2-byte big-endian name length, the UTF-8 runtime name, then the text,
         /// the same layout as the output sent with CONSOLE. It goes to the program's standard input
-        /// when that is redirected, else over its management pipe.
+        /// as a line when that is redirected, else as it is over its management pipe.
         /// </summary>
         private void ConsoleInput(byte[] data, int len)
         {
@@ -217,7 +217,7 @@ namespace PlatformManagerServer
             if (runtime == null) return;
             try
             {
-                if (runtime.ioredirect && (runtime.process != null)) { runtime.process.StandardInput.Write(input); runtime.process.StandardInput.Flush(); }
+                if (runtime.ioredirect && (runtime.process != null)) { runtime.process.StandardInput.WriteLine(input); runtime.process.StandardInput.Flush(); }
                 else if (runtime.manager != null) { runtime.manager.SendConsoleInput(input); }
             }
             catch (Exception ex) { parent.Debug(NetworkManager.EventSeverity.Warning, ex.ToString()); }

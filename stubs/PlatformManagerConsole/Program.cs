@@ -79,7 +79,7 @@ namespace PlatformManagerConsole
                 {
                     for (string line; (line = Console.ReadLine()) != null;)
                     {
-                        byte[] text = Encoding.UTF8.GetBytes(line + "\n"), data = new byte[2 + name.Length + text.Length];
+                        byte[] text = Encoding.UTF8.GetBytes(line), data = new byte[2 + name.Length + text.Length];
                         data[0] = (byte)(name.Length >> 8); data[1] = (byte)name.Length;
                         name.CopyTo(data, 2); text.CopyTo(data, 2 + name.Length);
                         Send(Block.CONSOLE, data);

@@ -13,7 +13,7 @@ namespace Backend.Tests.PlatformManagerServer
 {
     public class AdminConsoleTests
     {
-        private static X509Certificate2 TlsCertificate()
+        internal static X509Certificate2 TlsCertificate()
         {
             var properties = new CertificateOperations.CertificateCreationProperties
             {
@@ -23,7 +23,7 @@ namespace Backend.Tests.PlatformManagerServer
             return new CertificateOperations(null, null).CreateSelfSignedCertificate(properties, null);
         }
 
-        private static SslStream Connect(int port, string host = "127.0.0.1")
+        internal static SslStream Connect(int port, string host = "127.0.0.1")
         {
             var stream = new SslStream(new TcpClient(host, port).GetStream(), false, (s, c, ch, e) => true);
             stream.AuthenticateAsClient("localhost");
@@ -31,7 +31,7 @@ namespace Backend.Tests.PlatformManagerServer
             return stream;
         }
 
-        private static void Send(Stream stream, AdminConsole.MProtocolBlocks type, string text)
+        internal static void Send(Stream stream, AdminConsole.MProtocolBlocks type, string text)
         {
             byte[] data = Encoding.UTF8.GetBytes(text);
             stream.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)type)), 0, 2);
@@ -40,7 +40,7 @@ namespace Backend.Tests.PlatformManagerServer
         }
 
         // Returns the text of the next frame of that type, skipping the others; null once the server closes.
-        private static string Receive(Stream stream, AdminConsole.MProtocolBlocks type)
+        internal static string Receive(Stream stream, AdminConsole.MProtocolBlocks type)
         {
             while (true)
             {

@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Threading;
 using Microsoft.CSharp;
 using PlatformManagerServer;
@@ -75,15 +76,19 @@ namespace Backend.Tests.PlatformManagerServer
         }
 
         [Fact]
-        public void ProgramLaunchedBeforeAResetIsFoundRunningAndHaltedAfterIt()
+        public void ProgramLaunchedBeforeAResetIsFoundRunningAnswersItsConsoleAndIsHaltedAfterIt()
         {
             using (var t = new TestPackage())
             {
-                // The runtime's entry point is a program that runs until it is stopped.
+                // The runtime's entry point is a program that runs until it is stopped. It joins its
+                // management pipe as the servers do, with the project's assemblies beside it, and
+                // answers their common commands.
                 string exe = Path.Combine(t.Folder.FullName, "service.exe");
-                new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, "class Service { static void Main() { System.Threading.Thread.Sleep(-1); } }");
+                string[] assemblies = { typeof(global::MeshServersCommon.SoftwareManager).Assembly.Location, typeof(global::MeshInterface.MeshUtils).Assembly.Location, typeof(NLog.Logger).Assembly.Location };
+                new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(assemblies) { GenerateExecutable = true, OutputAssembly = exe }, "using MeshServersCommon; class Service { static void Main() { " +
+                    "SoftwareManager.SetupManager(\"" + t.Folder.Name + "\", null, true).OnConsoleCommand += (m, p, c) => SoftwareManager.HandleCommonCommands(p, c.Split(' ')); System.Threading.Thread.Sleep(-1); } }");
                 PlatformControllerServer before = t.NewServer();
-                Assert.True(before.RuntimeManager.Deploy(before.PackageManager.GetFileManifest(t.Make("Relay", "1.0.0", program: File.ReadAllBytes(exe)))));
+                Assert.True(before.RuntimeManager.Deploy(before.PackageManager.GetFileManifest(t.Make("Relay", "1.0.0", program: File.ReadAllBytes(exe), assemblies: assemblies, namedpipe: t.Folder.Name))));
                 before.RuntimeManager.Scan();
                 Assert.True(before.RuntimeManager.Launch((ServiceRuntime)before.RuntimeManager.RuntimePackages["Relay"]));
                 int id = ((ServiceRuntime)before.RuntimeManager.RuntimePackages["Relay"]).process.Id;
@@ -91,18 +96,34 @@ namespace Backend.Tests.PlatformManagerServer
 
                 // The reset's new server finds the program among the running processes.
                 PlatformControllerServer after = t.NewServer();
+                int port = TestPorts.FreePort();
+                after.NetworkManager = new NetworkManager(after, port, false, AdminConsoleTests.TlsCertificate());
+                Assert.Equal(0, after.NetworkManager.Start());
                 try
                 {
                     after.RuntimeManager.Scan();
                     var runtime = (ServiceRuntime)after.RuntimeManager.RuntimePackages["Relay"];
                     Assert.Equal(ServiceRuntime.RunState.Running, runtime.state);
                     Assert.Equal(id, runtime.process.Id);
+
+                    // A console's command reaches the program over its pipe as it was typed, and
+                    // the program's answer comes back to the console.
+                    for (int i = 0; i < 200 && !runtime.manager.connected; i++) Thread.Sleep(100);
+                    using (SslStream console = AdminConsoleTests.Connect(port))
+                    {
+                        AdminConsoleTests.Send(console, AdminConsole.MProtocolBlocks.AUTH, "admin");
+                        AdminConsoleTests.Send(console, AdminConsole.MProtocolBlocks.CONSOLE, "\0\u0005Relaytime");
+                        string answer;
+                        do { answer = AdminConsoleTests.Receive(console, AdminConsole.MProtocolBlocks.MANAGE); } while ((answer != null) && !answer.Contains("TIME: "));
+                        Assert.NotNull(answer);
+                    }
                     after.RuntimeManager.Halt(new[] { "Relay" });
                     for (int i = 0; i < 100 && runtime.state != ServiceRuntime.RunState.Stopped; i++) Thread.Sleep(100);
                     Assert.Equal(ServiceRuntime.RunState.Stopped, runtime.state);
                 }
                 finally
                 {
+                    after.NetworkManager.Stop();
                     after.RuntimeManager.Dispose();
                     try { Process.GetProcessById(id).Kill(); } catch (ArgumentException) { }
                 }

@@ -39,15 +39,17 @@ namespace Backend.Tests.PlatformManagerServer
         }
 
         // extraEntry is added after signing, so it is not listed in the signature; files are signed
-        // entries that hold their own name; program is the entry point's content.
-        public FileInfo Make(string name, string version, string signedThumbprint = null, string extraEntry = null, string[] files = null, byte[] program = null)
+        // entries that hold their own name; program is the entry point's content, assemblies are
+        // files put beside it and namedpipe is its management pipe.
+        public FileInfo Make(string name, string version, string signedThumbprint = null, string extraEntry = null, string[] files = null, byte[] program = null, string[] assemblies = null, string namedpipe = null)
         {
             var entries = new Dictionary<string, byte[]>
             {
-                ["manifest.txt"] = Encoding.UTF8.GetBytes("name=" + name + "\r\nversion=" + version + "\r\ndesc=Test service\r\nentrypoint=service.exe\r\nsignaturecerthash=" + (signedThumbprint ?? Signer.Thumbprint)),
+                ["manifest.txt"] = Encoding.UTF8.GetBytes("name=" + name + "\r\nversion=" + version + "\r\ndesc=Test service\r\nentrypoint=service.exe\r\nsignaturecerthash=" + (signedThumbprint ?? Signer.Thumbprint) + (namedpipe != null ? "\r\nnamedpipe=" + namedpipe : "")),
                 ["service.exe"] = program ?? Encoding.UTF8.GetBytes("program " + name + " " + version)
             };
             foreach (string f in files ?? new string[0]) { entries[f] = Encoding.UTF8.GetBytes(f); }
+            foreach (string a in assemblies ?? new string[0]) { entries[Path.GetFileName(a)] = File.ReadAllBytes(a); }
             var lines = new List<string>();
             using (SHA256 sha = SHA256.Create())
             {
