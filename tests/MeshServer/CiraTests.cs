@@ -89,6 +89,24 @@ namespace Backend.Tests.MeshServer
             });
         }
 
+        [Fact]
+        public void AlarmClockRouteAddsAOneTimeAlarmWithoutAnIntervalOverCira()
+        {
+            var nodeId = MeshUtils.GetRandomBytes(32);
+            WithRoutedCiraDevice(nodeId, printed =>
+            {
+                string endpointId = MeshUtils.BytesToHex(nodeId);
+                var alarms = new AlarmClockManager();
+                Assert.Equal(Endpoint.EndpointOpStatus.Success, alarms.PostAlarmClock(Guid.NewGuid(), User, endpointId,
+                    new AmtAlarmClock { Name = "Once", StartTime = new DateTime(2030, 1, 1, 8, 0, 0, DateTimeKind.Utc), DeleteOnCompletion = true }));
+
+                Assert.Contains(printed, l => l.Contains("ALARM Once at 2030-01-01T08:00:00Z, every (once)"));
+                var alarm = Assert.Single(alarms.GetAlarmClocks(Guid.NewGuid(), User, endpointId).Item2);
+                Assert.Equal("Once", alarm.Name);
+                Assert.Null(alarm.Interval);
+            });
+        }
+
         // The device over CIRA as the Web API's single routes find it: the endpoint's setup record with the
         // device's admin account, the CRL as the site's start sets it (WebApiConfig) and the root that the
         // WS-Man client checks the mini router's certificate against, which it loads once per process (a

@@ -167,7 +167,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
 
             userGroup.Name = userGroup.Name;
-            // Trim throws on a null Name or Description, so the body must carry both.
+            // Trim throws on a null Description, so the body must carry one.
             userGroup.Description = userGroup.Description.Trim();
 
             var result = userGroupRepository.Add(userGroup, callerUserInfo);

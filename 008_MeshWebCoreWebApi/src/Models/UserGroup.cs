@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations;
 using MeshServersCommon.code.AccessRight.Model;
 using MeshServersCommon.UserRoleSystem.Models;
 
@@ -11,6 +12,8 @@ namespace MeshWebCore.WebApi.Models
     public class UserGroup
     {
         public int UserGroupId { get; set; }
+        [Required]
+        [StringLength(434)]
         public string Name { get; set; }
         public string Description { get; set; }
         public Guid TenantId { get; set; }

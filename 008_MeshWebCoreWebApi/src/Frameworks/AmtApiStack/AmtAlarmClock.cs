@@ -150,8 +150,6 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
         {
             try
             {
-                // Mapping happens inside the try, so a null Interval throws here and is logged as
-                // a failed set.
                 IPS_AlarmClockOccurrence ipsAlarmClock = MapEndpointAlarmClockModelToIps(amtAlarmClock);
 
                 int i = 0;
@@ -208,13 +206,20 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
         /// <returns>AMT endpoint alarm clock WsMan specific to be set on AMT endpoint.</returns>
         private static IPS_AlarmClockOccurrence MapEndpointAlarmClockModelToIps(DataModels.AmtAlarmClock amtAlarmClock)
         {
-            return new IPS_AlarmClockOccurrence
+            var ipsAlarmClock = new IPS_AlarmClockOccurrence
             {
                 InstanceID = amtAlarmClock.Name,
                 DeleteOnCompletion = amtAlarmClock.DeleteOnCompletion,
-                StartTime = new CIMDateTimeAbsolute(amtAlarmClock.StartTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'")),
-                Interval = new CimDateTimeInterval(0, 0, amtAlarmClock.Interval.Days, amtAlarmClock.Interval.Hours, amtAlarmClock.Interval.Minutes, 0, 0)
+                StartTime = new CIMDateTimeAbsolute(amtAlarmClock.StartTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'"))
             };
+
+            // An alarm without an interval occurs once: the field is left out.
+            if (amtAlarmClock.Interval != null)
+            {
+                ipsAlarmClock.Interval = new CimDateTimeInterval(0, 0, amtAlarmClock.Interval.Days, amtAlarmClock.Interval.Hours, amtAlarmClock.Interval.Minutes, 0, 0);
+            }
+
+            return ipsAlarmClock;
         }
     }
 }
