@@ -130,11 +130,13 @@ namespace Backend.Tests.MeshManageabilityServer
                 }
 
                 // Its Intel AMT set up by the program's automatic actions with the tenant's profile (TLS, CIRA):
-                // the device connects to the MPS.
+                // the device connects to the MPS while the setup goes on, and the session starts once it has completed.
                 var profile = new AMTProfile { TenantId = tenant.TenantId, Name = "Lab", TlsAuthType = Globals.AmtTlsSetup.TlsNoAuth, FqdnSettings = new FQDNSettings(), IpSettings = new IPSettings(), ManagementInterfacesSettings = new ManagementInterfaces(), WiFiConnectionSettings = new WiFiConnection(), CIRASettings = new CIRASettings { CIRATunnel = true, AlwaysUseCira = true }, PowerPackageSettings = new Power { PowerActiveOn = PowerPackageActiveState.AlwaysOnInAc, PowerStateIdleTimeoutInMinutes = 30 } };
                 var profileId = (int)new AMTProfileRepository().AddUpdateAMTProfile(profile, user.UserId).Result;
-                new EndpointAmtSetupRepository().InsertAmtSetupRecord(nodeId, new AmtProvisioningRecord { Pid = "ABCD-1234", State = AmtProvisioningKeyState.PendingPhase2, Profile = "AU=" + User + "\rAP=" + new AesGcmEncryption().Encrypt(Password, AesGcmKey.Key.gcmkey), UserId = user.UserId, HelloAddress = address + ":16993", ProfileId = profileId });
+                var setups = new EndpointAmtSetupRepository();
+                setups.InsertAmtSetupRecord(nodeId, new AmtProvisioningRecord { Pid = "ABCD-1234", State = AmtProvisioningKeyState.PendingPhase2, Profile = "AU=" + User + "\rAP=" + new AesGcmEncryption().Encrypt(Password, AesGcmKey.Key.gcmkey), UserId = user.UserId, HelloAddress = address + ":16993", ProfileId = profileId });
                 Assert.True(WaitFor(() => printed.Any(l => l.StartsWith("CIRA port 16994 forwarded"))), string.Join("\n", printed));
+                Assert.True(WaitFor(() => setups.GetAmtSetupRecord(nodeId, null).State == AmtProvisioningKeyState.Completed), string.Join("\n", printed));
 
                 // An ISO image of the tenant, as the API's upload keeps it.
                 Directory.CreateDirectory(Path.Combine(root, tenant.TenantId.ToString()));
