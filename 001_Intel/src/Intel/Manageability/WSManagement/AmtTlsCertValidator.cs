@@ -281,13 +281,17 @@ namespace Intel.Manageability.WSManagement
                 return null;
             }
 
-            // The list is accepted if its signature verifies under the public key of any
-            // certificate in the chain; a failed key is skipped.
+            // The list is accepted if its signature verifies under the public key of a
+            // certificate above the leaf whose subject is the list's issuer; a failed key is skipped.
             foreach (X509ChainElement item in chain.ChainElements)
             {
                 try
                 {
                     var cert = new X509CertificateParser().ReadCertificate(item.Certificate.RawData);
+                    if (item.Certificate.Thumbprint == chain.ChainElements[0].Certificate.Thumbprint || !cert.SubjectDN.Equivalent(crlFile.IssuerDN))
+                    {
+                        continue;
+                    }
                     crlFile.Verify(cert.GetPublicKey());
                     return crlFile;
                 }
