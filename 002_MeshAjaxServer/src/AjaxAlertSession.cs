@@ -67,6 +67,7 @@ namespace MeshAjaxServer
         public int NextJumboCommand = 0;
 
         private Dictionary<UInt16, AjaxAlertSession_EndpointData> dictTunnelEndpoint = new Dictionary<UInt16, AjaxAlertSession_EndpointData>();
+        private Dictionary<UInt16, string> dictTunnelRealm = new Dictionary<UInt16, string>();
 
         private readonly ITrafficType _trafficType = new TrafficType();
         private readonly ITrafficChecker _trafficChecker = new TrafficChecker();
@@ -576,6 +577,7 @@ namespace MeshAjaxServer
 
 
                                         CurrentRealm = MeshDatabase.GetEndpointConnectRealm(endpointIdBytes);
+                                        dictTunnelRealm[relayid] = CurrentRealm;
                                         EndpointIdStr = endpointId;
                                         if (MeshDatabase.GetNodeInformation(endpointIdBytes, out var policyInfo, out var nodeInfo, nodesinfo) && nodeInfo != null && policyInfo != null)
                                         {
@@ -596,7 +598,7 @@ namespace MeshAjaxServer
                                     }
                                 case MeshInterface.TcpRelayOperation.DISCONNECT:
                                     {
-                                        dictTunnelEndpoint.Remove(relayid); break;
+                                        dictTunnelEndpoint.Remove(relayid); dictTunnelRealm.Remove(relayid); break;
                                     }
                                 case MeshInterface.TcpRelayOperation.DATA:
                                     {
@@ -604,6 +606,8 @@ namespace MeshAjaxServer
                                         Array.Copy(data, off + 8, relayData, 0, relayData.Length);
                                         
                                         #region Realm check
+                                        dictTunnelRealm.TryGetValue(relayid, out CurrentRealm);
+                                        if (dictTunnelEndpoint.TryGetValue(relayid, out var realmEndpoint) && realmEndpoint != null) { EndpointIdStr = realmEndpoint.endpointId; }
                                         if(!string.IsNullOrEmpty(CurrentRealm) )
                                         {
                                             string TestRealm = UTF8Encoding.ASCII.GetString(relayData);
