@@ -313,11 +313,24 @@ namespace MeshAjaxServer
                 byte[] bin = UTF8Encoding.UTF8.GetBytes(builder.ToString());
                 MemoryStream ms = MeshUtils.GetMemoryStream();
                 ms.Write(bin, 0, bin.Length);
-                bin = new byte[(int)context.Request.ContentLength64];
+                bool chunkedBody = (context.Request.ContentLength64 < 0);
+                bin = new byte[(int)Math.Max(context.Request.ContentLength64, 0)];
                 int ptr = 0;
                 try
                 {
-                    while (ptr < bin.Length) { ptr += context.Request.InputStream.Read(bin, ptr, bin.Length - ptr); }
+                    if (chunkedBody)
+                    {
+                        MemoryStream body = new MemoryStream();
+                        context.Request.InputStream.CopyTo(body);
+                        bin = body.ToArray();
+                        ptr = bin.Length;
+                    }
+                    while (ptr < bin.Length)
+                    {
+                        int n = context.Request.InputStream.Read(bin, ptr, bin.Length - ptr);
+                        if (n <= 0) throw new IOException("Request body ended early");
+                        ptr += n;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -325,7 +338,17 @@ namespace MeshAjaxServer
                     ResetSession();
                     return;
                 }
+                if (chunkedBody && bin.Length > 0)
+                {
+                    byte[] chunkHead = UTF8Encoding.UTF8.GetBytes(bin.Length.ToString("X") + "\r\n");
+                    ms.Write(chunkHead, 0, chunkHead.Length);
+                }
                 ms.Write(bin, 0, bin.Length);
+                if (chunkedBody)
+                {
+                    byte[] chunkTail = UTF8Encoding.UTF8.GetBytes((bin.Length > 0 ? "\r\n" : "") + "0\r\n\r\n");
+                    ms.Write(chunkTail, 0, chunkTail.Length);
+                }
                 SerialWrite(ms.ToArray(), 0, (int)ms.Length);
                 MeshUtils.RecycleMemoryStream(ms);
                 CentralAjaxServer.Server.AddHttpContextTrackingCheck(context, "I7");
