@@ -1382,10 +1382,10 @@ namespace MeshAjaxServer
                 return;
             }
 
-            // An unmatched request only gets logged. The context is neither closed nor removed
-            // from tracking here.
+            // An unmatched request is logged, answered with a 404 and removed from tracking.
             string data = "Warning:Unhandled HTTP call: " + context.Request.HttpMethod + ":" + context.Request.Url + " From " + context.Request.UserHostName + " At " + context.Request.RemoteEndPoint.Address + ":" + context.Request.RemoteEndPoint.Port + " Agent: " + context.Request.UserAgent;
             Debug(SoftwareManager.EventSeverity.Warning, data);
+            FailHttpContextTracking(context, 404, "Not Found.");
             return;
         }
 
