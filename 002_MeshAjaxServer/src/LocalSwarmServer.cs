@@ -79,7 +79,7 @@ namespace MeshAjaxServer
             {
                 // Stream and client are released in OnDisconnect, not here, so they stay set until
                 // the disconnect completes.
-                try { client.Client.BeginDisconnect(false, OnDisconnect, client.Client); }
+                try { client.Client.BeginDisconnect(false, OnDisconnect, new object[] { client.Client, client, stream, bstream }); }
                 catch (Exception) { }
             }
             SetState(State.Disconnected);
@@ -148,15 +148,19 @@ namespace MeshAjaxServer
 
         private void OnDisconnect(IAsyncResult asyncResult)
         {
-            Socket clientsocket = (Socket)asyncResult.AsyncState;
+            object[] old = (object[])asyncResult.AsyncState;
+            Socket clientsocket = (Socket)old[0];
+            TcpClient oldclient = (TcpClient)old[1];
+            SslStream oldstream = (SslStream)old[2];
+            BufferedStream oldbstream = (BufferedStream)old[3];
             try { clientsocket.EndDisconnect(asyncResult); } catch (Exception) { }
-            try { if (stream != null) { stream.Close(); stream.Dispose(); } } catch (Exception) { }
-            try { if (bstream != null) { bstream.Close(); bstream.Dispose(); } } catch (Exception) { }
-            try { if (client != null) { client.Close(); } } catch (Exception) { }
-            // Fields are cleared so the read loop and Write see null and stop.
-            stream = null;
-            bstream = null;
-            client = null;
+            try { if (oldstream != null) { oldstream.Close(); oldstream.Dispose(); } } catch (Exception) { }
+            try { if (oldbstream != null) { oldbstream.Close(); oldbstream.Dispose(); } } catch (Exception) { }
+            try { if (oldclient != null) { oldclient.Close(); } } catch (Exception) { }
+            // Fields still holding this link are cleared so the read loop and Write see null and stop.
+            Interlocked.CompareExchange(ref stream, null, oldstream);
+            Interlocked.CompareExchange(ref bstream, null, oldbstream);
+            Interlocked.CompareExchange(ref client, null, oldclient);
         }
 
         private async void Start() {
