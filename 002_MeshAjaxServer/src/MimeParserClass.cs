@@ -102,6 +102,7 @@ namespace MeshAjaxServer
                     AccumulatorEat(i + 4);
                     state = 2;
                     currentname = null;
+                    currentfilename = null;
                     int j = h.IndexOf(" name=\"");
                     // j > 0, not >= 0, so a match at index 0 is ignored.
                     if (j > 0)
@@ -110,8 +111,7 @@ namespace MeshAjaxServer
                         j = currentname.IndexOf("\"");
                         if (j > 0) { currentname = currentname.Substring(0, j); }
                     }
-                    // The filename is not reset per part, so a part without one keeps the previous
-                    // part's filename.
+                    // The filename is reset per part, so a part without one reports no filename.
                     j = h.IndexOf(" filename=\"");
                     if (j > 0)
                     {
@@ -146,7 +146,7 @@ namespace MeshAjaxServer
                     // boundary split across reads is not emitted as data.
                     if (accumulator.Length > boundary2.Length)
                     {
-                        data = AccumulatorFetch((int)(accumulator.Length - boundary.Length));
+                        data = AccumulatorFetch((int)(accumulator.Length - boundary2.Length));
                         AccumulatorEat((int)(data.Length));
                         name = currentname;
                         filename = currentfilename;
