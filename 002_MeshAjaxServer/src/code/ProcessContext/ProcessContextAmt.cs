@@ -195,12 +195,12 @@ namespace MeshAjaxServer.code.ProcessContext {
                 // Relay connections are shared per relay server id and user name, keyed "id|user";
                 // the lookup and insert stay inside one lock so two requests cannot both add one.
                 var swarmServer = (LocalSwarmServer)centralAjaxServer.SwarmSessions[swarmServerId + "|" + routingCookie.username];
-                // A known but disconnected relay is replaced only on this session and is not
-                // stored in the table; the stale entry remains.
+                // A known but disconnected relay is replaced, and the new connection is stored in
+                // the table in place of the stale entry.
                 if (swarmServer == null || swarmServer.CurrentState != LocalSwarmServer.State.Connected) { //connect to swarm server
                     needToCheckSwarmSession = true;
                     session.server = new LocalSwarmServer(routingCookie.username, swarmServerId);
-                    if (swarmServer == null) centralAjaxServer.SwarmSessions[swarmServerId + "|" + routingCookie.username] = session.server;
+                    centralAjaxServer.SwarmSessions[swarmServerId + "|" + routingCookie.username] = session.server;
                     session.server.OnConnectionStateChanged += session.server_OnConnectionStateChanged;
                     session.server.Connect();
                 }
