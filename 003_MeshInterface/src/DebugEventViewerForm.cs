@@ -189,6 +189,10 @@ namespace MeshInterface
 					{
 						sb.AppendFormat("{0}  {1} = (???)\r\n", ident, info.Name);
 					}
+					catch (System.Reflection.TargetParameterCountException)
+					{
+						sb.AppendFormat("{0}  {1} = (???)\r\n", ident, info.Name);
+					}
 				}
 				sb.Append(ident).Append("}");
 				return sb.ToString();
