@@ -290,8 +290,8 @@ namespace MeshInterface
             // Check the signature of the agent block
             byte[] signedBlob;
             X509Certificate2 signingCert;
-            // Requires at least 16 bytes, but the header read below is 68 bytes.
-            if (MeshUtils.VerifyMsg(data, out signedBlob, out signingCert) == false || signingCert == null || signedBlob.Length < 16) return null;
+            // Requires at least the 68-byte header read below.
+            if (MeshUtils.VerifyMsg(data, out signedBlob, out signingCert) == false || signingCert == null || signedBlob.Length < HashSizeInBytes + PolicyIdSizeInBytes + SerialSizeInBytes) return null;
 
             // Check the hash of the certificate
             byte[] hash;
@@ -329,6 +329,7 @@ namespace MeshInterface
             ushort subBlockLength;
             for (; index < signedBlob.Length; index += subBlockLength)
             {
+                if (index + GeneralHeaderSizeInBytes > signedBlob.Length) return null; // Incomplete tag header
                 ushort subBlockType = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(signedBlob, index));
                 subBlockLength = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(signedBlob, index + 2));
                 // A length below 4 would stall the loop or move it backwards. A length past the
