@@ -146,9 +146,9 @@ namespace MeshInterface
             }
 
             origMsg = signedCms.ContentInfo.Content;
-            // Index 0 is the signer when the sender embeds just its end certificate, as SignMsg
-            // does with EndCertOnly.
-            cert = signedCms.Certificates[0];
+            // Take the certificate that CheckSignature matched to the signer, not whichever
+            // certificate happens to be embedded first.
+            cert = signedCms.SignerInfos[0].Certificate;
             return true;
         }
 
