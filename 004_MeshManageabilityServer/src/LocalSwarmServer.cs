@@ -96,6 +96,7 @@ namespace MeshManageabilityServer
             // Tears down any earlier session first, so a reconnect never leaves two sockets
             // feeding the same receive buffer.
             Disconnect();
+            bufferptr = 0;
 
             PendingWrite = false;
             if (PendingStream != null) MeshUtils.RecycleMemoryStream(PendingStream);
@@ -121,7 +122,7 @@ namespace MeshManageabilityServer
             {
                 // Any failure to start the disconnect is ignored, so the state still drops to
                 // Disconnected.
-                try { client.Client.BeginDisconnect(false, OnDisconnect, client.Client); }
+                try { client.Client.BeginDisconnect(false, OnDisconnect, new object[] { client, stream }); }
                 catch (Exception) {  }
                 notify = true;
             }
@@ -212,18 +213,25 @@ namespace MeshManageabilityServer
         /// </summary>
         void OnDisconnect(IAsyncResult asyncResult)
         {
-            Socket psocket = (Socket)asyncResult.AsyncState;
-            try { psocket.EndDisconnect(asyncResult); }
+            object[] st = (object[])asyncResult.AsyncState;
+            TcpClient pclient = (TcpClient)st[0];
+            SslStream pstream = (SslStream)st[1];
+            bool current = (client == pclient);
+            try { pclient.Client.EndDisconnect(asyncResult); }
             catch (Exception) {  }
-            try { if (stream != null) { stream.Close(); stream.Dispose(); } }
+            try { if (pstream != null) { pstream.Close(); pstream.Dispose(); } }
             catch (Exception) { }
-            try { if (PendingStream != null) { PendingStream.Close(); PendingStream.Dispose(); } }
+            try { if (current && PendingStream != null) { PendingStream.Close(); PendingStream.Dispose(); } }
             catch (Exception) {  }
-            try { if (client != null) client.Close(); }
+            try { if (pclient != null) pclient.Close(); }
             catch (Exception) {  }
-            PendingStream = null;
-            stream = null;
-            client = null;
+            // A newer session may already be in place; only fields still holding this one are cleared.
+            Interlocked.CompareExchange(ref stream, null, pstream);
+            if (current)
+            {
+                PendingStream = null;
+                Interlocked.CompareExchange(ref client, null, pclient);
+            }
         }
 
         /// <summary>
@@ -242,9 +250,9 @@ namespace MeshManageabilityServer
             BytesIn += bytesRead;
             bufferptr += bytesRead;
 
+            int ptr = 0;
             try
             {
-                int ptr = 0;
                 while (true)
                 {
                     // Read the header of the message
@@ -272,24 +280,27 @@ namespace MeshManageabilityServer
                     // If the message is bigger than what we have, exit for now
                     if (ptr + blen > bufferptr) break;
 
-                    // Handle the commmand
-                    ProcessCommand(btyp, buffer, ptr, blen);
-
                     // Move to the next command
                     ptr += blen;
-                }
 
-                // Recover buffer space
-                if (ptr == bufferptr) { bufferptr = 0; }
-                else if ((ptr != 0) && (ptr < bufferptr))
-                {
-                    // Moves the incomplete tail to the front. For example, with ptr 10 and
-                    // bufferptr 14, four bytes move and bufferptr becomes 4.
-                    Array.Copy(buffer, ptr, buffer, 0, bufferptr - ptr);
-                    bufferptr -= ptr;
+                    // Handle the commmand
+                    ProcessCommand(btyp, buffer, ptr - blen, blen);
                 }
             }
             catch (Exception ex) { MeshLogger.Log(MeshLogger.Message.Warning, ex.ToString(), "", "", 1, null); }
+
+            // A handler may have disposed this instance, which returns the buffer to the pool.
+            if (buffer == null) return;
+
+            // Recover buffer space
+            if (ptr == bufferptr) { bufferptr = 0; }
+            else if ((ptr != 0) && (ptr < bufferptr))
+            {
+                // Moves the incomplete tail to the front. For example, with ptr 10 and
+                // bufferptr 14, four bytes move and bufferptr becomes 4.
+                Array.Copy(buffer, ptr, buffer, 0, bufferptr - ptr);
+                bufferptr -= ptr;
+            }
 
             // Reads only into the free space after the tail. Because blocks as large as the buffer
             // are rejected, a partial block always leaves room to complete it.
@@ -525,7 +536,7 @@ namespace MeshManageabilityServer
             ms.Write(node, 0, node.Length);
             ms.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)port)), 0, 2);
             ms.Write(message, off, len);
-            Write(ms.GetBuffer(), 0, (int)ms.Length);
+            Write(ms.ToArray(), 0, (int)ms.Length);
             MeshUtils.RecycleMemoryStream(ms);
         }
 
@@ -633,7 +644,7 @@ namespace MeshManageabilityServer
                 writer.Write(cookie, 0, cookie.Length);
                 // The introduction is queued before the first read is posted, so it goes out ahead
                 // of anything sent in response to incoming data.
-                Write(((MemoryStream)writer.BaseStream).GetBuffer(), 0, (int)((MemoryStream)writer.BaseStream).Length);
+                Write(((MemoryStream)writer.BaseStream).ToArray(), 0, (int)((MemoryStream)writer.BaseStream).Length);
                 MeshUtils.RecycleBinaryWriter(writer);
 
                 // Starting receiving data
