@@ -235,6 +235,7 @@ namespace MeshManageabilityServer
                     centralServer.DisableCiraSetup = disableCIRASetupToolStripMenuItem.Checked;
                     centralServer.DisableKvmSetup = disableKVMSetupToolStripMenuItem.Checked;
                     centralServer.LogRouterMessages = showRoutingMessagesToolStripMenuItem.Checked;
+                    centralServer.AutomaticActions = !noAutomaticActionsToolStripMenuItem.Checked;
                 }
                 catch (System.Net.Sockets.SocketException) { centralServer = null; }
 
@@ -246,10 +247,10 @@ namespace MeshManageabilityServer
             // Check server startup
             if ((centralServer != null) && (centralServer.settings.amtsetup_tlsrootcert == null))
             {
-                // A missing root certificate counts as a failed start: the reference is dropped
-                // even though Start has already run.
+                // A missing root certificate counts as a failed start: the server that Start has
+                // already run is stopped and the reference is dropped.
                 DisplayEvent(0, SoftwareManager.EventSeverity.Warning, "Missing or invalid certificate file.");
-                centralServer = null;
+                StopServer(false);
             }
 
             // Update UI
