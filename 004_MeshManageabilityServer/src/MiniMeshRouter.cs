@@ -93,6 +93,7 @@ namespace MeshManageabilityServer
             if (listener != null) return localport;
             // Port 0 lets the OS choose a free loopback port; the chosen port is read back below
             // and handed to callers.
+            exit = false;
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             listener.BeginAcceptTcpClient(AcceptTcpClientSink, null);
@@ -145,6 +146,8 @@ namespace MeshManageabilityServer
             // A failed accept, usually because Stop closed the listener, ends all further relaying
             // by setting exit.
             try { r.Client = listener.EndAcceptTcpClient(ar); } catch (Exception) { exit = true; }
+            try { listener.BeginAcceptTcpClient(AcceptTcpClientSink, null); } catch (Exception ex) { exit = true; Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); }
+            bool rejected = false;
 
             // Setup encryption over this TCP stream if needed
             try
@@ -163,23 +166,23 @@ namespace MeshManageabilityServer
                         if (sslStream.IsEncrypted == false || sslStream.IsMutuallyAuthenticated == false || sslStream.IsSigned == false)
                         {
                             Debug("AcceptTcpClientSink() - MTLS Authentication Fail.");
-                            exit = true;
+                            rejected = true;
                             ShutdownClients(r);
                         }
 
-                        // The stream is stored even after a failed check; exit is already set, so
+                        // The stream is stored even after a failed check; rejected is already set, so
                         // the outbound connection below is skipped.
                         r.CStream = sslStream;
                     }
                 }
                 else { exit = true; }
             }
-            catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); exit = true; ShutdownClients(r); }
+            catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); rejected = true; ShutdownClients(r); }
 
 
             try
             {
-                if (r.Client != null && exit == false)
+                if (r.Client != null && exit == false && rejected == false)
                 {
                     r.TClient = new TcpClient();
                     // The counter is incremented without locking, so concurrent accepts may share
@@ -190,7 +193,6 @@ namespace MeshManageabilityServer
                 }
             }
             catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); exit = true; ShutdownClients(r); }
-            finally { try { listener.BeginAcceptTcpClient(AcceptTcpClientSink, null); } catch (Exception ex) { exit = true; Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); } }
         }
 
         private void AcceptTcpClientConnect(IAsyncResult ar)
