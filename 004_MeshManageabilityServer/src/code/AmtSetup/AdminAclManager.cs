@@ -83,12 +83,9 @@ namespace MeshManageabilityServer.code.AmtSetup
             profileMap["AP"] = aesGcmEncryption.Encrypt(aclPassword, Key.gcmkey);
 
             var mebxPasswordState = _endpointAmtSetupRepository.GetMebxPasswordStateByEpId(amtSetupRecord.NodeId);
-            // With no MEBx password state stored, the profile is not written back and the new
-            // password is kept only in this session.
-            if (mebxPasswordState != null)
-            {
-                MeshServersCommon.MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(amtSetupRecord.NodeId, MeshSettings.EncodeProfile(profileMap), mebxPasswordState.Value);
-            }
+            // With no MEBx password state stored, the profile is still written back; 0 is no
+            // MebxPasswordState, so the stored state is left as it is.
+            MeshServersCommon.MeshDatabase.UpdateAmtProvisioningProfileStringByEPId(amtSetupRecord.NodeId, MeshSettings.EncodeProfile(profileMap), mebxPasswordState.GetValueOrDefault());
 
             // The old session still uses the old credentials, so it is replaced by one that logs
             // in with the new password; the caller gets the new object through the ref parameter.
