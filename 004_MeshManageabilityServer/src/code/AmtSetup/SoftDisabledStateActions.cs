@@ -19,8 +19,8 @@ namespace MeshManageabilityServer.code.AmtSetup
         private readonly string _strEndpointString;
         private readonly IEndpointAmtSetupRepository _endpointAmtSetupRepository;
         /// <summary>
-        /// This value is never reset back to NoResponse, so a reply from an earlier call on the
-        /// same instance ends the next wait at once.
+        /// This value is reset back to NoResponse before each send, so a reply from an earlier
+        /// call on the same instance does not end the next wait.
         /// </summary>
         private SoftDisabledStateResponseCodes _softDisabledStateResponse = SoftDisabledStateResponseCodes.NoResponse;
         private ILocalSwarmServer _swarmServer;
@@ -82,6 +82,7 @@ namespace MeshManageabilityServer.code.AmtSetup
             // each flow.
             _swarmServer.OnSoftDisabledState += SwarmServer_OnSoftDisabledState;
             var timesTried = 0;
+            _softDisabledStateResponse = SoftDisabledStateResponseCodes.NoResponse;
             while (_softDisabledStateResponse == SoftDisabledStateResponseCodes.NoResponse && timesTried++ < 3)
             {
                 _swarmServer.SendMeToggleSoftDisabledStateRequestMessage(_key.NodeId, newState);
