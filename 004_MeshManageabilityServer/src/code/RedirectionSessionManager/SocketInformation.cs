@@ -196,9 +196,8 @@ namespace MeshManageabilityServer.code.RedirectionSessionManager
             X509Certificate remoteCertificate,
             string[] acceptableIssuers)
         {
-            // A client certificate is offered only for CIRA connections. Wired connections
-            // authenticate without one.
-            return this.IsCiraConnected ? this.EmaClientTlsCert : null;
+            // The client certificate is offered for both CIRA and wired connections.
+            return this.EmaClientTlsCert;
         }
     }
 }
