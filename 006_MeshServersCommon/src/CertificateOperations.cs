@@ -593,17 +593,17 @@ namespace MeshServersCommon
                         {
                             var eku = new[] { Org.BouncyCastle.Asn1.X509.KeyPurposeID.IdKPServerAuth, Org.BouncyCastle.Asn1.X509.KeyPurposeID.IdKPClientAuth };
                             var ku = new Org.BouncyCastle.Asn1.X509.KeyUsage(Org.BouncyCastle.Asn1.X509.KeyUsage.DigitalSignature + Org.BouncyCastle.Asn1.X509.KeyUsage.NonRepudiation + Org.BouncyCastle.Asn1.X509.KeyUsage.KeyEncipherment);
-                            // Unlike the other leaf types, MTLS and TLSClient pass "true" for the
+                            // Like the other leaf types, MTLS and TLSClient pass "false" for the
                             // CA argument.
                             return CertificateGeneratorBC.IssueCertificate(rootCertificate, commonName, orgName, ou, countryCode, dnsNames, sigAlg2, keyStorageFlags, eku, ku,
-                                null, true, keysize);
+                                null, false, keysize);
                         }
                     case IssueCertType.TLSClient:
                         {
                             var eku = new[] { Org.BouncyCastle.Asn1.X509.KeyPurposeID.IdKPClientAuth };
                             var ku = new Org.BouncyCastle.Asn1.X509.KeyUsage(Org.BouncyCastle.Asn1.X509.KeyUsage.DigitalSignature + Org.BouncyCastle.Asn1.X509.KeyUsage.NonRepudiation + Org.BouncyCastle.Asn1.X509.KeyUsage.KeyEncipherment);
                             return CertificateGeneratorBC.IssueCertificate(rootCertificate, commonName, orgName, ou, countryCode, dnsNames, sigAlg2, keyStorageFlags, eku, ku,
-                                null, true, keysize);
+                                null, false, keysize);
                         }
 
                 }
