@@ -55,10 +55,13 @@ namespace Crypto.Lib {
             catch (System.Exception ex)
             {
                 // erase the key from memory in case of an exception
-                if (_key != null)
-                    Array.Clear(_key, 0, _key.Length);
+                lock (_padLock)
+                {
+                    if (_key != null)
+                        Array.Clear(_key, 0, _key.Length);
 
-                _key = null;
+                    _key = null;
+                }
                 opResult.Success = false;
                 // This replaces opResult, so the Success assignment just above has no effect on
                 // the returned result.
