@@ -88,6 +88,11 @@ namespace MeshServersCommon
         /// The lock on this object also guards DbConnectionCount changes in the pool.
         /// </summary>
         private static readonly Stack<SqlConnection> DbConnectionRecycleList = new Stack<SqlConnection>();
+        /// <summary>
+        /// Connections opened by the pool for the current connection string, idle or lent out.
+        /// Guarded by the lock on DbConnectionRecycleList.
+        /// </summary>
+        private static readonly HashSet<SqlConnection> DbConnectionCurrentList = new HashSet<SqlConnection>();
         public const int LockTimeoutInSeconds = 2;
         public const int ConnectionWaitTimeInMinutes = 2;
         public const int ConnectionCount = 4;
@@ -158,7 +163,8 @@ namespace MeshServersCommon
 
         /// <summary>
         /// A changed connection string closes the idle pooled connections, so later checkouts open
-        /// connections to the new target. Connections already lent out are not touched.
+        /// connections to the new target. Connections already lent out are closed when they are
+        /// returned, instead of being pooled again.
         /// </summary>
         public static void SetDbConnectionString(string db)
         {
@@ -262,6 +268,7 @@ namespace MeshServersCommon
                 // The count rises only after the connection opened and accepted the session
                 // setting. A failure before this point leaves the count unchanged.
                 Interlocked.Increment(ref DbConnectionCount);
+                DbConnectionCurrentList.Add(conn);
 
                 return conn;
             }
@@ -318,6 +325,7 @@ namespace MeshServersCommon
                 }
 
                 DbConnectionRecycleList.Clear();
+                DbConnectionCurrentList.Clear();
                 Interlocked.Exchange(ref DbConnectionCount, 0);
             }
         }
@@ -637,8 +645,8 @@ namespace MeshServersCommon
                     }
                 }
 
-                // The reader outlives the pooled connection it ran on, because that connection was
-                // recycled when the execute call returned.
+                // The reader owns the connection it ran on. That connection leaves the pool and is
+                // closed when the reader is closed.
                 return ExecuteBaseCommand<SqlDataReader>(cmd, BaseCommandMode.Reader);
             }
         }
@@ -1222,7 +1230,8 @@ namespace MeshServersCommon
                     CheckKillSwitch();
 
                     // Disposing the wrapper at the end of each attempt returns the connection to
-                    // the recycle stack, whether the attempt succeeded or threw.
+                    // the recycle stack, whether the attempt succeeded or threw, except after a
+                    // successful reader, which takes its connection out of the pool.
                     using var dbWrap = new DBWrap();
                     sqlCommand.Connection = dbWrap.DbConnection;
 
@@ -1230,7 +1239,8 @@ namespace MeshServersCommon
                     switch (baseCommandMode)
                     {
                         case BaseCommandMode.Reader:
-                            result = sqlCommand.ExecuteReader();
+                            result = sqlCommand.ExecuteReader(CommandBehavior.CloseConnection);
+                            DetachDb(dbWrap);
                             break;
                         case BaseCommandMode.NonQuery:
                             result = sqlCommand.ExecuteNonQuery();
@@ -1254,7 +1264,7 @@ namespace MeshServersCommon
             // Convert.ChangeType needs result to implement IConvertible or to already be of type
             // T. A NonQuery result defaults to -1, and a Scalar result of null converts to null
             // for reference types.
-            return (T)Convert.ChangeType(result, typeof(T));
+            return result is T typedResult ? typedResult : (T)Convert.ChangeType(result, typeof(T));
         }
 
         private static async Task<T> ExecuteBaseCommandAsync<T>(SqlCommand sqlCommand, BaseCommandMode baseCommandMode, string extraWarning = "")
@@ -1282,7 +1292,8 @@ namespace MeshServersCommon
                     switch (baseCommandMode)
                     {
                         case BaseCommandMode.Reader:
-                            result = await sqlCommand.ExecuteReaderAsync();
+                            result = await sqlCommand.ExecuteReaderAsync(CommandBehavior.CloseConnection);
+                            DetachDb(dbWrap);
                             break;
                         case BaseCommandMode.NonQuery:
                             result = await sqlCommand.ExecuteNonQueryAsync().ConfigureAwait(false);
@@ -1304,9 +1315,9 @@ namespace MeshServersCommon
             HandleBaseCommandBlockFinalCheck(commandStr, sqlCommand, exception, commandStartTime, currentRetryCount);
 
             // The value is converted the same way as in the blocking path. A data reader returned
-            // here belongs to a connection that was already pushed back to the pool when dbWrap
-            // was disposed at the end of the try block.
-            return (T)Convert.ChangeType(result, typeof(T));
+            // here owns its connection, which was taken out of the pool and closes with the
+            // reader.
+            return result is T typedResult ? typedResult : (T)Convert.ChangeType(result, typeof(T));
         }
 
         private static string GetBaseCommandBlockExtraMessage(string extraWarning)
@@ -1420,7 +1431,30 @@ namespace MeshServersCommon
             // connection.
             lock (DbConnectionRecycleList)
             {
-                DbConnectionRecycleList.Push(obj);
+                if (DbConnectionCurrentList.Contains(obj))
+                {
+                    DbConnectionRecycleList.Push(obj);
+                }
+                else
+                {
+                    obj?.Dispose();
+                }
+
+                DbResetEvent.Set();
+            }
+        }
+
+        private static void DetachDb(DBWrap dbWrap)
+        {
+            // The reader closes the connection itself, so it no longer counts toward the pool.
+            lock (DbConnectionRecycleList)
+            {
+                if (DbConnectionCurrentList.Remove(dbWrap.DbConnection))
+                {
+                    Interlocked.Decrement(ref DbConnectionCount);
+                }
+
+                dbWrap.DbConnection = null;
                 DbResetEvent.Set();
             }
         }
@@ -1461,6 +1495,7 @@ namespace MeshServersCommon
                 {
                     conn.Dispose();
                     Interlocked.Decrement(ref DbConnectionCount);
+                    DbConnectionCurrentList.Remove(conn);
                     return GetNewDb();
                 }
 
@@ -1475,7 +1510,7 @@ namespace MeshServersCommon
         private static string GetConnStrBasedOnConnectionType(string connectionString, ConnectionType connectionType, IReadOnlyDictionary<ConnectionType, string> connectionConfig)
         {
             // The looked-up entry is used only when no settings-file string was found.
-            if (connectionString == null)
+            if (string.IsNullOrEmpty(connectionString))
             {
                 if (connectionType == ConnectionType.LocalSqlServer)
                 {
