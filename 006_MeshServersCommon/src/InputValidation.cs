@@ -53,7 +53,7 @@ namespace MeshServersCommon
                     {
                         ret_val = true;
                     }
-                } else if (value.StartsWith("MRC"))
+                } else if (value.StartsWith("MRC") && new Regex("^[a-zA-Z0-9@$=]*$").IsMatch(value))
                 {
                     ret_val = true;
                 }
