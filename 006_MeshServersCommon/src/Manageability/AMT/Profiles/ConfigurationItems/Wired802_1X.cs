@@ -26,8 +26,8 @@ namespace MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems
         }
 
         /// <summary>
-        /// Two nulls are equal and a single null is not. Both Setup and Setup.Data must be non-null
-        /// here, or this throws.
+        /// Two nulls are equal and a single null is not; the same holds for Setup. When Setup is set,
+        /// Setup.Data must be non-null here, or this throws.
         /// </summary>
         public static bool IsTheSame(Wired802_1X w1, Wired802_1X w2)
         {
@@ -36,6 +36,9 @@ namespace MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems
 
             if ((w1 != null) && (w2 != null))
             {
+                if ((w1.Setup == null) || (w2.Setup == null))
+                    return (w1.Setup == null) && (w2.Setup == null);
+
                 if (w1.Setup.SetupId != w2.Setup.SetupId)
                     return false;
 
