@@ -106,10 +106,10 @@ namespace MeshServersCommon
             // Expired entries are unlinked under the lock, and their callbacks run after it is
             // released. A callback can therefore Add the same value again as a new entry.
             List<LinkedListNode<TimeoutWrapper>> toRemove = new List<LinkedListNode<TimeoutWrapper>>();
-            LinkedListNode<TimeoutWrapper> walk = timerList.First;
             DateTime now = DateTime.Now;
             lock (timerTable)
             {
+                LinkedListNode<TimeoutWrapper> walk = timerList.First;
                 //pull out all the expired ones, mark them to be fired
                 while (walk != null)
                 {
@@ -126,9 +126,14 @@ namespace MeshServersCommon
                     timerTable.Remove(node.Value.mValue);
                 }
 
-                if (toRemove.Count > 0 && timerList.Count > 0)
+                if (timerList.Count > 0)
+                {
                     //set up the next timeout
-                    mTimer.Change((int)timerList.First.Value.Expiration.Subtract(now).TotalMilliseconds, -1);
+                    int r = (int)timerList.First.Value.Expiration.Subtract(now).TotalMilliseconds;
+                    if (r < 1)
+                        r = 1;
+                    mTimer.Change(r, -1);
+                }
             }
             //fire off the ones past their time
             foreach (LinkedListNode<TimeoutWrapper> node in toRemove)
