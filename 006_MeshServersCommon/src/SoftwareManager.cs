@@ -235,7 +235,7 @@ namespace MeshServersCommon
 		private void OnConnect(IAsyncResult r)
 		{
 			pServer server = (pServer)r.AsyncState;
-			try { server.pipeServer.EndWaitForConnection(r); } catch (Exception) { return; }
+			try { server.pipeServer.EndWaitForConnection(r); } catch (Exception) { ClosePipe(server); ListenForClient(); return; }
 			lock (pServers) { pServers.Add(server); }
 			// Each new client first gets a watchdog frame, then every tracking value and the
 			// buffered events, before reading starts, so it begins with the full current state.
@@ -322,7 +322,6 @@ namespace MeshServersCommon
 			{
 				SendNewEventAllList.Clear();
 				lock (pEvents) { SendNewEventAllList.AddRange(pEventsNew); pEventsNew.Clear(); }
-				pEventsNew.Clear();
 				// Pending events are moved out under the lock and broadcast outside it, so logging
 				// never waits on pipe writes.
 				foreach (pEvent x in SendNewEventAllList) { SendEventAll(x); }
