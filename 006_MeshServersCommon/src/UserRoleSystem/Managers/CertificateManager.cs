@@ -76,6 +76,11 @@ namespace MeshServersCommon.UserRoleSystem.Managers
                 return 3;
             }
 
+            if (cryptoCertificate == null)
+            {
+                return 4;
+            }
+
             // Delete existing certificate before attempting to add a new one
             DeleteCertificateByName(certificate.Name, certificate.TenantId);
 
