@@ -83,11 +83,10 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
                             // replaces the status code in Result.
                             result.Result = spResult.Rows[0][1];
                         }
-                        else
+                        else if (spResult.Columns.Count <= 1 || result.Success)
                         {
-                            // Every other outcome, including a failure reported by
-                            // ProcessDbResult, is turned into success with the first column as the
-                            // result.
+                            // Every other outcome that ProcessDbResult did not mark as a failure
+                            // is turned into success with the first column as the result.
                             result.Success = true;
                             // Rows[0] throws when the procedure returns no rows; the catch below
                             // turns that into a logged failure.
@@ -109,14 +108,15 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
 
         /// <summary>
         /// Each group is removed by its own procedure call, not in one transaction. The result
-        /// holds only the last call's outcome, and an exception stops the loop, leaving earlier
-        /// removals in place.
+        /// holds the first failed call's outcome, or the last call's outcome when none failed, and
+        /// an exception stops the loop, leaving earlier removals in place.
         /// </summary>
         public OperationResult DeleteGroups(List<Group> groups)
         {
             OperationResult result = new OperationResult();
             try
             {
+                OperationResult failedResult = null;
                 // Loop items and remove each individually
                 foreach (var item in groups)
                 {
@@ -131,8 +131,12 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
                     using (DataTable spResult = MeshDatabase.ExecuteDataTableSql(RemoveGroupByIdSp, null, sqlParameters))
                     {
                         result = MeshDatabase.CheckAndProcessDbResult(spResult);
+                        if (!result.Success && failedResult == null)
+                            failedResult = result;
                     }
                 }
+                if (failedResult != null)
+                    result = failedResult;
             }
             catch (Exception ex)
             {
