@@ -76,7 +76,7 @@ namespace MeshServersCommon.code.CertificateManagement
 
                 // The result is a thumbprint string, not a certificate, so every loaded
                 // certificate can be released below.
-                return trustedCerts.Count == 0 ? null : GetAmtSetupCertThumbprintWithMatchingDnsSuffix(dnsSuffix,  allCertificates, trustedCerts);
+                return trustedCerts.Count == 0 ? null : GetAmtSetupCertThumbprintWithMatchingDnsSuffix(dnsSuffix, setupCertificates, allCertificates, trustedCerts);
             }
             finally
             {
@@ -239,16 +239,16 @@ namespace MeshServersCommon.code.CertificateManagement
             return trustedCertificates;
         }
 
-        private string GetAmtSetupCertThumbprintWithMatchingDnsSuffix(string dnsSuffix, X509Certificate2[] allCertificates, ICollection<X509Certificate2> trustedCerts)
+        private string GetAmtSetupCertThumbprintWithMatchingDnsSuffix(string dnsSuffix, X509Certificate2[] setupCertificates, X509Certificate2[] allCertificates, ICollection<X509Certificate2> trustedCerts)
         {
-            // The first certificate in database order whose common name and chain both qualify
-            // wins.
-            foreach (var allCertificate in allCertificates)
+            // Only the activation certificates are candidates; the full set supplies their chains.
+            // The first in database order whose common name and chain both qualify wins.
+            foreach (var setupCertificate in setupCertificates)
             {
-                var commonNames = GetCertificateSubjectAttribute("CN", allCertificate);
+                var commonNames = GetCertificateSubjectAttribute("CN", setupCertificate);
                 foreach (var commonName in commonNames)
                 {
-                    var thumbprint = GetLeafCertThumbprintWithTrustedSetupRootCertAndMatchingDnsSuffix(commonName, dnsSuffix, allCertificate, allCertificates, trustedCerts);
+                    var thumbprint = GetLeafCertThumbprintWithTrustedSetupRootCertAndMatchingDnsSuffix(commonName, dnsSuffix, setupCertificate, allCertificates, trustedCerts);
                     if (!string.IsNullOrEmpty(thumbprint))
                     {
                         return thumbprint;
