@@ -183,7 +183,7 @@ namespace MeshServersCommon.code.DB.Repositories
                         return false;
                     }
 
-                    bytes = dbc.DbDataReader.GetSqlBytes(0).Value;
+                    bytes = dbc.DbDataReader.IsDBNull(0) ? null : dbc.DbDataReader.GetSqlBytes(0).Value;
 
                     dbc.DbDataReader.Close();
                 }
@@ -196,7 +196,7 @@ namespace MeshServersCommon.code.DB.Repositories
             if (bytes != null)
                 nodeInfoBlock = NodeInfoBlock.Unserialize(bytes);
 
-            if (nodeInfoBlock != null)
+            if (nodeInfoBlock != null && nodeInfoBlock.MeInfo != null)
                 return nodeInfoBlock.MeInfo.TlsOnly;
 
             return false;
