@@ -13,7 +13,8 @@ namespace MeshServersCommon.code
             // call.
             using (DirectorySearcher search = forest) {
                 search.Filter = filter;
-                foreach (SearchResult result in search.FindAll()) {
+                using (SearchResultCollection found = search.FindAll())
+                foreach (SearchResult result in found) {
                     string objectDn = "";
                     Dictionary<string, List<object>> item = new Dictionary<string, List<object>>();
                     // Results with no property names are skipped entirely and never added.
