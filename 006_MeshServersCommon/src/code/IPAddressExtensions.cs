@@ -161,6 +161,8 @@ namespace MeshServersCommon.code
 
                 if (diff < 0)
                 {
+                    if (carry == 1)
+                        diff += 1;
                     carry = 1;
                     amount = amount + (diff << ((size - i) * 8));
                 }
