@@ -17,8 +17,8 @@ namespace MeshServersCommon.code
         }
 
         /// <summary>
-        /// Expects a "address:port" string. IPv6 text contains colons, so Split would separate it
-        /// at the wrong place.
+        /// Expects a "address:port" string. IPv6 text contains colons, so the port is taken
+        /// after the last colon.
         /// </summary>
         public override object ReadJson(
           JsonReader reader,
@@ -31,10 +31,10 @@ namespace MeshServersCommon.code
             string ipEndPointParameters = token.ToString();
             if (!string.IsNullOrWhiteSpace(ipEndPointParameters))
             {
-                var parameters = ipEndPointParameters.Split(':');
-                // A string with no colon throws IndexOutOfRangeException, and a bad address or
+                var separator = ipEndPointParameters.LastIndexOf(':');
+                // A string with no colon throws ArgumentOutOfRangeException, and a bad address or
                 // port throws FormatException.
-                return new IPEndPoint(IPAddress.Parse(parameters[0]), int.Parse(parameters[1]));
+                return new IPEndPoint(IPAddress.Parse(ipEndPointParameters.Substring(0, separator)), int.Parse(ipEndPointParameters.Substring(separator + 1)));
             }
             return null;
         }
