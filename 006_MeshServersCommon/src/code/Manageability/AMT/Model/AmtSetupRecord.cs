@@ -312,6 +312,16 @@ namespace MeshServersCommon.code.Manageability.AMT.Model {
 
             Dictionary<string, string> newProfileDataDictionary = RemoveDuplicateUnUpValuesInProfileColumn(profileData);
 
+            foreach (string item in profileData) {
+                int index = item.IndexOf('=');
+                if (index > 1) {
+                    string key = item.Substring(0, index);
+                    if ((key.Equals(KeySetupAmtUserName) || key.Equals(KeySetupEncryptedPassword)) && !newProfileDataDictionary.ContainsKey(key)) {
+                        newProfileDataDictionary.Add(key, item.Substring(index + 1));
+                    }
+                }
+            }
+
             if (!newProfileDataDictionary.ContainsKey(KeySetupAdminEncryptedPwInCapitalLetters)) {
                 newProfileDataDictionary.Add(KeySetupAdminEncryptedPwInCapitalLetters, encryptedAdminPassword);
             }
