@@ -171,9 +171,8 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories
                 command.CommandType = CommandType.StoredProcedure;
                 command.Parameters.AddWithValue("@EndpointId", endpointId);
                 command.Parameters.AddWithValue("@ProfileColumn", newProfileColumn);
-                // This call is not awaited, so the update may still be running, and its errors go
-                // unobserved, when the method returns.
-                _dbCoreWrapper.ExecuteNonQuerySafe(command);
+                // The call is waited on, so the update has finished when the method returns.
+                _dbCoreWrapper.ExecuteNonQuerySafe(command).Wait();
             }
         }
 
@@ -184,7 +183,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories
                 command.CommandType = CommandType.StoredProcedure;
                 command.Parameters.AddWithValue("@EndpointId", endpointId);
                 command.Parameters.AddWithValue("@AdoptionState", adoptionState);
-                _dbCoreWrapper.ExecuteNonQuerySafe(command);
+                _dbCoreWrapper.ExecuteNonQuerySafe(command).Wait();
             }
         }
 
@@ -195,7 +194,7 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories
                 command.CommandType = CommandType.StoredProcedure;
                 // The parameter name carries a trailing space and is sent as written.
                 command.Parameters.AddWithValue("@ExpiringWindowInDays ", expiringWindowInDays);
-                _dbCoreWrapper.ExecuteNonQuerySafe(command);
+                _dbCoreWrapper.ExecuteNonQuerySafe(command).Wait();
             }
         }
 
@@ -205,14 +204,14 @@ namespace MeshServersCommon.code.Manageability.AMT.Repositories
             {
                 command.CommandType = CommandType.StoredProcedure;
                 command.Parameters.AddWithValue("@EndpointId", endpointId);
-                _dbCoreWrapper.ExecuteNonQuerySafe(command);
+                _dbCoreWrapper.ExecuteNonQuerySafe(command).Wait();
             }
         }
 
         public AmtSetupRecord GetAmtSetupRecord(byte[] endpointId, string setupMethod)
         {
             // An empty result or a record that cannot be built both give null.
-            using (var resultTable = _dbCoreWrapper.ExecuteDataTableSql(GetSetupByEndpointAndSetupMethodStoredProcedureName, null, new List<SqlParameter> { new SqlParameter("@pid", setupMethod), new SqlParameter("@nodeid", endpointId) }))
+            using (var resultTable = _dbCoreWrapper.ExecuteDataTableSql(GetSetupByEndpointAndSetupMethodStoredProcedureName, null, new List<SqlParameter> { new SqlParameter("@pid", setupMethod?.Replace("-", "")), new SqlParameter("@nodeid", endpointId) }))
             {
                 if (resultTable == null || resultTable.Rows.Count == 0)
                 {
