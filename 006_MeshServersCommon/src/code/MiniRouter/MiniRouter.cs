@@ -107,9 +107,13 @@ namespace MeshServersCommon.code.MiniRouter
 
             // Start by looking up the best agent connections to use.
             IPEndPoint selectedIpEndPoint = null;
-            // This call can change _isOob through ref. The cookie above was already built from the
-            // earlier value, so it keeps the old oob and version.
+            // This call can change _isOob through ref, so the cookie is encoded again with the
+            // updated oob and version.
             ushort switchToServerId = MeshDatabase.FindBestSwarmServer(_userId, null, _endpointId, ref _isOob, _clientPort);
+            routingCookie.version = (_isOob == true) ? ((byte)1) : ((byte)2);
+            routingCookie.oob = _isOob;
+            routingCookieString = RoutingCookie.EncodeRoutingCookie(_routingKey, routingCookie, null);
+            if (routingCookieString == null) { return 0; }
             // A server id of 0 means no route was found. Start returns 0 in place of a port in
             // every failure case.
             if (switchToServerId == 0) { return 0; } // No routing found, return zero.
@@ -157,6 +161,7 @@ namespace MeshServersCommon.code.MiniRouter
         {
             // If we are already running, return the existing port
             if (_listener != null) { return LocalPort; }
+            _exit = false;
             // Port 0 lets the OS pick a free port, and only loopback clients can connect to it.
             _listener = new TcpListener(IPAddress.Loopback, 0);
             _listener.Start();
@@ -170,7 +175,7 @@ namespace MeshServersCommon.code.MiniRouter
         {
             if (_listener == null) { return; }
             // _exit is shared by every connection on this router. Any callback that sees it set
-            // tears down its own pair, so one failed connection stops all relaying. The pairs are
+            // tears down its own pair, so Stop() ends all relaying. The pairs are
             // closed here too: each holds its relay and the endpoint's channel open until closed.
             _exit = true;
             _listener.Stop();
@@ -227,11 +232,11 @@ namespace MeshServersCommon.code.MiniRouter
                         // RemoteCertificateValidation then checks against the root and CRL.
                         sslClientStream.AuthenticateAsServer(_mtlsClientCertificate, true, MeshUtils.GetSupportedSslProtocolType(true), false);
                         // After a failed check, CStream is still assigned. The later step is
-                        // skipped only because _exit is now true.
+                        // skipped only because Client is now null.
                         if ((sslClientStream.IsEncrypted != true) || (sslClientStream.IsMutuallyAuthenticated != true) || (sslClientStream.IsSigned != true))
                         {
                             Debug("AcceptTcpClientSink() - MTLS Authentication Fail.");
-                            _exit = true; ShutdownClients(routerClients);
+                            ShutdownClients(routerClients); routerClients.Client = null;
                         }
                         routerClients.CStream = sslClientStream;
                     }
@@ -241,7 +246,7 @@ namespace MeshServersCommon.code.MiniRouter
                     _exit = true;
                 }
             }
-            catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); _exit = true; ShutdownClients(routerClients); }
+            catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); ShutdownClients(routerClients); routerClients.Client = null; }
 
             try
             {
@@ -254,7 +259,7 @@ namespace MeshServersCommon.code.MiniRouter
                     routerClients.TClient.BeginConnect(_serverHostName, _serverPort, AcceptTcpClientConnect, routerClients);
                 }
             }
-            catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); _exit = true; ShutdownClients(routerClients); }
+            catch (Exception ex) { Debug("AcceptTcpClientSink() - Exception: {0}" + ex.Message); ShutdownClients(routerClients); }
 
             // Re-arming the accept here keeps the listener taking new clients whatever happened to
             // this one.
@@ -280,7 +285,7 @@ namespace MeshServersCommon.code.MiniRouter
             catch (Exception)
             {
                 Debug("#" + routerClients.Counter + ": AcceptTcpClientConnect() - Exception");
-                _exit = true; ShutdownClients(routerClients);
+                ShutdownClients(routerClients);
                 return;
             }
 
@@ -296,7 +301,6 @@ namespace MeshServersCommon.code.MiniRouter
             catch (Exception)
             {
                 Debug("#" + routerClients.Counter + ": AcceptTcpClientConnect() - Exception at sslstream creation.");
-                _exit = true;
                 routerClients.TStream?.Close();
                 routerClients.TStream?.Dispose();
                 ShutdownClients(routerClients);
