@@ -341,6 +341,7 @@ namespace MeshServersCommon.code.ServerSettings
                 // the next CRLF is replaced with the active default of 3 seconds. Installs from
                 // any other version that already have the key keep their value.
                 settings = emaUtils.ReplaceString("usbrRedirectionManagerLoopIntervalInSeconds=", "\r\n", settings, "usbrRedirectionManagerLoopIntervalInSeconds=3\r\n");
+                settings = settings.Replace("#usbrRedirectionManagerLoopIntervalInSeconds=", "usbrRedirectionManagerLoopIntervalInSeconds=");
             }
 
             return settings;
