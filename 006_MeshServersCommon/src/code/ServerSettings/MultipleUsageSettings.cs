@@ -176,7 +176,7 @@ namespace MeshServersCommon.code.ServerSettings
         public static string FixLineReturns(string originalText)
         {
             var fixedText = originalText;
-            fixedText = fixedText.Replace("\r\n", "\r").Replace("\r", "\r\n");
+            fixedText = fixedText.Replace("\r\n", "\r").Replace("\n", "\r").Replace("\r", "\r\n");
             if (!fixedText.EndsWith("\r\n"))
             {
                 fixedText = fixedText + "\r\n";
