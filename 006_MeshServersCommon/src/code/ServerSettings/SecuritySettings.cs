@@ -242,7 +242,7 @@ namespace MeshServersCommon.code.ServerSettings
       #region Platform Manager
       /// <summary>
       /// These platform-manager properties have no JsonProperty name, so they serialize under their
-      /// C# names. Neither the load path nor SetServerSettingsAsync copies them.
+      /// C# names. The load path copies them, but SetServerSettingsAsync does not.
       /// </summary>
       public int PlatformManagerBeforeAuthRateLimiter { get; set; }
 
@@ -413,6 +413,13 @@ namespace MeshServersCommon.code.ServerSettings
 
          // MFA
          MfaTotpAlgorithm = settings.MfaTotpAlgorithm;
+
+         // Platform Manager
+         PlatformManagerBeforeAuthRateLimiter = settings.PlatformManagerBeforeAuthRateLimiter;
+         PlatformManagerAfterAuthRateLimiter = settings.PlatformManagerAfterAuthRateLimiter;
+         PlatformManagerConnCountChecker = settings.PlatformManagerConnCountChecker;
+         EnablePlatformManagerBeforeAuthRateLimiter = settings.EnablePlatformManagerBeforeAuthRateLimiter;
+         EnablePlatformManagerAfterAuthRateLimiter = settings.EnablePlatformManagerAfterAuthRateLimiter;
       }
    }
 
