@@ -146,7 +146,7 @@ namespace MeshServersCommon.code.TcpStack
 
             int remainingBytes = chunk.Length;
 
-            while (remainingBytes > 0)
+            while (remainingBytes > 0 || (State == MessageState.ReadingMessage && _tempMessageSize == 0))
             {
                 switch (State)
                 {
