@@ -197,7 +197,9 @@ namespace MeshServersCommon.code.TcpStack
                     // Post-Authentication Rate Limiting
                     _dosMitigationServices.RateLimitingPostAuthService.CheckPostAuthRequestFromIp(((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString());
 
-                    messageCapsule.ParseMessageByChunks(buffer);
+                    var chunk = new byte[bytesRead];
+                    Array.Copy(buffer, chunk, bytesRead);
+                    messageCapsule.ParseMessageByChunks(chunk);
                 } while (messageCapsule.State != MessageCapsule.MessageState.Complete
                          && messageCapsule.State != MessageCapsule.MessageState.Error);
             }
