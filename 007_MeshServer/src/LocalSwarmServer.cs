@@ -107,7 +107,7 @@ namespace MeshServer
             {
                 try
                 {
-                    client.Client.BeginDisconnect(false, new AsyncCallback(OnDisconnect), client.Client);
+                    client.Client.BeginDisconnect(false, new AsyncCallback(OnDisconnect), new object[] { client.Client, client, stream, bstream });
                 }
                 catch (Exception ex)
                 {
@@ -192,7 +192,11 @@ namespace MeshServer
 
         private void OnDisconnect(IAsyncResult asyncResult)
         {
-            Socket socket = (Socket)asyncResult.AsyncState;
+            object[] old = (object[])asyncResult.AsyncState;
+            Socket socket = (Socket)old[0];
+            TcpClient oldclient = (TcpClient)old[1];
+            SslStream oldstream = (SslStream)old[2];
+            BufferedStream oldbstream = (BufferedStream)old[3];
             try
             {
                 socket.EndDisconnect(asyncResult);
@@ -204,22 +208,23 @@ namespace MeshServer
             }
             try
             {
-                if (stream != null) { stream.Close(); stream.Dispose(); }
+                if (oldstream != null) { oldstream.Close(); oldstream.Dispose(); }
             }
             catch (Exception) { }
             try
             {
-                if (bstream != null) { bstream.Close(); bstream.Dispose(); }
+                if (oldbstream != null) { oldbstream.Close(); oldbstream.Dispose(); }
             }
             catch (Exception) { }
             try
             {
-                if (client != null) client.Close();
+                if (oldclient != null) oldclient.Close();
             }
             catch (Exception) { }
-            stream = null;
-            bstream = null;
-            client = null;
+            // A newer connection may already be in place; only fields still holding this one are cleared.
+            Interlocked.CompareExchange(ref stream, null, oldstream);
+            Interlocked.CompareExchange(ref bstream, null, oldbstream);
+            Interlocked.CompareExchange(ref client, null, oldclient);
         }
 
         private void OnRead(IAsyncResult asyncResult)
@@ -237,9 +242,9 @@ namespace MeshServer
 
             BytesIn += len;
             bufferptr += len;
+            int ptr = 0;
             try
             {
-                int ptr = 0;
                 // Each block starts with a 4-byte header: a 16-bit type and a 16-bit total length,
                 // both big-endian, and the length includes the header.
                 while (bufferptr - ptr >= 4)
@@ -255,23 +260,23 @@ namespace MeshServer
                     } // Disconnect this Swarm server if we don't get these required messages.
                     // A block that cannot fit in the buffer could never be completed, so the
                     // connection is dropped instead of waiting for it.
-                    if (length >= buffer.Length) { Dispose(); return; } // Disconnect this Swarm server if the block size is invalid.
+                    if (length < 4 || length >= buffer.Length) { Dispose(); return; } // Disconnect this Swarm server if the block size is invalid.
                     // Incomplete block; wait for more bytes. Example: bufferptr = 10, ptr = 4,
                     // length = 8 means 12 bytes are needed but only 10 are present.
                     if ((ptr + length) > bufferptr) break;
-                    ProcessCommand(type, buffer, ptr, length);
                     ptr += length; // Move to the next command in the buffer
+                    ProcessCommand(type, buffer, ptr - length, length);
                 }
-
-                // If we have not parsed the entire receive buffer, move the remaining data to the front of the buffer.
-                if (ptr == bufferptr) { bufferptr = 0; }
-                else if ((ptr != 0) && (ptr < bufferptr)) { Array.Copy(buffer, ptr, buffer, 0, bufferptr - ptr); bufferptr -= ptr; }
             }
             catch (Exception ex)
             {
                 string x = "Error: Error processing one or more commands. ";
                 CentralServer.Server?.Debug(SoftwareManager.EventSeverity.Warning, x, ex);
             }
+
+            // If we have not parsed the entire receive buffer, move the remaining data to the front of the buffer.
+            if (ptr == bufferptr) { bufferptr = 0; }
+            else if ((ptr != 0) && (ptr < bufferptr)) { Array.Copy(buffer, ptr, buffer, 0, bufferptr - ptr); bufferptr -= ptr; }
 
             // The next read starts at bufferptr so that any partial block kept at the front of the
             // buffer is completed rather than overwritten.
