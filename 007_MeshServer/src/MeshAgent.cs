@@ -894,8 +894,8 @@ namespace MeshServer
                             else
                             {
                                 // Message not for this server, can we find this target node?
-                                if ((hopMessage.flags & 1) != 0 && (hopMessage.flags & 2) == 0) buffer[71]++; // Increment hop counter if signed message.
-                                if ((hopMessage.flags & 1) != 0 && (hopMessage.flags & 2) != 0) buffer[71]--; // Decrement hop counter if signed message.
+                                if ((hopMessage.flags & 1) != 0 && (hopMessage.flags & 2) == 0) buffer[75]++; // Increment hop counter if signed message.
+                                if ((hopMessage.flags & 1) != 0 && (hopMessage.flags & 2) != 0) buffer[75]--; // Decrement hop counter if signed message.
 
                                 String targethex = MeshUtils.BytesToHex(hopMessage.target);
                                 MeshAgent nextAgent = (MeshAgent)CentralServer.Server.agents[targethex];
@@ -995,7 +995,7 @@ namespace MeshServer
             Array.Copy(MeshUtils.GetRandomBytes(28), 0, VPNRand, 4, 28);
             Array.Copy(MeshUtils.GetRandomBytes(28), 0, IntelNICsRand, 4, 28);
 
-            const string WMINameSpace = @"WROOT\CIMV2";
+            const string WMINameSpace = @"ROOT\CIMV2";
             const string HECIQuery = @"Select * from Win32_PnPEntity WHERE Description LIKE '%Intel(R) Management Engine Interface%'";
             const string DeviceQuery = @"Select* from Win32_PnPEntity WHERE Description LIKE '%PCI Simple Communications Controller%'";
             const string IntelNICQuery = @"Select AdapterType, ConfigManagerErrorCode, Description, LastErrorCode, MACAddress, NetConnectionStatus, NetEnabled from Win32_NetworkAdapter WHERE Manufacturer Like 'Intel%'";
@@ -1585,7 +1585,7 @@ namespace MeshServer
                     {
                         CentralServer.Server.Debug(EventSeverity.Error, "BAD COMMAND A1"); Shutdown(MeshTcpTunnelStream.TcpDisconnectCodes.BadCommand); return;
                     }
-                    if ((moffset + cmdLen) > msg.message.Length) break;
+                    if (cmdLen == 0 || (moffset + cmdLen) > msg.message.Length) break;
                     ProcessOneServerMessage(msg, cmdFunc, msg.message, moffset, cmdLen);
                     moffset += cmdLen;
                 }
