@@ -199,7 +199,15 @@ namespace MeshServer
 
         private bool RemoteCertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            var centralServer = CentralServer.Server;
+            if ((centralServer == null) || (certificate == null)) return false;
+
+            // The device's certificate must be issued by the root certificate and not be revoked; a
+            // remote certificate never carries its private key.
+            var verificationResult = new CertificateOperations(null, null).GetCertificateStatusWithCRL(new X509Certificate2(certificate), CentralServer.rootCertificate, centralServer.CRL);
+            return (verificationResult.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoError) ||
+                (verificationResult.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoCRL) ||
+                (verificationResult.code == CertificateOperations.ValidationStatus.EnumCertificateStatus.NoPrivateKey);
         }
 
         private X509Certificate LocalCertificateSelectionForSwarm(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
@@ -401,6 +409,7 @@ namespace MeshServer
                     req.Append("Authorization: Digest username=\"" + credentials.UserName + "\",realm=\"" + arealm + "\",nonce=\"" + anonce + "\",");
                     req.Append("uri=\"/index.htm\",qop=\"" + aqop + "\",nc=\"" + nc + "\",cnonce=\"" + cnonce + "\",response=\"" + digest + "\"");
                     if (opaque != null) { req.Append(",opaque=\"" + opaque + "\""); }
+                    req.Append("\r\n");
                     req.Append("Accept: text/html\r\n");
                     req.AppendFormat("Host: {0}:{1}\r\n", computername, tls ? TlsPort : NonTlsPort);
                     req.Append("\r\n\r\n");
