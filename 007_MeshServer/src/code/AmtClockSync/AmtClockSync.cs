@@ -110,6 +110,7 @@ namespace MeshServer.code.AmtClockSync
             // Repeated starts reuse the existing timer instead of adding a second handler.
             if(_amtClockSyncTimer != null)
             {
+                _amtClockSyncTimer.Start();
                 return;
             }
             _amtClockSyncTimer = new System.Timers.Timer();
