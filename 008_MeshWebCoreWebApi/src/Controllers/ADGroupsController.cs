@@ -204,14 +204,11 @@ namespace MeshWebCore.WebApi.Controllers
                 var existingAdGroupRoleFetchResult = _rolesRepository.GetRoleById(existingAdGroup.RoleId);
                 Role existingAdGroupRole = existingAdGroupRoleFetchResult.Result as Role;
 
-                if (existingAdGroupRole is { SysRoleId: not null })
+                ErrorCode errorCode = await GeneralValidations(adGroupRequest, callingUser, callingUserRole, adGroupRole,
+                    LogEventAction.EditAdGroup, existingAdGroupRole);
+                if (errorCode != ErrorCode.SUCCESS)
                 {
-                    ErrorCode errorCode = await GeneralValidations(adGroupRequest, callingUser, callingUserRole, adGroupRole,
-                        LogEventAction.EditAdGroup, existingAdGroupRole);
-                    if (errorCode != ErrorCode.SUCCESS)
-                    {
-                        return BadRequest(ExtendedError.Create(errorCode).ToString());
-                    }
+                    return BadRequest(ExtendedError.Create(errorCode).ToString());
                 }
 
                 // The stored name and creation time are passed through, so an update cannot rename
