@@ -516,6 +516,13 @@ namespace MeshWebCore.WebApi.Controllers
                 return Unauthorized();
             }
 
+            // Caller might be suspended, disabled or deleted
+            if (!_userManagerWrapper.GetUserById(callerInfo.userId).Valid)
+            {
+                WebApiLogger.GetNLogger().Error("Error occured while updating a user: caller might be locked");
+                return Unauthorized();
+            }
+
 
             try
             {
