@@ -369,6 +369,11 @@ namespace MeshWebCore.WebApi.Controllers
             ExecutionEndTimeUtc   = execEndTime
           });
         }
+        else
+        {
+          WebApiLogger.GetNLogger(callerInfo.userId).Error("Failed to delete endpoint group with Id " + endpointGroupId);
+          return InternalServerError();
+        }
       }
       catch (Exception ex)
       {
