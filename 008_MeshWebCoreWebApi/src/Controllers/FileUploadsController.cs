@@ -175,6 +175,7 @@ namespace MeshWebCore.WebApi.Controllers
             var (isFileSizeLessThanRemainingStorageCapacityErrorCode, isFileSizeLessThanRemainingStorageCapacityBool) = await IsFileSizeLessThanRemainingStorageCapacity(fileSizeInBytes, callerInfo, fileTypeAux);
             if (!isFileSizeLessThanRemainingStorageCapacityBool)
             {
+                _fileSystemUtils.TryDeleteFile(localFilePath);
                 return BadRequest(ExtendedError.Create(isFileSizeLessThanRemainingStorageCapacityErrorCode).ToString());
             }
 
@@ -343,6 +344,7 @@ namespace MeshWebCore.WebApi.Controllers
                 await IsFileSizeLessThanRemainingStorageCapacity(fileSize, callerInfo, fileTypeAux);
             if (!isFileSizeLessThanRemainingStorageCapacityBool)
             {
+                _fileSystemUtils.TryDeleteFile(localFilePath);
                 return BadRequest(ExtendedError.Create(isFileSizeLessThanRemainingStorageCapacityErrorCode).ToString());
             }
 
@@ -687,6 +689,7 @@ namespace MeshWebCore.WebApi.Controllers
                 catch (Exception ex)
                 {
                     _fileSystemUtils.TryDeleteFile(tempFilePath);
+                    _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, $"Unexpected error occurred while moving file.");
                     return InternalServerError();
                 }
@@ -697,7 +700,8 @@ namespace MeshWebCore.WebApi.Controllers
                 }
                 catch (Exception ex)
                 {
-                    _fileSystemUtils.TryDeleteFile(localFilePath);
+                    _fileSystemUtils.TryDeleteFile(completedFilePath);
+                    _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, $"Unexpected error occurred, while computing file hash.");
                     return InternalServerError();
                 }
