@@ -540,9 +540,9 @@ namespace MeshWebCore.WebApi.Controllers
                 return false;
 
             // The new and stored metadata URLs are compared after trimming, so whitespace-only
-            // edits skip the reachability check. Any exception here, such as a null stored URL,
-            // reaches the caller's catch and is reported as "not reachable".
-            return newSettings.SamlIdpMetadataUrl.Trim() != ((WebServerPublicSettings)originalSettings).SamlIdpMetadataUrl.Trim();
+            // edits skip the reachability check. A null stored URL counts as different. Any
+            // exception here reaches the caller's catch and is reported as "not reachable".
+            return newSettings.SamlIdpMetadataUrl.Trim() != ((WebServerPublicSettings)originalSettings).SamlIdpMetadataUrl?.Trim();
         }
 
         /// <summary>
