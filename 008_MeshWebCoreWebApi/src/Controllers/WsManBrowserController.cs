@@ -97,11 +97,11 @@ namespace MeshWebCore.WebApi.Controllers
                     case EndpointOpStatus.NotRoutable:
                         return BadRequest(ExtendedError.Create(ErrorCode.ENDPOINT_NOT_ROUTABLE_400).ToString());
                     case EndpointOpStatus.FwNotReady:
-                        return ResponseMessage(message.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
                     case EndpointOpStatus.RealmConflict:
-                        return ResponseMessage(message.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
                     case EndpointOpStatus.UserWithoutAccess:
-                        return ResponseMessage(message.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.OP_USER_FORBIDDEN_403).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.OP_USER_FORBIDDEN_403).ToString()));
                     // Repository NotFound gives a plain 404 with no extended error body, the same
                     // shape as an unknown class name.
                     case EndpointOpStatus.NotFound:
