@@ -51,6 +51,10 @@ namespace MeshWebCore.WebApi.Filters
 
             //Unprotect the ticket with token 
             var tokenMeta = MeshWebCore.Identity.Startup.OAuthOptions.AccessTokenFormat.Unprotect(token);
+            if (tokenMeta == null)
+            {
+                return false;
+            }
 
             //Check whether Mfa required is in the dictionary, if yes check whether it matches with the expected mfa method
             if (tokenMeta.Properties.Dictionary.ContainsKey(MfaRequired))
