@@ -27,7 +27,7 @@ namespace MeshWebCore.WebApi.Filters
         {
             // Passes on an exact, case-sensitive "Bearer" authentication type. Unlike
             // JWTValidFilter, the token itself is not looked up.
-            return System.Web.HttpContext.Current.User.Identity.AuthenticationType.Equals("Bearer");
+            return "Bearer".Equals(System.Web.HttpContext.Current.User.Identity.AuthenticationType);
         }
 
         protected override void HandleUnauthorizedRequest(HttpActionContext actionContext)
