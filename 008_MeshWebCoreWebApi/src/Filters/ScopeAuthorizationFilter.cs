@@ -148,6 +148,10 @@ namespace MeshWebCore.WebApi.Filters
                 // presenting the same token again would not help.
                 actionContext.Response = new HttpResponseMessage(HttpStatusCode.Forbidden);
             }
+            else
+            {
+                actionContext.Response = new HttpResponseMessage(HttpStatusCode.Forbidden);
+            }
         }//End HandleUnauthorizedRequest
     } //End ScopeAuthorisationFilter Class
 }
