@@ -227,7 +227,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
             var uefiBootParametersArray = new List<byte>();
             // Whitespace around the URL is trimmed. A null ocrUrl throws, and the attempt ends as
             // ERROR.
-            uefiBootParametersArray.AddRange(_parameterTypeTlvSerializer.TlvParamArrayFromStringValue(ocrUrl.Trim(), ParameterTypeIds.PlatformOptions)); // URL.
+            uefiBootParametersArray.AddRange(_parameterTypeTlvSerializer.TlvParamArrayFromStringValue(ocrUrl.Trim(), ParameterTypeIds.OcrEfiNetworkDevicePath)); // URL.
             var ssdPwdParameterIndex = ++parameterIndex;
             uefiBootParametersArray.AddRange(_parameterTypeTlvSerializer.TlvParamArrayFromByteValue(1, ParameterTypeIds.SsdMasterPassword)); // SSD master password.
             var httpsRequestTimeoutParameterIndex = ++parameterIndex;
