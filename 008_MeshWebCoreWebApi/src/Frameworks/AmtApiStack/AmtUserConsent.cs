@@ -4,6 +4,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Wrappers;
 using MeshWebCore.WebApi.Helpers;
 using System;
+using System.Globalization;
 using MeshServersCommon;
 using static MeshServersCommon.SoftwareManager;
 
@@ -217,7 +218,7 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                     retVal = new UserConsentOnlyState()
                     {
                         UserConsentDisplayTimeout = optInService.OptInDisplayTimeout,
-                        UserConsentCodeTimeout = optInService.OptInDisplayTimeout,
+                        UserConsentCodeTimeout = uint.Parse(optInService["OptInCodeTimeout"][0], CultureInfo.InvariantCulture),
                         UserConsentRequired = (OptInRequiredValues)optInService.OptInRequired,
                         State = (OptInStates)optInService.OptInState
                     };
