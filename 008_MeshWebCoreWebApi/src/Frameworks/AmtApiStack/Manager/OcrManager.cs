@@ -84,6 +84,11 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager
             var wsManClient = _amtRouterAndClientWrapper.GetDotNetWsManClient(endpointNodeId, miniRouter.LocalPort);
             var platformCapabilities =
                 _amtPlatformCapabilities.GetPlatformCapabilities(userName, userId, endpointId, wsManClient);
+            if (!IsAmtBootCapabilitiesOneClickRecoveryPopulated(platformCapabilities))
+            {
+                return new Tuple<OneClickRecovery, List<CIM_BootSourceSetting>>(null, ocrBootOptions);
+            }
+
             var isLocalPbaCap = platformCapabilities.AmtBootCapabilities.OneClickRecovery.LocalPbaBoot;
             var isWinReCap = platformCapabilities.AmtBootCapabilities.OneClickRecovery.WinReBoot;
 
