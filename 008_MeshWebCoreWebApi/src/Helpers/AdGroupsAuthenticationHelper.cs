@@ -286,7 +286,12 @@ namespace MeshWebCore.WebApi.Helpers
                 {
                     await CreateAuditLog(LogEventAction.UserRoleChange, user, targetGroup.RoleId, null);
                 }
-                HandleUsersMembership(matchingAdGroups, targetGroup, user);
+                var movedFromGroups = HandleUsersMembership(matchingAdGroups, targetGroup, user);
+                if (string.IsNullOrEmpty(movedFromGroups))
+                {
+                    return ErrorCode.USER_NOT_HANDLED_BY_ADGROUP_SUCCESSFULLY_401;
+                }
+                await CreateAuditLog(LogEventAction.UserAddedToGroup, user, null, movedFromGroups);
                 return ErrorCode.SUCCESS;
             }
             catch (Exception)
@@ -323,8 +328,8 @@ namespace MeshWebCore.WebApi.Helpers
             // All matched group ids are passed, not only the ones selected above.
             var result = _adGroupRepository.HandleAdGroupMembership(matchesAsList.Select(s => s.AdGroupId).ToList(), user.UserId, isNotAdministrator);
             // Returns an empty string on failure, otherwise the names joined by commas, for
-            // example "GroupA,GroupB".
-            return result.ResultCode != DbReturn.Added ? string.Empty : string.Join(",", groupsToLeave.Select(c => c.Name));
+            // example "GroupA,GroupB". The procedure answers Updated when it succeeds.
+            return !result.Success ? string.Empty : string.Join(",", groupsToLeave.Select(c => c.Name));
         }
     }
 }
