@@ -54,6 +54,11 @@ namespace MeshWebCore.WebApi.Models.Managers
 
         private const int Period = 30;
 
+        /// <summary>
+        /// Last accepted time step per user, so a code is accepted only once.
+        /// </summary>
+        private static readonly Dictionary<Guid, long> LastMatchedSteps = new Dictionary<Guid, long>();
+
         #endregion
 
         /// <summary>
@@ -319,10 +324,10 @@ namespace MeshWebCore.WebApi.Models.Managers
         /// <param name="requestHeader"></param>
         public bool IsOtpVerificationRequired(HttpRequestHeaders requestHeader)
         {
-            // A ticket without the mfaRequired property needs no second factor. Any value other
+            // No readable ticket, or one without the mfaRequired property, needs no second factor. Any value other
             // than none means verification is still pending.
             var oAuthTicket = Identity.Startup.OAuthOptions.AccessTokenFormat.Unprotect(_accessTokenRepository.GetTokenFromHeaderOrCookie(requestHeader));
-            if (oAuthTicket.Properties.Dictionary.ContainsKey("mfaRequired"))
+            if (oAuthTicket != null && oAuthTicket.Properties.Dictionary.ContainsKey("mfaRequired"))
             {
                return !(oAuthTicket.Properties.Dictionary["mfaRequired"].Equals(MfaMethod.None.ToString()));
             }
@@ -356,7 +361,12 @@ namespace MeshWebCore.WebApi.Models.Managers
             Totp totp = new Totp(Base32Encoding.ToBytes(totpInfo.Secret), Period, algorithm);
             // RfcSpecifiedNetworkDelay also accepts one step on either side of the current one.
             // With a 30-second period, a code from the previous or next 30 seconds still matches.
-            bool result = totp.VerifyTotp(otp, out _, VerificationWindow.RfcSpecifiedNetworkDelay);
+            bool result = totp.VerifyTotp(otp, out long timeStepMatched, VerificationWindow.RfcSpecifiedNetworkDelay);
+            // A time step that was already accepted for this user is not accepted again.
+            if (result)
+            {
+                result = TryRecordTimeStep(totpInfo.UserId, timeStepMatched);
+            }
             // The app code is always tried first. Backup codes are consulted only when asked for
             // and the app code did not match.
             if (result || !checkAgainstBackupCodes)
@@ -373,6 +383,19 @@ namespace MeshWebCore.WebApi.Models.Managers
             totpInfo.CodeHashes.Remove(matchingHash);
             _totpRepository.UpdateBackUpCodes(totpInfo.UserId, totpInfo.CodeHashes); //delete backup code from backupcodes post validation
             return true;
+        }
+
+        internal static bool TryRecordTimeStep(Guid userId, long timeStep)
+        {
+            lock (LastMatchedSteps)
+            {
+                if (LastMatchedSteps.TryGetValue(userId, out long lastStep) && timeStep <= lastStep)
+                {
+                    return false;
+                }
+                LastMatchedSteps[userId] = timeStep;
+                return true;
+            }
         }
 
         /// <summary>
