@@ -630,7 +630,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
         Dictionary<int, KeyValuePair<int, _802_1Setup>> dictionary = new Dictionary<int, KeyValuePair<int, _802_1Setup>>();
         for (int index = 0; index < setupList.Count; ++index)
         {
-          if (setupList[index]._802_1_SetupLookupKey != null)
+          if (setupList[index]._802_1_SetupLookupKey != null && !dictionary.ContainsKey((int) setupList[index]._802_1_SetupLookupKey))
             dictionary.Add((int) setupList[index]._802_1_SetupLookupKey, new KeyValuePair<int, _802_1Setup>(index, (_802_1Setup) null));
         }
         operationResult = this._RSN802_1SetupRepository.Get802_1SetupListBySetupId(dictionary.Keys.ToList<int>());
@@ -640,8 +640,11 @@ namespace MeshWebCore.WebApi.Models.Repositories
             dictionary[_802_1Setup.SetupId] = new KeyValuePair<int, _802_1Setup>(dictionary[_802_1Setup.SetupId].Key, _802_1Setup);
           // Every keyed setup is assigned, so an id the fetch did not return leaves RSN802_1_Setup
           // set to null.
-          foreach (KeyValuePair<int, KeyValuePair<int, _802_1Setup>> keyValuePair in dictionary)
-            setupList[keyValuePair.Value.Key].RSN802_1_Setup = keyValuePair.Value.Value;
+          for (int index = 0; index < setupList.Count; ++index)
+          {
+            if (setupList[index]._802_1_SetupLookupKey != null)
+              setupList[index].RSN802_1_Setup = dictionary[(int) setupList[index]._802_1_SetupLookupKey].Value;
+          }
         }
       }
       // This returns the 802.1X repository's own result, whose Result is not the WiFi list.
