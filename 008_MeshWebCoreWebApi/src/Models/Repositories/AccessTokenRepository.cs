@@ -254,7 +254,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
         public bool SaveUserToken(OAuthTokenEndpointResponseContext context)
         {
             // For tokens from the OAuth token endpoint. There is no older token to inherit a limit
-            // from, so maxExpirationDate is always the issue time plus the configured TTL.
+            // from, so maxExpirationDate is the issue time plus the configured TTL, or the latest
+            // date when the TTL is not used.
             try
             {
                 /*************************************************
@@ -297,7 +298,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     accessTokenHash = newAccessToken,
                     expirationDate = expirationDateTime,
                     originalIssuedDate = issuedDateTime,
-                    maxExpirationDate = issuedDateTime.AddHours(AccessTokenMaxTTL),
+                    maxExpirationDate = AccessTokenMaxTTL > 0 ? issuedDateTime.AddHours(AccessTokenMaxTTL) : DateTime.MaxValue.Date,
                     userId = UserAspAndInternalInfo.UserID,
                     ASPNetUser = UserAspAndInternalInfo,
 					cookie = null
@@ -348,7 +349,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
                 if (string.IsNullOrEmpty(oldAccessToken))
                 {
                     // This is a login case.
-                    maxExpiredTime = issuedDateTime.AddHours(getMaxAccessTokenTTL());
+                    int maxTTL = getMaxAccessTokenTTL();
+                    maxExpiredTime = maxTTL > 0 ? issuedDateTime.AddHours(maxTTL) : DateTime.MaxValue.Date;
                 }
                 else
                 {
