@@ -131,6 +131,7 @@ namespace MeshWebCore.WebApi.Models.Repositories
                         endpointsInternalServerError.Add(endpointDTO);
                         break;
                     case EndpointOpStatus.AmtNotPresent:
+                    case EndpointOpStatus.FwNotReady:
                     case EndpointOpStatus.BadProvisioningState:
                     case EndpointOpStatus.NotRoutable:
                     case EndpointOpStatus.InvalidOpRequest:
@@ -138,6 +139,9 @@ namespace MeshWebCore.WebApi.Models.Repositories
                         break;
                     case EndpointOpStatus.Success:
                         endpointsAccepted.Add(endpointDTO);
+                        break;
+                    default:
+                        endpointsInternalServerError.Add(endpointDTO);
                         break;
                 }
 
