@@ -75,10 +75,6 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
         public async Task<ResumableResult> GetResumableResultByIdAsync(Guid resumableId, Guid tenantId)
         {
-            // Expiration always uses the Usbr validity period, whatever FileType the row holds.
-            var fileUploadsSettings = await _fileUploadsRepository.GetFileUploadsSettingsAsync(FileUploadsRepository.FileTypes.Usbr, tenantId);
-            var expirationInDays = fileUploadsSettings.ResumableUploadValidityPeriodInDays;
-
             DataTable resumableResultRecord = null;
             resumableResultRecord =
                 await _dbCoreWrapper.ExecuteDataTableSqlAsync("[dbo].[USP_ResumableUpload_SelectByResumableId]",
@@ -89,6 +85,9 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     }
                     );
             if (resumableResultRecord == null || resumableResultRecord.Rows.Count == 0) { return null; };
+            // Expiration uses the validity period for the FileType the row holds.
+            var fileUploadsSettings = await _fileUploadsRepository.GetFileUploadsSettingsAsync((FileUploadsRepository.FileTypes)resumableResultRecord.Rows[0]["FileType"], tenantId);
+            var expirationInDays = fileUploadsSettings.ResumableUploadValidityPeriodInDays;
             DateTime createdDateTime = DateTime.SpecifyKind(Convert.ToDateTime(resumableResultRecord.Rows[0]["Created"]), DateTimeKind.Utc);
             ResumableResult resumableResult = new ResumableResult
             {
@@ -131,8 +130,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
             List<ResumableResult> resumableResultCollection = null;
 
-            // Rows are filtered by tenant only. fileType only chooses the validity period used for
-            // Expiration.
+            // Rows are filtered by tenant here and by fileType below. fileType also chooses the
+            // validity period used for Expiration.
             DataTable resumableResultSetTable = await _dbCoreWrapper.ExecuteDataTableSqlAsync(
                 "[dbo].[USP_ResumableUpload_SelectByTenantId]",
                 null,
@@ -141,12 +140,12 @@ namespace MeshWebCore.WebApi.Models.Repositories
                         new SqlParameter("@TenantId", tenantId)
                     });
 
-            // A null table throws, while an empty table yields an empty list. EnforceSecureBoot is
-            // not read here and stays false.
+            // A null table throws, while an empty table yields an empty list.
             if (resumableResultSetTable == null) { throw new Exception("Query result is null from executing [dbo].[USP_ResumableUpload_SelectByTenantId]"); }
             resumableResultCollection = new List<ResumableResult>();
             foreach (DataRow row in resumableResultSetTable.Rows)
             {
+                if ((FileUploadsRepository.FileTypes)row["FileType"] != fileType) { continue; }
                 DateTime createdDateTime = DateTime.SpecifyKind(Convert.ToDateTime(row["Created"]), DateTimeKind.Utc);
                 var resumableResult = new ResumableResult
                 {
@@ -158,7 +157,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     Description = row["Description"] as string,
                     Created = createdDateTime,
                     ResourceUri = null,
-                    TenantId = (Guid)row["TenantId"]
+                    TenantId = (Guid)row["TenantId"],
+                    EnforceSecureBoot = (bool)row["EnforceSecureBoot"]
                 };
                 resumableResultCollection.Add(resumableResult);
             }
