@@ -35,14 +35,19 @@ namespace MeshWebCore.WebApi.Models.Repositories
             tenantToBeCreated.ModifiedBy = null;
             tenantToBeCreated.ModifiedOn = null;
             tenantToBeCreated.TenantId = Guid.NewGuid();
-            // The tenant is saved before its roles. If adding the roles fails, null is returned
-            // but the tenant stays stored.
-            TenantManager.AddTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant> { tenantToBeCreated });
+            // The tenant is saved before its roles. If adding the roles fails, the tenant is
+            // removed again and null is returned.
+            var addResult = TenantManager.AddTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant> { tenantToBeCreated });
+            if (!addResult.Success)
+                return null;
 
             if (RolesAssociatedWithTenant(callerUserId, tenantToBeCreated.TenantId))
                 return URModelToWebAPIModel(tenantToBeCreated);
             else
+            {
+                TenantManager.DeleteTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant> { tenantToBeCreated });
                 return null;
+            }
         }
 
         /// <summary>
@@ -85,13 +90,16 @@ namespace MeshWebCore.WebApi.Models.Repositories
             tenantToBeUpdated.Valid = true;
 
             // A changed name is applied only if no tenant uses it already. A taken name returns
-            // null before anything is saved. An unchanged name skips the check.
-            if (tenantToBeUpdated.Name != tenant.Name && CheckIfTenantNameIsUnique(tenant.Name))
+            // null before anything is saved. An unchanged name, or a change of case or surrounding
+            // spaces alone, skips the check.
+            if (tenantToBeUpdated.Name != tenant.Name && (string.Equals(tenantToBeUpdated.Name?.Trim(), tenant.Name?.Trim(), StringComparison.OrdinalIgnoreCase) || CheckIfTenantNameIsUnique(tenant.Name)))
                 tenantToBeUpdated.Name = tenant.Name;
             else if (tenantToBeUpdated.Name != tenant.Name)
                 return null;//tenant name should be unique, function should provide response accordingly
 
-            TenantManager.UpdateTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant> { tenantToBeUpdated });
+            var updateResult = TenantManager.UpdateTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant> { tenantToBeUpdated });
+            if (!updateResult.Success)
+                return null;
 
             return URModelToWebAPIModel(tenantToBeUpdated);
         }
