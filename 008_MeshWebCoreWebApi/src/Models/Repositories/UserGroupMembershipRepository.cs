@@ -53,10 +53,14 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
                 OperationResult usersInGroupResult = UserManager.GetUsersInGroup(result);
                 // Only a failure whose message contains "no users found", in any letter case, is
-                // treated as an empty group.
-                if (!usersInGroupResult.Success && usersInGroupResult.Message.ToLower().Contains("no users found"))
+                // treated as an empty group. Any other failure is thrown for the caller to report.
+                if (!usersInGroupResult.Success && usersInGroupResult.Message != null && usersInGroupResult.Message.ToLower().Contains("no users found"))
                 {
                     return groupMembers;
+                }
+                if (!usersInGroupResult.Success)
+                {
+                    throw new Exception(usersInGroupResult.Message);
                 }
 
                 ((List<MeshServersCommon.UserRoleSystem.Models.User>)usersInGroupResult.Result).ForEach(
