@@ -28,6 +28,12 @@ namespace MeshWebCore.WebApi.Models.Repositories
         public OperationResult GetAll(string endpointGroupId, CallerUserInfo userInfo)
         {
             byte[] endpointGroupIdInByteArr = MeshUtils.HexToBytes(endpointGroupId);
+
+            //Check HasAnyAccess
+            if (!AccessRights.HasAnyAccess(new AccessRights(false), _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, endpointGroupIdInByteArr)))
+            {
+                return new OperationResult { Success = false, Result = HttpStatusCode.Forbidden };//403
+            }
             try
             {
                 var userGroups = new List<UserGroupIdentifier>();
