@@ -357,8 +357,8 @@ namespace MeshWebCore.WebApi.Models.Repositories
                     break;
             }
 
-            response.Success = false;
-            response.Message = String.Format("Error trying to get all AMT Profiles by current Tenant: ", getAMTProfilesOpResult.Message);
+            response.Success = true;
+            response.Message = String.Empty;
             response.Result = result;
             return response;
         }
