@@ -7,7 +7,7 @@ namespace MeshWebCore.WebApi.Models.Wrappers
         public string GetServerMapPath(string path)
         {
             // Needs a live request, because HttpContext.Current is null outside one.
-            return HttpContext.Current.Server.MapPath(@"~/App_Data");
+            return HttpContext.Current.Server.MapPath(path);
         }
     }
 }
