@@ -168,7 +168,7 @@ public class ServerSettings
             setting.Split('\r').ToList().ForEach(r =>
             {
                 if (r.Split('=')[0].ToLower() == key.ToLower())
-                    result = r.Split('=')[1];
+                    result = r.Split(new[] { '=' }, 2)[1];
             });
             return result;
         }
