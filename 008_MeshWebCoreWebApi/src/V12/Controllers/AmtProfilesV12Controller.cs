@@ -572,8 +572,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         }
 
         /// <summary>
-        /// Maps the API model for an update to the storage object. An exception is logged, and
-        /// whatever was filled in so far is returned.
+        /// Maps the API model for an update to the storage object. An exception is logged and
+        /// rethrown.
         /// </summary>
         private static AMTProfile GetMappedProfile(AmtProfile postedProfile, CallerUserInfo userInfo)
         {
@@ -687,6 +687,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             catch (Exception e)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(e.Message);
+                throw;
             }
             return amtProfile;
         }
@@ -799,6 +800,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             catch (Exception e)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(e.Message);
+                throw;
             }
             return amtProfile;
         }
