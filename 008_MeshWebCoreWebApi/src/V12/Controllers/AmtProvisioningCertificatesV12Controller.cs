@@ -251,6 +251,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // After this call, form fields are in FormData and each file part is on disk at
             // FileData[i].LocalFileName.
             await Net.HttpContentMultipartExtensions.ReadAsMultipartAsync(Request.Content, streamProvider);
+            try {
 
             string[] nameVal = streamProvider.FormData.GetValues(Name_Fieldname);
 
@@ -379,6 +380,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             return Ok(importedAmtCertificates);
+            } finally {
+                DeleteAllFilesFromStream(streamProvider, callerInfo.userId);
+            }
         }
 
         [Route("upload")]
@@ -411,6 +415,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             var streamProvider = new Net.MultipartFormDataStreamProvider(rootLocation);
             await Net.HttpContentMultipartExtensions.ReadAsMultipartAsync(Request.Content, streamProvider);
+            try {
 
             string[] nameVal = streamProvider.FormData.GetValues(Name_Fieldname);
 
@@ -514,6 +519,9 @@ namespace MeshWebCore.WebApi.V12.Controllers
             }
 
             return Ok(importedAmtCertificates);
+            } finally {
+                DeleteAllFilesFromStream(streamProvider, callerInfo.userId);
+            }
         }
 
         [Route("uploadCert")]
@@ -541,6 +549,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             var streamProvider = new Net.MultipartFormDataStreamProvider(rootLocation);
             await Net.HttpContentMultipartExtensions.ReadAsMultipartAsync(Request.Content, streamProvider);
+            try {
 
             IHttpActionResult httpActionResult;
 
@@ -616,6 +625,24 @@ namespace MeshWebCore.WebApi.V12.Controllers
             TryDeleteFileFromStream(streamProvider, callerInfo.userId);
 
             return Ok(importedAmtCertificate);
+            } finally {
+                DeleteAllFilesFromStream(streamProvider, callerInfo.userId);
+            }
+        }
+
+        private void DeleteAllFilesFromStream(MultipartFormDataStreamProvider streamProvider, Guid userId)
+        {
+            foreach (MultipartFileData fileData in streamProvider.FileData)
+            {
+                try
+                {
+                    File.Delete(fileData.LocalFileName);
+                }
+                catch (Exception e)
+                {
+                    WebApiLogger.GetNLogger(userId).Error(e, "Error occurred while trying to delete certificate file " + fileData.LocalFileName);
+                }
+            }
         }
         /// <summary>
         /// Shared name validation. On success it returns the name with a null result. On failure it
