@@ -647,6 +647,16 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 WebApiLogger.GetNLogger().Error("Error occured while updating a user: caller might be deleted");
                 return Unauthorized();
             }
+            else
+            {
+                //Confirm the caller is valid, either locked or not
+                var getCallerUser = _userManagerWrapper.GetUserById(callerInfo.userId);
+                if (!getCallerUser.Valid)
+                {
+                    WebApiLogger.GetNLogger().Error("Error occured while updating a user: caller might be locked");
+                    return Unauthorized();
+                }
+            }
 
             try
             {
