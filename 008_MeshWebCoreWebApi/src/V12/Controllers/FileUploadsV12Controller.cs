@@ -223,6 +223,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             var (errorCode2, isFileSizeLessThanRemainingStorageCapacity) = await IsFileSizeLessThanRemainingStorageCapacity(fileSizeInBytes, callerInfo, fileTypeAux);
             if (!isFileSizeLessThanRemainingStorageCapacity)
             {
+                _fileSystemUtils.TryDeleteFile(localFilePath!);
                 return BadRequest(ExtendedError.Create(errorCode2).ToString());
             }
             #endregion
@@ -537,6 +538,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             var (errorCode2, isFileSizeLessThanRemainingStorageCapacity) = await IsFileSizeLessThanRemainingStorageCapacity(fileSize, callerInfo, fileTypeAux);
             if (!isFileSizeLessThanRemainingStorageCapacity)
             {
+                _fileSystemUtils.TryDeleteFile(localFilePath);
                 return BadRequest(ExtendedError.Create(errorCode2).ToString());
             }
             if (!await _usbrManagementRepository.IsFileNameUniquePerTenantAsync(callerInfo.tenantId!.Value, fileName!))
@@ -889,6 +891,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 catch (Exception e)
                 {
                     _fileSystemUtils.TryDeleteFile(tempFilePath);
+                    _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(e, "Unexpected error occurred while moving file.");
                     return InternalServerError();
                 }
@@ -903,7 +906,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 } 
                 catch (Exception e)
                 {
-                    _fileSystemUtils.TryDeleteFile(localFilePath!);
+                    _fileSystemUtils.TryDeleteFile(completedFilePath);
+                    _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(e, "Unexpected error occurred, while computing file hash.");
                     return InternalServerError();
                 }
@@ -929,8 +933,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(e, "Error occurred while registering the file into the database");
                     return InternalServerError();
                 }
-                // The resumable record is removed only after the image is registered. A failure in
-                // any earlier step returns before this line and leaves the record in place.
+                // The resumable record is removed after the image is registered. A failed move or
+                // hash removes it with the file; a failed registration leaves it in place.
                 _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
 
                 string usbrImageId = usbrImageMetadata.UsbrImageId.ToString()!;
