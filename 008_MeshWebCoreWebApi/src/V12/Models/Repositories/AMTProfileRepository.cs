@@ -776,9 +776,9 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                         {
                             // Maps 802.1X id to (index in setupList, fetched setup). For example,
                             // with A(key 7), B(no key) and C(key 9), the map is {7:(0,null),
-                            // 9:(2,null)}. Two setups sharing a key make Add throw, and the
-                            // caller's catch reports it.
-                            _802_1SetupDictionary.Add((int)setupList[i]._802_1_SetupLookupKey, new KeyValuePair<int, _802_1Setup>(i, null));
+                            // 9:(2,null)}. Setups sharing a key share one entry, and each
+                            // setup is filled by its own key below.
+                            _802_1SetupDictionary[(int)setupList[i]._802_1_SetupLookupKey] = new KeyValuePair<int, _802_1Setup>(i, null);
                         }
                     }
 
@@ -796,11 +796,14 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                             _802_1SetupDictionary[_802_1_Setup.SetupId] = new KeyValuePair<int, _802_1Setup>(_802_1SetupDictionary[_802_1_Setup.SetupId].Key, _802_1_Setup);
                         }
                         //load back the _802_1Setups to the setupList, mutation of var objects are reflected back to the caller
-                        foreach (var kvPair in _802_1SetupDictionary)
+                        foreach (var wifiSetup in setupList)
                         {
                             // A key the repository did not return sets RSN802_1_Setup to null on
                             // that setup.
-                            setupList[kvPair.Value.Key].RSN802_1_Setup = kvPair.Value.Value;
+                            if (wifiSetup._802_1_SetupLookupKey != null)
+                            {
+                                wifiSetup.RSN802_1_Setup = _802_1SetupDictionary[(int)wifiSetup._802_1_SetupLookupKey].Value;
+                            }
                         }
                     }
 
