@@ -45,7 +45,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             // Only the first row returned by the procedure is used.
             if (tab == null || tab.Rows.Count == 0) { return null; }
 
-            var state = (short?)tab.Rows[0]["State"];
+            var state = tab.Rows[0]["State"] as short?;
 
             // Only Completed, DeactivateError, PendingAgentPush or RetryDeactivateOnConnect records
             // are usable. Any other state, including null, returns no record.
