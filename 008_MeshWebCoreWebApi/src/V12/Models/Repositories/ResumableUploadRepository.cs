@@ -200,7 +200,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     Description = row["Description"] as string,
                     Created = created,
                     ResourceUri = null,
-                    TenantId = (Guid)row["TenantId"]
+                    TenantId = (Guid)row["TenantId"],
+                    EnforceSecureBoot = (bool)row["EnforceSecureBoot"]
                 };
 
                 resumeResultCollection.Add(resumeResult);
