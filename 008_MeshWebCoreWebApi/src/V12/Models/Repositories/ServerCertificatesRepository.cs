@@ -97,7 +97,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         /// </summary>
         private byte[] ExportCertificateUsingPowerShell(byte[] certBytes, string pfxPasswordOut, string directory)
         {
-            string pfxTempFile = System.IO.Path.Combine(directory, "PfxTempFile.pfx"); ;
+            string pfxTempFile = System.IO.Path.Combine(directory, "PfxTempFile_" + Guid.NewGuid().ToString("N") + ".pfx"); ;
 
             // convert the byte array into string to be use in powershell
             StringBuilder sb = new StringBuilder();
