@@ -25,8 +25,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
         /// <summary>
         /// Throws if the caller's user id is not a GUID. The name is not checked for uniqueness
-        /// here. Returns null if adding the roles fails, but by then the tenant has already been
-        /// added.
+        /// here. Returns null if adding the tenant fails, or if adding the roles fails, and the
+        /// tenant that was added is then deleted again.
         /// </summary>
         public Tenant Post(HttpRequestMessage httpRequestMessage, Tenant tenant, IIdentity callerIdentity)
         {
@@ -46,7 +46,11 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
 
             tenantToBeCreated.TenantId = System.Guid.NewGuid();
 
-            MeshServersCommon.UserRoleSystem.Managers.TenantManager.AddTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant>() { tenantToBeCreated });
+            var addResult = MeshServersCommon.UserRoleSystem.Managers.TenantManager.AddTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant>() { tenantToBeCreated });
+            if (!addResult.Success)
+            {
+                return null;
+            }
 
             // The roles are added only after the tenant exists, and they carry its newly generated
             // TenantId.
@@ -54,7 +58,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             {
                 return URModelToWebAPIModel(tenantToBeCreated);
             }
-            
+
+            TenantManager.DeleteTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant>() { tenantToBeCreated });
             return null;
         }
 
@@ -89,9 +94,9 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         }
 
         /// <summary>
-        /// Returns null both when the tenant is not found and when the new name is taken, so a
-        /// caller cannot tell the two apart from the result. Every update sets Valid to true, and
-        /// CreatedBy and CreatedOn are kept.
+        /// Returns null when the tenant is not found, when the new name is taken and when the
+        /// update fails, so a caller cannot tell these apart from the result. Every update sets
+        /// Valid to true, and CreatedBy and CreatedOn are kept.
         /// </summary>
         public Tenant Put(HttpRequestMessage httpRequestMessage, Guid tenantId, Tenant tenant, IIdentity callerIdentity)
         {
@@ -110,18 +115,22 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             tenantFoundInDB.Valid = true;
             
             // Uniqueness is checked only when the name changes, so keeping the current name does
-            // not count as a duplicate. This comparison is case-sensitive but the check is not. A
-            // change of case alone therefore finds the tenant itself and returns null.
+            // not count as a duplicate. A change of case or surrounding spaces alone skips the
+            // check, since it would find the tenant itself.
             if (tenantFoundInDB.Name != tenant.Name)
             {
-                if (!CheckIfTenantNameIsUnique(tenant.Name))
+                if (!string.Equals(tenantFoundInDB.Name?.Trim(), tenant.Name?.Trim(), StringComparison.OrdinalIgnoreCase) && !CheckIfTenantNameIsUnique(tenant.Name))
                 {
                     return null;
                 }
                 tenantFoundInDB.Name = tenant.Name;
             }
 
-            MeshServersCommon.UserRoleSystem.Managers.TenantManager.UpdateTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant>() { tenantFoundInDB });
+            var updateResult = MeshServersCommon.UserRoleSystem.Managers.TenantManager.UpdateTenants(new List<MeshServersCommon.UserRoleSystem.Models.Tenant>() { tenantFoundInDB });
+            if (!updateResult.Success)
+            {
+                return null;
+            }
             return URModelToWebAPIModel(tenantFoundInDB);
         }
 
