@@ -56,9 +56,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     return card;
                 }
                 var result = UserManager.GetUsersInGroup(groupIdInt);
-                if (!result.Success && result.Message.ToLower().Contains("no users found"))
+                if (!result.Success && result.Message != null && result.Message.ToLower().Contains("no users found"))
                 { 
                     return card;
+                }
+                if (!result.Success)
+                {
+                    throw new Exception(result.Message);
                 }
 
                 ((List<User>)result.Result).ForEach(item =>
@@ -113,7 +117,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (userManagement.TenantId == null || userManagement.TenantId != targetGroup.TenantId)
                     continue;
                 
-                addUsersToGroupIds.Add(groupIdInt, new List<Guid> { userManagement.UserId });
+                addUsersToGroupIds[groupIdInt] = new List<Guid> { userManagement.UserId };
                 if (UserManager.AddUsersToGroups(addUsersToGroupIds))
                 {
                     userModel.UserId = userManagement.UserId;
@@ -164,7 +168,7 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                 if (userManagement.TenantId == null || userManagement.TenantId != targetGroup.TenantId)
                     continue;
 
-                removeUsersFromGroupsIds.Add(groupIdInt, new List<Guid> { userManagement.UserId });
+                removeUsersFromGroupsIds[groupIdInt] = new List<Guid> { userManagement.UserId };
 
                 if (UserManager.RemoveUsersFromGroups(removeUsersFromGroupsIds))
                 {
