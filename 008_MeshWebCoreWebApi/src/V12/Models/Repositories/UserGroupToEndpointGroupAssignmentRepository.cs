@@ -37,6 +37,13 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
         public OperationResult GetAll(string endpointGroupId, CallerUserInfo userInfo)
         {
             var endpointGroupIdByteArray = MeshUtils.HexToBytes(endpointGroupId);
+            var userAccessRights = _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, endpointGroupIdByteArray);
+            AccessRights requiredRights = new AccessRights(false);
+
+            if (!AccessRights.HasAnyAccess(requiredRights, userAccessRights))
+            {
+                return new OperationResult() { Success = false, Result = HttpStatusCode.Forbidden };
+            }
             
             try
             {
