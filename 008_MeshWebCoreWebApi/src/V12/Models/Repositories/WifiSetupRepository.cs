@@ -386,8 +386,8 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
                     break;
                 }
             }
-            res.Success = false;
-            res.Message = string.Format("Error trying to get all AMT Profiles by current Tenant: ", result.Message);
+            res.Success = true;
+            res.Message = string.Empty;
             res.Result = found;
             return res;
         }
