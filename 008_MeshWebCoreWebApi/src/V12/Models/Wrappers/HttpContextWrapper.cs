@@ -10,7 +10,7 @@ namespace MeshWebCore.WebApi.V12.Models.Wrappers
         /// </summary>
         public string GetServerMapPath(string path)
         {
-            return HttpContext.Current.Server.MapPath("~/App_Data");
+            return HttpContext.Current.Server.MapPath(path);
         }
     }
 }
