@@ -237,6 +237,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // Get caller information and map profile
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
             AMTProfile profile = GetMappedProfileNew(postedProfile, callerInfo);
+            if (profile == null)
+            {
+                return BadRequest();
+            }
 
             // Check for existing profile with same name
             var profileResult = _amtProfileRepository.GetAMTProfile(callerInfo.tenantId.Value, profile.Name);
@@ -375,6 +379,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
             putProfile.Name = putProfile.Name.Trim();
             CallerUserInfo callerInfo = _callerInfoHelper.GetCallerUserInfo(this.RequestContext.Principal.Identity);
             AMTProfile profile = GetMappedProfile(putProfile, callerInfo);
+            if (profile == null)
+            {
+                return BadRequest();
+            }
 
             try
             {
@@ -685,6 +693,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex.Message);
+                return null;
             }
 
             return profile;
@@ -803,9 +812,10 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             catch (Exception ex)
             {
-                // Exceptions are logged and swallowed. The caller receives whatever was mapped
-                // before the failure, with later sections left at their defaults.
+                // Exceptions are logged and null is returned, so the caller can reject the
+                // request.
                 WebApiLogger.GetNLogger(userInfo.userId).Error(ex.Message);
+                return null;
             }
 
             return profile;
