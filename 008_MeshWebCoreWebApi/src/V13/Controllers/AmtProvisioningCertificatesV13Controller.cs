@@ -325,6 +325,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // Every check that follows runs on the fully read request, so the uploaded file is
             // already on disk under App_Data by this point.
             await Request.Content.ReadAsMultipartAsync(provider);
+            try
+            {
 
             //
             // Name is required to be specified and must be 1 only
@@ -488,6 +490,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // All good. Format importedAmtCertificates to list before sending back to the caller.
             return Ok(importedAmtCertificates); // HTTP 200
+            }
+            finally
+            {
+                DeleteUploadedFiles(provider, callerInfo.userId);
+            }
         }
 
         /// <summary>
@@ -534,6 +541,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
             MultipartFormDataStreamProvider provider = new MultipartFormDataStreamProvider(root);
 
             await Request.Content.ReadAsMultipartAsync(provider);
+            try
+            {
 
             //
             // Name is required to be specified and must be 1 only
@@ -669,6 +678,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // All good. Format importedAmtCertificates to list before sending back to the caller.
             return Ok(importedAmtCertificates); // HTTP 200
+            }
+            finally
+            {
+                DeleteUploadedFiles(provider, callerInfo.userId);
+            }
         }
 
         /// <summary>
@@ -715,6 +729,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
             MultipartFormDataStreamProvider provider = new MultipartFormDataStreamProvider(root);
 
             await this.Request.Content.ReadAsMultipartAsync(provider);
+            try
+            {
 
             // This route reads no password field. Only the name and the file are taken from the
             // form.
@@ -791,6 +807,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             // All good. Return the imported certificate to the caller.
             return Ok(importedAmtCertificate); // HTTP 200
+            }
+            finally
+            {
+                DeleteUploadedFiles(provider, callerInfo.userId);
+            }
         }
 
         /// <summary>
@@ -903,6 +924,26 @@ namespace MeshWebCore.WebApi.V13.Controllers
             catch (Exception ex)
             {
                 WebApiLogger.GetNLogger(userId).Error(ex, $"Error occurred while trying to delete certificate file {streamProvider.FileData[0].LocalFileName}");
+            }
+        }
+
+        /// <summary>
+        /// Delete every uploaded file held by the stream provider, logging any failure.
+        /// </summary>
+        /// <param name="streamProvider">The FormData file provider.</param>
+        /// <param name="userId">The ID of the calling user</param>
+        private void DeleteUploadedFiles(MultipartFormDataStreamProvider streamProvider, Guid userId)
+        {
+            foreach (MultipartFileData fileData in streamProvider.FileData)
+            {
+                try
+                {
+                    System.IO.File.Delete(fileData.LocalFileName);
+                }
+                catch (Exception ex)
+                {
+                    WebApiLogger.GetNLogger(userId).Error(ex, $"Error occurred while trying to delete certificate file {fileData.LocalFileName}");
+                }
             }
         }
 
