@@ -965,28 +965,28 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 bool callerHasRightToProvision = AccessRights.HasAnyAccess(new AccessRights() { HasEndpointManagementAccess = true }, userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, endpointMAGUID));
                 if (!callerHasRightToProvision)
                 {
-                    WebApiLogger.GetNLogger(callerInfo.userId).Debug($"User {callerInfo.userName} has no right to provision endpoint {ni.ComputerInfo.Name}.");
+                    WebApiLogger.GetNLogger(callerInfo.userId).Debug($"User {callerInfo.userName} has no right to provision endpoint {ni.ComputerInfo?.Name}.");
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"User {callerInfo.userName} has the right to provisioning endpoint {ni.ComputerInfo.Name}.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"User {callerInfo.userName} has the right to provisioning endpoint {ni.ComputerInfo?.Name}.");
             }
             catch (Exception ex)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, $"Unexpected failure getting rights that user {callerInfo.userName} has for endpoint {ni.ComputerInfo.Name}.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, $"Unexpected failure getting rights that user {callerInfo.userName} has for endpoint {ni.ComputerInfo?.Name}.");
                 return InternalServerError();
             }
 
             // Check to make sure endpoint has AMT
             if (ni.MeInfo == null)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} does not have AMT.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} does not have AMT.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_NOT_SUPPORTED_400).ToString());
             }
 
             // Check to make sure AMT is enabled
             if (!ni.MeInfo.IsAmtEnabled())
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"AMT in Endpoint {ni.ComputerInfo.Name} is globally disabled and cannot be provisioned.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"AMT in Endpoint {ni.ComputerInfo?.Name} is globally disabled and cannot be provisioned.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_GLOBALLY_DISABLED_400).ToString());
             }
 
@@ -997,7 +997,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 // A version of 0 skips the check, as on the host-based path.
                 if (currentVersion != 0 && currentVersion < 0x60000)
                 {
-                    WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with amtversion {currentVersion} does not have support for CIRA.");
+                    WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with amtversion {currentVersion} does not have support for CIRA.");
                     return BadRequest(ExtendedError.Create(ErrorCode.AMT_CIRA_NOT_SUPPORTED_400).ToString());
                 }
             }
@@ -1005,16 +1005,16 @@ namespace MeshWebCore.WebApi.V13.Controllers
             // Check that the firmware on the endpoint is valid
             if (!ni.IsIntelFwValid())
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is invalid for AMT provisioning.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is invalid for AMT provisioning.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_FW_INVALID_400).ToString());
             }
-            WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is valid for AMT provisioning.");
+            WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is valid for AMT provisioning.");
 
 
             // Check that the endpoint isn't already provisioned
             if (ni.MeInfo.ProvisioningStateByte == 2)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} is already provisioned.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} is already provisioned.");
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMT_ALREADY_PROVISIONED_409).ToString()));
             }
             // ------------------------------------------------------------------------------------------------------------------
