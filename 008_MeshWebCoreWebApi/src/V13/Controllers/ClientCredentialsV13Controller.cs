@@ -578,6 +578,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 return Unauthorized();
             }
 
+            if (!_userManagerWrapper.GetUserById(callerInfo.userId).Valid)
+            {
+                WebApiLogger.GetNLogger().Error("Error occured while updating a user: caller might be locked");
+                return Unauthorized();
+            }
+
             try
             {
                 // For TenantAdministraton (role = 1), depending on what they are updating they need to be within the same tenant
