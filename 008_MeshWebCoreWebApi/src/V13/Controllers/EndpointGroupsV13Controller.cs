@@ -409,7 +409,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 bool deleteResult = await _endpointGroupRepository.DeleteEndpointGroup(endpointGroupId, callerInfo.userId);
                 // When the repository returns false, no audit entry is written and the method
-                // still falls through to the 204 below.
+                // returns 500.
+                if (!deleteResult)
+                {
+                    return InternalServerError();
+                }
                 if (deleteResult)
                 {
                     HttpCallerInfo httpCallerInfo = _emaAuditLogger.GetHttpCallerInfo(this.Request);
