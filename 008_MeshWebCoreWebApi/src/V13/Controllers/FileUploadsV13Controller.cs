@@ -896,6 +896,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 catch (Exception e)
                 {
                     _fileSystemUtils.TryDeleteFile(tempFilePath);
+                    _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(e, "Unexpected error occurred while moving file.");
                     return InternalServerError();
                 }
@@ -910,7 +911,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 }
                 catch (Exception ex)
                 {
-                    _fileSystemUtils.TryDeleteFile(localFilePath);
+                    _fileSystemUtils.TryDeleteFile(completedFilePath);
+                    _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
                     WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, "Unexpected error occurred, while computing file hash.");
                     return InternalServerError();
                 }
@@ -937,7 +939,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     return InternalServerError();
                 }
 
-                // The session record is removed only after the image has been registered.
+                // The session record is removed after the image has been registered. A failed move
+                // or hash has already removed it with the file.
                 _resumableUploadRepository.DeleteResumableByIdAsync(resumableIdGuid);
 
                 //create image creation resource URI
