@@ -739,14 +739,14 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             var result = new OperationResult { Success = true };
             if (setupList.Count > 0 && setupList.Any(s => s._802_1_SetupLookupKey != null))
             {
-                // Maps each 802.1 setup id to the index of the WiFi setup that refers to it, with
+                // Maps each 802.1 setup id to the index of the first WiFi setup that refers to it, with
                 // the loaded setup filled in later. Example: setups [A(key 7), B(no key), C(key
                 // 9)] give {7: (0, null), 9: (2, null)}.
                 var _802_1DictionaryUpdateList = new Dictionary<int, KeyValuePair<int, _802_1Setup>>(); //Setup Id, { wifiSetupListIndex, Setup.value}
 
                 for (int i = 0; i < setupList.Count; i++)
                 {
-                    if (setupList[i]._802_1_SetupLookupKey != null)
+                    if (setupList[i]._802_1_SetupLookupKey != null && !_802_1DictionaryUpdateList.ContainsKey((int)setupList[i]._802_1_SetupLookupKey))
                         _802_1DictionaryUpdateList.Add((int)setupList[i]._802_1_SetupLookupKey, new KeyValuePair<int, _802_1Setup>(i, null));
                 }
 
@@ -763,9 +763,10 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                         _802_1DictionaryUpdateList[i.SetupId] = new KeyValuePair<int, _802_1Setup>(_802_1DictionaryUpdateList[i.SetupId].Key, i);
                     }
 
-                    foreach (var i in _802_1DictionaryUpdateList)
+                    foreach (var w in setupList)
                     {
-                        setupList[i.Value.Key].RSN802_1_Setup = i.Value.Value;
+                        if (w._802_1_SetupLookupKey != null)
+                            w.RSN802_1_Setup = _802_1DictionaryUpdateList[(int)w._802_1_SetupLookupKey].Value;
                     }
                 }
             }
