@@ -557,11 +557,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             // Bit 0x02 is tested before bit 0x04, so client control wins when both are set. For
             // example, flags 0x06 gives Client, 0x04 gives Admin, and 0 stays
             // Notprovisioned.
-            if ((flags & 0x02) != 0)
+            if ((flags.GetValueOrDefault() & 0x02) != 0)
             {
                 amtControlMode = IntelAmtControlMode.Client;
             }
-            else if ((flags & 0x4) != 0)
+            else if ((flags.GetValueOrDefault() & 0x4) != 0)
             {
                 amtControlMode = IntelAmtControlMode.Admin;
             }
