@@ -88,11 +88,6 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// </summary>
         public async Task<ResumableResult> GetResumableResultByIdAsync(Guid resumableId, Guid tenantId)
         {
-            // Expiration here always uses the Usbr settings, whatever FileType the row holds.
-            FileUploadsSettings fileUploadsSettings = await _fileUploadsRepository.GetFileUploadsSettingsAsync(FileUploadsRepository.FileTypes.Usbr, tenantId);
-
-            int expirationInDays = fileUploadsSettings.ResumableUploadValidityPeriodInDays;
-
             DataTable queryResult = null;
 
             queryResult = await _dbCoreWrapper.ExecuteDataTableSqlAsync("[dbo].[USP_ResumableUpload_SelectByResumableId]", commandTimeout: null, new List<SqlParameter>
@@ -105,6 +100,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 // A missing upload gives null, not an exception.
                 return null;
             }
+
+            // Expiration here uses the settings for the FileType the row holds.
+            FileUploadsSettings fileUploadsSettings = await _fileUploadsRepository.GetFileUploadsSettingsAsync((FileUploadsRepository.FileTypes)queryResult.Rows[0]["FileType"], tenantId);
+
+            int expirationInDays = fileUploadsSettings.ResumableUploadValidityPeriodInDays;
 
             DateTime created = DateTime.SpecifyKind(Convert.ToDateTime(queryResult.Rows[0]["Created"]), DateTimeKind.Utc);
 
@@ -187,7 +187,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                     Description = row["Description"] as string,
                     Created = created,
                     ResourceUri = null,
-                    TenantId = (Guid)row["TenantId"]
+                    TenantId = (Guid)row["TenantId"],
+                    EnforceSecureBoot = (bool)row["EnforceSecureBoot"]
                 };
 
                 resultCollection.Add(result);
