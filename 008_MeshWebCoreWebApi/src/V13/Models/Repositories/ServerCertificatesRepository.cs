@@ -76,7 +76,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         /// </summary>
         private byte[] ExportCertificateUsingPowerShell(byte[] certBytes, string pfxPasswordOut, string directory)
         {
-            string tempFilename = Path.Combine(directory, "PfxTempFile.pfx");
+            string tempFilename = Path.Combine(directory, "PfxTempFile_" + Guid.NewGuid().ToString("N") + ".pfx");
 
             StringBuilder byteString = new StringBuilder();
             // Builds a comma-separated list of hex literals. Example: bytes 48, 130 become
@@ -92,26 +92,27 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             string quotedPassword = EscapeSingleQuoted(pfxPasswordOut);
             string quotedFilename = EscapeSingleQuoted(tempFilename);
 
-            PowerShell ps = PowerShell.Create();
-            ps.AddScript("[byte[]]$byte_array = " + byteString);
-            ps.AddScript("$Cert = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2");
-            ps.AddScript("$Cert.Import([byte[]]$byte_array,'" + quotedPassword + "', 'Exportable')");
-            ps.AddScript("$NewPwd = ConvertTo-SecureString -String '" + quotedPassword + "' -Force -AsPlainText");
-            String scriptText;
-            scriptText = "Export-PfxCertificate -Cert $Cert -FilePath '" + quotedFilename + "' " +
-                " -ChainOption BuildChain -Password $NewPwd -CryptoAlgorithmOption AES256_SHA256";
-            ps.AddScript(scriptText);
-            ps.Invoke();
-
-            // Only HadErrors is checked. Non-terminating errors in any added script are also
-            // reported there.
-            if (ps.HadErrors)
+            using (PowerShell ps = PowerShell.Create())
             {
-                throw new Exception("error converting cert byte[] to pfx at ExportCertificateUsingPowerShell");
+                ps.AddScript("[byte[]]$byte_array = " + byteString);
+                ps.AddScript("$Cert = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2");
+                ps.AddScript("$Cert.Import([byte[]]$byte_array,'" + quotedPassword + "', 'Exportable')");
+                ps.AddScript("$NewPwd = ConvertTo-SecureString -String '" + quotedPassword + "' -Force -AsPlainText");
+                String scriptText;
+                scriptText = "Export-PfxCertificate -Cert $Cert -FilePath '" + quotedFilename + "' " +
+                    " -ChainOption BuildChain -Password $NewPwd -CryptoAlgorithmOption AES256_SHA256";
+                ps.AddScript(scriptText);
+                ps.Invoke();
+
+                // Only HadErrors is checked. Non-terminating errors in any added script are also
+                // reported there.
+                if (ps.HadErrors)
+                {
+                    throw new Exception("error converting cert byte[] to pfx at ExportCertificateUsingPowerShell");
+                }
             }
 
-            // The file name is fixed, so every export in the same directory writes and then
-            // deletes the same path.
+            // The file name is unique per call, so each export writes and then deletes its own path.
             byte[] byteArray = File.ReadAllBytes(tempFilename); //read pfx as byte array
             File.Delete(tempFilename); //clean up tempfile
 
