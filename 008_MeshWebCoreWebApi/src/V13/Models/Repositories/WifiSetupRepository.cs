@@ -409,8 +409,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                 }
             }
 
-            result.Success = false;
-            result.Message = string.Format("Error trying to get all AMT Profiles by current Tenant: ", amtprofilesForSpecifiedUser.Message);
+            result.Success = true;
+            result.Message = string.Empty;
             result.Result = setupIdFound;
             return result;
         }
