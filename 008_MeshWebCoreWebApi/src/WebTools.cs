@@ -644,7 +644,7 @@ public class WebTools : System.Web.UI.Page
                 {
                     // Rebuild the array with the new user id inside it.
                     entry.guids = GetAllDomainIdentitiesEx(user);
-                    GetAllDomainIdentitiesCache[user.UserName] = new GetAllDomainIdentitiesCacheEntry(entry.guids, timeNow);
+                    if (entry.guids.Length > 1 || user.UserName.Split('\\').Length != 2) { GetAllDomainIdentitiesCache[user.UserName] = new GetAllDomainIdentitiesCacheEntry(entry.guids, timeNow); }
                 }
 
                 // If this entry is not too old, use it.
@@ -656,6 +656,8 @@ public class WebTools : System.Web.UI.Page
 
             // Add the entry to the cache if not present.
             Guid[] guidsReturn = GetAllDomainIdentitiesEx(user);
+            // A domain user whose directory lookup gave only the local id is not cached.
+            if (guidsReturn.Length == 1 && user.UserName.Split('\\').Length == 2) { return guidsReturn; }
             GetAllDomainIdentitiesCache[user.UserName] = new GetAllDomainIdentitiesCacheEntry(guidsReturn, timeNow);
             // This list keeps insertion order, and eviction below drops the first names added once
             // it holds more than 20,000.
