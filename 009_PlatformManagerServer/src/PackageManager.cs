@@ -48,7 +48,8 @@ namespace PlatformManagerServer
             DirectoryInfo d = new DirectoryInfo(this.StoragePath);
             foreach (FileInfo file in d.EnumerateFiles("*.zip", SearchOption.TopDirectoryOnly))
             {
-                ServicePackage pkg = GetFileManifest(file);
+                ServicePackage pkg = null;
+                try { pkg = GetFileManifest(file); } catch (Exception) { parent.Debug(NetworkManager.EventSeverity.Warning, "Unable to read package: " + file.Name); }
                 if (pkg == null) continue;
                 if (currentList.Contains(pkg.key)) { currentList.Remove(pkg.key); }
                 lock (ServicePackages)
@@ -97,7 +98,7 @@ namespace PlatformManagerServer
                 int len = entry.Open().Read(b, 0, b.Length);
                 string txt = Encoding.UTF8.GetString(b, 0, len);
 
-                string[] lines = txt.Replace("\r\n", "\r").Split('\r');
+                string[] lines = txt.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
                 ServicePackage p = new ServicePackage();
                 p.path = file;
                 p.size = (int) file.Length;
