@@ -192,8 +192,8 @@ namespace PlatformManagerServer
         }
 
         /// <summary>
-        /// Splits a manifest line into hash and path. Lines of 128 or more chars use a 128-hex
-        /// SHA-512 prefix, otherwise a 64-hex SHA-256 prefix; e.g. a 70-char line gives a 64-char
+        /// Splits a manifest line into hash and path. Lines whose first 128 chars are all hex use a
+        /// 128-hex SHA-512 prefix, otherwise a 64-hex SHA-256 prefix; e.g. a 70-char line gives a 64-char
         /// hash and 6-char path. A line shorter than 64 chars throws.
         /// </summary>
         public static (string, string) GetEHashEEntry(string hashentry)
@@ -201,14 +201,31 @@ namespace PlatformManagerServer
             if (string.IsNullOrEmpty(hashentry))
                 return ("", "");
 
-            string eHash = hashentry.Length >= 128 ? hashentry.Substring(0, 128) : hashentry.Substring(0, 64);
-            string eEntry = hashentry.Length >= 128 ? hashentry.Substring(128) : hashentry.Substring(64);
+            bool isSha512 = IsSha512Entry(hashentry);
+            string eHash = isSha512 ? hashentry.Substring(0, 128) : hashentry.Substring(0, 64);
+            string eEntry = isSha512 ? hashentry.Substring(128) : hashentry.Substring(64);
 
             return (eHash, eEntry);
         }
 
+        private static bool IsSha512Entry(string hashentry)
+        {
+            if (hashentry.Length < 128)
+            {
+                return false;
+            }
+            for (int i = 0; i < 128; i++)
+            {
+                if (!Uri.IsHexDigit(hashentry[i]))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
         /// <summary>
-        /// Picks the algorithm by the same length rule as GetEHashEEntry so the hash matches the
+        /// Picks the algorithm by the same rule as GetEHashEEntry so the hash matches the
         /// manifest's digest size; an empty entry hashes to "".
         /// </summary>
         public static string GetHv(string hashEntry, Stream fileStream)
@@ -220,7 +237,7 @@ namespace PlatformManagerServer
 
             string hv = "";
 
-            if (hashEntry.Length < 128)
+            if (!IsSha512Entry(hashEntry))
             {
                 SHA256 sha255 = SHA256.Create();
                 hv = Utils.BytesToHex(sha255.ComputeHash(fileStream));
