@@ -156,8 +156,9 @@ namespace PlatformManagerServer {
             lock (LogFileLock) {
                 // Rotation keeps one backup. With LogFileMaxSize 500000, a 499990-byte file plus a
                 // 20-character message rotates first. The size check counts characters, not UTF-8
-                // bytes, so the file can slightly exceed the limit. LogFile.Length may be cached
-                // by FileInfo, so this check can lag behind the real file size.
+                // bytes, so the file can slightly exceed the limit. LogFile is refreshed first so
+                // the check sees the current file size.
+                try { LogFile.Refresh(); } catch (Exception) { }
                 if (File.Exists(LogFile.FullName) && ((LogFile.Length + message.Length) > LogFileMaxSize)) {
                     string logFileBackup = LogFile.FullName + "1";
                     // "C:\logs\pm.txt" backs up to "C:\logs\pmEx.txt". A file with no extension
