@@ -69,13 +69,16 @@ namespace PlatformManagerServer
                         // process_Exited, which relaunches it when effectiveautolaunch is still
                         // true.
                         parent.RuntimeManager.Relaunch(runtime);
-                        // All four watchdogs are cleared so they stay inactive until the restarted
+                        // When only a close was requested, the watchdogs are rearmed so a process
+                        // that is still running after another 5 minutes is killed. Otherwise all
+                        // four watchdogs are cleared so they stay inactive until the restarted
                         // process sends fresh heartbeats, instead of firing again on the next
                         // tick.
-                        runtime.watchdog0 = DateTime.MinValue;
-                        runtime.watchdog1 = DateTime.MinValue;
-                        runtime.watchdog2 = DateTime.MinValue;
-                        runtime.watchdog3 = DateTime.MinValue;
+                        DateTime rearm = (runtime.process != null && runtime.ShutdownAttempt == 2) ? DateTime.Now : DateTime.MinValue;
+                        runtime.watchdog0 = rearm;
+                        runtime.watchdog1 = rearm;
+                        runtime.watchdog2 = rearm;
+                        runtime.watchdog3 = rearm;
                         parent.Debug(NetworkManager.EventSeverity.Error, String.Format("Relaunched due to failed watchdog {0}: {1}", watchdog, runtime.name));
                     }
                 }
@@ -685,7 +688,9 @@ namespace PlatformManagerServer
 
         private void OnEndStdoutRead(IAsyncResult r)
         {
-            ServiceRuntime runtime = (ServiceRuntime)r.AsyncState;
+            object[] state = (object[])r.AsyncState;
+            ServiceRuntime runtime = (ServiceRuntime)state[0];
+            byte[] buf = (byte[])state[1];
             int bytesRead = 0;
             // EndRead fails once the process is gone. bytesRead then stays 0 and the read loop
             // ends.
@@ -693,12 +698,12 @@ namespace PlatformManagerServer
             if (parent.Closing) return;
             if (bytesRead > 0)
             {
-                // All redirecting runtimes share the same stdbuf, so reads running at the same
-                // time for different runtimes can overwrite each other's data.
-                if (parent.NetworkManager != null) { parent.NetworkManager.SendStdOut(runtime, stdbuf, 0, bytesRead); }
+                // Each redirecting runtime reads into its own buffer, passed along with the
+                // runtime as the read state.
+                if (parent.NetworkManager != null) { parent.NetworkManager.SendStdOut(runtime, buf, 0, bytesRead); }
                 // Only one read is outstanding per runtime at a time. The next read is issued only
                 // after the current data has been forwarded.
-                runtime.process.StandardOutput.BaseStream.BeginRead(stdbuf, 0, stdbuf.Length, OnEndStdoutRead, runtime);
+                runtime.process.StandardOutput.BaseStream.BeginRead(buf, 0, buf.Length, OnEndStdoutRead, state);
             }
         }
 
@@ -707,8 +712,9 @@ namespace PlatformManagerServer
             if (package.process != null && package.process.HasExited != true)
             {
                 // When the main window accepts the close, Kill is skipped. A process that ignores
-                // the close keeps running until the next watchdog failure.
-                if (package.process.CloseMainWindow()) return true;
+                // the close keeps running until the next watchdog failure, which kills it.
+                if (package.ShutdownAttempt < 2 && package.process.CloseMainWindow()) { package.ShutdownAttempt = 2; return true; }
+                package.ShutdownAttempt = 3;
                 package.process.Kill();
                 return true;
             }
@@ -885,6 +891,10 @@ namespace PlatformManagerServer
             package.tracking.Clear();
             package.account = null;
             package.ShutdownAttempt = 0;
+            package.watchdog0 = DateTime.MinValue;
+            package.watchdog1 = DateTime.MinValue;
+            package.watchdog2 = DateTime.MinValue;
+            package.watchdog3 = DateTime.MinValue;
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = exe.FullName;
@@ -913,7 +923,7 @@ namespace PlatformManagerServer
             }
             // Reading starts before Exited is hooked, so output is consumed from the start and the
             // child can't block on a full pipe.
-            if (package.ioredirect) { package.process.StandardOutput.BaseStream.BeginRead(stdbuf, 0, stdbuf.Length, OnEndStdoutRead, package); }
+            if (package.ioredirect) { byte[] buf = new byte[stdbuf.Length]; package.process.StandardOutput.BaseStream.BeginRead(buf, 0, buf.Length, OnEndStdoutRead, new object[] { package, buf }); }
             package.process.Exited += process_Exited;
             
             try
