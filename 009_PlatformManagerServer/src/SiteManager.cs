@@ -766,10 +766,12 @@ namespace PlatformManagerServer
             {
                 if (node.Name == "add")
                 {
-                    // An add element without a key or value attribute throws here, and
-                    // GetApplicationSettings turns that into an empty result.
+                    // An add element without a key attribute throws here, and
+                    // GetApplicationSettings turns that into an empty result. A missing value
+                    // attribute is read as an empty string.
                     string key = node.Attributes["key"].Value;
-                    string value = node.Attributes["value"].Value;
+                    XmlAttribute valueAttr = node.Attributes["value"];
+                    string value = (valueAttr != null) ? valueAttr.Value : "";
                     settings[key] = value;
                 }
             }
