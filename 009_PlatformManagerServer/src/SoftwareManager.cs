@@ -138,9 +138,9 @@ namespace PlatformManagerServer
             ms.Write(BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder((Int16)type)), 0, 2);
             ms.Write(BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(len)), 0, 2);
             if ((data != null) && (data.Length > 0)) { ms.Write(data, 0, data.Length); }
-            // GetBuffer returns the stream's internal array, so len limits the write to the bytes
-            // actually written.
-            Write(ms.GetBuffer(), 0, len);
+            // ToArray copies the bytes written, so the stream can be recycled while the write is
+            // still pending.
+            Write(ms.ToArray(), 0, len);
             Utils.RecycleMemoryStream(ms);
         }
 
@@ -153,7 +153,7 @@ namespace PlatformManagerServer
             ms.Write(BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder((Int16)type)), 0, 2);
             ms.Write(BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(length)), 0, 2);
             if ((data != null) && (len > 0)) { ms.Write(data, off, len); }
-            Write(ms.GetBuffer(), 0, length);
+            Write(ms.ToArray(), 0, length);
             Utils.RecycleMemoryStream(ms);
         }
 
