@@ -130,15 +130,9 @@ namespace PlatformManagerServer
             origMsg = signedCms.ContentInfo.Content;
             if (signedCms.Certificates.Count == 0) { cert = null; return false; }
 
-            // Verify an intermediate certificate is not being present as a leaf signing certificate
-            List<System.Security.Cryptography.X509Certificates.X509Certificate2> certList = new List<System.Security.Cryptography.X509Certificates.X509Certificate2>();
-            System.Security.Cryptography.X509Certificates.X509Certificate2Enumerator x509Certificate2Enumerator = signedCms.Certificates.GetEnumerator();
-            while (x509Certificate2Enumerator.MoveNext()) { System.Security.Cryptography.X509Certificates.X509Certificate2 t0 = x509Certificate2Enumerator.Current; certList.Add(t0); }
-
-            MeshServersCommon.CertificateOperations certificateOperations = new MeshServersCommon.CertificateOperations(null, null);
-            int idx = certificateOperations.FindLeafCertIndex(certList.ToArray());
-            // When the index is -1 or out of range, the last certificate in the set is used.
-            if (idx != -1 && idx < signedCms.Certificates.Count) { cert = signedCms.Certificates[idx]; } else { cert = signedCms.Certificates[signedCms.Certificates.Count - 1]; }
+            // Take the certificate that CheckSignature matched to the signer, not another
+            // certificate of the set.
+            cert = signedCms.SignerInfos[0].Certificate;
 
             return true;
         }
