@@ -1,13 +1,26 @@
 using System;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using LinkTrak;
 using MeshInterface;
+using MeshServersCommon;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509.Store;
 using Xunit;
 
 namespace Backend.Tests.MeshInterface
 {
     public class MeshCommTests
     {
+        // A throwaway self-signed certificate with its key.
+        private static X509Certificate2 Certificate(string name) => new CertificateOperations(null, null).CreateSelfSignedCertificate(new CertificateOperations.CertificateCreationProperties
+        {
+            CommonName = name, OrgName = "Test", OrgUnitName = string.Empty, CountryCode = "US",
+            SigAlg = CertificateOperations.SignatureAlgorithm.SHA384, KeyStorageFlags = X509KeyStorageFlags.Exportable, KeySize = 2048
+        }, null);
+
         // A command 31 record: 4-byte header, 32-byte node id, state, power, 4 big-endian seconds, address.
         private static byte[] Target(byte state, byte power, int seconds, byte[] addr)
         {
@@ -48,6 +61,29 @@ namespace Backend.Tests.MeshInterface
 
             msg[4 + 36] = 11; // a state above 10 rejects the whole message
             Assert.Null(MeshComm.UnserializeTargets(msg, 0));
+        }
+
+        [Fact]
+        public void VerifyMsgGivesTheSignerOfAMessageCarryingAnotherCertificateFirst()
+        {
+            X509Certificate2 signer = Certificate("Signer");
+            var cms = new CmsSignedDataGenerator();
+            cms.AddSigner(DotNetUtilities.GetKeyPair(signer.PrivateKey).Private, DotNetUtilities.FromX509Certificate(signer), CmsSignedGenerator.DigestSha256);
+            cms.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { DotNetUtilities.FromX509Certificate(Certificate("Other")), DotNetUtilities.FromX509Certificate(signer) })));
+            byte[] signed = cms.Generate(new CmsProcessableByteArray(new byte[] { 1, 2, 3 }), true).GetEncoded();
+
+            Assert.True(MeshUtils.VerifyMsg(signed, out byte[] message, out X509Certificate2 cert));
+            Assert.Equal(signer.Thumbprint, cert.Thumbprint);
+        }
+
+        [Fact]
+        public void PolicyBlockShorterThanItsHeaderIsRejected()
+        {
+            // The signer's certificate hash, then only 8 of the 36 bytes of policy ID and serial.
+            X509Certificate2 signer = Certificate("Policy");
+            byte[] blob = new byte[40];
+            using (SHA256 sha = SHA256.Create()) { sha.ComputeHash(signer.Export(X509ContentType.Cert)).CopyTo(blob, 0); }
+            Assert.Null(PolicyInfoBlock.Unserialize(MeshUtils.SignMsg(blob, signer)));
         }
     }
 }

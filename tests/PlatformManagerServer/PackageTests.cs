@@ -4,8 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using Microsoft.CSharp;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509.Store;
 using PlatformManagerServer;
 using Xunit;
 
@@ -39,6 +44,18 @@ namespace Backend.Tests.PlatformManagerServer
                 Assert.Null(store.GetFileManifest(added));
                 Assert.Null(store.GetFileManifest(t.Make("Relay", "1.2.0", signedThumbprint: new string('0', 40))));
             }
+        }
+
+        [Fact]
+        public void SignatureCarryingAnotherCertificateBeforeItsSignerGivesTheSigner()
+        {
+            var cms = new CmsSignedDataGenerator();
+            cms.AddSigner(DotNetUtilities.GetKeyPair(TestPackage.Signer.PrivateKey).Private, DotNetUtilities.FromX509Certificate(TestPackage.Signer), CmsSignedGenerator.DigestSha256);
+            cms.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { DotNetUtilities.FromX509Certificate(AdminConsoleTests.TlsCertificate()), DotNetUtilities.FromX509Certificate(TestPackage.Signer) })));
+            byte[] signature = cms.Generate(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("manifest")), true).GetEncoded();
+
+            Assert.True(Utils.VerifyMsg(signature, out byte[] message, out X509Certificate2 cert));
+            Assert.Equal(TestPackage.Signer.Thumbprint, cert.Thumbprint);
         }
 
         [Fact]
