@@ -52,6 +52,19 @@ namespace Backend.Tests.Database
         }
 
         [Fact]
+        public void CommandRunsWhileAnEarlierReaderIsStillOpen()
+        {
+            SecurityTests.AddTenant("Tenant F");
+
+            using (var reader = DBCore.ExecuteReaderSql("[Security].[Tenants_GetTenants]"))
+            using (var table = DBCore.ExecuteDataTableSql("[Security].[Tenants_GetTenants]"))
+            {
+                Assert.True(reader.Read());
+                Assert.NotEqual(0, table.Rows.Count);
+            }
+        }
+
+        [Fact]
         public void RoleAddedByItsRepositoryIsReadThroughTheEntityModel()
         {
             var tenant = SecurityTests.AddTenant("Tenant E");

@@ -62,6 +62,21 @@ namespace Backend.Tests.Database
         }
 
         [Fact]
+        public void GroupIsNotRenamedToTheNameOfAnother()
+        {
+            var tenant = AddTenant("Tenant G");
+            var repository = new GroupsRepository();
+            Assert.True(repository.AddGroups(new List<Group> { new Group { Name = "Operators", TenantId = tenant.TenantId, CreatedOn = DateTime.UtcNow, Valid = true } }).Success);
+            var other = new Group { Name = "Auditors", TenantId = tenant.TenantId, CreatedOn = DateTime.UtcNow, Valid = true };
+            other.GroupId = int.Parse(repository.AddGroups(new List<Group> { other }).Result.ToString());
+
+            other.Name = "Operators";
+
+            Assert.False(repository.AddGroups(new List<Group> { other }).Success);
+            Assert.Equal("Auditors", ((Group)repository.GetGroupById(other.GroupId).Result).Name);
+        }
+
+        [Fact]
         public void AccessTokenIsSavedRenewedAndAnUnknownOneIsNotRenewed()
         {
             var user = AddUser("carol", AddTenant("Tenant C").TenantId);
