@@ -28,7 +28,7 @@ namespace System.Management.Automation
     /// quote) or a bare word. A statement that fails, or that it does not know, is an error: it
     /// sets HadErrors, and the statements after it still run.
     /// </summary>
-    public sealed class PowerShell
+    public sealed class PowerShell : IDisposable
     {
         private static readonly Regex Token = new Regex(@"\[byte\[\]\]\$\w+|'(?:[^']|'')*'|[^\s,()']+");
         private readonly List<string> _scripts = new List<string>();
@@ -43,6 +43,12 @@ namespace System.Management.Automation
         public static PowerShell Create()
         {
             return new PowerShell();
+        }
+
+        public void Dispose()
+        {
+            _scripts.Clear();
+            _variables.Clear();
         }
 
         public PowerShell AddScript(string script)

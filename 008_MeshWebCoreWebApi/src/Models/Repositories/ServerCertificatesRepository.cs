@@ -95,12 +95,13 @@ namespace MeshWebCore.WebApi.Models.Repositories
 
 
         /// <summary>
-        /// Writes to a fixed file name under the given directory, reads it back and deletes it.
+        /// Writes to a file name unique to the call under the given directory, reads it back and
+        /// deletes it.
         /// Script errors surface through HadErrors and are turned into an exception.
         /// </summary>
         private byte[] ExportCertificateUsingPowerShell(byte[] certBytes,string pfxPasswordOut,string directory)
         {            
-            string tempFile = Path.Combine(directory, "PfxTempFile.pfx");
+            string tempFile = Path.Combine(directory, "PfxTempFile_" + Guid.NewGuid().ToString("N") + ".pfx");
 
             // Builds a PowerShell byte array literal; for example, bytes 10 and 255 become
             // "0x0a,0xff".
@@ -115,17 +116,19 @@ namespace MeshWebCore.WebApi.Models.Repositories
             }
             string escapedPassword = EscapeSingleQuoted(pfxPasswordOut);
             string escapedTempFile = EscapeSingleQuoted(tempFile);
-            PowerShell ps = PowerShell.Create();
-            ps.AddScript("[byte[]]$byte_array = " + hex.ToString());
-            ps.AddScript("$Cert = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2");
-            ps.AddScript("$Cert.Import([byte[]]$byte_array,'" + escapedPassword + "', 'Exportable')");
-            ps.AddScript("$NewPwd = ConvertTo-SecureString -String '" + escapedPassword + "' -Force -AsPlainText");
-            var script = "Export-PfxCertificate -Cert $Cert -FilePath '" + escapedTempFile + "'  -ChainOption BuildChain -Password $NewPwd -CryptoAlgorithmOption AES256_SHA256";
-            ps.AddScript(script);
-            ps.Invoke();
-            if (ps.HadErrors)
+            using (PowerShell ps = PowerShell.Create())
             {
-                throw new Exception("error converting cert byte[] to pfx at ExportCertificateUsingPowerShell");
+                ps.AddScript("[byte[]]$byte_array = " + hex.ToString());
+                ps.AddScript("$Cert = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2");
+                ps.AddScript("$Cert.Import([byte[]]$byte_array,'" + escapedPassword + "', 'Exportable')");
+                ps.AddScript("$NewPwd = ConvertTo-SecureString -String '" + escapedPassword + "' -Force -AsPlainText");
+                var script = "Export-PfxCertificate -Cert $Cert -FilePath '" + escapedTempFile + "'  -ChainOption BuildChain -Password $NewPwd -CryptoAlgorithmOption AES256_SHA256";
+                ps.AddScript(script);
+                ps.Invoke();
+                if (ps.HadErrors)
+                {
+                    throw new Exception("error converting cert byte[] to pfx at ExportCertificateUsingPowerShell");
+                }
             }
 
 

@@ -119,25 +119,27 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             string escapedTempFile = EscapePowerShellSingleQuoted(pfxTempFile);
 
             // use powershell to export the certificate to pfx
-            PowerShell ps = PowerShell.Create();
-            ps.AddScript("[byte[]]$byte_array = " + sb);
-            ps.AddScript("$Cert = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2");
-            // Import needs the same password the first Export used. It also needs 'Exportable' so
-            // that Export-PfxCertificate can write the private key.
-            ps.AddScript("$Cert.Import([byte[]]$byte_array,'" + escapedPassword + "', 'Exportable')");
-            ps.AddScript("$NewPwd = ConvertTo-SecureString -String '" + escapedPassword + "' -Force -AsPlainText");
-            // BuildChain adds the issuer chain that can be built on this machine, which is why
-            // PowerShell is used here.
-            string psScript = "Export-PfxCertificate -Cert $Cert -FilePath '" + escapedTempFile + "'  -ChainOption BuildChain -Password $NewPwd -CryptoAlgorithmOption AES256_SHA256";
-
-            ps.AddScript(psScript);
-            ps.Invoke();
-
-            // HadErrors also catches non-terminating errors, and any error stops the method before
-            // the temporary file is read.
-            if (ps.HadErrors)
+            using (PowerShell ps = PowerShell.Create())
             {
-                throw new Exception("error converting cert byte[] to pfx at ExportCertificateUsingPowerShell");
+                ps.AddScript("[byte[]]$byte_array = " + sb);
+                ps.AddScript("$Cert = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2");
+                // Import needs the same password the first Export used. It also needs 'Exportable' so
+                // that Export-PfxCertificate can write the private key.
+                ps.AddScript("$Cert.Import([byte[]]$byte_array,'" + escapedPassword + "', 'Exportable')");
+                ps.AddScript("$NewPwd = ConvertTo-SecureString -String '" + escapedPassword + "' -Force -AsPlainText");
+                // BuildChain adds the issuer chain that can be built on this machine, which is why
+                // PowerShell is used here.
+                string psScript = "Export-PfxCertificate -Cert $Cert -FilePath '" + escapedTempFile + "'  -ChainOption BuildChain -Password $NewPwd -CryptoAlgorithmOption AES256_SHA256";
+
+                ps.AddScript(psScript);
+                ps.Invoke();
+
+                // HadErrors also catches non-terminating errors, and any error stops the method before
+                // the temporary file is read.
+                if (ps.HadErrors)
+                {
+                    throw new Exception("error converting cert byte[] to pfx at ExportCertificateUsingPowerShell");
+                }
             }
 
             byte[] fileBytes = System.IO.File.ReadAllBytes(pfxTempFile);
