@@ -544,11 +544,11 @@ namespace MeshWebCore.WebApi.V12.Models.Repositories
             var iamt = IntelAmtControlMode.Notprovisioned;
             // The client control bit (2) is tested before the admin control bit (4), so it decides
             // the result when both bits are set. With neither bit set the result is Notprovisioned.
-            if ((flags & 2) != 0)
+            if ((flags.GetValueOrDefault() & 2) != 0)
             {
                 iamt = IntelAmtControlMode.Client;
             }
-            else if ((flags & 4) != 0)
+            else if ((flags.GetValueOrDefault() & 4) != 0)
             {
                 iamt = IntelAmtControlMode.Admin;
             }
