@@ -117,7 +117,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
         /// <summary>
         /// Endpoints are processed one at a time, each awaited before the next. A status not listed
-        /// in the switch, such as FwNotReady, puts the endpoint in none of the four lists.
+        /// in the switch puts the endpoint in the internal server error list.
         /// </summary>
         public async Task<Dictionary<HttpStatusCode, IEnumerable<EndpointIdDTO>>> SendOutOfBandBatchCommands(
             HttpRequestMessage httpRequestmessage, CallerUserInfo callerInfo,
@@ -152,6 +152,7 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                             break;
                         }
                     case EndpointOpStatus.AmtNotPresent:
+                    case EndpointOpStatus.FwNotReady:
                     case EndpointOpStatus.BadProvisioningState:
                     case EndpointOpStatus.NotRoutable:
                     case EndpointOpStatus.InvalidOpRequest:
@@ -164,7 +165,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
                             endpointsAccepted.Add(endpointDTO);
                             break;
                         }
-
+                    default:
+                        {
+                            endpointsInternalServerError.Add(endpointDTO);
+                            break;
+                        }
                 }
             }
 
