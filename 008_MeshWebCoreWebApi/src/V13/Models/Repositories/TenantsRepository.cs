@@ -40,7 +40,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
         /// <summary>
         /// Creates a new tenant with the given information and adds its default roles. Returns the
-        /// created tenant, or null if the default roles could not be added.
+        /// created tenant, or null if the tenant or its default roles could not be added; a tenant
+        /// whose roles could not be added is deleted again.
         /// </summary>
         public Tenant Post(HttpRequestMessage httpRequestMessage, Tenant tenant, IIdentity callerIdentity)
         {
@@ -59,13 +60,18 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             List<MeshServersCommon.UserRoleSystem.Models.Tenant> tenantsToBeAdded = new List<MeshServersCommon.UserRoleSystem.Models.Tenant>();
             tenantsToBeAdded.Add(tenantToBeAdded);
 
-            TenantManager.AddTenants(tenantsToBeAdded);
+            OperationResult addResult = TenantManager.AddTenants(tenantsToBeAdded);
+            if (!addResult.Success)
+            {
+                return null;
+            }
 
             if (RolesAssociatedWithTenant(callerId, tenantToBeAdded.TenantId))
             {
                 Tenant tenantToBeReturned = URModelToWebAPIModel(tenantToBeAdded);
                 return tenantToBeReturned;
             }
+            TenantManager.DeleteTenants(tenantsToBeAdded);
             return null;
 
         }
@@ -148,7 +154,8 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         }
 
         /// <summary>
-        /// Returns null both when the tenant does not exist and when the new name is taken.
+        /// Returns null when the tenant does not exist, when the new name is taken and when the
+        /// update fails.
         /// </summary>
         public Tenant Put(HttpRequestMessage httpRequestMessage, Guid tenantId, Tenant tenant, IIdentity callerIdentity)
         {
@@ -167,12 +174,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             // Valid is always reset to true.
             tenantToModify.Valid = true; //ignores the caller's input on this one
 
-            // The comparison here is exact. A change only in case or surrounding spaces still runs
-            // the uniqueness check, which then matches this tenant's own name. Example: renaming
-            // "Acme" to "ACME" returns null.
+            // A change only in case or surrounding spaces skips the uniqueness check, which would
+            // match this tenant's own name. Example: renaming "Acme" to "ACME" is allowed.
             if (tenantToModify.Name != tenant.Name)
             {
-                if (!CheckIfTenantNameIsUnique(tenant.Name))
+                if (!string.Equals(tenantToModify.Name?.Trim(), tenant.Name?.Trim(), StringComparison.OrdinalIgnoreCase) && !CheckIfTenantNameIsUnique(tenant.Name))
                 {
                     return null;
                 }
@@ -185,7 +191,11 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
             List<MeshServersCommon.UserRoleSystem.Models.Tenant> tenantsToBeUpdated = new List<MeshServersCommon.UserRoleSystem.Models.Tenant>();
             tenantsToBeUpdated.Add(tenantToModify);
 
-            TenantManager.UpdateTenants(tenantsToBeUpdated);
+            OperationResult updateResult = TenantManager.UpdateTenants(tenantsToBeUpdated);
+            if (!updateResult.Success)
+            {
+                return null;
+            }
 
             Tenant tenantToBeReturned = URModelToWebAPIModel(tenantToModify);
             return tenantToBeReturned;
