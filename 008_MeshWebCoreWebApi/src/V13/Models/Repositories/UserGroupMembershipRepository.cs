@@ -48,10 +48,15 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
 
                 MeshServersCommon.code.OperationResult result = MeshServersCommon.UserRoleSystem.Managers.UserManager.GetUsersInGroup(iGroupId);
                 // The "no users found" message marks an empty group, not an error. The
-                // case-insensitive match depends on the manager's wording.
-                if(result.Success == false && result.Message.ToLower().Contains("no users found"))
+                // case-insensitive match depends on the manager's wording. Any other failure is
+                // thrown for the caller to report.
+                if(result.Success == false && result.Message != null && result.Message.ToLower().Contains("no users found"))
                 {
                     return users;
+                }
+                if (result.Success == false)
+                {
+                    throw new Exception(result.Message);
                 }
 
                 ((List<MeshServersCommon.UserRoleSystem.Models.User>)result.Result).ForEach(item =>
