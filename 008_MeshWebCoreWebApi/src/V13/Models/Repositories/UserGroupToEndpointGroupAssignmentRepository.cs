@@ -36,6 +36,14 @@ namespace MeshWebCore.WebApi.V13.Models.Repositories
         public OperationResult GetAll(string endpointGroupId, CallerUserInfo userInfo)
         {
             var binaryEndpointGroupId = MeshUtils.HexToBytes(endpointGroupId);
+            var accessRight = _endpointGroupManager.GetRightByUserIdAndEndpointGroupId(userInfo.userId, binaryEndpointGroupId);
+
+            // Check if the caller has any sort of access rights on the endpoint group
+            if (!AccessRights.HasAnyAccess(new AccessRights(), accessRight))
+            {
+                return new OperationResult() { Success = false, Result = HttpStatusCode.Forbidden };
+            }
+
             try
             {
                 var userGroups = new List<UserGroupIdentifier>();
