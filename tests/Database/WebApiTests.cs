@@ -130,6 +130,10 @@ namespace Backend.Tests.Database
 
             Assert.Equal(HttpStatusCode.OK, Status(assignments.AssignUserGroup(id, new UserGroupIdentifierDTO { UserGroupId = userGroupId })));
             Assert.Equal(HttpStatusCode.Conflict, Status(assignments.AssignUserGroup(id, new UserGroupIdentifierDTO { UserGroupId = userGroupId })));
+            // Listing the user groups of an endpoint group needs rights on it, as assigning does.
+            Assert.Equal(HttpStatusCode.OK, Status(await assignments.GetUserGroups(id)));
+            Assert.Equal(HttpStatusCode.Forbidden, Status(await Called(new UserGroupToEndpointGroupAssignmentsController(repository, new CallerInfoHelper(),
+                new UserGroupManagerWrapper(), new EndpointGroupRepository(), new EmaAuditLogger()), creator).GetUserGroups(id)));
             Assert.Equal(HttpStatusCode.OK, Status(await EndpointGroups(member).GetEndpointGroupById(id)));
             Assert.Equal(HttpStatusCode.NoContent, Status(assignments.DisassociateUserGroup(id, userGroupId)));
             Assert.Equal(HttpStatusCode.BadRequest, Status(assignments.DisassociateUserGroup(id, userGroupId)));
