@@ -1425,7 +1425,8 @@ namespace MeshAjaxServer
             // nothing to remove.
             if (session.Username != null)
             {
-                lock (SwarmSessions) { SwarmSessions.Remove(session.serverid + "|" + session.Username); }
+                // Only this session's own entry is removed; a newer connection that replaced it stays.
+                lock (SwarmSessions) { if (SwarmSessions[session.serverid + "|" + session.Username] == session) { SwarmSessions.Remove(session.serverid + "|" + session.Username); } }
                 SoftwareManager.Manager.SetTracking("SwarmSessions", SwarmSessions.Count.ToString());
             }
         }
