@@ -1,11 +1,14 @@
 extern alias agent;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -145,6 +148,50 @@ namespace Backend.Tests.MeshAjaxServer
                 ajax.Stop(false);
                 echo.Stop();
                 File.Delete(pfx);
+            }
+        }
+
+        [Fact]
+        public void AChunkedRequestBodyIsForwardedThroughTheTunnel()
+        {
+            // The Ajax server the session reports to, and a relay link and tunnel that write into memory.
+            var ajax = (CentralAjaxServer)FormatterServices.GetUninitializedObject(typeof(CentralAjaxServer));
+            typeof(CentralAjaxServer).GetField("HttpContextTracking", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(ajax, new Hashtable());
+            CentralAjaxServer.Server = ajax;
+            var relay = new LocalSwarmServer("user", 1);
+            var sent = new MemoryStream();
+            typeof(LocalSwarmServer).GetField("stream", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(relay, new SslStream(new MemoryStream()));
+            typeof(LocalSwarmServer).GetField("bstream", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(relay, new BufferedStream(sent));
+            int port = TestPorts.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://localhost:{port}/");
+            listener.Start();
+            try
+            {
+                // A browser posts its body with chunked transfer encoding, so no length is given.
+                var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{port}/page");
+                request.Method = "POST";
+                request.SendChunked = true;
+                request.Timeout = 10000;
+                Task.Run(() =>
+                {
+                    using (var body = request.GetRequestStream()) { body.Write(Encoding.ASCII.GetBytes("abc"), 0, 3); }
+                    try { request.GetResponse(); } catch (WebException) { }
+                });
+                var session = new AjaxHttpSession { context = listener.GetContext(), targeturl = new Uri("http://node/page"), server = relay };
+                var tunnel = new SerialTunnel(relay, new byte[32], false, false, 80, session) { connected = true };
+                typeof(AjaxHttpSession).GetField("serialtunnel", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(session, tunnel);
+
+                session.KickStartSession();
+                string forwarded = "";
+                for (int i = 0; i < 50 && !forwarded.EndsWith("0\r\n\r\n"); i++) { Thread.Sleep(100); forwarded = Encoding.ASCII.GetString(sent.ToArray()); }
+                Assert.StartsWith("POST /page HTTP/1.1\r\n", forwarded.Substring(8));
+                Assert.EndsWith("\r\n\r\n3\r\nabc\r\n0\r\n\r\n", forwarded);
+            }
+            finally
+            {
+                CentralAjaxServer.Server = null;
+                listener.Close();
             }
         }
     }

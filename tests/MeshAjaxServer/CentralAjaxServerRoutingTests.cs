@@ -81,5 +81,27 @@ namespace Backend.Tests.MeshAjaxServer
                 listener.Close();
             }
         }
+
+        [Fact]
+        public void APathThatNoBranchHandlesIsAnsweredNotFound()
+        {
+            int port = TestPorts.FreePort();
+            var server = StartServer(port);
+            try
+            {
+                var request = WebRequest.Create($"http://localhost:{port}/nosuchpage");
+                request.Timeout = 10000;
+                HttpWebResponse answer;
+                try { answer = (HttpWebResponse)request.GetResponse(); }
+                catch (WebException ex) when (ex.Response != null) { answer = (HttpWebResponse)ex.Response; }
+                Assert.Equal(HttpStatusCode.NotFound, answer.StatusCode);
+            }
+            finally
+            {
+                HttpListener listener = server.server;
+                server.server = null;
+                listener.Close();
+            }
+        }
     }
 }
