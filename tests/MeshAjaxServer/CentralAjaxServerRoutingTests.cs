@@ -72,6 +72,8 @@ namespace Backend.Tests.MeshAjaxServer
                 answer = Get($"http://localhost:{port}/MeshR2TX/redirection/device/?RC=MRCnotacookie");
                 Assert.Equal(HttpStatusCode.Unauthorized, answer.StatusCode);
                 Assert.Equal("Failed to decode cookie: MRCnotacookie", Body(answer));
+                // The answer is closed before its tracking entry is removed.
+                for (int i = 0; i < 50 && server.GetHttpContextTrackingCount() != 0; i++) System.Threading.Thread.Sleep(100);
                 Assert.Equal(0, server.GetHttpContextTrackingCount());
             }
             finally
