@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using MeshServersCommon.code;
 using MeshServersCommon.code.AD;
+using MeshServersCommon.code.TcpStack;
 using MeshServersCommon.Manageability.AMT.Profiles;
 using MeshServersCommon.Manageability.AMT.Profiles.ConfigurationItems;
 using MeshServersCommon.UserRoleSystem.Managers;
@@ -70,6 +71,18 @@ namespace Backend.Tests.MeshServersCommon
             Assert.Equal(string.Empty, directory.GetDomainFromDistinguishedName("CN=pc1,OU=Lab"));
             Assert.Equal(IPAddress.Parse("10.1.2.255"), IPAddress.Parse("10.1.2.3").GetBroadcastAddress(24));
             Assert.Equal(IPAddress.Parse("10.1.2.254"), IPAddress.Parse("10.1.2.3").GetLastUsableAddress(24));
+        }
+
+        [Fact]
+        public void FrameWithEmptyMessageCompletesInItsChunk()
+        {
+            // The keep-alive frame: label "a" and an empty message, received in one read.
+            var capsule = new MessageCapsule();
+            capsule.ParseMessageByChunks(new MessageCapsule("a", new byte[0]).CodedMessage);
+
+            Assert.Equal(MessageCapsule.MessageState.Complete, capsule.State);
+            Assert.Equal("a", capsule.Label);
+            Assert.Empty(capsule.Message);
         }
     }
 }
