@@ -374,6 +374,15 @@ namespace MeshManageabilityServer
                 return null;
             }
 
+            // The lookup can change oob, which the cookie then carries.
+            ushort serverId = endpointRepository.FindBestSwarmServer(userid, null, nodeid, ref oob, port);
+            IPEndPoint swarm = (serverId == 0) ? null : ServerSettings.GetSwarmServer(serverId);
+            if (swarm == null)
+            {
+                State(EventSeverity.Warning, slot, "No route to the endpoint.");
+                return null;
+            }
+
             RoutingCookie routingCookie = new RoutingCookie
             {
                 version = oob ? (byte)1 : (byte)2,
@@ -387,14 +396,6 @@ namespace MeshManageabilityServer
             };
             string cookie = RoutingCookie.EncodeRoutingCookie(ServerSettings.RoutingKey, routingCookie, null);
             if (cookie == null) return null;
-
-            ushort serverId = endpointRepository.FindBestSwarmServer(userid, null, nodeid, ref oob, port);
-            IPEndPoint swarm = (serverId == 0) ? null : ServerSettings.GetSwarmServer(serverId);
-            if (swarm == null)
-            {
-                State(EventSeverity.Warning, slot, "No route to the endpoint.");
-                return null;
-            }
 
             MiniMeshRouter router = new MiniMeshRouter(swarm.Address.ToString(), swarm.Port, cookie, port);
             if (LogRouterMessages) router.OnDebug += (sender, message) => Debug(slot, EventSeverity.Console, message + "\r\n", null);
