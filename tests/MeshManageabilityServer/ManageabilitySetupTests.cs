@@ -196,7 +196,10 @@ namespace Backend.Tests.MeshManageabilityServer
         public void PowerBlastAsTheApiSendsItChangesTheDevicePowerState()
         {
             var nodeId = AddSetup(_host.Address, null, Guid.Empty, AmtProvisioningKeyState.Completed);
+            var earlier = WebApiGlobalConfiguration.Singleton.MessageManager;
             typeof(WebApiConfig).GetMethod("InitializeMessageManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            // The API sets its message manager once its settings have loaded, after the call returns.
+            for (int i = 0; i < 100 && (WebApiGlobalConfiguration.Singleton.MessageManager == null || WebApiGlobalConfiguration.Singleton.MessageManager == earlier); i++) Thread.Sleep(100);
             var send = typeof(EndpointOOBOperationsRepository).GetMethod("SendPowerCommandOutOfBandOnly", BindingFlags.NonPublic | BindingFlags.Instance);
             var repository = new EndpointOOBOperationsRepository(new EmaUtils(), null, null, null);
             var service = new CIM_AssociatedPowerManagementService(Device(false));
