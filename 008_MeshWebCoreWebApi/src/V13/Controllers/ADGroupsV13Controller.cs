@@ -211,19 +211,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
       var existingAdGroupRole = _rolesRepository.GetRoleById(existingAdGroup.RoleId).Result as Role;
 
-      // Permission, endpoint group and tenant validation run only when the stored group's role
-      // resolves and has a SysRoleId. Otherwise the update proceeds without them.
-      if (existingAdGroupRole != null)
-      {
-        if (existingAdGroupRole.SysRoleId != null)
-        {
-          var errorCode =
-            await GeneralValidations(adGroupRequest, callingUser,
-              callingUserRole, adGroupRole, LogEventAction.EditAdGroup, existingAdGroupRole);
-          if (errorCode != ErrorCode.SUCCESS)
-            return BadRequest(ExtendedError.Create( errorCode).ToString());
-        }
-      }
+      // Permission, endpoint group and tenant validation always run, also when the stored
+      // group's role does not resolve or has no SysRoleId.
+      var errorCode =
+        await GeneralValidations(adGroupRequest, callingUser,
+          callingUserRole, adGroupRole, LogEventAction.EditAdGroup, existingAdGroupRole);
+      if (errorCode != ErrorCode.SUCCESS)
+        return BadRequest(ExtendedError.Create( errorCode).ToString());
       // Name and creation time are always taken from the stored group, so PUT cannot rename a
       // group. That is also why no domain lookup is repeated here.
       var adGroup = adGroupRequest.ToAdGroup(adGroupId, callingUser.UserId,
