@@ -458,8 +458,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             try
             {
-                // A false result is not an error here. Only a successful delete is audited, but
-                // 204 is returned in both cases.
+                // Only a successful delete is audited. A false result returns 500.
                 var wasDeleted = await _endpointGroupRepository.DeleteEndpointGroup(endpointGroupId, callerUserInfo.userId);
                 if (wasDeleted)
                 {
@@ -481,6 +480,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         ExecutionStartTimeUtc = execStartTime,
                         ExecutionEndTimeUtc = DateTime.UtcNow,
                     });
+                }
+                else
+                {
+                    return InternalServerError();
                 }
             }
             catch (Exception ex)
