@@ -579,7 +579,7 @@ public class AmtProfilesController: ApiController
 
     /// <summary>
     /// Maps the API model to the storage object for updates, including the profile id. Any
-    /// exception is logged and the object filled so far is still returned.
+    /// exception is logged and rethrown.
     /// </summary>
     private static MeshServersCommon.Manageability.AMT.Profiles.AMTProfile GetMappedProfile(AmtProfile postedProfile, CallerUserInfo userInfo)
     {
@@ -691,6 +691,7 @@ public class AmtProfilesController: ApiController
         catch (Exception e)
         {
             WebApiLogger.GetNLogger(userInfo.userId).Error(e.Message);
+            throw;
         }
 
         return profileToPut;
@@ -802,6 +803,7 @@ public class AmtProfilesController: ApiController
         catch (Exception e)
         {
             WebApiLogger.GetNLogger(userInfo.userId).Error(e.Message);
+            throw;
         }
 
         return profileToPost;
