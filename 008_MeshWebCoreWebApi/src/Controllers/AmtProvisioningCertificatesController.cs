@@ -288,6 +288,8 @@ public class AmtProvisioningCertificatesController : ApiController
 
         // Read the MIME multipart asynchronously 
         await Request.Content.ReadAsMultipartAsync(streamProvider);
+        try
+        {
 
         // Read the form data.
         var amtCertificateNames = streamProvider.FormData.GetValues(Name_Fieldname);
@@ -404,6 +406,11 @@ public class AmtProvisioningCertificatesController : ApiController
         }
 
         return Ok(importedAmtCertificates);
+        }
+        finally
+        {
+            TryDeleteFileFromStream(streamProvider, callerInfo.userId);
+        }
     }
 
     // Imports a single certificate file, PFX
@@ -440,6 +447,8 @@ public class AmtProvisioningCertificatesController : ApiController
 
         // Read the MIME multipart asynchronously 
         await Request.Content.ReadAsMultipartAsync(streamProvider);
+        try
+        {
 
         // Read the form data.
         var amtCertificateNames = streamProvider.FormData.GetValues(Name_Fieldname);
@@ -536,6 +545,11 @@ public class AmtProvisioningCertificatesController : ApiController
         }
 
         return Ok(importedAmtCertificates);
+        }
+        finally
+        {
+            TryDeleteFileFromStream(streamProvider, callerInfo.userId);
+        }
     }
 
     // Imports a single certificate file, CER
@@ -572,6 +586,8 @@ public class AmtProvisioningCertificatesController : ApiController
 
         // Read the MIME multipart asynchronously 
         await Request.Content.ReadAsMultipartAsync(streamProvider);
+        try
+        {
 
         // Read the form data.
         var certificateName = GetCertNameFromStream(streamProvider, out IHttpActionResult httpActionResult);
@@ -634,10 +650,12 @@ public class AmtProvisioningCertificatesController : ApiController
 
         // still here means imported successfully
 
-        // delete tempted file
-        TryDeleteFileFromStream(streamProvider, callerInfo.userId);
-
         return Ok(importedAmtCertificate);
+        }
+        finally
+        {
+            TryDeleteFileFromStream(streamProvider, callerInfo.userId);
+        }
     }
 
     // fills an audit entry with the caller's info and logs it
@@ -736,18 +754,19 @@ public class AmtProvisioningCertificatesController : ApiController
         return fileBytes;
     }
 
-    // try to delete file from given stream
+    // try to delete every file part of the given stream
     private void TryDeleteFileFromStream(MultipartFormDataStreamProvider streamProvider, Guid userId)
     {
-        try
+        foreach (MultipartFileData fileData in streamProvider.FileData)
         {
-            // Index 0 exists here only because callers reach this point after GetBufferFromStream
-            // has confirmed exactly one file part.
-            System.IO.File.Delete(streamProvider.FileData[0].LocalFileName);
-        }
-        catch (Exception e)
-        {
-            WebApiLogger.GetNLogger(userId).Error(e, "Error occurred while trying to delete certificate file " + streamProvider.FileData[0].LocalFileName);
+            try
+            {
+                System.IO.File.Delete(fileData.LocalFileName);
+            }
+            catch (Exception e)
+            {
+                WebApiLogger.GetNLogger(userId).Error(e, "Error occurred while trying to delete certificate file " + fileData.LocalFileName);
+            }
         }
     }
 
