@@ -546,8 +546,8 @@ namespace MeshWebCore.WebApi.Controllers
                 return BadRequest(WebTools.GetInvalidModelStateErrorMessage(ModelState));
             }
 
-            // This locally created message is used only to build the 409 and 403 responses. The
-            // other results come from the ApiController helpers and the incoming Request.
+            // The 409 and 403 responses are built from the incoming Request, so they follow its
+            // Accept header. The other results come from the ApiController helpers.
             using (var request = new HttpRequestMessage())
             {
                 var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -579,22 +579,22 @@ namespace MeshWebCore.WebApi.Controllers
                     case EndpointOpStatus.FwNotReady:
                         // FwNotReady, RealmConflict and UserConsentRequired all map to 409, each
                         // with its own error code.
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
                     case EndpointOpStatus.RealmConflict:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
                     // ServiceNotAllowed is audited as a forbidden request and then answered with
                     // 403.
                     case EndpointOpStatus.ServiceNotAllowed:
                         var httpCallerInfo1 = emaAuditLogger.GetHttpCallerInfo(Request);
                         var eventAction1 = GetEventActionData(powerCommand, true);
                         await LogLocalEvent(endpointId.EndpointId, eventAction1.Item2, eventAction1.Item1, httpCallerInfo1, callerInfo, execEndTime, true, false);
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_NOT_ALLOWED_403).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_NOT_ALLOWED_403).ToString()));
                     case EndpointOpStatus.UserConsentRequired:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.USER_CONSENT_CONFLICT_409).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.USER_CONSENT_CONFLICT_409).ToString()));
                     // UserWithoutAccess also returns 403 but, unlike ServiceNotAllowed, leaves no
                     // audit entry.
                     case EndpointOpStatus.UserWithoutAccess:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_USER_FORBIDDEN_403).ToString()));
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_USER_FORBIDDEN_403).ToString()));
                     case EndpointOpStatus.NotFound:
                         return NotFound();
                     case EndpointOpStatus.InvalidEndpointId:

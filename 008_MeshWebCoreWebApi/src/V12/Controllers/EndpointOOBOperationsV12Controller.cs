@@ -986,10 +986,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 return BadRequest(WebTools.GetInvalidModelStateErrorMessage(ModelState));
             }
 
-            // This is a fresh, empty HttpRequestMessage, not the incoming Request. It carries no
-            // URI or headers from the call. It is used only to build the 409 and 403 error
-            // responses below. It is disposed when the method leaves the using block, after the
-            // response object has been created.
+            // The 409 and 403 error responses below are built from the incoming Request, so they
+            // follow its Accept header.
             using (HttpRequestMessage request = new())
             {
 
@@ -1034,13 +1032,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         return BadRequest(ExtendedError.Create(ErrorCode.ENDPOINT_NOT_ROUTABLE_400).ToString());
                     case OpNotSupported:
                         return BadRequest(ExtendedError.Create(ErrorCode.POWER_OP_NOT_SUPPORTED_IN_FW_400).ToString());
-                    // FwNotReady, RealmConflict and UserConsentRequired map to 409 Conflict, built
-                    // from the local request object, with no audit entry.
+                    // FwNotReady, RealmConflict and UserConsentRequired map to 409 Conflict, with no
+                    // audit entry.
                     case FwNotReady:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Conflict,
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict,
                                 ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
                     case RealmConflict:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Conflict,
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict,
                                 ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
                     // ServiceNotAllowed is the only failure status that writes an audit record,
                     // marked as not accepted. The record is written before the 403 response is
@@ -1051,15 +1049,15 @@ namespace MeshWebCore.WebApi.V12.Controllers
                             Tuple<string, LogEventAction> eventActionData = GetEventActionData(powerCommand, true);
                             await LogLocalEvent(endpointId.EndpointId, eventActionData.Item2, eventActionData.Item1
                                 , httpCallerInfo, callerInfo, execEndTime, true, false);
-                            return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Forbidden,
+                            return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden,
                                 ExtendedError.Create(ErrorCode.POWER_OP_NOT_ALLOWED_403).ToString()));
                         }
                     case UserConsentRequired:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Conflict,
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict,
                                 ExtendedError.Create(ErrorCode.USER_CONSENT_CONFLICT_409).ToString()));
                     // Returned without an audit record, unlike ServiceNotAllowed.
                     case UserWithoutAccess:
-                        return ResponseMessage(request.CreateErrorResponse(HttpStatusCode.Forbidden,
+                        return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden,
                                 ExtendedError.Create(ErrorCode.POWER_OP_USER_FORBIDDEN_403).ToString()));
                     // NotFound must be qualified here. Inside ApiController the name NotFound
                     // binds to the inherited NotFound() method, which takes precedence over the

@@ -553,9 +553,8 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
       if (!ModelState.IsValid)
         return BadRequest(WebTools.GetInvalidModelStateErrorMessage(ModelState));
-      // This standalone message is used only to build the 409 and 403 error responses. It is not
-      // the incoming Request, which is still used for the repository call and for the audit caller
-      // info.
+      // The 409 and 403 error responses are built from the incoming Request, as are the
+      // repository call and the audit caller info.
       using (var request = new System.Net.Http.HttpRequestMessage())
       {
         var callerInfo = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
@@ -585,9 +584,9 @@ namespace MeshWebCore.WebApi.V13.Controllers
           case EndpointOpStatus.OpNotSupported:
             return BadRequest(ExtendedError.Create(ErrorCode.POWER_OP_NOT_SUPPORTED_IN_FW_400).ToString());
           case EndpointOpStatus.FwNotReady:
-            return ResponseMessage(request.CreateErrorResponse(System.Net.HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
+            return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.FW_NOT_READY_409).ToString()));
           case EndpointOpStatus.RealmConflict:
-            return ResponseMessage(request.CreateErrorResponse(System.Net.HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
+            return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.REALM_CONFLICT_409).ToString()));
           // Unlike UserWithoutAccess, which also returns 403, this refusal is audit-logged as a
           // forbidden submission.
           case EndpointOpStatus.ServiceNotAllowed:
@@ -595,13 +594,13 @@ namespace MeshWebCore.WebApi.V13.Controllers
               var httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
               var eventAction = GetEventActionData(powerCommand, true);
               await LogLocalEvent(endpointId.EndpointId, eventAction.Item2, eventAction.Item1, httpCallerInfo, callerInfo, execEndTime, true, false);
-              return ResponseMessage(request.CreateErrorResponse(System.Net.HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_NOT_ALLOWED_403).ToString()));
+              return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_NOT_ALLOWED_403).ToString()));
             }
           case EndpointOpStatus.UserConsentRequired:
-            return ResponseMessage(request.CreateErrorResponse(System.Net.HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.USER_CONSENT_CONFLICT_409).ToString()));
+            return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.USER_CONSENT_CONFLICT_409).ToString()));
           // Returned without an audit entry.
           case EndpointOpStatus.UserWithoutAccess:
-            return ResponseMessage(request.CreateErrorResponse(System.Net.HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_USER_FORBIDDEN_403).ToString()));
+            return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Forbidden, ExtendedError.Create(ErrorCode.POWER_OP_USER_FORBIDDEN_403).ToString()));
           case EndpointOpStatus.NotFound:
             return NotFound();
           case EndpointOpStatus.InvalidEndpointId:
