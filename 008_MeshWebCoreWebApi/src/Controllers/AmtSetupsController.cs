@@ -1210,16 +1210,16 @@ namespace MeshWebCore.WebApi.Controllers
 
                 if (!userProvisioningAccess)
                 {
-                    WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has no right to provision endpoint " + ni.ComputerInfo.Name + ".");
+                    WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has no right to provision endpoint " + ni.ComputerInfo?.Name + ".");
 
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
 
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has the right to provisioning endpoint " + ni.ComputerInfo.Name + ".");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has the right to provisioning endpoint " + ni.ComputerInfo?.Name + ".");
             }
             catch (Exception ex)
             {
-                var m = "Unexpected failure getting rights that user " + callerInfo.userName + " has for endpoint " + ni.ComputerInfo.Name + ".";
+                var m = "Unexpected failure getting rights that user " + callerInfo.userName + " has for endpoint " + ni.ComputerInfo?.Name + ".";
                 WebApiLogger.GetNLogger(callerInfo.userId).Error(ex, m);
 
                 return InternalServerError();
@@ -1227,34 +1227,34 @@ namespace MeshWebCore.WebApi.Controllers
 
             if (ni.MeInfo == null)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo.Name + " does not have AMT.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo?.Name + " does not have AMT.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_NOT_SUPPORTED_400).ToString());
             }
 
             if (!ni.MeInfo.IsAmtEnabled())
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("AMT in Endpoint " + ni.ComputerInfo.Name + " is globally disabled and cannot be provisioned.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("AMT in Endpoint " + ni.ComputerInfo?.Name + " is globally disabled and cannot be provisioned.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_GLOBALLY_DISABLED_400).ToString());
             }
 
             var amtVersion = ni.MeInfo.Version;
             if (provisioningProfile.UsesCIRA && amtVersion != 0 && amtVersion < 393216)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with amtversion {amtVersion} does not have support for CIRA.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with amtversion {amtVersion} does not have support for CIRA.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_CIRA_NOT_SUPPORTED_400).ToString());
             }
 
             if (!ni.IsIntelFwValid())
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is invalid for AMT provisioning.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is invalid for AMT provisioning.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_FW_INVALID_400).ToString());
             }
 
-            WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is valid for AMT provisioning.");
+            WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is valid for AMT provisioning.");
 
             if (ni.MeInfo.ProvisioningStateByte == 2)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo.Name + " is already provisioned.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo?.Name + " is already provisioned.");
 
                 return ResponseMessage(Request.CreateErrorResponse(
                     HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMT_ALREADY_PROVISIONED_409).ToString()));

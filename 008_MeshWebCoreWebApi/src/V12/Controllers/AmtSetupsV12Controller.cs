@@ -1050,16 +1050,16 @@ namespace MeshWebCore.WebApi.V12.Controllers
                 var rights = new AccessRights(false) { HasEndpointManagementAccess = true };
                 if (!AccessRights.HasAnyAccess(rights, userManagerWrapper.GetRightsByUserIdNodeId(callerInfo.userId, nodeId)))
                 {
-                    WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has no right to provision endpoint " + ni.ComputerInfo.Name + ".");
+                    WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has no right to provision endpoint " + ni.ComputerInfo?.Name + ".");
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
                 WebApiLogger.GetNLogger(callerInfo.userId).Debug("User " + callerInfo.userName + " has the right to provisioning endpoint " +
-                    ni.ComputerInfo.Name + ".");
+                    ni.ComputerInfo?.Name + ".");
             }
             catch (Exception e)
             {
                 WebApiLogger.GetNLogger(callerInfo.userId).Error(e, "Unexpected failure getting rights that user " + callerInfo.userName + " has for endpoint " +
-                   ni.ComputerInfo.Name + ".");
+                   ni.ComputerInfo?.Name + ".");
                 return InternalServerError();
             }
 
@@ -1067,13 +1067,13 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // even when the endpoint has no AMT.
             if (ni.MeInfo == null)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo.Name + " does not have AMT.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo?.Name + " does not have AMT.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_NOT_SUPPORTED_400).ToString());
             }
 
             if (!ni.MeInfo.IsAmtEnabled())
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("AMT in Endpoint " + ni.ComputerInfo.Name + " is globally disabled and cannot be provisioned.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("AMT in Endpoint " + ni.ComputerInfo?.Name + " is globally disabled and cannot be provisioned.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_GLOBALLY_DISABLED_400).ToString());
             }
 
@@ -1083,7 +1083,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // lacking CIRA support.
             if (provisioningProfile.UsesCIRA && amtv != 0 && amtv < 393216)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with amtversion {amtv} does not have support for CIRA.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with amtversion {amtv} does not have support for CIRA.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_CIRA_NOT_SUPPORTED_400).ToString());
             }
 
@@ -1093,17 +1093,17 @@ namespace MeshWebCore.WebApi.V12.Controllers
             // with server provisioning certificate.
             if (!ni.IsIntelFwValid())
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is invalid for AMT provisioning.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is invalid for AMT provisioning.");
                 return BadRequest(ExtendedError.Create(ErrorCode.AMT_FW_INVALID_400).ToString());
             }
 
-            WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is valid for AMT provisioning.");
+            WebApiLogger.GetNLogger(callerInfo.userId).Debug($"Endpoint {ni.ComputerInfo?.Name} with ME version {ni.MeInfo.VersionString} and build {ni.MeInfo.FwBuildNumber} is valid for AMT provisioning.");
 
             // An endpoint that is already provisioned gets 409, which is what a repeated Provision
             // call returns.
             if (ni.MeInfo.ProvisioningStateByte == (byte)IntelAmtProvisioningState.Post)
             {
-                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo.Name + " is already provisioned.");
+                WebApiLogger.GetNLogger(callerInfo.userId).Debug("Endpoint " + ni.ComputerInfo?.Name + " is already provisioned.");
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Conflict, ExtendedError.Create(ErrorCode.AMT_ALREADY_PROVISIONED_409).ToString()));
             }
 
