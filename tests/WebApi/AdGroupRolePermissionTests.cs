@@ -9,6 +9,7 @@ using MeshInterface;
 using MeshServersCommon.code;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
+using MeshWebCore.WebApi;
 using MeshWebCore.WebApi.Controllers;
 using MeshWebCore.WebApi.Helpers;
 using MeshWebCore.WebApi.Models;
@@ -31,16 +32,17 @@ namespace Backend.Tests.WebApi
             public DbOperationResult<List<ADGroupResponse>> GetAdGroups() => new DbOperationResult<List<ADGroupResponse>> { ResultCode = DbReturn.Added, Result = All };
             public DbOperationResult<ADGroupResponse> Add(AdGroup adGroup) => throw new NotSupportedException();
             public DbOperationResult<ADGroupUpdateResponse> Update(AdGroup adGroup) => throw new NotSupportedException();
-            public DbOperationResult<ADGroupResponse> GetAdGroupById(Guid adGroupId) => throw new NotSupportedException();
+            public DbOperationResult<ADGroupResponse> GetAdGroupById(Guid adGroupId) => new DbOperationResult<ADGroupResponse> { ResultCode = DbReturn.Added, Result = All.Find(g => g.Id == adGroupId) };
             public DbOperationResult<AdGroup> GetAdGroupByName(string name) => throw new NotSupportedException();
             public DbOperationResult<ADGroupResponse> DeleteAdGroup(Guid adGroupId) => throw new NotSupportedException();
             public DbOperationResult<ADGroupResponse> HandleAdGroupMembership(List<Guid> adGroups, Guid userId, bool cleanupOnly) => throw new NotSupportedException();
         }
 
-        // Role ids 100 to 104 stand for the five built-in roles, in the order of RoleEnum.
+        // Role ids 100 to 104 stand for the five built-in roles, in the order of RoleEnum. Lower
+        // ids are a tenant's own roles, which have no system role.
         private class BuiltInRoles : IRolesRepository
         {
-            public OperationResult GetRoleById(int roleId) => new OperationResult { Success = true, Result = new Role { RoleId = roleId, SysRoleId = roleId - 100 } };
+            public OperationResult GetRoleById(int roleId) => new OperationResult { Success = true, Result = new Role { RoleId = roleId, SysRoleId = roleId >= 100 ? roleId - 100 : (int?)null } };
             public OperationResult GetRoles() => throw new NotSupportedException();
             public OperationResult GetTenantRoles(Guid tenantId) => throw new NotSupportedException();
             public Role GetTenantRolesBySysRoleId(Guid tenantId, int sysRoleId) => throw new NotSupportedException();
@@ -78,6 +80,31 @@ namespace Backend.Tests.WebApi
             var result = Assert.IsType<OkNegotiatedContentResult<List<ADGroupResponse>>>(await controller.GetAdGroups());
 
             Assert.Equal(expected, string.Join(",", result.Content.Select(g => g.Name)));
+        }
+
+        // An Account Manager may give a group no role above its own, also when the group's stored
+        // role is a tenant's own role.
+        [Fact]
+        public async Task AccountManagerCannotRaiseAGroupWithATenantRoleToTenantAdministrator()
+        {
+            var users = new FakeUserManagerWrapper();
+            var callerId = Guid.NewGuid();
+            users.Users[callerId] = new User { UserId = callerId, Name = "caller@example.com", TenantId = OwnTenant, Valid = true };
+            users.Roles[callerId] = new Role { RoleId = 100 + (int)RolesRepository.RoleEnum.AccountManager, SysRoleId = (int)RolesRepository.RoleEnum.AccountManager };
+
+            var groups = new StoredGroups();
+            var group = new ADGroupResponse { Id = Guid.NewGuid(), Name = "Helpdesk", RoleId = 7, TenantId = OwnTenant };
+            groups.All.Add(group);
+
+            var controller = new ADGroupsController(groups, new CallerInfoHelper(users), null, null, new FakeAuditLogger(), new BuiltInRoles(), users, null)
+            {
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, callerId.ToString()) }, "Bearer"))
+            };
+            var request = new ADGroupUpdateRequest { RoleId = 100 + (int)RolesRepository.RoleEnum.TenantAdministrator, TenantId = OwnTenant };
+
+            var result = Assert.IsType<BadRequestErrorMessageResult>(await controller.UpdateAdGroup(request, group.Id));
+
+            Assert.Equal(ExtendedError.Create(ErrorCode.ADGROUP_ROLEID_DOES_NOT_MATCH_EXISTING_ROLE_400).ToString(), result.Message);
         }
     }
 }
