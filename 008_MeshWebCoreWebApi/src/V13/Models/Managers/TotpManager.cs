@@ -358,15 +358,15 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
         }
 
         /// <summary>
-        /// Reads the mfaRequired property from the caller's token ticket. A missing property means
-        /// no verification is needed. Any value other than the name of MfaMethod.None means it is
+        /// Reads the mfaRequired property from the caller's token ticket. A missing ticket or property
+        /// means no verification is needed. Any value other than the name of MfaMethod.None means it is
         /// required.
         /// </summary>
         public bool IsOtpVerificationRequired(HttpRequestHeaders requestHeader)
         {
             var authenticationTicket = Startup.OAuthOptions.AccessTokenFormat.Unprotect(_accessTokenRepository.GetTokenFromHeaderOrCookie(requestHeader));
 
-            if (authenticationTicket.Properties.Dictionary.ContainsKey("mfaRequired"))
+            if (authenticationTicket != null && authenticationTicket.Properties.Dictionary.ContainsKey("mfaRequired"))
             {
                 return !authenticationTicket.Properties.Dictionary["mfaRequired"].Equals(MfaMethod.None.ToString());
             }
@@ -397,7 +397,12 @@ namespace MeshWebCore.WebApi.V13.Models.Managers
             var secretKey = Base32Encoding.ToBytes(totpInfo.Secret);
             var totp = new Totp(secretKey, Period, mode: hashMode, totpSize: Digits);
 
-            var isValid = totp.VerifyTotp(otp, out _, VerificationWindow.RfcSpecifiedNetworkDelay);
+            var isValid = totp.VerifyTotp(otp, out long timeStepMatched, VerificationWindow.RfcSpecifiedNetworkDelay);
+            // A time step that was already accepted for this user is not accepted again.
+            if (isValid)
+            {
+                isValid = WebApi.Models.Managers.TotpManager.TryRecordTimeStep(totpInfo.UserId, timeStepMatched);
+            }
 
             if (isValid || !checkAgainstBackupCodes)
             {
