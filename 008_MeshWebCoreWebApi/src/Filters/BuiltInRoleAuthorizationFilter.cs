@@ -139,6 +139,10 @@ namespace MeshWebCore.WebApi.Filters
                 // 403 because the caller is known and authenticated but lacks the required roles.
                 actionContext.Response = new HttpResponseMessage(HttpStatusCode.Forbidden);
             }
+            else
+            {
+                actionContext.Response = new HttpResponseMessage(HttpStatusCode.Forbidden);
+            }
         }//End HandleUnauthorizedRequest
     } //End BuiltInRoleAuthorisationFilter class
 }
