@@ -126,12 +126,17 @@ namespace Backend.Tests.Website
                 // Enrolled through the current API and confirmed through V13's: one record for both.
                 var token = PasswordToken(client, name, Password);
                 var totp = new Totp(Base32Encoding.ToBytes((string)Ok(client, HttpMethod.Post, "api/latest/users/mfa/totp", token)["Secret"]));
-                Ok(client, HttpMethod.Put, "api/v13/users/mfa/totp", token, new { Otp = totp.ComputeTotp() });
+                // A code is taken once, so each use below is the code of a later step that the
+                // window still accepts: the previous one, then the current one, then the next one.
+                // Not in a step's last seconds, so the previous step is still in the window when the code arrives.
+                while (DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 30 > 25) System.Threading.Thread.Sleep(500);
+                Ok(client, HttpMethod.Put, "api/v13/users/mfa/totp", token, new { Otp = totp.ComputeTotp(DateTime.UtcNow.AddSeconds(-30)) });
 
+                var step = 0;
                 foreach (var version in new[] { "latest", "v13" })
                 {
                     var pending = PasswordToken(client, name, Password);
-                    var code = totp.ComputeTotp();
+                    var code = totp.ComputeTotp(DateTime.UtcNow.AddSeconds(30 * step++));
                     var wrong = ((int.Parse(code) + 500000) % 1000000).ToString("D6");
                     var verify = "api/" + version + "/users/mfa/verify";
 
@@ -139,6 +144,7 @@ namespace Backend.Tests.Website
                     Assert.Equal(HttpStatusCode.BadRequest, Send(client, HttpMethod.Post, verify, pending, new { TotpRequest = new { Otp = wrong } }).Status);
                     var full = (string)Ok(client, HttpMethod.Post, verify, pending, new { TotpRequest = new { Otp = code } })["access_token"];
                     Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Get, UserResource(version, name), full).Status);
+                    Assert.Equal(HttpStatusCode.BadRequest, Send(client, HttpMethod.Post, verify, PasswordToken(client, name, Password), new { TotpRequest = new { Otp = code } }).Status);
                 }
             }
         }
