@@ -968,13 +968,13 @@ namespace MeshWebCore.WebApi.Models.Repositories
         {
             var amtControlMode = IntelAmtControlMode.Notprovisioned; // Pre provisioning state, before CCM/ACM are set in the flags
             // Bit value 2 is tested before 4, so flags 6 give Ccm, 4 gives Acm and 0 stays Pre.
-            if ((flags & 2) != 0) // Activated in client control mode
+            if ((flags.GetValueOrDefault() & 2) != 0) // Activated in client control mode
             {
                 amtControlMode = IntelAmtControlMode.Client;
             }
             else
             {
-                if ((flags & 4) != 0) // Activated in admin control mode
+                if ((flags.GetValueOrDefault() & 4) != 0) // Activated in admin control mode
                 {
                     amtControlMode = IntelAmtControlMode.Admin;
                 }
