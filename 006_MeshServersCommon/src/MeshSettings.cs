@@ -1197,9 +1197,9 @@ namespace MeshServersCommon
             {
                 if (r.Split('=')[0].ToLower() == key.ToLower())
                 {
-                    // Only the text up to the next '=' is returned, so "k=a=b" gives "a". The last
+                    // The whole text after the first '=' is returned, so "k=a=b" gives "a=b". The last
                     // matching line wins, and no match gives an empty string.
-                    result = r.Split('=')[1];
+                    result = r.Split(new[] { '=' }, 2)[1];
                 }
             });
 
