@@ -381,7 +381,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             return Ok(importedAmtCertificates);
             } finally {
-                DeleteAllFilesFromStream(streamProvider, callerInfo.userId);
+                TryDeleteFileFromStream(streamProvider, callerInfo.userId);
             }
         }
 
@@ -520,7 +520,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             return Ok(importedAmtCertificates);
             } finally {
-                DeleteAllFilesFromStream(streamProvider, callerInfo.userId);
+                TryDeleteFileFromStream(streamProvider, callerInfo.userId);
             }
         }
 
@@ -626,24 +626,10 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             return Ok(importedAmtCertificate);
             } finally {
-                DeleteAllFilesFromStream(streamProvider, callerInfo.userId);
+                TryDeleteFileFromStream(streamProvider, callerInfo.userId);
             }
         }
 
-        private void DeleteAllFilesFromStream(MultipartFormDataStreamProvider streamProvider, Guid userId)
-        {
-            foreach (MultipartFileData fileData in streamProvider.FileData)
-            {
-                try
-                {
-                    File.Delete(fileData.LocalFileName);
-                }
-                catch (Exception e)
-                {
-                    WebApiLogger.GetNLogger(userId).Error(e, "Error occurred while trying to delete certificate file " + fileData.LocalFileName);
-                }
-            }
-        }
         /// <summary>
         /// Shared name validation. On success it returns the name with a null result. On failure it
         /// returns an empty string with a 400 in httpActionResult.
@@ -715,19 +701,21 @@ namespace MeshWebCore.WebApi.V12.Controllers
         }
 
         /// <summary>
-        /// Deletes the temp file of the first file part and only logs any failure. FileData must
-        /// hold at least one entry, or indexing throws before the try can help.
+        /// Deletes the temp files of every file part and only logs any failure.
         /// </summary>
         private void TryDeleteFileFromStream(MultipartFormDataStreamProvider streamProvider, Guid userId)
         {
             // completed, remove disk storage bits.
-            try
+            foreach (MultipartFileData fileData in streamProvider.FileData)
             {
-                File.Delete(streamProvider.FileData[0].LocalFileName);
-            }
-            catch (Exception e)
-            {
-                WebApiLogger.GetNLogger(userId).Error(e, "Error occurred while trying to delete certificate file " + streamProvider.FileData[0].LocalFileName);
+                try
+                {
+                    File.Delete(fileData.LocalFileName);
+                }
+                catch (Exception e)
+                {
+                    WebApiLogger.GetNLogger(userId).Error(e, "Error occurred while trying to delete certificate file " + fileData.LocalFileName);
+                }
             }
         }
 

@@ -493,7 +493,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             finally
             {
-                DeleteUploadedFiles(provider, callerInfo.userId);
+                TryDeleteFileFromStream(provider, callerInfo.userId);
             }
         }
 
@@ -681,7 +681,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             finally
             {
-                DeleteUploadedFiles(provider, callerInfo.userId);
+                TryDeleteFileFromStream(provider, callerInfo.userId);
             }
         }
 
@@ -810,7 +810,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             finally
             {
-                DeleteUploadedFiles(provider, callerInfo.userId);
+                TryDeleteFileFromStream(provider, callerInfo.userId);
             }
         }
 
@@ -907,7 +907,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         }
 
         /// <summary>
-        /// Try to delete the uploaded file from the stream provider. If it fails, the exception will be logged.
+        /// Try to delete the uploaded files from the stream provider. If one fails, the exception will be logged.
         /// </summary>
         /// <param name="streamProvider">The FormData file provider.</param>
         /// <param name="userId">The ID of the calling user</param>
@@ -915,25 +915,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         {
             // Attempt to delete the uploaded file. We are catching any exception here as we wouldn't want it to be deleted
             // later by some other process which could be unfair to the current caller and impact his/her access negatively.
-            try
-            {
-                // This assumes FileData holds at least one entry, which is true only after
-                // GetBufferFromStream has passed its single-file check.
-                System.IO.File.Delete(streamProvider.FileData[0].LocalFileName);
-            }
-            catch (Exception ex)
-            {
-                WebApiLogger.GetNLogger(userId).Error(ex, $"Error occurred while trying to delete certificate file {streamProvider.FileData[0].LocalFileName}");
-            }
-        }
-
-        /// <summary>
-        /// Delete every uploaded file held by the stream provider, logging any failure.
-        /// </summary>
-        /// <param name="streamProvider">The FormData file provider.</param>
-        /// <param name="userId">The ID of the calling user</param>
-        private void DeleteUploadedFiles(MultipartFormDataStreamProvider streamProvider, Guid userId)
-        {
+            // Every file part is deleted, also when a request carried more than one.
             foreach (MultipartFileData fileData in streamProvider.FileData)
             {
                 try
