@@ -196,5 +196,30 @@ namespace Backend.Tests.Website
                 }
             }
         }
+
+        [Fact]
+        public void ClientCredentialOfTheTenantManagerScopeCannotAdoptOrUnprovisionEndpoints()
+        {
+            const string secret = "Client-Secret-Passw0rd!";
+            using (var client = NewClient())
+            {
+                var admin = PasswordToken(client, UserName, Password);
+                var tenantId = AddTenant(client, admin, "Scoped client tenant");
+                Func<int, string> token = scope => Token(client, "grant_type", "client_credentials", "client_secret", secret, "client_id",
+                    (string)Ok(client, HttpMethod.Post, "api/latest/clientCredentials", admin, new { client_secret = secret, tenantId, scope })["client_id"]);
+                // Scope 1: endpoint manager, whose empty request reaches the route's own checks; scope 2: tenant manager.
+                var endpointManager = token(1);
+                var tenantManager = token(2);
+
+                foreach (var version in new[] { "latest", "v13", "v12" })
+                {
+                    foreach (var route in new[] { "/amtSetups/endpoints/unprovision", "/amtSetups/endpoints/adopt" })
+                    {
+                        Assert.Equal(HttpStatusCode.BadRequest, Send(client, HttpMethod.Post, "api/" + version + route, endpointManager).Status);
+                        Assert.Equal(HttpStatusCode.Forbidden, Send(client, HttpMethod.Post, "api/" + version + route, tenantManager).Status);
+                    }
+                }
+            }
+        }
     }
 }

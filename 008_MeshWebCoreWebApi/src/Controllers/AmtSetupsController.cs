@@ -948,7 +948,7 @@ namespace MeshWebCore.WebApi.Controllers
             RolesRepository.RoleEnum.TenantAdministrator,
             RolesRepository.RoleEnum.EndpointGroupsCreator,
             RolesRepository.RoleEnum.EndpointGroupsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult Unprovision(ManualUnprovisioningRequest manualUnprovisioningRequest)
         {
             #region Input Validation
@@ -1584,7 +1584,7 @@ namespace MeshWebCore.WebApi.Controllers
             RolesRepository.RoleEnum.TenantAdministrator,
             RolesRepository.RoleEnum.EndpointGroupsCreator,
             RolesRepository.RoleEnum.EndpointGroupsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> AdoptEndpoint([FromBody]EndpointAdoptionRequest endpointAdoptionRequest)
         {
             if (endpointAdoptionRequest == null)

@@ -811,7 +811,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpPost]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public IHttpActionResult Unprovision(ManualUnprovisioningRequest manualUnprovisioningRequest)
         {
             if (manualUnprovisioningRequest == null)
@@ -1383,7 +1383,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser)]
-        [ScopeAuthorizationFilter(CC_ScopeEnum.TenantManager)]
+        [ScopeAuthorizationFilter(CC_ScopeEnum.EndpointManager)]
         public async Task<IHttpActionResult> AdoptEndpoint([FromBody]EndpointAdoptionRequest endpointAdoptionRequest)
         {
             if (endpointAdoptionRequest == null)

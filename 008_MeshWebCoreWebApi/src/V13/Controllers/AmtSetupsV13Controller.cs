@@ -745,7 +745,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPost]
         [ResponseType(typeof(void))]
         [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager })]
         public IHttpActionResult Unprovision(ManualUnprovisioningRequest manualUnprovisioningRequest) {
             if (manualUnprovisioningRequest == null) {
                 return BadRequest(ExtendedError.Create(ErrorCode.MODEL_CANNOT_BE_NULL_400).ToString());
@@ -1349,7 +1349,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
         [HttpPost]
         [ResponseType(typeof(AmtSetup<string>))]
         [BuiltInRoleAuthorizationFilter(new[] { RolesRepository.RoleEnum.TenantAdministrator, RolesRepository.RoleEnum.EndpointGroupsCreator, RolesRepository.RoleEnum.EndpointGroupsUser })]
-        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.TenantManager })]
+        [ScopeAuthorizationFilter(new[] { CC_ScopeEnum.EndpointManager })]
         public async Task<IHttpActionResult> AdoptEndpoint([FromBody] EndpointAdoptionRequest endpointAdoptionRequest)
         {
             if (endpointAdoptionRequest == null)
