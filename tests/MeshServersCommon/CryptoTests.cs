@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
+using Crypto.Lib;
+using Intel.LANRAVO.CryptoExtensions;
 using MeshInterface;
 using MeshServersCommon;
 using MeshServersCommon.code;
+using MeshServersCommon.code.TcpStack;
 using Microsoft.AspNet.Identity;
 using Xunit;
 
@@ -30,6 +34,34 @@ namespace Backend.Tests.MeshServersCommon
             Assert.Equal("Data Source=127.0.0.1;Password=secret", Encoding.UTF8.GetString(aes.Decrypt(cipher, key)));
             Assert.Null(aes.Decrypt(cipher, otherKey));
             Assert.Null(aes.Encrypt(Encoding.UTF8.GetBytes("x"), null));
+        }
+
+        [Fact]
+        public void AuthenticatedAesAndCbcHmacCheckTheContextAndTheIv()
+        {
+            var aes = AuthenticatedCryptoHelper.AESCryptoHelper;
+            Assert.True(aes.InitializeAESEncryption(NewKey()).Success);
+            byte[] cipher = (byte[])aes.AESEncrypt(Encoding.UTF8.GetBytes("secret"), Encoding.UTF8.GetBytes("tenant A")).Result;
+
+            Assert.False(aes.AESDecrypt((byte[])cipher.Clone(), Encoding.UTF8.GetBytes("tenant B")).Success);
+            Assert.Equal("secret", Encoding.UTF8.GetString((byte[])aes.AESDecrypt(cipher, Encoding.UTF8.GetBytes("tenant A")).Result));
+
+            byte[] encKey = Convert.FromBase64String(NewKey()), macKey = new byte[32];
+            var blob = CryptoDataProtection.Aes256CbcHmacProtectData(Encoding.UTF8.GetBytes("secret"), encKey, macKey);
+            Assert.Equal("secret", Encoding.UTF8.GetString(CryptoDataProtection.Aes256CbcHmacUnprotectData(blob, encKey, macKey)));
+            blob.IV[0] ^= 1;    // an IV damaged in storage
+            Assert.Throws<ApplicationException>(() => CryptoDataProtection.Aes256CbcHmacUnprotectData(blob, encKey, macKey));
+        }
+
+        [Fact]
+        public void MessageBusReadsTheSignalsAndStatsPeersSendOnly()
+        {
+            var bus = new MessageManager(EmaServerComponentType.Type.Web, null, new Dictionary<EmaServerComponentType.Type, List<string>>(),
+                new Dictionary<EmaServerComponentType.Type, ushort>(), null, null, null, 20, 30, null, null);
+
+            Assert.Equal(1, bus.ConvertToObject(bus.ConvertToByteArray(1)));
+            Assert.Equal("{\"ServerId\":1}", bus.ConvertToObject(bus.ConvertToByteArray("{\"ServerId\":1}")));
+            Assert.Null(bus.ConvertToObject(bus.ConvertToByteArray(new Version(1, 0))));
         }
 
         [Fact]

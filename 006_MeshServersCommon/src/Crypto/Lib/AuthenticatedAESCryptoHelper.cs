@@ -73,8 +73,8 @@ namespace Crypto.Lib {
 
         /// <summary>
         /// The plaintext and authenticatedData arrays belong to the caller and are zeroed in place
-        /// once the blob is serialized. authenticatedData is never passed to the cipher, so the
-        /// blob carries no AAD.
+        /// once the blob is serialized. authenticatedData, when given, is authenticated by the
+        /// cipher, and AESDecrypt must be given the same bytes.
         /// </summary>
         public OperationResult AESEncrypt(byte[] plainTextBytes, byte[] authenticatedData)
         {
@@ -92,10 +92,10 @@ namespace Crypto.Lib {
                         lock (_padLock)
                         {
                             // A key longer than 32 bytes passes InitializeAESEncryption but is
-                            // rejected here with an ArgumentException. An empty plaintext is
-                            // rejected the same way, and the outer catch turns either case into a
-                            // failed result.
-                            protBlob = CryptoDataProtection.Aes256GcmProtectData(plainTextBytes, null, _key);
+                            // rejected here with an ArgumentException. An empty plaintext or an
+                            // empty authenticatedData is rejected the same way, and the outer catch
+                            // turns any such case into a failed result.
+                            protBlob = CryptoDataProtection.Aes256GcmProtectData(plainTextBytes, authenticatedData, _key);
                             if (protBlob == null)
                             {
                                 opResult.Success = false;
@@ -197,10 +197,11 @@ namespace Crypto.Lib {
                             // ArgumentException, which is reported as a failure.
                             protBlob.CiphertextAndMac = (byte[])element.GetArrayRecord("CiphertextAndMac")?.GetArray(typeof(byte[]), true);
                             protBlob.IV = (byte[])element.GetArrayRecord("IV")?.GetArray(typeof(byte[]), true);
-                            protBlob.Aad = (byte[])element.GetArrayRecord("Aad")?.GetArray(typeof(byte[]), true);
-                            // A wrong key, a tampered ciphertext or a tampered Aad makes the GCM
-                            // tag check throw, and the catch below turns that into a failed
-                            // result.
+                            // The caller's authenticatedData is the Aad checked, not the one stored in the record.
+                            protBlob.Aad = authenticatedData;
+                            // A wrong key, a tampered ciphertext or authenticatedData other than
+                            // the one given to AESEncrypt makes the GCM tag check throw, and the
+                            // catch below turns that into a failed result.
                             var result = CryptoDataProtection.Aes256GcmUnprotectData(protBlob, _key);
                             opResult.Result = result;
                             opResult.Success = true;

@@ -1,6 +1,7 @@
 using MeshInterface;
 using MeshServersCommon.code.DB.Managers;
 using MeshServersCommon.code.DB.Repositories;
+using MeshServersCommon.code.BlastMessage;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -207,7 +208,8 @@ namespace MeshServersCommon.code.TcpStack
                 {
                     using (var memoryStream = new MemoryStream())
                     {
-                        var bf = new BinaryFormatter();
+                        // Peers send only int signals and string stats; a string is read without the binder.
+                        var bf = new BinaryFormatter { Binder = new BlastMessageBinder<int>() };
                         memoryStream.Write(byteArray, 0, byteArray.Length);
                         memoryStream.Seek(0, SeekOrigin.Begin);
                         obj = bf.Deserialize(memoryStream);

@@ -233,7 +233,8 @@ namespace Intel.LANRAVO.CryptoExtensions
             int cipherTextLen = aesCbc.ProcessBytes(plaintext, 0, plaintext.Length, CiphertextAndMac, 0);
             cipherTextLen = aesCbc.DoFinal(CiphertextAndMac, cipherTextLen);
 
-            byte[] MAC = CryptoMacs.DoSha256Hmac(macKey, CiphertextAndMac);
+            // The MAC covers the IV and the ciphertext, so a changed IV fails the check too.
+            byte[] MAC = CryptoMacs.DoSha256Hmac(macKey, IV.Concat(CiphertextAndMac).ToArray());
 
             return new AesCbcHmacProtectedBlob { IV = IV, Ciphertext = CiphertextAndMac, MAC = MAC };
         }
@@ -266,7 +267,7 @@ namespace Intel.LANRAVO.CryptoExtensions
 
         	// The MAC is verified before any decryption is attempted. SequenceEqual stops at the
         	// first differing byte.
-        	if (!(Enumerable.SequenceEqual(CryptoMacs.DoSha256Hmac(macKey, protBlob.Ciphertext), protBlob.MAC)))
+        	if (!(Enumerable.SequenceEqual(CryptoMacs.DoSha256Hmac(macKey, protBlob.IV.Concat(protBlob.Ciphertext).ToArray()), protBlob.MAC)))
             {
                 throw new System.ApplicationException("Decryption failed.");
             }
