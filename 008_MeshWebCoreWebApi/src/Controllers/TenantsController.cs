@@ -379,7 +379,7 @@ namespace MeshWebCore.WebApi.Controllers
             try
             {
                 // If the caller isn't a system administrator, just return their tenant
-                if (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerUserInfo.tenantId.HasValue)
+                if (callerUserInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                 {
                     // This reuses GetById, so its checks apply to the caller's own tenant id. Any
                     // non-Ok result (400, 403, 404 or 500) is turned into NotFound below.

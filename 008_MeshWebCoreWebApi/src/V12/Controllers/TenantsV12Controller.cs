@@ -349,7 +349,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
 
             try
             {
-                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerInfo.tenantId.HasValue)
+                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                 {
                     // Reusing GetById applies the same own-tenant rule. Every result other than
                     // 200, including 403, 400 or 500, is reported as 404 here, and the list then

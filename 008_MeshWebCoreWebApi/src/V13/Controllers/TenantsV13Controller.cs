@@ -355,11 +355,12 @@ namespace MeshWebCore.WebApi.V13.Controllers
 
             try
             {
-                // Callers who are not Super Administrators and have a tenant id get a one-item
-                // list built through GetById, reusing its access checks.
-                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator && callerInfo.tenantId.HasValue)
+                // Callers who are not Super Administrators get a one-item list built through
+                // GetById, reusing its access checks.
+                if (callerInfo.role != RolesRepository.RoleEnum.GlobalAdministrator)
                 {
-                    // The Guid? prints in the standard hyphenated form, which GetById parses back.
+                    // The Guid? prints in the standard hyphenated form, which GetById parses back;
+                    // a caller without a tenant prints empty, which GetById refuses.
                     // Any result other than Ok, including 403 or 500, comes back as null.
                     OkNegotiatedContentResult<Tenant> tenatInfo = GetById(callerInfo.tenantId.ToString()) as OkNegotiatedContentResult<Tenant>;
 
