@@ -484,11 +484,11 @@ namespace MeshWebCore.WebApi.Controllers
                     {
                         Source = LogEventSource.WebApi,
                         Action = LogEventAction.Logout,
-                        TenantId = callerIdentity.tenantId ?? null,
+                        TenantId = callerIdentity?.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
                         ResourceType = LogResourceType.BEARER_TOKEN,
-                        CallerId = callerIdentity.userId,
-                        CallerName = callerIdentity.userName,
+                        CallerId = callerIdentity?.userId,
+                        CallerName = callerIdentity?.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Token deleted",
@@ -504,11 +504,11 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     Source = LogEventSource.WebApi,
                     Action = LogEventAction.Logout,
-                    TenantId = callerIdentity.tenantId ?? null,
+                    TenantId = callerIdentity?.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
                     ResourceType = LogResourceType.BEARER_TOKEN,
-                    CallerId = callerIdentity.userId,
-                    CallerName = callerIdentity.userName,
+                    CallerId = callerIdentity?.userId,
+                    CallerName = callerIdentity?.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Unable to delete token",
@@ -519,7 +519,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
             catch (Exception e)
             {
-                WebApiLogger.GetNLogger().Error(e, "Error trying to delete Token for user " + callerIdentity.userName);
+                WebApiLogger.GetNLogger().Error(e, "Error trying to delete Token for user " + callerIdentity?.userName);
                 return InternalServerError(e);
             }
         }

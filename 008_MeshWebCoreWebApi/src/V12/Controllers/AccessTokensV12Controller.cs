@@ -533,7 +533,8 @@ namespace MeshWebCore.WebApi.V12.Controllers
         public async Task<IHttpActionResult> DeleteUsingExistingToken()
         {
             var execTimeStartUtc = DateTime.UtcNow;
-            // Resolved outside the try because the catch logs callerIdentity.userName.
+            // Resolved outside the try because the catch logs callerIdentity.userName. It is null
+            // for a caller whose user record is gone; the audit entries then carry no caller.
             var callerIdentity = callerInfoHelper.GetCallerUserInfo(RequestContext.Principal.Identity);
             var httpCallerInfo = emaAuditLogger.GetHttpCallerInfo(Request);
             try
@@ -547,11 +548,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         {
                             Source = LogEventSource.WebApi,
                             Action = LogEventAction.Logout,
-                            TenantId = callerIdentity.tenantId,
+                            TenantId = callerIdentity?.tenantId,
                             Uri = httpCallerInfo.Uri,
                             ResourceType = LogResourceType.BEARER_TOKEN,
-                            CallerId = callerIdentity.userId,
-                            CallerName = callerIdentity.userName,
+                            CallerId = callerIdentity?.userId,
+                            CallerName = callerIdentity?.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
                             CallerUserAgent = httpCallerInfo.CallerUserAgent,
                             Event = "Token deleted",
@@ -570,11 +571,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                     {
                         Source = LogEventSource.WebApi,
                         Action = LogEventAction.Logout,
-                        TenantId = callerIdentity.tenantId,
+                        TenantId = callerIdentity?.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceType = LogResourceType.BEARER_TOKEN,
-                        CallerId = callerIdentity.userId,
-                        CallerName = callerIdentity.userName,
+                        CallerId = callerIdentity?.userId,
+                        CallerName = callerIdentity?.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Unable to delete token",
@@ -590,7 +591,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
 
                 // Logged through NLog only. The audit log has no entry for this failure.
-                WebApiLogger.GetNLogger().Error(e, "Error trying to delete Token for user "+ callerIdentity.userName);
+                WebApiLogger.GetNLogger().Error(e, "Error trying to delete Token for user "+ callerIdentity?.userName);
                 return InternalServerError(e);
             }
         }

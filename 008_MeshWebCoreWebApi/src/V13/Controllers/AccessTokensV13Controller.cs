@@ -443,11 +443,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     {
                         Source = LogEventSource.WebApi,
                         Action = LogEventAction.Logout,
-                        TenantId = callerIdentity.tenantId ?? null,
+                        TenantId = callerIdentity?.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
                         ResourceType = LogResourceType.BEARER_TOKEN,
-                        CallerId = callerIdentity.userId,
-                        CallerName = callerIdentity.userName,
+                        CallerId = callerIdentity?.userId,
+                        CallerName = callerIdentity?.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Token deleted",
@@ -462,11 +462,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     Source = LogEventSource.WebApi,
                     Action = LogEventAction.Logout,
-                    TenantId = callerIdentity.tenantId ?? null,
+                    TenantId = callerIdentity?.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
                     ResourceType = LogResourceType.BEARER_TOKEN,
-                    CallerId = callerIdentity.userId,
-                    CallerName = callerIdentity.userName,
+                    CallerId = callerIdentity?.userId,
+                    CallerName = callerIdentity?.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Unable to delete token",
@@ -481,7 +481,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             {
                 // The user name comes from the caller lookup made before the try. Exceptions from
                 // that lookup are not caught here.
-                WebApiLogger.GetNLogger().Error(ex, "Error trying to delete Token for user " + callerIdentity.userName);
+                WebApiLogger.GetNLogger().Error(ex, "Error trying to delete Token for user " + callerIdentity?.userName);
                 return InternalServerError(ex);
             }
         }
