@@ -6,6 +6,7 @@ using MeshWebCore.WebApi.Frameworks.AmtApiStack;
 using static MeshWebCore.WebApi.Frameworks.AmtApiStack.DataModels.Endpoint;
 using MeshWebCore.WebApi.Frameworks.AmtApiStack.Manager;
 using MeshWebCore.WebApi.Helpers;
+using MeshWebCore.WebApi.UserRoleWrappers;
 using MeshServersCommon.code.AccessRight.Model;
 
 namespace MeshWebCore.WebApi.Models.Repositories
@@ -25,13 +26,13 @@ namespace MeshWebCore.WebApi.Models.Repositories
         private readonly IAmtHelper _amtHelper;
 
         /// <summary>
-        /// No default is created for amtHelper, so GetWsManClassData needs one injected. The
-        /// endpoint manager falls back to an instance built with all-null arguments.
+        /// The endpoint manager falls back to an instance built with all-null arguments, and the
+        /// AMT helper to one over the user and endpoint records, as the managers build theirs.
         /// </summary>
         public WsManBrowserRepository(IEndpointInfoManager endpointInfoManager = null, IAmtHelper amtHelper = null)
         {
             _endpointInfoManager = endpointInfoManager ?? new EndpointInfoManager(null, null, null, null, null);
-            _amtHelper = amtHelper;
+            _amtHelper = amtHelper ?? new AmtHelper(new UserManagerWrapper(), new MeshServersCommon.code.DB.Repositories.EndpointRepository());
         }
 
         /// <summary>
