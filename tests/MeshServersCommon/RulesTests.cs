@@ -40,6 +40,23 @@ namespace Backend.Tests.MeshServersCommon
         }
 
         [Fact]
+        public void RootCallerManagesOnlyUsersOfItsRoleOrBelow()
+        {
+            var rootTenantAdmin = new User { UserId = Guid.NewGuid() };
+            var rootAdmin = new User { UserId = Guid.NewGuid() };
+            var tenantAdmin = new Role { SysRoleId = (int)RolesRepository.RoleEnum.TenantAdministrator };
+            var globalAdmin = new Role { SysRoleId = (int)RolesRepository.RoleEnum.GlobalAdministrator };
+            var groupsUser = RoleOf(RolesRepository.RoleEnum.EndpointGroupsUser, Guid.NewGuid());
+
+            Assert.False(UserManager.CheckUserManagementPermissions(rootTenantAdmin, tenantAdmin, null, globalAdmin, AllowedActionsRepository.AllowedActionsEnum.Create));
+            Assert.False(UserManager.CheckUserManagementPermissions(rootTenantAdmin, tenantAdmin, rootAdmin, globalAdmin, AllowedActionsRepository.AllowedActionsEnum.Update));
+            Assert.False(UserManager.CheckUserManagementPermissions(rootTenantAdmin, tenantAdmin, rootAdmin, globalAdmin, AllowedActionsRepository.AllowedActionsEnum.Delete));
+            Assert.True(UserManager.CheckUserManagementPermissions(rootTenantAdmin, tenantAdmin, null, groupsUser, AllowedActionsRepository.AllowedActionsEnum.Create));
+            Assert.True(UserManager.CheckUserManagementPermissions(rootAdmin, globalAdmin, null, globalAdmin, AllowedActionsRepository.AllowedActionsEnum.Create));
+            Assert.True(UserManager.CheckUserManagementPermissions(rootAdmin, globalAdmin, rootTenantAdmin, tenantAdmin, AllowedActionsRepository.AllowedActionsEnum.Delete));
+        }
+
+        [Fact]
         public void ProfileRefusesWiFiInSleepWithPowerOnlyInS0()
         {
             var profile = new AMTProfile

@@ -278,8 +278,10 @@ namespace MeshServersCommon.UserRoleSystem.Managers
               }
             }
           }
-          //If it reaches to this point the role is not assigned yet or the calling user has no tenant.
-          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator;
+          //If it reaches to this point the role is not assigned yet or the calling user has no tenant;
+          // an assigned role is compared with the caller's as for a tenant-bound caller.
+          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator
+                 && (targetUserRole == null || callingUserRole.SysRoleId <= targetUserRole.SysRoleId);
 
         //This case is to get current user from DB.
         case AllowedActionsRepository.AllowedActionsEnum.Read:
@@ -349,8 +351,9 @@ namespace MeshServersCommon.UserRoleSystem.Managers
             return false;
           }
           // A caller with no tenant, a root caller, may manage users in any tenant if its role is
-          // tenantadmin or higher.
-          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator;
+          // tenantadmin or higher and at least as high as the target's.
+          return callingUserRole.SysRoleId <= (int)RolesRepository.RoleEnum.TenantAdministrator
+                 && callingUserRole.SysRoleId <= targetUserRole.SysRoleId;
         default:
           return false;
       }
