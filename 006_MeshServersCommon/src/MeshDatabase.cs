@@ -1044,6 +1044,32 @@ namespace MeshServersCommon
             }
         }
 
+        /// <summary>
+        /// A failed login below the limit: the database adds one to AccessFailedCount itself, so
+        /// failures that arrive together are each counted. Valid and the lockout end are written as
+        /// UpdateUserLoginInfo writes them.
+        /// </summary>
+        private static void IncrementUserAccessFailedCount(Guid uid, DateTime lockoutEndDateUTC, bool valid)
+        {
+            try
+            {
+                using (SqlCommand c = new SqlCommand("UPDATE [Security].[Users] SET Valid = @Valid WHERE UserId = @UserId; " +
+                    "UPDATE [dbo].[AspNetUsers] SET AccessFailedCount = AccessFailedCount + 1, LockoutEndDateUtc = @LockoutEndDateUtc WHERE Id = @UserId"))
+                {
+                    c.Parameters.AddWithValue("@UserId", uid);
+                    c.Parameters.AddWithValue("@Valid", valid);
+                    c.Parameters.AddWithValue("@LockoutEndDateUtc", lockoutEndDateUTC);
+
+                    DBCore.ExecuteNonQuerySafe(c);
+                }
+            }
+            catch (Exception ex)
+            {
+                string errMsg = "IncrementUserAccessFailedCount failed with exception: " + ex.ToString();
+                MeshLogger.Log(MeshLogger.Message.Exception, errMsg, "", "", 1);
+            }
+        }
+
         public static void SetUserLoginInfoStatusDB(Guid userId, bool isLoggedIn, string ticketId)
         {
             try
@@ -1277,7 +1303,7 @@ namespace MeshServersCommon
                     // and sets the lock to end 24 hours from now. With failedCountMax 5, the sixth
                     // wrong password locks the account.
                     if (userAspAndInternalInfo.AccessFailedCount < failedCountMax)
-                        UpdateUserLoginInfo(false, userId, userAspAndInternalInfo.AccessFailedCount + 1, DateTime.UtcNow.AddYears(-1), true, false, loginTicketId);
+                        IncrementUserAccessFailedCount(userId, DateTime.UtcNow.AddYears(-1), true);
                     else
                         UpdateUserLoginInfo(false, userId, userAspAndInternalInfo.AccessFailedCount, DateTime.UtcNow.AddHours(24), false, false, loginTicketId);
                     return false;
@@ -1335,7 +1361,7 @@ namespace MeshServersCommon
                 // AccountLockPeriodInYears (200 years) instead of 24 hours, so only UnlockUser or
                 // a later success reopens it.
                 if (userAspAndInternalProperties.AccessFailedCount < ccUserMaxFailedLogins)
-                    UpdateUserLoginInfo(false, userAspAndInternalProperties.UserID, userAspAndInternalProperties.AccessFailedCount + 1, DateTime.UtcNow.AddYears(-1), true, false, loginTicketID);
+                    IncrementUserAccessFailedCount(userAspAndInternalProperties.UserID, DateTime.UtcNow.AddYears(-1), true);
                 else
                     UpdateUserLoginInfo(false, userAspAndInternalProperties.UserID, userAspAndInternalProperties.AccessFailedCount, DateTime.UtcNow.AddYears(AccountLockPeriodInYears), false, false, loginTicketID);
                 return false;

@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MeshServersCommon;
 using MeshServersCommon.code.DB;
 using MeshServersCommon.code.DB.Repositories;
+using MeshServersCommon.code.ServerSettings;
 using MeshServersCommon.UserRoleSystem.Models;
 using MeshServersCommon.UserRoleSystem.Repositories;
 using Xunit;
@@ -55,6 +60,9 @@ namespace Backend.Tests.Database
             var repository = new UserGroupsRepository();
 
             Assert.True(repository.AddUsersToGroups(membership).Success);
+            var createdBy = new SqlCommand("SELECT CreatedBy FROM Security.UsersInGroups WHERE UserId = @UserId");
+            createdBy.Parameters.AddWithValue("@UserId", user.UserId);
+            Assert.Equal(Guid.Empty, DBCore.ExecuteScalarSafe(createdBy, true).Result);
             var members = (List<User>)repository.GetUsersInGroup(groupId).Result;
             Assert.Equal(user.UserId, members.Single().UserId);
             Assert.True(repository.RemoveUsersFromGroups(membership).Success);
@@ -74,6 +82,22 @@ namespace Backend.Tests.Database
 
             Assert.False(repository.AddGroups(new List<Group> { other }).Success);
             Assert.Equal("Auditors", ((Group)repository.GetGroupById(other.GroupId).Result).Name);
+        }
+
+        [Fact]
+        public void WrongPasswordsArrivingTogetherAreEachCounted()
+        {
+            new UserRepository().SetupUserForAzureRootAccount("guess@example.com", "Right-Passw0rd!");
+
+            Parallel.For(0, 8, i => MeshDatabase.CheckUserAndLogin("guess@example.com", "wrong", AuthType.NormalAuthentication, 100, false, "00000000", out _));
+
+            // Each failure is written after its call returns.
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (MeshDatabase.GetUserAspAndInternalInfo("guess@example.com").AccessFailedCount < 8 && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(8, MeshDatabase.GetUserAspAndInternalInfo("guess@example.com").AccessFailedCount);
         }
 
         [Fact]

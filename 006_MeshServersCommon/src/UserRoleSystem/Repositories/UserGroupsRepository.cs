@@ -44,7 +44,9 @@ namespace MeshServersCommon.UserRoleSystem.Repositories
                         {
                             new SqlParameter("@UserId", userid),
                             new SqlParameter("@GroupId", groupId),
-                            new SqlParameter("@CurrentUser", Guid.NewGuid()),
+                            // No caller passes the acting user, so the membership is recorded as
+                            // made by the empty id, the no-user id the procedure also defaults to.
+                            new SqlParameter("@CurrentUser", Guid.Empty),
                             new SqlParameter("@Valid", true),
                         };
                         using (var result1 =
