@@ -85,13 +85,14 @@ namespace MeshAjaxServer
         public void Close()
         {
             // Returns early once the tunnel is no longer registered, so Close and a remote Close
-            // do not both notify listeners.
+            // do not both notify listeners. Unregistered before the callback, so a Close called
+            // from the handler returns early.
             if (server.TcpTunnels.ContainsKey(relayid) == false) return;
             tryingconnect = false;
             connected = false;
             WriteAgentCommand(this.relayid, TcpRelayOperation.DISCONNECT);
-            if (onConnectionStateChanged != null) onConnectionStateChanged(this, MeshTcpTunnelStream.TcpDisconnectCodes.Unknown, null);
             server.TcpTunnels.Remove(relayid);
+            if (onConnectionStateChanged != null) onConnectionStateChanged(this, MeshTcpTunnelStream.TcpDisconnectCodes.Unknown, null);
         }
 
         /// <summary>

@@ -98,11 +98,11 @@ namespace MeshManageabilityServer
             if (!server.TcpTunnels.ContainsKey(relayid)) return;
             tryingconnect = false;
             connected = false;
-            // DISCONNECT is sent to the agent before the local entry is removed, and handlers run while
-            // the tunnel is still registered.
+            // DISCONNECT is sent to the agent, then the local entry is removed before the handlers
+            // run, so a handler that calls Close finds no entry and sends nothing more.
             WriteAgentCommand(relayid, TcpRelayOperation.DISCONNECT);
-            if (onConnectionStateChanged != null) { onConnectionStateChanged(this, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown); }
             server.TcpTunnels.Remove(relayid);
+            if (onConnectionStateChanged != null) { onConnectionStateChanged(this, MeshInterface.MeshTcpTunnelStream.TcpDisconnectCodes.Unknown); }
         }
 
         public bool Send(byte[] buffer, int offset, int len)

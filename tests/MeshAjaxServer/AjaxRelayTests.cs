@@ -152,6 +152,19 @@ namespace Backend.Tests.MeshAjaxServer
         }
 
         [Fact]
+        public void AHandlerThatClosesTheTunnelWhenToldOfItsCloseIsToldOnce()
+        {
+            var relay = new LocalSwarmServer("user", 1);
+            var tunnel = new SerialTunnel(relay, new byte[32], false, false, 80, null);
+            int told = 0;
+            tunnel.onConnectionStateChanged += (sender, errorCode, leader) => { if (++told < 3) sender.Close(); };
+
+            tunnel.Close();
+            Assert.Equal(1, told);
+            Assert.Empty(relay.TcpTunnels);
+        }
+
+        [Fact]
         public void AChunkedRequestBodyIsForwardedThroughTheTunnel()
         {
             // The Ajax server the session reports to, and a relay link and tunnel that write into memory.

@@ -213,5 +213,18 @@ namespace Backend.Tests.MeshManageabilityServer
             WebApiGlobalConfiguration.Singleton.MessageManager?.Stop();
             Assert.Equal((ushort)AmtPowerStates.SleepDeep, service.PowerState);
         }
+
+        [Fact]
+        public void AHandlerThatClosesTheTunnelWhenToldOfItsCloseIsToldOnce()
+        {
+            var relay = new LocalSwarmServer(null, "user", 1);
+            var tunnel = new SerialTunnel(relay, new byte[32], false, false, 80, null);
+            int told = 0;
+            tunnel.onConnectionStateChanged += (sender, errorCode) => { if (++told < 3) sender.Close(); };
+
+            tunnel.Close();
+            Assert.Equal(1, told);
+            Assert.Empty(relay.TcpTunnels);
+        }
     }
 }
