@@ -150,12 +150,12 @@ namespace MeshInterface
             /// <summary>
             /// Returns false at the end of the data or when a value's length runs past the data. On
             /// false, valtype and valraw may hold a partly read or previous value. A record's
-            /// 3-byte header must start at least 1 byte before the end, so a record of zero length
-            /// can end exactly at the end.
+            /// 3-byte header must fit before the end, so a record of zero length can end exactly
+            /// at the end.
             /// </summary>
             public bool GetNext()
             {
-                if ((data.Length < 4) || ((data.Length - 4) < ptr)) { return false; }
+                if ((data.Length < 3) || ((data.Length - 3) < ptr)) { return false; }
                 valtype = (DBTYPE)data[ptr];
                 // The length is read as unsigned, so it ranges from 0 to 65535.
                 int len = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToUInt16(data, ptr + 1));

@@ -64,6 +64,18 @@ namespace Backend.Tests.MeshInterface
         }
 
         [Fact]
+        public void WmiDataReadsAFinalValueOfZeroLength()
+        {
+            // A string "ab" with its terminator, then a null value whose 3-byte header ends the data.
+            var data = new MeshSwarmServer.WmiData(new byte[] { 130, 0, 3, (byte)'a', (byte)'b', 0, 1, 0, 0 });
+            Assert.True(data.GetNext());
+            Assert.True(data.GetNext());
+            Assert.Equal(MeshSwarmServer.WmiData.DBTYPE.DBTYPE_NULL, data.valtype);
+            Assert.Empty(data.valraw);
+            Assert.False(data.GetNext());
+        }
+
+        [Fact]
         public void VerifyMsgGivesTheSignerOfAMessageCarryingAnotherCertificateFirst()
         {
             X509Certificate2 signer = Certificate("Signer");
