@@ -767,7 +767,7 @@ namespace MeshServer
                                 if (ProcessEventEndpoint(ep, false) == true)
                                 {
                                     EventEndpoints.Remove(recipientChannel);
-                                    SendChannelClose(ep.AmtChannel, ep.ServerChannel);
+                                    SendChannelClose(ep.ServerChannel, ep.AmtChannel);
                                     if (ep.accumulator != null) { MeshUtils.RecycleBinaryWriter(ep.accumulator); ep.accumulator = null; }
                                 }
                                 else

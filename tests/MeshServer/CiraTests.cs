@@ -1,10 +1,14 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Backend.Tests.Database;
@@ -105,6 +109,35 @@ namespace Backend.Tests.MeshServer
                 Assert.Equal("Once", alarm.Name);
                 Assert.Null(alarm.Interval);
             });
+        }
+
+        [Fact]
+        public void AnEventChannelThatTheDeviceOpensIsClosedByItsOwnChannelIdOnceTheEventIsIn()
+        {
+            // The server's side of a device connection, with the messages it sends written to its dump file.
+            var amt = (MeshAmt)FormatterServices.GetUninitializedObject(typeof(MeshAmt));
+            var endpoints = new Hashtable();
+            foreach (var set in new[] { Tuple.Create("EventEndpoints", (object)endpoints), Tuple.Create("NextBindIdLock", new object()), Tuple.Create("HttpOkResponse", (object)new byte[0]) })
+                typeof(MeshAmt).GetField(set.Item1, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(amt, set.Item2);
+            string dump = Path.GetTempFileName();
+            amt.DumpFile = new FileStream(dump, FileMode.Create);
+            var process = typeof(MeshAmt).GetMethod("ProcessCommand", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<object, byte[]> field = f => f is int n ? BitConverter.GetBytes(IPAddress.HostToNetworkOrder(n)) : BitConverter.GetBytes(IPAddress.HostToNetworkOrder(((string)f).Length)).Concat(Encoding.UTF8.GetBytes((string)f)).ToArray();
+            Func<byte, object[], byte[]> message = (command, fields) => new[] { command }.Concat(fields.SelectMany(field)).ToArray();
+            try
+            {
+                // The device opens channel 7 and sends a complete event on it.
+                byte[] open = message(90, new object[] { "direct-tcpip", 7, 2048, 2048, "server", 16993, "device", 5000 });
+                process.Invoke(amt, new object[] { open, 0, open.Length });
+                byte[] data = message(94, new object[] { endpoints.Keys.Cast<int>().Single(), "POST /event HTTP/1.1\r\nContent-Length: 0\r\n\r\n" });
+                process.Invoke(amt, new object[] { data, 0, data.Length });
+                amt.DumpFile.Close();
+                Assert.Contains("CHANNEL_CLOSE / channelid=7\r\n", File.ReadAllText(dump));
+            }
+            finally
+            {
+                File.Delete(dump);
+            }
         }
 
         // The device over CIRA as the Web API's single routes find it: the endpoint's setup record with the
