@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace MeshServersCommon.code.BlastMessage
 {
 	/// <summary>
-	/// Restricts deserialization of a blast message to the expected message type and its member types.
+	/// Restricts deserialization of a blast message, or of a message-bus signal, to the expected type and its member types.
 	/// </summary>
 	/// <typeparam name="T">The expected message type.</typeparam>
 	internal sealed class BlastMessageBinder<T> : SerializationBinder
