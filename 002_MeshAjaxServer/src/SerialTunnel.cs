@@ -102,7 +102,10 @@ namespace MeshAjaxServer
         public bool Send(byte[] buffer, int offset, int len)
         {
             if (connected == false) return false;
-            WriteAgentData(this.relayid, buffer, offset, len);
+            // The frame's 16-bit length field counts its 8-byte header too, so a longer buffer goes
+            // out as several DATA frames of at most 65527 bytes.
+            int sent = 0;
+            do { WriteAgentData(this.relayid, buffer, offset + sent, Math.Min(len - sent, 65527)); } while ((sent += 65527) < len);
             this.outbytes += len;
             return true;
         }
@@ -125,8 +128,8 @@ namespace MeshAjaxServer
         {
             BinaryWriter writer = MeshUtils.GetBinaryWriter();
             writer.Write((IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY)));
-            // The length field is a short. With a 100-byte payload it is 108; a total above 32767
-            // does not fit a signed short.
+            // The length field is 16 bits, read as unsigned: with a 100-byte payload it is 108.
+            // Send keeps a frame within 65535 bytes.
             writer.Write((IPAddress.HostToNetworkOrder((short)(8 + len))));
             writer.Write((IPAddress.HostToNetworkOrder((short)relayid)));
             writer.Write((IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DATA)));

@@ -110,7 +110,10 @@ namespace MeshManageabilityServer
             // Data is dropped until the agent has replied CONNECT; callers must check the return
             // value.
             if (connected == false) return false;
-            WriteAgentData(relayid, buffer, offset, len);
+            // The frame's 16-bit length field counts its 8-byte header too, so a longer buffer goes
+            // out as several DATA frames of at most 65527 bytes.
+            int sent = 0;
+            do { WriteAgentData(relayid, buffer, offset + sent, Math.Min(len - sent, 65527)); } while ((sent += 65527) < len);
             outbytes += len;
             return true;
         }
@@ -134,8 +137,8 @@ namespace MeshManageabilityServer
         {
             System.IO.BinaryWriter writer = MeshUtils.GetBinaryWriter();
             writer.Write(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.TCPRELAY));
-            // The length field is 16 bits, so len above 65527 overflows the cast and the frame
-            // header is wrong.
+            // The length field is 16 bits, so Send keeps len at 65527 or less; a longer len would
+            // overflow the cast and the frame header would be wrong.
             writer.Write(IPAddress.HostToNetworkOrder((short)(8 + len)));
             writer.Write(IPAddress.HostToNetworkOrder((short)relayid));
             writer.Write(IPAddress.HostToNetworkOrder((short)TcpRelayOperation.DATA));

@@ -165,6 +165,25 @@ namespace Backend.Tests.MeshAjaxServer
         }
 
         [Fact]
+        public void ABufferLongerThanAFrameGoesOutInFramesThatEachGiveTheirLength()
+        {
+            var relay = new LocalSwarmServer("user", 1);
+            var sent = new MemoryStream();
+            typeof(LocalSwarmServer).GetField("stream", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(relay, new SslStream(new MemoryStream()));
+            typeof(LocalSwarmServer).GetField("bstream", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(relay, new BufferedStream(sent));
+            var tunnel = new SerialTunnel(relay, new byte[32], false, false, 80, null) { connected = true };
+            byte[] data = Enumerable.Repeat((byte)'a', 70000).ToArray();
+            tunnel.Send(data, 0, data.Length);
+            for (int i = 0; i < 50 && sent.Length < 70008; i++) Thread.Sleep(100);
+
+            // Each frame: type, length, relay id, DATA, then its part of the buffer.
+            byte[] frames = sent.ToArray();
+            var got = new MemoryStream();
+            for (int p = 0, n; p < frames.Length; p += n) { n = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(frames, p + 2)); got.Write(frames, p + 8, n - 8); }
+            Assert.Equal(data, got.ToArray());
+        }
+
+        [Fact]
         public void AChunkedRequestBodyIsForwardedThroughTheTunnel()
         {
             // The Ajax server the session reports to, and a relay link and tunnel that write into memory.

@@ -226,5 +226,22 @@ namespace Backend.Tests.MeshManageabilityServer
             Assert.Equal(1, told);
             Assert.Empty(relay.TcpTunnels);
         }
+
+        [Fact]
+        public void ABufferLongerThanAFrameGoesOutInFramesThatEachGiveTheirLength()
+        {
+            // While a write is in flight, the relay link queues what is written in PendingStream.
+            var relay = new LocalSwarmServer(null, "user", 1) { PendingWrite = true };
+            typeof(LocalSwarmServer).GetField("stream", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(relay, new System.Net.Security.SslStream(new MemoryStream()));
+            var tunnel = new SerialTunnel(relay, new byte[32], false, false, 80, null) { connected = true };
+            byte[] data = Enumerable.Repeat((byte)'a', 70000).ToArray();
+            tunnel.Send(data, 0, data.Length);
+
+            // Each frame: type, length, relay id, DATA, then its part of the buffer.
+            byte[] frames = relay.PendingStream.ToArray();
+            var got = new MemoryStream();
+            for (int p = 0, n; p < frames.Length; p += n) { n = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(frames, p + 2)); got.Write(frames, p + 8, n - 8); }
+            Assert.Equal(data, got.ToArray());
+        }
     }
 }
