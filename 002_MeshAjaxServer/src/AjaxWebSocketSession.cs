@@ -294,11 +294,11 @@ namespace MeshAjaxServer
                     else { closecode = "WsState: " + webSocket.State.ToString(); }
                 }
             }
-            catch (Exception ex) { string excp = "Error: Error forwarding data to WebSocket tunnel."; parent.Debug(SoftwareManager.EventSeverity.Error, excp, ex); closecode = ex.ToString(); }
+            catch (Exception ex) { string excp = "Error: Error forwarding data to WebSocket tunnel."; parent?.Debug(SoftwareManager.EventSeverity.Error, excp, ex); closecode = ex.ToString(); }
             // Close and buffer recycling run after the try block, so they happen on every exit
-            // path.
+            // path. Dispose may already have cleared parent while the receive was pending.
             if (closecode == null) { closecode = "Unknown"; }
-            parent.Debug(SoftwareManager.EventSeverity.Information, "IIS WebSocket Closed: " + closecode);
+            parent?.Debug(SoftwareManager.EventSeverity.Information, "IIS WebSocket Closed: " + closecode);
             Close();
             MeshUtils.RecycleMemoryStream(Accumulator);
             MeshUtils.RecycleMemoryStream(Accumulator2);

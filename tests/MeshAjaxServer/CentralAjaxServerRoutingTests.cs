@@ -1,9 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 using MeshAjaxServer;
 using MeshAjaxServer.code.ProcessContext;
 using MeshServersCommon;
@@ -104,6 +108,46 @@ namespace Backend.Tests.MeshAjaxServer
                 server.server = null;
                 listener.Close();
             }
+        }
+
+        // A browser's web socket whose receive stays pending until the socket is disposed.
+        private class PendingSocket : WebSocket
+        {
+            private readonly TaskCompletionSource<WebSocketReceiveResult> receive = new TaskCompletionSource<WebSocketReceiveResult>();
+            public override WebSocketCloseStatus? CloseStatus => null;
+            public override string CloseStatusDescription => null;
+            public override string SubProtocol => "base64";
+            public override WebSocketState State => WebSocketState.Open;
+            public override void Abort() { }
+            public override Task CloseAsync(WebSocketCloseStatus s, string d, CancellationToken c) => Task.CompletedTask;
+            public override Task CloseOutputAsync(WebSocketCloseStatus s, string d, CancellationToken c) => Task.CompletedTask;
+            public override void Dispose() => receive.TrySetException(new ObjectDisposedException("WebSocket"));
+            public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> b, CancellationToken c) => receive.Task;
+            public override Task SendAsync(ArraySegment<byte> b, WebSocketMessageType t, bool e, CancellationToken c) => Task.CompletedTask;
+        }
+
+        // Keeps what is posted to it, so the test runs it and sees what it throws.
+        private class PostedWork : SynchronizationContext
+        {
+            public readonly Queue<Action> Work = new Queue<Action>();
+            public override void Post(SendOrPostCallback d, object state) => Work.Enqueue(() => d(state));
+        }
+
+        [Fact]
+        public void AWebSocketSessionDisposedWhileItsReceiveIsPendingEndsItsLoopWithoutThrowing()
+        {
+            var session = (AjaxWebSocketSession)FormatterServices.GetUninitializedObject(typeof(AjaxWebSocketSession));
+            Set(session, "parent", FormatterServices.GetUninitializedObject(typeof(CentralAjaxServer)));
+            Set(session, "webSocket", new PendingSocket());
+            var posted = new PostedWork();
+            SynchronizationContext.SetSynchronizationContext(posted);
+            try { typeof(AjaxWebSocketSession).GetMethod("Start2", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(session, new object[] { "cookie" }); }
+            finally { SynchronizationContext.SetSynchronizationContext(null); }
+
+            session.Dispose();
+            Exception thrown = null;
+            while (posted.Work.Count > 0) { try { posted.Work.Dequeue()(); } catch (Exception ex) { thrown = ex; } }
+            Assert.Null(thrown);
         }
     }
 }
