@@ -29,9 +29,8 @@ namespace MeshInterface
                     }
                 case 3: // return "DBTYPE_I4"
                     {
-                        // Same per-byte character scheme, most significant byte first. A nonzero
-                        // byte shifted by 16 or 24 exceeds the char range and throws.
-                        return Convert.ToChar(valRaw[3] << 24).ToString() + Convert.ToChar(valRaw[2] << 16).ToString() + Convert.ToChar(valRaw[1] << 8).ToString() + Convert.ToChar(valRaw[0]).ToString();
+                        // The 4 bytes are a little-endian integer, given as its decimal text.
+                        return BitConverter.ToInt32(valRaw, 0).ToString();
                     }
                 case 4: return "DBTYPE_R4";
                 case 5: return "DBTYPE_R8";
@@ -52,21 +51,17 @@ namespace MeshInterface
                 case 18: return "DBTYPE_UI2"; // return "DBTYPE_UI2"
                 case 19: // return "DBTYPE_UI4"
                     {
-                        return Convert.ToChar(valRaw[3] << 24).ToString() + Convert.ToChar(valRaw[2] << 16).ToString() + Convert.ToChar(valRaw[1] << 8).ToString() + Convert.ToChar(valRaw[0]).ToString();
+                        return BitConverter.ToUInt32(valRaw, 0).ToString();
                     }
                 case 20: // return "DBTYPE_I8"
                     {
-                        // The low 4 bytes come first, then the high 4 bytes, each in the same
-                        // per-byte character form as the 4-byte case.
-                        string lowpart = Convert.ToChar(valRaw[3] << 24).ToString() + Convert.ToChar(valRaw[2] << 16).ToString() + Convert.ToChar(valRaw[1] << 8).ToString() + Convert.ToChar(valRaw[0]).ToString();
-                        string highpart = Convert.ToChar(valRaw[7] << 24).ToString() + Convert.ToChar(valRaw[6] << 16).ToString() + Convert.ToChar(valRaw[5] << 8).ToString() + Convert.ToChar(valRaw[4]).ToString();
-                        return lowpart + highpart;
+                        // The 8 bytes are a little-endian integer, low 4 bytes first, given as its
+                        // decimal text.
+                        return BitConverter.ToInt64(valRaw, 0).ToString();
                     }
                 case 21: // return "DBTYPE_UI8"
                     {
-                        string lowpart = Convert.ToChar(valRaw[3] << 24).ToString() + Convert.ToChar(valRaw[2] << 16).ToString() + Convert.ToChar(valRaw[1] << 8).ToString() + Convert.ToChar(valRaw[0]).ToString();
-                        string highpart = Convert.ToChar(valRaw[7] << 24).ToString() + Convert.ToChar(valRaw[6] << 16).ToString() + Convert.ToChar(valRaw[5] << 8).ToString() + Convert.ToChar(valRaw[4]).ToString();
-                        return lowpart + highpart;
+                        return BitConverter.ToUInt64(valRaw, 0).ToString();
                     }
                 // The raw bytes are treated as the GUID's text form, not its 16 binary bytes.
                 case 72: return Guid.Parse(Encoding.UTF8.GetString(valRaw));// "DBTYPE_GUID"; 

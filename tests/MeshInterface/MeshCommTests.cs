@@ -76,6 +76,15 @@ namespace Backend.Tests.MeshInterface
         }
 
         [Fact]
+        public void WmiIntegersOfFourAndEightBytesAreDecoded()
+        {
+            Assert.Equal("65536", MeshSwarmServer.GetMeshWmiDBValue((int)MeshSwarmServer.WmiData.DBTYPE.DBTYPE_I4, BitConverter.GetBytes(65536)));
+            Assert.Equal("4294967295", MeshSwarmServer.GetMeshWmiDBValue((int)MeshSwarmServer.WmiData.DBTYPE.DBTYPE_UI4, BitConverter.GetBytes(uint.MaxValue)));
+            Assert.Equal("-5000000000", MeshSwarmServer.GetMeshWmiDBValue((int)MeshSwarmServer.WmiData.DBTYPE.DBTYPE_I8, BitConverter.GetBytes(-5000000000L)));
+            Assert.Equal("5000000000", MeshSwarmServer.GetMeshWmiDBValue((int)MeshSwarmServer.WmiData.DBTYPE.DBTYPE_UI8, BitConverter.GetBytes(5000000000UL)));
+        }
+
+        [Fact]
         public void VerifyMsgGivesTheSignerOfAMessageCarryingAnotherCertificateFirst()
         {
             X509Certificate2 signer = Certificate("Signer");
