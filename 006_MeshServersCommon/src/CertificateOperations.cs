@@ -978,7 +978,7 @@ namespace MeshServersCommon
                 var objAlternativeName = (CAlternativeName) Activator.CreateInstance(System.Runtime.InteropServices.Marshal.GetTypeFromCLSID(new Guid("884E2013-217D-11DA-B2A4-000E7BBB2B09")));
                 // The DN is sent as an LDAP URL with its data escaped, so commas and equals signs
                 // survive in the URL form of the name.
-                objAlternativeName.InitializeFromString(AlternativeNameType.XCN_CERT_ALT_NAME_URL, Uri.EscapeDataString(LDAPPathPrefix + commonNames[IEEE8021xSettings.CommonNameTypes.DistinguishedName]));
+                objAlternativeName.InitializeFromString(AlternativeNameType.XCN_CERT_ALT_NAME_URL, LDAPPathPrefix + Uri.EscapeDataString(commonNames[IEEE8021xSettings.CommonNameTypes.DistinguishedName]));
                 objAlternativeNames.Add(objAlternativeName);
             }
 
