@@ -71,6 +71,17 @@ namespace Backend.Tests.MeshServersCommon
         }
 
         [Fact]
+        public void ProfileWithoutSomeSettingsIsReadBackAndCleared()
+        {
+            var profile = new AMTProfile { Name = "Lab", WiFiConnectionSettings = new WiFiConnection() };
+            var copy = (AMTProfile)CommonUtils.JSONDeserializeObject(profile, MeshWebCore.DataAccess.SerializeUtils.JSONSeliazeObject(profile));
+            Assert.Equal("Lab", copy.Name);
+            Assert.Null(copy.PowerPackageSettings);
+            copy.WiFiConnectionSettings = null;
+            Assert.Null(copy.WiFiConnectionSettings);
+        }
+
+        [Fact]
         public void RedirectionStateFollowsSolAndIder()
         {
             var settings = new ManagementInterfaces { SOLEnabled = false, IDEREnabled = false };

@@ -70,10 +70,10 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
 
       set
       {
-        // Assigning null throws NullReferenceException here, unlike the 802.1X and CIRA setters,
-        // which accept null.
-        var validationResult = value.Validate();
-        if (validationResult.Success == false)
+        // Null is accepted and clears the setting, as in the CIRA setter, so a stored profile
+        // without it can be read back.
+        var validationResult = value?.Validate();
+        if (validationResult?.Success == false)
         {
           // ArgumentException's first parameter is the message, so "value" becomes the message and
           // the detail text is reported as the parameter name.
@@ -106,8 +106,8 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
       get { return _managementInterfacesSettings; }
       set
       {
-        var validationResult = value.Validate();
-        if (validationResult.Success == false)
+        var validationResult = value?.Validate();
+        if (validationResult?.Success == false)
         {
           throw new ArgumentException("value", "ManagementInterfacesSettings : " + validationResult.Message);
         }
@@ -124,8 +124,8 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
       get { return _FQDNSettings; }
       set
       {
-        var validationResult = value.Validate();
-        if (validationResult.Success == false)
+        var validationResult = value?.Validate();
+        if (validationResult?.Success == false)
         {
           throw new ArgumentException("value", "FqdnSettings : " + validationResult.Message);
         }
@@ -142,8 +142,8 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
       get { return _ipSettings; }
       set
       {
-        var validationResult = value.Validate();
-        if (validationResult.Success == false)
+        var validationResult = value?.Validate();
+        if (validationResult?.Success == false)
         {
           throw new ArgumentException("value", "IpSettings : " + validationResult.Message);
         }
@@ -164,8 +164,8 @@ namespace MeshServersCommon.Manageability.AMT.Profiles
 
       set
       {
-        var validationResult = value.Validate();
-        if (validationResult.Success == false)
+        var validationResult = value?.Validate();
+        if (validationResult?.Success == false)
         {
           throw new ArgumentException("value", "WiFiConnectionSettings : " + validationResult.Message);
         }
