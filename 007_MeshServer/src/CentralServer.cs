@@ -1097,8 +1097,8 @@ namespace MeshServer
 
                             // The walk counts every value block, including the header row of
                             // column names, so rowcount includes that first row. A zero column
-                            // count reaching this division throws DivideByZeroException.
-                            return new MeshSwarmServer.WmiData(rows) { colcount = agentcolcount, rowcount = rowCount / agentcolcount };
+                            // count (nothing found) gives no rows.
+                            return new MeshSwarmServer.WmiData(rows) { colcount = agentcolcount, rowcount = agentcolcount > 0 ? rowCount / agentcolcount : 0 };
                         }                       
                     }
                     else { MeshLogger.Log(MeshLogger.Message.Exception, $"Exception on MeshSwarmServer.CentralServer.DeserializeWmiResponse() - Unexpected GETSTATE command: {cmd}"); }
@@ -1325,15 +1325,15 @@ namespace MeshServer
         {
             // On the first tick, MinValue forces an immediate store reset; after that, resets
             // happen hourly.
-            if (timerLastDbUpdate < DateTime.Now)
-            {
-                // Reset the agent store once every hour
-                ResetAgentStore();
-                timerLastDbUpdate = DateTime.Now.AddHours(1);
-            }
-
             try
             {
+                if (timerLastDbUpdate < DateTime.Now)
+                {
+                    // Reset the agent store once every hour
+                    ResetAgentStore();
+                    timerLastDbUpdate = DateTime.Now.AddHours(1);
+                }
+
                 // Get the list of agents that need updates
                 ArrayList agentUpdates;
                 lock (agents)

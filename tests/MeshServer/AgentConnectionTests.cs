@@ -297,5 +297,34 @@ namespace Backend.Tests.MeshServer
                 Assert.Null(refused.Read());
             }
         }
+
+        // An agent's Intel AMT pre-check reply (GETSTATE, GETWMIDBVAL) whose query found nothing has no columns.
+        [Fact]
+        public void PreCheckReplyWithNoColumnsRecordsTheStepAsNotFound()
+        {
+            var reply = new byte[18];
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)ProtocolBlocks.GETSTATE)).CopyTo(reply, 0);
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)18)).CopyTo(reply, 2);
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder(0xF)).CopyTo(reply, 4);
+            var step = Enum.ToObject(typeof(MeshAgent).GetNestedType("AmtPreCheckSteps", BindingFlags.NonPublic), 0); // HECIDriver
+            var result = (global::MeshServersCommon.code.OperationResult)typeof(CentralServer).GetMethod("ProcessAMTPreCheckWmiResponse", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new[] { step, new AgentQueryResponse { NodeId = new byte[32], Response = reply } });
+            Assert.True(result.Success);
+            Assert.False(((ConfigurableAMTComponent)result.Result).Status);
+        }
+
+        // The agent update timer goes on after an hourly agent store reset that meets a failing database.
+        [Fact]
+        public void AgentUpdateTimerRunsOnWhenTheAgentStoreResetFails()
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var timer = (System.Timers.Timer)typeof(CentralServer).GetField("_timerAgentUpdate", flags).GetValue(_server);
+            timer.Stop();
+            typeof(CentralServer).GetField("timerLastDbUpdate", flags).SetValue(_server, DateTime.MinValue);
+            DBCore.KillSwitch = (int)DBCore.KillSwitchType.Immediate; // every connection is refused, as the window's kill switch does
+            try { typeof(CentralServer).GetMethod("TimerUpdateAgent", flags).Invoke(_server, new object[] { null, null }); }
+            finally { DBCore.KillSwitch = (int)DBCore.KillSwitchType.Disabled; }
+            Assert.True(timer.Enabled);
+        }
     }
 }
