@@ -1138,7 +1138,7 @@ namespace MeshServer
                 if ((CommandViewer != null) || (DumpFile != null)) { DumpCommand(true, APFProtocol.CHANNEL_OPEN_FAILURE, "channel=" + channelid, null, 0, 0); }
                 if (RelayConnections != null)
                 {
-                    r.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.Timeout);
+                    r?.Close(false, true, MeshTcpTunnelStream.TcpDisconnectCodes.Timeout);
                 }
                 return;
             }
