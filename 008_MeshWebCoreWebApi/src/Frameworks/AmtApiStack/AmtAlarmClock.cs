@@ -120,9 +120,9 @@ namespace MeshWebCore.WebApi.Frameworks.AmtApiStack
                     deleteOrEnumerateAttempts++;
                 } while (deleteOrEnumerateAttempts < NumOfRetries);
 
-                // Returns false when the device could not be enumerated after the last delete.
-                // Exceptions also give false.
-                if (existingAlarmClocks == null)
+                // Returns false when the device could not be enumerated after the last delete, or
+                // still lists as many alarms as before. Exceptions also give false.
+                if (existingAlarmClocks == null || existingAlarmClocks.Count == totalAlarms)
                 {
                     return false;
                 }
