@@ -41,20 +41,31 @@ namespace Backend.Tests.WebApi
             Assert.IsType<NotFoundResult>(Called(new TenantsV12Controller(null, callerInfoHelper, null, null, null, null, null, null), callerId).GetAll());
         }
 
-        // A token whose user record is gone is still answered, and audited without a caller.
+        // A token whose user record is gone is still answered, and audited without a caller, when
+        // it is deleted or asks for a CSRF token.
         [Fact]
-        public async Task TokenDeleteOfACallerWithoutUserRecordIsAnsweredAndAudited()
+        public async Task TokenDeleteAndCsrfOfACallerWithoutUserRecordAreAnsweredAndAudited()
         {
             var callerInfoHelper = new CallerInfoHelper(new FakeUserManagerWrapper());
             var audit = new FakeAuditLogger();
+            var current = Called(new AccessTokensController(callerInfoHelper,
+                new MeshWebCore.WebApi.Models.Repositories.AccessTokenRepository(), null, null, audit, null, null, null), Guid.NewGuid());
+            var v13 = Called(new AccessTokensV13Controller(callerInfoHelper,
+                new MeshWebCore.WebApi.V13.Models.Repositories.AccessTokenRepository(), null, null, audit, null, null, null), Guid.NewGuid());
+            var v12 = Called(new AccessTokensV12Controller(callerInfoHelper,
+                new MeshWebCore.WebApi.V12.Models.Repositories.AccessTokenRepository(), null, null, audit, null, null), Guid.NewGuid());
 
-            Assert.IsType<InternalServerErrorResult>(await Called(new AccessTokensController(callerInfoHelper,
-                new MeshWebCore.WebApi.Models.Repositories.AccessTokenRepository(), null, null, audit, null, null, null), Guid.NewGuid()).DeleteUsingExistingToken());
-            Assert.IsType<InternalServerErrorResult>(await Called(new AccessTokensV13Controller(callerInfoHelper,
-                new MeshWebCore.WebApi.V13.Models.Repositories.AccessTokenRepository(), null, null, audit, null, null, null), Guid.NewGuid()).DeleteUsingExistingToken());
-            Assert.IsType<InternalServerErrorResult>(await Called(new AccessTokensV12Controller(callerInfoHelper,
-                new MeshWebCore.WebApi.V12.Models.Repositories.AccessTokenRepository(), null, null, audit, null, null), Guid.NewGuid()).DeleteUsingExistingToken());
+            Assert.IsType<InternalServerErrorResult>(await current.DeleteUsingExistingToken());
+            Assert.IsType<InternalServerErrorResult>(await v13.DeleteUsingExistingToken());
+            Assert.IsType<InternalServerErrorResult>(await v12.DeleteUsingExistingToken());
             Assert.All(audit.Entries, e => Assert.Equal("Unable to delete token", e.Event));
+            Assert.Equal(3, audit.Entries.Count);
+
+            audit.Entries.Clear();
+            Assert.IsType<BadRequestErrorMessageResult>(await current.getCSRFToken());
+            Assert.IsType<BadRequestErrorMessageResult>(await v13.getCSRFToken());
+            Assert.IsType<BadRequestErrorMessageResult>(await v12.getCSRFToken());
+            Assert.All(audit.Entries, e => Assert.Equal("Unable to create CSRF token", e.Event));
             Assert.Equal(3, audit.Entries.Count);
         }
 

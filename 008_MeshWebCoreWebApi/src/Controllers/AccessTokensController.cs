@@ -554,11 +554,11 @@ namespace MeshWebCore.WebApi.Controllers
                     {
                         Source = LogEventSource.WebApi,
                         Action = LogEventAction.Login,
-                        TenantId = callerIdentity.tenantId ?? null,
+                        TenantId = callerIdentity?.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
                         ResourceType = LogResourceType.BEARER_TOKEN,
-                        CallerId = callerIdentity.userId,
-                        CallerName = callerIdentity.userName,
+                        CallerId = callerIdentity?.userId,
+                        CallerName = callerIdentity?.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "CSRF token created",
@@ -573,11 +573,11 @@ namespace MeshWebCore.WebApi.Controllers
                 {
                     Source = LogEventSource.WebApi,
                     Action = LogEventAction.Login,
-                    TenantId = callerIdentity.tenantId ?? null,
+                    TenantId = callerIdentity?.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
                     ResourceType = LogResourceType.BEARER_TOKEN,
-                    CallerId = callerIdentity.userId,
-                    CallerName = callerIdentity.userName,
+                    CallerId = callerIdentity?.userId,
+                    CallerName = callerIdentity?.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Unable to create CSRF token",
@@ -588,7 +588,7 @@ namespace MeshWebCore.WebApi.Controllers
             }
             catch (Exception e)
             {
-                WebApiLogger.GetNLogger().Error(e, "Error trying to create CSRF token for user " + callerIdentity.userName);
+                WebApiLogger.GetNLogger().Error(e, "Error trying to create CSRF token for user " + callerIdentity?.userName);
                 return InternalServerError(e);
             }
         }

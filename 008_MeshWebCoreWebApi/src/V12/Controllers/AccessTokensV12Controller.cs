@@ -651,11 +651,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                             Action = LogEventAction.Login,
                             //we can't look up cluster from the caller, as they are already authenticated so they are using
                             //a machine name or ip and similar 
-                            TenantId = callerIdentity.tenantId,
+                            TenantId = callerIdentity?.tenantId,
                             Uri = httpCallerInfo.Uri,
                             ResourceType = LogResourceType.BEARER_TOKEN,
-                            CallerId = callerIdentity.userId,
-                            CallerName = callerIdentity.userName,
+                            CallerId = callerIdentity?.userId,
+                            CallerName = callerIdentity?.userName,
                             CallerIpAddress = httpCallerInfo.CallerIPAddress,
                             CallerUserAgent = httpCallerInfo.CallerUserAgent,
                             Event = "CSRF token created",
@@ -674,11 +674,11 @@ namespace MeshWebCore.WebApi.V12.Controllers
                         Action = LogEventAction.Login,
                         //we can't look up cluster from the caller, as they are already authenticated so they are using
                         //a machine name or ip and similar 
-                        TenantId = callerIdentity.tenantId,
+                        TenantId = callerIdentity?.tenantId,
                         Uri = httpCallerInfo.Uri,
                         ResourceType = LogResourceType.BEARER_TOKEN,
-                        CallerId = callerIdentity.userId,
-                        CallerName = callerIdentity.userName,
+                        CallerId = callerIdentity?.userId,
+                        CallerName = callerIdentity?.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "Unable to create CSRF token",
@@ -697,7 +697,7 @@ namespace MeshWebCore.WebApi.V12.Controllers
             {
                 // Logged through NLog only. No audit entry is written when creating the CSRF token
                 // throws.
-                WebApiLogger.GetNLogger().Error(e, "Error trying to create CSRF token for user " + callerIdentity.userName);
+                WebApiLogger.GetNLogger().Error(e, "Error trying to create CSRF token for user " + callerIdentity?.userName);
                 return InternalServerError(e);
             }
 

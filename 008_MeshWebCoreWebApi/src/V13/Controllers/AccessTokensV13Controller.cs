@@ -508,11 +508,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                     {
                         Source = LogEventSource.WebApi,
                         Action = LogEventAction.Login,
-                        TenantId = callerIdentity.tenantId ?? null,
+                        TenantId = callerIdentity?.tenantId ?? null,
                         Uri = httpCallerInfo.Uri,
                         ResourceType = LogResourceType.BEARER_TOKEN,
-                        CallerId = callerIdentity.userId,
-                        CallerName = callerIdentity.userName,
+                        CallerId = callerIdentity?.userId,
+                        CallerName = callerIdentity?.userName,
                         CallerIpAddress = httpCallerInfo.CallerIPAddress,
                         CallerUserAgent = httpCallerInfo.CallerUserAgent,
                         Event = "CSRF token created",
@@ -527,11 +527,11 @@ namespace MeshWebCore.WebApi.V13.Controllers
                 {
                     Source = LogEventSource.WebApi,
                     Action = LogEventAction.Login,
-                    TenantId = callerIdentity.tenantId ?? null,
+                    TenantId = callerIdentity?.tenantId ?? null,
                     Uri = httpCallerInfo.Uri,
                     ResourceType = LogResourceType.BEARER_TOKEN,
-                    CallerId = callerIdentity.userId,
-                    CallerName = callerIdentity.userName,
+                    CallerId = callerIdentity?.userId,
+                    CallerName = callerIdentity?.userName,
                     CallerIpAddress = httpCallerInfo.CallerIPAddress,
                     CallerUserAgent = httpCallerInfo.CallerUserAgent,
                     Event = "Unable to create CSRF token",
@@ -543,7 +543,7 @@ namespace MeshWebCore.WebApi.V13.Controllers
             }
             catch (Exception ex)
             {
-                WebApiLogger.GetNLogger().Error(ex, "Error trying to create CSRF token for user " + callerIdentity.userName);
+                WebApiLogger.GetNLogger().Error(ex, "Error trying to create CSRF token for user " + callerIdentity?.userName);
                 return InternalServerError(ex);
             }
         }
